@@ -1,0 +1,7 @@
+namespace LorraRex.Api.Account.Data
+{
+    class CloudContactDatas : DefaultData
+    {
+        public CloudContactData[] contacts { get; set; }
+    }
+}

@@ -1,0 +1,7 @@
+namespace LorraRex.Api.Account.Data
+{
+    class ContactData : DefaultData
+    {
+        public string contacts { get; set; }
+    }
+}

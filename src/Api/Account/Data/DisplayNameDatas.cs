@@ -1,0 +1,7 @@
+namespace LorraRex.Api.Account.Data
+{
+    class DisplayNameDatas : DefaultData
+    {
+        public DisplayNameData[] contacts { get; set; }
+    }
+}

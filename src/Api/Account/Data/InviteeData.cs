@@ -1,0 +1,7 @@
+namespace LorraRex.Api.Account.Data
+{
+    class InviteeData : DefaultData
+    {
+        public string invitees { get; set; }
+    }
+}

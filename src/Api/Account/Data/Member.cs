@@ -1,0 +1,7 @@
+namespace LorraRex.Api.Account.Data
+{
+    class Member
+    {
+        public string member { get; set; }
+    }
+}

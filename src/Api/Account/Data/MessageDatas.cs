@@ -1,0 +1,7 @@
+namespace LorraRex.Api.Account.Data
+{
+    class MessageDatas : DefaultData
+    {
+        public MessageData[] contents { get; set; }
+    }
+}

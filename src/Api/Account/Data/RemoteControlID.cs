@@ -1,0 +1,7 @@
+namespace LorraRex.Api.Account.Data
+{
+    class RemoteControlID : DefaultData
+    {
+        public long id { get; set; }
+    }
+}

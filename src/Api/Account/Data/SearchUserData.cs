@@ -1,0 +1,7 @@
+namespace LorraRex.Api.Account.Data
+{
+    class SearchUserData : DefaultData
+    {
+        public UserData[] user_list { get; set; }
+    }
+}

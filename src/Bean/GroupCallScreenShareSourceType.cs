@@ -1,0 +1,15 @@
+using System.Runtime.CompilerServices;
+using System.Windows;
+using LorraRex.Service;
+
+namespace LorraRex.Bean
+{
+    public enum GroupCallScreenShareSourceType
+    {
+        /// <summary>
+        /// Explicit values pin each source type even if members are reordered.
+        /// </summary>
+        Screen = 0,
+        Window = 1,
+    }
+}

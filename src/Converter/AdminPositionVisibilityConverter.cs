@@ -1,0 +1,33 @@
+using System;
+using System.Windows;
+using System.Windows.Data;
+
+namespace LorraRex.Converter
+{
+    class AdminPositionVisibilityConverter : IValueConverter
+    {
+
+		public object Convert(object value, Type targetType, object parameter, global::System.Globalization.CultureInfo culture)
+		{
+			try
+			{
+				int position = (int)value;
+				bool isAdmin = position == 9;
+				if (isAdmin)
+				{
+					Visibility result = Visibility.Visible;
+					return result;
+				}
+			}
+			catch
+			{
+			}
+			return Visibility.Collapsed;
+		}
+
+		public object ConvertBack(object value, Type targetTypes, object parameter, global::System.Globalization.CultureInfo culture)
+		{
+			throw new NotImplementedException();
+		}
+	}
+}

@@ -1,0 +1,199 @@
+using LorraRex.Data;
+using LorraRex.Mqtt.Handler;
+using LorraRex.Util;
+using System;
+using System.IO;
+using System.Windows;
+
+namespace LorraRex.DB.Data
+{
+    public class GroupMessage : BaseMessage
+    {
+        public long GroupID { get; set; }
+
+        public override string DisplayUserName { get; set; }
+        public string ContactThumb { get; set; }
+        public string ThumbPath { get; set; }
+        public string IsGroup { get; set; }
+        public string SeedText { get; set; }
+        public string DisplayText { get; set; }
+
+        public string ContactIsGroup { get; set; }
+
+        public string ContactSeedText { get; set; }
+
+        public string ContactDisplayText { get; set; }
+
+        private void setContactThumb(string account)
+        {
+            if (account != DataManager.GetInstance().GetAccount())
+            {
+                Contact contact = DataManager.GetInstance().GetContact(account);
+                if (contact != null)
+                {
+                    ContactDisplayText = contact.GetDisplayName();
+                    ContactSeedText = account;
+                    ContactIsGroup = Constants.No;
+                    if (contact.PhotoKey == null || contact.PhotoKey == "")
+                    {
+                        if (contact.IsBotAccount())
+                        {
+                            ContactThumb = Application.Current.Resources[ResourceKeys.LogoIcon].ToString();
+                        }
+                        else
+                        {
+                            ContactThumb = "";
+                        }
+                    }
+                    else
+                    {
+                        if (contact.IsBotAccount())
+                        {
+                            ContactThumb = string.Format(ServerConstant.GetBotS3Domain(), contact.PhotoKey);
+                        }
+                        else
+                        {
+                            string thumbFolder = DataManager.GetInstance().GetFolder() + Constants.ThumbnailFolder + contact.AccountName;
+                            ContactThumb = System.IO.Path.Combine(thumbFolder, contact.PhotoKey + Constants.PNG);
+                        }
+                    }
+                }
+                else
+                {
+                    DBManager.GetInstance().AddContact(account, account, 0, "");
+                    if (account.StartsWith(Constants.BotPrefix))
+                    {
+                        Messages.GetMessageManager.GetInstance().GetBotInfo(account);
+                    }
+                    else
+                    {
+                        Messages.GetMessageManager.GetInstance().GetUserProfile(account);
+                    }
+
+                    ContactDisplayText = account;
+                    ContactSeedText = account;
+                    ContactIsGroup = Constants.No;
+                    ContactThumb = "";
+                }
+            }
+            else
+            {
+                ContactDisplayText = DBManager.GetInstance().GetSetting(SettingKeys.Nickname);
+                ContactSeedText = account;
+                ContactIsGroup = Constants.No;
+                string portraitKey = DBManager.GetInstance().GetSetting(SettingKeys.PortraitKey);
+                if (portraitKey == string.Empty)
+                {
+                    ContactThumb = "";
+                }
+                else
+                {
+                    string thumbFolder = DataManager.GetInstance().GetFolder() + Constants.ThumbnailFolder + account;
+                    ContactThumb = System.IO.Path.Combine(thumbFolder, portraitKey + Constants.PNG);
+                }
+            }
+        }
+
+        public void RefreshThumb()
+        {
+            if (Owner != DataManager.GetInstance().GetAccount())
+            {
+                GroupInfo groupInfo = DataManager.GetInstance().GetGroupInfo(GroupID);
+                Contact contact = IsAnonymousGroup() ? DataManager.GetInstance().GetAnonymousContact(groupInfo, Owner) : DataManager.GetInstance().GetContact(Owner);
+                if (contact != null)
+                {
+                    if (!IsAnonymousGroup() && !contact.Friend)
+                    {
+                        CheckGroupContact(contact);
+                    }
+
+                    DisplayText = contact.GetDisplayName();
+                    SeedText = Owner;
+                    IsGroup = Constants.No;
+
+                    DisplayUserName = contact.GetDisplayName();
+                    if (MsgType == 101)
+                    {
+                        ThumbPath = "";
+                    }
+                    else if (contact.IsDelete)
+                    {
+                        ThumbPath = BitmapConstants.EMPTY_CONTACT_IMAGE;
+                    }
+                    else if (contact.PhotoKey == null || contact.PhotoKey == "")
+                    {
+                        ThumbPath = "";
+                    }
+                    else
+                    {
+                        string thumbFolder = DataManager.GetInstance().GetFolder() + Constants.ThumbnailFolder + contact.AccountName;
+                        ThumbPath = System.IO.Path.Combine(thumbFolder, contact.PhotoKey + Constants.PNG);
+                    }
+                }
+                else
+                {
+                    DisplayText = IsAnonymousGroup() ? Application.Current.Resources[ResourceKeys.AnonymousName].ToString() : getDisplayName(Owner);
+                    SeedText = Owner;
+                    IsGroup = Constants.No;
+                    ThumbPath = "";
+                    DisplayUserName = IsAnonymousGroup() ? Application.Current.Resources[ResourceKeys.AnonymousName].ToString() : getDisplayName(Owner);
+                }
+            }
+            else
+            {
+                DisplayText = DataManager.GetInstance().GetSetting(SettingKeys.Nickname);
+                SeedText = Owner;
+                IsGroup = Constants.No;
+                string portraitKey = DBManager.GetInstance().GetSetting(SettingKeys.PortraitKey);
+                string thumbPath = string.Empty;
+                if (!ProfileHandler.IsEmptyPhotoKey(portraitKey))
+                {
+                    string thumbFolder = DataManager.GetInstance().GetFolder() + Constants.ThumbnailFolder + DataManager.GetInstance().GetAccount();
+                    thumbPath = System.IO.Path.Combine(thumbFolder, portraitKey + Constants.PNG);
+                }
+                ThumbPath = thumbPath;
+                DisplayUserName = Application.Current.Resources[ResourceKeys.MyNameTitle].ToString();
+            }
+        }
+
+        private void CheckGroupContact(Contact contact)
+        {
+            GroupInfo groupInfo = DataManager.GetInstance().GetGroupInfo(GroupID);
+            if (groupInfo == null)
+            {
+                return;
+            }
+
+            Contact groupContact = DataManager.GetInstance().GetGroupContact(groupInfo, contact.AccountName);
+            if (groupContact == null)
+            {
+                return;
+            }
+
+            if (groupContact.DisplayName.Length > 0 && contact.DisplayName != groupContact.DisplayName)
+            {
+                contact.DisplayName = groupContact.DisplayName;
+                DBManager.GetInstance().UpdateDisplayName(contact, groupContact.DisplayName);
+            }
+
+            if (contact.PhotoKey != groupContact.PhotoKey)
+            {
+                contact.PhotoKey = groupContact.PhotoKey;
+                DBManager.GetInstance().UpdatePhotoKey(contact, groupContact.PhotoKey);
+                string thumbFolder = DataManager.GetInstance().GetFolder() + Constants.ThumbnailFolder + contact.AccountName;
+                string thumbPath = System.IO.Path.Combine(thumbFolder, contact.PhotoKey + Constants.PNG);
+                if (!ProfileHandler.IsEmptyPhotoKey(contact.PhotoKey) && !File.Exists(thumbPath))
+                {
+                    HeadPortraitUtil.GetInstance().AddDownloadTask(contact.AccountName, contact.PhotoKey);
+                }
+            }
+
+            if (contact.UserId != groupContact.UserId)
+            {
+                contact.UserId = groupContact.UserId;
+                DBManager.GetInstance().UpdateUserId(contact.AccountName, groupContact.UserId);
+            }
+
+        }
+    }
+}

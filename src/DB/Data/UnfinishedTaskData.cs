@@ -1,0 +1,29 @@
+using LorraRex.DB.Data;
+using LorraRex.UI.Animation;
+using System.Text.Json.Nodes;
+
+namespace LorraRex.DB.Data
+{
+    class UnfinishedTaskData
+    {
+        public UnfinishedTaskData(long taskId, int controlType, string payload)
+        {
+            this.TaskId = taskId;
+            this.ControlType = controlType;
+            this.Payload = payload;
+        }
+
+        public long TaskId { get; set; }
+
+        public int ControlType { get; set; }
+
+        public string Payload { get; set; }
+
+        public override string ToString()
+        {
+            string val = "[TaskId:" + TaskId.ToString() + ", ControlType:" + ControlType.ToString() + ", Payload:" + Payload + "]";
+            return val;
+        }
+
+    }
+}

@@ -1,0 +1,9 @@
+namespace LorraRex
+{
+    public class GroupCallMemberWindowAction
+    {
+        public string Uid { get; set; } = "";
+
+        public bool IsPinned { get; set; }
+    }
+}

@@ -1,0 +1,135 @@
+using CommunityToolkit.Mvvm.Messaging;
+using LorraRex.DB.Data;
+using LorraRex.Event;
+using LorraRex.Messages;
+using LorraRex.Mqtt.Constants.ActionConstants;
+using LorraRex.Mqtt.Constants.CategoryConstants;
+using LorraRex.Mqtt.Public;
+using LorraRex.Mqtt.Subscribe.Constants;
+using LorraRex.Util;
+using System.Text.Json.Nodes;
+
+namespace LorraRex.Mqtt.Handler
+{
+  class MemberListHandler : MqttHandler
+  {
+    private static MemberListHandler instance;
+
+    private MemberListHandler()
+    {
+    }
+
+    public static MemberListHandler GetInstance()
+    {
+      if (instance == null)
+      {
+        instance = new MemberListHandler();
+      }
+      return instance;
+    }
+
+    private static Dictionary<string, TempMessage> list = new Dictionary<string, TempMessage>();
+    private static object obj = new object();
+    private static Thread? memberThread;
+    private static CancellationTokenSource _memberCts = new CancellationTokenSource();
+
+    public static void StopThread()
+    {
+
+
+      _memberCts.Cancel();
+      _memberCts = new CancellationTokenSource();
+    }
+
+    private static Dictionary<string, List<long>> groupSetKeyMap = new Dictionary<string, List<long>>();
+    public override void HandleMessage(String topic, string message)
+    {
+      lock (obj)
+      {
+        if (list.ContainsKey(topic))
+        {
+          try
+          {
+            list[topic] = new TempMessage(0, topic, message, typeof(TopicType).ToString(), 0);
+          }
+          catch (Exception e)
+          {
+            LogUtil.GetInstance().Debug(typeof(MemberListHandler), e.Message);
+          }
+        }
+        else
+        {
+          try
+          {
+            list.Add(topic, new TempMessage(0, topic, message, typeof(TopicType).ToString(), 0));
+          }
+          catch (Exception e)
+          {
+            LogUtil.GetInstance().Debug(typeof(MemberListHandler), e.Message);
+          }
+        }
+      }
+
+
+      if (memberThread == null || !memberThread.IsAlive)
+      {
+        var ct = _memberCts.Token;
+        memberThread = new Thread(() => HandleMemberListQueue(ct));
+        memberThread.IsBackground = true;
+        memberThread.Start();
+
+      }
+    }
+    private static void HandleMemberListQueue(CancellationToken ct)
+    {
+
+      while (!ct.IsCancellationRequested)
+      {
+
+        var TempMessages = new List<TempMessage>();
+        lock (obj)
+        {
+          TempMessages = list.Values.ToList();
+          list.Clear();
+        }
+        for (int i = 0; i < TempMessages.Count; i++)
+        {
+          var cursor = TempMessages[i];
+
+          HandleMemberList(cursor.Topic, cursor.Message);
+        }
+        if (list.Count == 0)
+        {
+          break;
+        }
+      }
+
+    }
+
+    private static void HandleMemberList(String topic, string message)
+    {
+      string uuid = topic.Split('/')[1];
+      GetMessageManager.GetInstance().GetChatroomData(uuid);
+    }
+
+    private static bool CheckMemberChanged(JsonArray oldList, JsonArray newList)
+    {
+      bool memberChanged = false;
+      List<string> beforeMembers = new List<string>();
+      foreach (JsonObject item in oldList.OfType<JsonObject>())
+      {
+        beforeMembers.Add(item[Constants.userId].ToString());
+      }
+      foreach (JsonObject item in newList.OfType<JsonObject>())
+      {
+        string userId = item[Constants.userId].ToString();
+        if (!beforeMembers.Contains(userId))
+        {
+          memberChanged = true;
+          break;
+        }
+      }
+      return memberChanged;
+    }
+  }
+}

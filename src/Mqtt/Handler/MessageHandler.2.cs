@@ -1,0 +1,321 @@
+using LorraRex.DB;
+using LorraRex.DB.Data;
+using LorraRex.Mqtt.Event;
+using LorraRex.Properties;
+using LorraRex.ScoreBoard;
+using LorraRex.Util;
+using LorraRex.View;
+using LorraRex.View.Poker.PokerCard;
+using LorraRex.View.Poker.PokerProtocol;
+using LorraRex.View.RoomMenu;
+using System;
+using System.Net.NetworkInformation;
+using System.Text.Json;
+using System.Text.Json.Nodes;
+
+using CommunityToolkit.Mvvm.Messaging;
+
+using LorraRex.Data;
+using LorraRex.Messages;
+using LorraRex.Mqtt;
+using LorraRex.Util.NewMvvmAction;
+using LorraRex.Util.NewMvvmMessage;
+using LorraRex.View.NotifyListView;
+
+namespace LorraRex.Mqtt.Handler
+{
+    internal partial class MessageHandler
+    {
+        private void handleGroupNoteMsg(JsonObject messageJObject, string messageFrom, GroupInfo groupInfo, string uuid, MqttMessage.MessageType msgType, string myUserName)
+        {
+            if (!DecodeNoteMsg(messageJObject))
+            {
+                LogUtil.GetInstance().Debug(typeof (MessageHandler), ("[GROUP] message not found: " + messageJObject.ToRelaxedJson()));
+            }
+            else
+            {
+                string stringFromJson = CommonUtil.GetStringFromJson(messageJObject, "note", "");
+                long num = -1L;
+                long longFromJson = CommonUtil.GetLongFromJson(messageJObject, "timestamp", 0L);
+                long longFromJson2 = CommonUtil.GetLongFromJson(messageJObject, "realTimestamp", longFromJson);
+                num = DBManager.GetInstance().SaveGroupMessage(groupInfo.ID, (int)GetDbMessageType(msgType), CommonUtil.GetLongFromJson(messageJObject, "id", 0L), messageFrom, "", stringFromJson, CommonUtil.GetIntFromJson(messageJObject, "originType", 1), CommonUtil.GetLongFromJson(messageJObject, "hashId", 0L), messageJObject["key"].ToString(), longFromJson, bNeedTrans: true, CommonUtil.GetIntFromJson(messageJObject, "quoteType", 0), CommonUtil.GetLongFromJson(messageJObject, "quoteId", -1L), CommonUtil.GetLongFromJson(messageJObject, "quoteId", 0L), longFromJson2, uuid, CommonUtil.GetLongFromJson(messageJObject, "hashId", -1L), CommonUtil.GetLongFromJson(messageJObject, "groupId", 0L), 11, CommonUtil.GetStringFromJson(messageJObject, ConstantUtil.UNIQUE_ID_KEY), CommonUtil.GetLongFromJson(messageJObject, "quoteSender"), -1);
+                if (num == -1)
+                {
+                    return;
+                }
+                if (messageFrom != myUserName)
+                {
+                    string str = string.Format("group:{0}", groupInfo.ID);
+                    if (DataManager.GetInstance().SyncReadMap().ContainsKey(str))
+                    {
+                        long value = DataManager.GetInstance().SyncReadMap()[str];
+                        if (value > longFromJson2)
+                        {
+                            DBManager.GetInstance().UpdateSelfGroupMessageRead(groupInfo.ID, value, myUserName);
+                        }
+                    }
+                }
+
+                GroupMessage groupMessageByID = DBManager.GetInstance().GetGroupMessageByID(num);
+                MqttEvent.GetInstance().DispatchNewGroupMessage(groupInfo.ID, groupMessageByID);
+                MqttEvent.GetInstance().DispatchMessageArrived(new CompoundChatRoom(1, null, groupInfo), !groupInfo.Mute && messageFrom != myUserName);
+                string string_ = groupInfo.ID.ToString();
+                DataManager.GetInstance().ResetPostCache(string_);
+                MqttEvent.GetInstance().DispatchPostRefresh(string_);
+            }
+
+            
+        }
+
+        private void HandleSpecialType(MqttMessage.MessageType type, string messageFrom, JsonObject messageBoxTemp, long groupId, string accountName)
+        {
+            try
+            {
+                switch (type)
+                {
+                    case MqttMessage.MessageType.REMINDER_MSG:
+                    case MqttMessage.MessageType.REMINDER_ME_MSG:
+
+                        if (messageFrom != accountName)
+                        {
+                            if (CommonUtil.GetBoolFromJson(messageBoxTemp, "deleted", @default: false))//被删除
+                            {
+                                return;
+                            }
+
+                            HandleReminderMsg(messageBoxTemp, isSave: true, showNotify: true);
+                        }
+                        else if (CommonUtil.GetBoolFromJson(messageBoxTemp, "deleted", @default: false))
+                        {
+                            HandleReminderMsg(messageBoxTemp, isSave: true, showNotify: false);
+                        }
+                        break;
+                    case MqttMessage.MessageType.GROUP_ANNOUNCE:
+                        {
+                            GroupInfo groupInfo2 = (DataManager.GetInstance().GetGroupInfo(groupId));
+                            if (groupInfo2 == null || groupInfo2.Status != 1)
+                            {
+                                LogUtil.GetInstance().Debug(typeof(MessageHandler), "receive announce msg, but this use not join this group");
+                                break;
+                            }
+
+                            if (IsSyncDeletedGroupMessage(groupId, messageBoxTemp, isToClientTime: true))
+                            {
+                                LogUtil.GetInstance().Debug(typeof(MessageHandler), "receive announce msg, but but this message deleted");
+                                break;
+                            }
+
+                            var contentTemp = CommonUtil.GetJsonObjectFromJson(messageBoxTemp, "note");
+                            int announceType = int.Parse(CommonUtil.GetStringFromJson(contentTemp, "type"));
+                            switch (announceType)
+                            {
+
+                                case 11:
+                                case 12:
+                                case 13:
+                                case 17:
+                                case 18:
+                                case 23:
+                                case 26:
+                                case 27:
+                                case 28:
+                                case 29:
+                                case 37:
+                                case 57:
+                                case 58:
+                                case 70:
+                                case 91:
+                                case 92:
+                                case 93:
+                                case 94:
+                                case 96:
+                                case 401:
+                                case 423:
+                                case 600:
+                                    {
+                                        if (announceType == 92 || announceType == 93)
+                                        {
+                                            if ((announceType == 93 && (CommonUtil.GetStringFromJson(contentTemp, "nickname").Equals(groupInfo2.AnonymousName))) ||
+                                                (announceType == 92 && (CommonUtil.GetStringFromJson(contentTemp, "actor").Equals(groupInfo2.AnonymousName))))
+                                            {
+                                                MqttEvent.GetInstance().DispatchLeaveGroup(groupInfo2, sendMsgToClose: true);
+                                                break;
+                                            }
+                                        }
+
+                                        long duplicate = DBManager.GetInstance().CheckMessageDuplicateByGlobalId(CommonUtil.GetLongFromJson(messageBoxTemp, "id", 0L));
+                                        if (duplicate != -1)
+                                        {
+                                            return;
+                                        }
+
+                                        if (announceType == 600)
+                                        {
+                                            var data = CommonUtil.GetJsonObjectFromJson(contentTemp, "content");
+                                            var kickGidArray = CommonUtil.GetJArrayFromJson(data, "kickGidArray");
+                                            foreach (var gidNode in kickGidArray)
+                                            {
+                                                long gid = long.Parse(gidNode.ToString());
+                                                var groupInfo = DataManager.GetInstance().GetGroupInfo(gid);
+                                                if (groupInfo != null)
+                                                {
+                                                    MqttEvent.GetInstance().DispatchLeaveGroup(groupInfo, sendMsgToClose: false);
+                                                }
+                                            }
+                                        }
+                                        if (IsNeedUpdateChatroomType(announceType))
+                                        {
+                                            MqttEvent.GetInstance().DispatchUserJoined(groupId);
+                                        }
+
+                                        long newId = DBManager.GetInstance().SaveGroupMessage(groupInfo2.ID, 100, -1L, "", "", CommonUtil.GetJsonObjectFromJson(messageBoxTemp, "note").ToRelaxedJson(), 0, 0L, "", CommonUtil.GetLongFromJson(messageBoxTemp, "timestamp", 0L), bNeedTrans: true, 0, CommonUtil.GetLongFromJson(messageBoxTemp, "timestamp", 0L), CommonUtil.GetLongFromJson(messageBoxTemp, "id", 0L), CommonUtil.GetLongFromJson(messageBoxTemp, "timestamp", 0L), DataManager.GetInstance().GetSetting(SettingKeys.UUID), -1L, 0L, 11, "", CommonUtil.GetLongFromJson(messageBoxTemp, "groupId", 0L), -1);
+                                        if (newId != -1)
+                                        {
+                                            DBManager.GetInstance().UpdateGroupMessageStatusById(newId, announceType);
+                                            GroupMessage groupMessageByID = DBManager.GetInstance().GetGroupMessageByID(newId);
+                                            if (announceType == 18 || announceType == 96)
+                                            {
+                                                string text = contentTemp["photoKey_groupPhoto"].ToString();
+                                                if (!ProfileHandler.IsSamePhotoKey(text, groupInfo2.PhotoKey))
+                                                {
+                                                    groupInfo2.PhotoKey = text;
+                                                    DBManager.GetInstance().UpdateGroupPhotoKey(groupInfo2.ID, text);
+                                                    HeadPortraitUtil.GetInstance().DeleteThumb(groupInfo2.ID.ToString());
+                                                    HeadPortraitUtil.GetInstance().AddDownloadTask(groupInfo2.ID.ToString(), text, isDownLoad: true, isThumb: false);
+                                                }
+
+                                                if (groupMessageByID != null)
+                                                {
+                                                    string str4 = string.Format("group:{0}", groupInfo2.ID);
+                                                    if (DataManager.GetInstance().SyncReadMap().ContainsKey(str4))
+                                                    {
+                                                        long value2 = DataManager.GetInstance().SyncReadMap()[str4];
+                                                        if (value2 > CommonUtil.GetLongFromJson(messageBoxTemp, "timestamp", 0L))
+                                                        {
+                                                            DBManager.GetInstance().UpdateSelfGroupMessageRead(groupInfo2.ID, value2, accountName);
+                                                        }
+                                                    }
+                                                    MqttEvent.GetInstance().DispatchNewGroupMessage(groupInfo2.ID, groupMessageByID);
+                                                    MqttEvent.GetInstance().DispatchMessageArrived(new CompoundChatRoom(1, null, groupInfo2), !groupInfo2.Mute && messageFrom != accountName);
+                                                }
+                                                if (groupInfo2.GroupType == 1)
+                                                {
+                                                    GetMessageManager.GetInstance().GetChatroomData(groupInfo2.ID.ToString());
+                                                }
+                                            }
+                                            else
+                                            {
+                                                if (groupMessageByID != null)
+                                                {
+                                                    string str4 = string.Format("group:{0}", groupInfo2.ID);
+                                                    if (DataManager.GetInstance().SyncReadMap().ContainsKey(str4))
+                                                    {
+                                                        long value2 = DataManager.GetInstance().SyncReadMap()[str4];
+                                                        if (value2 > CommonUtil.GetLongFromJson(messageBoxTemp, "timestamp", 0L))
+                                                        {
+                                                            DBManager.GetInstance().UpdateSelfGroupMessageRead(groupInfo2.ID, value2, accountName);
+                                                        }
+                                                    }
+                                                    MqttEvent.GetInstance().DispatchNewGroupMessage(groupInfo2.ID, groupMessageByID);
+                                                    MqttEvent.GetInstance().DispatchMessageArrived(new CompoundChatRoom(1, null, groupInfo2), !groupInfo2.Mute && messageFrom != accountName);
+                                                }
+                                                try
+                                                {
+                                                    switch (announceType)
+                                                    {
+                                                        case 37:
+                                                            {
+                                                                string actor = contentTemp["actor"].ToString();
+                                                                if (actor == accountName && groupInfo2.Relation == 0)
+                                                                {
+                                                                    groupInfo2.Relation = 1;
+                                                                    groupInfo2.NewInvite = true;
+                                                                    groupInfo2.ConfirmDate = TimeUtil.GetCurrentMilliseconds();
+                                                                    string argSql = DBManager.GetInstance().UpdateGroupRelation(groupInfo2.ID, 1);
+                                                                    DBManager.GetInstance().UpdateGroupData(argSql);
+                                                                    MqttEvent.GetInstance().DispatchGroupRelationChange(groupInfo2.ID);
+                                                                    CommunityToolkit.Mvvm.Messaging.IMessengerExtensions.Send<MainMenuAction>(WeakReferenceMessenger.Default, new MainMenuAction
+                                                                    {
+                                                                        Type = MainMenuActionType.ReloadMenu
+                                                                    });
+                                                                }
+                                                                break;
+                                                            }
+                                                        case 26:
+                                                            {
+                                                                string tempText2 = contentTemp["actor"].ToString();
+                                                                string targetAccount3 = CommonUtil.GetStringFromJson(contentTemp["content"][0] as JsonObject, "account");
+                                                                DispatcherUtil.BeginInvoke((Action)delegate
+                                                                {
+                                                                }, 0);
+                                                                break;
+                                                            }
+                                                        case 27:
+                                                            {
+                                                                string tempText = contentTemp["actor"].ToString();
+                                                                string targetAccount2 = CommonUtil.GetStringFromJson(contentTemp["content"][0] as JsonObject, "account");
+                                                                DispatcherUtil.BeginInvoke((Action)delegate
+                                                                {
+                                                                }, 0);
+                                                                break;
+                                                            }
+                                                        case 13:
+                                                        case 94:
+                                                            {
+                                                                string actor = contentTemp["actor"].ToString();
+                                                                DispatcherUtil.BeginInvoke((Action)delegate
+                                                                {
+                                                                }, 0);
+                                                                break;
+                                                            }
+                                                    }
+                                                }
+                                                catch (Exception ex4)
+                                                {
+                                                    LogUtil.GetInstance().Debug(typeof(MessageHandler), "message process error: " + ex4.Message + "|" + announceType);
+                                                }
+                                            }
+                                        }
+                                    }
+                                    break;
+
+                                case 90:
+                                case 95:
+                                case 97:
+                                    GetMessageManager.GetInstance().GetChatroomData(groupInfo2.ID.ToString());
+                                    break;
+
+                                case 59:
+                                    if (groupInfo2.HashID == 0L || DataManager.GetInstance().GetGroupKey(groupInfo2.ID, groupInfo2.HashID) == null)
+                                    {
+                                        CheckGetGroupKey(groupInfo2.ID);
+                                    }
+                                    break;
+                            }
+                        }
+                        break;
+                }
+            }
+            catch (Exception ex5)
+            {
+                LogUtil.GetInstance().Debug(typeof(MessageHandler), "message process error: " + ex5.Message + "|" + type + "|" + messageBoxTemp.ToRelaxedJson());
+            }
+        }
+        private bool IsNeedUpdateChatroomType(int announceType)
+        {
+            bool need = false;
+            switch (announceType)
+            {
+                case 11:
+                case 37:
+                case 70:
+                case 91:
+                    need = true;
+                    break;
+                default:
+                    break;
+            }
+            return need;
+        }
+    }
+}

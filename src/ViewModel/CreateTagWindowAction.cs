@@ -1,0 +1,9 @@
+namespace LorraRex.ViewModel
+{
+    public class CreateTagWindowAction
+    {
+        public CreateTagWindowActionType Type { get; set; }
+        public object Param { get; set; }
+
+    }
+}

@@ -1,0 +1,42 @@
+using System.Collections.ObjectModel;
+using CommunityToolkit.Mvvm.Input;
+using static LorraRex.Command;
+
+namespace LorraRex.ViewModel
+{
+    class KanbanActivityViewModel : BindableBase
+    {
+        string titleTxt;
+        ObservableCollection<LorraRex.DB.Data.KanbanCardDetailData> kanbanLogs;
+
+        public KanbanActivityViewModel()
+        {
+            AppIcon = PathManager.IMAGE_PATH + "/fish0.png";
+        }
+
+        public string TitleTxt
+        {
+            get => titleTxt;
+            set
+            {
+                if (titleTxt != value)
+                {
+                    titleTxt = value;
+                    OnPropertyChanged(nameof(TitleTxt));
+                }
+            }
+        }
+
+        public ObservableCollection<LorraRex.DB.Data.KanbanCardDetailData> KanbanLogs
+        {
+            get => kanbanLogs;
+            set
+            {
+               kanbanLogs = value;
+                OnPropertyChanged(nameof(KanbanLogs));
+            }
+        }
+
+        public string AppIcon { get; set; }
+    }
+}

@@ -1,0 +1,21 @@
+using System;
+using System.Runtime.CompilerServices;
+using System.Threading.Tasks;
+
+
+using FfiConverterDateTime = UniffiConverterRustBuffer<System.DateTime>;
+using FfiConverterBoolean = UniffiConverterPrimitive<bool>;
+using FfiConverterUInt64 = UniffiConverterPrimitive<ulong>;
+
+namespace WelsaLin { 
+/// <summary>
+/// Native binding for reading broadcast sequences.
+/// </summary>
+internal interface IBroadcastClient {
+    
+    /// <summary>
+    /// Sequences are looked up per user by a 64-bit id.
+    /// </summary>
+    Task<BroadcastSequence> GetBroadcastSequences(ulong userId);
+}
+}
