@@ -3,7 +3,6 @@ using System.Windows;
 using LorraRex.Util;
 using CefSharp;
 using CefSharp.Wpf;
-using CefSharp.Internals;
 
 namespace LorraRex
 {

@@ -1,9 +1,7 @@
 using LorraRex.Api.Account;
 using LorraRex.Data;
-using LorraRex.DataModel;
 using LorraRex.DB;
 using LorraRex.DB.Data;
-using LorraRex.DB.Data.Group;
 using LorraRex.Model;
 using LorraRex.Util;
 using System;

@@ -1,7 +1,6 @@
 using CommunityToolkit.Mvvm.Messaging;
 using LorraRex.Api.Account;
 using LorraRex.Api.Net;
-using LorraRex.CustomControl;
 using LorraRex.Data;
 using LorraRex.DB;
 using LorraRex.DB.Data;
@@ -87,6 +86,8 @@ namespace LorraRex.Messages
 
         public void StartConnection()
         {
+            MqttManager.GetInstance().Connect();
+
             HaveNewMessage();
 
             UpdateLastRetainedTime();
@@ -117,6 +118,7 @@ namespace LorraRex.Messages
 
         public void StopConnection()
         {
+            MqttManager.GetInstance().Disconnect();
             checkNewMessagesTimer.Stop();
             checkAPITimer.Stop();
         }

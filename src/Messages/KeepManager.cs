@@ -6,6 +6,7 @@ using LorraRex.DB.Data;
 using LorraRex.Mqtt.Event;
 using LorraRex.Util;
 using LorraRex.Views;
+using System.IO;
 using System.Text;
 using System.Text.Json.Nodes;
 using System.Windows;

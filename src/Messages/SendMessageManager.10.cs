@@ -1,21 +1,12 @@
 using CommunityToolkit.Mvvm.Messaging;
-using LorraRex.AppEnvironment;
 using LorraRex.DB;
 using LorraRex.DB.Data;
 using LorraRex.Mqtt.Event;
-using LorraRex.Mqtt.MqttMessage;
+using LorraRex.Mqtt;
 using LorraRex.Util;
-using LorraRex.Mqtt.Sender;
 using LorraRex.Data;
 using static LorraRex.DB.DBConstants;
-using PinData = LorraRex.DB.Data.PinData;
-using LorraRex.Frame.Pages.ChatRoomPages;
-using LorraRex.Util.Snackbar;
-using LorraRex.Messages.Chatroom;
 using System.Text.Json.Nodes;
-using LorraRex.Frame.Windows;
-using LorraRex.Frame.Controls;
-using LorraRex.Language.Conf;
 using System.Windows;
 
 namespace LorraRex.Messages

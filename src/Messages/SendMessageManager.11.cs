@@ -9,12 +9,9 @@ using LorraRex.Messages.Data;
 using LorraRex.Data;
 using LorraRex.Mqtt.Event;
 using System.Text.Json.Nodes;
-using LorraRex.Api.Profile;
 using System.Security.Cryptography;
-using LorraRex.Api.Message;
 using System.Drawing.Imaging;
 using System.Diagnostics;
-using LorraRex.Api.Call;
 using System.Security.Policy;
 using System.Linq;
 

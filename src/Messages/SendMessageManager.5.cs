@@ -1,10 +1,8 @@
 using LorraRex.Api.Account;
-using LorraRex.Api.Request;
 using LorraRex.Data;
 using LorraRex.DB;
 using LorraRex.DB.Data;
 using LorraRex.Mqtt;
-using LorraRex.Security;
 using LorraRex.Util;
 using System;
 using System.Text;

@@ -1,9 +1,7 @@
-using LorraRex.BasedDB;
 using LorraRex.Data;
 using LorraRex.DB;
 using LorraRex.DB.Data;
 using LorraRex.Mqtt;
-using LorraRex.Mqtt.MqttMessage;
 using LorraRex.Util;
 using System;
 using System.Text;

@@ -3,7 +3,6 @@ using LorraRex.Data;
 using LorraRex.DB;
 using LorraRex.DB.Data;
 using LorraRex.Util;
-using LetsCalendar;
 using System;
 using System.Collections.Generic;
 using System.Linq;
@@ -222,6 +221,37 @@ namespace LorraRex.Mqtt
             KANBAN_SHARE = 908,
             KANBAN_EDIT_EXPIRE_DATE = 909,
             SEND_LOG = 1000,
+            NEW_INBOX = 1001,
+            NEW_MAIL = 1002,
+            NEW_ANNOUNCE = 1003,
+            TEXT = MSG,
+            GIFIMAGE = GIF,
+            CARD = CONTACT_INFO,
+            EMOTICON = STICKER,
+            INVITE = JOIN_GROUP,
+            NOTICE = GROUP_ANNOUNCE,
+            MESSAGE_DELETE = DELETE,
+            ALBUM = 10,
+            LOCATION = 40,
+            MAP = LOCATION,
+            QUOTE = 41,
+            KEY = 42,
+            KICK = 43,
+            WRAP = 44,
+            EXTERNAL = 45,
+            ATTENDANCE = 46,
+            APPROVE = 47,
+            AI = 48,
+            VOICE_CALL_REQ = 50,
+            VIDEO_CALL_REQ = 51,
+            COUNT_DOWN_TIME = 52,
+            ACCESS = 53,
+            RINGING = 54,
+            BUSY = 55,
+            VIDEO_CALL = 56,
+            UPLOAD_BURN_AFTER_READING_IMAGE = 57,
+            UPLOAD_BURN_AFTER_READING_VOICE = 58,
+            UPLOAD_BURN_AFTER_READING_VIDEO = 59,
             UNKOWN = -88
         }
 
@@ -249,6 +279,79 @@ namespace LorraRex.Mqtt
             LOADING = 104,
             FILE = 105
         }
+
+        public enum MqttMessageStatus
+        {
+            STATUS_SUCCESS = 1,
+            STATUS_CHATROOM_GETCHATROOM_ERR = 301,
+            STATUS_CHATROOM_JOINCHATROOM_ERR = 302
+        }
+
+        public enum RoomType
+        {
+            Normal = 0
+        }
+
+        public enum MsgType
+        {
+            Text = 0,
+            SystemText = 300
+        }
+
+        public enum MessageStatusType
+        {
+            SENDING = 1,
+            SENT = 11,
+            SENT_FAIL = 404
+        }
+
+        public enum FileStatus
+        {
+            Download = 0,
+            Uploaded = 11
+        }
+
+        public enum GroupMessageStatus
+        {
+            Send = 11
+        }
+
+        public const int IS_NEW_YES = 1;
+        public const int CURRENT_VERSION = 2;
+        public const string RECALL_DELETE_KEY = "recall_delete";
+        public const string DOWNLOAD_TEMP_THUMB_TAG = "download_temp_thumb";
+
+        // keys of a received message box
+        public const string KEY_MESSAGE_ID = MessageKeyConstant.ID;
+        public const string KEY_DATA = MessageKeyConstant.HASH_CONTENT;
+        public const string KEY_HASH_TYPE = MessageKeyConstant.HASH_TYPE;
+        public const string KEY_HASH_ID = MessageKeyConstant.HASH_ID;
+        public const string KEY_SERVER_TIMESTAMP = MessageKeyConstant.TIME;
+        public const string KEY_CLIENT_TIMESTAMP = MessageKeyConstant.SEND_TIME;
+        public const string KEY_READ_TIME_TO_DELETE = MessageKeyConstant.READ_TO_DELETE_MILLISEC;
+        public const string KEY_IV = "iv";
+        public const string KEY_PUBLIC_KEY = "public_key";
+        public const string KEY_SEND_TYPE = "send_type";
+        public const string KEY_BURN_READ_TIME = "burn_read_time";
+        public const string KEY_ATTACH_NAME = "attach_name";
+        public const string KEY_ATTACH_FILENAME = "attach_filename";
+
+        // keys of a delete message
+        public const string PROP_MSG_TYPE = MessageKeyConstant.TYPE;
+        public const string PROP_ID = MessageKeyConstant.ID;
+        public const string PROP_TID = "tid";
+        public const string PROP_HASH_ID = MessageKeyConstant.HASH_ID;
+        public const string PROP_DATA_ID = "data_id";
+        public const string PROP_FROM_DEVICE = MessageKeyConstant.FROM;
+        public const string PROP_FROM_UUID = MessageKeyConstant.USER_CODE;
+        public const string PROP_FROM_USER_NICK_NAME = MessageKeyConstant.DISPLAY_NAME;
+        public const string PROP_TO_USER_NAME = MessageKeyConstant.RECEIVER;
+        public const string PROP_SERVER_TIME = MessageKeyConstant.TIME;
+        public const string PROP_MSGS = "messages";
+        public const string PROP_RES_CODE = "code";
+        public const string PROP_VERSION = "version";
+        public const string PROP_CREATE_DATE = MessageKeyConstant.KEY_CREATE_DATE;
+        public const string PROP_KEY_DELETE = "key_delete";
 
         public static string CreatePinJsonMessage(string messageToSend, long globalId, bool checkContent = true)
         {

@@ -1,5 +1,6 @@
 using LorraRex.DB;
 using LorraRex.Data;
+using LorraRex.DB.Data;
 
 namespace LorraRex.Util
 {
@@ -649,5 +650,206 @@ namespace LorraRex.Util
         //ファイルダイアログの権限
         public const string OPEN_IMAGE_FILTER = "Image files (*.bmp, *.jpg, *.jpeg, *.png, *.gif)|*.bmp; *.jpg; *.jpeg; *.png; *.gif";
         public const string OPEN_VIDEO_FILTER = "Video files (*.3gp, *.flv, *.mkv, *.mp4, *.mov)|*.3gp; *.flv; *.mkv; *.mp4; *.mov";
+            // ストアの切り替え(ネイティブのストアを使うか、SQLiteか)
+        public static bool USE_LETSTALK_STORE = false;
+        public static bool USE_TALLERA_STORE = false;
+        // ローカルDBの初期バージョン
+        public const string INITIAL_LOCAL_DB_VERSION = "0";
+        // PQ暗号化を止める
+        public const bool TURN_OFF_PQ_ENCRYPT = false;
+        // 復号失敗のテスト
+        public static bool TEST_DECODE_FAIL_MODE = false;
+        // ログイン画面のヒント
+        public static string LoginHint = "";
+        // カレンダー連携のクライアント情報(なし)
+        public const string GOOGLE_CALENDAR_TOKEN = "{}";
+
+        // ログ
+        public static readonly string P_LOGS_DIR = Path.DirectorySeparatorChar + AppName + Path.DirectorySeparatorChar + "logs" + Path.DirectorySeparatorChar;
+        public const string TEMP_STR2 = "{0}yyyyMMdd'.log'";
+        public const string P_LOGS_LAYOUT_PATTERN = "%date [%thread] %-5level %logger - %message%newline";
+        public const string ERROR_TITLE = "Error:";
+
+        // 画像のURI
+        public const string RESOURCE_URI = "/Resources/";
+        public const string RESOURCE_URI_PREFIX = "pack://application:,,,";
+        public const string TEMP_URI = "/Temp/";
+        public const string ROOT_URL = "pack://application:,,,";
+        public const string IC_FORWARD = "ic_forward.png";
+        public const string IC_MSG = "ic_msg.png";
+        public const string SCHEDULE_ICON = "ic_schedule.png";
+        public const string SCHEDULE_BURNAFTERREAD_ICON = "ic_schedule_burn_after_read.png";
+        public const string EMPTY_CHAT_LOGO = "empty_chat_logo.png";
+        public const string PATH_IMAGE_GOLDEN = "/Resources/image_golden.png";
+        public const string PATH_IMAGE_BI = "/Resources/image_bi.png";
+
+        public static string GetAssetsImage(string name)
+        {
+            return RESOURCE_URI + name;
+        }
+
+        public const string WHITE = "#FFFFFFFF";
+        public const string BLACK = "#FF000000";
+
+        // フォルダとファイル名
+        public static readonly string SEPARATOR = Path.DirectorySeparatorChar.ToString();
+        public static readonly string FILE_FOLDER_IMAGE = SEPARATOR + "Image";
+        public static readonly string FILE_FOLDER_STICKER = SEPARATOR + "Sticker";
+        public static readonly string FILE_NAME_VOICE = SEPARATOR + "Voice";
+        public static readonly string FILE_NAME_VIDEO = SEPARATOR + "Video";
+        public static readonly string FOLDER_PATH_GROUP = SEPARATOR + "Group" + SEPARATOR;
+        public static readonly string ALBUM_PREFIX = SEPARATOR + "Album";
+        public static readonly string KANBAN_BG_STRING = SEPARATOR + "kanban_bg_";
+        public const string FILE_NAME_THUMB = ".png";
+        public const string DEFAULT_PNG = ".png";
+
+        // トークの背景(0は既定)
+        public static string[] BG_LIST = new string[]
+        {
+            "default",
+            "default_00", "default_01", "default_02", "default_03", "default_04",
+            "default_05", "default_06", "default_07", "default_08", "default_09",
+            "default_10", "default_11", "default_12", "default_13", "default_14",
+            "default_15", "default_16", "default_17", "default_18", "default_19"
+        };
+        public const string DEFAULT_BG_CODE = "0";
+        public const string PATH_DEFAULT_BACKGROUND = "default";
+        public const string PATH_PREFIX_BACKGROUND = "/Images/default/";
+
+        // メニューの字下げ
+        public const string TAB2_SPACE = "  ";
+        public const string TAB3_SPACE = "   ";
+        // タグのフィルタの区切り
+        public const string TagFilterDelim = "|";
+        // 入力欄のメッセージの印
+        public const string MSG_TAG = "msg:";
+        public const string AT = "@";
+
+        // トークルームの種別
+        public const int ROOM_TYPE_CONTACT = CompoundChatRoom.CHATROOM_SINGLE;
+        public const int ROOM_TYPE_GROUP = CompoundChatRoom.CHATROOM_GROUP;
+        public const int COMPOUND_CHAT_ROOM_TYPE_GROUP = CompoundChatRoom.CHATROOM_GROUP;
+
+        public enum SearchType { FRIEND = 0, GROUP = 1, CHAT_SUGGEST = 2, MINIMIZED_FRIEND = 3, PUBLIC_FRIEND = 4, PUBLIC_USER = 5 }
+        public enum TalkSortNum { Favorite = SORT_NUM_FAVORITE, Friends = SORT_NUM_CONTACT, PublicFriend = SORT_NUM_FRIEND, PublicUser = SORT_NUM_NONE_FRIEND }
+        public enum SETTING_ON_OFF { Off = 0, On = 1 }
+        public enum GroupType { GROUP = 0, ANONYMOUS = 1 }
+        public enum GroupRelation { Member = 0, Owner = 1 }
+
+        // ボットのテンプレートメッセージ
+        public const string TEMPLATE = "template";
+        public const string ACTIONS = "actions";
+        public const string TYPE = "type";
+        public const string TEXT = "text";
+        public const string LABEL = "label";
+        public const string URI = "uri";
+        public const string POSTBACK = "postback";
+        public const string INPUT = "input";
+        public const string CAMERA = "camera";
+        public const string ACTIVITY = "activity";
+        public const string QRCODE = "qrcode";
+        public const string PRODUCTID = "productId";
+        public const string STICKERID = "stickerId";
+
+        // メッセージ(MQTT)のキー
+        public const string UNIQUE_ID_KEY = "unique_id";
+        public const string ID_KEY = "id";
+        public const string ACCOUNT_KEY = "account";
+        public const string CONTENT_KEY = "content";
+        public const string MSG_TYPE_KEY = "type";
+        public const string LOCAL_TIME_KEY = "send_time";
+        public const string STATUS_KEY = "status";
+        public const string MILLISECOND_KEY = "read_to_delete_millisec";
+        public const string EXTRA_KEY = "extra";
+        public const string RECEIVER_KEY = "receiver";
+        public const string CLIENT_VISION_KEY = "client_version";
+        public const string LAT_LONG_KEY = "location";
+        public const string KANBAN_MSG_OWNER = "kanban";
+        public const string QUOTE_MESSAGE_SEQUENCE_ID = "quote_sequence_id";
+
+        public const string MQTT_KEY_MESSAGE_BODY = "body";
+        public const string MQTT_KEY_MESSAGE_CREATED = "created";
+        public const string MQTT_KEY_MESSAGE_SERVER_TIME = "time";
+        public const string MQTT_KEY_MESSAGE_FROM = "from";
+        public const string MQTT_KEY_MESSAGE_GLOBAL_ID = "global_id";
+        public const string MQTT_KEY_MESSAGE_SEQUENCE_ID = "sequence_id";
+        public const string MQTT_KEY_MESSAGE_TOPIC_SEQUENCE_ID = "topic_sequence_id";
+        public const string MQTT_KEY_TOPIC_JOIN_REPLY_ID = "join_reply_id";
+        public const string MQTT_KEY_MQTT_MSG_VIA_SYSTEM = "via_system";
+        public const string MQTT_KEY_USER_ID = "user_id";
+        public const int MQTT_MSG_FROM_RECEIVE = 0;
+        public const int MQTT_MSG_TYPE_TEXT = 0;
+        public const int MQTT_MSG_TYPE_CALL = 1;
+        public const int MQTT_MSG_CLIENT_TYPE_TEXT = 0;
+        public const int MQTT_MSG_CLIENT_TYPE_OUTGOING = 1;
+        public const string SYNC_FRIEND_READ_TYPE = "sync_friend_read";
+        public const string POST_IDENTIFIER = "post";
+
+        public const string MpKey = "hash_type";
+        public const string ContentKey = "hash_content";
+        public const string SendTimeKey = "send_time";
+        public const string LocalTimeKey = "local_time";
+        public const string RefKey = "ref_id";
+        public const string BodytimeKey = "body_time";
+        public const string InformKey = "inform";
+        public const string ExtraKey = "extra";
+        public const string ResendKey = "resend";
+        public const string SecretTimeKey = "secret_time";
+        public const string SelfDestructTimeKey = "self_destruct_time";
+        public const string TimestampKey = "timestamp";
+
+        public const string MESSAGE_LOCAL_ID = "local_id";
+        public const string MESSAGE_DATA_KEY = "data";
+        public const string MESSAGE_IS_ADMIN_DELETE = "is_admin_delete";
+        public const string MESSAGE_ALBUM_ID_KEY = "album_id";
+        public const string KEY_NAME_TYPE = "type";
+        public const string KEY_NAME_MSG_ID = "id";
+        public const string KEY_NAME_SEND_TIME = "send_time";
+        public const string KEY_NAME_CONTENT = "hash_content";
+        public const string KEY_NAME_PIN_DECODE_TIMES = "pin_decode_times";
+        public const string KEY_NAME_GROUP_MESSAGE_ID = "group_message_id";
+        public const string KEY_MSG_LATITUDE = "latitude";
+        public const string PIN_DECODE_KEY = "pin_local_id";
+        public const string PIN_DECODE_TIMES_KEY = "pin_decode_times";
+        public const long NO_ID = -1;
+
+        // トピックの接頭辞
+        public const string CHATROOM_PRIFIX = "#chatroom_id";
+        public const string CHAT_ROOM_CHANNEL_TOPIC = "chatroom/";
+        public const string CONTACT_CHANNEL_TOPIC = "user/";
+
+        // メッセージのハッシュ種別と状態
+        public const int SEND_MESSAGE_HASH_TYPE_DYNAMIC = 1;
+        public const int SEND_MESSAGE_HASH_TYPE_RATCHET = 10;
+        public const int VERIFY = MSG_STATUS_NORMAL;
+        public const int SEND_MESSAGE = (int)DBSchema.MessageType.DB_MESSAGE_TYPE_MSG;
+        public const int MESSAGE_KEEP = (int)DBSchema.MessageType.DB_MESSAGE_TYPE_PIN;
+        public const int MESSAGE_NULL = (int)DBSchema.MessageType.DB_MESSAGE_TYPE_UNKOWN;
+        public const int SELF_DESTRUCTION_MESSAGE_MSG = (int)DBSchema.MessageType.DB_MESSAGE_TYPE_READ_TO_DELETE;
+        public const int SELF_DESTRUCTION_FILE_MSG = (int)DBSchema.MessageType.DB_MESSAGE_TYPE_EXPIRED;
+        public const int SELF_DESTRUCTION_ENCODE_FILE_MSG = (int)DBSchema.MessageType.DB_MESSAGE_TYPE_DECODE_FAIL;
+        public const string SYNC_READ_MAP_KEY = "{0}";
+
+        // messageテーブル
+        public const string MESSAGE_TABLE = DBSchema.MESSAGE_TABLE_NAME;
+        public const string MESSAGE_TABLE_ID = DBSchema.COMMON_ID;
+        public const string MESSAGE_TABLE_OWNER = DBSchema.MESSAGE_OWNER;
+        public const string MESSAGE_TABLE_MEMBERID = DBSchema.MESSAGE_OWNER;
+        public const string MESSAGE_TABLE_CHATROOM_ID = DBSchema.MESSAGE_CHAT_ROOM_ID;
+        public const string MESSAGE_TABLE_TYPE = DBSchema.MESSAGE_SHOW;
+        public const string MESSAGE_TABLE_READCOUNT = DBSchema.MESSAGE_READ_COUNT;
+        public const string MESSAGE_TABLE_READTIME = DBSchema.MESSAGE_BURN_TIME;
+        public const string MESSAGE_TABLE_BURN_TIME = DBSchema.MESSAGE_BURN_TIME;
+        public const string MESSAGE_TABLE_READ_TO_DELETE_TIME = DBSchema.MESSAGE_READ_TO_DELETE_MILLISEC;
+        public const string MESSAGE_TABLE_DUEDATE = DBSchema.MESSAGE_DUEDATE;
+
+        // SafeBoxMessageテーブル
+        public const string SAFE_BOX_MESSAGE_TABLE = DBSchema.SAFE_BOX_MESSAGE_TABLE_NAME;
+        public const string ID = DBSchema.COMMON_ID;
+        public const string OBJECT_ID = DBSchema.SAFE_BOX_MESSAGE_OBJECT_ID;
+        public const string SERVER_TIME = DBSchema.SAFE_BOX_MESSAGE_SERVER_TIME;
+        public const string MESSAGE_TYPE = DBSchema.SAFE_BOX_MESSAGE_TYPE;
+        public const string LAST_CREATE_TIME = DBSchema.SAFE_BOX_MESSAGE_CREATE_TIME;
+        public const string SEND_STATE = DBSchema.SAFE_BOX_MESSAGE_DOWNLOAD_STATUS;
     }
 }

@@ -2,14 +2,12 @@ using System;
 using System.Collections.Generic;
 using LorraRex.DB.Data;
 using System.Collections.ObjectModel;
-using LorraRex.Resources.Strings;
 using LorraRex.Data;
 using LorraRex.Util;
 using System.Windows;
 using System.ComponentModel;
 using System.Windows.Data;
 using System.Linq;
-using LorraRex.Constants;
 using System.Threading;
 using System.Text.Json.Nodes;
 

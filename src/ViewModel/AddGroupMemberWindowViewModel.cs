@@ -15,7 +15,6 @@ using LorraRex.DB.Data;
 using LorraRex.Api.Account;
 
 using CommunityToolkit.Mvvm.Input;
-using LorraRex.CustomControl;
 using System.Windows.Controls.Primitives;
 using System.Security.Policy;
 

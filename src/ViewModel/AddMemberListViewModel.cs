@@ -4,7 +4,6 @@ using LorraRex.DB;
 using LorraRex.DB.Data;
 using LorraRex.Util;
 using LorraRex.Util.NewMvvmAction;
-using LorraRex.Util.Storage;
 using System;
 using System.Collections.Generic;
 using System.Collections.ObjectModel;

@@ -1,10 +1,6 @@
 using LorraRex.DB.Data;
 using log4net.Repository.Hierarchy;
-using LorraRex.Api.Chatroom;
-using LorraRex.Api.Chatroom.Post;
 using LorraRex.DB.Data;
-using LorraRex.Ui.View;
-using LorraRex.Ui.View.SettingWindow;
 using LorraRex.Util;
 using Microsoft.Win32;
 using System.Collections.ObjectModel;
@@ -17,8 +13,6 @@ using System.Windows.Media;
 using static System.Net.WebRequestMethods;
 using System.Windows.Documents;
 using System.Reflection.Emit;
-using static LorraRex.Api.Chatroom.Post.GetPostFileList;
-using static LorraRex.Api.Chatroom.Post.GetTotalPostFile;
 
 namespace LorraRex.ViewModel
 {

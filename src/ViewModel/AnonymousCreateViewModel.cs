@@ -1,22 +1,15 @@
 using CommunityToolkit.Mvvm.Input;
 using CommunityToolkit.Mvvm.Messaging;
-using LorraRex.Api.Friends;
-using LorraRex.Api.Naver.Object;
-using LorraRex.Api.Objmanager;
-using LorraRex.Api.Setting;
 using LorraRex.Data;
 using LorraRex.Messages;
 using LorraRex.DB.Data;
 using LorraRex.DB;
-using LorraRex.Ui.View;
 using LorraRex.Util;
-using LorraRex.Const;
 using System.Collections.ObjectModel;
 using System.Text.Json.Nodes;
 using System.Windows.Controls;
 using System.Windows.Data;
 using System.Windows;
-using static LorraRex.ViewModel.FriendsListPageViewModel;
 using LorraRex.Api.Account;
 
 using System.Windows.Controls.Primitives;
@@ -24,7 +17,6 @@ using System.Windows.Media.Effects;
 using System.Windows.Threading;
 using System.Windows.Input;
 using Application = System.Windows.Application;
-using LorraRex.Api.Crypto;
 using System.Windows.Interop;
 
 namespace LorraRex.ViewModel

@@ -1,7 +1,6 @@
 using System.Collections.ObjectModel;
 using CommunityToolkit.Mvvm.Messaging;
 using LorraRex.DB.Data;
-using LorraRex.Dialog;
 using LorraRex.Util;
 
 namespace LorraRex.ViewModel

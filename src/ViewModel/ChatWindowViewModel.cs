@@ -1,13 +1,9 @@
-using CefSharp.DevTools.Browser;
 using CommunityToolkit.Mvvm.Messaging;
 using LorraRex.Command;
 using LorraRex.DB;
 using LorraRex.DB.Data;
-using LorraRex.DB.SubData;
 using LorraRex.Util;
 using LorraRex.Util.NewMvvmAction;
-using LorraRex.View;
-using LorraRex.View.InfoPopup;
 using System;
 using System.Windows;
 using Application = System.Windows.Application;

@@ -1,10 +1,6 @@
-using CefSharp.DevTools.Emulation;
 using CommunityToolkit.Mvvm.Messaging;
 using log4net;
-using LorraRex.UI.MainWindowControler;
 using LorraRex.Util;
-using LorraRex.Util.CefBrowser;
-using LorraRex.Util.LSP;
 using LorraRex.Util.NewMvvmAction;
 using System;
 using System.Net.Http.Json;

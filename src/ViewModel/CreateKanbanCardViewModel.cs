@@ -6,10 +6,7 @@ using log4net;
 using LorraRex.Data;
 using LorraRex.DB;
 using LorraRex.DB.Data;
-using LorraRex.Service.SignalrService;
 using LorraRex.Util;
-using LorraRex.Util.LSP;
-using LorraRexService.DB;
 
 
 namespace LorraRex.ViewModel

@@ -2,7 +2,6 @@ using CommunityToolkit.Mvvm.Messaging;
 using LorraRex.DB;
 using LorraRex.DB.Data;
 using LorraRex.Mqtt.Event;
-using LorraRex.NetInteract.DataManager;
 using System;
 using System.Collections.Generic;
 using System.Linq;
@@ -10,11 +9,8 @@ using System.Text.Json.Nodes;
 using System.Windows.Data;
 
 using LorraRex.Util;
-using LorraRex.Manager;
 using System.Windows;
 using static LorraRex.DB.Data.MomentData;
-using LorraRex.NetInteract;
-using LorraRex.DB.Table;
 
 namespace LorraRex.ViewModel
 {

@@ -1,4 +1,3 @@
-using CefSharp.DevTools.Network;
 using LorraRex.DB.Data;
 using System;
 using System.Windows;

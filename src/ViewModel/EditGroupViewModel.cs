@@ -11,11 +11,7 @@ using LorraRex.Command;
 using LorraRex.DB;
 using LorraRex.DB.Data;
 using LorraRex.Data;
-using LorraRex.Downloader;
-using LorraRex.Setting;
-using LorraRex.UI.Chat.LeftList;
 using LorraRex.Util;
-using NReco.VideoInfo;
 
 namespace LorraRex.ViewModel
 {

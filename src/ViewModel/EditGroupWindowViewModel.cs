@@ -15,7 +15,6 @@ using LorraRex.Data;
 using LorraRex.Command;
 using LorraRex.Mqtt.Event;
 using System.Windows.Media.Effects;
-using static LorraRex.ViewModel.PopupFriendSearchWindowViewModel;
 using System.Windows;
 
 namespace LorraRex.ViewModel

@@ -5,7 +5,6 @@ using LorraRex.Api.Account;
 using LorraRex.Data;
 using LorraRex.DB;
 using LorraRex.DB.Data;
-using LorraRex.Network.WebSocketMessage.Sender;
 using LorraRex.Util;
 using log4net;
 using System;

@@ -2,7 +2,6 @@ using CommunityToolkit.Mvvm.Messaging;
 using LorraRex.Bean;
 using LorraRex.DB;
 using LorraRex.DB.Data;
-using LorraRex.Net;
 
 namespace LorraRex.ViewModel
 {

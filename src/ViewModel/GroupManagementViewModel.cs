@@ -1,9 +1,7 @@
 using CommunityToolkit.Mvvm.Input;
 using System.Windows.Media;
-using LorraRex.Mqtt.DataObjects.ChatRoom;
 using Microsoft.Win32;
 using rmg = CommunityToolkit.Mvvm.Messaging;
-using static LorraRex.Command;
 using LorraRex.Util;
 using System;
 using System.Collections.Generic;

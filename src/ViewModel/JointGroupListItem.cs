@@ -1,5 +1,4 @@
 using rmg = CommunityToolkit.Mvvm.Messaging;
-using static LorraRex.Command;
 using LorraRex.Data;
 using LorraRex.Mqtt.Handler;
 using LorraRex.Util;

@@ -1,6 +1,5 @@
 using System.Collections.ObjectModel;
 using CommunityToolkit.Mvvm.Input;
-using static LorraRex.Command;
 
 namespace LorraRex.ViewModel
 {

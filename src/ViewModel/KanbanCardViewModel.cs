@@ -1,22 +1,16 @@
 using System;
 using System.Collections.ObjectModel;
 using log4net.Plugin;
-using LorraRex.View.KanbanView;
-using LetsCalendar;
 using System.Text.Json.Nodes;
 
 using LorraRex.Data;
-using LorraRex.View;
 using LorraRex.DB.Data;
 
 using LorraRex.Util;
-using LorraRex.DataModel;
 using System.Windows.Media.Imaging;
 using LorraRex.DB;
 using System.Linq;
-using LorraRex.View.Chat;
 using System.Windows;
-using static LorraRex.DataModel.LetsListenerResultData;
 
 namespace LorraRex.ViewModel
 {

@@ -1,18 +1,14 @@
 using CommunityToolkit.Mvvm.Messaging;
 using CommunityToolkit.Mvvm.Messaging.Messages;
-using LetsCalendar.Util;
 using LorraRex.Api.Account;
-using LorraRex.Manager;
 using LorraRex.Model;
 using LorraRex.Properties;
 using LorraRex.Util;
-using LorraRex.Util.IO;
 using log4net;
 using System;
 using System.Net.NetworkInformation;
 using System.Windows;
 using System.Windows.Controls;
-using static LorraRex.Manager.WindowController;
 
 
 

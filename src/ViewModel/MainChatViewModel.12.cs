@@ -13,28 +13,14 @@ using System.Windows.Threading;
 using CommunityToolkit.Mvvm.Input;
 using CommunityToolkit.Mvvm.Messaging;
 using CommunityToolkit.Mvvm.Messaging.Messages;
-using LetsCalendar.VO;
 using LorraRex.Api.Account;
-using LorraRex.CefBrowser.Mvvm;
-using LorraRex.Constant;
 using LorraRex.Data;
 using LorraRex.DB.Data;
-using LorraRex.Helper;
-using LorraRex.Manager;
 using LorraRex.Model;
 using LorraRex.Mqtt;
 using LorraRex.Mqtt.Event;
-using LorraRex.Mqtt.Types;
-using LorraRex.Resource;
-using LorraRex.SendFile;
 using LorraRex.Util;
 using LorraRex.Util.NewMvvmAction;
-using LorraRex.View;
-using LorraRex.View.Controls;
-using LorraRex.View.SingleChat;
-using LorraRex.View.Tag;
-using LorraRex.ViewModel.Tag;
-using NReco.VideoInfo;
 using DBManager = LorraRex.DB.DBManager;
 
 

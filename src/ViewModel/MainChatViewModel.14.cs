@@ -1,15 +1,10 @@
 using CommunityToolkit.Mvvm.Messaging;
-using LetsCalendar;
 using LorraRex.DB;
 using LorraRex.DB.Data;
 using LorraRex.Data;
-using LorraRex.Data.Enum;
-using LorraRex.Emojis;
 using LorraRex.Messages;
 using LorraRex.Mqtt;
-using LorraRex.Mqtt.EventArg;
 using LorraRex.Mqtt.Event;
-using LorraRex.Stickers;
 using LorraRex.Util;
 using Microsoft.Win32;
 using log4net;
@@ -20,11 +15,7 @@ using System.Linq;
 using System.Threading;
 using System.Windows;
 using System.Text.Json.Nodes;
-using LorraRex.Util.NewUtils;
-using LorraRex.Reminders;
 using LorraRex.Util.NewMvvmAction;
-using LorraRex.Mqtt.MessageObject;
-using LorraRex.Memo;
 using System.Windows.Controls;
 using Microsoft.Toolkit.Uwp.Notifications;
 

@@ -3,7 +3,6 @@ using LorraRex.Data;
 using LorraRex.DB;
 using LorraRex.DB.Data;
 using LorraRex.Mqtt;
-using LorraRex.Mqtt.Class;
 using LorraRex.Util;
 using System;
 using System.IO;

@@ -1,24 +1,17 @@
-using CefSharp.DevTools.CacheStorage;
-using CefSharp.DevTools.Network;
 
 using CommunityToolkit.Mvvm.Input;
 using CommunityToolkit.Mvvm.Messaging;
-using CommunityToolkit.Mvvm.Messaging.Builtin;
 
-using LorraRex.Chatting;
 
 using LorraRex.Data;
 using LorraRex.DB;
 using LorraRex.DB.Data;
-using LorraRex.IO;
-using LorraRex.LoginInfoWindow;
 using LorraRex.Messages;
 using LorraRex.Util;
 using LorraRex.Util.NewMvvmAction;
 
 using Microsoft.Toolkit.Uwp.Notifications;
 
-using NReco.VideoInfo;
 
 using QRCoder;
 

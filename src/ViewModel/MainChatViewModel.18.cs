@@ -2,31 +2,18 @@ using CommunityToolkit.Mvvm.Messaging;
 using LorraRex.Api.Account;
 using LorraRex.App.Scheduler.ViewModel;
 using LorraRex.Command;
-using LorraRex.Control.ShareToWindow;
 using LorraRex.Data;
 using LorraRex.DB;
 using LorraRex.DB.Data;
-using LorraRex.Location.Baidu;
-using LorraRex.Migration.DataType.TweetMessage;
 using LorraRex.Mqtt;
 using LorraRex.Mqtt.Event;
-using LorraRex.Sound;
-using LorraRex.UI.Dialog.ViewModel;
-using LorraRex.UI.MainChat.ViewModel;
-using LorraRex.UI.Message;
-using LorraRex.UI.MessageWindow.View;
-using LorraRex.UI.SearchGroupPhoto.ViewModel;
 using LorraRex.Util;
 using LorraRex.Util.NewMvvmAction;
-using LorraRex.Util.UI;
 using System;
 using System.Linq;
 using System.Text.Json.Nodes;
 using System.Windows;
 using static LorraRex.Api.Account.AccountManager;
-using static LorraRex.Api.account.AccountApi;
-using static LorraRex.Mqtt.MqttConnectionManager;
-using static LorraRex.Util.DownLoadUtil;
 
 namespace LorraRex.ViewModel
 {

@@ -1,43 +1,22 @@
 using LorraRex.DB;
 using LorraRex.DB.Data;
-using LorraRex.Global;
 using LorraRex.Model;
-using LorraRex.View;
-using LorraRex.View.DialogWindow;
 using LorraRex.Util.NewMvvmAction;
 
 using System;
 using System.Collections.Generic;
 using System.Linq;
-using LorraRex.DataBase.DAO;
-using LorraRex.DialogWindow.Moment;
 using System.IO;
 using CefSharp;
-using LorraRex.View.Main;
-using LorraRex.View.DialogWindow.SendTaskFolder;
 
-using LorraRex.HttpApi;
 using LorraRex.Util;
 using LorraRex.Mqtt.Event;
 using System.Threading;
 using Microsoft.Toolkit.Uwp.Notifications;
-using LorraRex.DB.Constant;
-using LorraRex.Moment;
-using LorraRex.ViewModel.Moment;
-using LorraRex.Moment.tagEditor;
-using LorraRex.ICS;
 using System.Windows.Controls;
 using System.Windows;
-using LorraRex.DialogWindow.ContactList;
-using LorraRex.ViewModel.ChatRoom;
-using LorraRex.View.DialogWindow.ChatRoom;
 using System.Windows.Interop;
 using System.Windows.Threading;
-using LorraRex.LEConvert;
-using LorraRex.DialogWindow;
-using LorraRex.DialogWindow.Confirm;
-using LorraRex.DialogWindow.GroupEdit;
-using LorraRex.ViewModel.GroupEdit;
 using CommunityToolkit.Mvvm.Messaging;
 namespace LorraRex.ViewModel
 {

@@ -9,23 +9,14 @@ using LorraRex.DB;
 using LorraRex.DB.Data;
 using LorraRex.Data;
 using LorraRex.Util;
-using LorraRex.Net;
-using static LorraRex.View.UserControls.MailListControl;
-using static LorraRex.View.UserControls.ChatroomListControl;
 using System.Windows.Controls;
 using System.Drawing;
-using LorraRex.Net.Commands;
-using LetsCalendar.Entity;
 using System.Security.Cryptography.X509Certificates;
 using System.Text.Json.Nodes;
-using static LorraRex.View.UserControls.MainChatControl;
 using System.Security.AccessControl;
 using System.Windows.Controls.Primitives;
-using static LorraRex.View.CommonControls.TransmitControl;
-using static LorraRex.View.CommonControls.FileSelectControl;
 using LorraRex.Messages;
 using LorraRex.Util.NewMvvmAction;
-using static LorraRex.View.CommonControls.TransmitControlSimple;
 using System.Text.Json.Serialization;
 
 namespace LorraRex.ViewModel

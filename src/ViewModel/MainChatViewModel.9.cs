@@ -1,35 +1,14 @@
 using CefSharp;
 using CommunityToolkit.Mvvm.Input;
 using CommunityToolkit.Mvvm.Messaging;
-using LetsCalendar.Google.Util;
 using LorraRex.Api;
 using LorraRex.Api.Account;
-using LorraRex.Api.GroupChatAPI;
-using LorraRex.Api.GroupInfoAPI;
-using LorraRex.Api.Request;
-using LorraRex.Core.Setting;
 using LorraRex.Data;
 using LorraRex.DB;
 using LorraRex.DB.Data;
 using LorraRex.Messages;
-using LorraRex.State;
 using LorraRex.Util;
 using LorraRex.Util.NewMvvmAction;
-using LorraRex.Util.Ntf;
-using LorraRex.View;
-using LorraRex.View.AddContact;
-using LorraRex.Controls;
-using LorraRex.View.Form.Group;
-using LorraRex.View.Form.Member;
-using LorraRex.View.MainChat;
-using LorraRex.View.MainChat.Resource;
-using LorraRex.View.MainChat.ExplorerNavigation;
-using LorraRex.View.PlugIn;
-using LorraRex.View.Setting;
-using LorraRex.ViewModel.MainChat;
-using LorraRex.ViewModel.MainChat.OneType;
-using LorraRex.ViewModel.MainChat.OneType.FileContent;
-using LorraRex.ViewModel.MainChat.OneType.PostMessage;
 using System;
 using System.Collections.Concurrent;
 using System.Diagnostics;
@@ -38,8 +17,6 @@ using System.Windows;
 using System.Windows.Controls;
 using System.Windows.Documents;
 using System.Windows.Input;
-using static LorraRex.StyleManager;
-using static LorraRex.ViewModel.MainChat.OneType.SendMessageBaseViewModel;
 
 namespace LorraRex.ViewModel
 {

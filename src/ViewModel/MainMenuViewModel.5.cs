@@ -1,5 +1,4 @@
 using CefSharp;
-using LetsCalendar.DB.Data;
 using System;
 using System.Collections.Generic;
 using System.Collections.ObjectModel;
@@ -15,32 +14,11 @@ using System.Windows.Threading;
 
 using CommunityToolkit.Mvvm.Messaging;
 
-using LorraRex.Bezel.BezelSelect;
-using LorraRex.Chat.Lottie;
-using LorraRex.Controls;
-using LorraRex.Controls.Chat;
-using LorraRex.Controls.Chat.BalloonShape;
-using LorraRex.Controls.Mask;
-using LorraRex.Controls.Mask.ReCallAnimation;
-using LorraRex.Controls.Status;
-using LorraRex.Controls.TagColor;
 using LorraRex.Data;
 using LorraRex.DB;
 using LorraRex.DB.Data;
-using LorraRex.Line;
-using LorraRex.Message;
-using LorraRex.Region;
-using LorraRex.Service;
 using LorraRex.Util;
-using LorraRex.Util.AutoReply;
-using LorraRex.Util.CSD;
-using LorraRex.Util.FreeCalendarUtil;
-using LorraRex.Util.GroupConfirm;
 using LorraRex.Util.NewMvvmAction;
-using LorraRex.Util.Notify;
-using LorraRex.Util.Pushy;
-using LorraRex.Util.SwitchLang;
-using LorraRex.Util.TagUtil;
 
 namespace LorraRex.ViewModel
 

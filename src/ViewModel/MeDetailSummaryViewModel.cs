@@ -1,7 +1,6 @@
 using CommunityToolkit.Mvvm.Messaging;
 using LorraRex.Bean;
 using LorraRex.DB.Data;
-using LorraRex.utils;
 using System;
 using System.Collections.ObjectModel;
 using System.Windows;

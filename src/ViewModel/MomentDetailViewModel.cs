@@ -1,4 +1,3 @@
-using LorraRex.DB.Base;
 using LorraRex.DB.Data;
 using LorraRex.Util;
 using System.Collections.Generic;

@@ -1,13 +1,11 @@
 using CommunityToolkit.Mvvm.Input;
 using CommunityToolkit.Mvvm.Messaging;
-using LorraRex.Controls;
 using LorraRex.DB.Data;
 using LorraRex.Util;
 using LorraRex.ViewModel;
 using System.Collections.ObjectModel;
 using System.Windows;
 using System.Windows.Controls;
-using static LorraRex.DB.Data.KanbanFileData;
 
 namespace LorraRex.ViewModel
 {

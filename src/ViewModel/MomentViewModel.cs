@@ -1,13 +1,11 @@
 using CommunityToolkit.Mvvm.Messaging;
 using LorraRex.DB.Data;
 using LorraRex.Model;
-using LorraRex.Observer;
 using LorraRex.Util;
 using System;
 using System.Collections.ObjectModel;
 using System.Windows;
 using System.Windows.Media;
-using LorraRex.UserControl;
 
 namespace LorraRex.ViewModel
 {

@@ -1,16 +1,11 @@
 using LorraRex.DB.Data;
 using LorraRex.DB;
-using LorraRex.Observer;
 using System;
 using System.ComponentModel;
 using System.Linq;
-using static LorraRex.ViewModel.AccountViewModel;
-using static LorraRex.Util.DbConfig;
-using LorraRex.UserControl;
 using LorraRex.Util;
 using System.Windows.Interop;
 using System.Windows;
-using LorraRex.Windows;
 using System.Windows.Data;
 using System.Collections.ObjectModel;
 using System.Collections.Specialized;

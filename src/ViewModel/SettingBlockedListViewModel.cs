@@ -1,5 +1,4 @@
 using LorraRex.Api.Account;
-using LorraRex.View.Common;
 using System;
 using System.Collections.ObjectModel;
 using System.Drawing;
@@ -7,8 +6,6 @@ using System.IO;
 using System.Text.Json.Nodes;
 using System.Threading;
 using System.Windows.Media;
-using LorraRex.Api.Chat;
-using LorraRex.Control;
 using LorraRex.Data;
 using LorraRex.DB;
 using LorraRex.DB.Data;

@@ -1,6 +1,5 @@
 using System.Windows.Controls;
 using LorraRex.DB;
-using LorraRex.View.UserControls;
 using System.Windows;
 using System.Windows.Controls.Primitives;
 using LorraRex.Data;

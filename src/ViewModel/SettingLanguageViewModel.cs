@@ -6,7 +6,6 @@ using LorraRex.Command;
 using LorraRex.Util;
 using CommunityToolkit.Mvvm.Messaging;
 using LorraRex.DB.Data;
-using LorraRex.Util.Logger;
 
 namespace LorraRex.ViewModel
 {

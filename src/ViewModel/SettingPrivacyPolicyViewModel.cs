@@ -10,7 +10,6 @@ using LorraRex.Util;
 using System.Text.Json.Nodes;
 using static LorraRex.SettingWindow;
 using LorraRex.Model;
-using LorraRex.Service;
 
 namespace LorraRex.ViewModel
 {

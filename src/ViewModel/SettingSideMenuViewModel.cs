@@ -6,7 +6,6 @@ using LorraRex.Util;
 using System.Windows;
 using System.Windows.Input;
 using CommunityToolkit.Mvvm.Messaging;
-using LorraRex.Service;
 
 namespace LorraRex.ViewModel
 {

@@ -9,16 +9,11 @@ using System.Windows;
 using System.Windows.Data;
 using CommunityToolkit.Mvvm.Messaging;
 using LorraRex.Api.Account;
-using LorraRex.ChatRoom.Enum;
 using LorraRex.Data;
 using LorraRex.DB;
 using LorraRex.DB.Data;
-using LorraRex.Prop;
 using LorraRex.Util;
 using LogUtil = LorraRex.Util.LogUtil;
-using LorraRex.Api.Contacts;
-using LorraRex.Chat;
-using LorraRex.ChatRoom.Data;
 
 namespace LorraRex.ViewModel
 {

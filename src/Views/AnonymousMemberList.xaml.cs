@@ -10,7 +10,6 @@ using LorraRex.Resource.Language;
 using LorraRex.Util;
 using LorraRex.Util.NewMvvmAction;
 using LorraRex.ViewModel;
-using LetsCalendar.Controls;
 using System;
 using System.Collections.Generic;
 using System.Collections.ObjectModel;

@@ -58,8 +58,6 @@ namespace LorraRex.Views
     /// </summary>
     public partial class AnonymousSetting : Window, IRecipient<AnonymousSetting.AnonymousSettingAction>, IRecipient<EditContactWindowViewModel.EditContactWindowAction>, IRecipient<AnonymousEditData.AnonymousDataFeeback>
     {
-        private AnonymousSettingViewModel viewModel;
-        private Window progressDialog;
 
         private void OpenQr()
         {

@@ -15,7 +15,6 @@ using System.Windows.Media.Imaging;
 using LorraRex.DB;
 using LorraRex.DB.Data;
 using System.Timers;
-using LetsCalendar;
 using Google.Apis.Auth.OAuth2;
 using Google.Apis.Util.Store;
 using Google.Apis.Calendar.v3;

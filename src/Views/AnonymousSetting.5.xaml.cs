@@ -26,7 +26,6 @@ namespace LorraRex.Views
         IRecipient<EditContactWindowViewModel.EditContactWindowAction>,
         IRecipient<AnonymousEditData.AnonymousDataFeeback>
     {
-        private AnonymousSettingViewModel viewModel;
         /// <summary>
         /// Set survival time
         /// </summary>

@@ -1,6 +1,5 @@
 using CefSharp.Wpf;
 using CommunityToolkit.Mvvm.Messaging;
-using LetsCalendar.WpfUI;
 using LorraRex.Api.Account;
 using LorraRex.Api.Member;
 using LorraRex.Data;

@@ -12,7 +12,6 @@ using LorraRex.Api.Account;
 using LorraRex.DB;
 using LorraRex.DB.Data;
 using LorraRex.Mqtt.Event;
-using LetsCalendar;
 using LorraRex.Data;
 using LorraRex.Util;
 using LorraRex.Manager;

@@ -1,7 +1,6 @@
 #nullable disable
 
 using CommunityToolkit.Mvvm.Messaging;
-using LetsCalendar.util;
 using Tallera;
 using LorraRex.DB;
 using LorraRex.DB.Data;

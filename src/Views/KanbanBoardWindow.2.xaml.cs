@@ -17,7 +17,6 @@ using System.Windows.Media;
 
 using WPF.ObneTia.Controls.Utilities;
 using WPF.ObneTia.ServiceProviders.UI;
-using WPF.MDI;
 
 using static LorraRex.ViewModel.KanbanBoardViewModel.KanbanCardVeiwModel;
 

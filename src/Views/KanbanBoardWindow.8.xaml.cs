@@ -1,4 +1,3 @@
-using LetsCalendar.Jira;
 using CefSharp;
 using System.Diagnostics;
 using LorraRex.Util;

@@ -6,7 +6,6 @@ using System.Windows;
 using System.Windows.Controls;
 using System.Windows.Media;
 using CommunityToolkit.Mvvm.DependencyInjection;
-using LetsCalendar;
 using LorraRex.DataController.Kanban.Event;
 using LorraRex.Util;
 using LorraRex.Util.Download;

@@ -4,7 +4,6 @@ using LorraRex.DB;
 using LorraRex.DB.Data;
 using LorraRex.DB.Losts;
 using LorraRex.ViewModel;
-using LetsCalendar.Service;
 using Microsoft.Win32;
 using System;
 using System.Collections.Generic;

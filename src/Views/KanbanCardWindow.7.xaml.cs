@@ -34,7 +34,6 @@ using NReco.VideoConverter;
 using NReco.VideoInfo;
 using System.Windows.Media.Media3D;
 using System.Windows.Media.TextFormatting;
-using CefSharp.DevTools.Debugger;
 
 namespace LorraRex.Views
 {

@@ -1,5 +1,3 @@
-using CefSharp.DevTools.CSS;
-using CefSharp.DevTools.Storage;
 using CefSharp.Wpf;
 using CommunityToolkit.Mvvm.Messaging;
 using CommunityToolkit.Mvvm.ComponentModel;

@@ -10,7 +10,6 @@ using LorraRex.Proc;
 using LorraRex.Util;
 using LorraRex.ViewModel;
 using CommunityToolkit.Mvvm.Messaging;
-using LetsCalendar.service;
 using LorraRex.Controls;
 using System.Net.Http;
 using LorraRex.Service;

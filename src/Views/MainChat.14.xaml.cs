@@ -1,7 +1,5 @@
 using CefSharp;
-using CefSharp.SchemeHandler;
 using CommunityToolkit.Mvvm.Messaging;
-using LetsCalendarLibrary;
 using LorraRex.Api.Account;
 using LorraRex.Api.File;
 using LorraRex.Data;

@@ -56,7 +56,7 @@ namespace LorraRex.Views
         }
         async void SentHtmlMsg()
         {
-            string html = (string)await(WebView.Chromium)?.EvaluateScriptAsync("window._webView._store.getMsgContent()");
+            string html = (string)(await webBrowser.EvaluateScriptAsync("window._webView._store.getMsgContent()")).Result;
             html = html.Replace("<p><br></p>", "");
             html = html.Replace("<div><br></div>", "");
             string innerHtml = html.Replace("<code id=\"result\"></code>", "");
@@ -73,7 +73,7 @@ namespace LorraRex.Views
                 code = htmlMessage.Content.Replace("<code id=\"sendMsg\">", "");
                 code = code.Replace("</code>", "");
                 code = code.Replace("'", "\"");
-                var ret = (bool)await(WebView.Chromium)?.EvaluateScriptAsync("window._webView._store.clearText('" + code + "')");
+                var ret = (bool)(await webBrowser.EvaluateScriptAsync("window._webView._store.clearText('" + code + "')")).Result;
                 if (ret)
                 {
                     viewModel.AddMsg(htmlMessage);

@@ -29,17 +29,14 @@ using LorraRex.DB;
 using LorraRex.DB.Model;
 using LorraRex.Mqtt.Handler;
 using Google.Apis.Calendar.v3.Data;
-using LetsCalendar;
 using Image = System.Windows.Controls.Image;
 using DataFormats = System.Windows.DataFormats;
 using DataObject = System.Windows.DataObject;
 using DragEventArgs = System.Windows.DragEventArgs;
 using DragDropEffects = System.Windows.DragDropEffects;
-using CefSharp.DevTools.Debugger;
 using Tallera.Api.Push.Param;
 using LorraRex.Player;
 using PrivacyCheckType = LorraRex.DB.Data.PrivacyCheckType;
-using CefSharp.DevTools.CSS;
 #pragma warning disable XFIU1919 // XML documentation comment for publicly visible type is malformed
 namespace LorraRex.Views
 #pragma warning restore XFIU1919 // XML documentation comment for publicly visible type is malformed

@@ -1,7 +1,5 @@
 using CommunityToolkit.Mvvm.Messaging;
 using CommunityToolkit.Mvvm.Messaging.Messages;
-using LetsCalendar;
-using LetsCalendar.Support.GoogleCalendar;
 using LorraRex.AddOn;
 using LorraRex.Addon;
 using LorraRex.Comparer;
@@ -41,7 +39,6 @@ namespace LorraRex.Views;
 /// </summary>
 public partial class MainChat : UserControl, IRecipient<MainChatAction>, IDisposable
     {
-        private MainChatViewModel viewModel;
 
         private void CheckBox_Unchecked(object sender, RoutedEventArgs e)
         {

@@ -13,7 +13,6 @@ using CefSharp.Wpf;
 using QRCoder;
 using NReco.VideoConverter;
 using CommunityToolkit.Mvvm.Messaging;
-using LetsCalendar;
 using LorraRex.Config;
 using LorraRex.Data;
 using LorraRex.DB;

@@ -2,7 +2,6 @@ using CefSharp;
 using CommunityToolkit.Mvvm.Messaging;
 using CommunityToolkit.Mvvm.Messaging.Messages;
 using GiphyDotNet.Model.Parameters;
-using LetsCalendar;
 using LetsControls;
 using LorraRex.Util;
 using LorraRex.ViewModel;
@@ -22,7 +21,6 @@ namespace LorraRex.Views
     /// </summary>
     public partial class MainChat : UserControl, IRecipient<MainChatViewModel.MainChatAction>
     {
-        public static readonly DependencyProperty SingleWindowProperty = DependencyProperty.Register("SingleWindow", typeof(int), typeof(MainChat), new PropertyMetadata(0, OnSingleWindowChanged));
 
         private delegate void DelegateFunc();
 

@@ -2,8 +2,6 @@ using System.Windows.Documents;
 using System.IO.Compression;
 using CommunityToolkit.Mvvm.Input;
 using CommunityToolkit.Mvvm.Messaging;
-using GiphyDotNet.Model.Preview;
-using GiphyDotNet.Model.Preview.Images;
 using LorraRex.Controls;
 using LorraRex.Data;
 using LorraRex.DB;
@@ -29,7 +27,6 @@ using System.Windows.Controls.Ribbon;
 using System.Windows.Media;
 using System.Windows.Media.Animation;
 using System.Windows.Threading;
-using LetsCalendar;
 using LorraRex.Contain;
 
 namespace LorraRex.Views;

@@ -2,7 +2,6 @@ using CefSharp;
 using CefSharp.Wpf;
 using CommunityToolkit.Mvvm.Messaging;
 using GiphyDotNet.Model.Parameters;
-using LetsCalendar;
 using LorraRex.Api;
 using LorraRex.Api.Account;
 using LorraRex.Api.Chat;

@@ -1,4 +1,3 @@
-using LetsCalendar;
 using System;
 using System.Collections;
 using System.Collections.Generic;
@@ -17,7 +16,6 @@ using CefSharp;
 using ICSharpCode.SharpZipLib.Core;
 using CommunityToolkit.Mvvm.Messaging;
 using System.Windows.Media.Effects;
-using LetsCalendar.View;
 using System.Diagnostics.Tracing;
 using log4net.Appender;
 using LorraRex.ViewModel;
@@ -30,8 +28,6 @@ using LorraRex.Util;
 using LorraRex.Util.NewMvvmAction;
 using LorraRex.Communication.ProtocolHandler;
 using static System.Net.Mime.MediaTypeNames;
-using CefSharp.DevTools.Page;
-using CefSharp.DevTools.DOM;
 
 namespace LorraRex.Views
 {

@@ -28,7 +28,6 @@ using LorraRex.ViewModel;
 using LorraRex.Views.ChatMemberControl;
 using LorraRex.Views.PostView;
 using LorraRex.Views.SearchChatRoom;
-using LetsCalendar.Model;
 using Microsoft.Toolkit.Uwp.Notifications;
 using System;
 using System.Collections.Concurrent;
@@ -81,7 +80,6 @@ using SearchForOwnerMemberDialog = LorraRex.Dialog.SearchForOwnerMemberDialog;
 using Path = System.IO.Path;
 using Size = System.Windows.Size;
 using Image = System.Windows.Controls.Image;
-using LetsControls.Calendar.Event;
 
 namespace LorraRex.Views
 {

@@ -46,7 +46,6 @@ using LorraRex.Mqtt.Manager;
 using LorraRex.ViewModel;
 
 using GiphyDotNet.Manager;
-using GiphyDotNet.Model.GiphyModels;
 using GiphyDotNet.Model.Parameters;
 using GiphyDotNet.Model.Results;
 

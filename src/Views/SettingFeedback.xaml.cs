@@ -1,4 +1,3 @@
-using LetsCalendar;
 using LorraRex.DB;
 using LorraRex.Util;
 using LorraRex.ViewModel;

@@ -1,4 +1,3 @@
-using LetsCalendar;
 using LorraRex.Data;
 using LorraRex.DB;
 using LorraRex.ViewModel;

@@ -1,4 +1,3 @@
-using CefSharp.DevTools.Page;
 using CommunityToolkit.Mvvm.Messaging;
 using GiphyDotNet.Model.Parameters;
 using LorraRex.Data;

@@ -10,7 +10,6 @@ using System.Windows.Controls.Primitives;
 using LorraRex.Controller.Manager;
 using LorraRex.DB.Data;
 using LorraRex.Util;
-using LetsCalendar.utils;
 using LorraRex.Data;
 using LorraRex.Util.Giphy;
 using LorraRex.Controls;

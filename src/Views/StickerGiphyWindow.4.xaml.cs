@@ -1,6 +1,5 @@
 using CommunityToolkit.Mvvm.Messaging;
 using GiphyDotNet.Model.Results;
-using LetsCalendar.content.util;
 using LorraRex.Bean;
 using LorraRex.component;
 using LorraRex.Data;
@@ -61,7 +60,6 @@ using TextBox = System.Windows.Controls.TextBox;
 using Window = System.Windows.Window;
 using static LorraRex.ViewModel.StickerGiphyWindowViewModel;
 using LorraRex.component.sticker;
-using CefSharp.DevTools.Network;
 using static System.Net.WebRequestMethods;
 using LorraRex.Objects.ViewModel.Settings;
 

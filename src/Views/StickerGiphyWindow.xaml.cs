@@ -6,7 +6,6 @@ using System.Windows.Controls;
 using System.Windows.Controls.Primitives;
 using System.Windows.Input;
 using System.Windows.Threading;
-using CefSharp.DevTools.Debugger;
 using GiphyDotNet.Manager;
 using GiphyDotNet.Model.Parameters;
 using LorraRex.DB;

@@ -1,7 +1,6 @@
 using System;
 using System.Runtime.InteropServices;
 using System.Runtime.CompilerServices;
-using static WelsaLin.WelsaLinMethods;
 
 #pragma warning disable 8125
 #nullable enable

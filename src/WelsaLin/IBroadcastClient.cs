@@ -3,9 +3,6 @@ using System.Runtime.CompilerServices;
 using System.Threading.Tasks;
 
 
-using FfiConverterDateTime = UniffiConverterRustBuffer<System.DateTime>;
-using FfiConverterBoolean = UniffiConverterPrimitive<bool>;
-using FfiConverterUInt64 = UniffiConverterPrimitive<ulong>;
 
 namespace WelsaLin { 
 /// <summary>

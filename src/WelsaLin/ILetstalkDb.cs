@@ -2,9 +2,6 @@ using System;
 using System.Runtime.CompilerServices;
 
 
-using FfiConverterDateTime = UniffiConverterRustBuffer<System.DateTime>;
-using FfiConverterBoolean = UniffiConverterPrimitive<bool>;
-using FfiConverterUInt64 = UniffiConverterPrimitive<ulong>;
 
 namespace WelsaLin { 
 /// <summary>

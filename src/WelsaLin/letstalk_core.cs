@@ -15,6 +15,15 @@ internal class LetstalkDb: IDisposable, ILetstalkDb {
         this.pointer = pointer;
     }
 
+    public LetstalkDb(string filepath, string key, uint cipherVersion) :
+        this(_UniffiHelpers.RustCallWithError(FfiConverterTypeDbError.INSTANCE, (ref UniffiRustCallStatus _status) =>
+            _UniFFILib.uniffi_letstalk_core_fn_constructor_letstalkdb_new(
+                FfiConverterString.INSTANCE.Lower(filepath),
+                FfiConverterString.INSTANCE.Lower(key),
+                FfiConverterUInt32.INSTANCE.Lower(cipherVersion),
+                ref _status))) {
+    }
+
     ~LetstalkDb() {
         Destroy();
     }
@@ -145,7 +154,7 @@ internal class LetstalkDb: IDisposable, ILetstalkDb {
     }
 
     
-    public void Execute(string sql, Value[] args) {
+    public void Execute(string sql, Value[] args = null) {
             CallWithPointer((thisPtr) =>
     {
     _UniffiHelpers.RustCallWithError(FfiConverterTypeDbError.INSTANCE, (ref UniffiRustCallStatus _status) =>

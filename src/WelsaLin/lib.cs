@@ -72,7 +72,7 @@ class FfiConverterSequenceTypeColumnMeta: FfiConverterRustBuffer<ColumnMeta[]> {
                 return System.Array.Empty<ColumnMeta>();
             }
             var array = new ColumnMeta[count];
-            var readFn = FfiConverterTypeColumnMeta.INSTANCE.Read;
+            Func<BigEndianStream, ColumnMeta> readFn = FfiConverterTypeColumnMeta.INSTANCE.Read;
             for (int i = 0; i < count; i++) {
                 array[i] = readFn(stream);
             }

@@ -45,7 +45,7 @@ internal class FfiConverterString : FfiConverter<string, RustBuffer>
         stream.WriteBytes(bytes);
     }
 
-    public override int AllocationSize(string value, int size) {
+    public int AllocationSize(string value, int size) {
         var bytesLength = Encoding.UTF8.GetByteCount(value);
         return 4 + bytesLength;
     }
@@ -69,7 +69,7 @@ partial class ApiClient: IApiClient, IDisposable {
     protected void FreeRustArcPtr() {
         _UniffiHelpers.RustCall((ref UniffiRustCallStatus status) =>
         {
-            _UniFFILib.uniffi_tallera_core_fn_free_apiclient(
+            _UniFFILib.uniffi_letstalk_core_fn_free_apiclient(
                 pointer,
                 ref status);
         });
@@ -77,7 +77,7 @@ partial class ApiClient: IApiClient, IDisposable {
     protected IntPtr CloneRustArcPtr() {
         return _UniffiHelpers.RustCall((ref UniffiRustCallStatus status) =>
         {
-            return _UniFFILib.uniffi_tallera_core_fn_clone_apiclient(
+            return _UniFFILib.uniffi_letstalk_core_fn_clone_apiclient(
                 pointer,
                 ref status);
         });
@@ -140,18 +140,18 @@ partial class ApiClient: IApiClient, IDisposable {
     public async Task<VersionMetadata>CheckVersion(CheckVersionRequest @request) {
         return await _UniFFIAsync.UniffiRustCallAsync(
             CallWithPointer((thisPtr) => {
-                return _UniFFILib.uniffi_tallera_core_fn_method_apiclient_check_version(
+                return _UniFFILib.uniffi_letstalk_core_fn_method_apiclient_check_version(
                     thisPtr,
                     FfiConverterTypeCheckVersionRequest.INSTANCE.Lower(@request)
                 );
             }),
-            (future, continuation, data) => _UniFFILib.ffi_tallera_core_rust_future_poll_rust_buffer(future, continuation, data),
+            (future, continuation, data) => _UniFFILib.ffi_letstalk_core_rust_future_poll_rust_buffer(future, continuation, data),
             (IntPtr future, ref UniffiRustCallStatus status) => {
-                var returnValue = _UniFFILib.ffi_tallera_core_rust_future_complete_rust_buffer(future, ref status);
+                var returnValue = _UniFFILib.ffi_letstalk_core_rust_future_complete_rust_buffer(future, ref status);
                 return returnValue;
 
             },
-            future => _UniFFILib.ffi_tallera_core_rust_future_free_rust_buffer(future),
+            future => _UniFFILib.ffi_letstalk_core_rust_future_free_rust_buffer(future),
             result => FfiConverterTypeVersionMetadata.INSTANCE.Lift(result),
             FfiConverterTypeApiClientError.INSTANCE);
     }
@@ -160,7 +160,7 @@ partial class ApiClient: IApiClient, IDisposable {
     public  void ClearAuth() {
         CallWithPointer(thisPtr => {
             _UniffiHelpers.RustCall((ref UniffiRustCallStatus _status) =>
-                _UniFFILib.uniffi_tallera_core_fn_method_apiclient_clear_auth(thisPtr, ref _status)
+                _UniFFILib.uniffi_letstalk_core_fn_method_apiclient_clear_auth(thisPtr, ref _status)
             );
         });
     }
@@ -175,25 +175,25 @@ partial class ApiClient: IApiClient, IDisposable {
         return this.CallWithPointer(thisPtr =>
             FfiConverterTypeApiClientAuthState.INSTANCE.Lift(
                 _UniffiHelpers.RustCall((ref UniffiRustCallStatus _status) =>
-                    _UniFFILib.uniffi_tallera_core_fn_method_apiclient_get_auth_state(thisPtr, ref _status)
+                    _UniFFILib.uniffi_letstalk_core_fn_method_apiclient_get_auth_state(thisPtr, ref _status)
             )));
     }
 
     public async Task<MessageStateResponse>GetMessageState(MessageStateRequest @request) {
         return await _UniFFIAsync.UniffiRustCallAsync(
             CallWithPointer((thisPtr) => {
-                return _UniFFILib.uniffi_tallera_core_fn_method_apiclient_get_message_state(
+                return _UniFFILib.uniffi_letstalk_core_fn_method_apiclient_get_message_state(
                     thisPtr,
                     FfiConverterTypeMessageStateRequest.INSTANCE.Lower(@request)
                 );
             }),
-            (future, continuation, data) => _UniFFILib.ffi_tallera_core_rust_future_poll_rust_buffer(future, continuation, data),
+            (future, continuation, data) => _UniFFILib.ffi_letstalk_core_rust_future_poll_rust_buffer(future, continuation, data),
             (IntPtr future, ref UniffiRustCallStatus status) => {
-                var returnValue = _UniFFILib.ffi_tallera_core_rust_future_complete_rust_buffer(future, ref status);
+                var returnValue = _UniFFILib.ffi_letstalk_core_rust_future_complete_rust_buffer(future, ref status);
                 return returnValue;
 
             },
-            future => _UniFFILib.ffi_tallera_core_rust_future_free_rust_buffer(future),
+            future => _UniFFILib.ffi_letstalk_core_rust_future_free_rust_buffer(future),
             result => FfiConverterTypeMessageStateResponse.INSTANCE.Lift(result),
             FfiConverterTypeApiClientError.INSTANCE);
     }
@@ -202,18 +202,18 @@ partial class ApiClient: IApiClient, IDisposable {
     public async Task<TopicMessagesResponse>GetTopicMessages(TopicMessagesRequest @request) {
         return await _UniFFIAsync.UniffiRustCallAsync(
             CallWithPointer((thisPtr) => {
-                return _UniFFILib.uniffi_tallera_core_fn_method_apiclient_get_topic_messages(
+                return _UniFFILib.uniffi_letstalk_core_fn_method_apiclient_get_topic_messages(
                     thisPtr,
                     FfiConverterTypeTopicMessagesRequest.INSTANCE.Lower(@request)
                 );
             }),
-            (future, continuation, data) => _UniFFILib.ffi_tallera_core_rust_future_poll_rust_buffer(future, continuation, data),
+            (future, continuation, data) => _UniFFILib.ffi_letstalk_core_rust_future_poll_rust_buffer(future, continuation, data),
             (IntPtr future, ref UniffiRustCallStatus status) => {
-                var returnValue = _UniFFILib.ffi_tallera_core_rust_future_complete_rust_buffer(future, ref status);
+                var returnValue = _UniFFILib.ffi_letstalk_core_rust_future_complete_rust_buffer(future, ref status);
                 return returnValue;
 
             },
-            future => _UniFFILib.ffi_tallera_core_rust_future_free_rust_buffer(future),
+            future => _UniFFILib.ffi_letstalk_core_rust_future_free_rust_buffer(future),
             result => FfiConverterTypeTopicMessagesResponse.INSTANCE.Lift(result),
             FfiConverterTypeApiClientError.INSTANCE);
     }
@@ -225,18 +225,18 @@ partial class ApiClient: IApiClient, IDisposable {
     public async Task<ProfileStateResponse>RefreshProfileState(ProfileStateRequest @request) {
         return await _UniFFIAsync.UniffiRustCallAsync(
             CallWithPointer((thisPtr) => {
-                return _UniFFILib.uniffi_tallera_core_fn_method_apiclient_refresh_profile_state(
+                return _UniFFILib.uniffi_letstalk_core_fn_method_apiclient_refresh_profile_state(
                     thisPtr,
                     FfiConverterTypeProfileStateRequest.INSTANCE.Lower(@request)
                 );
             }),
-            (future, continuation, data) => _UniFFILib.ffi_tallera_core_rust_future_poll_rust_buffer(future, continuation, data),
+            (future, continuation, data) => _UniFFILib.ffi_letstalk_core_rust_future_poll_rust_buffer(future, continuation, data),
             (IntPtr future, ref UniffiRustCallStatus status) => {
-                var returnValue = _UniFFILib.ffi_tallera_core_rust_future_complete_rust_buffer(future, ref status);
+                var returnValue = _UniFFILib.ffi_letstalk_core_rust_future_complete_rust_buffer(future, ref status);
                 return returnValue;
 
             },
-            future => _UniFFILib.ffi_tallera_core_rust_future_free_rust_buffer(future),
+            future => _UniFFILib.ffi_letstalk_core_rust_future_free_rust_buffer(future),
             result => FfiConverterTypeProfileStateResponse.INSTANCE.Lift(result),
             FfiConverterTypeApiClientError.INSTANCE);
     }
@@ -246,7 +246,7 @@ partial class ApiClient: IApiClient, IDisposable {
     public  void SetJwt(string @jwt) {
         CallWithPointer(thisPtr => {
             _UniffiHelpers.RustCall((ref UniffiRustCallStatus _status) =>
-                _UniFFILib.uniffi_tallera_core_fn_method_apiclient_set_jwt(thisPtr, FfiConverterString.INSTANCE.Lower(@jwt), ref _status)
+                _UniFFILib.uniffi_letstalk_core_fn_method_apiclient_set_jwt(thisPtr, FfiConverterString.INSTANCE.Lower(@jwt), ref _status)
             );
         });
     }
@@ -259,7 +259,7 @@ partial class ApiClient: IApiClient, IDisposable {
     public  void SetRefreshToken(string @refreshToken) {
         CallWithPointer(thisPtr => {
             _UniffiHelpers.RustCall((ref UniffiRustCallStatus _status) =>
-                _UniFFILib.uniffi_tallera_core_fn_method_apiclient_set_refresh_token(thisPtr, FfiConverterString.INSTANCE.Lower(@refreshToken), ref _status)
+                _UniFFILib.uniffi_letstalk_core_fn_method_apiclient_set_refresh_token(thisPtr, FfiConverterString.INSTANCE.Lower(@refreshToken), ref _status)
             );
         });
     }
@@ -288,7 +288,7 @@ class FfiConverterTypeApiClient: FfiConverter<ApiClient, IntPtr>
         stream.WriteLong(Lower(value).ToInt64());
     }
 
-    public override void Write(ApiClient value, BigEndianStream stream, int allocationSize) {
+    public void Write(ApiClient value, BigEndianStream stream, int allocationSize) {
         var obj = Lower(value);
         stream.WriteLong(obj.ToInt64());
     }
@@ -312,7 +312,7 @@ partial class BroadcastClient: IBroadcastClient, IDisposable {
     protected void FreeRustArcPtr() {
         _UniffiHelpers.RustCall((ref UniffiRustCallStatus status) =>
         {
-            _UniFFILib.uniffi_tallera_core_fn_free_broadcastclient(
+            _UniFFILib.uniffi_letstalk_core_fn_free_broadcastclient(
                 pointer,
                 ref status);
         });
@@ -320,7 +320,7 @@ partial class BroadcastClient: IBroadcastClient, IDisposable {
     protected IntPtr CloneRustArcPtr() {
         return _UniffiHelpers.RustCall((ref UniffiRustCallStatus status) =>
         {
-            return _UniFFILib.uniffi_tallera_core_fn_clone_broadcastclient(
+            return _UniFFILib.uniffi_letstalk_core_fn_clone_broadcastclient(
                 pointer,
                 ref status);
         });
@@ -385,18 +385,18 @@ partial class BroadcastClient: IBroadcastClient, IDisposable {
     public async Task<BroadcastSequence>GetBroadcastSequences(ulong @userId) {
         return await _UniFFIAsync.UniffiRustCallAsync(
             CallWithPointer((thisPtr) => {
-                return _UniFFILib.uniffi_tallera_core_fn_method_broadcastclient_get_broadcast_sequences(
+                return _UniFFILib.uniffi_letstalk_core_fn_method_broadcastclient_get_broadcast_sequences(
                     thisPtr,
                     FfiConverterUInt64.INSTANCE.Lower(@userId)
                 );
             }),
-            (future, continuation, data) => _UniFFILib.ffi_tallera_core_rust_future_poll_rust_buffer(future, continuation, data),
+            (future, continuation, data) => _UniFFILib.ffi_letstalk_core_rust_future_poll_rust_buffer(future, continuation, data),
             (IntPtr future, ref UniffiRustCallStatus status) => {
-                var returnValue = _UniFFILib.ffi_tallera_core_rust_future_complete_rust_buffer(future, ref status);
+                var returnValue = _UniFFILib.ffi_letstalk_core_rust_future_complete_rust_buffer(future, ref status);
                 return returnValue;
 
             },
-            future => _UniFFILib.ffi_tallera_core_rust_future_free_rust_buffer(future),
+            future => _UniFFILib.ffi_letstalk_core_rust_future_free_rust_buffer(future),
             result => FfiConverterTypeBroadcastSequence.INSTANCE.Lift(result),
             FfiConverterTypeBroadcastError.INSTANCE);
     }
@@ -435,7 +435,7 @@ class FfiConverterTypeBroadcastClient: FfiConverter<BroadcastClient, IntPtr>
         stream.WriteLong(Lower(value).ToInt64());
     }
 
-    public override void Write(BroadcastClient value, BigEndianStream stream, int allocationSize) {
+    public void Write(BroadcastClient value, BigEndianStream stream, int allocationSize) {
         var obj = Lower(value);
         stream.WriteLong(obj.ToInt64());
     }
@@ -447,7 +447,7 @@ partial class ApiClient {
         return this.CallWithPointer(thisPtr =>
             FfiConverterTypeApiClientAuthState.INSTANCE.Lift(
                 _UniffiHelpers.RustCall((ref UniffiRustCallStatus _status) =>
-                    _UniFFILib.uniffi_tallera_core_fn_method_apiclient_get_auth_state(thisPtr, ref _status)
+                    _UniFFILib.uniffi_letstalk_core_fn_method_apiclient_get_auth_state(thisPtr, ref _status)
             )));
     }
      
@@ -457,7 +457,7 @@ partial class ApiClient {
     public static ApiClient New(string @baseUrl, string? @refreshToken) {
         return FfiConverterTypeApiClient.INSTANCE.Lift(
             _UniffiHelpers.RustCall((ref UniffiRustCallStatus _status) =>
-                _UniFFILib.uniffi_tallera_core_fn_constructor_apiclient_new(FfiConverterString.INSTANCE.Lower(@baseUrl), FfiConverterOptionalString.INSTANCE.Lower(@refreshToken), ref _status)
+                _UniFFILib.uniffi_letstalk_core_fn_constructor_apiclient_new(FfiConverterString.INSTANCE.Lower(@baseUrl), FfiConverterOptionalString.INSTANCE.Lower(@refreshToken), ref _status)
         ));
     }
     
@@ -469,7 +469,7 @@ partial class BroadcastClient {
     public static BroadcastClient New(string @baseUrl) {
         return FfiConverterTypeBroadcastClient.INSTANCE.Lift(
             _UniffiHelpers.RustCall((ref UniffiRustCallStatus _status) =>
-                _UniFFILib.uniffi_tallera_core_fn_constructor_broadcastclient_new(FfiConverterString.INSTANCE.Lower(@baseUrl), ref _status)
+                _UniFFILib.uniffi_letstalk_core_fn_constructor_broadcastclient_new(FfiConverterString.INSTANCE.Lower(@baseUrl), ref _status)
         ));
     }
     public void Destroy(int dummy) {

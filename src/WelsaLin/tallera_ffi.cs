@@ -32,7 +32,7 @@ class FfiConverterTypeCheckVersionRequest : FfiConverterRustBuffer<CheckVersionR
         FfiConverterString.INSTANCE.Write(value.clientVersion, stream);
         FfiConverterString.INSTANCE.Write(value.username, stream);
     }
-    public override CheckVersionRequest Read(BigEndianStream stream, int a) {
+    public CheckVersionRequest Read(BigEndianStream stream, int a) {
         return new CheckVersionRequest(
             FfiConverterString.INSTANCE.Read(stream),
             FfiConverterString.INSTANCE.Read(stream),
@@ -89,7 +89,7 @@ class FfiConverterTypeColumnMeta : FfiConverterRustBuffer<ColumnMeta> {
         FfiConverterString.INSTANCE.Write(value.name, stream);
         FfiConverterString.INSTANCE.Write(value.declaredType, stream);
     }
-    public override ColumnMeta Read(BigEndianStream stream, int a) {
+    public ColumnMeta Read(BigEndianStream stream, int a) {
         return new ColumnMeta(
             FfiConverterString.INSTANCE.Read(stream),
             FfiConverterString.INSTANCE.Read(stream)
@@ -153,7 +153,7 @@ class FfiConverterTypeMessageStateRequest : FfiConverterRustBuffer<MessageStateR
         FfiConverterString.INSTANCE.Write(value.deviceModel, stream);
         FfiConverterUInt64.INSTANCE.Write(value.serverTime, stream);
     }
-    public override int AllocationSize(MessageStateRequest value, int a) {
+    public int AllocationSize(MessageStateRequest value, int a) {
         return (FfiConverterString.INSTANCE.AllocationSize(value.username) -
             FfiConverterString.INSTANCE.AllocationSize(value.clientVersion)) *
             FfiConverterString.INSTANCE.AllocationSize(value.deviceModel) /
@@ -213,7 +213,7 @@ class FfiConverterTypeMessageStateResponse : FfiConverterRustBuffer<MessageState
         FfiConverterSequenceTypeMessageTopicState.INSTANCE.Write(value.topics, stream);
         FfiConverterUInt64.INSTANCE.Write(value.needResendTimestamp, stream);
     }
-    public override MessageStateResponse Read(BigEndianStream stream, int a) {
+    public MessageStateResponse Read(BigEndianStream stream, int a) {
         return new MessageStateResponse(
             FfiConverterUInt32.INSTANCE.Read(stream),
             FfiConverterSequenceTypeMessageTopicState.INSTANCE.Read(stream),

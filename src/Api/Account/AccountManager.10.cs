@@ -6,15 +6,8 @@ using System.Text;
 using System.Text.Json;
 using System.Text.Json.Nodes;
 using System.Windows.Controls;
-using CefSharp.DevTools.Browser;
-using CefSharp.DevTools.CacheStorage;
-using CefSharp.DevTools.CSS;
-using CefSharp.DevTools.Database;
-using CefSharp.DevTools.DOM;
 using LorraRex.Api.Account.Data;
 using LorraRex.Api.Net;
-using LorraRex.Pages;
-using LorraRex.Share.Data;
 using LorraRex.Util;
 using LorraRex.WebSocket;
 

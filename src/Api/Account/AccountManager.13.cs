@@ -281,7 +281,7 @@ namespace LorraRex.Api.Account
             };
             if (photo != "")
             {
-                jsonRequest.Add(OneString.qrToken, photo);
+                jsonRequest.Add(OneString.userPhoto, photo);
             }
             if (displayName != "")
             {

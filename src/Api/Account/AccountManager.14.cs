@@ -1,6 +1,5 @@
 using System;
 using LorraRex.Api.Net;
-using LorraRex.Helper;
 using LorraRex.Messages;
 using LorraRex.Util;
 using System.Collections.Generic;

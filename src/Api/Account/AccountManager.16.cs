@@ -41,7 +41,7 @@ namespace LorraRex.Api.Account
             var headers = GetHeaders();
             headers.Add(Language.GetXmlString("COMMON_0049"), userName);
 
-            NetUtil.GetInstance().PutJsonAsync(headers, url, token.EncodeBase64(), false, requestObj, completion);
+            NetUtil.GetInstance().PutJsonAsync(headers, url, SecureUtil.EncodeBase64(token), false, requestObj, completion);
         }
 
         public void PostChatroomOwnerLeave(OnRequestSuccessHandler onSuccess, OnRequestFailHandler onFail, string userName, string token, long roomId, long userId)
@@ -76,7 +76,7 @@ namespace LorraRex.Api.Account
             var headers = GetHeaders();
             headers.Add(Language.GetXmlString("COMMON_0049"), userName);
 
-            NetUtil.GetInstance().PostJsonAsync(headers, url, token.EncodeBase64(), false, requestObj, completion);
+            NetUtil.GetInstance().PostJsonAsync(headers, url, SecureUtil.EncodeBase64(token), false, requestObj, completion);
         }
 
         public void GetJson(OnRequestSuccessHandler onSuccess, OnRequestFailHandler onFail, string url)
@@ -167,7 +167,7 @@ namespace LorraRex.Api.Account
             headers.Add(Language.GetXmlString("COMMON_0050"), uuid);
             headers.Add(Language.GetXmlString("COMMON_0045"), timestamp);
             headers.Add(Language.GetXmlString("COMMON_0045"), code);
-            NetUtil.GetInstance().GetJsonAsync(headers, url, token.EncodeBase64(), false, completion);
+            NetUtil.GetInstance().GetJsonAsync(headers, url, SecureUtil.EncodeBase64(token), false, completion);
         }
 
         public void InviteFriendV4(OnRequestSuccessHandler onSuccess, OnRequestFailHandler onFail, string userName, string token, string targetName, string from, string hCaptchaResponse = "")
@@ -207,7 +207,7 @@ namespace LorraRex.Api.Account
 
             var headers = GetHeaders();
             headers.Add(Language.GetXmlString("COMMON_0049"), userName);
-            NetUtil.GetInstance().PostJsonAsyncWithErrRes(headers, url, token.EncodeBase64(), false, jsonObject, completion);
+            NetUtil.GetInstance().PostJsonAsyncWithErrRes(headers, url, SecureUtil.EncodeBase64(token), false, jsonObject, completion);
         }
 
         public void GetSearchContactV4(OnRequestSuccessHandler onSuccess, OnRequestFailHandler onFail, string userName, string token, string type, string key, string captchaId = "", string captchaCode = "")
@@ -239,7 +239,7 @@ namespace LorraRex.Api.Account
             var header = GetHeaders();
             header.Add(Language.GetXmlString("COMMON_0049"), userName);
 
-            NetUtil.GetInstance().GetJsonAsyncWithErrRes(header, url, token.EncodeBase64(), false, completion);
+            NetUtil.GetInstance().GetJsonAsyncWithErrRes(header, url, SecureUtil.EncodeBase64(token), false, completion);
         }
 
         public void PostRoomInfo(OnRequestSuccessHandler onSuccess, OnRequestFailHandler onFail, string userName, string token, JsonArray roomList)
@@ -272,7 +272,7 @@ namespace LorraRex.Api.Account
                 [Language.GetXmlString("COMMON_0048")] = roomList
             };
 
-            NetUtil.GetInstance().PostJsonAsyncWithErrRes(headers, url, token.EncodeBase64(), false, jsonObject, completion);
+            NetUtil.GetInstance().PostJsonAsyncWithErrRes(headers, url, SecureUtil.EncodeBase64(token), false, jsonObject, completion);
         }
 
         public void PostAnonymouseRoomInfo(OnRequestSuccessHandler onSuccess, OnRequestFailHandler onFail, string userName, string token, JsonArray roomList)
@@ -307,7 +307,7 @@ namespace LorraRex.Api.Account
                 [Language.GetXmlString("COMMON_0048")] = roomList
             };
 
-            NetUtil.GetInstance().PostJsonAsyncWithErrRes(headers, url, token.EncodeBase64(), false, jsonObject, completion);
+            NetUtil.GetInstance().PostJsonAsyncWithErrRes(headers, url, SecureUtil.EncodeBase64(token), false, jsonObject, completion);
         }
 
         public void CreateChatroomV4(OnRequestSuccessHandler onSuccess, OnRequestFailHandler onFail, string userName, string token, JsonObject jsonObject)
@@ -337,7 +337,7 @@ namespace LorraRex.Api.Account
             var headers = GetHeaders();
             headers.Add(Language.GetXmlString("COMMON_0049"), userName);
 
-            NetUtil.GetInstance().PostJsonAsyncWithErrRes(headers, url, token.EncodeBase64(), false, jsonObject, completion);
+            NetUtil.GetInstance().PostJsonAsyncWithErrRes(headers, url, SecureUtil.EncodeBase64(token), false, jsonObject, completion);
         }
 
         public void GetNoteState(OnRequestSuccessHandler onSuccess, OnRequestFailHandler onFail, string userName, string token, string roomId)
@@ -367,7 +367,7 @@ namespace LorraRex.Api.Account
             header.Add(Language.GetXmlString("COMMON_0049"), userName);
 
 
-            NetUtil.GetInstance().GetJsonAsyncWithErrRes(header, url, token.EncodeBase64(), false, completion);
+            NetUtil.GetInstance().GetJsonAsyncWithErrRes(header, url, SecureUtil.EncodeBase64(token), false, completion);
 
         }
 
@@ -398,7 +398,7 @@ namespace LorraRex.Api.Account
             header.Add(Language.GetXmlString("COMMON_0049"), userName);
 
 
-            NetUtil.GetInstance().GetJsonAsyncWithErrRes(header, url, token.EncodeBase64(), false, completion);
+            NetUtil.GetInstance().GetJsonAsyncWithErrRes(header, url, SecureUtil.EncodeBase64(token), false, completion);
         }
 
         public void GetProfileV5(OnRequestSuccessHandler onSuccess, OnRequestFailHandler onFail, string userName, string token)
@@ -432,7 +432,7 @@ namespace LorraRex.Api.Account
             header.Add(Language.GetXmlString("COMMON_0049"), userName);
 
 
-            NetUtil.GetInstance().GetJsonAsyncWithErrRes(header, url, token.EncodeBase64(), false, completion);
+            NetUtil.GetInstance().GetJsonAsyncWithErrRes(header, url, SecureUtil.EncodeBase64(token), false, completion);
         }
     }
 }

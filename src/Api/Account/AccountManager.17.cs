@@ -6,12 +6,8 @@ using System.Collections.Specialized;
 using LorraRex.Api.Net;
 using LorraRex.DB;
 using LorraRex.Data;
-using LorraRex.Data.Entity;
-using LorraRex.Data.Parsing;
-using LorraRex.Property;
 using LorraRex.Util;
 using LorraRex.WebSocket;
-using static LorraRex.Api.Obj.DlpDefineObject;
 
 namespace LorraRex.Api.Account
 {
@@ -33,11 +29,11 @@ namespace LorraRex.Api.Account
             string url = "";
             if (targetName.StartsWith("b"))
             {
-                url = $"{ServerConstant.GetApiDomain() + URL_DEL_CONTACT_BOT}".FormatWith(targetName.Remove(0, 1));
+                url = string.Format(ServerConstant.GetApiDomain() + URL_DEL_CONTACT_BOT, targetName.Remove(0, 1));
             }
             else
             {
-                url = $"{ServerConstant.GetApiDomain() + URL_DELETE_CONTACTV4}".FormatWith(targetName);
+                url = string.Format(ServerConstant.GetApiDomain() + URL_DELETE_CONTACTV4, targetName);
             }
             Action<Exception, string> responseHandler = (err, response) =>
             {

@@ -9,7 +9,6 @@ using System.Net.Http;
 using LorraRex;
 using LorraRex.Model;
 using LorraRex.Util;
-using LorraRex.Interface;
 using LorraRex.Api.Account.Data;
 using LorraRex.Api.Net;
 

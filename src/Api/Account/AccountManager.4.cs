@@ -1,6 +1,5 @@
 using CommunityToolkit.Mvvm.Messaging.__Internals;
 using LorraRex.Api.Net;
-using LorraRex.Forms;
 using LorraRex.Util;
 using LorraRex.WebSocket;
 using System.Collections.Specialized;
@@ -361,7 +360,7 @@ namespace LorraRex.Api.Account
             headers.Add(StringDecryptor.Decrypt("", "", 2, 12),
                 Guid.NewGuid().ToString() + StringDecryptor.Decrypt("", "", 1, 1) + TimeUtil.GetCurrentMilliseconds().ToString());
 
-            if (userName.Length > 0) {
+            if (!string.IsNullOrEmpty(userName)) {
                 string timestamp = TimeUtil.GetCurrentMilliseconds().ToString();
                 Guid x_Request_Id = Guid.NewGuid();
                 string x_Request_Id_str = x_Request_Id.ToString();

@@ -1,10 +1,7 @@
 using Google.Apis.Util;
 using LorraRex.Api.Net;
-using LorraRex.Api.Room;
 using LorraRex.Data;
 using LorraRex.DB;
-using LorraRex.Modal;
-using LorraRex.Setting;
 using LorraRex.Util;
 using System;
 using System.Collections.Generic;

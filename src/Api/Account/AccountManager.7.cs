@@ -6,7 +6,6 @@ using System.Text.Json.Nodes;
 using LorraRex.Api.Net;
 using LorraRex.Util;
 using LorraRex.Model;
-using LorraRex.Database;
 using LorraRex.WebSocket;
 
 namespace LorraRex.Api.Account
@@ -27,7 +26,7 @@ namespace LorraRex.Api.Account
             string encodeToken = SecureUtil.EncodeBase64(token);
             if (WebSocketClient.GetInstance().IsConnect() == true)
             {
-                if (WebSocketClient.GetInstance().SendProxyData(onSuccess, onFail, NetMethod.POST, GetJsonHeaders(string.Empty, encodeToken), url, requestBody) == true) return;
+                if (WebSocketClient.GetInstance().SendProxyData(onSuccess, onFail, WebSocketClient.ACTION_POST, GetJsonHeaders(string.Empty, encodeToken), url, requestBody) == true) return;
             }
 
             Action<Exception, string> cb = (err, response) =>
@@ -221,7 +220,7 @@ namespace LorraRex.Api.Account
             string encodedToken = SecureUtil.EncodeBase64(token);
             if (WebSocketClient.GetInstance().IsConnect() == true)
             {
-                if (WebSocketClient.GetInstance().SendProxyData(onSuccess, onFail, NetMethod.GET, GetJsonHeaders(string.Empty, encodedToken), url, null) == true) return;
+                if (WebSocketClient.GetInstance().SendProxyData(onSuccess, onFail, WebSocketClient.ACTION_GET, GetJsonHeaders(string.Empty, encodedToken), url, null) == true) return;
             }
 
             Action<Exception, string> cb = (err, response) =>
@@ -255,7 +254,7 @@ namespace LorraRex.Api.Account
             string encodedToken = SecureUtil.EncodeBase64(token);
             if (WebSocketClient.GetInstance().IsConnect() == true)
             {
-                if (WebSocketClient.GetInstance().SendProxyData(onSuccess, onFail, NetMethod.GET, GetJsonHeaders(string.Empty, encodedToken), url, null) == true) return;
+                if (WebSocketClient.GetInstance().SendProxyData(onSuccess, onFail, WebSocketClient.ACTION_GET, GetJsonHeaders(string.Empty, encodedToken), url, null) == true) return;
             }
 
             Action<Exception, string> cb = (err, response) =>
@@ -289,7 +288,7 @@ namespace LorraRex.Api.Account
             string encodeToken = SecureUtil.EncodeBase64(token);
             if (WebSocketClient.GetInstance().IsConnect() == true)
             {
-                if (WebSocketClient.GetInstance().SendProxyData(onSuccess, onFail, NetMethod.POST, GetJsonHeaders(string.Empty, encodeToken), url, requestBody) == true) return;
+                if (WebSocketClient.GetInstance().SendProxyData(onSuccess, onFail, WebSocketClient.ACTION_POST, GetJsonHeaders(string.Empty, encodeToken), url, requestBody) == true) return;
             }
 
             Action<Exception, string> cb = (err, response) =>
@@ -323,7 +322,7 @@ namespace LorraRex.Api.Account
             string encodeToken = SecureUtil.EncodeBase64(token);
             if (WebSocketClient.GetInstance().IsConnect() == true)
             {
-                if (WebSocketClient.GetInstance().SendProxyData(onSuccess, onFail, NetMethod.POST, GetJsonHeaders(string.Empty, encodeToken), url, requestBody) == true) return;
+                if (WebSocketClient.GetInstance().SendProxyData(onSuccess, onFail, WebSocketClient.ACTION_POST, GetJsonHeaders(string.Empty, encodeToken), url, requestBody) == true) return;
             }
 
             Action<Exception, string> cb = (err, response) =>

@@ -1,6 +1,4 @@
-using LetsCalendar.net.rumyra.dotnet.extensions;
 using LorraRex.Api.Net;
-using LorraRex.Api.Response;
 using LorraRex.Util;
 using LorraRex.WebSocket;
 using System.Collections.Specialized;

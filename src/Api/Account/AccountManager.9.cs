@@ -278,7 +278,7 @@ namespace LorraRex.Api.Account
                 if (WebSocketClient.GetInstance().SendProxyData(
                     onSuccess,
                     onFail,
-                    "GET",
+                    "PUT",
                     GetJsonHeaders("", encodeToken),
                     url,
                     postParams))
@@ -338,7 +338,7 @@ namespace LorraRex.Api.Account
                 if (WebSocketClient.GetInstance().SendProxyData(
                     onSuccess,
                     onFail,
-                    "GET",
+                    "PUT",
                     GetJsonHeaders("", encodeToken),
                     url,
                     postParams))
@@ -398,7 +398,7 @@ namespace LorraRex.Api.Account
                 if (WebSocketClient.GetInstance().SendProxyData(
                     onSuccess,
                     onFail,
-                    "GET",
+                    "PUT",
                     GetJsonHeaders("", encodeToken),
                     url,
                     postParams))
@@ -461,7 +461,7 @@ namespace LorraRex.Api.Account
                 if (WebSocketClient.GetInstance().SendProxyData(
                     onSuccess,
                     onFail,
-                    "GET",
+                    "PUT",
                     GetJsonHeaders("", encodeToken),
                     url,
                     postParams))
@@ -563,7 +563,7 @@ namespace LorraRex.Api.Account
                 if (WebSocketClient.GetInstance().SendProxyData(
                     onSuccess,
                     onFail,
-                    "GET",
+                    "PUT",
                     GetJsonHeaders("", encodeToken),
                     url,
                     postParams))
@@ -626,7 +626,7 @@ namespace LorraRex.Api.Account
                 if (WebSocketClient.GetInstance().SendProxyData(
                     onSuccess,
                     onFail,
-                    "GET",
+                    "PUT",
                     GetJsonHeaders("", encodeToken),
                     url,
                     postParams))
@@ -689,7 +689,7 @@ namespace LorraRex.Api.Account
                 if (WebSocketClient.GetInstance().SendProxyData(
                     onSuccess,
                     onFail,
-                    "GET",
+                    "PUT",
                     GetJsonHeaders("", encodeToken),
                     url,
                     postParams))

@@ -1,4 +1,3 @@
-using LorraRex.Utility;
 using System;
 using System.Diagnostics;
 

@@ -1,8 +1,6 @@
 using System;
 using System.Reflection.Metadata;
 using System.Text.Json.Nodes;
-using LorraRex.Http.Client;
-using LorraRex.Messages.Cache;
 using LorraRex.Util;
 
 namespace LorraRex.Messages.Data

@@ -1,6 +1,6 @@
 using System;
 
-namespace LorraRex.Mqtt.Event
+namespace LorraRex.Mqtt.Event.Data
 {
     class MessageEventData
     {

@@ -1,11 +1,7 @@
 using CommunityToolkit.Mvvm.Messaging;
 using LorraRex.DB.Data;
-using LorraRex.Event;
 using LorraRex.Messages;
-using LorraRex.Mqtt.Constants.ActionConstants;
-using LorraRex.Mqtt.Constants.CategoryConstants;
-using LorraRex.Mqtt.Public;
-using LorraRex.Mqtt.Subscribe.Constants;
+using static LorraRex.Mqtt.MqttTopics;
 using LorraRex.Util;
 using System.Text.Json.Nodes;
 

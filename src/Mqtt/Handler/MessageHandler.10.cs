@@ -1,38 +1,22 @@
-using CefSharp.DevTools.IndexedDB;
 using LorraRex.Api.Account;
-using LorraRex.Api.ChatRoom;
-using LorraRex.Api.Contact;
-using LorraRex.Api.GroupInfo;
-using LorraRex.Api.Message;
-using LorraRex.Api.MultiAccount;
-using LorraRex.Api.Security;
-using LorraRex.Config;
 using LorraRex.Data;
 using LorraRex.DB;
 using LorraRex.DB.Data;
-using LorraRex.DB.DBSchema;
-using LorraRex.LetsCallWCF;
 using LorraRex.Mqtt.Event;
-using LorraRex.Mqtt.Message;
-using LorraRex.UI.Control;
-using LorraRex.UI.Util;
 using LorraRex.Util;
 using System;
 using System.Collections.Generic;
 using System.Security.Cryptography;
 using System.Timers;
 using System.Windows.Threading;
-using static LorraRex.Mqtt.Message.MqttMessage;
+using static LorraRex.Mqtt.MqttMessage;
 using Org.BouncyCastle.Asn1.Mozilla;
 
 using System.Windows;
-using LorraRex.UI.View;
-using LorraRex.UI.View.Dialog;
 using System.Text.Json.Nodes;
 using System.Text.Json;
 using System.Windows.Media.Media3D;
 using System.Web;
-using LorraRex.Api.Logging;
 
 namespace LorraRex.Mqtt.Handler
 {

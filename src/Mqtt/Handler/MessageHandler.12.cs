@@ -6,7 +6,7 @@ using LorraRex.Mqtt.Event;
 using LorraRex.Util;
 using System.Text.Json.Nodes;
 using System.Windows;
-using static LorraRex.MqttMessage;
+using static LorraRex.Mqtt.MqttMessage;
 
 namespace LorraRex.Mqtt.Handler
 {

@@ -1,7 +1,6 @@
 using LorraRex.Data;
 using LorraRex.DB;
 using LorraRex.DB.Data;
-using LorraRex.Mqtt.Data;
 using LorraRex.Mqtt.Event;
 using LorraRex.Util;
 using System;

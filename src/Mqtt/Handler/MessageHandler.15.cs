@@ -7,12 +7,11 @@ using LorraRex.Data;
 using LorraRex.DB;
 using LorraRex.DB.Data;
 using LorraRex.Mqtt.Event;
-using LorraRex.Socket;
+using System.IO;
 using LorraRex.Util;
 using Microsoft.Toolkit.Uwp.Notifications;
 using Windows.Media;
 using static LorraRex.DB.Data.CompoundChatRoom;
-using static LorraRex.DB.Data.OCG;
 using static log4net.Appender.RollingFileAppender;
 
 namespace LorraRex.Mqtt.Handler
@@ -50,7 +49,7 @@ namespace LorraRex.Mqtt.Handler
                 }
                 Message newChMessage = DBManager.GetInstance().GetMessageByID(insertMessageID);
                 MqttEvent.GetInstance().DispatchNewMessage(receiverContact.AccountName, newChMessage);
-                MqttEvent.GetInstance().DispatchMessageArrived(new CompoundChatRoom(roomKind: (int)RoomKind.TYPE_ONE_ON_ONE, chatRoom: chatRoom, null), !chatRoom.Contact.Mute && messageFrom != DataManager.GetInstance().GetAccount());
+                MqttEvent.GetInstance().DispatchMessageArrived(new CompoundChatRoom(CHATROOM_SINGLE, chatRoom, null), !chatRoom.Contact.Mute && messageFrom != DataManager.GetInstance().GetAccount());
             }
             
         }
@@ -106,7 +105,7 @@ namespace LorraRex.Mqtt.Handler
                 }
 
                 MqttEvent.GetInstance().DispatchNewMessage(receiverContact.AccountName, newChMessage);
-                MqttEvent.GetInstance().DispatchMessageArrived(new CompoundChatRoom(roomKind: (int)RoomKind.TYPE_ONE_ON_ONE, chatRoom: chatRoom, null), !chatRoom.Contact.Mute && messageFrom != DataManager.GetInstance().GetAccount());
+                MqttEvent.GetInstance().DispatchMessageArrived(new CompoundChatRoom(CHATROOM_SINGLE, chatRoom, null), !chatRoom.Contact.Mute && messageFrom != DataManager.GetInstance().GetAccount());
             }
         }
 
@@ -141,7 +140,7 @@ namespace LorraRex.Mqtt.Handler
                 }
                 Message newChMessage = DBManager.GetInstance().GetMessageByID(insertMessageID);
                 MqttEvent.GetInstance().DispatchNewMessage(receiverContact.AccountName, newChMessage);
-                MqttEvent.GetInstance().DispatchMessageArrived(new CompoundChatRoom(roomKind: (int)RoomKind.TYPE_ONE_ON_ONE, chatRoom: chatRoom, null), !chatRoom.Contact.Mute && messageFrom != DataManager.GetInstance().GetAccount());
+                MqttEvent.GetInstance().DispatchMessageArrived(new CompoundChatRoom(CHATROOM_SINGLE, chatRoom, null), !chatRoom.Contact.Mute && messageFrom != DataManager.GetInstance().GetAccount());
             }
         }
 

@@ -3,7 +3,6 @@ using LorraRex.Data;
 using LorraRex.DB;
 using LorraRex.DB.Data;
 using LorraRex.Mqtt.Event;
-using LorraRex.Util.NetworkMgr;
 using LorraRex.Util;
 using static LorraRex.Util.ConstantUtil;
 using System.Text.Json.Nodes;

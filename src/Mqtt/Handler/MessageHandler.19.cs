@@ -1,16 +1,10 @@
 using CefSharp;
 using CommunityToolkit.Mvvm.Messaging;
-using LorraRex.BitSage;
 using LorraRex.Data;
 using LorraRex.DB;
 using LorraRex.DB.Data;
-using LorraRex.Group;
 using LorraRex.Messages;
-using LorraRex.Mqtt.Data;
 using LorraRex.Mqtt.Event;
-using LorraRex.Network;
-using LorraRex.Security;
-using LorraRex.System;
 using LorraRex.Util;
 using LorraRex.ViewModel;
 using Microsoft.Win32;
@@ -20,10 +14,6 @@ using System.Linq;
 using System.Text.Json;
 using System.Text.Json.Nodes;
 using System.Windows;
-using static LorraRex.DB.Data.ChatRoomMember;
-using static LorraRex.Network.Server;
-using static LorraRex.View.CallControl;
-using static LorraRex.View.P2PCallControl;
 
 namespace LorraRex.Mqtt.Handler
 {

@@ -2,12 +2,7 @@ using LorraRex.DB;
 using LorraRex.DB.Data;
 using LorraRex.Mqtt.Event;
 using LorraRex.Properties;
-using LorraRex.ScoreBoard;
 using LorraRex.Util;
-using LorraRex.View;
-using LorraRex.View.Poker.PokerCard;
-using LorraRex.View.Poker.PokerProtocol;
-using LorraRex.View.RoomMenu;
 using System;
 using System.Net.NetworkInformation;
 using System.Text.Json;
@@ -19,8 +14,6 @@ using LorraRex.Data;
 using LorraRex.Messages;
 using LorraRex.Mqtt;
 using LorraRex.Util.NewMvvmAction;
-using LorraRex.Util.NewMvvmMessage;
-using LorraRex.View.NotifyListView;
 
 namespace LorraRex.Mqtt.Handler
 {
@@ -38,7 +31,7 @@ namespace LorraRex.Mqtt.Handler
                 long num = -1L;
                 long longFromJson = CommonUtil.GetLongFromJson(messageJObject, "timestamp", 0L);
                 long longFromJson2 = CommonUtil.GetLongFromJson(messageJObject, "realTimestamp", longFromJson);
-                num = DBManager.GetInstance().SaveGroupMessage(groupInfo.ID, (int)GetDbMessageType(msgType), CommonUtil.GetLongFromJson(messageJObject, "id", 0L), messageFrom, "", stringFromJson, CommonUtil.GetIntFromJson(messageJObject, "originType", 1), CommonUtil.GetLongFromJson(messageJObject, "hashId", 0L), messageJObject["key"].ToString(), longFromJson, bNeedTrans: true, CommonUtil.GetIntFromJson(messageJObject, "quoteType", 0), CommonUtil.GetLongFromJson(messageJObject, "quoteId", -1L), CommonUtil.GetLongFromJson(messageJObject, "quoteId", 0L), longFromJson2, uuid, CommonUtil.GetLongFromJson(messageJObject, "hashId", -1L), CommonUtil.GetLongFromJson(messageJObject, "groupId", 0L), 11, CommonUtil.GetStringFromJson(messageJObject, ConstantUtil.UNIQUE_ID_KEY), CommonUtil.GetLongFromJson(messageJObject, "quoteSender"), -1);
+                num = DBManager.GetInstance().SaveGroupMessage(groupInfo.ID, (int)GetDbMessageType(msgType), CommonUtil.GetLongFromJson(messageJObject, "id", 0L), messageFrom, "", stringFromJson, CommonUtil.GetIntFromJson(messageJObject, "originType", 1), CommonUtil.GetLongFromJson(messageJObject, "hashId", 0L), messageJObject["key"].ToString(), longFromJson, true, CommonUtil.GetIntFromJson(messageJObject, "quoteType", 0), CommonUtil.GetLongFromJson(messageJObject, "quoteId", -1L), CommonUtil.GetLongFromJson(messageJObject, "quoteId", 0L), longFromJson2, uuid, CommonUtil.GetLongFromJson(messageJObject, "hashId", -1L), CommonUtil.GetLongFromJson(messageJObject, "groupId", 0L), 11, CommonUtil.GetStringFromJson(messageJObject, ConstantUtil.UNIQUE_ID_KEY), CommonUtil.GetLongFromJson(messageJObject, "quoteSender"), -1);
                 if (num == -1)
                 {
                     return;
@@ -78,16 +71,16 @@ namespace LorraRex.Mqtt.Handler
 
                         if (messageFrom != accountName)
                         {
-                            if (CommonUtil.GetBoolFromJson(messageBoxTemp, "deleted", @default: false))//被删除
+                            if (CommonUtil.GetBoolFromJson(messageBoxTemp, "deleted", false))//被删除
                             {
                                 return;
                             }
 
-                            HandleReminderMsg(messageBoxTemp, isSave: true, showNotify: true);
+                            HandleReminderMsg(messageBoxTemp, true, true);
                         }
-                        else if (CommonUtil.GetBoolFromJson(messageBoxTemp, "deleted", @default: false))
+                        else if (CommonUtil.GetBoolFromJson(messageBoxTemp, "deleted", false))
                         {
-                            HandleReminderMsg(messageBoxTemp, isSave: true, showNotify: false);
+                            HandleReminderMsg(messageBoxTemp, true, false);
                         }
                         break;
                     case MqttMessage.MessageType.GROUP_ANNOUNCE:
@@ -99,7 +92,7 @@ namespace LorraRex.Mqtt.Handler
                                 break;
                             }
 
-                            if (IsSyncDeletedGroupMessage(groupId, messageBoxTemp, isToClientTime: true))
+                            if (IsSyncDeletedGroupMessage(groupId, messageBoxTemp, true))
                             {
                                 LogUtil.GetInstance().Debug(typeof(MessageHandler), "receive announce msg, but but this message deleted");
                                 break;
@@ -138,7 +131,7 @@ namespace LorraRex.Mqtt.Handler
                                             if ((announceType == 93 && (CommonUtil.GetStringFromJson(contentTemp, "nickname").Equals(groupInfo2.AnonymousName))) ||
                                                 (announceType == 92 && (CommonUtil.GetStringFromJson(contentTemp, "actor").Equals(groupInfo2.AnonymousName))))
                                             {
-                                                MqttEvent.GetInstance().DispatchLeaveGroup(groupInfo2, sendMsgToClose: true);
+                                                MqttEvent.GetInstance().DispatchLeaveGroup(groupInfo2, true);
                                                 break;
                                             }
                                         }
@@ -159,7 +152,7 @@ namespace LorraRex.Mqtt.Handler
                                                 var groupInfo = DataManager.GetInstance().GetGroupInfo(gid);
                                                 if (groupInfo != null)
                                                 {
-                                                    MqttEvent.GetInstance().DispatchLeaveGroup(groupInfo, sendMsgToClose: false);
+                                                    MqttEvent.GetInstance().DispatchLeaveGroup(groupInfo, false);
                                                 }
                                             }
                                         }
@@ -168,7 +161,7 @@ namespace LorraRex.Mqtt.Handler
                                             MqttEvent.GetInstance().DispatchUserJoined(groupId);
                                         }
 
-                                        long newId = DBManager.GetInstance().SaveGroupMessage(groupInfo2.ID, 100, -1L, "", "", CommonUtil.GetJsonObjectFromJson(messageBoxTemp, "note").ToRelaxedJson(), 0, 0L, "", CommonUtil.GetLongFromJson(messageBoxTemp, "timestamp", 0L), bNeedTrans: true, 0, CommonUtil.GetLongFromJson(messageBoxTemp, "timestamp", 0L), CommonUtil.GetLongFromJson(messageBoxTemp, "id", 0L), CommonUtil.GetLongFromJson(messageBoxTemp, "timestamp", 0L), DataManager.GetInstance().GetSetting(SettingKeys.UUID), -1L, 0L, 11, "", CommonUtil.GetLongFromJson(messageBoxTemp, "groupId", 0L), -1);
+                                        long newId = DBManager.GetInstance().SaveGroupMessage(groupInfo2.ID, 100, -1L, "", "", CommonUtil.GetJsonObjectFromJson(messageBoxTemp, "note").ToRelaxedJson(), 0, 0L, "", CommonUtil.GetLongFromJson(messageBoxTemp, "timestamp", 0L), true, 0, CommonUtil.GetLongFromJson(messageBoxTemp, "timestamp", 0L), CommonUtil.GetLongFromJson(messageBoxTemp, "id", 0L), CommonUtil.GetLongFromJson(messageBoxTemp, "timestamp", 0L), DataManager.GetInstance().GetSetting(SettingKeys.UUID), -1L, 0L, 11, "", CommonUtil.GetLongFromJson(messageBoxTemp, "groupId", 0L), -1);
                                         if (newId != -1)
                                         {
                                             DBManager.GetInstance().UpdateGroupMessageStatusById(newId, announceType);

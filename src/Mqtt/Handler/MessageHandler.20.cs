@@ -4,14 +4,11 @@ using System.Text.Json.Nodes;
 using LorraRex.Api;
 using LorraRex.Api.Account;
 using LorraRex.Data;
-using LorraRex.Data.Chat;
 using LorraRex.DB;
 using LorraRex.DB.Data;
-using LorraRex.Enum;
 using LorraRex.Messages;
 using LorraRex.Mqtt.Event;
 using LorraRex.Util;
-using LorraRex.Util.Cryptography;
 using static LorraRex.Mqtt.MqttMessage;
 
 namespace LorraRex.Mqtt.Handler {

@@ -11,9 +11,6 @@ using LorraRex.Api.Account;
 using LorraRex.Data;
 using LorraRex.DB;
 using LorraRex.DB.Data;
-using LorraRex.View;
-using LorraRex.View.Chat;
-using Message = LorraRex.Messages.Message;
 using AccountManager = LorraRex.Api.Account.AccountManager;
 using GetMessageManager = LorraRex.Messages.GetMessageManager;
 

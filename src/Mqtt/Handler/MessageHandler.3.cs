@@ -1,15 +1,9 @@
 using log4net;
-using LorraRex.Conference;
 using LorraRex.Data;
 using LorraRex.DB;
 using LorraRex.DB.Data;
-using LorraRex.Java.Api;
-using LorraRex.Java.Response.Data;
 using LorraRex.Mqtt.Event;
-using LorraRex.Mqtt.Handler.Message;
-using LorraRex.Mqtt.Topic;
 using LorraRex.Util;
-using LorraRex.Util.SendAndReceive;
 using System;
 using System.Collections.Concurrent;
 using System.Text.Json.Nodes;

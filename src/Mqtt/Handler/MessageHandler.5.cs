@@ -1,14 +1,6 @@
-using LorraRex.ChatWindow.UserControl.MessageSpace;
-using LorraRex.ChatWindow.View;
-using LorraRex.ChatWindow.ViewModel;
-using LorraRex.ChatWindow.ViewModel.Manager;
 using LorraRex.DB;
 using LorraRex.DB.Data;
 using LorraRex.Data;
-using LorraRex.DataStructure;
-using LorraRex.Dialog.Progress;
-using LorraRex.Dialog.View;
-using LorraRex.Http.Socket;
 using LorraRex.Mqtt.Event;
 using LorraRex.Util;
 using System;

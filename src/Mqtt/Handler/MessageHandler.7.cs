@@ -2,29 +2,13 @@ using System;
 using System.Text.Json;
 using System.Text.Json.Nodes;
 using log4net;
-using LetsCalendar;
-using LorraRex.Chat;
-using LorraRex.common;
-using LorraRex.crypto;
 using LorraRex.DB;
 using LorraRex.DB.Data;
 using LorraRex.Util;
-using LorraRex.Util.Json;
-using LorraRex.Util.Logging;
-using LorraRex.Mqtt.API;
 using LorraRex.Mqtt.Event;
-using LorraRex.Mqtt.Service;
-using LorraRex.Server;
-using LorraRex.Network.Websocket;
-using LorraRex.Network.Protocol.PacketHandler;
-using LorraRex.Network.Protocol.Packet;
 using LorraRex.Data;
-using LorraRex.I18N;
-using LorraRex.Business;
-using LorraRex.UI.Base;
 using System.Runtime.CompilerServices;
 using Windows.System;
-using LorraRex.Settings;
 
 
 namespace LorraRex.Mqtt.Handler

@@ -3,7 +3,7 @@ using System.Text.Json.Nodes;
 using LorraRex.Data;
 using LorraRex.DB;
 using LorraRex.DB.Data;
-using LorraRex.DB.DBSchema;
+using static LorraRex.DB.DBSchema;
 using LorraRex.Mqtt.Event;
 using LorraRex.Util;
 

@@ -171,7 +171,7 @@ namespace LorraRex.Mqtt.Handler
             {
             }
         }
-        private bool CheckMessageDuplicate(MqttMessage.MessageType type, string messageFrom, JsonObject messageJObject, string receiver, bool isListMode)
+        private bool CheckMessageDuplicate(MqttMessage.MessageType type, string messageFrom, JsonObject messageJObject, string receiver, bool isListMode = false)
         {
             if (isControlMessage(type)) return false;
             int nSync = 1;

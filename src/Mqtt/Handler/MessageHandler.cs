@@ -1,13 +1,10 @@
 using CommunityToolkit.Mvvm.Messaging;
 using LorraRex.Api.Account;
-using LorraRex.Communication;
 using LorraRex.Data;
 using LorraRex.DB;
 using LorraRex.DB.Data;
-using LorraRex.Mqtt.ClientState;
 using LorraRex.Mqtt.Event;
 using LorraRex.Util;
-using LorraRex.View;
 using System;
 using System.Collections.Generic;
 using System.Diagnostics;

@@ -1,4 +1,3 @@
-using CefSharp;
 using System;
 using System.Linq;
 using System.Text.Json.Nodes;

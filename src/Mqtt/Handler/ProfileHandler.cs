@@ -15,7 +15,6 @@ using System.Threading;
 using static LorraRex.Api.Account.AccountManager;
 using static LorraRex.Mqtt.Event.MqttEvent;
 using static LorraRex.Util.CommonUtil;
-using static LorraRex.Util.DateUtil;
 
 namespace LorraRex.Mqtt.Handler
 {   

@@ -1,5 +1,4 @@
 using LorraRex.Api.Account;
-using LorraRex.Api.Common;
 
 namespace LorraRex.WebSocket.Data {
     class WsProxyData {

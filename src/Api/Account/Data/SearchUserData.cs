@@ -1,3 +1,5 @@
+using LorraRex.DB.Data;
+
 namespace LorraRex.Api.Account.Data
 {
     class SearchUserData : DefaultData

@@ -1,0 +1,64 @@
+using LorraRex.Data;
+using LorraRex.Util;
+using System.IO;
+using System.Text.Json.Nodes;
+
+namespace LorraRex.DB.Data
+{
+    /// <summary>
+    /// A note kept in the safe box (table SafeBoxMessage).
+    /// </summary>
+    public class SafeBoxMessage : BaseMessage
+    {
+        public const string TABLE = DBSchema.SAFE_BOX_MESSAGE_TABLE_NAME;
+
+        // keys of the note's JSON (Msg)
+        private const string KEY_FILE_KEY = "fileKey";
+        private const string KEY_FILE_NAME = "fileName";
+        private const string KEY_ZIP_PASSWORD = "zipPassword";
+
+        public SafeBoxMessage(long id, long keepId, long serverTime, int messageType, string msg, long time, int downloadStatus,
+            string objectId, long createTime)
+        {
+            ID = id;
+            KeepId = keepId;
+            ServerTime = serverTime;
+            MessageType = messageType;
+            MsgType = messageType;
+            Msg = msg ?? "";
+            OriMsg = Msg;
+            Time = time;
+            DownLoadStatus = downloadStatus;
+            ObjectId = objectId ?? "";
+            CreateTime = createTime;
+        }
+
+        public long KeepId { get; set; }
+        public int MessageType { get; set; }
+        public int DownLoadStatus { get; set; }
+        public string ObjectId { get; set; }
+        public long CreateTime { get; set; }
+
+        private JsonObject GetMsgObject()
+        {
+            return CommonUtil.GetJsonObjectFromString(Msg);
+        }
+
+        public string GetFileKey()
+        {
+            return CommonUtil.GetStringFromJson(GetMsgObject(), KEY_FILE_KEY, "");
+        }
+
+        public string GetZipPassword()
+        {
+            return CommonUtil.GetStringFromJson(GetMsgObject(), KEY_ZIP_PASSWORD, "");
+        }
+
+        // where the note's file is kept on this computer
+        public string GetFilePath()
+        {
+            string fileName = CommonUtil.GetStringFromJson(GetMsgObject(), KEY_FILE_NAME, "");
+            return Path.Combine(DataManager.GetInstance().GetFolder(), "SafeBox", ObjectId + "_" + fileName);
+        }
+    }
+}

@@ -1,0 +1,339 @@
+using CommunityToolkit.Mvvm.Messaging;
+using LorraRex.Api.Account;
+using LorraRex.Data;
+using LorraRex.DB;
+using LorraRex.DB.Data;
+using LorraRex.Messages;
+using LorraRex.Mqtt.Event;
+using LorraRex.Util;
+using LorraRex.ViewModel;
+using LorraRex.Views;
+using System;
+using System.Collections.Generic;
+using System.ComponentModel;
+using System.Windows;
+using System.Windows.Input;
+
+namespace LorraRex
+{
+    /// <summary>
+    /// The main window LoginWindow opens after login: the main menu (MainMenuControl) and the chat (MainChat).
+    /// </summary>
+    public partial class MainWindow : Window, IRecipient<MainWindow.MainWindowAction>
+    {
+        private const double POST_FIELD_WIDTH = 229;
+
+        private MainMenuViewModel menuViewModel;
+        private int checkKeyStatus = 0;
+        private bool isLogout = false;
+
+        public MainWindow() : this(0)
+        {
+        }
+
+        public MainWindow(int checkKeyStatus)
+        {
+            LanguageUtil.SetLanguage();
+            InitializeComponent();
+            this.checkKeyStatus = checkKeyStatus;
+            Application.Current.MainWindow = this;
+            MaxHeight = SystemParameters.MaximizedPrimaryScreenHeight;
+
+            menuViewModel = new MainMenuViewModel();
+            MainMenuControl.DataContext = menuViewModel;
+
+            SystemTrayUtil.SetNotifyWindow(this);
+            WeakReferenceMessenger.Default.Register<MainWindowAction>(this);
+            RegisterEvent();
+        }
+
+        private void RegisterEvent()
+        {
+            MqttEvent.GetInstance().OnShowMe += OnShowMe;
+            MqttEvent.GetInstance().OnShowMoment += OnShowMoment;
+            MqttEvent.GetInstance().OnLogout += OnServerLogout;
+            MqttEvent.GetInstance().OnTimeout += OnServerLogout;
+            MqttEvent.GetInstance().OnPermissionDeny += OnServerLogout;
+        }
+
+        private void UnregisterEvent()
+        {
+            MqttEvent.GetInstance().OnShowMe -= OnShowMe;
+            MqttEvent.GetInstance().OnShowMoment -= OnShowMoment;
+            MqttEvent.GetInstance().OnLogout -= OnServerLogout;
+            MqttEvent.GetInstance().OnTimeout -= OnServerLogout;
+            MqttEvent.GetInstance().OnPermissionDeny -= OnServerLogout;
+        }
+
+        public void Receive(MainWindowAction action)
+        {
+            switch (action.Type)
+            {
+                case MainWindowActionType.ShowTurnOnSyncDialog:
+                    DispatcherUtil.BeginInvoke(() => { ShowTurnOnSyncDialog(); });
+                    break;
+                case MainWindowActionType.OpenPostField:
+                    DispatcherUtil.BeginInvoke(() => { OpenPostField((bool)action.Param); });
+                    break;
+            }
+        }
+
+        private void ShowTurnOnSyncDialog()
+        {
+            Window dialog = new SingleCustomDialog
+            {
+                Title = Application.Current.Resources["String_Dialog_Title_TurnOnSync"].ToString(),
+                WindowStartupLocation = WindowStartupLocation.CenterOwner,
+                Text = Application.Current.Resources["String_Dialog_Content_TurnOnSync"].ToString()
+            };
+            dialog.Owner = this;
+            dialog.ShowDialog();
+        }
+
+        private void OpenPostField(bool open)
+        {
+            if (WindowState != WindowState.Normal)
+            {
+                return;
+            }
+            Width = open ? Width + POST_FIELD_WIDTH : Math.Max(MinWidth, Width - POST_FIELD_WIDTH);
+        }
+
+        private void OnShowMe()
+        {
+            DispatcherUtil.BeginInvoke(() => { MeWindow.GetInstance()?.ShowMe(); });
+        }
+
+        private void OnShowMoment(object contactObj)
+        {
+            DispatcherUtil.BeginInvoke(() =>
+            {
+                MomentWindow window = new MomentWindow(contactObj as Contact);
+                window.Show();
+            });
+        }
+
+        private void OnServerLogout()
+        {
+            DispatcherUtil.BeginInvoke(() => { DoLogout(false); });
+        }
+
+        private void DoLogout(bool needDelete)
+        {
+            if (isLogout)
+            {
+                return;
+            }
+            isLogout = true;
+            LogUtil.GetInstance().Debug(typeof(MainWindow), "DoLogout needDelete=" + needDelete);
+            MqttEvent.GetInstance().DispatchDoLogout();
+            KeepManager.GetInstance().Reset();
+            AccountManager.GetInstance().Logout(
+                data => { },
+                error => { LogUtil.GetInstance().Debug(typeof(MainWindow), "Logout fail:" + error?.Message); },
+                DataManager.GetInstance().GetAccount(),
+                DataManager.GetInstance().GetSetting(SettingKeys.Token),
+                DataManager.GetInstance().GetSetting(SettingKeys.UUID));
+
+            LoginWindow loginWindow = new LoginWindow();
+            loginWindow.Show();
+            Close();
+        }
+
+        private void BtnMe_Click(object sender, RoutedEventArgs e)
+        {
+            MqttEvent.GetInstance().DispatchShowMe();
+        }
+
+        private void BtnMoment_Click(object sender, RoutedEventArgs e)
+        {
+            MqttEvent.GetInstance().DispatchShowMoment(null);
+        }
+
+        private void BtnNotification_Click(object sender, RoutedEventArgs e)
+        {
+            NotificationWindow window = NotificationWindow.GetInstance();
+            window.Owner = this;
+            window.Show();
+            window.Activate();
+        }
+
+        private void BtnAddContact_Click(object sender, RoutedEventArgs e)
+        {
+            AddContactWindow window = new AddContactWindow();
+            window.WindowStartupLocation = WindowStartupLocation.CenterOwner;
+            window.Owner = this;
+            window.ShowDialog();
+        }
+
+        private void BtnCreateGroup_Click(object sender, RoutedEventArgs e)
+        {
+            CreateGroupWindow window = new CreateGroupWindow(new List<Contact>());
+            window.WindowStartupLocation = WindowStartupLocation.CenterOwner;
+            window.Owner = this;
+            window.ShowDialog();
+        }
+
+        private void BtnSetting_Click(object sender, RoutedEventArgs e)
+        {
+            SettingWindow window = new SettingWindow();
+            window.WindowStartupLocation = WindowStartupLocation.CenterOwner;
+            window.Owner = this;
+            window.ShowDialog();
+        }
+
+        private void BtnLogout_Click(object sender, RoutedEventArgs e)
+        {
+            LogoutDialog logoutDialog = new LogoutDialog();
+            logoutDialog.DoLogout += DoLogout;
+            Window window = new Window
+            {
+                Content = logoutDialog,
+                SizeToContent = SizeToContent.WidthAndHeight,
+                WindowStyle = WindowStyle.None,
+                ResizeMode = ResizeMode.NoResize,
+                WindowStartupLocation = WindowStartupLocation.CenterOwner,
+                Owner = this
+            };
+            window.ShowDialog();
+        }
+
+        private void BtnMinmun_Click(object sender, RoutedEventArgs e)
+        {
+            WindowState = WindowState.Minimized;
+        }
+
+        private void BtnMaxmum_Click(object sender, RoutedEventArgs e)
+        {
+            WindowState = WindowState == WindowState.Normal ? WindowState.Maximized : WindowState.Normal;
+        }
+
+        private void BtnClose_Click(object sender, RoutedEventArgs e)
+        {
+            Close();
+        }
+
+        private void Grid_MouseDown(object sender, MouseButtonEventArgs e)
+        {
+            try
+            {
+                if (e.ChangedButton == MouseButton.Left && e.ClickCount == 1)
+                    DragMove();
+            }
+            catch (Exception ex)
+            {
+                LogUtil.GetInstance().Debug(typeof(MainWindow), ex.StackTrace);
+            }
+        }
+
+        private void Border_MouseLeftButtonDown(object sender, MouseButtonEventArgs e)
+        {
+            if (e.ClickCount == 2)
+            {
+                BtnMaxmum_Click(sender, null);
+            }
+        }
+
+        private void Window_Activated(object sender, EventArgs e)
+        {
+            mainChat.Activated(sender);
+        }
+
+        private void Window_Deactivated(object sender, EventArgs e)
+        {
+            mainChat.Deactivated(sender);
+        }
+
+        private void Window_KeyDown(object sender, KeyEventArgs e)
+        {
+            if (e.Key == Key.Escape)
+            {
+                mainChat.ColseHtmlMode();
+            }
+        }
+
+        private void Window_PreviewKeyDown(object sender, KeyEventArgs e)
+        {
+            if (Keyboard.Modifiers.HasFlag(ModifierKeys.Control))
+            {
+                if (e.Key == Key.E)
+                {
+                    e.Handled = true;
+                    mainChat.HotkeyOpenSticker();
+                }
+                else if (e.Key == Key.O)
+                {
+                    e.Handled = true;
+                    mainChat.HotkeySendFile();
+                }
+                else if (e.Key == Key.P)
+                {
+                    e.Handled = true;
+                    mainChat.HotkeyScreenShot();
+                }
+                else if (e.Key == Key.F && !Keyboard.Modifiers.HasFlag(ModifierKeys.Shift))
+                {
+                    e.Handled = true;
+                    mainChat.HotKeySearchHistory();
+                }
+                else if (e.Key == Key.K)
+                {
+                    e.Handled = true;
+                    mainChat.HotKeyOpenKanban();
+                }
+                else if (e.Key == Key.S)
+                {
+                    e.Handled = true;
+                    mainChat.HotKeyOpenSetting();
+                }
+            }
+            else if (e.Key == Key.F1)
+            {
+                e.Handled = true;
+                BtnSetting_Click(sender, e);
+            }
+            else if (e.Key == Key.F2)
+            {
+                e.Handled = true;
+                MqttEvent.GetInstance().DispatchShowMoment(null);
+            }
+            else if (e.Key == Key.F3)
+            {
+                e.Handled = true;
+                MqttEvent.GetInstance().DispatchShowMe();
+            }
+        }
+
+        private void Window_Closing(object sender, CancelEventArgs e)
+        {
+            mainChat.SaveInputText();
+            mainChat.CloseChat();
+        }
+
+        protected override void OnClosed(EventArgs e)
+        {
+            WeakReferenceMessenger.Default.UnregisterAll(this);
+            UnregisterEvent();
+            mainChat.Dispose();
+            menuViewModel.Dispose();
+            base.OnClosed(e);
+            if (!isLogout)
+            {
+                DBManager.CloseDB();
+                App.CloseApp();
+            }
+        }
+
+        public class MainWindowAction
+        {
+            public MainWindowActionType Type { get; set; }
+            public object Param { get; set; }
+        }
+
+        public enum MainWindowActionType
+        {
+            ShowTurnOnSyncDialog,
+            OpenPostField,
+        }
+    }
+}

@@ -1,0 +1,223 @@
+using LorraRex.Data;
+using LorraRex.DB;
+using LorraRex.Mqtt.Handler;
+using LorraRex.Util;
+using MQTTnet;
+using MQTTnet.Protocol;
+using System;
+using System.Collections.Generic;
+using System.Threading;
+using System.Threading.Tasks;
+
+namespace LorraRex.Mqtt
+{
+    /// <summary>
+    /// The broker client of the signed-in user. Connect() (after login) connects to the broker named by the
+    /// setting BrokerDomain ("host" or "host:port"), subscribes to the user's topics (MqttTopics) and hands each
+    /// message to MqttMainHandler; it reconnects until Disconnect() (logout).
+    /// </summary>
+    internal class MqttManager
+    {
+        private const int DEFAULT_PORT = 1883;
+        private const int RECONNECT_DELAY = 5000;
+
+        private static MqttManager instance;
+
+        private readonly object lockObj = new object();
+        private readonly MqttClientFactory factory = new MqttClientFactory();
+        private IMqttClient mqttClient;
+        private bool started = false;
+
+        public string MqttClientId { get; private set; } = string.Empty;
+
+        private MqttManager()
+        {
+        }
+
+        public static MqttManager GetInstance()
+        {
+            if (instance == null)
+            {
+                instance = new MqttManager();
+            }
+            return instance;
+        }
+
+        public bool IsConnected()
+        {
+            return mqttClient != null && mqttClient.IsConnected;
+        }
+
+        public void Connect()
+        {
+            lock (lockObj)
+            {
+                if (started)
+                {
+                    return;
+                }
+                started = true;
+            }
+            Task.Run(DoConnect);
+        }
+
+        public void Disconnect()
+        {
+            IMqttClient client;
+            lock (lockObj)
+            {
+                started = false;
+                client = mqttClient;
+                mqttClient = null;
+            }
+            if (client == null)
+            {
+                return;
+            }
+            Task.Run(async () =>
+            {
+                try
+                {
+                    if (client.IsConnected)
+                    {
+                        await client.DisconnectAsync(new MqttClientDisconnectOptionsBuilder().Build());
+                    }
+                }
+                catch (Exception e)
+                {
+                    LogUtil.GetInstance().Debug(typeof(MqttManager), "mqtt disconnect error: " + e.Message);
+                }
+                finally
+                {
+                    client.Dispose();
+                }
+            });
+        }
+
+        private async Task DoConnect()
+        {
+            string account = DataManager.GetInstance().GetAccount();
+            string token = DataManager.GetInstance().GetSetting(SettingKeys.Token);
+            if (string.IsNullOrEmpty(account) || string.IsNullOrEmpty(token))
+            {
+                lock (lockObj)
+                {
+                    started = false;
+                }
+                return;
+            }
+
+            IMqttClient client;
+            lock (lockObj)
+            {
+                if (!started)
+                {
+                    return;
+                }
+                if (mqttClient == null)
+                {
+                    mqttClient = factory.CreateMqttClient();
+                    mqttClient.ApplicationMessageReceivedAsync += OnMessageReceived;
+                    mqttClient.DisconnectedAsync += OnDisconnected;
+                }
+                client = mqttClient;
+            }
+
+            MqttClientId = account + "-" + DataManager.GetInstance().GetSetting(SettingKeys.UUID);
+            string host = Properties.Settings.Default.BrokerDomain;
+            int port = DEFAULT_PORT;
+            int colon = host.LastIndexOf(':');
+            if (colon > 0 && int.TryParse(host.Substring(colon + 1), out int settingPort))
+            {
+                port = settingPort;
+                host = host.Substring(0, colon);
+            }
+
+            MqttClientOptions options = new MqttClientOptionsBuilder()
+                .WithTcpServer(host, port)
+                .WithClientId(MqttClientId)
+                .WithCredentials(account, token)
+                .WithCleanSession(true)
+                .Build();
+
+            try
+            {
+                await client.ConnectAsync(options, CancellationToken.None);
+
+                MqttClientSubscribeOptionsBuilder subscribeOptions = factory.CreateSubscribeOptionsBuilder();
+                foreach (string topic in GetTopics(account))
+                {
+                    subscribeOptions.WithTopicFilter(f => f.WithTopic(topic).WithQualityOfServiceLevel(MqttQualityOfServiceLevel.AtLeastOnce));
+                }
+                await client.SubscribeAsync(subscribeOptions.Build(), CancellationToken.None);
+                LogUtil.GetInstance().Debug(typeof(MqttManager), "mqtt connected: " + host + ":" + port + " clientId=" + MqttClientId);
+            }
+            catch (Exception e)
+            {
+                LogUtil.GetInstance().Debug(typeof(MqttManager), "mqtt connect error: " + e.Message);
+                if (!client.IsConnected)
+                {
+                    Reconnect(client);
+                }
+            }
+        }
+
+        private List<string> GetTopics(string account)
+        {
+            return new List<string>
+            {
+                string.Format(MqttTopics.TOPIC_SERVER_LOGOUT, account),
+                string.Format(MqttTopics.TOPIC_USER_PROFILE, account),
+                MqttTopics.TOPIC_ANNOUNCE,
+                string.Format(MqttTopics.TOPIC_PERSON_ANNOUNCE, account),
+                string.Format(MqttTopics.TOPIC_MESSAGEBOX, account),
+                string.Format(MqttTopics.TOPIC_SECURE_MESSAGEBOX, account),
+                string.Format(MqttTopics.TOPIC_REMOTE_CONTROL, account),
+                MqttTopics.TOPIC_SYS_REMOTE_CONTROL,
+                string.Format(MqttTopics.TOPIC_USER_NOTIFY, account),
+                string.Format(MqttTopics.TOPIC_CALL_INVITE, account),
+                string.Format(MqttTopics.TOPIC_SECRET_BASE, account),
+                string.Format(MqttTopics.TOPIC_ANNOUNCEMENT, account),
+            };
+        }
+
+        private Task OnMessageReceived(MqttApplicationMessageReceivedEventArgs e)
+        {
+            try
+            {
+                MqttMainHandler.GetInstance().HandleMessage(e.ApplicationMessage.Topic, e.ApplicationMessage.ConvertPayloadToString());
+            }
+            catch (Exception ex)
+            {
+                LogUtil.GetInstance().Debug(typeof(MqttManager), "mqtt handle message error: " + ex.Message);
+            }
+            return Task.CompletedTask;
+        }
+
+        private Task OnDisconnected(MqttClientDisconnectedEventArgs e)
+        {
+            if (e.ClientWasConnected)
+            {
+                LogUtil.GetInstance().Debug(typeof(MqttManager), "mqtt disconnected: " + e.Reason);
+                Reconnect(mqttClient);
+            }
+            return Task.CompletedTask;
+        }
+
+        private void Reconnect(IMqttClient client)
+        {
+            Task.Run(async () =>
+            {
+                await Task.Delay(RECONNECT_DELAY);
+                lock (lockObj)
+                {
+                    if (!started || client == null || client != mqttClient || client.IsConnected)
+                    {
+                        return;
+                    }
+                }
+                await DoConnect();
+            });
+        }
+    }
+}

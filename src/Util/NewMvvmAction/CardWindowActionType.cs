@@ -1,0 +1,8 @@
+namespace LorraRex.Util.NewMvvmAction
+{
+    public enum CardWindowActionType
+    {
+        ShowServiceError,
+        Close,
+    }
+}

@@ -1,0 +1,32 @@
+namespace LorraRex.Util.NewMvvmAction
+{
+    public enum MainMenuActionType
+    {
+        SelectionChange,
+        SelectionChangeAndOpenReminder,
+        SearchSelectionChange,
+        HotKeySecretBase,
+        ReloadMenu,
+        ReloadChatroom,
+        ReloadContact,
+        ListEmpty,
+        ReadMessage,
+        ReadChatroomsMessage,
+        ToggleFavorite,
+        ToggleNotification,
+        SetNotiStutas,
+        EditStatus,
+        EditNickName,
+        DeleteChat,
+        DeleteChatFromModiWindow,
+        RemoveGroup,
+        CloseSingleChatroom,
+        GetLatestChatrooms,
+        ShowContactCard,
+        ShowGroupCardWithoutMe,
+        Call,
+        VideoCall,
+        GroupCall,
+        ServiceError,
+    }
+}

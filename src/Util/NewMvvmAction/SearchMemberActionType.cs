@@ -1,0 +1,11 @@
+namespace LorraRex.Util.NewMvvmAction
+{
+    public enum SearchMemberActionType
+    {
+        LoadData,
+        LoadWithFilter,
+        SelectionUp,
+        SelectionDown,
+        SelectionEnter,
+    }
+}
