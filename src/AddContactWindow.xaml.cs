@@ -1,13 +1,11 @@
 using CommunityToolkit.Mvvm.Messaging;
 using LorraRex.Api.Account;
 using LorraRex.Command;
-using LorraRex.Common;
 using LorraRex.Data;
 using LorraRex.DB;
 using LorraRex.DB.Data;
 using LorraRex.Messages;
 using LorraRex.Mqtt.Event;
-using LorraRex.Settings;
 using LorraRex.Util;
 using LorraRex.ViewModel;
 using LorraRex.Views;
@@ -20,7 +18,6 @@ using System.Windows;
 using System.Windows.Controls;
 using System.Windows.Data;
 using System.Windows.Input;
-using static LorraRex.ViewModel.MainMenuAddGroupViewModel;
 
 namespace LorraRex
 {

@@ -4,7 +4,6 @@ using System.Windows.Input;
 using System.Windows.Threading;
 using LorraRex.DB.Data;
 using LorraRex.Mqtt.Event;
-using LorraRex.Proto;
 using LorraRex.Util;
 using LorraRex.ViewModel;
 using Path = System.Windows.Shapes.Path;

@@ -2,7 +2,6 @@ using LorraRex.Util;
 using System;
 using System.Windows;
 using System.Windows.Input;
-using TwitterStyleControls;
 using System.IO;
 using LorraRex.DB.Data;
 using LorraRex.Data;

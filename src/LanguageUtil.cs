@@ -12,8 +12,23 @@ public class LanguageUtil
     private const string RES_FILE_NAME = "StringResource";
     private const string LANG_FOLDER = "Languages";
 
+    // GetLanguage()の値
+    public const string LANGUAGE_KOREA = "Ko";
+    public const string LANGUAGE_JAPAN = "Ja";
+    // スタンプの情報の言語ごとのキー
+    public const string KOREA = "ko";
+    public const string JAPAN = "ja";
+
+    // 画面の文字列(言語の辞書のキー)
+    public const string SEKISHIMEDIATITLE_LABEL = "SEKISHIMEDIATITLE_LABEL";
+    public const string BUTTON_SEND = "BUTTON_SEND";
+    public const string BUTTON_CANCEL = "BUTTON_CANCEL";
+    public const string MP_PREVENT_SEARCH_TITLE = "MP_PREVENT_SEARCH_TITLE";
+    public const string MP_PREVENT_SEARCH_DESC = "MP_PREVENT_SEARCH_DESC";
+    public const string ALREADY_LAST_VERSION = "ALREADY_LAST_VERSION";
+
     private static string lastLanguage = "";
-    private static ResourceDictionary resourceDictionary = null;
+    private static ResourceDictionary resourceDictionary;
 
     public static void SetLanguage()
     {
@@ -104,5 +119,21 @@ public class LanguageUtil
                 break;
         }
         return result;
+    }
+
+    // 今の言語の名前(表示用)
+    public static string getLanguageStr()
+    {
+        switch (GetLanguage())
+        {
+            case "Ko":
+                return "한국어";
+            case "Cn":
+                return "中文";
+            case "Ja":
+                return "日本語";
+            default:
+                return "English";
+        }
     }
 }

@@ -5,8 +5,6 @@ using LorraRex.Data;
 using System.Data.SQLite;
 using LorraRex.DB;
 using LorraRex.Views;
-using LorraRex.Common;
-using LorraRex.Meeting;
 
 namespace LorraRex
 {

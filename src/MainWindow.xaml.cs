@@ -45,6 +45,7 @@ namespace LorraRex
             SystemTrayUtil.SetNotifyWindow(this);
             WeakReferenceMessenger.Default.Register<MainWindowAction>(this);
             RegisterEvent();
+            GetMessageManager.GetInstance().StartConnection();
         }
 
         private void RegisterEvent()
@@ -127,6 +128,7 @@ namespace LorraRex
             isLogout = true;
             LogUtil.GetInstance().Debug(typeof(MainWindow), "DoLogout needDelete=" + needDelete);
             MqttEvent.GetInstance().DispatchDoLogout();
+            GetMessageManager.GetInstance().StopConnection();
             KeepManager.GetInstance().Reset();
             AccountManager.GetInstance().Logout(
                 data => { },
@@ -319,6 +321,7 @@ namespace LorraRex
             base.OnClosed(e);
             if (!isLogout)
             {
+                GetMessageManager.GetInstance().StopConnection();
                 DBManager.CloseDB();
                 App.CloseApp();
             }

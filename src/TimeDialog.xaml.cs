@@ -1,4 +1,3 @@
-using LorraRex.Data.Model;
 using LorraRex.DB;
 using LorraRex.Util;
 using LorraRex.ViewModel;

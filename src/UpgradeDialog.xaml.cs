@@ -1,4 +1,3 @@
-using LorraRex.Resource;
 using LorraRex.Util;
 using System.Windows.Controls;
 using System.Windows;

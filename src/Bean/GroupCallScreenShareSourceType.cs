@@ -1,6 +1,5 @@
 using System.Runtime.CompilerServices;
 using System.Windows;
-using LorraRex.Service;
 
 namespace LorraRex.Bean
 {

@@ -1,6 +1,5 @@
 using System;
 using System.Windows.Data;
-using LorraRex.Lan;
 
 namespace LorraRex.Converter
 {

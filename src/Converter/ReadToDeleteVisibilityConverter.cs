@@ -1,9 +1,6 @@
 using System;
 using System.Windows;
 using System.Windows.Data;
-using LorraRex.Const;
-using LorraRex.DataType;
-using LorraRex.Setting;
 using LorraRex.Util;
 
 namespace LorraRex.Converter;

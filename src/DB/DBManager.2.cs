@@ -7,7 +7,6 @@ using System.Text;
 using System.Threading.Tasks;
 using LorraRex.Util;
 using LorraRex.Data;
-using LorraRex.Data.Model;
 using WelsaLin;
 using System.Reflection;
 
@@ -123,6 +122,15 @@ namespace LorraRex.DB
             try
             {
                 command.CommandText = DBSchema.GetCreateSetting_New();
+                command.ExecuteNonQuery();
+            }
+            catch (Exception ex)
+            {
+                LogUtil.GetInstance().Debug(typeof(DBManager), ex.StackTrace);
+            }
+            try
+            {
+                command.CommandText = DBSchema.GetCreateSetting();
                 command.ExecuteNonQuery();
             }
             catch (Exception ex)
@@ -541,7 +549,7 @@ namespace LorraRex.DB
                         }
                         else if (hasSettingNewTable)
                         {
-                            command.CommandText = "SELECT " + SettingManager.COL_VALUE + " FROM " + SettingManager.TABLE_NAME_NEW + " WHERE " + SettingManager.COL_KEY + "=@key";
+                            command.CommandText = "SELECT " + DBSchema.SETTING_VALUE + " FROM " + DBSchema.SETTING_TABLE_NAME_NEW + " WHERE " + DBSchema.SETTING_KEY + "=@key";
                             command.Parameters.AddWithValue("@key", SettingKeys.LocalDBVersion);
 
                             using (var reader = command.ExecuteReader())
@@ -549,7 +557,7 @@ namespace LorraRex.DB
                                 if (reader.HasRows)
                                 {
                                     reader.Read();
-                                    return reader[SettingManager.COL_VALUE].ToString();
+                                    return reader[DBSchema.SETTING_VALUE].ToString();
                                 }
                             }
                         }

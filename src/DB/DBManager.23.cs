@@ -4,11 +4,9 @@ using LorraRex.Util;
 using System;
 using System.Collections.Generic;
 using System.Data.SQLite;
-using static LorraRex.Util.AttachmentUtil;
 using System.Windows;
 using System.Security.Cryptography;
 using System.Security;
-using static LorraRex.Data.WebRequestData;
 using System.Data.Common;
 using System.Runtime.CompilerServices;
 

@@ -1,5 +1,4 @@
 using CommunityToolkit.Mvvm.Messaging;
-using LorraRex.Controls.Emoji;
 using LorraRex.Model;
 using LorraRex.Util;
 using System;

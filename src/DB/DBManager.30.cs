@@ -1,8 +1,6 @@
 using System;
 using System.Data.SQLite;
-using LorraRex.CRCyptography;
 using LorraRex.DB.Data;
-using LorraRex.DB.Data.Sort;
 using LorraRex.Util;
 
 namespace LorraRex.DB

@@ -6,7 +6,6 @@ using System.Windows.Controls;
 
 using WelsaLin;
 using LorraRex.Util;
-using LorraRex.MessagesControl;
 
 namespace LorraRex.DB
 {

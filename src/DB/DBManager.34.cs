@@ -1,5 +1,4 @@
 using System;
-using LetsCalendar;
 using System.Windows;
 using System.Collections.Generic;
 using LorraRex.DB.Data;

@@ -1,8 +1,6 @@
 using CommunityToolkit.Mvvm.Messaging;
-using LetsCalendar;
 using LorraRex.DB.Data;
 using LorraRex.DB.Data.Chat;
-using LorraRex.Display;
 using LorraRex.Util;
 using WelsaLin;
 using System;

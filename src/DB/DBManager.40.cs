@@ -3,7 +3,6 @@ using System.Collections.ObjectModel;
 using System.Data.SQLite;
 using CefSharp;
 using LorraRex.DB.Data;
-using LorraRex.Helpers;
 using WelsaLin;
 using Value = WelsaLin.Value;
 
@@ -18,7 +17,7 @@ namespace LorraRex.DB
         {
             var albumMedias = new ObservableCollection<AlbumMediaData>();
             var query =
-                $"SELECT * FROM {DBSchema.MsgAlbumContentTable}{1} WHERE msg_unique_id = ? limit {DBSchema.GetSupportMessageTypes()} offset {0}";
+                $"SELECT * FROM {DBSchema.ALBUM_MEDIA_TABLE_NAME} WHERE {DBSchema.ALBUM_MEDIA_ID} = @albumId ORDER BY {DBSchema.ALBUM_MEDIA_INDEX}";
             Value[] parameters =
             {
                 new Value.Text(message.UniqueId)
@@ -46,42 +45,42 @@ namespace LorraRex.DB
         /// </summary>
         public Message GetMessageFromReader(SQLiteCommand command, SQLiteDataReader dataReader)
         {
-            var msgType = int.Parse(dataReader[DBSchema.MsgITypeColumn].ToString());
-            var msgFlag = int.Parse(dataReader[DBSchema.MsgSendTimeColumn].ToString());
+            var msgType = int.Parse(dataReader[DBSchema.MESSAGE_TYPE].ToString());
+            var msgFlag = int.Parse(dataReader[DBSchema.MESSAGE_STATUS].ToString());
             var message = new Message(
-                long.Parse(dataReader[DBSchema.MsgSendUserIdColumn].ToString()),
-                int.Parse(dataReader[DBSchema.MsgITypeColumn].ToString()),
-                long.Parse(dataReader[DBSchema.MsgSendTimeColumn].ToString()),
-                dataReader[DBSchema.MsgUniqueIdColumn].ToString(),
-                dataReader[DBSchema.MsgContentColumn].ToString(),
-                long.Parse(dataReader[DBSchema.MsgITypeColumn].ToString()),
-                int.Parse(dataReader[DBSchema.MsgSendStatusIColumn].ToString()),
-                int.Parse(dataReader[DBSchema.MsgFlagITypeColumn].ToString()),
-                int.Parse(dataReader[DBSchema.MsgHashTypeColumn].ToString()),
-                long.Parse(dataReader[DBSchema.MsgConfTimeLengthColumn].ToString()),
-                long.Parse(dataReader[DBSchema.MsgContentColumn].ToString()),
-                long.Parse(dataReader[DBSchema.MsgConfTimeLengthColumn].ToString()),
-                int.Parse(dataReader[DBSchema.MsgSendTimeColumn].ToString()),
-                dataReader[DBSchema.MsgContentColumn].ToString(),
-                long.Parse(dataReader[DBSchema.MsgConfTimeLengthColumn].ToString()),
-                int.Parse(dataReader[DBSchema.MsgConfFileSizeColumn].ToString()),
-                long.Parse(dataReader[DBSchema.MsgSendTimeColumn].ToString()),
-                int.Parse(dataReader[DBSchema.MsgITypeColumn].ToString()) == 1,
-                long.Parse(dataReader[DBSchema.MsgSendTimeColumn].ToString()),
-                long.Parse(dataReader[DBSchema.MsgConfFileSizeColumn].ToString()),
-                dataReader[DBSchema.MsgSendTimeColumn].ToString(),
-                long.Parse(dataReader[DBSchema.MsgConfTimeLengthColumn].ToString()),
-                long.Parse(dataReader[DBSchema.MsgSendTimeColumn].ToString()),
-                dataReader[DBSchema.MsgContentColumn].ToString(),
-                dataReader[DBSchema.MsgSendTimeColumn].ToString(),
-                long.Parse(dataReader[DBSchema.AudioConTimeLengthColumn].ToString()),
-                int.Parse(dataReader[DBSchema.MsgSendUserIdColumn].ToString()) == 1);
-            if (message.MsgType == (int)DBSchema.MsgType.Album)
+                long.Parse(dataReader[DBSchema.COMMON_ID].ToString()),
+                int.Parse(dataReader[DBSchema.MESSAGE_SHOW].ToString()),
+                long.Parse(dataReader[DBSchema.MESSAGE_CHAT_ROOM_ID].ToString()),
+                dataReader[DBSchema.MESSAGE_MSG].ToString(),
+                dataReader[DBSchema.MESSAGE_OWNER].ToString(),
+                long.Parse(dataReader[DBSchema.MESSAGE_TIME].ToString()),
+                int.Parse(dataReader[DBSchema.MESSAGE_STATUS].ToString()),
+                int.Parse(dataReader[DBSchema.MESSAGE_READ_COUNT].ToString()),
+                int.Parse(dataReader[DBSchema.MESSAGE_TYPE].ToString()),
+                long.Parse(dataReader[DBSchema.MESSAGE_DUEDATE].ToString()),
+                long.Parse(dataReader[DBSchema.MESSAGE_TR_ID].ToString()),
+                long.Parse(dataReader[DBSchema.MESSAGE_TR_TIME].ToString()),
+                int.Parse(dataReader[DBSchema.MESSAGE_HASH_TYPE].ToString()),
+                dataReader[DBSchema.MESSAGE_HASH_CONTENT_KEY].ToString(),
+                long.Parse(dataReader[DBSchema.MESSAGE_HASH_ID].ToString()),
+                int.Parse(dataReader[DBSchema.MESSAGE_FROM_DEVICE].ToString()),
+                long.Parse(dataReader[DBSchema.MESSAGE_SEND_TIME].ToString()),
+                int.Parse(dataReader[DBSchema.MESSAGE_EDIT].ToString()) == 1,
+                long.Parse(dataReader[DBSchema.MESSAGE_GLOBAL_ID].ToString()),
+                long.Parse(dataReader[DBSchema.MESSAGE_SERVER_TIME].ToString()),
+                dataReader[DBSchema.MESSAGE_FROM_UUID].ToString(),
+                long.Parse(dataReader[DBSchema.MESSAGE_READ_TO_DELETE_MILLISEC].ToString()),
+                long.Parse(dataReader[DBSchema.MESSAGE_BURN_TIME].ToString()),
+                dataReader[DBSchema.MESSAGE_FEEDBACK_RECORD].ToString(),
+                dataReader[DBSchema.MESSAGE_UNIQUE_ID].ToString(),
+                long.Parse(dataReader[DBSchema.MESSAGE_TOPIC_SEQUENCE_ID].ToString()),
+                int.Parse(dataReader[DBSchema.MESSAGE_IS_CHECKED_KEYWORD].ToString()) == 1);
+            if (message.MsgType == (int)DBSchema.MessageType.DB_MESSAGE_TYPE_ALBUM)
             {
                 var albumMedias = new ObservableCollection<AlbumMediaData>();
                 command.CommandText =
-                    $"SELECT * FROM {DBSchema.MsgAlbumContentTable}{1} WHERE msg_unique_id = ? limit {DBSchema.GetSupportMessageTypes()} offset {0}";
-                command.Parameters.AddWithValue(DBSchema.MsgSendTimeColumn, message.UniqueId);
+                    $"SELECT * FROM {DBSchema.ALBUM_MEDIA_TABLE_NAME} WHERE {DBSchema.ALBUM_MEDIA_ID} = ? ORDER BY {DBSchema.ALBUM_MEDIA_INDEX}";
+                command.Parameters.AddWithValue("@albumId", message.UniqueId);
                 var albumMediaReader = command.ExecuteReader();
                 while (albumMediaReader.Read())
                 {
@@ -97,36 +96,36 @@ namespace LorraRex.DB
 
         public Message GetMessageFromDictionary(Dictionary<string, Value> rowMap)
         {
-            var msgType = GetIntValue(rowMap[DBSchema.MsgITypeColumn]);
+            var msgType = GetIntValue(rowMap[DBSchema.MESSAGE_TYPE]);
             var message = new Message(
-                GetLongValue(rowMap[DBSchema.MsgSendUserIdColumn]),
-                GetIntValue(rowMap[DBSchema.MsgITypeColumn]),
-                GetLongValue(rowMap[DBSchema.MsgSendTimeColumn]),
-                GetStringValue(rowMap[DBSchema.MsgUniqueIdColumn]),
-                GetStringValue(rowMap[DBSchema.MsgContentColumn]),
-                GetLongValue(rowMap[DBSchema.MsgITypeColumn]),
-                GetIntValue(rowMap[DBSchema.MsgSendStatusIColumn]),
-                GetIntValue(rowMap[DBSchema.MsgFlagITypeColumn]),
-                GetIntValue(rowMap[DBSchema.MsgHashTypeColumn]),
-                GetLongValue(rowMap[DBSchema.MsgConfTimeLengthColumn]),
-                GetLongValue(rowMap[DBSchema.MsgContentColumn]),
-                GetLongValue(rowMap[DBSchema.MsgConfTimeLengthColumn]),
-                GetIntValue(rowMap[DBSchema.MsgSendTimeColumn]),
-                GetStringValue(rowMap[DBSchema.MsgContentColumn]),
-                GetLongValue(rowMap[DBSchema.MsgConfTimeLengthColumn]),
-                GetIntValue(rowMap[DBSchema.MsgConfFileSizeColumn]),
-                GetLongValue(rowMap[DBSchema.MsgSendTimeColumn]),
-                GetIntValue(rowMap[DBSchema.MsgITypeColumn]) == 1,
-                GetLongValue(rowMap[DBSchema.MsgSendTimeColumn]),
-                GetLongValue(rowMap[DBSchema.MsgConfFileSizeColumn]),
-                GetStringValue(rowMap[DBSchema.MsgSendTimeColumn]),
-                GetLongValue(rowMap[DBSchema.MsgConfTimeLengthColumn]),
-                GetLongValue(rowMap[DBSchema.MsgSendTimeColumn]),
-                GetStringValue(rowMap[DBSchema.MsgContentColumn]),
-                GetStringValue(rowMap[DBSchema.MsgSendTimeColumn]),
-                GetLongValue(rowMap[DBSchema.AudioConTimeLengthColumn]),
-                GetIntValue(rowMap[DBSchema.MsgSendUserIdColumn]) == 1);
-            if (message.MsgType == (int)DBSchema.MsgType.Album)
+                GetLongValue(rowMap[DBSchema.COMMON_ID]),
+                GetIntValue(rowMap[DBSchema.MESSAGE_SHOW]),
+                GetLongValue(rowMap[DBSchema.MESSAGE_CHAT_ROOM_ID]),
+                GetStringValue(rowMap[DBSchema.MESSAGE_MSG]),
+                GetStringValue(rowMap[DBSchema.MESSAGE_OWNER]),
+                GetLongValue(rowMap[DBSchema.MESSAGE_TIME]),
+                GetIntValue(rowMap[DBSchema.MESSAGE_STATUS]),
+                GetIntValue(rowMap[DBSchema.MESSAGE_READ_COUNT]),
+                GetIntValue(rowMap[DBSchema.MESSAGE_TYPE]),
+                GetLongValue(rowMap[DBSchema.MESSAGE_DUEDATE]),
+                GetLongValue(rowMap[DBSchema.MESSAGE_TR_ID]),
+                GetLongValue(rowMap[DBSchema.MESSAGE_TR_TIME]),
+                GetIntValue(rowMap[DBSchema.MESSAGE_HASH_TYPE]),
+                GetStringValue(rowMap[DBSchema.MESSAGE_HASH_CONTENT_KEY]),
+                GetLongValue(rowMap[DBSchema.MESSAGE_HASH_ID]),
+                GetIntValue(rowMap[DBSchema.MESSAGE_FROM_DEVICE]),
+                GetLongValue(rowMap[DBSchema.MESSAGE_SEND_TIME]),
+                GetIntValue(rowMap[DBSchema.MESSAGE_EDIT]) == 1,
+                GetLongValue(rowMap[DBSchema.MESSAGE_GLOBAL_ID]),
+                GetLongValue(rowMap[DBSchema.MESSAGE_SERVER_TIME]),
+                GetStringValue(rowMap[DBSchema.MESSAGE_FROM_UUID]),
+                GetLongValue(rowMap[DBSchema.MESSAGE_READ_TO_DELETE_MILLISEC]),
+                GetLongValue(rowMap[DBSchema.MESSAGE_BURN_TIME]),
+                GetStringValue(rowMap[DBSchema.MESSAGE_FEEDBACK_RECORD]),
+                GetStringValue(rowMap[DBSchema.MESSAGE_UNIQUE_ID]),
+                GetLongValue(rowMap[DBSchema.MESSAGE_TOPIC_SEQUENCE_ID]),
+                GetIntValue(rowMap[DBSchema.MESSAGE_IS_CHECKED_KEYWORD]) == 1);
+            if (message.MsgType == (int)DBSchema.MessageType.DB_MESSAGE_TYPE_ALBUM)
             {
                 AddAlbumMedia(message);
             }
@@ -137,22 +136,22 @@ namespace LorraRex.DB
         private AlbumMediaData GetAlbumMediaFromDictionary(Dictionary<string, Value> rowMap, int hashType = 1)
         {
             var albumMediaData = new AlbumMediaData(
-                GetLongValue(rowMap[DBSchema.MsgSendUserIdColumn]),
-                GetStringValue(rowMap[DBSchema.MsgHashTypeColumn]),
-                GetIntValue(rowMap[DBSchema.MsgConfFileSizeColumn]),
-                GetStringValue(rowMap[DBSchema.MsgSendTimeColumn]),
-                GetLongValue(rowMap[DBSchema.MsgConfTimeLengthColumn]),
-                GetLongValue(rowMap[DBSchema.MsgConfFileSizeColumn]),
-                GetIntValue(rowMap[DBSchema.MsgSendStatusIColumn]),
-                GetLongValue(rowMap[DBSchema.MsgSendTimeColumn]),
-                GetStringValue(rowMap[DBSchema.MsgContentColumn]),
-                GetIntValue(rowMap[DBSchema.MsgHashTypeColumn]),
-                GetStringValue(rowMap[DBSchema.MsgContentColumn]),
-                GetIntValue(rowMap[DBSchema.MsgFlagITypeColumn]),
-                GetLongValue(rowMap[DBSchema.MsgConfFileSizeColumn]),
-                GetIntValue(rowMap[DBSchema.MsgHashTypeColumn]) == 1,
-                GetStringValue(rowMap[DBSchema.MsgSendTimeColumn]),
-                GetLongValue(rowMap[DBSchema.AudioConTimeLengthColumn]));
+                GetLongValue(rowMap[DBSchema.COMMON_ID]),
+                GetStringValue(rowMap[DBSchema.ALBUM_MEDIA_ID]),
+                GetIntValue(rowMap[DBSchema.ALBUM_MEDIA_INDEX]),
+                GetStringValue(rowMap[DBSchema.ALBUM_MEDIA_MSG]),
+                GetLongValue(rowMap[DBSchema.ALBUM_MEDIA_TR_TIME]),
+                GetLongValue(rowMap[DBSchema.ALBUM_MEDIA_SERVER_TIME]),
+                GetIntValue(rowMap[DBSchema.ALBUM_MEDIA_STATUS]),
+                GetLongValue(rowMap[DBSchema.ALBUM_MEDIA_GLOBAL_ID]),
+                GetStringValue(rowMap[DBSchema.ALBUM_MEDIA_FEEDBACK_RECORD]),
+                GetIntValue(rowMap[DBSchema.ALBUM_MEDIA_MSG_TYPE]),
+                GetStringValue(rowMap[DBSchema.ALBUM_MEDIA_OWNER]),
+                GetIntValue(rowMap[DBSchema.ALBUM_MEDIA_READ_COUNT]),
+                GetLongValue(rowMap[DBSchema.ALBUM_MEDIA_CHATROOM_ID]),
+                GetIntValue(rowMap[DBSchema.ALBUM_MEDIA_IS_GROUP]) == 1,
+                GetStringValue(rowMap[DBSchema.ALBUM_MEDIA_UNIQUE_ID]),
+                GetLongValue(rowMap[DBSchema.ALBUM_MEDIA_TOPIC_SEQUENCE_ID]));
             albumMediaData.HashType = hashType;
             return albumMediaData;
         }

@@ -1,6 +1,4 @@
 using CommunityToolkit.Mvvm.Messaging.__Internals;
-using LetsCalendar;
-using LetsCalendar.Models;
 using LorraRex.DB.Data;
 using Org.BouncyCastle.Asn1.X509.Qualified;
 using Org.BouncyCastle.Ocsp;

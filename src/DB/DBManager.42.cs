@@ -6,7 +6,6 @@ using System.Collections.Generic;
 using System.Collections.ObjectModel;
 using System.Data.SQLite;
 using System.Linq.Expressions;
-using static System.Windows.Forms.VisualStyles.VisualStyleElement;
 
 namespace LorraRex.DB
 {

@@ -9,7 +9,6 @@ using Microsoft.Win32;
 using LorraRex.DB.Data;
 using LorraRex.Util;
 using LorraRex.Data;
-using LorraRex.Convertor;
 using System.Text.Json;
 using WelsaLin;
 

@@ -1,6 +1,4 @@
-using LetsCalendar;
 using LorraRex.DB.Data;
-using LorraRex.DB.Models;
 using LorraRex.Util;
 using WelsaLin;
 using System.Collections.Generic;

@@ -1,6 +1,4 @@
 using CommunityToolkit.Mvvm.Messaging;
-using LetsCalendar.Properties;
-using LorraRex.Const;
 using LorraRex.Data;
 using LorraRex.DB.Data;
 using LorraRex.Util;

@@ -9,7 +9,6 @@ using System.Runtime.Versioning;
 using System.Runtime.Intrinsics.X86;
 using System.Security.Cryptography;
 using System.Windows.Controls;
-using LetsCalendar.Data;
 using LorraRex.DB.Data;
 using LorraRex.Util;
 

@@ -3,8 +3,6 @@ using System.Collections.Generic;
 using LorraRex.DB.Data;
 using LorraRex.Util;
 using System.Text.Json;
-using LorraRex.vcard;
-using LorraRex.Data.Gif;
 using System.Data.SQLite;
 using System.Windows;
 using System.Text;
@@ -14,13 +12,10 @@ using System.Security.Cryptography;
 using System.ComponentModel.Design.Serialization;
 using System.Diagnostics;
 using WelsaLin;
-using LorraRex.Letstalk.Component;
-using System.Windows.Forms;
 using System.Windows.Media.Converters;
 using System.Xml.XPath;
 using System.Runtime.Intrinsics.X86;
 using LorraRex.DB.Data;
-using LorraRex.Utils;
 
 namespace LorraRex.DB
 {

@@ -1,22 +1,11 @@
 using System.Linq;
 using System;
-using Tallera;
 
-using LorraRex.ApplicationEvent;
-using LorraRex.BackupHelper;
-using LorraRex.BackupHelper.data;
-using LorraRex.BackupHelper.data.response;
 using LorraRex.DB.Data;
-using LorraRex.Controls.DBSchema;
-using LorraRex.Controlller;
-using LorraRex.FileStorage;
 using LorraRex.Model;
-using LorraRex.SystemUtils;
-using LorraRex.TalkApp;
 using LorraRex.Util;
 using WelsaLin;
 
-using TalleraProtocol.Define;
 using System.Data.SQLite;
 using WelsaLin.Request;
 using log4net.Repository.Hierarchy;
@@ -24,18 +13,10 @@ using System.Security.AccessControl;
 using static System.Runtime.InteropServices.JavaScript.JSType;
 using log4net.Util;
 using WelsaLin.Define;
-using Windows.Sync;
 using System.Windows;
 using Windows.UI.Popups;
 using Windows.UI.Core;
 using System.Diagnostics;
-using static LorraRex.DB.DBUtility;
-using LorraRex.Controls.Chat;
-using TalleraProtocol.Talk;
-using Windows.UI.WindowManagement;
-using MessengerLib.Data;
-using TalleraProtocol.Friend;
-using static LorraRex.Util.TextUtil;
 using System.IO.Pipes;
 
 namespace LorraRex.DB

@@ -1,8 +1,4 @@
-using CachedStore.Store;
-using CachedStore.Util;
-using letstalk.chat.utils;
 using LorraRex.DB.Data;
-using LorraRex.HistoryMsg.Utils.Data;
 using log4net.Repository.Hierarchy;
 using LorraRex.Util;
 using System;
@@ -11,8 +7,6 @@ using System.Data.Common;
 using System.Data.SQLite;
 using System.Linq;
 using System.Reflection.Metadata;
-using static LorraRex.DB.Data.Conversation;
-using static LorraRex.DB.Data.NotificationData;
 using static LorraRex.Util.ConstantUtil;
 using WelsaLin;
 using static WelsaLin.Value;

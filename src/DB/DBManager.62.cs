@@ -1,8 +1,5 @@
-using LetsCalendar.Data;
 using LorraRex.DB.Data;
 using LorraRex.Util;
-using LorraRex.View.Calendar.Data.Google;
-using LorraRex.View.ChatView;
 using Microsoft.Toolkit.Uwp.Notifications;
 using System;
 using System.Collections.Generic;

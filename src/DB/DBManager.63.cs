@@ -9,8 +9,6 @@ using Windows.Security.Authentication.Web;
 using System.Diagnostics;
 using System.Text.Json.Serialization;
 using System.Text.Json;
-using LorraRex.Core;
-using LorraRex.DB.Obj;
 using System.Windows;
 using System.Text.Json.Nodes;
 using System.Net.Http;
@@ -19,7 +17,6 @@ using Google.Apis.Calendar.v3.Data;
 using Google.Apis.Auth.OAuth2;
 using Google.Apis.Services;
 using Google.Apis.Util.Store;
-using LorraRex.Common;
 using WelsaLin;
 
 

@@ -1,5 +1,4 @@
 using CefSharp;
-using LetsCalendar.Response;
 using LorraRex.DB.Data;
 using LorraRex.Util;
 using WelsaLin;

@@ -1,6 +1,5 @@
 using System.Collections.Generic;
 using System.Runtime.CompilerServices;
-using LorraRex.AddFriends;
 using LorraRex.Data;
 using LorraRex.DB.Data;
 using LorraRex.Util;

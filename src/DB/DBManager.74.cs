@@ -5,16 +5,9 @@ using System.Collections.Generic;
 using System.Diagnostics;
 using LorraRex.DB.Data;
 using System.Text.Json.Nodes;
-using LorraRex.DB.Message;
-using LorraRex.Controller;
 using LorraRex.Util;
-using LorraRex.Manager;
-using LorraRex.Message;
-using LorraRex.Message.File;
 using System.Linq;
-using LorraRex.DB.Manager;
 using GiphyDotNet.Model.Results;
-using LetsCalendar.Calendar;
 using Google.Apis.Calendar.v3.Data;
 using System.Text.Json;
 using System.Collections.Concurrent;
@@ -22,34 +15,24 @@ using Microsoft.Toolkit.Uwp.Notifications;
 using LorraRex.Model;
 using System.Windows.Controls;
 using System.Windows;
-using LorraRex.Manager.Data;
 using System.Windows.Interop;
 using System.Windows.Media;
-using LorraRex.Model.Doodle;
-using LorraRex.Model.Contact;
 using LorraRex.ViewModel;
 using System.Windows.Input;
 using System.Windows.Media.Effects;
 using System.Windows.Shapes;
-using LorraRex.Model.Workspace;
-using LorraRex.Model.Editor;
 using Application = System.Windows.Application;
 using MessageBox = System.Windows.MessageBox;
 using Font = System.Drawing.Font;
 using System.Data.Common;
-using LorraRex.Attachment;
 using TextBox = System.Windows.Controls.TextBox;
 using ProgressBar = System.Windows.Controls.ProgressBar;
-using LorraRex.UI.Content;
-using LorraRex.UI.Dialog;
-using LorraRex.UI.Popup;
 using FontFamily = System.Windows.Media.FontFamily;
-using LorraRex.UI.Message;
 using Path = System.IO.Path;
 
 namespace LorraRex.DB
 {
-    internal class DBManager
+    internal partial class DBManager
     {
         private void SaveHandledGroupAlbumMessages(SQLiteConnection connection, Dictionary<string, List<JsonObject>> albumList, GroupInfo groupInfo)
         {

@@ -1,7 +1,5 @@
 using CommunityToolkit.Mvvm.ComponentModel;
 using CommunityToolkit.Mvvm.Messaging;
-using LetsCalendar.Model;
-using LorraRex.Define;
 using LorraRex.Properties;
 using LorraRex.Util;
 using WelsaLin;
@@ -9,10 +7,6 @@ using System.Diagnostics;
 using System.Text.Json;
 using System.Text.Json.Nodes;
 using System.Windows.Ink;
-using static LorraRex.Define.IPCChattingInfoDefine;
-using static LorraRex.Define.IPCChattingListDefine;
-using static LorraRex.Define.LetalkDefine;
-using static LorraRex.IPC.ChannelProxy;
 
 namespace LorraRex.DB
 {

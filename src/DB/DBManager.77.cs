@@ -1,39 +1,7 @@
 using CommunityToolkit.Mvvm.Input;
-using LetsCalendar;
-using LorraRex.CalendarUtil;
-using LorraRex.CalendarUtil.Dto;
-using LorraRex.CefCustom;
-using LorraRex.CefCustom2;
 using LorraRex.Data;
 using LorraRex.DB.Data;
-using LorraRex.DB.Data.Setting;
-using LorraRex.Logger;
-using LorraRex.Network;
-using LorraRex.Network.NetData2;
-using LorraRex.Network.NetData2.CommonDto;
-using LorraRex.Network.NetData2.DataReqEntity;
-using LorraRex.Network.NetData2.DataResEntity;
-using LorraRex.Network.NetData2.ResDto;
-using LorraRex.Network.NetData2.ResDto.TaggingDto;
-using LorraRex.Network.NetData2.ResDto.TalkDataDto;
-using LorraRex.Network.Sse;
-using LorraRex.Network.Sse.Dto;
-using LorraRex.Network.Sse.Dto.AlbumMuteDto;
-using LorraRex.Network.Sse.Dto.ChannelMuteDto;
-using LorraRex.Network.Sse.Dto.DeviceMuteDto;
-using LorraRex.Network.Sse.Dto.PartyMuteDto;
-using LorraRex.Network.Sse.Dto.PushDetailDto;
-using LorraRex.ScreenShotUtil;
-using LorraRex.Tool;
-using LorraRex.UI.View.CalendarView;
-using LorraRex.UI.View.Dialog;
-using LorraRex.UI.View.Dialog.Talk;
-using LorraRex.UI.View.Summary;
-using LorraRex.UI.View.Talk;
-using LorraRex.UI.View.Talk.InputUtil;
-using LorraRex.UI.ViewModel;
 using LorraRex.Util;
-using LorraRex.Utils;
 using log4net;
 using log4net.Core;
 using NReco.VideoConverter;
@@ -60,18 +28,13 @@ using System.Text.Json;
 using System.Windows;
 using System.Windows.Controls;
 using Windows.Globalization.PhoneNumberFormatting;
-using static LetsCalendar.FileDownloader;
 using static LorraRex.Data.DataManager;
-using static LorraRex.Network.NetData2.AccountUpdateResult;
-using static LorraRex.Network.NetData2.AlbumMediaPutResult;
-using static LorraRex.Network.NetData2.MarkAsReadResult;
-using static LorraRex.UI.View.Dialog.AlbumChoiceDialog;
 using static LorraRex.Util.LogUtil;
 using static System.Net.WebRequestMethods;
 
 namespace LorraRex.DB
 {
-    internal class DBManager
+    internal partial class DBManager
     {
         public ObservableCollection<Reminder> GetOneDaySummary(DateTime date)
         {

@@ -1,6 +1,6 @@
 namespace LorraRex.DB
 {
-    internal class DBManager
+    internal partial class DBManager
     {
         public System.Collections.ObjectModel.ObservableCollection<LorraRex.DB.Data.GlobalSearchData> GlobalSearchV2(string searchText)
         {

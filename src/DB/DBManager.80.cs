@@ -9,7 +9,6 @@ using WelsaLin;
 
 using OpenCC.NET;
 
-using static LorraRex.DB.DBEntity;
 
 namespace LorraRex.DB
 {

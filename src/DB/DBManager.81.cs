@@ -1,12 +1,8 @@
 using System;
 using System.Collections.Generic;
 using System.Data.SQLite;
-using LetsCalendar.Util;
-using LorraRex.Control;
 using LorraRex.Model;
-using LorraRex.Property;
 using LorraRex.Util;
-using LorraRex.Common;
 using LorraRex.View;
 using WelsaLin;
 

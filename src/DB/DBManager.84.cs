@@ -1,9 +1,7 @@
 using System;
 using System.Data.SQLite;
 using LorraRex.DB.Data;
-using LorraRex.DB.OrmLiteBridge;
 using LorraRex.Util;
-using LorraRex.Util.Config;
 using WelsaLin;
 
 namespace LorraRex.DB;

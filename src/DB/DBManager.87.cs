@@ -1,4 +1,5 @@
 using System.Data;
+using System.IO;
 using System.Data.SQLite;
 using LorraRex.Data;
 using LorraRex.Util;
@@ -93,7 +94,7 @@ internal partial class DBManager
         }
     }
 
-    private LetstalkDb RecoverDBV2()
+    private TalleraDb RecoverDBV2()
     {
         LogUtil.GetInstance().Debug(typeof(DBManager), "recoverDBV2...");
         if (recoverPath != string.Empty && File.Exists(recoverPath))

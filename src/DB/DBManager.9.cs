@@ -2,7 +2,6 @@ using System;
 using System.Data.SQLite;
 using LorraRex.Api.Account.Data;
 using LorraRex.DB.Data;
-using LorraRex.Net.Msg.Data;
 using LorraRex.Util;
 using WelsaLin;
 using Task = System.Threading.Tasks.Task;

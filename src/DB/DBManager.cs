@@ -249,7 +249,7 @@ namespace LorraRex.DB
 			string password = "";
 			try
 			{
-				string path = DataManager.GetInstance().GetFolder(userName) + @"/app.db";
+				string path = DataManager.GetInstance().GetFolder(userName) + $@"/{DB_PWD_BACKUP_PATH}";
 				if (File.Exists(path))
 				{
 					byte[] encPassword = File.ReadAllBytes(path);
@@ -280,7 +280,7 @@ namespace LorraRex.DB
 			string newPassword = "";
 			try
 			{
-				string path = DataManager.GetInstance().GetFolder(userName) + @"/app.db";
+				string path = DataManager.GetInstance().GetFolder(userName) + $@"/{DB_PWD_BACKUP_PATH}";
 				
 				if (File.Exists(path))
 				{

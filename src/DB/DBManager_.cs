@@ -1,6 +1,5 @@
 using System;
 using LorraRex.DB.Data;
-using LorraRex.Service;
 using LorraRex.Util;
 using System.Data.SQLite;
 using LorraRex.Data;

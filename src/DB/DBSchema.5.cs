@@ -1,6 +1,6 @@
 namespace LorraRex.DB
 {
-    class DBSchema
+    partial class DBSchema
     {
         // key type
         public enum KeyType
@@ -124,7 +124,7 @@ namespace LorraRex.DB
         public static string TAG_CONTACT_TYPE = "type"; // 1: add, 2: delete
         public static string TAG_CONTACT_STATUS = "status"; // 1: valid 9: invalid
 
-        public static string GetSupportMessageTypes(int idx)
+        public static string GetSupportMessageTypes(int idx = 0)
         {
             string[] msgs = new string[]{
                 ((int)MessageType.DB_MESSAGE_TYPE_MSG).ToString(), ((int)MessageType.DB_MESSAGE_TYPE_MSG).ToString(),
@@ -144,7 +144,7 @@ namespace LorraRex.DB
                 ((int)MessageType.DB_MESSAGE_TYPE_KANBAN_EDIT_EXPIRE_DATE).ToString(),
                 ((int)MessageType.DB_MESSAGE_TYPE_UNKOWN).ToString()
             };
-            return string.Join("_", msgs);
+            return string.Join(",", msgs);
         }
     }
 }

@@ -4,7 +4,7 @@ using System.Text.Json;
 
 namespace LorraRex.DB
 {
-    internal class DBSchema
+    internal partial class DBSchema
     {
         public const String COMMON_ID = "id";
 

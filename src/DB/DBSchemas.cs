@@ -1,4 +1,3 @@
-using LetsCalendar.DataModels;
 
 namespace LorraRex.DB; 
 internal partial class DBSchema

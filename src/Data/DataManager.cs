@@ -14,6 +14,13 @@ namespace LorraRex.Data
     // ログイン中のユーザー、設定、画面間で共有する状態を持つ
     internal class DataManager
     {
+        // 連絡先の鍵の種類(ContactKey.HashType と比べる。値は MqttMessage.HashType のもの)
+        public enum KeyHashType
+        {
+            BOT = 1,
+            BOT_OTP = 10,
+        }
+
         private static DataManager instance = null;
         private static readonly object instanceLock = new object();
 
@@ -383,9 +390,10 @@ namespace LorraRex.Data
             return GetLongSetting("DisappearTimeDuration");
         }
 
-        public string GetFeedbackEmojiJson()
+        // 保存したフィードバック絵文字の JSON (設定なしは空の JsonObject)
+        public JsonObject GetFeedbackEmojiJson()
         {
-            return GetSetting(SettingKeys.FeedbackEmojiJson);
+            return CommonUtil.GetJsonObjectFromString(GetSetting(SettingKeys.FeedbackEmojiJson)) ?? new JsonObject();
         }
 
         #endregion
@@ -624,28 +632,45 @@ namespace LorraRex.Data
             return info == null ? "" : info.GroupName;
         }
 
-        // キャッシュしたグループ情報の一項目を書き換える
-        public void SetGroupDetail(long groupId, string key, string value)
+        // キャッシュしたグループ情報の一項目を書き換える(key は画面の項目名か group_info の列名: GroupDetail)
+        public void SetGroupDetail(long groupId, string key, object value)
         {
             GroupInfo info = GetGroupInfoFromCache(groupId);
             if (info == null) return;
             switch (key)
             {
                 case "name":
-                    info.GroupName = value;
+                case DB.DBSchema.GROUP_INFO_GROUP_NAME:
+                    info.GroupName = Convert.ToString(value);
                     break;
                 case "icon":
                 case "photoKey":
-                    info.PhotoKey = value;
+                case DB.DBSchema.GROUP_INFO_PHOTO_KEY:
+                    info.PhotoKey = Convert.ToString(value);
                     break;
                 case "thumbPath":
-                    info.ThumbPath = value;
+                    info.ThumbPath = Convert.ToString(value);
                     break;
                 case "me":
-                    info.Me = value;
+                    info.Me = Convert.ToString(value);
                     break;
-                case "meName":
-                    info.AnonymousDisplayName = value;
+                case DB.DBSchema.GROUP_INFO_MEMBER_LIST:
+                    info.MemberList = Convert.ToString(value);
+                    break;
+                case DB.DBSchema.GROUP_INFO_BOT_IDS:
+                    info.BotIds = Convert.ToString(value);
+                    break;
+                case DB.DBSchema.GROUP_INFO_MEMBER_MODIFY_TIME:
+                    info.MemberModifyTime = Convert.ToInt64(value);
+                    break;
+                case DB.DBSchema.GROUP_INFO_SWITCH_CHAT:
+                    info.SwitchChat = Convert.ToBoolean(value);
+                    break;
+                case GroupDetail.UpdateShowInChatlist:
+                    info.ShowInChatList = Convert.ToBoolean(value);
+                    break;
+                case GroupDetail.LastTimestamp:
+                    info.LastUpdateTime = Convert.ToInt64(value);
                     break;
             }
         }
@@ -830,7 +855,7 @@ namespace LorraRex.Data
             return room;
         }
 
-        public ChatRoom GetOrCreateChatRoom(string accountName)
+        public ChatRoom GetOrCreateChatRoom(string accountName, int type = 0)
         {
             ChatRoom room = GetChatRoomByAccountName(accountName);
             if (room != null)
@@ -842,7 +867,7 @@ namespace LorraRex.Data
             {
                 return null;
             }
-            DBManager.GetInstance()?.CreateNewChatRoom(contact.ID, 0);
+            DBManager.GetInstance()?.CreateNewChatRoom(contact.ID, type);
             return GetChatRoomByAccountName(accountName);
         }
 
@@ -1384,16 +1409,16 @@ namespace LorraRex.Data
             return !roomScheduleMap.ContainsKey(topic);
         }
 
-        // トークルームの予約メッセージ(サーバーから取ったものを保つ)
-        public JsonArray GetRoomSchedule(string topic, JsonArray list)
+        // トークルームの予約メッセージ(サーバーから取ったものを保つ)。一覧を ResKey.LIST に持つ JsonObject を返す
+        public JsonObject GetRoomSchedule(string topic, JsonArray list)
         {
             if (list != null)
             {
-                roomScheduleMap[topic] = list;
-                return list;
+                roomScheduleMap[topic] = JsonNode.Parse(list.ToJsonString()) as JsonArray;
             }
             roomScheduleMap.TryGetValue(topic, out JsonArray cached);
-            return cached ?? new JsonArray();
+            JsonArray copy = cached == null ? new JsonArray() : JsonNode.Parse(cached.ToJsonString()) as JsonArray;
+            return new JsonObject { { ResKey.LIST, copy } };
         }
 
         public void DeleteRoomSchedule(string topic, long reminderId)

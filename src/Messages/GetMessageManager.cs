@@ -161,7 +161,7 @@ namespace LorraRex.Messages
             if (lastRefreshTokenTime >= 0 && TimeUtil.GetCurrentMilliseconds() - lastRefreshTokenTime > TimeUtil.ONE_DAY) 
             {
                 DataManager.GetInstance().SetLastRefreshTokenTime(TimeUtil.GetCurrentMilliseconds());
-                AccountManager.GetInstance().RefreshSubToken(onRequestSuccess: (data) => 
+                AccountManager.GetInstance().RefreshSubToken((data) => 
                 {
                     try 
                     {
@@ -182,7 +182,7 @@ namespace LorraRex.Messages
                         DataManager.GetInstance().SetLastRefreshTokenTime(0);
                         LogUtil.GetInstance().Debug(typeof(GetMessageManager), Base64Util.BASE64DecodeForAction("BOyX/YaUreQ=") + error.Message);
                     }
-                }, onRequestFail: (Exception e) => 
+                }, (Exception e) => 
                 { 
                     DataManager.GetInstance().SetLastRefreshTokenTime(0);
                     LogUtil.GetInstance().Debug(typeof(GetMessageManager), Base64Util.BASE64DecodeForAction("BOyX/YaUF/8=") + e.Message);
@@ -253,9 +253,9 @@ namespace LorraRex.Messages
                     }
                 }
             }
-            AccountManager.GetInstance().GetProfileV5(onRequestSuccess: (data) => {
+            AccountManager.GetInstance().GetProfileV5((data) => {
                 ProfileHandler.HandleSelfProfileV5(data as JsonObject);
-            }, onRequestFail: (Exception e) => {
+            }, (Exception e) => {
                 LogUtil.GetInstance().Debug(typeof(GetMessageManager), Base64Util.BASE64DecodeForAction("KyDNP4iM/e+b4OM=") + e.Message);
             }, DataManager.GetInstance().GetAccount(), DataManager.GetInstance().GetSetting(SettingKeys.Token));
         }
@@ -357,7 +357,7 @@ namespace LorraRex.Messages
 
             messageStateModifyTime = DataManager.GetInstance().GetMessageStateModifyTime();
 
-            AccountManager.GetInstance().GetMessageStateV4(onRequestSuccess: (data) => 
+            AccountManager.GetInstance().GetMessageStateV4((data) => 
             {
                 haveNewMessageAPITime = 0;
                 if (MessageHandler.GetInstance().IsGettingHistory())
@@ -439,7 +439,7 @@ namespace LorraRex.Messages
                             break;
                     }
                 }
-            }, onRequestFail: (error) =>
+            }, (error) =>
             {
                 LogUtil.GetInstance().Debug(typeof(AccountManager), Base64Util.BASE64DecodeForAction("dAtoigI14RVXA5G+DY0F7uc=") + error.Message);
                 try
@@ -479,7 +479,7 @@ namespace LorraRex.Messages
 
             sequence_id = DataManager.GetInstance().GetLastSequenceID();
 
-            AccountManager.GetInstance().HaveNewMessage(onRequestSuccess: (data) =>
+            AccountManager.GetInstance().HaveNewMessage((data) =>
             {
                 haveNewMessageAPITime = 0;
                 if (MessageHandler.GetInstance().IsGettingHistory())
@@ -565,7 +565,7 @@ namespace LorraRex.Messages
                             break;
                     }
                 }
-            }, onRequestFail: (error) =>
+            }, (error) =>
             {
             }, sequence_id, DataManager.GetInstance().GetAccount(), DataManager.GetInstance().GetSetting(SettingKeys.Token), false);
         }
@@ -677,7 +677,7 @@ namespace LorraRex.Messages
             {
                 return;
             }
-            AccountManager.GetInstance().GetBotInfo(onRequestSuccess: (data) =>
+            AccountManager.GetInstance().GetBotInfo((data) =>
             {
                 JsonObject response = data as JsonObject;
                 LogUtil.GetInstance().Debug(typeof(GetMessageManager), Base64Util.BASE64DecodeForAction("sMeZPKnXu4ssM5pOy8HH3cuhXL6y7mx4xi8o6w41w+LFoc/wxyrhco4BfJUPA+w7Xg==") + response.ToRelaxedJson());
@@ -735,7 +735,7 @@ namespace LorraRex.Messages
 
                     AccountManager.GetInstance().DeleteFriend(null, null, DataManager.GetInstance().GetAccountId(), DataManager.GetInstance().GetSetting(SettingKeys.Token), botAccount, botAccount.StartsWith(Base64Util.BASE64DecodeForAction("iNGIjA==")) ? 0 : 1);
                 }
-            }, onRequestFail: (error) =>
+            }, (error) =>
             {
             }, DataManager.GetInstance().GetAccount(), DataManager.GetInstance().GetSetting(SettingKeys.Token), botAccount);
         }
@@ -746,7 +746,7 @@ namespace LorraRex.Messages
             {
                 return;
             }
-            AccountManager.GetInstance().GetBotInfoById(onRequestSuccess: (data) =>
+            AccountManager.GetInstance().GetBotInfoById((data) =>
             {
                 JsonObject response = data as JsonObject;
                 LogUtil.GetInstance().Debug(typeof(GetMessageManager), Base64Util.BASE64DecodeForAction("sMeZPKnXu4ssM5pOy8HH3cuhXL6y7mx4xi8o6w41w+LFoc/wxyrhco4BfJUPA5ptVXO8") + response.ToRelaxedJson());
@@ -801,7 +801,7 @@ namespace LorraRex.Messages
                         DataManager.GetInstance().RefreshContact(botContact.AccountName);
                     }
                 }
-            }, onRequestFail: (error) =>
+            }, (error) =>
             {
             }, DataManager.GetInstance().GetAccount(), DataManager.GetInstance().GetSetting(SettingKeys.Token), botAccountId);
         }
@@ -817,7 +817,7 @@ namespace LorraRex.Messages
                 return;
             }
             userPublicKey = Base64Util.BASE64DecodeForAction("pVDQ") + userPublicKey + Base64Util.BASE64DecodeForAction("pVDU");
-            AccountManager.GetInstance().GetBotChatKey(onRequestSuccess: (data) =>
+            AccountManager.GetInstance().GetBotChatKey((data) =>
             {
                 JsonObject response = data as JsonObject;
                 LogUtil.GetInstance().Debug(typeof(GetMessageManager), Base64Util.BASE64DecodeForAction("sMeZPKnXu4ssM5pOy8HH3cuhXL6y7mx4xi8o6w41w+LFoc/wxyrhco4BfJUPA+sncU+iTA/9") + response.ToRelaxedJson());
@@ -839,7 +839,7 @@ namespace LorraRex.Messages
                         SendMessageManager.SendUncryptMessages(botContact);
                     }
                 }
-            }, onRequestFail: (error) =>
+            }, (error) =>
             {
             }, DataManager.GetInstance().GetAccount(), DataManager.GetInstance().GetSetting(SettingKeys.Token), botContact.UserId, keyVer, userPublicKey);
         }
@@ -920,7 +920,7 @@ namespace LorraRex.Messages
             {
                 return;
             }
-            AccountManager.GetInstance().GetChatrooms(onRequestSuccess: (data) =>
+            AccountManager.GetInstance().GetChatrooms((data) =>
                 {
                     JsonObject response = data as JsonObject;
                     int errorCode = int.Parse(response[Base64Util.BASE64DecodeForAction("8sISOIUt")].ToString());
@@ -986,7 +986,7 @@ namespace LorraRex.Messages
                                 bool needCheckGroup = false;
                                 if (localRoomInfo == null)
                                 {
-                                    needCheckGroup = CheckCreateGroup(roomId, relation, inviter, joinTime, false, (int)ChatroomType.GENERAL, isOfficial, favorite);
+                                    needCheckGroup = CheckCreateGroup(roomId, relation, inviter, joinTime, false, (int)ConstantUtil.GroupType.GROUP, isOfficial, favorite);
                                     localRoomInfo = DataManager.GetInstance().GetGroupInfo(roomId);
                                     if (localRoomInfo == null)
                                     {
@@ -1032,7 +1032,7 @@ namespace LorraRex.Messages
 
                                 if (localRoomInfo == null)
                                 {
-                                    needCheckGroup = CheckCreateGroup(roomId, relation, "", -1, false, (int)ChatroomType.ANONYMOUS, isOfficial, favorite);
+                                    needCheckGroup = CheckCreateGroup(roomId, relation, "", -1, false, (int)ConstantUtil.GroupType.ANONYMOUS, isOfficial, favorite);
                                     localRoomInfo = DataManager.GetInstance().GetGroupInfo(roomId);
                                     if (localRoomInfo == null)
                                     {
@@ -1058,8 +1058,8 @@ namespace LorraRex.Messages
                                     Type = MainMenuActionType.ReloadMenu
                                 });
                             }
-                            UpdateLocalGroupMemberData(myGroupInfo, (int)ChatroomType.GENERAL);
-                            UpdateLocalGroupMemberData(contactGroupInfo, (int)ChatroomType.ANONYMOUS);
+                            UpdateLocalGroupMemberData(myGroupInfo, (int)ConstantUtil.GroupType.GROUP);
+                            UpdateLocalGroupMemberData(contactGroupInfo, (int)ConstantUtil.GroupType.ANONYMOUS);
 
                             if (groupId.Equals(""))
                             {
@@ -1099,7 +1099,7 @@ namespace LorraRex.Messages
                         }
                     }
                 },
-                onRequestFail: (error) =>
+                (error) =>
                 {
                     if (groupId.Equals(""))
                     {
@@ -1181,7 +1181,7 @@ namespace LorraRex.Messages
                 {
                     updateString += DBManager.GetInstance().UpdateGroupRelation(groupInfo.ID, relation);
                     groupInfo.Relation = relation;
-                    if (relation == (int)GroupRelation.Invite && DataManager.GetInstance().GetSetting(SettingKeys.HasSyncGroup) == Base64Util.BASE64DecodeForAction("NA=="))
+                    if (relation == (int)ConstantUtil.GroupRelation.Invite && DataManager.GetInstance().GetSetting(SettingKeys.HasSyncGroup) == Base64Util.BASE64DecodeForAction("NA=="))
                     {
                         groupInfo.NewInvite = true;
                         groupInfo.ConfirmDate = TimeUtil.GetCurrentMilliseconds();
@@ -1296,7 +1296,7 @@ namespace LorraRex.Messages
         }
 
         private void DoLockUpdateKey(long groupId) {
-            AccountManager.GetInstance().LockUpdateGroupKey(onRequestSuccess: (data) => 
+            AccountManager.GetInstance().LockUpdateGroupKey((data) => 
             {
                 JsonObject response = data as JsonObject;
                 int errorCode = int.Parse(response[Base64Util.BASE64DecodeForAction("8sISOIUt")].ToString());
@@ -1308,14 +1308,14 @@ namespace LorraRex.Messages
                     long keyVer = TimeUtil.GetCurrentMilliseconds();
                     EncryptAndUploadGroupKey(groupId, key, keyVer, publicKey, requestId);
                 } 
-            }, onRequestFail: (error) =>
+            }, (error) =>
             {
                 
             }, DataManager.GetInstance().GetAccount(), DataManager.GetInstance().GetSetting(SettingKeys.Token), groupId, false);
         }
 
         private void DoGetServerPublishKey(long groupId, string key, long keyVer) {
-            AccountManager.GetInstance().GetServerPublicKey(onRequestSuccess: (data) => 
+            AccountManager.GetInstance().GetServerPublicKey((data) => 
             {
                 JsonObject response = data as JsonObject;
                 int errorCode = int.Parse(response[Base64Util.BASE64DecodeForAction("8sISOIUt")].ToString());
@@ -1325,7 +1325,7 @@ namespace LorraRex.Messages
                     string requestId = response[Base64Util.BASE64DecodeForAction("8sISOIU=")].ToString();
                     EncryptAndUploadGroupKey(groupId, key, keyVer, publicKey, requestId);
                 } 
-            }, onRequestFail: (error) =>
+            }, (error) =>
             {
                 
             }, DataManager.GetInstance().GetAccount(), DataManager.GetInstance().GetSetting(SettingKeys.Token));
@@ -1364,14 +1364,14 @@ namespace LorraRex.Messages
 
         public void UpdateLocalGroupMemberData(Dictionary<long,long> groupList, int groupType) {
             Dictionary<long, long> UpdateList = DBManager.GetInstance().CheckGroupMemberUpdate(groupList);
-            if (groupType == (int)ChatroomType.GENERAL) {
+            if (groupType == (int)ConstantUtil.GroupType.GROUP) {
                 if (UpdateList.Count > 0) {
                     JsonArray roomIdList = new JsonArray();
                     foreach (KeyValuePair<long, long> info in UpdateList)
                     {
                         roomIdList.Add(info.Key);
                     }
-                    AccountManager.GetInstance().GetChatroomsMember(onRequestSuccess: (data) =>
+                    AccountManager.GetInstance().GetChatroomsMember((data) =>
                     {
                         JsonObject response = data as JsonObject;
                         int errorCode = int.Parse(response[Base64Util.BASE64DecodeForAction("8sISOIUt")].ToString());
@@ -1394,7 +1394,7 @@ namespace LorraRex.Messages
 
                             });
                         }
-                    }, onRequestFail: (error) =>
+                    }, (error) =>
                     {
 
                     }, DataManager.GetInstance().GetAccount(), DataManager.GetInstance().GetSetting(SettingKeys.Token), roomIdList);
@@ -1402,7 +1402,7 @@ namespace LorraRex.Messages
             } else {
                 foreach (KeyValuePair<long, long> info in UpdateList)
                 {
-                    AccountManager.GetInstance().GetAnonymousChatroomsMember(onRequestSuccess: (data) =>
+                    AccountManager.GetInstance().GetAnonymousChatroomsMember((data) =>
                     {
                         JsonObject response = data as JsonObject;
                         int errorCode = int.Parse(response[Base64Util.BASE64DecodeForAction("8sISOIUt")].ToString());
@@ -1428,7 +1428,7 @@ namespace LorraRex.Messages
                                 }
                             });
                         }
-                    }, onRequestFail: (error) =>
+                    }, (error) =>
                     {
 
                     }, DataManager.GetInstance().GetAccount(), DataManager.GetInstance().GetSetting(SettingKeys.Token), info.Key);
@@ -1677,7 +1677,7 @@ namespace LorraRex.Messages
                 return;
             }
 
-            AccountManager.GetInstance().GetProfileByUserName(onRequestSuccess: (data) =>
+            AccountManager.GetInstance().GetProfileByUserName((data) =>
             {
                 JsonObject response = data as JsonObject;
                 int errorCode = int.Parse(response[Base64Util.BASE64DecodeForAction("8sISOIUt")].ToString());
@@ -1689,7 +1689,7 @@ namespace LorraRex.Messages
                 {
                     MqttEvent.GetInstance().DispatchLogout();
                 }
-            }, onRequestFail: (error) =>
+            }, (error) =>
             {
 
             }, DataManager.GetInstance().GetAccountId(), DataManager.GetInstance().GetSetting(SettingKeys.Token), userNames);
@@ -1705,7 +1705,7 @@ namespace LorraRex.Messages
 
         private void GetRemoteSetting()
         {
-            AccountManager.GetInstance().GetRemoteSetting(onRequestSuccess: (data) =>
+            AccountManager.GetInstance().GetRemoteSetting((data) =>
             {
                 try
                 {
@@ -1720,7 +1720,7 @@ namespace LorraRex.Messages
                     }
                 }
                 catch (Exception) { }
-            }, onRequestFail: (e) =>
+            }, (e) =>
             {
             });
         }
@@ -1730,7 +1730,7 @@ namespace LorraRex.Messages
             long CurrentMilliseconds = TimeUtil.GetCurrentMilliseconds();
             if (CurrentMilliseconds - GetContactTime > 6 * TimeUtil.ONE_HOUR)
             {//抓取時間太短，可能因為伺服器傳完t_data:{}資料還沒存好，所以會導致資料不同步問題，所以增長時間
-                AccountManager.GetInstance().GetContact(onRequestSuccess: (data) =>
+                AccountManager.GetInstance().GetContact((data) =>
                 {
                     ThreadPool.QueueUserWorkItem((o) =>
                     {
@@ -1763,7 +1763,7 @@ namespace LorraRex.Messages
                             LogUtil.GetInstance().Debug(typeof(GetMessageManager), Base64Util.BASE64DecodeForAction("8sISOVF+QHevc/7fmq/k3tUEXkfzuR7v") + e.Message);
                         }
                     });
-                }, onRequestFail: (error) =>
+                }, (error) =>
                 {
                     LogUtil.GetInstance().Debug(typeof(GetMessageManager), Base64Util.BASE64DecodeForAction("8sISOVF+QHevc/7fmq/k3tUEXkfzuR7v") + error.Message);
                 }, DataManager.GetInstance().GetAccount(), DataManager.GetInstance().GetSetting(SettingKeys.Token), 0);
@@ -1772,7 +1772,7 @@ namespace LorraRex.Messages
 
         private void GetMessageApiV4(MessageStateData messageStateData)
         {
-            AccountManager.GetInstance().GetMessageV4(onRequestSuccess: (data) =>
+            AccountManager.GetInstance().GetMessageV4((data) =>
             {
                 lastGetMessageTime = TimeUtil.GetCurrentMilliseconds();
                 try
@@ -1889,7 +1889,7 @@ namespace LorraRex.Messages
                     IsGettingMessage = false;
                     DoGetMessages();
                 });
-            }, onRequestFail: (error) =>
+            }, (error) =>
             {
                 lastGetMessageTime = TimeUtil.GetCurrentMilliseconds();
                 LogUtil.GetInstance().Debug(typeof(GetMessageManager), Base64Util.BASE64DecodeForAction("8sIsD5pdFmXdO9VfwulN9NOAYIj44F12") + error.Message);
@@ -1913,7 +1913,7 @@ namespace LorraRex.Messages
         private void GetMessageApi(TaskData taskData)
         {
             long taskServerTime = 0;
-            AccountManager.GetInstance().GetMessage(onRequestSuccess: (data) =>
+            AccountManager.GetInstance().GetMessage((data) =>
             {
                 lastGetMessageTime = TimeUtil.GetCurrentMilliseconds();
                 try
@@ -2051,7 +2051,7 @@ namespace LorraRex.Messages
                     IsGettingMessage = false;
                     DoGetMessages();
                 });
-            }, onRequestFail: (error) =>
+            }, (error) =>
             {
                 lastGetMessageTime = TimeUtil.GetCurrentMilliseconds();
                 LogUtil.GetInstance().Debug(typeof(GetMessageManager), Base64Util.BASE64DecodeForAction("8sIsD5pdFnzyO9VLwulN9NOAYIj44F12") + error.Message);

@@ -3,6 +3,7 @@ using LorraRex.DB;
 using LorraRex.DB.Data;
 using LorraRex.Mqtt.Event;
 using LorraRex.Mqtt;
+using MessageType = LorraRex.Mqtt.MqttMessage.MessageType;
 using LorraRex.Util;
 using LorraRex.Data;
 using static LorraRex.DB.DBConstants;

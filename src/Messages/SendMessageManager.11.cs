@@ -234,7 +234,7 @@ namespace LorraRex.Messages
 
                     if (messageData.MsgType() != (int)MqttMessage.MessageType.PIN)
                     {
-                        MqttEvent.GetInstance().DispatchMessageArrived(new CompoundChatRoom(ContactType.GROUP_INFO, null, groupInfo), false);
+                        MqttEvent.GetInstance().DispatchMessageArrived(new CompoundChatRoom(CompoundChatRoom.CHATROOM_GROUP, null, groupInfo), false);
                     }
                 }
                 else
@@ -293,7 +293,7 @@ namespace LorraRex.Messages
 
                         if (messageData.MsgType() != (int)MqttMessage.MessageType.PIN)
                         {
-                            MqttEvent.GetInstance().DispatchMessageArrived(new CompoundChatRoom(ContactType.CONTACT, chatRoom), false);
+                            MqttEvent.GetInstance().DispatchMessageArrived(new CompoundChatRoom(CompoundChatRoom.CHATROOM_SINGLE, chatRoom), false);
                         }
                     }
                 }
@@ -361,7 +361,7 @@ namespace LorraRex.Messages
             return encryptedBody;
         }
         
-        public static void SendMessage(string messageBody, Contact contact, MqttMessage.MessageType msgType, long localId, string uniqueId)
+        public static void SendMessage(string messageBody, Contact contact, MqttMessage.MessageType msgType, long localId = 0, string uniqueId = "")
         {
             ContactKey savedKey = null;
 
@@ -488,10 +488,6 @@ namespace LorraRex.Messages
                 default:
                     break;
             }
-        }
-        public static void SendMessage(string messageBody, string accountName, MqttMessage.MessageType msgType)
-        {
-
         }
 
         private class WaitKeyMessage

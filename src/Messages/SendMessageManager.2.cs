@@ -67,11 +67,11 @@ namespace LorraRex.Messages
                         case MqttMessage.MessageType.IMAGE:
                         case MqttMessage.MessageType.STICKER:
                         case MqttMessage.MessageType.LOCATION:
-                            DBManager.GetInstance().UpdateBroadcastMessageStatusById(id, (int)BroadcastMessage.Status.Success);
+                            DBManager.GetInstance().UpdateBroadcastMessageStatusById(id, (int)MessageBase.Status.SUCCESS);
                             break;
                         case MqttMessage.MessageType.VIDEO:
                         case MqttMessage.MessageType.FILE:
-                            DBManager.GetInstance().UpdateBroadcastMessageStatusById(id, (int)BroadcastMessage.Status.Success);
+                            DBManager.GetInstance().UpdateBroadcastMessageStatusById(id, (int)MessageBase.Status.SUCCESS);
                             break;
                     }
 

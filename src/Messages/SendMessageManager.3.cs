@@ -257,7 +257,7 @@ namespace LorraRex.Messages
             {
                 string msg = CreateGroupMsg(item.ID, groupInfo, GetControlType(item.MsgType));
                 SendMessageData data = new SendMessageData(item.ID, groupInfo.ID.ToString(), msg,
-                    (int)GetControlType(item.MsgType), 0, true, groupInfo.GroupType == (int)Group.GroupType.PUBLIC);
+                    (int)GetControlType(item.MsgType), 0, true, groupInfo.GroupType == 1);
                 lstSendMsg.Add(data);
             }
             if (lstSendMsg.Count > 0)

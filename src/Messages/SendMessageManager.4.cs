@@ -19,7 +19,7 @@ namespace LorraRex.Messages;
 
 internal partial class SendMessageManager
 {
-    private static void SendMsg(long id, string messageToSend, string receiver, MessageType type, bool isGroup, bool isAnonymous, bool isAlbum)
+    private static void SendMsg(long id, string messageToSend, string receiver, MessageType type, bool isGroup = false, bool isAnonymous = false, bool isAlbum = false)
     {
         SendMessageData messageData = new SendMessageData(id, receiver, messageToSend, (int)type, 0, isGroup, isAnonymous, isAlbum);
 
@@ -43,7 +43,7 @@ internal partial class SendMessageManager
             int status = int.Parse(jsonObj["status"].ToString());
             if (status == 1)
             {
-                JsonArray jArrayData = jsonObj.GetJArrayFromJson("data");
+                JsonArray jArrayData = CommonUtil.GetJArrayFromJson(jsonObj, "data");
                 for (var i = 0; i < jArrayData.Count; i++)
                 {
                     JsonObject jsonObjData = jArrayData[i] as JsonObject;
@@ -109,7 +109,7 @@ internal partial class SendMessageManager
             int status = int.Parse(jsonObj["status"].ToString());
             if (status == 1)
             {
-                JsonArray jArrayData = jsonObj.GetJArrayFromJson("data");
+                JsonArray jArrayData = CommonUtil.GetJArrayFromJson(jsonObj, "data");
                 for (var i = 0; i < jArrayData.Count; i++)
                 {
                     JsonObject jsonObjData = jArrayData[i] as JsonObject;

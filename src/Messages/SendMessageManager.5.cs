@@ -80,7 +80,7 @@ namespace LorraRex.Messages {
             return sendMsg;
         }
 
-        static string CreateEncryptGroupMsg(long id, GroupInfo groupInfo, MqttMessage.MessageType type, long readToDeleteMillisecond, string owner = "") {
+        static string CreateEncryptGroupMsg(long id, GroupInfo groupInfo, MqttMessage.MessageType type, long readToDeleteMillisecond = 0, string owner = "") {
             string hashGroupKey = DataManager.GetInstance().GetGroupAesKey(groupInfo.ID);
             int keyVersion = 6;
             long hashID = 0;
@@ -208,15 +208,15 @@ namespace LorraRex.Messages {
             if (!updateKeyMap.ContainsKey(contact.AccountName) || !updateKeyMap[contact.AccountName]) {
                 updateKeyMap[contact.AccountName] = true;
                 long keyID = TimeUtil.GetCurrentMilliseconds();
-                byte[] newAesKey = SecureUtil.CreateAesKey();
+                string newAesKey = SecureUtil.CreateAesKey();
                 UTF8Encoding encoding = new UTF8Encoding();
-                long keyHash = SecureUtil.ByteToSHA1(encoding.GetBytes(CommonUtil.GetTxtNum(newAesKey).ToString()));
-                AccountManager.GetInstance().GetPublicKey(delegate (AsyncRuleInfo info, Account account) {
+                string keyHash = SecureUtil.ByteToSHA1(encoding.GetBytes(CommonUtil.GetTxtNum(newAesKey).ToString()));
+                AccountManager.GetInstance().GetPublicKey(delegate (object account) {
                     if (account != null) {
                         VerifyKey(keyID, newAesKey, keyHash, contact, account);
                     }
                 },
-                delegate (AsyncRuleInfo info, int result) {
+                delegate (Exception result) {
                     updateKeyMap[contact.AccountName] = false;
                 }, DataManager.GetInstance().GetAccount(), DataManager.GetInstance().GetAccountId(), DataManager.GetInstance().GetSetting(SettingKeys.Token), contact.AccountName);
             }

@@ -275,7 +275,7 @@ namespace LorraRex.Messages
             int encryptMode = 6;
             long keyHashId = 0;
 
-            if (groupInfo.EncryptMode == GroupChatSetting.PRIVATE_CHAT && groupInfo.HashID > 0)
+            if (groupInfo.EncryptMode == GroupInfo.ENCRYPT_MODE_GROUP_KEY_ONLY && groupInfo.HashID > 0)
             {
                 var groupKey = DataManager.GetInstance().GetGroupKey(groupInfo.ID, groupInfo.HashID);
 
@@ -328,7 +328,7 @@ namespace LorraRex.Messages
             int encryptMode = 6;
             long keyHashId = 0;
 
-            if (groupInfo.EncryptMode == GroupChatSetting.PRIVATE_CHAT && groupInfo.HashID > 0)
+            if (groupInfo.EncryptMode == GroupInfo.ENCRYPT_MODE_GROUP_KEY_ONLY && groupInfo.HashID > 0)
             {
                 var groupKey = DataManager.GetInstance().GetGroupKey(groupInfo.ID, groupInfo.HashID);
 

@@ -245,10 +245,6 @@ namespace LorraRex.Mqtt
             VOICE_CALL_REQ = 50,
             VIDEO_CALL_REQ = 51,
             COUNT_DOWN_TIME = 52,
-            ACCESS = 53,
-            RINGING = 54,
-            BUSY = 55,
-            VIDEO_CALL = 56,
             UPLOAD_BURN_AFTER_READING_IMAGE = 57,
             UPLOAD_BURN_AFTER_READING_VOICE = 58,
             UPLOAD_BURN_AFTER_READING_VIDEO = 59,
@@ -333,6 +329,7 @@ namespace LorraRex.Mqtt
         public const string KEY_PUBLIC_KEY = "public_key";
         public const string KEY_SEND_TYPE = "send_type";
         public const string KEY_BURN_READ_TIME = "burn_read_time";
+        public const string KEY_PQ_DISCARD_KEY_IDX = "pq_discard_key_idx";
         public const string KEY_ATTACH_NAME = "attach_name";
         public const string KEY_ATTACH_FILENAME = "attach_filename";
 

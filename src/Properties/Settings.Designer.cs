@@ -82,6 +82,15 @@ namespace LorraRex.Properties
 
         [global::System.Configuration.UserScopedSettingAttribute()]
         [global::System.Diagnostics.DebuggerNonUserCodeAttribute()]
+        [global::System.Configuration.DefaultSettingValueAttribute("localhost")]
+        public string TimeServer
+        {
+            get { return ((string)(this["TimeServer"])); }
+            set { this["TimeServer"] = value; }
+        }
+
+        [global::System.Configuration.UserScopedSettingAttribute()]
+        [global::System.Diagnostics.DebuggerNonUserCodeAttribute()]
         [global::System.Configuration.DefaultSettingValueAttribute("https://localhost/giphy/")]
         public string GiphyApiUrl
         {

@@ -1,5 +1,4 @@
 using LorraRex.Api.Account;
-using LorraRex.Config;
 using LorraRex.DB.Data;
 using Google.Apis.Auth.OAuth2;
 using Google.Apis.Calendar.v3;
@@ -47,7 +46,7 @@ namespace LorraRex.Util
         public static bool IsAtMe(GroupMessage message, string myDisplayNAme)
         {
             bool result = false;
-            if (message != null && message.MsgType == (int)MessageType.TEXT)
+            if (message != null && message.MsgType == (int)DB.DBSchema.MessageType.DB_MESSAGE_TYPE_MSG)
             {
                 if (message.Msg.Contains("@" + myDisplayNAme))
                 {
@@ -55,7 +54,7 @@ namespace LorraRex.Util
                 }
                 else
                 {
-                    foreach (var s in Config.ConstantUtil.ALL_STR_LIST)
+                    foreach (var s in ConstantUtil.AT_ALL_LANG)
                     {
                         if (message.Msg.Contains("@" + s))
                         {
@@ -301,7 +300,7 @@ namespace LorraRex.Util
                     var obj = arr[i] as JsonObject;
                     if (GetStringFromJson(obj, Strings.KEY_DISPLAY_NAME) == userName)
                     {
-                        result = GetIntFromJson(obj, Strings.KEY_DISPLAY_NAME) > 0;
+                        result = GetIntFromJson(obj, GroupInfo.JSON_KEY_MEMBER_LIST_POSITION) > 0;
                         break;
                     }
                 }

@@ -1,15 +1,5 @@
-using CefSharp.DevTools.Debugger;
-using CefSharp.DevTools.Page;
-using CefSharp.DevTools.Performance;
 using LorraRex.Data;
 using LorraRex.DB;
-using LorraRex.Util.CpuUsage.Linux;
-using static LorraRex.Util.PlatformUtil;
-using static LorraRex.Util.NativeMethod;
-using LorraRex.Service.Request;
-using LorraRex.Service.Socket.Command;
-using QRCoder;
-using System.Runtime.Intrinsics.Arm;
 using System.Security.Cryptography;
 using System.Text;
 using System.Windows;

@@ -1,6 +1,7 @@
 using LorraRex.DB;
 using LorraRex.Data;
 using LorraRex.DB.Data;
+using System.IO;
 
 namespace LorraRex.Util
 {
@@ -530,6 +531,7 @@ namespace LorraRex.Util
         public const string NOTE_TYPE_POST = "post";
         public const string NOTE_TYPE_ALBUM = "album";
         public const string NOTE_TYPE_ALL = "all";
+        public const string ALL_NOTE_TYPE = NOTE_TYPE_ALL;
 
         // アクションのタイプ
         public const string NOTE_ACTION_CREATE = "create";
@@ -653,8 +655,8 @@ namespace LorraRex.Util
             // ストアの切り替え(ネイティブのストアを使うか、SQLiteか)
         public static bool USE_LETSTALK_STORE = false;
         public static bool USE_TALLERA_STORE = false;
-        // ローカルDBの初期バージョン
-        public const string INITIAL_LOCAL_DB_VERSION = "0";
+        // ローカルDBの初期バージョン(新しいDBは今のスキーマで作るので、更新の手順はない)
+        public static readonly string INITIAL_LOCAL_DB_VERSION = DB_VERSION.ToString();
         // PQ暗号化を止める
         public const bool TURN_OFF_PQ_ENCRYPT = false;
         // 復号失敗のテスト
@@ -734,7 +736,7 @@ namespace LorraRex.Util
         public enum TalkSortNum { Favorite = SORT_NUM_FAVORITE, Friends = SORT_NUM_CONTACT, PublicFriend = SORT_NUM_FRIEND, PublicUser = SORT_NUM_NONE_FRIEND }
         public enum SETTING_ON_OFF { Off = 0, On = 1 }
         public enum GroupType { GROUP = 0, ANONYMOUS = 1 }
-        public enum GroupRelation { Member = 0, Owner = 1 }
+        public enum GroupRelation { None = 0, Member = 1, Invite = 2, Owner = 3 }
 
         // ボットのテンプレートメッセージ
         public const string TEMPLATE = "template";
@@ -830,6 +832,19 @@ namespace LorraRex.Util
         public const int SELF_DESTRUCTION_ENCODE_FILE_MSG = (int)DBSchema.MessageType.DB_MESSAGE_TYPE_DECODE_FAIL;
         public const string SYNC_READ_MAP_KEY = "{0}";
 
+        // グループ一覧(サブグループ)の応答のキー
+        public const string STATUS = "status";
+        public const string CONTENT = "content";
+        public const string GROUPS = "groups";
+        public const string OWNERS = "owners";
+        public const string GROUP_ID = "group_id";
+        public const string GROUP_NAME = "group_name";
+        public const string GROUP_TYPE_KEY = "group_type";
+        public const string GROUP_INVITE = "group_invite";
+        public const string HAS_PERMISSION = "has_permission";
+        public const string MESSAGE_LAST_MESSAGE_ID = "last_message_id";
+        public const string MSG_REQ_GROUP_DATA_FAIL = "Request group data failed: status={0} group={1}";
+
         // messageテーブル
         public const string MESSAGE_TABLE = DBSchema.MESSAGE_TABLE_NAME;
         public const string MESSAGE_TABLE_ID = DBSchema.COMMON_ID;
@@ -851,5 +866,26 @@ namespace LorraRex.Util
         public const string MESSAGE_TYPE = DBSchema.SAFE_BOX_MESSAGE_TYPE;
         public const string LAST_CREATE_TIME = DBSchema.SAFE_BOX_MESSAGE_CREATE_TIME;
         public const string SEND_STATE = DBSchema.SAFE_BOX_MESSAGE_DOWNLOAD_STATUS;
+
+        // チャットキー取得の応答のキー(AccountManager.GetChatKey)
+        public const string KEY_RESULT_CODE = "result";
+        public const string RESULT_CODE = "data";
+        public const string RESULT_KEY = "key";
+        public const string RESULT_TIMESTAMP = "timestamp";
+
+        // メッセージテーブルに保存するメッセージの種別(DBSchema.MessageType の値)。
+        // ノートの種別は保存される種別がないので、どの種別とも重ならない負の値
+        public enum MessageType
+        {
+            LETSTALK_TEXT_MSG = DBSchema.MessageType.DB_MESSAGE_TYPE_MSG,
+            LETSTALK_GIF_MSG = DBSchema.MessageType.DB_MESSAGE_TYPE_GIF,
+            SYSTEM_CALL_INVITE_MSG = DBSchema.MessageType.DB_MESSAGE_TYPE_CALL,
+            SYSTEM_CALL_INVITE_RESPONSE_MSG = DBSchema.MessageType.DB_MESSAGE_TYPE_GROUP_CALL,
+            MSG_TEXT_NOTE = -1001,
+            MSG_AUDIO_NOTE = -1002,
+            MSG_AUDIO_NOTE_LIVE = -1003,
+            MSG_AUDIO_NOTE_SHARE = -1004,
+            MSG_AUDIO_NOTE_LIVE_SHARE = -1005,
+        }
     }
 }

@@ -32,5 +32,9 @@ namespace LorraRex.Util
                 Application.Current.Dispatcher.BeginInvoke(DispatcherPriority.Input, callback);
             }
         }
+        public static void BeginInvoke(Action callback, DispatcherPriority priority)
+        {
+            Application.Current.Dispatcher.BeginInvoke(priority, callback);
+        }
     }
 }

@@ -5,7 +5,7 @@ using System.Text.Json.Nodes;
 using System.Threading;
 using System.Windows;
 using LorraRex.Api.Account;
-using LorraRex.Api.Net.NetUtil;
+using static LorraRex.Api.Net.NetUtil;
 using LorraRex.Data;
 using LorraRex.DB;
 using LorraRex.DB.Data;
@@ -1209,10 +1209,10 @@ namespace LorraRex.Util
                                     else
                                     {
                                         DBManager.GetInstance().UpdateMessageById(long.Parse(msg.RowId), msgJson.ToRelaxedJson());
-                                        Message message = DBManager.GetInstance().GetMessageByID(long.Parse(msg.RowId));
-                                        if (message != null)
+                                        Message dbMessage = DBManager.GetInstance().GetMessageByID(long.Parse(msg.RowId));
+                                        if (dbMessage != null)
                                         {
-                                            MqttEvent.GetInstance().DispatchMessageChange(DataManager.GetInstance().GetChatRoomByID(msg.ChatroomId).AccountName, message);
+                                            MqttEvent.GetInstance().DispatchMessageChange(DataManager.GetInstance().GetChatRoomByID(msg.ChatroomId).AccountName, dbMessage);
                                         }
                                     }
                                     ThreadPool.QueueUserWorkItem(o =>
@@ -1236,10 +1236,10 @@ namespace LorraRex.Util
                         else
                         {
                             DBManager.GetInstance().UpdateMessageById(long.Parse(msg.RowId), msgJson.ToRelaxedJson());
-                            Message message = DBManager.GetInstance().GetMessageByID(long.Parse(msg.RowId));
-                            if (message != null)
+                            Message dbMessage = DBManager.GetInstance().GetMessageByID(long.Parse(msg.RowId));
+                            if (dbMessage != null)
                             {
-                                MqttEvent.GetInstance().DispatchMessageChange(DataManager.GetInstance().GetChatRoomByID(msg.ChatroomId).AccountName, message);
+                                MqttEvent.GetInstance().DispatchMessageChange(DataManager.GetInstance().GetChatRoomByID(msg.ChatroomId).AccountName, dbMessage);
                             }
                         }
                     }

@@ -13,6 +13,14 @@ namespace LorraRex.Util
     class ImageUtil
     {
         public const int OrientationId = 0x0112;
+        // アプリに含まれる画像(システムの画像)のフォルダ
+        public const string SystemImageDir = "/Resources/";
+
+        // 画面のタイトルバーのアイコン
+        public static string GetAppIconT2()
+        {
+            return AppUtil.GetAppIconName();
+        }
 
         // Define thumb size
         const int MAX_SIZE = 250; // max image size (height or width)
@@ -20,7 +28,7 @@ namespace LorraRex.Util
         const int MIN_SIZE = 50;  // min image size (height or width)
         const float SCALE_MAX_SIZE = 2560.0f;
 
-        public static string CompressThumb(string file, long quality)
+        public static string CompressThumb(string file, long quality = 20)
         {
             if (!File.Exists(file))
             {

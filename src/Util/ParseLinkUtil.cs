@@ -44,7 +44,7 @@ namespace LorraRex.Util
 
         private ParseLinkUtil()
         {
-            MyRegex = new Regex(LorraRex.Util.LinkUtil.HYPER_LINK_PATTERN, RegexOptions.IgnoreCase | RegexOptions.Multiline);
+            MyRegex = new Regex(ConstantUtil.URL_REGEX_PAT, RegexOptions.IgnoreCase | RegexOptions.Multiline);
         }
 
         public void Add(BaseMessage message)
@@ -100,7 +100,7 @@ namespace LorraRex.Util
                 ServicePointManager.SecurityProtocol = SecurityProtocolType.Tls | SecurityProtocolType.Tls11 | SecurityProtocolType.Tls12;
                 ServicePointManager.Expect100Continue = true;
                 HttpWebRequest hwr = WebRequest.Create(urlLink) as HttpWebRequest;
-                hwr.UserAgent = AppConfig.NAME + "|" + AppConfig.VERSION;
+                hwr.UserAgent = ConstantUtil.AppName + "|" + LorraRex.Api.Account.AccountManager.getClient_ver();
                 hwr.UseDefaultCredentials = false;
                 hwr.Timeout = 10000;
                 HttpWebResponse r = hwr.GetResponse() as HttpWebResponse;
@@ -157,7 +157,7 @@ namespace LorraRex.Util
                         {
                             ServicePointManager.SecurityProtocol = SecurityProtocolType.Tls | SecurityProtocolType.Tls11 | SecurityProtocolType.Tls12;
                             HttpWebRequest hwr = WebRequest.Create(url) as HttpWebRequest;
-                            hwr.UserAgent = AppConfig.NAME + "|" + AppConfig.VERSION;
+                            hwr.UserAgent = ConstantUtil.AppName + "|" + LorraRex.Api.Account.AccountManager.getClient_ver();
                             hwr.UseDefaultCredentials = false;
                             hwr.Timeout = 10000;
                             HttpWebResponse r = hwr.GetResponse() as HttpWebResponse;

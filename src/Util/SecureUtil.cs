@@ -20,6 +20,8 @@ namespace LorraRex.Util
         public static string SECRET_KEY = "LETSTALKSECRET";
         public const string PQ_HASH_CONTENT_KEY = "LetstalkPQHashKey";
         public const string DEFAULT_SALT = "letstalk";
+        // パスワードなどの文字列をバイト列にする時の文字コード
+        public const string DEFUALT_STRING_ENCODING = "UTF-8";
         public const string DEFAULT_INFO = "key_version1";
         private static string DESKTOP_AUTH_ROOT_KEY = "LetstalkDesktopAuthRootKey"; 
         private static string DESKTOP_AUTH_ROOT_IV = "LetstalkDesktopAuthRootIV"; 
@@ -603,7 +605,7 @@ namespace LorraRex.Util
             IJwtDecoder decoder = new JwtDecoder(serializer, validator, urlEncoder, algorithm);
             try
             {
-                dateTime = decoder.Decode(encodeText, verify: false);
+                dateTime = decoder.Decode(encodeText);
             }
             catch (Exception)
             {

@@ -13,6 +13,8 @@ namespace LorraRex.Util
         public const long ONE_MINUTE_MILLISECONDS = 60000;
         public const long ONE_DAY_MILLISECONDS = 86400000;
         public const long ONE_HOUR_MILLISECONDS = 3600000;
+        public const long ONE_DAY = ONE_DAY_MILLISECONDS;
+        public const long ONE_HOUR = ONE_HOUR_MILLISECONDS;
         public const long ONE_MONTH_MILLISECONDS = 2592000000;
         public const long ONE_YEAR_MILLISECONDS = 31536000000;
 

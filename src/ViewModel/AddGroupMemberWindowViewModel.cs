@@ -15,6 +15,7 @@ using LorraRex.DB.Data;
 using LorraRex.Api.Account;
 
 using CommunityToolkit.Mvvm.Input;
+using CommunityToolkit.Mvvm.Messaging;
 using System.Windows.Controls.Primitives;
 using System.Security.Policy;
 

@@ -14,6 +14,7 @@ using System.Text.Json.Nodes;
 using System.Threading;
 using System.Windows;
 using System.Windows.Data;
+using System.Windows.Threading;
 
 namespace LorraRex.ViewModel
 {
@@ -63,7 +64,7 @@ namespace LorraRex.ViewModel
         {
             switch (obj.Type)
             {
-                case AddGroupMemberWindowViewModel.AddGroupMemberWindowActionType.LoadSuccess:
+                case AddGroupMemberWindowViewModel.AddGroupMemberWindowActionType.LoadData:
                     LoadAddMemberContact(obj.Param as ObservableCollection<CompoundContact>);
                     break;
             }

@@ -8,7 +8,6 @@ using LorraRex.DB.Data;
 using LorraRex.Messages;
 using LorraRex.Util;
 using LorraRex.Util.NewMvvmAction;
-using LorraRex.Util.NewMvvmAction.Data;
 using System;
 using System.Collections.Generic;
 using System.Collections.ObjectModel;
@@ -778,6 +777,7 @@ namespace LorraRex.ViewModel
         public enum CreateGroupMemberListActionType
         {
             ServiceError,
+            ShowServiceErrorDialog,
         }
 
         private void CropImage(object value)

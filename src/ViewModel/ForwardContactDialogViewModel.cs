@@ -60,7 +60,7 @@ namespace LorraRex.ViewModel
         {
             switch (obj.Type)
             {
-                case ForwardContactActionType.MainMenuGetLatestChatroomsResult:
+                case ForwardContactActionType.LatestChatroomsResult:
                     {
                         List<CompoundContact> latestList = (List<CompoundContact>)obj.Param;
                         DispatcherUtil.BeginInvoke(() =>

@@ -27,7 +27,7 @@ using Size = System.Drawing.Size;
 namespace LorraRex.ViewModel
 {
     public partial class MainChatViewModel : BindableBase, IDisposable,
-        IRecipient<MainMenuAction>, IRecipient<MainChatAction>, IRecipient<EditGroupWindowViewModel.EditGroupWindowAction>
+        IRecipient<MainMenuAction>, IRecipient<MainChatViewModel.MainChatAction>, IRecipient<EditGroupWindowViewModel.EditGroupWindowAction>
     {
         private void HandleChatroomSetting(int type, Contact? vContact, GroupInfo? vGroupInfo)
         {

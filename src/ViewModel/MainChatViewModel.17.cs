@@ -322,7 +322,7 @@ namespace LorraRex.ViewModel
             }));
         }
 
-        private void mqttManager_OnMessageArrived(CompoundChatRoom commpoundChatRoom, bool flashIcon)
+        private void mqttManager_OnMessageArrived(CompoundChatRoom commpoundChatRoom, bool flashIcon = false)
         {
             List<CompoundChatRoom> compoundChatRoomList = new List<CompoundChatRoom>();
             compoundChatRoomList.Add(commpoundChatRoom);

@@ -1,6 +1,6 @@
 using CommunityToolkit.Mvvm.Messaging;
 using LorraRex.Api.Account;
-using LorraRex.App.Scheduler.ViewModel;
+using System.Windows.Threading;
 using LorraRex.Command;
 using LorraRex.Data;
 using LorraRex.DB;
@@ -145,6 +145,7 @@ namespace LorraRex.ViewModel
             StopVoice,
             OnceInRoom,
             StopStickerAnimation,
+            ViaNotification,
         }
 
         public enum EnumSearchMode

@@ -20,7 +20,7 @@ using System.Windows;
 namespace LorraRex.ViewModel
 {
     public partial class MainChatViewModel : BindableBase, IDisposable,
-        IRecipient<MainMenuAction>, IRecipient<MainChatAction>, IRecipient<EditGroupWindowViewModel.EditGroupWindowAction>
+        IRecipient<MainMenuAction>, IRecipient<MainChatViewModel.MainChatAction>, IRecipient<EditGroupWindowViewModel.EditGroupWindowAction>
     {
         private void mqttManager_OnSendSchedule(int status, long taskTime, Schedule schedule, long chatroomId)
         {

@@ -24,7 +24,7 @@ namespace LorraRex.ViewModel
     /// <summary>
     /// Represents the view model for the main chat window
     /// </summary>
-    public partial class MainChatViewModel : BindableBase, IDisposable, IRecipient<MainMenuAction>, IRecipient<MainChatAction>, IRecipient<EditGroupWindowViewModel.EditGroupWindowAction>
+    public partial class MainChatViewModel : BindableBase, IDisposable, IRecipient<MainMenuAction>, IRecipient<MainChatViewModel.MainChatAction>, IRecipient<EditGroupWindowViewModel.EditGroupWindowAction>
     {
         public Dictionary<string, string> DoSaveAsBeforeAddToPost(List<BaseMessage> msgList)
         {

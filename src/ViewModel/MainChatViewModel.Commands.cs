@@ -403,6 +403,84 @@ namespace LorraRex.ViewModel
             hasUnsended = false;
         }
 
+        /// <summary>
+        /// ShowCheckType values the view compares with (1 delete, 3/4/6 save, 5 copy are the view's own numbers).
+        /// </summary>
+        public const int SHARE = 2;
+        public const int CALENDAR_SHARE = 7;
+        public const int CALENDAR_RESERVE = 8;
+        public const int CALENDAR_CREATE = 9;
+
+        /// <summary>
+        /// The message of the html editor before it is sent: its html as Msg, the editor's code as Content.
+        /// </summary>
+        public BaseMessage GenerateMsgFromTextBox(string text, string code)
+        {
+            return new BaseMessage
+            {
+                Msg = text,
+                Content = code,
+                Owner = GetMyUserName(),
+                MsgType = (int)MqttMessage.MessageType.MSG,
+                ServerTime = TimeUtil.GetCurrentMilliseconds(),
+            };
+        }
+
+        /// <summary>
+        /// Sends the html editor's message to the room, with its mentions.
+        /// </summary>
+        public void AddMsg(BaseMessage message)
+        {
+            if (message == null || lastRoom == null || CheckBlocked())
+            {
+                return;
+            }
+            CompoundChatRoom room = new CompoundChatRoom(lastRoom.Type, lastRoom.ChatRoom, lastRoom.GroupInfo);
+            string quoteAccount = UseQuote ? UseQuoteAccount ?? "" : "";
+            string quoteContent = UseQuote ? UseQuoteContent ?? "" : "";
+            long quoteGlobalId = UseQuote ? QuoteGlobalId : -1;
+            JsonArray mentionArray = new JsonArray();
+            if (message.MsgUserList != null)
+            {
+                foreach (Contact contact in message.MsgUserList)
+                {
+                    mentionArray.Add(contact.AccountName);
+                }
+            }
+            string json = MqttMessage.CreateJsonMessageWithMention(message.Msg, mentionArray, quoteAccount, quoteContent, quoteGlobalId, false, TextFontSize, true);
+            if (room.Type == ConstantUtil.ROOM_TYPE_GROUP && room.GroupInfo != null)
+            {
+                SendMessageManager.SendGroupMessage(json, room.GroupInfo, MqttMessage.MessageType.MSG);
+            }
+            else if (room.ChatRoom != null && room.ChatRoom.Contact != null)
+            {
+                SendMessageManager.SendMessage(json, room.ChatRoom.Contact, MqttMessage.MessageType.MSG);
+            }
+            CancelQuote();
+            CancelEdit();
+            hasUnsended = false;
+        }
+
+        /// <summary>
+        /// Sends a reaction (agree, heart, comment...) to a message of the room.
+        /// </summary>
+        public void SendFeedbackMessage(BaseMessage msg, FeedbackMessage feedback)
+        {
+            if (msg == null || feedback == null || lastRoom == null || CheckBlocked())
+            {
+                return;
+            }
+            string json = MqttMessage.CreateLocalFeedbackMessage(msg.GlobalID, feedback.FeedbackType, feedback.FeedbackValue, feedback.FeedbackComment);
+            if (lastRoom.GroupInfo != null)
+            {
+                SendMessageManager.SendGroupMessage(json, lastRoom.GroupInfo, MqttMessage.MessageType.FEEDBACK_MSG);
+            }
+            else if (lastRoom.ChatRoom != null && lastRoom.ChatRoom.Contact != null)
+            {
+                SendMessageManager.SendMessage(json, lastRoom.ChatRoom.Contact, MqttMessage.MessageType.FEEDBACK_MSG);
+            }
+        }
+
         public void SendBroadcastMessages(List<string> msgList)
         {
             if (!IsBroadcast || lastBroadcastTag == null || msgList == null)
@@ -581,7 +659,7 @@ namespace LorraRex.ViewModel
         {
             DispatcherUtil.BeginInvoke(() =>
             {
-                MessageBox.Show(text, Application.Current.Resources["Caution"]?.ToString() ?? "", MessageBoxButton.OK, MessageBoxImage.Warning);
+                MessageBox.Show(text);
             });
         }
     }

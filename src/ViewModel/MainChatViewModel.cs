@@ -255,8 +255,8 @@ namespace LorraRex.ViewModel
             SetBurnAfterReadCommand = new SimpleCommand(SetBurnAfterRead);
             SetScheduleCommand = new SimpleCommand(SetSchedule);
             DropCommand = new SimpleCommand(OnDrop);
-            CancelQuoteCommand = new SimpleCommand(CancelQuote);
-            CancelEditCommand = new SimpleCommand(CancelEdit);
+            CancelQuoteCommand = new SimpleCommand(o => CancelQuote());
+            CancelEditCommand = new SimpleCommand(o => CancelEdit());
             CancelAtSignCommand = new SimpleCommand(CancelAtSign);
             SendContactCommand = new SimpleCommand(SendContact);
             UnblockCommand = new SimpleCommand(UnblockContact);

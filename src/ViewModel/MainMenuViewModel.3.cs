@@ -423,10 +423,6 @@ namespace LorraRex.ViewModel
 
             return result;
         }
-        public ObservableCollection<CompoundChatRoom> ChatList { get; set; }
-
-        public ObservableCollection<CompoundContact> ContactList { get; set; }
-
         private void RemoveContact(Contact contact)
         {
             foreach(CompoundContact item in ContactList)

@@ -603,20 +603,5 @@ namespace LorraRex.ViewModel
                 return check;
             }
         }
-        /**
-         * 태그 생성, 수정, 삭제 창 액션 종류 정의 
-         */
-        public enum CreateTagWindowActionType
-        {
-            CreateTag = 0,
-            CreateTagSuccess = 1,
-            CreateTagFail = 2,
-            AddTagContact = 3
-        }
-        public class CreateTagWindowAction
-        {
-            public CreateTagWindowActionType Type { get; set; }
-            public object Param { get; set; }
-        }
     }
 }

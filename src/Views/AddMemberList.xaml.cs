@@ -12,8 +12,7 @@ using LorraRex.Util;
 using LorraRex.ViewModel;
 using Microsoft.Toolkit.Uwp.Notifications;
 using static LorraRex.ViewModel.AddMemberListViewModel;
-using LorraRex.DB.Dao;
-using static LorraRex.Util.NewMvvmAction;
+using LorraRex.Util.NewMvvmAction;
 
 namespace LorraRex.Views
 {

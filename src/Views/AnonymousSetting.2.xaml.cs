@@ -2,7 +2,6 @@ using LorraRex.Api.Account;
 using LorraRex.Api.Net;
 using LorraRex.DB;
 using LorraRex.Data;
-using LorraRex.Messages.GroupCard;
 using LorraRex.Messages;
 using LorraRex.Util;
 using LorraRex.ViewModel;
@@ -17,39 +16,16 @@ using Microsoft.Win32;
 using System.IO;
 using LorraRex.Api;
 using System.Net;
-using LorraRex.db;
-using LorraRex.Messages.Call;
 using LorraRex.Mqtt.Event;
-using LorraRex.Messages.Models;
-using LorraRex.Messages.UI;
 using CommunityToolkit.Mvvm.Messaging;
 using System.Windows.Controls.Primitives;
-using LorraRex.Api.Tallera;
-using LorraRex.Messages.Event;
-using LorraRex.Api.Multimedia;
 using System.Windows.Ink;
 using System.Windows.Interop;
-using LorraRex.Messages.reminder;
-using LorraRex.ViewControls;
 using System.Windows.Controls.Ribbon;
-using LorraRex.Touch;
 using Group = System.Windows.Controls.GroupBox;
 using TextBox = System.Windows.Controls.TextBox;
-using LorraRex.Messages.Tallera;
-using LorraRex.Responses.Jobs;
-using LorraRex.Responses;
-using static LorraRex.Responses.TalleraResponse;
-using LorraRex.Security;
-using LorraRex.Responses.MessagesPush;
-using static LorraRex.Responses.Jobs.JobsResponse;
 using System.Windows.Media.Animation;
-using LorraRex.Settings;
 using System.Text.Json;
-using LorraRex.Api.Jobs;
-using LorraRex.Responses.Events;
-using static LorraRex.Responses.Notice;
-using static LorraRex.Requests.Posts.Post;
-using LorraRex.Responses.Order;
 
 namespace LorraRex.Views
 {
@@ -206,7 +182,7 @@ namespace LorraRex.Views
                                 if (!this.viewModel.CanCreateSubGroup && this.viewModel.CanCreatePrivateSubGroup)//公群不能開啟代表子群也不能開啟私群
                                 {
                                     this.viewModel.CanCreatePrivateSubGroup = false;
-                                    adminLevel = CommonUtil.GetAdminLevelResult(this.viewModel.Group.AdminLevel, AccountManager.TYPE.CREATE_PRIVATE_SUB_GROUP, false);
+                                    adminLevel = CommonUtil.GetAdminLevelResult(this.viewModel.Group.AdminLevel, (int)AccountManager.TYPE.CREATE_PRIVATE_SUB_GROUP, false);
                                     SetAdminLevel(adminLevel, 11);
                                 }
                                 break;

@@ -19,23 +19,14 @@ using Google.Apis.Auth.OAuth2;
 using Google.Apis.Util.Store;
 using Google.Apis.Calendar.v3;
 using Google.Apis.Services;
-using LorraRex.Data.Table;
 using CommunityToolkit.Mvvm.Messaging;
-using LorraRex.VoIP;
-using LorraRex.VoIP.e2e;
 using System.Windows.Controls;
 using System.Windows.Media;
-using LorraRex.ViewModel.Items;
 using LorraRex.Api.Account;
 using LorraRex.Messages;
-using LorraRex.VoIP.Sfu;
 using System.Text.RegularExpressions;
-using LorraRex.Controllers;
 using LorraRex.Data;
 using LorraRex.Mqtt.Event;
-using LorraRex.Api.Blacklist;
-using static LorraRex.Util.FileUtil;
-using static LorraRex.Util.ScreenShotComponent;
 
 namespace LorraRex.Views
 {

@@ -1,7 +1,6 @@
 using CefSharp.Wpf;
 using CommunityToolkit.Mvvm.Messaging;
 using LorraRex.Api.Account;
-using LorraRex.Api.Member;
 using LorraRex.Data;
 using LorraRex.DB;
 using LorraRex.DB.Data;

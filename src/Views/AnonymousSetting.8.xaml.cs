@@ -1,5 +1,4 @@
 using CommunityToolkit.Mvvm.Messaging;
-using LorraRex.Api.Response;
 using LorraRex.Data;
 using LorraRex.DB;
 using LorraRex.DB.Data;

@@ -1,10 +1,7 @@
 using CommunityToolkit.Mvvm.DependencyInjection;
 using CommunityToolkit.Mvvm.Messaging;
-using LorraRex.Control;
 using LorraRex.DB;
-using LorraRex.Log;
 using LorraRex.Mqtt.Event;
-using LorraRex.Network;
 using LorraRex.Util;
 using LorraRex.View;
 using LorraRex.ViewModel;

@@ -17,7 +17,6 @@ using LorraRex.Mqtt.Event;
 using LorraRex.Util;
 using LorraRex.ViewModel;
 using LetsControls;
-using LorraRex.Callback;
 
 namespace LorraRex.Views
 {

@@ -8,17 +8,8 @@ using System.Windows.Controls;
 using System.Windows.Documents;
 using System.Windows.Input;
 using LorraRex.DB.Data;
-using LorraRex.Mode.Events;
-using LorraRex.UserView;
 using LorraRex.ViewModel;
-using LorraRex.Networks.Net.Disk;
-using LorraRex.Models.Dto;
 using LorraRex.Util;
-using LorraRex.Networks.Net;
-using LorraRex.Models.Enums;
-using LorraRex.Models.Events;
-using LorraRex.Networks.Net.UMC;
-using LorraRex.Networks.Net.UMCTCP;
 using Org.BouncyCastle.Asn1.Utilities;
 
 namespace LorraRex.Views

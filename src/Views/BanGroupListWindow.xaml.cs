@@ -1,6 +1,4 @@
 using LorraRex.DB.Data;
-using LorraRex.Models.Enums;
-using LorraRex.Services;
 using LorraRex.Util;
 using LorraRex.ViewModel;
 using System;

@@ -1,9 +1,7 @@
 using CommunityToolkit.Mvvm.Messaging;
 using LorraRex.Api.Account;
-using LorraRex.Api.Account.DataModel;
 using LorraRex.DB;
 using LorraRex.DB.Data;
-using LorraRex.Lib.Util;
 using LorraRex.Mqtt.Event;
 using LorraRex.Util;
 using LorraRex.ViewModel;

@@ -1,17 +1,12 @@
 #nullable disable
 
 using CommunityToolkit.Mvvm.Messaging;
-using Tallera;
 using LorraRex.DB;
 using LorraRex.DB.Data;
-using LorraRex.Manager;
 using LorraRex.Mqtt.Event;
-using LorraRex.Mqtt.Socket;
 using LorraRex.Properties;
 using LorraRex.Util;
 using LorraRex.ViewModel;
-using LorraRex.Views.Chat;
-using LorraRex.Views.Moment;
 using System;
 using System.Collections.Generic;
 using System.IO;

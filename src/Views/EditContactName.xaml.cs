@@ -1,7 +1,6 @@
 using LorraRex.Api.Account;
 using LorraRex.DB;
 using LorraRex.Data;
-using LorraRex.Mqtt.Data;
 using LorraRex.Mqtt.Event;
 using LorraRex.Properties;
 using LorraRex.Util;

@@ -15,13 +15,11 @@ using CefSharp.Wpf;
 using CommunityToolkit.Mvvm.Messaging;
 using LorraRex.Api.Account;
 using LorraRex.Api.Account.Data;
-using LorraRex.Command.Message;
 using LorraRex.DB;
 using LorraRex.DB.Data;
 using LorraRex.Data;
 using LorraRex.Mqtt.Event;
 using LorraRex.ViewModel;
-using LorraRex.ViewModel.Message;
 using LorraRex.Util;
 using LorraRex.Command;
 

@@ -2,8 +2,6 @@ using System;
 using System.Drawing;
 using System.Windows;
 using System.Windows.Input;
-using LorraRex.ControlView;
-using LorraRex.Helper;
 using LorraRex.Model;
 using LorraRex.Util;
 using LorraRex.ViewModel;

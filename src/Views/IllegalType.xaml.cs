@@ -5,11 +5,8 @@ using System.Windows.Controls;
 using System.Windows.Controls.Primitives;
 using System.Windows.Input;
 using log4net;
-using LorraRex.Api.Chat;
 using LorraRex.Data;
 using LorraRex.DB;
-using LorraRex.Com;
-using LorraRex.Com.ViewModel;
 using LorraRex.Util;
 using LorraRex.ViewModel;
 

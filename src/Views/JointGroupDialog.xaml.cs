@@ -10,7 +10,6 @@ using System.Windows.Media;
 using System.Windows.Media.Animation;
 using CommunityToolkit.Mvvm.Messaging;
 using LorraRex.Api.Account;
-using LorraRex.Com.Model;
 using LorraRex.Data;
 using LorraRex.DB;
 using LorraRex.DB.Data;

@@ -1,9 +1,6 @@
 using LorraRex.Api.Account;
 using LorraRex.Data;
 using LorraRex.DB.Data;
-using LorraRex.Env;
-using LorraRex.Setting.DataModel;
-using LorraRex.Skin.Network;
 using LorraRex.Util;
 using System;
 using System.Collections.Generic;

@@ -11,12 +11,9 @@ using LorraRex.DB;
 using LorraRex.Util;
 using LorraRex.Data;
 using LorraRex.ViewModel;
-using LorraRex.View.Component;
 using LorraRex.DB.Data;
 using LorraRex.Api.Account;
-using LorraRex.Api.Common;
 using LorraRex.Command;
-using LorraRex.View.Chat;
 
 namespace LorraRex.Views
 {

@@ -13,7 +13,6 @@ using LorraRex.Api.Account;
 using LorraRex.Data;
 using LorraRex.DB;
 using LorraRex.DB.Data;
-using LorraRex.Helper;
 using LorraRex.Mqtt;
 using LorraRex.Mqtt.Event;
 using LorraRex.Util;

@@ -17,12 +17,7 @@ using LorraRex.Api.Account.Data;
 using LorraRex.Data;
 using LorraRex.DB;
 using LorraRex.DB.Data;
-using LorraRex.DB.Persistence;
 using LorraRex.Mqtt.Event;
-using LorraRex.Mqtt.Service;
-using LorraRex.Style;
-using LorraRex.Theme;
-using LorraRex.Theme.Data;
 using LorraRex.Util;
 using LorraRex.ViewModel;
 

@@ -1,4 +1,3 @@
-using LorraRex.API;
 using LorraRex.DB.Data;
 using LorraRex.DB;
 using LorraRex.ViewModel;

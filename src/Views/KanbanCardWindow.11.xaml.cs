@@ -10,10 +10,7 @@ using System.Windows.Controls.Primitives;
 using System.Windows.Forms;
 using System.Windows.Markup;
 using System.Windows.Media;
-using LorraRex.Base;
 using LorraRex.DB.Data;
-using LorraRex.Service;
-using LorraRex.Spring.Util;
 using LorraRex.Util;
 using LorraRex.ViewModel;
 using WindowsFormsPoint = System.Drawing.Point;
@@ -24,14 +21,11 @@ using Microsoft.Toolkit.Uwp.Notifications;
 using Google.Apis.Calendar.v3.Data;
 using System.Windows.Media.Animation;
 using System.Text.Json;
-using LorraRex.Util.KanbanUtil;
 using System.Security.Policy;
 using System.Web;
-using LorraRex.Model.APIResult;
 using System.Printing;
 using Microsoft.Win32;
 using System.Net.Http;
-using LorraRex.ViewModel.KanbanCardPanelItem;
 using System.Security.Authentication;
 
 namespace LorraRex.Views

@@ -2,7 +2,6 @@ using CommunityToolkit.Mvvm.Messaging;
 using CommunityToolkit.Mvvm.Messaging.Messages;
 using LorraRex.DB;
 using LorraRex.DB.Data;
-using LorraRex.DB.Losts;
 using LorraRex.ViewModel;
 using Microsoft.Win32;
 using System;
@@ -17,15 +16,11 @@ using System.Windows.Media;
 using System.Windows.Media.Animation;
 using System.Windows.Media.Effects;
 using LorraRex.Api.Account;
-using LorraRex.Api.Calendar;
-using LorraRex.Bridge;
 using LorraRex.Data;
-using LorraRex.Response;
 using LorraRex.Util;
 using Microsoft.Toolkit.Uwp.Notifications;
 using MouseButtonEventArgs = System.Windows.Input.MouseButtonEventArgs;
 using QRCoder;
-using LorraRex.Control;
 using ConversationData = LorraRex.Response.ConversationData;
 
 

@@ -13,20 +13,11 @@ using Microsoft.Win32;
 using Windows.ApplicationModel.Calls;
 using CommunityToolkit.Mvvm.Messaging;
 using LorraRex.Api.Account;
-using LorraRex.Common;
 using LorraRex.Data;
 using LorraRex.DB;
 using LorraRex.DB.Data;
-using LorraRex.Download;
-using LorraRex.Download.Data;
-using LorraRex.Emotion;
-using LorraRex.FTP;
-using LorraRex.Hardware;
-using LorraRex.Log;
-using LorraRex.SayBoardEvent;
 using LorraRex.Util;
 using LorraRex.ViewModel;
-using LorraRex.Conference;
 
 namespace LorraRex.Views;
 

@@ -27,8 +27,6 @@ using LorraRex.ViewModel;
 using LorraRex.Api.Account;
 using CefSharp;
 using System.Text.Json;
-using LorraRex.Views.Util;
-using LorraRex.Forward.Data;
 using System.Windows.Shapes;
 using NReco.VideoConverter;
 using NReco.VideoInfo;

@@ -6,20 +6,16 @@ using System.Windows.Input;
 using Microsoft.Win32;
 using LorraRex.Component;
 using LorraRex.Model;
-using LorraRex.Proc;
 using LorraRex.Util;
 using LorraRex.ViewModel;
 using CommunityToolkit.Mvvm.Messaging;
-using LorraRex.Controls;
 using System.Net.Http;
-using LorraRex.Service;
 using System.Net.NetworkInformation;
 using log4net;
 using System.Reflection;
 using NReco.VideoInfo;
 using System.Security.AccessControl;
 using System.Security.Principal;
-using LorraRex.Util.log;
 
 namespace LorraRex.Views
 {
@@ -173,12 +169,21 @@ namespace LorraRex.Views
                 }
                 else
                 {
+                    this.textPassword.Password = this.viewModel.Password;
                     this.textPassword.Focus();
                     typeof(PasswordBox).GetMethod(LorraRex.Properties.Resources.TAG04, BindingFlags.NonPublic | BindingFlags.Instance).Invoke(this.textPassword, new object[] { this.viewModel.Password.Length, 0 });
 
                 }
             }, 0);
 
+        }
+
+        private void textPassword_PasswordChanged(object sender, RoutedEventArgs e)
+        {
+            if (this.viewModel != null && this.viewModel.Password != this.textPassword.Password)
+            {
+                this.viewModel.Password = this.textPassword.Password;
+            }
         }
 
         private void TextBlock_MouseLeftButtonDown(object sender, MouseButtonEventArgs e)

@@ -1,9 +1,7 @@
 using CefSharp;
 using CommunityToolkit.Mvvm.Messaging;
-using LorraRex.Controls;
 using LorraRex.Data;
 using LorraRex.DB;
-using LorraRex.DB.CompoundData;
 using LorraRex.DB.Data;
 using LorraRex.Messages;
 using LorraRex.ViewModel;

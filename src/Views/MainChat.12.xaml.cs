@@ -1,15 +1,10 @@
 using CommunityToolkit.Mvvm.Messaging;
 using CommunityToolkit.Mvvm.Messaging.Messages;
-using LorraRex.Common;
-using LorraRex.CustomControls;
 using LorraRex.Data;
 using LorraRex.DB;
 using LorraRex.DB.Data;
-using LorraRex.Models;
 using LorraRex.Util;
 using LorraRex.ViewModel;
-using LorraRex.Views.Setting;
-using LorraRex.Views.UserProfile;
 using log4net;
 using NReco.VideoConverter;
 using NReco.VideoInfo;
@@ -22,7 +17,6 @@ using System.Windows.Controls;
 using System.Windows.Input;
 using System.Windows.Media;
 using System.Windows.Media.Animation;
-using static LorraRex.Util.NameUtil;
 
 namespace LorraRex.Views
 {

@@ -1,4 +1,3 @@
-using LorraRex.Base;
 using LorraRex.Data;
 using LorraRex.DB;
 using LorraRex.DB.Data;

@@ -1,9 +1,5 @@
 using CefSharp;
 using LorraRex.Api.Account;
-using LorraRex.Api.Chuighe;
-using LorraRex.Api.Http;
-using LorraRex.Api.Note;
-using LorraRex.Api.Websocket;
 using LorraRex.DB;
 using LorraRex.DB.Data;
 using LorraRex.Util;
@@ -22,13 +18,10 @@ using CommunityToolkit.Mvvm.Messaging;
 using LorraRex.ViewModel;
 using System.Windows.Documents;
 using LorraRex.Data;
-using LorraRex.Api.BibleMusic;
 using System.Collections.Generic;
-using LorraRex.ViewModel.Data;
 
 using System.Windows.Controls.Primitives;
 using Microsoft.Win32;
-using LorraRex.Api.Note.Dto;
 using System.Net.Http.Json;
 using System.Linq;
 using NReco.VideoInfo;
@@ -208,7 +201,7 @@ namespace LorraRex.Views
             if (momentData != null)
             {
                 AccountManager.GetInstance().GetNoteState(
-                    onRequestSuccess: (data) =>
+                    (data) =>
                     {
                         DispatcherUtil.BeginInvoke(() =>
                         {
@@ -257,7 +250,7 @@ namespace LorraRex.Views
                             }
                         }, 0);
                     },
-                    onRequestFail: (e) =>
+                    (e) =>
                     {
                         DispatcherUtil.BeginInvoke(() =>
                         {

@@ -17,7 +17,6 @@ using CefSharp.Wpf;
 using CommunityToolkit.Mvvm.Messaging;
 using LorraRex.Data;
 using LorraRex.DB.Data;
-using LorraRex.Domain;
 using LorraRex.Util;
 using LorraRex.ViewModel;
 using Microsoft.Win32;
@@ -30,10 +29,6 @@ using Stream = System.IO.Stream;
 using StreamWriter = System.IO.StreamWriter;
 using UserControl = System.Windows.Controls.UserControl;
 using Clipboard = System.Windows.Clipboard;
-using LorraRex.Network;
-using LorraRex.DB.Dao;
-using LorraRex.Enums;
-using LorraRex.Network.API;
 
 #endregion
 

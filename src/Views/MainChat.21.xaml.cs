@@ -1,14 +1,8 @@
 using CommunityToolkit.Mvvm.Messaging;
 using CommunityToolkit.Mvvm.Messaging.Messages;
-using LorraRex.AddOn;
-using LorraRex.Addon;
-using LorraRex.Comparer;
 using LorraRex.Data;
-using LorraRex.Data.Message;
 using LorraRex.DB;
 using LorraRex.DB.Data;
-using LorraRex.Services.Kanban;
-using LorraRex.Services.RoomSetting;
 using LorraRex.Util;
 using LorraRex.ViewModel;
 using Microsoft.Win32;

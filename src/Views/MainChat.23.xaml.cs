@@ -13,16 +13,12 @@ using CefSharp.Wpf;
 using QRCoder;
 using NReco.VideoConverter;
 using CommunityToolkit.Mvvm.Messaging;
-using LorraRex.Config;
 using LorraRex.Data;
 using LorraRex.DB;
 using LorraRex.DB.Data;
 using LorraRex.ViewModel;
 using LorraRex.Util;
-using LorraRex.Util.HtmlerTool;
-using LorraRex.Util.CheckResource;
 using LorraRex.Util.NewMvvmAction;
-using LorraRex.Util.PowerpointTool;
 
 namespace LorraRex.Views
 {

@@ -19,7 +19,6 @@ using CommunityToolkit.Mvvm.Messaging;
 using CefSharp;
 using LorraRex.DB;
 using CefSharp.Wpf;
-using LorraRex.Notification;
 using System.Collections.ObjectModel;
 using Windows.ApplicationModel.VoiceCommands;
 using static LorraRex.ViewModel.MainChatViewModel;

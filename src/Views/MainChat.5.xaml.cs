@@ -2,12 +2,9 @@ using System.Windows.Documents;
 using System.IO.Compression;
 using CommunityToolkit.Mvvm.Input;
 using CommunityToolkit.Mvvm.Messaging;
-using LorraRex.Controls;
 using LorraRex.Data;
 using LorraRex.DB;
 using LorraRex.DB.Data;
-using LorraRex.Manager;
-using LorraRex.Networks;
 using LorraRex.Util;
 using LorraRex.View;
 using LorraRex.ViewModel;
@@ -27,7 +24,6 @@ using System.Windows.Controls.Ribbon;
 using System.Windows.Media;
 using System.Windows.Media.Animation;
 using System.Windows.Threading;
-using LorraRex.Contain;
 
 namespace LorraRex.Views;
 

@@ -1,23 +1,9 @@
 using CommunityToolkit.Mvvm.Messaging;
 using LorraRex.Api.Account;
-using LorraRex.Api.Announcement;
-using LorraRex.Api.Broadcast;
-using LorraRex.Api.Chat;
-using LorraRex.Api.DiscountCode;
-using LorraRex.Api.File;
-using LorraRex.Api.Game;
-using LorraRex.Api.Group;
-using LorraRex.Api.Invite;
-using LorraRex.Api.Webinar;
-using LorraRex.Constant;
-using LorraRex.Controls;
 using LorraRex.Data;
 using LorraRex.DB;
 using LorraRex.DB.Data;
-using LorraRex.src.Data;
-using LorraRex.Library.BackgroundUtility;
 using LorraRex.Mqtt;
-using LorraRex.Mqtt.Data;
 using LorraRex.Mqtt.Event;
 using LorraRex.Util;
 using LorraRex.ViewModel;
@@ -37,15 +23,11 @@ using System.Windows.Navigation;
 using System.Windows.Threading;
 using Windows.Security.Cryptography;
 using System.Web;
-using LorraRex.Tools;
 using System.Windows.Shell;
 using System.Text.Json;
 using Microsoft.Toolkit.Uwp.Notifications;
-using static LorraRex.Util.CallTool;
 using System.Windows.Forms.Design;
-using static LorraRex.Tools.AppliedTools;
 using ICSharpCode.SharpZipLib.Zip;
-using static LorraRex.DB.Data.Collect;
 
 namespace LorraRex.Views
 {

@@ -23,10 +23,8 @@ using LorraRex.DB;
 using System.Windows.Markup;
 using LorraRex.View;
 using LorraRex.DB.Data;
-using LorraRex.Mqtt.Data;
 using LorraRex.Util;
 using LorraRex.Util.NewMvvmAction;
-using LorraRex.Communication.ProtocolHandler;
 using static System.Net.Mime.MediaTypeNames;
 
 namespace LorraRex.Views

@@ -371,7 +371,7 @@ namespace LorraRex.Views
         {
             JsonArray jArray = new JsonArray();
             jArray.Add(accountName);
-            OnRequestSuccessHandler onSuccess = data =>
+            AccountManager.OnRequestSuccessHandler onSuccess = data =>
             {
                 JsonObject response = data as JsonObject;
                 if (CommonUtil.GetIntFromJson(response, "status", 0) == 1)
@@ -385,7 +385,7 @@ namespace LorraRex.Views
                     DispatcherUtil.BeginInvoke(() => { ShowServiceErrorDialog(""); });
                 }
             };
-            OnRequestFailHandler onFail = error =>
+            AccountManager.OnRequestFailHandler onFail = error =>
             {
                 DispatcherUtil.BeginInvoke(() => { ShowServiceErrorDialog(""); });
             };

@@ -29,20 +29,13 @@ using System.Windows.Interop;
 using System.Drawing;
 using Windows.ApplicationModel.Appointments;
 
-using LorraRex.Api.Sync;
 using LorraRex.Api.Account;
 using LorraRex.DB;
 using LorraRex.DB.Data;
 using LorraRex.Data;
 using LorraRex.Messages;
 using LorraRex.Mqtt.Event;
-using LorraRex.RemoteObj.Data;
-using LorraRex.Sock.Event;
 using LorraRex.Util;
-using LorraRex.Util.MediaCodecUtil;
-using LorraRex.Messages.Manager;
-using LorraRex.Mqtt.Event.Param;
-using LorraRex.Mqtt.Manager;
 using LorraRex.ViewModel;
 
 using GiphyDotNet.Manager;

@@ -255,12 +255,12 @@ public partial class MeWindow : Window
                             }
                             else
                             {
-                                LogUtil.GetInstance().Debug(typeof(MessageWindow), "DownloadVideoAndOpen not exist:" + filePath);
+                                LogUtil.GetInstance().Debug(typeof(MeWindow), "DownloadVideoAndOpen not exist:" + filePath);
                             }
                         }
                         catch (Exception ex)
                         {
-                            LogUtil.GetInstance().Debug(typeof(MessageWindow), "" + ex.Message);
+                            LogUtil.GetInstance().Debug(typeof(MeWindow), "" + ex.Message);
                         }
 
                         DispatcherUtil.BeginInvoke(() =>
@@ -338,12 +338,12 @@ public partial class MeWindow : Window
                             }
                             else
                             {
-                                LogUtil.GetInstance().Debug(typeof(MessageWindow), "DownloadImageAndOpen not exist:" + filePath);
+                                LogUtil.GetInstance().Debug(typeof(MeWindow), "DownloadImageAndOpen not exist:" + filePath);
                             }
                         }
                         catch (Exception ex)
                         {
-                            LogUtil.GetInstance().Debug(typeof(MessageWindow), "" + ex.Message);
+                            LogUtil.GetInstance().Debug(typeof(MeWindow), "" + ex.Message);
                         }
 
                         DispatcherUtil.BeginInvoke(() =>
@@ -457,17 +457,17 @@ public partial class MeWindow : Window
                                     }
                                     else
                                     {
-                                        LogUtil.GetInstance().Debug(typeof(MessageWindow), "DownloadFileAndOpen firstFile not exist:" + filePath);
+                                        LogUtil.GetInstance().Debug(typeof(MeWindow), "DownloadFileAndOpen firstFile not exist:" + filePath);
                                     }
                                 }
                                 else
                                 {
-                                    LogUtil.GetInstance().Debug(typeof(MessageWindow), "DownloadFileAndOpen not exist:" + filePath);
+                                    LogUtil.GetInstance().Debug(typeof(MeWindow), "DownloadFileAndOpen not exist:" + filePath);
                                 }
                             }
                             catch (Exception ex)
                             {
-                                LogUtil.GetInstance().Debug(typeof(MessageWindow), "" + ex.Message);
+                                LogUtil.GetInstance().Debug(typeof(MeWindow), "" + ex.Message);
                             }
 
                             DispatcherUtil.BeginInvoke(() =>
@@ -552,12 +552,12 @@ public partial class MeWindow : Window
                             }
                             else
                             {
-                                LogUtil.GetInstance().Debug(typeof(MessageWindow), "DownloadVoice not exist:" + filePath);
+                                LogUtil.GetInstance().Debug(typeof(MeWindow), "DownloadVoice not exist:" + filePath);
                             }
                         }
                         catch (Exception ex)
                         {
-                            LogUtil.GetInstance().Debug(typeof(MessageWindow), "" + ex.Message);
+                            LogUtil.GetInstance().Debug(typeof(MeWindow), "" + ex.Message);
                         }
 
                         DispatcherUtil.BeginInvoke(() =>

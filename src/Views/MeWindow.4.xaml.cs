@@ -1,8 +1,5 @@
 using log4net.Util;
 using LorraRex.Api.Account;
-using LorraRex.Controls;
-using LorraRex.Controls.AlertWindow;
-using LorraRex.CustomControl;
 using LorraRex.Data;
 using LorraRex.DB;
 using LorraRex.DB.Data;
@@ -23,7 +20,6 @@ using log4net.Repository.Hierarchy;
 using GiphyDotNet.Model.Parameters;
 using System.Windows.Media.Animation;
 using System.Windows.Media;
-using LorraRex.Api.Webapp;
 
 namespace LorraRex.Views
 {

@@ -9,8 +9,6 @@ using System.Threading;
 using System.Windows;
 
 using LorraRex.Data;
-using LorraRex.Data.Events;
-using LorraRex.Data.Conference;
 using LorraRex.Util;
 
 namespace LorraRex.Views

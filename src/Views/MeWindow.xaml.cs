@@ -1,9 +1,7 @@
 using CommunityToolkit.Mvvm.Input;
-using LorraRex.Api.Http;
 using LorraRex.DB;
 using LorraRex.DB.Data;
 using LorraRex.Api.Account;
-using LorraRex.Control.CustomControl;
 using LorraRex.Data;
 using LorraRex.Mqtt.Event;
 using LorraRex.Util;

@@ -8,7 +8,6 @@ using System.Windows.Media.Animation;
 using CommunityToolkit.Mvvm.Messaging;
 using System.Threading;
 using System.IO;
-using LorraRex.Commons;
 using LorraRex.DB;
 using LorraRex.DB.Data;
 using LorraRex.Api.Account;
@@ -16,7 +15,6 @@ using LorraRex.Data;
 using LorraRex.Util;
 using SelraNor;
 using LorraRex.ViewModel;
-using LorraRex.Widgets;
 
 namespace LorraRex.Views
 {

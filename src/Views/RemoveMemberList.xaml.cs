@@ -1,6 +1,5 @@
 using CommunityToolkit.Mvvm.Messaging;
 using LorraRex.Api.Account;
-using LorraRex.Api.Chatroom;
 using LorraRex.Data;
 using LorraRex.DB;
 using LorraRex.DB.Data;

@@ -1,6 +1,5 @@
 using LorraRex.Mqtt.Event;
 using LorraRex.Util;
-using LorraRex.Util.Event;
 using LorraRex.ViewModel;
 using System;
 using System.Windows;

@@ -1,9 +1,7 @@
 using LorraRex.Api.Account;
-using LorraRex.Api.Domain;
 using LorraRex.Data;
 using LorraRex.DB;
 using LorraRex.DB.Data;
-using LorraRex.Logic;
 using LorraRex.Mqtt.Event;
 using LorraRex.Util;
 using LorraRex.View;

@@ -149,7 +149,7 @@ public partial class SettingFeedback : UserControl, SettingFeedbackViewModel.IDi
                 Width = 369,
                 SizeToContent = SizeToContent.Height,
                 WindowStartupLocation = WindowStartupLocation.CenterOwner,
-                Style = (Style)Application.Current.Resources["common_error_title"],
+                Style = (Style)Application.Current.Resources["DefaultWindowStyle"],
             };
             feedbackProgressDialog.DoCancel += FeedbackProgressDialog_DoCancel;
             progressDialog.Owner = DialogUtil.FindOwnerWindow(this);

@@ -7,12 +7,9 @@ using System.Text.Json.Nodes;
 using System.Windows;
 using System.Windows.Controls;
 using System.Windows.Controls.Primitives;
-using LorraRex.Controller.Manager;
 using LorraRex.DB.Data;
 using LorraRex.Util;
 using LorraRex.Data;
-using LorraRex.Util.Giphy;
-using LorraRex.Controls;
 
 namespace LorraRex.Views
 {

@@ -1,17 +1,10 @@
 using CommunityToolkit.Mvvm.Messaging;
 using GiphyDotNet.Model.Results;
 using LorraRex.Bean;
-using LorraRex.component;
 using LorraRex.Data;
 using LorraRex.DB;
 using LorraRex.DB.Data;
-using LorraRex.DB.DataBridge;
-using LorraRex.DB.DataBridge.ChatData;
-using LorraRex.DB.DataBridge.StickerData;
-using LorraRex.Enum;
-using LorraRex.Network;
 using LorraRex.Properties;
-using LorraRex.Service;
 using LorraRex.Util;
 using LorraRex.ViewModel;
 using log4net.Repository.Hierarchy;
@@ -58,10 +51,7 @@ using RadioButton = System.Windows.Controls.RadioButton;
 using SystemColors = System.Windows.SystemColors;
 using TextBox = System.Windows.Controls.TextBox;
 using Window = System.Windows.Window;
-using static LorraRex.ViewModel.StickerGiphyWindowViewModel;
-using LorraRex.component.sticker;
 using static System.Net.WebRequestMethods;
-using LorraRex.Objects.ViewModel.Settings;
 
 namespace LorraRex.Views
 {

@@ -9,15 +9,11 @@ using GiphyDotNet.Manager;
 using GiphyDotNet.Model.Parameters;
 
 using LorraRex.DB;
-using LorraRex.DB.DAO;
 using LorraRex.DB.Data;
-using LorraRex.NativeMethod;
 using LorraRex.Util;
 using LorraRex.ViewModel;
-using LorraRex.Enums;
 using System.Windows.Controls;
 using System.Windows.Interop;
-using static LorraRex.Views.CustomEmojiDetailView;
 
 namespace LorraRex.Views
 {

@@ -11,7 +11,6 @@ using GiphyDotNet.Model.Parameters;
 using LorraRex.DB;
 using LorraRex.DB.Data;
 using LorraRex.Data;
-using LorraRex.Http;
 using LorraRex.Messages;
 using LorraRex.Mqtt.Event;
 using LorraRex.Util;

@@ -9,7 +9,7 @@ using System.Windows.Media.Imaging;
 
 namespace LorraRex.DB.Data
 {
-    public class BaseMessage : INotifyPropertyChanged
+    public partial class BaseMessage : INotifyPropertyChanged
     {
         public event PropertyChangedEventHandler PropertyChanged;
 

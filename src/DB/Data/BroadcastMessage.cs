@@ -46,12 +46,5 @@ namespace LorraRex.DB.Data
         public string ReceivedMember { get; set; }
         public string ReadMember { get; set; }
         public long SendTime { get; set; }
-
-        // an expired file is shown without its content
-        public void SetExpiredView()
-        {
-            ShowMessage = !IsExpired;
-            NotifyPropertyChanged(nameof(IsExpired));
-        }
     }
 }

@@ -24,6 +24,8 @@ namespace LorraRex.DB.Data
             return contact;
         }
         public int HaveReminderMsg { get; set; } = -1;
+        public long LastSendTime { get; set; }
+        public long ReadToDeleteMillisecond { get; set; }
 
         public ChatRoom(long id, long last_update_time, string input_text, long last_msg_id, Contact contact, int type, string background_file_name, long draft_server_time, bool showInChatList)
         {

@@ -1,7 +1,5 @@
-using CefSharp.DevTools.Network;
 using LorraRex.Data;
 using LorraRex.Util;
-using LorraRex.v1.Data;
 using System;
 using System.ComponentModel;
 using System.Drawing.Imaging;

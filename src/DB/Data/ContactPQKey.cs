@@ -1,7 +1,15 @@
 namespace LorraRex.DB.Data;
 
-class ContactPQKey
+public class ContactPQKey
 {
+    // columns of the ContactPQKey table, in the order the readers pass them
+    public const string KEY_CATEGORY = DBSchema.PQ_KEY_CONTACT_NAME;
+    public const string KEY_HASH = DBSchema.PQ_KEY_VERSION;
+    public const string KEY_PRIVATE = DBSchema.PQ_KEY_KEM_SECRET;
+    public const string KEY_PUBLIC = DBSchema.PQ_KEY_ECDH_SECRET;
+    public const string KEY_TIME = DBSchema.PQ_KEY_SELF_VERSION;
+    public const string KEY_INFO = DBSchema.PQ_KEY_CONTACT_VERSION;
+
     public string ContactName { get; set; }
     public long PQKeyVersion { get; set; }
     public string KemSecret { get; set; }

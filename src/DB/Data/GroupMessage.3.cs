@@ -7,22 +7,14 @@ using System.Windows;
 
 namespace LorraRex.DB.Data
 {
-    public class GroupMessage : BaseMessage
+    public partial class GroupMessage : BaseMessage
     {
         public long GroupID { get; set; }
 
         public override string DisplayUserName { get; set; }
-        public string ContactThumb { get; set; }
-        public string ThumbPath { get; set; }
-        public string IsGroup { get; set; }
-        public string SeedText { get; set; }
-        public string DisplayText { get; set; }
 
-        public string ContactIsGroup { get; set; }
 
-        public string ContactSeedText { get; set; }
 
-        public string ContactDisplayText { get; set; }
 
         private void setContactThumb(string account)
         {
@@ -118,7 +110,7 @@ namespace LorraRex.DB.Data
                     }
                     else if (contact.IsDelete)
                     {
-                        ThumbPath = BitmapConstants.EMPTY_CONTACT_IMAGE;
+                        ThumbPath = Constants.EMPTY_CONTACT_IMAGE;
                     }
                     else if (contact.PhotoKey == null || contact.PhotoKey == "")
                     {

@@ -1,10 +1,6 @@
 using System;
-using LorraRex.Common;
-using LorraRex.Configuration;
-using LorraRex.DB.BaseClass;
 using LorraRex.Data;
 using LorraRex.Mqtt.Handler;
-using LorraRex.MqttRepo;
 using LorraRex.Util;
 using Message = LorraRex.DB.Data.Message;
 using System.IO;
@@ -12,7 +8,6 @@ using System.Text.Json.Nodes;
 using System.Windows;
 using LorraRex.Views;
 using CefSharp;
-using LorraRex.Controls;
 
 namespace LorraRex.DB.Data
 {

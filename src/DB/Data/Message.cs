@@ -14,7 +14,6 @@ using System.Text.Json.Nodes;
 using System.Windows.Controls;
 using System.Text.RegularExpressions;
 using System.Windows.Media.Media3D;
-using CefSharp.DevTools.Debugger;
 
 
 namespace LorraRex.DB.Data

@@ -1,4 +1,3 @@
-using LorraRex.Base;
 using LorraRex.Util;
 using log4net;
 using System.Collections.ObjectModel;
@@ -6,8 +5,6 @@ using System.Text.Json;
 
 using System.Text.Json.Nodes;
 using System.ComponentModel;
-using static LorraRex.Util.ResourceCacheUtil;
-using LorraRex.Manager;
 using System.Security.Policy;
 using System.Windows;
 using LorraRex.Messages;

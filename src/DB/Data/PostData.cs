@@ -6,7 +6,6 @@ using System.IO;
 using System.Linq;
 using System.Text.Json.Nodes;
 using System.Windows;
-using static LorraRex.Js.NextBridge;
 
 using LorraRex.Api.Account;
 using LorraRex.Data;
@@ -15,7 +14,7 @@ using LorraRex.Util;
 
 namespace LorraRex.DB.Data
 {
-    public class PostData : INotifyPropertyChanged
+    public partial class PostData : INotifyPropertyChanged
     {
         public long LocalNoteId { get; set; } = 0;
         public event PropertyChangedEventHandler PropertyChanged;

@@ -3,7 +3,6 @@ using System.ComponentModel;
 using System.Runtime.CompilerServices;
 using System.Text.Json.Nodes;
 using LorraRex.Util;
-using LorraRex.UI.ViewModels;
 
 namespace LorraRex.DB.Data
 {

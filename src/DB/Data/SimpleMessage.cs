@@ -3,7 +3,6 @@ using System.Text.Json.Nodes;
 using System.Linq.Expressions;
 using System.Text.RegularExpressions;
 using LorraRex.Util;
-using LorraRex.UI.ViewModels;
 using LorraRex.Mqtt.Handler;
 using System.ComponentModel;
 namespace LorraRex.DB.Data

@@ -2,10 +2,7 @@ using System;
 using System.Linq;
 using Microsoft.VisualBasic.CompilerServices;
 using LorraRex.Util;
-using LorraRex.UI.ViewModels;
-using LorraRex.Data.Common;
 using System.ComponentModel;
-using LorraRex.Data.Storage;
 using LorraRex.Data;
 
 namespace LorraRex.DB.Data

@@ -5,7 +5,7 @@ using System.ComponentModel;
 
 namespace LorraRex.DB.Data
 {
-    public class TagData : INotifyPropertyChanged
+    public partial class TagData : INotifyPropertyChanged
     {
         public TagData()
         {

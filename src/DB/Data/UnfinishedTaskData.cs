@@ -1,5 +1,4 @@
 using LorraRex.DB.Data;
-using LorraRex.UI.Animation;
 using System.Text.Json.Nodes;
 
 namespace LorraRex.DB.Data

@@ -1,4 +1,3 @@
-using LorraRex.UI.Animation;
 using System.Text.Json;
 using System.Text.Json.Nodes;
 

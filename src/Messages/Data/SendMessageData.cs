@@ -20,7 +20,7 @@ namespace LorraRex.Messages.Data
 
 
         public SendMessageData(long id, String receiver, String message, int type, long duedate, 
-            Boolean isGroup, Boolean isAnonymous, Boolean isAlbum)
+            Boolean isGroup, Boolean isAnonymous, Boolean isAlbum = false)
         {
             this.isGroup = isGroup;
             this.type = type;

@@ -106,6 +106,13 @@ namespace LorraRex.Mqtt.Event
             CopyCard = 13,
         }
 
+        // Types of an is-typing event (DispatchIsTyping).
+        public const string EVENT_TYPING = "typing";
+        public const string EVENT_ISTYPING_FROM_SERVER = "isTyping";
+        public const string EVENT_GROUP_ISTYPING_FROM_SERVER = "groupIsTyping";
+        // The name in DispatchDeletedChatroom that cleans every chat (as SyncManager names it).
+        public const string EVENT_CHATROOM_CLEAN_BROADCAST = LorraRex.Util.Common.CHATROOM_PREFIX_BASE;
+
         private static MqttEvent instance;
         public delegate void PortraitChange();
 
@@ -859,7 +866,7 @@ namespace LorraRex.Mqtt.Event
             OnNewGroupMessage?.Invoke(groupId, message);
         }
 
-        public void DispatchGroupMessageChange(long groupId, GroupMessage message, bool needRefreshMenu)
+        public void DispatchGroupMessageChange(long groupId, GroupMessage message, bool needRefreshMenu = false)
         {
             lock (dispatchEventLock)
             {

@@ -174,7 +174,7 @@ namespace LorraRex.Mqtt.Handler
                                                     groupInfo2.PhotoKey = text;
                                                     DBManager.GetInstance().UpdateGroupPhotoKey(groupInfo2.ID, text);
                                                     HeadPortraitUtil.GetInstance().DeleteThumb(groupInfo2.ID.ToString());
-                                                    HeadPortraitUtil.GetInstance().AddDownloadTask(groupInfo2.ID.ToString(), text, isDownLoad: true, isThumb: false);
+                                                    HeadPortraitUtil.GetInstance().AddDownloadTask(groupInfo2.ID.ToString(), text, true, false);
                                                 }
 
                                                 if (groupMessageByID != null)

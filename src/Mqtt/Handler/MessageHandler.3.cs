@@ -157,7 +157,7 @@ namespace LorraRex.Mqtt.Handler
             {
                 GroupMessage groupMessage = DBManager.GetInstance().GetGroupMessageByID(lastInsertId);
                 MqttEvent.GetInstance().DispatchNewGroupMessage(groupInfo.ID, groupMessage);
-                MqttEvent.GetInstance().DispatchMessageArrived(new CompoundChatRoom((int)CompoundType.GROUP_CHANNEL, null, groupInfo), !groupInfo.Mute && messageFrom != DataManager.GetInstance().GetAccount());
+                MqttEvent.GetInstance().DispatchMessageArrived(new CompoundChatRoom(CompoundChatRoom.CHATROOM_GROUP, null, groupInfo), !groupInfo.Mute && messageFrom != DataManager.GetInstance().GetAccount());
             }
         }
 

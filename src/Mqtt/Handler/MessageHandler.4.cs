@@ -53,7 +53,7 @@ namespace LorraRex.Mqtt.Handler
                 }
                 GroupMessage groupMessage = DBManager.GetInstance().GetGroupMessageByID(groupMessageId);             
                 MqttEvent.GetInstance().DispatchNewGroupMessage(groupInfo.ID, groupMessage);
-                MqttEvent.GetInstance().DispatchMessageArrived(new CompoundChatRoom(ChatRoom.Type.GROUP, null, groupInfo), !groupInfo.Mute && messageFrom != myUserName);
+                MqttEvent.GetInstance().DispatchMessageArrived(new CompoundChatRoom(CompoundChatRoom.CHATROOM_GROUP, null, groupInfo), !groupInfo.Mute && messageFrom != myUserName);
 
             }
         }
@@ -104,7 +104,7 @@ namespace LorraRex.Mqtt.Handler
                 }
                 GroupMessage groupMessage = DBManager.GetInstance().GetGroupMessageByID(groupMessageId);
                 MqttEvent.GetInstance().DispatchNewGroupMessage(groupInfo.ID, groupMessage);
-                MqttEvent.GetInstance().DispatchMessageArrived(new CompoundChatRoom(ChatRoom.Type.GROUP, null, groupInfo), !groupInfo.Mute && messageFrom != myUserName);
+                MqttEvent.GetInstance().DispatchMessageArrived(new CompoundChatRoom(CompoundChatRoom.CHATROOM_GROUP, null, groupInfo), !groupInfo.Mute && messageFrom != myUserName);
 
                 String groupPostCacheKey = groupInfo.ID.ToString();
                 DataManager.GetInstance().ResetPostCache(groupPostCacheKey);
@@ -137,7 +137,7 @@ namespace LorraRex.Mqtt.Handler
                 }
                 GroupMessage groupMessage = DBManager.GetInstance().GetGroupMessageByID(groupMessageId);
                 MqttEvent.GetInstance().DispatchNewGroupMessage(groupInfo.ID, groupMessage);
-                MqttEvent.GetInstance().DispatchMessageArrived(new CompoundChatRoom(ChatRoom.Type.GROUP, null, groupInfo), !groupInfo.Mute && messageFrom != myUserName);
+                MqttEvent.GetInstance().DispatchMessageArrived(new CompoundChatRoom(CompoundChatRoom.CHATROOM_GROUP, null, groupInfo), !groupInfo.Mute && messageFrom != myUserName);
 
 
             }

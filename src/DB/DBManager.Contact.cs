@@ -1,0 +1,182 @@
+using LorraRex.Data;
+using LorraRex.DB.Data;
+using LorraRex.Util;
+using System;
+using System.Collections.Generic;
+using System.Collections.ObjectModel;
+using System.Data.SQLite;
+using WelsaLin;
+
+namespace LorraRex.DB
+{
+    internal partial class DBManager
+    {
+        // an official account's name starts with it
+        public const string OFFICIAL_ACCOUNT_PREFIX = "@";
+
+        private const string CONTACT_INSERT_SQL = "INSERT INTO " + DBSchema.CONTACT_TABLE_NAME + " (" + DBSchema.CONTACT_ACCOUNT_NAME + ", "
+            + DBSchema.CONTACT_DISPLAY_NAME + ", " + DBSchema.CONTACT_STATUS + ", " + DBSchema.CONTACT_FRIEND + ", " + DBSchema.CONTACT_BLOCK + ", "
+            + DBSchema.CONTACT_FAVORITE + ", " + DBSchema.CONTACT_USER_ID + ", " + DBSchema.CONTACT_PHOTO_KEY + ", " + DBSchema.CONTACT_REMARK + ", "
+            + DBSchema.CONTACT_MSG_DELETE_MILLISECOND + ") VALUES (@account_name, @display_name, @status, @friend, @block, @favorite, @user_id, "
+            + "@photo_key, @remark, -1);";
+
+        public Contact GetContactFromReader(SQLiteDataReader dataReader)
+        {
+            return new Contact(
+                long.Parse(dataReader[DBSchema.COMMON_ID].ToString()),
+                dataReader[DBSchema.CONTACT_ACCOUNT_NAME].ToString(),
+                dataReader[DBSchema.CONTACT_CUSTOM_ID].ToString(),
+                dataReader[DBSchema.CONTACT_DISPLAY_NAME].ToString(),
+                dataReader[DBSchema.CONTACT_EMAIL].ToString(),
+                int.Parse(dataReader[DBSchema.CONTACT_FAVORITE].ToString()) == 1,
+                int.Parse(dataReader[DBSchema.CONTACT_FRIEND].ToString()) == 1,
+                dataReader[DBSchema.CONTACT_PUB_KEY].ToString(),
+                dataReader[DBSchema.CONTACT_PRI_KEY].ToString(),
+                int.Parse(dataReader[DBSchema.CONTACT_MUTE].ToString()) == 1,
+                dataReader[DBSchema.CONTACT_KEY_SERIAL].ToString(),
+                dataReader[DBSchema.CONTACT_EDIT_NAME].ToString(),
+                dataReader[DBSchema.CONTACT_PHOTO_KEY].ToString(),
+                long.Parse(dataReader[DBSchema.CONTACT_ENCODE_HASH_ID].ToString()),
+                int.Parse(dataReader[DBSchema.CONTACT_NO_READ].ToString()) == 1,
+                int.Parse(dataReader[DBSchema.CONTACT_NEW_FRIEND].ToString()) == 1,
+                int.Parse(dataReader[DBSchema.CONTACT_HAVE_KEY].ToString()) == 1,
+                long.Parse(dataReader[DBSchema.CONTACT_CONFIRM_DATE].ToString()),
+                int.Parse(dataReader[DBSchema.CONTACT_STATUS].ToString()),
+                int.Parse(dataReader[DBSchema.CONTACT_BLOCK].ToString()) == 1,
+                dataReader[DBSchema.CONTACT_STATUS_MESSAGE].ToString(),
+                long.Parse(dataReader[DBSchema.CONTACT_READ_TO_DELETE_MILLISEC].ToString()),
+                long.Parse(dataReader[DBSchema.CONTACT_USER_ID].ToString()),
+                int.Parse(dataReader[DBSchema.CONTACT_TEXT_BUBBLE_COLOR].ToString()),
+                int.Parse(dataReader[DBSchema.CONTACT_IS_DELETE].ToString()) == 1,
+                dataReader[DBSchema.CONTACT_REMARK].ToString(),
+                int.Parse(dataReader[DBSchema.CONTACT_OFFICIAL].ToString()),
+                long.Parse(dataReader[DBSchema.CONTACT_MSG_DELETE_MILLISECOND].ToString()),
+                long.Parse(dataReader[DBSchema.CONTACT_PKEY_CREATE_DATE].ToString()),
+                int.Parse(dataReader[DBSchema.CONTACT_ILLEGAL_ALERT].ToString()),
+                long.Parse(dataReader[DBSchema.CONTACT_PQ_VERSION].ToString()),
+                long.Parse(dataReader[DBSchema.CONTACT_PQ_KEY_VERSION].ToString()));
+        }
+
+        public Contact GetContactFromDictionary(Dictionary<string, Value> rowMap)
+        {
+            return new Contact(
+                GetLongValue(rowMap[DBSchema.COMMON_ID]),
+                GetStringValue(rowMap[DBSchema.CONTACT_ACCOUNT_NAME]),
+                GetStringValue(rowMap[DBSchema.CONTACT_CUSTOM_ID]),
+                GetStringValue(rowMap[DBSchema.CONTACT_DISPLAY_NAME]),
+                GetStringValue(rowMap[DBSchema.CONTACT_EMAIL]),
+                GetIntValue(rowMap[DBSchema.CONTACT_FAVORITE]) == 1,
+                GetIntValue(rowMap[DBSchema.CONTACT_FRIEND]) == 1,
+                GetStringValue(rowMap[DBSchema.CONTACT_PUB_KEY]),
+                GetStringValue(rowMap[DBSchema.CONTACT_PRI_KEY]),
+                GetIntValue(rowMap[DBSchema.CONTACT_MUTE]) == 1,
+                GetStringValue(rowMap[DBSchema.CONTACT_KEY_SERIAL]),
+                GetStringValue(rowMap[DBSchema.CONTACT_EDIT_NAME]),
+                GetStringValue(rowMap[DBSchema.CONTACT_PHOTO_KEY]),
+                GetLongValue(rowMap[DBSchema.CONTACT_ENCODE_HASH_ID]),
+                GetIntValue(rowMap[DBSchema.CONTACT_NO_READ]) == 1,
+                GetIntValue(rowMap[DBSchema.CONTACT_NEW_FRIEND]) == 1,
+                GetIntValue(rowMap[DBSchema.CONTACT_HAVE_KEY]) == 1,
+                GetLongValue(rowMap[DBSchema.CONTACT_CONFIRM_DATE]),
+                GetIntValue(rowMap[DBSchema.CONTACT_STATUS]),
+                GetIntValue(rowMap[DBSchema.CONTACT_BLOCK]) == 1,
+                GetStringValue(rowMap[DBSchema.CONTACT_STATUS_MESSAGE]),
+                GetLongValue(rowMap[DBSchema.CONTACT_READ_TO_DELETE_MILLISEC]),
+                GetLongValue(rowMap[DBSchema.CONTACT_USER_ID]),
+                GetIntValue(rowMap[DBSchema.CONTACT_TEXT_BUBBLE_COLOR]),
+                GetIntValue(rowMap[DBSchema.CONTACT_IS_DELETE]) == 1,
+                GetStringValue(rowMap[DBSchema.CONTACT_REMARK]),
+                GetIntValue(rowMap[DBSchema.CONTACT_OFFICIAL]),
+                GetLongValue(rowMap[DBSchema.CONTACT_MSG_DELETE_MILLISECOND]),
+                GetLongValue(rowMap[DBSchema.CONTACT_PKEY_CREATE_DATE]),
+                GetIntValue(rowMap[DBSchema.CONTACT_ILLEGAL_ALERT]),
+                GetLongValue(rowMap[DBSchema.CONTACT_PQ_VERSION]),
+                GetLongValue(rowMap[DBSchema.CONTACT_PQ_KEY_VERSION]));
+        }
+
+        /// <summary>
+        /// Saves a contact and returns it as the contact table now holds it (null for this user's own account).
+        /// </summary>
+        public Contact AddContact(string accountName, string displayName, int status, bool block, bool favorite, long userId, string photoKey, string remark)
+        {
+            if (accountName == DataManager.GetInstance().GetAccount())
+            {
+                LogUtil.GetInstance().DebugWithStackTrace(typeof(DBManager), "동일 로그인을 추가할수 없습니다.");
+                return null;
+            }
+            InsertSql(CONTACT_INSERT_SQL,
+                "@account_name", accountName,
+                "@display_name", displayName ?? "",
+                "@status", status,
+                "@friend", status == 1 ? 1 : 0,
+                "@block", block ? 1 : 0,
+                "@favorite", favorite ? 1 : 0,
+                "@user_id", userId,
+                "@photo_key", photoKey ?? "",
+                "@remark", remark ?? "");
+            return GetContactByAccountName(accountName);
+        }
+
+        public Contact AddContact(string accountName, string displayName, long userId = 0, string photoKey = "")
+        {
+            return AddContact(accountName, displayName, 0, false, false, userId, photoKey, "");
+        }
+
+        public Contact GetContactByAccountNameV2(string accountName)
+        {
+            Contact contact = null;
+            string sql = "SELECT * FROM " + DBSchema.CONTACT_TABLE_NAME + " WHERE " + DBSchema.CONTACT_ACCOUNT_NAME + " = ?";
+            Value[] args = { new Value.Text(accountName) };
+            QueryResult result = GetDBInstance().Query(sql, args);
+            for (int i = 0; i < result.rows.Length; i++)
+            {
+                contact = GetContactFromDictionary(RowToDictionary(result.columns, result.rows[i]));
+            }
+            return contact;
+        }
+
+        public void DeleteContactByAccountName(string accountName)
+        {
+            ExecuteSql("DELETE FROM " + DBSchema.CONTACT_TABLE_NAME + " WHERE " + DBSchema.CONTACT_ACCOUNT_NAME + " = @account_name;",
+                "@account_name", accountName);
+        }
+
+        /// <summary>
+        /// The contacts, friends only or all of them.
+        /// </summary>
+        public ObservableCollection<Contact> GetAllContacts(bool friendOnly)
+        {
+            string sql = "SELECT * FROM " + DBSchema.CONTACT_TABLE_NAME + " WHERE " + DBSchema.CONTACT_IS_DELETE + " = 0";
+            if (friendOnly)
+            {
+                sql += " AND " + DBSchema.CONTACT_FRIEND + " = 1";
+            }
+            sql += " ORDER BY " + DBSchema.CONTACT_DISPLAY_NAME + ";";
+            return new ObservableCollection<Contact>(QuerySql(sql, GetContactFromReader));
+        }
+
+        public void UpdateHaveKey(Contact contact)
+        {
+            if (contact == null)
+            {
+                return;
+            }
+            ExecuteSql("UPDATE " + DBSchema.CONTACT_TABLE_NAME + " SET " + DBSchema.CONTACT_HAVE_KEY + " = 1 WHERE " + DBSchema.COMMON_ID + " = @id;",
+                "@id", contact.ID);
+            contact.HaveKey = true;
+        }
+
+        // noRead 1: read receipts are not sent to this contact
+        public void UpdateNoRead(string accountName, int noRead)
+        {
+            ExecuteSql("UPDATE " + DBSchema.CONTACT_TABLE_NAME + " SET " + DBSchema.CONTACT_NO_READ + " = @no_read WHERE " + DBSchema.CONTACT_ACCOUNT_NAME + " = @account_name;",
+                "@no_read", noRead, "@account_name", accountName);
+        }
+
+        public List<string> GetNoReadList()
+        {
+            return QuerySql("SELECT " + DBSchema.CONTACT_ACCOUNT_NAME + " FROM " + DBSchema.CONTACT_TABLE_NAME + " WHERE " + DBSchema.CONTACT_NO_READ + " = 1;",
+                reader => reader[DBSchema.CONTACT_ACCOUNT_NAME].ToString());
+        }
+    }
+}

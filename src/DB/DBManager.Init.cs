@@ -1,0 +1,79 @@
+using LorraRex.Data;
+using LorraRex.Util;
+using System;
+using System.Data.SQLite;
+using System.IO;
+
+namespace LorraRex.DB
+{
+    internal partial class DBManager
+    {
+        /// <summary>
+        /// Opens the account's database: on SQLite a new file gets every table (CreateTable), then the schema is
+        /// brought up to date (CheckForUpdate); on the native store the store is opened.
+        /// </summary>
+        private void Initial(Boolean deleteAuth)
+        {
+            if (ConstantUtil.USE_LETSTALK_STORE || ConstantUtil.USE_TALLERA_STORE)
+            {
+                GetDBInstance();
+                return;
+            }
+
+            Boolean isNewDB = !IsDBExists();
+            CreateConnection(true);
+            if (isNewDB)
+            {
+                CreateTable();
+            }
+            CheckForUpdate();
+        }
+
+        /// <summary>
+        /// Keeps a copy of the database at most once an hour, in the account's backup folder (as DoCheckBackupV2 does for the store).
+        /// </summary>
+        private void DoCheckBackup(string account, SQLiteConnection connection)
+        {
+            if (string.IsNullOrEmpty(account) || connection == null)
+            {
+                return;
+            }
+            if (LastBackupTime == -1L)
+            {
+                LastBackupTime = GetLastBackupTime(account);
+            }
+            if (LastBackupTime + 3600000L >= TimeUtil.GetCurrentMilliseconds())
+            {
+                return;
+            }
+
+            long currentTime = TimeUtil.GetCurrentMilliseconds();
+            string backupFolder = DataManager.GetInstance().GetFolder(account) + "backup/";
+            string timeFolder = backupFolder + currentTime + "/";
+            string backupPath = timeFolder + "app.db";
+            try
+            {
+                Directory.CreateDirectory(timeFolder);
+                using (SQLiteConnection backup = new SQLiteConnection(new SQLiteConnectionStringBuilder { DataSource = backupPath }.ToString()))
+                {
+                    backup.Open();
+                    connection.BackupDatabase(backup, "main", "main", -1, null, 0);
+                }
+                LastBackupTime = currentTime;
+                DeleteOldBackupFiles(backupFolder);
+                LogUtil.GetInstance().Debug(typeof(DBManager), "backupTime:" + currentTime);
+            }
+            catch (Exception e)
+            {
+                LogUtil.GetInstance().Debug(typeof(DBManager), "doCheckBackup fail error:" + e.Message);
+                try
+                {
+                    Directory.Delete(timeFolder, true);
+                }
+                catch (Exception)
+                {
+                }
+            }
+        }
+    }
+}

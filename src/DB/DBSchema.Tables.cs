@@ -1,0 +1,283 @@
+namespace LorraRex.DB
+{
+    /// <summary>
+    /// The tables of the local database, made from the column names above (CreateTable runs them on a new database).
+    /// </summary>
+    internal partial class DBSchema
+    {
+        // the settings (DBManager.GetSetting/SetSetting), key and value
+        public static string GetCreateSetting()
+        {
+            return $@"CREATE TABLE IF NOT EXISTS {SETTING_TABLE_NAME} (
+                    key TEXT NOT NULL DEFAULT '',
+                    value TEXT NOT NULL DEFAULT '',
+                    PRIMARY KEY(key)
+                    );";
+        }
+
+        // the contacts (Contact)
+        public static string GetCreateContactTable()
+        {
+            return $@"CREATE TABLE IF NOT EXISTS {CONTACT_TABLE_NAME} (
+                    {COMMON_ID} INTEGER PRIMARY KEY AUTOINCREMENT,
+                    {CONTACT_ACCOUNT_NAME} TEXT NOT NULL DEFAULT '' UNIQUE,
+                    {CONTACT_DISPLAY_NAME} TEXT NOT NULL DEFAULT '',
+                    {CONTACT_EMAIL} TEXT NOT NULL DEFAULT '',
+                    {CONTACT_FAVORITE} INTEGER NOT NULL DEFAULT 0,
+                    {CONTACT_FRIEND} INTEGER NOT NULL DEFAULT 0,
+                    {CONTACT_PUB_KEY} TEXT NOT NULL DEFAULT '',
+                    {CONTACT_PRI_KEY} TEXT NOT NULL DEFAULT '',
+                    {CONTACT_MUTE} INTEGER NOT NULL DEFAULT 0,
+                    {CONTACT_KEY_SERIAL} TEXT NOT NULL DEFAULT '',
+                    {CONTACT_EDIT_NAME} TEXT NOT NULL DEFAULT '',
+                    {CONTACT_PHOTO_KEY} TEXT NOT NULL DEFAULT '',
+                    {CONTACT_ENCODE_HASH_ID} INTEGER NOT NULL DEFAULT 0,
+                    {CONTACT_NO_READ} INTEGER NOT NULL DEFAULT 0,
+                    {CONTACT_NEW_FRIEND} INTEGER NOT NULL DEFAULT 0,
+                    {CONTACT_CONFIRM_DATE} INTEGER NOT NULL DEFAULT 0,
+                    {CONTACT_HAVE_KEY} INTEGER NOT NULL DEFAULT 0,
+                    {CONTACT_PKEY_CREATE_DATE} INTEGER NOT NULL DEFAULT 0,
+                    {CONTACT_STATUS} INTEGER NOT NULL DEFAULT 0,
+                    {CONTACT_BLOCK} INTEGER NOT NULL DEFAULT 0,
+                    {CONTACT_READ_TO_DELETE_MILLISEC} INTEGER NOT NULL DEFAULT 0,
+                    {CONTACT_STATUS_MESSAGE} TEXT NOT NULL DEFAULT '',
+                    {CONTACT_USER_ID} INTEGER NOT NULL DEFAULT 0,
+                    {CONTACT_TEXT_BUBBLE_COLOR} INTEGER NOT NULL DEFAULT 0,
+                    {CONTACT_IS_DELETE} INTEGER NOT NULL DEFAULT 0,
+                    {CONTACT_REMARK} TEXT NOT NULL DEFAULT '',
+                    {CONTACT_OFFICIAL} INTEGER NOT NULL DEFAULT 0,
+                    {CONTACT_MSG_DELETE_MILLISECOND} INTEGER NOT NULL DEFAULT 0,
+                    {CONTACT_ILLEGAL_ALERT} INTEGER NOT NULL DEFAULT 0,
+                    {CONTACT_CUSTOM_ID} TEXT NOT NULL DEFAULT '',
+                    {CONTACT_PQ_VERSION} INTEGER NOT NULL DEFAULT 0,
+                    {CONTACT_PQ_KEY_VERSION} INTEGER NOT NULL DEFAULT 0
+                    );";
+        }
+
+        // the one-to-one chat rooms (ChatRoom)
+        public static string GetCreateChatRoomTable()
+        {
+            return $@"CREATE TABLE IF NOT EXISTS {CHATROOM_TABLE_NAME} (
+                    {COMMON_ID} INTEGER PRIMARY KEY AUTOINCREMENT,
+                    {CHATROOM_LAST_UPDATE_TIME} INTEGER NOT NULL DEFAULT 0,
+                    {CHATROOM_INPUT_TEXT} TEXT NOT NULL DEFAULT '',
+                    {CHATROOM_LAST_MESSAGE_ID} INTEGER NOT NULL DEFAULT 0,
+                    {CHATROOM_CONTACT_ID} INTEGER NOT NULL DEFAULT 0,
+                    {CHATROOM_TYPE} INTEGER NOT NULL DEFAULT 0,
+                    {CHATROOM_BACKGROUND_FILE_NAME} TEXT NOT NULL DEFAULT '',
+                    {CHATROOM_DRAFT_TIME} INTEGER NOT NULL DEFAULT 0,
+                    {CHATROOM_SHOW} INTEGER NOT NULL DEFAULT 0
+                    );";
+        }
+
+        // the messages of one-to-one chats (Message)
+        public static string GetCreateMessageTable()
+        {
+            return $@"CREATE TABLE IF NOT EXISTS {MESSAGE_TABLE_NAME} (
+                    {COMMON_ID} INTEGER PRIMARY KEY AUTOINCREMENT,
+                    {MESSAGE_STATUS} INTEGER NOT NULL DEFAULT 0,
+                    {MESSAGE_READ_COUNT} INTEGER NOT NULL DEFAULT 0,
+                    {MESSAGE_OWNER} TEXT NOT NULL DEFAULT '',
+                    {MESSAGE_RECEIVER} TEXT NOT NULL DEFAULT '',
+                    {MESSAGE_MSG} TEXT NOT NULL DEFAULT '',
+                    {MESSAGE_CHAT_ROOM_ID} INTEGER NOT NULL DEFAULT 0,
+                    {MESSAGE_TIME} INTEGER NOT NULL DEFAULT 0,
+                    {MESSAGE_TYPE} INTEGER NOT NULL DEFAULT 0,
+                    {MESSAGE_DUEDATE} INTEGER NOT NULL DEFAULT 0,
+                    {MESSAGE_SHOW} INTEGER NOT NULL DEFAULT 0,
+                    {MESSAGE_TR_ID} INTEGER NOT NULL DEFAULT 0,
+                    {MESSAGE_TR_TIME} INTEGER NOT NULL DEFAULT 0,
+                    {MESSAGE_HASH_TYPE} INTEGER NOT NULL DEFAULT 0,
+                    {MESSAGE_HASH_CONTENT_KEY} TEXT NOT NULL DEFAULT '',
+                    {MESSAGE_HASH_ID} INTEGER NOT NULL DEFAULT 0,
+                    {MESSAGE_FROM_DEVICE} INTEGER NOT NULL DEFAULT 0,
+                    {MESSAGE_SEND_TIME} INTEGER NOT NULL DEFAULT 0,
+                    {MESSAGE_EDIT} INTEGER NOT NULL DEFAULT 0,
+                    {MESSAGE_GLOBAL_ID} INTEGER NOT NULL DEFAULT 0,
+                    {MESSAGE_SERVER_TIME} INTEGER NOT NULL DEFAULT 0,
+                    {MESSAGE_FROM_UUID} TEXT NOT NULL DEFAULT '',
+                    {MESSAGE_READ_TO_DELETE_MILLISEC} INTEGER NOT NULL DEFAULT 0,
+                    {MESSAGE_BURN_TIME} INTEGER NOT NULL DEFAULT 0,
+                    {MESSAGE_FEEDBACK_RECORD} TEXT NOT NULL DEFAULT '',
+                    {MESSAGE_UNIQUE_ID} TEXT NOT NULL DEFAULT '',
+                    {MESSAGE_TOPIC_SEQUENCE_ID} INTEGER NOT NULL DEFAULT 0,
+                    {MESSAGE_IS_CHECKED_KEYWORD} INTEGER NOT NULL DEFAULT 0
+                    );";
+        }
+
+        // the groups (GroupInfo)
+        public static string GetCreateGroupInfoTable()
+        {
+            return $@"CREATE TABLE IF NOT EXISTS {GROUP_INFO_TABLE_NAME} (
+                    {COMMON_ID} INTEGER PRIMARY KEY AUTOINCREMENT,
+                    {GROUP_INFO_MEMBER_LIST} TEXT NOT NULL DEFAULT '',
+                    {GROUP_INFO_GROUP_NAME} TEXT NOT NULL DEFAULT '',
+                    {GROUP_INFO_PHOTO_KEY} TEXT NOT NULL DEFAULT '',
+                    {GROUP_INFO_LAST_UPDATE_TIME} INTEGER NOT NULL DEFAULT 0,
+                    {GROUP_INFO_INPUT_TEXT} TEXT NOT NULL DEFAULT '',
+                    {GROUP_INFO_LAST_MESSAGE_ID} INTEGER NOT NULL DEFAULT 0,
+                    {GROUP_INFO_FAVORITE} INTEGER NOT NULL DEFAULT 0,
+                    {GROUP_INFO_LAST_ANNOUNCE} INTEGER NOT NULL DEFAULT 0,
+                    {GROUP_INFO_MUTE} INTEGER NOT NULL DEFAULT 0,
+                    {GROUP_INFO_STATUS} INTEGER NOT NULL DEFAULT 0,
+                    {GROUP_INFO_INVITER} TEXT NOT NULL DEFAULT '',
+                    {GROUP_INFO_HASH_ID} INTEGER NOT NULL DEFAULT 0,
+                    {GROUP_INFO_NO_READ} INTEGER NOT NULL DEFAULT 0,
+                    {GROUP_INFO_RECEIVE_INVITE_TIME} INTEGER NOT NULL DEFAULT 0,
+                    {GROUP_INFO_SUB_TOPIC_TIME} INTEGER NOT NULL DEFAULT 0,
+                    {GROUP_INFO_NEW_INVITE} INTEGER NOT NULL DEFAULT 0,
+                    {GROUP_INFO_CHECK_INSTANT_MESSAGE} INTEGER NOT NULL DEFAULT 0,
+                    {GROUP_INFO_CONFIRM_DATE} INTEGER NOT NULL DEFAULT 0,
+                    {GROUP_INFO_SEND_DUE_DATE} INTEGER NOT NULL DEFAULT 0,
+                    {GROUP_INFO_READ_TO_DELETE_MILLISEC} INTEGER NOT NULL DEFAULT 0,
+                    {GROUP_INFO_BOT_IDS} TEXT NOT NULL DEFAULT '',
+                    {GROUP_INFO_MEMBER_ADMIN_LEVEL} INTEGER NOT NULL DEFAULT 0,
+                    {GROUP_INFO_BACKGROUND_KEY} TEXT NOT NULL DEFAULT '',
+                    {GROUP_INFO_CHATROOM_FUNCTION_CONTROL} INTEGER NOT NULL DEFAULT 0,
+                    {GROUP_INFO_MEMBER_MODIFY_TIME} INTEGER NOT NULL DEFAULT 0,
+                    {GROUP_INFO_MEMBER_COUNT} INTEGER NOT NULL DEFAULT 0,
+                    {GROUP_INFO_RELATION} INTEGER NOT NULL DEFAULT 0,
+                    {GROUP_INFO_TYPE} INTEGER NOT NULL DEFAULT 0,
+                    {GROUP_INFO_ANONYMOUS_NAME} TEXT NOT NULL DEFAULT '',
+                    {GROUP_INFO_INTRODUCTION} TEXT NOT NULL DEFAULT '',
+                    {GROUP_INFO_CLASSIFICATION} INTEGER NOT NULL DEFAULT 0,
+                    {GROUP_INFO_BACKGROUND_FILE_NAME} TEXT NOT NULL DEFAULT '',
+                    {GROUP_INFO_DRAFT_TIME} INTEGER NOT NULL DEFAULT 0,
+                    {GROUP_INFO_OFFICIAL_GROUP} INTEGER NOT NULL DEFAULT 0,
+                    {GROUP_INFO_MSG_DELETE_MILLISECOND} INTEGER NOT NULL DEFAULT 0,
+                    {GROUP_INFO_SPEAKING_FREQUENCY} INTEGER NOT NULL DEFAULT 0,
+                    {GROUP_INFO_BAN_EXPIRE_TIME} INTEGER NOT NULL DEFAULT 0,
+                    {GROUP_INFO_LAST_SEND_MSG_TIME} INTEGER NOT NULL DEFAULT 0,
+                    {GROUP_INFO_SWITCH_CHAT} INTEGER NOT NULL DEFAULT 0,
+                    {GROUP_INFO_SHOW} INTEGER NOT NULL DEFAULT 0,
+                    {GROUP_INFO_DISBAND_TIMESTAMP} INTEGER NOT NULL DEFAULT 0,
+                    {GROUP_INFO_ENCRYPT_MODE} TEXT NOT NULL DEFAULT '',
+                    {GROUP_INFO_ILLEGAL_ALERT} INTEGER NOT NULL DEFAULT 0,
+                    {GROUP_INFO_MAIN_CHATROOM_ID} INTEGER NOT NULL DEFAULT 0,
+                    {GROUP_INFO_IS_PRIVATE} INTEGER NOT NULL DEFAULT 0,
+                    {GROUP_INFO_IS_MENTIONED} INTEGER NOT NULL DEFAULT 0
+                    );";
+        }
+
+        // the notifications
+        public static string GetCreateNotificationMessageTable()
+        {
+            return $@"CREATE TABLE IF NOT EXISTS {NOTIFICATION_MESSAGE_TABLE_NAME} (
+                    {COMMON_ID} INTEGER PRIMARY KEY AUTOINCREMENT,
+                    {NOTIFICATION_MESSAGE_TYPE} INTEGER NOT NULL DEFAULT 0,
+                    {NOTIFICATION_MESSAGE_SENDER} TEXT NOT NULL DEFAULT '',
+                    {NOTIFICATION_MESSAGE_GROUP_ID} INTEGER NOT NULL DEFAULT 0,
+                    {NOTIFICATION_MESSAGE_GLOBAL_ID} INTEGER NOT NULL DEFAULT 0,
+                    {NOTIFICATION_MESSAGE_TIME} INTEGER NOT NULL DEFAULT 0,
+                    {NOTIFICATION_MESSAGE_UNREAD} INTEGER NOT NULL DEFAULT 0,
+                    {NOTIFICATION_MESSAGE_CONTENT} TEXT NOT NULL DEFAULT '',
+                    {NOTIFICATION_MESSAGE_IS_GROUP} INTEGER NOT NULL DEFAULT 0,
+                    {NOTIFICATION_MESSAGE_STATUS} INTEGER NOT NULL DEFAULT 0
+                    );";
+        }
+
+        // the images of album messages (AlbumMediaData)
+        public static string GetCreateAlbumMediaTable()
+        {
+            return $@"CREATE TABLE IF NOT EXISTS {ALBUM_MEDIA_TABLE_NAME} (
+                    {COMMON_ID} INTEGER PRIMARY KEY AUTOINCREMENT,
+                    {ALBUM_MEDIA_ID} TEXT NOT NULL DEFAULT '',
+                    {ALBUM_MEDIA_INDEX} INTEGER NOT NULL DEFAULT 0,
+                    {ALBUM_MEDIA_MSG} TEXT NOT NULL DEFAULT '',
+                    {ALBUM_MEDIA_TR_TIME} INTEGER NOT NULL DEFAULT 0,
+                    {ALBUM_MEDIA_SERVER_TIME} INTEGER NOT NULL DEFAULT 0,
+                    {ALBUM_MEDIA_STATUS} INTEGER NOT NULL DEFAULT 0,
+                    {ALBUM_MEDIA_GLOBAL_ID} INTEGER NOT NULL DEFAULT 0,
+                    {ALBUM_MEDIA_FEEDBACK_RECORD} TEXT NOT NULL DEFAULT '',
+                    {ALBUM_MEDIA_MSG_TYPE} INTEGER NOT NULL DEFAULT 0,
+                    {ALBUM_MEDIA_SHOW} INTEGER NOT NULL DEFAULT 0,
+                    {ALBUM_MEDIA_OWNER} TEXT NOT NULL DEFAULT '',
+                    {ALBUM_MEDIA_READ_COUNT} INTEGER NOT NULL DEFAULT 0,
+                    {ALBUM_MEDIA_CHATROOM_ID} INTEGER NOT NULL DEFAULT 0,
+                    {ALBUM_MEDIA_IS_GROUP} INTEGER NOT NULL DEFAULT 0,
+                    {ALBUM_MEDIA_UNIQUE_ID} TEXT NOT NULL DEFAULT '',
+                    {ALBUM_MEDIA_TOPIC_SEQUENCE_ID} INTEGER NOT NULL DEFAULT 0
+                    );";
+        }
+
+        // the notes waiting to upload
+        public static string GetCreateNoteTable()
+        {
+            return $@"CREATE TABLE IF NOT EXISTS {NOTE_TABLE_NAME} (
+                    {NOTE_LOCAL_NOTE_ID} INTEGER PRIMARY KEY AUTOINCREMENT,
+                    {NOTE_SERVER_NOTE_ID} TEXT NOT NULL DEFAULT '',
+                    {NOTE_TYPE} TEXT NOT NULL DEFAULT '',
+                    {NOTE_ACTION} TEXT NOT NULL DEFAULT '',
+                    {NOTE_ROOM_ID} TEXT NOT NULL DEFAULT '',
+                    {NOTE_PAYLOAD} TEXT NOT NULL DEFAULT '',
+                    {NOTE_RECEIVERS} TEXT NOT NULL DEFAULT '',
+                    {NOTE_EXPIRE_TIME} INTEGER NOT NULL DEFAULT 0,
+                    {NOTE_STATUS} INTEGER NOT NULL DEFAULT 0
+                    );";
+        }
+
+        // the files of the notes waiting to upload (PostFileData)
+        public static string GetCreateNoteFileTable()
+        {
+            return $@"CREATE TABLE IF NOT EXISTS {NOTE_FILE_TABLE_NAME} (
+                    {COMMON_ID} INTEGER PRIMARY KEY AUTOINCREMENT,
+                    {NOTE_FILE_LOCAL_NOTE_ID} INTEGER NOT NULL DEFAULT 0,
+                    {NOTE_FILE_NAME} TEXT NOT NULL DEFAULT '',
+                    {NOTE_FILE_PATH} TEXT NOT NULL DEFAULT '',
+                    {NOTE_FILE_THUMB_PATH} TEXT NOT NULL DEFAULT '',
+                    {NOTE_FILE_SIZE} INTEGER NOT NULL DEFAULT 0,
+                    {NOTE_FILE_WIDTH} INTEGER NOT NULL DEFAULT 0,
+                    {NOTE_FILE_HEIGHT} INTEGER NOT NULL DEFAULT 0,
+                    {NOTE_FILE_OBJECT_ID} TEXT NOT NULL DEFAULT '',
+                    {NOTE_FILE_THUMB_OBJ_ID} TEXT NOT NULL DEFAULT ''
+                    );";
+        }
+
+        // the drafts of cards and posts
+        public static string GetCreateCardDraftTable()
+        {
+            return $@"CREATE TABLE IF NOT EXISTS {DRAFT_TABLE_NAME} (
+                    {DRAFT_IDENTIFY_ID} TEXT NOT NULL DEFAULT '',
+                    {DRAFT_VALUE} TEXT NOT NULL DEFAULT '',
+                    PRIMARY KEY({DRAFT_IDENTIFY_ID})
+                    );";
+        }
+
+        // the state of the message topics
+        public static string GetCreateMessageStateTable()
+        {
+            return $@"CREATE TABLE IF NOT EXISTS {MESSAGE_STATE_TABLE_NAME} (
+                    {COMMON_ID} INTEGER PRIMARY KEY AUTOINCREMENT,
+                    {MESSAGE_STATE_TOPIC} TEXT NOT NULL DEFAULT '',
+                    {MESSAGE_STATE_SEQUENCE_ID} INTEGER NOT NULL DEFAULT 0,
+                    {MESSAGE_STATE_TARGET_SEQUENCE_ID} INTEGER NOT NULL DEFAULT 0,
+                    {MESSAGE_STATE_PRIORITY} INTEGER NOT NULL DEFAULT 0
+                    );";
+        }
+
+        // the message sequences already handled
+        public static string GetCreateProcessedTable()
+        {
+            return $@"CREATE TABLE IF NOT EXISTS {PROCESSED_TABLE_NAME} (
+                    {PROCESSED_SEQUENCE_ID} INTEGER NOT NULL DEFAULT 0,
+                    {PROCESSED_TOPIC} TEXT NOT NULL DEFAULT '',
+                    {PROCESSED_CREATE_TIME} INTEGER NOT NULL DEFAULT 0,
+                    PRIMARY KEY({PROCESSED_SEQUENCE_ID}, {PROCESSED_TOPIC})
+                    );";
+        }
+
+        // the post-quantum keys (ContactPQKey)
+        public static string GetCreatePQKeyTable()
+        {
+            return $@"CREATE TABLE IF NOT EXISTS {PQ_KEY_TABLE_NAME} (
+                    {PQ_KEY_CONTACT_NAME} TEXT NOT NULL DEFAULT '',
+                    {PQ_KEY_VERSION} INTEGER NOT NULL DEFAULT 0,
+                    {PQ_KEY_KEM_SECRET} TEXT NOT NULL DEFAULT '',
+                    {PQ_KEY_ECDH_SECRET} TEXT NOT NULL DEFAULT '',
+                    {PQ_KEY_SELF_VERSION} INTEGER NOT NULL DEFAULT 0,
+                    {PQ_KEY_CONTACT_VERSION} INTEGER NOT NULL DEFAULT 0,
+                    PRIMARY KEY({PQ_KEY_CONTACT_NAME}, {PQ_KEY_VERSION})
+                    );";
+        }
+    }
+}

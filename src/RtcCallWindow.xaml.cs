@@ -1,0 +1,109 @@
+using CefSharp;
+using CefSharp.Wpf;
+using LorraRex.Data;
+using LorraRex.DB.Data;
+using LorraRex.Util;
+using System;
+using System.Text.Json.Nodes;
+using System.Windows;
+using System.Windows.Input;
+
+namespace LorraRex
+{
+    /// <summary>
+    /// A one-to-one call, run by the call page in a browser (CallbackObjectForJs answers the page).
+    /// Without the browser engine the window closes as soon as it is shown.
+    /// </summary>
+    public partial class RtcCallWindow : Window
+    {
+        public static bool IsCalling = false;
+
+        public enum CallDirectionConstants
+        {
+            OUTGOING,
+            INCOMING,
+        }
+
+        private readonly Contact contact;
+        private readonly Call.CallDirection callDirection;
+        private readonly JsonObject callData;
+        private ChromiumWebBrowser webBrowser;
+
+        public RtcCallWindow(Contact contact, Call.CallDirection callDirection, JsonObject callData)
+        {
+            InitializeComponent();
+            this.contact = contact;
+            this.callDirection = callDirection;
+            this.callData = callData;
+            Title = contact?.GetDisplayName() ?? "";
+            webBrowser = RtcCallWindowNewBrowserFactory.CreateBrowser(DataManager.CefInialized, null,
+                ex => LogUtil.GetInstance().Error(typeof(RtcCallWindow), "CreateBrowser failed " + ex));
+            if (webBrowser != null)
+            {
+                IsCalling = true;
+                webBrowser.JavascriptObjectRepository.Register("callbackObjectForJs", new CallbackObjectForJs(this), options: BindingOptions.DefaultBinder);
+                RtcCallWindowNewBrowserFactory.AttachBrowser(browserHost, webBrowser);
+            }
+            Loaded += (sender, e) =>
+            {
+                if (webBrowser == null)
+                {
+                    Close();
+                }
+            };
+        }
+
+        public void ShowCannotShareScreenDialog()
+        {
+            CallDialogs.ShowInfo(this, "Call_CannotShareScreen");
+        }
+
+        public bool ShowAllowShareScreenDialog()
+        {
+            return CallDialogs.Confirm(this, "Call_AllowShareScreen");
+        }
+
+        public void CheckSignalingConnect(string calleeUuid)
+        {
+            LogUtil.GetInstance().Debug(typeof(RtcCallWindow), "CheckSignalingConnect " + calleeUuid);
+        }
+
+        public void HandleHangup(string msg, string statsReport)
+        {
+            LogUtil.GetInstance().Debug(typeof(RtcCallWindow), "Hangup " + msg);
+            Close();
+        }
+
+        protected override void OnClosed(EventArgs e)
+        {
+            if (webBrowser != null)
+            {
+                IsCalling = false;
+                webBrowser.Dispose();
+                webBrowser = null;
+            }
+            base.OnClosed(e);
+        }
+
+        private void btnClose_Click(object sender, RoutedEventArgs e)
+        {
+            Close();
+        }
+
+        private void btnMin_Click(object sender, RoutedEventArgs e)
+        {
+            WindowState = WindowState.Minimized;
+        }
+
+        private void Grid_MouseDown(object sender, MouseButtonEventArgs e)
+        {
+            try
+            {
+                if (e.ChangedButton == MouseButton.Left) DragMove();
+            }
+            catch (Exception)
+            {
+            }
+        }
+    }
+}

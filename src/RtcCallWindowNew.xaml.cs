@@ -1,0 +1,116 @@
+using CefSharp;
+using CefSharp.Wpf;
+using LorraRex.Data;
+using LorraRex.DB.Data;
+using LorraRex.Util;
+using System;
+using System.Text.Json.Nodes;
+using System.Windows;
+using System.Windows.Input;
+
+namespace LorraRex
+{
+    /// <summary>
+    /// A one-to-one call of the newer call page, run in a browser (RtcCallbackObject answers the page).
+    /// Without the browser engine the window closes as soon as it is shown.
+    /// </summary>
+    public partial class RtcCallWindowNew : Window
+    {
+        public static bool IsCalling = false;
+
+        private readonly Contact contact;
+        private readonly int callDirection;
+        private readonly string callType;
+        private readonly JsonObject callData;
+        private string roomId = "";
+        private long startTime = 0;
+
+        /// <summary>False when the call can't run here (no browser engine): the caller then shows nothing.</summary>
+        public bool IsReadyToShow => webBrowser != null;
+        private ChromiumWebBrowser webBrowser;
+
+        public RtcCallWindowNew(Contact contact, int callDirection, string callType, JsonObject callData)
+        {
+            InitializeComponent();
+            this.contact = contact;
+            this.callDirection = callDirection;
+            this.callType = callType;
+            this.callData = callData;
+            Title = contact?.GetDisplayName() ?? "";
+            webBrowser = RtcCallWindowNewBrowserFactory.CreateBrowser(DataManager.CefInialized, null,
+                ex => LogUtil.GetInstance().Error(typeof(RtcCallWindowNew), "CreateBrowser failed " + ex));
+            if (webBrowser != null)
+            {
+                IsCalling = true;
+                webBrowser.JavascriptObjectRepository.Register("callbackObjectForJs", new RtcCallbackObject(this), options: BindingOptions.DefaultBinder);
+                RtcCallWindowNewBrowserFactory.AttachBrowser(browserHost, webBrowser);
+            }
+            Loaded += (sender, e) =>
+            {
+                if (webBrowser == null)
+                {
+                    Close();
+                }
+            };
+        }
+
+        public void ShowCannotShareScreenDialog()
+        {
+            CallDialogs.ShowInfo(this, "Call_CannotShareScreen");
+        }
+
+        public bool ShowAllowShareScreenDialog()
+        {
+            return CallDialogs.Confirm(this, "Call_AllowShareScreen");
+        }
+
+        public void ShowTurnOnCameraDialog()
+        {
+            CallDialogs.ShowInfo(this, "Call_TurnOnCamera");
+        }
+
+        public void SetRoomId(string roomId, long startTime)
+        {
+            this.roomId = roomId;
+            this.startTime = startTime;
+        }
+
+        public void HandleHangup(string msg, string statsReport, bool needHangupByApi)
+        {
+            LogUtil.GetInstance().Debug(typeof(RtcCallWindowNew), "Hangup " + msg);
+            Close();
+        }
+
+        protected override void OnClosed(EventArgs e)
+        {
+            if (webBrowser != null)
+            {
+                IsCalling = false;
+                webBrowser.Dispose();
+                webBrowser = null;
+            }
+            base.OnClosed(e);
+        }
+
+        private void btnClose_Click(object sender, RoutedEventArgs e)
+        {
+            Close();
+        }
+
+        private void btnMin_Click(object sender, RoutedEventArgs e)
+        {
+            WindowState = WindowState.Minimized;
+        }
+
+        private void Grid_MouseDown(object sender, MouseButtonEventArgs e)
+        {
+            try
+            {
+                if (e.ChangedButton == MouseButton.Left) DragMove();
+            }
+            catch (Exception)
+            {
+            }
+        }
+    }
+}

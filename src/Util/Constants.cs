@@ -1,0 +1,269 @@
+namespace LorraRex.Util
+{
+    public class Constants
+    {
+        // ファイル、フォルダ
+        public const string BAR = "\\sticker\\";
+        public const string SLASH = "\\";
+        public const string PNG = ".png";
+        public const string PNG_TYPE = ".png";
+        public const string IMAGE_POST_FIX = "\\announce";
+        public const string ThumbnailFolder = "\\";
+        // 削除された連絡先の画像
+        public const string EMPTY_CONTACT_IMAGE = "/Resources/default_img_circle.png";
+        public const string ChatFolderName = "chat";
+        public const string GGChatFolderName = "group";
+
+        // 文字と値
+        public const string ANNOUNCE_TITLE_PREFIX = "[";
+        public const string ANNOUNCE_TITLE_POSTFIX = "]\n";
+        public const string FALSE = "N";
+        public const string No = "N";
+        public const string Off = "Collapsed";
+        public const string EXCEPTION = "Exception: ";
+        public const string KeyError = "Error";
+        public const string ForPhrase = "";
+        public const string OPERATE_CANCEL = "CANCEL";
+        public const string TransToAlbum = "TransToAlbum";
+        public const string BotPrefix = "um";
+        public const string PINNED_FRIEND_MARKER = "#";
+        public const string GROUP_PREFIX = Common.GROUP_ACCOUNT_PREFIX;
+        public const string POST_PREFIX = "post_";
+        public const int CHARACTER_OF_HIDDEN_BASE = 12;
+        public const int FROM_SELF = 1;
+        public const string SHOW_HIDE_STATUS_HIDE = "hide";
+
+        // モーメントと投稿
+        public const string ROOM_ID_MOMENT_PUBLIC = ConstantUtil.PUBLIC_POST_ROOM_ID;
+        public const string ROOM_ID_SPECIFIC = ConstantUtil.SPECIFIC_POST_ROOM_ID;
+        public const string ROOM_ID_MOMENT_PRIVATE = ConstantUtil.PRIVATE_POST_ROOM_ID;
+        public const string ROOM_ID_MOMENT_FRIENDS = ConstantUtil.FRIEND_POST_ROOM_ID;
+        public const string POST_TYPE_MOMENT = "moment";
+        public const string POST_TYPE_DIARY = "diary";
+        public const string NOTE_TYPE_DIARY = "diary";
+        public const string KeyArticle = ConstantUtil.NOTE_TYPE_POST;
+
+        // スタンプ
+        public const string GIF_STK_PREFIX = ConstantUtil.STICKER_TYPE_LOTTIE_PREFIX;
+        public const string GIF_CCSTK_PREFIX = ConstantUtil.STICKER_TYPE_CUSTOMIZE_PREFIX;
+        public const string STICKER_TYPE_ORIGINAL = "original";
+        public const string KEY_INFO = "info";
+        public const string KEY_PRODUCT_ID = "productId";
+        public const string KEY_STICKER = "sticker";
+        public const string KEY_STICKER_ID = "stickerId";
+        public const string KEY_TYPE = "type";
+        public const string KEY_VERSION = "version";
+
+        // JSONのキー
+        public const string CHATROOMS = "chatrooms";
+        public const string FIELDS = "fields";
+        public const string KEY = "key";
+        public const string RESULT = "result";
+        public const string STATUS = "status";
+        public const string QRCODE_TOKEN = "qrcode_token";
+        public const string CONTACT_INFO = "contact_info";
+        public const string GLOBAL_ID = "global_id";
+        public const string MESSAGE_ID = "message_id";
+        public const string MESSAGE_TYPE = "message_type";
+        public const string MESSAGE_KEY_GLOBAL_ID = "global_id";
+        public const string MESSAGE_FILE_KEY = "file";
+        public const string TIMESTAMP = "timestamp";
+        public const string userId = "userId";
+        public const string SRC_PATH = "srcPath";
+        public const string PNG_DIRECTORY = "pngDirectory";
+        public const string GIF_PATH = "gifPath";
+        public const string GIF_URL = "gif_url";
+        public const string JSON_DATA_KEY = "data";
+        public const string JSON_EXPIRED_KEY = "expired";
+        public const string JSON_FILE_NAME_KEY = "file_name";
+        public const string JSON_FILE_SIZE_KEY = "file_size";
+        public const string JSON_MESSAGE_ID_KEY = "message_id";
+        public const string JSON_URL_KEY = "url";
+        public const string KeyCardId = "cardId";
+        public const string KeyContent = "content";
+        public const string KeyFileName = "fileName";
+        public const string KeyFilePath = "filePath";
+        public const string KeyFileURL = "fileUrl";
+        public const string KeyKBID = "kanbanId";
+        public const string KeyMaxPhotoQty = "maxPhotoQty";
+        public const string KeyNoteId = "noteId";
+        public const string RESPONSE_KEY_STATUS = "status";
+        public const string RESPONSE_KEY_RESULT = "result";
+        public const string RESPONSE_KEY_KEY = "key";
+        public const string GET_SCHEDULE_PRESIGNED_LINK_KEY_FILE = "file";
+        public const string MEDIA_KEY_ORIGINIAL = "url";
+        public const string MEDIA_KEY_THUMBNAIL = "thumbURL";
+        public const string MEDIA_KEY_IMAGE = "url";
+        public const string MEDIA_KEY_PATH = "path";
+
+        // 画面の文字列とアイコン(言語の辞書のキー)
+        public const string MESSAGE_CANCLED_LABEL_KEY = "MessageCanceled";
+        public const string SDS_EXCEPTION_MSG = "SdsExceptionMsg";
+        public const string FreeSpaceNotEnough = "FreeSpaceNotEnough";
+        public const string FreeSpaceNotEnoughContent = "FreeSpaceNotEnoughContent";
+        public const string RESOURCE_STRING_Insufficient_Space = "Insufficient_Space";
+        public const string RESOURCE_ICON_SCHEDULE_ON = "ScheduleIconOn";
+        public const string RESOURCE_ICON_SCHEDULE_OFF = "";
+
+        // テーマの色
+        public const string APP_THEME_GREEN_COLOR = "#FF1BB50F";
+        public const string APP_THEME_BLUE_COLOR = "#FF448BF4";
+        public const string APP_THEME_L_BLUE_COLOR = "#FF3AB0ED";
+        public const string APP_THEME_L_GREEN_COLOR = "#FF7ED03D";
+        public const string APP_THEME_PINK_COLOR = "#FFB96DE6";
+        public const string APP_THEME_RED_COLOR = "#FFE16373";
+        public const string APP_THEME_PURPLE_COLOR = "#FF9570E8";
+        public const string APP_THEME_DARK_PINK_COLOR = "#FFB04693";
+        public const string APP_THEME_BROWN_COLOR = "#FFD78F25";
+        public const string APP_THEME_DARK_BLUE_COLOR = "#FF0072BC";
+        public const string APP_THEME_NAVY_COLOR = "#FF247BA0";
+        public const string APP_THEME_BLACK_COLOR = "#FF4B4B4B";
+        public const string APP_THEME_ORANGE_COLOR = "#FFEA9F0A";
+        public const string APP_THEME_DARK_GREEN_COLOR = "#FF5E875A";
+        public const string APP_THEME_DARK_RED_COLOR = "#FFC23141";
+        public const string APP_THEME_DARK_L_BLUE_COLOR = "#FF755BB6";
+        public const string APP_THEME_BLOOD_ORANGE_COLOR = "#FF6EAC50";
+        public const string APP_THEME_GRADIENT_DARK_COLOR = "#FF555555";
+        public const string APP_THEME_GRADIENT_COLOR = "#FFFFFFFF";
+
+        public static string GetDefaultErrorMsg()
+        {
+            return System.Windows.Application.Current.Resources["ServiceError"]?.ToString() ?? "";
+        }
+
+        public enum CreateMomentWindowType { ImgInput, FileInput }
+        public enum DetectInfoType { NONE = 0, GOLBAL_QR = 1 }
+        public enum HttpResponseCode { SUCCESS = 1 }
+        public enum ReadStatus { UNREAD = 0, READ = 1 }
+        public enum CONTACT_TYPE { NORMAL = 0, EMP = 1 }
+
+        public class BackgroundType
+        {
+            public const int CONTACT = 0;
+            public const int GROUP = 1;
+        }
+
+        public class GroupType
+        {
+            public const int DEFAULT = 0;
+            public const int ANONYMOUS = 1;
+        }
+
+        public class ConversationType
+        {
+            public const int ONE_TO_ONE = CompoundChatRoomType.CHATROOM_SINGLE;
+            public const int GROUP_CHAT = CompoundChatRoomType.CHATROOM_GROUP;
+            public const int ANNOUNCE = 2;
+        }
+
+        public class MomentRoomId
+        {
+            public const string ContactRoomId = ConstantUtil.SPECIFIC_POST_ROOM_ID;
+        }
+
+        public class Topic
+        {
+            public const string ONE_TO_ONE_CHAT_ONLY = "user/{0}/MessageBox";
+            public const string GROUP = "chatroom/{0}/MessageBox";
+            public const string GROUP_CHANNEL = "chatroom/{0}/MessageBox";
+        }
+
+        // メッセージの種別(DBの種別)
+        public class MessageType
+        {
+            public const int TEXT = (int)DB.DBSchema.MessageType.DB_MESSAGE_TYPE_MSG;
+            public const int IMAGE = (int)DB.DBSchema.MessageType.DB_MESSAGE_TYPE_IMAGE;
+            public const int VOICETALK = (int)DB.DBSchema.MessageType.DB_MESSAGE_TYPE_VOICE;
+            public const int VIDEO = (int)DB.DBSchema.MessageType.DB_MESSAGE_TYPE_VIDEO;
+            public const int GIF = (int)DB.DBSchema.MessageType.DB_MESSAGE_TYPE_GIF;
+            public const int FILE = (int)DB.DBSchema.MessageType.DB_MESSAGE_TYPE_FILE;
+            public const int IMAGE_INDEXED = (int)DB.DBSchema.MessageType.DB_MESSAGE_TYPE_ALBUM;
+            public const int EMOTICON = (int)DB.DBSchema.MessageType.DB_MESSAGE_TYPE_STICKER;
+            public const int STICKER_RICH = (int)DB.DBSchema.MessageType.DB_MESSAGE_TYPE_STICKER;
+            public const int COMMENT = (int)DB.DBSchema.MessageType.DB_MESSAGE_TYPE_FEEDBACK_MSG;
+            public const int DELETE = (int)DB.DBSchema.MessageType.DB_MESSAGE_TYPE_DELETE;
+            public const int READ = (int)DB.DBSchema.MessageType.DB_MESSAGE_TYPE_READ_TO_DELETE;
+            public const int MSG_TYPE_IMAGE = IMAGE;
+            public const int MSG_TYPE_FILE = FILE;
+            public const int IMAGE_LINK = IMAGE;
+            public const int IMAGE_LINKS = IMAGE_INDEXED;
+            public const int FILE_LINK = FILE;
+            public const int SCHEDULE_MESSAGE = (int)LorraRex.Mqtt.MqttMessage.MessageType.SCHEDULE_MSG;
+            public const int ONE_TO_ONE_CHAT_READ = (int)LorraRex.Mqtt.MqttMessage.MessageType.READ;
+            public const int GROUP_READ = (int)LorraRex.Mqtt.MqttMessage.MessageType.READ_TIME;
+            // 他の種別(この版のメッセージにはない)
+            public const int MENTION = -101;
+            public const int REPLY = -102;
+            public const int QUESTIONNAIRE = -103;
+            public const int RECORD_SHARING = -104;
+            public const int RECITE_SHARING = -105;
+            public const int SECRET_BASE_NEW = -110;
+            public const int SECRET_BASE_JOIN = -111;
+            public const int SECRET_BASE_PWD = -112;
+            public const int SECRET_BASE_QUESTION = -113;
+            public const int SECRET_BASE_APPROVE_QUESTION = -114;
+            public const int SECRET_BASE_COMPLETE = -115;
+            public const int SECRET_BASE_RENAME = -116;
+            public const int SECRET_BASE_OUT = -117;
+            public const int SECRET_BASE_EXPORED = -118;
+            public const int SECRET_LOG_PLAYER_OPEN = -119;
+            public const int SECRET_BASE_REPORT = -120;
+            public const int SECRET_BASE_BAN = -121;
+            public const int SECRET_BASE_UNBAN = -122;
+            public const int SECRET_BASE_SET_USER_LIMIT = -123;
+        }
+
+        // ブロードキャスト(announce)の応答のキー
+        public class ChatRoom
+        {
+            public const string USERS = "users";
+            public const string CHATROOMS = "chatrooms";
+            public const string ACCOUNT = "account";
+            public const string ID = "id";
+            public const string BIO = "bio";
+            public const string BMP = "bmp";
+            public const string BMT = "bmt";
+            public const string PC = "pc";
+            public const string COUNT = "count";
+            public const string TYPE = "type";
+            public const string STATUS = "status";
+            public const string START_TIME = "start_time";
+            public const string MEMBER_LIST = "member_list";
+            public const string MEMBER_COUNT = "member_count";
+            public const string ADMIN_COUNT = "admin_count";
+            public const string CLIENT_MODIFY_TIME = "client_modify_time";
+            public const string ENCRYPTED_KEY_TIME = "encrypted_key_time";
+            public const string EXPIRED_TIME = "expired_time";
+            public const string LOCKED_TIME = "locked_time";
+            public const string MEM_TOKEN = "mem_token";
+            public const string MEM_UPDATE_TIME = "mem_update_time";
+            public const string REMOTE_CONTROL_TIME = "remote_control_time";
+            public const string SUB_GUEST_TIME = "sub_guest_time";
+            public const string SUB_TOPIC_TIME = "sub_topic_time";
+        }
+
+        public class Request
+        {
+            public const string ID = "id";
+            public const string STATUS = "status";
+            public const string NICKNAME = "nickname";
+            public const string EMAIL = "email";
+        }
+
+        public class MqttMessage
+        {
+            public const string ID = "id";
+            public const string STATUS = "status";
+            public const string PHOTO = "photo";
+            public const string CHATROOM_ID = "chatroom_id";
+            public const string FROM_GROUP = "#chatroom_";
+            public const string REMOTE_CONTROL_LIST = "remote_control_list";
+        }
+
+        private class CompoundChatRoomType
+        {
+            public const int CHATROOM_SINGLE = LorraRex.DB.Data.CompoundChatRoom.CHATROOM_SINGLE;
+            public const int CHATROOM_GROUP = LorraRex.DB.Data.CompoundChatRoom.CHATROOM_GROUP;
+        }
+    }
+}

@@ -1,0 +1,24 @@
+namespace LorraRex.Util
+{
+    public class StringConstant
+    {
+        // メンバー情報と既読のJSONキー
+        public const string UserName = "user_name";
+        public const string Nickname = "nickname";
+        public const string GroupUserPhotoCount = "photo_count";
+        public const string Feedback = "feedback";
+        public const string FeedbackRecord = "feedback_record";
+        public const string Version = "version";
+        // メンバーリスト(JSON)の中のアカウントの区切り
+        public const string UserJoinSplit = "\"";
+        // サムネイルの種類(サーバーのgif、アプリの画像)
+        public const string GifMark = "http";
+        public const string LocalMark = ImageUtil.SystemImageDir;
+
+        // 画面の文字列と画像(言語の辞書のキー)
+        public const string AnonymousName = "AnonymousName";
+        public const string BotGrayDefault = "BotGrayDefault";
+        public const string ReadMemberBeforeAnyCount = "ReadMemberBeforeAnyCount";
+        public const string UnreadMemberBeforeAnyCount = "UnreadMemberBeforeAnyCount";
+    }
+}

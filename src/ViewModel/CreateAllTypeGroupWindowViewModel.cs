@@ -1,0 +1,163 @@
+using System.Collections.Generic;
+using System.Windows;
+using LorraRex.DB.Data;
+using LorraRex.Util;
+using LorraRex.Util.NewMvvmAction;
+
+namespace LorraRex.ViewModel
+{
+    /// <summary>
+    /// The two steps of creating a group (1: name, picture, settings; 2: members). The members and the request
+    /// are those of CreateGroupMemberListViewModel, which answers the window's CreateGroupWindowAction messages.
+    /// </summary>
+    public class CreateAllTypeGroupWindowViewModel : CreateGroupMemberListViewModel
+    {
+        private int step = 1;
+        private string btnNext = "";
+        private string btnCancel = "";
+        private bool nextEnabled = false;
+        private string groupDesc = "";
+        private string userName = "";
+        private string userThumbPath = "";
+        private string dateValue1 = "";
+        private bool subGroupType = false;
+
+        public CreateAllTypeGroupWindowViewModel(ConstantUtil.GROUP_TYPE type, long mainGroupId)
+        {
+            GroupType = type;
+            MainGroupId = mainGroupId;
+            BtnNext = Application.Current.Resources["CreateAllTypeGroupBtnNext"]?.ToString() ?? "";
+            BtnCancel = Application.Current.Resources["BtnCancel"]?.ToString() ?? "";
+            TitleDate1 = type == ConstantUtil.GROUP_TYPE.Temporary ? Application.Current.Resources["CreateAllTypeGroupTitleDate"]?.ToString() ?? "" : "";
+            TitleGroupEmptyHint = Application.Current.Resources["CreateAllTypeGroupNameHint"]?.ToString() ?? "";
+            manageViewModel = new GroupManagementViewModel();
+            PropertyChanged += (s, e) =>
+            {
+                if (e.PropertyName == nameof(Members))
+                {
+                    OnPropertyChanged(nameof(MemberCount));
+                }
+                else if (e.PropertyName == nameof(ThumbPath))
+                {
+                    OnPropertyChanged(nameof(GroupThumbPath));
+                }
+                else if (e.PropertyName == nameof(NumberCount))
+                {
+                    OnPropertyChanged(nameof(GroupName));
+                    OnPropertyChanged(nameof(DefaultThumbText));
+                }
+            };
+        }
+
+        public GroupManagementViewModel manageViewModel { get; }
+
+        public ConstantUtil.GROUP_TYPE GroupType { get; }
+
+        public long MainGroupId { get; set; }
+
+        public int Step { get => step; set => SetProperty(ref step, value); }
+
+        public string BtnNext { get => btnNext; set => SetProperty(ref btnNext, value); }
+
+        public string BtnCancel { get => btnCancel; set => SetProperty(ref btnCancel, value); }
+
+        public bool NextEnabled { get => nextEnabled; set => SetProperty(ref nextEnabled, value); }
+
+        public string GroupName
+        {
+            get => DisplayName;
+            set => DisplayName = value ?? "";
+        }
+
+        public string GroupDesc { get => groupDesc; set => SetProperty(ref groupDesc, value); }
+
+        public string GroupThumbPath
+        {
+            get => ThumbPath;
+            set => ThumbPath = value;
+        }
+
+        public string DefaultThumbText => string.IsNullOrEmpty(DisplayName) ? "" : DisplayName.Substring(0, System.Math.Min(DisplayName.Length, 2));
+
+        public string UserName
+        {
+            get => userName;
+            set
+            {
+                SetProperty(ref userName, value);
+                OnPropertyChanged(nameof(UserThumbText));
+            }
+        }
+
+        public string UserThumbPath { get => userThumbPath; set => SetProperty(ref userThumbPath, value); }
+
+        public string UserThumbText => string.IsNullOrEmpty(userName) ? "" : userName.Substring(0, System.Math.Min(userName.Length, 1));
+
+        public string DateValue1 { get => dateValue1; set => SetProperty(ref dateValue1, value); }
+
+        public string TitleDate1 { get; }
+
+        public string TitleGroupEmptyHint { get; }
+
+        public string MemberCount
+        {
+            get => Members;
+            set => Members = value;
+        }
+
+        /// <summary>
+        /// True for a private sub group.
+        /// </summary>
+        public bool SubGroupType
+        {
+            get => subGroupType;
+            set
+            {
+                SetProperty(ref subGroupType, value);
+                OnPropertyChanged(nameof(StrSubGroupType));
+                OnPropertyChanged(nameof(DescSubGroupType));
+            }
+        }
+
+        public string StrSubGroupType => Application.Current.Resources[subGroupType ? "CreateAllTypeGroupPrivateSubGroup" : "CreateAllTypeGroupPublicSubGroup"]?.ToString() ?? "";
+
+        public string DescSubGroupType => Application.Current.Resources[subGroupType ? "CreateAllTypeGroupPrivateSubGroupDesc" : "CreateAllTypeGroupPublicSubGroupDesc"]?.ToString() ?? "";
+
+        public void SetDefaultMember(List<Contact> contacts)
+        {
+            Receive(new CreateGroupWindowAction { Type = CreateGroupWindowActionType.LoadData, Param = contacts });
+        }
+
+        public void RemoveMember(Contact contact)
+        {
+            Receive(new CreateGroupWindowAction { Type = CreateGroupWindowActionType.RemoveMember, Param = contact });
+        }
+
+        /// <summary>
+        /// Takes the settings of the management page and sends the create request (pictures first).
+        /// </summary>
+        public void GetPresignedLink()
+        {
+            CanQr = manageViewModel.CanQr;
+            MsgServiveValue = manageViewModel.MsgServiveValue;
+            WallPaperPath = manageViewModel.WallPaperPath;
+            CanEditProfilePhoto = manageViewModel.CanEditProfilePhoto;
+            CanEditGroupName = manageViewModel.CanEditGroupName;
+            CanAddMembers = manageViewModel.CanAddMembers;
+            CanRemoveMembers = manageViewModel.CanRemoveMembers;
+            CanCreateEditPosts = manageViewModel.CanCreateEditPosts;
+            CanRemindOthers = manageViewModel.CanRemindOthers;
+            CanGroupCall = manageViewModel.CanGroupCall;
+            CanChatPrivately = manageViewModel.CanChatPrivately;
+            SpeakingFrequency = manageViewModel.SpeakingFrequency;
+            SwitchChat = manageViewModel.SwitchChat;
+            Receive(new CreateGroupWindowAction { Type = CreateGroupWindowActionType.CreateGroup });
+        }
+
+        public new void Dispose()
+        {
+            manageViewModel.Dispose();
+            base.Dispose();
+        }
+    }
+}
