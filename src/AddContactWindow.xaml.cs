@@ -9,6 +9,7 @@ using LorraRex.Mqtt.Event;
 using LorraRex.Util;
 using LorraRex.ViewModel;
 using LorraRex.Views;
+using static LorraRex.ViewModel.MainMenuAddGroupViewModel;
 using System;
 using System.Collections.Generic;
 using System.Linq;
@@ -18,6 +19,7 @@ using System.Windows;
 using System.Windows.Controls;
 using System.Windows.Data;
 using System.Windows.Input;
+using LOC = LorraRex.Util.ResourceKeys;
 
 namespace LorraRex
 {
@@ -170,6 +172,14 @@ namespace LorraRex
             MqttEvent.GetInstance().OnDoLogout -= CloseWindowEvent;
 
             base.OnClosed(e);
+        }
+
+        private void textSearch_KeyDown(object sender, KeyEventArgs e)
+        {
+            if (e.Key == Key.Enter)
+            {
+                viewModel.Search();
+            }
         }
 
         private void Window_KeyDown(object sender, KeyEventArgs e)

@@ -222,7 +222,7 @@ namespace LorraRex
                 else if(e.Key == Key.F2)
                 {
                     e.Handled = true;
-                    MqttEvent.GetInstance().DispatchShowMoment();
+                    MqttEvent.GetInstance().DispatchShowMoment(null);
                 }
                 else if (e.Key == Key.F3)
                 {

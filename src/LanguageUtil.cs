@@ -7,6 +7,8 @@ using System.Windows.Controls;
 using System.Windows.Markup;
 using System.Windows.Media.Effects;
 
+namespace LorraRex;
+
 public class LanguageUtil
 {
     private const string RES_FILE_NAME = "StringResource";

@@ -6,6 +6,7 @@ using LorraRex.DB.Data;
 using LorraRex.Messages;
 using LorraRex.Mqtt.Event;
 using LorraRex.Util;
+using LorraRex.Util.NewMvvmAction;
 using LorraRex.ViewModel;
 using LorraRex.Views;
 using System;
@@ -19,7 +20,7 @@ namespace LorraRex
     /// <summary>
     /// The main window LoginWindow opens after login: the main menu (MainMenuControl) and the chat (MainChat).
     /// </summary>
-    public partial class MainWindow : Window, IRecipient<MainWindow.MainWindowAction>
+    public partial class MainWindow : Window, IRecipient<MainWindow.MainWindowAction>, IRecipient<MainMenuAction>
     {
         private const double POST_FIELD_WIDTH = 229;
 
@@ -44,6 +45,7 @@ namespace LorraRex
 
             SystemTrayUtil.SetNotifyWindow(this);
             WeakReferenceMessenger.Default.Register<MainWindowAction>(this);
+            WeakReferenceMessenger.Default.Register<MainMenuAction>(this);
             RegisterEvent();
             GetMessageManager.GetInstance().StartConnection();
         }
@@ -75,6 +77,76 @@ namespace LorraRex
                     break;
                 case MainWindowActionType.OpenPostField:
                     DispatcherUtil.BeginInvoke(() => { OpenPostField((bool)action.Param); });
+                    break;
+            }
+        }
+
+        /// <summary>The main menu actions that open a window or a dialog (the view models receive the others).</summary>
+        public void Receive(MainMenuAction action)
+        {
+            switch (action.Type)
+            {
+                case MainMenuActionType.ServiceError:
+                    DispatcherUtil.BeginInvoke(() =>
+                    {
+                        Window dialog = new ServerErrorDialog(true) { WindowStartupLocation = WindowStartupLocation.CenterOwner, Owner = this };
+                        dialog.ShowDialog();
+                    });
+                    break;
+                case MainMenuActionType.ShowContactCard:
+                    DispatcherUtil.BeginInvoke(() =>
+                    {
+                        if (action.Param is Contact contact)
+                        {
+                            EditContactWindow window = EditContactWindow.GetInstance();
+                            if (window.SetContact(contact, "", false, action.Param4 as GroupInfo))
+                            {
+                                window.ShowWindow();
+                            }
+                        }
+                    });
+                    break;
+                case MainMenuActionType.ShowGroupCardWithoutMe:
+                    DispatcherUtil.BeginInvoke(() =>
+                    {
+                        if (action.Param is GroupInfo group)
+                        {
+                            GroupCardWindow window = GroupCardWindow.GetInstance(group, group.ID, group.GroupName, group.Introduction ?? "",
+                                group.MemberCount, group.PhotoKey, "", 0, group.IsOfficial);
+                            window.WindowStartupLocation = WindowStartupLocation.CenterOwner;
+                            window.Owner = this;
+                            window.ShowWindow();
+                        }
+                    });
+                    break;
+                case MainMenuActionType.Call:
+                case MainMenuActionType.VideoCall:
+                    DispatcherUtil.BeginInvoke(() =>
+                    {
+                        RtcCallWindowNew window = new RtcCallWindowNew(action.Param as Contact, (int)RtcCallWindow.CallDirectionConstants.OUTGOING,
+                            action.Type == MainMenuActionType.VideoCall ? "video" : "audio", null);
+                        if (window.IsReadyToShow)
+                        {
+                            window.Show();
+                        }
+                        else
+                        {
+                            CallDialogs.ShowInfo(this, "Call_Unavailable");
+                        }
+                    });
+                    break;
+                case MainMenuActionType.GroupCall:
+                    DispatcherUtil.BeginInvoke(() =>
+                    {
+                        if (DataManager.CefInialized && action.Param is GroupInfo groupInfo)
+                        {
+                            new GroupCallWindow(groupInfo.ID).Show();
+                        }
+                        else
+                        {
+                            CallDialogs.ShowInfo(this, "Call_Unavailable");
+                        }
+                    });
                     break;
             }
         }
@@ -170,7 +242,7 @@ namespace LorraRex
 
         private void BtnCreateGroup_Click(object sender, RoutedEventArgs e)
         {
-            CreateGroupWindow window = new CreateGroupWindow(new List<Contact>());
+            CreateAllTypeGroupWindow window = new CreateAllTypeGroupWindow(ConstantUtil.GROUP_TYPE.Common);
             window.WindowStartupLocation = WindowStartupLocation.CenterOwner;
             window.Owner = this;
             window.ShowDialog();

@@ -6,6 +6,7 @@ using System.Collections.Generic;
 using System.Windows;
 using System.Windows.Controls;
 using System.Windows.Input;
+using TrWord = LorraRex.Util.ResourceKeys;
 
 namespace LorraRex
 {

@@ -15,6 +15,7 @@ using Color = System.Windows.Media.Color;
 using Microsoft.Win32;
 using System.Reflection.Emit;
 using static LorraRex.DB.DBManager;
+using static LorraRex.Util.MessengerUtil;
 
 
 namespace LorraRex.DB

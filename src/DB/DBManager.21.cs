@@ -4,7 +4,6 @@ using LorraRex.Data;
 using LorraRex.DB.Data;
 using LorraRex.Util;
 using WelsaLin;
-using WelsaLin.Byte;
 using System;
 using System.Collections.Concurrent;
 using System.Collections.Generic;

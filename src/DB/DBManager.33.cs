@@ -52,8 +52,8 @@ namespace LorraRex.DB
                 try
                 {
                     isBusy = true;
-                    string strsql = "REPLACE INTO TBL_GROUP_MESSAGE (global_id, server_time, type, sender, status, del";
-                    strsql += ") VALUES (@global_id, @server_time, @type, @sender, @status, @del)";
+                    string strsql = "INSERT INTO " + DBSchema.GROUP_MESSAGE_TABLE_NAME + " (group_id, msg_type, tr_id, owner, receiver, msg, hash_type, hash_id, hash_content_key, tr_time, time, from_device, send_time, global_id, server_time, from_uuid, duedate, read_to_delete_millisecond, status, unique_id, topic_sequence_id, show";
+                    strsql += ") VALUES (@gid, @type, @tr_id, @sender, @receiver, @msg, @hash_type, @hash_id, @hash_content_key, @tr_time, @tr_time, @fromDevice, @sendTime, @global_id, @server_time, @uuid, @duedate, @read_to_delete_millisecond, @status, @unique_id, @topicSequenceId, @show); SELECT last_insert_rowid();";
                     using (SQLiteCommand cmd = new SQLiteCommand(strsql))
                     {
                         cmd.Connection = conn;

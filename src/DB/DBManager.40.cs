@@ -17,7 +17,7 @@ namespace LorraRex.DB
         {
             var albumMedias = new ObservableCollection<AlbumMediaData>();
             var query =
-                $"SELECT * FROM {DBSchema.ALBUM_MEDIA_TABLE_NAME} WHERE {DBSchema.ALBUM_MEDIA_ID} = @albumId ORDER BY {DBSchema.ALBUM_MEDIA_INDEX}";
+                $"SELECT * FROM {DBSchema.ALBUM_MEDIA_TABLE_NAME} WHERE {DBSchema.ALBUM_MEDIA_ID} = ? ORDER BY {DBSchema.ALBUM_MEDIA_INDEX}";
             Value[] parameters =
             {
                 new Value.Text(message.UniqueId)
@@ -79,7 +79,7 @@ namespace LorraRex.DB
             {
                 var albumMedias = new ObservableCollection<AlbumMediaData>();
                 command.CommandText =
-                    $"SELECT * FROM {DBSchema.ALBUM_MEDIA_TABLE_NAME} WHERE {DBSchema.ALBUM_MEDIA_ID} = ? ORDER BY {DBSchema.ALBUM_MEDIA_INDEX}";
+                    $"SELECT * FROM {DBSchema.ALBUM_MEDIA_TABLE_NAME} WHERE {DBSchema.ALBUM_MEDIA_ID} = @albumId ORDER BY {DBSchema.ALBUM_MEDIA_INDEX}";
                 command.Parameters.AddWithValue("@albumId", message.UniqueId);
                 var albumMediaReader = command.ExecuteReader();
                 while (albumMediaReader.Read())

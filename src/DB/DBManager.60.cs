@@ -7,12 +7,10 @@ using LorraRex.Util;
 using WelsaLin;
 
 using System.Data.SQLite;
-using WelsaLin.Request;
 using log4net.Repository.Hierarchy;
 using System.Security.AccessControl;
 using static System.Runtime.InteropServices.JavaScript.JSType;
 using log4net.Util;
-using WelsaLin.Define;
 using System.Windows;
 using Windows.UI.Popups;
 using Windows.UI.Core;

@@ -1,6 +1,5 @@
 using LorraRex.Util;
 using WelsaLin;
-using WelsaLin.Network.Control.Message;
 using Microsoft.Toolkit.Uwp.Notifications;
 using System.Data.SQLite;
 using System.Net.Http;
@@ -11,7 +10,6 @@ using Application = System.Windows.Application;
 using System.Windows;
 using System.Diagnostics;
 using System.Web;
-using WelsaLin.Network.Control;
 using Image = System.Windows.Controls.Image;
 using System.Windows.Documents;
 using System.Windows.Controls;

@@ -4,7 +4,6 @@ using LorraRex.Util;
 using System;
 using System.Data.SQLite;
 using System.Linq;
-using __Internals = CommunityToolkit.Mvvm.Messaging.__Internals;
 
 namespace LorraRex.DB
 {

@@ -1,3 +1,5 @@
+using System;
+
 namespace LorraRex.DB
 {
     /// <summary>
@@ -196,7 +198,9 @@ namespace LorraRex.DB
                     {ALBUM_MEDIA_CHATROOM_ID} INTEGER NOT NULL DEFAULT 0,
                     {ALBUM_MEDIA_IS_GROUP} INTEGER NOT NULL DEFAULT 0,
                     {ALBUM_MEDIA_UNIQUE_ID} TEXT NOT NULL DEFAULT '',
-                    {ALBUM_MEDIA_TOPIC_SEQUENCE_ID} INTEGER NOT NULL DEFAULT 0
+                    {ALBUM_MEDIA_TOPIC_SEQUENCE_ID} INTEGER NOT NULL DEFAULT 0,
+                    function_type INTEGER NOT NULL DEFAULT 0,
+                    album_temp INTEGER NOT NULL DEFAULT 0
                     );";
         }
 
@@ -205,7 +209,7 @@ namespace LorraRex.DB
         {
             return $@"CREATE TABLE IF NOT EXISTS {NOTE_TABLE_NAME} (
                     {NOTE_LOCAL_NOTE_ID} INTEGER PRIMARY KEY AUTOINCREMENT,
-                    {NOTE_SERVER_NOTE_ID} TEXT NOT NULL DEFAULT '',
+                    {NOTE_SERVER_NOTE_ID} INTEGER NOT NULL DEFAULT 0,
                     {NOTE_TYPE} TEXT NOT NULL DEFAULT '',
                     {NOTE_ACTION} TEXT NOT NULL DEFAULT '',
                     {NOTE_ROOM_ID} TEXT NOT NULL DEFAULT '',
@@ -259,10 +263,10 @@ namespace LorraRex.DB
         public static string GetCreateProcessedTable()
         {
             return $@"CREATE TABLE IF NOT EXISTS {PROCESSED_TABLE_NAME} (
-                    {PROCESSED_SEQUENCE_ID} INTEGER NOT NULL DEFAULT 0,
                     {PROCESSED_TOPIC} TEXT NOT NULL DEFAULT '',
+                    {PROCESSED_SEQUENCE_ID} INTEGER NOT NULL DEFAULT 0,
                     {PROCESSED_CREATE_TIME} INTEGER NOT NULL DEFAULT 0,
-                    PRIMARY KEY({PROCESSED_SEQUENCE_ID}, {PROCESSED_TOPIC})
+                    PRIMARY KEY({PROCESSED_TOPIC}, {PROCESSED_SEQUENCE_ID})
                     );";
         }
 
@@ -277,6 +281,199 @@ namespace LorraRex.DB
                     {PQ_KEY_SELF_VERSION} INTEGER NOT NULL DEFAULT 0,
                     {PQ_KEY_CONTACT_VERSION} INTEGER NOT NULL DEFAULT 0,
                     PRIMARY KEY({PQ_KEY_CONTACT_NAME}, {PQ_KEY_VERSION})
+                    );";
+        }
+
+        public static String GetCreatePostReadTable()
+        {
+            String insertSql = "    " +
+                                "create table "
+                                + POST_READ_TABLE_NAME
+                                + "("
+                                + POST_NOTE_ID
+                                + " varchar(30) "
+                                + ","
+                                + POST_READ_TIME
+                                + " bigint default 0"
+                                + ")"
+                                + ";";
+            return insertSql;
+        }
+
+        public static String GetCreateTagTable()
+        {
+            String insertSql = "    " +
+                                "create table "
+                                + TAG_TABLE_NAME
+                                + "("
+                                + TAG_ID
+                                + " varchar(30) primary key "
+                                + ","
+                                + TAG_NAME
+                                + " varchar(100) default 0 "
+                                + ", "
+                                + TAG_MEMBER_COUNT
+                                + " int "
+                                + ","
+                                + TAG_STATUS
+                                + " int default 0"
+                                + ")"
+                                + ";";
+            return insertSql;
+        }
+        public static String GetCreateTagContactTable()
+        {
+            String insertSql = "    " +
+                                "create table "
+                                + TAG_CONTACT_TABLE_NAME
+                                + "("
+                                + TAG_CONTACT_ID
+                                + " varchar(30) "
+                                + ","
+                                + TAG_CONTACT_USER_NAME
+                                + " varchar(100) default 0 "
+                                + ","
+                                + TAG_CONTACT_USER_ID
+                                + " varchar(30) default 0"
+                                + ","
+                                + TAG_CONTACT_TYPE
+                                + " int default 0"
+                                + ","
+                                + TAG_CONTACT_STATUS
+                                + " int default 0"
+                                + ", constraint pk primary key (" + TAG_CONTACT_ID + "," + TAG_CONTACT_USER_ID + "," + TAG_CONTACT_TYPE + "))"
+                                + ";";
+            return insertSql;
+
+        // the messages sent to the members of a tag (BroadcastMessage)
+        public static string GetCreateBroadcastMessageTable()
+        {
+            return $@"CREATE TABLE IF NOT EXISTS {BROADCAST_MESSAGE_TABLE_NAME} (
+                    {COMMON_ID} INTEGER PRIMARY KEY AUTOINCREMENT,
+                    {BROADCAST_MESSAGE_STATUS} INTEGER NOT NULL DEFAULT 0,
+                    {BROADCAST_MESSAGE_READ_COUNT} INTEGER NOT NULL DEFAULT 0,
+                    {BROADCAST_MESSAGE_OWNER} TEXT NOT NULL DEFAULT '',
+                    {BROADCAST_MESSAGE_RECEIVER} TEXT NOT NULL DEFAULT '',
+                    {BROADCAST_MESSAGE_RECEIVED_MEMBER} TEXT NOT NULL DEFAULT '',
+                    {BROADCAST_MESSAGE_MSG} TEXT NOT NULL DEFAULT '',
+                    {BROADCAST_MESSAGE_TAG_ID} INTEGER NOT NULL DEFAULT 0,
+                    {BROADCAST_MESSAGE_TIME} INTEGER NOT NULL DEFAULT 0,
+                    {BROADCAST_MESSAGE_TYPE} INTEGER NOT NULL DEFAULT 0,
+                    {BROADCAST_MESSAGE_DUEDATE} INTEGER NOT NULL DEFAULT 0,
+                    {BROADCAST_MESSAGE_SHOW} INTEGER NOT NULL DEFAULT 1,
+                    {BROADCAST_MESSAGE_TR_ID} INTEGER NOT NULL DEFAULT 0,
+                    {BROADCAST_MESSAGE_TR_TIME} INTEGER NOT NULL DEFAULT 0,
+                    {BROADCAST_MESSAGE_HASH_TYPE} INTEGER NOT NULL DEFAULT 0,
+                    {BROADCAST_MESSAGE_HASH_ID} INTEGER NOT NULL DEFAULT 0,
+                    {BROADCAST_MESSAGE_READ_MEMBER} TEXT NOT NULL DEFAULT '',
+                    {BROADCAST_MESSAGE_HASH_CONTENT_KEY} TEXT NOT NULL DEFAULT '',
+                    {BROADCAST_MESSAGE_FROM_DEVICE} INTEGER NOT NULL DEFAULT 0,
+                    {BROADCAST_MESSAGE_SEND_TIME} INTEGER NOT NULL DEFAULT 0,
+                    {BROADCAST_MESSAGE_EDIT} INTEGER NOT NULL DEFAULT 0,
+                    {BROADCAST_MESSAGE_GLOBAL_ID} INTEGER NOT NULL DEFAULT 0,
+                    {BROADCAST_MESSAGE_SERVER_TIME} INTEGER NOT NULL DEFAULT 0,
+                    {BROADCAST_MESSAGE_FROM_UUID} TEXT NOT NULL DEFAULT '',
+                    {BROADCAST_MESSAGE_READ_TO_DELETE_MILLISEC} INTEGER NOT NULL DEFAULT 0,
+                    {BROADCAST_MESSAGE_BURN_TIME} INTEGER NOT NULL DEFAULT 0
+                    );";
+        }
+
+        // the messages deleted on another device (SaveDeletedMessage)
+        public static string GetCreateDeletedMessageTable()
+        {
+            return $@"CREATE TABLE IF NOT EXISTS {DELETED_MESSAGE_TABLE_NAME} (
+                    {DELETED_MESSAGE_GLOBAL_ID} INTEGER NOT NULL DEFAULT 0,
+                    {DELETED_MESSAGE_SERVER_TIME} INTEGER NOT NULL DEFAULT 0,
+                    {DELETED_MESSAGE_IS_DELETED} INTEGER NOT NULL DEFAULT 0,
+                    PRIMARY KEY({DELETED_MESSAGE_GLOBAL_ID})
+                    );";
+        }
+
+        // the rooms deleted on another device (SaveDeletedChatroom)
+        public static string GetCreateDeletedChatroomTable()
+        {
+            return $@"CREATE TABLE IF NOT EXISTS {DELETED_CHATROOM_TABLE_NAME} (
+                    {DELETED_CHATROOM_NAME} TEXT NOT NULL DEFAULT '',
+                    {DELETED_CHATROOM_DELETE_TIME} INTEGER NOT NULL DEFAULT 0,
+                    {DELETED_CHATROOM_IS_DELETED} INTEGER NOT NULL DEFAULT 0,
+                    PRIMARY KEY({DELETED_CHATROOM_NAME})
+                    );";
+        }
+
+        // the requests to the server that wait to be sent again (UnfinishedTaskData)
+        public static string GetCreateUnfinishedTaskTable()
+        {
+            return $@"CREATE TABLE IF NOT EXISTS {UNFINISHED_TASK_TABLE_NAME} (
+                    {COMMON_ID} INTEGER PRIMARY KEY AUTOINCREMENT,
+                    {UNFINISHED_TASK_CONTROL_TYPE} INTEGER NOT NULL DEFAULT 0,
+                    {UNFINISHED_TASK_PAYLOAD} TEXT NOT NULL DEFAULT ''
+                    );";
+        }
+
+        // the messages kept in the safe box (SafeBoxMessage)
+        public static string GetCreateSafeBoxMessageTable()
+        {
+            return $@"CREATE TABLE IF NOT EXISTS {SAFE_BOX_MESSAGE_TABLE_NAME} (
+                    {COMMON_ID} INTEGER PRIMARY KEY AUTOINCREMENT,
+                    {SAFE_BOX_MESSAGE_CHATROOM_ID} INTEGER NOT NULL DEFAULT 0,
+                    {SAFE_BOX_MESSAGE_KEEP_ID} INTEGER NOT NULL DEFAULT 0,
+                    {SAFE_BOX_MESSAGE_GLOBAL_ID} INTEGER NOT NULL DEFAULT 0,
+                    {SAFE_BOX_MESSAGE_MSG} TEXT NOT NULL DEFAULT '',
+                    {SAFE_BOX_MESSAGE_TYPE} INTEGER NOT NULL DEFAULT 0,
+                    {SAFE_BOX_MESSAGE_SERVER_TIME} INTEGER NOT NULL DEFAULT 0,
+                    {SAFE_BOX_MESSAGE_TIME} INTEGER NOT NULL DEFAULT 0,
+                    {SAFE_BOX_MESSAGE_SENDER} TEXT NOT NULL DEFAULT '',
+                    {SAFE_BOX_MESSAGE_DOWNLOAD_STATUS} INTEGER NOT NULL DEFAULT 0,
+                    {SAFE_BOX_MESSAGE_ISGROUP} INTEGER NOT NULL DEFAULT 0,
+                    {SAFE_BOX_MESSAGE_OBJECT_ID} TEXT NOT NULL DEFAULT '',
+                    {SAFE_BOX_MESSAGE_CREATE_TIME} INTEGER NOT NULL DEFAULT 0
+                    );";
+        }
+
+        // the previews of links (UrlLinkData)
+        public static string GetCreateUrlPreviewTable()
+        {
+            return $@"CREATE TABLE IF NOT EXISTS {URL_PREVIEW_TABLE_NAME} (
+                    {URL_PREVIEW_LINK} TEXT NOT NULL DEFAULT '',
+                    {URL_PREVIEW_TITLE} TEXT NOT NULL DEFAULT '',
+                    {URL_PREVIEW_DESCRIPTION} TEXT NOT NULL DEFAULT '',
+                    {URL_PREVIEW_IMAGE_URL} TEXT NOT NULL DEFAULT '',
+                    {URL_PREVIEW_UPDATE_TIME} INTEGER NOT NULL DEFAULT 0,
+                    PRIMARY KEY({URL_PREVIEW_LINK})
+                    );";
+        }
+
+        // the reactions to one-to-one messages (FeedbackMessage), one a member and message
+        public static string GetCreateFeedbackTable()
+        {
+            return $@"CREATE TABLE IF NOT EXISTS {FEEDBACK_MESSAGE_TABLE_NAME} (
+                    {FEEDBACK_MESSAGE_GLOBAL_ID} INTEGER NOT NULL DEFAULT 0,
+                    {FEEDBACK_MESSAGE_CHATROOM_ID} INTEGER NOT NULL DEFAULT 0,
+                    {FEEDBACK_MESSAGE_TYPE} INTEGER NOT NULL DEFAULT 0,
+                    {FEEDBACK_MESSAGE_VALUE} INTEGER NOT NULL DEFAULT 0,
+                    {FEEDBACK_MESSAGE_COMMENT} TEXT NOT NULL DEFAULT '',
+                    {FEEDBACK_MESSAGE_FEEDBACK_ID} INTEGER NOT NULL DEFAULT 0,
+                    {FEEDBACK_MESSAGE_SERVER_TIME} INTEGER NOT NULL DEFAULT 0,
+                    {FEEDBACK_MESSAGE_OWNER} TEXT NOT NULL DEFAULT '',
+                    {FEEDBACK_MESSAGE_DUEDATE} INTEGER NOT NULL DEFAULT 0,
+                    PRIMARY KEY({FEEDBACK_MESSAGE_GLOBAL_ID}, {FEEDBACK_MESSAGE_OWNER})
+                    );";
+        }
+
+        // the reactions to group messages (FeedbackMessage), one a member and message
+        public static string GetCreateGroupFeedbackTable()
+        {
+            return $@"CREATE TABLE IF NOT EXISTS {FEEDBACK_GROUP_MESSAGE_TABLE_NAME} (
+                    {FEEDBACK_GROUP_MESSAGE_GLOBAL_ID} INTEGER NOT NULL DEFAULT 0,
+                    {FEEDBACK_GROUP_MESSAGE_GROUP_ID} INTEGER NOT NULL DEFAULT 0,
+                    {FEEDBACK_GROUP_MESSAGE_TYPE} INTEGER NOT NULL DEFAULT 0,
+                    {FEEDBACK_GROUP_MESSAGE_VALUE} INTEGER NOT NULL DEFAULT 0,
+                    {FEEDBACK_GROUP_MESSAGE_COMMENT} TEXT NOT NULL DEFAULT '',
+                    {FEEDBACK_GROUP_MESSAGE_FEEDBACK_ID} INTEGER NOT NULL DEFAULT 0,
+                    {FEEDBACK_GROUP_MESSAGE_SERVER_TIME} INTEGER NOT NULL DEFAULT 0,
+                    {FEEDBACK_GROUP_MESSAGE_OWNER} TEXT NOT NULL DEFAULT '',
+                    {FEEDBACK_GROUP_MESSAGE_DUEDATE} INTEGER NOT NULL DEFAULT 0,
+                    PRIMARY KEY({FEEDBACK_GROUP_MESSAGE_GLOBAL_ID}, {FEEDBACK_GROUP_MESSAGE_OWNER})
                     );";
         }
     }

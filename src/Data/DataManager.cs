@@ -84,7 +84,7 @@ namespace LorraRex.Data
 
         private readonly ConcurrentDictionary<string, string> cacheFilePathMap = new ConcurrentDictionary<string, string>();
         private readonly ConcurrentDictionary<string, UrlLinkData> urlPreviewMap = new ConcurrentDictionary<string, UrlLinkData>();
-        private readonly ConcurrentDictionary<string, long> illegalAlertMap = new ConcurrentDictionary<string, long>();
+        private readonly ConcurrentDictionary<string, string> illegalAlertMap = new ConcurrentDictionary<string, string>();
         private readonly ConcurrentDictionary<string, long> getProfileTimeMap = new ConcurrentDictionary<string, long>();
         private readonly ConcurrentDictionary<string, PostCacheData> postCacheMap = new ConcurrentDictionary<string, PostCacheData>();
         private readonly ConcurrentDictionary<string, string> kanbanTitleMap = new ConcurrentDictionary<string, string>();
@@ -576,7 +576,7 @@ namespace LorraRex.Data
             return illegalAlertMap.ContainsKey(id);
         }
 
-        public void SetIllegalAlert(string id, long timestamp)
+        public void SetIllegalAlert(string id, string timestamp)
         {
             illegalAlertMap[id] = timestamp;
         }

@@ -152,7 +152,7 @@ namespace LorraRex.Messages {
                     }
                 }
                 if (mentionArray != null && mentionArray.Count > 0) {
-                    sendMsgInfo.Add(Define.PROPERTY_FROM, mentionArray.DeepClone());
+                    sendMsgInfo.Add(MessageKeyConstant.MENTION, mentionArray.DeepClone());
                 }
                 sendMsg = sendMsgInfo.ToRelaxedJson();
             }

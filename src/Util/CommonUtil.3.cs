@@ -358,6 +358,10 @@ namespace LorraRex.Util
             if (node == null) return "{}";
             return node.ToJsonString(JsonOptions.Relaxed);
         }
+        public static string GetStringFromJson(this JsonNode json, string key, string @default = "")
+        {
+            return CommonUtil.GetStringFromJson(json, key, @default);
+        }
         public static class JsonOptions
         {
             public static readonly JsonSerializerOptions Relaxed = new JsonSerializerOptions

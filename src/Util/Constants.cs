@@ -42,6 +42,14 @@ namespace LorraRex.Util
         public const string POST_TYPE_DIARY = "diary";
         public const string NOTE_TYPE_DIARY = "diary";
         public const string KeyArticle = ConstantUtil.NOTE_TYPE_POST;
+        // ルームの投稿の数(応答のキー)
+        public const string ROOM_NOTE_SECTION = "room_section";
+        public const string NOTE_COUNT = "note_count";
+        // 問い合わせ先のページ(サーバーのアドレスは設定から)
+        public static string CONTACT_SERVICE_LINK
+        {
+            get { return ServerConstant.GetApiDomain() + "/contact"; }
+        }
 
         // スタンプ
         public const string GIF_STK_PREFIX = ConstantUtil.STICKER_TYPE_LOTTIE_PREFIX;
@@ -172,6 +180,8 @@ namespace LorraRex.Util
         public class MessageType
         {
             public const int TEXT = (int)DB.DBSchema.MessageType.DB_MESSAGE_TYPE_MSG;
+            public const int MSG = TEXT;
+            public const int STICKER = (int)DB.DBSchema.MessageType.DB_MESSAGE_TYPE_STICKER;
             public const int IMAGE = (int)DB.DBSchema.MessageType.DB_MESSAGE_TYPE_IMAGE;
             public const int VOICETALK = (int)DB.DBSchema.MessageType.DB_MESSAGE_TYPE_VOICE;
             public const int VIDEO = (int)DB.DBSchema.MessageType.DB_MESSAGE_TYPE_VIDEO;

@@ -98,9 +98,9 @@ namespace LorraRex.Api.Account
         }
 
         public void DownloadAnnonceFile(string url, string savePath, OnCompleteHandler onSuccess, OnCompleteHandler onFail,
-            OnCompleteHandler onExpired = null)
+            OnCompleteHandler onExpired = null, OnProgressHandler onProgress = null)
         {
-            StartDownload(url, null, savePath, onSuccess, onFail, onExpired, null);
+            StartDownload(url, null, savePath, onSuccess, onFail, onExpired, onProgress);
         }
 
         // URLの内容をバイト列で返す
@@ -208,6 +208,47 @@ namespace LorraRex.Api.Account
             var form = new Dictionary<string, string> { ["group_id"] = groupId.ToString() };
             StartUpload(ServerConstant.GetApiDomain() + "/api/chatroom/portrait", AccountManager.GetJsonHeaders(account, token), form,
                 "file", filePath, Path.GetFileName(filePath), onSuccess, onFail, onProgress);
+        }
+
+        // 自分のプロフィール画像(応答の "key" が写真のキー)
+        public void UploadPortrait(string account, string token, string filePath,
+            OnCompleteHandler onSuccess, OnCompleteHandler onFail, OnProgressHandler onProgress = null)
+        {
+            StartUpload(ServerConstant.GetApiDomain() + "/api/accounts/portrait", AccountManager.GetJsonHeaders(account, token),
+                new Dictionary<string, string>(), "file", filePath, Path.GetFileName(filePath), onSuccess, onFail, onProgress);
+        }
+
+        // グループの背景画像(応答の "key" が背景のキー)
+        public void UploadGroupBackground(string account, string token, long groupId, string filePath,
+            OnCompleteHandler onSuccess, OnCompleteHandler onFail, OnProgressHandler onProgress = null)
+        {
+            var form = new Dictionary<string, string> { ["group_id"] = groupId.ToString() };
+            StartUpload(ServerConstant.GetApiDomain() + "/api/chatroom/background", AccountManager.GetJsonHeaders(account, token), form,
+                "file", filePath, Path.GetFileName(filePath), onSuccess, onFail, onProgress);
+        }
+
+        // ファイル付きの投稿を作る(応答の "status" が1で成功)
+        public void CreatePost(long accountId, string token, string roomId, string payload, List<string> files, List<string> thumbs,
+            List<string> names, List<System.Drawing.Size> sizes, JsonArray receivers, long expireTime,
+            OnCompleteHandler onSuccess, OnCompleteHandler onFail, OnProgressHandler onProgress = null)
+        {
+            var form = new Dictionary<string, string>
+            {
+                ["payload"] = payload ?? "",
+                ["receivers"] = receivers == null ? "[]" : receivers.ToJsonString(),
+                ["expireTime"] = expireTime.ToString(),
+            };
+            string url = ServerConstant.GetApiDomain() + string.Format("/api/notes/{0}/create_post/{1}", accountId, roomId);
+            StartUploadPostFiles(url, token, form, files, thumbs, names, sizes, onSuccess, onFail, onProgress);
+        }
+
+        // 投稿にファイルを足す(応答の "status" が1で成功)
+        public void AddPostFiles(long accountId, string token, long noteId, List<string> files, List<string> thumbs,
+            List<string> names, List<System.Drawing.Size> sizes, OnCompleteHandler onSuccess, OnCompleteHandler onFail,
+            OnProgressHandler onProgress = null)
+        {
+            string url = ServerConstant.GetApiDomain() + string.Format("/api/notes/{0}/add_post_files/{1}", accountId, noteId);
+            StartUploadPostFiles(url, token, new Dictionary<string, string>(), files, thumbs, names, sizes, onSuccess, onFail, onProgress);
         }
 
         public void SendFeedback(string account, string token, string logFile, string comment, List<string> files,
@@ -345,6 +386,58 @@ namespace LorraRex.Api.Account
                 catch (Exception e)
                 {
                     LogUtil.GetInstance().Debug(typeof(FileManager), "Upload fail:" + url + " " + e.Message);
+                    onFail?.Invoke(e);
+                }
+            });
+        }
+
+        // 投稿のファイル(files)、サムネイル(thumbs)、名前と画像の大きさ(names, sizes は JSON の配列)をPOSTする
+        private void StartUploadPostFiles(string url, string token, Dictionary<string, string> form, List<string> files,
+            List<string> thumbs, List<string> names, List<System.Drawing.Size> sizes, OnCompleteHandler onSuccess,
+            OnCompleteHandler onFail, OnProgressHandler onProgress)
+        {
+            Dictionary<string, string> headers = AccountManager.GetJsonHeaders(DataManager.GetInstance().GetAccount(), token);
+            Task.Run(async () =>
+            {
+                try
+                {
+                    using var content = new MultipartFormDataContent();
+                    foreach (var field in form)
+                    {
+                        content.Add(new StringContent(field.Value), field.Key);
+                    }
+                    var nameArray = new JsonArray();
+                    var sizeArray = new JsonArray();
+                    int count = files == null ? 0 : files.Count;
+                    for (int i = 0; i < count; i++)
+                    {
+                        if (Cancel) break;
+                        string name = names != null && i < names.Count ? names[i] : Path.GetFileName(files[i]);
+                        nameArray.Add(name);
+                        System.Drawing.Size size = sizes != null && i < sizes.Count ? sizes[i] : System.Drawing.Size.Empty;
+                        sizeArray.Add(new JsonObject { ["width"] = size.Width, ["height"] = size.Height });
+                        content.Add(new ByteArrayContent(await File.ReadAllBytesAsync(files[i])), "files", name);
+                        string thumb = thumbs != null && i < thumbs.Count ? thumbs[i] : "";
+                        if (!string.IsNullOrEmpty(thumb) && File.Exists(thumb))
+                        {
+                            content.Add(new ByteArrayContent(await File.ReadAllBytesAsync(thumb)), "thumbs", Path.GetFileName(thumb));
+                        }
+                        onProgress?.Invoke(this, (i + 1) * 100 / (count + 1));
+                    }
+                    if (Cancel)
+                    {
+                        onFail?.Invoke(null);
+                        return;
+                    }
+                    content.Add(new StringContent(nameArray.ToJsonString()), "names");
+                    content.Add(new StringContent(sizeArray.ToJsonString()), "sizes");
+                    string result = await PostAsync(url, headers, content);
+                    onProgress?.Invoke(this, 100);
+                    onSuccess?.Invoke(result);
+                }
+                catch (Exception e)
+                {
+                    LogUtil.GetInstance().Debug(typeof(FileManager), "Upload post files fail:" + url + " " + e.Message);
                     onFail?.Invoke(e);
                 }
             });

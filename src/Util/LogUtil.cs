@@ -119,6 +119,10 @@ namespace LorraRex.Util
             string text = ConstantUtil.EnCryp(log);
             GetLogger(name).Error(text);
         }
+        public void Error(Exception e)
+        {
+            Error(e.TargetSite?.DeclaringType ?? typeof(LogUtil), e.Message + "\n" + e.StackTrace);
+        }
         public void Info(Type type, string log)
         {
             string text = ConstantUtil.EnCryp(log);

@@ -89,7 +89,7 @@ namespace LorraRex.ViewModel
 
                 SetContactDescriptions();
 
-            }), DispatcherPriority.DataLoad);
+            }), DispatcherPriority.DataBind);
         }
 
         private void ToggleAddMember(Contact param)
@@ -203,7 +203,7 @@ namespace LorraRex.ViewModel
                             }
                         }
 
-                    }), DispatcherPriority.DataLoad);
+                    }), DispatcherPriority.DataBind);
                     break;
 
                 case CreateGroupWindowActionType.LoadDataWithGroupMember:
@@ -417,7 +417,7 @@ namespace LorraRex.ViewModel
 
                     WeakReferenceMessenger.Default.Send(new CreateGroupWindowAction { Type = CreateGroupWindowActionType.CancelAll });
 
-                }), DispatcherPriority.DataLoad);
+                }), DispatcherPriority.DataBind);
             });
         }
 

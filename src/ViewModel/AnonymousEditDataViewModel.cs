@@ -1,3 +1,5 @@
+using CommunityToolkit.Mvvm.Messaging;
+
 namespace LorraRex.ViewModel
 {
     public class AnonymousEditDataViewModel :

@@ -2,6 +2,7 @@ using System.Collections.Generic;
 using System.Collections.ObjectModel;
 using LorraRex.DB;
 using LorraRex.DB.Data;
+using LorraRex.Mqtt.Event;
 using LorraRex.Util;
 
 namespace LorraRex.ViewModel
@@ -17,12 +18,14 @@ namespace LorraRex.ViewModel
         {
             CurrentContact = contact;
             LoadTags();
+            RegisterEvent();
         }
 
         public ContactBroadcastTagViewModel(GroupInfo groupInfo)
         {
             CurrentGroup = groupInfo;
             LoadTags();
+            RegisterEvent();
         }
 
         public Contact CurrentContact { get; }
@@ -30,6 +33,38 @@ namespace LorraRex.ViewModel
         public GroupInfo CurrentGroup { get; }
 
         public ObservableCollection<TagData> TagList { get => tagList; set => SetProperty(ref tagList, value); }
+
+        private void RegisterEvent()
+        {
+            MqttEvent.GetInstance().OnDeleteBroadcastTag += OnDeleteBroadcastTag;
+            MqttEvent.GetInstance().OnCreateTagOrRefreshTag += OnCreateTagOrRefreshTag;
+        }
+
+        public void UnRegisterEvent()
+        {
+            MqttEvent.GetInstance().OnDeleteBroadcastTag -= OnDeleteBroadcastTag;
+            MqttEvent.GetInstance().OnCreateTagOrRefreshTag -= OnCreateTagOrRefreshTag;
+        }
+
+        private void OnDeleteBroadcastTag(long tagId)
+        {
+            DispatcherUtil.BeginInvoke(() =>
+            {
+                foreach (TagData tag in TagList)
+                {
+                    if (tag.TagId == tagId)
+                    {
+                        TagList.Remove(tag);
+                        break;
+                    }
+                }
+            });
+        }
+
+        private void OnCreateTagOrRefreshTag(MqttEvent.MqttEventFrom from, TagData tagData)
+        {
+            DispatcherUtil.BeginInvoke(() => LoadTags());
+        }
 
         private void LoadTags()
         {

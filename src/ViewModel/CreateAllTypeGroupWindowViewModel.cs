@@ -21,6 +21,10 @@ namespace LorraRex.ViewModel
         private string userThumbPath = "";
         private string dateValue1 = "";
         private bool subGroupType = false;
+        private string strSubGroupType = "";
+        private string descSubGroupType = "";
+        private string defaultThumbText = "";
+        private string userThumbText = "";
 
         public CreateAllTypeGroupWindowViewModel(ConstantUtil.GROUP_TYPE type, long mainGroupId)
         {
@@ -30,6 +34,8 @@ namespace LorraRex.ViewModel
             BtnCancel = Application.Current.Resources["BtnCancel"]?.ToString() ?? "";
             TitleDate1 = type == ConstantUtil.GROUP_TYPE.Temporary ? Application.Current.Resources["CreateAllTypeGroupTitleDate"]?.ToString() ?? "" : "";
             TitleGroupEmptyHint = Application.Current.Resources["CreateAllTypeGroupNameHint"]?.ToString() ?? "";
+            StrSubGroupType = Application.Current.Resources["TxtNoPrivateSubChatroomType"]?.ToString() ?? "";
+            DescSubGroupType = Application.Current.Resources["TxtNoPrivateSubChatroomDesc"]?.ToString() ?? "";
             manageViewModel = new GroupManagementViewModel();
             PropertyChanged += (s, e) =>
             {
@@ -44,7 +50,6 @@ namespace LorraRex.ViewModel
                 else if (e.PropertyName == nameof(NumberCount))
                 {
                     OnPropertyChanged(nameof(GroupName));
-                    OnPropertyChanged(nameof(DefaultThumbText));
                 }
             };
         }
@@ -77,21 +82,13 @@ namespace LorraRex.ViewModel
             set => ThumbPath = value;
         }
 
-        public string DefaultThumbText => string.IsNullOrEmpty(DisplayName) ? "" : DisplayName.Substring(0, System.Math.Min(DisplayName.Length, 2));
+        public string DefaultThumbText { get => defaultThumbText; set => SetProperty(ref defaultThumbText, value); }
 
-        public string UserName
-        {
-            get => userName;
-            set
-            {
-                SetProperty(ref userName, value);
-                OnPropertyChanged(nameof(UserThumbText));
-            }
-        }
+        public string UserName { get => userName; set => SetProperty(ref userName, value); }
 
         public string UserThumbPath { get => userThumbPath; set => SetProperty(ref userThumbPath, value); }
 
-        public string UserThumbText => string.IsNullOrEmpty(userName) ? "" : userName.Substring(0, System.Math.Min(userName.Length, 1));
+        public string UserThumbText { get => userThumbText; set => SetProperty(ref userThumbText, value); }
 
         public string DateValue1 { get => dateValue1; set => SetProperty(ref dateValue1, value); }
 
@@ -108,20 +105,11 @@ namespace LorraRex.ViewModel
         /// <summary>
         /// True for a private sub group.
         /// </summary>
-        public bool SubGroupType
-        {
-            get => subGroupType;
-            set
-            {
-                SetProperty(ref subGroupType, value);
-                OnPropertyChanged(nameof(StrSubGroupType));
-                OnPropertyChanged(nameof(DescSubGroupType));
-            }
-        }
+        public bool SubGroupType { get => subGroupType; set => SetProperty(ref subGroupType, value); }
 
-        public string StrSubGroupType => Application.Current.Resources[subGroupType ? "CreateAllTypeGroupPrivateSubGroup" : "CreateAllTypeGroupPublicSubGroup"]?.ToString() ?? "";
+        public string StrSubGroupType { get => strSubGroupType; set => SetProperty(ref strSubGroupType, value); }
 
-        public string DescSubGroupType => Application.Current.Resources[subGroupType ? "CreateAllTypeGroupPrivateSubGroupDesc" : "CreateAllTypeGroupPublicSubGroupDesc"]?.ToString() ?? "";
+        public string DescSubGroupType { get => descSubGroupType; set => SetProperty(ref descSubGroupType, value); }
 
         public void SetDefaultMember(List<Contact> contacts)
         {

@@ -7,6 +7,7 @@ using LorraRex.DB;
 using LorraRex.DB.Data;
 using LorraRex.Messages;
 using LorraRex.Mqtt.Event;
+using static LorraRex.Mqtt.MqttMessage;
 using LorraRex.Util;
 using LorraRex.Util.NewMvvmAction;
 using System;

@@ -48,7 +48,7 @@ namespace LorraRex.Views
         {
             switch(obj.Type)
             {
-                case AddMemberActionType.ShowErrorDialog:
+                case AddMemberActionType.ShowAddError:
                     DispatcherUtil.BeginInvoke(() =>
                     {
                         ShowAddErrorDialog();

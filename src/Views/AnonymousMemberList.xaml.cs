@@ -55,7 +55,7 @@ namespace LorraRex.Views
 
         public AnonymousMemberList()
         {
-            LorraRex.Resource.Language.LanguageUtil.SetLanguage();
+            LanguageUtil.SetLanguage();
             InitializeComponent();
 
             viewModel = new LorraRex.ViewModel.AnonymousMemberListViewModel();

@@ -27,6 +27,7 @@ using LorraRex.Messages;
 using System.Text.RegularExpressions;
 using LorraRex.Data;
 using LorraRex.Mqtt.Event;
+using StringResource = LorraRex.Util.ResourceKeys;
 
 namespace LorraRex.Views
 {

@@ -14,7 +14,6 @@ using LorraRex.Messages;
 using LorraRex.Mqtt.Event;
 using LorraRex.Util;
 using LorraRex.ViewModel;
-using Button = round_rect_button.Button;
 using Image = System.Windows.Controls.Image;
 using MenuItem = System.Windows.Controls.MenuItem;
 

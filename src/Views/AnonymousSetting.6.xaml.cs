@@ -43,7 +43,7 @@ namespace LorraRex.Views
                                 viewModel.GroupChatWallPaper = null;
                                 viewModel.Group.BackgroundKey = "";
                                 DBManager.GetInstance().UpdateGroupBackgroundKey(viewModel.Group.ID, "");
-                                MqttEvent.GetInstance().DispatchSetSelfBG(viewModel.Group.ID, "");
+                                MqttEvent.GetInstance().DispatchSetSelfBG(viewModel.Group.ID, "", "");
                             }));
                         }
                         else
@@ -177,7 +177,7 @@ namespace LorraRex.Views
                     }
                     ShowServiceErrorDialog("");
                 }));
-            }), DataManager.GetInstance().GetAccount(), DataManager.GetInstance().GetSetting(SettingKeys.Token), viewModel.Group.ID, dataType == 0 ? (groupThumb.PhotoKey == "" ? "" : groupThumb.PhotoKey) : "", dataType == 0 ? (content.Equals(viewModel.Group.GroupName) ? null : content) : null, dataType == 0 ? null : content);
+            }), DataManager.GetInstance().GetAccount(), DataManager.GetInstance().GetSetting(SettingKeys.Token), viewModel.Group.ID, dataType == 0 ? (groupThumb.PhotoKey == "" ? "" : groupThumb.PhotoKey) : "", dataType == 0 ? (content.Equals(viewModel.Group.GroupName) ? null : content) : null, dataType == 0 ? null : content, -1, null);
             ShowProgressDialog();
         }
 

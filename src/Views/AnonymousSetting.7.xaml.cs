@@ -20,6 +20,7 @@ using System.Windows.Data;
 using System.Windows.Input;
 using System.Windows.Media;
 using static LorraRex.Mqtt.Event.MqttEvent;
+using I18N = LorraRex.Util.ResourceKeys;
 
 namespace LorraRex.Views
 {
@@ -27,7 +28,7 @@ namespace LorraRex.Views
     /// AnonymousSetting.xaml 的互動邏輯
     /// </summary>
     public partial class AnonymousSetting : Window,
-        IRecipient<AnonymousSettingAction>,
+        IRecipient<AnonymousSetting.AnonymousSettingAction>,
         IRecipient<EditContactWindowViewModel.EditContactWindowAction>,
         IRecipient<AnonymousEditData.AnonymousDataFeeback>
     {
@@ -326,7 +327,7 @@ namespace LorraRex.Views
                                        bool vFav = DataManager.GetInstance().GetGroupInfo(groupId).Favorite;
                                        vList.Add(new SimpleSubGroup(
                                           groupId,
-                                          CommonUtil.GetIntFromJson(obj, ConstantUtil.GROUP_TYPE.Key, 0),
+                                          CommonUtil.GetIntFromJson(obj, ConstantUtil.GROUP_TYPE_KEY, 0),
                                           CommonUtil.GetStringFromJson(obj, ConstantUtil.GROUP_NAME, ""),
                                           CommonUtil.GetStringFromJson(obj, ConstantUtil.MESSAGE_LAST_MESSAGE_ID, ""),
                                           CommonUtil.GetIntFromJson(obj, ConstantUtil.MESSAGE_LAST_MESSAGE_ID, 0) == 9,
@@ -342,7 +343,7 @@ namespace LorraRex.Views
                                        JsonObject obj = LBArray[i] as JsonObject;
                                        vList.Add(new SimpleSubGroup(
                                          CommonUtil.GetLongFromJson(obj, ConstantUtil.GROUP_ID, 0),
-                                         CommonUtil.GetIntFromJson(obj, ConstantUtil.GROUP_TYPE.Key, 0),
+                                         CommonUtil.GetIntFromJson(obj, ConstantUtil.GROUP_TYPE_KEY, 0),
                                          CommonUtil.GetStringFromJson(obj, ConstantUtil.GROUP_NAME, ""),
                                          CommonUtil.GetStringFromJson(obj, ConstantUtil.MESSAGE_LAST_MESSAGE_ID, ""),
                                          CommonUtil.GetIntFromJson(obj, ConstantUtil.MESSAGE_LAST_MESSAGE_ID, 0) == 9,
@@ -358,7 +359,7 @@ namespace LorraRex.Views
                                        JsonObject obj = OWArray[i] as JsonObject;
                                        vList.Add(new SimpleSubGroup(
                                          CommonUtil.GetLongFromJson(obj, ConstantUtil.GROUP_ID, 0),
-                                         CommonUtil.GetIntFromJson(obj, ConstantUtil.GROUP_TYPE.Key, 0),
+                                         CommonUtil.GetIntFromJson(obj, ConstantUtil.GROUP_TYPE_KEY, 0),
                                          CommonUtil.GetStringFromJson(obj, ConstantUtil.GROUP_NAME, ""),
                                          CommonUtil.GetStringFromJson(obj, ConstantUtil.MESSAGE_LAST_MESSAGE_ID, ""),
                                          CommonUtil.GetIntFromJson(obj, ConstantUtil.MESSAGE_LAST_MESSAGE_ID, 0) == 9,
@@ -391,7 +392,7 @@ namespace LorraRex.Views
                                        }
                                        viewModel.MainGroup = new SimpleSubGroup(
                                      CommonUtil.GetLongFromJson(mainObj, ConstantUtil.GROUP_ID, 0),
-                                     CommonUtil.GetIntFromJson(mainObj, ConstantUtil.GROUP_TYPE.Key, 0),
+                                     CommonUtil.GetIntFromJson(mainObj, ConstantUtil.GROUP_TYPE_KEY, 0),
                                      CommonUtil.GetStringFromJson(mainObj, ConstantUtil.GROUP_NAME, ""),
                                      CommonUtil.GetStringFromJson(mainObj, ConstantUtil.MESSAGE_LAST_MESSAGE_ID, ""),
                                      CommonUtil.GetIntFromJson(mainObj, ConstantUtil.MESSAGE_LAST_MESSAGE_ID, 0) == 9,
@@ -413,7 +414,7 @@ namespace LorraRex.Views
                                DispatcherUtil.BeginInvoke(new Action(() =>
                                {
                                    CloseProgressDialog();
-                                   ShowServiceErrorDialog(LorraRex.I18N.Server_Error_Code + status.ToString() + LorraRex.I18N.Server_Error_Code_End);
+                                   ShowServiceErrorDialog(I18N.Server_Error_Code + status.ToString() + I18N.Server_Error_Code_End);
                                }));
                                break;
 
@@ -422,7 +423,7 @@ namespace LorraRex.Views
                                DispatcherUtil.BeginInvoke(new Action(() =>
                                {
                                    CloseProgressDialog();
-                                   ShowServiceErrorDialog(LorraRex.I18N.Server_Error_Code + status.ToString() + LorraRex.I18N.Server_Error_Code_End);
+                                   ShowServiceErrorDialog(I18N.Server_Error_Code + status.ToString() + I18N.Server_Error_Code_End);
                                }));
                                break;
                        }
@@ -433,7 +434,7 @@ namespace LorraRex.Views
                        {
                            CloseProgressDialog();
                            LogUtil.GetInstance().Error(typeof(ArchivedCardsWindow), string.Format(ConstantUtil.MSG_REQ_GROUP_DATA_FAIL, error.Message, viewModel.Group.ID));
-                           ShowServiceErrorDialog(LorraRex.I18N.Common_Error);
+                           ShowServiceErrorDialog(I18N.Common_Error);
                        }));
                    },
                    DataManager.GetInstance().GetAccount(),

@@ -17,6 +17,7 @@ using LorraRex.Mqtt.Event;
 using LorraRex.Util;
 using LorraRex.ViewModel;
 using LetsControls;
+using AlertString = LorraRex.Util.ResourceKeys;
 
 namespace LorraRex.Views
 {

@@ -246,7 +246,7 @@ public partial class AnonymousSetting : Window,
     {
         switch (obj.Type)
         {
-            case AnonymousSettingActionType.RequestOpenContactPage:
+            case AnonymousSettingActionType.ShowContactCard:
                 DispatcherUtil.BeginInvoke(() =>
                 {
                     try

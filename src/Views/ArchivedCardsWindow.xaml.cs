@@ -4,6 +4,7 @@ using System.Collections.Generic;
 using System.Collections.ObjectModel;
 using System.Text.Json.Nodes;
 using System.Windows;
+using System.Windows.Data;
 using System.Windows.Controls;
 using System.Windows.Input;
 using System.Windows.Media;
@@ -13,7 +14,8 @@ using DB = LorraRex.DB;
 using DBData = LorraRex.DB.Data;
 using Data = LorraRex.Data;
 using VM = LorraRex.ViewModel.ArchivedCardsViewModel;
-using Packet = LorraRex.Mqtt.Data;
+using Packet = LorraRex.Mqtt;
+using LorraRex.Util;
 using Servers = LorraRex.Api.Account;
 using Util = LorraRex.Util;
 
@@ -106,15 +108,15 @@ namespace LorraRex.Views
 
             switch (remoteControlType)
             {
-                case (int)Packet::MqttPacketData.RemoteControlType.NEW_COMMENT:
-                case (int)Packet::MqttPacketData.RemoteControlType.CHANGE_CHECKLIST_TITLE:
-                case (int)Packet::MqttPacketData.RemoteControlType.DELETE_CHECKLIST_TITLE:
-                case (int)Packet::MqttPacketData.RemoteControlType.DELETE_CARD:
+                case (int)Packet::MqttMessage.RemoteControlType.TYPE_CREATE_REPLY:
+                case (int)Packet::MqttMessage.RemoteControlType.TYPE_SET_CHECKLIST_ITEM:
+                case (int)Packet::MqttMessage.RemoteControlType.TYPE_DELETE_CARD_CHECKLIST_ITEM:
+                case (int)Packet::MqttMessage.RemoteControlType.TYPE_DELETE_CARD:
                     break;
                 default:
                     return;
             }
-            if (remoteControlType == (int)Packet::MqttPacketData.RemoteControlType.DELETE_CARD)
+            if (remoteControlType == (int)Packet::MqttMessage.RemoteControlType.TYPE_DELETE_CARD)
             {
                 if (kanbanId == this.KanbanId) RemoveCardById(cardId);
                 return;

@@ -213,6 +213,18 @@ namespace LorraRex.Views
             dialog.ShowDialog();
         }
 
+        private void ShowNoPostDialog()
+        {
+            Window dialog = new SingleCustomDialog
+            {
+                Title = "",
+                WindowStartupLocation = WindowStartupLocation.CenterOwner,
+                Text = Application.Current.Resources["CreateMoment_NoPost"].ToString()
+            };
+            dialog.Owner = DialogUtil.FindOwnerWindow(this);
+            dialog.ShowDialog();
+        }
+
         private void ShowCusBan()
         {
             Window dialog = new SingleCustomDialog

@@ -1,4 +1,5 @@
 using System;
+using System.Collections;
 using System.Collections.Generic;
 using System.ComponentModel;
 using System.IO;
@@ -22,30 +23,15 @@ using LorraRex.ViewModel;
 using Microsoft.Win32;
 using CommonUtil = LorraRex.Util.CommonUtil;
 using ConstantUtil = LorraRex.Util.ConstantUtil;
-using ContactsPickerHelper = LorraRex.View.Component.ContactsPickerHelper;
-using CookieUtil = LorraRex.Util.CookieUtil;
 using DataManager = LorraRex.Data.DataManager;
-using HttpClientUtil = LorraRex.Util.HttpClientUtil;
-using HttpManager = LorraRex.Util.HttpManager;
 using ImageUtil = LorraRex.Util.ImageUtil;
-using IOUtil = LorraRex.Util.IOUtil;
-using JsonUtil = LorraRex.Util.JsonUtil;
-using MqttUtil = LorraRex.Mqtt.MqttUtil;
 using ServerConstant = LorraRex.Util.ServerConstant;
-using SendFileType = LorraRex.Util.ConstantUtil.SendFileType;
-using ShellUtil = LorraRex.Util.ShellUtil;
-using StatusType = LorraRex.Util.ConstantUtil.StatusType;
-using ThemeUtil = LorraRex.Util.ThemeUtil;
 using Timer = System.Threading.Timer;
-using ToastUtil = LorraRex.Util.ToastUtil;
-using TypeConverter = LorraRex.Template.TypeConverter;
-using TypeUtil = LorraRex.Util.TypeUtil;
-using User32 = LorraRex.Util.User32;
 
 #nullable disable
 namespace LorraRex.Views
 {
-  public partial class CreateMomentWindow : Window, IComponentConnector
+  public partial class CreateMomentWindow : Window
   {
     private void InitMsgSurviveComboBox()
     {

@@ -13,6 +13,7 @@ using LorraRex.DB.Data;
 using LorraRex.Mqtt.Event;
 using LorraRex.Util;
 using LorraRex.ViewModel;
+using Resx = LorraRex.Util.ResourceKeys;
 
 namespace LorraRex.Views
 {
@@ -118,7 +119,7 @@ namespace LorraRex.Views
                 {
                     foreach (TagContactData contact in viewModel.SelectedContactList)
                     {
-                        LogUtil.GetInstance().Debug(this.GetType(), contact.DisplayName + LorraRex.Resx.LogSeparationCharacter + contact.UserName + LorraRex.Resx.LogSeparationCharacter + contact.Status);
+                        LogUtil.GetInstance().Debug(this.GetType(), contact.DisplayName + Resx.LogSeparationCharacter + contact.UserName + Resx.LogSeparationCharacter + contact.Status);
                     }
 
                     WeakReferenceMessenger.Default.Send(new CreateTagWindowAction()

@@ -1565,7 +1565,7 @@ namespace LorraRex.Views
             }
             DispatcherUtil.Invoke(new Action(() =>
             {
-                var dialog = new LorraRex.Views.CustomDialog()
+                var dialog = new CustomDialog()
                 {
                     DialogMessage = Application.Current.Resources["CHAT_GROUPROOM_INFO_TIP"].ToString(),
                     Button2Label = Application.Current.Resources["PHONE_LINES_CONFIRM"].ToString(),

@@ -4,6 +4,7 @@ using LorraRex.ViewModel;
 using System;
 using System.Windows;
 using System.Windows.Controls;
+using Res = LorraRex.Util.ResourceKeys;
 
 namespace LorraRex.Views
 {

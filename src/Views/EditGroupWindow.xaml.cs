@@ -8,6 +8,7 @@ using System.Windows.Controls;
 using System.Windows.Input;
 using System.Windows.Media;
 using LorraRex.Data;
+using Res = LorraRex.Util.ResourceKeys;
 
 namespace LorraRex.Views
 {

@@ -15,14 +15,7 @@ using System.Windows.Media;
 using WPF.ObneTia.Controls.Utilities;
 using WPF.ObneTia.ServiceProviders.UI;
 
-using static LorraRex.ViewModel.KanbanBoardViewModel.KanbanCardVeiwModel;
-
-using DragMode = LorraRex.ViewModel.KanbanBoardViewModel.KanbanCardVeiwModel.DragMode;
-using KanbanBoardDataModel = LorraRex.ViewModel.KanbanBoardViewModel.KanbanBoardDataModel;
-using KanbanCardVeiwModel = LorraRex.ViewModel.KanbanBoardViewModel.KanbanCardVeiwModel;
-using KanbanViewModel = LorraRex.ViewModel.KanbanBoardViewModel.KanbanViewModel;
-using SearchMode = LorraRex.ViewModel.KanbanBoardViewModel.KanbanViewModel.SearchMode;
-using ViewMode = LorraRex.ViewModel.KanbanBoardViewModel.KanbanBoardDataModel.ViewMode;
+using LorraRex.ViewModel;
 namespace LorraRex.Views
 {
     /// <summary>
@@ -130,7 +123,7 @@ namespace LorraRex.Views
                     LogUtil.GetInstance().Error(GetType(), $"[ReloadCard Error] ,Message={e.Message} ,KanbanId={kanbanId} ,BoardId={boardId} ,afterPosition={afterPosition} ,FilterType={FilterType}");
                     GetKanbanData(RoomId, -1);
                 });
-            }, DataManager.GetInstance().GetAccount(), kanbanId, boardId, afterPosition, viewModel.FilterMode == SearchMode.Fuzzy ? "1" : "2", subtitle, label, assgin);
+            }, DataManager.GetInstance().GetAccount(), kanbanId, boardId, afterPosition, viewModel.FilterMode == KanbanBoardViewModel.EnumFilterMode.Union ? FILTER_MODE_OR : FILTER_MODE_AND, subtitle, label, assgin);
         }
         //────────────────────────────────────────────────────────────────
         private void MainGrid_MouseDown(object sender, MouseButtonEventArgs e)

@@ -47,7 +47,6 @@ using Screen = System.Windows.Forms.Screen;
 using Window = System.Windows.Window;
 using KeyEventHandler = System.Windows.Input.KeyEventHandler;
 using System.Windows.Shell;
-using RichMessageBoxResult = LorraRex.MsgBox.RichMessageBoxResult;
 using DataFormats = System.Windows.DataFormats;
 using System.Xml.Linq;
 using TextBox = System.Windows.Controls.TextBox;
@@ -209,7 +208,7 @@ namespace LorraRex.Views
 					{
 						long serverLastLogTime = rObj["lastLogTime"] == null ? 0 : (long)rObj["lastLogTime"];
 						CurrentKanbanData.LastLogTime = serverLastLogTime;
-						MqttEvent.GetInstance().DispatchCardChangeBoardOrArchive(RoomId, boardId, cardId, serverLastLogTime, MqttEventFrom.KanbanBoard, MqttCardChangeType.Board);
+						MqttEvent.GetInstance().DispatchCardChangeBoardOrArchive(RoomId, boardId, cardId, serverLastLogTime, MqttEventFrom.KanbanBoard, MqttCardChangeType.Board, null);
 					}
                     else if (status == 503)
                     {
@@ -341,7 +340,7 @@ namespace LorraRex.Views
 				if (progressDialog != null)
 					return;
 				e.Handled = true;
-				MqttEvent.GetInstance().DispatchShowMoment();
+				MqttEvent.GetInstance().DispatchShowMoment(null);
 			}
 			else if (e.Key == Key.F3) // F3
 			{

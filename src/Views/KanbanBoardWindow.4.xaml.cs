@@ -482,7 +482,7 @@ namespace LorraRex.Views
         CurrentKanbanData.KanbanId,
         board.BoardId,
         afterPosition,
-        viewModel.FilterMode == CardSearchType.DUOTYPE_ALL ? StringUtil.OPTION_CREATED : StringUtil.OPTION_DEADLINE,
+        viewModel.FilterMode == KanbanBoardViewModel.EnumFilterMode.Union ? FILTER_MODE_OR : FILTER_MODE_AND,
         contents,
         TypeAssignee,
         TypeDueDate

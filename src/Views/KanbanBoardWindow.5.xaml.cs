@@ -313,7 +313,7 @@ namespace LorraRex.Views
 							DispatcherUtil.BeginInvoke(() => {
 								long logTime = jo["logTime"] == null ? 0 : (long)jo["logTime"];
 								CurrentKanbanData.LastLogTime = logTime;
-								MqttEvent.GetInstance().DispatchCardChangeBoardOrArchive(RoomId, kanbanCard.BoardId, kanbanCard.CardId, logTime, MqttEvent.MqttEventFrom.KanbanBoard, MqttEvent.MqttCardChangeType.Archive);
+								MqttEvent.GetInstance().DispatchCardChangeBoardOrArchive(RoomId, kanbanCard.BoardId, kanbanCard.CardId, logTime, MqttEvent.MqttEventFrom.KanbanBoard, MqttEvent.MqttCardChangeType.Archive, null);
 							});
 						} else {
 							DispatcherUtil.BeginInvoke(() => {

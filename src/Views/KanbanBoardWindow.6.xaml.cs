@@ -345,10 +345,10 @@ namespace LorraRex.Views
                 }
             }
             AccountManager.GetInstance().SearchKanbanCard(
-                OnSuccess,
-                OnFail,
+                data => OnRefreshKanbanCardsSuccess(data, kanbanId, kanban),
+                e => OnRefreshKanbanCardsFail(e, kanbanId, kanban),
                 DataManager.GetInstance().GetAccount(),
-                kanbanId, kanban.BoardId, 0, viewModel.FilterMode == 0 ? "&updateTimeSort=2" : "&idSort=3",
+                kanbanId, kanban.BoardId, 0, viewModel.FilterMode == KanbanBoardViewModel.EnumFilterMode.Union ? FILTER_MODE_OR : FILTER_MODE_AND,
                 title, peopleIdList, tagIdList
             );
         }

@@ -186,7 +186,7 @@ namespace LorraRex.Views
                             {
                                 CurrentKanbanData.Favorite = !CurrentKanbanData.Favorite;
                             }
-                            MqttEvent.GetInstance().DispatchKanbanFavoriteChange(RoomId, !viewModel.Favorite);
+                            MqttEvent.GetInstance().DispatchKanbanFavoriteChange(RoomId, !viewModel.Favorite, true);
 
                             DispatcherUtil.BeginInvoke(() => 
                             {

@@ -122,7 +122,7 @@ public partial class KanbanBoardWindow : Window
 
     public KanbanBoardWindow()
     {
-        LorraRex.Util.LanguageUtil.SetLanguage();
+        LanguageUtil.SetLanguage();
 
         this.InitializeComponent();
 

@@ -81,9 +81,9 @@ namespace LorraRex.Views
 
                             if (lstStr.Count > 1)
                             {
-                                if (lstStr.Count > MAX_KANBAN_FILE_COUNT)
+                                if (lstStr.Count > KanbanMaxFileCount)
                                 {
-                                    lstStr.RemoveRange(MAX_KANBAN_FILE_COUNT, lstStr.Count - MAX_KANBAN_FILE_COUNT);
+                                    lstStr.RemoveRange(KanbanMaxFileCount, lstStr.Count - KanbanMaxFileCount);
                                 }
 
                                 AddCardCheckListItems(kanbanCardDetailData, lstStr);

@@ -21,7 +21,6 @@ using LorraRex.Util;
 using Microsoft.Toolkit.Uwp.Notifications;
 using MouseButtonEventArgs = System.Windows.Input.MouseButtonEventArgs;
 using QRCoder;
-using ConversationData = LorraRex.Response.ConversationData;
 
 
 namespace LorraRex.Views

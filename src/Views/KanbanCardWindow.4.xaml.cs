@@ -472,7 +472,7 @@ public partial class KanbanCardWindow : Window, IRecipient<MyAtSignAction>, IDis
         
         if (ofd.ShowDialog() == true)
         {
-            if (ofd.FileNames.Length > MAX_KANBAN_FILE_COUNT)
+            if (ofd.FileNames.Length > KanbanMaxFileCount)
             {
                 ShowMaxSizeDialog();
             }

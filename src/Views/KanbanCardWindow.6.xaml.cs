@@ -64,7 +64,7 @@ namespace LorraRex.Views
                         {
                             long lastLogTime = response["last_log_time"] == null ? 0 : (Int64)response["last_log_time"];
                             viewModel.KanbanCardDetailMessages[0].LastLogTime = lastLogTime;
-                            RemindBoardDataChange((int)ModifyStatus.CARD, null);
+                            RemindBoardDataChange((int)Mqtt.Event.MqttEvent.MqttCardChangeType.File, null);
 
                             if (file.IsCover) {
 
@@ -371,7 +371,7 @@ namespace LorraRex.Views
                         {
                             long lastLogTime = response["last_log_time"] == null ? 0 : (Int64)response["last_log_time"];
                             viewModel.KanbanCardDetailMessages[0].LastLogTime = lastLogTime;
-                            RemindBoardDataChange((int)ModifyStatus.PROGRESS_DETAIL, null);
+                            RemindBoardDataChange((int)Mqtt.Event.MqttEvent.MqttCardChangeType.CheckCheckList, null);
                         }
                     }
                     else

@@ -351,7 +351,7 @@ namespace LorraRex.Views
                                 KanbanCardDetailData kanbanCardDetailData = viewModel.KanbanCardDetailMessages[0];
                                 kanbanCardDetailData.CheckedItem -= itemCheck ? 1 : 0;
                                 kanbanCardDetailData.CheckItemCount--;
-                                RemindBoardDataChange((int)KanbanContentItem.ChangeContent.AddCheckList);
+                                RemindBoardDataChange((int)Mqtt.Event.MqttEvent.MqttCardChangeType.AddOrRemoveCheckList);
                             }));
                         }
                         else

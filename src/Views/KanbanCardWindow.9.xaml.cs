@@ -533,7 +533,7 @@ namespace LorraRex.Views
             if (e.Data.GetDataPresent(DataFormats.FileDrop))
             {
                 string[] dragFiles = (string[])e.Data.GetData(DataFormats.FileDrop);
-                if (dragFiles.Length > MAX_KANBAN_FILE_COUNT)
+                if (dragFiles.Length > KanbanMaxFileCount)
                 {
                     ShowMaxSizeDialog();
                     return;

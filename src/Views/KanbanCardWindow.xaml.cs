@@ -301,7 +301,7 @@ public partial class KanbanCardWindow : Window, IDisposable, IRecipient<MyAtSign
           SetInListTitle();
         }
         break;
-      case MqttEvent.MqttCardChangeType.RemoveFromArchive:
+      case MqttEvent.MqttCardChangeType.Unarchive:
         {
           // 从归档移除
           if (!viewModel.IsArchived)
@@ -310,7 +310,7 @@ public partial class KanbanCardWindow : Window, IDisposable, IRecipient<MyAtSign
           }
         }
         break;
-      case MqttEvent.MqttCardChangeType.ChangeBoard:
+      case MqttEvent.MqttCardChangeType.Board:
         {
           // 移动当前卡片的看板
           if (viewModel.IsArchived)

@@ -449,7 +449,7 @@ namespace LorraRex.Views
                     if (isfirst)
                     {
                         // 1:1채팅방
-                        if (chatRoomData.IsGroup == "0")
+                        if (chatRoomData.IsGroup == 0)
                         {
                             var editMessage = DBManager.GetInstance().GetMineLastMessage(chatRoomData.ChatRoom.ID);
 

@@ -21,6 +21,11 @@ using Microsoft.Toolkit.Uwp.Notifications;
 using Windows.UI.Notifications;
 using System.Diagnostics;
 using System.Windows.Media;
+using GeneralStringKeys = LorraRex.Util.ResourceKeys;
+using GroupChatStringKeys = LorraRex.Util.ResourceKeys;
+using KanbanStringKeys = LorraRex.Util.ResourceKeys;
+using AlbumStringKeys = LorraRex.Util.ResourceKeys;
+using MomentStringKeys = LorraRex.Util.ResourceKeys;
 
 namespace LorraRex.Views
 {

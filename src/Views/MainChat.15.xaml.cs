@@ -29,7 +29,7 @@ namespace LorraRex.Views
     /// <summary>
     /// MainChat.xaml 的交互逻辑
     /// </summary>
-    public partial class MainChat : UserControl, IDisposable, IRecipient<MainChatAction>, IStyleConnector
+    public partial class MainChat : UserControl, IDisposable, IRecipient<MainChatAction>
     {
         private void DeletePost(PostData postData)
         {

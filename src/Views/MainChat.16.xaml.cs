@@ -259,9 +259,9 @@ namespace LorraRex.Views
                             return;
                         }, 0);
                     },
-                    account: DataManager.GetInstance().GetAccount(),
-                    asyncToken: DataManager.GetInstance().GetSetting(SettingKeys.Token),
-                    noteId: roomId);
+                    DataManager.GetInstance().GetAccount(),
+                    DataManager.GetInstance().GetSetting(SettingKeys.Token),
+                    roomId);
             }
             else
             {

@@ -22,9 +22,7 @@ using LorraRex.Util;
 using LorraRex.Util.NewMvvmAction;
 using LorraRex.ViewModel;
 using static LorraRex.ViewModel.MainChatViewModel;
-using TextMessage = LorraRex.DB.Data.TextMessage;
 using Resource = LorraRex.Util.Resource;
-using Settings = LorraRex.Data.Settings;
 
 
 namespace LorraRex.Views

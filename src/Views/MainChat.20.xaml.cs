@@ -28,7 +28,7 @@ using DataFormats = System.Windows.DataFormats;
 using DataObject = System.Windows.DataObject;
 using DragEventArgs = System.Windows.DragEventArgs;
 using DragDropEffects = System.Windows.DragDropEffects;
-using PrivacyCheckType = LorraRex.DB.Data.PrivacyCheckType;
+using TextResourcesKey = LorraRex.Util.ResourceKeys;
 #pragma warning disable XFIU1919 // XML documentation comment for publicly visible type is malformed
 namespace LorraRex.Views
 #pragma warning restore XFIU1919 // XML documentation comment for publicly visible type is malformed

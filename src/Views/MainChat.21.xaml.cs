@@ -23,8 +23,8 @@ using System.Windows.Input;
 using System.Windows.Media.Animation;
 using System.Xaml;
 using static LorraRex.ViewModel.MainChatViewModel;
-using NotificationColor = LorraRex.DB.Data.NotificationColor;
 using Point = System.Windows.Point;
+using TranslateKey = LorraRex.Util.ResourceKeys;
 
 namespace LorraRex.Views;
 

@@ -179,11 +179,11 @@ namespace LorraRex.Views
 
                     if (room.GroupInfo != null)
                     {
-                        viewModel.ListSearchHistory = DBManager.GetInstance().SearchMessage((room.IsGroup == "Y") ? true : false, room.GroupInfo.ID, member, sText, date);
+                        viewModel.ListSearchHistory = DBManager.GetInstance().SearchMessage((room.IsGroup == 1) ? true : false, room.GroupInfo.ID, member, sText, date);
                     }
                     else if (room.ChatRoom.Contact != null)
                     {
-                        viewModel.ListSearchHistory = DBManager.GetInstance().SearchMessage((room.IsGroup == "Y") ? true : false, room.ChatRoom.ID, member, sText, date);
+                        viewModel.ListSearchHistory = DBManager.GetInstance().SearchMessage((room.IsGroup == 1) ? true : false, room.ChatRoom.ID, member, sText, date);
                     }
 
                     viewModel.SearchTextForHighlight = sText;
@@ -264,7 +264,7 @@ namespace LorraRex.Views
                 viewModel.PreviousChat_Enable = true;
             }
 
-            bool isGroup = (viewModel.GetLastroom().IsGroup == "Y") ? true : false;
+            bool isGroup = (viewModel.GetLastroom().IsGroup == 1) ? true : false;
             viewModel.ScrollToMessage(globalId, isGroup, false);
             viewModel.ShowHistory = false;
             viewModel.HistoryResult = string.Format("{0}/{1}", viewModel.SearchCurrentIndex, viewModel.SearchTotalCount);
@@ -279,7 +279,7 @@ namespace LorraRex.Views
                 {
                     viewModel.SearchCurrentIndex--;
                     SetPreviousNextEnabled();
-                    bool isGroup = (viewModel.GetLastroom().IsGroup == "Y") ? true : false;
+                    bool isGroup = (viewModel.GetLastroom().IsGroup == 1) ? true : false;
                     var item = viewModel.ListSearchHistory[viewModel.ListSearchHistory.Count - viewModel.SearchCurrentIndex];
                     if (item.MsgType == MessageRoomInfoType.MultiPhoto)
                     {
@@ -307,7 +307,7 @@ namespace LorraRex.Views
                 {
                     viewModel.SearchCurrentIndex++;
                     SetPreviousNextEnabled();
-                    bool isGroup = (viewModel.GetLastroom().IsGroup == "Y") ? true : false;
+                    bool isGroup = (viewModel.GetLastroom().IsGroup == 1) ? true : false;
                     var item = viewModel.ListSearchHistory[viewModel.ListSearchHistory.Count - viewModel.SearchCurrentIndex];
                     if (item.MsgType == MessageRoomInfoType.MultiPhoto)
                     {
@@ -400,7 +400,7 @@ namespace LorraRex.Views
 
                 var lastroom = viewModel.GetLastroom();
                 object param = null;
-                if (lastroom.IsGroup == "Y")
+                if (lastroom.IsGroup == 1)
                 {
                     txtSearchMember.IsReadOnly = false;
                     param = lastroom.GroupInfo;

@@ -69,7 +69,7 @@ namespace LorraRex.Views
             }
             viewModel.CurrentNoteType = ConstantUtil.NOTE_TYPE_ALL;
             viewModel.ShowNoteFilter = false;
-            viewModel.GetRoomNoteList(viewModel.GetCurrentRoomId());
+            viewModel.GetRoomNoteList(viewModel.GetCurrentRoomId(), -1);
         }
         private void NoteTypePost_MouseLeftButtonDown(object sender, MouseButtonEventArgs e)
         {
@@ -79,7 +79,7 @@ namespace LorraRex.Views
             }
             viewModel.CurrentNoteType = ConstantUtil.NOTE_TYPE_POST;
             viewModel.ShowNoteFilter = false;
-            viewModel.GetRoomNoteList(viewModel.GetCurrentRoomId());
+            viewModel.GetRoomNoteList(viewModel.GetCurrentRoomId(), -1);
         }
         private void NoteTypeAlbum_MouseLeftButtonDown(object sender, MouseButtonEventArgs e)
         {
@@ -89,7 +89,7 @@ namespace LorraRex.Views
             }
             viewModel.CurrentNoteType = ConstantUtil.NOTE_TYPE_ALBUM;
             viewModel.ShowNoteFilter = false;
-            viewModel.GetRoomNoteList(viewModel.GetCurrentRoomId());
+            viewModel.GetRoomNoteList(viewModel.GetCurrentRoomId(), -1);
         }
 
         private void ListViewItem_PreviewMouseDown(object sender, MouseButtonEventArgs e)

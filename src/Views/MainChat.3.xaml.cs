@@ -6,6 +6,7 @@ using System.Windows.Controls;
 using System.Windows.Input;
 using CommunityToolkit.Mvvm.Messaging;
 using LorraRex.Util.NewMvvmAction;
+using LorraRex.Util;
 
 namespace LorraRex.Views
 {
@@ -261,7 +262,7 @@ namespace LorraRex.Views
                 {
                     Title = "",
                     WindowStartupLocation = WindowStartupLocation.CenterOwner,
-                    Text = String.Format(Application.Current.Resources["str_quick_emoji_dialog_content"].ToString(), Api.CommonAPI.Constants.CONTACT_SERVICE_LINK)
+                    Text = String.Format(Application.Current.Resources["str_quick_emoji_dialog_content"].ToString(), Constants.CONTACT_SERVICE_LINK)
                 };
                 dialog.Owner = Util.DialogUtil.FindOwnerWindow(this);
                 dialog.ShowDialog();
@@ -487,8 +488,8 @@ namespace LorraRex.Views
                         JsonObject response = data as JsonObject;
                         try
                         {
-                            JsonObject room_section = Util.CommonUtil.GetJsonObjectFromJson(response, Api.AddressbookAPI.Constants.ROOM_NOTE_SECTION);
-                            var note_count = Util.CommonUtil.GetIntFromJson(room_section, Api.AddressbookAPI.Constants.NOTE_COUNT, 0);
+                            JsonObject room_section = Util.CommonUtil.GetJsonObjectFromJson(response, Constants.ROOM_NOTE_SECTION);
+                            var note_count = Util.CommonUtil.GetIntFromJson(room_section, Constants.NOTE_COUNT, 0);
                             if (note_count < 50)
                             {
                                 CreateMomentWindow createPostWindow = Data.DataManager.GetInstance().GetCreateMomentWindow(indentify);

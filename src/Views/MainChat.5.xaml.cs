@@ -24,6 +24,7 @@ using System.Windows.Controls.Ribbon;
 using System.Windows.Media;
 using System.Windows.Media.Animation;
 using System.Windows.Threading;
+using MultiLanguage = LorraRex.Util.ResourceKeys;
 
 namespace LorraRex.Views;
 

@@ -33,11 +33,11 @@ using static LorraRex.ViewModel.MainChatViewModel;
 using Color = System.Windows.Media.Color;
 using ContextMenu = System.Windows.Controls.ContextMenu;
 using ContextMenuService = System.Windows.Controls.ContextMenuService;
-using Image = SSIProtos.Image;
 using ListViewItem = System.Windows.Controls.ListViewItem;
 using Rectangle = System.Windows.Shapes.Rectangle;
 using TextBlock = System.Windows.Controls.TextBlock;
 using UserControl = System.Windows.Controls.UserControl;
+using ResourceKey = LorraRex.Util.ResourceKeys;
 
 namespace LorraRex.Views
 {

@@ -44,7 +44,7 @@ using GiphyDotNet.Model.Results;
 
 namespace LorraRex.Views
 {
-    public partial class StickerGiphyWindow : Window, System.Windows.Markup.IComponentConnector, System.Windows.Markup.IStyleConnector
+    public partial class StickerGiphyWindow : Window
     {
         private void textSearch_KeyDown(object sender, KeyEventArgs e)
         {
@@ -166,7 +166,7 @@ namespace LorraRex.Views
                             viewModel.ShowGifNotFound = true;
                             viewModel.MyGifList.Clear();
                             textSearchGif.Text = "";
-                            LogUtil.GetInstance().Debug(typeof(MessageWindowViewModel), searchText + "에 대한 결과가 없습니다.");
+                            LogUtil.GetInstance().Debug(typeof(StickerGiphyWindow), searchText + "에 대한 결과가 없습니다.");
                         }, 0);
                     }
                     else
@@ -187,7 +187,7 @@ namespace LorraRex.Views
                                 viewModel.ShowGifNotFound = true;
                                 viewModel.MyGifList.Clear();
                                 textSearchGif.Text = "";
-                                LogUtil.GetInstance().Debug(typeof(MessageWindowViewModel), searchText + "에 대한 결과가 없습니다.");
+                                LogUtil.GetInstance().Debug(typeof(StickerGiphyWindow), searchText + "에 대한 결과가 없습니다.");
                             }, 0);
                             return; 
                         }
@@ -221,7 +221,7 @@ namespace LorraRex.Views
                             for (int i=0; i<viewModel.MyGifList.Count; i++)
                             {
                                 GiphyData g = viewModel.MyGifList[i];
-                                double imgWidth = (double)g.Width * (double)CommonConstants.GiphyFixedHeight / (double)g.Height;
+                                double imgWidth = Convert.ToDouble(g.Width) * (double)CommonConstants.GiphyFixedHeight / Convert.ToDouble(g.Height);
                                 if (imgWidth > CommonConstants.GiphyFixedHeight) imgWidth = CommonConstants.GiphyFixedHeight;
 
                                 if (lastX + imgWidth > continueX - 5) {

@@ -20,6 +20,7 @@ using System.Windows.Input;
 using System.Windows.Interop;
 using System.Windows.Threading;
 using CommunityToolkit.Mvvm.Messaging;
+using ResourceDefine = LorraRex.Util.ResourceKeys;
 
 namespace LorraRex.Views
 {

@@ -15,8 +15,6 @@ using Application = System.Windows.Application;
 using Environment = System.Environment;
 using MessageBox = System.Windows.MessageBox;
 using Point = System.Windows.Point;
-using ProgressDialog = LorraRex.Views.ProgressDialog;
-using RenewalWindow = LorraRex.Views.RenewalWindow;
 
 namespace LorraRex.Views;
 

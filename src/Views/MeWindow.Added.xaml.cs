@@ -111,5 +111,11 @@ namespace LorraRex.Views
             }
             return menu;
         }
+
+        /// <summary>The item menu for MeDetailSummary (opened from the summary tab).</summary>
+        internal ContextMenu BuildItemMenu(Reminder item)
+        {
+            return BuildMenu(item);
+        }
     }
 }

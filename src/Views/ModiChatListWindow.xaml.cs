@@ -392,7 +392,7 @@ namespace LorraRex.Views
                     {
                         receiveTime = sendTime;
                     }
-                    DBManager.GetInstance().UpdateGroupBurnTime(c.GroupInfo.ID, receiveTime);
+                    DBManager.GetInstance().UpdateGroupBurnTime(c.GroupInfo.ID, receiveTime, true);
                     string userId = CommonUtil.GetMyUserName(c.GroupInfo.ID);
                     DBManager.GetInstance().UpdateSelfGroupMessageRead(c.GroupInfo.ID, receiveTime, userId);
                     if (!c.GroupInfo.NoRead)

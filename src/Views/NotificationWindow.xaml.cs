@@ -22,6 +22,7 @@ using static LorraRex.ViewModel.EditGroupWindowViewModel;
 using System.Text.Json;
 using System.Text.Json.Nodes;
 using CommunityToolkit.Mvvm.Messaging;
+using LanguageKey = LorraRex.Util.ResourceKeys;
 
 namespace LorraRex.Views
 {

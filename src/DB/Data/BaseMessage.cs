@@ -5,6 +5,7 @@ using System;
 using System.Collections.ObjectModel;
 using System.ComponentModel;
 using System.Text.Json.Serialization;
+using MessageType = LorraRex.Util.ConstantUtil.MessageType;
 using System.Windows.Media.Imaging;
 
 namespace LorraRex.DB.Data

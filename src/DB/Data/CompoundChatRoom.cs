@@ -34,6 +34,12 @@ namespace LorraRex.DB.Data
         private ChatRoom chatRoom;
         private GroupInfo groupInfo;
 
+        /// <param name="highlightId">the global ID of the message to scroll to when the room opens (ScrollToMessage)</param>
+        public CompoundChatRoom(int type, ChatRoom chatRoom, GroupInfo groupInfo, long highlightId) : this(type, chatRoom, groupInfo)
+        {
+            ScrollToMessage = highlightId;
+        }
+
         public CompoundChatRoom(int type, ChatRoom chatRoom, GroupInfo groupInfo = null)
         {
             Type = type;
@@ -57,9 +63,12 @@ namespace LorraRex.DB.Data
 
         public int Type { get; set; }
 
+        /// <summary>
+        /// The room's type as callers compare it: CHATROOM_SINGLE (0), CHATROOM_GROUP (1), official account's room (2, Types.ChatRoomType.OFFICIAL).
+        /// </summary>
         public int IsGroup
         {
-            get { return Type == CHATROOM_GROUP ? 1 : 0; }
+            get { return Type; }
         }
 
         public ChatRoom ChatRoom

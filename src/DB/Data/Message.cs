@@ -410,7 +410,7 @@ namespace LorraRex.DB.Data
 
         private bool CheckShowWarning()
         {
-            return (IsSending && TrTime + MqttConstant.TIME_DIFF_MAX_FOR_RETRY < TimeUtil.GetCurrentMilliseconds());
+            return (IsSending && TrTime + ConstantUtil.RESENT_TIME < TimeUtil.GetCurrentMilliseconds());
         }
 
         public void NotifyShowWarning()

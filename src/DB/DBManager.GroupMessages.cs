@@ -1,0 +1,124 @@
+using LorraRex.DB.Data;
+using LorraRex.Util;
+using System.Collections.Generic;
+using System.Collections.ObjectModel;
+using System.Linq;
+
+namespace LorraRex.DB
+{
+    /// <summary>
+    /// The pages of a group's messages the chat shows (table group_message), on the SQLite database.
+    /// </summary>
+    internal partial class DBManager
+    {
+        // the group's pinned messages, newest first
+        public ObservableCollection<BaseMessage> GetGroupPinMessages(GroupInfo groupInfo)
+        {
+            return new ObservableCollection<BaseMessage>(GetGroupMessagesWhere(DBSchema.GROUP_MESSAGE_GROUP_ID + " = @group_id AND " + DBSchema.GROUP_MESSAGE_TYPE
+                + " = @type ORDER BY " + DBSchema.GROUP_MESSAGE_SERVER_TIME + " DESC, " + DBSchema.GROUP_MESSAGE_TR_TIME + " DESC;",
+                "@group_id", groupInfo.ID, "@type", (int)DBSchema.MessageType.DB_MESSAGE_TYPE_PIN));
+        }
+
+        // removes the group's pins older than the one at serverTime/trTime
+        public void DeleteOlderGroupPinMessages(GroupInfo groupInfo, long serverTime, long trTime)
+        {
+            ExecuteSql("DELETE FROM " + DBSchema.GROUP_MESSAGE_TABLE_NAME + " WHERE " + DBSchema.GROUP_MESSAGE_GROUP_ID + " = @group_id AND "
+                + DBSchema.GROUP_MESSAGE_TYPE + " = @type AND (" + DBSchema.GROUP_MESSAGE_SERVER_TIME + " < @server_time OR ("
+                + DBSchema.GROUP_MESSAGE_SERVER_TIME + " = @server_time AND " + DBSchema.GROUP_MESSAGE_TR_TIME + " < @tr_time));",
+                "@group_id", groupInfo.ID, "@type", (int)DBSchema.MessageType.DB_MESSAGE_TYPE_PIN, "@server_time", serverTime, "@tr_time", trTime);
+        }
+
+        /// <summary>
+        /// Up to limits shown messages of the group older (newer) than target, oldest first; the newest ones when target is null.
+        /// Messages whose sending failed are left to GetSendFailGroupMessages.
+        /// </summary>
+        public List<BaseMessage> GetGroupMessagesByTarget(long groupId, BaseMessage target, int limits, bool newer)
+        {
+            string condition = DBSchema.GROUP_MESSAGE_GROUP_ID + " = @group_id AND " + DBSchema.GROUP_MESSAGE_SHOW + " = 1 AND "
+                + DBSchema.GROUP_MESSAGE_STATUS + " != @fail";
+            string order = " ORDER BY " + DBSchema.GROUP_MESSAGE_SERVER_TIME + " DESC, " + DBSchema.GROUP_MESSAGE_TR_TIME + " DESC";
+            if (target != null)
+            {
+                if (newer)
+                {
+                    condition += " AND (" + DBSchema.GROUP_MESSAGE_SERVER_TIME + " > @server_time OR (" + DBSchema.GROUP_MESSAGE_SERVER_TIME + " = @server_time AND "
+                        + DBSchema.GROUP_MESSAGE_TR_TIME + " > @tr_time))";
+                    order = " ORDER BY " + DBSchema.GROUP_MESSAGE_SERVER_TIME + " ASC, " + DBSchema.GROUP_MESSAGE_TR_TIME + " ASC";
+                }
+                else
+                {
+                    condition += " AND (" + DBSchema.GROUP_MESSAGE_SERVER_TIME + " < @server_time OR (" + DBSchema.GROUP_MESSAGE_SERVER_TIME + " = @server_time AND "
+                        + DBSchema.GROUP_MESSAGE_TR_TIME + " < @tr_time))";
+                }
+            }
+            List<GroupMessage> messages = GetGroupMessagesWhere(condition + order + " LIMIT @limits;", "@group_id", groupId,
+                "@fail", NetworkConstant.MESSAGE_DELIVERY_SENDING_FAIL, "@server_time", target?.ServerTime ?? 0, "@tr_time", target?.TrTime ?? 0, "@limits", limits);
+            List<BaseMessage> list = new List<BaseMessage>();
+            foreach (GroupMessage item in messages)
+            {
+                if (target != null && newer)
+                {
+                    list.Add(item);
+                }
+                else
+                {
+                    list.Insert(0, item);
+                }
+            }
+            return list;
+        }
+
+        public ObservableCollection<BaseMessage> GetGroupMessagesByTargetMsg(long groupId, BaseMessage target, int limits, out int index)
+        {
+            List<BaseMessage> list = GetGroupMessagesByTarget(groupId, target, limits, false);
+            index = list.Count;
+            target.IsPinSelected = true;
+            list.Add(target);
+            List<BaseMessage> list2 = GetGroupMessagesByTarget(groupId, target, limits, true);
+            list.AddRange(list2);
+            if (list2.Count < limits)
+            {
+                List<BaseMessage> list3 = GetSendFailGroupMessages(groupId);
+                list.AddRange(list3);
+            }
+
+            ObservableCollection<BaseMessage> observableCollection = new ObservableCollection<BaseMessage>(list);
+            return observableCollection;
+        }
+
+        public ObservableCollection<BaseMessage> GetGroupMessages(GroupInfo groupInfo, int limits, out bool fUnreadEmpty)
+        {
+            ObservableCollection<BaseMessage> observableCollection = new ObservableCollection<BaseMessage>();
+            GroupMessage firstUnreadGroupMessage = GetFirstUnreadGroupMessage(groupInfo);
+            if (firstUnreadGroupMessage == null)
+            {
+                List<BaseMessage> list = GetGroupMessagesByTarget(groupInfo.ID, null, limits, false);
+                List<BaseMessage> list2 = GetSendFailGroupMessages(groupInfo.ID);
+                list.AddRange(list2);
+                observableCollection = new ObservableCollection<BaseMessage>(list);
+                fUnreadEmpty = true;
+            }
+            else
+            {
+                List<BaseMessage> list3 = GetGroupMessagesByTarget(groupInfo.ID, firstUnreadGroupMessage, limits, false);
+                list3.Add(firstUnreadGroupMessage);
+                List<BaseMessage> list4 = GetGroupMessagesByTarget(groupInfo.ID, firstUnreadGroupMessage, limits, true);
+                list3.AddRange(list4);
+                if (list4.Count < limits)
+                {
+                    List<BaseMessage> list5 = GetSendFailGroupMessages(groupInfo.ID);
+                    list3.AddRange(list5);
+                    fUnreadEmpty = true;
+                }
+                else
+                {
+                    fUnreadEmpty = false;
+                }
+
+                observableCollection = new ObservableCollection<BaseMessage>(list3);
+            }
+
+            return observableCollection;
+        }
+    }
+}

@@ -1,0 +1,343 @@
+using LorraRex.Data;
+using LorraRex.DB.Data;
+using LorraRex.Util;
+using System;
+using System.Collections.Generic;
+using System.Data.SQLite;
+using System.Linq;
+using System.Text.Json.Nodes;
+using WelsaLin;
+
+namespace LorraRex.DB
+{
+    /// <summary>
+    /// Groups (table group_info), their messages (table group_message) and who read them (table GroupRead), on the SQLite database.
+    /// </summary>
+    internal partial class DBManager
+    {
+        private const string GROUP_MESSAGE_UPDATE_SQL = "UPDATE " + DBSchema.GROUP_MESSAGE_TABLE_NAME + " SET ";
+        private const string GROUP_INFO_UPDATE_SQL = "UPDATE " + DBSchema.GROUP_INFO_TABLE_NAME + " SET ";
+
+        private List<GroupMessage> GetGroupMessagesWhere(string condition, params object[] args)
+        {
+            return QuerySql("SELECT * FROM " + DBSchema.GROUP_MESSAGE_TABLE_NAME + " WHERE " + condition,
+                reader => GetGroupMessageFromReader(new SQLiteCommand(CreateConnection(true)), reader), args);
+        }
+
+        public GroupInfo GetGroupInfoFromDictionary(Dictionary<string, Value> rowMap)
+        {
+            return new GroupInfo(
+                GetLongValue(rowMap[DBSchema.COMMON_ID]),
+                GetStringValue(rowMap[DBSchema.GROUP_INFO_MEMBER_LIST]),
+                GetStringValue(rowMap[DBSchema.GROUP_INFO_GROUP_NAME]),
+                GetStringValue(rowMap[DBSchema.GROUP_INFO_PHOTO_KEY]),
+                GetLongValue(rowMap[DBSchema.GROUP_INFO_LAST_UPDATE_TIME]),
+                GetStringValue(rowMap[DBSchema.GROUP_INFO_INPUT_TEXT]),
+                GetLongValue(rowMap[DBSchema.GROUP_INFO_LAST_MESSAGE_ID]),
+                GetIntValue(rowMap[DBSchema.GROUP_INFO_FAVORITE]) == 1,
+                GetLongValue(rowMap[DBSchema.GROUP_INFO_LAST_ANNOUNCE]),
+                GetIntValue(rowMap[DBSchema.GROUP_INFO_MUTE]) == 1,
+                GetIntValue(rowMap[DBSchema.GROUP_INFO_STATUS]),
+                GetStringValue(rowMap[DBSchema.GROUP_INFO_INVITER]),
+                GetLongValue(rowMap[DBSchema.GROUP_INFO_HASH_ID]),
+                GetIntValue(rowMap[DBSchema.GROUP_INFO_NO_READ]) == 1,
+                GetLongValue(rowMap[DBSchema.GROUP_INFO_RECEIVE_INVITE_TIME]),
+                GetLongValue(rowMap[DBSchema.GROUP_INFO_SUB_TOPIC_TIME]),
+                GetIntValue(rowMap[DBSchema.GROUP_INFO_NEW_INVITE]),
+                GetIntValue(rowMap[DBSchema.GROUP_INFO_CHECK_INSTANT_MESSAGE]) == 1,
+                GetLongValue(rowMap[DBSchema.GROUP_INFO_CONFIRM_DATE]),
+                GetLongValue(rowMap[DBSchema.GROUP_INFO_SEND_DUE_DATE]),
+                GetStringValue(rowMap[DBSchema.GROUP_INFO_BOT_IDS]),
+                GetLongValue(rowMap[DBSchema.GROUP_INFO_MEMBER_ADMIN_LEVEL]),
+                GetStringValue(rowMap[DBSchema.GROUP_INFO_BACKGROUND_KEY]),
+                GetLongValue(rowMap[DBSchema.GROUP_INFO_CHATROOM_FUNCTION_CONTROL]),
+                GetLongValue(rowMap[DBSchema.GROUP_INFO_MEMBER_MODIFY_TIME]),
+                GetIntValue(rowMap[DBSchema.GROUP_INFO_MEMBER_COUNT]),
+                GetIntValue(rowMap[DBSchema.GROUP_INFO_RELATION]),
+                GetIntValue(rowMap[DBSchema.GROUP_INFO_TYPE]),
+                GetStringValue(rowMap[DBSchema.GROUP_INFO_ANONYMOUS_NAME]),
+                GetStringValue(rowMap[DBSchema.GROUP_INFO_INTRODUCTION]),
+                GetIntValue(rowMap[DBSchema.GROUP_INFO_CLASSIFICATION]),
+                GetStringValue(rowMap[DBSchema.GROUP_INFO_BACKGROUND_FILE_NAME]),
+                GetLongValue(rowMap[DBSchema.GROUP_INFO_DRAFT_TIME]),
+                GetIntValue(rowMap[DBSchema.GROUP_INFO_OFFICIAL_GROUP]),
+                GetLongValue(rowMap[DBSchema.GROUP_INFO_MSG_DELETE_MILLISECOND]),
+                GetLongValue(rowMap[DBSchema.GROUP_INFO_SPEAKING_FREQUENCY]),
+                GetLongValue(rowMap[DBSchema.GROUP_INFO_BAN_EXPIRE_TIME]),
+                GetLongValue(rowMap[DBSchema.GROUP_INFO_LAST_SEND_MSG_TIME]),
+                GetLongValue(rowMap[DBSchema.GROUP_INFO_READ_TO_DELETE_MILLISEC]),
+                GetIntValue(rowMap[DBSchema.GROUP_INFO_SWITCH_CHAT]) == 1,
+                GetIntValue(rowMap[DBSchema.GROUP_INFO_SHOW]) == 1,
+                GetLongValue(rowMap[DBSchema.GROUP_INFO_DISBAND_TIMESTAMP]),
+                GetStringValue(rowMap[DBSchema.GROUP_INFO_ENCRYPT_MODE]),
+                GetIntValue(rowMap[DBSchema.GROUP_INFO_ILLEGAL_ALERT]),
+                GetLongValue(rowMap[DBSchema.GROUP_INFO_MAIN_CHATROOM_ID]),
+                GetIntValue(rowMap[DBSchema.GROUP_INFO_IS_PRIVATE]) == 1,
+                GetIntValue(rowMap[DBSchema.GROUP_INFO_IS_MENTIONED]) == 1,
+                "");
+        }
+
+        public void UpdateGroupMessageById(long id, string msg)
+        {
+            ExecuteSql(GROUP_MESSAGE_UPDATE_SQL + DBSchema.GROUP_MESSAGE_MSG + " = @msg WHERE " + DBSchema.COMMON_ID + " = @id;", "@msg", msg, "@id", id);
+        }
+
+        public void UpdateGroupMessageStatusById(long id, int status)
+        {
+            ExecuteSql(GROUP_MESSAGE_UPDATE_SQL + DBSchema.GROUP_MESSAGE_STATUS + " = @status WHERE " + DBSchema.COMMON_ID + " = @id;", "@status", status, "@id", id);
+        }
+
+        /// <summary>
+        /// The server's id and time of a sent group message; updateLast makes it the group's last message.
+        /// </summary>
+        public void UpdateGroupMessageTimeAndGID(long id, long globalId, long serverTime, bool updateLast)
+        {
+            string sql = GROUP_MESSAGE_UPDATE_SQL + DBSchema.GROUP_MESSAGE_SERVER_TIME + " = @server_time";
+            if (globalId != 0)
+            {
+                sql += ", " + DBSchema.GROUP_MESSAGE_GLOBAL_ID + " = @global_id";
+            }
+            ExecuteSql(sql + " WHERE " + DBSchema.COMMON_ID + " = @id;", "@server_time", serverTime, "@global_id", globalId, "@id", id);
+            if (updateLast)
+            {
+                ExecuteSql(GROUP_INFO_UPDATE_SQL + DBSchema.GROUP_INFO_LAST_UPDATE_TIME + " = @time WHERE " + DBSchema.GROUP_INFO_LAST_MESSAGE_ID + " = @id;",
+                    "@time", serverTime, "@id", id);
+            }
+        }
+
+        /// <summary>
+        /// This user (under myUserName) has read the group's messages up to readTime: returns how many were unread.
+        /// </summary>
+        public int UpdateSelfGroupMessageRead(long groupId, long readTime, string myUserName)
+        {
+            return ExecuteSql(GROUP_MESSAGE_UPDATE_SQL + DBSchema.GROUP_MESSAGE_READ_COUNT + " = 1 WHERE " + DBSchema.GROUP_MESSAGE_GROUP_ID + " = @group_id AND "
+                + DBSchema.GROUP_MESSAGE_OWNER + " != @account AND " + DBSchema.GROUP_MESSAGE_SERVER_TIME + " <= @read_time AND "
+                + DBSchema.GROUP_MESSAGE_READ_COUNT + " = 0;", "@group_id", groupId, "@account", myUserName, "@read_time", readTime);
+        }
+
+        public void UpdateGroupLastMessageID(long groupId, long messageId, long time)
+        {
+            ExecuteSql(GROUP_INFO_UPDATE_SQL + DBSchema.GROUP_INFO_LAST_MESSAGE_ID + " = @message_id" + (time > 0 ? ", " + DBSchema.GROUP_INFO_LAST_UPDATE_TIME + " = @time" : "")
+                + " WHERE " + DBSchema.COMMON_ID + " = @id;", "@message_id", messageId, "@time", time, "@id", groupId);
+        }
+
+        public void UpdateGroupMember(long groupId, string memberList)
+        {
+            ExecuteSql(GROUP_INFO_UPDATE_SQL + DBSchema.GROUP_INFO_MEMBER_LIST + " = @member_list WHERE " + DBSchema.COMMON_ID + " = @id;",
+                "@member_list", memberList, "@id", groupId);
+        }
+
+        public void UpdateGroupMemberModifyTime(long groupId, long modifyTime)
+        {
+            ExecuteSql(GROUP_INFO_UPDATE_SQL + DBSchema.GROUP_INFO_MEMBER_MODIFY_TIME + " = @time WHERE " + DBSchema.COMMON_ID + " = @id;",
+                "@time", modifyTime, "@id", groupId);
+        }
+
+        public void UpdateGroupBotIds(long groupId, string botIds)
+        {
+            ExecuteSql(GROUP_INFO_UPDATE_SQL + DBSchema.GROUP_INFO_BOT_IDS + " = @bot_ids WHERE " + DBSchema.COMMON_ID + " = @id;", "@bot_ids", botIds, "@id", groupId);
+        }
+
+        /// <summary>
+        /// Every group of this user (only those with a name when hasName), each from the cache when it is there.
+        /// </summary>
+        public System.Collections.ObjectModel.ObservableCollection<GroupInfo> GetGroupList(bool hasName = false)
+        {
+            System.Collections.ObjectModel.ObservableCollection<GroupInfo> groupList = new System.Collections.ObjectModel.ObservableCollection<GroupInfo>();
+            string sql = "SELECT * FROM " + DBSchema.GROUP_INFO_TABLE_NAME + (hasName ? " WHERE " + DBSchema.GROUP_INFO_GROUP_NAME + " != ''" : "") + ";";
+            foreach (GroupInfo group in QuerySql(sql, GetGroupInfoFromReader))
+            {
+                GroupInfo info = DataManager.GetInstance().GetGroupInfoFromCache(group.ID);
+                if (info == null)
+                {
+                    info = group;
+                    DataManager.GetInstance().SetGroupInfo(info.ID, info);
+                }
+                groupList.Add(info);
+            }
+            return groupList;
+        }
+
+        public bool CheckGroupMessageGlobalIdExists(long globalId)
+        {
+            return ScalarSql("SELECT " + DBSchema.COMMON_ID + " FROM " + DBSchema.GROUP_MESSAGE_TABLE_NAME + " WHERE " + DBSchema.GROUP_MESSAGE_GLOBAL_ID
+                + " = @global_id LIMIT 1;", "@global_id", globalId) != null;
+        }
+
+        /// <summary>
+        /// Saves the messages a sync handed over (global id -> message JSON) into the group (SaveGroupMessage, which also keeps reads and mentions).
+        /// </summary>
+        public void SaveHandledGroupMessages(Dictionary<long, JsonObject> handledList, GroupInfo groupInfo, string myUserName)
+        {
+            foreach (KeyValuePair<long, JsonObject> item in handledList)
+            {
+                if (CheckGroupMessageGlobalIdExists(item.Key))
+                {
+                    continue;
+                }
+                JsonObject json = item.Value;
+                long serverTime = CommonUtil.GetLongFromJson(json, Mqtt.MessageKeyConstant.TIME, 0);
+                string owner = CommonUtil.GetStringFromJson(json, Mqtt.MessageKeyConstant.FROM, "");
+                SaveGroupMessage(groupInfo.ID, CommonUtil.GetIntFromJson(json, Mqtt.MessageKeyConstant.TYPE, 0), 0, owner, "", json.ToJsonString(),
+                    CommonUtil.GetIntFromJson(json, Mqtt.MessageKeyConstant.HASH_TYPE, -1), CommonUtil.GetLongFromJson(json, Mqtt.MessageKeyConstant.HASH_ID, 0),
+                    CommonUtil.GetStringFromJson(json, Mqtt.MessageKeyConstant.HASH_CONTENT_KEY, ""), serverTime, true, 0,
+                    CommonUtil.GetLongFromJson(json, Mqtt.MessageKeyConstant.SEND_TIME, serverTime), item.Key, serverTime, "", 0, 0,
+                    owner == myUserName ? 0 : 1, "", 0);
+            }
+        }
+
+        // the reactions of a group message (or of an image of an album) as its feedback record
+        public void UpdateGroupMessageFeedbackRecord(long id, bool isAlbum, string feedbackRecord)
+        {
+            string table = isAlbum ? DBSchema.ALBUM_MEDIA_TABLE_NAME : DBSchema.GROUP_MESSAGE_TABLE_NAME;
+            string column = isAlbum ? DBSchema.ALBUM_MEDIA_FEEDBACK_RECORD : DBSchema.GROUP_MESSAGE_FEEDBACK_RECORD;
+            ExecuteSql("UPDATE " + table + " SET " + column + " = @record WHERE " + DBSchema.COMMON_ID + " = @id;", "@record", feedbackRecord ?? "", "@id", id);
+        }
+
+        public GroupMessage GetGroupMessageByUniqueID(string uniqueId)
+        {
+            return GetGroupMessagesWhere(DBSchema.GROUP_MESSAGE_UNIQUE_ID + " = @unique_id;", "@unique_id", uniqueId).FirstOrDefault();
+        }
+
+        // the group's album message one of whose images has globalId (not a deleted one when ignoreDelete)
+        public GroupMessage GetGroupMessageByAlbumGlobalID(long globalId, bool ignoreDelete = false)
+        {
+            return GetGroupMessagesWhere(DBSchema.GROUP_MESSAGE_UNIQUE_ID + " = (SELECT " + DBSchema.ALBUM_MEDIA_ID + " FROM " + DBSchema.ALBUM_MEDIA_TABLE_NAME + " WHERE "
+                + DBSchema.ALBUM_MEDIA_GLOBAL_ID + " = @global_id LIMIT 1)" + (ignoreDelete ? " AND " + DBSchema.GROUP_MESSAGE_TYPE + " != @deleted;" : ";"),
+                "@global_id", globalId, "@deleted", (int)DBSchema.MessageType.DB_MESSAGE_TYPE_DELETE).FirstOrDefault();
+        }
+
+        public GroupMessage GetGroupMessageByID(long id)
+        {
+            return GetGroupMessagesWhere(DBSchema.COMMON_ID + " = @id;", "@id", id).FirstOrDefault();
+        }
+
+        public GroupMessage GetGroupMessageByGlobalID(long globalId)
+        {
+            return GetGroupMessagesWhere(DBSchema.GROUP_MESSAGE_GLOBAL_ID + " = @global_id;", "@global_id", globalId).FirstOrDefault();
+        }
+
+        // the time after which a read group message burns
+        public void SetGroupMessageReadToDeleteMillisecond(long id, long sec)
+        {
+            ExecuteSql(GROUP_MESSAGE_UPDATE_SQL + DBSchema.GROUP_MESSAGE_READ_TO_DELETE_MILLISEC + " = @sec WHERE " + DBSchema.COMMON_ID + " = @id;",
+                "@sec", sec, "@id", id);
+        }
+
+        // the group's newest shown message, on the native store
+        public GroupMessage GetLastGroupMessageV2(long groupId)
+        {
+            string sql = "SELECT * FROM " + DBSchema.GROUP_MESSAGE_TABLE_NAME + " WHERE " + DBSchema.GROUP_MESSAGE_GROUP_ID + " = ? AND " + DBSchema.GROUP_MESSAGE_SHOW
+                + " = 1 ORDER BY " + DBSchema.GROUP_MESSAGE_SERVER_TIME + " DESC, " + DBSchema.GROUP_MESSAGE_TR_TIME + " DESC LIMIT 1;";
+            QueryResult result = GetDBInstance().Query(sql, new Value[] { new Value.Integer(groupId) });
+            return result.rows.Length == 0 ? null : GetGroupMessageFromDictionary(RowToDictionary(result.columns, result.rows[0]));
+        }
+
+        public GroupMessage GetLastUnreadGroupMessage(GroupInfo groupInfo)
+        {
+            return GetGroupMessagesWhere(DBSchema.GROUP_MESSAGE_GROUP_ID + " = @group_id AND " + DBSchema.GROUP_MESSAGE_OWNER + " != @account AND "
+                + DBSchema.GROUP_MESSAGE_READ_COUNT + " = 0 ORDER BY " + DBSchema.GROUP_MESSAGE_SERVER_TIME + " DESC LIMIT 1;",
+                "@group_id", groupInfo.ID, "@account", CommonUtil.GetMyUserName(groupInfo.ID)).FirstOrDefault();
+        }
+
+        private GroupMessage GetFirstUnreadGroupMessage(GroupInfo groupInfo)
+        {
+            return GetGroupMessagesWhere(DBSchema.GROUP_MESSAGE_GROUP_ID + " = @group_id AND " + DBSchema.GROUP_MESSAGE_OWNER + " != @account AND "
+                + DBSchema.GROUP_MESSAGE_READ_COUNT + " = 0 ORDER BY " + DBSchema.GROUP_MESSAGE_SERVER_TIME + " ASC LIMIT 1;",
+                "@group_id", groupInfo.ID, "@account", CommonUtil.GetMyUserName(groupInfo.ID)).FirstOrDefault();
+        }
+
+        // the group's messages whose sending failed
+        private List<BaseMessage> GetSendFailGroupMessages(long groupId)
+        {
+            return GetGroupMessagesWhere(DBSchema.GROUP_MESSAGE_GROUP_ID + " = @group_id AND " + DBSchema.GROUP_MESSAGE_STATUS + " = @status ORDER BY "
+                + DBSchema.GROUP_MESSAGE_TR_TIME + " ASC;", "@group_id", groupId, "@status", NetworkConstant.MESSAGE_DELIVERY_SENDING_FAIL).Cast<BaseMessage>().ToList();
+        }
+
+        // the groups whose read receipts are not sent
+        public List<long> GetNoReadGroupList()
+        {
+            return QuerySql("SELECT " + DBSchema.COMMON_ID + " FROM " + DBSchema.GROUP_INFO_TABLE_NAME + " WHERE " + DBSchema.GROUP_INFO_NO_READ + " = 1;",
+                reader => Convert.ToInt64(reader[DBSchema.COMMON_ID]));
+        }
+
+        public void DeleteGroupAllPinMessages(long groupId)
+        {
+            ExecuteSql("DELETE FROM " + DBSchema.GROUP_MESSAGE_TABLE_NAME + " WHERE " + DBSchema.GROUP_MESSAGE_GROUP_ID + " = @group_id AND "
+                + DBSchema.GROUP_MESSAGE_TYPE + " = @type;", "@group_id", groupId, "@type", (int)DBSchema.MessageType.DB_MESSAGE_TYPE_PIN);
+        }
+
+        public void DeleteGroupMessagesBeforePeriod(long groupId, long time)
+        {
+            ExecuteSql("DELETE FROM " + DBSchema.GROUP_MESSAGE_TABLE_NAME + " WHERE " + DBSchema.GROUP_MESSAGE_GROUP_ID + " = @group_id AND "
+                + DBSchema.GROUP_MESSAGE_SERVER_TIME + " < @time;", "@group_id", groupId, "@time", time);
+        }
+
+        /// <summary>
+        /// Who read the group's messages, and up to when (account -> read time); only those who read up to readTime or later.
+        /// </summary>
+        public Dictionary<string, long> GetGroupRead(long groupId, long readTime = 0)
+        {
+            Dictionary<string, long> map = new Dictionary<string, long>();
+            foreach (var item in QuerySql("SELECT * FROM " + DBSchema.GROUP_READ_TABLE_NAME + " WHERE " + DBSchema.GROUP_READ_ID + " = @group_id AND "
+                + DBSchema.GROUP_READ_TIME + " >= @read_time;",
+                reader => (reader[DBSchema.GROUP_READ_ACCOUNT].ToString(), Convert.ToInt64(reader[DBSchema.GROUP_READ_TIME])),
+                "@group_id", groupId, "@read_time", readTime))
+            {
+                map[item.Item1] = item.Item2;
+            }
+            return map;
+        }
+
+        public bool SaveGroupReadV2(long groupId, string account, long readTime)
+        {
+            try
+            {
+                string sql = "REPLACE INTO " + DBSchema.GROUP_READ_TABLE_NAME + " (" + DBSchema.GROUP_READ_ID + ", " + DBSchema.GROUP_READ_ACCOUNT + ", "
+                    + DBSchema.GROUP_READ_TIME + ") VALUES (?, ?, ?);";
+                Value[] args = { new Value.Integer(groupId), new Value.Text(account), new Value.Integer(readTime) };
+                GetDBInstance().Execute(sql, args);
+                return true;
+            }
+            catch (Exception e)
+            {
+                LogUtil.GetInstance().Debug(typeof(DBManager), "SaveGroupReadV2: " + e.Message);
+                return false;
+            }
+        }
+
+        // messages deleted by their senders: shown as deleted from now on
+        public void SaveDeleteNotifications(List<JsonObject> deletedList, ChatRoom chatRoom)
+        {
+            foreach (JsonObject deleted in deletedList)
+            {
+                long globalId = CommonUtil.GetLongFromJson(deleted, Mqtt.MessageKeyConstant.GLOBAL_ID, 0);
+                ExecuteSql("UPDATE " + DBSchema.MESSAGE_TABLE_NAME + " SET " + DBSchema.MESSAGE_TYPE + " = @type, " + DBSchema.MESSAGE_MSG + " = '' WHERE "
+                    + DBSchema.MESSAGE_CHAT_ROOM_ID + " = @chat_room_id AND " + DBSchema.MESSAGE_GLOBAL_ID + " = @global_id;",
+                    "@type", (int)DBSchema.MessageType.DB_MESSAGE_TYPE_DELETE, "@chat_room_id", chatRoom.ID, "@global_id", globalId);
+            }
+        }
+
+        public void SaveGroupDeleteNotifications(List<JsonObject> deletedList, GroupInfo groupInfo, string myUserName)
+        {
+            foreach (JsonObject deleted in deletedList)
+            {
+                long globalId = CommonUtil.GetLongFromJson(deleted, Mqtt.MessageKeyConstant.GLOBAL_ID, 0);
+                ExecuteSql(GROUP_MESSAGE_UPDATE_SQL + DBSchema.GROUP_MESSAGE_TYPE + " = @type, " + DBSchema.GROUP_MESSAGE_MSG + " = '' WHERE "
+                    + DBSchema.GROUP_MESSAGE_GROUP_ID + " = @group_id AND " + DBSchema.GROUP_MESSAGE_GLOBAL_ID + " = @global_id;",
+                    "@type", (int)DBSchema.MessageType.DB_MESSAGE_TYPE_DELETE, "@group_id", groupInfo.ID, "@global_id", globalId);
+            }
+        }
+
+        public void UpdateGroupAnnounceContentAndType(long id, string content, int msgType)
+        {
+            ExecuteSql(GROUP_MESSAGE_UPDATE_SQL + DBSchema.GROUP_MESSAGE_MSG + " = @msg, " + DBSchema.GROUP_MESSAGE_TYPE + " = @type WHERE " + DBSchema.COMMON_ID + " = @id;",
+                "@msg", content, "@type", msgType, "@id", id);
+        }
+
+        public void UpdateGroupAnnounceMsgTypeById(long id, int msgType)
+        {
+            ExecuteSql(GROUP_MESSAGE_UPDATE_SQL + DBSchema.GROUP_MESSAGE_TYPE + " = @type WHERE " + DBSchema.COMMON_ID + " = @id;", "@type", msgType, "@id", id);
+        }
+    }
+}

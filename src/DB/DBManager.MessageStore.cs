@@ -1,0 +1,340 @@
+using LorraRex.Data;
+using LorraRex.DB.Data;
+using System;
+using System.Collections.Generic;
+using System.Collections.ObjectModel;
+using System.Linq;
+using System.Text.Json.Nodes;
+
+namespace LorraRex.DB
+{
+    /// <summary>
+    /// The messages of one-to-one chats (table message), on the SQLite database.
+    /// </summary>
+    internal partial class DBManager
+    {
+        private const string MESSAGE_SELECT_SQL = "SELECT * FROM " + DBSchema.MESSAGE_TABLE_NAME + " WHERE ";
+        private const string MESSAGE_UPDATE_SQL = "UPDATE " + DBSchema.MESSAGE_TABLE_NAME + " SET ";
+
+        /// <summary>
+        /// Saves a message of a chat room and returns its id (-1 when it fails); a shown message becomes the room's last message.
+        /// </summary>
+        public long SaveMessage(long chatRoomId, int msgType, int status, long trId, string owner, string msg, long time, long hashId,
+            string hashContentKey, int readCount, bool show, long sendTime, long trTime, long serverTime, string fromUuid,
+            long readToDeleteMillisecond = 0, long globalId = 0, int fromDevice = 0, string uniqueId = "", long topicSequenceId = 0,
+            int hashType = -1)
+        {
+            long id = InsertSql("INSERT INTO " + DBSchema.MESSAGE_TABLE_NAME + " (" + DBSchema.MESSAGE_CHAT_ROOM_ID + ", " + DBSchema.MESSAGE_TYPE + ", "
+                + DBSchema.MESSAGE_STATUS + ", " + DBSchema.MESSAGE_TR_ID + ", " + DBSchema.MESSAGE_OWNER + ", " + DBSchema.MESSAGE_MSG + ", "
+                + DBSchema.MESSAGE_TIME + ", " + DBSchema.MESSAGE_HASH_ID + ", " + DBSchema.MESSAGE_HASH_CONTENT_KEY + ", " + DBSchema.MESSAGE_READ_COUNT + ", "
+                + DBSchema.MESSAGE_SHOW + ", " + DBSchema.MESSAGE_SEND_TIME + ", " + DBSchema.MESSAGE_TR_TIME + ", " + DBSchema.MESSAGE_SERVER_TIME + ", "
+                + DBSchema.MESSAGE_FROM_UUID + ", " + DBSchema.MESSAGE_READ_TO_DELETE_MILLISEC + ", " + DBSchema.MESSAGE_GLOBAL_ID + ", "
+                + DBSchema.MESSAGE_FROM_DEVICE + ", " + DBSchema.MESSAGE_UNIQUE_ID + ", " + DBSchema.MESSAGE_TOPIC_SEQUENCE_ID + ", " + DBSchema.MESSAGE_HASH_TYPE
+                + ") VALUES (@chat_room_id, @msg_type, @status, @tr_id, @owner, @msg, @time, @hash_id, @hash_content_key, @read_count, @show, @send_time, "
+                + "@tr_time, @server_time, @from_uuid, @read_to_delete, @global_id, @from_device, @unique_id, @topic_sequence_id, @hash_type);",
+                "@chat_room_id", chatRoomId, "@msg_type", msgType, "@status", status, "@tr_id", trId, "@owner", owner ?? "", "@msg", msg ?? "",
+                "@time", time, "@hash_id", hashId, "@hash_content_key", hashContentKey ?? "", "@read_count", readCount, "@show", show ? 1 : 0,
+                "@send_time", sendTime, "@tr_time", trTime, "@server_time", serverTime, "@from_uuid", fromUuid ?? "",
+                "@read_to_delete", readToDeleteMillisecond, "@global_id", globalId, "@from_device", fromDevice, "@unique_id", uniqueId ?? "",
+                "@topic_sequence_id", topicSequenceId, "@hash_type", hashType);
+            if (id > 0 && show)
+            {
+                ExecuteSql("UPDATE " + DBSchema.CHATROOM_TABLE_NAME + " SET " + DBSchema.CHATROOM_LAST_MESSAGE_ID + " = @id, " + DBSchema.CHATROOM_LAST_UPDATE_TIME
+                    + " = @time WHERE " + DBSchema.COMMON_ID + " = @chat_room_id;", "@id", id, "@time", serverTime, "@chat_room_id", chatRoomId);
+            }
+            return id;
+        }
+
+        private List<Message> GetMessagesWhere(string condition, params object[] args)
+        {
+            return QuerySql(MESSAGE_SELECT_SQL + condition, reader => GetMessageFromReader(new System.Data.SQLite.SQLiteCommand(CreateConnection(true)), reader), args);
+        }
+
+        public void UpdateMessageById(long id, string msg)
+        {
+            ExecuteSql(MESSAGE_UPDATE_SQL + DBSchema.MESSAGE_MSG + " = @msg WHERE " + DBSchema.COMMON_ID + " = @id;", "@msg", msg, "@id", id);
+        }
+
+        public void UpdateMessageStatusById(long id, int status)
+        {
+            ExecuteSql(MESSAGE_UPDATE_SQL + DBSchema.MESSAGE_STATUS + " = @status WHERE " + DBSchema.COMMON_ID + " = @id;", "@status", status, "@id", id);
+        }
+
+        public void UpdateMessageShowById(long id, int show)
+        {
+            ExecuteSql(MESSAGE_UPDATE_SQL + DBSchema.MESSAGE_SHOW + " = @show WHERE " + DBSchema.COMMON_ID + " = @id;", "@show", show, "@id", id);
+        }
+
+        public void UpdateMessageAndHashType(long id, string msg, int hashType)
+        {
+            ExecuteSql(MESSAGE_UPDATE_SQL + DBSchema.MESSAGE_MSG + " = @msg, " + DBSchema.MESSAGE_HASH_TYPE + " = @hash_type WHERE " + DBSchema.COMMON_ID + " = @id;",
+                "@msg", msg, "@hash_type", hashType, "@id", id);
+        }
+
+        public void UpdateMessageStatusByUniqueId(string uniqueId, int status, bool isGroup)
+        {
+            string table = isGroup ? DBSchema.GROUP_MESSAGE_TABLE_NAME : DBSchema.MESSAGE_TABLE_NAME;
+            ExecuteSql("UPDATE " + table + " SET " + DBSchema.MESSAGE_STATUS + " = @status WHERE " + DBSchema.MESSAGE_UNIQUE_ID + " = @unique_id;",
+                "@status", status, "@unique_id", uniqueId);
+        }
+
+        public void UpdateMessageEditStatus(long id, int edit, int status, string msg, long sendTime, string hashContentKey, int hashType)
+        {
+            ExecuteSql(MESSAGE_UPDATE_SQL + DBSchema.MESSAGE_EDIT + " = @edit, " + DBSchema.MESSAGE_STATUS + " = @status, " + DBSchema.MESSAGE_MSG + " = @msg, "
+                + DBSchema.MESSAGE_SEND_TIME + " = @send_time WHERE " + DBSchema.COMMON_ID + " = @id;",
+                "@edit", edit, "@status", status, "@msg", msg, "@send_time", sendTime, "@id", id);
+        }
+
+        /// <summary>
+        /// The server's id and time of a sent message; updateLast makes it the room's last message.
+        /// </summary>
+        public void UpdateMessageTimeAndGID(long id, long globalId, long serverTime, bool updateLast)
+        {
+            ExecuteSql(MESSAGE_UPDATE_SQL + DBSchema.MESSAGE_GLOBAL_ID + " = @global_id, " + DBSchema.MESSAGE_SERVER_TIME + " = @server_time WHERE "
+                + DBSchema.COMMON_ID + " = @id;", "@global_id", globalId, "@server_time", serverTime, "@id", id);
+            if (updateLast)
+            {
+                ExecuteSql("UPDATE " + DBSchema.CHATROOM_TABLE_NAME + " SET " + DBSchema.CHATROOM_LAST_UPDATE_TIME + " = @time WHERE "
+                    + DBSchema.CHATROOM_LAST_MESSAGE_ID + " = @id;", "@time", serverTime, "@id", id);
+            }
+        }
+
+        /// <summary>
+        /// This user has read the messages of account up to readTime: returns how many were unread.
+        /// </summary>
+        public int UpdateSelfMessageRead(string account, long readTime)
+        {
+            long chatRoomId = GetChatRoomIdByAccountName(account);
+            return ExecuteSql(MESSAGE_UPDATE_SQL + DBSchema.MESSAGE_READ_COUNT + " = 1 WHERE " + DBSchema.MESSAGE_CHAT_ROOM_ID + " = @chat_room_id AND "
+                + DBSchema.MESSAGE_OWNER + " = @account AND " + DBSchema.MESSAGE_SERVER_TIME + " <= @read_time AND " + DBSchema.MESSAGE_READ_COUNT + " = 0;",
+                "@chat_room_id", chatRoomId, "@account", account, "@read_time", readTime);
+        }
+
+        // the id of the message account sent at messageTime (or with messageId as its global id), -1 when there is none
+        public long CheckMessageDuplicate(string messageFrom, long messageTime, long messageId)
+        {
+            object id = ScalarSql("SELECT " + DBSchema.COMMON_ID + " FROM " + DBSchema.MESSAGE_TABLE_NAME + " WHERE " + DBSchema.MESSAGE_OWNER + " = @owner AND ("
+                + DBSchema.MESSAGE_TIME + " = @time OR " + DBSchema.MESSAGE_GLOBAL_ID + " = @global_id);",
+                "@owner", messageFrom, "@time", messageTime, "@global_id", messageId);
+            return id == null ? -1 : Convert.ToInt64(id);
+        }
+
+        public bool CheckMessageGlobalIdExists(long globalId)
+        {
+            return ScalarSql("SELECT " + DBSchema.COMMON_ID + " FROM " + DBSchema.MESSAGE_TABLE_NAME + " WHERE " + DBSchema.MESSAGE_GLOBAL_ID
+                + " = @global_id LIMIT 1;", "@global_id", globalId) != null;
+        }
+
+        public Message GetMessageByUniqueID(string uniqueId)
+        {
+            return GetMessagesWhere(DBSchema.MESSAGE_UNIQUE_ID + " = @unique_id;", "@unique_id", uniqueId).FirstOrDefault();
+        }
+
+        // the album message one of whose images has globalId (not a deleted one when ignoreDelete)
+        public Message GetMessageByAlbumGlobalID(long globalId, bool ignoreDelete = false)
+        {
+            return GetMessagesWhere(DBSchema.MESSAGE_UNIQUE_ID + " = (SELECT " + DBSchema.ALBUM_MEDIA_ID + " FROM " + DBSchema.ALBUM_MEDIA_TABLE_NAME + " WHERE "
+                + DBSchema.ALBUM_MEDIA_GLOBAL_ID + " = @global_id LIMIT 1)" + (ignoreDelete ? " AND " + DBSchema.MESSAGE_TYPE + " != @deleted;" : ";"),
+                "@global_id", globalId, "@deleted", (int)DBSchema.MessageType.DB_MESSAGE_TYPE_DELETE).FirstOrDefault();
+        }
+
+        // the room's newest shown message
+        public Message GetLastMessage(long chatroomId)
+        {
+            return GetMessagesWhere(DBSchema.MESSAGE_CHAT_ROOM_ID + " = @chat_room_id AND " + DBSchema.MESSAGE_SHOW + " = 1 ORDER BY "
+                + DBSchema.MESSAGE_SERVER_TIME + " DESC, " + DBSchema.MESSAGE_TR_TIME + " DESC LIMIT 1;", "@chat_room_id", chatroomId).FirstOrDefault();
+        }
+
+        public Message GetLastUnreadMessage(long chatRoomId)
+        {
+            return GetMessagesWhere(DBSchema.MESSAGE_CHAT_ROOM_ID + " = @chat_room_id AND " + DBSchema.MESSAGE_OWNER + " != @account AND "
+                + DBSchema.MESSAGE_READ_COUNT + " = 0 ORDER BY " + DBSchema.MESSAGE_SERVER_TIME + " DESC LIMIT 1;",
+                "@chat_room_id", chatRoomId, "@account", DataManager.GetInstance().GetAccount()).FirstOrDefault();
+        }
+
+        // the last message this user sent in the room within a day (the one an edit changes)
+        public Message GetMineLastMessage(long chatRoomId)
+        {
+            return GetMessagesWhere(DBSchema.MESSAGE_CHAT_ROOM_ID + " = @chat_room_id AND " + DBSchema.MESSAGE_OWNER + " = @account AND "
+                + DBSchema.MESSAGE_SERVER_TIME + " > @since ORDER BY " + DBSchema.MESSAGE_SERVER_TIME + " DESC LIMIT 1;",
+                "@chat_room_id", chatRoomId, "@account", DataManager.GetInstance().GetAccount(),
+                "@since", Util.TimeUtil.GetCurrentMilliseconds() - 1000L * 60 * 60 * 24).FirstOrDefault();
+        }
+
+        /// <summary>
+        /// The newest messages of the contact's room; limits of them, from the offset'th newest on; empty tells whether none are unread.
+        /// </summary>
+        public ObservableCollection<BaseMessage> GetMessages(Contact contact, int limits, int offset, out bool fUnreadEmpty)
+        {
+            fUnreadEmpty = true;
+            long chatRoomId = GetChatRoomIdByAccountName(contact.AccountName);
+            List<Message> list = GetMessagesWhere(DBSchema.MESSAGE_CHAT_ROOM_ID + " = @chat_room_id AND " + DBSchema.MESSAGE_SHOW + " = 1 ORDER BY "
+                + DBSchema.MESSAGE_SERVER_TIME + " DESC, " + DBSchema.MESSAGE_TR_TIME + " DESC LIMIT @limits OFFSET @offset;",
+                "@chat_room_id", chatRoomId, "@limits", limits, "@offset", offset);
+            list.Reverse();
+            foreach (Message message in list)
+            {
+                if (message.Owner != DataManager.GetInstance().GetAccount() && message.ReadCount == 0)
+                {
+                    fUnreadEmpty = false;
+                }
+            }
+            return new ObservableCollection<BaseMessage>(list);
+        }
+
+        /// <summary>
+        /// Up to limits shown messages of the room older (newer) than target, oldest first; the newest ones when target is null.
+        /// </summary>
+        public List<BaseMessage> GetMessagesByTarget(long chatRoomId, BaseMessage target, int limits, bool newer)
+        {
+            string condition = DBSchema.MESSAGE_CHAT_ROOM_ID + " = @chat_room_id AND " + DBSchema.MESSAGE_SHOW + " = 1";
+            string order = " ORDER BY " + DBSchema.MESSAGE_SERVER_TIME + " DESC, " + DBSchema.MESSAGE_TR_TIME + " DESC";
+            if (target != null)
+            {
+                if (newer)
+                {
+                    condition += " AND (" + DBSchema.MESSAGE_SERVER_TIME + " > @server_time OR (" + DBSchema.MESSAGE_SERVER_TIME + " = @server_time AND "
+                        + DBSchema.MESSAGE_TR_TIME + " > @tr_time))";
+                    order = " ORDER BY " + DBSchema.MESSAGE_SERVER_TIME + " ASC, " + DBSchema.MESSAGE_TR_TIME + " ASC";
+                }
+                else
+                {
+                    condition += " AND (" + DBSchema.MESSAGE_SERVER_TIME + " < @server_time OR (" + DBSchema.MESSAGE_SERVER_TIME + " = @server_time AND "
+                        + DBSchema.MESSAGE_TR_TIME + " < @tr_time))";
+                }
+            }
+            List<BaseMessage> messageList = new List<BaseMessage>();
+            foreach (Message message in GetMessagesWhere(condition + order + " LIMIT @limits;", "@chat_room_id", chatRoomId,
+                "@server_time", target?.ServerTime ?? 0, "@tr_time", target?.TrTime ?? 0, "@limits", limits))
+            {
+                if (target != null && newer)
+                {
+                    messageList.Add(message);
+                }
+                else
+                {
+                    messageList.Insert(0, message);
+                }
+            }
+            return messageList;
+        }
+
+        /// <summary>
+        /// The messages around target: limits older ones, target, limits newer ones; index is target's place.
+        /// </summary>
+        public ObservableCollection<BaseMessage> GetMessagesByTargetMsg(long chatRoomId, Message target, int limits, out int index)
+        {
+            string condition = DBSchema.MESSAGE_CHAT_ROOM_ID + " = @chat_room_id AND " + DBSchema.MESSAGE_SHOW + " = 1 AND " + DBSchema.COMMON_ID + " != @id AND ";
+            List<Message> older = GetMessagesWhere(condition + DBSchema.MESSAGE_SERVER_TIME + " <= @server_time ORDER BY " + DBSchema.MESSAGE_SERVER_TIME
+                + " DESC LIMIT @limits;", "@chat_room_id", chatRoomId, "@id", target.ID, "@server_time", target.ServerTime, "@limits", limits);
+            older.Reverse();
+            List<Message> newer = GetMessagesWhere(condition + DBSchema.MESSAGE_SERVER_TIME + " > @server_time ORDER BY " + DBSchema.MESSAGE_SERVER_TIME
+                + " ASC LIMIT @limits;", "@chat_room_id", chatRoomId, "@id", target.ID, "@server_time", target.ServerTime, "@limits", limits);
+            List<BaseMessage> list = new List<BaseMessage>(older);
+            index = list.Count;
+            target.IsPinSelected = true;
+            list.Add(target);
+            list.AddRange(newer);
+            return new ObservableCollection<BaseMessage>(list);
+        }
+
+        /// <summary>
+        /// Messages of a room (or group) with text in them, from member (all when empty) and since date (all when 0).
+        /// </summary>
+        public ObservableCollection<BaseMessage> SearchMessage(bool isGroup, long chatroomId, string member, string text, long date)
+        {
+            string table = isGroup ? DBSchema.GROUP_MESSAGE_TABLE_NAME : DBSchema.MESSAGE_TABLE_NAME;
+            string roomColumn = isGroup ? DBSchema.GROUP_MESSAGE_GROUP_ID : DBSchema.MESSAGE_CHAT_ROOM_ID;
+            string sql = "SELECT * FROM " + table + " WHERE " + roomColumn + " = @room AND " + DBSchema.MESSAGE_MSG + " LIKE @text AND "
+                + DBSchema.MESSAGE_TYPE + " = @type";
+            if (!string.IsNullOrEmpty(member))
+            {
+                sql += " AND " + DBSchema.MESSAGE_OWNER + " = @member";
+            }
+            if (date > 0)
+            {
+                sql += " AND " + DBSchema.MESSAGE_SERVER_TIME + " >= @date";
+            }
+            sql += " ORDER BY " + DBSchema.MESSAGE_SERVER_TIME + " DESC;";
+            object[] args = { "@room", chatroomId, "@text", "%" + text + "%", "@type", (int)DBSchema.MessageType.DB_MESSAGE_TYPE_MSG, "@member", member, "@date", date };
+            if (isGroup)
+            {
+                return new ObservableCollection<BaseMessage>(QuerySql(sql, reader => (BaseMessage)GetGroupMessageFromReader(new System.Data.SQLite.SQLiteCommand(CreateConnection(true)), reader), args));
+            }
+            return new ObservableCollection<BaseMessage>(QuerySql(sql, reader => (BaseMessage)GetMessageFromReader(new System.Data.SQLite.SQLiteCommand(CreateConnection(true)), reader), args));
+        }
+
+        /// <summary>
+        /// The days (yyyy-MM-dd) of the month of date on which the room (or group) has messages.
+        /// </summary>
+        public List<string> GetChatDatesByChatroomId(bool isGroup, long chatroomId, DateTime date)
+        {
+            string table = isGroup ? DBSchema.GROUP_MESSAGE_TABLE_NAME : DBSchema.MESSAGE_TABLE_NAME;
+            string roomColumn = isGroup ? DBSchema.GROUP_MESSAGE_GROUP_ID : DBSchema.MESSAGE_CHAT_ROOM_ID;
+            long start = new DateTimeOffset(new DateTime(date.Year, date.Month, 1)).ToUnixTimeMilliseconds();
+            long end = new DateTimeOffset(new DateTime(date.Year, date.Month, 1).AddMonths(1)).ToUnixTimeMilliseconds();
+            List<long> times = QuerySql("SELECT " + DBSchema.MESSAGE_SERVER_TIME + " FROM " + table + " WHERE " + roomColumn + " = @room AND "
+                + DBSchema.MESSAGE_SERVER_TIME + " >= @start AND " + DBSchema.MESSAGE_SERVER_TIME + " < @end;",
+                reader => Convert.ToInt64(reader[DBSchema.MESSAGE_SERVER_TIME]), "@room", chatroomId, "@start", start, "@end", end);
+            return times.Select(t => DateTimeOffset.FromUnixTimeMilliseconds(t).LocalDateTime.ToString("yyyy-MM-dd")).Distinct().ToList();
+        }
+
+        // the pinned messages of the contact's room
+        public ObservableCollection<BaseMessage> GetPinMessages(Contact contact)
+        {
+            long chatRoomId = GetChatRoomIdByAccountName(contact.AccountName);
+            return new ObservableCollection<BaseMessage>(GetMessagesWhere(DBSchema.MESSAGE_CHAT_ROOM_ID + " = @chat_room_id AND " + DBSchema.MESSAGE_TYPE
+                + " = @type ORDER BY " + DBSchema.MESSAGE_SERVER_TIME + " DESC;", "@chat_room_id", chatRoomId, "@type", (int)DBSchema.MessageType.DB_MESSAGE_TYPE_PIN));
+        }
+
+        public void DeleteAllPinMessages(long chatRoomId)
+        {
+            ExecuteSql("DELETE FROM " + DBSchema.MESSAGE_TABLE_NAME + " WHERE " + DBSchema.MESSAGE_CHAT_ROOM_ID + " = @chat_room_id AND " + DBSchema.MESSAGE_TYPE + " = @type;",
+                "@chat_room_id", chatRoomId, "@type", (int)DBSchema.MessageType.DB_MESSAGE_TYPE_PIN);
+        }
+
+        // removes the contact's pins older than serverTime, but the one with globalId
+        public void DeleteOlderPinMessages(Contact contact, long serverTime, long globalId)
+        {
+            long chatRoomId = GetChatRoomIdByAccountName(contact.AccountName);
+            ExecuteSql("DELETE FROM " + DBSchema.MESSAGE_TABLE_NAME + " WHERE " + DBSchema.MESSAGE_CHAT_ROOM_ID + " = @chat_room_id AND " + DBSchema.MESSAGE_TYPE
+                + " = @type AND " + DBSchema.MESSAGE_SERVER_TIME + " < @server_time AND " + DBSchema.MESSAGE_GLOBAL_ID + " != @global_id;",
+                "@chat_room_id", chatRoomId, "@type", (int)DBSchema.MessageType.DB_MESSAGE_TYPE_PIN, "@server_time", serverTime, "@global_id", globalId);
+        }
+
+        public void DeleteChatRoomMessageBeforePeriod(ChatRoom chatRoom, long time)
+        {
+            ExecuteSql("DELETE FROM " + DBSchema.MESSAGE_TABLE_NAME + " WHERE " + DBSchema.MESSAGE_CHAT_ROOM_ID + " = @chat_room_id AND "
+                + DBSchema.MESSAGE_SERVER_TIME + " < @time;", "@chat_room_id", chatRoom.ID, "@time", time);
+        }
+
+        // removes every message older than time
+        public void DeleteChatDataBeforePeriod(long time)
+        {
+            ExecuteSql("DELETE FROM " + DBSchema.MESSAGE_TABLE_NAME + " WHERE " + DBSchema.MESSAGE_SERVER_TIME + " < @time;", "@time", time);
+            ExecuteSql("DELETE FROM " + DBSchema.GROUP_MESSAGE_TABLE_NAME + " WHERE " + DBSchema.GROUP_MESSAGE_SERVER_TIME + " < @time;", "@time", time);
+        }
+
+        /// <summary>
+        /// Saves the messages a sync handed over (global id -> message JSON) into the chat room.
+        /// </summary>
+        public void SaveHandledMessages(Dictionary<long, JsonObject> handledList, ChatRoom chatRoom)
+        {
+            foreach (KeyValuePair<long, JsonObject> item in handledList)
+            {
+                if (CheckMessageGlobalIdExists(item.Key))
+                {
+                    continue;
+                }
+                JsonObject json = item.Value;
+                long serverTime = Util.CommonUtil.GetLongFromJson(json, Mqtt.MessageKeyConstant.TIME, 0);
+                SaveMessage(chatRoom.ID, Util.CommonUtil.GetIntFromJson(json, Mqtt.MessageKeyConstant.TYPE, 0), 1, 0,
+                    Util.CommonUtil.GetStringFromJson(json, Mqtt.MessageKeyConstant.FROM, ""), json.ToJsonString(), serverTime,
+                    Util.CommonUtil.GetLongFromJson(json, Mqtt.MessageKeyConstant.HASH_ID, 0),
+                    Util.CommonUtil.GetStringFromJson(json, Mqtt.MessageKeyConstant.HASH_CONTENT_KEY, ""), 0, true,
+                    Util.CommonUtil.GetLongFromJson(json, Mqtt.MessageKeyConstant.SEND_TIME, serverTime), serverTime, serverTime, "", 0, item.Key, 0, "", 0,
+                    Util.CommonUtil.GetIntFromJson(json, Mqtt.MessageKeyConstant.HASH_TYPE, -1));
+            }
+        }
+    }
+}
