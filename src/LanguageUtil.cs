@@ -17,6 +17,7 @@ public class LanguageUtil
     // GetLanguage()の値
     public const string LANGUAGE_KOREA = "Ko";
     public const string LANGUAGE_JAPAN = "Ja";
+    public const string LANGUAGE_ENGLISH = "En";
     // スタンプの情報の言語ごとのキー
     public const string KOREA = "ko";
     public const string JAPAN = "ja";
@@ -121,6 +122,12 @@ public class LanguageUtil
                 break;
         }
         return result;
+    }
+
+    // 辞書の文字列(キーがなければ既定の文字列)
+    public static string GetString(string key, string defaultText = "")
+    {
+        return System.Windows.Application.Current?.Resources[key] as string ?? defaultText;
     }
 
     // 今の言語の名前(表示用)

@@ -55,7 +55,7 @@ namespace LorraRex.DB
         }
 
         // 그룹채팅 메시지 버닝 타임 업데이트
-        public bool UpdateGroupBurnTime(long groupId, long readTime, bool fromSelf)
+        public bool UpdateGroupBurnTime(long groupId, long readTime, bool fromSelf = false)
         {
             if (ConstantUtil.USE_LETSTALK_STORE)
             {

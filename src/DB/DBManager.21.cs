@@ -204,7 +204,7 @@ namespace LorraRex.DB
 
                                     if (datas[i].Owner != DataManager.GetInstance().GetAccount())
                                     {
-                                        string keyAccount = string.Format("{0}", (long)oriData.Owner);
+                                        string keyAccount = string.Format("{0}", oriData.Owner);
                                         if (DataManager.GetInstance().SyncReadMap().ContainsKey(keyAccount))
                                         {
                                             long readTime = DataManager.GetInstance().SyncReadMap()[keyAccount];
@@ -293,7 +293,7 @@ namespace LorraRex.DB
 
                             if (datas[i].Owner != DataManager.GetInstance().GetAccount())
                             {
-                                string keyAccount = string.Format("{0}", (long)oriData.Owner);
+                                string keyAccount = string.Format("{0}", oriData.Owner);
                                 if (DataManager.GetInstance().SyncReadMap().ContainsKey(keyAccount))
                                 {
                                     long readTime = DataManager.GetInstance().SyncReadMap()[keyAccount];

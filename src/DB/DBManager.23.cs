@@ -54,7 +54,7 @@ namespace LorraRex.DB
                 DBSchema.Message.SENDER_UUID + " =  @uuid " +
                 "ORDER BY " + DBSchema.Message.SERVER_TIME + " ASC LIMIT 50";
 
-            WelsaLin.Value[] parameters = new[]
+            WelsaLin.Value[] parameters = new WelsaLin.Value[]
             {
                 new WelsaLin.Value.Integer(chatRoom.ID),
                 new WelsaLin.Value.Text(DataManager.GetInstance().GetAccount()),
@@ -118,7 +118,7 @@ namespace LorraRex.DB
                 var sql = "UPDATE " + DBSchema.Contact.TABLE_NAME +
                     " SET " + DBSchema.Contact.READ_TO_DELETE_MILLESCOND + " = ? " +
                     " Where " + DBSchema.Contact.ID + " =  ?";
-                WelsaLin.Value[] parameters = new[]
+                WelsaLin.Value[] parameters = new WelsaLin.Value[]
                 {
                     new WelsaLin.Value.Integer(readToDeleteMillescond),
                     new WelsaLin.Value.Integer(contactId)
@@ -180,7 +180,7 @@ namespace LorraRex.DB
                 var sql = "UPDATE " + DBSchema.Group.TABLE_NAME +
                         " SET " + DBSchema.Group.READ_TO_DELETE_MILLESCOND + " = ? " +
                         " Where " + DBSchema.Group.ID + " =  ?";
-                WelsaLin.Value[] parameters = new[]
+                WelsaLin.Value[] parameters = new WelsaLin.Value[]
                 {
                     new WelsaLin.Value.Integer(readToDeleteMillescond),
                     new WelsaLin.Value.Integer(groupId)
@@ -241,7 +241,7 @@ namespace LorraRex.DB
                 string sql = "UPDATE " + DBSchema.Message.TABLE_NAME +
                     " SET " + DBSchema.Message.READ + " = ? " +
                     " Where " + DBSchema.Message.ID + " = ?";
-                WelsaLin.Value[] parameters = new[]
+                WelsaLin.Value[] parameters = new WelsaLin.Value[]
                 {
                     new WelsaLin.Value.Integer(((int)MessageReadStatus.READ)),
                     new WelsaLin.Value.Integer(msgId)
@@ -323,7 +323,7 @@ namespace LorraRex.DB
                     DBSchema.Message.SENDER_ACCOUNT_NAME + " = ? AND " +
                     DBSchema.Message.MESSAGE_TYPE + " != ? ";
 
-                WelsaLin.Value[] parameters = new[]
+                WelsaLin.Value[] parameters = new WelsaLin.Value[]
                 {
                     new WelsaLin.Value.Integer(((int)MessageReadStatus.READ)),
                     new WelsaLin.Value.Integer(chatRoomId),

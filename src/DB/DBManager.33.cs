@@ -26,9 +26,9 @@ namespace LorraRex.DB
             string uuid,
             long duedate,
             long read_to_delete_millisecond,
-            int status,
-            string unique_id,
-            long topicSequenceId,
+            int status = 0,
+            string unique_id = "",
+            long topicSequenceId = 0,
             int show = -1)
         {
             if (LorraRex.Util.ConstantUtil.USE_TALLERA_STORE) 
@@ -111,7 +111,7 @@ namespace LorraRex.DB
                 {
                     if (msg_type == 0)
                     {
-                        string content = LorraRex.Util.CommonUtil.GetStringFromJson(JsonNode.Parse(msg) as JsonObject, "content", "");
+                        string content = LorraRex.Util.CommonUtil.GetStringFromJson(JsonNode.Parse(msg) as JsonObject, LorraRex.Mqtt.MessageKeyConstant.MESSAGE, "");
                         string mentionName = groupInfo.GroupType == 1
                             ? groupInfo.AnonymousDisplayName
                             : LorraRex.Data.DataManager.GetInstance().GetSetting(SettingKeys.Nickname);

@@ -6,7 +6,6 @@ using System.Text.Json;
 using System.Data.SQLite;
 using System.Windows;
 using System.Text;
-using Device = WelsaLin.Device;
 using StringBuilder = System.Text.StringBuilder;
 using System.Security.Cryptography;
 using System.ComponentModel.Design.Serialization;
@@ -86,7 +85,7 @@ namespace LorraRex.DB
         public bool CheckCallKeyExists(string callKey)
         {
             bool ret = true;
-            SQLiteConnection conn = CreateConnection(readOnly: true);
+            SQLiteConnection conn = CreateConnection(true);
             SQLiteCommand cmd = new SQLiteCommand(conn);
             try
             {
@@ -132,7 +131,7 @@ namespace LorraRex.DB
         {
             if (ConstantUtil.USE_LETSTALK_STORE) { return GetPostReadTimeV2(noteId); }
             long ret = 0;
-            SQLiteConnection conn = CreateConnection(readOnly: true);
+            SQLiteConnection conn = CreateConnection(true);
             SQLiteCommand cmd = new SQLiteCommand(conn);
             cmd.CommandText = "SELECT * FROM " + DBSchema.POST_READ_TABLE_NAME + " WHERE " + DBSchema.POST_NOTE_ID + " = @noteId";
             cmd.Parameters.AddWithValue("@noteId", noteId.ToString());

@@ -273,7 +273,7 @@ namespace LorraRex.DB
                 command.Parameters.AddWithValue("@message_type", messageType);
                 command.Parameters.AddWithValue("@message", msg);
                 command.Parameters.AddWithValue("@time_of_server_recv", time);
-                command.Parameters.AddWithValue("@account_id", Data.DataManager.GetInstance().GetAccount());
+                command.Parameters.AddWithValue("@account_id", LorraRex.Data.DataManager.GetInstance().GetAccount());
                 command.Parameters.AddWithValue("@download_status", downloadStatus);
                 command.Parameters.AddWithValue("@object_id", objectId);
                 command.Parameters.AddWithValue("@create_time", createTime);
@@ -314,7 +314,7 @@ namespace LorraRex.DB
                         new WelsaLin.Value.Text(msg),
                         new WelsaLin.Value.Integer(0),
                         new WelsaLin.Value.Integer(time),
-                        new WelsaLin.Value.Text(Data.DataManager.GetInstance().GetAccount()),
+                        new WelsaLin.Value.Text(LorraRex.Data.DataManager.GetInstance().GetAccount()),
                         new WelsaLin.Value.Integer(downloadStatus),
                         new WelsaLin.Value.Integer(0),
                         new WelsaLin.Value.Text(objectId),

@@ -16,6 +16,7 @@ using System.Data.Common;
 using System.Windows;
 using System.Drawing;
 using Image = System.Drawing.Image;
+using static LorraRex.DB.SQLGenerator;
 
 namespace LorraRex.DB
 {

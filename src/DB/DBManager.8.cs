@@ -16,6 +16,7 @@ using System.Net.NetworkInformation;
 using System.Diagnostics;
 using WelsaLin;
 using System.Text.RegularExpressions;
+using GroupType = LorraRex.Util.ConstantUtil.GroupType;
 
 namespace LorraRex.DB
 {

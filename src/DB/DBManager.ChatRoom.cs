@@ -44,7 +44,14 @@ namespace LorraRex.DB
             return rooms.Count > 0 ? rooms[0] : null;
         }
 
-        public ChatRoom GetChatRoomByAccountName(string accountName, int type)
+        // the rooms the chat list is made from (GetCompoundChatRoom keeps those with a message, a draft or a favorite contact)
+        public System.Collections.Generic.List<ChatRoom> GetHaveMessageChatRoomList()
+        {
+            return QuerySql("SELECT * FROM " + DBSchema.CHATROOM_TABLE_NAME + " ORDER BY " + DBSchema.CHATROOM_LAST_UPDATE_TIME + " DESC;", GetChatRoomFromReader)
+                .FindAll(room => room != null);
+        }
+
+        public ChatRoom GetChatRoomByAccountName(string accountName, int type = 0)
         {
             long id = GetChatRoomIdByAccountName(accountName, type);
             return id < 0 ? null : GetChatRoomByID(id);

@@ -178,5 +178,20 @@ namespace LorraRex.DB
             return QuerySql("SELECT " + DBSchema.CONTACT_ACCOUNT_NAME + " FROM " + DBSchema.CONTACT_TABLE_NAME + " WHERE " + DBSchema.CONTACT_NO_READ + " = 1;",
                 reader => reader[DBSchema.CONTACT_ACCOUNT_NAME].ToString());
         }
+
+        // the contacts not in accounts (the server's list) are no longer friends and not blocked
+        public void InitContactStatusAndBlock(List<string> exceptList)
+        {
+            List<object> args = new List<object>();
+            ExecuteSql("UPDATE " + DBSchema.CONTACT_TABLE_NAME + " SET " + DBSchema.CONTACT_STATUS + " = -2, " + DBSchema.CONTACT_BLOCK + " = 0"
+                + NotInCondition(DBSchema.CONTACT_ACCOUNT_NAME, exceptList, args) + ";", args.ToArray());
+        }
+
+        // friend or not (on the native store)
+        public void UpdateContactFriendV2(string accountName, bool friend)
+        {
+            GetDBInstance().Execute("UPDATE " + DBSchema.CONTACT_TABLE_NAME + " SET " + DBSchema.CONTACT_FRIEND + " = ? WHERE " + DBSchema.CONTACT_ACCOUNT_NAME + " = ?;",
+                new WelsaLin.Value[] { new WelsaLin.Value.Integer(friend ? 1 : 0), new WelsaLin.Value.Text(accountName) });
+        }
     }
 }

@@ -139,12 +139,80 @@ namespace LorraRex.DB
         }
 
         /// <summary>
-        /// Every group of this user (only those with a name when hasName), each from the cache when it is there.
+        /// Keeps a group this user joined (table group_info) and returns its id, -1 when it is there already or fails;
+        /// a joined group (status 1) gets a new fetch task for its message topic.
         /// </summary>
-        public System.Collections.ObjectModel.ObservableCollection<GroupInfo> GetGroupList(bool hasName = false)
+        public long CreateNewGroup(long groupId, int relation, string inviter, long joinTime, string memeberList, string groupName, int status, bool selfCreate,
+            int groupType = 0, string me = "", int isOfficial = 0, bool favorite = false, long adminLevel = 0, long speakingFrequency = 0, string photoKey = "",
+            string backgroundImg = "", long senDueDate = 0, bool switchChat = true, long disbandTime = 0, long mainChatroomId = 0, bool isPrivate = false,
+            bool isMentioned = false)
+        {
+            int inserted = ExecuteSql("INSERT OR IGNORE INTO " + DBSchema.GROUP_INFO_TABLE_NAME + " (" + DBSchema.COMMON_ID + ", " + DBSchema.GROUP_INFO_MEMBER_LIST + ", "
+                + DBSchema.GROUP_INFO_GROUP_NAME + ", " + DBSchema.GROUP_INFO_PHOTO_KEY + ", " + DBSchema.GROUP_INFO_LAST_UPDATE_TIME + ", " + DBSchema.GROUP_INFO_LAST_MESSAGE_ID + ", "
+                + DBSchema.GROUP_INFO_FAVORITE + ", " + DBSchema.GROUP_INFO_STATUS + ", " + DBSchema.GROUP_INFO_INVITER + ", " + DBSchema.GROUP_INFO_RECEIVE_INVITE_TIME + ", "
+                + DBSchema.GROUP_INFO_SEND_DUE_DATE + ", " + DBSchema.GROUP_INFO_MEMBER_ADMIN_LEVEL + ", " + DBSchema.GROUP_INFO_BACKGROUND_KEY + ", "
+                + DBSchema.GROUP_INFO_RELATION + ", " + DBSchema.GROUP_INFO_TYPE + ", " + DBSchema.GROUP_INFO_OFFICIAL_GROUP + ", " + DBSchema.GROUP_INFO_SPEAKING_FREQUENCY + ", "
+                + DBSchema.GROUP_INFO_SWITCH_CHAT + ", " + DBSchema.GROUP_INFO_SHOW + ", " + DBSchema.GROUP_INFO_DISBAND_TIMESTAMP + ", " + DBSchema.GROUP_INFO_MAIN_CHATROOM_ID + ", "
+                + DBSchema.GROUP_INFO_IS_PRIVATE + ", " + DBSchema.GROUP_INFO_IS_MENTIONED + ") VALUES (@id, @member_list, @group_name, @photo_key, @time, -1, @favorite, "
+                + "@status, @inviter, @join_time, @send_due_date, @admin_level, @background, @relation, @type, @official, @speaking_frequency, @switch_chat, 1, "
+                + "@disband_time, @main_chatroom_id, @is_private, @is_mentioned);",
+                "@id", groupId, "@member_list", memeberList ?? "", "@group_name", groupName ?? "", "@photo_key", photoKey ?? "", "@time", TimeUtil.GetCurrentMilliseconds(),
+                "@favorite", favorite ? 1 : 0, "@status", status, "@inviter", inviter ?? "", "@join_time", joinTime, "@send_due_date", senDueDate,
+                "@admin_level", adminLevel, "@background", backgroundImg ?? "", "@relation", relation, "@type", groupType, "@official", isOfficial,
+                "@speaking_frequency", speakingFrequency, "@switch_chat", switchChat ? 1 : 0, "@disband_time", disbandTime, "@main_chatroom_id", mainChatroomId,
+                "@is_private", isPrivate ? 1 : 0, "@is_mentioned", isMentioned ? 1 : 0);
+            if (inserted <= 0)
+            {
+                return -1;
+            }
+            if (status == 1)
+            {
+                lock (taskDbLock)
+                {
+                    string groupLocalId = string.Format(MULTI_CHAT_ID_FORMAT2, groupId);
+                    ExecuteSql(SQL_TASK_DELETE, "@localGroupId", groupLocalId);
+                    ExecuteSql(SQL_TASK_INSERT_ALL, "@localGroupId", groupLocalId);
+                }
+            }
+            return groupId;
+        }
+
+        /// <summary>
+        /// Marks a group message deleted (DB_MESSAGE_TYPE_DELETE; its text {"admin":1} when an admin deleted it) and drops the notifications of its global id.
+        /// </summary>
+        public void SetGroupMessageDelete(long id, int msg_show, long globalId, bool isAdminDelete = false)
+        {
+            string content = isAdminDelete ? new JsonObject { ["admin"] = 1 }.ToString() : "";
+            ExecuteSql(GROUP_MESSAGE_UPDATE_SQL + DBSchema.GROUP_MESSAGE_SHOW + " = @show, " + DBSchema.GROUP_MESSAGE_TYPE + " = @type, " + DBSchema.GROUP_MESSAGE_MSG
+                + " = @msg WHERE " + DBSchema.COMMON_ID + " = @id;", "@show", msg_show, "@type", (int)DBSchema.MessageType.DB_MESSAGE_TYPE_DELETE, "@msg", content, "@id", id);
+            DeleteMessageNotifications(globalId);
+        }
+
+        // drops the announcement rooms (groups) and their messages
+        public void DeleteAnnounceChatRoom(List<long> idList)
+        {
+            foreach (long groupId in idList)
+            {
+                ExecuteSql("DELETE FROM " + DBSchema.GROUP_MESSAGE_TABLE_NAME + " WHERE " + DBSchema.GROUP_MESSAGE_GROUP_ID + " = @id;", "@id", groupId);
+                ExecuteSql("DELETE FROM " + DBSchema.GROUP_INFO_TABLE_NAME + " WHERE " + DBSchema.COMMON_ID + " = @id;", "@id", groupId);
+            }
+        }
+
+        // empties the groups' rooms: their messages go, they have no last message
+        public void DeleteChatRoom(List<GroupInfo> groups)
+        {
+            foreach (GroupInfo group in groups)
+            {
+                ExecuteSql("DELETE FROM " + DBSchema.GROUP_MESSAGE_TABLE_NAME + " WHERE " + DBSchema.GROUP_MESSAGE_GROUP_ID + " = @id;", "@id", group.ID);
+                ExecuteSql(GROUP_INFO_UPDATE_SQL + DBSchema.GROUP_INFO_LAST_UPDATE_TIME + " = 0, " + DBSchema.GROUP_INFO_LAST_MESSAGE_ID + " = -1 WHERE "
+                    + DBSchema.COMMON_ID + " = @id;", "@id", group.ID);
+            }
+        }
+
+        // the groups a query gives, each as the cache holds it (cached when it is not there yet)
+        private System.Collections.ObjectModel.ObservableCollection<GroupInfo> GetCachedGroups(string sql)
         {
             System.Collections.ObjectModel.ObservableCollection<GroupInfo> groupList = new System.Collections.ObjectModel.ObservableCollection<GroupInfo>();
-            string sql = "SELECT * FROM " + DBSchema.GROUP_INFO_TABLE_NAME + (hasName ? " WHERE " + DBSchema.GROUP_INFO_GROUP_NAME + " != ''" : "") + ";";
             foreach (GroupInfo group in QuerySql(sql, GetGroupInfoFromReader))
             {
                 GroupInfo info = DataManager.GetInstance().GetGroupInfoFromCache(group.ID);
@@ -156,6 +224,15 @@ namespace LorraRex.DB
                 groupList.Add(info);
             }
             return groupList;
+        }
+
+        /// <summary>
+        /// Every group of this user (only those with a name when hasName), each from the cache when it is there.
+        /// </summary>
+        public System.Collections.ObjectModel.ObservableCollection<GroupInfo> GetGroupList(bool hasName = false)
+        {
+            string sql = "SELECT * FROM " + DBSchema.GROUP_INFO_TABLE_NAME + (hasName ? " WHERE " + DBSchema.GROUP_INFO_GROUP_NAME + " != ''" : "") + ";";
+            return GetCachedGroups(sql);
         }
 
         public bool CheckGroupMessageGlobalIdExists(long globalId)
@@ -192,6 +269,42 @@ namespace LorraRex.DB
             string table = isAlbum ? DBSchema.ALBUM_MEDIA_TABLE_NAME : DBSchema.GROUP_MESSAGE_TABLE_NAME;
             string column = isAlbum ? DBSchema.ALBUM_MEDIA_FEEDBACK_RECORD : DBSchema.GROUP_MESSAGE_FEEDBACK_RECORD;
             ExecuteSql("UPDATE " + table + " SET " + column + " = @record WHERE " + DBSchema.COMMON_ID + " = @id;", "@record", feedbackRecord ?? "", "@id", id);
+        }
+
+        /// <summary>
+        /// The groups of the chat list: those with a shown message (every group when showAll), each from the cache when it is there.
+        /// </summary>
+        public System.Collections.ObjectModel.ObservableCollection<GroupInfo> GetHaveMessageGroupList(bool showAll = false)
+        {
+            string sql = "SELECT * FROM " + DBSchema.GROUP_INFO_TABLE_NAME + (showAll ? ";" : " WHERE " + DBSchema.COMMON_ID + " IN (SELECT "
+                + DBSchema.GROUP_MESSAGE_GROUP_ID + " FROM " + DBSchema.GROUP_MESSAGE_TABLE_NAME + " WHERE " + DBSchema.GROUP_MESSAGE_SHOW + " = 1);");
+            return GetCachedGroups(sql);
+        }
+
+        // removes the groups this user is no longer in (every one whose id is not in exceptList)
+        public void DeleteGroupsWithExceptList(List<long> exceptList)
+        {
+            List<object> args = new List<object>();
+            ExecuteSql("DELETE FROM " + DBSchema.GROUP_INFO_TABLE_NAME + NotInCondition(DBSchema.COMMON_ID, exceptList, args) + ";", args.ToArray());
+        }
+
+        /// <summary>
+        /// The group messages that could not be decoded (DB_MESSAGE_TYPE_DECODE_FAIL), by their group.
+        /// </summary>
+        public Dictionary<long, List<GroupMessage>> GetDecodeFailGroupMessages()
+        {
+            Dictionary<long, List<GroupMessage>> result = new Dictionary<long, List<GroupMessage>>();
+            foreach (GroupMessage message in GetGroupMessagesWhere(DBSchema.GROUP_MESSAGE_TYPE + " = @type ORDER BY " + DBSchema.GROUP_MESSAGE_SERVER_TIME + ";",
+                "@type", (int)DBSchema.MessageType.DB_MESSAGE_TYPE_DECODE_FAIL))
+            {
+                if (!result.TryGetValue(message.GroupID, out List<GroupMessage> list))
+                {
+                    list = new List<GroupMessage>();
+                    result[message.GroupID] = list;
+                }
+                list.Add(message);
+            }
+            return result;
         }
 
         public GroupMessage GetGroupMessageByUniqueID(string uniqueId)

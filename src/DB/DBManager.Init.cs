@@ -3,11 +3,20 @@ using LorraRex.Util;
 using System;
 using System.Data.SQLite;
 using System.IO;
+using System.Runtime.InteropServices;
 
 namespace LorraRex.DB
 {
     internal partial class DBManager
     {
+        static DBManager()
+        {
+            // System.Data.SQLite asks for the native library e_sqlite3; the build ships SQLite3 Multiple Ciphers
+            // (sqlite3mc), which has the encryption that SetPassword and ChangePassword need.
+            NativeLibrary.SetDllImportResolver(typeof(SQLiteConnection).Assembly, (name, assembly, path) =>
+                name == "e_sqlite3" ? NativeLibrary.Load("sqlite3mc", assembly, path) : IntPtr.Zero);
+        }
+
         /// <summary>
         /// Opens the account's database: on SQLite a new file gets every table (CreateTable), then the schema is
         /// brought up to date (CheckForUpdate); on the native store the store is opened.
@@ -48,7 +57,7 @@ namespace LorraRex.DB
             }
 
             long currentTime = TimeUtil.GetCurrentMilliseconds();
-            string backupFolder = DataManager.GetInstance().GetFolder(account) + "backup/";
+            string backupFolder = Path.Combine(DataManager.GetInstance().GetFolder(account), "backup") + "/";
             string timeFolder = backupFolder + currentTime + "/";
             string backupPath = timeFolder + "app.db";
             try

@@ -1,3 +1,4 @@
+using CommunityToolkit.Mvvm.Messaging;
 using LorraRex.Data;
 using LorraRex.DB.Data;
 using System;
@@ -136,6 +137,57 @@ namespace LorraRex.DB
             return GetMessagesWhere(DBSchema.MESSAGE_UNIQUE_ID + " = (SELECT " + DBSchema.ALBUM_MEDIA_ID + " FROM " + DBSchema.ALBUM_MEDIA_TABLE_NAME + " WHERE "
                 + DBSchema.ALBUM_MEDIA_GLOBAL_ID + " = @global_id LIMIT 1)" + (ignoreDelete ? " AND " + DBSchema.MESSAGE_TYPE + " != @deleted;" : ";"),
                 "@global_id", globalId, "@deleted", (int)DBSchema.MessageType.DB_MESSAGE_TYPE_DELETE).FirstOrDefault();
+        }
+
+        // the keyword check of a message is done (on the native store)
+        public void UpdateMessageCheckedKeywordV2(long msgId, bool isCheckedKeyword, bool isGroup)
+        {
+            string sql = "UPDATE " + (isGroup ? DBSchema.GROUP_MESSAGE_TABLE_NAME : DBSchema.MESSAGE_TABLE_NAME) + " SET " + DBSchema.MESSAGE_IS_CHECKED_KEYWORD
+                + " = ? WHERE " + DBSchema.COMMON_ID + " = ?;";
+            GetDBInstance().Execute(sql, new WelsaLin.Value[] { new WelsaLin.Value.Integer(isCheckedKeyword ? 1 : 0), new WelsaLin.Value.Integer(msgId) });
+        }
+
+        /// <summary>
+        /// The messages that could not be decoded (DB_MESSAGE_TYPE_DECODE_FAIL), by their sender.
+        /// </summary>
+        public Dictionary<string, List<Message>> GetDecodeFailMessages()
+        {
+            Dictionary<string, List<Message>> result = new Dictionary<string, List<Message>>();
+            foreach (Message message in GetMessagesWhere(DBSchema.MESSAGE_TYPE + " = @type ORDER BY " + DBSchema.MESSAGE_SERVER_TIME + ";",
+                "@type", (int)DBSchema.MessageType.DB_MESSAGE_TYPE_DECODE_FAIL))
+            {
+                if (!result.TryGetValue(message.Owner, out List<Message> list))
+                {
+                    list = new List<Message>();
+                    result[message.Owner] = list;
+                }
+                list.Add(message);
+            }
+            return result;
+        }
+
+        /// <summary>
+        /// Marks a message deleted (DB_MESSAGE_TYPE_DELETE, text dropped, shown as msg_show) and drops the notifications of its global id.
+        /// </summary>
+        public void SetMessageDelete(long id, int msg_show, long globalId)
+        {
+            ExecuteSql(MESSAGE_UPDATE_SQL + DBSchema.MESSAGE_SHOW + " = @show, " + DBSchema.MESSAGE_TYPE + " = @type, " + DBSchema.MESSAGE_MSG + " = '' WHERE "
+                + DBSchema.COMMON_ID + " = @id;", "@show", msg_show, "@type", (int)DBSchema.MessageType.DB_MESSAGE_TYPE_DELETE, "@id", id);
+            DeleteMessageNotifications(globalId);
+        }
+
+        // the notifications of a deleted message go, and the notification list is told
+        private void DeleteMessageNotifications(long globalId)
+        {
+            if (globalId > 1)
+            {
+                DeleteNotificationMsgByGlobalId(globalId);
+                WeakReferenceMessenger.Default.Send(new Util.MessengerUtil.NotificationAction
+                {
+                    Type = Util.MessengerUtil.NotificationActionType.DeleteMsg,
+                    Param = globalId
+                });
+            }
         }
 
         // the room's newest shown message

@@ -62,13 +62,6 @@ namespace LorraRex.DB
         private const string TABLE_GROUP_INFO = DBSchema.GROUP_INFO_TABLE_NAME;
         private const string GROUP_INFO_ID = DBSchema.COMMON_ID;
 
-        // read states of a message (DBManager.23): read_count 0 or 1
-        public enum MessageReadStatus
-        {
-            UNREAD = 0,
-            READ = 1
-        }
-
         public enum SendState
         {
             FAIL = NetworkConstant.MESSAGE_DELIVERY_SENDING_FAIL

@@ -108,6 +108,23 @@ namespace LorraRex.DB
             }
         }
 
+        // " WHERE column NOT IN (@p0, @p1, ...)" for the values (nothing when there are none); adds the parameters to args
+        private static string NotInCondition<T>(string column, IList<T> values, List<object> args)
+        {
+            if (values == null || values.Count == 0)
+            {
+                return "";
+            }
+            List<string> names = new List<string>();
+            for (int i = 0; i < values.Count; i++)
+            {
+                names.Add("@p" + i);
+                args.Add("@p" + i);
+                args.Add(values[i]);
+            }
+            return " WHERE " + column + " NOT IN (" + string.Join(",", names) + ")";
+        }
+
         private static void AddParameters(SQLiteCommand command, object[] args)
         {
             for (int i = 0; i + 1 < args.Length; i += 2)

@@ -253,10 +253,20 @@ namespace LorraRex.DB
             }
         }
 
+        /// <summary>
+        /// Keeps the last sequence id the server has for topic: returns DBUpdateType.Insert for a topic not known yet, else Update.
+        /// </summary>
         public int SaveMessageState(string topic, long targetSequenceId)
         {
-            return (int)InsertSql("INSERT INTO " + DBSchema.MESSAGE_STATE_TABLE_NAME + " (" + DBSchema.MESSAGE_STATE_TOPIC + ", " + DBSchema.MESSAGE_STATE_TARGET_SEQUENCE_ID
+            int updated = ExecuteSql("UPDATE " + DBSchema.MESSAGE_STATE_TABLE_NAME + " SET " + DBSchema.MESSAGE_STATE_TARGET_SEQUENCE_ID + " = @target WHERE "
+                + DBSchema.MESSAGE_STATE_TOPIC + " = @topic;", "@target", targetSequenceId, "@topic", topic);
+            if (updated > 0)
+            {
+                return (int)DBUpdateType.Update;
+            }
+            long id = InsertSql("INSERT INTO " + DBSchema.MESSAGE_STATE_TABLE_NAME + " (" + DBSchema.MESSAGE_STATE_TOPIC + ", " + DBSchema.MESSAGE_STATE_TARGET_SEQUENCE_ID
                 + ") VALUES (@topic, @target);", "@topic", topic, "@target", targetSequenceId);
+            return id > 0 ? (int)DBUpdateType.Insert : (int)DBUpdateType.None;
         }
 
         public void UpdateMessageState(string topic, long sequenceId)
@@ -600,8 +610,8 @@ namespace LorraRex.DB
         /// Saves a message sent to the members of a tag (table BroadcastMessage) and returns its id, -1 when it fails.
         /// </summary>
         public long SaveBroadcastMessage(long tagId, int msg_type, long tr_id, string owner, string receiver, string msg, int hash_type, long hash_id,
-            string hash_content_key, long tr_time, bool updateLast, int fromDevice, long sendTime, long global_id, long server_time, string uuid, long duedate,
-            long read_to_delete_millisecond, int status = 0)
+            string hash_content_key, long tr_time, bool updateLast, int fromDevice, long sendTime, long global_id, long server_time, string uuid, long duedate = 0,
+            long read_to_delete_millisecond = 0, int status = 0)
         {
             return InsertSql("INSERT INTO " + DBSchema.BROADCAST_MESSAGE_TABLE_NAME + " (" + DBSchema.BROADCAST_MESSAGE_TAG_ID + ", " + DBSchema.BROADCAST_MESSAGE_TYPE + ", "
                 + DBSchema.BROADCAST_MESSAGE_TR_ID + ", " + DBSchema.BROADCAST_MESSAGE_OWNER + ", " + DBSchema.BROADCAST_MESSAGE_RECEIVER + ", " + DBSchema.BROADCAST_MESSAGE_MSG + ", "

@@ -20,7 +20,7 @@ namespace LorraRex.DB
             }
 
             string queryString = "update " + DBSchema.TAG_TABLE_NAME + " set " + DBSchema.TAG_STATUS + "=" + (int)TagData.TAG_STATUS.DEFAULT;
-            SQLiteConnection sqLiteConnection = CreateConnection(needLock: true);
+            SQLiteConnection sqLiteConnection = CreateConnection(true);
             SQLiteCommand command = new SQLiteCommand(sqLiteConnection);
             command.CommandText = queryString;
             command.ExecuteNonQuery();
@@ -43,7 +43,7 @@ namespace LorraRex.DB
             }
 
             string queryString = "update " + DBSchema.TAG_CONTACT_TABLE_NAME + " set " + DBSchema.TAG_CONTACT_STATUS + "=" + (int)TagData.TAG_STATUS.DEFAULT;
-            SQLiteConnection sqLiteConnection = CreateConnection(needLock: true);
+            SQLiteConnection sqLiteConnection = CreateConnection(true);
             SQLiteCommand command = new SQLiteCommand(sqLiteConnection);
             command.CommandText = queryString;
             command.ExecuteNonQuery();

@@ -344,6 +344,7 @@ namespace LorraRex.DB
                                 + ", constraint pk primary key (" + TAG_CONTACT_ID + "," + TAG_CONTACT_USER_ID + "," + TAG_CONTACT_TYPE + "))"
                                 + ";";
             return insertSql;
+        }
 
         // the messages sent to the members of a tag (BroadcastMessage)
         public static string GetCreateBroadcastMessageTable()

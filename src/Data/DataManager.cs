@@ -98,6 +98,8 @@ namespace LorraRex.Data
         private List<StickerData> stickerHistoryList = null;
         private List<GiphyData> giphyHistoryList = null;
         private List<EmojiData> emojiHistoryList = null;
+        // トークルームの背景の設定(SettingKeys.BackgroundImageInfo の "ルーム.拡張子" の並び)
+        private readonly List<string> backgroundInfoList = new List<string>();
         private System.Threading.Timer reminderTimer = null;
 
         // 画面で共有する状態
@@ -222,6 +224,21 @@ namespace LorraRex.Data
             {
                 Directory.CreateDirectory(folder);
             }
+            return folder;
+        }
+
+        // メッセージの画像、音声を置くフォルダ(最後に区切り)
+        public string GetMsgImageFolder()
+        {
+            string folder = GetFolder() + ConstantUtil.FILE_FOLDER_IMAGE + ConstantUtil.SEPARATOR;
+            Directory.CreateDirectory(folder);
+            return folder;
+        }
+
+        public string GetMsgVoiceFolder()
+        {
+            string folder = GetFolder() + ConstantUtil.FILE_NAME_VOICE + ConstantUtil.SEPARATOR;
+            Directory.CreateDirectory(folder);
             return folder;
         }
 
@@ -1340,6 +1357,21 @@ namespace LorraRex.Data
             list.Remove(data);
             list.Insert(0, data);
             if (list.Count > 30) list.RemoveAt(list.Count - 1);
+        }
+
+        public List<string> GetBackgroundInfoList()
+        {
+            return backgroundInfoList;
+        }
+
+        public void AddBackgroundInfoList(string backgroundInfo)
+        {
+            backgroundInfoList.Add(backgroundInfo);
+        }
+
+        public void RemoveBackgroundInfo(string backgroundInfo)
+        {
+            backgroundInfoList.Remove(backgroundInfo);
         }
 
         public List<EmojiData> GetEmojiHistoryList()

@@ -531,6 +531,9 @@ namespace LorraRex.Util
         public const string NOTE_TYPE_POST = "post";
         public const string NOTE_TYPE_ALBUM = "album";
         public const string NOTE_TYPE_ALL = "all";
+        // リマインダー、お知らせのノート(この版のルームのノートにはない種類)
+        public const string NOTE_TYPE_REMIND = "remind";
+        public const string NOTE_TYPE_ANNOUNCE = "announce";
         public const string ALL_NOTE_TYPE = NOTE_TYPE_ALL;
 
         // アクションのタイプ
@@ -663,6 +666,9 @@ namespace LorraRex.Util
         public static bool TEST_DECODE_FAIL_MODE = false;
         // ログイン画面のヒント
         public static string LoginHint = "";
+        // 予定を選べる期間(数と単位: 일 日、달 月、년 年; ScheduleDialog.SetCalendarLimit)
+        public const string SCHEDULE_BOOKING_START = "0일";
+        public const string SCHEDULE_BOOKING_END = "1년";
         // カレンダー連携のクライアント情報(なし)
         public const string GOOGLE_CALENDAR_TOKEN = "{}";
 
@@ -725,6 +731,8 @@ namespace LorraRex.Util
         public const string TagFilterDelim = "|";
         // 入力欄のメッセージの印
         public const string MSG_TAG = "msg:";
+        // 入力欄から送る画像の印(後ろにファイルのパス)
+        public const string IMG_TAG = "img:";
         public const string AT = "@";
 
         // トークルームの種別
@@ -811,6 +819,7 @@ namespace LorraRex.Util
         public const string KEY_NAME_PIN_DECODE_TIMES = "pin_decode_times";
         public const string KEY_NAME_GROUP_MESSAGE_ID = "group_message_id";
         public const string KEY_MSG_LATITUDE = "latitude";
+        public const string KEY_MSG_LONGITUDE = "longitude";
         public const string PIN_DECODE_KEY = "pin_local_id";
         public const string PIN_DECODE_TIMES_KEY = "pin_decode_times";
         public const long NO_ID = -1;

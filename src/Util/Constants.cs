@@ -134,6 +134,69 @@ namespace LorraRex.Util
         public const string APP_THEME_GRADIENT_DARK_COLOR = "#FF555555";
         public const string APP_THEME_GRADIENT_COLOR = "#FFFFFFFF";
 
+        // スタンプの商品(スタンプの情報、キーワードのJSONのキー)
+        public const string KEY_STATUS = "status";
+        public const string KEY_AUTHOR = "author";
+        public const string KEY_TITLE = "title";
+        public const string KEY_DESCRIPTION = "desc";
+        public const string KEY_KEYWORD = "keyword";
+        public const string KEY_PRICE = "price";
+        // 最近使ったスタンプの仮の商品のID(商品の一覧の先頭)
+        public const string STICKER_HISTORY_PRODUCT_ID = "product";
+        // スタンプの画面の幅とGIFの行の高さ(StickerGiphyWindow.xaml)
+        public const int STICKER_WINDOW_WIDTH = 380;
+        public const int GIPHY_FIXED_HEIGHT = 80;
+
+        // 保存するファイルの既定の名前とフォルダ
+        public const string FOLDER_FILE = "file";
+        public const string FILE_NAME_PREFIX = "file_";
+        public const string FILE_NAME_FORMAT = "yyyyMMddHHmmss";
+        public const string FILE_TYPE_MP4 = ".mp4";
+        public const string FILE_TYPE_WAV = ".wav";
+        public const string UNDERLINE = "_";
+        public const string MINUS = "-";
+        public const string EXTENDED_NEW_LINE = "\u2028";
+
+        // メッセージのコピー(時刻、名前、本文)
+        public const string COPY_MESSAGE_TEMPLATE = "{0} {1}: {2}";
+        public const string COPY_INFO_TEMPLATE = "{0} {1} {2}";
+
+        // 検出用のページのアドレスの後ろ(QRコードの情報、検出の情報のキー)
+        public const string DETECT_QR_INFO = "?qrcode=";
+        public const string DETECT_INFO = "//";
+
+        // カードの詳細の応答のキー
+        public const string KANBAN_ROLE = "kanban_role";
+        public const string CARD_ROLE = "card_role";
+        public const string DELETED = "deleted";
+        // かんばんの下書きの設定のキー(かんばん、リスト、カード)
+        public const string KEY_KANBAN_DRAFT = "kanban_draft_{0}_{1}_{2}";
+        // ルームのノートの一覧の応答のキー
+        public const string RESPONSE_KEY_NOTE_LIST = "note_list";
+
+        // 友だちの検索と認証コード(VerifyCodeWindow)
+        public const string VERIFY_MODE_SEARCH = "search";
+        public const string VERIFY_MODE_ADD = "add";
+        public const string CAPTCHA_PICTURE = "capPic";
+        public const string CAPTCHA_ID = "captchaId";
+        public const string KEY_CODE = "code";
+        public const string SEARCH_TYPE_ID = "id";
+        public const string SEARCH_TYPE_MOBILE = "mobile";
+
+        // カードの検索の応答の件数のキー(KanbanBoardWindow)
+        public const string KEY_TOTAL_AMOUNT = "total_amount";
+        // カスタマートークのルームIDの印(この版にはそのルームはない)
+        public const string CUSTOMERTALK_ROOM_MAGIC_KEY = "#customer_talk_";
+        // サーバーにない写真の代わりの画像と、サムネイルの一時フォルダ
+        public const string NOT_EXIST_IMAGE_PATH = "/Resources/default_img.jpg";
+        public const string TEMP_THUMB_FOLDER = "temp_thumb";
+        // 知らない相手の連絡先の状態(Contact の status)
+        public const int CONTACT_STATUS_UNDEFINED = 0;
+
+        // 投稿を作る画面の種類と、アルバム名の文字数の表示
+        public const string CREATE_MOMENT_TYPE_NEW = "new";
+        public const string ALBUM_NAME_COUNT_PREFIX = "0/";
+
         public static string GetDefaultErrorMsg()
         {
             return System.Windows.Application.Current.Resources["ServiceError"]?.ToString() ?? "";
@@ -141,7 +204,7 @@ namespace LorraRex.Util
 
         public enum CreateMomentWindowType { ImgInput, FileInput }
         public enum DetectInfoType { NONE = 0, GOLBAL_QR = 1 }
-        public enum HttpResponseCode { SUCCESS = 1 }
+        public enum HttpResponseCode { SUCCESS = 1, NICKNAME_DUPLICATED = 38, QR_CODE_NOT_EXIST = 410, QR_CODE_WRONG = 411 }
         public enum ReadStatus { UNREAD = 0, READ = 1 }
         public enum CONTACT_TYPE { NORMAL = 0, EMP = 1 }
 

@@ -26,10 +26,10 @@ namespace LorraRex.Util
         public const string ALBUM_MEDIA_COLUMN_ALBUM_TEMP = "album_temp";
         public const string ALBUM_MEDIA_COLUMN_FUNCTION_TYPE = "function_type";
 
-        // postテーブル
-        public static readonly string POST_TABLE = DBSchema.POST_TABLE_NAME;
-        public static readonly string POST_COLUMN_ROOM_ID = DBSchema.POST_ROOM_ID;
-        public const string POST_COLUMN_STATUS = "status";
+        // アップロード待ちの投稿(Noteテーブル)
+        public static readonly string POST_TABLE = DBSchema.NOTE_TABLE_NAME;
+        public static readonly string POST_COLUMN_ROOM_ID = DBSchema.NOTE_ROOM_ID;
+        public const string POST_COLUMN_STATUS = DBSchema.NOTE_STATUS;
 
         // トークルームの種別(CompoundChatRoom.IsGroup)
         public const int TYPE_ONE_ON_ONE = DB.Data.CompoundChatRoom.CHATROOM_SINGLE;

@@ -340,9 +340,9 @@ namespace LorraRex.Api.Account
         }
 
         public void ForwardFileV2(AccountManager.OnRequestSuccessHandler onSuccess, AccountManager.OnRequestFailHandler onFail,
-            string account, string token, string fileKey)
+            string account, string token, JsonArray fileKeys)
         {
-            var body = new JsonObject { ["file_key"] = fileKey ?? "" };
+            var body = new JsonObject { ["file_key"] = fileKeys?.DeepClone() ?? new JsonArray() };
             StartPostJson(ServerConstant.GetApiDomain() + "/api/file/forward", AccountManager.GetJsonHeaders(account, token), body,
                 result => onSuccess?.Invoke(JsonNode.Parse(result.ToString()) as JsonObject),
                 error => onFail?.Invoke(error as Exception ?? new Exception("ForwardFileV2")));

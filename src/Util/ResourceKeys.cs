@@ -148,5 +148,82 @@ namespace LorraRex.Util
         public const string room_setting_manage_member = "room_setting_manage_member";
         public const string room_setting_see_member = "room_setting_see_member";
         public const string yes = "yes";
+    
+
+        // グループの管理、匿名ルーム、メッセージ(GroupManagement の resxHelper, AnonymousSetting, MainChat)
+        public const string savedText = "savedText";
+        public const string secondsText = "secondsText";
+        public const string hourText = "hourText";
+        public const string dayText = "dayText";
+        public const string monthText = "monthText";
+        public const string privateGroupFolderConfirmText = "privateGroupFolderConfirmText";
+        public const string privateGroupMessageConfirmText = "privateGroupMessageConfirmText";
+        public const string warningPrivateMessageText = "warningPrivateMessageText";
+        public const string ACTIVITY_SHARE_CONTENT_HEADER = "ACTIVITY_SHARE_CONTENT_HEADER";
+        public const string ACTIVITY_SHARE_CONTENT_TEMPLATE = "ACTIVITY_SHARE_CONTENT_TEMPLATE";
+        public const string Any_Album_Deleted = "Any_Album_Deleted";
+        public const string Any_Post_Deleted = "Any_Post_Deleted";
+
+        // ビューモデルが読む辞書のキー(UiResource, TalleraServiceUtil, ResourceConstant, TopicConst, ResourceString(s), LangKey)
+        public const string WORD_TALLERA_SOCIAL = "WORD_TALLERA_SOCIAL";
+        public const string WORD_WARNING_WORD_COUNT_EXCEEDED = "WORD_WARNING_WORD_COUNT_EXCEEDED";
+        public const string PLATFORM_NAME = "PLATFORM_NAME";
+        public const string VERSION = "VERSION";
+        public const string NEW_VERSION = "NEW_VERSION";
+        public const string DOWNLOAD_IN_PROGRESS = "DOWNLOAD_IN_PROGRESS";
+        public const string FILE_DOWNLOAD_TAB = "FILE_DOWNLOAD_TAB";
+        public const string FILE_LIST = "FILE_LIST";
+        public const string ACCOUNT_NAME_MYSELF = "ACCOUNT_NAME_MYSELF";
+        public const string CHAT_TYPE_MSG_TOPIC = "CHAT_TYPE_MSG_TOPIC";
+        public const string RES_TEXT_BOX_MSG_TOPIC = "RES_TEXT_BOX_MSG_TOPIC";
+        public const string BTN_NAME_DELETE = "BTN_NAME_DELETE";
+        public const string BTN_NAME_SOCIAL = "BTN_NAME_SOCIAL";
+        public const string WindowTitle_AddGroupMemberList = "WindowTitle_AddGroupMemberList";
+        public const string WindowTitle_MemberList = "WindowTitle_MemberList";
+        public const string burn_after_read_on = "burn_after_read_on";
+        public const string burn_time_color = "burn_time_color";
+        public const string quantity_string_twenty_scheduler = "quantity_string_twenty_scheduler";
+
+        // かんばん、いいねの一覧(StringUtil, TalleraString, KanbanResources, CONFIG, Strings)
+        public const string STR_CARD_ARCHIVED = "STR_CARD_ARCHIVED";
+        public const string STR_CHANGE_BACKGROUND = "STR_CHANGE_BACKGROUND";
+        public const string Common_Confirm = "Common_Confirm";
+        public const string Common_Cancel = "Common_Cancel";
+        public const string Kanban_ConfirmDeleteListMessage = "Kanban_ConfirmDeleteListMessage";
+        public const string Kanban_Delete = "Kanban_Delete";
+        public const string Kanban = "Kanban";
+        public const string CONTENT = "CONTENT";
+        public const string PrUnblockTitle = "PrUnblockTitle";
+        public const string PrUnblockContent = "PrUnblockContent";
+        public const string BCancel = "BCancel";
+        public const string ButtonUnblock = "ButtonUnblock";
+        public const string BChat = "BChat";
+
+        // 画面が文として出す値(辞書のキーではない: サーバーのエラーの画面の詳細、ログ)
+        public const string preText = "";
+        public const string suffixText = "";
+        public const string Server_Error_Code = "";
+        public const string Server_Error_Code_End = "";
+        public const string Common_Error = "Error: ";
+        public const string LogSeparationCharacter = " | ";
+        public const string Common_Error_Message_Default = "Service error ";
+        public const string STR_CHANGE_BACKGROUND_KANBAN_FAIL = "Change background failed: ";
+        public const string STR_CHANGE_BACKGROUND_KANBAN_FAIL1 = "Change background failed (upload link): ";
+        public const string STR_CHANGE_BACKGROUND_KANBAN_FAIL2 = "Change background failed (upload): ";
+        public const string STR_CHANGE_BACKGROUND_KANBAN_FAIL3 = "Change background failed (save): ";
+        public const string STR_GET_DATA_FAIL_KANBANBOARD_FROM_SVR = "Get board data failed: ";
+        public const string KANBAN_SEND_REPLY_REJECT = "Sending the comment failed ";
+        public const string KANBAN_CREATE_REJECT = "Creating the card failed ";
+        public const string KANBAN_MSG_CONTENT_FORMAT_REJECT = "The content has a wrong format ";
+        public const string KANBAN_MSG_CONTENT_REJECT = "The content is not accepted ";
+        public const string KANBAN_MSG_COLOR_REJECT = "The color is not accepted ";
+        public const string KANBAN_MSG_LIST_REJECT = "The list is not accepted ";
+        public const string KANBAN_SEND_REPLY_REJECT_1 = "Send reply rejected: {0} kanban={1} card={2}";
+        public const string KANBAN_CREATE_REJECT_1 = "Create card rejected: {0} kanban={1} card={2}";
+        public const string INFO_Str_System_Kanban_Card_Edit_Cancel = "Editing the card was cancelled: ";
+        public const string INFO_Str_System_Kanban_Card_Checklist_Change_Fail = "Changing the checklist failed: ";
+        public const string INFO_Str_System_Kanban_Card_Checklist_Change_Parse_Err = "Changing the checklist failed (answer): ";
+        public const string ServerStatusAbnormal = "Server status abnormal: ";
+        public const string ServiceUnavailable = "Service unavailable ";
     }
 }

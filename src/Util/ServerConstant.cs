@@ -23,6 +23,22 @@ namespace LorraRex.Util
         public const string S3_BUCKET_URL = "temp/";
         public const string COMPLETE = "";
 
+        // カードのファイルの署名付きアップロードと登録(KanbanCardWindow)の応答と、送るファイルのキー
+        public const string ACCOUNT_STATUS = RESULT_CODE;
+        public const string ACCOUNT_DATALIST = UPLOAD_OBJECTS;
+        public const string ACCOUNT_DATA = FIELDS;
+        public const string ACCOUNT_KEY = KEY;
+        public const string ACCOUNT_FILEID = DB.Data.KanbanKeys.OBJECT_ID;
+        public const string ACCOUNT_FILENAME = DB.Data.KanbanKeys.FILE_NAME;
+        public const string ACCOUNT_DATALENGTH = Constants.JSON_FILE_SIZE_KEY;
+        public const string KANBAN_MSG_SRVTIME = DB.Data.KanbanKeys.LAST_LOG_TIME;
+        public const string KANBAN_MSG_FILEID = DB.Data.KanbanKeys.OBJECT_ID;
+        public const string KANBAN_MSG_FILENAME = DB.Data.KanbanKeys.FILE_NAME;
+        public const string KANBAN_MSG_FILESIZE = Constants.JSON_FILE_SIZE_KEY;
+        public const string KANBAN_MSG_MESSAGEID = Constants.MESSAGE_ID;
+        public const string KANBAN_MSG_SENDERUID = DB.Data.KanbanKeys.OWNER;
+        public const string SERVER_X_DATA_ROOMID = DB.Data.KanbanKeys.USER_ID;
+
         public const string GIPHY_KEY = "";
         public const string DEFAULT_BOT_IMAGE = "DefaultBotImage";
 

@@ -17,6 +17,10 @@ namespace LorraRex.Util
         public const long ONE_HOUR = ONE_HOUR_MILLISECONDS;
         public const long ONE_MONTH_MILLISECONDS = 2592000000;
         public const long ONE_YEAR_MILLISECONDS = 31536000000;
+        // 日付の書式(カレンダーの月、日、年のない日付と曜日)
+        public const string FORMAT_DATE_MONTH = "yyyy-MM";
+        public const string FORMAT_DATE_DAY = "yyyy-MM-dd";
+        public const string FORMAT_DATE_NO_YEAR_WEEK = "MM/dd ddd";
 
         /// <summary>
         /// 時間戳記差異值

@@ -61,6 +61,7 @@ namespace LorraRex.ViewModel
         private bool switchChat = true;
         private ImageSource thumbBmp = null;
         private string titleMemberSetting = "";
+        private GroupInfo group;
 
         public AnonymousSettingViewModel(GroupInfo group)
         {
@@ -87,18 +88,20 @@ namespace LorraRex.ViewModel
             CanCreateSubGroup = group.CanCreateSubGroup();
             CanCreatePrivateSubGroup = group.CanCreatePrivateSubGroup();
             WindowsTitle = group.DisplayGroupTitle;
-            AllTagList = new ContactBroadcastTagViewModel(group).TagList;
+            ContactBroadcastTagViewModel tags = new ContactBroadcastTagViewModel(group);
+            tags.UnRegisterEvent();
+            AllTagList = tags.TagList;
             MqttEvent.GetInstance().OnMemberListChange += OnMemberListChange;
         }
 
-        public GroupInfo Group { get; }
+        public GroupInfo Group { get => group; set => SetProperty(ref group, value); }
 
         /// <summary>
         /// All tags; the ones holding this group are selected (as ChatRoomSettingViewModel.AllTagList for a contact).
         /// </summary>
         public ObservableCollection<TagData> AllTagList { get; }
 
-        public long GroupId { get; }
+        public long GroupId { get; set; }
 
         public string WindowsTitle { get; }
 

@@ -224,7 +224,7 @@ namespace LorraRex.ViewModel
         /// </summary>
         public void MakeOAList(JsonArray records)
         {
-            string group = Application.Current.Resources[LOC.Contact]?.ToString() ?? "";
+            string group = Application.Current.Resources[ResourceKeys.Contact]?.ToString() ?? "";
             foreach (JsonNode node in records)
             {
                 if (node is not JsonObject record)
@@ -256,7 +256,7 @@ namespace LorraRex.ViewModel
         /// </summary>
         public void MakeOAList_Recommand(JsonArray records)
         {
-            string group = Application.Current.Resources[LOC.Group]?.ToString() ?? "";
+            string group = Application.Current.Resources[ResourceKeys.Group]?.ToString() ?? "";
             foreach (JsonNode node in records)
             {
                 if (node is not JsonObject record)

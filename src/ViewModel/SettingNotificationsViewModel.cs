@@ -1,6 +1,7 @@
 using LorraRex.Command;
 using LorraRex.DB;
 using LorraRex.Model;
+using LorraRex.Util;
 using System;
 using System.Runtime.CompilerServices;
 using System.Windows;

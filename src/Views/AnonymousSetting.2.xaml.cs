@@ -26,6 +26,7 @@ using Group = System.Windows.Controls.GroupBox;
 using TextBox = System.Windows.Controls.TextBox;
 using System.Windows.Media.Animation;
 using System.Text.Json;
+using GROUP_TYPE = LorraRex.Util.ConstantUtil.GroupType;
 
 namespace LorraRex.Views
 {

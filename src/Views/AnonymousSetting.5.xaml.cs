@@ -16,6 +16,7 @@ using LorraRex.ViewModel;
 using CommunityToolkit.Mvvm.Messaging;
 using Microsoft.Win32;
 using System.Net.Http;
+using ResponseKeys = LorraRex.Util.Constants;
 
 namespace LorraRex.Views
 {

@@ -319,7 +319,7 @@ namespace LorraRex.Views
                                if (result == 1)
                                {
                                    DataManager.GetInstance().SetGroupDetail(viewModel.Group.ID,
-                                       DBDefine.TABLE_COLUMN_GROUP_INFO_SWITCH_CHAT, !viewModel.SwitchChat);
+                                       DBSchema.GROUP_INFO_SWITCH_CHAT, !viewModel.SwitchChat);
 
                                    DBManager.GetInstance().UpdateGroupSwitchChat(viewModel.Group.ID, !viewModel.SwitchChat);
                                    viewModel.SwitchChat = !viewModel.SwitchChat;
@@ -378,7 +378,7 @@ namespace LorraRex.Views
                                if (result == 1)
                                {
                                    DataManager.GetInstance().SetGroupDetail(viewModel.Group.ID,
-                                       DBDefine.TABLE_COLUMN_GROUP_INFO_SWITCH_CHAT, !viewModel.SwitchChat);
+                                       DBSchema.GROUP_INFO_SWITCH_CHAT, !viewModel.SwitchChat);
 
                                    DBManager.GetInstance().UpdateGroupSwitchChat(viewModel.Group.ID, !viewModel.SwitchChat);
                                    viewModel.SwitchChat = !viewModel.SwitchChat;

@@ -231,7 +231,7 @@ public partial class AnonymousSetting : Window,
         instance.Top = Math.Max(screenTop + 10, Math.Min(desiredTop, screenTop + screenHeight - instance.Height - 10));
 
         //點擊另外一個聯絡人時需要先設定聯絡人
-        bool result = instance.SetContact(contact, MessageWindowType.GroupSetting.ToString(), DataManager.GetInstance().CheckIsSelfAdmin(viewModel.Group), viewModel.Group);
+        bool result = instance.SetContact(contact, "GroupSetting", DataManager.GetInstance().CheckIsSelfAdmin(viewModel.Group), viewModel.Group);
         if (result)
         {
             instance.ShowWindow();

@@ -52,6 +52,13 @@ namespace LorraRex.Views
             }
         }
 
+        /// <summary>A new post (or an album to add to) with several files of the chat (MainChat's add to album).</summary>
+        public CreateMomentWindow(string roomDisplayText, string roomId, string content, List<string> filePaths, List<string> defaultNames, string type = "", MomentData momentData = null)
+            : this(roomDisplayText, roomId, content, (string)null, null, type, momentData)
+        {
+            TransToAlbum(filePaths, defaultNames);
+        }
+
         /// <summary>Editing a post.</summary>
         public CreateMomentWindow(MomentData momentData) : this(momentData, "", "", momentData.RoomId)
         {
@@ -122,6 +129,15 @@ namespace LorraRex.Views
             {
                 FileList.Add(postFileData);
                 HandleFileView();
+            }
+        }
+
+        /// <summary>Adds several files of the chat to the post.</summary>
+        public void TransToAlbum(List<string> filePaths, List<string> defaultNames)
+        {
+            for (int i = 0; i < filePaths.Count; i++)
+            {
+                TransToAlbum(filePaths[i], i < defaultNames.Count ? defaultNames[i] : Path.GetFileName(filePaths[i]));
             }
         }
 

@@ -1006,8 +1006,8 @@ namespace LorraRex.Views
         /// </summary>
         private void Image_MouseLeftButtonDown(object sender, MouseButtonEventArgs e)
         {
-            if (viewModel.ThumbPath != null && !viewModel.ThumbPath.StartsWith(Const.DefaultThumbPath) &&
-                (viewModel.ThumbPath.StartsWith(Const.FileServerUrlPath) || File.Exists(viewModel.ThumbPath)))
+            if (viewModel.ThumbPath != null && !viewModel.ThumbPath.StartsWith(ImageUtil.SystemImageDir) &&
+                (viewModel.ThumbPath.StartsWith(ServerConstant.GetFileS3Domain()) || File.Exists(viewModel.ThumbPath)))
             {
                 Window window = new ThumbPhotoWindow(viewModel.ThumbPath, viewModel.contact.GetDisplayName());
                 window.WindowStartupLocation = WindowStartupLocation.CenterOwner;

@@ -346,7 +346,7 @@ namespace LorraRex.Views
                 AccountManager.GetInstance().JoinSubChatroom((data) =>
                 {
                     var jsonNode = data as JsonObject;
-                    var status = int.Parse(jsonNode[Def.Value.STATUS].ToString());
+                    var status = int.Parse(jsonNode[Constants.STATUS].ToString());
                     switch (status)
                     {
                         case 1:
@@ -441,7 +441,7 @@ namespace LorraRex.Views
             else {
                 AccountManager.GetInstance().PostQRCodeAction((data) => {
                     var jsonNode = data as JsonObject;
-                    var status = int.Parse(jsonNode[Def.Value.STATUS].ToString());
+                    var status = int.Parse(jsonNode[Constants.STATUS].ToString());
                     switch (status)
                     {
                         case 1:
@@ -643,7 +643,7 @@ namespace LorraRex.Views
             AccountManager.OnRequestSuccessHandler successHandler = data =>
             {
                 var jsonNode = data as JsonObject;
-                var status = int.Parse(jsonNode[Def.Value.STATUS].ToString());
+                var status = int.Parse(jsonNode[Constants.STATUS].ToString());
                 if (status == 1)
                 {
                     viewModel.Group!.Favorite = true;

@@ -435,7 +435,7 @@ namespace LorraRex.Views
                         DispatcherUtil.BeginInvoke(new Action(() =>
                         {
                             var tmpList = board.BoardCardList;
-                            JsonArray array = json[JsonKeySet.KEY_LIST] as JsonArray;
+                            JsonArray array = json[NBaseClient.JSON_KEY_DATA] as JsonArray;
                             for (int i = 0; i < array.Count; i++)
                             {
                                 KanbanCardData placeholderCard = new KanbanCardData(RoomId, array[i] as JsonObject);
@@ -444,8 +444,8 @@ namespace LorraRex.Views
 
                                 tmpList.Add(placeholderCard);
                             }
-                            if (json[JsonKeySet.KEY_LIST] != null)
-                                board.AmountOfCards = int.Parse(json[JsonKeySet.KEY_LIST].ToString());
+                            if (json[NBaseClient.JSON_KEY_CARDCOUNT] != null)
+                                board.AmountOfCards = int.Parse(json[NBaseClient.JSON_KEY_CARDCOUNT].ToString());
                             board.ListCard200.Clear();
                         }), 0);
                     }

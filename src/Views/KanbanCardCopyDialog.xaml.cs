@@ -84,9 +84,9 @@ namespace LorraRex.Views
             for (int i = 0; i < KanbanData.Count; i++)
             {
                 JsonObject o = KanbanData[i] as JsonObject;
-                long kanbanId = (long)o[KanbanApi.KId];
+                long kanbanId = (long)o[DB.Data.KanbanKeys.KANBAN_ID];
                 string roomId = o["roomid"].ToString();
-                string title = Util.CommonUtil.GetStringFromJson(o, KanbanApi.KContents, "");
+                string title = Util.CommonUtil.GetStringFromJson(o, DB.Data.KanbanKeys.TITLE, "");
 
                 ComboBoxItem item = new ComboBoxItem();
                 item.Content = GetKanbanTitle(title, roomId);
@@ -96,7 +96,7 @@ namespace LorraRex.Views
                 {
                     item.IsSelected = true;
 
-                    SetBoardItem(Util.CommonUtil.GetJArrayFromJson(o, KanbanApi.KContents));
+                    SetBoardItem(Util.CommonUtil.GetJArrayFromJson(o, DB.Data.KanbanKeys.BOARDS));
                 }
 
                 if (item.Content.Equals(""))
@@ -118,8 +118,8 @@ namespace LorraRex.Views
             for (int i = 0; i < jArray.Count; i++)
             {
                 JsonObject o = jArray[i] as JsonObject;
-                long boardId = (long)o[KanbanApi.KBoardId];
-                string title = Util.CommonUtil.GetStringFromJson(o, KanbanApi.KContents, "");
+                long boardId = (long)o[DB.Data.KanbanKeys.BOARD_ID];
+                string title = Util.CommonUtil.GetStringFromJson(o, DB.Data.KanbanKeys.TITLE, "");
 
                 ComboBoxItem item = new ComboBoxItem();
                 item.Content = title;
@@ -146,7 +146,7 @@ namespace LorraRex.Views
             else
             {
                 string resutTitle = "";
-                if (roomId.Contains(Const.TwoRoomIndentify))
+                if (roomId.Contains("-"))
                 {
                     long firstUserId = long.Parse(roomId.Split('-')[0]);
                     long secondUserId = long.Parse(roomId.Split('-')[1]);
@@ -167,7 +167,7 @@ namespace LorraRex.Views
                         DB.Data.Contact second = DB.DBManager.GetInstance().GetContactByUserId(secondUserId, false);
                         if (first != null && second != null)
                         {
-                            resutTitle = first.GetDisplayName() + Const.TwoRoomIndentify + second.GetDisplayName();
+                            resutTitle = first.GetDisplayName() + "-" + second.GetDisplayName();
                         }
                     }
                 }
@@ -216,7 +216,7 @@ namespace LorraRex.Views
                                 {
                                     JsonObject o = jArray[i] as JsonObject;
                                     string roomId = o["roomid"].ToString();
-                                    string title = Util.CommonUtil.GetStringFromJson(o, KanbanApi.KDisplayName, "");
+                                    string title = Util.CommonUtil.GetStringFromJson(o, DB.Data.KanbanKeys.DISPLAY_NAME, "");
 
                                     Data.DataManager.GetInstance().SetKanbanTitle(roomId, title);
 
@@ -280,7 +280,7 @@ namespace LorraRex.Views
             else
             {
                 JsonObject o = item.Tag as JsonObject;
-                long boardId = (long)o[KanbanApi.KBoardId];
+                long boardId = (long)o[DB.Data.KanbanKeys.BOARD_ID];
                 CopyParamList.Add(boardId.ToString());
             }
             CopyParamList.Add(btn1.IsChecked.GetValueOrDefault() ? "1" : "0");
@@ -354,7 +354,7 @@ namespace LorraRex.Views
             }
 
             JsonObject o = item.Tag as JsonObject;
-            long kanbanId = (long)o[KanbanApi.KId];
+            long kanbanId = (long)o[DB.Data.KanbanKeys.KANBAN_ID];
             if (kanbanId == CurrentKanbanId)
             {
                 return;
@@ -362,7 +362,7 @@ namespace LorraRex.Views
 
             CurrentKanbanId = kanbanId;
             CurrentKanbanRoomId = o["roomid"].ToString();
-            SetBoardItem(o[KanbanApi.KContents] as JsonArray);
+            SetBoardItem(o[DB.Data.KanbanKeys.BOARDS] as JsonArray);
             SetRadioButtonEnabled();
         }
 

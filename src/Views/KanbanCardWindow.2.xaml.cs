@@ -35,7 +35,7 @@ namespace LorraRex.Views
                         JsonObject obj = data as JsonObject;
                         try
                         {
-                            int status = int.Parse(obj[Key.STATUS].ToString());
+                            int status = int.Parse(obj[Constants.STATUS].ToString());
                             if (status == 1)
                             {
                                 viewModel.changeDraft(KanbanCardViewModel.CardDraftType.Reply, "", 0, -1);
@@ -212,10 +212,10 @@ namespace LorraRex.Views
                         JsonObject obj = data as JsonObject;
                         try
                         {
-                            int status = int.Parse(obj[Key.STATUS].ToString());
+                            int status = int.Parse(obj[Constants.STATUS].ToString());
                             if (status == 1)
                             {
-                                long lastlogTime = obj[Key.KANBAN_LOG_TIME] == null ? 0 : (long)obj[Key.KANBAN_LOG_TIME];
+                                long lastlogTime = obj[KanbanKeys.LAST_LOG_TIME] == null ? 0 : (long)obj[KanbanKeys.LAST_LOG_TIME];
                                 kanbanCardDetailData.LastLogTime = lastlogTime;
                                 kanbanCardDetailData.Payload = CommonUtil.GetJsonObjectFromString(payload);
                                 DispatcherUtil.BeginInvoke(() =>
@@ -294,10 +294,10 @@ namespace LorraRex.Views
                         JsonObject obj = data as JsonObject;
                         try
                         {
-                            int status = int.Parse(obj[Key.STATUS].ToString());
+                            int status = int.Parse(obj[Constants.STATUS].ToString());
                             if (status == 1)
                             {
-                                long lastlogTime = obj[Key.KANBAN_LOG_TIME] == null ? 0 : (long)obj[Key.KANBAN_LOG_TIME];
+                                long lastlogTime = obj[KanbanKeys.LAST_LOG_TIME] == null ? 0 : (long)obj[KanbanKeys.LAST_LOG_TIME];
                                 viewModel.KanbanCardDetailMessages[0].LastLogTime = lastlogTime;
                                 DispatcherUtil.BeginInvoke(() =>
                                 {
@@ -373,7 +373,7 @@ namespace LorraRex.Views
                         JsonObject obj = data as JsonObject;
                         try
                         {
-                            int status = int.Parse(obj[Key.STATUS].ToString());
+                            int status = int.Parse(obj[Constants.STATUS].ToString());
                             if (status == 1)
                             {
                             }
@@ -446,11 +446,11 @@ namespace LorraRex.Views
                     JsonObject obj = data as JsonObject;
                     try
                     {
-                        int status = int.Parse(obj[Key.STATUS].ToString());
+                        int status = int.Parse(obj[Constants.STATUS].ToString());
                         if (status == 1)
                         {
                             JsonObject Content = CommonUtil.GetJsonObjectFromJson(obj, "content");
-                            int auth = Content[Key.AUTH] == null ? 2 : (int)Content[Key.AUTH];
+                            int auth = Content["auth"] == null ? 2 : (int)Content["auth"];
                             viewModel.Auth = auth;
 
                             if (checkAuth && auth == 0)

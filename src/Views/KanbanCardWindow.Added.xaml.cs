@@ -85,10 +85,10 @@ namespace LorraRex.Views
                     data = data ?? detail.CoverObject;
                     break;
                 case MqttEvent.MqttCardChangeType.Delegate:
-                    data = data ?? new ObservableCollection<KanbanDelegateData>(viewModel.DelegateList);
+                    data = data ?? new ObservableCollection<KanbanDelegateData>(viewModel.DelegateList ?? detail.DelegateList);
                     break;
                 case MqttEvent.MqttCardChangeType.Tag:
-                    data = data ?? new ObservableCollection<KanbanCardTag>(viewModel.TagList);
+                    data = data ?? new ObservableCollection<KanbanCardTag>(viewModel.TagList ?? detail.TagList);
                     break;
                 case MqttEvent.MqttCardChangeType.AddOrRemoveCheckList:
                     data = data ?? detail.CheckItemCount;

@@ -231,7 +231,7 @@ namespace LorraRex.Views
                     {
                         var msg = ListMessage as Message;
 
-                        if (msg.MsgType == (int)MessageType.MESSAGE_FILE)
+                        if (msg.MsgType == (int)DBSchema.MessageType.DB_MESSAGE_TYPE_FILE)
                         {
                             viewModel.AddToReloadList(msg.ID);
                         }
@@ -242,7 +242,7 @@ namespace LorraRex.Views
                     {
                         var msg = ListMessage as GroupMessage;
 
-                        if (msg.MsgType == (int)MessageType.MESSAGE_FILE)
+                        if (msg.MsgType == (int)DBSchema.MessageType.DB_MESSAGE_TYPE_FILE)
                         {
                             viewModel.AddToReloadList(msg.ID);
                         }
@@ -466,7 +466,7 @@ namespace LorraRex.Views
                         else
                         {
                             GroupMessage editMessage = null;
-                            if (chatRoomData.GroupInfo.GroupType == (int)GroupType.FRIENDTALK)
+                            if (chatRoomData.GroupInfo.GroupType == (int)ConstantUtil.GroupType.GROUP)
                             {
                                 editMessage = DBManager.GetInstance().GetMineLastGroupMessage(chatRoomData.GroupInfo.ID, CommonUtil.GetStringFromJson(CommonUtil.GetJsonObjectFromString(chatRoomData.GroupInfo.Me), "account", ""));
                             }

@@ -128,7 +128,7 @@ namespace LorraRex.Views
                             }
                             else
                             {
-                                var setting = new SettingWindow((int)DialogIndex.FileDest)
+                                var setting = new SettingWindow(10)
                                 {
                                     Owner = DialogUtil.FindOwnerWindow(this),
                                     WindowStartupLocation = WindowStartupLocation.CenterOwner,
@@ -209,7 +209,7 @@ namespace LorraRex.Views
                             }
                             else
                             {
-                                var setting = new SettingWindow((int)DialogIndex.FileDest)
+                                var setting = new SettingWindow(10)
                                 {
                                     Owner = DialogUtil.FindOwnerWindow(this),
                                     WindowStartupLocation = WindowStartupLocation.CenterOwner,

@@ -580,7 +580,7 @@ namespace LorraRex.Views
                         ShowChatRoomSettingWindow(chatRoom.ChatRoom, 1);
                     }
                 }
-                else if (chatRoom != null && chatRoom.GroupInfo != null && chatRoom.GroupInfo.Relation == (sbyte)EnumGroupRelation.Joined)
+                else if (chatRoom != null && chatRoom.GroupInfo != null && chatRoom.GroupInfo.Relation == (sbyte)ConstantUtil.GroupRelation.Member)
                 {
                     //群組房間
                     GroupInfo selectedGoup = chatRoom.GroupInfo;
@@ -610,7 +610,7 @@ namespace LorraRex.Views
             DispatcherUtil.BeginInvoke(() =>
             {
                 CompoundChatRoom chatRoom = viewModel.GetLastroom();
-                if (chatRoom != null && chatRoom.GroupInfo != null && chatRoom.GroupInfo.Relation == (sbyte)EnumGroupRelation.Joined)
+                if (chatRoom != null && chatRoom.GroupInfo != null && chatRoom.GroupInfo.Relation == (sbyte)ConstantUtil.GroupRelation.Member)
                 {
                     GroupInfo selectedGoup = chatRoom.GroupInfo;
                     if (DataManager.GetInstance().CheckIsSelfAdmin(selectedGoup))

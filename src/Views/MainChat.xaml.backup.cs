@@ -154,10 +154,10 @@ namespace LorraRex.Views
 
             viewModel.ChatBackground = selectfile;
 
-            if (currentroom.Type == ChatRoom.ROOM_TYPE_CHAT || currentroom.Type == ChatRoom.ROOM_TYPE_OFFICIAL_ACCOUNT)
+            if (currentroom.Type == DB.Data.Types.ChatRoomType.CONTACT || currentroom.Type == DB.Data.Types.ChatRoomType.OFFICIAL)
                 fileName = currentroom.ChatRoom.Contact.AccountName.Replace("@chat.example", "");
 
-            if (currentroom.Type == ChatRoom.ROOM_TYPE_CHATROOM)
+            if (currentroom.Type == DB.Data.Types.ChatRoomType.GROUP)
                 fileName = "chatroom" + currentroom.GroupInfo.ID.ToString();
 
             if (selectfile.IndexOf("DEFAULT") > 0)
@@ -197,8 +197,8 @@ namespace LorraRex.Views
                 string backgroundInfo = DataManager.GetInstance().GetBackgroundInfoList()[i];
                 string roomName = backgroundInfo.Split('.')[0];
 
-                if ((((chatRoom.Type == ChatRoom.ROOM_TYPE_CHAT || chatRoom.Type == ChatRoom.ROOM_TYPE_OFFICIAL_ACCOUNT) && roomName.Equals(chatRoom.ChatRoom.Contact.AccountName.Replace("@chat.example", "")))) ||
-                    ((chatRoom.Type == ChatRoom.ROOM_TYPE_CHATROOM) && roomName.Equals("chatroom" + chatRoom.GroupInfo.ID.ToString())))
+                if ((((chatRoom.Type == DB.Data.Types.ChatRoomType.CONTACT || chatRoom.Type == DB.Data.Types.ChatRoomType.OFFICIAL) && roomName.Equals(chatRoom.ChatRoom.Contact.AccountName.Replace("@chat.example", "")))) ||
+                    ((chatRoom.Type == DB.Data.Types.ChatRoomType.GROUP) && roomName.Equals("chatroom" + chatRoom.GroupInfo.ID.ToString())))
                 {
                     DataManager.GetInstance().RemoveBackgroundInfo(backgroundInfo);
                 }

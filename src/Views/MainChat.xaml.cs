@@ -260,7 +260,7 @@ namespace LorraRex.Views
 
             if (groupId != -1L)
             {
-                if (chatRoom.IsGroup != Templates.IS_GROUP || chatRoom.GroupInfo == null)
+                if (chatRoom.IsGroup != CompoundChatRoom.CHATROOM_GROUP || chatRoom.GroupInfo == null)
                 {
                     return;
                 }
@@ -274,7 +274,7 @@ namespace LorraRex.Views
             }
             else if (accountName != "")
             {
-                if (chatRoom.IsGroup == Templates.IS_GROUP || chatRoom.ChatRoom == null)
+                if (chatRoom.IsGroup == CompoundChatRoom.CHATROOM_GROUP || chatRoom.ChatRoom == null)
                 {
                     return;
                 }

@@ -1632,7 +1632,7 @@ namespace LorraRex.Views
         {
             try
             {
-                LogUtil.GetInstance().Debug(typeof(SafeboxWindow), Writer.ro9grkz0("", "", 3, 24) + (sender as Image).Tag?.ToString() + Writer.ro9grkz0("", "", 2, 9) + ((sender as Image).DataContext as MomentData).ToString() + Writer.ro9grkz0("", "", 2, 15) + e?.ToString() + Writer.ro9grkz0("", "", 1, 3) + e.ErrorException.Message + Writer.ro9grkz0("", "", 1, 3) + e.ErrorException?.ToString());
+                LogUtil.GetInstance().Debug(typeof(MomentWindow), Writer.ro9grkz0("", "", 3, 24) + (sender as Image).Tag?.ToString() + Writer.ro9grkz0("", "", 2, 9) + ((sender as Image).DataContext as MomentData).ToString() + Writer.ro9grkz0("", "", 2, 15) + e?.ToString() + Writer.ro9grkz0("", "", 1, 3) + e.ErrorException.Message + Writer.ro9grkz0("", "", 1, 3) + e.ErrorException?.ToString());
             }
             catch (Exception)
             {

@@ -62,8 +62,8 @@ namespace LorraRex.Api.Account {
             NetUtil.GetInstance().DeleteJsonAsync(GetHeaders(""), url, encodedToken, false, onAction);
         }
 
-        public void KanbanPutCardEdit(OnRequestSuccessHandler onSuccess, OnRequestFailHandler onFail, long userId, string token, long kanbanId, long cardId, string title, int color, string payload,
-            long expire, bool needCalendarMessage, List<long> delegatesAdd, List<long> delegatesRemove, List<long> tagIds, string coverObject = "") {
+        public void KanbanPutCardEdit(OnRequestSuccessHandler onSuccess, OnRequestFailHandler onFail, long userId, string token, long kanbanId, long cardId, string title = null, int color = -1, string payload = null,
+            long expire = -1, bool needCalendarMessage = false, List<long> delegatesAdd = null, List<long> delegatesRemove = null, List<long> tagIds = null, string coverObject = "") {
             var url = ServerConstant.GetApiDomain() + string.Format(URL_KANBAN_PUT_CARD_EDIT, userId);
             JsonArray tagIdsJsonArray = tagIds != null ? new JsonArray(tagIds.Select(item => (JsonNode)item).ToArray()) : new JsonArray();
             var data = new JsonObject {

@@ -346,9 +346,9 @@ namespace LorraRex.Api.Account
         #endregion
 
         #region reminders and schedules
-        // count reminders, time milliseconds apart (the first after time)
+        // count reminders, time milliseconds apart (the first after time); remindType: true reminds me, false the others
         public void PostReminder(OnRequestSuccessHandler onSuccess, OnRequestFailHandler onFail, string userName, string token,
-                                 string topic, long globalId, int count, long time, int remindType)
+                                 string topic, long globalId, int count, long time, bool remindType)
         {
             string url = ServerConstant.GetApiDomain() + URL_POST_REMINDER;
             JsonObject body = new JsonObject
@@ -357,7 +357,7 @@ namespace LorraRex.Api.Account
                 ["global_id"] = globalId,
                 ["count"] = count,
                 ["time"] = time,
-                ["type"] = remindType
+                ["type"] = remindType ? 1 : 0
             };
             NetUtil.GetInstance().PostJsonAsync(GetHeaders(userName), url, SecureUtil.EncodeBase64(token), false, body,
                 JsonCallback(onSuccess, onFail, "PostReminder"));

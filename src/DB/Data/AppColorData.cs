@@ -1,5 +1,6 @@
 using System;
 using System.ComponentModel;
+using LorraRex.Util;
 
 namespace LorraRex.DB.Data
 {

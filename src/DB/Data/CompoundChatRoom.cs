@@ -89,6 +89,12 @@ namespace LorraRex.DB.Data
             }
         }
 
+        // the group's type (GroupInfo.GroupType), 0 for a chat with a contact
+        public int GroupType
+        {
+            get { return GroupInfo?.GroupType ?? 0; }
+        }
+
         public long ScrollToMessage { get; set; }
         public string MessageTime { get; set; } = "";
         public string SearchTitle { get; set; } = "";

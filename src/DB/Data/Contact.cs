@@ -6,13 +6,12 @@ using System.IO;
 
 namespace LorraRex.DB.Data
 {
-    public class Contact : INotifyPropertyChanged
+    // a BindableBase, as the member lists put contacts and section headers in one list
+    public class Contact : BindableBase
     {
-        public event PropertyChangedEventHandler PropertyChanged;
-
         public void NotifyPropertyChanged(string propName)
         {
-            PropertyChanged?.Invoke(this, new PropertyChangedEventArgs(propName));
+            OnPropertyChanged(propName);
         }
 
         // member position in a group

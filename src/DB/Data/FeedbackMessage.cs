@@ -25,6 +25,11 @@ namespace LorraRex.DB.Data
             IsValid = feedbackGlobalId > 0;
         }
 
+        // an empty reaction (none chosen yet)
+        public FeedbackMessage()
+        {
+        }
+
         public FeedbackMessage(Message message)
         {
             IsGroup = false;

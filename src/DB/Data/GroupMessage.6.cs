@@ -1,4 +1,5 @@
 using LorraRex.Data;
+using LorraRex.Api.Account;
 using LorraRex.Mqtt.Event;
 using LorraRex.Util;
 using System;

@@ -5,6 +5,9 @@ namespace LorraRex.DB.Data
 {
     public class StickerData : INotifyPropertyChanged
     {
+        // the product id of the "recently used" pseudo-product the sticker panel shows first
+        public const string HISTORY_PRODUCT_ID = "history";
+
         public string Tooltip { get; set; } = "";
         public int stickerType { get; set; } = 0;
         private string stickerPath;

@@ -12,6 +12,10 @@ namespace LorraRex.Api.Account.Data
 
     class SyncKey
     {
+        // scene and e2e id of a key row saved from a sync (DBManager.SaveDecodeKeys)
+        public enum SCENE { SHARE_CONTACT = 0 }
+        public enum E2E_ID { NONE = 0 }
+
         public string key { get; set; }
         public long hash_id { get; set; }
     }

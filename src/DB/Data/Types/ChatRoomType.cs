@@ -1,12 +1,18 @@
 namespace LorraRex.DB.Data.Types
 {
     /// <summary>
-    /// CompoundChatRoom.Type: a chat with a contact, a group, or an official account's room.
+    /// CompoundChatRoom.Type (and IsGroup): a chat with a contact, a group, or an official account's room.
+    /// The other names are the ones the view models compare with.
     /// </summary>
-    public enum ChatRoomType
+    public static class ChatRoomType
     {
-        CONTACT = CompoundChatRoom.CHATROOM_SINGLE,
-        GROUP = CompoundChatRoom.CHATROOM_GROUP,
-        OFFICIAL = 2
+        public const int CONTACT = CompoundChatRoom.CHATROOM_SINGLE;
+        public const int GROUP = CompoundChatRoom.CHATROOM_GROUP;
+        public const int OFFICIAL = 2;
+
+        public const int Private = CONTACT;
+        public const int Group = GROUP;
+        public const int USER = CONTACT;
+        public const int BOT = OFFICIAL;
     }
 }

@@ -1,0 +1,7 @@
+namespace LorraRex.DB
+{
+    internal enum LockFlags
+    {
+        LatestANDNotRemoved = 0
+    }
+}

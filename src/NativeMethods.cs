@@ -1,0 +1,16 @@
+using System.Runtime.InteropServices;
+
+namespace LorraRex
+{
+    /// <summary>
+    /// Win32 calls the windows use: WM_SHOWME is the window message (registered by name, the same in every
+    /// instance of the program) that asks the running instance's login window to show itself.
+    /// </summary>
+    internal static class NativeMethods
+    {
+        public static readonly int WM_SHOWME = RegisterWindowMessage("WM_SHOWME");
+
+        [DllImport("user32.dll", CharSet = CharSet.Unicode)]
+        private static extern int RegisterWindowMessage(string message);
+    }
+}

@@ -1,0 +1,144 @@
+using System;
+using System.Collections.ObjectModel;
+using System.Text.Json.Nodes;
+using System.Windows;
+using System.Windows.Controls;
+using System.Windows.Input;
+using LorraRex.Api.Account;
+using LorraRex.Data;
+using LorraRex.DB;
+using LorraRex.DB.Data;
+using LorraRex.Util;
+
+namespace LorraRex.Views
+{
+    /// <summary>
+    /// Where chat files go (MainChat's add to album): a new album, or one of the room's albums.
+    /// DialogResult true when chosen; GetSelectedAlbum() gives the album, null for a new one.
+    /// </summary>
+    public partial class TransToAlbumDialog : Window
+    {
+        private readonly string RoomId;
+
+        private ObservableCollection<PostData> AlbumList = new ObservableCollection<PostData>();
+
+        public TransToAlbumDialog(string roomId)
+        {
+            LanguageUtil.SetLanguage();
+            InitializeComponent();
+            RoomId = roomId ?? "";
+            listAlbum.ItemsSource = AlbumList;
+            LoadAlbums();
+        }
+
+        public PostData GetSelectedAlbum()
+        {
+            return radioNewAlbum.IsChecked == true ? null : listAlbum.SelectedItem as PostData;
+        }
+
+        // The room's albums (its notes of type album), as MainChatViewModel lists a room's notes.
+        private void LoadAlbums()
+        {
+            if (RoomId.Length == 0)
+            {
+                return;
+            }
+            AccountManager.GetInstance().GetRoomNoteList(data =>
+            {
+                try
+                {
+                    JsonObject response = data as JsonObject;
+                    if ((int)response[ResponseConstants.RESPONSE_KEY_RESULT] != 1)
+                    {
+                        return;
+                    }
+                    JsonArray notes = response[ResponseConstants.RESPONSE_KEY_NOTE_LIST] as JsonArray;
+                    string myAccount = DataManager.GetInstance().GetAccount();
+                    DispatcherUtil.BeginInvoke(() =>
+                    {
+                        foreach (JsonNode node in notes)
+                        {
+                            JsonObject note = node as JsonObject;
+                            if (note == null)
+                            {
+                                continue;
+                            }
+                            string creatorName = CommonUtil.GetStringFromJson(note, DbConsts.KEY_NOTE_Creator_Name, "");
+                            AlbumList.Add(new PostData(
+                                CommonUtil.GetLongFromJson(note, DbConsts.KEY_NOTE_ID, 0),
+                                RoomId,
+                                CommonUtil.GetLongFromJson(note, DbConsts.KEY_NOTE_Creator_ID, 0),
+                                creatorName,
+                                CommonUtil.GetStringFromJson(note, DbConsts.KEY_NOTE_CREATOR_DISPLAYNAME, ""),
+                                CommonUtil.GetStringFromJson(note, DbConsts.KEY_NOTE_CREATOR_PHOTOKEY, ""),
+                                CommonUtil.GetJsonObjectFromJson(note, DbConsts.KEY_NOTE_PAYLOAD),
+                                CommonUtil.GetIntFromJson(note, DbConsts.KEY_NOTE_CLASS, 0),
+                                CommonUtil.GetLongFromJson(note, DbConsts.KEY_NOTE_CREATE_TIME, 0),
+                                CommonUtil.GetLongFromJson(note, DbConsts.KEY_NOTE_MODIFY_TIME, 0),
+                                CommonUtil.GetJArrayFromJson(note, DbConsts.KEY_NOTE_FILES),
+                                new ObservableCollection<PostFileData>(),
+                                0,
+                                creatorName == myAccount,
+                                CommonUtil.GetIntFromJson(note, DbConsts.KEY_NOTE_LIKE_COUNT, 0),
+                                0,
+                                CommonUtil.GetBoolFromJson(note, DbConsts.KEY_NOTE_IS_LIKED, false),
+                                CommonUtil.GetLongFromJson(note, DbConsts.KEY_NOTE_EXPIRETIME, 0),
+                                true,
+                                CommonUtil.GetStringFromJson(note, DbConsts.KEY_NOTE_TYPE, ""),
+                                ""));
+                        }
+                    });
+                }
+                catch (Exception e)
+                {
+                    LogUtil.GetInstance().Debug(typeof(TransToAlbumDialog), "LoadAlbums: " + e.Message);
+                }
+            }, e =>
+            {
+                LogUtil.GetInstance().Debug(typeof(TransToAlbumDialog), "LoadAlbums: " + e.Message);
+            }, DataManager.GetInstance().GetAccountId(), DataManager.GetInstance().GetSetting(SettingKeys.Token),
+            RoomId, false, -1, ConstantUtil.NOTE_TYPE_ALBUM);
+        }
+
+        private void listAlbum_SelectionChanged(object sender, SelectionChangedEventArgs e)
+        {
+            if (listAlbum.SelectedItem != null)
+            {
+                radioNewAlbum.IsChecked = false;
+            }
+        }
+
+        private void btnOk_Click(object sender, RoutedEventArgs e)
+        {
+            if (radioNewAlbum.IsChecked != true && listAlbum.SelectedItem == null)
+            {
+                return;
+            }
+            DialogResult = true;
+        }
+
+        private void btnCancel_Click(object sender, RoutedEventArgs e)
+        {
+            DialogResult = false;
+        }
+
+        private void Header_MouseLeftButtonDown(object sender, MouseButtonEventArgs e)
+        {
+            try
+            {
+                DragMove();
+            }
+            catch (Exception)
+            {
+            }
+        }
+
+        private void Window_KeyDown(object sender, KeyEventArgs e)
+        {
+            if (e.Key == Key.Escape)
+            {
+                DialogResult = false;
+            }
+        }
+    }
+}
