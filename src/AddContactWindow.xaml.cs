@@ -66,7 +66,7 @@ namespace LorraRex
                 case AddContactActionType.SearchShowVerifyCode:
                     DispatcherUtil.InvokeAsync(() =>
                     {
-                        ShowVerifyWindow(action.Param as string, action.Param2 as string, VAL.SEARCH_CODE);
+                        ShowVerifyWindow(action.Param as string, action.Param2 as string, LorraRex.Util.Constants.VERIFY_MODE_SEARCH);
                     });
                     break;
                 case AddContactActionType.ShowHCaptchaVerify:
@@ -608,21 +608,21 @@ namespace LorraRex
                 {
                     if (result.Count > 0)
                     {
-                        if (result.First().Key == VAL.KEY_RESULT && mode != VAL.ADD_CODE)
+                        if (result.First().Key == LorraRex.Mqtt.MessageKeyConstant.MESSAGE && mode != LorraRex.Util.Constants.VERIFY_MODE_ADD)
                         {
                             LogUtil.GetInstance().Debug(typeof(AddContactWindow), "Result error : " + result.First().Value.ToRelaxedJson());
                             viewModel.SerachException(null);
                         }
                         else
                         {
-                            if (mode == VAL.SEARCH_CODE)
+                            if (mode == LorraRex.Util.Constants.VERIFY_MODE_SEARCH)
                             {
                                 if (result.First().Value is JsonObject)
                                 {
                                     viewModel.HandleSearchMember(result.First().Value as JsonObject);
                                 }
                             }
-                            else if (mode == VAL.ADD_CODE)
+                            else if (mode == LorraRex.Util.Constants.VERIFY_MODE_ADD)
                             {
                                 viewModel.AddFriendSuccess();
                             }
@@ -632,7 +632,7 @@ namespace LorraRex
                 }
                 else
                 {
-                    if (mode != VAL.ADD_CODE)
+                    if (mode != LorraRex.Util.Constants.VERIFY_MODE_ADD)
                     {
                         viewModel.SerachException(null);
                     }
@@ -640,7 +640,7 @@ namespace LorraRex
             }
             catch
             {
-                if (mode != VAL.ADD_CODE)
+                if (mode != LorraRex.Util.Constants.VERIFY_MODE_ADD)
                 {
                     viewModel.SerachException(null);
                 }

@@ -39,8 +39,8 @@ namespace LorraRex
             viewModel.EveryComboBox = new ObservableCollection<string>() { Application.Current.Resources[StringKey.Dialog_Schedule_RepeatEveryWeek].ToString(), Application.Current.Resources[StringKey.Dialog_Schedule_RepeatEveryMonth].ToString() };
             //종료일자 세팅
             viewModel.EndRepeatComboBox = new ObservableCollection<string>() { Application.Current.Resources[StringKey.Dialog_Schedule_EndDateMonth].ToString(), Application.Current.Resources[StringKey.Dialog_Schedule_EndDateYear].ToString() };
-            SetCalendarLimit(StartDate, RemoteConst.BookingStart, RemoteConst.BookingAvailableDay);
-            SetCalendarLimit(EndRepeatDate, RemoteConst.BookingStart, RemoteConst.BookingAvailableDay);
+            SetCalendarLimit(StartDate, LorraRex.Util.ConstantUtil.SCHEDULE_BOOKING_START, LorraRex.Util.ConstantUtil.SCHEDULE_BOOKING_END);
+            SetCalendarLimit(EndRepeatDate, LorraRex.Util.ConstantUtil.SCHEDULE_BOOKING_START, LorraRex.Util.ConstantUtil.SCHEDULE_BOOKING_END);
 
         }
 

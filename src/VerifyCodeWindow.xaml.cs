@@ -23,10 +23,10 @@ namespace LorraRex
   {
     #region UI元件
     private VerifyCodeWindowViewModel viewModel = null;
-    private string From = Def.EMPTY;
-    private string AccountName = Def.EMPTY;
-    private string SearchText = Def.EMPTY;
-    private string Mode = Def.EMPTY;
+    private string From = string.Empty;
+    private string AccountName = string.Empty;
+    private string SearchText = string.Empty;
+    private string Mode = string.Empty;
     #endregion
 
     #region DATA
@@ -63,7 +63,7 @@ namespace LorraRex
       using (var hmacsha256 = new HMACSHA256(keyByte))
       {
         byte[] hashmessage = hmacsha256.ComputeHash(messageBytes);
-        return BitConverter.ToString(hashmessage).Replace(Def.MINUS_SLASH, Def.EMPTY).ToLower();
+        return BitConverter.ToString(hashmessage).Replace(LorraRex.Util.Constants.MINUS, string.Empty).ToLower();
       }
     }
 
@@ -93,12 +93,12 @@ namespace LorraRex
     {
       string reqid = Guid.NewGuid().ToString();
       string ts = TimeUtil.GetCurrentMilliseconds().ToString();
-      string secureString = HMACSHA256(ts + "/p/siginfo.api" + reqid, Def.CURRENTVERSION);
+      string secureString = HMACSHA256(ts + "/p/siginfo.api" + reqid, LorraRex.Api.Account.AccountManager.getClient_ver());
       AccountManager.GetInstance().GetCaptcha((data) =>
       {
         JsonObject o = data as JsonObject;
-        string capPic = o[TrJsonKeys.capPic].ToString();
-        viewModel.CaptchaId = o[TrJsonKeys.captchaId].ToString();
+        string capPic = o[LorraRex.Util.Constants.CAPTCHA_PICTURE].ToString();
+        viewModel.CaptchaId = o[LorraRex.Util.Constants.CAPTCHA_ID].ToString();
         BitmapImage img = Base64ToImage(capPic);
 
         if (img != null)
@@ -134,16 +134,16 @@ namespace LorraRex
       }
 
       busy = true;
-      if (Mode == Def.ADD)
+      if (Mode == LorraRex.Util.Constants.VERIFY_MODE_SEARCH)
       {
-        String mobile = Def.EMPTY;
+        String mobile = string.Empty;
         if (From == TrWord.Recent)
         {
-          mobile = TrJsonKeys.mobileState;
+          mobile = LorraRex.Util.Constants.SEARCH_TYPE_ID;
         }
         else
         {
-          mobile = TrJsonKeys.mobile;
+          mobile = LorraRex.Util.Constants.SEARCH_TYPE_MOBILE;
         }
         AccountManager.GetInstance().GetSearchContactV4((data) =>
         {
@@ -152,10 +152,10 @@ namespace LorraRex
             try
             {
               JsonObject SearchResponse = data as JsonObject;
-              int iCode = int.Parse(SearchResponse[TrJsonKeys.code].ToString());
+              int iCode = int.Parse(SearchResponse[LorraRex.Util.Constants.KEY_CODE].ToString());
               if (iCode == 1)
               {
-                Response.Add(TrJsonKeys.code, SearchResponse);
+                Response.Add(LorraRex.Util.Constants.KEY_CODE, SearchResponse);
                 this.DialogResult = true;
                 this.Close();
               }
@@ -165,14 +165,14 @@ namespace LorraRex
                 {
                   Title = Application.Current.Resources[TrWord.Search].ToString(),
                   WindowStartupLocation = WindowStartupLocation.CenterOwner,
-                  Text = string.Format(Application.Current.Resources[TrWord.GetUserInfoError].ToString(), TrJsonKeys.mobile)
+                  Text = string.Format(Application.Current.Resources[TrWord.GetUserInfoError].ToString(), LorraRex.Util.Constants.SEARCH_TYPE_MOBILE)
                 };
                 win.Owner = DialogUtil.FindOwnerWindow(this);
                 win.ShowDialog();
               }
               else
               {
-                Response.Add(TrJsonKeys.message, iCode);
+                Response.Add(LorraRex.Mqtt.MessageKeyConstant.MESSAGE, iCode);
                 this.DialogResult = true;
                 this.Close();
               }
@@ -190,7 +190,7 @@ namespace LorraRex
               {
                 DispatcherUtil.BeginInvoke(() =>
                 {
-                  Response.Add(TrJsonKeys.message, error.Message);
+                  Response.Add(LorraRex.Mqtt.MessageKeyConstant.MESSAGE, error.Message);
                   this.DialogResult = true;
                   this.Close();
                 });

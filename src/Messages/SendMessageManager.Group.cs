@@ -242,7 +242,7 @@ internal partial class SendMessageManager
         }
     }
 
-    public static void SendAlbumDelete(AlbumMediaData albumMedia, bool isAdminDelete)
+    public static void SendAlbumDelete(AlbumMediaData albumMedia, bool isAdminDelete = false)
     {
         if (albumMedia.IsGroup)
         {

@@ -190,8 +190,9 @@ namespace LorraRex.Util
         // サーバーにない写真の代わりの画像と、サムネイルの一時フォルダ
         public const string NOT_EXIST_IMAGE_PATH = "/Resources/default_img.jpg";
         public const string TEMP_THUMB_FOLDER = "temp_thumb";
-        // 知らない相手の連絡先の状態(Contact の status)
+        // 連絡先の状態(Contact の status: 知らない相手、友だち)
         public const int CONTACT_STATUS_UNDEFINED = 0;
+        public const int CONTACT_STATUS_FRIEND = 1;
 
         // 投稿を作る画面の種類と、アルバム名の文字数の表示
         public const string CREATE_MOMENT_TYPE_NEW = "new";

@@ -4,6 +4,7 @@ using LorraRex.DB.Data;
 using System.Collections.ObjectModel;
 using LorraRex.Data;
 using LorraRex.Util;
+using ResourcesString = LorraRex.Util.ResourceKeys;
 using System.Windows;
 using System.ComponentModel;
 using System.Windows.Data;
@@ -35,7 +36,7 @@ namespace LorraRex.ViewModel
             {
                 foreach (var admin in adminList)
                 {
-                    if (admin.Value != (int)GroupUserRole.Owner)
+                    if (admin.Value != ConstantUtil.GROUP_OWNER_POS)
                     {
                         AdminCount++;
                     }

@@ -155,7 +155,7 @@ namespace LorraRex.ViewModel
                                 else
                                 {
                                     tagContactList[err].DisplayName = sc.GetDisplayName();
-                                    tagContactList[err].IsGroup = true;
+                                    tagContactList[err].IsGroup = "2";
                                     tagContactList[err].ThumbPath = sc.ThumbPath;
                                     tagContactList[err].DefaultThumbColor = sc.DefaultThumbColor;
                                     tagContactList[err].DefaultThumbText = sc.DefaultThumbText;

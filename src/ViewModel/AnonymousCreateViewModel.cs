@@ -65,9 +65,9 @@ namespace LorraRex.ViewModel
                 (data) =>
                 {
                     JsonObject jsonData = data as JsonObject;
-                    int code = int.Parse(jsonData[AccountSystemJsonColumn.ResponseCode].ToString());
+                    int code = int.Parse(jsonData[Constants.STATUS].ToString());
             
-                    if (code == (int)AccountSystemResponse.Success)
+                    if (code == (int)Constants.HttpResponseCode.SUCCESS)
                     {
                         GetMessageManager.GetInstance().GetChatroomData(groupId.ToString());
                     }

@@ -292,7 +292,7 @@ namespace LorraRex.ViewModel
                     continue;
                 }
                 Contact contact;
-                if (groupInfo.GroupType == GroupType.ANONYMOUS.EnumToInt()) // Anonymous user : 익명 유저.
+                if (groupInfo.GroupType == (int)ConstantUtil.GroupType.ANONYMOUS) // Anonymous user : 익명 유저.
                 {
                     contact = DataManager.GetInstance().GetAnonymousContact(groupInfo, accountName);
                 }
@@ -365,7 +365,7 @@ namespace LorraRex.ViewModel
                     continue;
                 }
                 Contact contact;
-                if (groupInfo.GroupType == GroupType.ANONYMOUS.EnumToInt()) // Anonymous user : 익명 유저.
+                if (groupInfo.GroupType == (int)ConstantUtil.GroupType.ANONYMOUS) // Anonymous user : 익명 유저.
                 {
                     contact = DataManager.GetInstance().GetAnonymousContact(groupInfo, accountName);
                 }

@@ -89,13 +89,13 @@ namespace LorraRex.ViewModel
             for (int i = 0; i < jsonArray.Count; i++)
             {
                 JsonObject jo = jsonArray[i] as JsonObject;
-                string userName = jo[MessageData.MEMBER_USER_NAME].ToString();
-                int status = (int)jo[MessageData.MEMBER_STATUS];
-                string displayName = jo[MessageData.MEMBER_NICKNAME] == null ? userName : CommonUtil.GetStringFromJson(jo, MessageData.MEMBER_NICKNAME, "");
-                string photoKey = jo[MessageData.MEMBER_PHOTO_KEY] == null ? "" : jo[MessageData.MEMBER_PHOTO_KEY].ToString();
-                long userId = jo[MessageData.MEMBER_USER_ID] == null ? 0 : (long)jo[MessageData.MEMBER_USER_ID];
-                string customId = CommonUtil.GetStringFromJson(jo, MessageData.MEMBER_USER_NAME, "");
-                long banTime = CommonUtil.GetLongFromJson(jo, MessageData.BAN_TIME, 0);
+                string userName = jo[GroupInfo.JSON_KEY_MEMBER_LIST_ACCOUNT].ToString();
+                int status = (int)jo[GroupInfo.JSON_KEY_MEMBER_LIST_POSITION];
+                string displayName = jo[GroupInfo.JSON_KEY_MEMBER_LIST_NAME] == null ? userName : CommonUtil.GetStringFromJson(jo, GroupInfo.JSON_KEY_MEMBER_LIST_NAME, "");
+                string photoKey = jo[GroupInfo.JSON_KEY_MEMBER_LIST_PROFILE] == null ? "" : jo[GroupInfo.JSON_KEY_MEMBER_LIST_PROFILE].ToString();
+                long userId = jo[GroupInfo.JSON_KEY_MEMBER_LIST_USER_ID] == null ? 0 : (long)jo[GroupInfo.JSON_KEY_MEMBER_LIST_USER_ID];
+                string customId = CommonUtil.GetStringFromJson(jo, GroupInfo.JSON_KEY_MEMBER_LIST_ACCOUNT, "");
+                long banTime = CommonUtil.GetLongFromJson(jo, GroupInfo.JSON_KEY_MEMBER_LIST_BAN_EXPIRED_TIME, 0);
 
                 if (banTime <= 0)
                 {
@@ -106,14 +106,14 @@ namespace LorraRex.ViewModel
                 {
                     SelfPosition = status;
                     Contact c;
-                    if (groupInfo.GroupType == (int)GroupType.SEARCHABLE_PUBLIC_GROUP)
+                    if (groupInfo.GroupType == (int)ConstantUtil.GroupType.ANONYMOUS)
                     {
                         JsonObject me = JsonNode.Parse(groupInfo.Me) as JsonObject;
-                        displayName = CommonUtil.GetStringFromJson(me, MessageData.SERACHABLE_STATUS_MESSAGE, "");
-                        if (me[MessageData.MEMBER_PHOTO_KEY] != null && me[MessageData.MEMBER_PHOTO_KEY].ToString() != string.Empty
-                            && me[MessageData.MEMBER_PHOTO_KEY].ToString() != "")
+                        displayName = CommonUtil.GetStringFromJson(me, GroupInfo.JSON_KEY_MEMBER_LIST_NAME, "");
+                        if (me[GroupInfo.JSON_KEY_MEMBER_LIST_PROFILE] != null && me[GroupInfo.JSON_KEY_MEMBER_LIST_PROFILE].ToString() != string.Empty
+                            && me[GroupInfo.JSON_KEY_MEMBER_LIST_PROFILE].ToString() != "")
                         {
-                            photoKey = me[MessageData.MEMBER_PHOTO_KEY].ToString();
+                            photoKey = me[GroupInfo.JSON_KEY_MEMBER_LIST_PROFILE].ToString();
                         }
                     }
 
@@ -142,7 +142,7 @@ namespace LorraRex.ViewModel
                 {
                     Contact c;
 
-                    if (groupInfo.GroupType == (int)GroupType.SEARCHABLE_PUBLIC_GROUP)
+                    if (groupInfo.GroupType == (int)ConstantUtil.GroupType.ANONYMOUS)
                     {
                         c = new Contact(0, userName, customId, displayName, "", false, false, "", "", false, "", "", photoKey, 0, false, false, true, 0, 0, false, "", 0, userId, 0, false, "", 0, -1, 0, 0, 0, 0);
                     }

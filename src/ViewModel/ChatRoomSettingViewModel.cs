@@ -367,7 +367,7 @@ namespace LorraRex.ViewModel
                         }
                         else
                         {
-                            SelfChatWallPaperPath = Path.Combine(LocalDataUtil.GetInstance().GetConfigDirPath(), "Background") + ConstantUtil.BG_LIST[CommonUtil.ParseToInt(background, 1)] + ".png";
+                            SelfChatWallPaperPath = Path.Combine(LorraRex.Data.DataManager.GetInstance().GetFolder(), "Background") + ConstantUtil.BG_LIST[CommonUtil.ParseToInt(background, 1)] + ".png";
                             SetSelfBackgroud(SelfChatWallPaperPath);
                         }
                         
@@ -390,7 +390,7 @@ namespace LorraRex.ViewModel
         {
             if (path != "")
             {
-                if (path.StartsWith(Path.Combine(LocalDataUtil.GetInstance().GetConfigDirPath(), "Background")))
+                if (path.StartsWith(Path.Combine(LorraRex.Data.DataManager.GetInstance().GetFolder(), "Background")))
                 {
                     path = path.Replace(@"\", "/");
                     SelfChatWallPaper = new BitmapImage(new Uri(@"file:///" + path));

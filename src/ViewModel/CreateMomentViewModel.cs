@@ -77,9 +77,9 @@ namespace LorraRex.ViewModel
         private bool previewUrlImageFailed = false;
 
         private string editMsg = "";
-        private string albumNameCount = UiResource.WORD_ALBUM_NAME_COUNT + AlbumNameLimit.ToString();
+        private string albumNameCount = Constants.ALBUM_NAME_COUNT_PREFIX + AlbumNameLimit.ToString();
 
-        private string type = UiResource.WORD_CREATE;
+        private string type = Constants.CREATE_MOMENT_TYPE_NEW;
         private string defaultAlbumName = "";
         private string alertMsg = "";
 
@@ -96,8 +96,8 @@ namespace LorraRex.ViewModel
 
         public CreateMomentViewModel()
         {
-            AppIcon = UiResource.IC_TALLERA_APP_BAR;
-            SocialTitle = Application.Current.Resources[UiResource.WORD_TALLERA_SOCIAL].ToString();
+            AppIcon = AppUtil.GetAppIconName();
+            SocialTitle = Application.Current.Resources[ResourceKeys.WORD_TALLERA_SOCIAL].ToString();
 
             var timestamp = CommonUtil.GetTimeSpan(TimeUtil.GetCurrentMilliseconds());
 
@@ -884,7 +884,7 @@ namespace LorraRex.ViewModel
             {
                 if (editMsg != value)
                 {
-                    if (this.Type == UiResource.WORD_CREATE_ALBUM && value.Length > AlbumNameLimit)
+                    if (this.Type == Constants.TransToAlbum && value.Length > AlbumNameLimit)
                     {
                         if (editMsg.Length > 0)
                         {
@@ -894,14 +894,14 @@ namespace LorraRex.ViewModel
                         {
                             editMsg = value.Substring(0, AlbumNameLimit);
 
-                            if (this.Type == UiResource.WORD_CREATE_ALBUM)
+                            if (this.Type == Constants.TransToAlbum)
                             {
                                 AlbumNameCount = editMsg.Length.ToString() + "/" + AlbumNameLimit.ToString();
                             }
 
                         }
 
-                        MqttEvent.GetInstance().DispatchShowAnime(this.GetType(), Application.Current.Resources[UiResource.WORD_WARNING_WORD_COUNT_EXCEEDED].ToString(), Identify);
+                        MqttEvent.GetInstance().DispatchShowAnime(this.GetType(), Application.Current.Resources[ResourceKeys.WORD_WARNING_WORD_COUNT_EXCEEDED].ToString(), Identify);
                     }
                     else
                     if (value.Length > PostContentLimit)
@@ -916,14 +916,14 @@ namespace LorraRex.ViewModel
                         }
 
 
-                        MqttEvent.GetInstance().DispatchShowAnime(this.GetType(), Application.Current.Resources[UiResource.WORD_WARNING_WORD_COUNT_EXCEEDED].ToString(), Identify);
+                        MqttEvent.GetInstance().DispatchShowAnime(this.GetType(), Application.Current.Resources[ResourceKeys.WORD_WARNING_WORD_COUNT_EXCEEDED].ToString(), Identify);
                     }
                     else
                     {
                         editMsg = value;
                         OnPropertyChanged(nameof(EditMsg));
 
-                        if (this.Type == UiResource.WORD_CREATE_ALBUM)
+                        if (this.Type == Constants.TransToAlbum)
                         {
                             AlbumNameCount = editMsg.Length.ToString() + "/" + AlbumNameLimit.ToString();
                         }

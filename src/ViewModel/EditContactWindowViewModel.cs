@@ -297,9 +297,9 @@ namespace LorraRex.ViewModel
 
         public void AddFriendSuccess()
         {
-            DBManager.GetInstance().UpdateContactStatusAndBlock(contact.AccountName, AddressbookRepository.FRIEND_STATUS_NORMAL, false);
+            DBManager.GetInstance().UpdateContactStatusAndBlock(contact.AccountName, Constants.CONTACT_STATUS_FRIEND, false);
             DBManager.GetInstance().UpdateNewContact(contact.AccountName, true);
-            contact.Status = AddressbookRepository.FRIEND_STATUS_NORMAL;
+            contact.Status = Constants.CONTACT_STATUS_FRIEND;
             contact.Block = false;
             contact.Friend = true;
             contact.NewFriend = true;

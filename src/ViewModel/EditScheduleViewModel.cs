@@ -109,7 +109,7 @@ namespace LorraRex.ViewModel
         private string GetTopic(CompoundChatRoom room)
         {
             string topic = "";
-            if (room?.IsGroup == "1")
+            if (room?.IsGroup == CompoundChatRoom.CHATROOM_GROUP)
             {
                 if (room == null || room.GroupInfo == null)
                 {
@@ -223,7 +223,7 @@ namespace LorraRex.ViewModel
         {
             for (int i = 0; i < ScheduleMessageList.Count; i++)
             {
-                if (ScheduleMessageList[i].ReminderId == taskId)
+                if (ScheduleMessageList[i].ReminderId.ToString() == taskId)
                 {
                     DispatcherUtil.BeginInvoke((Action)(() =>
                     {

@@ -17,6 +17,7 @@ using LorraRex.Messages;
 using LorraRex.Util.NewMvvmAction;
 using System.Collections.ObjectModel;
 using System.Threading;
+using MessageType = LorraRex.Util.Constants.MessageType;
 
 namespace LorraRex.ViewModel
 {

@@ -10,7 +10,7 @@ namespace LorraRex.ViewModel
 
         public KanbanActivityViewModel()
         {
-            AppIcon = PathManager.IMAGE_PATH + "/fish0.png";
+            AppIcon = LorraRex.Util.AppUtil.GetAppIconName();
         }
 
         public string TitleTxt

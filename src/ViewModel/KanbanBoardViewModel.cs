@@ -7,6 +7,16 @@ namespace LorraRex.ViewModel
 {
     class KanbanBoardViewModel : BindableBase
     {
+        // KanbanSearchData.SearchDataType: the kinds SearchDataTemplateSelector shows (0 card, 1 period, 2 tag, 4 its label list) and the typed text (3)
+        public enum EnumSearchData
+        {
+            CARD = 0,
+            PERIOD = 1,
+            LABEL = 2,
+            TEXT = 3,
+            LABELTITLE = 4
+        }
+
         public string RoomTitle { get; set; } = "";
 
         public enum EnumFilterMode

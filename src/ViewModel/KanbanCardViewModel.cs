@@ -483,7 +483,7 @@ namespace LorraRex.ViewModel
                 {
                     return;
                 }
-                var key = string.Format(ConstDef.KEY_KANBAN_DRAFT, KanbanId, BoardId, CardId);
+                var key = string.Format(Constants.KEY_KANBAN_DRAFT, KanbanId, BoardId, CardId);
                 string json = DBManager.GetInstance().GetDraft(key);
 
                 if (json == "") return;
@@ -729,7 +729,7 @@ namespace LorraRex.ViewModel
             try
             {
                 if (Draft == null) return;
-                var key = string.Format(ConstDef.KEY_KANBAN_DRAFT, KanbanId, BoardId, CardId);
+                var key = string.Format(Constants.KEY_KANBAN_DRAFT, KanbanId, BoardId, CardId);
                 if (Draft.Count > 0 && OriDraft != Draft)
                 {
                     if (Draft.Count == 1)

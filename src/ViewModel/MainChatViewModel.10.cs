@@ -543,13 +543,13 @@ namespace LorraRex.ViewModel
                       try
                       {
                           JsonObject response = data as JsonObject;
-                          int code = (int)response[ResponseConstants.RESPONSE_KEY_RESULT];
+                          int code = (int)response[Constants.STATUS];
                           if (code == 1)
                           {
                               ThreadPool.QueueUserWorkItem(o =>
                               { 
                                   long version = (long)response[Constants.KEY_VERSION];
-                                  var postJarr = response[RESPONSE_KEY_NOTE_LIST] as JsonArray;
+                                  var postJarr = response[Constants.RESPONSE_KEY_NOTE_LIST] as JsonArray;
                                   string postCache = postJarr.ToString();
                                   LoadPostMessages(postCache, roomId, true, false, noteType);
                               });
@@ -580,13 +580,13 @@ namespace LorraRex.ViewModel
                        try
                        {
                            JsonObject response = data as JsonObject;
-                           int code = (int)response[ResponseConstants.RESPONSE_KEY_RESULT];
+                           int code = (int)response[Constants.STATUS];
                            if (code == 1)
                            {
                                ThreadPool.QueueUserWorkItem(o =>
                                { 
                                    long version = (long)response[Constants.KEY_VERSION];
-                                   var postJarr = response[RESPONSE_KEY_NOTE_LIST] as JsonArray;
+                                   var postJarr = response[Constants.RESPONSE_KEY_NOTE_LIST] as JsonArray;
                                    postCache = postJarr.ToString();
                                    LoadPostMessages(postCache, roomId, true, true, noteType);
                                });

@@ -22,6 +22,7 @@ using LorraRex.Mqtt.Event;
 using LorraRex.Util;
 using LorraRex.Util.NewMvvmAction;
 using DBManager = LorraRex.DB.DBManager;
+using LangKey = LorraRex.Util.ResourceKeys;
 
 
 namespace LorraRex.ViewModel;
@@ -79,7 +80,7 @@ public partial class MainChatViewModel : BindableBase, IDisposable, IRecipient<M
         try
         {
             //建立檔案暫存資料夾
-            string imageDir = DataManager.GetInstance().GetFolder() + AppConfig.annouceFolder;
+            string imageDir = DataManager.GetInstance().GetFolder() + Constants.IMAGE_POST_FIX;
             if (!Directory.Exists(imageDir)) Directory.CreateDirectory(imageDir);
 
             for (int i = 0; i < Messages.Count; i++)
@@ -148,7 +149,7 @@ public partial class MainChatViewModel : BindableBase, IDisposable, IRecipient<M
         try
         {
             //建立檔案暫存資料夾
-            string imageDir = DataManager.GetInstance().GetFolder() + AppConfig.annouceFolder;
+            string imageDir = DataManager.GetInstance().GetFolder() + Constants.IMAGE_POST_FIX;
             if (!Directory.Exists(imageDir)) Directory.CreateDirectory(imageDir);
             foreach (BaseMessage msg in Messages)
             {

@@ -141,7 +141,7 @@ namespace LorraRex.ViewModel
 
 		public void SendPostbackMessage(string text, string postback)
 		{
-			if (lastRoom == null || lastRoom.Type == SettingItemChatRoom.TYPE_GROUP_ROOM)
+			if (lastRoom == null || lastRoom.Type == ConstantUtil.ROOM_TYPE_GROUP)
 			{
 				return;
 			}
@@ -156,7 +156,7 @@ namespace LorraRex.ViewModel
 
 		private void SendMessage(string text, CompoundChatRoom room, string quoteTitle = "", string quoteContent = "", long quoteGlobalId = -1, int customFontSize = 0, bool IsHtml = false)
 		{
-			if (room == null || room.Type == SettingItemChatRoom.TYPE_GROUP_ROOM)
+			if (room == null || room.Type == ConstantUtil.ROOM_TYPE_GROUP)
 			{
 				return;
 			}
@@ -186,11 +186,11 @@ namespace LorraRex.ViewModel
 			}
 
 			string pinMsg = MqttMessage.CreatePinJsonMessage(msg.Msg, msg.GlobalID, true);
-			if (room.Type == SettingItemChatRoom.TYPE_CONTACT_ROOM)
+			if (room.Type == ConstantUtil.ROOM_TYPE_CONTACT)
 			{
 				SendMessageManager.SendMessage(pinMsg, room.ChatRoom.Contact, MqttMessage.MessageType.PIN);
 			}
-			else if (room.Type == SettingItemChatRoom.TYPE_GROUP_ROOM)
+			else if (room.Type == ConstantUtil.ROOM_TYPE_GROUP)
 			{
 				SendMessageManager.SendGroupMessage(pinMsg, room.GroupInfo, MqttMessage.MessageType.PIN);
 			}
@@ -322,7 +322,7 @@ namespace LorraRex.ViewModel
 				return null;
 			}
 
-			if (room.Type == SettingItemChatRoom.TYPE_CONTACT_ROOM)
+			if (room.Type == ConstantUtil.ROOM_TYPE_CONTACT)
 			{
 				var currentTime = TimeUtil.GetCurrentMilliseconds();
 
@@ -359,7 +359,7 @@ namespace LorraRex.ViewModel
 					DBManager.GetInstance().DeleteAlbumMediaByAlbumId(AlbumID);
 				}
 			}
-			else if (room.Type == SettingItemChatRoom.TYPE_GROUP_ROOM)
+			else if (room.Type == ConstantUtil.ROOM_TYPE_GROUP)
 			{
 				GroupInfo groupInfo = room.GroupInfo;
 				if (groupInfo == null)
@@ -415,7 +415,7 @@ namespace LorraRex.ViewModel
 			}
 
 			ImageUtil.GetImageWidthAndHeight(thumbPath, out var width, out var height);
-			if (room.Type == SettingItemChatRoom.TYPE_CONTACT_ROOM)
+			if (room.Type == ConstantUtil.ROOM_TYPE_CONTACT)
 			{
 				var currentTime = TimeUtil.GetCurrentMilliseconds();
 				id = DBManager.GetInstance().SaveMessage(
@@ -474,7 +474,7 @@ namespace LorraRex.ViewModel
 					MqttEvent.GetInstance().DipatchRefreshLastMessage(room.ChatRoom.Contact.AccountName);
 				}
 			}
-			else if (room.Type == SettingItemChatRoom.TYPE_GROUP_ROOM)
+			else if (room.Type == ConstantUtil.ROOM_TYPE_GROUP)
 			{
 				GroupInfo groupInfo = room.GroupInfo;
 				if (groupInfo == null)
@@ -573,7 +573,7 @@ namespace LorraRex.ViewModel
 		{
 			string accountName = string.Empty;
 			GroupInfo groupInfo = chatroom.GroupInfo;
-			if (chatroom.Type == SettingItemChatRoom.TYPE_CONTACT_ROOM)
+			if (chatroom.Type == ConstantUtil.ROOM_TYPE_CONTACT)
 			{
 				accountName = chatroom.ChatRoom.Contact.AccountName; // accountname
 			}
@@ -581,7 +581,7 @@ namespace LorraRex.ViewModel
 			{
 				if (groupInfo != null)
 				{
-					accountName = SettingItemChatRoom.FILE_TOPIC_NAME_HEADER + chatroom.GroupInfo.ID; // groupid
+					accountName = Common.GROUP_ACCOUNT_PREFIX + chatroom.GroupInfo.ID; // groupid
 				}
 				else
 				{
@@ -629,7 +629,7 @@ namespace LorraRex.ViewModel
 			string accountName = string.Empty;
 			GroupInfo groupInfo = chatroom.GroupInfo;
 			ChatRoom chatRoom = chatroom.ChatRoom;
-			if (chatroom.Type == SettingItemChatRoom.TYPE_CONTACT_ROOM)
+			if (chatroom.Type == ConstantUtil.ROOM_TYPE_CONTACT)
 			{
 				accountName = chatroom.ChatRoom.Contact.AccountName; // accountname
 			}
@@ -637,7 +637,7 @@ namespace LorraRex.ViewModel
 			{
 				if (groupInfo != null)
 				{
-					accountName = SettingItemChatRoom.FILE_TOPIC_NAME_HEADER + chatroom.GroupInfo.ID; // groupid
+					accountName = Common.GROUP_ACCOUNT_PREFIX + chatroom.GroupInfo.ID; // groupid
 				}
 				else
 				{
@@ -657,7 +657,7 @@ namespace LorraRex.ViewModel
 
 				if (id != -1 && accountName != string.Empty)
 				{
-					if (type == SettingItemChatRoom.TYPE_CONTACT_ROOM)
+					if (type == ConstantUtil.ROOM_TYPE_CONTACT)
 					{
 						// save to db first
 						var entity = DBManager.GetInstance().GetMessageByID(id);
@@ -685,7 +685,7 @@ namespace LorraRex.ViewModel
 						}
 						this.hasUnsended = false; // Jira CYVELIN-11266 Gửi tin nhắn image
 					}
-					else if (type == SettingItemChatRoom.TYPE_GROUP_ROOM)
+					else if (type == ConstantUtil.ROOM_TYPE_GROUP)
 					{
 						var entity = DBManager.GetInstance().GetGroupMessageByID(id);
 						if (entity == null)

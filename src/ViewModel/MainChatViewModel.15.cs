@@ -160,14 +160,14 @@ namespace LorraRex.ViewModel
             if (room.Type == 0)
             {
                 long timeMillisecond = TimeUtil.GetCurrentMilliseconds();
-                id = DBManager.GetInstance().SaveMessage(room.ChatRoom.ID, (int)ContentType.VIDEO, (int)MessageFromType.SELF,
+                id = DBManager.GetInstance().SaveMessage(room.ChatRoom.ID, Constants.MessageType.VIDEO, ConstantUtil.MSG_STATUS_NEED_ENCODE,
                                                          -1, DataManager.GetInstance().GetAccount(),
                                                        MqttMessage.CreateLocalVideoMessage("", thumbPath, "", videoPath, 0, 0, "", 0, "", ""),
                                                        timeMillisecond, 0, "",
-                                                       (int)NOTIFY_ERRORTYPE.NOTIFY_NORMAL, true,
+                                                       (int)MessageReadStatus.UNREAD, true,
                                                        timeMillisecond, 0, timeMillisecond,
                                                        DataManager.GetInstance().GetSetting(SettingKeys.UUID), room.ChatRoom.Contact.ReadToDeleteMillisecond,
-                                                       -1, (int)SentType.LOCAL_SENT, "", 0, -1
+                                                       -1, DBConstants.FROM_DEVICE_SELF, "", 0, -1
                                                        );
                 if (id == -1)
                 {
@@ -186,15 +186,15 @@ namespace LorraRex.ViewModel
             {
                 GroupInfo group = room.GroupInfo;
                 long timeMillisecond = TimeUtil.GetCurrentMilliseconds();
-                id = DBManager.GetInstance().SaveGroupMessage(group.ID, (int)ContentType.VIDEO, -1,
+                id = DBManager.GetInstance().SaveGroupMessage(group.ID, Constants.MessageType.VIDEO, -1,
                                                               CommonUtil.GetMyUserName(group.ID, true),
                                                               Common.CHINESE_TODAY,
                                                               MqttMessage.CreateLocalVideoMessage("", thumbPath, "", videoPath, 0, 0, "", 0, "", ""),
-                                                              (int)MessageFromType.SELF, 0, "",
-                                                              timeMillisecond, true, (int)NOTIFY_ERRORTYPE.NOTIFY_NORMAL,
+                                                              (int)MqttMessage.HashType.NONE, 0, "",
+                                                              timeMillisecond, true, DBConstants.FROM_DEVICE_SELF,
                                                               timeMillisecond, 0, timeMillisecond,
                                                               DataManager.GetInstance().GetSetting(SettingKeys.UUID), -1,
-                                                              group.ReadToDeleteMillisecond, (int)SentType.LOCAL_SENT, "", 0, -1
+                                                              group.ReadToDeleteMillisecond, ConstantUtil.MSG_STATUS_NEED_ENCODE, "", 0, -1
                                                               );
                 if (id == -1)
                 {
@@ -222,17 +222,17 @@ namespace LorraRex.ViewModel
             }
 
             bid = DBManager.GetInstance().SaveBroadcastMessage(tagData.TagId,
-                                                        (int)ContentType.VIDEO,
+                                                        Constants.MessageType.VIDEO,
                                                         0,
                                                         DataManager.GetInstance().GetAccount(),
                                                         "",
                                                         MqttMessage.CreateLocalVideoMessage("", thumbPath, "", videoPath, 0, 0, "", 0, "", ""),
-                                                        (int)NOTIFY_ERRORTYPE.NOTIFY_NORMAL,
+                                                        (int)MqttMessage.HashType.NONE,
                                                         0,
                                                         "",
                                                         now,
                                                         false,
-                                                        (int)SentType.BROADCAST,
+                                                        DBConstants.FROM_DEVICE_SELF,
                                                         now,
                                                         0,
                                                         now,
@@ -254,14 +254,14 @@ namespace LorraRex.ViewModel
             if (room.Type == 0)
             {
                 long timeMillisecond = TimeUtil.GetCurrentMilliseconds();
-                id = DBManager.GetInstance().SaveMessage(room.ChatRoom.ID, (int)ContentType.FILE, (int)MessageFromType.SELF,
+                id = DBManager.GetInstance().SaveMessage(room.ChatRoom.ID, Constants.MessageType.FILE, ConstantUtil.MSG_STATUS_NEED_ENCODE,
                                                          -1, DataManager.GetInstance().GetAccount(),
                                                        MqttMessage.CreateLocalFileMessage(fileName, filePath, oriPath, fileKey, fileSize, "", 0, "", ""),
                                                        timeMillisecond, 0, "",
-                                                       (int)NOTIFY_ERRORTYPE.NOTIFY_NORMAL, true,
+                                                       (int)MessageReadStatus.UNREAD, true,
                                                        timeMillisecond, 0, timeMillisecond,
                                                        DataManager.GetInstance().GetSetting(SettingKeys.UUID), room.ChatRoom.Contact.ReadToDeleteMillisecond,
-                                                       -1, (int)SentType.LOCAL_SENT, "", 0, -1
+                                                       -1, DBConstants.FROM_DEVICE_SELF, "", 0, -1
                                                        );
                 if (id == -1)
                 {
@@ -281,15 +281,15 @@ namespace LorraRex.ViewModel
             {
                 GroupInfo group = room.GroupInfo;
                 long timeMillisecond = TimeUtil.GetCurrentMilliseconds();
-                id = DBManager.GetInstance().SaveGroupMessage(group.ID, (int)ContentType.FILE, -1,
+                id = DBManager.GetInstance().SaveGroupMessage(group.ID, Constants.MessageType.FILE, -1,
                                                               CommonUtil.GetMyUserName(group.ID, true),
                                                               Common.CHINESE_TODAY,
                                                               MqttMessage.CreateLocalFileMessage(fileName, filePath, oriPath, fileKey, fileSize, "", 0, "", ""),
-                                                              (int)MessageFromType.SELF, 0, "",
-                                                              timeMillisecond, true, (int)NOTIFY_ERRORTYPE.NOTIFY_NORMAL,
+                                                              (int)MqttMessage.HashType.NONE, 0, "",
+                                                              timeMillisecond, true, DBConstants.FROM_DEVICE_SELF,
                                                               timeMillisecond, 0, timeMillisecond,
                                                               DataManager.GetInstance().GetSetting(SettingKeys.UUID), -1,
-                                                              group.ReadToDeleteMillisecond, (int)SentType.LOCAL_SENT, "", 0, -1
+                                                              group.ReadToDeleteMillisecond, ConstantUtil.MSG_STATUS_NEED_ENCODE, "", 0, -1
                                                               );
                 if (id == -1)
                 {
@@ -318,17 +318,17 @@ namespace LorraRex.ViewModel
 
             bid = DBManager.GetInstance().SaveBroadcastMessage(
                                                         tagData.TagId,
-                                                        (int)ContentType.FILE,
+                                                        Constants.MessageType.FILE,
                                                         0,
                                                         DataManager.GetInstance().GetAccount(),
                                                         "",
                                                         MqttMessage.CreateLocalFileMessage(fileName, filePath, oriPath, fileKey, fileSize, "", 0, "", ""),
-                                                        (int)NOTIFY_ERRORTYPE.NOTIFY_NORMAL,
+                                                        (int)MqttMessage.HashType.NONE,
                                                         0,
                                                         "",
                                                         now,
                                                         false,
-                                                        (int)SentType.BROADCAST,
+                                                        DBConstants.FROM_DEVICE_SELF,
                                                         now,
                                                         0,
                                                         now,

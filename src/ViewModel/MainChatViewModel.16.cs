@@ -160,7 +160,7 @@ namespace LorraRex.ViewModel
                     msg.MsgType == (int)MsgType.CreateSchedule
                     )
                 {
-                    if (TimeUtil.GetCurrentMilliseconds() - msg.TrTime >= 300000 && msg.Status < (int)MsgSendStatus.STATUS_SENT || msg.Status == (int)MsgSendStatus.STATUS_DELETED)
+                    if (TimeUtil.GetCurrentMilliseconds() - msg.TrTime >= 300000 && msg.Status < ConstantUtil.MSG_STATUS_ACK || msg.Status == ConstantUtil.MSG_STATUS_PAUSE)
                     {
                         return false;
                     }
@@ -222,7 +222,7 @@ namespace LorraRex.ViewModel
                 var myAccount = groupInfo.GroupType == 1 ? groupInfo.AnonymousName : DataManager.GetInstance().GetAccount();
                 var myDisplayName = groupInfo.GroupType == 1 ? groupInfo.AnonymousDisplayName : DataManager.GetInstance().GetSetting(SettingKeys.Nickname);
                 if (!IsSingleWindowChat &&
-                    (message.Owner != myAccount || message.FromDevice == (int)ChatDevice.Windows) &&
+                    (message.Owner != myAccount || message.FromDevice == DBConstants.FROM_DEVICE_SELF) &&
                     message.MsgType != (int)MsgType.Notification &&
                     (!groupInfo.Mute || CommonUtil.IsAtMe(message, myDisplayName))
                     && message.MsgType != (int)MsgType.Pin
@@ -281,7 +281,7 @@ namespace LorraRex.ViewModel
                     lastMessageTime = -1;
                 }
 
-                if(message.FromDevice == (int)ChatDevice.Windows)
+                if(message.FromDevice == DBConstants.FROM_DEVICE_SELF)
                 {
                     LoadScheduleMessages();
                 }
@@ -590,13 +590,13 @@ namespace LorraRex.ViewModel
                 }
 
                 // 未読チェック処理
-                if (!IsSingleWindowChat && ((message.Owner != DataManager.GetInstance().GetAccount() || message.FromDevice == (int)ChatDevice.Windows) && contact != null && !contact.Mute
+                if (!IsSingleWindowChat && ((message.Owner != DataManager.GetInstance().GetAccount() || message.FromDevice == DBConstants.FROM_DEVICE_SELF) && contact != null && !contact.Mute
                     && message.MsgType != (int)MsgType.Pin)
                     && message.MsgType != (int)MsgType.ScreenShot)
                 {
                     if (message.MsgType == (int)MsgType.Missed)
                     {
-                        if (message.Status == (int)MsgSendStatus.STATUS_READ && message.ServerTime > DataManager.LaunchAppTime)
+                        if (message.Status == ConstantUtil.MSG_STATUS_READ && message.ServerTime > DataManager.LaunchAppTime)
                         {
                             WeakReferenceMessenger.Default.Send(new MainChatAction() { Type = MainChatActionType.ShowMissCallBollon, Param = contact });
                         }
@@ -667,7 +667,7 @@ namespace LorraRex.ViewModel
                 {
                     lastMessageTime = -1;
                 }
-                if (message.FromDevice == (int)ChatDevice.Windows)
+                if (message.FromDevice == DBConstants.FROM_DEVICE_SELF)
                 {
                     LoadScheduleMessages();
                 }

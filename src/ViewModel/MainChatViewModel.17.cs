@@ -224,7 +224,7 @@ namespace LorraRex.ViewModel
 
         private void SendGroupReadMessage(int unreadCount, GroupInfo groupInfo)
         {
-            if (groupInfo.Relation == GroupEnums.Relation.NO_RELATION)
+            if (groupInfo.Relation == (int)ConstantUtil.GroupRelation.None)
             {
                 return;
             }

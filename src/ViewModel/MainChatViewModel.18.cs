@@ -33,11 +33,11 @@ namespace LorraRex.ViewModel
                 {
                     this.currentNoteType = value;
                     OnPropertyChanged(nameof(CurrentNoteType));
-                    if (value == MessageType.NOTETYPE_REMIND)
+                    if (value == ConstantUtil.NOTE_TYPE_REMIND)
                     {
                         NoteTypeTitle = Application.Current.Resources[Common.Constants.MainViewModel.RemindType]!.ToString();
                     }
-                    else if (value == MessageType.NOTETYPE_ANNOUNCE)
+                    else if (value == ConstantUtil.NOTE_TYPE_ANNOUNCE)
                     {
                         NoteTypeTitle = Application.Current.Resources[Common.Constants.MainViewModel.AnnounceType]!.ToString();
                     }

@@ -234,7 +234,7 @@ namespace LorraRex.ViewModel
                 });
 
                 //文件很大時會造成刪除訊息時比較長的卡頓 暫時移動到多執行緒裡面 迴避操作時的卡頓感
-                if (momentData.Type == CommonConst.SocialNoteTypePhoto)
+                if (momentData.Type == ConstantUtil.NOTE_TYPE_ALBUM)
                 {
                     System.Threading.ThreadPool.QueueUserWorkItem(o =>
                     {

@@ -28,6 +28,7 @@ using Color = System.Windows.Media.Color;
 using DataManager = LorraRex.Data.DataManager;
 using Point = System.Windows.Point;
 using TextBox = System.Windows.Controls.TextBox;
+using TopicConst = LorraRex.Util.ResourceKeys;
 using LorraRex.ViewModel;
 using CommunityToolkit.Mvvm.Messaging;
 using LorraRex.Util.NewMvvmAction;

@@ -6,6 +6,7 @@ using CommunityToolkit.Mvvm.Messaging;
 using LorraRex.Data;
 using LorraRex.DB;
 using LorraRex.DB.Data;
+using LorraRex.DB.Data.Types;
 using LorraRex.Util;
 
 namespace LorraRex.ViewModel;

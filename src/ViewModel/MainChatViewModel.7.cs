@@ -194,11 +194,11 @@ namespace LorraRex.ViewModel
             {
                 if (sendMessage.MsgType == MsgType.Video || sendMessage.MsgType == MsgType.File)
                 {
-                    if (sendMessage.Status == MsgStatus.Warning)
+                    if (sendMessage.Status == ConstantUtil.MSG_STATUS_PAUSE)
                     {
-                        DBManager.GetInstance().UpdateMessageStatusById(sendMessage.ID, MsgStatus.NoSend);
+                        DBManager.GetInstance().UpdateMessageStatusById(sendMessage.ID, ConstantUtil.MSG_STATUS_NEED_ENCODE);
                         DataManager.GetInstance().RemoveShowWarnList(sendMessage);
-                        sendMessage.Status = MsgStatus.NoSend;
+                        sendMessage.Status = ConstantUtil.MSG_STATUS_NEED_ENCODE;
                         (sendMessage as Message).NotifyShowWarning();
                     }
                 }
@@ -217,11 +217,11 @@ namespace LorraRex.ViewModel
                 sendMessage.TrTime = TimeUtil.GetCurrentMilliseconds();
                 if (sendMessage.MsgType == MsgType.Video || sendMessage.MsgType == MsgType.File)
                 {
-                    if (sendMessage.Status == MsgStatus.Warning)
+                    if (sendMessage.Status == ConstantUtil.MSG_STATUS_PAUSE)
                     {
-                        DBManager.GetInstance().UpdateGroupMessageStatusById(sendMessage.ID, MsgStatus.NoSend);
+                        DBManager.GetInstance().UpdateGroupMessageStatusById(sendMessage.ID, ConstantUtil.MSG_STATUS_NEED_ENCODE);
                         DataManager.GetInstance().RemoveShowWarnList(sendMessage);
-                        sendMessage.Status = MsgStatus.NoSend;
+                        sendMessage.Status = ConstantUtil.MSG_STATUS_NEED_ENCODE;
                         (sendMessage as GroupMessage).NotifyShowWarning();
                     }
                 }

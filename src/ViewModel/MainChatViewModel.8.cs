@@ -10,6 +10,7 @@ using LorraRex.Mqtt.Event;
 using static LorraRex.Mqtt.MqttMessage;
 using LorraRex.Util;
 using LorraRex.Util.NewMvvmAction;
+using MsgType = LorraRex.Util.MsgType;
 using System;
 using System.Collections.Generic;
 using System.Text.Json.Nodes;
@@ -24,8 +25,8 @@ namespace LorraRex.ViewModel
 			{
 				JsonObject msgJson = CommonUtil.GetJsonObjectFromString(albumMediaData.Msg);
 
-				msgJson.Remove(LanguageManager.Instance.MESSAGE_DELETED);
-				msgJson.Remove(LanguageManager.Instance.MESSAGE_DELETED_ADMIN);
+				msgJson.Remove(Constants.DELETED);
+				msgJson.Remove(ConstantUtil.MESSAGE_IS_ADMIN_DELETE);
 
 				var now = TimeUtil.GetCurrentMilliseconds();
 				if (compoundChatRoom.GroupInfo != null)
@@ -34,7 +35,7 @@ namespace LorraRex.ViewModel
 						albumMediaData.MsgType,
 						-1,
 						CommonUtil.GetMyUserName(compoundChatRoom.GroupInfo.ID, true),
-						LanguageManager.Instance.N_A,
+						Common.EMPTY_STRING,
 						msgJson.ToRelaxedJson(),
 						1,
 						0,
@@ -144,7 +145,7 @@ namespace LorraRex.ViewModel
 				DBManager.GetInstance().SetMessageDelete(msg.ID, 0, msg.GlobalID);
 
 				int msgType = msg.MsgType;
-				msg.MsgType = (int)MessageType.DELETED;
+				msg.MsgType = Constants.MessageType.DELETE;
 				var collection = Messages;
 				collection.Remove(msg);
 
@@ -170,9 +171,9 @@ namespace LorraRex.ViewModel
 					WeakReferenceMessenger.Default.Send<MainMenuAction>(new MainMenuAction { Type = MainMenuActionType.ReloadChatroom });
 				}
 
-				if ((MessageType)msg.MsgType != MessageType.Media_Multiples)
+				if (msg.MsgType != MsgType.Media)
 				{
-				    if(forEveryOne && msg.Owner == GetMyUserName() && (MessageType)msg.MsgType != MessageType.Media_Album)
+				    if(forEveryOne && msg.Owner == GetMyUserName() && msg.MsgType != (int)DBSchema.MessageType.DB_MESSAGE_TYPE_ADD_ALBUM_PHOTO)
 				        SendMessageManager.SendMessage("", lastRoom.ChatRoom.Contact, MessageType.DELETE, msg.ID);
 					else
 					{
@@ -188,7 +189,7 @@ namespace LorraRex.ViewModel
 			{
 				long roomID = lastRoom.GroupInfo.ID;
 				int msgType = msg.MsgType;
-				msg.MsgType = (int)MessageType.DELETED;
+				msg.MsgType = Constants.MessageType.DELETE;
                 DBManager.GetInstance().SetGroupMessageDelete(msg.ID, isAdminDelete? 1: 0, msg.GlobalID, isAdminDelete);
                 var collection = Messages;
 				if (isAdminDelete && forEveryOne)
@@ -229,9 +230,9 @@ namespace LorraRex.ViewModel
 					WeakReferenceMessenger.Default.Send<MainMenuAction>(new MainMenuAction { Type = MainMenuActionType.ReloadChatroom });
 				}
 
-				if ((MessageType)msg.MsgType != MessageType.Media_Multiples && msg.GlobalID > 1)
+				if (msg.MsgType != MsgType.Media && msg.GlobalID > 1)
 				{
-                    if (isAdminDelete || forEveryOne && msg.Owner == GetMyUserName() && msg.MsgType != (int)MessageType.Media_Album)
+                    if (isAdminDelete || forEveryOne && msg.Owner == GetMyUserName() && msg.MsgType != (int)DBSchema.MessageType.DB_MESSAGE_TYPE_ADD_ALBUM_PHOTO)
 					{
                         string sAction = isAdminDelete ? "admin_delele" : "";
 						SendMessageManager.SendGroupMessage(sAction, lastRoom.GroupInfo, MessageType.DELETE, msg.ID);
@@ -240,13 +241,7 @@ namespace LorraRex.ViewModel
 					{
 						if (DataManager.GetInstance().IsSyncDelete())
 						{
-							if (((MessageType)msg.MsgType == MessageType.Group_Info ||
-								(MessageType)msg.MsgType == MessageType.Group_Invite ||
-								(MessageType)msg.MsgType == MessageType.Group_Leave ||
-								(MessageType)msg.MsgType == MessageType.Group_Leave_Password_Change ||
-								(MessageType)msg.MsgType == MessageType.Group_Kick ||
-								(MessageType)msg.MsgType == MessageType.GroupChange_S ||
-								(MessageType)msg.MsgType == MessageType.Secret_Base_Invite))
+							if (msg.MsgType == MsgType.Notification)
 							{
 								return;
 							}
@@ -365,13 +360,7 @@ namespace LorraRex.ViewModel
 				{
 					if (DataManager.GetInstance().IsSyncDelete())
 					{
-						if ((MessageType)msg.MsgType == MessageType.Group_Info ||
-							(MessageType)msg.MsgType == MessageType.Group_Invite ||
-							(MessageType)msg.MsgType == MessageType.Group_Leave ||
-							(MessageType)msg.MsgType == MessageType.Group_Leave_Password_Change ||
-							(MessageType)msg.MsgType == MessageType.Group_Kick ||
-							(MessageType)msg.MsgType == MessageType.GroupChange_S ||
-							(MessageType)msg.MsgType == MessageType.Secret_Base_Invite)
+						if (msg.MsgType == MsgType.Notification)
 						{
 							return;
 						}
@@ -392,15 +381,15 @@ namespace LorraRex.ViewModel
 				{
 					if (lastRoom.ChatRoom.Contact.IsSecretBase())
 					{
-						roomName = Protocol.SEND_PREFIX + lastRoom.ChatRoom.Contact.AccountName.Substring(12);
+						roomName = Common.CHATROOM_PREFIX_PAIR + lastRoom.ChatRoom.Contact.AccountName.Substring(12);
 					}
 					else
 					{
-						roomName = Protocol.SEND_PREFIX + lastRoom.ChatRoom.Contact.AccountName;
+						roomName = Common.CHATROOM_PREFIX_ONECHAT + lastRoom.ChatRoom.Contact.AccountName;
 					}
 				}
 				else if (lastRoom != null && lastRoom.GroupInfo != null)
-					roomName = Protocol.SEND_PREFIX + lastRoom.GroupInfo.ID.ToString();
+					roomName = Common.CHATROOM_PREFIX_GROUP + lastRoom.GroupInfo.ID.ToString();
 			}
 			catch (Exception e)
 			{
@@ -411,7 +400,7 @@ namespace LorraRex.ViewModel
 		public void UnsendMessage(BaseMessage msg)
 		{
 			CancelQuote();
-			if (msg.MsgType == (int)MessageType.Media_Multiples)
+			if (msg.MsgType == MsgType.Media)
 			{
 				foreach (var albumMediaData in msg.AlbumMedias)
 				{
@@ -427,7 +416,7 @@ namespace LorraRex.ViewModel
 						}
 						else
 						{
-							SendMessageManager.SendAlbumDelete(albumMediaData);
+							SendMessageManager.SendAlbumDelete(albumMediaData, false);
 						}
 					}
 				}
@@ -507,7 +496,7 @@ namespace LorraRex.ViewModel
 							if (quoteMsg == null)
 								quoteMsg = DBManager.GetInstance().GetAlbumMediaDataByGlobalID(messageData.QuoteGlobalId);
 
-							if (quoteMsg != null && (MessageType)quoteMsg.MsgType != MessageType.DELETED && (MessageType)quoteMsg.MsgType != MessageType.DELETED_ADMIN)
+							if (quoteMsg != null && quoteMsg.MsgType != Constants.MessageType.DELETE)
 							{
 								SetUseQuoteView(quoteMsg);
 							}
@@ -545,7 +534,7 @@ namespace LorraRex.ViewModel
 							if (quoteMsg == null)
 								quoteMsg = DBManager.GetInstance().GetAlbumMediaDataByGlobalID(messageData.QuoteGlobalId);
 
-							if (quoteMsg != null && (MessageType)quoteMsg.MsgType != MessageType.DELETED && (MessageType)quoteMsg.MsgType != MessageType.DELETED_ADMIN)
+							if (quoteMsg != null && quoteMsg.MsgType != Constants.MessageType.DELETE)
 							{
 								SetUseQuoteView(quoteMsg);
 							}
@@ -556,7 +545,7 @@ namespace LorraRex.ViewModel
 			else 
 			{
 				if(msg is Message) {
-					if (msg.MsgType == (int)MessageType.Text)
+					if (msg.MsgType == MsgType.Text)
 					{
 						var txt = (msg as Message).Msg;
 						HandleMainchatAction.Execute(new MainChatAction { Type = MainChatActionType.AddUnsendText, Param = txt });
@@ -565,7 +554,7 @@ namespace LorraRex.ViewModel
 					var roomID = lastRoom.ChatRoom.ID;
 					var accountName = lastRoom.ChatRoom.Contact.AccountName;
 					int type = msg.MsgType;
-					msg.MsgType = (int)MessageType.DELETED;
+					msg.MsgType = Constants.MessageType.DELETE;
 					DBManager.GetInstance().SetMessageDelete(msg.ID, 0, msg.GlobalID);
 					var collection = Messages;
 					collection.Remove(msg);
@@ -612,7 +601,7 @@ namespace LorraRex.ViewModel
 							if (quoteMsg == null)
 								quoteMsg = DBManager.GetInstance().GetAlbumMediaDataByGlobalID(messageData.QuoteGlobalId);
 
-							if (quoteMsg != null && (MessageType)quoteMsg.MsgType != MessageType.DELETED && (MessageType)quoteMsg.MsgType != MessageType.DELETED_ADMIN)
+							if (quoteMsg != null && quoteMsg.MsgType != Constants.MessageType.DELETE)
 							{
 								SetUseQuoteView(quoteMsg);
 							}
@@ -620,7 +609,7 @@ namespace LorraRex.ViewModel
 					}
 				} else if(msg is GroupMessage) {
 
-					if (msg.MsgType == (int)MessageType.Text)
+					if (msg.MsgType == MsgType.Text)
 					{
 						var txt = (msg as GroupMessage).Msg;
 						HandleMainchatAction.Execute(new MainChatAction { Type = MainChatActionType.AddUnsendText, Param = txt });
@@ -628,7 +617,7 @@ namespace LorraRex.ViewModel
 
 					var roomID = lastRoom.GroupInfo.ID;
 					int type = msg.MsgType;
-					msg.MsgType = (int)MessageType.DELETED;
+					msg.MsgType = Constants.MessageType.DELETE;
 					DBManager.GetInstance().SetGroupMessageDelete(msg.ID, 0, msg.GlobalID, false);
 					var collection = Messages;
 					collection.Remove(msg);
@@ -665,7 +654,7 @@ namespace LorraRex.ViewModel
 							if (quoteMsg == null)
 								quoteMsg = DBManager.GetInstance().GetAlbumMediaDataByGlobalID(messageData.QuoteGlobalId);
 
-							if (quoteMsg != null && (MessageType)quoteMsg.MsgType != MessageType.DELETED && (MessageType)quoteMsg.MsgType != MessageType.DELETED_ADMIN)
+							if (quoteMsg != null && quoteMsg.MsgType != Constants.MessageType.DELETE)
 							{
 								SetUseQuoteView(quoteMsg);
 							}

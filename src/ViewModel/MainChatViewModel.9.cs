@@ -34,7 +34,7 @@ namespace LorraRex.ViewModel
             }
             else if (filename.IndexOf("systemdefault") > 0)
             {
-                return ResourceCefHelper.ResourceBaseUrl + "/view/chat/background/pic/" + filename.Substring(filename.Length - 2) + ".jpg";
+                return ConstantUtil.PATH_PREFIX_BACKGROUND + "default_" + filename.Substring(filename.Length - 2) + ".jpg";
             }
             else
             {

@@ -317,7 +317,7 @@ namespace LorraRex.ViewModel
         }
 
         /// <summary>
-        /// The text lines of the input box, as the view hands them on: each text starts with ConstantUtil.MSG_TAG;
+        /// The text lines of the input box, as the view hands them on: each text starts with ConstantUtil.MSG_TAG (a pasted image's file with ConstantUtil.IMG_TAG);
         /// with a quote the first three lines are the quoted account, content and global id, with an edit the first
         /// line is the id of the edited message.
         /// </summary>
@@ -355,6 +355,12 @@ namespace LorraRex.ViewModel
             }
             for (int i = index; i < msgList.Count; i++)
             {
+                if (msgList[i].StartsWith(ConstantUtil.IMG_TAG))
+                {
+                    // a pasted image the view saved to a file
+                    handleSelectedImage(msgList[i].Substring(ConstantUtil.IMG_TAG.Length), true, room);
+                    continue;
+                }
                 if (!msgList[i].StartsWith(ConstantUtil.MSG_TAG))
                 {
                     continue;
@@ -489,6 +495,11 @@ namespace LorraRex.ViewModel
             }
             foreach (string line in msgList)
             {
+                if (line.StartsWith(ConstantUtil.IMG_TAG))
+                {
+                    handleBroadcastSelectedImage(line.Substring(ConstantUtil.IMG_TAG.Length), true, lastBroadcastTag);
+                    continue;
+                }
                 if (!line.StartsWith(ConstantUtil.MSG_TAG))
                 {
                     continue;

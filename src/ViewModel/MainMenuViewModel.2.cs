@@ -103,7 +103,7 @@ namespace LorraRex.ViewModel
 
 							s.DisplayName = groupInfo.DisplayGroupTitle;
 							s.DisplayStatus = tempTagList[i].TagId.ToString() + ConstantUtil.TagFilterDelim + tempTagList[i].TagName;
-							s.IsGroup = true;
+							s.IsGroup = "2";
 							s.GroupType = groupInfo.GroupType;
 							s.SeedText = groupInfo.ID.ToString();
 							s.DisplayText = groupInfo.GroupName;
@@ -123,7 +123,7 @@ namespace LorraRex.ViewModel
 							}
 							s.DisplayName = (c.EditDisplayName == string.Empty || c.EditDisplayName == "") ? c.DisplayName : c.EditDisplayName;
 							s.DisplayStatus = tempTagList[i].TagId.ToString() + ConstantUtil.TagFilterDelim + tempTagList[i].TagName;
-							s.IsGroup = false;
+							s.IsGroup = "1";
 							s.SeedText = c.AccountName;
 							s.DisplayText = c.DisplayName;
 							s.ThumbPath = c.ThumbPath;
@@ -182,7 +182,7 @@ namespace LorraRex.ViewModel
 
 						s.DisplayName = groupInfo.DisplayGroupTitle;
 						s.DisplayStatus = tagData.TagId.ToString() + ConstantUtil.TagFilterDelim + tagData.TagName;
-						s.IsGroup = true;
+						s.IsGroup = "2";
 						s.GroupType = groupInfo.GroupType;
 						s.SeedText = groupInfo.ID.ToString();
 						s.DisplayText = groupInfo.GroupName;
@@ -262,7 +262,7 @@ namespace LorraRex.ViewModel
 
 						s.DisplayName = (contact.EditDisplayName == string.Empty || contact.EditDisplayName == "") ? contact.DisplayName : contact.EditDisplayName;
 						s.DisplayStatus = tagData.TagId.ToString() + ConstantUtil.TagFilterDelim + tagData.TagName;
-						s.IsGroup = false;
+						s.IsGroup = "1";
 						s.SeedText = contact.AccountName;
 						s.DisplayText = contact.DisplayName;
 						s.ThumbPath = contact.ThumbPath;

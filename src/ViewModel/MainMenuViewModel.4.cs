@@ -18,6 +18,7 @@ using System.Windows.Threading;
 using LorraRex.Mqtt.Event;
 using CommunityToolkit.Mvvm.Messaging;
 using SettingKeys = LorraRex.DB.SettingKeys;
+using LorraRex.DB.Data.Types;
 
 namespace LorraRex.ViewModel
 {
@@ -36,7 +37,7 @@ namespace LorraRex.ViewModel
                 return;
             }
 
-            if (contact.AccountName.IsBotAccount())
+            if (contact.IsBotAccount())
             {
                 return;
             }
@@ -162,7 +163,7 @@ namespace LorraRex.ViewModel
             },
              DataManager.GetInstance().GetAccountId(),
              DataManager.GetInstance().GetSetting(SettingKeys.Token),
-             contact.AccountName, contact.AccountName.IsBotAccount() ? 0 : 1);
+             contact.AccountName, contact.IsBotAccount() ? 0 : 1);
         }
 
         private void RemoveGroup(long groupId)
@@ -220,7 +221,7 @@ namespace LorraRex.ViewModel
                 {
                     try
                     {
-                        if (AllTagContactList[i].IsGroup == 1 && AllTagContactList[i].UserId == groupId)
+                        if (AllTagContactList[i].IsGroup == "2" && AllTagContactList[i].UserId == groupId)
                         {
                             AllTagContactList.RemoveAt(i);
                         }
@@ -275,7 +276,7 @@ namespace LorraRex.ViewModel
 
         private void LeaveGroup(GroupInfo groupInfo)
         {
-            if (groupInfo.GroupType == GroupType.NORMAL)
+            if (groupInfo.GroupType == Constants.GroupType.DEFAULT)
             {
                 if (groupInfo.MainChatroomId > 0)
                 {
@@ -299,7 +300,7 @@ namespace LorraRex.ViewModel
 
                                 if (groupInfo.Favorite)
                                 {
-                                    RemoveFavoriteWithoutUI(groupInfo.ID, ChatRoomType.GROUP);
+                                    RemoveFavoriteWithoutUI(groupInfo.ID, "C");
                                 }
                             }
                         }
@@ -345,7 +346,7 @@ namespace LorraRex.ViewModel
 
                             if (groupInfo.Favorite)
                             {
-                                RemoveFavoriteWithoutUI(groupInfo.ID, ChatRoomType.GROUP);
+                                RemoveFavoriteWithoutUI(groupInfo.ID, "C");
                             }
                         }
                     }, e =>
@@ -355,7 +356,7 @@ namespace LorraRex.ViewModel
                     }, DataManager.GetInstance().GetAccount(), DataManager.GetInstance().GetSetting(SettingKeys.Token), groupInfo.ID, DataManager.GetInstance().GetAccount());
                 }
             }
-            else if (groupInfo.GroupType == GroupType.ANONYMOUS)
+            else if (groupInfo.GroupType == (int)ConstantUtil.GroupType.ANONYMOUS)
             {
                 AccountManager.GetInstance().AnonymousRoomLeave(data =>
                 {
@@ -364,7 +365,7 @@ namespace LorraRex.ViewModel
                     DispatcherUtil.BeginInvoke(() => RemoveGroup(groupInfo.ID));
                     if (groupInfo.Favorite)
                     {
-                        RemoveFavoriteWithoutUI(groupInfo.ID, ChatRoomType.GROUP);
+                        RemoveFavoriteWithoutUI(groupInfo.ID, "C");
                     }
                 },
                 e =>

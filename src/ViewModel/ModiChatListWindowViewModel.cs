@@ -88,7 +88,7 @@ namespace LorraRex.ViewModel
                         CompoundChatRoom ccr = item as CompoundChatRoom;
                         switch (ccr.IsGroup)
                         {
-                            case "0":
+                            case 0:
 
                                 if (ccr.ChatRoom != null && ccr.ChatRoom.Contact != null)
                                 {
@@ -97,14 +97,14 @@ namespace LorraRex.ViewModel
                                 }
                                 break;
 
-                            case "1":
+                            case 1:
                                 if (ccr.GroupInfo != null)
                                 {
                                     return ccr.GroupInfo.GroupName.IndexOf(searchText, StringComparison.OrdinalIgnoreCase) >= 0;
                                 }
                                 break;
 
-                            case "2":
+                            case 2:
                                 if (ccr.ChatRoom != null && ccr.ChatRoom.Contact != null)
                                 {
                                     return ccr.ChatRoom.Contact.DisplayName.IndexOf(searchText, StringComparison.OrdinalIgnoreCase) >= 0

@@ -1,6 +1,7 @@
 using CommunityToolkit.Mvvm.Input;
 using LorraRex.DB.Data;
 using LorraRex.Util;
+using ResourceConstant = LorraRex.Util.ResourceKeys;
 using System.Collections.ObjectModel;
 using System.Windows;
 
@@ -16,7 +17,7 @@ namespace LorraRex.ViewModel
 
         public MomentFileListViewModel(List<PostFileData> list, bool canEdit)
         {
-            AppIcon = Config.AppIcon;
+            AppIcon = AppUtil.GetAppIconName();
             CanEdit = canEdit;
             LoadFileList(list);
 

@@ -15,7 +15,7 @@ namespace LorraRex.ViewModel
 
         public MomentImageListViewModel(List<PostFileData> list, string zipPassword, bool canEdit, string momentType)
         {
-            AppIcon = Config.AppIcon;
+            AppIcon = AppUtil.GetAppIconName();
             CanEdit = canEdit;
             MomentType = momentType;
             LoadImageList(list, zipPassword);

@@ -2,6 +2,7 @@ using CommunityToolkit.Mvvm.Input;
 using CommunityToolkit.Mvvm.Messaging;
 using LorraRex.DB.Data;
 using LorraRex.Util;
+using ResourceConstant = LorraRex.Util.ResourceKeys;
 using LorraRex.ViewModel;
 using System.Collections.ObjectModel;
 using System.Windows;
@@ -59,7 +60,7 @@ namespace LorraRex.ViewModel
 
         public MomentPhotoDialogViewModel()
         {
-            AppIcon = Config.AppIcon;
+            AppIcon = AppUtil.GetAppIconName();
         }
 
         public string? DisplayImage
@@ -72,7 +73,7 @@ namespace LorraRex.ViewModel
             {
                 if (displayImage != value && value != null)
                 {
-                    if (displayImage == Config.IMAGE_LOADING_GIF)
+                    if (displayImage == "")
                     {
                         EnabledZoomIn = false;
                         EnabledZoomOut = false;
@@ -246,7 +247,7 @@ namespace LorraRex.ViewModel
 
                 GalleryMode = false;
                 IsGif = CommonUtil.SimpleCheckFileIsGif(photoData.FileName);
-                DisplayImage = NoteType == Config.POST_STR ? ((PostFileData)photoData).OriImgPath : photoData.PostPhotoUrl;
+                DisplayImage = NoteType == ConstantUtil.NOTE_TYPE_POST ? ((PostFileData)photoData).OriImgPath : photoData.PostPhotoUrl;
 
                 if (photoData is KanbanFileData)
                 {

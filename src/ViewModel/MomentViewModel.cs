@@ -2,6 +2,7 @@ using CommunityToolkit.Mvvm.Messaging;
 using LorraRex.DB.Data;
 using LorraRex.Model;
 using LorraRex.Util;
+using ResourceString = LorraRex.Util.ResourceKeys;
 using System;
 using System.Collections.ObjectModel;
 using System.Windows;

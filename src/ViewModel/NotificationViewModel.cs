@@ -4,6 +4,7 @@ using System;
 using System.ComponentModel;
 using System.Linq;
 using LorraRex.Util;
+using ResourceString = LorraRex.Util.ResourceKeys;
 using System.Windows.Interop;
 using System.Windows;
 using System.Windows.Data;

@@ -155,13 +155,13 @@ namespace LorraRex.ViewModel
             int count = memberArray.Count;
             for (int i = 0; i < count; i++) {   //member list
                 var member = memberArray[i] as JsonObject;
-                string accountName = member[GroupConstant.GROUP_MEMBER_KEY_ACCOUNT].ToString();
-                int position = (int)member[GroupConstant.GROUP_MEMBER_KEY_POSITION];
-                string displayName = member[GroupConstant.GROUP_MEMBER_KEY_DISPLAY_NAME] != null ? CommonUtil.GetStringFromJson(member, GroupConstant.GROUP_MEMBER_KEY_DISPLAY_NAME, "") : accountName;
+                string accountName = member[GroupInfo.JSON_KEY_MEMBER_LIST_ACCOUNT].ToString();
+                int position = (int)member[GroupInfo.JSON_KEY_MEMBER_LIST_POSITION];
+                string displayName = member[GroupInfo.JSON_KEY_MEMBER_LIST_NAME] != null ? CommonUtil.GetStringFromJson(member, GroupInfo.JSON_KEY_MEMBER_LIST_NAME, "") : accountName;
 
-                string photoKey = member[GroupConstant.GROUP_MEMBER_KEY_ACCOUNT] != null ? member[GroupConstant.GROUP_MEMBER_KEY_ACCOUNT].ToString() : "";
-                long memberUserId = member[GroupConstant.GROUP_MEMBER_KEY_USER_ID] != null ? (long)member[GroupConstant.GROUP_MEMBER_KEY_USER_ID] : 0;
-                string editDisplayName = CommonUtil.GetStringFromJson(member, GroupConstant.GROUP_MEMBER_KEY_ACCOUNT, "");
+                string photoKey = member[GroupInfo.JSON_KEY_MEMBER_LIST_ACCOUNT] != null ? member[GroupInfo.JSON_KEY_MEMBER_LIST_ACCOUNT].ToString() : "";
+                long memberUserId = member[GroupInfo.JSON_KEY_MEMBER_LIST_USER_ID] != null ? (long)member[GroupInfo.JSON_KEY_MEMBER_LIST_USER_ID] : 0;
+                string editDisplayName = CommonUtil.GetStringFromJson(member, GroupInfo.JSON_KEY_MEMBER_LIST_ACCOUNT, "");
 
                 if (position >= 9)
                 {

@@ -34,22 +34,22 @@ namespace LorraRex.ViewModel
                 (data) =>
                 {
                     JsonObject response = (data) as JsonObject;
-                    int result = int.Parse(response[Consts.RESULT].ToString());
+                    int result = int.Parse(response[Constants.STATUS].ToString());
                     switch (result)
                     {
-                        case (int)Consts.RESULT_NOTI.RESULT_NOTI_SUCCESS:
+                        case (int)Constants.HttpResponseCode.SUCCESS:
                             ThreadPool.QueueUserWorkItem(t =>
                             {
-                                JsonArray items = (response[Consts.CHATROOMS]) as JsonArray;
+                                JsonArray items = (response[Constants.CHATROOMS]) as JsonArray;
                                 var ListResult = new ObservableCollection<Blocked>();
                                 for (int i = 0; i < items.Count; i++)
                                 {
                                     JsonObject item = (items[i]) as JsonObject;
                                     Blocked blocked = new Blocked();
-                                    blocked.ChatroomId = item[Consts.CHATROOM_ID].ToString();
-                                    blocked.Title = item.GetStringFromJson(Consts.TITLE, "");
-                                    blocked.MemberCount = int.Parse(item[Consts.MEMBER_COUNT] != null ? item[Consts.MEMBER_COUNT].ToString() : "0");
-                                    blocked.PhotoKey = item[Consts.PHOTO_KEY] != null ? item[Consts.PHOTO_KEY].ToString() : null;
+                                    blocked.ChatroomId = item[Constants.MqttMessage.CHATROOM_ID].ToString();
+                                    blocked.Title = item.GetStringFromJson(Constants.KEY_TITLE, "");
+                                    blocked.MemberCount = int.Parse(item[Constants.ChatRoom.MEMBER_COUNT] != null ? item[Constants.ChatRoom.MEMBER_COUNT].ToString() : "0");
+                                    blocked.PhotoKey = item[DBSchema.GROUP_INFO_PHOTO_KEY] != null ? item[DBSchema.GROUP_INFO_PHOTO_KEY].ToString() : null;
                                     blocked.DefaultThumbText = blocked.Title.Substring(0,
                                                 Math.Min(blocked.Title.Length, 2));
                                     System.Drawing.Color bgColor = (ImageUtil.getAvatarBGColor(long.Parse(blocked.ChatroomId)));

@@ -95,10 +95,10 @@ namespace LorraRex.ViewModel
                 JsonObject obj = data as JsonObject;
                 try
                 {
-                    int status = int.Parse(obj[TalleraConstant.STATUS].ToString());
+                    int status = int.Parse(obj[Constants.STATUS].ToString());
                     if(status == 1)
                     {
-                        var json = CommonUtil.GetJsonObjectFromJson(obj, TalleraConstant.DATA);
+                        var json = CommonUtil.GetJsonObjectFromJson(obj, Constants.JSON_DATA_KEY);
                         int filterMessage = int.Parse(json["filter_message"].ToString());
                         int preventSearch = int.Parse(json["prevent_search"].ToString());
                         bool hasPreventInviteChatroom = json["prevent_invite_chatroom"] != null;
@@ -150,7 +150,7 @@ namespace LorraRex.ViewModel
                 JsonObject obj = data as JsonObject;
                 try
                 {
-                    int status = int.Parse(obj[TalleraConstant.STATUS].ToString());
+                    int status = int.Parse(obj[Constants.STATUS].ToString());
                     DispatcherUtil.BeginInvoke(() =>
                     {
                         if(status != 1)

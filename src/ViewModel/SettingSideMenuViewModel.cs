@@ -3,6 +3,7 @@ using LorraRex.Data;
 using LorraRex.DB;
 using LorraRex.Model;
 using LorraRex.Util;
+using TalleraServiceUtil = LorraRex.Util.ResourceKeys;
 using System.Windows;
 using System.Windows.Input;
 using CommunityToolkit.Mvvm.Messaging;
@@ -21,8 +22,8 @@ namespace LorraRex.ViewModel
 
             showBasicSetting = DataManager.GetInstance().GetSetting(SettingKeys.IsOPVersion) != "1";
 
-            AppIcon = TalleraConstant.TALLERA_DOWNLOAD_LOGO;
-            SettingAbout = string.Format(Application.Current.Resources[TalleraServiceUtil.PLATFORM_NAME].ToString(), TalleraConstant.APP_NAME);
+            AppIcon = AppUtil.GetAppIconName();
+            SettingAbout = string.Format(Application.Current.Resources[TalleraServiceUtil.PLATFORM_NAME].ToString(), ConstantUtil.AppName);
             ShowNewLastVer = DataManager.GetInstance().HasNewLastVer;
         }
 

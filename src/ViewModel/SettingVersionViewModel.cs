@@ -8,6 +8,7 @@ using LorraRex.Command;
 using LorraRex.DB;
 using LorraRex.Data;
 using LorraRex.Util;
+using TalleraServiceUtil = LorraRex.Util.ResourceKeys;
 
 namespace LorraRex.ViewModel
 {
@@ -20,7 +21,7 @@ namespace LorraRex.ViewModel
             LoadVersionPage();
             ItemClickCommand = new SimpleCommand(OnItemClick);
             DownloadUrl = ServerConstant.GetOfficialWebDomain();
-            EmptyLogo = TalleraConstant.TALLERA_LOGO_ICON;
+            EmptyLogo = AppUtil.GetAppIconName();
         }
 
         public string getClientVer()
@@ -38,8 +39,8 @@ namespace LorraRex.ViewModel
             AccountManager.GetInstance().CheckVersionV4(data =>
             {
                 int status = CommonUtil.GetCurrentVersionStatus(data.ToString());
-                
-                if (status == TalleraConstant.STATUS_500 || status == TalleraConstant.STATUS_501)
+                // GetCurrentVersionStatus: 503 already the latest, 501 no readable answer
+                if (status == 503 || status == 501)
                 {
                     ShowUpdate = false;
                     TextNeedUpdate = Application.Current.Resources[LanguageUtil.ALREADY_LAST_VERSION].ToString();
@@ -130,7 +131,7 @@ namespace LorraRex.ViewModel
                 string language = LanguageUtil.GetLanguage();
                 switch (language)
                 {
-                    case TCConstant.EN:
+                    case LanguageUtil.LANGUAGE_ENGLISH:
                         language = "en";
                         break;
                     default:

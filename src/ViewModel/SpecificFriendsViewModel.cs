@@ -42,7 +42,7 @@ namespace LorraRex.ViewModel
         public SpecificFriendsViewModel(List<long> receiverList)
         {
             LoadContact(receiverList);
-            bool isTemp = AppVariable.IsTemp;
+            bool isTemp = false;
             AppIcon = (isTemp ? "Images/TempGroup/img_TempGroup_30_n.png" : "Images/Person/label_profile_n.png");
         }
 
@@ -96,10 +96,10 @@ namespace LorraRex.ViewModel
                 {
                     JsonObject json = data as JsonObject;
                     LogUtil.GetInstance().Debug(typeof(CreateTagWindowViewModel), "set tag : " + json);
-                    int resultcode = int.Parse(json[KeyString.RESULT_CODE].ToString());
+                    int resultcode = int.Parse(json[Constants.STATUS].ToString());
                     if (resultcode == 1)
                     {
-                        int inserted = int.Parse(json[KeyString.PARAM1].ToString());
+                        int inserted = int.Parse(json[KanbanKeys.TAG_ID].ToString());
                         DBManager.GetInstance().CreateTagMember(inserted, TagName, memberList, 0);
                         WeakReferenceMessenger.Default.Send<CreateTagWindowAction>(new CreateTagWindowAction { Type = CreateTagWindowActionType.CreateTagSuccess });
                     }
@@ -114,7 +114,7 @@ namespace LorraRex.ViewModel
                 {
                     JsonObject json = data as JsonObject;
                     LogUtil.GetInstance().Debug(typeof(CreateTagWindowViewModel), "set tag : " + json);
-                    int resultcode = int.Parse(json[KeyString.RESULT_CODE].ToString());
+                    int resultcode = int.Parse(json[Constants.STATUS].ToString());
                     if (resultcode == 1)
                     {
                         if (DBManager.GetInstance().InitTagContactStatusById(Tag.TagId))
@@ -309,7 +309,7 @@ namespace LorraRex.ViewModel
                     }
                 }
                 data.DisplayName = (contact.EditDisplayName == string.Empty || contact.EditDisplayName == "") ? contact.DisplayName : contact.EditDisplayName;
-                data.IsGroup = ChatRoomType.SINGLE;
+                data.IsGroup = "1";
                 data.SeedText = contact.AccountName;
                 data.DisplayText = contact.DisplayName;
                 data.ThumbPath = contact.ThumbPath;
@@ -392,7 +392,7 @@ namespace LorraRex.ViewModel
                     }
                 }
                 data.DisplayName = (contact.EditDisplayName == string.Empty || contact.EditDisplayName == "") ? contact.DisplayName : contact.EditDisplayName;
-                data.IsGroup = ChatRoomType.SINGLE;
+                data.IsGroup = "1";
                 data.SeedText = contact.AccountName;
                 data.DisplayText = contact.DisplayName;
                 data.ThumbPath = contact.ThumbPath;

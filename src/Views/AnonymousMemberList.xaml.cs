@@ -141,7 +141,7 @@ namespace LorraRex.Views
 
         private void KickFromChatroom(Contact contact)
         {
-            if (viewModel.GroupInfo.GroupType == (int)Group.TypeDefine.ANONYMOUS)
+            if (viewModel.GroupInfo.GroupType == (int)LorraRex.Util.ConstantUtil.GroupType.ANONYMOUS)
             {
                 List<string> kickForObj = new List<string>();
                 kickForObj.Add(contact.AccountName);
@@ -287,7 +287,7 @@ namespace LorraRex.Views
 
         private void KickBotFromChatroom(Contact contact)
         {
-            if (viewModel.GroupInfo.GroupType == (int)Group.TypeDefine.ANONYMOUS)
+            if (viewModel.GroupInfo.GroupType == (int)LorraRex.Util.ConstantUtil.GroupType.ANONYMOUS)
             {
                 ShowServiceErrorDialog();
                 return;
@@ -346,7 +346,7 @@ namespace LorraRex.Views
             {
 
             }
-            if (viewModel.GroupInfo != null && viewModel.GroupInfo.GroupType == (int)Group.TypeDefine.ANONYMOUS)
+            if (viewModel.GroupInfo != null && viewModel.GroupInfo.GroupType == (int)LorraRex.Util.ConstantUtil.GroupType.ANONYMOUS)
             {
                 return;
             }
@@ -726,7 +726,7 @@ namespace LorraRex.Views
             DataManager.GetInstance().GetSetting(SettingKeys.Token),
             groupId,
             jArray,
-            viewModel.GroupInfo.GroupType == (int)Group.TypeDefine.ANONYMOUS
+            viewModel.GroupInfo.GroupType == (int)LorraRex.Util.ConstantUtil.GroupType.ANONYMOUS
             );
         }
 
@@ -782,7 +782,7 @@ namespace LorraRex.Views
             DataManager.GetInstance().GetSetting(SettingKeys.Token),
             groupId,
             jArray,
-            viewModel.GroupInfo.GroupType == (int)Group.TypeDefine.ANONYMOUS
+            viewModel.GroupInfo.GroupType == (int)LorraRex.Util.ConstantUtil.GroupType.ANONYMOUS
             );
         }
 
@@ -902,7 +902,7 @@ namespace LorraRex.Views
             groupId,
             contact.UserId,
             position,
-            viewModel.GroupInfo.GroupType == (int)Group.TypeDefine.ANONYMOUS
+            viewModel.GroupInfo.GroupType == (int)LorraRex.Util.ConstantUtil.GroupType.ANONYMOUS
             );
         }
 
@@ -945,7 +945,7 @@ namespace LorraRex.Views
                 return;
             }
 
-            if (viewModel.GroupInfo != null && viewModel.GroupInfo.GroupType == (int)Group.TypeDefine.ANONYMOUS)
+            if (viewModel.GroupInfo != null && viewModel.GroupInfo.GroupType == (int)LorraRex.Util.ConstantUtil.GroupType.ANONYMOUS)
             {
                 return;
             }

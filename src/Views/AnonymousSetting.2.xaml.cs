@@ -60,7 +60,7 @@ namespace LorraRex.Views
                 {
                     JsonObject json = data as JsonObject;
                     int status = int.Parse(json[Constants.STATUS].ToString());
-                    if (status == (int)State.Success)
+                    if (status == (int)LorraRex.Util.Constants.HttpResponseCode.SUCCESS)
                     {
                         GetMessageManager.GetInstance().GetChatroomData(this.viewModel.Group.ID.ToString());
                         DispatcherUtil.BeginInvoke(() =>
@@ -97,11 +97,11 @@ namespace LorraRex.Views
                 {
                     JsonObject json = data as JsonObject;
                     int status = int.Parse(json[Constants.STATUS].ToString());
-                    if (status == (int)State.Success)
+                    if (status == (int)LorraRex.Util.Constants.HttpResponseCode.SUCCESS)
                     {
                         GetMessageManager.GetInstance().GetChatroomData(this.viewModel.Group.ID.ToString());
                         JsonObject chatrooms = CommonUtil.GetJsonObjectFromJson(json, Constants.CHATROOMS);
-                        String token = CommonUtil.GetStringFromJson(chatrooms, Settings.API.CHATROOM_TOKEN, "");
+                        String token = CommonUtil.GetStringFromJson(chatrooms, LorraRex.Util.Constants.QRCODE_TOKEN, "");
                         DispatcherUtil.BeginInvoke(() =>
                         {
                             this.CloseProgressDialog();
@@ -125,7 +125,7 @@ namespace LorraRex.Views
                 }, ee =>
                 {
                     int httpStatus = NetUtil.GetInstance().GetHttpStatus(ee as WebException);
-                    if (httpStatus == (int)State.Forbidden)
+                    if (httpStatus == (int)System.Net.HttpStatusCode.Forbidden)
                     {
                         DispatcherUtil.BeginInvoke(() =>
                         {
@@ -160,7 +160,7 @@ namespace LorraRex.Views
             {
                 JsonObject json = data as JsonObject;
                 int status = int.Parse(json[Constants.STATUS].ToString());
-                if (status == (int)State.Success)
+                if (status == (int)LorraRex.Util.Constants.HttpResponseCode.SUCCESS)
                 {
                     DispatcherUtil.BeginInvoke(() =>
                     {
@@ -274,7 +274,7 @@ namespace LorraRex.Views
                 try
                 {
                     int status = int.Parse(json[Constants.STATUS].ToString());
-                    if (status == (int)State.Success)
+                    if (status == (int)LorraRex.Util.Constants.HttpResponseCode.SUCCESS)
                     {
                         JsonArray jArray = json[Constants.RESULT] as JsonArray;
                         this.UploadImage(jArray, filePath);
@@ -348,7 +348,7 @@ namespace LorraRex.Views
             {
                 JsonObject json = data as JsonObject;
                 int status = int.Parse(json[Constants.STATUS].ToString());
-                if (status == (int)State.Success)
+                if (status == (int)LorraRex.Util.Constants.HttpResponseCode.SUCCESS)
                 {
                     DispatcherUtil.BeginInvoke(() =>
                     {
@@ -409,7 +409,7 @@ namespace LorraRex.Views
             {
                 JsonObject json = data as JsonObject;
                 int status = int.Parse(json[Constants.STATUS].ToString());
-                if (status == (int)State.Success)
+                if (status == (int)LorraRex.Util.Constants.HttpResponseCode.SUCCESS)
                 {
                     DispatcherUtil.BeginInvoke(() =>
                     {
@@ -440,7 +440,7 @@ namespace LorraRex.Views
         {
             if (this.viewModel.Group.GroupType == (int)GROUP_TYPE.ANONYMOUS)
             {
-                this.GetQRCodeToken((int)ShareContentUI.ShareType.ANONYMOUS_INVITED);
+                this.GetQRCodeToken((int)LorraRex.Util.ConstantUtil.QR_CODE_TYPE.GROUP_INVITE);
             }
             else
             {
@@ -468,7 +468,7 @@ namespace LorraRex.Views
             {
                 JsonObject json = data as JsonObject;
                 int status = int.Parse(json[Constants.STATUS].ToString());
-                if (status == (int)State.Success)
+                if (status == (int)LorraRex.Util.Constants.HttpResponseCode.SUCCESS)
                 {
                     JsonObject jobj = (json[Constants.CHATROOMS] as JsonArray)[0] as JsonObject;
                     String qrcodeToken = jobj[Constants.QRCODE_TOKEN] == null ? "" : jobj[Constants.QRCODE_TOKEN].ToString();
@@ -481,8 +481,8 @@ namespace LorraRex.Views
                         else
                         {
                             this.PostDetectInfo(actionType, CommonUtil.GetGroupInviteContent(qrcodeToken,
-                                string.Format(Application.Current.Resources[Settings.API.ACTIVITY_SHARE_CONTENT_HEADER].ToString(), Settings.API.ACTIVITY_NAME),
-                                string.Format(Application.Current.Resources[Settings.API.ACTIVITY_SHARE_CONTENT_TEMPLATE].ToString(), Settings.API.ACTIVITY_NAME)));
+                                string.Format(Application.Current.Resources[LorraRex.Util.ResourceKeys.ACTIVITY_SHARE_CONTENT_HEADER].ToString(), LorraRex.Util.ConstantUtil.AppName),
+                                string.Format(Application.Current.Resources[LorraRex.Util.ResourceKeys.ACTIVITY_SHARE_CONTENT_TEMPLATE].ToString(), LorraRex.Util.ConstantUtil.AppName)));
                         }
                     });
 

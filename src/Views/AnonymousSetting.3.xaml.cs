@@ -226,12 +226,12 @@ namespace LorraRex.Views
                 int status = int.Parse(ackJson[Define.STATUS].ToString());
                 if (status == 1)
                 {
-                    JsonArray contentlist = ackJson[UserDefine.LIST] as JsonArray;
+                    JsonArray contentlist = ackJson[LorraRex.Util.ResKey.LIST] as JsonArray;
 
                     for (int i = 0; i < contentlist.Count; i++)
                     {
                         JsonObject chatroom = contentlist[i] as JsonObject;
-                        long gid = long.Parse(chatroom[MqttDefine.GID].ToString());
+                        long gid = long.Parse(chatroom[LorraRex.Util.Constants.ChatRoom.ID].ToString());
                         if (gid != viewModel.Group.ID) continue;
 
                         JsonArray memberList = JsonArray.Parse(chatroom[Define.MEMBER_LIST].ToString()) as JsonArray;

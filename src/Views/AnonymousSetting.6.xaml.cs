@@ -307,7 +307,7 @@ namespace LorraRex.Views
                     DealWithLocalThumbs(false, response["userId"].ToString(), response);
                     UserData.SetContent(content);
                     UserData.TaskFinish();
-                    MqttEvent.GetInstance().DispatchNameOrPhotoChange(viewModel.Group.ID, result => { }, false, false);
+                    MqttEvent.GetInstance().DispatchGroupChange(MqttEvent.MqttEventFrom.GroupSetting, MqttEvent.MqttActionType.ChangeMe, viewModel.Group.ID);
                     CloseProgressDialog();
                     this.Activate();
                 }

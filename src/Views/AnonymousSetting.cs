@@ -36,8 +36,8 @@ namespace LorraRex.Views
 		private List<long> GroupMsgServiveList = new List<long>() { 0, 30 * 60 * 1000, 12 * 60 * 60 * 1000, 24 * 60 * 60 * 1000, 3 * 24 * 60 * 60 * 1000, 7L * 24 * 60 * 60 * 1000, 15L * 24 * 60 * 60 * 1000, 30L * 24 * 60 * 60 * 1000 };
 		private List<long> SelfMsgServiveList = new List<long>() { 0, 12 * 60 * 60 * 1000, 24 * 60 * 60 * 1000, 7L * 24 * 60 * 60 * 1000, 15L * 24 * 60 * 60 * 1000, 30L * 24 * 60 * 60 * 1000, -1 };
 
-		private PropertyGroupDescription groupDescription = new PropertyGroupDescription(AnonymousMemberListParam.ID);
-		private SortDescription sortDescription = new SortDescription(AnonymousMemberListParam.ID, ListSortDirection.Ascending);
+		private PropertyGroupDescription groupDescription = new PropertyGroupDescription(nameof(SimpleSubGroup.DisplayGroupTitle));
+		private SortDescription sortDescription = new SortDescription(nameof(SimpleSubGroup.SortNum), ListSortDirection.Ascending);
 		private static AnonymousSetting instance;
 		private static bool show = false;
 
@@ -147,16 +147,16 @@ namespace LorraRex.Views
 			if (viewModel.Anonymous)
 			{
 				var jsonArray = JsonNode.Parse(group.Me) as JsonObject;
-				adminValue = (int)(jsonArray[AnonymousMemberListParam.ID] == null ? 0 : jsonArray[AnonymousMemberListParam.ID]);
+				adminValue = (int)(jsonArray[GroupInfo.JSON_KEY_MEMBER_LIST_POSITION] == null ? 0 : jsonArray[GroupInfo.JSON_KEY_MEMBER_LIST_POSITION]);
 			}
 			else
 			{
 				var jsonArray = JsonNode.Parse(group.MemberList) as JsonArray;
 				foreach (var item in jsonArray)
 				{
-					if (item[AnonymousMemberListParam.ID].ToString() == DataManager.GetInstance().GetAccount())
+					if (item[GroupInfo.JSON_KEY_MEMBER_LIST_ACCOUNT].ToString() == DataManager.GetInstance().GetAccount())
 					{
-						adminValue = (int)item[AnonymousMemberListParam.ID];
+						adminValue = (int)item[GroupInfo.JSON_KEY_MEMBER_LIST_POSITION];
 						break;
 					}
 				}
@@ -282,12 +282,12 @@ namespace LorraRex.Views
 						continue;
 					}
 
-					string account = itemObject[AnonymousMemberListParam.ID].ToString();
-					int pos = (int)itemObject[AnonymousMemberListParam.ID];
+					string account = itemObject[GroupInfo.JSON_KEY_MEMBER_LIST_ACCOUNT].ToString();
+					int pos = (int)itemObject[GroupInfo.JSON_KEY_MEMBER_LIST_POSITION];
 					string displayName = itemObject["dname"] == null ? account : CommonUtil.GetStringFromJson(itemObject, "dname", "");
-					string nicknameOfNickname = itemObject[AnonymousMemberListParam.ID] == null ? "" : itemObject[AnonymousMemberListParam.ID].ToString();
-					long serial = itemObject[AnonymousMemberListParam.ID] == null ? 0 : (long)itemObject[AnonymousMemberListParam.ID];
-					string note = CommonUtil.GetStringFromJson(itemObject, AnonymousMemberListParam.ID, "");
+					string nicknameOfNickname = itemObject[GroupInfo.JSON_KEY_MEMBER_LIST_NAME] == null ? "" : itemObject[GroupInfo.JSON_KEY_MEMBER_LIST_NAME].ToString();
+					long serial = itemObject[GroupInfo.JSON_KEY_MEMBER_LIST_USER_ID] == null ? 0 : (long)itemObject[GroupInfo.JSON_KEY_MEMBER_LIST_USER_ID];
+					string note = CommonUtil.GetStringFromJson(itemObject, GroupInfo.JSON_KEY_MEMBER_LIST_PROFILE, "");
 
 					Contact contact = null;
 					if (account == DataManager.GetInstance().GetAccount())
@@ -296,9 +296,9 @@ namespace LorraRex.Views
 						{
 							var meObject = JsonNode.Parse(groupInfo.Me) as JsonObject;
 							displayName = CommonUtil.GetStringFromJson(meObject, "dname", "");
-							if (meObject[AnonymousMemberListParam.ID] != null && meObject[AnonymousMemberListParam.ID].ToString() != string.Empty && meObject[AnonymousMemberListParam.ID].ToString() != "")
+							if (meObject[GroupInfo.JSON_KEY_MEMBER_LIST_NAME] != null && meObject[GroupInfo.JSON_KEY_MEMBER_LIST_NAME].ToString() != string.Empty && meObject[GroupInfo.JSON_KEY_MEMBER_LIST_NAME].ToString() != "")
 							{
-								nicknameOfNickname = meObject[AnonymousMemberListParam.ID].ToString();
+								nicknameOfNickname = meObject[GroupInfo.JSON_KEY_MEMBER_LIST_NAME].ToString();
 							}
 						}
 

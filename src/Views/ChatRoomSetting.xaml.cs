@@ -797,23 +797,23 @@ namespace LorraRex.Views
 
         private string GetSyncDeleteCharoomName()
         {
-            var chatroomName = ProtocalUtil.CR_PREFIX_RE;
+            var chatroomName = LorraRex.Util.Common.CHATROOM_PREFIX_BASE;
             try
             {
                 if (CompoundContactType == 0)
                 {
                     if (viewModel.ContactInfo.IsSecretBase())
                     {
-                        chatroomName = ProtocalUtil.CR_PREFIX_SECRET + viewModel.ChatRoomInfo.AccountName.Substring(12);
+                        chatroomName = LorraRex.Util.Common.CHATROOM_PREFIX_PAIR + viewModel.ChatRoomInfo.AccountName.Substring(12);
                     }
                     else
                     {
-                        chatroomName = ProtocalUtil.CR_PREFIX + viewModel.ChatRoomInfo.AccountName;
+                        chatroomName = LorraRex.Util.Common.CHATROOM_PREFIX_ONECHAT + viewModel.ChatRoomInfo.AccountName;
                     }
                 }
                 else if (CompoundContactType == 3)
                 {
-                    chatroomName = ProtocalUtil.CR_PREFIX + viewModel.ChatRoomInfo.AccountName;
+                    chatroomName = LorraRex.Util.Common.CHATROOM_PREFIX_ONECHAT + viewModel.ChatRoomInfo.AccountName;
                 }
             }
             catch (Exception) { }

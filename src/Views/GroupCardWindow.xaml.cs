@@ -72,8 +72,8 @@ namespace LorraRex.Views
             viewModel.DisbandTimestamp = groupInfo != null ? groupInfo.DisbandTimestamp : 0;
             viewModel.TitleText = type == 5 ? Application.Current.Resources["member_list_group_improvised"].ToString() : Application.Current.Resources["chatroom"].ToString();
             viewModel.MemberCount = $"{memberCount}";
-            var groupfolder = DataManager.GetInstance().GetFolder() + MiscDataUtil.path_group + groupId.ToString();
-            viewModel.ThumbBmp = ProfileHandler.IsEmptyPhotoKey(photo) ? "" : Path.Combine(groupfolder, photo + MiscDataUtil.PicExt);
+            var groupfolder = DataManager.GetInstance().GetFolder() + LorraRex.Util.Constants.SLASH + groupId.ToString();
+            viewModel.ThumbBmp = ProfileHandler.IsEmptyPhotoKey(photo) ? "" : Path.Combine(groupfolder, photo + LorraRex.Util.Constants.PNG);
             if (!ProfileHandler.IsEmptyPhotoKey(photo) && !File.Exists(viewModel.ThumbBmp))
                 Util.HeadPortraitUtil.GetInstance().AddDownloadTask(groupId.ToString(), photo, true);
 
@@ -1090,9 +1090,9 @@ namespace LorraRex.Views
         {
             if (isGroup && viewModel.SeedText == account)
             {
-                var groupfolder = DataManager.GetInstance().GetFolder() + MiscDataUtil.path_group + viewModel.SeedText;
+                var groupfolder = DataManager.GetInstance().GetFolder() + LorraRex.Util.Constants.SLASH + viewModel.SeedText;
 
-                this.viewModel.ThumbBmp = Path.Combine(groupfolder, photokey + MiscDataUtil.PicExt);
+                this.viewModel.ThumbBmp = Path.Combine(groupfolder, photokey + LorraRex.Util.Constants.PNG);
                 this.viewModel.RefreshThumbBmp();
             }
         }

@@ -14,6 +14,7 @@ using MessageBox = System.Windows.MessageBox;
 using SystemColors = System.Windows.SystemColors;
 using Application = System.Windows.Application;
 using System.Net.Http;
+using resxHelper = LorraRex.Util.ResourceKeys;
 
 namespace LorraRex.Views
 {
@@ -202,7 +203,7 @@ namespace LorraRex.Views
         {
             OpenFileDialog ofd = new OpenFileDialog();
             //ここに特定の文字列を指定すると、ファイルの種類を限定できます
-            ofd.Filter = $"{resxHelper.imageFilterText}";
+            ofd.Filter = $"{LorraRex.Util.ConstantUtil.OPEN_IMAGE_FILTER}";
             ofd.InitialDirectory = Environment.GetFolderPath(Environment.SpecialFolder.MyPictures);
 
             this.Deactivated -= Window_Deactivated;

@@ -14,6 +14,7 @@ using LorraRex.ViewModel;
 using LorraRex.DB.Data;
 using LorraRex.Api.Account;
 using LorraRex.Command;
+using StringUtil = LorraRex.Util.ResourceKeys;
 
 namespace LorraRex.Views
 {
@@ -84,7 +85,7 @@ namespace LorraRex.Views
                 JsonObject json = data as JsonObject;
                 try
                 {
-                    int status = int.Parse(json[JsonKeySet.KEY_STATUS].ToString());
+                    int status = int.Parse(json[ServerConstant.RESULT_CODE].ToString());
 
                     if (status == 1)
                     {
@@ -161,11 +162,11 @@ namespace LorraRex.Views
                 JsonObject json = data as JsonObject;
                 try
                 {
-                    int status = int.Parse(json[JsonKeySet.KEY_STATUS].ToString());
+                    int status = int.Parse(json[ServerConstant.RESULT_CODE].ToString());
 
                     if (status == 1)
                     {
-                        JsonArray jArray = json[JsonKeySet.KEY_LIST] as JsonArray;
+                        JsonArray jArray = json[ServerConstant.UPLOAD_OBJECTS] as JsonArray;
                         System.Threading.ThreadPool.QueueUserWorkItem(o =>
                         {
                             UploadPresignedKanbanFiles(jArray, BGPath);
@@ -208,7 +209,7 @@ namespace LorraRex.Views
         {
             JsonObject presignedLink = jArray[0] as JsonObject;
             string url = ServerConstant.GetPresignedUrl();
-            var fields = CommonUtil.GetJsonObjectFromJson(presignedLink, ApiConstants.FIELDS);
+            var fields = CommonUtil.GetJsonObjectFromJson(presignedLink, ServerConstant.FIELDS);
             string sourcePath = BGPath;
             string fileName = System.IO.Path.GetFileName(BGPath);
             FileManager fileManager = new FileManager();
@@ -247,7 +248,7 @@ namespace LorraRex.Views
                     JsonObject json = data as JsonObject;
                     try
                     {
-                        int status = int.Parse(json[JsonKeySet.KEY_STATUS].ToString());
+                        int status = int.Parse(json[ServerConstant.RESULT_CODE].ToString());
                         if (status == 1)
                         {
                             SetKanbanBackground(PicPath);
@@ -429,13 +430,13 @@ namespace LorraRex.Views
                 JsonObject json = result as JsonObject;
                 try
                 {
-                    int status = int.Parse(json[JsonKeySet.KEY_STATUS].ToString());
+                    int status = int.Parse(json[ServerConstant.RESULT_CODE].ToString());
                     if (status == 1)
                     {
                         DispatcherUtil.BeginInvoke(new Action(() =>
                         {
                             var tmpList = board.BoardCardList;
-                            JsonArray array = json[NBaseClient.JSON_KEY_DATA] as JsonArray;
+                            JsonArray array = json[Constants.KEY_INFO] as JsonArray;
                             for (int i = 0; i < array.Count; i++)
                             {
                                 KanbanCardData placeholderCard = new KanbanCardData(RoomId, array[i] as JsonObject);
@@ -444,8 +445,8 @@ namespace LorraRex.Views
 
                                 tmpList.Add(placeholderCard);
                             }
-                            if (json[NBaseClient.JSON_KEY_CARDCOUNT] != null)
-                                board.AmountOfCards = int.Parse(json[NBaseClient.JSON_KEY_CARDCOUNT].ToString());
+                            if (json[Constants.KEY_TOTAL_AMOUNT] != null)
+                                board.AmountOfCards = int.Parse(json[Constants.KEY_TOTAL_AMOUNT].ToString());
                             board.ListCard200.Clear();
                         }), 0);
                     }

@@ -20,6 +20,8 @@ using LorraRex.DB.Data;
 using LorraRex.Mqtt.Event;
 using LorraRex.Util;
 using LorraRex.ViewModel;
+using TalleraString = LorraRex.Util.ResourceKeys;
+using CommonString = LorraRex.Util.ResourceKeys;
 
 namespace LorraRex.Views
 {
@@ -56,7 +58,7 @@ namespace LorraRex.Views
                         var json = data as JsonObject;
                         try
                         {
-                            var status = int.Parse(json[NBaseClient.JSON_KEY_STATUS].ToString());
+                            var status = int.Parse(json[Constants.STATUS].ToString());
                             if (status == 1)
                             {
                             }
@@ -179,7 +181,7 @@ namespace LorraRex.Views
                     var json = data as JsonObject;
                     try
                     {
-                        var status = int.Parse(json[NBaseClient.JSON_KEY_STATUS].ToString());
+                        var status = int.Parse(json[Constants.STATUS].ToString());
                         if (status == 1)
                         {
                             if (CurrentKanbanData != null)
@@ -399,10 +401,10 @@ namespace LorraRex.Views
                     var json = data as JsonObject;
                     try
                     {
-                        var status = int.Parse(json[NBaseClient.JSON_KEY_STATUS].ToString());
+                        var status = int.Parse(json[Constants.STATUS].ToString());
                         if (status == 1)
                         {
-                            var boardCardArray = json[NBaseClient.JSON_KEY_DATA] as JsonArray;
+                            var boardCardArray = json[Constants.KEY_INFO] as JsonArray;
                             DispatcherUtil.BeginInvoke(() => 
                             {
                                 if (board.BoardCardList == null)
@@ -439,9 +441,9 @@ namespace LorraRex.Views
                                     board.BoardCardList = buffer;
                                 }
 
-                                if (json[NBaseClient.JSON_KEY_CARDCOUNT] != null)
+                                if (json[Constants.KEY_TOTAL_AMOUNT] != null)
                                 {
-                                    board.AmountOfCards = int.Parse(json[NBaseClient.JSON_KEY_CARDCOUNT].ToString());
+                                    board.AmountOfCards = int.Parse(json[Constants.KEY_TOTAL_AMOUNT].ToString());
                                 }
 
                                 board.HasLoadCards = true;

@@ -31,6 +31,7 @@ using System.Windows.Media.Effects;
 using System.Collections.ObjectModel;
 using DrawingSize = System.Drawing.Size;
 using DrawingBrushes = System.Drawing.Brushes;
+using KanbanResources = LorraRex.Util.ResourceKeys;
 
 
 namespace LorraRex.Views;

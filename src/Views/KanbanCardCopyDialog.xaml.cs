@@ -4,6 +4,7 @@ using System.Windows;
 using System.Windows.Input;
 using System.Text.Json.Nodes;
 using System.Windows.Controls;
+using MultiLanguageRes = LorraRex.Util.ResourceKeys;
 
 namespace LorraRex.Views
 {

@@ -21,6 +21,7 @@ using LorraRex.Util;
 using Microsoft.Toolkit.Uwp.Notifications;
 using MouseButtonEventArgs = System.Windows.Input.MouseButtonEventArgs;
 using QRCoder;
+using LostsForYou = LorraRex.Util.ResourceKeys;
 
 
 namespace LorraRex.Views

@@ -290,7 +290,7 @@ public partial class KanbanCardWindow : Window, IRecipient<MyAtSignAction>, IDis
                 return;
             }
 
-            if (RoomId.Contains(Consts.CUSTOMERTALK_ROOM_MAGIC_KEY))
+            if (RoomId.Contains(Constants.CUSTOMERTALK_ROOM_MAGIC_KEY))
             {
                 return;
             }
@@ -301,7 +301,7 @@ public partial class KanbanCardWindow : Window, IRecipient<MyAtSignAction>, IDis
                 return;
             }
 
-            if (!viewModel.UseAtSign && e.Text == Consts.AT)
+            if (!viewModel.UseAtSign && e.Text == ConstantUtil.AT)
             {
                 viewModel.UseAtSign = true;
                 memberLists.Focus();
@@ -317,9 +317,9 @@ public partial class KanbanCardWindow : Window, IRecipient<MyAtSignAction>, IDis
                 int atSignPosi = text.LastIndexOf('@');
                 int spacePosi = text.LastIndexOf(' ');
                 string filterWords;
-                if (e.Text == Consts.AT)
+                if (e.Text == ConstantUtil.AT)
                 {
-                    filterWords = text.Substring(text.LastIndexOf('@') + 1) + Consts.AT;
+                    filterWords = text.Substring(text.LastIndexOf('@') + 1) + ConstantUtil.AT;
                 }
                 else if (text.LastIndexOf(e.Text) == text.Length - e.Text.Length)
                 {
@@ -363,7 +363,7 @@ public partial class KanbanCardWindow : Window, IRecipient<MyAtSignAction>, IDis
             return;
         }
 
-        if (RoomId.Contains(Consts.CUSTOMERTALK_ROOM_MAGIC_KEY))
+        if (RoomId.Contains(Constants.CUSTOMERTALK_ROOM_MAGIC_KEY))
         {
             return;
         }

@@ -41,6 +41,8 @@ using static System.Net.Mime.MediaTypeNames;
 using Clipboard = System.Windows.Clipboard;
 using Image = System.Windows.Controls.Image;
 using TextBox = System.Windows.Controls.TextBox;
+using APPLICATION_CODE = LorraRex.Util.ResourceKeys;
+using CONFIG = LorraRex.Util.ResourceKeys;
 
 namespace LorraRex.Views
 {

@@ -22,6 +22,7 @@ using System.Windows.Input;
 using System.Windows.Media;
 using ContextMenu = System.Windows.Controls.ContextMenu;
 using MenuItem = System.Windows.Controls.MenuItem;
+using StaticLanguage = LorraRex.Util.ResourceKeys;
 
 namespace LorraRex.Views
 {

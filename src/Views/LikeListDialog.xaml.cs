@@ -105,7 +105,7 @@ namespace LorraRex.Views
                 contact = new Contact(0, simpleUser.UserName, simpleUser.CustomId,
                     simpleUser.DisplayName, "", false, false, "", "", false, "",
                     simpleUser.UserDisplayName, simpleUser.PhotoKey, 0, false, false, false,
-                    0, (int)ContactStatus.Undefined, false, "", 0, simpleUser.UserId, 0, false, "", (int)AccountType.Normal,
+                    0, Constants.CONTACT_STATUS_UNDEFINED, false, "", 0, simpleUser.UserId, 0, false, "", (int)Constants.CONTACT_TYPE.NORMAL,
                     -1, 0, 0, 0, 0);
             }
 
@@ -113,12 +113,12 @@ namespace LorraRex.Views
             {
                 CustomDialog dialog = new CustomDialog
                 {
-                    Title = string.Format(Application.Current.Resources[nameof(LorraRex.Resources.Strings.PrUnblockTitle)].ToString(), contact.NameForDisplay),
-                    WindowTitle = string.Format(Application.Current.Resources[nameof(LorraRex.Resources.Strings.PrUnblockTitle)].ToString(), contact.NameForDisplay),
+                    Title = string.Format(Application.Current.Resources[nameof(ResourceKeys.PrUnblockTitle)].ToString(), contact.NameForDisplay),
+                    WindowTitle = string.Format(Application.Current.Resources[nameof(ResourceKeys.PrUnblockTitle)].ToString(), contact.NameForDisplay),
                     WindowStartupLocation = WindowStartupLocation.CenterOwner,
-                    DialogMessage = string.Format(Application.Current.Resources[nameof(LorraRex.Resources.Strings.PrUnblockContent)].ToString(), contact.NameForDisplay),
-                    Button1Label = Application.Current.Resources[nameof(LorraRex.Resources.Strings.BCancel)].ToString(),
-                    Button2Label = Application.Current.Resources[nameof(LorraRex.Resources.Strings.ButtonUnblock)].ToString(),
+                    DialogMessage = string.Format(Application.Current.Resources[nameof(ResourceKeys.PrUnblockContent)].ToString(), contact.NameForDisplay),
+                    Button1Label = Application.Current.Resources[nameof(ResourceKeys.BCancel)].ToString(),
+                    Button2Label = Application.Current.Resources[nameof(ResourceKeys.ButtonUnblock)].ToString(),
                     Button2Click = (obj, ee) =>
                     {
                         if (contact.UserId > 0)
@@ -153,7 +153,7 @@ namespace LorraRex.Views
             var dpiScaleY = source.CompositionTarget.TransformToDevice.M22;
             editWin.Left = position.X / dpiScaleX;
             editWin.Top = position.Y / dpiScaleY;
-            if (editWin.SetContact(contact, nameof(LorraRex.Resources.Strings.BChat), false, null))
+            if (editWin.SetContact(contact, nameof(ResourceKeys.BChat), false, null))
             {
                 editWin.ShowWindow();
             }
@@ -189,7 +189,7 @@ namespace LorraRex.Views
                 {
                     JsonObject response = data as JsonObject;
                     int status = (int)response[JsonKeys.Status];
-                    if (status == (int)ResponseCode.OK)
+                    if (status == (int)Constants.HttpResponseCode.SUCCESS)
                     {
                         List<SimpleUserData> likeList = new List<SimpleUserData>();
                         JsonArray notelikelist = response[JsonKeys.NoteLikeList] as JsonArray;
@@ -307,7 +307,7 @@ namespace LorraRex.Views
                     
                     DispatcherUtil.BeginInvoke(new Action(() =>
                     {
-                        if (status == (int)ResponseCode.OK)
+                        if (status == (int)Constants.HttpResponseCode.SUCCESS)
                         {
                             DBManager.GetInstance().UpdateContactStatusAndBlock(contact.AccountName, contact.Status, false);
                             contact.Block = false;
@@ -351,7 +351,7 @@ namespace LorraRex.Views
                 int status = int.Parse(response[JsonKeys.Status].ToString());
                 DispatcherUtil.BeginInvoke(new Action(() =>
                 {
-                    if (status == (int)ResponseCode.OK)
+                    if (status == (int)Constants.HttpResponseCode.SUCCESS)
                     {
                         JsonArray contactlist = response[JsonKeys.ContactList] as JsonArray;
                         if (contactlist.Count == 0)

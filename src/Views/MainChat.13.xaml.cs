@@ -40,9 +40,9 @@ namespace LorraRex.Views
                 }
                 if (srcPath.Equals(""))
                 { // 없는 경우
-                    if(!Directory.Exists(DataManager.GetInstance().GetFolder() + "\\" + Datas.FOLDER_FILE))
+                    if(!Directory.Exists(DataManager.GetInstance().GetFolder() + "\\" + LorraRex.Util.Constants.FOLDER_FILE))
                     {
-                        Directory.CreateDirectory(DataManager.GetInstance().GetFolder() + "\\" + Datas.FOLDER_FILE);
+                        Directory.CreateDirectory(DataManager.GetInstance().GetFolder() + "\\" + LorraRex.Util.Constants.FOLDER_FILE);
                     }
                     string destPath = OpenFileUtil.SaveFileAs("", Path.GetFileName(CommonUtil.GetStringFromJson(msgOBJ, "oriPath", "")), false, otherPath);
                     if (destPath != "")
@@ -98,13 +98,13 @@ namespace LorraRex.Views
                 String srcPath = isGif ? (CommonUtil.GetStringFromJson(msgOBJ, "localPath", "")) : (CommonUtil.GetStringFromJson(msgOBJ, "oriPath", ""));
                 if (File.Exists(srcPath))
                 {
-                    string fileName = Datas.FILE_NAME_PREFIX + DateTime.Now.ToString(Datas.FILE_NAME_FORMAT) + (isGif ? Datas.IMAGE_GIF_FILE_TYPE : Datas.IMAGE_FILE_TYPE);
+                    string fileName = LorraRex.Util.Constants.FILE_NAME_PREFIX + DateTime.Now.ToString(LorraRex.Util.Constants.FILE_NAME_FORMAT) + (isGif ? LorraRex.Util.ConstantUtil.IMAGE_EXTENSION5 : LorraRex.Util.Constants.PNG);
                     OpenFileUtil.SaveFileAs(srcPath, fileName, true, true);
                 }
                 else
                 {
                     bool overSize = false;
-                    if (msgOBJ[Datas.META_KEY_EXCEEDS_LIMIT_YN] != null && ((int)msgOBJ[Datas.META_KEY_EXCEEDS_LIMIT_YN]) == 1)
+                    if (msgOBJ[LorraRex.Util.Constant.CONTENT] != null && ((int)msgOBJ[LorraRex.Util.Constant.CONTENT]) == 1)
                     {
                         overSize = true;
                     }
@@ -116,11 +116,11 @@ namespace LorraRex.Views
                             message.Downloading = true;
                         });
 
-                        if (!Directory.Exists(DataManager.GetInstance().GetFolder() + "\\" + Datas.FOLDER_FILE))
+                        if (!Directory.Exists(DataManager.GetInstance().GetFolder() + "\\" + LorraRex.Util.Constants.FOLDER_FILE))
                         {
-                            Directory.CreateDirectory(DataManager.GetInstance().GetFolder() + "\\" + Datas.FOLDER_FILE);
+                            Directory.CreateDirectory(DataManager.GetInstance().GetFolder() + "\\" + LorraRex.Util.Constants.FOLDER_FILE);
                         }
-                        string fileName = Datas.FILE_NAME_PREFIX + DateTime.Now.ToString(Datas.FILE_NAME_FORMAT) + (isGif ? Datas.IMAGE_GIF_FILE_TYPE : Datas.IMAGE_FILE_TYPE);
+                        string fileName = LorraRex.Util.Constants.FILE_NAME_PREFIX + DateTime.Now.ToString(LorraRex.Util.Constants.FILE_NAME_FORMAT) + (isGif ? LorraRex.Util.ConstantUtil.IMAGE_EXTENSION5 : LorraRex.Util.Constants.PNG);
                         string destPath = OpenFileUtil.SaveFileAs("", fileName, false, true);
                         if (destPath != "")
                         {
@@ -143,7 +143,7 @@ namespace LorraRex.Views
                     if (message.Status != 404)
                     {
                         bool overSize = false;
-                        if (msgOBJ[Datas.META_KEY_EXCEEDS_LIMIT_YN] != null && ((int)msgOBJ[Datas.META_KEY_EXCEEDS_LIMIT_YN]) == 1)
+                        if (msgOBJ[LorraRex.Util.Constant.CONTENT] != null && ((int)msgOBJ[LorraRex.Util.Constant.CONTENT]) == 1)
                         {
                             overSize = true;
                         }
@@ -153,12 +153,12 @@ namespace LorraRex.Views
                             {
                                 message.Downloading = true;
                             });
-                            if (!Directory.Exists(DataManager.GetInstance().GetFolder() + "\\" + Datas.FOLDER_FILE))
+                            if (!Directory.Exists(DataManager.GetInstance().GetFolder() + "\\" + LorraRex.Util.Constants.FOLDER_FILE))
                             {
-                                Directory.CreateDirectory(DataManager.GetInstance().GetFolder() + "\\" + Datas.FOLDER_FILE);
+                                Directory.CreateDirectory(DataManager.GetInstance().GetFolder() + "\\" + LorraRex.Util.Constants.FOLDER_FILE);
                             }
                             String name = Path.GetFileName(CommonUtil.GetStringFromJson(msgOBJ, "oriPath", ""));
-                            string destPath = OpenFileUtil.SaveFileAs("", name == "" ? Datas.FILE_NAME_PREFIX + DateTime.Now.ToString(Datas.FILE_NAME_FORMAT) + Datas.FILE_TYPE_MP4 : name, false, true);
+                            string destPath = OpenFileUtil.SaveFileAs("", name == "" ? LorraRex.Util.Constants.FILE_NAME_PREFIX + DateTime.Now.ToString(LorraRex.Util.Constants.FILE_NAME_FORMAT) + LorraRex.Util.Constants.FILE_TYPE_MP4 : name, false, true);
                             if (destPath != "")
                             {
                                 DownloadUtil.GetInstance().Add(message, FileType.Video, msgOBJ["oriPath"].ToString(), destPath);
@@ -172,7 +172,7 @@ namespace LorraRex.Views
                 string voicePath = CommonUtil.GetStringFromJson(msgOBJ, "oriPath", "");
                 if (File.Exists(voicePath))
                 {
-                    string fileName = Datas.FILE_NAME_PREFIX + DateTime.Now.ToString(Datas.FILE_NAME_FORMAT) + Datas.FILE_TYPE_WAV;
+                    string fileName = LorraRex.Util.Constants.FILE_NAME_PREFIX + DateTime.Now.ToString(LorraRex.Util.Constants.FILE_NAME_FORMAT) + LorraRex.Util.Constants.FILE_TYPE_WAV;
                     string outputPath = OpenFileUtil.SaveFileAs(voicePath, fileName, true, true);
                     if (outputPath.Length > 2)
                     {
@@ -225,7 +225,7 @@ namespace LorraRex.Views
 
         private bool CheckIsGifImage(JsonObject msgOBJ)
         {
-            if (msgOBJ[Datas.META_KEY_ANIMATED_EMOJI] != null && !msgOBJ[Datas.META_KEY_ANIMATED_EMOJI].ToString().Equals(string.Empty)) return true;
+            if (msgOBJ[LorraRex.Mqtt.MessageKeyConstant.GIF_KEY] != null && !msgOBJ[LorraRex.Mqtt.MessageKeyConstant.GIF_KEY].ToString().Equals(string.Empty)) return true;
 
             if (msgOBJ["localPath"] != null)
             {
@@ -256,7 +256,7 @@ namespace LorraRex.Views
                     //SERVER SYNC
                     if (ConstantUtil.SyncDraft())
                     {
-                        string pKey = chatRoom.GroupInfo.GroupType == 1 ? String.Format(Base.Settings.SyncPKeyFormat, chatRoom.GroupInfo.ID) : String.Format(Base.Settings.SyncPKeyGroupFormat, chatRoom.GroupInfo.ID);
+                        string pKey = chatRoom.GroupInfo.GroupType == 1 ? String.Format(LorraRex.Mqtt.MqttTopics.TOPIC_ANONYMOUS, chatRoom.GroupInfo.ID) : String.Format(LorraRex.Mqtt.MqttTopics.TOPIC_GROUP_MESSAGEBOX, chatRoom.GroupInfo.ID);
                         SyncManager.GetInstance().SaveDraft(pKey, text);
                     }
                 }
@@ -274,17 +274,17 @@ namespace LorraRex.Views
                     if (ConstantUtil.SyncDraft())
                     {
                         string pKey;
-                        if (chatRoom.ChatRoom.AccountName.StartsWith(Datas.NO_FRIEND_CHAT_ROOM_SECRET_PREFIX))  //NoFriend 1:1
+                        if (chatRoom.ChatRoom.AccountName.StartsWith(LorraRex.Util.COSNT.ChatInternalPrefix))  //NoFriend 1:1
                         {
-                            pKey = String.Format(Base.Settings.SyncPKeyNoFriendChatFormat, chatRoom.ChatRoom.AccountName.Substring(12));
+                            pKey = String.Format(LorraRex.Mqtt.MqttTopics.TOPIC_MESSAGEBOX, chatRoom.ChatRoom.AccountName.Substring(12));
                         }
-                        else if (chatRoom.ChatRoom.AccountName.StartsWith(Datas.SECRET_CHAT_ROOM_PREFIX))  //Friend 1:1
+                        else if (chatRoom.ChatRoom.AccountName.StartsWith(LorraRex.Util.Constants.BotPrefix))  //Friend 1:1
                         {
-                            pKey = String.Format(Base.Settings.SyncPKeyFriendChatFormat, chatRoom.ChatRoom.AccountName);
+                            pKey = String.Format(LorraRex.Mqtt.MqttTopics.TOPIC_BOT_MESSAGEBOX, chatRoom.ChatRoom.AccountName);
                         }
                         else
                         {
-                            pKey = String.Format(Base.Settings.SyncPKeyChatFormat, chatRoom.ChatRoom.AccountName);
+                            pKey = String.Format(LorraRex.Mqtt.MqttTopics.TOPIC_MESSAGEBOX, chatRoom.ChatRoom.AccountName);
                         }
 
                         SyncManager.GetInstance().SaveDraft(pKey, text);

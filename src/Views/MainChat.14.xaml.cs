@@ -99,8 +99,8 @@ namespace LorraRex.Views
                         || baseMessage.MsgType == 909)
                     {
                         JsonObject msgObject = CommonUtil.GetJsonObjectFromString(baseMessage.OriMsg);
-                        long kanbanId = CommonUtil.GetLongFromJson(msgObject, ProtocolKeys.KanbanKeys.KANBAN_KEY, -1);
-                        long cardId = CommonUtil.GetLongFromJson(msgObject, ProtocolKeys.KanbanKeys.CARD_KEY, 0);
+                        long kanbanId = CommonUtil.GetLongFromJson(msgObject, LorraRex.Util.Constants.KeyKBID, -1);
+                        long cardId = CommonUtil.GetLongFromJson(msgObject, LorraRex.Util.Constants.KeyCardId, 0);
                         ShowKanbanCardWindow(viewModel.GetCurrentRoomId(), kanbanId, cardId, null, viewModel.RoomDisplayText, true);
                     }
                     else if (baseMessage.MsgType == 906)
@@ -113,10 +113,10 @@ namespace LorraRex.Views
                             }
                             Mouse.OverrideCursor = Cursors.Wait;
                             JsonObject obj = CommonUtil.GetJsonObjectFromString(baseMessage.OriMsg);
-                            long kanbanId = (long)obj[ProtocolKeys.KanbanKeys.KANBAN_KEY];
-                            long cardId = (long)obj[ProtocolKeys.KanbanKeys.CARD_KEY];
-                            string roodId = obj[ProtocolKeys.RoomKeys.ROOM_KEY].ToString();
-                            string title = CommonUtil.GetStringFromJson(obj, ProtocolKeys.KanbanKeys.KANBAN_TITLE, "");
+                            long kanbanId = (long)obj[LorraRex.Util.Constants.KeyKBID];
+                            long cardId = (long)obj[LorraRex.Util.Constants.KeyCardId];
+                            string roodId = obj[LorraRex.Util.MessageKey.RoomId].ToString();
+                            string title = CommonUtil.GetStringFromJson(obj, LorraRex.DB.Data.KanbanKeys.TITLE, "");
 
                             GetKanbanCardDetail(kanbanId, 
                                 cardId, 
@@ -147,7 +147,7 @@ namespace LorraRex.Views
                         JsonObject jsonObject = CommonUtil.GetJsonObjectFromString(baseMessage.OriMsg);
                         var startInfo = new ProcessStartInfo
                         {
-                            FileName = string.Format("https://www.google.com/maps/@{0},{1},15z", Uri.EscapeDataString(jsonObject[ProtocolKeys.LocationKeys.LOCATION_KEY][ProtocolKeys.LocationKeys.LATI_KEY].ToString()), Uri.EscapeDataString(jsonObject[ProtocolKeys.LocationKeys.LOCATION_KEY][ProtocolKeys.LocationKeys.LONGI_KEY].ToString())),
+                            FileName = string.Format("https://www.google.com/maps/@{0},{1},15z", Uri.EscapeDataString(jsonObject[LorraRex.Util.ConstantUtil.LAT_LONG_KEY][LorraRex.Util.ConstantUtil.KEY_MSG_LATITUDE].ToString()), Uri.EscapeDataString(jsonObject[LorraRex.Util.ConstantUtil.LAT_LONG_KEY][LorraRex.Util.ConstantUtil.KEY_MSG_LONGITUDE].ToString())),
                             UseShellExecute = true
                         };
                         Process.Start(startInfo);
@@ -157,7 +157,7 @@ namespace LorraRex.Views
                         try
                         {
                             JsonObject obj = CommonUtil.GetJsonObjectFromString(baseMessage.Msg);
-                            int kanbanId = int.Parse(obj[ProtocolKeys.KanbanKeys.KANBAN_KEY].ToString());
+                            int kanbanId = int.Parse(obj[LorraRex.Util.Constants.KeyKBID].ToString());
                             ShowKanbanBoardWindow(viewModel.GetCurrentRoomId(true), viewModel.RoomDisplayText, kanbanId);
                         }
                         catch
@@ -180,7 +180,7 @@ namespace LorraRex.Views
         {
             string result = kanbanTitle;
 
-            if (roomId.Contains(ProtocolKeys.RoomKeys.ROOM_PRIVATE_PREFIX))
+            if (roomId.Contains(LorraRex.Util.Constants.MINUS))
             {
                 bool find = false;
                 string[] users = roomId.Split('-');
@@ -220,19 +220,19 @@ namespace LorraRex.Views
                     try
                     {
                         JsonObject dataObject = data as JsonObject;
-                        int result = (int)dataObject[ProtocolKeys.KanbanKeys.RESULT_KEY];
+                        int result = (int)dataObject[LorraRex.Util.Constants.STATUS];
                         if (result == 1)
                         {
-                            JsonObject noteObject = dataObject[ProtocolKeys.Note] as JsonObject;
-                            string type = CommonUtil.GetStringFromJson(noteObject, ProtocolKeys.VDesktopKeys.Type, ProtocolKeys.VDesktopKeys.Post);
+                            JsonObject noteObject = dataObject[LorraRex.Util.MessageKey.Note] as JsonObject;
+                            string type = CommonUtil.GetStringFromJson(noteObject, LorraRex.DB.DbConsts.KEY_NOTE_TYPE, LorraRex.Util.ConstantUtil.NOTE_TYPE_POST);
                             
-                            bool viewer = CommonUtil.CheckSelfIsViewer(CommonUtil.GetStringFromJson(noteObject, ProtocolKeys.RoomKeys.ROOM_KEY, ""));
+                            bool viewer = CommonUtil.CheckSelfIsViewer(CommonUtil.GetStringFromJson(noteObject, LorraRex.Util.MessageKey.RoomId, ""));
                                 
                             switch (type)
                             {
-                                case ProtocolKeys.VDesktopKeys.Post:
+                                case LorraRex.Util.ConstantUtil.NOTE_TYPE_POST:
                                     {
-                                        string roomId = noteObject[ProtocolKeys.RoomKeys.ROOM_KEY].ToString();
+                                        string roomId = noteObject[LorraRex.Util.MessageKey.RoomId].ToString();
                                         if(CommonUtil.IsMomentRoomId(roomId) && ConstantUtil.EnableMoment(DataManager.GetInstance().GetAccount()) == false)
                                         {
                                             DispatcherUtil.BeginInvoke(new Action(() =>
@@ -249,7 +249,7 @@ namespace LorraRex.Views
 
                                         momentDetailList.Add(new MomentDetailData(momentData));
 
-                                        JsonArray jsonArray = CommonUtil.GetJArrayFromJson(noteObject, ProtocolKeys.MomentKeys.HISTORY_KEY);
+                                        JsonArray jsonArray = CommonUtil.GetJArrayFromJson(noteObject, LorraRex.Util.MessageKey.Replies);
 
                                         for (int i = 0; i < jsonArray.Count; ++i)
                                         {
@@ -261,11 +261,11 @@ namespace LorraRex.Views
                                                 MomentDetailData replyDetailData = new MomentDetailData(replyData, roomId);
                                                 momentDetailList.Add(replyDetailData);
 
-                                                if (jsonObject[ProtocolKeys.MomentKeys.TREPLY_LIST_KEY] != null && replyDetailData.ShowReply)
+                                                if (jsonObject[LorraRex.Util.MessageKey.Refers] != null && replyDetailData.ShowReply)
                                                 {
                                                     MomentDetailData referReplyDetailData = null;
 
-                                                    JsonArray referReplyArray = CommonUtil.GetJArrayFromJson(jsonObject, ProtocolKeys.MomentKeys.TREPLY_LIST_KEY);
+                                                    JsonArray referReplyArray = CommonUtil.GetJArrayFromJson(jsonObject, LorraRex.Util.MessageKey.Refers);
                                                     for (int j = 0; j < referReplyArray.Count; j++)
                                                     {
                                                         JsonObject referReplyObject = referReplyArray[j] as JsonObject;
@@ -298,7 +298,7 @@ namespace LorraRex.Views
                                     }
                                     break;
 
-                                case ProtocolKeys.MomentKeys.Album:
+                                case LorraRex.Util.ConstantUtil.NOTE_TYPE_ALBUM:
                                     {
                                         DispatcherUtil.BeginInvoke(new Action(() =>
                                         {
@@ -317,11 +317,11 @@ namespace LorraRex.Views
                             DispatcherUtil.BeginInvoke(new Action(() =>
                             {
                                 Mouse.OverrideCursor = null;
-                                if (noteType == ProtocolKeys.VDesktopKeys.Post)
+                                if (noteType == LorraRex.Util.ConstantUtil.NOTE_TYPE_POST)
                                 {
                                     ShowNoPostDialog();
                                 }
-                                else if(noteType == ProtocolKeys.VDesktopKeys.Album)
+                                else if(noteType == LorraRex.Util.ConstantUtil.NOTE_TYPE_ALBUM)
                                 {
                                     ShowAlbumDeletedDialog();
                                 }
@@ -370,13 +370,13 @@ namespace LorraRex.Views
                     JsonObject dataObject = data as JsonObject;
                     try
                     {
-                        int result = int.Parse(dataObject[ProtocolKeys.KanbanKeys.RESULT_KEY].ToString());
+                        int result = int.Parse(dataObject[LorraRex.Util.Constants.STATUS].ToString());
                         if (result == 1)
                         {
-                            JsonObject card = CommonUtil.GetJsonObjectFromJson(dataObject, ProtocolKeys.KanbanKeys.CARD_DETAIL);
-                            int kanbanRole = CommonUtil.GetIntFromJson(card, ProtocolKeys.KanbanKeys.KANBAN_ROLE, 1);
-                            int cardRole = CommonUtil.GetIntFromJson(card, ProtocolKeys.KanbanKeys.CARD_ROLE, 2);
-                            int deleted = CommonUtil.GetIntFromJson(card, ProtocolKeys.KanbanKeys.DELETED, 2);
+                            JsonObject card = CommonUtil.GetJsonObjectFromJson(dataObject, LorraRex.Util.MessageKey.CONTENT);
+                            int kanbanRole = CommonUtil.GetIntFromJson(card, LorraRex.Util.Constants.KANBAN_ROLE, 1);
+                            int cardRole = CommonUtil.GetIntFromJson(card, LorraRex.Util.Constants.CARD_ROLE, 2);
+                            int deleted = CommonUtil.GetIntFromJson(card, LorraRex.Util.Constants.DELETED, 2);
                             if (cardRole == 0 && kanbanRole == 0)
                             {
                                 DispatcherUtil.BeginInvoke(new Action(() =>

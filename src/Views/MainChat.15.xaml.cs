@@ -34,11 +34,11 @@ namespace LorraRex.Views
         private void DeletePost(PostData postData)
         {
             string msg = string.Empty;
-            if (postData.Type == ULB.Constant.POST)
+            if (postData.Type == LorraRex.DB.Data.ChatApi.POST_TYPE_POST)
             {
                 msg = System.Windows.Application.Current.Resources["Data_Create_Post_Delete_Confirm"].ToString();
             }
-            else if (postData.Type == ULB.Constant.MOMENT)
+            else if (postData.Type == LorraRex.Util.Constants.POST_TYPE_MOMENT)
             {
                 msg = System.Windows.Application.Current.Resources["Data_Create_Moment_Delete_Confirm"].ToString();
             }
@@ -65,20 +65,20 @@ namespace LorraRex.Views
             MomentData momentData = new MomentData(postData);
             if (momentData.IsValid)
             {
-                CreateMomentWindow createMomentWindow = DataManager.GetInstance().GetCreateMomentWindow(momentData.RoomId + ULB.Constant.UNDERLINE + momentData.NoteId);
+                CreateMomentWindow createMomentWindow = DataManager.GetInstance().GetCreateMomentWindow(momentData.RoomId + LorraRex.Util.Constants.UNDERLINE + momentData.NoteId);
                 if (createMomentWindow != null)
                 {
                     createMomentWindow.Activate();
                     return;
                 }
-                if (postData.Type == ULB.Constant.POST)
+                if (postData.Type == LorraRex.DB.Data.ChatApi.POST_TYPE_POST)
                 {
                     //add for reedit current post    
-                    ShowCreatePostDialog(momentData, ULB.Constant.POST);
+                    ShowCreatePostDialog(momentData, LorraRex.DB.Data.ChatApi.POST_TYPE_POST);
                 }
-                else if (postData.Type == ULB.Constant.MOMENT)
+                else if (postData.Type == LorraRex.Util.Constants.POST_TYPE_MOMENT)
                 {
-                    ShowCreatePostDialog(momentData, ULB.Constant.MOMENT);
+                    ShowCreatePostDialog(momentData, LorraRex.Util.Constants.POST_TYPE_MOMENT);
                 }
             }
         }
@@ -237,13 +237,13 @@ namespace LorraRex.Views
                         string name = "";
                         if (m.MsgType == 2)
                         {
-                            name = ULB.Constant.VID + MessageDateTimeConverter.GetDateTimeString(TimeUtil.GetCurrentMilliseconds());
+                            name = LorraRex.Util.Constants.ForPhrase + MessageDateTimeConverter.GetDateTimeString(TimeUtil.GetCurrentMilliseconds());
                         }
                         string pre = name;
                         int index = 1;
                         while (defaultName.Contains(name))
                         {
-                            name = pre + ULB.Constant.UNDERLINE + index;
+                            name = pre + LorraRex.Util.Constants.UNDERLINE + index;
                             index++;
                         }
                         defaultName.Add(name);
@@ -271,15 +271,15 @@ namespace LorraRex.Views
                 try
                 {
                     System.Text.Json.Nodes.JsonObject msgObj = CommonUtil.GetJsonObjectFromString(msg.Msg);
-                    string fileName = CommonUtil.GetStringFromJson(msgObj, ULB.Constant.NAME, "");
+                    string fileName = CommonUtil.GetStringFromJson(msgObj, LorraRex.Mqtt.MessageKeyConstant.FILE_NAME, "");
                     if (fileName.Equals(""))
                     {
-                        fileName = CommonUtil.GetStringFromJson(msgObj, ULB.Constant.DisplayText, "");
+                        fileName = CommonUtil.GetStringFromJson(msgObj, LorraRex.Util.MessageKey.NAME, "");
                     }
                     bool isGroup = false;
                     if (msg is AlbumMediaData) isGroup = (msg as AlbumMediaData).IsGroup;
                     else if (msg is GroupMessage) isGroup = true;
-                    string path = DataManager.GetInstance().GetFolder() + ULB.Constant.FILESLASH + (isGroup ? ULB.Constant.G : ULB.Constant.S) + msg.ID + ULB.Constant.UNDERLINE + fileName + ULB.Constant.DOTJPG;
+                    string path = DataManager.GetInstance().GetFolder() + LorraRex.Util.Constants.SLASH + (isGroup ? LorraRex.Util.Common.CHATROOM_PREFIX_GROUP : LorraRex.Util.Common.CHATROOM_PREFIX_ONECHAT) + msg.ID + LorraRex.Util.Constants.UNDERLINE + fileName + LorraRex.Util.ConstantUtil.IMAGE_EXTENSION1;
                     if (File.Exists(path) && new FileInfo(path).Length > 0)
                     {
                         DispatcherUtil.BeginInvoke(() =>
@@ -309,13 +309,13 @@ namespace LorraRex.Views
                         }
                     }
 
-                    if (CommonUtil.GetStringFromJson(msgObj, ULB.Constant.NAME, "").Equals(string.Empty))
+                    if (CommonUtil.GetStringFromJson(msgObj, LorraRex.Mqtt.MessageKeyConstant.FILE_NAME, "").Equals(string.Empty))
                     {
-                        DownloadUtil.GetInstance().Add(msg, FileType.Image, CommonUtil.GetStringFromJson(msgObj, ULB.Constant.FILE, ""));
+                        DownloadUtil.GetInstance().Add(msg, FileType.Image, CommonUtil.GetStringFromJson(msgObj, LorraRex.Mqtt.MessageKeyConstant.IMAGE_KEY, ""));
                     }
                     else
                     {
-                        DownloadUtil.GetInstance().Add(msg, FileType.Image, CommonUtil.GetStringFromJson(msgObj, ULB.Constant.NAME, ""));
+                        DownloadUtil.GetInstance().Add(msg, FileType.Image, CommonUtil.GetStringFromJson(msgObj, LorraRex.Mqtt.MessageKeyConstant.FILE_NAME, ""));
                     }
                     int count = 0;
                     while (!File.Exists(path))
@@ -517,17 +517,17 @@ namespace LorraRex.Views
                     switch (baseMessage.MsgType)
                     {
                         case 6:
-                            path = msgObj[ULB.Constant.FILE].ToString();
+                            path = msgObj[LorraRex.Mqtt.MessageKeyConstant.IMAGE_KEY].ToString();
                             break;
                         case 2:
-                            path = msgObj[ULB.Constant.FILE].ToString();
+                            path = msgObj[LorraRex.Mqtt.MessageKeyConstant.IMAGE_KEY].ToString();
                             break;
                         case 8:
                         case 105:
-                            path = msgObj[ULB.Constant.FILEPATH].ToString();
+                            path = msgObj[LorraRex.Mqtt.MessageKeyConstant.FILE_KEY].ToString();
                             break;
                         case 3:
-                            path = msgObj[ULB.Constant.FILE].ToString();
+                            path = msgObj[LorraRex.Mqtt.MessageKeyConstant.IMAGE_KEY].ToString();
                             break;
                         case 4:
                             break;
@@ -578,13 +578,13 @@ namespace LorraRex.Views
                         string name = "";
                         if (m.MsgType == 2)
                         {
-                            name = ULB.Constant.VID + MessageDateTimeConverter.GetDateTimeString(TimeUtil.GetCurrentMilliseconds());
+                            name = LorraRex.Util.Constants.ForPhrase + MessageDateTimeConverter.GetDateTimeString(TimeUtil.GetCurrentMilliseconds());
                         }
                         string pre = name;
                         int index = 1;
                         while (defaultName.Contains(name))
                         {
-                            name = pre + ULB.Constant.UNDERLINE + index;
+                            name = pre + LorraRex.Util.Constants.UNDERLINE + index;
                             index++;
                         }
                         defaultName.Add(name);
@@ -612,13 +612,13 @@ namespace LorraRex.Views
             {
                 return;
             }
-            CreateMomentWindow createMomentWindow = DataManager.GetInstance().GetCreateMomentWindow(roomId + ULB.Constant.UNDERLINE + ULB.Constant.MOMENT);
+            CreateMomentWindow createMomentWindow = DataManager.GetInstance().GetCreateMomentWindow(roomId + LorraRex.Util.Constants.UNDERLINE + LorraRex.Util.Constants.POST_TYPE_MOMENT);
             if (createMomentWindow != null)
             {
                 createMomentWindow.ClearContent();
                 createMomentWindow.Close();
             }
-            CreateMomentWindow window = new(viewModel.RoomDisplayText, roomId, content, filePath, defaultName, ULB.Constant.POST);
+            CreateMomentWindow window = new(viewModel.RoomDisplayText, roomId, string.Join(Environment.NewLine, content), filePath, defaultName, LorraRex.DB.Data.ChatApi.POST_TYPE_POST);
             window.WindowStartupLocation = WindowStartupLocation.CenterScreen;
             window.Show();
         }

@@ -71,7 +71,7 @@ namespace LorraRex.Views
                     List<BaseMessage> needDownloadFiles = new List<BaseMessage>();
                     for (int i = msg.Count - 1; i >= 0; i--)
                     {
-                        bool needWrite = (Util.ConstantUtil.GetEnableNoteAlbumVideo(DataManager.GetInstance().GetAccount())) ? (msg[i].MsgType == MessageDataType.MEDIA || msg[i].MsgType == MessageDataType.BIBLE_AUDIO) : (msg[i].MsgType == MessageDataType.MEDIA);
+                        bool needWrite = (Util.ConstantUtil.GetEnableNoteAlbumVideo(DataManager.GetInstance().GetAccount())) ? (msg[i].MsgType == (int)LorraRex.DB.DBSchema.MessageType.DB_MESSAGE_TYPE_IMAGE || msg[i].MsgType == (int)LorraRex.DB.DBSchema.MessageType.DB_MESSAGE_TYPE_VIDEO) : (msg[i].MsgType == (int)LorraRex.DB.DBSchema.MessageType.DB_MESSAGE_TYPE_IMAGE);
                         if (needWrite == true && !CheckHaveFile(msg[i]))
                         {
                             if (msg[i].ServerTime <= TimeUtil.GetCurrentMilliseconds() - 2592000000L)
@@ -170,7 +170,7 @@ namespace LorraRex.Views
                 {
                     filePath.Add(GetFilePath(baseMessage));
                     string title = "";
-                    if (baseMessage.MsgType == MessageDataType.MEDIA)
+                    if (baseMessage.MsgType == (int)LorraRex.DB.DBSchema.MessageType.DB_MESSAGE_TYPE_IMAGE)
                     {
                         title = Constants.ForPhrase + MessageDateTimeConverter.GetDateTimeString(TimeUtil.GetCurrentMilliseconds());
                     }
@@ -284,7 +284,7 @@ namespace LorraRex.Views
             try
             {
                 JsonObject jObject = CommonUtil.GetJsonObjectFromString(msg.Msg);
-                if (msg.MsgType == MessageDataType.BIBLE_PHOTO)
+                if (msg.MsgType == (int)LorraRex.DB.DBSchema.MessageType.DB_MESSAGE_TYPE_GIF)
                 {
                     string path = CommonUtil.GetStringFromJson(jObject, Constants.KeyFileURL, "");
                     if (path != "" && System.IO.File.Exists(path))
@@ -292,7 +292,7 @@ namespace LorraRex.Views
                         filePath = path;
                     }
                 }
-                else if (msg.MsgType == MessageDataType.MEDIA)
+                else if (msg.MsgType == (int)LorraRex.DB.DBSchema.MessageType.DB_MESSAGE_TYPE_IMAGE)
                 {
                     string path = CommonUtil.GetStringFromJson(jObject, Constants.KeyFilePath, "");
                     if (path != "" && System.IO.File.Exists(path))
@@ -310,7 +310,7 @@ namespace LorraRex.Views
                         }
                     }
                 }
-                else if (msg.MsgType == MessageDataType.BIBLE_AUDIO)
+                else if (msg.MsgType == (int)LorraRex.DB.DBSchema.MessageType.DB_MESSAGE_TYPE_VIDEO)
                 {
                     string path = CommonUtil.GetStringFromJson(jObject, Constants.KeyFilePath, "");
                     if (path != "" && System.IO.File.Exists(path))
@@ -318,7 +318,7 @@ namespace LorraRex.Views
                         filePath = path;
                     }
                 }
-                else if (msg.MsgType == MessageDataType.VOICE)
+                else if (msg.MsgType == (int)LorraRex.DB.DBSchema.MessageType.DB_MESSAGE_TYPE_VOICE)
                 {
                     string path = CommonUtil.GetStringFromJson(jObject, Constants.KeyFilePath, "");
                     if (path != "" && System.IO.File.Exists(path))
@@ -340,9 +340,9 @@ namespace LorraRex.Views
             try
             {
                 JsonObject json = CommonUtil.GetJsonObjectFromString(msg.Msg);
-                if (json[TextMsgData.Text] != null)
+                if (json[LorraRex.Util.Constant.TEXT_KEY] != null)
                 {
-                    content = CommonUtil.GetStringFromJson(json, TextMsgData.Text, "");
+                    content = CommonUtil.GetStringFromJson(json, LorraRex.Util.Constant.TEXT_KEY, "");
                 }
             }
             catch (Exception e)
@@ -482,7 +482,7 @@ namespace LorraRex.Views
             if (originalSource == null) return;
             if (listMessage.ItemContainerGenerator.ItemFromContainer(originalSource) is BaseMessage msg)
             {
-                if (msg.MsgType == MessageDataType.KANBAN || msg.MsgType == MessageDataType.TASK1 || msg.MsgType == MessageDataType.TASK2)
+                if (msg.MsgType == (int)LorraRex.DB.DBSchema.MessageType.DB_MESSAGE_TYPE_KANBAN_NEW_CARD || msg.MsgType == (int)LorraRex.DB.DBSchema.MessageType.DB_MESSAGE_TYPE_KANBAN_SHARE_CARD || msg.MsgType == (int)LorraRex.DB.DBSchema.MessageType.DB_MESSAGE_TYPE_KANBAN_DELEGATE)
                 {
                     JsonObject jObject = CommonUtil.GetJsonObjectFromString(msg.Msg);
                     long kanbanId = CommonUtil.GetLongFromJson(jObject, Constants.KeyKBID, -1);
@@ -525,7 +525,7 @@ namespace LorraRex.Views
             if (originalSource == null) return;
             if (listMessage.ItemContainerGenerator.ItemFromContainer(originalSource) is BaseMessage msg)
             {
-                if (msg.MsgType == MessageDataType.KANBAN_ANNOUNCE || msg.MsgType == MessageDataType.TASK_ANNOUNCE1 || msg.MsgType == MessageDataType.TASK_ANNOUNCE2)
+                if (msg.MsgType == (int)LorraRex.DB.DBSchema.MessageType.DB_MESSAGE_TYPE_NEW_POST || msg.MsgType == (int)LorraRex.DB.DBSchema.MessageType.DB_MESSAGE_TYPE_SHARE_POST || msg.MsgType == (int)LorraRex.DB.DBSchema.MessageType.DB_MESSAGE_TYPE_NEW_COMMENT)
                 {
                     JsonObject jObject = CommonUtil.GetJsonObjectFromString(msg.Msg);
                     long articleId = CommonUtil.GetLongFromJson(jObject, Constants.KeyCardId, 0);

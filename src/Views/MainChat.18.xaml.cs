@@ -276,7 +276,7 @@ public partial class MainChat : UserControl, IDisposable, IRecipient<MainChatAct
             ex => LogUtil.GetInstance().Error(typeof(MainChat), $"Could not instantiate WebView. Exception: {ex}"));
         if (webBrowser != null)
         {
-            var htmlHeader = HtmlCefUtil.GetWebBrowserHtmlHeader();
+            var htmlHeader = LorraRex.Util.CommonUtil.GetWebBrowserHtmlHeader();
             webBrowser.IsBrowserInitializedChanged += WebBrowser_IsBrowserInitializedChanged;
             gridWebBrowser.Children.Add(webBrowser);
 

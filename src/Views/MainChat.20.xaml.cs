@@ -44,29 +44,29 @@ namespace LorraRex.Views
             AccountManager.GetInstance().GetQRCodeInfo((object data) =>
             {
                 var jsonObject = data as JsonObject;
-                var status = CommonUtil.GetIntFromJson(jsonObject, Protocol.Status, 0);
+                var status = CommonUtil.GetIntFromJson(jsonObject, LorraRex.Util.Constants.STATUS, 0);
                 switch (status)
                 {
                     case 1:
                         {
-                            var info = CommonUtil.GetJsonObjectFromJson(jsonObject, Protocol.Info);
-                            var type = (int)info[Protocol.Info];
-                            if (type == (int)QrCardType.Group || type == 5 || type == (int)QrCardType.GroupCategoryPin)
+                            var info = CommonUtil.GetJsonObjectFromJson(jsonObject, LorraRex.Util.Constants.KEY_INFO);
+                            var type = (int)info[LorraRex.Util.Constants.KEY_TYPE];
+                            if (type == (int)LorraRex.Util.ConstantUtil.QR_INFO_TYPE.CommonGroup || type == 5 || type == (int)LorraRex.Util.ConstantUtil.QR_INFO_TYPE.SubGroup)
                             {
-                                var groupId = (long)info[Protocol.MessageId];
-                                var groupName = CommonUtil.GetStringFromJson(info, Protocol.GroupName, "");
-                                var groupIntroduction = info[Protocol.GroupIntroduction] == null ? "" : CommonUtil.GetStringFromJson(info, Protocol.GroupIntroduction, "");
-                                var groupMemberCount = (int)info[Protocol.GroupMemberCount];
-                                var groupPhoto = info[Protocol.PhotoKey].ToString();
+                                var groupId = (long)info[LorraRex.Util.Constant.ID];
+                                var groupName = CommonUtil.GetStringFromJson(info, LorraRex.Util.ConstantUtil.GROUP_NAME, "");
+                                var groupIntroduction = info[LorraRex.DB.DBSchema.GROUP_INFO_INTRODUCTION] == null ? "" : CommonUtil.GetStringFromJson(info, LorraRex.DB.DBSchema.GROUP_INFO_INTRODUCTION, "");
+                                var groupMemberCount = (int)info[LorraRex.Util.Constants.ChatRoom.MEMBER_COUNT];
+                                var groupPhoto = info[LorraRex.DB.DBSchema.GROUP_INFO_PHOTO_KEY].ToString();
 
                                 var groupInfo = DataManager.GetInstance().GetGroupInfo(groupId);
 
                                 DispatcherUtil.BeginInvoke(() =>
                                 {
-                                    if (type == (int)QrCardType.GroupCategoryPin)
+                                    if (type == (int)LorraRex.Util.ConstantUtil.QR_INFO_TYPE.SubGroup)
                                     {
-                                        var messageId = CommonUtil.GetLongFromJson(info, Protocol.ReadMessageId);
-                                        var chatroomId = CommonUtil.GetStringFromJson(info, Protocol.ChatRoomId);
+                                        var messageId = CommonUtil.GetLongFromJson(info, LorraRex.Util.ConstantUtil.MESSAGE_LAST_MESSAGE_ID);
+                                        var chatroomId = CommonUtil.GetStringFromJson(info, LorraRex.Util.Constants.MqttMessage.CHATROOM_ID);
 
                                         if (groupInfo != null)
                                         {
@@ -98,20 +98,20 @@ namespace LorraRex.Views
 
                                 return;
                             }
-                            else if (type == (int)QrCardType.Profile)
+                            else if (type == (int)LorraRex.Util.ConstantUtil.QR_INFO_TYPE.CommonUser)
                             {
-                                var mateAccountID = (long)info[Protocol.MessageId];
-                                var mateAccountName = CommonUtil.GetStringFromJson(info, Protocol.MateAccountName, "");
+                                var mateAccountID = (long)info[LorraRex.Util.Constant.ID];
+                                var mateAccountName = CommonUtil.GetStringFromJson(info, LorraRex.Util.Constant.KEY_USER, "");
                                 if (mateAccountName != string.Empty && mateAccountName != DataManager.GetInstance().GetAccount())
                                 {
                                     var mate = DataManager.GetInstance().GetContact(mateAccountName);
 
                                     if (mate == null)
-                                        mate = DBManager.GetInstance().AddContact(mateAccountName, CommonUtil.GetStringFromJson(info, Protocol.MateAccountName, ""), mateAccountID, "");
+                                        mate = DBManager.GetInstance().AddContact(mateAccountName, CommonUtil.GetStringFromJson(info, LorraRex.Util.Constant.KEY_USER, ""), mateAccountID, "");
 
-                                    if (!ProfileHandler.IsSamePhotoKey(CommonUtil.GetStringFromJson(info, Protocol.PhotoKey, ""), mate.PhotoKey))
+                                    if (!ProfileHandler.IsSamePhotoKey(CommonUtil.GetStringFromJson(info, LorraRex.DB.DBSchema.GROUP_INFO_PHOTO_KEY, ""), mate.PhotoKey))
                                     {
-                                        mate.PhotoKey = CommonUtil.GetStringFromJson(info, Protocol.PhotoKey, "");
+                                        mate.PhotoKey = CommonUtil.GetStringFromJson(info, LorraRex.DB.DBSchema.GROUP_INFO_PHOTO_KEY, "");
                                         DBManager.GetInstance().UpdatePhotoKey(mate, mate.PhotoKey);
 
                                         //기존 썸네일지우기
@@ -121,9 +121,9 @@ namespace LorraRex.Views
 
                                     }
 
-                                    if (CommonUtil.GetStringFromJson(info, Protocol.StatusMessage, "") != mate.StatusMessage)
+                                    if (CommonUtil.GetStringFromJson(info, LorraRex.DB.DBSchema.CONTACT_STATUS_MESSAGE, "") != mate.StatusMessage)
                                     {
-                                        mate.StatusMessage = CommonUtil.GetStringFromJson(info, Protocol.StatusMessage, "");
+                                        mate.StatusMessage = CommonUtil.GetStringFromJson(info, LorraRex.DB.DBSchema.CONTACT_STATUS_MESSAGE, "");
                                         DBManager.GetInstance().UpdateStatusMessage(mate, mate.StatusMessage);
                                     }
 
@@ -133,26 +133,26 @@ namespace LorraRex.Views
                                                                                                             Type = NewMvvmAction.MainMenuActionType.ShowContactCard,
                                                                                                             Param = mate,
                                                                                                             Param2 = PointToScreen(System.Windows.Input.Mouse.GetPosition(this)),
-                                                                                                            Param3 = (int)QrCardType.Profile});
+                                                                                                            Param3 = (int)LorraRex.Util.ConstantUtil.QR_INFO_TYPE.CommonUser});
                                     }, 0);
 
                                     return;
                                 }
                             }
-                            else if (type == (int)QrCardType.ProfileGroup)
+                            else if (type == (int)LorraRex.Util.ConstantUtil.QR_INFO_TYPE.Bot)
                             {
-                                var mateAccountID = (long)info[Protocol.MessageId];
-                                var mateAccountName = Str.UIKFAccountPrefix + CommonUtil.GetStringFromJson(info, Protocol.GroupName, "");
+                                var mateAccountID = (long)info[LorraRex.Util.Constant.ID];
+                                var mateAccountName = LorraRex.Util.Constants.BotPrefix + CommonUtil.GetStringFromJson(info, LorraRex.Util.ConstantUtil.GROUP_NAME, "");
                                 if (mateAccountName != string.Empty)
                                 {
                                     var mate = DataManager.GetInstance().GetContact(mateAccountName);
 
                                     if (mate == null)
-                                        mate = DBManager.GetInstance().AddContact(mateAccountName, CommonUtil.GetStringFromJson(info, Protocol.GroupName, ""), mateAccountID, "");
+                                        mate = DBManager.GetInstance().AddContact(mateAccountName, CommonUtil.GetStringFromJson(info, LorraRex.Util.ConstantUtil.GROUP_NAME, ""), mateAccountID, "");
 
-                                    if (!ProfileHandler.IsSamePhotoKey(CommonUtil.GetStringFromJson(info, Protocol.PhotoKey, ""), mate.PhotoKey))
+                                    if (!ProfileHandler.IsSamePhotoKey(CommonUtil.GetStringFromJson(info, LorraRex.DB.DBSchema.GROUP_INFO_PHOTO_KEY, ""), mate.PhotoKey))
                                     {
-                                        mate.PhotoKey = CommonUtil.GetStringFromJson(info, Protocol.PhotoKey, "");
+                                        mate.PhotoKey = CommonUtil.GetStringFromJson(info, LorraRex.DB.DBSchema.GROUP_INFO_PHOTO_KEY, "");
                                         DBManager.GetInstance().UpdatePhotoKey(mate, mate.PhotoKey);
 
                                         //기존 썸네일지우기
@@ -169,7 +169,7 @@ namespace LorraRex.Views
                                             Type = NewMvvmAction.MainMenuActionType.ShowContactCard,
                                             Param = mate,
                                             Param2 = PointToScreen(System.Windows.Input.Mouse.GetPosition(this)),
-                                            Param3 = (int)QrCardType.Profile
+                                            Param3 = (int)LorraRex.Util.ConstantUtil.QR_INFO_TYPE.CommonUser
                                         });
                                     }, 0);
 
@@ -183,7 +183,7 @@ namespace LorraRex.Views
                         {
                             DispatcherUtil.BeginInvoke(() =>
                             {
-                                ShowInfoDialog(TextResources.GetTranslatedText(TextResourcesKey.Info), ((string)(Application.Current.Resources[TextResourcesKey.EndAvailablePeriodGroup])), 1);
+                                ShowInfoDialog(LanguageUtil.GetString(TextResourcesKey.Info), ((string)(Application.Current.Resources[TextResourcesKey.EndAvailablePeriodGroup])), 1);
                             }, 0);
                             return;
                         }
@@ -195,20 +195,20 @@ namespace LorraRex.Views
                             }, 0);
                             return;
                         }
-                    case (int)APIConstants.Status.NOT_FOUND:
-                    case (int)APIConstants.Status.QR_CODE_NOT_EXIST:
+                    case (int)LorraRex.Api.Account.AccountConstants.Note.NOT_FOUND:
+                    case (int)LorraRex.Util.Constants.HttpResponseCode.QR_CODE_NOT_EXIST:
                         {
                             DispatcherUtil.BeginInvoke(() =>
                             {
-                                ShowServiceErrorDialog(TextResources.GetTranslatedText(TextResourcesKey.Confirm));
+                                ShowServiceErrorDialog(LanguageUtil.GetString(TextResourcesKey.Confirm));
                             }, 0);
                             return;
                         }
-                    case (int)APIConstants.Status.QR_CODE_WRONG: //프로필과 그룹을 제외한 타입 클릭 (빽 솔루션 채팅방 타입 클릭)
+                    case (int)LorraRex.Util.Constants.HttpResponseCode.QR_CODE_WRONG: //프로필과 그룹을 제외한 타입 클릭 (빽 솔루션 채팅방 타입 클릭)
                         {
                             DispatcherUtil.BeginInvoke(() =>
                             {
-                                ShowInfoDialog(TextResources.GetTranslatedText(TextResourcesKey.Notice), ((string)(Application.Current.Resources[TextResourcesKey.BackSolutionQRCode])), 1);
+                                ShowInfoDialog(LanguageUtil.GetString(TextResourcesKey.Notice), ((string)(Application.Current.Resources[TextResourcesKey.BackSolutionQRCode])), 1);
                             }, 0);
                             return;
                         }
@@ -397,22 +397,22 @@ namespace LorraRex.Views
 
             if (cr.IsGroup == 1)
             {
-                topic = cr.GroupInfo.GroupType == 1 ? string.Format(Protocol.Topic_MemberPublicGroup, cr.GroupInfo.ID) : string.Format(Protocol.Topic_MemberPrivateGroup, cr.GroupInfo.ID);
+                topic = cr.GroupInfo.GroupType == 1 ? string.Format(LorraRex.Mqtt.MqttTopics.TOPIC_ANONYMOUS, cr.GroupInfo.ID) : string.Format(LorraRex.Mqtt.MqttTopics.TOPIC_GROUP_MESSAGEBOX, cr.GroupInfo.ID);
             }
             else
             {
                 var accountName = cr.ChatRoom.AccountName;
-                if (accountName.StartsWith(Str.Omok))
+                if (accountName.StartsWith(LorraRex.Util.COSNT.ChatInternalPrefix))
                 {
-                    topic = string.Format(Protocol.Topic_OneToOne, accountName.Substring(12));
+                    topic = string.Format(LorraRex.Mqtt.MqttTopics.TOPIC_MESSAGEBOX, accountName.Substring(12));
                 }
-                else if (accountName.StartsWith(Str.SolutionProfilePrefix))
+                else if (accountName.StartsWith(LorraRex.Util.Constants.BotPrefix))
                 {
-                    topic = string.Format(Protocol.Topic_OneToSolution, accountName);
+                    topic = string.Format(LorraRex.Mqtt.MqttTopics.TOPIC_BOT_MESSAGEBOX, accountName);
                 }
                 else
                 {
-                    topic = string.Format(Protocol.Topic_OneToOne, accountName);
+                    topic = string.Format(LorraRex.Mqtt.MqttTopics.TOPIC_MESSAGEBOX, accountName);
                 }
             }
 

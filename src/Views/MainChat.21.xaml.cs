@@ -154,8 +154,8 @@ public partial class MainChat : UserControl, IRecipient<MainChatAction>, IDispos
             DateTime epoch = new DateTime(1970, 1, 1, 0, 0, 0, 0);
 
             string prevDate = null;
-            string SendTemplate = BaseConst.Mine_SendMsgCopyTemplate;
-            string InfoTemplate = BaseConst.Mine_Info2;
+            string SendTemplate = LorraRex.Util.Constants.COPY_MESSAGE_TEMPLATE;
+            string InfoTemplate = LorraRex.Util.Constants.COPY_INFO_TEMPLATE;
 
             string userName = "";
 
@@ -163,7 +163,7 @@ public partial class MainChat : UserControl, IRecipient<MainChatAction>, IDispos
 
             foreach (BaseMessage message in forwardList)
             {
-                if (message.MsgType == BaseConst.JOIN && message is GroupMessage)
+                if (message.MsgType == (int)LorraRex.DB.DBSchema.MessageType.DB_MESSAGE_TYPE_GROUP_ANNOUNCE && message is GroupMessage)
                     continue;
 
                 TimeSpan elapsedTime = CommonUtil.GetTimeSpan(message.ServerTime);
@@ -187,29 +187,29 @@ public partial class MainChat : UserControl, IRecipient<MainChatAction>, IDispos
 
                 switch (message.MsgType)
                 {
-                    case BaseConst.MSGTYPE_MSG:
+                    case (int)LorraRex.DB.DBSchema.MessageType.DB_MESSAGE_TYPE_MSG:
                         sMsg += string.Format(SendTemplate, message.DisplayTrTime, userName, GetDisplayMessage(message)) + "\n";
                         break;
-                    case BaseConst.JOIN:
+                    case (int)LorraRex.DB.DBSchema.MessageType.DB_MESSAGE_TYPE_GROUP_ANNOUNCE:
                         switch (message.Status)
                         {
-                            case BaseConst.JOIN_CHANGE:
+                            case (int)LorraRex.Mqtt.MqttMessage.AnnounceType.CHATROOM_CHANGE_TITLE:
                                 //그룹원 정보 변경 joinType 값 
                                 sMsg += string.Format(InfoTemplate, message.DisplayTrTime, userName, App.Current.Resources[TranslateKey.MSG_CHANGE_GROUP_INFO]) + "\n";
                                 break;
-                            case BaseConst.JOIN_HIDDEN:
+                            case (int)LorraRex.Mqtt.MqttMessage.AnnounceType.CHATROOM_CHANGE_PHOTO:
                                 //그룹원 숨김 joinType 값 
                                 sMsg += string.Format(InfoTemplate, message.DisplayTrTime, userName, App.Current.Resources[TranslateKey.MSG_CHANGE_GROUP_INFO]) + "\n";
                                 break;
-                            case BaseConst.JOIN_ENTER:
+                            case (int)LorraRex.Mqtt.MqttMessage.AnnounceType.CHATROOM_INVITE:
                                 //최초입장 joinType 값 
                                 sMsg += string.Format(InfoTemplate, message.DisplayTrTime, userName, App.Current.Resources[TranslateKey.MSG_MEMBER_ENTER]) + "\n";
                                 break;
-                            case BaseConst.JOIN_LEAVE:
+                            case (int)LorraRex.Mqtt.MqttMessage.AnnounceType.ANONYMOUS_ROOM_LEAVE:
                                 //그룹원 나감 joinType 값 
                                 sMsg += string.Format(InfoTemplate, message.DisplayTrTime, userName, App.Current.Resources[TranslateKey.MSG_MEMBER_LEAVE]) + "\n";
                                 break;
-                            case BaseConst.JOIN_FOURCE:
+                            case (int)LorraRex.Mqtt.MqttMessage.AnnounceType.CHATROOM_KICK:
                                 {
                                     double time = 0;
                                     double.TryParse(message.OriMsg, out time);
@@ -225,7 +225,7 @@ public partial class MainChat : UserControl, IRecipient<MainChatAction>, IDispos
                     case 2:
                     case 9:
                         var jsonObject2 = CommonUtil.GetJsonObjectFromString(GetDisplayMessage(message));
-                        sMsg += string.Format(InfoTemplate, message.DisplayTrTime, userName, App.Current.Resources[TranslateKey.MSG_CHANGED_PROFILE]) + "\n" + CommonUtil.GetStringFromJson(jsonObject2, Key._subject, "") + "\n";
+                        sMsg += string.Format(InfoTemplate, message.DisplayTrTime, userName, App.Current.Resources[TranslateKey.MSG_CHANGED_PROFILE]) + "\n" + CommonUtil.GetStringFromJson(jsonObject2, LorraRex.DB.DBSchema.ANNOUNCE_SUBJECT, "") + "\n";
                         break;
                     case 3:
                         sMsg += string.Format(InfoTemplate, message.DisplayTrTime, userName, App.Current.Resources[TranslateKey.MSG_SEND_PICTURE]) + "\n";

@@ -58,7 +58,7 @@ namespace LorraRex.Views
                         if (item == null)
                             continue;
 
-                        viewModel.MenuDelete(item, deleteForMe, item.MsgType != MessageRoomInfoType.Meeting && deleteForEveryone);
+                        viewModel.MenuDelete(item, deleteForMe, item.MsgType != (int)LorraRex.DB.DBSchema.MessageType.DB_MESSAGE_TYPE_GROUP_CALL && deleteForEveryone);
                     }
                 }
             };
@@ -227,7 +227,7 @@ namespace LorraRex.Views
                 int index = viewModel.ListSearchHistory.IndexOf(data);
                 viewModel.CurrentHistoryItem = data;
                 viewModel.SearchCurrentIndex = viewModel.ListSearchHistory.Count - index;
-                if (data.MsgType == MessageRoomInfoType.MultiPhoto)
+                if (data.MsgType == (int)LorraRex.DB.DBSchema.MessageType.DB_MESSAGE_TYPE_ALBUM)
                 {
                     ScrollToHistoryMsg(data.AlbumMedias[0].GlobalID);
                 }
@@ -281,7 +281,7 @@ namespace LorraRex.Views
                     SetPreviousNextEnabled();
                     bool isGroup = (viewModel.GetLastroom().IsGroup == 1) ? true : false;
                     var item = viewModel.ListSearchHistory[viewModel.ListSearchHistory.Count - viewModel.SearchCurrentIndex];
-                    if (item.MsgType == MessageRoomInfoType.MultiPhoto)
+                    if (item.MsgType == (int)LorraRex.DB.DBSchema.MessageType.DB_MESSAGE_TYPE_ALBUM)
                     {
                         viewModel.ScrollToMessage(item.AlbumMedias[0].GlobalID, isGroup, false);
                     }
@@ -309,7 +309,7 @@ namespace LorraRex.Views
                     SetPreviousNextEnabled();
                     bool isGroup = (viewModel.GetLastroom().IsGroup == 1) ? true : false;
                     var item = viewModel.ListSearchHistory[viewModel.ListSearchHistory.Count - viewModel.SearchCurrentIndex];
-                    if (item.MsgType == MessageRoomInfoType.MultiPhoto)
+                    if (item.MsgType == (int)LorraRex.DB.DBSchema.MessageType.DB_MESSAGE_TYPE_ALBUM)
                     {
                         viewModel.ScrollToMessage(item.AlbumMedias[0].GlobalID, isGroup, false);
                     }

@@ -122,7 +122,7 @@ namespace LorraRex.Views
                             if (viewModel.SearchCurrentIndex < viewModel.ListSearchHistory.Count)
                             {
                                 viewModel.SearchCurrentIndex++;
-                                viewModel.HistoryResult = string.Format(UTLanguage.GetString("LeftNavigationText", "Left Navigation Text"), viewModel.SearchCurrentIndex, viewModel.SearchTotalCount);
+                                viewModel.HistoryResult = string.Format(LanguageUtil.GetString("LeftNavigationText", "Left Navigation Text"), viewModel.SearchCurrentIndex, viewModel.SearchTotalCount);
                                 viewModel.CurrentHistoryItem = viewModel.ListSearchHistory[viewModel.ListSearchHistory.Count - viewModel.SearchCurrentIndex];
 
                                 HistoryList.ScrollIntoView(viewModel.CurrentHistoryItem);
@@ -134,7 +134,7 @@ namespace LorraRex.Views
                             if (viewModel.SearchCurrentIndex > 1)
                             {
                                 viewModel.SearchCurrentIndex--;
-                                viewModel.HistoryResult = string.Format(UTLanguage.GetString("LeftNavigationText", "Left Navigation Text"), viewModel.SearchCurrentIndex, viewModel.SearchTotalCount);
+                                viewModel.HistoryResult = string.Format(LanguageUtil.GetString("LeftNavigationText", "Left Navigation Text"), viewModel.SearchCurrentIndex, viewModel.SearchTotalCount);
                                 viewModel.CurrentHistoryItem = viewModel.ListSearchHistory[viewModel.ListSearchHistory.Count - viewModel.SearchCurrentIndex];
 
                                 HistoryList.ScrollIntoView(viewModel.CurrentHistoryItem);
@@ -156,7 +156,7 @@ namespace LorraRex.Views
                         if (e.Key == Key.Down)
                         {
                             viewModel.SearchCurrentIndex = viewModel.ListSearchHistory.Count;
-                            viewModel.HistoryResult = string.Format(UTLanguage.GetString("LeftNavigationText", "Left Navigation Text"), viewModel.SearchCurrentIndex, viewModel.SearchTotalCount);
+                            viewModel.HistoryResult = string.Format(LanguageUtil.GetString("LeftNavigationText", "Left Navigation Text"), viewModel.SearchCurrentIndex, viewModel.SearchTotalCount);
                             viewModel.CurrentHistoryItem = viewModel.ListSearchHistory[viewModel.ListSearchHistory.Count - viewModel.SearchCurrentIndex];
 
                             HistoryList.ScrollIntoView(viewModel.CurrentHistoryItem);
@@ -190,7 +190,7 @@ namespace LorraRex.Views
                 viewModel.PreviousChat_Enable = false;
                 viewModel.SearchCurrentIndex = 0;
                 viewModel.CurrentHistoryItem = null;
-                viewModel.HistoryResult = string.Format(UTLanguage.GetString("LeftNavigationText", "Left Navigation Text"), viewModel.SearchTotalCount, viewModel.SearchTotalCount);
+                viewModel.HistoryResult = string.Format(LanguageUtil.GetString("LeftNavigationText", "Left Navigation Text"), viewModel.SearchTotalCount, viewModel.SearchTotalCount);
             }
         }
 
@@ -497,7 +497,7 @@ namespace LorraRex.Views
                     {
                         if (i == (biggestValue - 1))
                         {
-                            listDate[i] = UTLanguage.GetString("Hover");
+                            listDate[i] = LanguageUtil.GetString("Hover");
                             dateList.Remove(dateList.Last());
                             if (dateList.Count > 0)
                             {
@@ -506,7 +506,7 @@ namespace LorraRex.Views
                         }
                         else
                         {
-                            listDate[i] = UTLanguage.GetString("Hover");
+                            listDate[i] = LanguageUtil.GetString("Hover");
                         }
                     }
                 }
@@ -514,7 +514,7 @@ namespace LorraRex.Views
                 {
                     for (int i = 30; i >= 0; i--)
                     {
-                        listDate[i] = UTLanguage.GetString("Hover");
+                        listDate[i] = LanguageUtil.GetString("Hover");
                     }
                 }
                 DispatcherUtil.BeginInvoke(() =>
@@ -528,7 +528,7 @@ namespace LorraRex.Views
             {
                 for (int i = 30; i >= 0; i--)
                 {
-                    listDate[i] = UTLanguage.GetString("Hover");
+                    listDate[i] = LanguageUtil.GetString("Hover");
                 }
                 viewModel.DatesOfSearch = listDate;
                 calendarRefresh = true;

@@ -126,14 +126,14 @@ namespace LorraRex.Views
                     {
                         viewModel.SendBroadcastMessages(new List<string>
                         {
-                            LocalConstantsShare.SEND_IMAGE_MESSAGE_PREFIX + filePath
+                            LorraRex.Util.ConstantUtil.IMG_TAG + filePath
                         });
                     }
                     else
                     {
                         viewModel.SendMessages(new List<string>
                         {
-                            LocalConstantsShare.SEND_IMAGE_MESSAGE_PREFIX + filePath
+                            LorraRex.Util.ConstantUtil.IMG_TAG + filePath
                         }, null);
                     }
                 }

@@ -112,13 +112,13 @@ public partial class MainChat : UserControl, IDisposable, IRecipient<MainChatVie
                     {
                         switch (msg.MsgType)
                         {
-                            case (int)ShowContent.CONTENT_TEXT: menus = MenuMsg; break;
-                            case (int)ShowContent.CONTENT_CALL: menus = MenuCall; break;
-                            case (int)ShowContent.CONTENT_JPEG: menus = MenuImg; break;
-                            case (int)ShowContent.CONTENT_AUDIO: menus = MenuVoice; break;
-                            case (int)ShowContent.CONTENT_VIDEO: menus = MenuVideo; break;
-                            case (int)ShowContent.CONTENT_STICKER:
-                            case (int)ShowContent.CONTENT_GIF:
+                            case (int)LorraRex.DB.DBSchema.MessageType.DB_MESSAGE_TYPE_MSG: menus = MenuMsg; break;
+                            case (int)LorraRex.DB.DBSchema.MessageType.DB_MESSAGE_TYPE_CALL: menus = MenuCall; break;
+                            case (int)LorraRex.DB.DBSchema.MessageType.DB_MESSAGE_TYPE_IMAGE: menus = MenuImg; break;
+                            case (int)LorraRex.DB.DBSchema.MessageType.DB_MESSAGE_TYPE_VOICE: menus = MenuVoice; break;
+                            case (int)LorraRex.DB.DBSchema.MessageType.DB_MESSAGE_TYPE_VIDEO: menus = MenuVideo; break;
+                            case (int)LorraRex.DB.DBSchema.MessageType.DB_MESSAGE_TYPE_STICKER:
+                            case (int)LorraRex.DB.DBSchema.MessageType.DB_MESSAGE_TYPE_GIF:
                                 var jmesg = JsonDocument.Parse(msg.Msg);
                                 if (CommonUtil.GetStringFromJson(jmesg, "Entry_Group", "").StartsWith("wc_sticker"))
                                 {
@@ -130,7 +130,7 @@ public partial class MainChat : UserControl, IDisposable, IRecipient<MainChatVie
                                 }
 
                                 break;
-                            case (int)ShowContent.CONTENT_FILECHAT: menus = MenuFile; break;
+                            case (int)LorraRex.DB.DBSchema.MessageType.DB_MESSAGE_TYPE_FILE: menus = MenuFile; break;
                             case 34: //Contact
                                 menus = MenuContact; break;
                             case 700:
@@ -277,13 +277,13 @@ public partial class MainChat : UserControl, IDisposable, IRecipient<MainChatVie
                     {
                         switch (msg.MsgType)
                         {
-                            case (int)ShowContent.CONTENT_TEXT: menus = MenuMsg; break;
-                            case (int)ShowContent.CONTENT_CALL: menus = MenuCall; break;
-                            case (int)ShowContent.CONTENT_JPEG: menus = MenuImg; break;
-                            case (int)ShowContent.CONTENT_AUDIO: menus = MenuVoice; break;
-                            case (int)ShowContent.CONTENT_VIDEO: menus = MenuVideo; break;
-                            case (int)ShowContent.CONTENT_STICKER:
-                            case (int)ShowContent.CONTENT_GIF:
+                            case (int)LorraRex.DB.DBSchema.MessageType.DB_MESSAGE_TYPE_MSG: menus = MenuMsg; break;
+                            case (int)LorraRex.DB.DBSchema.MessageType.DB_MESSAGE_TYPE_CALL: menus = MenuCall; break;
+                            case (int)LorraRex.DB.DBSchema.MessageType.DB_MESSAGE_TYPE_IMAGE: menus = MenuImg; break;
+                            case (int)LorraRex.DB.DBSchema.MessageType.DB_MESSAGE_TYPE_VOICE: menus = MenuVoice; break;
+                            case (int)LorraRex.DB.DBSchema.MessageType.DB_MESSAGE_TYPE_VIDEO: menus = MenuVideo; break;
+                            case (int)LorraRex.DB.DBSchema.MessageType.DB_MESSAGE_TYPE_STICKER:
+                            case (int)LorraRex.DB.DBSchema.MessageType.DB_MESSAGE_TYPE_GIF:
                                 var json = JsonDocument.Parse(msg.Msg);
                                 if (CommonUtil.GetStringFromJson(json, "Entry_Group", "").StartsWith("wc_sticker"))
                                 {
@@ -295,7 +295,7 @@ public partial class MainChat : UserControl, IDisposable, IRecipient<MainChatVie
                                 }
 
                                 break;
-                            case (int)ShowContent.CONTENT_FILECHAT: menus = MenuFile; break;
+                            case (int)LorraRex.DB.DBSchema.MessageType.DB_MESSAGE_TYPE_FILE: menus = MenuFile; break;
                             case 34: //Contact
                                 menus = MenuContact; break;
                             case 700:
@@ -482,12 +482,12 @@ public partial class MainChat : UserControl, IDisposable, IRecipient<MainChatVie
                 var resendVisible = false;
                 var alreadyAdmin = false;
                 if (TimeUtil.GetCurrentMilliseconds() - msg.TrTime > 300000 && msg.Status < 11 || msg.Status == 404) resendVisible = true;
-                if (msg.MsgType == (int)ShowContent.CONTENT_JPEG || msg.MsgType == (int)ShowContent.CONTENT_VIDEO)
+                if (msg.MsgType == (int)LorraRex.DB.DBSchema.MessageType.DB_MESSAGE_TYPE_IMAGE || msg.MsgType == (int)LorraRex.DB.DBSchema.MessageType.DB_MESSAGE_TYPE_VIDEO)
                 {
                     switch (msg.MsgType)
                     {
-                        case (int)ShowContent.CONTENT_JPEG: menus = MenuImg; break;
-                        case (int)ShowContent.CONTENT_VIDEO: menus = MenuVideo; break;
+                        case (int)LorraRex.DB.DBSchema.MessageType.DB_MESSAGE_TYPE_IMAGE: menus = MenuImg; break;
+                        case (int)LorraRex.DB.DBSchema.MessageType.DB_MESSAGE_TYPE_VIDEO: menus = MenuVideo; break;
                     }
 
                     foreach (var tt in menus)

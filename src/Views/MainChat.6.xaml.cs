@@ -151,7 +151,7 @@ namespace LorraRex.Views
             var menuItemDelete = new MenuItem();
             menuItemDelete.Click += (object sender, RoutedEventArgs e) =>
             {
-                SetShowType(msg, MsgShowType.All);
+                SetShowType(msg, 1);
             };
             menuItemDelete.Header = Application.Current.Resources[ResourceKey.MSG_MENU_DELETE].ToString();
             menuItemDelete.Foreground = (Brush)Application.Current.Resources[ResourceKey.ME_COLOR];
@@ -249,7 +249,7 @@ namespace LorraRex.Views
                     }
                     else
                     {
-                        SetShowType(msg, MsgShowType.Forward);
+                        SetShowType(msg, ViewModel.MainChatViewModel.SHARE);
                     }
                 };
                 menuItem.Header = Application.Current.Resources[ResourceKey.MSG_MENU_FORWARD].ToString();
@@ -264,7 +264,7 @@ namespace LorraRex.Views
                 var menuItemMultiCopy = new MenuItem();
                 menuItemMultiCopy.Click += (object sender, RoutedEventArgs e) =>
                 {
-                    SetShowType(msg, MsgShowType.Copy);
+                    SetShowType(msg, 5);
                 };
                 menuItemMultiCopy.Header = Application.Current.Resources[ResourceKey.MSG_MENU_MULTI_COPY].ToString();
                 theMenu.Items.Add(menuItemMultiCopy);
@@ -281,8 +281,8 @@ namespace LorraRex.Views
                     long enableTimeSpan = TimeUtil.GetCurrentMilliseconds() - 2592000000L;
                     switch (msg.MsgType)
                     {
-                        case (int)SSIMessageSendType.TEXT: enable = true; break;
-                        case (int)SSIMessageSendType.IMAGE:
+                        case (int)LorraRex.DB.DBSchema.MessageType.DB_MESSAGE_TYPE_MSG: enable = true; break;
+                        case (int)LorraRex.DB.DBSchema.MessageType.DB_MESSAGE_TYPE_IMAGE:
                             {
                                 if (msg.ServerTime > enableTimeSpan)
                                 {
@@ -296,7 +296,7 @@ namespace LorraRex.Views
                                 }
                                 break;
                             }
-                        case (int)SSIMessageSendType.FILE:
+                        case (int)LorraRex.DB.DBSchema.MessageType.DB_MESSAGE_TYPE_FILE:
                             {
                                 if (msg.ServerTime > enableTimeSpan)
                                 {
@@ -310,7 +310,7 @@ namespace LorraRex.Views
                                 }
                                 break;
                             }
-                        case (int)SSIMessageSendType.VIDEO:
+                        case (int)LorraRex.DB.DBSchema.MessageType.DB_MESSAGE_TYPE_VIDEO:
                             {
                                 if (msg.ServerTime > enableTimeSpan)
                                 {
@@ -324,7 +324,7 @@ namespace LorraRex.Views
                                 }
                                 break;
                             }
-                        case (int)SSIMessageSendType.AUDIO:
+                        case (int)LorraRex.DB.DBSchema.MessageType.DB_MESSAGE_TYPE_VOICE:
                             {
                                 if (msg.ServerTime > enableTimeSpan)
                                 {
@@ -515,24 +515,18 @@ namespace LorraRex.Views
                 return false;
             }
 
-            if (msg.MsgType != (int)SSIMessageSendType.TEXT &&
-                msg.MsgType != (int)SSIMessageSendType.IMAGE &&
-                msg.MsgType != (int)SSIMessageSendType.AUDIO &&
-                msg.MsgType != (int)SSIMessageSendType.FILE &&
-                msg.MsgType != (int)SSIMessageSendType.STICKER &&
-                msg.MsgType != (int)SSIMessageSendType.VIDEO &&
-                msg.MsgType != (int)SSIMessageSendType.LOCATION &&
-                msg.MsgType != (int)SSIMessageSendType.CUSTOM_STICKER &&
-                msg.MsgType != (int)SSIMessageSendType.CALLINVITE &&
-                msg.MsgType != (int)SSIMessageSendType.CALLSTART &&
-                msg.MsgType != (int)SSIMessageSendType.CALLEND &&
-                msg.MsgType != (int)SSIMessageSendType.FORWARD &&
-                msg.MsgType != (int)SSIMessageSendType.CARD_STICKER &&
-                msg.MsgType != (int)SSIMessageSendType.VIDEO_NOTE &&
-                msg.MsgType != (int)SSIMessageSendType.ANDROID_SMS &&
-                msg.MsgType != (int)SSIMessageSendType.ANDROID_SMS_FILE &&
-                msg.MsgType != (int)SSIMessageSendType.CHAT_TOGETHER_INVITATION &&
-                msg.MsgType != (int)SSIMessageSendType.CHAT_TOGETHER_FORWARD)
+            if (msg.MsgType != (int)LorraRex.DB.DBSchema.MessageType.DB_MESSAGE_TYPE_MSG &&
+                msg.MsgType != (int)LorraRex.DB.DBSchema.MessageType.DB_MESSAGE_TYPE_IMAGE &&
+                msg.MsgType != (int)LorraRex.DB.DBSchema.MessageType.DB_MESSAGE_TYPE_VOICE &&
+                msg.MsgType != (int)LorraRex.DB.DBSchema.MessageType.DB_MESSAGE_TYPE_FILE &&
+                msg.MsgType != (int)LorraRex.DB.DBSchema.MessageType.DB_MESSAGE_TYPE_STICKER &&
+                msg.MsgType != (int)LorraRex.DB.DBSchema.MessageType.DB_MESSAGE_TYPE_VIDEO &&
+                msg.MsgType != (int)LorraRex.Mqtt.MqttMessage.MessageType.LOCATION &&
+                msg.MsgType != (int)LorraRex.DB.DBSchema.MessageType.DB_MESSAGE_TYPE_GIF &&
+                msg.MsgType != (int)LorraRex.DB.DBSchema.MessageType.DB_MESSAGE_TYPE_CALL &&
+                msg.MsgType != (int)LorraRex.DB.DBSchema.MessageType.DB_MESSAGE_TYPE_GROUP_CALL &&
+                msg.MsgType != (int)LorraRex.DB.DBSchema.MessageType.DB_MESSAGE_TYPE_CALL &&
+                msg.MsgType != (int)LorraRex.DB.DBSchema.MessageType.DB_MESSAGE_TYPE_CONTACT_INFO)
             {
                 return false;
             }

@@ -30,13 +30,13 @@ public partial class MainChat : UserControl, System.IDisposable, IRecipient<Main
     /// <returns></returns>
     private bool ShowFreeSpaceDialog()
     {
-        if (FileManager.GetTotalFreeSpace(ConfigUtil.video_folder) < 524288000L)
+        if (FileManager.GetTotalFreeSpace(LorraRex.Data.DataManager.GetInstance().GetFolder()) < 524288000L)
         {
             Window dialog = new SingleCustomDialog()
             {
                 Title = Application.Current.Resources[Constants.FreeSpaceNotEnough].ToString(),
                 WindowStartupLocation = WindowStartupLocation.CenterOwner,
-                Text = string.Format(Application.Current.Resources[Constants.FreeSpaceNotEnoughContent].ToString(), ConfigUtil.video_folder[0] + ":")
+                Text = string.Format(Application.Current.Resources[Constants.FreeSpaceNotEnoughContent].ToString(), LorraRex.Data.DataManager.GetInstance().GetFolder()[0] + ":")
             };
             dialog?.ShowDialog();
             return true;

@@ -341,14 +341,14 @@ namespace LorraRex.Views
                 if (e.Uri.AbsoluteUri.ToString().StartsWith(ServerConstant.GetDetectWebDomain()))
                 {
                     var value = e.Uri.AbsoluteUri.ToString().Substring(ServerConstant.GetDetectWebDomain().Length);
-                    if (value.StartsWith(CallTool.DETECT_QR_INFO))
+                    if (value.StartsWith(LorraRex.Util.Constants.DETECT_QR_INFO))
                     {
-                        var qrInfo = value.Replace(CallTool.DETECT_QR_INFO, "");
+                        var qrInfo = value.Replace(LorraRex.Util.Constants.DETECT_QR_INFO, "");
                         CheckQrInfo(qrInfo, e.Uri.AbsoluteUri);
                     }
-                    else if (value.StartsWith(CallTool.DETECT_INFO))
+                    else if (value.StartsWith(LorraRex.Util.Constants.DETECT_INFO))
                     {
-                        var key = value.Replace(CallTool.DETECT_INFO, "");
+                        var key = value.Replace(LorraRex.Util.Constants.DETECT_INFO, "");
                         GetDetectInfo(key, e.Uri.AbsoluteUri);
                     }
                     else

@@ -194,10 +194,10 @@ namespace LorraRex.Views
                     fContact.TextBubbleColor = (int)profileObj["textBubbleColor"];
                     DBManager.GetInstance().UpdateTextBubbleColor(fContact, (int)profileObj["textBubbleColor"]);
                 }
-                if (profileObj[JsonPacket.CHAT_IS_DELETE] != null && (fContact.IsDelete ? 1 : 0) != (int)profileObj[JsonPacket.CHAT_IS_DELETE])
+                if (profileObj["isDelete"] != null && (fContact.IsDelete ? 1 : 0) != (int)profileObj["isDelete"])
                 {
-                    fContact.IsDelete = ((int)profileObj[JsonPacket.CHAT_IS_DELETE] == 1);
-                    DBManager.GetInstance().UpdateContactIsDelete(fContact, (int)profileObj[JsonPacket.CHAT_IS_DELETE]);
+                    fContact.IsDelete = ((int)profileObj["isDelete"] == 1);
+                    DBManager.GetInstance().UpdateContactIsDelete(fContact, (int)profileObj["isDelete"]);
                 }
                 //update profile dialog
                 Util.DispatcherUtil.BeginInvoke(new Action(() =>

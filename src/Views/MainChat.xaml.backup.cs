@@ -254,7 +254,7 @@ namespace LorraRex.Views
             menuItem.Header = Application.Current.Resources["ActionStarttopic"].ToString();
             menuItem.Click += (sender1, e1) =>
             {
-                ShowCreatePostDialog(null, MomentData.POST_TYPE_TOPIC);
+                ShowCreatePostDialog(null, LorraRex.DB.Data.ChatApi.POST_TYPE_POST);
             };
             contextMenu.Items.Add(menuItem);
 
@@ -262,7 +262,7 @@ namespace LorraRex.Views
             menuItem.Header = Application.Current.Resources["ActionCreateAnnounceMent"].ToString();
             menuItem.Click += (sender1, e1) =>
             {
-                ShowCreatePostDialog(null, MomentData.POST_TYPE_ANNOUNCEMENT);
+                ShowCreatePostDialog(null, LorraRex.Util.Constants.POST_TYPE_MOMENT);
             };
             contextMenu.Items.Add(menuItem);
 
@@ -363,7 +363,7 @@ namespace LorraRex.Views
                 e.Handled = true;
 
                 PostData postData = (PostData)listPosts.ItemContainerGenerator.ItemFromContainer(parent);
-                if (postData.Type == MomentData.POST_TYPE_ANNOUNCEMENT)
+                if (postData.Type == LorraRex.Util.Constants.POST_TYPE_MOMENT)
                 {
                     if (postData.IsUnfinished)
                     {
@@ -384,8 +384,8 @@ namespace LorraRex.Views
         {
             ContextMenu contextMenu = new ContextMenu();
 
-            if ((postData.Type == MomentData.POST_TYPE_ANNOUNCEMENT && !postData.IsUnfinished) ||
-                (postData.Type != MomentData.POST_TYPE_ANNOUNCEMENT && postData.CreatorId == DataManager.GetInstance().GetAccountId()))
+            if ((postData.Type == LorraRex.Util.Constants.POST_TYPE_MOMENT && !postData.IsUnfinished) ||
+                (postData.Type != LorraRex.Util.Constants.POST_TYPE_MOMENT && postData.CreatorId == DataManager.GetInstance().GetAccountId()))
             {
                 MenuItem menuItem = new MenuItem();
                 menuItem.Click += delegate (object sender, RoutedEventArgs e)
@@ -396,8 +396,8 @@ namespace LorraRex.Views
                 contextMenu.Items.Add(menuItem);
             }
 
-            if ((postData.Type == MomentData.POST_TYPE_ANNOUNCEMENT && !postData.IsUnfinished) ||
-                (postData.Type != MomentData.POST_TYPE_ANNOUNCEMENT && (postData.CreatorId == DataManager.GetInstance().GetAccountId() || viewModel.CheckIsSelfAdmin())))
+            if ((postData.Type == LorraRex.Util.Constants.POST_TYPE_MOMENT && !postData.IsUnfinished) ||
+                (postData.Type != LorraRex.Util.Constants.POST_TYPE_MOMENT && (postData.CreatorId == DataManager.GetInstance().GetAccountId() || viewModel.CheckIsSelfAdmin())))
             {
                 MenuItem menuItem = new MenuItem();
                 menuItem.Click += delegate (object sender, RoutedEventArgs e)

@@ -215,14 +215,14 @@ namespace LorraRex.Views
                         {
                             viewModel.MyGifList = giphyList;
 
-                            int continueX = CommonConstants.DefaultWindowWidth - viewModel.MyGridLeftMargin - 20; // 20은 스크롤바 width
+                            int continueX = LorraRex.Util.Constants.STICKER_WINDOW_WIDTH - viewModel.MyGridLeftMargin - 20; // 20은 스크롤바 width
                             double lastX = 0;
                             double remainX = 0;
                             for (int i=0; i<viewModel.MyGifList.Count; i++)
                             {
                                 GiphyData g = viewModel.MyGifList[i];
-                                double imgWidth = Convert.ToDouble(g.Width) * (double)CommonConstants.GiphyFixedHeight / Convert.ToDouble(g.Height);
-                                if (imgWidth > CommonConstants.GiphyFixedHeight) imgWidth = CommonConstants.GiphyFixedHeight;
+                                double imgWidth = Convert.ToDouble(g.Width) * (double)LorraRex.Util.Constants.GIPHY_FIXED_HEIGHT / Convert.ToDouble(g.Height);
+                                if (imgWidth > LorraRex.Util.Constants.GIPHY_FIXED_HEIGHT) imgWidth = LorraRex.Util.Constants.GIPHY_FIXED_HEIGHT;
 
                                 if (lastX + imgWidth > continueX - 5) {
                                     lastX = 0; // 새로운 줄 시작
@@ -234,8 +234,8 @@ namespace LorraRex.Views
                                 }
 
                                 if(viewModel.MyGifList.Count-1 == i) {
-                                    if (0<(int)remainX/(CommonConstants.GiphyFixedHeight + 5))
-                                        viewModel.EmptyGifItemCount = (int)remainX / ((int)CommonConstants.GiphyFixedHeight + 5);
+                                    if (0<(int)remainX/(LorraRex.Util.Constants.GIPHY_FIXED_HEIGHT + 5))
+                                        viewModel.EmptyGifItemCount = (int)remainX / ((int)LorraRex.Util.Constants.GIPHY_FIXED_HEIGHT + 5);
                                     else
                                         viewModel.EmptyGifItemCount = 0;
                                 }
@@ -284,14 +284,14 @@ namespace LorraRex.Views
                         if (token.IsCancellationRequested) return;
 
                         JsonObject obj = jsonKeyword[i] as JsonObject;
-                        if (CommonUtil.GetStringFromJson(obj, MessageKeys.keyword).ToLower().Equals(text))
+                        if (CommonUtil.GetStringFromJson(obj, LorraRex.Util.Constants.KEY_KEYWORD).ToLower().Equals(text))
                         {
-                            string stickerId = CommonUtil.GetStringFromJson(obj, MessageKeys.stickerId);
-                            string productId = CommonUtil.GetStringFromJson(obj, MessageKeys.productId);
+                            string stickerId = CommonUtil.GetStringFromJson(obj, LorraRex.Util.Constants.KEY_STICKER_ID);
+                            string productId = CommonUtil.GetStringFromJson(obj, LorraRex.Util.Constants.KEY_PRODUCT_ID);
                             if (stickerMap.ContainsKey(productId + "" + stickerId)) continue;
 
-                            string name = CommonUtil.GetStringFromJson(obj, MessageKeys.name);
-                            string filePath = DataManager.GetInstance().GetFolder() + "" + productId + "" + stickerId + "" + MessageKeys.ImageFileExtension;
+                            string name = CommonUtil.GetStringFromJson(obj, LorraRex.Util.MessageKey.NAME);
+                            string filePath = DataManager.GetInstance().GetFolder() + "" + productId + "" + stickerId + "" + LorraRex.Util.Constants.PNG;
 
                             if (!File.Exists(filePath))
                             {
@@ -319,9 +319,9 @@ namespace LorraRex.Views
                     }
                 }
 
-                if (!lang.Equals(CommonConstants.KEYWORD_DEFAULT_LANG_CODE))
+                if (!lang.Equals(LorraRex.Util.CommonConstant.GlobalLangChar.ENGLISH_UNDERSCORE))
                 {
-                    jsonKeyword = DataManager.GetInstance().GetStickerKeywordCache(CommonConstants.KEYWORD_DEFAULT_LANG_CODE);
+                    jsonKeyword = DataManager.GetInstance().GetStickerKeywordCache(LorraRex.Util.CommonConstant.GlobalLangChar.ENGLISH_UNDERSCORE);
                     if (jsonKeyword != null)
                     {
                         for (int i = 0; i < jsonKeyword.Count; i++)
@@ -331,14 +331,14 @@ namespace LorraRex.Views
                                 if (token.IsCancellationRequested) return;
 
                                 JsonObject obj = jsonKeyword[i] as JsonObject;
-                                if (CommonUtil.GetStringFromJson(obj, MessageKeys.keyword).ToLower().Equals(text))
+                                if (CommonUtil.GetStringFromJson(obj, LorraRex.Util.Constants.KEY_KEYWORD).ToLower().Equals(text))
                                 {
-                                    string stickerId = CommonUtil.GetStringFromJson(obj, MessageKeys.stickerId);
-                                    string productId = CommonUtil.GetStringFromJson(obj, MessageKeys.productId);
+                                    string stickerId = CommonUtil.GetStringFromJson(obj, LorraRex.Util.Constants.KEY_STICKER_ID);
+                                    string productId = CommonUtil.GetStringFromJson(obj, LorraRex.Util.Constants.KEY_PRODUCT_ID);
                                     if (stickerMap.ContainsKey(productId + "" + stickerId)) continue;
 
-                                    string name = CommonUtil.GetStringFromJson(obj, MessageKeys.name);
-                                    string filePath = DataManager.GetInstance().GetFolder() + "" + productId + "" + stickerId + "" + MessageKeys.ImageFileExtension;
+                                    string name = CommonUtil.GetStringFromJson(obj, LorraRex.Util.MessageKey.NAME);
+                                    string filePath = DataManager.GetInstance().GetFolder() + "" + productId + "" + stickerId + "" + LorraRex.Util.Constants.PNG;
 
                                     if (!File.Exists(filePath))
                                     {
@@ -627,7 +627,7 @@ namespace LorraRex.Views
                             try
                             {
                                 JsonObject json = data as JsonObject;
-                                int result = int.Parse(CommonUtil.GetStringFromJson(json, MessageKeys.retCode));
+                                int result = int.Parse(CommonUtil.GetStringFromJson(json, LorraRex.Util.Constants.STATUS));
                                 if (result == 1)
                                 {
                                     string customStickerData = DataManager.GetInstance().GetStickerCustom();
@@ -682,7 +682,7 @@ namespace LorraRex.Views
             System.Collections.ObjectModel.ObservableCollection<StickerData> stickerDataList = new System.Collections.ObjectModel.ObservableCollection<StickerData>();
             for (int j = 0; j < cusStickers.Count; j++)
             {
-                string filePath = DataManager.GetInstance().GetFolder() + "" + cusStickers[j].ToString() + "" + MessageKeys.ImageFileExtension;
+                string filePath = DataManager.GetInstance().GetFolder() + "" + cusStickers[j].ToString() + "" + LorraRex.Util.Constants.PNG;
 
                 StickerData sdata = new StickerData
                 {

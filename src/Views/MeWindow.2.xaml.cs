@@ -197,7 +197,7 @@ namespace LorraRex.Views
                         }
                         if (forEveryone)
                         {
-                            SendMessageManager.SendAlbumDelete(deleteMessage);
+                            SendMessageManager.SendAlbumDelete(deleteMessage, false);
                         }
                     }
                 }

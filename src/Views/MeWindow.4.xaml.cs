@@ -34,7 +34,7 @@ namespace LorraRex.Views
             {
                 Reminder reminder = ((Border)sender).DataContext as Reminder;
                 var jsonObject = CommonUtil.GetJsonObjectFromString(reminder.OriMsg);
-                var sender_id = CommonUtil.GetStringFromJson(jsonObject, StringLiteral.USER_ID);
+                var sender_id = CommonUtil.GetStringFromJson(jsonObject, LorraRex.Mqtt.MessageKeyConstant.ACCOUNT);
                 if (sender_id == string.Empty)
                 {
                     return;
@@ -61,7 +61,7 @@ namespace LorraRex.Views
             AccountManager.GetInstance().DeleteAllDueDateReminder((data) =>
             {
                 JsonObject jsonObject = data as JsonObject;
-                int status = int.Parse(jsonObject[StringLiteral.STATUS].ToString());
+                int status = int.Parse(jsonObject[LorraRex.Util.Constants.STATUS].ToString());
                 if (status == 1)
                 {
                     DispatcherUtil.BeginInvoke(new Action(() =>
@@ -92,7 +92,7 @@ namespace LorraRex.Views
                     Mouse.OverrideCursor = Cursors.Wait;
                     RefreshDateOfSchedule();
 
-                    if (CalSchedule.DisplayDate.ToString(StringLiteral.FORMAT_DATE_SCHEDULE) != DateTime.Now.ToString(StringLiteral.FORMAT_DATE_SCHEDULE))
+                    if (CalSchedule.DisplayDate.ToString(LorraRex.Util.TimeUtil.FORMAT_DATE_MONTH) != DateTime.Now.ToString(LorraRex.Util.TimeUtil.FORMAT_DATE_MONTH))
                     {
                         BtnScheduleToday.IsEnabled = true;
                     }
@@ -100,7 +100,7 @@ namespace LorraRex.Views
                     {
                         try
                         {
-                            if (CalSchedule.SelectedDate.Value.ToString(StringLiteral.FORMAT_DATE_SCHEDULE_DAY) != DateTime.Now.ToString(StringLiteral.FORMAT_DATE_SCHEDULE_DAY))
+                            if (CalSchedule.SelectedDate.Value.ToString(LorraRex.Util.TimeUtil.FORMAT_DATE_DAY) != DateTime.Now.ToString(LorraRex.Util.TimeUtil.FORMAT_DATE_DAY))
                             {
                                 BtnScheduleToday.IsEnabled = true;
                             }
@@ -135,7 +135,7 @@ namespace LorraRex.Views
                 {
                     Mouse.OverrideCursor = Cursors.Wait;
                     RefreshDateOfReminder();
-                    if (CalReminder.DisplayDate.ToString(StringLiteral.FORMAT_DATE_SCHEDULE) != DateTime.Now.ToString(StringLiteral.FORMAT_DATE_SCHEDULE))
+                    if (CalReminder.DisplayDate.ToString(LorraRex.Util.TimeUtil.FORMAT_DATE_MONTH) != DateTime.Now.ToString(LorraRex.Util.TimeUtil.FORMAT_DATE_MONTH))
                     {
                         BtnReminderToday.IsEnabled = true;
                     }
@@ -143,7 +143,7 @@ namespace LorraRex.Views
                     {
                         try
                         {
-                            if (CalReminder.SelectedDate.Value.ToString(StringLiteral.FORMAT_DATE_SCHEDULE_DAY) != DateTime.Now.ToString(StringLiteral.FORMAT_DATE_SCHEDULE_DAY))
+                            if (CalReminder.SelectedDate.Value.ToString(LorraRex.Util.TimeUtil.FORMAT_DATE_DAY) != DateTime.Now.ToString(LorraRex.Util.TimeUtil.FORMAT_DATE_DAY))
                             {
                                 BtnReminderToday.IsEnabled = true;
                             }
@@ -171,7 +171,7 @@ namespace LorraRex.Views
             AccountManager.GetInstance().DeleteSingleSchedule((data) =>
             {
                 JsonObject jsonObject = data as JsonObject;
-                var status = int.Parse(jsonObject[StringLiteral.STATUS].ToString());
+                var status = int.Parse(jsonObject[LorraRex.Util.Constants.STATUS].ToString());
                 if (status == 1)
                 {
                     DispatcherUtil.BeginInvoke(new Action(() =>
@@ -189,7 +189,7 @@ namespace LorraRex.Views
                 {
                     DispatcherUtil.BeginInvoke(new Action(() =>
                     {
-                        this.ShowServiceErrorDialog(StringLiteral.FAIL_DELETE_SCHEDULE + status.ToString());
+                        this.ShowServiceErrorDialog(LorraRex.Util.ResourceKeys.FAIL_2_ERROR + status.ToString());
                         LogUtil.GetInstance().Error(typeof(MeWindow), string.Format("Delete Schedule failed, error={0}, reminder_id={1}, global_id={2}", status.ToString(), item.ReminderId, item.GlobalId));
                     }), 0);
                 }
@@ -198,12 +198,12 @@ namespace LorraRex.Views
             {
                 DispatcherUtil.BeginInvoke(new Action(() =>
                 {
-                    this.ShowServiceErrorDialog(StringLiteral.FAIL_DELETE_SCHEDULE);
+                    this.ShowServiceErrorDialog(LorraRex.Util.ResourceKeys.FAIL_2_ERROR);
                     LogUtil.GetInstance().Error(typeof(MeWindow), string.Format("Delete Schedule failed, error={0}, reminder_id={1}, global_id={2}", error.Message, item.ReminderId, item.GlobalId));
                 }), 0);
             }
             , DataManager.GetInstance().GetAccount()
-            , DataManager.GetInstance().GetSetting(SettingKeys.Token), item.ReminderId, item.DueDate ? item.GlobalId : -1);
+            , DataManager.GetInstance().GetSetting(SettingKeys.Token), item.ReminderId.ToString(), item.DueDate ? item.GlobalId : -1);
         }
 
         private void Schedule_SelectedDatesChanged(object sender, SelectionChangedEventArgs e)
@@ -224,19 +224,19 @@ namespace LorraRex.Views
                 AccountManager.GetInstance().GetOneDayScheduleMsg((data) =>
                 {
                     JsonObject jsonObject = data as JsonObject;
-                    int status = int.Parse(jsonObject[StringLiteral.STATUS].ToString());
+                    int status = int.Parse(jsonObject[LorraRex.Util.Constants.STATUS].ToString());
                     if (status == 1)
                     {
-                        var scheduleList = MakeScheduleByApi((JsonArray)jsonObject[StringLiteral.SCHEDULES], selectedDate);
+                        var scheduleList = MakeScheduleByApi((JsonArray)jsonObject[LorraRex.Util.ResKey.LIST], selectedDate);
 
                         DispatcherUtil.BeginInvoke(new Action(() =>
                         {
                             this.viewModel.MineSchedule.Clear();
-                            this.viewModel.ScheduleTitleDate = selectedDate.ToString(StringLiteral.FORMAT_DATE_EXCLUDE_YEAR_WEEK);
+                            this.viewModel.ScheduleTitleDate = selectedDate.ToString(LorraRex.Util.TimeUtil.FORMAT_DATE_NO_YEAR_WEEK);
                             this.viewModel.MineSchedule = scheduleList;
                             this.viewModel.IsScheduleEmpty = (scheduleList.Count == 0);
 
-                            if (this.viewModel.ScheduleTitleDate == DateTime.Now.ToString(StringLiteral.FORMAT_DATE_EXCLUDE_YEAR_WEEK))
+                            if (this.viewModel.ScheduleTitleDate == DateTime.Now.ToString(LorraRex.Util.TimeUtil.FORMAT_DATE_NO_YEAR_WEEK))
                             {
                                 BtnScheduleToday.IsEnabled = false;
                             }
@@ -421,7 +421,7 @@ namespace LorraRex.Views
                 AccountManager.GetInstance().GetOneDayReminderMsg((data) =>
                 {
                     JsonObject jsonObject = data as JsonObject;
-                    int status = int.Parse(jsonObject[StringLiteral.STATUS].ToString());
+                    int status = int.Parse(jsonObject[LorraRex.Util.Constants.STATUS].ToString());
                     DispatcherUtil.BeginInvoke(new Action(() =>
                     {
                         if (Mouse.OverrideCursor == Cursors.Wait)
@@ -431,9 +431,9 @@ namespace LorraRex.Views
                         if (status == 1)
                         {
                             this.viewModel.MineReminder.Clear();
-                            this.viewModel.ReminderTitleDate = selectedDate.ToString(StringLiteral.FORMAT_DATE_EXCLUDE_YEAR_WEEK);
-                            this.viewModel.MakeReminderByApi((JsonArray)jsonObject[StringLiteral.CONTENT], CalReminder.SelectedDate.Value);
-                            if (this.viewModel.ReminderTitleDate == DateTime.Now.ToString(StringLiteral.FORMAT_DATE_EXCLUDE_YEAR_WEEK))
+                            this.viewModel.ReminderTitleDate = selectedDate.ToString(LorraRex.Util.TimeUtil.FORMAT_DATE_NO_YEAR_WEEK);
+                            this.viewModel.MakeReminderByApi((JsonArray)jsonObject[LorraRex.Util.MessageKey.CONTENT], CalReminder.SelectedDate.Value);
+                            if (this.viewModel.ReminderTitleDate == DateTime.Now.ToString(LorraRex.Util.TimeUtil.FORMAT_DATE_NO_YEAR_WEEK))
                             {
                                 BtnReminderToday.IsEnabled = false;
                             }
@@ -499,11 +499,11 @@ namespace LorraRex.Views
             {
                 e.Handled = true;
             }
-            if (CalSchedule.DisplayDate.ToString(StringLiteral.FORMAT_DATE_SCHEDULE) != DateTime.Now.ToString(StringLiteral.FORMAT_DATE_SCHEDULE))
+            if (CalSchedule.DisplayDate.ToString(LorraRex.Util.TimeUtil.FORMAT_DATE_MONTH) != DateTime.Now.ToString(LorraRex.Util.TimeUtil.FORMAT_DATE_MONTH))
             {
                 CalSchedule.DisplayDate = DateTime.Now;
             }
-            if (CalSchedule.SelectedDate.Value.ToString(StringLiteral.FORMAT_DATE_SCHEDULE_DAY) != DateTime.Now.ToString(StringLiteral.FORMAT_DATE_SCHEDULE_DAY))
+            if (CalSchedule.SelectedDate.Value.ToString(LorraRex.Util.TimeUtil.FORMAT_DATE_DAY) != DateTime.Now.ToString(LorraRex.Util.TimeUtil.FORMAT_DATE_DAY))
             {
                 CalSchedule.SelectedDate = DateTime.Now;
             }

@@ -148,7 +148,7 @@ namespace LorraRex.Views
 
                 SetSummaryCalendar(result.ToString());
 
-                if (CalSummary.DisplayDate.ToString(Args.TIME_DATE) != DateTime.Now.ToString(Args.TIME_DATE))
+                if (CalSummary.DisplayDate.ToString(LorraRex.Util.TimeUtil.FORMAT_DATE_DAY) != DateTime.Now.ToString(LorraRex.Util.TimeUtil.FORMAT_DATE_DAY))
                 {
                     BtnSummaryToday.IsEnabled = true;
                 }
@@ -156,7 +156,7 @@ namespace LorraRex.Views
                 {
                     try
                     {
-                        if (CalSummary.SelectedDate.Value.ToString(Args.TIME_DATE) != DateTime.Now.ToString(Args.TIME_DATE))
+                        if (CalSummary.SelectedDate.Value.ToString(LorraRex.Util.TimeUtil.FORMAT_DATE_DAY) != DateTime.Now.ToString(LorraRex.Util.TimeUtil.FORMAT_DATE_DAY))
                         {
                             BtnSummaryToday.IsEnabled = true;
                         }
@@ -198,9 +198,9 @@ namespace LorraRex.Views
                 DateTime date_selected_date = CalSummary.SelectedDate.Value;
                 Mouse.OverrideCursor = Cursors.Wait;
                 viewModel.MineSummary.Clear();
-                viewModel.SummaryTitleDate = date_selected_date.ToString(Args.TIME_DATE_NO_YEAR);
+                viewModel.SummaryTitleDate = date_selected_date.ToString(LorraRex.Util.TimeUtil.FORMAT_DATE_NO_YEAR_WEEK);
                 viewModel.MakeSummaryByDBData(CalSummary.SelectedDate.Value);
-                if (viewModel.SummaryTitleDate == DateTime.Now.ToString(Args.TIME_DATE_NO_YEAR))
+                if (viewModel.SummaryTitleDate == DateTime.Now.ToString(LorraRex.Util.TimeUtil.FORMAT_DATE_NO_YEAR_WEEK))
                 {
                     this.BtnSummaryToday.IsEnabled = false;
                 }
@@ -248,7 +248,7 @@ namespace LorraRex.Views
                 {
                     e.Handled = true;
                 }
-                if (CalSummary.DisplayDate.ToString(Args.TIME_DATE) != DateTime.Now.ToString(Args.TIME_DATE))
+                if (CalSummary.DisplayDate.ToString(LorraRex.Util.TimeUtil.FORMAT_DATE_DAY) != DateTime.Now.ToString(LorraRex.Util.TimeUtil.FORMAT_DATE_DAY))
                 {
                     CalSummary.DisplayDate = DateTime.Now;
                 }
@@ -256,7 +256,7 @@ namespace LorraRex.Views
                 {
                     CalSummary.SelectedDate = DateTime.Now;
                 }
-                else if (CalSummary.SelectedDate.Value.ToString(Args.TIME_DATE) != DateTime.Now.ToString(Args.TIME_DATE))
+                else if (CalSummary.SelectedDate.Value.ToString(LorraRex.Util.TimeUtil.FORMAT_DATE_DAY) != DateTime.Now.ToString(LorraRex.Util.TimeUtil.FORMAT_DATE_DAY))
                 {
                     CalSummary.SelectedDate = DateTime.Now;
                 }
@@ -497,9 +497,9 @@ namespace LorraRex.Views
                     if (i == TextLineLimit - 1)
                     {
                         string ln = (sender as TextBox).GetLineText(i);
-                        if (ln.EndsWith(Environment.NewLine) || ln.EndsWith("\r") || ln.EndsWith(SpecialSymbol.EXTENDED_NEW_LINE) || ln.EndsWith(SpecialSymbol.EXTENDED_NEW_LINE))
+                        if (ln.EndsWith(Environment.NewLine) || ln.EndsWith("\r") || ln.EndsWith(LorraRex.Util.Constants.EXTENDED_NEW_LINE) || ln.EndsWith(LorraRex.Util.Constants.EXTENDED_NEW_LINE))
                         {
-                            ln = ln.Replace("\n", SpecialSymbol.EMPTY).Replace("\r", SpecialSymbol.EMPTY).Replace(SpecialSymbol.EXTENDED_NEW_LINE, SpecialSymbol.EMPTY);
+                            ln = ln.Replace("\n", string.Empty).Replace("\r", string.Empty).Replace(LorraRex.Util.Constants.EXTENDED_NEW_LINE, string.Empty);
                         }
                         TextBlock tb = new TextBlock();
                         tb.Text = ln + "...";

@@ -42,7 +42,7 @@ namespace LorraRex.Views
                     try
                     {
                         string zipFileName = CommonUtil.GetStringFromJson(msgOBJ, "oriName", "");
-                        string voicePath = EnsureInDirectory(FileCache.MsgVoiceDirPath, FileCache.MsgVoiceDirPath + zipFileName + ".amr");
+                        string voicePath = EnsureInDirectory(LorraRex.Data.DataManager.GetInstance().GetMsgVoiceFolder(), LorraRex.Data.DataManager.GetInstance().GetMsgVoiceFolder() + zipFileName + ".amr");
                         ZipUtil.ExtractFromZip(zipPath, voicePath, zipFileName);
                         msgOBJ["url"] = voicePath;
                         reminder.OriMsg = msgOBJ.ToString();
@@ -109,7 +109,7 @@ namespace LorraRex.Views
                     try
                     {
                         string zipFileName = CommonUtil.GetStringFromJson(msgOBJ, "oriName", "");
-                        string imagePath = EnsureInDirectory(FileCache.MsgImageDirPath, FileCache.MsgImageDirPath + zipFileName);//使用图片本来的名称
+                        string imagePath = EnsureInDirectory(LorraRex.Data.DataManager.GetInstance().GetMsgImageFolder(), LorraRex.Data.DataManager.GetInstance().GetMsgImageFolder() + zipFileName);//使用图片本来的名称
                         ZipUtil.ExtractFromZip(zipPath, imagePath, zipFileName);
                         msgOBJ["url"] = imagePath;
                         reminder.OriMsg = msgOBJ.ToString();

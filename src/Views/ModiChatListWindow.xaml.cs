@@ -344,7 +344,7 @@ namespace LorraRex.Views
 
             foreach (CompoundChatRoom c in roomList)
             {
-                if (c.Type != (int)DBDefine.COMPOUNDCHATROOM_TYPE.Group && c.ChatRoom != null && c.ChatRoom.Contact != null)
+                if (c.Type != (int)LorraRex.DB.Data.CompoundChatRoom.CHATROOM_GROUP && c.ChatRoom != null && c.ChatRoom.Contact != null)
                 {
                     //メッセージIDはなし
                     if (c.ChatRoom.Contact.IsSecretBase())
@@ -367,8 +367,8 @@ namespace LorraRex.Views
                         JsonObject msg = new JsonObject {
                             ["userId"] = account,
                             ["nickname"] = DataManager.GetInstance().GetSetting(SettingKeys.Nickname),
-                            ["type"] = (int)DBDefine.TALK_BURN_TYPE.READ,
-                            ["messageType"] = (int)DefineUtil.MESSAGE_TYPE.CLIENT_TO_CLIENT_READ,
+                            ["type"] = (int)LorraRex.Util.Constants.ReadStatus.READ,
+                            ["messageType"] = (int)LorraRex.Util.Constants.MessageType.ONE_TO_ONE_CHAT_READ,
                             ["timestamp"] = receiveTime,
                             ["to"] = c.ChatRoom.AccountName,
                             ["date"] = TimeUtil.GetCurrentMilliseconds(),
@@ -380,7 +380,7 @@ namespace LorraRex.Views
                 }
                 else if (c.GroupInfo != null)
                 {
-                    if (c.GroupInfo.Relation == (int)DBDefine.GROUP_RELATION.Invited)
+                    if (c.GroupInfo.Relation == (int)LorraRex.Util.ConstantUtil.GroupRelation.Invite)
                     {
                         continue;   // 招待中はスキップ
                     }
@@ -398,18 +398,18 @@ namespace LorraRex.Views
                     if (!c.GroupInfo.NoRead)
                     {
                         // Control message
-                        string nickname = (c.GroupInfo.GroupType == (int)DBDefine.GROUP_TYPE.GroupChat) ? userId : DataManager.GetInstance().GetSetting(SettingKeys.Nickname);
+                        string nickname = (c.GroupInfo.GroupType == (int)LorraRex.Util.ConstantUtil.GroupType.GROUP) ? userId : DataManager.GetInstance().GetSetting(SettingKeys.Nickname);
                         JsonObject msg = new JsonObject {
                             ["userId"] = userId,
                             ["nickname"] = nickname,
-                            ["type"] = (int)DBDefine.TALK_BURN_TYPE.READ,
-                            ["messageType"] = (int)DefineUtil.MESSAGE_TYPE.GROUP_READ,
+                            ["type"] = (int)LorraRex.Util.Constants.ReadStatus.READ,
+                            ["messageType"] = (int)LorraRex.Util.Constants.MessageType.GROUP_READ,
                             ["timestamp"] = receiveTime,
                             ["to"] = "",
                             ["date"] = TimeUtil.GetCurrentMilliseconds(),
                             ["uuid"] = DataManager.GetInstance().GetSetting(SettingKeys.UUID)
                         };
-                        string apiUrl = (c.GroupInfo.GroupType == (int)DBDefine.GROUP_TYPE.GroupChat) ? $@"groupchat/{c.GroupInfo.ID}" : $@"group/{c.GroupInfo.ID}";
+                        string apiUrl = (c.GroupInfo.GroupType == (int)LorraRex.Util.ConstantUtil.GroupType.GROUP) ? $@"groupchat/{c.GroupInfo.ID}" : $@"group/{c.GroupInfo.ID}";
                         ReadManager.GetInstance().SetRead(apiUrl, receiveTime, msg.ToRelaxedJson(), c.GroupInfo.MemberCount >= 100);
                     }
                     readGroupList.Add(c.GroupInfo.ID);

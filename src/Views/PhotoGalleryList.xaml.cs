@@ -195,7 +195,7 @@ namespace LorraRex.Views
                     }
                     else
                     {
-                        photo.ThumbBmp = AppPreferences.NOT_EXIST_IMAGE_PATH;
+                        photo.ThumbBmp = Constants.NOT_EXIST_IMAGE_PATH;
                     }
                 }
                 else
@@ -214,7 +214,7 @@ namespace LorraRex.Views
             var filePath = "";
 
             var appPath = ZipUtil.GetTempPath(string.Empty);
-            var tempPath = Path.Combine(appPath, CommonWords.TEMP_THUMB);
+            var tempPath = Path.Combine(appPath, Constants.TEMP_THUMB_FOLDER);
             if (!Directory.Exists(tempPath))
             {
                 Directory.CreateDirectory(tempPath);
@@ -224,7 +224,7 @@ namespace LorraRex.Views
             {
                 if (photo.ZipPassword == null)
                 {
-                    filePath = DataManager.GetInstance().GetFolder() + "\\" + (this.viewModel.IsGroup ? "G" : "C") + photo.MessageID + "_" + photo.ThumbKey + CommonExts.PNG;
+                    filePath = DataManager.GetInstance().GetFolder() + "\\" + (this.viewModel.IsGroup ? "G" : "C") + photo.MessageID + "_" + photo.ThumbKey + Constants.PNG;
                 }
                 else
                 {
@@ -235,7 +235,7 @@ namespace LorraRex.Views
             {
                 if (photo.ZipPassword == null)
                 {
-                    filePath = DataManager.GetInstance().GetFolder() + "\\" + (this.viewModel.IsGroup ? "G" : "C") + photo.MessageID + "_" + Path.GetFileName(photo.PreviewImageUrl) + CommonExts.PNG;
+                    filePath = DataManager.GetInstance().GetFolder() + "\\" + (this.viewModel.IsGroup ? "G" : "C") + photo.MessageID + "_" + Path.GetFileName(photo.PreviewImageUrl) + Constants.PNG;
                 }
                 else
                 {
@@ -262,7 +262,7 @@ namespace LorraRex.Views
                         {
                             var zipPath = filePath;
 
-                            thumbPath = DataManager.GetInstance().GetFolder() + "\\" + (this.viewModel.IsGroup ? "G" : "C") + photo.MessageID + "_" + photo.ThumbKey + CommonExts.PNG;
+                            thumbPath = DataManager.GetInstance().GetFolder() + "\\" + (this.viewModel.IsGroup ? "G" : "C") + photo.MessageID + "_" + photo.ThumbKey + Constants.PNG;
 
                             if (!File.Exists(thumbPath) || new FileInfo(thumbPath).Length == 0)
                             {
@@ -298,7 +298,7 @@ namespace LorraRex.Views
                             {
                                 jsonMessage = CommonUtil.GetJsonObjectFromString(photo.Msg);
 
-                                jsonMessage[CommonWords.THUMB_PATH_TAG] = thumbPath;
+                                jsonMessage[Mqtt.MessageKeyConstant.IMAGE_THUMB_PATH] = thumbPath;
 
                                 if (photo.AlbumId.Length > 0)
                                 {
@@ -319,7 +319,7 @@ namespace LorraRex.Views
                             {
                                 jsonMessage = CommonUtil.GetJsonObjectFromString(photo.Msg);
 
-                                jsonMessage[CommonWords.THUMB_PATH_TAG] = thumbPath;
+                                jsonMessage[Mqtt.MessageKeyConstant.IMAGE_THUMB_PATH] = thumbPath;
 
                                 if (photo.AlbumId.Length > 0)
                                 {
@@ -349,7 +349,7 @@ namespace LorraRex.Views
                     }, (data) =>
                     {
                         LogUtil.GetInstance().Debug(typeof(PhotoGalleryDialog), "DownloadThumb cancel ");
-                        photo.ThumbBmp = AppPreferences.NOT_EXIST_IMAGE_PATH;
+                        photo.ThumbBmp = Constants.NOT_EXIST_IMAGE_PATH;
                     }, null);
                 }
             }

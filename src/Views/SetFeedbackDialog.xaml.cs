@@ -24,7 +24,7 @@ namespace LorraRex.Views
             SetLastFeedback(feedbackMessage);
             feedbackMessage.HasChanged = false;
             this.feedbackMessage = feedbackMessage;
-            viewModel.AppName = GlobalSorter.APP_NAME;
+            viewModel.AppName = LorraRex.Util.ConstantUtil.AppName;
 
         }
         private void SetLastFeedback(FeedbackMessage lastFeedbackMessage)

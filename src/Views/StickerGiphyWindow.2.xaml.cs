@@ -19,6 +19,7 @@ using System.Windows.Media.Animation;
 using System.Windows.Threading;
 using Image = System.Windows.Controls.Image;
 using Size = System.Windows.Size;
+using KeyStickerResource = LorraRex.Util.Constants;
 namespace LorraRex.Views
 {
     /// <summary>
@@ -44,13 +45,13 @@ namespace LorraRex.Views
             var lastPersonalVersion = DataManager.GetInstance().GetLastPersonalViewedVersion();
 
             // sort history - move to order
-            var moveHistory = historyArray.Where((sticker) => myOrderList.Any((x) => x.ToString() == sticker[HistoryKeys.Id].ToString()) == false).ToList();
+            var moveHistory = historyArray.Where((sticker) => myOrderList.Any((x) => x.ToString() == sticker[LorraRex.Util.Constants.KEY_PRODUCT_ID].ToString()) == false).ToList();
             foreach (var sticker in moveHistory)
             {
-                myOrderList.Insert(0, sticker[HistoryKeys.Id].ToString());
+                myOrderList.Insert(0, sticker[LorraRex.Util.Constants.KEY_PRODUCT_ID].ToString());
             }
 
-            if (step.Contains(UpdateStep.product) || step == "")
+            if (step.Contains(LorraRex.Util.Constants.STICKER_HISTORY_PRODUCT_ID) || step == "")
             {
                 myProduct.Add(new StickerData() { stickerId = "product", StickerPath = "Image/product.png", productId = "product", name = "product" });
 
@@ -117,12 +118,12 @@ namespace LorraRex.Views
                         for (int j = 0; j < historyArray.Count; j++)
                         {
                             JsonObject history = historyArray[j] as JsonObject;
-                            string id = CommonUtil.GetStringFromJson(history, HistoryKeys.Id);
+                            string id = CommonUtil.GetStringFromJson(history, LorraRex.Util.Constants.KEY_PRODUCT_ID);
                             if (!id.Equals(myOrderList[i].ToString()))
                             {
                                 continue;
                             }
-                            long itemVersion = CommonUtil.GetLongFromJson(history, HistoryKeys.Version);
+                            long itemVersion = CommonUtil.GetLongFromJson(history, LorraRex.Util.Constants.KEY_VERSION);
                             max = Math.Max(max, itemVersion);
                             JsonArray original = CommonUtil.GetJArrayFromJson(history, Constants.KEY_STICKER);
                             for (int k = 0; k < original.Count; k++)
@@ -182,7 +183,7 @@ namespace LorraRex.Views
                 }));
             }
 
-            if (step.Contains(UpdateStep.product) || step == "")
+            if (step.Contains(LorraRex.Util.Constants.STICKER_HISTORY_PRODUCT_ID) || step == "")
             {
                 ObservableCollection<StickerData> downloadProductList = new ObservableCollection<StickerData>();
                 for (int i = 0; i < orderArray.Count; i++)
@@ -287,7 +288,7 @@ namespace LorraRex.Views
                 }));
             }
 
-            if (step.Contains(UpdateStep.product) || step == "")
+            if (step.Contains(LorraRex.Util.Constants.STICKER_HISTORY_PRODUCT_ID) || step == "")
             {
                 ObservableCollection<StickerData> manageList = new ObservableCollection<StickerData>();
                 bool isNeedUpdateOrder;
@@ -415,7 +416,7 @@ namespace LorraRex.Views
                 }));
             }
 
-            if (step.Contains(UpdateStep.product) || step == "")
+            if (step.Contains(LorraRex.Util.Constants.STICKER_HISTORY_PRODUCT_ID) || step == "")
             {
                 string myCustomResource = DataManager.GetInstance().GetStickerCustom();
                 JsonArray ja = myCustomResource == "" ? new JsonArray() : JsonNode.Parse(myCustomResource) as JsonArray;

@@ -62,7 +62,7 @@ namespace LorraRex.Views
     {
         private void LayoutSticker(string showproduct)
         {
-            if (showproduct.Equals(LString.StickerRecent))
+            if (showproduct.Equals(LorraRex.Util.Constants.STICKER_HISTORY_PRODUCT_ID))
             {
                 if (DataManager.GetInstance().GetStickerHistoryList().Count == 0)
                 {
@@ -93,12 +93,12 @@ namespace LorraRex.Views
                                 try
                                 {
                                     JsonObject jsonObject = jsonArray[i] as JsonObject;
-                                    if (CommonUtil.GetStringFromJson(jsonObject, KeyModel.SequenceNumber, "") == stickerData.productId)
+                                    if (CommonUtil.GetStringFromJson(jsonObject, LorraRex.Util.Constants.KEY_PRODUCT_ID, "") == stickerData.productId)
                                     {
-                                        if (CommonUtil.GetStringFromJson(jsonObject, KeyModel.StickerIndex, "") == stickerData.stickerId)
+                                        if (CommonUtil.GetStringFromJson(jsonObject, LorraRex.Util.Constants.KEY_STICKER_ID, "") == stickerData.stickerId)
                                         {
                                             bFind = true;
-                                            keywordsEng += keywordsEng == "" ? CommonUtil.GetStringFromJson(jsonObject, KeyModel.Keywords, "") : "," + CommonUtil.GetStringFromJson(jsonObject, KeyModel.Keywords, "");
+                                            keywordsEng += keywordsEng == "" ? CommonUtil.GetStringFromJson(jsonObject, LorraRex.Util.Constants.KEY_KEYWORD, "") : "," + CommonUtil.GetStringFromJson(jsonObject, LorraRex.Util.Constants.KEY_KEYWORD, "");
                                         }
                                         else if (bFind)
                                         {
@@ -126,12 +126,12 @@ namespace LorraRex.Views
                                     try
                                     {
                                         JsonObject jsonObject = jsonArrayKr[i] as JsonObject;
-                                        if (CommonUtil.GetStringFromJson(jsonObject, KeyModel.SequenceNumber, "") == stickerData.productId)
+                                        if (CommonUtil.GetStringFromJson(jsonObject, LorraRex.Util.Constants.KEY_PRODUCT_ID, "") == stickerData.productId)
                                         {
-                                            if (CommonUtil.GetStringFromJson(jsonObject, KeyModel.StickerIndex, "") == stickerData.stickerId)
+                                            if (CommonUtil.GetStringFromJson(jsonObject, LorraRex.Util.Constants.KEY_STICKER_ID, "") == stickerData.stickerId)
                                             {
                                                 bFind = true;
-                                                keywordsEng += keywordsEng == "" ? CommonUtil.GetStringFromJson(jsonObject, KeyModel.Keywords, "") : "," + CommonUtil.GetStringFromJson(jsonObject, KeyModel.Keywords, "");
+                                                keywordsEng += keywordsEng == "" ? CommonUtil.GetStringFromJson(jsonObject, LorraRex.Util.Constants.KEY_KEYWORD, "") : "," + CommonUtil.GetStringFromJson(jsonObject, LorraRex.Util.Constants.KEY_KEYWORD, "");
                                             }
                                             else if (bFind)
                                             {
@@ -173,7 +173,7 @@ namespace LorraRex.Views
                     for (int i = 0; i < StickerMine.Count; i++)
                     {
                         JsonObject item = StickerMine[i] as JsonObject;
-                        string productId = CommonUtil.GetStringFromJson(item, KeyModel.SequenceNumber, "");
+                        string productId = CommonUtil.GetStringFromJson(item, LorraRex.Util.Constants.KEY_PRODUCT_ID, "");
                         if (productId.Equals(showproduct))
                         {
                             JsonArray jsonArray = DataManager.GetInstance().GetStickerKeywordCache(CommonUtil.GetStickerKeywordLanguage());
@@ -188,18 +188,18 @@ namespace LorraRex.Views
                                     try
                                     {
                                         JsonObject jsonObject = jsonArray[i1] as JsonObject;
-                                        if (CommonUtil.GetStringFromJson(jsonObject, KeyModel.SequenceNumber, "") == productId)
+                                        if (CommonUtil.GetStringFromJson(jsonObject, LorraRex.Util.Constants.KEY_PRODUCT_ID, "") == productId)
                                         {
                                             bFind = true;
-                                            if (stickerIndexs != CommonUtil.GetStringFromJson(jsonObject, KeyModel.SequenceNumber, ""))
+                                            if (stickerIndexs != CommonUtil.GetStringFromJson(jsonObject, LorraRex.Util.Constants.KEY_PRODUCT_ID, ""))
                                             {
-                                                keywordsEngs.Add(CommonUtil.GetStringFromJson(jsonObject, KeyModel.SequenceNumber, ""), CommonUtil.GetStringFromJson(jsonObject, KeyModel.Keywords, ""));
+                                                keywordsEngs.Add(CommonUtil.GetStringFromJson(jsonObject, LorraRex.Util.Constants.KEY_PRODUCT_ID, ""), CommonUtil.GetStringFromJson(jsonObject, LorraRex.Util.Constants.KEY_KEYWORD, ""));
                                             }
                                             else
                                             {
-                                                keywordsEngs[stickerIndexs] = keywordsEngs[stickerIndexs]?.ToString() + "," + CommonUtil.GetStringFromJson(jsonObject, KeyModel.Keywords, "");
+                                                keywordsEngs[stickerIndexs] = keywordsEngs[stickerIndexs]?.ToString() + "," + CommonUtil.GetStringFromJson(jsonObject, LorraRex.Util.Constants.KEY_KEYWORD, "");
                                             }
-                                            stickerIndexs = CommonUtil.GetStringFromJson(jsonObject, KeyModel.SequenceNumber, "");
+                                            stickerIndexs = CommonUtil.GetStringFromJson(jsonObject, LorraRex.Util.Constants.KEY_PRODUCT_ID, "");
                                         }
                                         else if (bFind)
                                         {
@@ -223,18 +223,18 @@ namespace LorraRex.Views
                                         try
                                         {
                                             JsonObject jsonObject = jsonArrayKr[i1] as JsonObject;
-                                            if (CommonUtil.GetStringFromJson(jsonObject, KeyModel.SequenceNumber, "") == productId)
+                                            if (CommonUtil.GetStringFromJson(jsonObject, LorraRex.Util.Constants.KEY_PRODUCT_ID, "") == productId)
                                             {
                                                 bFind = true;
-                                                if (stickerIndexs != CommonUtil.GetStringFromJson(jsonObject, KeyModel.SequenceNumber, ""))
+                                                if (stickerIndexs != CommonUtil.GetStringFromJson(jsonObject, LorraRex.Util.Constants.KEY_PRODUCT_ID, ""))
                                                 {
-                                                    keywordsKors.Add(CommonUtil.GetStringFromJson(jsonObject, KeyModel.SequenceNumber, ""), CommonUtil.GetStringFromJson(jsonObject, KeyModel.Keywords, ""));
+                                                    keywordsKors.Add(CommonUtil.GetStringFromJson(jsonObject, LorraRex.Util.Constants.KEY_PRODUCT_ID, ""), CommonUtil.GetStringFromJson(jsonObject, LorraRex.Util.Constants.KEY_KEYWORD, ""));
                                                 }
                                                 else
                                                 {
-                                                    keywordsKors[stickerIndexs] = keywordsKors[stickerIndexs]?.ToString() + "," + CommonUtil.GetStringFromJson(jsonObject, KeyModel.Keywords, "");
+                                                    keywordsKors[stickerIndexs] = keywordsKors[stickerIndexs]?.ToString() + "," + CommonUtil.GetStringFromJson(jsonObject, LorraRex.Util.Constants.KEY_KEYWORD, "");
                                                 }
-                                                stickerIndexs = CommonUtil.GetStringFromJson(jsonObject, KeyModel.SequenceNumber, "");
+                                                stickerIndexs = CommonUtil.GetStringFromJson(jsonObject, LorraRex.Util.Constants.KEY_PRODUCT_ID, "");
                                             }
                                             else if (bFind)
                                             {
@@ -246,12 +246,12 @@ namespace LorraRex.Views
                                 }
                             }
 
-                            JsonArray stickerList = CommonUtil.GetJArrayFromJson(item, KeyModel.StickerList);
+                            JsonArray stickerList = CommonUtil.GetJArrayFromJson(item, LorraRex.Util.Constants.KEY_STICKER);
                             for (int i1 = 0; i1 < stickerList.Count; i1++)
                             {
                                 JsonObject jsonObject = stickerList[i1] as JsonObject;
-                                string stickerIndex = CommonUtil.GetStringFromJson(jsonObject, KeyModel.SequenceNumber, "");
-                                string price = CommonUtil.GetStringFromJson(jsonObject, KeyModel.Price, "");
+                                string stickerIndex = CommonUtil.GetStringFromJson(jsonObject, LorraRex.Util.Constants.KEY_PRODUCT_ID, "");
+                                string price = CommonUtil.GetStringFromJson(jsonObject, LorraRex.Util.Constants.KEY_PRICE, "");
                                 if (productId.Equals(showproduct) && !price.Equals("-1") && !price.Equals("0")) 
                                 {
                                     string path = DataManager.GetInstance().GetFolder() + @"\" + productId + @"\" + stickerIndex + ".png";
@@ -307,10 +307,10 @@ namespace LorraRex.Views
                     {
 
                         JsonObject item = jsonArray1[i] as JsonObject;
-                        string productId = CommonUtil.GetStringFromJson(item, KeyModel.SequenceNumber, "");
+                        string productId = CommonUtil.GetStringFromJson(item, LorraRex.Util.Constants.KEY_PRODUCT_ID, "");
                         if (productId.Equals(showproduct))
                         {
-                            JsonArray stickerList = CommonUtil.GetJArrayFromJson(item, KeyModel.StickerList);
+                            JsonArray stickerList = CommonUtil.GetJArrayFromJson(item, LorraRex.Util.Constants.KEY_STICKER);
                             JsonArray jsonArray = DataManager.GetInstance().GetStickerKeywordCache(CommonUtil.GetStickerKeywordLanguage());
 
                             JsonObject keywordsEngs = new JsonObject();
@@ -323,18 +323,18 @@ namespace LorraRex.Views
                                     try
                                     {
                                         JsonObject jsonObject = jsonArray[i1] as JsonObject;
-                                        if (CommonUtil.GetStringFromJson(jsonObject, KeyModel.SequenceNumber, "") == productId)
+                                        if (CommonUtil.GetStringFromJson(jsonObject, LorraRex.Util.Constants.KEY_PRODUCT_ID, "") == productId)
                                         {
                                             bFind = true;
-                                            if (stickerIndexs != CommonUtil.GetStringFromJson(jsonObject, KeyModel.SequenceNumber, ""))
+                                            if (stickerIndexs != CommonUtil.GetStringFromJson(jsonObject, LorraRex.Util.Constants.KEY_PRODUCT_ID, ""))
                                             {
-                                                keywordsEngs.Add(CommonUtil.GetStringFromJson(jsonObject, KeyModel.SequenceNumber, ""), CommonUtil.GetStringFromJson(jsonObject, KeyModel.Keywords, ""));
+                                                keywordsEngs.Add(CommonUtil.GetStringFromJson(jsonObject, LorraRex.Util.Constants.KEY_PRODUCT_ID, ""), CommonUtil.GetStringFromJson(jsonObject, LorraRex.Util.Constants.KEY_KEYWORD, ""));
                                             }
                                             else
                                             {
-                                                keywordsEngs[stickerIndexs] = keywordsEngs[stickerIndexs]?.ToString() + "," + CommonUtil.GetStringFromJson(jsonObject, KeyModel.Keywords, "");
+                                                keywordsEngs[stickerIndexs] = keywordsEngs[stickerIndexs]?.ToString() + "," + CommonUtil.GetStringFromJson(jsonObject, LorraRex.Util.Constants.KEY_KEYWORD, "");
                                             }
-                                            stickerIndexs = CommonUtil.GetStringFromJson(jsonObject, KeyModel.SequenceNumber, "");
+                                            stickerIndexs = CommonUtil.GetStringFromJson(jsonObject, LorraRex.Util.Constants.KEY_PRODUCT_ID, "");
                                         }
                                         else if (bFind)
                                         {
@@ -359,18 +359,18 @@ namespace LorraRex.Views
                                         try
                                         {
                                             JsonObject jsonObject = jsonArrayKr[i1] as JsonObject;
-                                            if (CommonUtil.GetStringFromJson(jsonObject, KeyModel.SequenceNumber, "") == productId)
+                                            if (CommonUtil.GetStringFromJson(jsonObject, LorraRex.Util.Constants.KEY_PRODUCT_ID, "") == productId)
                                             {
                                                 bFind = true;
-                                                if (stickerIndexs != CommonUtil.GetStringFromJson(jsonObject, KeyModel.SequenceNumber, ""))
+                                                if (stickerIndexs != CommonUtil.GetStringFromJson(jsonObject, LorraRex.Util.Constants.KEY_PRODUCT_ID, ""))
                                                 {
-                                                    keywordsKors.Add(CommonUtil.GetStringFromJson(jsonObject, KeyModel.SequenceNumber, ""), CommonUtil.GetStringFromJson(jsonObject, KeyModel.Keywords, ""));
+                                                    keywordsKors.Add(CommonUtil.GetStringFromJson(jsonObject, LorraRex.Util.Constants.KEY_PRODUCT_ID, ""), CommonUtil.GetStringFromJson(jsonObject, LorraRex.Util.Constants.KEY_KEYWORD, ""));
                                                 }
                                                 else
                                                 {
-                                                    keywordsKors[stickerIndexs] = keywordsKors[stickerIndexs]?.ToString() + "," + CommonUtil.GetStringFromJson(jsonObject, KeyModel.Keywords, "");
+                                                    keywordsKors[stickerIndexs] = keywordsKors[stickerIndexs]?.ToString() + "," + CommonUtil.GetStringFromJson(jsonObject, LorraRex.Util.Constants.KEY_KEYWORD, "");
                                                 }
-                                                stickerIndexs = CommonUtil.GetStringFromJson(jsonObject, KeyModel.SequenceNumber, "");
+                                                stickerIndexs = CommonUtil.GetStringFromJson(jsonObject, LorraRex.Util.Constants.KEY_PRODUCT_ID, "");
                                             }
                                             else if (bFind)
                                             {
@@ -385,8 +385,8 @@ namespace LorraRex.Views
                             for (int i1 = 0; i1 < stickerList.Count; i1++)
                             {
                                 JsonObject jsonObject = stickerList[i1] as JsonObject;
-                                string stickerIndex = CommonUtil.GetStringFromJson(jsonObject, KeyModel.SequenceNumber, "");
-                                string price = CommonUtil.GetStringFromJson(jsonObject, KeyModel.Price, "");
+                                string stickerIndex = CommonUtil.GetStringFromJson(jsonObject, LorraRex.Util.Constants.KEY_PRODUCT_ID, "");
+                                string price = CommonUtil.GetStringFromJson(jsonObject, LorraRex.Util.Constants.KEY_PRICE, "");
                                 if (productId.Equals(showproduct) && !price.Equals("-1") && !price.Equals("0"))
                                 {
                                     string path = DataManager.GetInstance().GetFolder() + @"\" + productId + @"\" + stickerIndex + ".png";

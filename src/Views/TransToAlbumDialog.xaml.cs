@@ -48,11 +48,11 @@ namespace LorraRex.Views
                 try
                 {
                     JsonObject response = data as JsonObject;
-                    if ((int)response[ResponseConstants.RESPONSE_KEY_RESULT] != 1)
+                    if ((int)response[Constants.STATUS] != 1)
                     {
                         return;
                     }
-                    JsonArray notes = response[ResponseConstants.RESPONSE_KEY_NOTE_LIST] as JsonArray;
+                    JsonArray notes = response[Constants.RESPONSE_KEY_NOTE_LIST] as JsonArray;
                     string myAccount = DataManager.GetInstance().GetAccount();
                     DispatcherUtil.BeginInvoke(() =>
                     {

@@ -6,19 +6,19 @@ namespace LorraRex.Tests
     public class MqttTopicsTests
     {
         [Theory]
-        [InlineData("user/7/MessageBox", MqttTopics.TopicType.MessageBox)]
-        [InlineData("chatroom/7/MessageBox", MqttTopics.TopicType.GroupMessagebox)]
-        [InlineData("anonymous/7/MessageBox", MqttTopics.TopicType.Anonymous)]
-        [InlineData("user/7/SecureMessageBox", MqttTopics.TopicType.SecureMessageBox)]
-        [InlineData("sys/Announce", MqttTopics.TopicType.Announce)]
-        [InlineData("chatroom/7/Announce", MqttTopics.TopicType.GroupAnnounce)]
-        [InlineData("sys/RemoteControl", MqttTopics.TopicType.SysRemoteControl)]
-        [InlineData("user/7/RemoteControl", MqttTopics.TopicType.RemoteControl)]
-        [InlineData("userNotify_7", MqttTopics.TopicType.UserNotify)]
-        [InlineData("other/7/MessageBox", MqttTopics.TopicType.UnKnown)]
-        public void HandleTopic_tells_each_broker_topic_apart(string topic, object expected)
+        [InlineData("user/7/MessageBox", nameof(MqttTopics.TopicType.MessageBox))]
+        [InlineData("chatroom/7/MessageBox", nameof(MqttTopics.TopicType.GroupMessagebox))]
+        [InlineData("anonymous/7/MessageBox", nameof(MqttTopics.TopicType.Anonymous))]
+        [InlineData("user/7/SecureMessageBox", nameof(MqttTopics.TopicType.SecureMessageBox))]
+        [InlineData("sys/Announce", nameof(MqttTopics.TopicType.Announce))]
+        [InlineData("chatroom/7/Announce", nameof(MqttTopics.TopicType.GroupAnnounce))]
+        [InlineData("sys/RemoteControl", nameof(MqttTopics.TopicType.SysRemoteControl))]
+        [InlineData("user/7/RemoteControl", nameof(MqttTopics.TopicType.RemoteControl))]
+        [InlineData("userNotify_7", nameof(MqttTopics.TopicType.UserNotify))]
+        [InlineData("other/7/MessageBox", nameof(MqttTopics.TopicType.UnKnown))]
+        public void HandleTopic_tells_each_broker_topic_apart(string topic, string expected)
         {
-            Assert.Equal((MqttTopics.TopicType)expected, MqttTopics.HandleTopic(topic));
+            Assert.Equal(Enum.Parse<MqttTopics.TopicType>(expected), MqttTopics.HandleTopic(topic));
         }
     }
 }

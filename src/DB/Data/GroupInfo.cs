@@ -267,7 +267,7 @@ namespace LorraRex.DB.Data
             JsonObject member = FindMember(members, accountName);
             if (member != null)
             {
-                member[JSON_KEY_MEMBER_LIST_BAN_EXPIRED_TIME] = ban ? -1L : 0L;
+                member[JSON_KEY_MEMBER_LIST_BAN_EXPIRED_TIME] = ban ? long.MaxValue : 0L;
                 MemberList = members.ToJsonString();
             }
         }
