@@ -95,9 +95,9 @@ namespace LorraRex.Data
         private readonly List<string> apiCountList = new List<string>();
         private readonly List<KanbanSimpleData> kanbanList = new List<KanbanSimpleData>();
 
-        private List<StickerData> stickerHistoryList = null;
-        private List<GiphyData> giphyHistoryList = null;
-        private List<EmojiData> emojiHistoryList = null;
+        private List<StickerData> stickerHistoryList;
+        private List<GiphyData> giphyHistoryList;
+        private List<EmojiData> emojiHistoryList;
         // トークルームの背景の設定(SettingKeys.BackgroundImageInfo の "ルーム.拡張子" の並び)
         private readonly List<string> backgroundInfoList = new List<string>();
         private System.Threading.Timer reminderTimer = null;
