@@ -13,6 +13,8 @@ namespace LorraRex.DB
 
         // a note
         public const string KEY_NOTE_ID = "note_id";
+        // the note's room, as its files carry it (KEY_FILE_ROOMID)
+        public const string KEY_NOTE_ROOMID = "room_id";
         public const string KEY_NOTE_Creator_ID = DataConstant.JSON_KEY_CREATOR_ID;
         public const string KEY_NOTE_Creator_Name = DataConstant.JSON_KEY_CREATOR_NAME;
         public const string KEY_NOTE_CREATOR_DISPLAYNAME = "creator_display_name";
@@ -23,6 +25,7 @@ namespace LorraRex.DB
         public const string KEY_NOTE_CREATE_TIME = DataConstant.JSON_KEY_CREATED_TIME;
         public const string KEY_NOTE_MODIFY_TIME = "modified_time";
         public const string KEY_NOTE_LIKE_COUNT = "like_count";
+        public const string KEY_NOTE_REPLY_COUNT = "reply_count";
         public const string KEY_NOTE_IS_LIKED = "is_liked";
         public const string KEY_NOTE_EXPIRETIME = "expire_time";
         public const string KEY_NOTE_PREVIEW_IMAGE = "preview_image";

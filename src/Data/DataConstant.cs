@@ -5,8 +5,8 @@ namespace LorraRex.Data
         // 既定のリモート設定を使う言語(なし)
         public const string BACK_LANGUAGE = "";
 
-        // ノートのAPIの応答とファイル情報のキー
-        public const string ERROR_CODE = "error_code";
+        // ノートのAPIの応答とファイル情報のキー(応答の結果は他のAPIと同じ"status"、1が成功)
+        public const string ERROR_CODE = "status";
         public const string JSON_DATA = "data";
         public const string JSON_KEY_URL = "url";
         public const string JSON_KEY_FIELDS = "fields";

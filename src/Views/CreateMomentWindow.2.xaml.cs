@@ -497,7 +497,7 @@ namespace LorraRex.Views
 
                     string mediaInfo = CreateMediaInfo(text, parseLinkData, "");
 
-                    string payload = CommonUtil.CreateEncodePostMsg(mediaInfo.ToString(), "");
+                    string payload = CommonUtil.CreateEncodePostMsg(mediaInfo.ToString(), roomId);
 
                     string action = "create";
                     long serverNoteId = 0;

@@ -24,7 +24,7 @@ namespace LorraRex.DB.Data
             BoardId = CommonUtil.GetLongFromJson(jsonObject, KanbanKeys.BOARD_ID, 0);
             Position = CommonUtil.GetDoubleFromJson(jsonObject, KanbanKeys.POSITION, 0);
             title = CommonUtil.GetStringFromJson(jsonObject, KanbanKeys.TITLE, "");
-            displayContent = CommonUtil.GetStringFromJson(jsonObject, KanbanKeys.CONTENT, "");
+            displayContent = KanbanCardDetailData.GetPayloadContent(jsonObject, RoomId, CommonUtil.GetStringFromJson(jsonObject, KanbanKeys.CONTENT, ""));
             ArchiveTime = CommonUtil.GetLongFromJson(jsonObject, KanbanKeys.ARCHIVE_TIME, 0);
             coverObject = CommonUtil.GetStringFromJson(jsonObject, KanbanKeys.COVER_OBJECT, "");
             SetExpire(CommonUtil.GetLongFromJson(jsonObject, KanbanKeys.EXPIRE, 0));

@@ -40,6 +40,7 @@ namespace LorraRex.DB.Data
             LogCardId = CommonUtil.GetLongFromJson(jsonObject, KEY_LOG_CARD_ID, 0);
             ReplyId = CommonUtil.GetLongFromJson(jsonObject, KanbanKeys.REPLY_ID, 0);
             Payload = CommonUtil.GetJsonObjectFromJson(jsonObject, KEY_PAYLOAD);
+            displayContent = GetPayloadContent(jsonObject, RoomId, displayContent);
             expire = CommonUtil.GetLongFromJson(jsonObject, KanbanKeys.EXPIRE, 0);
             SetExpireTime();
             foreach (JsonNode node in CommonUtil.GetJArrayFromJson(jsonObject, KanbanKeys.FILES))
@@ -192,6 +193,14 @@ namespace LorraRex.DB.Data
         {
             get { return isEditingContent; }
             set { if (isEditingContent != value) { isEditingContent = value; NotifyPropertyChanged(nameof(IsEditingContent)); } }
+        }
+
+        // The card's content as it is written: CreateKanbanContentPayload's payload, encrypted with the room's post key
+        // ({"content": ...}); a payload that is no such (a reply's text) leaves the plain content.
+        public static string GetPayloadContent(JsonObject jsonObject, string roomId, string plainContent)
+        {
+            string decoded = CommonUtil.DecodePost(CommonUtil.GetJsonObjectFromJson(jsonObject, KEY_PAYLOAD), roomId);
+            return decoded.Length == 0 ? plainContent : CommonUtil.GetStringFromJson(CommonUtil.GetJsonObjectFromString(decoded), KanbanKeys.CONTENT, plainContent);
         }
 
         public void SetExpireTime()

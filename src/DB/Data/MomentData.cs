@@ -916,7 +916,7 @@ namespace LorraRex.DB.Data
             try
             {
                 NoteId = CommonUtil.GetIntFromJson(noteObject, KEY_NOTE_ID, 0);
-                RoomId = CommonUtil.GetStringFromJson(noteObject, KEY_NOTE_ID, "");
+                RoomId = CommonUtil.GetStringFromJson(noteObject, KEY_NOTE_ROOMID, "");
                 CreatorId = CommonUtil.GetIntFromJson(noteObject, KEY_NOTE_Creator_ID, 0);
                 CreatorName = noteObject[KEY_NOTE_Creator_Name].ToString();
                 IsOwnerAccount = CreatorName.Equals(DataManager.GetInstance().GetAccount());
@@ -927,7 +927,7 @@ namespace LorraRex.DB.Data
                         MessageDateTimeConverter.GetDateDiff(CreateTime));
 
                 ModifyTime = CommonUtil.GetLongFromJson(noteObject, KEY_NOTE_MODIFY_TIME, 0);
-                CommentCount = CommonUtil.GetIntFromJson(noteObject, KEY_NOTE_MODIFY_TIME, 0);
+                CommentCount = CommonUtil.GetIntFromJson(noteObject, KEY_NOTE_REPLY_COUNT, 0);
                 LikeCount = CommonUtil.GetIntFromJson(noteObject, KEY_NOTE_LIKE_COUNT, 0);
                 IsLiked = CommonUtil.GetBoolFromJson(noteObject, KEY_NOTE_IS_LIKED, false);
                 ExpireTime = CommonUtil.GetLongFromJson(noteObject, KEY_NOTE_EXPIRETIME, 0);
@@ -1112,12 +1112,12 @@ namespace LorraRex.DB.Data
         {
             try
             {
-                RoomId = CommonUtil.GetStringFromJson(noteObject, KEY_NOTE_ID, "");
+                RoomId = CommonUtil.GetStringFromJson(noteObject, KEY_NOTE_ROOMID, "");
                 Payload = CommonUtil.GetJsonObjectFromJson(noteObject, KEY_NOTE_PAYLOAD);
 
 
                 ModifyTime = CommonUtil.GetLongFromJson(noteObject, KEY_NOTE_MODIFY_TIME, 0);
-                CommentCount = CommonUtil.GetIntFromJson(noteObject, KEY_NOTE_MODIFY_TIME, 0);
+                CommentCount = CommonUtil.GetIntFromJson(noteObject, KEY_NOTE_REPLY_COUNT, 0);
                 LikeCount = CommonUtil.GetIntFromJson(noteObject, KEY_NOTE_LIKE_COUNT, 0);
                 IsLiked = CommonUtil.GetBoolFromJson(noteObject, KEY_NOTE_IS_LIKED, false);                
                 Type = CommonUtil.GetStringFromJson(noteObject, KEY_NOTE_TYPE, NOTE_TYPE_POST);
