@@ -170,12 +170,14 @@ namespace LorraRex.DB
             ExecuteSql(sql, args.ToArray());
         }
 
-        // the reminder kept for a message: its message and its owner
+        // the reminder kept for a message: its message, its owner, its room and its message type (MessageHandler reads [2] and [3])
         public string[] GetReminderMsg(long globalId)
         {
-            var rows = QuerySql("SELECT " + DBSchema.REMINDER_MESSAGE_MSG + ", " + DBSchema.REMINDER_MESSAGE_OWNER + " FROM " + DBSchema.REMINDER_MESSAGE_TABLE_NAME
+            var rows = QuerySql("SELECT " + DBSchema.REMINDER_MESSAGE_MSG + ", " + DBSchema.REMINDER_MESSAGE_OWNER + ", " + DBSchema.REMINDER_MESSAGE_CHATROOM_ID + ", "
+                + DBSchema.REMINDER_MESSAGE_TYPE + " FROM " + DBSchema.REMINDER_MESSAGE_TABLE_NAME
                 + " WHERE " + DBSchema.REMINDER_MESSAGE_GLOBAL_ID + " = @global_id;",
-                reader => new string[] { reader[DBSchema.REMINDER_MESSAGE_MSG].ToString(), reader[DBSchema.REMINDER_MESSAGE_OWNER].ToString() },
+                reader => new string[] { reader[DBSchema.REMINDER_MESSAGE_MSG].ToString(), reader[DBSchema.REMINDER_MESSAGE_OWNER].ToString(),
+                    reader[DBSchema.REMINDER_MESSAGE_CHATROOM_ID].ToString(), reader[DBSchema.REMINDER_MESSAGE_TYPE].ToString() },
                 "@global_id", globalId);
             return rows.FirstOrDefault();
         }

@@ -11,7 +11,7 @@ using System.Text.Json.Nodes;
 namespace LorraRex.Messages
 {
     /// <summary>
-    /// Fetches the sticker shop, the sticker keywords, the personal stickers and the custom (favorite) stickers
+    /// Fetches the sticker shop (its products, their order and newest version), the sticker keywords, the personal stickers and the custom (favorite) stickers
     /// of the signed-in user and keeps them in the settings that DataManager reads.
     /// </summary>
     class StickerManager
@@ -39,6 +39,16 @@ namespace LorraRex.Messages
                 if (stickers != null)
                 {
                     DataManager.GetInstance().SetSetting(SettingKeys.StickerInfo, stickers.ToRelaxedJson());
+                    // the shop lists the products in this order; its newest product version tells the sticker panel there is something new
+                    JsonArray order = new JsonArray();
+                    long lastVersion = 0;
+                    foreach (JsonNode product in stickers)
+                    {
+                        order.Add(CommonUtil.GetStringFromJson(product as JsonObject, Constants.KEY_PRODUCT_ID));
+                        lastVersion = Math.Max(lastVersion, CommonUtil.GetLongFromJson(product as JsonObject, Constants.KEY_VERSION));
+                    }
+                    DataManager.GetInstance().SetSetting(SettingKeys.StickerOrder, order.ToRelaxedJson());
+                    DataManager.GetInstance().SetSetting(SettingKeys.StickerLastVersion, lastVersion.ToString());
                 }
             }, error =>
             {

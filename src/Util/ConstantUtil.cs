@@ -672,9 +672,9 @@ namespace LorraRex.Util
         // カレンダー連携のクライアント情報(なし)
         public const string GOOGLE_CALENDAR_TOKEN = "{}";
 
-        // ログ
-        public static readonly string P_LOGS_DIR = Path.DirectorySeparatorChar + AppName + Path.DirectorySeparatorChar + "logs" + Path.DirectorySeparatorChar;
-        public const string TEMP_STR2 = "{0}yyyyMMdd'.log'";
+        // ログ: ApplicationData直下の AppName_yyyyMMdd.dmp (SendLogUtil が *.dmp を集めて送る)
+        public static readonly string P_LOGS_DIR = Path.DirectorySeparatorChar + AppName + "_";
+        public const string TEMP_STR2 = "{0}yyyyMMdd'.dmp'";
         public const string P_LOGS_LAYOUT_PATTERN = "%date [%thread] %-5level %logger - %message%newline";
         public const string ERROR_TITLE = "Error:";
 

@@ -490,16 +490,17 @@ namespace LorraRex.ViewModel
 
                 string stickerString = "";
 
-                stickerString += "{";
+                // a JSON array of the stickers, as StickerGiphyWindow reads it back
+                stickerString += "[";
                 foreach (StickerData item in DataManager.GetInstance().GetStickerHistoryList())
                 {
-                    stickerString += ("\"productId\":" + item.productId);
-                    stickerString += (",\"stickerId\":" + item.stickerId);
-                    stickerString += (",\"name\":\"" + item.name + "\"}");
+                    stickerString += ("{\"productId\":\"" + item.productId);
+                    stickerString += ("\",\"stickerId\":\"" + item.stickerId);
+                    stickerString += ("\",\"name\":\"" + item.name + "\"},");
                 }
                 stickerString = stickerString.Substring(0, stickerString.Length - 1);
 
-                stickerString += "}";
+                stickerString += "]";
 
                 DBManager.GetInstance().SetSetting(SettingKeys.StickerHistory, stickerString);
             }

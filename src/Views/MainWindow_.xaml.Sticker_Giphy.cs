@@ -415,18 +415,18 @@ namespace LorraRex.Views
             CancelSearchGiphy();
             CancelSearchSticker();
 
-            // save gif history
+            // save gif history: a JSON array of {id, url, width, height}, as the constructor reads it back
             string gifHistory = "";
-            gifHistory += "";
-            gifHistory = ""; foreach (GiphyData g in DataManager.GetInstance().GetGiphyHistoryList()) {
-                gifHistory += "" + g.GiphyId;
-                gifHistory += "" + g.Url;
-                gifHistory += "" + g.Width;
-                gifHistory += "" + g.Height;
-                gifHistory += "";
+            gifHistory += "[";
+            foreach (GiphyData g in DataManager.GetInstance().GetGiphyHistoryList()) {
+                gifHistory += "{\"id\":\"" + g.GiphyId;
+                gifHistory += "\",\"url\":\"" + g.Url;
+                gifHistory += "\",\"width\":\"" + g.Width;
+                gifHistory += "\",\"height\":\"" + g.Height;
+                gifHistory += "\"},";
             }
             gifHistory = gifHistory.Substring(0, gifHistory.Length - 1);
-            gifHistory += "";
+            gifHistory += "]";
 
             LogUtil.GetInstance().Debug(typeof(StickerGiphyWindowViewModel), "gifHistory=" + gifHistory);
             DBManager.GetInstance().SetSetting(DB.SettingKeys.GiphyHistory, gifHistory);

@@ -12,10 +12,10 @@ namespace LorraRex.DB.Data
     {
         public const string TABLE = DBSchema.SAFE_BOX_MESSAGE_TABLE_NAME;
 
-        // keys of the note's JSON (Msg)
+        // keys of the note's JSON (Msg): KeepManager keeps the file's local path under FileName and the key its zip is made with under EncryptionKey
         private const string KEY_FILE_KEY = "fileKey";
-        private const string KEY_FILE_NAME = "fileName";
-        private const string KEY_ZIP_PASSWORD = "zipPassword";
+        private const string KEY_FILE_NAME = "FileName";
+        private const string KEY_ZIP_PASSWORD = "EncryptionKey";
 
         public SafeBoxMessage(long id, long keepId, long serverTime, int messageType, string msg, long time, int downloadStatus,
             string objectId, long createTime)
@@ -54,11 +54,10 @@ namespace LorraRex.DB.Data
             return CommonUtil.GetStringFromJson(GetMsgObject(), KEY_ZIP_PASSWORD, "");
         }
 
-        // where the note's file is kept on this computer
+        // where the note's file is on this computer (the path KeepManager saved it from)
         public string GetFilePath()
         {
-            string fileName = CommonUtil.GetStringFromJson(GetMsgObject(), KEY_FILE_NAME, "");
-            return Path.Combine(DataManager.GetInstance().GetFolder(), "SafeBox", ObjectId + "_" + fileName);
+            return CommonUtil.GetStringFromJson(GetMsgObject(), KEY_FILE_NAME, "");
         }
     }
 }

@@ -1,0 +1,32 @@
+using LorraRex.Data;
+using LorraRex.DB;
+using LorraRex.Messages;
+using LorraRex.Properties;
+using Xunit;
+
+namespace LorraRex.Tests
+{
+    public class StickerTests : IDisposable
+    {
+        public void Dispose() => DBManager.CloseDB();
+
+        [Fact]
+        public async Task The_sticker_shop_from_the_server_is_kept_with_its_order_and_newest_version()
+        {
+            using var server = new TestServer(200, "{\"status\":1,\"data\":["
+                + "{\"productId\":\"12\",\"version\":3,\"sticker\":[{\"type\":\"original\",\"stickerId\":\"1201\"}]},"
+                + "{\"productId\":\"11\",\"version\":5,\"sticker\":[{\"type\":\"original\",\"stickerId\":\"1101\"}]}]}");
+            Settings.Default.Domain = server.Address;
+            AppState.SignIn("stk");
+
+            StickerManager.GetInstance().CheckStickerInfoAndKeywords();
+            for (int i = 0; i < 100 && DataManager.GetInstance().GetStickerOrder().Count == 0; i++) await Task.Delay(100);
+
+            // what the sticker window lays out: the shop's products in the server's order, "new" up to the newest version
+            Assert.Equal(new[] { "12", "11" }, DataManager.GetInstance().GetStickerOrder().Select(id => id.ToString()));
+            Assert.Equal(5, DataManager.GetInstance().GetStickerLastVersion());
+            Assert.Contains("\"1101\"", DataManager.GetInstance().GetStickerInfo());
+            Assert.Contains(server.Requests, r => r.StartsWith("GET /api/accounts/declaration/sticker_shop"));
+        }
+    }
+}
