@@ -228,8 +228,7 @@ namespace LorraRex
         {
             NotificationWindow window = NotificationWindow.GetInstance();
             window.Owner = this;
-            window.Show();
-            window.Activate();
+            window.ShowNotification();
         }
 
         private void BtnAddContact_Click(object sender, RoutedEventArgs e)

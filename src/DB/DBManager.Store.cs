@@ -1,3 +1,4 @@
+using CommunityToolkit.Mvvm.Messaging;
 using LorraRex.Data;
 using LorraRex.DB.Data;
 using LorraRex.Messages.Data;
@@ -105,12 +106,21 @@ namespace LorraRex.DB
         /// </summary>
         public void SaveNotificationMsg(string sender, long groupId, bool isGroup, long globalId, int type, long time, int unread = 1, string content = "", int status = 0)
         {
-            InsertSql("INSERT INTO " + DBSchema.NOTIFICATION_MESSAGE_TABLE_NAME + " (" + DBSchema.NOTIFICATION_MESSAGE_SENDER + ", " + DBSchema.NOTIFICATION_MESSAGE_GROUP_ID
+            long id = InsertSql("INSERT INTO " + DBSchema.NOTIFICATION_MESSAGE_TABLE_NAME + " (" + DBSchema.NOTIFICATION_MESSAGE_SENDER + ", " + DBSchema.NOTIFICATION_MESSAGE_GROUP_ID
                 + ", " + DBSchema.NOTIFICATION_MESSAGE_IS_GROUP + ", " + DBSchema.NOTIFICATION_MESSAGE_GLOBAL_ID + ", " + DBSchema.NOTIFICATION_MESSAGE_TYPE + ", "
                 + DBSchema.NOTIFICATION_MESSAGE_TIME + ", " + DBSchema.NOTIFICATION_MESSAGE_UNREAD + ", " + DBSchema.NOTIFICATION_MESSAGE_CONTENT + ", "
                 + DBSchema.NOTIFICATION_MESSAGE_STATUS + ") VALUES (@sender, @group_id, @is_group, @global_id, @type, @time, @unread, @content, @status);",
                 "@sender", sender, "@group_id", groupId, "@is_group", isGroup ? 1 : 0, "@global_id", globalId, "@type", type, "@time", time,
                 "@unread", unread, "@content", content ?? "", "@status", status);
+            if (id > 0)
+            {
+                // an open NotificationWindow adds it (SyncNewData reads the fields in NotificationMsgData's order)
+                WeakReferenceMessenger.Default.Send(new MessengerUtil.NotificationAction
+                {
+                    Type = MessengerUtil.NotificationActionType.ReceiveNewMsg,
+                    Param = new List<object> { id, sender, groupId, isGroup, globalId, type, time, unread == 1, content ?? "", status }
+                });
+            }
         }
 
         public NotificationMsgData CheckNotificationMessageByGlobalID(long globalId)

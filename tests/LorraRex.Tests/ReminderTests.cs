@@ -1,4 +1,5 @@
 using System.Text.Json.Nodes;
+using CommunityToolkit.Mvvm.Messaging;
 using LorraRex.Api.Account;
 using LorraRex.Data;
 using LorraRex.DB;
@@ -41,6 +42,46 @@ namespace LorraRex.Tests
             Assert.Equal(new[] { "call mom", "plain" }, items.Select(r => r.MsgText));
             Assert.Equal(new[] { true, false }, items.Select(r => r.IsExpired));
             Assert.All(items, r => Assert.Equal("Friend A", r.ChatroomTitle));
+        }
+
+        [Fact]
+        public void A_rooms_schedules_are_all_kept_while_the_Me_window_keeps_those_of_its_day()
+        {
+            AppState.SignIn("rem");
+            DateTime tomorrow = DateTime.Today.AddDays(1).AddHours(9);
+            var item = new JsonObject { ["id"] = 8, ["topic"] = "gr/3", ["isGroup"] = 1, ["triggerTime"] = new DateTimeOffset(tomorrow).ToUnixTimeMilliseconds() };
+
+            // EditScheduleViewModel.MakeScheduleList passes no day; MeWindow.MakeScheduleByApi passes the day it shows
+            Assert.True(new Reminder().MakeSchedule(item, new DateTime(), false, false));
+            Assert.True(new Reminder().MakeSchedule(item, tomorrow.Date, true, false));
+            Assert.False(new Reminder().MakeSchedule(item, DateTime.Today, true, false));
+        }
+
+        [Fact]
+        public void A_saved_reminder_notification_reaches_the_notification_window_in_the_form_it_reads()
+        {
+            DBManager db = AppState.SignIn("rem");
+            var recipient = new object();
+            List<object> received = null;
+            WeakReferenceMessenger.Default.Register<object, MessengerUtil.NotificationAction>(recipient, (_, action) =>
+            {
+                if (action.Type == MessengerUtil.NotificationActionType.ReceiveNewMsg) received = action.Param as List<object>;
+            });
+            try
+            {
+                db.SaveNotificationMsg("friend_a", 9, false, 77, 400, 1700000000000, 1, "{\"text\":\"call mom\"}", 1);
+            }
+            finally
+            {
+                WeakReferenceMessenger.Default.UnregisterAll(recipient);
+            }
+
+            // the casts of NotificationWindow.SyncNewData
+            var list = Assert.IsType<List<object>>(received);
+            var message = new NotificationMsgData((long)list[0], list[1].ToString(), (long)list[2], Convert.ToBoolean(list[3]), (long)list[4], (int)list[5],
+                (long)list[6], Convert.ToBoolean(list[7]), list[8].ToString(), (int)list[9]);
+            var saved = Assert.Single(db.GetNotificationMessageList());
+            Assert.Equal((saved.ID, saved.Sender, saved.GlobalID, saved.MsgType), (message.ID, message.Sender, message.GlobalID, message.MsgType));
         }
     }
 }

@@ -218,8 +218,9 @@ namespace LorraRex.DB.Data
             {
                 DataType = DATA_TYPE_SCHEDULE;
                 ReadCommon(obj);
+                // a day to keep (the Me window's day); EditScheduleViewModel passes no day (default) for a room's whole list
                 DateTime end = DateTimeOffset.FromUnixTimeMilliseconds(EndTime).LocalDateTime;
-                if (EndTime > 0 && end.Date != date.Date)
+                if (EndTime > 0 && date != default && end.Date != date.Date)
                 {
                     return false;
                 }
