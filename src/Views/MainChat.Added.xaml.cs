@@ -311,7 +311,7 @@ namespace LorraRex.Views
             var menuItem = new MenuItem();
             menuItem.Click += (object sender, RoutedEventArgs e) =>
             {
-                RemindWindow remindWindow = new RemindWindow(true, GetDisplayMessage(msg), msg.GlobalID);
+                RemindWindow remindWindow = new RemindWindow(true, GetTopic(), msg.GlobalID);
                 remindWindow.WindowStartupLocation = WindowStartupLocation.CenterOwner;
                 remindWindow.Owner = DialogUtil.FindOwnerWindow(this);
                 remindWindow.ShowDialog();
