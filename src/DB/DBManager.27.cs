@@ -196,10 +196,10 @@ namespace LorraRex.DB
                                        DB_CONTACT_STATUS_TABLE_COLUMN_NAMES.ACCOUNT_NAME + "=@accName;";
 
                 command.CommandText = updateQuery;
-                command.Parameters.AddWithValue(DB_CONTACT_STATUS_TABLE_COLUMN_NAMES.IS_FRIEND_COL, b_status);
-                command.Parameters.AddWithValue(DB_CONTACT_STATUS_TABLE_COLUMN_NAMES.STATUS_COL, status);
-                command.Parameters.AddWithValue(DB_CONTACT_STATUS_TABLE_COLUMN_NAMES.BLOCKED_COL, b_block);
-                command.Parameters.AddWithValue(DB_CONTACT_STATUS_TABLE_COLUMN_NAMES.ACCOUNT_NAME, accountName);
+                command.Parameters.AddWithValue("@isFriendCol", b_status);
+                command.Parameters.AddWithValue("@statusCol", status);
+                command.Parameters.AddWithValue("@blockCol", b_block);
+                command.Parameters.AddWithValue("@accName", accountName);
 
                 command.ExecuteNonQuery();
             }
@@ -257,8 +257,8 @@ namespace LorraRex.DB
                                       DB_CONTACT_STATUS_TABLE_COLUMN_NAMES.CLIENT_MESSAGE_ALERT_LEVEL + "=@clientMessageLevel" + " WHERE " +
                                       DB_CONTACT_STATUS_TABLE_COLUMN_NAMES.ACCOUNT_NAME + "=@accName;";
                     command.CommandText = q1;
-                    command.Parameters.AddWithValue(DB_CONTACT_STATUS_TABLE_COLUMN_NAMES.CLIENT_MESSAGE_ALERT_LEVEL, illegal_alert);
-                    command.Parameters.AddWithValue(DB_CONTACT_STATUS_TABLE_COLUMN_NAMES.ACCOUNT_NAME, accountName);
+                    command.Parameters.AddWithValue("@clientMessageLevel", illegal_alert);
+                    command.Parameters.AddWithValue("@accName", accountName);
                     command.ExecuteNonQuery();
                 }
             }
@@ -315,9 +315,9 @@ namespace LorraRex.DB
                                        DB_CONTACT_STATUS_TABLE_COLUMN_NAMES.ACCOUNT_NAME + "=@accName;";
 
                 command.CommandText = updateQuery;
-                command.Parameters.AddWithValue(DB_CONTACT_STATUS_TABLE_COLUMN_NAMES.MUTUAL_FRIEND_COL, n_friend);
-                command.Parameters.AddWithValue(DB_CONTACT_STATUS_TABLE_COLUMN_NAMES.ACCOUNT_NAME, accountName);
-                command.Parameters.AddWithValue(DB_CONTACT_STATUS_TABLE_COLUMN_NAMES.IS_FRIEND_COL, b_friend);
+                command.Parameters.AddWithValue("@n_friendCol", n_friend);
+                command.Parameters.AddWithValue("@accName", accountName);
+                command.Parameters.AddWithValue("@b_friendCol", b_friend);
                 int count = command.ExecuteNonQuery();
             }
             catch (Exception e)

@@ -2,7 +2,7 @@ namespace LorraRex.Api.Net
 {
     public static class RestConstants
     {
-        // first letter of a bot account, left out of the name a request path carries
-        public const string PATH_DEL_SYMBOL = "b";
+        // mark of an official account's name (DBManager.OFFICIAL_ACCOUNT_PREFIX), left out of the name a request carries
+        public const string PATH_DEL_SYMBOL = "@";
     }
 }

@@ -1,0 +1,69 @@
+using System.Text.Json.Nodes;
+using LorraRex.Api.Account;
+using LorraRex.Data;
+using LorraRex.DB;
+using LorraRex.DB.Data;
+using LorraRex.Properties;
+using LorraRex.Util;
+using Xunit;
+
+namespace LorraRex.Tests
+{
+    // Adding a contact as the add-contact window does, and the contact rules it rests on
+    public class ContactTests : IDisposable
+    {
+        public void Dispose() => DBManager.CloseDB();
+
+        private static Task<object> Answer(Action<AccountManager.OnRequestSuccessHandler, AccountManager.OnRequestFailHandler> request)
+        {
+            var answer = new TaskCompletionSource<object>();
+            request(data => answer.TrySetResult(data), error => answer.TrySetResult(error));
+            return answer.Task.WaitAsync(TimeSpan.FromSeconds(30));
+        }
+
+        // MainMenuAddGroupViewModel.Search, HandleSearchMember, Add and AddFriendSuccess (the view model itself holds
+        // WPF types: Blocked, CompoundContact)
+        [Fact]
+        public async Task A_searched_id_added_as_friend_is_saved_in_the_database_and_the_cache()
+        {
+            AppState.SignIn("contact");
+            using var server = new TestServer(200, "{\"code\":1,\"result\":1,\"response\":{\"userId\":77,\"uid\":\"bob\",\"display\":\"Bob\"}}");
+            Settings.Default.Domain = server.Address;
+            string me = DataManager.GetInstance().GetAccount();
+            long myId = DataManager.GetInstance().GetAccountId();
+
+            var found = Assert.IsType<JsonObject>(await Answer((ok, fail) => AccountManager.GetInstance().GetSearchContactV4(ok, fail, me, "", "id", "bob")));
+            Assert.Equal(1, CommonUtil.GetIntFromJson(found, "code", 0));
+            var user = new UserData(found["response"] as JsonObject, "");
+            var added = Assert.IsType<JsonObject>(await Answer((ok, fail) => AccountManager.GetInstance().AddFriend(ok, fail, myId, "", user.UserName, 0)));
+            Assert.Equal(1, CommonUtil.GetIntFromJson(added, AccountManager.RequestField.result.ToString(), 0));
+            DBManager.GetInstance().AddContact(user.UserName, user.DisplayName, user.UserId, "");
+            DBManager.GetInstance().UpdateContactStatusAndBlock(user.UserName, 1, false);
+            DataManager.GetInstance().RefreshContact(user.UserName);
+
+            Assert.Equal(new[]
+            {
+                "GET /api/contacts/search_contact/id/bob ",
+                "POST /api/contacts/" + myId + "/add_friend {\"userType\":0,\"targetUsers\":[{\"userName\":\"bob\"}]}",
+            }, server.Requests);
+            Contact cached = DataManager.GetInstance().GetContact("bob");
+            Assert.Equal(("Bob", 77L, true, false), (cached.DisplayName, cached.UserId, cached.Friend, cached.Block));
+            Assert.Contains(DBManager.GetInstance().GetAllContacts(true), c => c.AccountName == "bob");
+        }
+
+        [Fact]
+        public void Blocking_and_unfriending_a_contact_are_kept_in_the_database()
+        {
+            DBManager db = AppState.SignIn("contact");
+            db.AddContact("carol", "Carol", 5, "");
+
+            db.UpdateContactStatusAndBlock("carol", 1, true);
+            Contact blocked = db.GetContactByAccountName("carol");
+            Assert.Equal((1, true, true), (blocked.Status, blocked.Friend, blocked.Block));
+
+            db.UpdateContactStatusAndBlock("carol", 0, false);
+            Contact removed = db.GetContactByAccountName("carol");
+            Assert.Equal((0, false, false), (removed.Status, removed.Friend, removed.Block));
+        }
+    }
+}
