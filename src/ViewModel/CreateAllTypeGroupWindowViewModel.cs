@@ -113,7 +113,19 @@ namespace LorraRex.ViewModel
 
         public void SetDefaultMember(List<Contact> contacts)
         {
-            Receive(new CreateGroupWindowAction { Type = CreateGroupWindowActionType.LoadData, Param = contacts });
+            base.Receive(new CreateGroupWindowAction { Type = CreateGroupWindowActionType.LoadData, Param = contacts });
+        }
+
+        /// <summary>
+        /// The window's LoadData messages are for its member list control (the default members come through
+        /// SetDefaultMember); the others go to the create-group steps.
+        /// </summary>
+        public override void Receive(CreateGroupWindowAction obj)
+        {
+            if (obj.Type != CreateGroupWindowActionType.LoadData)
+            {
+                base.Receive(obj);
+            }
         }
 
         public void RemoveMember(Contact contact)

@@ -82,7 +82,7 @@ namespace LorraRex.ViewModel
             WeakReferenceMessenger.Default.Unregister<CreateGroupWindowAction>(this);
         }
 
-        public void Receive(CreateGroupWindowAction obj)
+        public virtual void Receive(CreateGroupWindowAction obj)
         {
             switch (obj.Type)
             {
@@ -608,9 +608,9 @@ namespace LorraRex.ViewModel
                 admin_level = CommonUtil.GetAdminLevelResult(admin_level, 9, !CanGroupCall);
             }
 
-            if (CanChatPrivately == false)
+            if (CanChatPrivately)
             {
-                admin_level = CommonUtil.GetAdminLevelResult(admin_level, 5, !CanChatPrivately);
+                admin_level = CommonUtil.GetAdminLevelResult(admin_level, 5, CanChatPrivately);
             }
 
             if (CanQr)

@@ -117,6 +117,20 @@ namespace LorraRex.Views
                         {
                             Send(receiverObject, MqttMessage.CreateJsonForwardMessage(msg.Msg, viewModel.ShowForwardFrom ? msg.Owner : ""), MqttMessage.MessageType.MSG);
                         }
+                        else if (msg.MsgType == Constants.MessageType.IMAGE || msg.MsgType == Constants.MessageType.VIDEO || msg.MsgType == Constants.MessageType.FILE)
+                        {
+                            // the file goes through the server's copy (ForwardFileV2), as the view model forwards it
+                            if (msg is GroupMessage groupMessage)
+                            {
+                                if (receiver.Type == 1) ForwardContactDialogViewModel.Group2Group(groupMessage, receiver);
+                                else ForwardContactDialogViewModel.Group2Contact(groupMessage, receiver);
+                            }
+                            else if (msg is Message message)
+                            {
+                                if (receiver.Type == 1) ForwardContactDialogViewModel.Contact2Group(message, receiver);
+                                else ForwardContactDialogViewModel.Contact2Contact(message, receiver);
+                            }
+                        }
                         else
                         {
                             Send(receiverObject, msg.Msg, (MqttMessage.MessageType)msg.MsgType);
