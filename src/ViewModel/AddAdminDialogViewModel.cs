@@ -213,7 +213,7 @@ namespace LorraRex.ViewModel
             for (int i = 0; i < jlistArray.Count; ++i)
             {
                 JsonObject userInfo = jlistArray[i] as JsonObject;
-                string account = userInfo[Constant.KEY_USER].ToString();
+                string account = userInfo[GroupInfo.JSON_KEY_MEMBER_LIST_ACCOUNT].ToString();
 
                 if (SingleOption)
                 {

@@ -133,7 +133,7 @@ namespace LorraRex.ViewModel
                             bool isFind = false;
                             foreach (JsonObject item in alreadyMemberList.OfType<JsonObject>())
                             {
-                                string accountName = item["account_name"].ToString();
+                                string accountName = item[GroupInfo.JSON_KEY_MEMBER_LIST_ACCOUNT].ToString();
                                 if (accountName == tagContactList[err].UserName)
                                 {
                                     isFind = true;
@@ -195,7 +195,7 @@ namespace LorraRex.ViewModel
                     for (int i = alreadyMemberList.Count - 1; i >= 0; i--)
                     {
                         JsonObject alreadyMember = alreadyMemberList[i] as JsonObject;
-                        string accountName = alreadyMember["account_name"].ToString();
+                        string accountName = alreadyMember[GroupInfo.JSON_KEY_MEMBER_LIST_ACCOUNT].ToString();
                         if (item.AccountName == accountName)
                         {
                             alreadyMemberList.RemoveAt(i); // 이미 그룹에 포함되어있다면 제외
@@ -241,7 +241,7 @@ namespace LorraRex.ViewModel
                     bool isAlreadyMember = false;
                     foreach (JsonObject alreadyMember in alreadyMemberList.OfType<JsonObject>())
                     {
-                        string accountName = alreadyMember["account_name"].ToString();
+                        string accountName = alreadyMember[GroupInfo.JSON_KEY_MEMBER_LIST_ACCOUNT].ToString();
                         if (botAccountNameList.IndexOf(accountName) == -1)
                         {
                             botAccountNameList.Add(accountName);
@@ -295,7 +295,7 @@ namespace LorraRex.ViewModel
                     bool isAlreadyMember = false;
                     foreach (JsonObject alreadyMember in alreadyMemberList.OfType<JsonObject>())
                     {
-                        string accountName = alreadyMember["account_name"].ToString();
+                        string accountName = alreadyMember[GroupInfo.JSON_KEY_MEMBER_LIST_ACCOUNT].ToString();
                         if (accountName == item.AccountName)
                         {
                             isAlreadyMember = true;

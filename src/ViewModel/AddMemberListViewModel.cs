@@ -226,7 +226,7 @@ namespace LorraRex.ViewModel
 
             foreach (JsonObject obj in j.OfType<JsonObject>())
             {
-                string accountName = obj["AccountName"].ToString();
+                string accountName = obj[GroupInfo.JSON_KEY_MEMBER_LIST_ACCOUNT].ToString();
                 if (members.IndexOf(accountName) == -1)
                 {
                     members.Add(accountName);

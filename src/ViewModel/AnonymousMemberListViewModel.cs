@@ -108,12 +108,12 @@ namespace LorraRex.ViewModel
             for (int i = 0; i < jArray.Count; i++)
             {
                 JsonObject item = jArray[i] as JsonObject;
-                String accountName = item["AccountName"].ToString();
-                int role_l = (int)item["role"];
-                String displayName = item["DisplayName"] == null ? accountName : CommonUtil.GetStringFromJson(item, "DisplayName", "");
-                String photoKey = item["photoKey"] == null ? "" : item["photoKey"].ToString();
-                long userId = item["userId"] == null ? 0 : ((long)item["userId"]);
-                String customId = CommonUtil.GetStringFromJson(item, "photoKey", "");
+                String accountName = item[GroupInfo.JSON_KEY_MEMBER_LIST_ACCOUNT].ToString();
+                int role_l = (int)item[GroupInfo.JSON_KEY_MEMBER_LIST_POSITION];
+                String displayName = item[GroupInfo.JSON_KEY_MEMBER_LIST_NAME] == null ? accountName : CommonUtil.GetStringFromJson(item, GroupInfo.JSON_KEY_MEMBER_LIST_NAME, "");
+                String photoKey = item[GroupInfo.JSON_KEY_MEMBER_LIST_PROFILE] == null ? "" : item[GroupInfo.JSON_KEY_MEMBER_LIST_PROFILE].ToString();
+                long userId = item[GroupInfo.JSON_KEY_MEMBER_LIST_USER_ID] == null ? 0 : ((long)item[GroupInfo.JSON_KEY_MEMBER_LIST_USER_ID]);
+                String customId = CommonUtil.GetStringFromJson(item, GroupInfo.JSON_KEY_MEMBER_LIST_ACCOUNT, "");
                 long visitedTime = CommonUtil.GetLongFromJson(item, "lastConnectTime", 0);
                 if (role_l >= 9)
                 {

@@ -162,7 +162,7 @@ public class AtSignMemberListViewModel : BindableBase, IDisposable, IRecipient<A
         for (var i = 0; i < MemberList.Count; i++)
         {
             var jUser = MemberList[i].AsObject();
-            var accountName = jUser["id"].ToString();
+            var accountName = jUser[GroupInfo.JSON_KEY_MEMBER_LIST_ACCOUNT].ToString();
 
             if (accountName.Equals(CommonUtil.GetMyUserName(groupInfo))
                 || accountName.StartsWith("mmeIX")
@@ -247,7 +247,7 @@ public class AtSignMemberListViewModel : BindableBase, IDisposable, IRecipient<A
         for (var i = 0; i < MemberList.Count; i++)
         {
             var jUser = MemberList[i].AsObject();
-            var accountName = CommonUtil.GetStringFromJson(jUser, "id", "");
+            var accountName = CommonUtil.GetStringFromJson(jUser, GroupInfo.JSON_KEY_MEMBER_LIST_ACCOUNT, "");
 
             if (accountName.Equals(CommonUtil.GetMyUserName(groupInfo))
                 || accountName.StartsWith("mmeIX")

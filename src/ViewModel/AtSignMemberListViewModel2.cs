@@ -286,7 +286,7 @@ namespace LorraRex.ViewModel
             for (int memberListIndex = 0; memberListIndex < MemberList.Count; memberListIndex++)
             {
                 JsonObject member = MemberList[memberListIndex] as JsonObject;
-                string accountName = member["accountName"].ToString();
+                string accountName = member[GroupInfo.JSON_KEY_MEMBER_LIST_ACCOUNT].ToString();
                 if (accountName.Equals(CommonUtil.GetMyUserName(groupInfo, true)) || accountName.StartsWith("str_")) // Filter out the guest user and anonymous user
                 {
                     continue;
@@ -359,7 +359,7 @@ namespace LorraRex.ViewModel
             for (int memberListIndex = 0; memberListIndex < MemberList.Count; memberListIndex++)
             {
                 JsonObject member = MemberList[memberListIndex] as JsonObject;
-                string accountName = member["accountName"].ToString();
+                string accountName = member[GroupInfo.JSON_KEY_MEMBER_LIST_ACCOUNT].ToString();
                 if (accountName.Equals(CommonUtil.GetMyUserName(groupInfo, true)) || accountName.StartsWith("str_")) // Filter out the guest user and anonymous user
                 {
                     continue;

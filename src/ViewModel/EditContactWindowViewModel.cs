@@ -183,12 +183,12 @@ namespace LorraRex.ViewModel
                 for (int i = 0; i < memberList.Count; i++)
                 {
                     JsonObject user = memberList[i] as JsonObject;
-                    var joinMember = user["account"].ToString();
+                    var joinMember = user[GroupInfo.JSON_KEY_MEMBER_LIST_ACCOUNT].ToString();
 
                     if (joinMember.Equals(contact.AccountName))
                     {
-                        contact.Position = (int)user["position"];
-                        pos = (int)user["position"];
+                        contact.Position = (int)user[GroupInfo.JSON_KEY_MEMBER_LIST_POSITION];
+                        pos = (int)user[GroupInfo.JSON_KEY_MEMBER_LIST_POSITION];
                         break;
                     }
                 }

@@ -256,7 +256,7 @@ namespace LorraRex.ViewModel
                     removed = false;
                     foreach (var item in jMemberList.OfType<JsonObject>())
                     {
-                        if (item["account"].ToString() == contact.AccountName)
+                        if (item[GroupInfo.JSON_KEY_MEMBER_LIST_ACCOUNT].ToString() == contact.AccountName)
                         {
                             removed = true;
                             jMemberList.Remove(item);

@@ -384,7 +384,7 @@ public partial class AnonymousSetting : Window,
             for (int i = 0; i < jsonArray.Count; i++)
             {
                 JsonObject jobj = jsonArray[i] as JsonObject;
-                string Account = jobj["Account"].ToString();
+                string Account = jobj[GroupInfo.JSON_KEY_MEMBER_LIST_ACCOUNT].ToString();
                 if (contact.AccountName.Equals(Account))
                 {
                     jsonArray.RemoveAt(i);

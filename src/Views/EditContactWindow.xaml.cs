@@ -1839,7 +1839,7 @@ namespace LorraRex.Views
                         for (int j = 0; j < temp.Count; j++)
                         {
                             JsonObject json = temp[j] as JsonObject;
-                            string acc = json["account_name"].ToString();
+                            string acc = json[GroupInfo.JSON_KEY_MEMBER_LIST_ACCOUNT].ToString();
                             if (acc.Equals(contact.AccountName))
                             {
                                 temp.RemoveAt(j);

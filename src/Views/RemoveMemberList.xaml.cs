@@ -418,9 +418,9 @@ namespace LorraRex.Views
                 for (int i = 0; i < memberList.Count; i++)
                 {
                     JsonObject item = memberList[i] as JsonObject;
-                    if (item["I"].ToString() == contact.AccountName)
+                    if (item[GroupInfo.JSON_KEY_MEMBER_LIST_ACCOUNT].ToString() == contact.AccountName)
                     {
-                        item["R"] = contact.Position;
+                        item[GroupInfo.JSON_KEY_MEMBER_LIST_POSITION] = contact.Position;
                         break;
                     }
                 }
