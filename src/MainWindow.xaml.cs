@@ -48,6 +48,43 @@ namespace LorraRex
             WeakReferenceMessenger.Default.Register<MainMenuAction>(this);
             RegisterEvent();
             GetMessageManager.GetInstance().StartConnection();
+            CheckVersion();
+        }
+
+        /// <summary>A newer version: the menus' badge (HasNewLastVer) and UpgradeDialog, which can't be put off below the lowest version.</summary>
+        private void CheckVersion()
+        {
+            AccountManager.GetInstance().CheckVersionV4(data =>
+            {
+                int status = CommonUtil.GetCurrentVersionStatus(data.ToString());
+                // GetCurrentVersionStatus: 504 below the lowest version, 505 a newer one
+                if (status != 504 && status != 505)
+                {
+                    return;
+                }
+                DataManager.GetInstance().HasNewLastVer = true;
+                MqttEvent.GetInstance().DipatchHasNewLastVer();
+                DispatcherUtil.BeginInvoke(() => { ShowUpgradeDialog(status == 505); });
+            }, e => { LogUtil.GetInstance().Debug(typeof(MainWindow), "CheckVersion fail:" + e?.Message); });
+        }
+
+        private void ShowUpgradeDialog(bool cancelable)
+        {
+            UpgradeDialog upgradeDialog = new UpgradeDialog
+            {
+                Text = Application.Current.Resources[ResourceKeys.NEW_VERSION].ToString(),
+                CancelVisibility = cancelable
+            };
+            Window window = new Window
+            {
+                Content = upgradeDialog,
+                SizeToContent = SizeToContent.WidthAndHeight,
+                WindowStyle = WindowStyle.None,
+                ResizeMode = ResizeMode.NoResize,
+                WindowStartupLocation = WindowStartupLocation.CenterOwner,
+                Owner = this
+            };
+            window.ShowDialog();
         }
 
         private void RegisterEvent()
@@ -208,6 +245,19 @@ namespace LorraRex
                 DataManager.GetInstance().GetAccount(),
                 DataManager.GetInstance().GetSetting(SettingKeys.Token),
                 DataManager.GetInstance().GetSetting(SettingKeys.UUID));
+            DBManager.CloseDB();
+            if (needDelete)
+            {
+                // "log out and delete data" (LogoutDialog): the account's folder holds its database and files
+                try
+                {
+                    System.IO.Directory.Delete(DataManager.GetInstance().GetFolder(), true);
+                }
+                catch (Exception e)
+                {
+                    LogUtil.GetInstance().Debug(typeof(MainWindow), "delete data fail:" + e.Message);
+                }
+            }
 
             LoginWindow loginWindow = new LoginWindow();
             loginWindow.Show();

@@ -134,6 +134,8 @@ namespace LorraRex.Data
         public void SetAccount(string accountName)
         {
             account = accountName ?? string.Empty;
+            // the chat compares a message's owner with it (MessageTemplateSelector, MainChatViewModel)
+            Bean.StaticRef.AccountID = account;
             accountId = -1;
             settingCache.Clear();
             contactMap.Clear();

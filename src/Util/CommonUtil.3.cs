@@ -155,7 +155,7 @@ namespace LorraRex.Util
                 if (JsonNode.Parse(reponse) is JsonObject json)
                 {
                     var ver = AccountManager.getClient_ver();
-                    if (IsVersionOvered(json[Strings.KEY_LASTEST_VERSION].ToString(), ver))
+                    if (!IsVersionOvered(json[Strings.KEY_LASTEST_VERSION].ToString(), ver))
                     {//目前已經是最新版
                         status = 503;
                     }

@@ -92,6 +92,8 @@ namespace LorraRex.ViewModel
                 LoginData login = data as LoginData;
                 if (login != null && login.status == (int)AccountStatus.SUCCESS)
                 {
+                    // a database still open from the last session belongs to that account
+                    DBManager.CloseDB();
                     DataManager.GetInstance().SetAccount(login.user_name);
                     DataManager.GetInstance().SetAccountId(login.user_id);
                     DataManager.GetInstance().SetEmail(mail);
@@ -111,13 +113,28 @@ namespace LorraRex.ViewModel
                 else
                 {
                     LoginEnabled = true;
-                    if (login != null && login.status == (int)AccountStatus.INCORRECT_PASSWORD)
+                    switch (login == null ? -1 : login.status)
                     {
-                        Send(LoginWindowViewModel.LoginWindowActionType.DialogPasswordFail);
-                    }
-                    else
-                    {
-                        Send(LoginWindowViewModel.LoginWindowActionType.DialogServiceError, login == null ? -1 : login.status);
+                        case (int)AccountStatus.INCORRECT_PASSWORD:
+                            Send(LoginWindowViewModel.LoginWindowActionType.DialogPasswordFail);
+                            break;
+                        case (int)AccountStatus.UNKNOWN_USER:
+                            Send(LoginWindowViewModel.LoginWindowActionType.DialogUnknownUser);
+                            break;
+                        case (int)AccountStatus.MAC_FAIL:
+                            Send(LoginWindowViewModel.LoginWindowActionType.DialogMacFail);
+                            break;
+                        case (int)AccountStatus.PERMISSION_DENY:
+                            Send(LoginWindowViewModel.LoginWindowActionType.DialogPermissionDeny);
+                            break;
+                        case (int)AccountStatus.CHANGE_PASSWORD:
+                            // ChangePasswordWindow sends the change for the mail under AccountData.CURRENT_USER_ID
+                            Send(LoginWindowViewModel.LoginWindowActionType.ShowForceChangePassword,
+                                new Dictionary<string, object> { [AccountData.CURRENT_USER_ID] = mail });
+                            break;
+                        default:
+                            Send(LoginWindowViewModel.LoginWindowActionType.DialogServiceError, login == null ? -1 : login.status);
+                            break;
                     }
                 }
             }, e =>
