@@ -110,6 +110,9 @@ namespace LorraRex
         }
         else
         {
+          // the answer comes on a worker thread: the dialog and this window belong to the UI thread
+          DispatcherUtil.BeginInvoke(() =>
+          {
           Window win = new ServerErrorDialog(true)
           {
             WindowStartupLocation = WindowStartupLocation.CenterOwner,
@@ -119,6 +122,7 @@ namespace LorraRex
           win.ShowDialog();
           DialogResult = false;
           this.Close();
+          });
         }
       },
           (error) =>
