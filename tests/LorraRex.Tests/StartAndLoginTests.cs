@@ -101,5 +101,27 @@ namespace LorraRex.Tests
             }
             Assert.True(viewModel.LoginEnabled);
         }
+
+        [Fact]
+        public async Task The_reset_mail_is_asked_for_the_typed_mail_and_an_unknown_mail_is_told()
+        {
+            viewModel.ShowResetPasswordDialog = true;
+            using (var server = new TestServer(200, "{\"status\":1,\"message\":\"ok\"}"))
+            {
+                Settings.Default.Domain = server.Address;
+                viewModel.ResetPassword("a@b.test");
+                Assert.Equal(LoginWindowActionType.ShowSendResetMailDialog, (await answered.Task.WaitAsync(TimeSpan.FromSeconds(30))).Type);
+                Assert.Equal("POST /api/accounts/reset_password email=a@b.test", Assert.Single(server.Requests));
+            }
+            Assert.False(viewModel.ShowResetPasswordDialog);
+
+            answered = new TaskCompletionSource<LoginWindowAction>();
+            using (var server = new TestServer(200, "{\"status\":0,\"message\":\"no\"}"))
+            {
+                Settings.Default.Domain = server.Address;
+                viewModel.ResetPassword("x@b.test");
+                Assert.Equal(LoginWindowActionType.ShowMailNotRegistDialog, (await answered.Task.WaitAsync(TimeSpan.FromSeconds(30))).Type);
+            }
+        }
     }
 }
