@@ -14,6 +14,7 @@ using System.Collections.Generic;
 using System.ComponentModel;
 using System.Windows;
 using System.Windows.Input;
+using System.Windows.Interop;
 
 namespace LorraRex
 {
@@ -207,6 +208,27 @@ namespace LorraRex
                 return;
             }
             Width = open ? Width + POST_FIELD_WIDTH : Math.Max(MinWidth, Width - POST_FIELD_WIDTH);
+        }
+
+        protected override void OnSourceInitialized(EventArgs e)
+        {
+            base.OnSourceInitialized(e);
+            // a second start of the program asks this one to show itself (App.OnStartup), as LoginWindow does
+            HwndSource.FromHwnd(new WindowInteropHelper(this).Handle)?.AddHook(WndProc);
+        }
+
+        private IntPtr WndProc(IntPtr hwnd, int msg, IntPtr wParam, IntPtr lParam, ref bool handled)
+        {
+            if (msg == NativeMethods.WM_SHOWME)
+            {
+                Show();
+                if (WindowState == WindowState.Minimized)
+                {
+                    WindowState = WindowState.Normal;
+                }
+                Activate();
+            }
+            return IntPtr.Zero;
         }
 
         private void OnShowMe()

@@ -1,3 +1,4 @@
+using System;
 using System.Runtime.InteropServices;
 
 namespace LorraRex
@@ -9,6 +10,10 @@ namespace LorraRex
     internal static class NativeMethods
     {
         public static readonly int WM_SHOWME = RegisterWindowMessage("WM_SHOWME");
+        public static readonly IntPtr HWND_BROADCAST = (IntPtr)0xffff;
+
+        [DllImport("user32.dll")]
+        public static extern bool PostMessage(IntPtr hwnd, int msg, IntPtr wparam, IntPtr lparam);
 
         [DllImport("user32.dll", CharSet = CharSet.Unicode)]
         private static extern int RegisterWindowMessage(string message);
