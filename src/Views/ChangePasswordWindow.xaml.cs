@@ -130,6 +130,14 @@ public partial class ChangePasswordWindow : Window, IRecipient<LoginWindowViewMo
         }
     }
 
+    // the three boxes fill the view model's passwords that DoChangePassword checks and sends
+    private void textPassword_PasswordChanged(object sender, RoutedEventArgs e)
+    {
+        viewModel.CurrentPassword = textCurrentPassword.Password;
+        viewModel.NewPassword = textNewPassword.Password;
+        viewModel.ReEnterPassword = textReEnterPassword.Password;
+    }
+
     private void btnSave_Click(object sender, RoutedEventArgs e)
     {
         WeakReferenceMessenger.Default.Send(new LoginWindowViewModel.LoginWindowAction
