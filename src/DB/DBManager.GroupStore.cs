@@ -253,13 +253,17 @@ namespace LorraRex.DB
                     continue;
                 }
                 JsonObject json = item.Value;
-                long serverTime = CommonUtil.GetLongFromJson(json, Mqtt.MessageKeyConstant.TIME, 0);
-                string owner = CommonUtil.GetStringFromJson(json, Mqtt.MessageKeyConstant.FROM, "");
-                SaveGroupMessage(groupInfo.ID, CommonUtil.GetIntFromJson(json, Mqtt.MessageKeyConstant.TYPE, 0), 0, owner, "", json.ToJsonString(),
+                long serverTime = CommonUtil.GetLongFromJson(json, Mqtt.MqttMessage.KEY_SERVER_TIMESTAMP, 0);
+                string owner = CommonUtil.GetStringFromJson(json, Mqtt.MessageKeyConstant.ACCOUNT, "");
+                int type = Messages.SendMessageManager.GetDbType((Mqtt.MqttMessage.MessageType)CommonUtil.GetIntFromJson(json, Mqtt.MessageKeyConstant.TYPE, 0));
+                SaveGroupMessage(groupInfo.ID, type, CommonUtil.GetLongFromJson(json, Mqtt.MessageKeyConstant.ID, 0), owner, "",
+                    CommonUtil.GetStringFromJson(json, Mqtt.MqttMessage.KEY_DATA, ""),
                     CommonUtil.GetIntFromJson(json, Mqtt.MessageKeyConstant.HASH_TYPE, -1), CommonUtil.GetLongFromJson(json, Mqtt.MessageKeyConstant.HASH_ID, 0),
-                    CommonUtil.GetStringFromJson(json, Mqtt.MessageKeyConstant.HASH_CONTENT_KEY, ""), serverTime, true, 0,
-                    CommonUtil.GetLongFromJson(json, Mqtt.MessageKeyConstant.SEND_TIME, serverTime), item.Key, serverTime, "", 0, 0,
-                    owner == myUserName ? 0 : 1, "", 0);
+                    CommonUtil.GetStringFromJson(json, Mqtt.MessageKeyConstant.HASH_CONTENT_KEY, ""), CommonUtil.GetLongFromJson(json, Mqtt.MessageKeyConstant.TIME, 0), true, 0,
+                    CommonUtil.GetLongFromJson(json, Mqtt.MessageKeyConstant.SEND_TIME, serverTime), item.Key, serverTime,
+                    CommonUtil.GetStringFromJson(json, Mqtt.MessageKeyConstant.USER_CODE, ""), 0,
+                    CommonUtil.GetLongFromJson(json, Mqtt.MessageKeyConstant.READ_TO_DELETE_MILLISEC, 0),
+                    json[Mqtt.Handler.ApiContext.MQTT_HANDLED] != null ? -2 : owner == myUserName ? 0 : 1, "", 0);
             }
         }
 

@@ -216,7 +216,7 @@ namespace LorraRex.DB
         /// <summary>
         /// The newest messages of the contact's room; limits of them, from the offset'th newest on; empty tells whether none are unread.
         /// </summary>
-        public ObservableCollection<BaseMessage> GetMessages(Contact contact, int limits, int offset, out bool fUnreadEmpty)
+        public ObservableCollection<BaseMessage> GetMessages(Contact contact, int offset, int limits, out bool fUnreadEmpty)
         {
             fUnreadEmpty = true;
             long chatRoomId = GetChatRoomIdByAccountName(contact.AccountName);
@@ -368,7 +368,8 @@ namespace LorraRex.DB
         }
 
         /// <summary>
-        /// Saves the messages a sync handed over (global id -> message JSON) into the chat room.
+        /// Saves the messages MessageHandler decoded (global id -> message JSON) into the chat room: the decoded content as the
+        /// message, or the content as it came with the decode-fail status (-2) when it could not be decoded.
         /// </summary>
         public void SaveHandledMessages(Dictionary<long, JsonObject> handledList, ChatRoom chatRoom)
         {
@@ -379,12 +380,18 @@ namespace LorraRex.DB
                     continue;
                 }
                 JsonObject json = item.Value;
-                long serverTime = Util.CommonUtil.GetLongFromJson(json, Mqtt.MessageKeyConstant.TIME, 0);
-                SaveMessage(chatRoom.ID, Util.CommonUtil.GetIntFromJson(json, Mqtt.MessageKeyConstant.TYPE, 0), 1, 0,
-                    Util.CommonUtil.GetStringFromJson(json, Mqtt.MessageKeyConstant.FROM, ""), json.ToJsonString(), serverTime,
+                long serverTime = Util.CommonUtil.GetLongFromJson(json, Mqtt.MqttMessage.KEY_SERVER_TIMESTAMP, 0);
+                // an entry with no type is a message deleted before it came (MessageHandler keeps its global id): kept hidden as deleted
+                int type = json[Mqtt.MessageKeyConstant.TYPE] == null ? (int)DBSchema.MessageType.DB_MESSAGE_TYPE_DELETE
+                    : Messages.SendMessageManager.GetDbType((Mqtt.MqttMessage.MessageType)Util.CommonUtil.GetIntFromJson(json, Mqtt.MessageKeyConstant.TYPE, 0));
+                int status = json[Mqtt.Handler.ApiContext.MQTT_HANDLED] != null ? -2 : 1;
+                SaveMessage(chatRoom.ID, type, status, Util.CommonUtil.GetLongFromJson(json, Mqtt.MessageKeyConstant.ID, 0),
+                    Util.CommonUtil.GetStringFromJson(json, Mqtt.MessageKeyConstant.ACCOUNT, ""), Util.CommonUtil.GetStringFromJson(json, Mqtt.MqttMessage.KEY_DATA, ""), serverTime,
                     Util.CommonUtil.GetLongFromJson(json, Mqtt.MessageKeyConstant.HASH_ID, 0),
-                    Util.CommonUtil.GetStringFromJson(json, Mqtt.MessageKeyConstant.HASH_CONTENT_KEY, ""), 0, true,
-                    Util.CommonUtil.GetLongFromJson(json, Mqtt.MessageKeyConstant.SEND_TIME, serverTime), serverTime, serverTime, "", 0, item.Key, 0, "", 0,
+                    Util.CommonUtil.GetStringFromJson(json, Mqtt.MessageKeyConstant.HASH_CONTENT_KEY, ""), 0, type != (int)DBSchema.MessageType.DB_MESSAGE_TYPE_DELETE,
+                    Util.CommonUtil.GetLongFromJson(json, Mqtt.MessageKeyConstant.SEND_TIME, serverTime), Util.CommonUtil.GetLongFromJson(json, Mqtt.MessageKeyConstant.TIME, 0),
+                    serverTime, Util.CommonUtil.GetStringFromJson(json, Mqtt.MessageKeyConstant.USER_CODE, ""),
+                    Util.CommonUtil.GetLongFromJson(json, Mqtt.MessageKeyConstant.READ_TO_DELETE_MILLISEC, 0), item.Key, 0, "", 0,
                     Util.CommonUtil.GetIntFromJson(json, Mqtt.MessageKeyConstant.HASH_TYPE, -1));
             }
         }

@@ -47,7 +47,7 @@ namespace LorraRex.Messages
             var json = new JsonObject
             {
                 [MqttMessage.PROP_MSG_TYPE] = (int)MqttMessage.MessageType.MESSAGE_DELETE,
-                [MqttMessage.PROP_FROM_DEVICE] = device,
+                [MessageKeyConstant.ACCOUNT] = device,
                 [MqttMessage.PROP_FROM_USER_NICK_NAME] = nickname,
                 [MqttMessage.PROP_MSGS] = sendArray.ToRelaxedJson(),
                 [MqttMessage.PROP_RES_CODE] = 1,
@@ -87,7 +87,7 @@ namespace LorraRex.Messages
             var json = new JsonObject
             {
                 [MqttMessage.PROP_MSG_TYPE] = (int)MqttMessage.MessageType.MESSAGE_DELETE,
-                [MqttMessage.PROP_FROM_DEVICE] = CommonUtil.GetMyUserName(groupInfo),
+                [MessageKeyConstant.ACCOUNT] = CommonUtil.GetMyUserName(groupInfo),
                 [MqttMessage.PROP_FROM_USER_NICK_NAME] = CommonUtil.GetMyDisplayName(groupInfo),
                 [MqttMessage.PROP_MSGS] = sendArray.ToRelaxedJson(),
                 [MqttMessage.PROP_RES_CODE] = 1,
@@ -132,7 +132,7 @@ namespace LorraRex.Messages
             var json = new JsonObject
             {
                 [MqttMessage.PROP_MSG_TYPE] = (int)MqttMessage.MessageType.MESSAGE_DELETE,
-                [MqttMessage.PROP_FROM_DEVICE] = DataManager.GetInstance().GetAccount(),
+                [MessageKeyConstant.ACCOUNT] = DataManager.GetInstance().GetAccount(),
                 [MqttMessage.PROP_FROM_USER_NICK_NAME] = DataManager.GetInstance().GetSetting(SettingKeys.Nickname),
                 [MqttMessage.PROP_MSGS] = sendArray.ToRelaxedJson(),
                 [MqttMessage.PROP_RES_CODE] = 1,

@@ -40,7 +40,7 @@ namespace LorraRex.Messages
             FileInfo info = null;
             ContactKey contactKey = null;
             JsonObject json1 = null;
-            switch (msg.MsgType)
+            switch ((int)GetControlType(msg.MsgType))
             {
                 case (int)MqttMessage.MessageType.TEXT:
                 case (int)MqttMessage.MessageType.WRAP:

@@ -104,7 +104,7 @@ namespace LorraRex.Messages {
                     sendMsgInfo = new JsonObject {
                         [Define.PROPERTY_FROM] = CommonUtil.GetMyUserName(groupInfo, true),
                         [Define.PROPERTY_DISPLAY_NAME] = CommonUtil.GetMyDisplayName(groupInfo),
-                        [Define.PROPERTY_SECURE_KEY] = 71,
+                        [Define.PROPERTY_SUB_TYPE] = 71,
                         [Define.PROPERTY_KEY_VERSION] = keyVersion,
                         [Define.PROPERTY_MESSAGE] = SecureUtil.EncryptAESMessage(SecureUtil.ConvertHexStringToByte(shuffles[0]), SecureUtil.ConvertHexStringToByte(shuffles[1]), groupMsg.OriMsg),
                         [Define.PROPERTY_SHUFFLE] = keyHash,

@@ -113,6 +113,7 @@ internal partial class SendMessageManager
                     {
                         DBManager.GetInstance().DeleteGroupMessage(id);
                         SendGroupMessage(messageToSend, groupInfo, type);
+                        return;
                     }
                     SendMsg(id, payload,groupInfo.ID.ToString(),type,true,groupInfo.GroupType == 1);
                 }

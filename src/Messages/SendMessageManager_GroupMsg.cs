@@ -26,7 +26,7 @@ namespace LorraRex.Messages
 			string zipPassword = "";
 			FileInfo fileInfo = null;
 
-			switch ((MqttMessage.MessageType)message.MsgType)
+			switch (GetControlType(message.MsgType))
 			{
 				case MqttMessage.MessageType.TEXT:
 				case MqttMessage.MessageType.QUOTE:

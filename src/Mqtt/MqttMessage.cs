@@ -312,20 +312,21 @@ namespace LorraRex.Mqtt
             Send = 11
         }
 
-        public const int IS_NEW_YES = 1;
+        // a new message is saved not read yet (its read_count)
+        public const int IS_NEW_YES = (int)MessageReadStatus.UNREAD;
         public const int CURRENT_VERSION = 2;
         public const string RECALL_DELETE_KEY = "recall_delete";
         public const string DOWNLOAD_TEMP_THUMB_TAG = "download_temp_thumb";
 
         // keys of a received message box
-        public const string KEY_MESSAGE_ID = MessageKeyConstant.ID;
+        public const string KEY_MESSAGE_ID = "msg_id";
         public const string KEY_DATA = MessageKeyConstant.HASH_CONTENT;
         public const string KEY_HASH_TYPE = MessageKeyConstant.HASH_TYPE;
         public const string KEY_HASH_ID = MessageKeyConstant.HASH_ID;
-        public const string KEY_SERVER_TIMESTAMP = MessageKeyConstant.TIME;
+        public const string KEY_SERVER_TIMESTAMP = "server_time";
         public const string KEY_CLIENT_TIMESTAMP = MessageKeyConstant.SEND_TIME;
         public const string KEY_READ_TIME_TO_DELETE = MessageKeyConstant.READ_TO_DELETE_MILLISEC;
-        public const string KEY_IV = "iv";
+        public const string KEY_IV = MessageKeyConstant.HASH_CONTENT_KEY;
         public const string KEY_PUBLIC_KEY = "public_key";
         public const string KEY_SEND_TYPE = "send_type";
         public const string KEY_BURN_READ_TIME = "burn_read_time";
@@ -335,7 +336,7 @@ namespace LorraRex.Mqtt
 
         // keys of a delete message
         public const string PROP_MSG_TYPE = MessageKeyConstant.TYPE;
-        public const string PROP_ID = MessageKeyConstant.ID;
+        public const string PROP_ID = KEY_MESSAGE_ID;
         public const string PROP_TID = "tid";
         public const string PROP_HASH_ID = MessageKeyConstant.HASH_ID;
         public const string PROP_DATA_ID = "data_id";
@@ -344,7 +345,7 @@ namespace LorraRex.Mqtt
         public const string PROP_FROM_USER_NICK_NAME = MessageKeyConstant.DISPLAY_NAME;
         public const string PROP_TO_USER_NAME = MessageKeyConstant.RECEIVER;
         public const string PROP_SERVER_TIME = MessageKeyConstant.TIME;
-        public const string PROP_MSGS = "messages";
+        public const string PROP_MSGS = "del_ids";
         public const string PROP_RES_CODE = "code";
         public const string PROP_VERSION = "version";
         public const string PROP_CREATE_DATE = MessageKeyConstant.KEY_CREATE_DATE;

@@ -13,12 +13,12 @@ namespace LorraRex.Util
         public const string CACHE_MOBOT_GROUP_MAX_READ_KEY = "group:{0}";
 
         // 編集、削除のメッセージのJSONキー
-        public const string JSON_KEY_msgId = "msgId";
+        public const string JSON_KEY_msgId = Mqtt.MqttMessage.PROP_ID;
         public const string JSON_KEY_editTime = "editTime";
         public const string JSON_KEY_action = "action";
         public const string JSON_KEY_checksum = "checksum";
         public const string JSON_KEY_deleteType = "deleteType";
-        public const string JSON_KEY_ids = "ids";
+        public const string JSON_KEY_ids = Mqtt.MqttMessage.PROP_MSGS;
         public const string JSON_KEY_systemDelete = "systemDelete";
 
         public class GlobalLangChar

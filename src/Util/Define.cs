@@ -22,8 +22,8 @@ namespace LorraRex.Util
         public const string PROPERTY_B_TIME = MessageKeyConstant.READ_TO_DELETE_MILLISEC;
         public const string PROPERTY_BTIME = "burn_read_time";
         public const string PROPERTY_ORI_UUID = "ori_user_code";
-        public const string PROPERTY_SECURE_KEY = "secure_key";
-        public const string PROPERTY_KEY_VERSION = "key_version";
+        public const string PROPERTY_SECURE_KEY = MessageKeyConstant.HASH_TYPE;
+        public const string PROPERTY_KEY_VERSION = MessageKeyConstant.HASH_TYPE;
         public const string PROPERTY_VERSION = "version";
         public const string PROPERTY_SECURITY_VERSION = "security_version";
         public const string PROPERTY_CHAT_TYPE = "chat_type";

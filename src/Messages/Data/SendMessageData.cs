@@ -93,7 +93,7 @@ namespace LorraRex.Messages.Data
             Boolean result = false;
             try
             {
-                result = echo.StartsWith("am") || echo.StartsWith("am");
+                result = echo.StartsWith("m1");
             }
             catch (Exception ignored) { }
             return result;
@@ -104,7 +104,8 @@ namespace LorraRex.Messages.Data
             Boolean result = false;
             try
             {
-                result = echo.StartsWith("m0");
+                // a control message is sent with no message id (its echo is "m0" and the time)
+                result = echo.StartsWith("m0") && message_id == 0;
             }
             catch (Exception ignored) { }
             return result;

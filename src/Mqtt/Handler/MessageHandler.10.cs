@@ -41,7 +41,7 @@ namespace LorraRex.Mqtt.Handler
             if (checkDeletedRoom)
             {
                 // 채팅방 sync id를 이용해 확인
-                long chatRoomId = (long)messageBoxTemp["cs_sync_id"];
+                long chatRoomId = CommonUtil.GetLongFromJson(messageBoxTemp, MqttMessage.KEY_SERVER_TIMESTAMP, 0L);
                 string receiverName = receiver.StartsWith(ConstantUtil.CHATROOM_PRIFIX) ? ConstantUtil.CHAT_ROOM_CHANNEL_TOPIC + receiver.Substring(12) : ConstantUtil.CONTACT_CHANNEL_TOPIC + receiver;
                 if (DBManager.GetInstance().IsSyncDeletedChatroom(receiverName, chatRoomId))
                 {

@@ -190,8 +190,8 @@ namespace LorraRex.Mqtt.Handler
                 return;
             }
 
-            string senderAccount = CommonUtil.GetStringFromJson(toAskList[0], "from_account", "");
-            long globalID = CommonUtil.GetLongFromJson(toAskList[0], "from_account", 0);
+            string senderAccount = CommonUtil.GetStringFromJson(toAskList[0], MessageKeyConstant.ACCOUNT, "");
+            long globalID = CommonUtil.GetLongFromJson(toAskList[0], ApiContext.MQTT_SESSION_HASH_ID, 0);
             MqttMessage.HashType hashType = (MqttMessage.HashType)CommonUtil.GetIntFromJson(toAskList[0], "hash_type", 0);
             if (hashType == MqttMessage.HashType.AES)
             {

@@ -1,0 +1,135 @@
+using System.Text.Json.Nodes;
+using LorraRex.Data;
+using LorraRex.DB;
+using LorraRex.DB.Data;
+using LorraRex.Messages;
+using LorraRex.Messages.Data;
+using LorraRex.Mqtt;
+using LorraRex.Mqtt.Handler;
+using LorraRex.Properties;
+using Xunit;
+
+namespace LorraRex.Tests
+{
+    // Messages sent the way the chat sends them, and handed to the receiving user the way the fetch hands them on
+    public class ChatTests : IDisposable
+    {
+        private const string SENT = "{\"status\":1,\"data\":[{\"status\":1,\"msg_id\":5001,\"topic\":\"1700000000123\"}]}";
+
+        public void Dispose() => DBManager.CloseDB();
+
+        private static DBManager SignIn(string prefix, TestServer server)
+        {
+            Settings.Default.Domain = server.Address;
+            DBManager db = AppState.SignIn(prefix);
+            DataManager.GetInstance().SetSetting(SettingKeys.Token, "tok");
+            return db;
+        }
+
+        private static async Task<T> Eventually<T>(Func<T> read, Func<T, bool> done)
+        {
+            T value = read();
+            for (int i = 0; i < 100 && !done(value); i++)
+            {
+                await Task.Delay(100);
+                value = read();
+            }
+            return value;
+        }
+
+        // An image the sender's upload finished (thumb and image keys in place), sent as UploadUtil sends it; returns the message
+        // the server was given
+        private static async Task<(Message sent, JsonObject payload)> SendImage(TestServer server, string to)
+        {
+            DBManager db = SignIn("snd", server);
+            Contact friend = DataManager.GetInstance().GetOrCreateContact(to, to, 0);
+            ChatRoom room = DataManager.GetInstance().GetOrCreateChatRoom(to);
+            long now = Util.TimeUtil.GetCurrentMilliseconds();
+            long id = db.SaveMessage(room.ID, Message.MSG_IS_IMAGE, Message.MSG_IS_SEND, -1, DataManager.GetInstance().GetAccount(),
+                MqttMessage.CreateLocalImageMessage("thumb-key", "t.png", "image-key", "i.png", "", "", "", 0, "", "", "", 0, 0),
+                now, 0, "", Message.MSG_STATUS_SENDING, true, now, 0, now, DataManager.GetInstance().GetSetting(SettingKeys.UUID), 0);
+
+            SendMessageManager.SendMessage("", friend, MqttMessage.MessageType.IMAGE, id);
+
+            string request = await Eventually(() => server.Requests.FirstOrDefault(r => r.Contains("/api/messages/send_message")), r => r != null);
+            JsonObject sent = JsonNode.Parse(request.Substring(request.IndexOf('{'))) as JsonObject;
+            JsonObject item = sent["messages"][0] as JsonObject;
+            Message saved = await Eventually(() => db.GetMessageByID(id), m => m == null || m.Status != Message.MSG_IS_SEND);
+            return (saved, JsonNode.Parse(item["payload"].ToString()) as JsonObject);
+        }
+
+        // The receiving user gets the message from its box, as GetMessageManager keeps it and MessageHandler handles it
+        private static async Task<Message> Receive(DBManager db, string from, JsonObject payload)
+        {
+            DataManager.GetInstance().GetOrCreateContact(from, from, 0);
+            string box = "user/" + DataManager.GetInstance().GetAccount() + "/MessageBox";
+            db.SaveTempMessageDatas(new List<GetMessageData> { new GetMessageData(box, payload.ToJsonString(), "", 1700000000500) });
+            MessageHandler.GetInstance().StartMessageHandler();
+            return await Eventually(() => db.GetLastMessage(DataManager.GetInstance().GetOrCreateChatRoom(from).ID), m => m != null);
+        }
+
+        [Fact]
+        public async Task A_sent_image_is_marked_sent_and_the_receiver_decodes_it_into_the_chat_list()
+        {
+            using var server = new TestServer(200, SENT);
+            var (sent, payload) = await SendImage(server, "friend_b");
+            string sender = DataManager.GetInstance().GetAccount();
+
+            Assert.Equal(11, sent.Status);
+            Assert.Equal(5001, sent.GlobalID);
+            Assert.Equal(1700000000123, sent.ServerTime);
+
+            DBManager db = SignIn("rcv", server);
+            await Receive(db, sender, payload);
+
+            Message got = Assert.Single(db.GetMessages(DataManager.GetInstance().GetContact(sender), 0, 20, out bool noneUnread)) as Message;
+            Assert.False(noneUnread);
+            Assert.Equal(sender, got.Owner);
+            Assert.Equal(Message.MSG_IS_IMAGE, got.MsgType);
+            Assert.Equal(1700000000500, got.ServerTime);
+            JsonObject content = JsonNode.Parse(got.Msg) as JsonObject;
+            Assert.Equal("image-key", content[MessageKeyConstant.IMAGE_KEY].ToString());
+            Assert.Equal("thumb-key", content[MessageKeyConstant.IMAGE_THUMB_KEY].ToString());
+        }
+
+        [Fact]
+        public async Task A_message_that_does_not_decode_is_kept_as_a_decode_failure_and_a_rejected_send_is_dropped()
+        {
+            using var rejecting = new TestServer(200, "{\"status\":1,\"data\":[{\"status\":702}]}");
+            var (dropped, payload) = await SendImage(rejecting, "friend_c");
+            Assert.Null(dropped);
+            string sender = DataManager.GetInstance().GetAccount();
+
+            DBManager db = SignIn("rcv", rejecting);
+            payload[MessageKeyConstant.HASH_CONTENT_KEY] = new string('0', 40);
+            Message got = await Receive(db, sender, payload);
+
+            Assert.Equal((int)DBSchema.MessageType.DB_MESSAGE_TYPE_DECODE_FAIL, got.MsgType);
+        }
+
+        [Fact]
+        public async Task A_recalled_message_is_deleted_on_the_receivers_side()
+        {
+            using var server = new TestServer(200, SENT);
+            DBManager db = SignIn("snd", server);
+            string sender = DataManager.GetInstance().GetAccount();
+            Contact friend = DataManager.GetInstance().GetOrCreateContact("friend_d", "Friend D", 0);
+            long room = DataManager.GetInstance().GetOrCreateChatRoom("friend_d").ID;
+            long id = db.SaveMessage(room, 0, 11, -1, sender, "{\"message\":\"oops\"}", 1, 0, "", 0, true, 1, 0, 1, "", 0, 7007, 1);
+
+            SendMessageManager.SendMessage("", friend, MqttMessage.MessageType.DELETE, id);
+            string request = await Eventually(() => server.Requests.FirstOrDefault(r => r.Contains("/api/messages/send_message")), r => r != null);
+            JsonObject payload = JsonNode.Parse((JsonNode.Parse(request.Substring(request.IndexOf('{')))["messages"][0] as JsonObject)["payload"].ToString()) as JsonObject;
+
+            db = SignIn("rcv", server);
+            long theirRoom = DataManager.GetInstance().GetOrCreateChatRoom(sender).ID;
+            long theirs = db.SaveMessage(theirRoom, 0, 1, -1, sender, "{\"message\":\"oops\"}", 1, 0, "", 0, true, 1, 0, 1, "", 0, 7007);
+            db.SaveTempMessageDatas(new List<GetMessageData> { new GetMessageData("user/" + DataManager.GetInstance().GetAccount() + "/MessageBox", payload.ToJsonString(), "", 2) });
+            MessageHandler.GetInstance().StartMessageHandler();
+
+            Message deleted = await Eventually(() => db.GetMessageByID(theirs), m => m.MsgType != 0);
+            Assert.Equal((int)DBSchema.MessageType.DB_MESSAGE_TYPE_DELETE, deleted.MsgType);
+            Assert.Equal("", deleted.Msg);
+        }
+    }
+}
