@@ -548,7 +548,7 @@ namespace LorraRex.Views
             try
             {
                 var json = CommonUtil.GetJsonObjectFromString(oriMsg);
-                if (json["forwardId"] != null)
+                if (json[LorraRex.Mqtt.MessageKeyConstant.FORWARD_FROM] != null)
                 {
                     isForward = true;
                 }

@@ -18,7 +18,7 @@ namespace LorraRex.Mqtt.Handler
             {
                 try
                 {
-                    long messageID = CommonUtil.GetLongFromJson(obj, CommonConstant.JSON_KEY_msgId, 0);
+                    long messageID = CommonUtil.GetLongFromJson(obj, MessageKeyConstant.GLOBAL_ID, 0);
                     if (messageID <= 0)
                     {
                         continue;
@@ -27,7 +27,7 @@ namespace LorraRex.Mqtt.Handler
                     if (handledList.ContainsKey(messageID))
                     {
                         JsonObject requestObj = handledList[messageID];
-                        requestObj["editText"] = CommonUtil.GetStringFromJson(obj, "editText", "");
+                        requestObj[MqttMessage.KEY_DATA] = CommonUtil.GetStringFromJson(obj, MqttMessage.KEY_DATA, "");
                         requestObj["attach"] = CommonUtil.GetStringFromJson(obj, "attach", "");
                         requestObj["countryCode"] = CommonUtil.GetIntFromJson(obj, "countryCode", 0);
                         requestObj["countryCode"] = CommonUtil.GetLongFromJson(obj, CommonConstant.JSON_KEY_editTime, 0);

@@ -25,7 +25,7 @@ namespace LorraRex.Mqtt.Handler
             {
                 try
                 {
-                    long globalID = CommonUtil.GetLongFromJson(editedMsg, "msg_id", 0);
+                    long globalID = CommonUtil.GetLongFromJson(editedMsg, MessageKeyConstant.GLOBAL_ID, 0);
                     if (globalID <= 0)
                     {
                         continue;
@@ -34,7 +34,7 @@ namespace LorraRex.Mqtt.Handler
                     if (handledList.ContainsKey(globalID))
                     {
                         JsonObject msgDetail = handledList[globalID];
-                        msgDetail["cont"] = CommonUtil.GetStringFromJson(editedMsg, "cont", "");
+                        msgDetail[MqttMessage.KEY_DATA] = CommonUtil.GetStringFromJson(editedMsg, MqttMessage.KEY_DATA, "");
                         msgDetail["send_ct"] = CommonUtil.GetStringFromJson(editedMsg, "send_ct", "");
                         msgDetail["cont_type"] = CommonUtil.GetIntFromJson(editedMsg, "cont_type", 0);
                         msgDetail["msg_id"] = CommonUtil.GetLongFromJson(editedMsg, "msg_id", 0);
