@@ -14,13 +14,14 @@ using System.Collections.Generic;
 using System.ComponentModel;
 using System.Windows;
 using System.Windows.Input;
+using System.Windows.Interop;
 
 namespace LorraRex
 {
     /// <summary>
     /// The main window LoginWindow opens after login: the main menu (MainMenuControl) and the chat (MainChat).
     /// </summary>
-    public partial class MainWindow : Window, IRecipient<MainWindow.MainWindowAction>, IRecipient<MainMenuAction>
+    public partial class MainWindow : Window, IRecipient<MainWindow.MainWindowAction>, IRecipient<MainMenuAction>, IRecipient<MainChatViewModel.MainChatAction>
     {
         private const double POST_FIELD_WIDTH = 229;
 
@@ -46,6 +47,7 @@ namespace LorraRex
             SystemTrayUtil.SetNotifyWindow(this);
             WeakReferenceMessenger.Default.Register<MainWindowAction>(this);
             WeakReferenceMessenger.Default.Register<MainMenuAction>(this);
+            WeakReferenceMessenger.Default.Register<MainChatViewModel.MainChatAction>(this);
             RegisterEvent();
             GetMessageManager.GetInstance().StartConnection();
         }
@@ -148,6 +150,15 @@ namespace LorraRex
                         }
                     });
                     break;
+            }
+        }
+
+        /// <summary>A message arrived in a room that asks for notice: the taskbar button flashes while the window is in the background.</summary>
+        public void Receive(MainChatViewModel.MainChatAction action)
+        {
+            if (action.Type == MainChatViewModel.MainChatActionType.FlashIcon && action.Param is bool flash && flash && !IsActive)
+            {
+                FlashWindowHelper.Flash(new WindowInteropHelper(this).Handle);
             }
         }
 

@@ -254,7 +254,7 @@ namespace LorraRex.DB
                 }
                 JsonObject json = item.Value;
                 long serverTime = CommonUtil.GetLongFromJson(json, Mqtt.MessageKeyConstant.TIME, 0);
-                string owner = CommonUtil.GetStringFromJson(json, Mqtt.MessageKeyConstant.FROM, "");
+                string owner = CommonUtil.GetStringFromJson(json, Mqtt.MessageKeyConstant.ACCOUNT, "");
                 SaveGroupMessage(groupInfo.ID, CommonUtil.GetIntFromJson(json, Mqtt.MessageKeyConstant.TYPE, 0), 0, owner, "", json.ToJsonString(),
                     CommonUtil.GetIntFromJson(json, Mqtt.MessageKeyConstant.HASH_TYPE, -1), CommonUtil.GetLongFromJson(json, Mqtt.MessageKeyConstant.HASH_ID, 0),
                     CommonUtil.GetStringFromJson(json, Mqtt.MessageKeyConstant.HASH_CONTENT_KEY, ""), serverTime, true, 0,

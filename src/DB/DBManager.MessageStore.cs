@@ -381,7 +381,7 @@ namespace LorraRex.DB
                 JsonObject json = item.Value;
                 long serverTime = Util.CommonUtil.GetLongFromJson(json, Mqtt.MessageKeyConstant.TIME, 0);
                 SaveMessage(chatRoom.ID, Util.CommonUtil.GetIntFromJson(json, Mqtt.MessageKeyConstant.TYPE, 0), 1, 0,
-                    Util.CommonUtil.GetStringFromJson(json, Mqtt.MessageKeyConstant.FROM, ""), json.ToJsonString(), serverTime,
+                    Util.CommonUtil.GetStringFromJson(json, Mqtt.MessageKeyConstant.ACCOUNT, ""), json.ToJsonString(), serverTime,
                     Util.CommonUtil.GetLongFromJson(json, Mqtt.MessageKeyConstant.HASH_ID, 0),
                     Util.CommonUtil.GetStringFromJson(json, Mqtt.MessageKeyConstant.HASH_CONTENT_KEY, ""), 0, true,
                     Util.CommonUtil.GetLongFromJson(json, Mqtt.MessageKeyConstant.SEND_TIME, serverTime), serverTime, serverTime, "", 0, item.Key, 0, "", 0,

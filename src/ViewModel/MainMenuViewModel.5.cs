@@ -417,7 +417,7 @@ namespace LorraRex.ViewModel
                 if (isChatEmpty != value)
                 {
                     isChatEmpty = value;
-                    OnPropertyChanged("IsEmpty");
+                    OnPropertyChanged("IsChatEmpty");
                 }
             }
         }

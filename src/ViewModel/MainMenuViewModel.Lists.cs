@@ -708,13 +708,19 @@ namespace LorraRex.ViewModel
             });
         }
 
+        // The handler saved the room's fetched messages (or its history was cleared): its last message, unread count and place.
         private void MainMenuViewModel_OnChatRoomLoaded(int isGroup, long chatroomId)
         {
-            DispatcherUtil.BeginInvoke(() =>
+            if (isGroup == 1)
             {
-                RefreshUnread(chatroomId);
-                HandleTotalUnread(GetTotalUnreadCount());
-            });
+                MainMenuViewModel_OnRefreshGroupLastMessage(chatroomId);
+                return;
+            }
+            ChatRoom chatRoom = DBManager.GetInstance().GetChatRoomByID(chatroomId);
+            if (chatRoom != null)
+            {
+                MainMenuViewModel_OnRefreshLastMessage(chatRoom.AccountName);
+            }
         }
 
         private void MainMenuViewModel_OnSelfGroupMessageRead(long groupId, long readTime)

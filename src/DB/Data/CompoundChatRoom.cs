@@ -59,6 +59,7 @@ namespace LorraRex.DB.Data
                 IsTalleraOfficial = chatRoom.Contact.IsTalleraOfficial;
                 IdentifyID = "@" + chatRoom.Contact.AccountName;
             }
+            RefreshUnreadCount();
         }
 
         public int Type { get; set; }

@@ -48,6 +48,7 @@ namespace LorraRex.Mqtt.Handler
 
         public override void HandleMessage(string topic, string message)
         {
+            GetMessageManager.GetInstance().SetNeedRemoteControl();
         }
 
         private void GetMessageTimer_Tick(object sender, EventArgs e)
