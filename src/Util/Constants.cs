@@ -225,7 +225,7 @@ namespace LorraRex.Util
         {
             public const int ONE_TO_ONE = CompoundChatRoomType.CHATROOM_SINGLE;
             public const int GROUP_CHAT = CompoundChatRoomType.CHATROOM_GROUP;
-            public const int ANNOUNCE = 2;
+            public const int ANNOUNCE = LorraRex.DB.Data.Types.ChatRoomType.OFFICIAL;
         }
 
         public class MomentRoomId

@@ -65,7 +65,7 @@ namespace LorraRex.DB.Data
         public int Type { get; set; }
 
         /// <summary>
-        /// The room's type as callers compare it: CHATROOM_SINGLE (0), CHATROOM_GROUP (1), official account's room (2, Types.ChatRoomType.OFFICIAL).
+        /// The room's type as callers compare it: CHATROOM_SINGLE (0), CHATROOM_GROUP (1), official account's room (3, Types.ChatRoomType.OFFICIAL).
         /// </summary>
         public int IsGroup
         {

@@ -8,7 +8,7 @@ namespace LorraRex.DB.Data.Types
     {
         public const int CONTACT = CompoundChatRoom.CHATROOM_SINGLE;
         public const int GROUP = CompoundChatRoom.CHATROOM_GROUP;
-        public const int OFFICIAL = 2;
+        public const int OFFICIAL = 3;
 
         public const int Private = CONTACT;
         public const int Group = GROUP;
