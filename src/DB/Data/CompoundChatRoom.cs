@@ -59,12 +59,13 @@ namespace LorraRex.DB.Data
                 IsTalleraOfficial = chatRoom.Contact.IsTalleraOfficial;
                 IdentifyID = "@" + chatRoom.Contact.AccountName;
             }
+            RefreshUnreadCount();
         }
 
         public int Type { get; set; }
 
         /// <summary>
-        /// The room's type as callers compare it: CHATROOM_SINGLE (0), CHATROOM_GROUP (1), official account's room (2, Types.ChatRoomType.OFFICIAL).
+        /// The room's type as callers compare it: CHATROOM_SINGLE (0), CHATROOM_GROUP (1), official account's room (3, Types.ChatRoomType.OFFICIAL).
         /// </summary>
         public int IsGroup
         {
