@@ -49,7 +49,7 @@ namespace LorraRex.Tests
             Assert.Equal("friend_b", db.GetMessageByGlobalID(8001).Owner);
             Assert.Equal(me, db.GetMessageByGlobalID(8002).Owner);
             Assert.Equal(room.ID, db.GetMessageByGlobalID(8002).ChatRoomID);
-            Assert.Equal(2, db.GetMessages(room.Contact, 100, 0, out _).Count);
+            Assert.Equal(2, db.GetMessages(room.Contact, 0, 100, out _).Count);
             Assert.Equal(1, db.GetUnreadMessageCount(room));
         }
     }
