@@ -621,6 +621,13 @@ namespace LorraRex.Mqtt.Handler
                     break;
 
                 default:
+                    // a board change (TYPE_CARD_ARCHIVE..TYPE_MULTI_CARDS_UNARCHIVE): the open board, card and archive windows refresh
+                    if (type >= MqttMessage.RemoteControlType.TYPE_CARD_ARCHIVE && type <= MqttMessage.RemoteControlType.TYPE_MULTI_CARDS_UNARCHIVE)
+                    {
+                        JsonObject payload = CommonUtil.GetJsonObjectFromString(remoteControl.content);
+                        MqttEvent.GetInstance().DispatchKanbanChanged(CommonUtil.GetLongFromJson(payload, KanbanKeys.KANBAN_ID, -1), CommonUtil.GetLongFromJson(payload, KanbanKeys.BOARD_ID, 0),
+                            CommonUtil.GetLongFromJson(payload, KanbanKeys.CARD_ID, 0), remoteControl.start_date, remoteControl.type, payload);
+                    }
                     break;
             }
         }

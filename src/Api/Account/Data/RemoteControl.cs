@@ -21,9 +21,9 @@ namespace LorraRex.Api.Account.Data
                 {
                     subject = Util.CommonUtil.GetStringFromJson(jObject, "subject", "");
                 }
-                if (jObject["subject"] != null)
+                if (jObject["content"] != null)
                 {
-                    content = Util.CommonUtil.GetStringFromJson(jObject, "subject", "");
+                    content = Util.CommonUtil.GetStringFromJson(jObject, "content", "");
                 }
                 if (jObject["start_date"] != null)
                 {
