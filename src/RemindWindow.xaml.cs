@@ -68,6 +68,7 @@ namespace LorraRex
                             int res = int.Parse(result["RESULT"].ToString());
                             if (res == 1)
                             {
+                                DBManager.GetInstance().SaveReminderMsg(GlobalId);
                                 DispatcherUtil.BeginInvoke(delegate
                                 {
                                     Window sd = new SingleCustomDialog()
@@ -102,6 +103,7 @@ namespace LorraRex
                             int res = int.Parse(result["RESULT"].ToString());
                             if (res == 1)
                             {
+                                DBManager.GetInstance().SaveReminderMsg(GlobalId);
                                 DispatcherUtil.BeginInvoke(delegate
                                 {
                                     DateTime currentTime = DateTime.Now.AddMilliseconds((long)ComboMeTime.SelectedValue);
@@ -140,6 +142,7 @@ namespace LorraRex
                         int res = int.Parse(result["RESULT"].ToString());
                         if (res == 1)
                         {
+                            DBManager.GetInstance().SaveReminderMsg(GlobalId);
                             DispatcherUtil.BeginInvoke(delegate
                             {
                                 DataManager.GetInstance().SetSetting(SettingKeys.ReminderOtherPeriod, ComboPeriod.SelectedValue.ToString());

@@ -350,6 +350,39 @@ namespace LorraRex.DB
             }
 
 
+            // ReminderMessage Table
+            try
+            {
+                command.CommandText = DBSchema.GetCreateReminderMessageTable();
+                command.ExecuteNonQuery();
+            }
+            catch (Exception ex)
+            {
+                LogUtil.GetInstance().Debug(typeof(DBManager), ex.StackTrace);
+            }
+
+            // account_contact (the new-friend flag of the contact table)
+            try
+            {
+                command.CommandText = DBSchema.GetCreateAccountContactView();
+                command.ExecuteNonQuery();
+            }
+            catch (Exception ex)
+            {
+                LogUtil.GetInstance().Debug(typeof(DBManager), ex.StackTrace);
+            }
+
+            // chatLog Table
+            try
+            {
+                command.CommandText = DBSchema.GetCreateChatLogTable();
+                command.ExecuteNonQuery();
+            }
+            catch (Exception ex)
+            {
+                LogUtil.GetInstance().Debug(typeof(DBManager), ex.StackTrace);
+            }
+
             // Url Preview 테이블 생성
             try
             {

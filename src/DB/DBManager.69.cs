@@ -265,7 +265,7 @@ namespace LorraRex.DB
                     $" download_status, display_status, object_id, create_time ) VALUES ";
                 sql += $"(@_id, @server_time, @server_time, @message_type, " +
                     $"@message, 0, @time_of_server_recv, @account_id, " +
-                    $"@download_status, 0, @object_id, @create_time);";
+                    $"@download_status, 0, @object_id, @create_time); SELECT last_insert_rowid();";
                 command.CommandText = sql;
 
                 command.Parameters.AddWithValue("@_id", keepId);

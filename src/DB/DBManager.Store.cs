@@ -180,6 +180,20 @@ namespace LorraRex.DB
             ExecuteSql(sql, args.ToArray());
         }
 
+        // keeps the message a reminder was set on (RemindWindow), from the one-to-one or the group messages, for GetReminderMsg
+        public void SaveReminderMsg(long globalId)
+        {
+            string columns = " (" + DBSchema.REMINDER_MESSAGE_GLOBAL_ID + ", " + DBSchema.REMINDER_MESSAGE_CHATROOM_ID + ", " + DBSchema.REMINDER_MESSAGE_MSG + ", "
+                + DBSchema.REMINDER_MESSAGE_TYPE + ", " + DBSchema.REMINDER_MESSAGE_OWNER + ", " + DBSchema.REMINDER_MESSAGE_CREATE_TIME + ", " + DBSchema.REMINDER_MESSAGE_IS_GROUP + ") ";
+            ExecuteSql("INSERT OR REPLACE INTO " + DBSchema.REMINDER_MESSAGE_TABLE_NAME + columns
+                + "SELECT " + DBSchema.MESSAGE_GLOBAL_ID + ", " + DBSchema.MESSAGE_CHAT_ROOM_ID + ", " + DBSchema.MESSAGE_MSG + ", " + DBSchema.MESSAGE_TYPE + ", "
+                + DBSchema.MESSAGE_OWNER + ", @time, 0 FROM " + DBSchema.MESSAGE_TABLE_NAME + " WHERE " + DBSchema.MESSAGE_GLOBAL_ID + " = @global_id "
+                + "UNION ALL SELECT " + DBSchema.GROUP_MESSAGE_GLOBAL_ID + ", " + DBSchema.GROUP_MESSAGE_GROUP_ID + ", " + DBSchema.GROUP_MESSAGE_MSG + ", "
+                + DBSchema.GROUP_MESSAGE_TYPE + ", " + DBSchema.GROUP_MESSAGE_OWNER + ", @time, 1 FROM " + DBSchema.GROUP_MESSAGE_TABLE_NAME
+                + " WHERE " + DBSchema.GROUP_MESSAGE_GLOBAL_ID + " = @global_id LIMIT 1;",
+                "@global_id", globalId, "@time", TimeUtil.GetCurrentMilliseconds());
+        }
+
         // the reminder kept for a message: its message, its owner, its room and its message type (MessageHandler reads [2] and [3])
         public string[] GetReminderMsg(long globalId)
         {
@@ -428,34 +442,34 @@ namespace LorraRex.DB
 
         #region safe box
 
-        private const string SAFE_BOX_UPDATE_SQL = "UPDATE " + DBSchema.SAFE_BOX_MESSAGE_TABLE_NAME + " SET ";
+        private const string SAFE_BOX_UPDATE_SQL = "UPDATE " + Data.SafeBoxMessage.TABLE + " SET ";
 
         public void DeleteSafeBoxMessageById(long id)
         {
-            ExecuteSql("DELETE FROM " + DBSchema.SAFE_BOX_MESSAGE_TABLE_NAME + " WHERE " + DBSchema.COMMON_ID + " = @id;", "@id", id);
+            ExecuteSql("DELETE FROM " + Data.SafeBoxMessage.TABLE + " WHERE " + DBSchema.COMMON_ID + " = @id;", "@id", id);
         }
 
         public void UpdateSafeBoxKeepIdAndCreateTime(long id, long keepId, long createTime)
         {
-            ExecuteSql(SAFE_BOX_UPDATE_SQL + DBSchema.SAFE_BOX_MESSAGE_KEEP_ID + " = @keep_id, " + DBSchema.SAFE_BOX_MESSAGE_CREATE_TIME + " = @create_time WHERE "
+            ExecuteSql(SAFE_BOX_UPDATE_SQL + DBSchema.SAFE_BOX_FIELD_USER_ID + " = @keep_id, " + DBSchema.SAFE_BOX_MESSAGE_CREATE_TIME + " = @create_time WHERE "
                 + DBSchema.COMMON_ID + " = @id;", "@keep_id", keepId, "@create_time", createTime, "@id", id);
         }
 
         public void UpdateSafeBoxMessage(long id, long keepId, string objectId, long createTime)
         {
-            ExecuteSql(SAFE_BOX_UPDATE_SQL + DBSchema.SAFE_BOX_MESSAGE_KEEP_ID + " = @keep_id, " + DBSchema.SAFE_BOX_MESSAGE_OBJECT_ID + " = @object_id, "
+            ExecuteSql(SAFE_BOX_UPDATE_SQL + DBSchema.SAFE_BOX_FIELD_USER_ID + " = @keep_id, " + DBSchema.SAFE_BOX_MESSAGE_FIELD_DATA + " = @object_id, "
                 + DBSchema.SAFE_BOX_MESSAGE_CREATE_TIME + " = @create_time WHERE " + DBSchema.COMMON_ID + " = @id;",
                 "@keep_id", keepId, "@object_id", objectId, "@create_time", createTime, "@id", id);
         }
 
         public void UpdateSafeBoxMessageById(long id, string msg)
         {
-            ExecuteSql(SAFE_BOX_UPDATE_SQL + DBSchema.SAFE_BOX_MESSAGE_MSG + " = @msg WHERE " + DBSchema.COMMON_ID + " = @id;", "@msg", msg, "@id", id);
+            ExecuteSql(SAFE_BOX_UPDATE_SQL + DBSchema.SAFE_BOX_MESSAGE_FIELD_TYPE + " = @msg WHERE " + DBSchema.COMMON_ID + " = @id;", "@msg", msg, "@id", id);
         }
 
         public void UpdateSafeBoxStatusById(long id, int downloadStatus)
         {
-            ExecuteSql(SAFE_BOX_UPDATE_SQL + DBSchema.SAFE_BOX_MESSAGE_DOWNLOAD_STATUS + " = @status WHERE " + DBSchema.COMMON_ID + " = @id;",
+            ExecuteSql(SAFE_BOX_UPDATE_SQL + DBSchema.SAFE_BOX_MESSAGE_FIELD_STATUS + " = @status WHERE " + DBSchema.COMMON_ID + " = @id;",
                 "@status", downloadStatus, "@id", id);
         }
 

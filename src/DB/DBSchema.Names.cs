@@ -71,15 +71,15 @@ namespace LorraRex.DB
         public const string GROUP_SCHEDULE_TABLE_SCHEME = "(task_id INTEGER NOT NULL DEFAULT 0, group_id TEXT NOT NULL DEFAULT '', type INTEGER NOT NULL DEFAULT 0, "
             + "msg TEXT NOT NULL DEFAULT '', create_time INTEGER NOT NULL DEFAULT 0, task_time INTEGER NOT NULL DEFAULT 0, PRIMARY KEY(task_id));";
 
-        // the safe box rows, as DBManager.59 reads them (in the order of the SafeBoxMessage constructor)
+        // the safe box rows, as DBManager.59 reads them (in the order of the SafeBoxMessage constructor): the columns DBManager.69 writes
         public const string SAFE_BOX_MESSAGE_ID = COMMON_ID;
-        public const string SAFE_BOX_FIELD_USER_ID = SAFE_BOX_MESSAGE_KEEP_ID;
-        public const string SAFE_BOX_MEMBER_ID = SAFE_BOX_MESSAGE_SERVER_TIME;
-        public const string SAFE_BOX_MESSAGE_FIELD_IS_MY_MESSAGE = SAFE_BOX_MESSAGE_TYPE;
-        public const string SAFE_BOX_MESSAGE_FIELD_TYPE = SAFE_BOX_MESSAGE_MSG;
-        public const string SAFE_BOX_MESSAGE_FIELD_TIME = SAFE_BOX_MESSAGE_TIME;
-        public const string SAFE_BOX_MESSAGE_FIELD_STATUS = SAFE_BOX_MESSAGE_DOWNLOAD_STATUS;
-        public const string SAFE_BOX_MESSAGE_FIELD_DATA = SAFE_BOX_MESSAGE_OBJECT_ID;
+        public const string SAFE_BOX_FIELD_USER_ID = "_id";
+        public const string SAFE_BOX_MEMBER_ID = "server_time";
+        public const string SAFE_BOX_MESSAGE_FIELD_IS_MY_MESSAGE = "message_type";
+        public const string SAFE_BOX_MESSAGE_FIELD_TYPE = "message";
+        public const string SAFE_BOX_MESSAGE_FIELD_TIME = "time_of_server_recv";
+        public const string SAFE_BOX_MESSAGE_FIELD_STATUS = "download_status";
+        public const string SAFE_BOX_MESSAGE_FIELD_DATA = "object_id";
 
         // the requests waiting to be sent again
         public const string UNFINISHED_TASK_FIELD_TASK_ID = COMMON_ID;

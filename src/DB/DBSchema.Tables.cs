@@ -411,23 +411,69 @@ namespace LorraRex.DB
                     );";
         }
 
-        // the messages kept in the safe box (SafeBoxMessage)
+        // the notes kept in the safe box (SafeBoxMessage), with the columns DBManager.67 and DBManager.69 write and read:
+        // id is the local row, _id the keep id of the server
         public static string GetCreateSafeBoxMessageTable()
         {
-            return $@"CREATE TABLE IF NOT EXISTS {SAFE_BOX_MESSAGE_TABLE_NAME} (
+            return $@"CREATE TABLE IF NOT EXISTS {Data.SafeBoxMessage.TABLE} (
                     {COMMON_ID} INTEGER PRIMARY KEY AUTOINCREMENT,
-                    {SAFE_BOX_MESSAGE_CHATROOM_ID} INTEGER NOT NULL DEFAULT 0,
-                    {SAFE_BOX_MESSAGE_KEEP_ID} INTEGER NOT NULL DEFAULT 0,
-                    {SAFE_BOX_MESSAGE_GLOBAL_ID} INTEGER NOT NULL DEFAULT 0,
-                    {SAFE_BOX_MESSAGE_MSG} TEXT NOT NULL DEFAULT '',
-                    {SAFE_BOX_MESSAGE_TYPE} INTEGER NOT NULL DEFAULT 0,
-                    {SAFE_BOX_MESSAGE_SERVER_TIME} INTEGER NOT NULL DEFAULT 0,
-                    {SAFE_BOX_MESSAGE_TIME} INTEGER NOT NULL DEFAULT 0,
-                    {SAFE_BOX_MESSAGE_SENDER} TEXT NOT NULL DEFAULT '',
-                    {SAFE_BOX_MESSAGE_DOWNLOAD_STATUS} INTEGER NOT NULL DEFAULT 0,
-                    {SAFE_BOX_MESSAGE_ISGROUP} INTEGER NOT NULL DEFAULT 0,
-                    {SAFE_BOX_MESSAGE_OBJECT_ID} TEXT NOT NULL DEFAULT '',
-                    {SAFE_BOX_MESSAGE_CREATE_TIME} INTEGER NOT NULL DEFAULT 0
+                    _id INTEGER NOT NULL DEFAULT 0,
+                    time_of_creation INTEGER NOT NULL DEFAULT 0,
+                    server_time INTEGER NOT NULL DEFAULT 0,
+                    message_type INTEGER NOT NULL DEFAULT 0,
+                    message TEXT NOT NULL DEFAULT '',
+                    complete_status INTEGER NOT NULL DEFAULT 0,
+                    time_of_server_recv INTEGER NOT NULL DEFAULT 0,
+                    account_id TEXT NOT NULL DEFAULT '',
+                    download_status INTEGER NOT NULL DEFAULT 0,
+                    display_status INTEGER NOT NULL DEFAULT 0,
+                    object_id TEXT,
+                    objectId TEXT,
+                    create_time INTEGER NOT NULL DEFAULT 0
+                    );";
+        }
+
+        // the messages a reminder was set on (GetReminderMsg reads them by the message's global id)
+        public static string GetCreateReminderMessageTable()
+        {
+            return $@"CREATE TABLE IF NOT EXISTS {REMINDER_MESSAGE_TABLE_NAME} (
+                    {REMINDER_MESSAGE_GLOBAL_ID} INTEGER NOT NULL DEFAULT 0,
+                    {REMINDER_MESSAGE_CHATROOM_ID} INTEGER NOT NULL DEFAULT 0,
+                    {REMINDER_MESSAGE_MSG} TEXT NOT NULL DEFAULT '',
+                    {REMINDER_MESSAGE_TYPE} INTEGER NOT NULL DEFAULT 0,
+                    {REMINDER_MESSAGE_OWNER} TEXT NOT NULL DEFAULT '',
+                    {REMINDER_MESSAGE_CREATE_TIME} INTEGER NOT NULL DEFAULT 0,
+                    {REMINDER_MESSAGE_TRIGGER_TIME} INTEGER NOT NULL DEFAULT 0,
+                    {REMINDER_MESSAGE_IS_GROUP} INTEGER NOT NULL DEFAULT 0,
+                    {REMINDER_MESSAGE_UNREAD} INTEGER NOT NULL DEFAULT 0,
+                    {REMINDER_MESSAGE_UPDATE_TIME} INTEGER NOT NULL DEFAULT 0,
+                    PRIMARY KEY({REMINDER_MESSAGE_GLOBAL_ID})
+                    );";
+        }
+
+        // the new-friend flag as DBManager.26 (UpdateNewContact, ResetNewFriend) names it: the contact table's
+        // new_friend, under the name account_contact, keyed by the account name
+        public static string GetCreateAccountContactView()
+        {
+            return $@"CREATE VIEW IF NOT EXISTS account_contact AS SELECT {CONTACT_ACCOUNT_NAME} AS accountId, {CONTACT_ACCOUNT_NAME} AS accountName,
+                    {CONTACT_NEW_FRIEND} AS newFriend, 0 AS requestTime FROM {CONTACT_TABLE_NAME};
+                    CREATE TRIGGER IF NOT EXISTS account_contact_update INSTEAD OF UPDATE ON account_contact
+                    BEGIN UPDATE {CONTACT_TABLE_NAME} SET {CONTACT_NEW_FRIEND} = NEW.newFriend WHERE {CONTACT_ACCOUNT_NAME} = OLD.accountId; END;";
+        }
+
+        // the table DBManager.43 (UpdateCallMessage, EditMessage, EditGroupMessage) writes
+        public static string GetCreateChatLogTable()
+        {
+            return $@"CREATE TABLE IF NOT EXISTS chatLog (
+                    {COMMON_ID} INTEGER PRIMARY KEY AUTOINCREMENT,
+                    hash_type INTEGER NOT NULL DEFAULT 0,
+                    message_status INTEGER NOT NULL DEFAULT 0,
+                    body TEXT NOT NULL DEFAULT '',
+                    server_time INTEGER NOT NULL DEFAULT 0,
+                    hash_content_key TEXT NOT NULL DEFAULT '',
+                    hash_body TEXT NOT NULL DEFAULT '',
+                    global_id INTEGER NOT NULL DEFAULT 0,
+                    session_key TEXT NOT NULL DEFAULT ''
                     );";
         }
 

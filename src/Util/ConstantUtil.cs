@@ -868,13 +868,13 @@ namespace LorraRex.Util
         public const string MESSAGE_TABLE_DUEDATE = DBSchema.MESSAGE_DUEDATE;
 
         // SafeBoxMessageテーブル
-        public const string SAFE_BOX_MESSAGE_TABLE = DBSchema.SAFE_BOX_MESSAGE_TABLE_NAME;
+        public const string SAFE_BOX_MESSAGE_TABLE = LorraRex.DB.Data.SafeBoxMessage.TABLE;
         public const string ID = DBSchema.COMMON_ID;
-        public const string OBJECT_ID = DBSchema.SAFE_BOX_MESSAGE_OBJECT_ID;
+        public const string OBJECT_ID = DBSchema.SAFE_BOX_MESSAGE_FIELD_DATA;
         public const string SERVER_TIME = DBSchema.SAFE_BOX_MESSAGE_SERVER_TIME;
         public const string MESSAGE_TYPE = DBSchema.SAFE_BOX_MESSAGE_TYPE;
         public const string LAST_CREATE_TIME = DBSchema.SAFE_BOX_MESSAGE_CREATE_TIME;
-        public const string SEND_STATE = DBSchema.SAFE_BOX_MESSAGE_DOWNLOAD_STATUS;
+        public const string SEND_STATE = DBSchema.SAFE_BOX_MESSAGE_FIELD_STATUS;
 
         // チャットキー取得の応答のキー(AccountManager.GetChatKey)
         public const string KEY_RESULT_CODE = "result";

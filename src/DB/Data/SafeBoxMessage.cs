@@ -6,11 +6,11 @@ using System.Text.Json.Nodes;
 namespace LorraRex.DB.Data
 {
     /// <summary>
-    /// A note kept in the safe box (table SafeBoxMessage).
+    /// A note kept in the safe box (table safe_box_message, the name DBManager.67 gives it).
     /// </summary>
     public class SafeBoxMessage : BaseMessage
     {
-        public const string TABLE = DBSchema.SAFE_BOX_MESSAGE_TABLE_NAME;
+        public const string TABLE = "safe_box_message";
 
         // keys of the note's JSON (Msg): KeepManager keeps the file's local path under FileName and the key its zip is made with under EncryptionKey
         private const string KEY_FILE_KEY = "fileKey";

@@ -1,0 +1,67 @@
+using LorraRex.DB;
+using LorraRex.DB.Data;
+using Xunit;
+
+namespace LorraRex.Tests
+{
+    public class StorageTests : IDisposable
+    {
+        public void Dispose() => DBManager.CloseDB();
+
+        [Fact]
+        public void A_safe_box_note_is_saved_kept_in_step_with_its_upload_and_deleted()
+        {
+            DBManager db = AppState.SignIn("box");
+            long time = 1700000000000;
+
+            // as KeepManager.SaveToSafeBox saves a new note (no keep id yet), then UploadSafeBoxMessage marks it uploaded
+            SafeBoxMessage note = db.SaveSafeBoxMessage(-1, time, 0, "{\"Body\":\"pin 1234\"}", time, 1, "", time);
+            Assert.NotNull(note);
+            Assert.Equal((-1L, 0, "{\"Body\":\"pin 1234\"}", 1), (note.KeepId, note.MessageType, note.Msg, note.DownLoadStatus));
+            db.UpdateSafeBoxMessage(note.ID, 55, "obj-1", time + 1);
+            db.UpdateSafeBoxStatusById(note.ID, 100);
+
+            SafeBoxMessage stored = db.GetSafeBoxMessageById(note.ID);
+            Assert.Equal((55L, "obj-1", 100), (stored.KeepId, stored.ObjectId, stored.DownLoadStatus));
+            Assert.NotEqual(note.ID, db.SaveSafeBoxMessage(-1, time, 0, "{\"Body\":\"second\"}", time, 1, "", time).ID);
+
+            db.DeleteSafeBoxMessageById(note.ID);
+            Assert.Null(db.GetSafeBoxMessageById(note.ID));
+        }
+
+        [Fact]
+        public void The_message_a_reminder_is_set_on_is_found_by_its_global_id()
+        {
+            DBManager db = AppState.SignIn("rmd");
+            Contact friend = db.AddContact("friend_a", "Friend A", 42, "");
+            long room = db.CreateNewChatRoom(friend.ID, 0);
+            long time = 1700000000000;
+            db.SaveMessage(room, 0, 1, 0, "friend_a", "{\"text\":\"call mom\"}", time, 0, "", 0, true, time, time, time, "uuid", 0, 9001);
+
+            // RemindWindow keeps it when the server takes the reminder; MessageHandler reads it when the reminder comes back
+            db.SaveReminderMsg(9001);
+
+            Assert.Equal(new[] { "{\"text\":\"call mom\"}", "friend_a", room.ToString(), "0" }, db.GetReminderMsg(9001));
+            Assert.Null(db.GetReminderMsg(9002));
+        }
+
+        [Fact]
+        public void A_new_contact_flag_is_kept_and_reset_for_the_contact_list()
+        {
+            DBManager db = AppState.SignIn("new");
+            db.AddContact("friend_a", "Friend A", 42, "");
+            db.AddContact("friend_b", "Friend B", 43, "");
+
+            // as the profile handler marks a new friend; the contact list reads it back after a restart
+            db.UpdateNewContact("friend_a", true);
+            DBManager.CloseDB();
+            db = DBManager.GetInstance();
+            Assert.True(db.GetContactByAccountName("friend_a").NewFriend);
+            Assert.False(db.GetContactByAccountName("friend_b").NewFriend);
+
+            // the main menu's contact tab clears them all
+            db.ResetNewFriend();
+            Assert.False(db.GetContactByAccountName("friend_a").NewFriend);
+        }
+    }
+}
