@@ -100,6 +100,7 @@ namespace LorraRex.DB
             }
             else
             {
+                firstUnreadGroupMessage.Unread = true;
                 List<BaseMessage> list3 = GetGroupMessagesByTarget(groupInfo.ID, firstUnreadGroupMessage, limits, false);
                 list3.Add(firstUnreadGroupMessage);
                 List<BaseMessage> list4 = GetGroupMessagesByTarget(groupInfo.ID, firstUnreadGroupMessage, limits, true);

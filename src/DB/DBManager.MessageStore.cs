@@ -228,6 +228,7 @@ namespace LorraRex.DB
             {
                 if (message.Owner != DataManager.GetInstance().GetAccount() && message.ReadCount == 0)
                 {
+                    message.Unread = true;
                     fUnreadEmpty = false;
                 }
             }

@@ -19,6 +19,8 @@ namespace LorraRex.Messages
         public const string SET_PERSONAL_READ = "personal_read/";
         public const string GET_CHATROOM_READ = "chatroom_read";
         public const string GET_BOT_GROUP_READ = "bot_group_read";
+        // the key a read's time is filed under (SetRead) and read back under (GetPersonalRead, GetChatroomRead)
+        private const string READ_TIME = "time";
 
         private static ReadManager instance;
         private static readonly HashSet<string> requesting = new HashSet<string>();
@@ -44,7 +46,7 @@ namespace LorraRex.Messages
                 new JsonObject
                 {
                     ["topic"] = topic,
-                    ["time"] = time,
+                    [READ_TIME] = time,
                     ["payload"] = json
                 }
             };
@@ -65,7 +67,7 @@ namespace LorraRex.Messages
             AccountManager.GetInstance().GetPersonalRead(data =>
             {
                 EndRequest(requestCode);
-                long readTime = CommonUtil.GetLongFromJson(GetData(data), "read_time", 0);
+                long readTime = CommonUtil.GetLongFromJson(GetData(data), READ_TIME, 0);
                 if (readTime > 0)
                 {
                     MqttEvent.GetInstance().DispatchMessageRead(account, readTime);
@@ -92,7 +94,7 @@ namespace LorraRex.Messages
                 {
                     JsonObject read = node as JsonObject;
                     string account = CommonUtil.GetStringFromJson(read, "account", "");
-                    long readTime = CommonUtil.GetLongFromJson(read, "read_time", 0);
+                    long readTime = CommonUtil.GetLongFromJson(read, READ_TIME, 0);
                     if (account.Length > 0 && readTime > 0)
                     {
                         MqttEvent.GetInstance().DispatchGroupMessageRead(account, groupId, readTime);
@@ -101,7 +103,8 @@ namespace LorraRex.Messages
             }, error =>
             {
                 EndRequest(requestCode);
-            }, requestCode, DataManager.GetInstance().GetAccount(), DataManager.GetInstance().GetSetting(SettingKeys.Token));
+            }, string.Format(requestCode.StartsWith(GET_BOT_GROUP_READ) ? Constants.Topic.GROUP_CHANNEL : Constants.Topic.GROUP, groupId),
+                DataManager.GetInstance().GetAccount(), DataManager.GetInstance().GetSetting(SettingKeys.Token));
         }
 
         private static JsonObject GetData(object data)

@@ -233,11 +233,12 @@ namespace LorraRex.Util
             public const string ContactRoomId = ConstantUtil.SPECIFIC_POST_ROOM_ID;
         }
 
+        // the topics a room's read state is filed under (as ModiChatListWindow's read receipts name them)
         public class Topic
         {
-            public const string ONE_TO_ONE_CHAT_ONLY = "user/{0}/MessageBox";
-            public const string GROUP = "chatroom/{0}/MessageBox";
-            public const string GROUP_CHANNEL = "chatroom/{0}/MessageBox";
+            public const string ONE_TO_ONE_CHAT_ONLY = "user/{0}";
+            public const string GROUP = "groupchat/{0}";
+            public const string GROUP_CHANNEL = "group/{0}";
         }
 
         // メッセージの種別(DBの種別)

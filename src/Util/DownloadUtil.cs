@@ -51,7 +51,7 @@ namespace LorraRex.Util
                 {
                     //ข้อความปกติระหว่าง Contact
                     Message msg = task.Message as Message;
-                    string msgJsonString = DBManager.GetInstance().GetMessageMsg(msg.ID, false);
+                    string msgJsonString = (DBManager.GetInstance().GetMessageByID(msg.ID)?.OriMsg ?? "");
                     if (msgJsonString == "")
                     {
                         //ข้อความเด้งหาย
@@ -77,7 +77,7 @@ namespace LorraRex.Util
 
                     if (task.FileType == FileType.Image)
                     {
-                        if (msgJson["password"] != null)
+                        if (msgJson[LorraRex.Mqtt.MessageKeyConstant.VIDEO_ZIP_PASSWORD] != null)
                         {
                             //ต้องแกะ zip สำหรับภาพ pc ที่ไม่มี cache
                             string tmp = saveAs;
@@ -88,7 +88,7 @@ namespace LorraRex.Util
                             saveAs = DataManager.GetInstance().GetFolder() + "_cache\\" + msg.ID + "." + task.FileKey + ".temp";
                             try
                             {
-                                string pass = msgJson["password"].ToString();
+                                string pass = msgJson[LorraRex.Mqtt.MessageKeyConstant.VIDEO_ZIP_PASSWORD].ToString();
                                 ZipUtil.ExtractFromZip(tmp, saveAs, pass);
                             }
                             catch (Exception)
@@ -115,7 +115,7 @@ namespace LorraRex.Util
                                 return;
                             }
                         }
-                        msgJson["uri"] = saveAs;
+                        msgJson[Constant.LOCALPATH] = saveAs;
                         if (task.SaveAs != "")
                         {
                             string newFilePath = task.SaveAs;
@@ -144,7 +144,7 @@ namespace LorraRex.Util
                     }
                     else if (task.FileType == FileType.GifImage)
                     {
-                        if (msgJson["password"] != null)
+                        if (msgJson[LorraRex.Mqtt.MessageKeyConstant.VIDEO_ZIP_PASSWORD] != null)
                         {
                             string tmp = saveAs;
                             if (!Directory.Exists(DataManager.GetInstance().GetFolder() + "_cache"))
@@ -153,7 +153,7 @@ namespace LorraRex.Util
                             }
                             saveAs = DataManager.GetInstance().GetFolder() + "_cache\\" + msg.ID + "." + task.FileKey + ".temp";
                             string outputPath = saveAs;
-                            string pass = msgJson["password"].ToString();
+                            string pass = msgJson[LorraRex.Mqtt.MessageKeyConstant.VIDEO_ZIP_PASSWORD].ToString();
                             try
                             {
                                 ZipUtil.ExtractFromZip(tmp, outputPath, pass);
@@ -182,7 +182,7 @@ namespace LorraRex.Util
                                 return;
                             }
                         }
-                        msgJson["uri"] = saveAs;
+                        msgJson[Constant.LOCALPATH] = saveAs;
                         if (task.SaveAs != "")
                         {
                             string newFilePath = task.SaveAs;
@@ -211,13 +211,13 @@ namespace LorraRex.Util
                     }
                     else if (task.FileType == FileType.Video)
                     {
-                        if (msgJson["password"] != null)
+                        if (msgJson[LorraRex.Mqtt.MessageKeyConstant.VIDEO_ZIP_PASSWORD] != null)
                         {
                             string tmp = saveAs;
                             saveAs = DataManager.GetInstance().GetFolder() + "\\tmp_" + CommonUtil.GetRandomStr(32) + ".mp4";
                             try
                             {
-                                string pass = msgJson["password"].ToString();
+                                string pass = msgJson[LorraRex.Mqtt.MessageKeyConstant.VIDEO_ZIP_PASSWORD].ToString();
                                 ZipUtil.ExtractFromZip(tmp, saveAs, pass);
                             }
                             catch (Exception)
@@ -244,7 +244,7 @@ namespace LorraRex.Util
                                 return;
                             }
                         }
-                        msgJson["uri"] = saveAs;
+                        msgJson[Constant.LOCALPATH] = saveAs;
                         if (task.SaveAs != "")
                         {
                             string newFilePath = task.SaveAs;
@@ -272,12 +272,12 @@ namespace LorraRex.Util
                         }
                         else
                         {
-                            OpenFileUtil.OpenFile(CommonUtil.GetStringFromJson(msgJson, "uri", ""));
+                            OpenFileUtil.OpenFile(CommonUtil.GetStringFromJson(msgJson, Constant.LOCALPATH, ""));
                         }
                     }
                     else if (task.FileType == FileType.VideoThumb || task.FileType == FileType.ImageThumb)
                     {
-                        if (msgJson["password"] != null)
+                        if (msgJson[LorraRex.Mqtt.MessageKeyConstant.VIDEO_ZIP_PASSWORD] != null)
                         {
                             string tmp = saveAs;
                             saveAs = DataManager.GetInstance().GetFolder() + "\\" + msg.ID + "." + task.FileKey + ".temp";
@@ -285,7 +285,7 @@ namespace LorraRex.Util
                             {
                                 try
                                 {
-                                    string pass = msgJson["password"].ToString();
+                                    string pass = msgJson[LorraRex.Mqtt.MessageKeyConstant.VIDEO_ZIP_PASSWORD].ToString();
                                     ZipUtil.ExtractFromZip(tmp, saveAs, pass);
                                 }
                                 catch (Exception)
@@ -313,7 +313,7 @@ namespace LorraRex.Util
                                 }
                             }
                         }
-                        msgJson["uri"] = saveAs;
+                        msgJson[LorraRex.Mqtt.MessageKeyConstant.IMAGE_THUMB_PATH] = saveAs;
                     }
                     else if (task.FileType == FileType.File)
                     {
@@ -330,11 +330,11 @@ namespace LorraRex.Util
                             outputPath = DataManager.GetInstance().GetFolder() + "\\tmp_" + CommonUtil.GetRandomStr(32);
                         }
 
-                        if (msgJson["password"] != null)
+                        if (msgJson[LorraRex.Mqtt.MessageKeyConstant.VIDEO_ZIP_PASSWORD] != null)
                         {
                             try
                             {
-                                string pass = msgJson["password"].ToString();
+                                string pass = msgJson[LorraRex.Mqtt.MessageKeyConstant.VIDEO_ZIP_PASSWORD].ToString();
                                 ZipUtil.ExtractFromZip(saveAs, outputPath, pass);
                             }
                             catch (Exception)
@@ -361,7 +361,7 @@ namespace LorraRex.Util
                                 return;
                             }
                         }
-                        msgJson["uri"] = outputPath;
+                        msgJson[Constant.LOCALPATH] = outputPath;
 
                         // save ให้เสร็จก่อน ค่อย copy ไป path ที่ต้องการ
 
@@ -388,7 +388,7 @@ namespace LorraRex.Util
                             LogUtil.GetInstance().Debug(typeof(DownloadUtil), e.StackTrace);
                         }
 
-                        msgJson["uriOriginal"] = newFilePath;
+                        msgJson[Constant.LOCALPATH] = newFilePath;
 
                         int afterDl = task.AfterDownload;
                         if (afterDl >= 0)
@@ -420,9 +420,9 @@ namespace LorraRex.Util
                         try
                         {
                             string pass = "";
-                            if (msgJson["password"] != null)
+                            if (msgJson[LorraRex.Mqtt.MessageKeyConstant.VIDEO_ZIP_PASSWORD] != null)
                             {
-                                pass = msgJson["password"].ToString();
+                                pass = msgJson[LorraRex.Mqtt.MessageKeyConstant.VIDEO_ZIP_PASSWORD].ToString();
                             }
                             ZipUtil.ExtractFromZip(saveAs, outputPath, pass);
                         }
@@ -449,7 +449,7 @@ namespace LorraRex.Util
                             });
                             return;
                         }
-                        msgJson["uri"] = outputPath;
+                        msgJson[Constant.LOCALPATH] = outputPath;
 
                         DBManager.GetInstance().UpdateMessageShowById(msg.ID, 1); // show play button
                         DBManager.GetInstance().UpdateMessageStatusById(msg.ID, StatusType.VOICE_PLAYED); // set played
@@ -482,7 +482,7 @@ namespace LorraRex.Util
                 {
                     //ข้อความปกติระหว่าง Group
                     GroupMessage msg = task.Message as GroupMessage;
-                    string msgJsonString = DBManager.GetInstance().GetMessageMsg(msg.ID, true);
+                    string msgJsonString = (DBManager.GetInstance().GetGroupMessageByID(msg.ID)?.OriMsg ?? "");
                     if (msgJsonString == "")
                     {
                         //ข้อความเด้งหาย
@@ -508,7 +508,7 @@ namespace LorraRex.Util
 
                     if (task.FileType == FileType.Image)
                     {
-                        if (msgJson["password"] != null)
+                        if (msgJson[LorraRex.Mqtt.MessageKeyConstant.VIDEO_ZIP_PASSWORD] != null)
                         {
                             //ต้องแกะ zip สำหรับภาพ pc ที่ไม่มี cache
                             string tmp = saveAs;
@@ -519,7 +519,7 @@ namespace LorraRex.Util
                             saveAs = DataManager.GetInstance().GetFolder() + "_cache\\" + msg.ID + "." + task.FileKey + ".temp";
                             try
                             {
-                                string pass = msgJson["password"].ToString();
+                                string pass = msgJson[LorraRex.Mqtt.MessageKeyConstant.VIDEO_ZIP_PASSWORD].ToString();
                                 ZipUtil.ExtractFromZip(tmp, saveAs, pass);
                             }
                             catch (Exception)
@@ -546,7 +546,7 @@ namespace LorraRex.Util
                                 return;
                             }
                         }
-                        msgJson["uri"] = saveAs;
+                        msgJson[Constant.LOCALPATH] = saveAs;
                         if (task.SaveAs != "")
                         {
                             string newFilePath = task.SaveAs;
@@ -575,7 +575,7 @@ namespace LorraRex.Util
                     }
                     else if (task.FileType == FileType.GifImage)
                     {
-                        if (msgJson["password"] != null)
+                        if (msgJson[LorraRex.Mqtt.MessageKeyConstant.VIDEO_ZIP_PASSWORD] != null)
                         {
                             string tmp = saveAs;
                             if (!Directory.Exists(DataManager.GetInstance().GetFolder() + "_cache"))
@@ -584,7 +584,7 @@ namespace LorraRex.Util
                             }
                             saveAs = DataManager.GetInstance().GetFolder() + "_cache\\" + msg.ID + "." + task.FileKey + ".temp";
                             string outputPath = saveAs;
-                            string pass = msgJson["password"].ToString();
+                            string pass = msgJson[LorraRex.Mqtt.MessageKeyConstant.VIDEO_ZIP_PASSWORD].ToString();
                             try
                             {
                                 ZipUtil.ExtractFromZip(tmp, outputPath, pass);
@@ -613,7 +613,7 @@ namespace LorraRex.Util
                                 return;
                             }
                         }
-                        msgJson["uri"] = saveAs;
+                        msgJson[Constant.LOCALPATH] = saveAs;
                         if (task.SaveAs != "")
                         {
                             string newFilePath = task.SaveAs;
@@ -642,13 +642,13 @@ namespace LorraRex.Util
                     }
                     else if (task.FileType == FileType.Video)
                     {
-                        if (msgJson["password"] != null)
+                        if (msgJson[LorraRex.Mqtt.MessageKeyConstant.VIDEO_ZIP_PASSWORD] != null)
                         {
                             string tmp = saveAs;
                             saveAs = DataManager.GetInstance().GetFolder() + "\\tmp_" + CommonUtil.GetRandomStr(32) + ".mp4";
                             try
                             {
-                                string pass = msgJson["password"].ToString();
+                                string pass = msgJson[LorraRex.Mqtt.MessageKeyConstant.VIDEO_ZIP_PASSWORD].ToString();
                                 ZipUtil.ExtractFromZip(tmp, saveAs, pass);
                             }
                             catch (Exception)
@@ -675,7 +675,7 @@ namespace LorraRex.Util
                                 return;
                             }
                         }
-                        msgJson["uri"] = saveAs;
+                        msgJson[Constant.LOCALPATH] = saveAs;
                         if (task.SaveAs != "")
                         {
                             string newFilePath = task.SaveAs;
@@ -703,12 +703,12 @@ namespace LorraRex.Util
                         }
                         else
                         {
-                            OpenFileUtil.OpenFile(CommonUtil.GetStringFromJson(msgJson, "uri", ""));
+                            OpenFileUtil.OpenFile(CommonUtil.GetStringFromJson(msgJson, Constant.LOCALPATH, ""));
                         }
                     }
                     else if (task.FileType == FileType.VideoThumb || task.FileType == FileType.ImageThumb)
                     {
-                        if (msgJson["password"] != null)
+                        if (msgJson[LorraRex.Mqtt.MessageKeyConstant.VIDEO_ZIP_PASSWORD] != null)
                         {
                             string tmp = saveAs;
                             saveAs = DataManager.GetInstance().GetFolder() + "\\" + msg.ID + "." + task.FileKey + ".temp";
@@ -716,7 +716,7 @@ namespace LorraRex.Util
                             {
                                 try
                                 {
-                                    string pass = msgJson["password"].ToString();
+                                    string pass = msgJson[LorraRex.Mqtt.MessageKeyConstant.VIDEO_ZIP_PASSWORD].ToString();
                                     ZipUtil.ExtractFromZip(tmp, saveAs, pass);
                                 }
                                 catch (Exception)
@@ -744,7 +744,7 @@ namespace LorraRex.Util
                                 }
                             }
                         }
-                        msgJson["uri"] = saveAs;
+                        msgJson[LorraRex.Mqtt.MessageKeyConstant.IMAGE_THUMB_PATH] = saveAs;
                     }
                     else if (task.FileType == FileType.File)
                     {
@@ -758,11 +758,11 @@ namespace LorraRex.Util
                             outputPath = DataManager.GetInstance().GetFolder() + "\\tmp_" + CommonUtil.GetRandomStr(32);
                         }
 
-                        if (msgJson["password"] != null)
+                        if (msgJson[LorraRex.Mqtt.MessageKeyConstant.VIDEO_ZIP_PASSWORD] != null)
                         {
                             try
                             {
-                                string pass = CommonUtil.GetStringFromJson(msgJson, "password", "");
+                                string pass = CommonUtil.GetStringFromJson(msgJson, LorraRex.Mqtt.MessageKeyConstant.VIDEO_ZIP_PASSWORD, "");
                                 ZipUtil.ExtractFromZip(saveAs, outputPath, pass);
                             }
                             catch (Exception)
@@ -793,7 +793,7 @@ namespace LorraRex.Util
                         {
                             File.Copy(saveAs, outputPath, true);
                         }
-                        msgJson["uri"] = outputPath;
+                        msgJson[Constant.LOCALPATH] = outputPath;
 
                         string newFilePath = task.SaveAs;
                         bool shouldOverwrite = task.Overwrite;
@@ -817,7 +817,7 @@ namespace LorraRex.Util
                         {
                             LogUtil.GetInstance().Debug(typeof(DownloadUtil), e.StackTrace);
                         }
-                        msgJson["uriOriginal"] = newFilePath;
+                        msgJson[Constant.LOCALPATH] = newFilePath;
                     }
                     else if (task.FileType == FileType.Voice)
                     {
@@ -835,9 +835,9 @@ namespace LorraRex.Util
                         try
                         {
                             string pass = "";
-                            if (msgJson["password"] != null)
+                            if (msgJson[LorraRex.Mqtt.MessageKeyConstant.VIDEO_ZIP_PASSWORD] != null)
                             {
-                                pass = msgJson["password"].ToString();
+                                pass = msgJson[LorraRex.Mqtt.MessageKeyConstant.VIDEO_ZIP_PASSWORD].ToString();
                             }
                             ZipUtil.ExtractFromZip(saveAs, outputPath, pass);
                         }
@@ -864,7 +864,7 @@ namespace LorraRex.Util
                             });
                             return;
                         }
-                        msgJson["uri"] = outputPath;
+                        msgJson[Constant.LOCALPATH] = outputPath;
 
                         DBManager.GetInstance().UpdateGroupMessageShowById(msg.ID, 1);
                         DBManager.GetInstance().UpdateGroupMessageStatusById(msg.ID, StatusType.VOICE_PLAYED);
@@ -927,7 +927,7 @@ namespace LorraRex.Util
 
                     if (task.FileType == FileType.Image)
                     {
-                        if (msgJson["password"] != null)
+                        if (msgJson[LorraRex.Mqtt.MessageKeyConstant.VIDEO_ZIP_PASSWORD] != null)
                         {
                             //ต้องแกะ zip สำหรับภาพ pc ที่ไม่มี cache
                             string tmp = saveAs;
@@ -938,7 +938,7 @@ namespace LorraRex.Util
                             saveAs = DataManager.GetInstance().GetFolder() + "_cache\\" + (msg.IsGroup ? "" : "") + msg.ID + "." + task.FileKey + ".temp";
                             try
                             {
-                                string pass = msgJson["password"].ToString();
+                                string pass = msgJson[LorraRex.Mqtt.MessageKeyConstant.VIDEO_ZIP_PASSWORD].ToString();
                                 ZipUtil.ExtractFromZip(tmp, saveAs, pass);
                             }
                             catch (Exception)
@@ -975,7 +975,7 @@ namespace LorraRex.Util
                                 return;
                             }
                         }
-                        msgJson["uri"] = saveAs;
+                        msgJson[Constant.LOCALPATH] = saveAs;
                         if (task.SaveAs != "")
                         {
                             string newFilePath = task.SaveAs;
@@ -1004,7 +1004,7 @@ namespace LorraRex.Util
                     }
                     else if (task.FileType == FileType.GifImage)
                     {
-                        if (msgJson["password"] != null)
+                        if (msgJson[LorraRex.Mqtt.MessageKeyConstant.VIDEO_ZIP_PASSWORD] != null)
                         {
                             string tmp = saveAs;
                             if (!Directory.Exists(DataManager.GetInstance().GetFolder() + "_cache"))
@@ -1013,7 +1013,7 @@ namespace LorraRex.Util
                             }
                             saveAs = DataManager.GetInstance().GetFolder() + "_cache\\"+ (msg.IsGroup ? "" : "") + msg.ID + "." + task.FileKey + ".temp";
                             string outputPath = saveAs;
-                            string pass = msgJson["password"].ToString();
+                            string pass = msgJson[LorraRex.Mqtt.MessageKeyConstant.VIDEO_ZIP_PASSWORD].ToString();
                             try
                             {
                                 ZipUtil.ExtractFromZip(tmp, outputPath, pass);
@@ -1052,7 +1052,7 @@ namespace LorraRex.Util
                                 return;
                             }
                         }
-                        msgJson["uri"] = saveAs;
+                        msgJson[Constant.LOCALPATH] = saveAs;
                         if (task.SaveAs != "")
                         {
                             string newFilePath = task.SaveAs;
@@ -1081,7 +1081,7 @@ namespace LorraRex.Util
                     }
                     else if (task.FileType == FileType.VideoThumb || task.FileType == FileType.ImageThumb)
                     {
-                        if (msgJson["password"] != null)
+                        if (msgJson[LorraRex.Mqtt.MessageKeyConstant.VIDEO_ZIP_PASSWORD] != null)
                         {
                             string tmp = saveAs;
                             saveAs = DataManager.GetInstance().GetFolder() + "\\" + (msg.IsGroup ? "" : "") + msg.ID + "." + task.FileKey + ".temp";
@@ -1089,7 +1089,7 @@ namespace LorraRex.Util
                             {
                                 try
                                 {
-                                    string pass = msgJson["password"].ToString();
+                                    string pass = msgJson[LorraRex.Mqtt.MessageKeyConstant.VIDEO_ZIP_PASSWORD].ToString();
                                     ZipUtil.ExtractFromZip(tmp, saveAs, pass);
                                 }
                                 catch (Exception)
@@ -1127,7 +1127,7 @@ namespace LorraRex.Util
                                 }
                             }
                         }
-                        msgJson["uri"] = saveAs;
+                        msgJson[LorraRex.Mqtt.MessageKeyConstant.IMAGE_THUMB_PATH] = saveAs;
                     }
                     DBManager.GetInstance().UpdateAlbumMediaById(msg.ID, msgJson.ToString());
                     if (msg.IsGroup)
@@ -1151,7 +1151,7 @@ namespace LorraRex.Util
                 {
                     //รูป ฟิล ของ reminder
                     Reminder msg = task.Message as Reminder;
-                    string msgJsonString = DBManager.GetInstance().GetMessageMsg(long.Parse(msg.RowId), msg.IsGroup);
+                    string msgJsonString = ((msg.IsGroup ? DBManager.GetInstance().GetGroupMessageByID(long.Parse(msg.RowId)) as BaseMessage : DBManager.GetInstance().GetMessageByID(long.Parse(msg.RowId)))?.OriMsg ?? "");
                     if (msgJsonString == "")
                     {
                         //กลับไปดึง
@@ -1176,7 +1176,7 @@ namespace LorraRex.Util
                     }
                     if (task.FileType == FileType.VideoThumb || task.FileType == FileType.ImageThumb)
                     {
-                        if (msgJson["password"] != null)
+                        if (msgJson[LorraRex.Mqtt.MessageKeyConstant.VIDEO_ZIP_PASSWORD] != null)
                         {
                             string tmp = saveAs;
                             saveAs = DataManager.GetInstance().GetFolder() + "\\" + (msg.IsGroup ? "" : "") + msg.RowId + "." + task.FileKey + ".temp";
@@ -1184,7 +1184,7 @@ namespace LorraRex.Util
                             {
                                 try
                                 {
-                                    string pass = msgJson["password"].ToString();
+                                    string pass = msgJson[LorraRex.Mqtt.MessageKeyConstant.VIDEO_ZIP_PASSWORD].ToString();
                                     ZipUtil.ExtractFromZip(tmp, saveAs, pass);
                                 }
                                 catch (Exception)
@@ -1223,7 +1223,7 @@ namespace LorraRex.Util
                                 }
                             }
                         }
-                        msgJson["uri"] = saveAs;
+                        msgJson[LorraRex.Mqtt.MessageKeyConstant.IMAGE_THUMB_PATH] = saveAs;
                         if (msg.IsGroup)
                         {
                             DBManager.GetInstance().UpdateGroupMessageById(long.Parse(msg.RowId), msgJson.ToRelaxedJson());
@@ -1813,7 +1813,7 @@ namespace LorraRex.Util
                     {
                         msgJson = JsonNode.Parse((task.Message as BaseMessage).Msg) as JsonObject;
                     }
-                    if (msgJson["password"] == null)
+                    if (msgJson[LorraRex.Mqtt.MessageKeyConstant.VIDEO_ZIP_PASSWORD] == null)
                     {
                         if (!Directory.Exists(DataManager.GetInstance().GetFolder() + "_cache"))
                         {
@@ -1839,7 +1839,7 @@ namespace LorraRex.Util
                     {
                         msgJson = JsonNode.Parse((task.Message as BaseMessage).Msg) as JsonObject;
                     }
-                    if (msgJson["password"] == null)
+                    if (msgJson[LorraRex.Mqtt.MessageKeyConstant.VIDEO_ZIP_PASSWORD] == null)
                     {
                         savedPath = DataManager.GetInstance().GetFolder() + "_cache\\" + task.FileKey + "";
                     }
@@ -1861,7 +1861,7 @@ namespace LorraRex.Util
                     {
                         msgJson = JsonNode.Parse((task.Message as BaseMessage).Msg) as JsonObject;
                     }
-                    if (msgJson["password"] == null)
+                    if (msgJson[LorraRex.Mqtt.MessageKeyConstant.VIDEO_ZIP_PASSWORD] == null)
                     {
                         savedPath = DataManager.GetInstance().GetFolder() + "_cache\\" + task.FileKey + "";
                     }
@@ -1895,7 +1895,7 @@ namespace LorraRex.Util
                     {
                         msgJson = JsonNode.Parse((task.Message as BaseMessage).Msg) as JsonObject;
                     }
-                    if (msgJson["password"] == null)
+                    if (msgJson[LorraRex.Mqtt.MessageKeyConstant.VIDEO_ZIP_PASSWORD] == null)
                     {
                         savedPath = DataManager.GetInstance().GetFolder() + "_cache\\" + Path.GetFileName(task.FileKey) + "";
                     }
@@ -1962,9 +1962,9 @@ namespace LorraRex.Util
                         {
                             //ถ้ามีใน cache และขนาดไม่เป็น 0 ก็ไม่ต้องโหลด
                             GroupMessage msg = task.Message as GroupMessage;
-                            string msgJsonString = DBManager.GetInstance().GetMessageMsg(msg.ID, true);
+                            string msgJsonString = (DBManager.GetInstance().GetGroupMessageByID(msg.ID)?.OriMsg ?? "");
                             JsonObject msgJson = (JsonNode.Parse(msgJsonString) as JsonObject);
-                            msgJson["uri"] = cachedPath;
+                            msgJson[LorraRex.Mqtt.MessageKeyConstant.IMAGE_THUMB_PATH] = cachedPath;
                             msg.Msg = msgJson.ToRelaxedJson();
                             DBManager.GetInstance().UpdateGroupMessageById(msg.ID, msg.Msg);
                             MqttEvent.GetInstance().DispatchGroupMessageChange(msg.GroupID, msg, false);
@@ -1984,9 +1984,9 @@ namespace LorraRex.Util
                         {
                             //ถ้ามีใน cache และขนาดไม่เป็น 0 ก็ไม่ต้องโหลด
                             Message msg = task.Message as Message;
-                            string msgJsonString = DBManager.GetInstance().GetMessageMsg(msg.ID, false);
+                            string msgJsonString = (DBManager.GetInstance().GetMessageByID(msg.ID)?.OriMsg ?? "");
                             JsonObject msgJson = (JsonNode.Parse(msgJsonString) as JsonObject);
-                            msgJson["uri"] = cachedPath;
+                            msgJson[LorraRex.Mqtt.MessageKeyConstant.IMAGE_THUMB_PATH] = cachedPath;
                             msg.Msg = msgJson.ToRelaxedJson();
                             DBManager.GetInstance().UpdateMessageById(msg.ID, msg.Msg);
                             ChatRoom chatRoom = DataManager.GetInstance().GetChatRoomByID(msg.ChatRoomID);
@@ -2009,9 +2009,9 @@ namespace LorraRex.Util
                         {
                             //ถ้ามีใน cache และขนาดไม่เป็น 0 ก็ไม่ต้องโหลด
                             Message msg = task.Message as Message;
-                            string msgJsonString = DBManager.GetInstance().GetMessageMsg(msg.ID, false);
+                            string msgJsonString = (DBManager.GetInstance().GetMessageByID(msg.ID)?.OriMsg ?? "");
                             JsonObject msgJson = (JsonNode.Parse(msgJsonString) as JsonObject);
-                            msgJson["uri"] = cachedPath;
+                            msgJson[LorraRex.Mqtt.MessageKeyConstant.IMAGE_THUMB_PATH] = cachedPath;
                             msg.Msg = msgJson.ToRelaxedJson();
                             DBManager.GetInstance().UpdateMessageById(msg.ID, msg.Msg);
                             ChatRoom chatRoom = DataManager.GetInstance().GetChatRoomByID(msg.ChatRoomID);

@@ -454,15 +454,15 @@ namespace LorraRex.ViewModel
             JsonObject j = JsonNode.Parse(msg) as JsonObject;
             if (type == MessageType.IMAGE)
             {
-                 string v1 = j["file_key"].ToString();
+                 string v1 = j[MessageKeyConstant.IMAGE_KEY].ToString();
                  int pos = v1.IndexOf(".");
                  if (pos > 0)
                     array.Add(v1.Substring(0, pos));
-                 v1 = j["file_key"].ToString();
+                 v1 = j[MessageKeyConstant.IMAGE_KEY].ToString();
                  pos = v1.IndexOf(".");
                  if (pos > 0)
                     array.Add(v1.Substring(0, pos));
-                string s = CommonUtil.GetStringFromJson(j,"thumb_key");
+                string s = CommonUtil.GetStringFromJson(j, MessageKeyConstant.IMAGE_THUMB_KEY);
 
                 if(s.Length > 0)
                 {
@@ -473,18 +473,18 @@ namespace LorraRex.ViewModel
             }
             else if (type == MessageType.VIDEO)
             {
-                string v2 = j["file_key"].ToString();
+                string v2 = j[MessageKeyConstant.VIDEO_KEY].ToString();
                 int pos = v2.IndexOf(".");
                 if (pos > 0)
                     array.Add(v2.Substring(0, pos));
-                v2 = j["thumb_key"].ToString();
+                v2 = j[MessageKeyConstant.VIDEO_THUMB_KEY].ToString();
                 pos = v2.IndexOf(".");
                 if (pos > 0)
                     array.Add(v2.Substring(0, pos));
             }
             else if (type == MessageType.FILE)
             {
-                string v3 = j["souce_id"].ToString();
+                string v3 = j[MessageKeyConstant.FILE_KEY].ToString();
                 int pos = v3.IndexOf(".");
                 if (pos > 0)
                     array.Add(v3.Substring(0, pos));
@@ -510,11 +510,11 @@ namespace LorraRex.ViewModel
             ChatRoom ChatRoom = DataManager.GetInstance().GetOrCreateChatRoom(contact.AccountName);
             JsonObject j = JsonNode.Parse(oriMsg) as JsonObject;
             string content = MqttMessage.CreateLocalFileMessage(
-                CommonUtil.GetStringFromJson(j, "file_key"),
+                CommonUtil.GetStringFromJson(j, MessageKeyConstant.FILE_NAME),
                 "",
-                "", j["file_path"].ToString(),
-                CommonUtil.GetLongFromJson(j, "file_size"),
-                (j["file_password"] == null)?null: j["file_password"].ToString(), 0,forwardFrom,"");
+                "", CommonUtil.GetStringFromJson(j, MessageKeyConstant.FILE_KEY),
+                CommonUtil.GetLongFromJson(j, MessageKeyConstant.FILE_SIZE),
+                (j[MessageKeyConstant.VIDEO_ZIP_PASSWORD] == null)?null: j[MessageKeyConstant.VIDEO_ZIP_PASSWORD].ToString(), 0,forwardFrom,"");
             long ts = TimeUtil.GetCurrentMilliseconds();
             SaveMessageId = DBManager.GetInstance().SaveMessage(ChatRoom.ID, MessageType.FILE, 1, -1, DataManager.GetInstance().GetAccount(), content, ts, 0, "", (int)MessageReadStatus.Read, true, ts, 0, ts, DataManager.GetInstance().GetSetting(SettingKeys.UUID), 0, -1, (int)MqttMessage.FileStatus.Uploaded, "", 0, -1);
             MqttEvent.GetInstance().DispatchNewMessage(contact.AccountName, DBManager.GetInstance().GetMessageByID(SaveMessageId));
@@ -528,11 +528,11 @@ namespace LorraRex.ViewModel
             long SaveMessageId = -1;
             JsonObject j = JsonNode.Parse(oriMsg) as JsonObject;
             string content = MqttMessage.CreateLocalFileMessage(
-                CommonUtil.GetStringFromJson(j, "file_key"),
+                CommonUtil.GetStringFromJson(j, MessageKeyConstant.FILE_NAME),
                 "",
-                "", j["file_path"].ToString(),
-                CommonUtil.GetLongFromJson(j, "file_key"),
-                (j["file_password"] == null) ? null : j["file_password"].ToString(), 
+                "", CommonUtil.GetStringFromJson(j, MessageKeyConstant.FILE_KEY),
+                CommonUtil.GetLongFromJson(j, MessageKeyConstant.FILE_SIZE),
+                (j[MessageKeyConstant.VIDEO_ZIP_PASSWORD] == null) ? null : j[MessageKeyConstant.VIDEO_ZIP_PASSWORD].ToString(), 
                 0, forwardFrom, "");
             long ts = TimeUtil.GetCurrentMilliseconds();
             SaveMessageId = DBManager.GetInstance().SaveGroupMessage(groupinfo.ID, MessageType.FILE, -1, CommonUtil.GetMyUserName(groupinfo.ID, true), "", content, (int)MessageReadStatus.Read, 0, "", ts, true, (int)MessageReadStatus.Read, ts, 0, ts, DataManager.GetInstance().GetSetting(SettingKeys.UUID), -1, groupinfo.ReadToDeleteMillisecond, (int)MqttMessage.GroupMessageStatus.Send, "", 0, -1);

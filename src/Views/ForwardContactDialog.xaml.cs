@@ -115,7 +115,7 @@ namespace LorraRex.Views
                     {
                         if (msg.MsgType == (int)MqttMessage.MessageType.MSG)
                         {
-                            Send(receiverObject, MqttMessage.CreateJsonForwardMessage(msg.Msg, viewModel.ShowForwardFrom ? msg.Owner : ""), MqttMessage.MessageType.MSG);
+                            Send(receiverObject, MqttMessage.CreateJsonForwardMessage(msg.OriMsg, viewModel.ShowForwardFrom ? msg.Owner : ""), MqttMessage.MessageType.MSG);
                         }
                         else if (msg.MsgType == Constants.MessageType.IMAGE || msg.MsgType == Constants.MessageType.VIDEO || msg.MsgType == Constants.MessageType.FILE)
                         {
@@ -133,7 +133,7 @@ namespace LorraRex.Views
                         }
                         else
                         {
-                            Send(receiverObject, msg.Msg, (MqttMessage.MessageType)msg.MsgType);
+                            Send(receiverObject, msg.OriMsg, SendMessageManager.GetControlType(msg.MsgType));
                         }
                     }
                     break;

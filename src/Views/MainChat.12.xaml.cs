@@ -124,7 +124,7 @@ namespace LorraRex.Views
                             if (path != "")
                             {
                                 msg.Downloading = true;
-                                DownloadUtil.GetInstance().Add(msg, FileType.File, CommonUtil.GetStringFromJson(content, Constant.LOCALPATH), path, openDir ? 1 : 0);
+                                DownloadUtil.GetInstance().Add(msg, FileType.File, CommonUtil.GetStringFromJson(content, LorraRex.Mqtt.MessageKeyConstant.FILE_KEY), path, openDir ? 1 : 0);
                             }
                             else
                             {
@@ -205,7 +205,7 @@ namespace LorraRex.Views
                             if (path != "")
                             {
                                 gMsg.Downloading = true;
-                                DownloadUtil.GetInstance().Add(gMsg, FileType.File, CommonUtil.GetStringFromJson(content, Constant.LOCALPATH), path, openDir ? 1 : 0);
+                                DownloadUtil.GetInstance().Add(gMsg, FileType.File, CommonUtil.GetStringFromJson(content, LorraRex.Mqtt.MessageKeyConstant.FILE_KEY), path, openDir ? 1 : 0);
                             }
                             else
                             {

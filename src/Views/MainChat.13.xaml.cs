@@ -47,7 +47,7 @@ namespace LorraRex.Views
                     string destPath = OpenFileUtil.SaveFileAs("", Path.GetFileName(CommonUtil.GetStringFromJson(msgOBJ, "oriPath", "")), false, otherPath);
                     if (destPath != "")
                     {
-                        DownloadUtil.GetInstance().Add(message, FileType.File, CommonUtil.GetStringFromJson(msgOBJ, "localPath", ""), destPath, openFile ? 1 : 0);
+                        DownloadUtil.GetInstance().Add(message, FileType.File, CommonUtil.GetStringFromJson(msgOBJ, LorraRex.Mqtt.MessageKeyConstant.FILE_KEY, ""), destPath, openFile ? 1 : 0);
                     }
                     else
                     {
@@ -124,7 +124,7 @@ namespace LorraRex.Views
                         string destPath = OpenFileUtil.SaveFileAs("", fileName, false, true);
                         if (destPath != "")
                         {
-                            DownloadUtil.GetInstance().Add(message, FileType.Image, msgOBJ["oriPath"].ToString(), destPath);
+                            DownloadUtil.GetInstance().Add(message, FileType.Image, CommonUtil.GetStringFromJson(msgOBJ, LorraRex.Mqtt.MessageKeyConstant.IMAGE_KEY, ""), destPath);
                         }
                     }
 
@@ -161,7 +161,7 @@ namespace LorraRex.Views
                             string destPath = OpenFileUtil.SaveFileAs("", name == "" ? LorraRex.Util.Constants.FILE_NAME_PREFIX + DateTime.Now.ToString(LorraRex.Util.Constants.FILE_NAME_FORMAT) + LorraRex.Util.Constants.FILE_TYPE_MP4 : name, false, true);
                             if (destPath != "")
                             {
-                                DownloadUtil.GetInstance().Add(message, FileType.Video, msgOBJ["oriPath"].ToString(), destPath);
+                                DownloadUtil.GetInstance().Add(message, FileType.Video, CommonUtil.GetStringFromJson(msgOBJ, LorraRex.Mqtt.MessageKeyConstant.VIDEO_KEY, ""), destPath);
                             }
                         }
                     }

@@ -7,6 +7,7 @@ using LorraRex.Messages.Data;
 using LorraRex.Mqtt;
 using LorraRex.Mqtt.Handler;
 using LorraRex.Properties;
+using LorraRex.Util;
 using Xunit;
 
 namespace LorraRex.Tests
@@ -130,6 +131,47 @@ namespace LorraRex.Tests
             Message deleted = await Eventually(() => db.GetMessageByID(theirs), m => m.MsgType != 0);
             Assert.Equal((int)DBSchema.MessageType.DB_MESSAGE_TYPE_DELETE, deleted.MsgType);
             Assert.Equal("", deleted.Msg);
+        }
+
+        [Fact]
+        public void A_received_text_shows_its_text_keeps_its_json_for_sending_and_is_the_first_unread()
+        {
+            DBManager db = AppState.SignIn("txt");
+            Contact friend = DataManager.GetInstance().GetOrCreateContact("friend_t", "Friend T", 0);
+            DataManager.GetInstance().GetOrCreateContact("friend_u", "Friend U", 0);
+            long room = DataManager.GetInstance().GetOrCreateChatRoom("friend_t").ID;
+            string json = MqttMessage.CreateJsonForwardMessage(MqttMessage.CreateJsonMessage("hi there"), "friend_u");
+            db.SaveMessage(room, 0, 1, -1, "friend_t", json, 1, 0, "", 0, true, 1, 1, 1, "", 0, 8008);
+
+            Message got = Assert.Single(db.GetMessages(friend, 0, 20, out bool noneUnread)) as Message;
+            Assert.Equal("hi there", got.Msg);
+            Assert.Equal(json, got.OriMsg);
+            Assert.True(got.Unread);
+            Assert.True(got.IsForward);
+            Assert.Equal("Friend U", got.ForwardTitle);
+        }
+
+        // a zip holding a.txt ("hello 19"), stored, every byte below 0x80 so that the text-only TestServer serves it unchanged
+        private const string ZIP = "504B030414000000000000002128477C065E080000000800000005000000612E74787468656C6C6F203139"
+            + "504B0102140014000000000000002128477C065E0800000008000000050000000000000000000000000000000000612E747874"
+            + "504B05060000000001000100330000002B0000000000";
+
+        [Fact]
+        public async Task A_received_file_downloads_with_the_password_its_sender_wrote_and_records_where_it_is()
+        {
+            using var server = new TestServer(200, System.Text.Encoding.ASCII.GetString(Convert.FromHexString(ZIP)));
+            DBManager db = SignIn("dl", server);
+            long room = DataManager.GetInstance().GetOrCreateChatRoom("friend_f").ID;
+            string json = MqttMessage.CreateLocalFileMessage("a.txt", "", "a.txt", "file-key", 8, "pw", 0, "", "");
+            long id = db.SaveMessage(room, (int)DBSchema.MessageType.DB_MESSAGE_TYPE_FILE, 1, -1, "friend_f", json, 1, 0, "", 0, true, 1, 1, 1, "");
+            string saveAs = Path.Combine(Path.GetTempPath(), Guid.NewGuid().ToString("N") + ".txt");
+
+            DownloadUtil.GetInstance().Add(db.GetMessageByID(id), FileType.File, "file-key", saveAs);
+
+            string local = await Eventually(() => CommonUtil.GetStringFromJson(CommonUtil.GetJsonObjectFromString(db.GetMessageByID(id).OriMsg), Constant.LOCALPATH, ""), p => p != "");
+            Assert.Contains(server.Requests, r => r.StartsWith("GET /file/temp/file-key"));
+            Assert.Equal(saveAs, local);
+            Assert.Equal("hello 19", File.ReadAllText(saveAs));
         }
     }
 }

@@ -22,7 +22,7 @@ namespace LorraRex.Tests
             Assert.Equal("Friend A", db.GetContactByAccountName("friend_a").DisplayName);
             Message message = db.GetMessageByID(id);
             Assert.Equal(room, message.ChatRoomID);
-            Assert.Equal("{\"message\":\"hi\"}", message.Msg);
+            Assert.Equal("{\"message\":\"hi\"}", message.OriMsg);
             Assert.Equal(id, db.GetMessageByGlobalID(9001).ID);
         }
     }

@@ -63,6 +63,7 @@ namespace LorraRex.DB.Data
             QuoteTitle = "";
             QuoteContent = "";
             GifUrl = "";
+            OriPath = "";
             MsgHeader = "";
             ShowMessage = true;
             Opacity = 1;
