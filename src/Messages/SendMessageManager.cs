@@ -1,16 +1,10 @@
 using System.Text.Json.Nodes;
 using CommunityToolkit.Mvvm.Messaging;
-using LetsCalendar.Api;
 using LorraRex.Data;
 using LorraRex.DB;
 using LorraRex.DB.Data;
 using LorraRex.Mqtt;
 using LorraRex.Mqtt.Event;
-using LorraRex.Mqtt.MQTT;
-using LorraRex.UserInterface.Message.MessageContentProcessor.Draw;
-using LorraRex.UserInterface.Message.Model;
-using LorraRex.UserInterface.Message.ViewModel;
-using LorraRex.UserInterface.MethodLook.Model;
 using LorraRex.Util;
 using Reminder = LorraRex.DB.Data.Reminder;
 
@@ -18,185 +12,6 @@ namespace LorraRex.Messages;
 
 static partial class SendMessageManager
 {
-
-    public static void SendMessage(string messageToSend, Contact contact, MqttMessage.MessageType type,
-        long msgID = 0, string msg_owner = "")
-    {
-        ChatRoom chatRoom =
-            DataManager.GetInstance().GetChatRoomByAccountName(contact.AccountName);
-        if (chatRoom != null && chatRoom.Contact != null)
-        {
-            if (IsNeedSaveLastTimeType((int)type))
-            {
-                try
-                {
-                    if (!contact.IsDeviceLinkAccount() && Switcheroo.DeviceLink.GetInstance().IsStarted() && Switcheroo.DeviceLink.GetInstance().IsMobile())
-                    {
-                        SaveDeviceLinkTextMessage(messageToSend, null, contact, type, 0, chatRoom, 0, 0, null, -1,msgID,msg_owner);
-                        if (!contact.IsContact())
-                        {
-                            SendMsg(0, "", contact.AccountName, MqttMessage.MessageType.ACCESS, false, false);
-                        }
-
-                        return;
-                    }
-                }
-                catch (Exception)
-                {
-                    // ignored
-                }
-
-                chatRoom.LastSendTime = TimeUtil.GetCurrentMilliseconds();
-                long readToDeleteMillisecond = chatRoom.ReadToDeleteMillisecond;
-                long id = SaveTextMessage(messageToSend, contact, type, readToDeleteMillisecond);
-                if (id < 0)
-                {
-                    DataManager.GetInstance().UpdateGroupLastSeenTime(chatRoom);
-                    return;
-                }
- 
-                
-                string payload = CreateEncryptMsg(id,contact, type, 0, readToDeleteMillisecond,msg_owner);
-                if (payload == string.Empty)
-                {
-                    DBManager.GetInstance().DeleteMessage(id);
-                    SendMessage(messageToSend, contact, type);
-                }
-
-                SendMsg(id,payload,contact.AccountName,type,false,false);
-            }
-            else
-            {
-                if (type == MqttMessage.MessageType.IMAGE)
-                {
-                    string payload = CreateImageMsg(msgID, contact, type);
-                    SendMsg(msgID,payload,contact.AccountName,type,false,false);
-                }
-                else if (type == MqttMessage.MessageType.FILE)
-                {
-                    string payload = CreateFileMsg(msgID, contact);
-                    SendMsg(msgID,payload,contact.AccountName,type,false,false);
-                }
-                else if (type == MqttMessage.MessageType.EDIT)
-                {
-                    Message message = DBManager.GetInstance().GetMessageByID(msgID);
-                    DBManager.GetInstance().UpdateMessageEditStatus(msgID, 1, message.Status, messageToSend, TimeUtil.GetCurrentMilliseconds(), "",-1);
-                    message = DBManager.GetInstance().GetMessageByID(msgID);
-                    MqttEvent.GetInstance().DispatchMessageChangeImmediately(contact.AccountName, message);
-                    string payload = CreateEncryptMsg(msgID,contact, type, 0, 0,msg_owner);
-                    if (payload == string.Empty)
-                    {
-                         SendMessage(messageToSend, contact, type, msgID, msg_owner);
-                        return;
-                    }
-                    SendMsg(0,payload,contact.AccountName,type,false,false);
-                }
-                else if (type == MqttMessage.MessageType.DELETE)
-                {
-                    string payload = CreateDeleteMsg(msgID, contact, type);
-                    SendMsg(0, payload, contact.AccountName, type, false,false);
-                }
-                else if (type == MqttMessage.MessageType.VOICE)
-                {
-                    string payload = CreateEncryptVoiceMsg(msgID,contact, type);
-                    SendMsg(0,payload,contact.AccountName,type,false,false);
-                }
-                else if (type == MqttMessage.MessageType.VIDEO)
-                {
-                    string payload = CreateEncryptVideoMsg(msgID,contact, type);
-                    SendMsg(0,payload,contact.AccountName,type,false,false);
-                }
-                else if (type == MqttMessage.MessageType.RINGING)
-                {
-                    string payload = CreateRingingMsg(msgID, contact, type);
-                    SendMsg(0, payload, contact.AccountName, type, false, false);
-                }
-                else if (type == MqttMessage.MessageType.GIF)
-                {
-                    string payload = CreateGifMsg(msgID, contact, type);
-                    SendMsg(msgID, payload, contact.AccountName, type, false, false);
-                }
-                else if (type == MqttMessage.MessageType.STICKER)
-                {
-                    string payload = CreateStickerMsg(msgID, contact, type);
-                    SendMsg(0,payload,contact.AccountName,type,false,false);
-                }
-                else if (type == MqttMessage.MessageType.CONTACT_INFO)
-                {
-                    string payload = CreateContactMsg(messageToSend, contact, type);
-                    SendMsg(0,payload,contact.AccountName,type,false,false);
-                }
-                else if (type == MqttMessage.MessageType.VIDEO_CALL)
-                {
-                    try
-                    {
-                        if (!contact.IsDeviceLinkAccount() && Switcheroo.DeviceLink.GetInstance().IsStarted() && Switcheroo.DeviceLink.GetInstance().IsMobile())
-                        {
-                            return;
-                        }
-                    }
-                    catch (Exception)
-                    {
-                        // ignored
-                    }
-                    long ms = TimeUtil.GetCurrentMilliseconds();
-                    string payload = "{\"version\":2,\"payloadType\":3,\"mode\":" +
-                                           1 + ",\"videoType\": " + "true" + "," +
-                                           "\"typeOffline\": " + "true" + "," +
-                                           "\"size\": " + 0 + "," +
-                                           "\"serverTime\": " + ms + "," +
-                                           "\"file\": \"" + string.Empty + "\"" +
-                                           "}";
-                    SendMsg(0,payload,contact.AccountName,type,false,false);
-                }
-                else if (type == MqttMessage.MessageType.PIN)
-                {
-                    string payload = CreatePinMsg(msgID, contact, type);
-                    SendMsg(0, payload, contact.AccountName, type, false, false);
-                }
-                else if (type == MqttMessage.MessageType.BUSY)
-                {
-                    long ms = TimeUtil.GetCurrentMilliseconds();
-                    string payload = "{\"version\":2,\"payloadType\":33,\"serverTime\": " + ms + "}";
-                    SendMsg(0, payload, contact.AccountName, type, false, false);
-                }
-            }
-        }
-        else if (contact.IsBotAccount())
-        {
-            long id;
-            if (type != MqttMessage.MessageType.GROUP_CALL)
-            {
-                long disappearTime = DataManager.GetInstance().GetDisappearTimeDuration();
-                id = SaveTextMessage(messageToSend, contact, type, disappearTime);
-            }
-            else
-            {
-                id = msgID;
-                MqttEvent.GetInstance().DispatchMessageChange(contact.AccountName);
-            }
-
-            if (id < 0)
-            {
-                return;
-            }
-
-            ChatMessageViewModel msgViewModel = UserInterfaceManager.GetInstance().GetMessageViewModelById(id);
-            
-            MqttMessage m = CreateMQTTMessage(id, null,messageToSend, type.ToString(),
-                contact.AccountName, 1, "",msg_owner);
-
-            if (type != MqttMessage.MessageType.RINGING)
-            {
-                UpdateMessageStatus(id, 0, 1, msgViewModel.ExpireTime);
-            }
-            
-            if(type != MqttMessage.MessageType.DELETE && type != MqttMessage.MessageType.BUSY )
-            {
-                BotEvent.GetInstance().DispatchBotMessage(m);
-            }
-        }
-    }
 
     public static void DeleteMissingScheduleMessage(object source, Reminder reminder)
     {
@@ -296,6 +111,7 @@ static partial class SendMessageManager
                     {
                         DBManager.GetInstance().DeleteGroupMessage(id);
                         SendGroupMessage(messageToSend, groupInfo, type);
+                        return;
                     }
                     SendMsg(id, payload,groupInfo.ID.ToString(),type,true,groupInfo.GroupType == 1);
                 }
@@ -425,7 +241,7 @@ static partial class SendMessageManager
         }
     }
 
-    public static void SendAlbumDelete(AlbumMediaData albumMedia, bool isAdminDelete)
+    public static void SendAlbumDelete(AlbumMediaData albumMedia, bool isAdminDelete = false)
     {
         if (albumMedia.IsGroup)
         {
