@@ -63,29 +63,7 @@ namespace LorraRex.Views
                             {
                                 continue;
                             }
-                            string creatorName = CommonUtil.GetStringFromJson(note, DbConsts.KEY_NOTE_Creator_Name, "");
-                            AlbumList.Add(new PostData(
-                                CommonUtil.GetLongFromJson(note, DbConsts.KEY_NOTE_ID, 0),
-                                RoomId,
-                                CommonUtil.GetLongFromJson(note, DbConsts.KEY_NOTE_Creator_ID, 0),
-                                creatorName,
-                                CommonUtil.GetStringFromJson(note, DbConsts.KEY_NOTE_CREATOR_DISPLAYNAME, ""),
-                                CommonUtil.GetStringFromJson(note, DbConsts.KEY_NOTE_CREATOR_PHOTOKEY, ""),
-                                CommonUtil.GetJsonObjectFromJson(note, DbConsts.KEY_NOTE_PAYLOAD),
-                                CommonUtil.GetIntFromJson(note, DbConsts.KEY_NOTE_CLASS, 0),
-                                CommonUtil.GetLongFromJson(note, DbConsts.KEY_NOTE_CREATE_TIME, 0),
-                                CommonUtil.GetLongFromJson(note, DbConsts.KEY_NOTE_MODIFY_TIME, 0),
-                                CommonUtil.GetJArrayFromJson(note, DbConsts.KEY_NOTE_FILES),
-                                new ObservableCollection<PostFileData>(),
-                                0,
-                                creatorName == myAccount,
-                                CommonUtil.GetIntFromJson(note, DbConsts.KEY_NOTE_LIKE_COUNT, 0),
-                                0,
-                                CommonUtil.GetBoolFromJson(note, DbConsts.KEY_NOTE_IS_LIKED, false),
-                                CommonUtil.GetLongFromJson(note, DbConsts.KEY_NOTE_EXPIRETIME, 0),
-                                true,
-                                CommonUtil.GetStringFromJson(note, DbConsts.KEY_NOTE_TYPE, ""),
-                                ""));
+                            AlbumList.Add(PostData.FromNote(note, RoomId, myAccount, true));
                         }
                     });
                 }
