@@ -269,18 +269,7 @@ namespace LorraRex.Views
                 {
                     DispatcherUtil.BeginInvoke(() =>
                     {
-                        if (status == 31)
-                        {
-                            ShowNoEditPermission(false);
-                        }
-                        else if (status == 311)
-                        {
-                            ShowCusBan();
-                        }
-                        else
-                        {
-                            ShowServiceErrorDialog(status.ToString(), false);
-                        }
+                        ShowStatusError(status);
                     });
                 }
             }
@@ -327,18 +316,7 @@ namespace LorraRex.Views
                         CloseProgressDialog();
                         if (status != 1)
                         {
-                            if (status == 31)
-                            {
-                                ShowNoEditPermission(false);
-                            }
-                            else if (status == 311)
-                            {
-                                ShowCusBan();
-                            }
-                            else
-                            {
-                                ShowServiceErrorDialog(status.ToString(), false);
-                            }
+                            ShowStatusError(status);
                         }
                         if (CurrentKanbanData != null && CurrentKanbanData.KanbanId == kanbanId)
                         {
@@ -366,6 +344,32 @@ namespace LorraRex.Views
                 ShowServiceErrorDialog("", false);
                 errorCount = 0;
                 GetKanbanData(RoomId);
+            });
+        }
+
+        // A refused answer's status: 31 no right to edit, 311 ShowCusBan, any other the server error dialog with the status.
+        private void ShowStatusError(int status)
+        {
+            if (status == 31)
+            {
+                ShowNoEditPermission(false);
+            }
+            else if (status == 311)
+            {
+                ShowCusBan();
+            }
+            else
+            {
+                ShowServiceErrorDialog(status.ToString(), false);
+            }
+        }
+
+        private void OnKanbanRequestFail(string method, Exception e)
+        {
+            DispatcherUtil.BeginInvoke(() =>
+            {
+                LogUtil.GetInstance().Debug(typeof(KanbanBoardWindow), method + ": " + e.Message);
+                ShowServiceErrorDialog("", false);
             });
         }
 
@@ -503,36 +507,17 @@ namespace LorraRex.Views
                     {
                         DispatcherUtil.BeginInvoke(() =>
                         {
-                            if (status == 31)
-                            {
-                                ShowNoEditPermission(false);
-                            }
-                            else if (status == 311)
-                            {
-                                ShowCusBan();
-                            }
-                            else
-                            {
-                                ShowServiceErrorDialog(status.ToString(), false);
-                            }
+                            ShowStatusError(status);
                         });
                     }
                 }
                 catch (Exception e)
                 {
-                    DispatcherUtil.BeginInvoke(() =>
-                    {
-                        LogUtil.GetInstance().Debug(typeof(KanbanBoardWindow), "CopyCard: " + e.Message);
-                        ShowServiceErrorDialog("", false);
-                    });
+                    OnKanbanRequestFail("CopyCard", e);
                 }
             }, e =>
             {
-                DispatcherUtil.BeginInvoke(() =>
-                {
-                    LogUtil.GetInstance().Debug(typeof(KanbanBoardWindow), "CopyCard: " + e.Message);
-                    ShowServiceErrorDialog("", false);
-                });
+                OnKanbanRequestFail("CopyCard", e);
             }, DataManager.GetInstance().GetAccountId(), DataManager.GetInstance().GetSetting(SettingKeys.Token),
             kanbanId, targetKanbanId, kanbanCardData.CardId, targetBoardId, payload,
             int.Parse(copyParamList[2]), int.Parse(copyParamList[3]), int.Parse(copyParamList[4]),
@@ -586,19 +571,11 @@ namespace LorraRex.Views
                 }
                 catch (Exception e)
                 {
-                    DispatcherUtil.BeginInvoke(() =>
-                    {
-                        LogUtil.GetInstance().Debug(typeof(KanbanBoardWindow), "LeaveKanban: " + e.Message);
-                        ShowServiceErrorDialog("", false);
-                    });
+                    OnKanbanRequestFail("LeaveKanban", e);
                 }
             }, e =>
             {
-                DispatcherUtil.BeginInvoke(() =>
-                {
-                    LogUtil.GetInstance().Debug(typeof(KanbanBoardWindow), "LeaveKanban: " + e.Message);
-                    ShowServiceErrorDialog("", false);
-                });
+                OnKanbanRequestFail("LeaveKanban", e);
             }, DataManager.GetInstance().GetAccountId(), DataManager.GetInstance().GetSetting(SettingKeys.Token),
             kanbanId, new List<long> { DataManager.GetInstance().GetAccountId() });
         }

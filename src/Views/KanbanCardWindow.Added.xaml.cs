@@ -215,19 +215,11 @@ namespace LorraRex.Views
                 }
                 catch (Exception ex)
                 {
-                    DispatcherUtil.BeginInvoke(() =>
-                    {
-                        LogUtil.GetInstance().Debug(typeof(KanbanCardWindow), "EditKanbanCardDelegate: " + ex.Message);
-                        ShowServiceErrorDialog(GetResourceString("ServiceError"));
-                    });
+                    OnEditFail("EditKanbanCardDelegate", ex);
                 }
             }, ee =>
             {
-                DispatcherUtil.BeginInvoke(() =>
-                {
-                    LogUtil.GetInstance().Debug(typeof(KanbanCardWindow), "EditKanbanCardDelegate: " + ee.Message);
-                    ShowServiceErrorDialog(GetResourceString("ServiceError"));
-                });
+                OnEditFail("EditKanbanCardDelegate", ee);
             }, DataManager.GetInstance().GetAccountId(), DataManager.GetInstance().GetSetting(SettingKeys.Token),
             viewModel.KanbanId, viewModel.CardId, null, -1, null, -1, false, delegatesAdd, delegatesRemove, null);
         }
@@ -257,21 +249,11 @@ namespace LorraRex.Views
                 }
                 catch (Exception ex)
                 {
-                    DispatcherUtil.BeginInvoke(() =>
-                    {
-                        RestoreExpireTime(oldExpire, kanbanCardDetailData);
-                        LogUtil.GetInstance().Debug(typeof(KanbanCardWindow), "EditKanbanCardExpireTime: " + ex.Message);
-                        ShowServiceErrorDialog(GetResourceString("ServiceError"));
-                    });
+                    OnEditFail("EditKanbanCardExpireTime", ex, () => RestoreExpireTime(oldExpire, kanbanCardDetailData));
                 }
             }, ee =>
             {
-                DispatcherUtil.BeginInvoke(() =>
-                {
-                    RestoreExpireTime(oldExpire, kanbanCardDetailData);
-                    LogUtil.GetInstance().Debug(typeof(KanbanCardWindow), "EditKanbanCardExpireTime: " + ee.Message);
-                    ShowServiceErrorDialog(GetResourceString("ServiceError"));
-                });
+                OnEditFail("EditKanbanCardExpireTime", ee, () => RestoreExpireTime(oldExpire, kanbanCardDetailData));
             }, DataManager.GetInstance().GetAccountId(), DataManager.GetInstance().GetSetting(SettingKeys.Token),
             viewModel.KanbanId, viewModel.CardId, null, -1, null, newExpire, needCalendarMessage, null, null, null);
         }
@@ -317,21 +299,24 @@ namespace LorraRex.Views
                 }
                 catch (Exception ex)
                 {
-                    DispatcherUtil.BeginInvoke(() =>
-                    {
-                        LogUtil.GetInstance().Debug(typeof(KanbanCardWindow), "MoveKanbanCardBoardId: " + ex.Message);
-                        ShowServiceErrorDialog(GetResourceString("ServiceError"));
-                    });
+                    OnEditFail("MoveKanbanCardBoardId", ex);
                 }
             }, ee =>
             {
-                DispatcherUtil.BeginInvoke(() =>
-                {
-                    LogUtil.GetInstance().Debug(typeof(KanbanCardWindow), "MoveKanbanCardBoardId: " + ee.Message);
-                    ShowServiceErrorDialog(GetResourceString("ServiceError"));
-                });
+                OnEditFail("MoveKanbanCardBoardId", ee);
             }, DataManager.GetInstance().GetAccountId(), DataManager.GetInstance().GetSetting(SettingKeys.Token),
             viewModel.KanbanId, newBoardId, viewModel.CardId, -1);
+        }
+
+        // An edit that failed (an exception or no answer): undo first, when given, then the log and the error dialog.
+        private void OnEditFail(string method, Exception e, Action undo = null)
+        {
+            DispatcherUtil.BeginInvoke(() =>
+            {
+                undo?.Invoke();
+                LogUtil.GetInstance().Debug(typeof(KanbanCardWindow), method + ": " + e.Message);
+                ShowServiceErrorDialog(GetResourceString("ServiceError"));
+            });
         }
 
         private void ShowEditError(int status)
