@@ -63,31 +63,27 @@ namespace LorraRex.Mqtt.Handler
 
         public void StartMessageHandler()
         {
-            lock (threadLock)
-            {
-                if (messageThread != null && messageThread.IsAlive)
-                {
-                    return;
-                }
-                CancellationToken ct = _cts.Token;
-                messageThread = new Thread(() => HandleMessageQueue(ct));
-                messageThread.IsBackground = true;
-                messageThread.Start();
-            }
+            StartHandlerThread(ref messageThread, HandleMessageQueue);
         }
 
         public void StartHistoryMessageHandler()
         {
+            StartHandlerThread(ref historyThread, HandleHistoryMessageQueue);
+        }
+
+        // Starts the queue's handler thread unless it is running already.
+        private void StartHandlerThread(ref Thread thread, Action<CancellationToken> handleQueue)
+        {
             lock (threadLock)
             {
-                if (historyThread != null && historyThread.IsAlive)
+                if (thread != null && thread.IsAlive)
                 {
                     return;
                 }
                 CancellationToken ct = _cts.Token;
-                historyThread = new Thread(() => HandleHistoryMessageQueue(ct));
-                historyThread.IsBackground = true;
-                historyThread.Start();
+                thread = new Thread(() => handleQueue(ct));
+                thread.IsBackground = true;
+                thread.Start();
             }
         }
 
