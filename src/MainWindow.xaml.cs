@@ -77,15 +77,25 @@ namespace LorraRex
                 Text = Application.Current.Resources[ResourceKeys.NEW_VERSION].ToString(),
                 CancelVisibility = cancelable
             };
-            Window window = new Window
+            ShowContentDialog(upgradeDialog);
+        }
+
+        // A dialog control (UpgradeDialog, LogoutDialog) in a plain window over this one.
+        private void ShowContentDialog(object content)
+        {
+            ShowOwnedDialog(new Window
             {
-                Content = upgradeDialog,
+                Content = content,
                 SizeToContent = SizeToContent.WidthAndHeight,
                 WindowStyle = WindowStyle.None,
-                ResizeMode = ResizeMode.NoResize,
-                WindowStartupLocation = WindowStartupLocation.CenterOwner,
-                Owner = this
-            };
+                ResizeMode = ResizeMode.NoResize
+            });
+        }
+
+        private void ShowOwnedDialog(Window window)
+        {
+            window.WindowStartupLocation = WindowStartupLocation.CenterOwner;
+            window.Owner = this;
             window.ShowDialog();
         }
 
@@ -315,42 +325,24 @@ namespace LorraRex
 
         private void BtnAddContact_Click(object sender, RoutedEventArgs e)
         {
-            AddContactWindow window = new AddContactWindow();
-            window.WindowStartupLocation = WindowStartupLocation.CenterOwner;
-            window.Owner = this;
-            window.ShowDialog();
+            ShowOwnedDialog(new AddContactWindow());
         }
 
         private void BtnCreateGroup_Click(object sender, RoutedEventArgs e)
         {
-            CreateAllTypeGroupWindow window = new CreateAllTypeGroupWindow(ConstantUtil.GROUP_TYPE.Common);
-            window.WindowStartupLocation = WindowStartupLocation.CenterOwner;
-            window.Owner = this;
-            window.ShowDialog();
+            ShowOwnedDialog(new CreateAllTypeGroupWindow(ConstantUtil.GROUP_TYPE.Common));
         }
 
         private void BtnSetting_Click(object sender, RoutedEventArgs e)
         {
-            SettingWindow window = new SettingWindow();
-            window.WindowStartupLocation = WindowStartupLocation.CenterOwner;
-            window.Owner = this;
-            window.ShowDialog();
+            ShowOwnedDialog(new SettingWindow());
         }
 
         private void BtnLogout_Click(object sender, RoutedEventArgs e)
         {
             LogoutDialog logoutDialog = new LogoutDialog();
             logoutDialog.DoLogout += DoLogout;
-            Window window = new Window
-            {
-                Content = logoutDialog,
-                SizeToContent = SizeToContent.WidthAndHeight,
-                WindowStyle = WindowStyle.None,
-                ResizeMode = ResizeMode.NoResize,
-                WindowStartupLocation = WindowStartupLocation.CenterOwner,
-                Owner = this
-            };
-            window.ShowDialog();
+            ShowContentDialog(logoutDialog);
         }
 
         private void BtnMinmun_Click(object sender, RoutedEventArgs e)
