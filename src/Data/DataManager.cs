@@ -251,7 +251,7 @@ namespace LorraRex.Data
             {
                 return "";
             }
-            return Path.Combine(GetFolder() + @"\" + account, portraitKey + ".png");
+            return HeadPortraitUtil.GetThumbPath(account, portraitKey);
         }
 
         #endregion

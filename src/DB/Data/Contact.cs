@@ -2,7 +2,6 @@ using LorraRex.Data;
 using LorraRex.Util;
 using System;
 using System.ComponentModel;
-using System.IO;
 
 namespace LorraRex.DB.Data
 {
@@ -373,8 +372,7 @@ namespace LorraRex.DB.Data
             }
             else
             {
-                string folder = DataManager.GetInstance().GetFolder() + @"\" + AccountName;
-                ThumbPath = Path.Combine(folder, PhotoKey + ".png");
+                ThumbPath = HeadPortraitUtil.GetThumbPath(AccountName, PhotoKey);
             }
         }
 

@@ -1,9 +1,7 @@
-using LorraRex.Data;
 using LorraRex.Util;
 using System;
 using System.Collections.Generic;
 using System.ComponentModel;
-using System.IO;
 using System.Linq;
 using System.Text.Json.Nodes;
 
@@ -199,8 +197,7 @@ namespace LorraRex.DB.Data
                     {
                         return "";
                     }
-                    string folder = DataManager.GetInstance().GetFolder() + @"\" + ID;
-                    thumbPath = Path.Combine(folder, PhotoKey + ".png");
+                    thumbPath = HeadPortraitUtil.GetThumbPath(ID.ToString(), PhotoKey);
                 }
                 return thumbPath;
             }
