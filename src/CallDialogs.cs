@@ -1,10 +1,39 @@
+using System;
 using System.Windows;
+using System.Windows.Controls;
+using CefSharp;
+using CefSharp.Wpf;
+using LorraRex.Data;
+using LorraRex.Util;
 
 namespace LorraRex
 {
-    /// <summary>The information and yes/no dialogs the call windows show (RtcCallWindow, RtcCallWindowNew, NewGroupCallWindow).</summary>
+    /// <summary>The call page and the information and yes/no dialogs the call windows show (RtcCallWindow, RtcCallWindowNew, NewGroupCallWindow).</summary>
     internal static class CallDialogs
     {
+        /// <summary>
+        /// The call page's browser in browserHost, callbackObject answering the page; null without the browser engine,
+        /// and the window then closes as soon as it is shown.
+        /// </summary>
+        public static ChromiumWebBrowser OpenCallPage(Window window, Grid browserHost, object callbackObject, Type logType)
+        {
+            ChromiumWebBrowser webBrowser = RtcCallWindowNewBrowserFactory.CreateBrowser(DataManager.CefInialized, null,
+                ex => LogUtil.GetInstance().Error(logType, "CreateBrowser failed " + ex));
+            if (webBrowser != null)
+            {
+                webBrowser.JavascriptObjectRepository.Register("callbackObjectForJs", callbackObject, options: BindingOptions.DefaultBinder);
+                RtcCallWindowNewBrowserFactory.AttachBrowser(browserHost, webBrowser);
+            }
+            window.Loaded += (sender, e) =>
+            {
+                if (webBrowser == null)
+                {
+                    window.Close();
+                }
+            };
+            return webBrowser;
+        }
+
         public static void ShowInfo(Window owner, string textKey)
         {
             Window dialog = new SingleCustomDialog

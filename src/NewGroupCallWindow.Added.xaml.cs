@@ -1,6 +1,4 @@
-using CefSharp;
 using CefSharp.Wpf;
-using LorraRex.Data;
 using LorraRex.Util;
 using System;
 using System.Threading.Tasks;
@@ -22,21 +20,11 @@ namespace LorraRex
         {
             InitializeComponent();
             this.groupId = groupId;
-            webBrowser = RtcCallWindowNewBrowserFactory.CreateBrowser(DataManager.CefInialized, null,
-                ex => LogUtil.GetInstance().Error(typeof(NewGroupCallWindow), "CreateBrowser failed " + ex));
+            webBrowser = CallDialogs.OpenCallPage(this, browserHost, new NewGroupCallCallback(this), typeof(NewGroupCallWindow));
             if (webBrowser != null)
             {
                 GroupCallWindow.IsCalling = true;
-                webBrowser.JavascriptObjectRepository.Register("callbackObjectForJs", new NewGroupCallCallback(this), options: BindingOptions.DefaultBinder);
-                RtcCallWindowNewBrowserFactory.AttachBrowser(browserHost, webBrowser);
             }
-            Loaded += (sender, e) =>
-            {
-                if (webBrowser == null)
-                {
-                    Close();
-                }
-            };
         }
 
         public Task<bool> RequestLeaveAsync(string reason)

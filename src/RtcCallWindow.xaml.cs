@@ -1,6 +1,4 @@
-using CefSharp;
 using CefSharp.Wpf;
-using LorraRex.Data;
 using LorraRex.DB.Data;
 using LorraRex.Util;
 using System;
@@ -36,21 +34,11 @@ namespace LorraRex
             this.callDirection = callDirection;
             this.callData = callData;
             Title = contact?.GetDisplayName() ?? "";
-            webBrowser = RtcCallWindowNewBrowserFactory.CreateBrowser(DataManager.CefInialized, null,
-                ex => LogUtil.GetInstance().Error(typeof(RtcCallWindow), "CreateBrowser failed " + ex));
+            webBrowser = CallDialogs.OpenCallPage(this, browserHost, new CallbackObjectForJs(this), typeof(RtcCallWindow));
             if (webBrowser != null)
             {
                 IsCalling = true;
-                webBrowser.JavascriptObjectRepository.Register("callbackObjectForJs", new CallbackObjectForJs(this), options: BindingOptions.DefaultBinder);
-                RtcCallWindowNewBrowserFactory.AttachBrowser(browserHost, webBrowser);
             }
-            Loaded += (sender, e) =>
-            {
-                if (webBrowser == null)
-                {
-                    Close();
-                }
-            };
         }
 
         public void ShowCannotShareScreenDialog()

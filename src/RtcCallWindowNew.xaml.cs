@@ -1,6 +1,4 @@
-using CefSharp;
 using CefSharp.Wpf;
-using LorraRex.Data;
 using LorraRex.DB.Data;
 using LorraRex.Util;
 using System;
@@ -37,21 +35,11 @@ namespace LorraRex
             this.callType = callType;
             this.callData = callData;
             Title = contact?.GetDisplayName() ?? "";
-            webBrowser = RtcCallWindowNewBrowserFactory.CreateBrowser(DataManager.CefInialized, null,
-                ex => LogUtil.GetInstance().Error(typeof(RtcCallWindowNew), "CreateBrowser failed " + ex));
+            webBrowser = CallDialogs.OpenCallPage(this, browserHost, new RtcCallbackObject(this), typeof(RtcCallWindowNew));
             if (webBrowser != null)
             {
                 IsCalling = true;
-                webBrowser.JavascriptObjectRepository.Register("callbackObjectForJs", new RtcCallbackObject(this), options: BindingOptions.DefaultBinder);
-                RtcCallWindowNewBrowserFactory.AttachBrowser(browserHost, webBrowser);
             }
-            Loaded += (sender, e) =>
-            {
-                if (webBrowser == null)
-                {
-                    Close();
-                }
-            };
         }
 
         public void ShowCannotShareScreenDialog()
