@@ -1,9 +1,6 @@
 using System;
-using System.Runtime.InteropServices;
-using System.Windows;
-using System.Windows.Interop;
 using System.Windows.Media;
-using System.Windows.Media.Imaging;
+using SelraNor;
 
 namespace LorraRex.Bean
 {
@@ -12,9 +9,6 @@ namespace LorraRex.Bean
     /// </summary>
     public class GroupCallScreenShareThumbnailProvider
     {
-        [DllImport("gdi32.dll")]
-        private static extern bool DeleteObject(IntPtr hObject);
-
         public ImageSource CreateThumbnail(GroupCallScreenShareSource source)
         {
             if (source == null || source.Width <= 0 || source.Height <= 0)
@@ -23,24 +17,7 @@ namespace LorraRex.Bean
             }
             try
             {
-                using (var bitmap = new System.Drawing.Bitmap(source.Width, source.Height))
-                {
-                    using (var graphics = System.Drawing.Graphics.FromImage(bitmap))
-                    {
-                        graphics.CopyFromScreen(source.X, source.Y, 0, 0, bitmap.Size);
-                    }
-                    IntPtr hBitmap = bitmap.GetHbitmap();
-                    try
-                    {
-                        BitmapSource image = Imaging.CreateBitmapSourceFromHBitmap(hBitmap, IntPtr.Zero, Int32Rect.Empty, BitmapSizeOptions.FromEmptyOptions());
-                        image.Freeze();
-                        return image;
-                    }
-                    finally
-                    {
-                        DeleteObject(hBitmap);
-                    }
-                }
+                return MaskWindow.CaptureScreen(source.X, source.Y, source.Width, source.Height);
             }
             catch (Exception)
             {

@@ -64,11 +64,17 @@ namespace SelraNor
         private static BitmapSource TakeSnapshot()
         {
             System.Drawing.Rectangle bounds = System.Windows.Forms.SystemInformation.VirtualScreen;
-            using (var bitmap = new System.Drawing.Bitmap(bounds.Width, bounds.Height))
+            return CaptureScreen(bounds.Left, bounds.Top, bounds.Width, bounds.Height);
+        }
+
+        // The screen's area in device pixels, as a frozen image.
+        internal static BitmapSource CaptureScreen(int x, int y, int width, int height)
+        {
+            using (var bitmap = new System.Drawing.Bitmap(width, height))
             {
                 using (var graphics = System.Drawing.Graphics.FromImage(bitmap))
                 {
-                    graphics.CopyFromScreen(bounds.Left, bounds.Top, 0, 0, bitmap.Size);
+                    graphics.CopyFromScreen(x, y, 0, 0, bitmap.Size);
                 }
                 IntPtr hBitmap = bitmap.GetHbitmap();
                 try
