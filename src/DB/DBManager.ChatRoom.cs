@@ -44,10 +44,12 @@ namespace LorraRex.DB
             return rooms.Count > 0 ? rooms[0] : null;
         }
 
-        // the rooms the chat list is made from (GetCompoundChatRoom keeps those with a message, a draft or a favorite contact)
+        // the rooms the chat list is made from (GetCompoundChatRoom keeps those with a message, a draft or a favorite contact):
+        // not those deleted from the list (UpdateChatroomShow), unless a message came after
         public System.Collections.Generic.List<ChatRoom> GetHaveMessageChatRoomList()
         {
-            return QuerySql("SELECT * FROM " + DBSchema.CHATROOM_TABLE_NAME + " ORDER BY " + DBSchema.CHATROOM_LAST_UPDATE_TIME + " DESC;", GetChatRoomFromReader)
+            return QuerySql("SELECT * FROM " + DBSchema.CHATROOM_TABLE_NAME + " WHERE " + DBSchema.CHATROOM_SHOW + " = 1 OR " + DBSchema.CHATROOM_LAST_UPDATE_TIME
+                + " > " + DBSchema.CHATROOM_LAST_SHOW_TIME + " ORDER BY " + DBSchema.CHATROOM_LAST_UPDATE_TIME + " DESC;", GetChatRoomFromReader)
                 .FindAll(room => room != null);
         }
 
@@ -90,6 +92,64 @@ namespace LorraRex.DB
                 + DBSchema.GROUP_MESSAGE_OWNER + " != @account AND " + DBSchema.GROUP_MESSAGE_READ_COUNT + " = 0;",
                 "@group_id", groupId, "@account", myUserName);
             return count == null ? 0 : Convert.ToInt32(count);
+        }
+
+        /// <summary>
+        /// The room's last message (-1: none) and, with a time, the time the chat list sorts it by.
+        /// </summary>
+        public void UpdateChatRoomLastMessage(long chat_room_id, long message_id, long messageTime)
+        {
+            ExecuteSql("UPDATE " + DBSchema.CHATROOM_TABLE_NAME + " SET " + DBSchema.CHATROOM_LAST_MESSAGE_ID + " = @message_id"
+                + (messageTime > 0 ? ", " + DBSchema.CHATROOM_LAST_UPDATE_TIME + " = @time" : "") + " WHERE " + DBSchema.COMMON_ID + " = @id;",
+                "@message_id", message_id, "@time", messageTime, "@id", chat_room_id);
+        }
+
+        /// <summary>
+        /// Shows the contact's rooms in the chat list again or takes them out of it ("delete chat"); returns the time it was done.
+        /// </summary>
+        public long UpdateChatroomShow(long contactId, bool show)
+        {
+            long time = Util.TimeUtil.GetCurrentMilliseconds();
+            ExecuteSql("UPDATE " + DBSchema.CHATROOM_TABLE_NAME + " SET " + DBSchema.CHATROOM_SHOW + " = @show, " + DBSchema.CHATROOM_LAST_SHOW_TIME + " = @time WHERE "
+                + DBSchema.CHATROOM_CONTACT_ID + " = @contact_id;", "@show", show ? 1 : 0, "@time", time, "@contact_id", contactId);
+            return time;
+        }
+
+        /// <summary>
+        /// The wallpaper of a contact's room (roomType 0, id its account name) or of a group (id the group's id).
+        /// </summary>
+        public void UpdateChatRoomBackground(int roomType, string id, string path)
+        {
+            if (roomType == 0)
+            {
+                ExecuteSql("UPDATE " + DBSchema.CHATROOM_TABLE_NAME + " SET " + DBSchema.CHATROOM_BACKGROUND_FILE_NAME + " = @background WHERE " + DBSchema.CHATROOM_CONTACT_ID
+                    + " IN (SELECT " + DBSchema.COMMON_ID + " FROM " + DBSchema.CONTACT_TABLE_NAME + " WHERE " + DBSchema.CONTACT_ACCOUNT_NAME + " = @account_name);",
+                    "@background", path ?? "", "@account_name", id);
+            }
+            else
+            {
+                ExecuteSql("UPDATE " + DBSchema.GROUP_INFO_TABLE_NAME + " SET " + DBSchema.GROUP_INFO_BACKGROUND_FILE_NAME + " = @background WHERE " + DBSchema.COMMON_ID
+                    + " = @id;", "@background", path ?? "", "@id", Util.CommonUtil.ParseToLong(id));
+            }
+        }
+
+        /// <summary>
+        /// The draft typed in a room (isGroup 0) or a group, and when it was typed (0: no draft).
+        /// </summary>
+        public void UpdateChatRoomInputText(int isGroup, long id, string inputText, long draftTime)
+        {
+            string sql = isGroup == 0
+                ? "UPDATE " + DBSchema.CHATROOM_TABLE_NAME + " SET " + DBSchema.CHATROOM_INPUT_TEXT + " = @input_text, " + DBSchema.CHATROOM_DRAFT_TIME + " = @draft_time"
+                : "UPDATE " + DBSchema.GROUP_INFO_TABLE_NAME + " SET " + DBSchema.GROUP_INFO_INPUT_TEXT + " = @input_text, " + DBSchema.GROUP_INFO_DRAFT_TIME + " = @draft_time";
+            ExecuteSql(sql + " WHERE " + DBSchema.COMMON_ID + " = @id;", "@input_text", inputText ?? "", "@draft_time", draftTime, "@id", id);
+        }
+
+        public void UpdateChatRoomDraftTime(int isGroup, long id, long draftTime)
+        {
+            string sql = isGroup == 0
+                ? "UPDATE " + DBSchema.CHATROOM_TABLE_NAME + " SET " + DBSchema.CHATROOM_DRAFT_TIME
+                : "UPDATE " + DBSchema.GROUP_INFO_TABLE_NAME + " SET " + DBSchema.GROUP_INFO_DRAFT_TIME;
+            ExecuteSql(sql + " = @draft_time WHERE " + DBSchema.COMMON_ID + " = @id;", "@draft_time", draftTime, "@id", id);
         }
     }
 }

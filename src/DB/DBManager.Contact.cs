@@ -193,5 +193,153 @@ namespace LorraRex.DB
             GetDBInstance().Execute("UPDATE " + DBSchema.CONTACT_TABLE_NAME + " SET " + DBSchema.CONTACT_FRIEND + " = ? WHERE " + DBSchema.CONTACT_ACCOUNT_NAME + " = ?;",
                 new WelsaLin.Value[] { new WelsaLin.Value.Integer(friend ? 1 : 0), new WelsaLin.Value.Text(accountName) });
         }
+
+        // one column of a contact's row, by its id or by its account name
+        private void UpdateContactColumn(long id, string column, object value)
+        {
+            ExecuteSql("UPDATE " + DBSchema.CONTACT_TABLE_NAME + " SET " + column + " = @value WHERE " + DBSchema.COMMON_ID + " = @id;", "@value", value, "@id", id);
+        }
+
+        private void UpdateContactColumn(string accountName, string column, object value)
+        {
+            ExecuteSql("UPDATE " + DBSchema.CONTACT_TABLE_NAME + " SET " + column + " = @value WHERE " + DBSchema.CONTACT_ACCOUNT_NAME + " = @account_name;",
+                "@value", value, "@account_name", accountName);
+        }
+
+        // the name this user gave the contact
+        public void UpdateEditDisplayName(Contact contact, string nickname)
+        {
+            UpdateContactColumn(contact.ID, DBSchema.CONTACT_EDIT_NAME, nickname ?? "");
+        }
+
+        public void UpdatePhotoKey(Contact contact, string photoKey)
+        {
+            UpdateContactColumn(contact.ID, DBSchema.CONTACT_PHOTO_KEY, photoKey ?? "");
+        }
+
+        public void UpdateContactMute(string accountName, bool mute)
+        {
+            UpdateContactColumn(accountName, DBSchema.CONTACT_MUTE, mute ? 1 : 0);
+        }
+
+        public void UpdateContactFavorite(string accountName, bool favorite)
+        {
+            UpdateContactColumn(accountName, DBSchema.CONTACT_FAVORITE, favorite ? 1 : 0);
+        }
+
+        // how long the messages this user sends the contact last (msg_delete_millisecond)
+        public bool SetContactMsgDeleteTime(long id, long time)
+        {
+            return ExecuteSql("UPDATE " + DBSchema.CONTACT_TABLE_NAME + " SET " + DBSchema.CONTACT_MSG_DELETE_MILLISECOND + " = @time WHERE " + DBSchema.COMMON_ID + " = @id;",
+                "@time", time, "@id", id) > 0;
+        }
+
+        // from DBManager.26, as it stood
+        public void UpdateNewContact(string accountId, bool newFriend)
+        {
+			if (ConstantUtil.USE_TALLERA_STORE){
+				UpdateNewContactV2(accountId,newFriend);
+				return;
+			}
+            var con = CreateConnection(true);
+            try
+            {
+                isBusy = true;
+                var cmd = new SQLiteCommand(con);
+
+                string sql = "UPDATE account_contact set newFriend = @newFriend " ;
+                if (newFriend)
+                {
+                    sql = sql + ", requestTime="+TimeUtil.GetCurrentMilliseconds();
+                }
+                sql += " WHERE accountId = @accountId;";
+                cmd.CommandText = sql;
+                cmd.Parameters.AddWithValue("@newFriend", newFriend);
+                cmd.Parameters.AddWithValue("@accountId", accountId);
+                cmd.ExecuteNonQuery();
+
+
+            }
+            catch (Exception e)
+            {
+                LogUtil.GetInstance().Debug(typeof(DBManager), e.StackTrace);
+            }
+            finally
+            {
+                isBusy = false;
+            }
+        }
+
+        public void UpdateNewContactV2(string accountName, bool newFriend)
+		{
+			try
+			{
+				isBusy = true;
+				string sql = "UPDATE account_contact set newFriend = ?" ;
+				sql += newFriend ? $",requestTime={TimeUtil.GetCurrentMilliseconds()}" : "";
+				sql += " WHERE accountName = ?";
+				var param2 = new WelsaLin.Value[2] { new WelsaLin.Value.Integer(newFriend ? 1 : 0), new WelsaLin.Value.Text(accountName) };
+				var db = GetDBInstance();
+				db.Execute(sql, param2);
+			}
+			catch(Exception e)
+			{
+				LogUtil.GetInstance().Debug(typeof(DBManager),"UpdateNewContactV2 done with exception: "+e.Message);
+			}
+			finally
+			{
+				isBusy = false;
+			}
+		}
+
+        public void ResetNewFriend()
+        {
+            
+			if(ConstantUtil.USE_TALLERA_STORE){
+				ResetNewFriendV2();
+				return;
+			}
+            var con = CreateConnection(true);
+            try
+            {
+                isBusy = true;
+                var cmd = new SQLiteCommand(con);
+
+                string sql = "UPDATE account_contact set newFriend = 0" ;
+               
+                cmd.CommandText = sql;
+                cmd.ExecuteNonQuery();
+
+
+            }
+            catch (Exception e)
+            {
+                LogUtil.GetInstance().Debug(typeof(DBManager), e.StackTrace);
+            }
+            finally
+            {
+                isBusy = false;
+            }
+        }
+
+		public void ResetNewFriendV2()
+		{
+			try
+			{
+				isBusy = true;
+				string msgUpdate = "UPDATE account_contact set newFriend = ?";
+				var param2 = new WelsaLin.Value[1] { new WelsaLin.Value.Integer(0) };
+				var db = GetDBInstance();
+				db.Execute(msgUpdate, param2);
+			}
+			catch(Exception e)
+			{
+				LogUtil.GetInstance().Debug(typeof(DBManager),"ResetNewFriendV2 done with exception: "+e.Message);
+			}
+			finally
+			{
+				isBusy = false;
+			}
+		}
     }
 }

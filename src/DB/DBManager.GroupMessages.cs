@@ -121,5 +121,25 @@ namespace LorraRex.DB
 
             return observableCollection;
         }
+
+        // the group of the message account sent at messageTime with messageId as its global id, -1 when there is none
+        public long CheckGroupMessageDuplicate(string messageFrom, long messageTime, long messageId)
+        {
+            object id = ScalarSql("SELECT " + DBSchema.GROUP_MESSAGE_GROUP_ID + " FROM " + DBSchema.GROUP_MESSAGE_TABLE_NAME + " WHERE " + DBSchema.GROUP_MESSAGE_SEND_TIME
+                + " = @send_time AND " + DBSchema.GROUP_MESSAGE_GLOBAL_ID + " = @global_id AND " + DBSchema.GROUP_MESSAGE_OWNER + " = @owner LIMIT 1;",
+                "@send_time", messageTime, "@global_id", messageId, "@owner", messageFrom);
+            return id == null ? -1 : System.Convert.ToInt64(id);
+        }
+
+        public void UpdateGroupMessageServerTime(long id, long serverTime)
+        {
+            ExecuteSql(GROUP_MESSAGE_UPDATE_SQL + DBSchema.GROUP_MESSAGE_SERVER_TIME + " = @server_time WHERE " + DBSchema.COMMON_ID + " = @id;",
+                "@server_time", serverTime, "@id", id);
+        }
+
+        public void UpdateGroupMessageShowById(long id, int show)
+        {
+            ExecuteSql(GROUP_MESSAGE_UPDATE_SQL + DBSchema.GROUP_MESSAGE_SHOW + " = @show WHERE " + DBSchema.COMMON_ID + " = @id;", "@show", show, "@id", id);
+        }
     }
 }

@@ -276,12 +276,14 @@ namespace LorraRex.DB
         }
 
         /// <summary>
-        /// The groups of the chat list: those with a shown message (every group when showAll), each from the cache when it is there.
+        /// The groups of the chat list: those with a shown message and not deleted from the list (UpdateGroupShow) unless a message
+        /// came after (every group when showAll), each from the cache when it is there.
         /// </summary>
         public System.Collections.ObjectModel.ObservableCollection<GroupInfo> GetHaveMessageGroupList(bool showAll = false)
         {
             string sql = "SELECT * FROM " + DBSchema.GROUP_INFO_TABLE_NAME + (showAll ? ";" : " WHERE " + DBSchema.COMMON_ID + " IN (SELECT "
-                + DBSchema.GROUP_MESSAGE_GROUP_ID + " FROM " + DBSchema.GROUP_MESSAGE_TABLE_NAME + " WHERE " + DBSchema.GROUP_MESSAGE_SHOW + " = 1);");
+                + DBSchema.GROUP_MESSAGE_GROUP_ID + " FROM " + DBSchema.GROUP_MESSAGE_TABLE_NAME + " WHERE " + DBSchema.GROUP_MESSAGE_SHOW + " = 1) AND ("
+                + DBSchema.GROUP_INFO_SHOW + " = 1 OR " + DBSchema.GROUP_INFO_LAST_UPDATE_TIME + " > " + DBSchema.GROUP_INFO_LAST_SHOW_TIME + ");");
             return GetCachedGroups(sql);
         }
 
@@ -455,6 +457,115 @@ namespace LorraRex.DB
         public void UpdateGroupAnnounceMsgTypeById(long id, int msgType)
         {
             ExecuteSql(GROUP_MESSAGE_UPDATE_SQL + DBSchema.GROUP_MESSAGE_TYPE + " = @type WHERE " + DBSchema.COMMON_ID + " = @id;", "@type", msgType, "@id", id);
+        }
+
+        // one column of a group's row
+        private void UpdateGroupInfoColumn(long groupId, string column, object value)
+        {
+            ExecuteSql(GROUP_INFO_UPDATE_SQL + column + " = @value WHERE " + DBSchema.COMMON_ID + " = @id;", "@value", value, "@id", groupId);
+        }
+
+        public void UpdateGroupPhotoKey(long groupID, string photoKey)
+        {
+            UpdateGroupInfoColumn(groupID, DBSchema.GROUP_INFO_PHOTO_KEY, photoKey ?? "");
+        }
+
+        public void UpdateGroupMute(long groupId, bool mute)
+        {
+            UpdateGroupInfoColumn(groupId, DBSchema.GROUP_INFO_MUTE, mute ? 1 : 0);
+        }
+
+        public void UpdateGroupFavorite(long groupId, bool favorite)
+        {
+            UpdateGroupInfoColumn(groupId, DBSchema.GROUP_INFO_FAVORITE, favorite ? 1 : 0);
+        }
+
+        public void UpdateGroupIsOfficial(long groupId, int isOfficial)
+        {
+            UpdateGroupInfoColumn(groupId, DBSchema.GROUP_INFO_OFFICIAL_GROUP, isOfficial);
+        }
+
+        /// <summary>
+        /// Shows the group in the chat list again or takes it out of it ("delete chat"), in the cache too; returns the time it was done.
+        /// </summary>
+        public long UpdateGroupShow(long groupId, bool show)
+        {
+            long time = TimeUtil.GetCurrentMilliseconds();
+            ExecuteSql(GROUP_INFO_UPDATE_SQL + DBSchema.GROUP_INFO_SHOW + " = @show, " + DBSchema.GROUP_INFO_LAST_SHOW_TIME + " = @time WHERE " + DBSchema.COMMON_ID + " = @id;",
+                "@show", show ? 1 : 0, "@time", time, "@id", groupId);
+            DataManager.GetInstance().SetGroupDetail(groupId, GroupDetail.UpdateShowInChatlist, show);
+            return time;
+        }
+
+        /// <summary>
+        /// Keeps when account read the group's messages up to; false when an equal or later read time is kept already.
+        /// </summary>
+        public bool SaveGroupRead(long groupId, string account, long readTime)
+        {
+            object kept = ScalarSql("SELECT " + DBSchema.GROUP_READ_TIME + " FROM " + DBSchema.GROUP_READ_TABLE_NAME + " WHERE " + DBSchema.GROUP_READ_ID + " = @group_id AND "
+                + DBSchema.GROUP_READ_ACCOUNT + " = @account;", "@group_id", groupId, "@account", account);
+            if (kept != null && Convert.ToInt64(kept) >= readTime)
+            {
+                return false;
+            }
+            return ExecuteSql("REPLACE INTO " + DBSchema.GROUP_READ_TABLE_NAME + " (" + DBSchema.GROUP_READ_ID + ", " + DBSchema.GROUP_READ_ACCOUNT + ", "
+                + DBSchema.GROUP_READ_TIME + ") VALUES (@group_id, @account, @read_time);", "@group_id", groupId, "@account", account, "@read_time", readTime) > 0;
+        }
+
+        // how long the messages this user sends the group last (msg_delete_millisecond)
+        public bool SetGroupMsgDeleteTime(long id, long time)
+        {
+            return ExecuteSql(GROUP_INFO_UPDATE_SQL + DBSchema.GROUP_INFO_MSG_DELETE_MILLISECOND + " = @time WHERE " + DBSchema.COMMON_ID + " = @id;",
+                "@time", time, "@id", id) > 0;
+        }
+
+        // when this user was invited to (joined) the group
+        public void UpdateGroupReceiveInviteTime(long id, long inviteTime)
+        {
+            UpdateGroupInfoColumn(id, DBSchema.GROUP_INFO_RECEIVE_INVITE_TIME, inviteTime);
+        }
+
+        // when the group's message topic was last subscribed
+        public void UpdateGroupSubTopicTime(long id, long subTopicTime)
+        {
+            UpdateGroupInfoColumn(id, DBSchema.GROUP_INFO_SUB_TOPIC_TIME, subTopicTime);
+        }
+
+        // a group this user was newly invited to (marked in the contact list until seen)
+        public void UpdateGroupNewInvite(long id, bool newInvite)
+        {
+            UpdateGroupInfoColumn(id, DBSchema.GROUP_INFO_NEW_INVITE, newInvite ? 1 : 0);
+        }
+
+        public void ResetNewInvite()
+        {
+            ExecuteSql(GROUP_INFO_UPDATE_SQL + DBSchema.GROUP_INFO_NEW_INVITE + " = 0;");
+        }
+
+        // how long the group's messages last (its send due date)
+        public void UpdateGroupSendDueDate(long groupId, long sendDueDate)
+        {
+            UpdateGroupInfoColumn(groupId, DBSchema.GROUP_INFO_SEND_DUE_DATE, sendDueDate);
+        }
+
+        public void UpdateGroupDisbandTime(long groupId, long disbandTime)
+        {
+            UpdateGroupInfoColumn(groupId, DBSchema.GROUP_INFO_DISBAND_TIMESTAMP, disbandTime);
+        }
+
+        public void UpdateGroupSpeakingFrequency(long groupId, long speakingFrequency)
+        {
+            UpdateGroupInfoColumn(groupId, DBSchema.GROUP_INFO_SPEAKING_FREQUENCY, speakingFrequency);
+        }
+
+        public void UpdateGroupBanExpireTime(long groupId, long banExpiredTime)
+        {
+            UpdateGroupInfoColumn(groupId, DBSchema.GROUP_INFO_BAN_EXPIRE_TIME, banExpiredTime);
+        }
+
+        public void UpdateGroupSwitchChat(long groupId, bool switchChat)
+        {
+            UpdateGroupInfoColumn(groupId, DBSchema.GROUP_INFO_SWITCH_CHAT, switchChat ? 1 : 0);
         }
     }
 }

@@ -396,5 +396,19 @@ namespace LorraRex.DB
                     Util.CommonUtil.GetIntFromJson(json, Mqtt.MessageKeyConstant.HASH_TYPE, -1));
             }
         }
+
+        // the room (chat room or group) of the message with globalId, -1 when there is none
+        public long CheckMessageDuplicateByGlobalId(long globalId)
+        {
+            object id = ScalarSql("SELECT " + DBSchema.MESSAGE_CHAT_ROOM_ID + " FROM " + DBSchema.MESSAGE_TABLE_NAME + " WHERE " + DBSchema.MESSAGE_GLOBAL_ID + " = @global_id"
+                + " UNION ALL SELECT " + DBSchema.GROUP_MESSAGE_GROUP_ID + " FROM " + DBSchema.GROUP_MESSAGE_TABLE_NAME + " WHERE " + DBSchema.GROUP_MESSAGE_GLOBAL_ID
+                + " = @global_id LIMIT 1;", "@global_id", globalId);
+            return id == null ? -1 : Convert.ToInt64(id);
+        }
+
+        public void UpdateMessageServerTime(long id, long serverTime)
+        {
+            ExecuteSql(MESSAGE_UPDATE_SQL + DBSchema.MESSAGE_SERVER_TIME + " = @server_time WHERE " + DBSchema.COMMON_ID + " = @id;", "@server_time", serverTime, "@id", id);
+        }
     }
 }

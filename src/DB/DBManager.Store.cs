@@ -159,6 +159,19 @@ namespace LorraRex.DB
                 "@group_id", groupId, "@reminder", (int)DBSchema.NotifacationMessageType.REMINDER, "@due", (int)DBSchema.NotifacationMessageType.REMINDER_DUE_DATE) != null;
         }
 
+        public void DeleteAllNotificationMsg()
+        {
+            ExecuteSql("DELETE FROM " + DBSchema.NOTIFICATION_MESSAGE_TABLE_NAME + ";");
+        }
+
+        // whether a notification came since the notification window was last opened (SettingKeys.NotificationReadTime)
+        public bool NotificationUnreadStatus()
+        {
+            long readTime = CommonUtil.ParseToLong(GetSetting(SettingKeys.NotificationReadTime));
+            return ScalarSql("SELECT " + DBSchema.COMMON_ID + " FROM " + DBSchema.NOTIFICATION_MESSAGE_TABLE_NAME + " WHERE " + DBSchema.NOTIFICATION_MESSAGE_TIME
+                + " > @read_time LIMIT 1;", "@read_time", readTime) != null;
+        }
+
         // sets the given columns (name -> value) of the notifications that match the condition (name -> value)
         public void UpdateNotification(Dictionary<string, string> values, Dictionary<string, string> conditions)
         {
@@ -668,6 +681,26 @@ namespace LorraRex.DB
             return new ObservableCollection<BaseMessage>(list);
         }
 
+        public void UpdateBroadcastMessageById(long id, string message)
+        {
+            ExecuteSql("UPDATE " + DBSchema.BROADCAST_MESSAGE_TABLE_NAME + " SET " + DBSchema.BROADCAST_MESSAGE_MSG + " = @msg WHERE " + DBSchema.COMMON_ID + " = @id;",
+                "@msg", message ?? "", "@id", id);
+        }
+
+        public void UpdateBroadcastMessageStatusById(long id, int status)
+        {
+            ExecuteSql("UPDATE " + DBSchema.BROADCAST_MESSAGE_TABLE_NAME + " SET " + DBSchema.BROADCAST_MESSAGE_STATUS + " = @status WHERE " + DBSchema.COMMON_ID + " = @id;",
+                "@status", status, "@id", id);
+        }
+
+        // a message sent again: sending (3) from trTime on
+        public void UpdateBroadcastMessageTrTimeById(long id, long trTime)
+        {
+            ExecuteSql("UPDATE " + DBSchema.BROADCAST_MESSAGE_TABLE_NAME + " SET " + DBSchema.BROADCAST_MESSAGE_STATUS + " = 3, " + DBSchema.BROADCAST_MESSAGE_TR_TIME + " = @time, "
+                + DBSchema.BROADCAST_MESSAGE_TIME + " = @time, " + DBSchema.BROADCAST_MESSAGE_SERVER_TIME + " = @time WHERE " + DBSchema.COMMON_ID + " = @id;",
+                "@time", trTime, "@id", id);
+        }
+
         public void SetBroadcastMessageDelete(long id)
         {
             ExecuteSql("UPDATE " + DBSchema.BROADCAST_MESSAGE_TABLE_NAME + " SET " + DBSchema.BROADCAST_MESSAGE_TYPE + " = @type, " + DBSchema.BROADCAST_MESSAGE_MSG
@@ -824,6 +857,14 @@ namespace LorraRex.DB
             ExecuteSql("UPDATE " + DBSchema.CONTACT_KEY_TABLE_NAME + " SET " + DBSchema.CONTACT_KEY_SEND_COUNT + " = " + DBSchema.CONTACT_KEY_SEND_COUNT
                 + " + @count WHERE " + DBSchema.CONTACT_KEY_CONTACT_ID + " = @contact_id AND " + DBSchema.CONTACT_KEY_HASH_ID + " = @hash_id;",
                 "@count", count, "@contact_id", contactId, "@hash_id", hashId);
+        }
+
+        // the last sequence id fetched of a topic, and the server time it came with
+        public void SetLastSequenceID(string topic, long sequence_id, long serverTime)
+        {
+            ExecuteSql("REPLACE INTO " + DBSchema.SEQUENCE_ID_TABLE_NAME + " (" + DBSchema.SEQUENCE_ID_TOPIC + ", " + DBSchema.SEQUENCE_ID_SID + ", "
+                + DBSchema.SEQUENCE_ID_SERVER_TIME + ") VALUES (@topic, @sequence_id, @server_time);",
+                "@topic", topic, "@sequence_id", sequence_id, "@server_time", serverTime);
         }
     }
 }

@@ -47,6 +47,10 @@ namespace LorraRex.DB
             public const string FROM = GROUP_MESSAGE_OWNER;
         }
 
+        // when a room was last taken out of the chat list or shown in it again (UpdateChatroomShow, UpdateGroupShow)
+        public const string CHATROOM_LAST_SHOW_TIME = "last_show_time";
+        public const string GROUP_INFO_LAST_SHOW_TIME = "last_show_time";
+
         public const string MESSAGE_HISTORY_TABLE = GROUP_MESSAGE_TABLE_NAME;
         public const string GROUP_MEMBERS_TABLE = "group_members";
         public const string GROUP_INFO_TABLE = GROUP_INFO_TABLE_NAME;

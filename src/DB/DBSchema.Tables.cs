@@ -68,7 +68,8 @@ namespace LorraRex.DB
                     {CHATROOM_TYPE} INTEGER NOT NULL DEFAULT 0,
                     {CHATROOM_BACKGROUND_FILE_NAME} TEXT NOT NULL DEFAULT '',
                     {CHATROOM_DRAFT_TIME} INTEGER NOT NULL DEFAULT 0,
-                    {CHATROOM_SHOW} INTEGER NOT NULL DEFAULT 0
+                    {CHATROOM_SHOW} INTEGER NOT NULL DEFAULT 0,
+                    {CHATROOM_LAST_SHOW_TIME} INTEGER NOT NULL DEFAULT 0
                     );";
         }
 
@@ -157,7 +158,8 @@ namespace LorraRex.DB
                     {GROUP_INFO_ILLEGAL_ALERT} INTEGER NOT NULL DEFAULT 0,
                     {GROUP_INFO_MAIN_CHATROOM_ID} INTEGER NOT NULL DEFAULT 0,
                     {GROUP_INFO_IS_PRIVATE} INTEGER NOT NULL DEFAULT 0,
-                    {GROUP_INFO_IS_MENTIONED} INTEGER NOT NULL DEFAULT 0
+                    {GROUP_INFO_IS_MENTIONED} INTEGER NOT NULL DEFAULT 0,
+                    {GROUP_INFO_LAST_SHOW_TIME} INTEGER NOT NULL DEFAULT 0
                     );";
         }
 

@@ -887,7 +887,7 @@ namespace LorraRex.Util
                             DataManager.GetInstance().SetGroupLastMessage(groupInfo.ID, msg);
                             groupInfo.LastMsgID = msg.ID;
                             groupInfo.LastUpdateTime = msg.ServerTime;
-                            DBManager.GetInstance().UpdateChatRoomLastMessage(groupInfo.ID, msg.ID, msg.ServerTime);
+                            DBManager.GetInstance().UpdateGroupLastMessageID(groupInfo.ID, msg.ID, msg.ServerTime);
                         }
                     }
 

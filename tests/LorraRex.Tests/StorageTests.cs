@@ -63,5 +63,45 @@ namespace LorraRex.Tests
             db.ResetNewFriend();
             Assert.False(db.GetContactByAccountName("friend_a").NewFriend);
         }
+
+        [Fact]
+        public void A_deleted_chat_stays_out_of_the_chat_list_until_a_new_message_comes()
+        {
+            DBManager db = AppState.SignIn("del");
+            Contact friend = db.AddContact("friend_d", "Friend D", 45, "");
+            long room = db.CreateNewChatRoom(friend.ID, 0);
+            long time = 1700000000000;
+            db.SaveMessage(room, 0, 1, 0, "friend_d", "{\"message\":\"hi\"}", time, 0, "", 0, true, time, time, time, "", 0, 9201);
+            Assert.Single(db.GetCompoundChatRoom(0));
+
+            // the main menu's "delete chat" (MainMenuViewModel.DeleteChats), then the chat list read again after a restart
+            db.UpdateChatroomShow(friend.ID, false);
+            DBManager.CloseDB();
+            db = DBManager.GetInstance();
+            Assert.Empty(db.GetCompoundChatRoom(0));
+
+            // a message that comes later brings the room back
+            long later = LorraRex.Util.TimeUtil.GetCurrentMilliseconds() + 1000;
+            db.SaveMessage(room, 0, 1, 0, "friend_d", "{\"message\":\"back\"}", later, 0, "", 0, true, later, later, later, "", 0, 9202);
+            Assert.Equal(room, Assert.Single(db.GetCompoundChatRoom(0)).ChatRoom.ID);
+        }
+
+        [Fact]
+        public void A_contacts_mute_favourite_name_photo_and_message_lifetime_are_kept()
+        {
+            DBManager db = AppState.SignIn("cset");
+            Contact friend = db.AddContact("friend_e", "Friend E", 46, "");
+
+            // the main menu (notifications, favourite), EditContactName, a new profile photo, ChatRoomSetting's message lifetime
+            db.UpdateContactMute("friend_e", true);
+            db.UpdateContactFavorite("friend_e", true);
+            db.UpdateEditDisplayName(friend, "Eddie");
+            db.UpdatePhotoKey(friend, "photo-1");
+            Assert.True(db.SetContactMsgDeleteTime(friend.ID, 60000));
+            DBManager.CloseDB();
+
+            Contact kept = DBManager.GetInstance().GetContactByAccountName("friend_e");
+            Assert.Equal((true, true, "Eddie", "photo-1", 60000L), (kept.Mute, kept.Favorite, kept.EditDisplayName, kept.PhotoKey, kept.MsgDeleteSec));
+        }
     }
 }
