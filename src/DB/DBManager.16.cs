@@ -122,7 +122,7 @@ namespace LorraRex.DB
                             var burn = readTime + msg.ReadToDeleteTime;
                             sql += " UPDATE " + Tables.MESSAGE_P2P + " set " + MSGEntity.C_BURN_TIME + "=" + burn;
                             if(msg.Duedate <= 0 || burn < msg.Duedate) {
-                                sql += (", DEADLINE=" + burn);
+                                sql += (", " + MSGEntity.C_DEADLINE + "=" + burn);
                                 msg.Duedate = burn;
                                 msg.BurnTime = burn;
                             }

@@ -372,17 +372,6 @@ namespace LorraRex.DB
                 LogUtil.GetInstance().Debug(typeof(DBManager), ex.StackTrace);
             }
 
-            // chatLog Table
-            try
-            {
-                command.CommandText = DBSchema.GetCreateChatLogTable();
-                command.ExecuteNonQuery();
-            }
-            catch (Exception ex)
-            {
-                LogUtil.GetInstance().Debug(typeof(DBManager), ex.StackTrace);
-            }
-
             // Url Preview 테이블 생성
             try
             {

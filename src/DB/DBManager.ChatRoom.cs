@@ -2,6 +2,9 @@ using LorraRex.Data;
 using LorraRex.DB.Data;
 using System;
 using System.Data.SQLite;
+using LorraRex.Util;
+using System.Collections.Generic;
+using System.Collections.ObjectModel;
 
 namespace LorraRex.DB
 {
@@ -150,6 +153,118 @@ namespace LorraRex.DB
                 ? "UPDATE " + DBSchema.CHATROOM_TABLE_NAME + " SET " + DBSchema.CHATROOM_DRAFT_TIME
                 : "UPDATE " + DBSchema.GROUP_INFO_TABLE_NAME + " SET " + DBSchema.GROUP_INFO_DRAFT_TIME;
             ExecuteSql(sql + " = @draft_time WHERE " + DBSchema.COMMON_ID + " = @id;", "@draft_time", draftTime, "@id", id);
+        }
+
+        // from DBManager.47, as it stood
+        public ObservableCollection<CompoundChatRoom> GetCompoundChatRoom(long highlightid)
+        {
+            var ret = new List<CompoundChatRoom>();
+            List<ChatRoom> chatrooms = GetHaveMessageChatRoomList();
+            foreach (var chatroom in chatrooms)
+            {
+                chatroom.SetLastMessage();
+            }
+            var groups = GetHaveMessageGroupList(showAll: false);
+            for (int i = 0; i < chatrooms.Count; i++)
+            {
+                if (chatrooms[i].Contact != null)
+                {
+                    var last_message = DataManager.GetInstance().GetLastMessage(chatrooms[i]);
+                    if (chatrooms[i].Type == 0 && (chatrooms[i].Contact.Favorite || 
+                        chatrooms[i].DraftTime > 0 || (last_message != null && 
+                        (last_message.Status >= 0 || (last_message.Status == -2 &&
+                        last_message.OriMsgType != 400)))))
+                    {
+                        try
+                        {
+                            CompoundChatRoom c = new CompoundChatRoom((int)(Data.Types.ChatRoomType.CONTACT), chatrooms[i], null, highlightid);
+                            ret.Add(c);
+                        }
+                        catch (Exception e)
+                        {
+                            LogUtil.GetInstance().Debug(typeof(DBManager), "Failed to add Chatroom!!! : " + chatrooms[i].ToString());
+                            if (chatrooms[i].Contact != null) LogUtil.GetInstance().Debug(typeof(DBManager), "Failed to add Chatroom!!! : " + chatrooms[i].Contact.ToString());
+                        }
+                    }
+                    else if (chatrooms[i].Type == 2
+                        && (chatrooms[i].Contact.Favorite || GetAnnounceByID(chatrooms[i].LastMsgID) != null))
+                    {
+                        try
+                        {
+                            CompoundChatRoom c = new CompoundChatRoom((int)(Data.Types.ChatRoomType.OFFICIAL), chatrooms[i], null, highlightid);
+                            ret.Add(c);
+                        }
+                        catch (Exception e)
+                        {
+                            LogUtil.GetInstance().Debug(typeof(DBManager), "Failed to add Chatroom!!! : " + chatrooms[i].ToString());
+                        }
+                    }
+                    else if (chatrooms[i].ShowInChatList && chatrooms[i].LastUpdateTime > 0)
+                    {
+                        try
+                        {
+                            CompoundChatRoom c = new CompoundChatRoom((int)(chatrooms[i].Type == 0 ? Data.Types.ChatRoomType.CONTACT : Data.Types.ChatRoomType.OFFICIAL), chatrooms[i], null, highlightid);
+                            ret.Add(c);
+                        }
+                        catch (Exception e)
+                        {
+                            LogUtil.GetInstance().Debug(typeof(DBManager), "Failed to add Chatroom!! : " + chatrooms[i].ToString());
+                        }
+                    }
+                    
+                }
+            }
+            for (int i = 0; i < groups.Count; i++)
+            {
+                if (groups[i].Relation == 0)
+                {
+                    try
+                    {
+                        CompoundChatRoom c = new CompoundChatRoom((int)(Data.Types.ChatRoomType.GROUP), null, groups[i], highlightid);
+                        ret.Add(c);
+                    }
+                    catch (Exception e)
+                    {
+                        LogUtil.GetInstance().Debug(typeof(DBManager), "Failed to add Group!!! : " + groups[i].ToString());
+                    }
+                }
+                else
+                {
+                    var last_message = DataManager.GetInstance().GetGroupLastMessage(groups[i]);
+                    if (groups[i].Favorite || groups[i].DraftTime > 0 || (last_message != null &&
+                        (last_message.Status >= 0 || (last_message.Status == -2 &&
+                        last_message.OriMsgType != 400))))
+                    {
+                        try
+                        {
+                            CompoundChatRoom c = new CompoundChatRoom((int)(Data.Types.ChatRoomType.GROUP), null, groups[i], highlightid);
+                            ret.Add(c);
+                        }
+                        catch (Exception e)
+                        {
+                            LogUtil.GetInstance().Debug(typeof(DBManager), "Failed to add Group!!! : " + groups[i].ToString());
+                        }
+                    }
+                    else if (groups[i].ShowInChatList && groups[i].LastUpdateTime > 0)
+                    {
+                        try
+                        {
+                            CompoundChatRoom c = new CompoundChatRoom((int)(Data.Types.ChatRoomType.GROUP), null, groups[i], highlightid);
+                            if(c.GroupInfo != null)
+                            {
+                                ret.Add(c);
+                            }
+                        }
+                        catch (Exception e)
+                        {
+                            LogUtil.GetInstance().Debug(typeof(DBManager), "Failed to add Group!! : " + groups[i].ToString());
+                        }
+                    }
+                }
+                
+            }
+            ObservableCollection<CompoundChatRoom> result = new ObservableCollection<CompoundChatRoom>(ret);
+            return result;
         }
     }
 }

@@ -3,6 +3,7 @@ using LorraRex.Util;
 using System.Collections.Generic;
 using System.Collections.ObjectModel;
 using System.Linq;
+using System.Text.Json.Nodes;
 
 namespace LorraRex.DB
 {
@@ -140,6 +141,118 @@ namespace LorraRex.DB
         public void UpdateGroupMessageShowById(long id, int show)
         {
             ExecuteSql(GROUP_MESSAGE_UPDATE_SQL + DBSchema.GROUP_MESSAGE_SHOW + " = @show WHERE " + DBSchema.COMMON_ID + " = @id;", "@show", show, "@id", id);
+        }
+
+        // the time a group message was sent again
+        public void UpdateGroupMessageTrTimeById(long id, long trTime)
+        {
+            ExecuteSql(GROUP_MESSAGE_UPDATE_SQL + DBSchema.GROUP_MESSAGE_TR_TIME + " = @tr_time WHERE " + DBSchema.COMMON_ID + " = @id;", "@tr_time", trTime, "@id", id);
+        }
+
+        // an edited group message: its text, how it is encoded, its state and the time of the edit
+        public void EditGroupMessage(long id, int hash_type, int status, string msg, long serverTime, string hash_content_key = "", long hash_id = -1)
+        {
+            ExecuteSql(GROUP_MESSAGE_UPDATE_SQL + DBSchema.GROUP_MESSAGE_HASH_TYPE + " = @hash_type, " + DBSchema.GROUP_MESSAGE_STATUS + " = @status, "
+                + DBSchema.GROUP_MESSAGE_MSG + " = @msg, " + DBSchema.GROUP_MESSAGE_SERVER_TIME + " = @server_time WHERE " + DBSchema.COMMON_ID + " = @id;",
+                "@hash_type", hash_type, "@status", status, "@msg", msg ?? "", "@server_time", serverTime, "@id", id);
+        }
+
+        // the group's newest shown message
+        public GroupMessage GetLastGroupMessage(long groupId)
+        {
+            return GetGroupMessagesWhere(DBSchema.GROUP_MESSAGE_GROUP_ID + " = @group_id AND " + DBSchema.GROUP_MESSAGE_SHOW + " = 1 ORDER BY "
+                + DBSchema.GROUP_MESSAGE_SERVER_TIME + " DESC, " + DBSchema.GROUP_MESSAGE_TR_TIME + " DESC LIMIT 1;", "@group_id", groupId).FirstOrDefault();
+        }
+
+        // the last message user (this user when none is named) sent in the group within a day (the one an edit changes)
+        public GroupMessage GetMineLastGroupMessage(long groupId, string user = "")
+        {
+            return GetGroupMessagesWhere(DBSchema.GROUP_MESSAGE_GROUP_ID + " = @group_id AND " + DBSchema.GROUP_MESSAGE_OWNER + " = @account AND "
+                + DBSchema.GROUP_MESSAGE_SERVER_TIME + " > @since ORDER BY " + DBSchema.GROUP_MESSAGE_SERVER_TIME + " DESC LIMIT 1;",
+                "@group_id", groupId, "@account", user == "" ? LorraRex.Data.DataManager.GetInstance().GetAccount() : user,
+                "@since", TimeUtil.GetCurrentMilliseconds() - 1000L * 60 * 60 * 24).FirstOrDefault();
+        }
+
+        // from DBManager.44, as it stood
+        public void SaveGroupDeleteMessage(string owner,
+            string receiver,
+            long id,
+            long tr_time,
+            int fromDevice,
+            long groupId,
+            long globalId,
+            string uuid,
+            int msg_show,
+            bool isAdminDelete = false)
+        {
+            var isAdminDeleteVal = "";
+            if (isAdminDelete)
+            {
+                var jObj = new JsonObject { { "is_admin_delete", 1 } };
+                isAdminDeleteVal = jObj.ToString();
+            }
+
+            SaveGroupMessage(
+                groupId,
+                400,
+                id,
+                owner,
+                receiver,
+                isAdminDeleteVal,
+                1,
+                0,
+                "",
+                tr_time,
+                false,
+                fromDevice,
+                tr_time,
+                globalId,
+                tr_time,
+                uuid,
+                -1,
+                0,
+                11,
+                "",
+                0,
+                msg_show);
+        }
+
+        // the group's messages with the key hashId that could not be decoded (status -2)
+        public List<GroupMessage> GetDecodeFailGroupMessagesByHashID(long hashId, long groupId)
+        {
+            return GetGroupMessagesWhere(DBSchema.GROUP_MESSAGE_HASH_ID + " = @hash_id AND " + DBSchema.GROUP_MESSAGE_GROUP_ID + " = @group_id AND "
+                + DBSchema.GROUP_MESSAGE_STATUS + " = -2;", "@hash_id", hashId, "@group_id", groupId);
+        }
+
+        /// <summary>
+        /// Decodes the group's messages that could not be decoded before the group key keyId came, and keeps the decoded ones as verified and shown; returns them.
+        /// </summary>
+        public List<GroupMessage> DecodeDecodeFailGroupMessage(long keyId, string aesKey, long groupId)
+        {
+            List<GroupMessage> decodeFailMessageList = GetDecodeFailGroupMessagesByHashID(keyId, groupId);
+            LogUtil.GetInstance().Debug(typeof(DBManager), "DecodeDecodeFailGroupMessage : size = " + decodeFailMessageList.Count);
+            foreach (GroupMessage decodeFailMessage in decodeFailMessageList)
+            {
+                try
+                {
+                    string resMsg = DecodeFailedText(aesKey, decodeFailMessage);
+                    if (resMsg == null)
+                    {
+                        continue;
+                    }
+                    decodeFailMessage.Show = 1;
+                    decodeFailMessage.Status = ConstantUtil.VERIFY;
+                    ExecuteSql(GROUP_MESSAGE_UPDATE_SQL + DBSchema.GROUP_MESSAGE_MSG + " = @msg, " + DBSchema.GROUP_MESSAGE_SHOW + " = 1, " + DBSchema.GROUP_MESSAGE_HASH_TYPE
+                        + " = @hash_type, " + DBSchema.GROUP_MESSAGE_STATUS + " = @status WHERE " + DBSchema.COMMON_ID + " = @id;",
+                        "@msg", resMsg, "@hash_type", decodeFailMessage.HashType, "@status", decodeFailMessage.Status, "@id", decodeFailMessage.ID);
+                }
+                catch (System.Exception e)
+                {
+                    LogUtil.GetInstance().Debug(typeof(DBManager), e.StackTrace);
+                }
+                decodeFailMessage.SetMsgTypeTemplate();
+            }
+            return decodeFailMessageList;
         }
     }
 }

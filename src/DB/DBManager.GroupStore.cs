@@ -295,13 +295,12 @@ namespace LorraRex.DB
         }
 
         /// <summary>
-        /// The group messages that could not be decoded (DB_MESSAGE_TYPE_DECODE_FAIL), by their group.
+        /// The group messages that could not be decoded (status -2, read as DB_MESSAGE_TYPE_DECODE_FAIL), by their group.
         /// </summary>
         public Dictionary<long, List<GroupMessage>> GetDecodeFailGroupMessages()
         {
             Dictionary<long, List<GroupMessage>> result = new Dictionary<long, List<GroupMessage>>();
-            foreach (GroupMessage message in GetGroupMessagesWhere(DBSchema.GROUP_MESSAGE_TYPE + " = @type ORDER BY " + DBSchema.GROUP_MESSAGE_SERVER_TIME + ";",
-                "@type", (int)DBSchema.MessageType.DB_MESSAGE_TYPE_DECODE_FAIL))
+            foreach (GroupMessage message in GetGroupMessagesWhere(DBSchema.GROUP_MESSAGE_STATUS + " = -2 ORDER BY " + DBSchema.GROUP_MESSAGE_SERVER_TIME + ";"))
             {
                 if (!result.TryGetValue(message.GroupID, out List<GroupMessage> list))
                 {

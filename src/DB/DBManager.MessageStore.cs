@@ -6,6 +6,10 @@ using System.Collections.Generic;
 using System.Collections.ObjectModel;
 using System.Linq;
 using System.Text.Json.Nodes;
+using LorraRex.Util;
+using System.Data.SQLite;
+using WelsaLin;
+using System.Text;
 
 namespace LorraRex.DB
 {
@@ -148,13 +152,12 @@ namespace LorraRex.DB
         }
 
         /// <summary>
-        /// The messages that could not be decoded (DB_MESSAGE_TYPE_DECODE_FAIL), by their sender.
+        /// The messages that could not be decoded (status -2, read as DB_MESSAGE_TYPE_DECODE_FAIL), by their sender.
         /// </summary>
         public Dictionary<string, List<Message>> GetDecodeFailMessages()
         {
             Dictionary<string, List<Message>> result = new Dictionary<string, List<Message>>();
-            foreach (Message message in GetMessagesWhere(DBSchema.MESSAGE_TYPE + " = @type ORDER BY " + DBSchema.MESSAGE_SERVER_TIME + ";",
-                "@type", (int)DBSchema.MessageType.DB_MESSAGE_TYPE_DECODE_FAIL))
+            foreach (Message message in GetMessagesWhere(DBSchema.MESSAGE_STATUS + " = -2 ORDER BY " + DBSchema.MESSAGE_SERVER_TIME + ";"))
             {
                 if (!result.TryGetValue(message.Owner, out List<Message> list))
                 {
@@ -409,6 +412,667 @@ namespace LorraRex.DB
         public void UpdateMessageServerTime(long id, long serverTime)
         {
             ExecuteSql(MESSAGE_UPDATE_SQL + DBSchema.MESSAGE_SERVER_TIME + " = @server_time WHERE " + DBSchema.COMMON_ID + " = @id;", "@server_time", serverTime, "@id", id);
+        }
+
+        /// <summary>
+        /// A new lifetime (duedate, from 5 minutes to 40 years) for the room's messages: those older than expireTime are deleted
+        /// (their texts returned, for their files), the others expire that long after they came.
+        /// </summary>
+        public List<string> UpdateMessageDuedate(long chatroomId, long duedate, long expireTime)
+        {
+            return UpdateDuedates(DBSchema.MESSAGE_TABLE_NAME, DBSchema.MESSAGE_CHAT_ROOM_ID, chatroomId, duedate, expireTime);
+        }
+
+        public List<string> UpdateGroupMessageDuedate(long groupId, long duedate, long expireTime)
+        {
+            return UpdateDuedates(DBSchema.GROUP_MESSAGE_TABLE_NAME, DBSchema.GROUP_MESSAGE_GROUP_ID, groupId, duedate, expireTime);
+        }
+
+        private List<string> UpdateDuedates(string table, string roomColumn, long roomId, long duedate, long expireTime)
+        {
+            if (duedate < 5 * 60 * 1000 || duedate >= 40L * 365 * 24 * 60 * 60 * 1000)
+            {
+                return new List<string>();
+            }
+            string room = " WHERE " + roomColumn + " = @room AND ";
+            List<string> expired = QuerySql("SELECT " + DBSchema.MESSAGE_MSG + " FROM " + table + room + DBSchema.MESSAGE_SERVER_TIME + " < @expire;",
+                reader => reader[DBSchema.MESSAGE_MSG].ToString(), "@room", roomId, "@expire", expireTime);
+            ExecuteSql("DELETE FROM " + table + room + DBSchema.MESSAGE_SERVER_TIME + " < @expire;", "@room", roomId, "@expire", expireTime);
+            ExecuteSql("UPDATE " + table + " SET " + DBSchema.MESSAGE_DUEDATE + " = " + DBSchema.MESSAGE_SERVER_TIME + " + @duedate" + room + "("
+                + DBSchema.MESSAGE_DUEDATE + " = 0 OR " + DBSchema.MESSAGE_DUEDATE + " > " + DBSchema.MESSAGE_SERVER_TIME + " + @duedate);",
+                "@room", roomId, "@duedate", duedate);
+            return expired;
+        }
+
+        // from DBManager.12, as it stood
+        public void DeleteGroupMessage(long id)
+        {
+            if (ConstantUtil.USE_LETSTALK_STORE)
+            {
+                DeleteGroupMessageV2(id);
+            }
+            else
+            {
+                SQLiteConnection conn = CreateConnection(true);
+                try
+                {
+                    isBusy = true;
+
+                    string query = "DELETE FROM group_message WHERE id = @id";
+                    SQLiteCommand sqLiteCommand = new SQLiteCommand(conn);
+                    sqLiteCommand.CommandText = query;
+                    sqLiteCommand.Parameters.AddWithValue("@id", id);
+                    int ret = sqLiteCommand.ExecuteNonQuery();
+                }
+                catch (Exception ex)
+                {
+                    LogUtil.GetInstance().Debug(GetType(), ex.StackTrace);
+                }
+                finally
+                {
+                    isBusy = false;
+                }
+            }
+        }
+
+        public void DeleteGroupMessageV2(long id)
+        {
+            try
+            {
+                isBusy = true;
+
+                var query = "DELETE FROM group_message WHERE msg_id = @id";
+                Value[] param = [new Value.Integer(id)];
+                var _letstalkDb = GetDBInstance();
+                _letstalkDb.Execute(query, param);
+            }
+            catch (Exception ex)
+            {
+                LogUtil.GetInstance().Debug(GetType(), "error: " + ex.Message);
+            }
+            finally
+            {
+                isBusy = false;
+            }
+        }
+
+        public void DeleteAnnounce(long id)
+        {
+            if (ConstantUtil.USE_LETSTALK_STORE)
+            {
+                DeleteAnnounceV2(id);
+            }
+            else
+            {
+                SQLiteConnection conn = CreateConnection(true);
+                try
+                {
+                    isBusy = true;
+
+                    string query = "DELETE FROM Announce WHERE id = @id";
+                    SQLiteCommand sqLiteCommand = new SQLiteCommand(conn);
+                    sqLiteCommand.CommandText = query;
+                    sqLiteCommand.Parameters.AddWithValue("@id", id);
+                    int ret = sqLiteCommand.ExecuteNonQuery();
+                }
+                catch (Exception ex)
+                {
+                    LogUtil.GetInstance().Debug(GetType(), ex.StackTrace);
+                }
+                finally
+                {
+                    isBusy = false;
+                }
+            }
+        }
+
+        public void DeleteAnnounceV2(long id)
+        {
+            var conn = CreateConnection(true);
+            try
+            {
+                isBusy = true;
+
+                var query = "DELETE FROM Announce WHERE id = @id";
+                Value[] param = [
+                    new Value.Integer(id)
+                ];
+                var _letstalkDb = GetDBInstance();
+                _letstalkDb.Execute(query, param);
+            }
+            catch (Exception ex)
+            {
+                LogUtil.GetInstance().Debug(GetType(), "error : " + ex.Message);
+            }
+            finally
+            {
+                isBusy = false;
+            }
+        }
+
+        public void DeleteMessage(long id)
+        {
+            if (ConstantUtil.USE_LETSTALK_STORE)
+            {
+                DeleteMessageV2(id);
+            }
+            else
+            {
+
+                SQLiteConnection conn = CreateConnection(true);
+                try
+                {
+                    isBusy = true;
+
+                    string query = "DELETE FROM message WHERE id = @id";
+                    using (SQLiteCommand sqLiteCommand = new SQLiteCommand(conn))
+                    {
+                        sqLiteCommand.Parameters.AddWithValue("@id", id);
+
+                        sqLiteCommand.CommandText = query;
+                        int ret = sqLiteCommand.ExecuteNonQuery();
+                    }
+                }
+                catch (Exception ex)
+                {
+                    LogUtil.GetInstance().Debug(GetType(), ex.StackTrace);
+                }
+                finally
+                {
+                    isBusy = false;
+                }
+            }
+        }
+
+        public void DeleteMessageV2(long id)
+        {
+            try
+            {
+                isBusy = true;
+
+                var query = $"DELETE FROM message WHERE message_id = @id";
+                var param = new Value[]
+                {
+                    new Value.Integer(id)
+                };
+                var _letstalkDb = GetDBInstance();
+                _letstalkDb.Execute(query, param);
+            }
+            catch (Exception ex)
+            {
+                LogUtil.GetInstance().Debug(GetType(), "error: " + ex.Message);
+            }
+            finally
+            {
+                isBusy = false;
+            }
+        }
+
+        public void UpdateMessageTrTimeById(long id, long trTime)
+        {
+            if (ConstantUtil.USE_LETSTALK_STORE)
+            {
+                UpdateMessageTrTimeByIdV2(id, trTime);
+            }
+            else
+            {
+                SQLiteConnection conn = CreateConnection(true);
+                try
+                {
+                    isBusy = true;
+
+                    string query = "UPDATE message SET tr_time = @trTime Where id = @id";
+                    SQLiteCommand sqLiteCommand = new SQLiteCommand(conn);
+                    sqLiteCommand.CommandText = query;
+                    sqLiteCommand.Parameters.AddWithValue("@trTime", trTime);
+                    sqLiteCommand.Parameters.AddWithValue("@id", id);
+                    int ret = sqLiteCommand.ExecuteNonQuery();
+                }
+                catch (Exception ex)
+                {
+                    LogUtil.GetInstance().Debug(GetType(), ex.StackTrace);
+                }
+                finally
+                {
+                    isBusy = false;
+                }
+            }
+        }
+
+        public void UpdateMessageTrTimeByIdV2(long id, long trTime)
+        {
+            try
+            {
+                isBusy = true;
+
+                var query = $"UPDATE message SET tr_time = @trTime WHERE message_id = @id";
+                Value[] param = [
+                    new Value.Integer(trTime),
+                    new Value.Integer(id)
+                ];
+                var _letstalkDb = GetDBInstance();
+                _letstalkDb.Execute(query, param);
+            }
+            catch (Exception ex)
+            {
+                LogUtil.GetInstance().Debug(GetType(), "error: " + ex.Message);
+            }
+            finally
+            {
+                isBusy = false;
+            }
+        }
+
+        // an edited message: its text, how it is encoded, its state and the time of the edit
+        public void EditMessage(long id, int hash_type, int status, string msg, long serverTime, string hash_content_key = "", long hash_id = -1)
+        {
+            ExecuteSql(MESSAGE_UPDATE_SQL + DBSchema.MESSAGE_HASH_TYPE + " = @hash_type, " + DBSchema.MESSAGE_STATUS + " = @status, " + DBSchema.MESSAGE_MSG + " = @msg, "
+                + DBSchema.MESSAGE_SERVER_TIME + " = @server_time WHERE " + DBSchema.COMMON_ID + " = @id;",
+                "@hash_type", hash_type, "@status", status, "@msg", msg ?? "", "@server_time", serverTime, "@id", id);
+        }
+
+        /// <summary>
+        /// The call message with callKey (MessageHandler.SaveCallMessage keeps the call's key as the message's hash content key).
+        /// </summary>
+        public Message GetCallMessage(string hashContenKey)
+        {
+            return GetMessagesWhere(DBSchema.MESSAGE_TYPE + " = @type AND " + DBSchema.MESSAGE_HASH_CONTENT_KEY + " = @key LIMIT 1;",
+                "@type", ConstantUtil.MQTT_MSG_TYPE_CALL, "@key", hashContenKey).FirstOrDefault();
+        }
+
+        // a call message brought up to date: its duration (the message's text), state, time, global id and the device that sent it
+        public void UpdateCallMessage(long id, long duaration, int status, long serverTime, long globalId, string uuid)
+        {
+            ExecuteSql(MESSAGE_UPDATE_SQL + DBSchema.MESSAGE_MSG + " = @msg, " + DBSchema.MESSAGE_STATUS + " = @status, " + DBSchema.MESSAGE_SERVER_TIME + " = @server_time, "
+                + DBSchema.MESSAGE_GLOBAL_ID + " = @global_id, " + DBSchema.MESSAGE_FROM_UUID + " = @uuid WHERE " + DBSchema.COMMON_ID + " = @id;",
+                "@msg", duaration.ToString(), "@status", status, "@server_time", serverTime, "@global_id", globalId, "@uuid", uuid ?? "", "@id", id);
+        }
+
+        // a message sent again takes the contact's present read-to-delete time
+        public void SetMessageReadToDeleteMillisecond(long id, long sec)
+        {
+            ExecuteSql(MESSAGE_UPDATE_SQL + DBSchema.MESSAGE_READ_TO_DELETE_MILLISEC + " = @sec WHERE " + DBSchema.COMMON_ID + " = @id;", "@sec", sec, "@id", id);
+        }
+
+        // from DBManager.46, as it stood
+        /// <summary>
+        /// if QuoteMessage submitted, get last submitted older message or, deleted message holder
+        /// </summary>
+        /// <returns>QuoteMessage</returns>
+        public QuoteMessage GetQuoteMessageByGlobalID(Int64 globalId, bool isGroup)
+        {
+            if (ConstantUtil.USE_LETSTALK_STORE)
+            {
+                return GetQuoteMessageByGlobalIDV2(globalId, isGroup);
+            }
+            else
+            {
+                SQLiteConnection connection = CreateConnection(true);
+                string query = "SELECT * FROM " + TABLE_QUOTE;
+                if (isGroup)
+                {
+                    query += " WHERE " + QUOTE_QUOTE_ID + " = " + globalId + ";";
+                }
+                else
+                {
+                    query += " WHERE " + QUOTE_USER_ID + " = " + globalId + ";";
+                }
+
+                SQLiteCommand cmd = new SQLiteCommand(connection);
+                cmd.CommandText = query;
+                SQLiteDataReader reader = cmd.ExecuteReader();
+                QuoteMessage quoteMessage = null;
+                while (reader.Read())
+                {
+                    quoteMessage = this.GetQuoteMessageFromReader(reader, false);
+                }
+                reader.Close();
+
+                // 没找到的时候，需要去delated的去找
+
+                if (quoteMessage == null)
+                {
+                    cmd.CommandText = "SELECT * FROM " + TABLE_QUOTE_DEELTED + " WHERE " + QUOTE_DELETED_QUOTE_ID + " = " + globalId + ";";
+                    reader = cmd.ExecuteReader();
+                    while (reader.Read())
+                    {
+                        quoteMessage = this.GetQuoteMessageFromReader(reader, true);
+                    }
+                    reader.Close();
+                }
+
+                return quoteMessage;
+            }
+        }
+
+        public QuoteMessage GetQuoteMessageByGlobalIDV2(Int64 globalId, bool isGroup)
+        {
+            QuoteMessage quoteMessage = null;
+            string query = $@"SELECT * FROM {TABLE_QUOTE} WHERE {(isGroup ? QUOTE_QUOTE_ID : QUOTE_USER_ID)} = ?;";
+            var args = new WelsaLin.Value[] { new WelsaLin.Value.Integer(globalId) };
+            var letsDB = GetDBInstance();
+            WelsaLin.QueryResult reader = letsDB.Query(query, args);
+            foreach (var r in reader.rows)
+            {
+                var row = RowToDictionary(reader.columns, r);
+                quoteMessage = this.GetQuoteMessageFromDictionary(row, false);
+                break;
+            }
+
+            // 没找到的时候，需要去delated的去找
+            if (quoteMessage == null)
+            {
+                query = $@"SELECT * FROM {TABLE_QUOTE_DEELTED} WHERE {QUOTE_DELETED_QUOTE_ID} = ?;";
+                reader = letsDB.Query(query, args);
+                foreach (var r in reader.rows)
+                {
+                    var row = RowToDictionary(reader.columns, r);
+                    quoteMessage = this.GetQuoteMessageFromDictionary(row, true);
+                    break;
+                }
+            }
+
+            return quoteMessage;
+        }
+
+        /// <summary>
+        /// USER_ID or GROUP_ID
+        /// for message list display
+        /// </summary>
+        public Message GetMessageByGlobalID(Int64 globalId)
+        {
+            if (ConstantUtil.USE_LETSTALK_STORE)
+            {
+                return GetMessageByGlobalIDV2(globalId);
+            }
+            else
+            {
+                SQLiteConnection connection = CreateConnection(true);
+                string query =
+                    "SELECT * FROM " + TABLE_MESSAGE + " WHERE " + MESSAGE_GLOBAL_ID + " = " + globalId + ";";
+                SQLiteCommand cmd = new SQLiteCommand(connection);
+                cmd.CommandText = query;
+                SQLiteDataReader reader = cmd.ExecuteReader();
+                Message message = null;
+                while (reader.Read())
+                {
+                    message = this.GetMessageFromReader(new SQLiteCommand(connection), reader);
+                }
+
+                reader.Close();
+                return message;
+            }
+        }
+
+        public Message GetMessageByGlobalIDV2(Int64 globalId)
+        {
+            Message message = null;
+            string query = $@"SELECT * FROM {TABLE_MESSAGE} WHERE {MESSAGE_GLOBAL_ID} = ?;";
+            var args = new WelsaLin.Value[] { new WelsaLin.Value.Integer(globalId) };
+            var letsDB = GetDBInstance();
+            WelsaLin.QueryResult reader = letsDB.Query(query, args);
+            foreach (var r in reader.rows)
+            {
+                var row = RowToDictionary(reader.columns, r);
+                message = this.GetMessageFromDictionary(row);
+                break;
+            }
+            return message;
+        }
+
+        public Message GetMessageByID(Int64 id)
+        {
+            if (ConstantUtil.USE_LETSTALK_STORE)
+            {
+                return GetMessageByIDV2(id);
+            }
+            else
+            {
+                if (id <= 0)
+                    return null;
+                SQLiteConnection connection = CreateConnection(true);
+                string query = "SELECT * FROM " + TABLE_MESSAGE + " WHERE " + MESSAGE_ID + " = " + id + ";";
+                SQLiteCommand cmd = new SQLiteCommand(connection);
+                cmd.CommandText = query;
+                SQLiteDataReader reader = cmd.ExecuteReader();
+                Message message = null;
+                while (reader.Read())
+                {
+                    message = GetMessageFromReader(new SQLiteCommand(connection), reader);
+                }
+
+                reader.Close();
+                return message;
+            }
+        }
+
+        public Message GetMessageByIDV2(Int64 id)
+        {
+            Message message = null;
+            string query = $@"SELECT * FROM {TABLE_MESSAGE} WHERE {MESSAGE_ID} = ?;";
+            var args = new WelsaLin.Value[] { new WelsaLin.Value.Integer(id) };
+            var letsDB = GetDBInstance();
+            WelsaLin.QueryResult reader = letsDB.Query(query, args);
+            foreach (var r in reader.rows)
+            {
+                var row = RowToDictionary(reader.columns, r);
+                message = this.GetMessageFromDictionary(row);
+                break;
+            }
+            return message;
+        }
+
+        public Announce GetAnnounceByID(Int64 id)
+        {
+            if (ConstantUtil.USE_LETSTALK_STORE)
+            {
+                return GetAnnounceByIDV2(id);
+            }
+            else
+            {
+                SQLiteConnection connection = CreateConnection(true);
+                string query = "SELECT * FROM " + TABLE_ANNOUNCE + " WHERE " + ANNOUNCE_ID + " = " + id + ";";
+                SQLiteCommand cmd = new SQLiteCommand(connection);
+                cmd.CommandText = query;
+                SQLiteDataReader reader = cmd.ExecuteReader();
+                Announce announce = null;
+                while (reader.Read())
+                {
+                    announce = GetAnnounceFromReader(reader);
+                }
+
+                reader.Close();
+                return announce;
+            }
+        }
+
+        public Announce GetAnnounceByIDV2(Int64 id)
+        {
+            Announce announce = null;
+            string query = $"SELECT * FROM {TABLE_ANNOUNCE} WHERE {ANNOUNCE_ID} = ?;";
+            var args = new WelsaLin.Value[] { new WelsaLin.Value.Integer(id) };
+            var letsDB = GetDBInstance();
+            WelsaLin.QueryResult reader = letsDB.Query(query, args);
+            foreach (var r in reader.rows)
+            {
+                var row = RowToDictionary(reader.columns, r);
+                announce = GetAnnounceFromDictionary(row);
+                break;
+            }
+            return announce;
+        }
+
+        public GroupInfo GetGroupInfoByID(Int64 id)
+        {
+            if (ConstantUtil.USE_LETSTALK_STORE)
+            {
+                return GetGroupInfoByIDV2(id);
+            }
+            else
+            {
+                SQLiteConnection connection = CreateConnection(true);
+                string query = "SELECT * FROM " + TABLE_GROUP_INFO + " WHERE " + GROUP_INFO_ID + " = " + id + ";";
+                SQLiteCommand cmd = new SQLiteCommand(connection);
+                cmd.CommandText = query;
+                SQLiteDataReader reader = cmd.ExecuteReader();
+                GroupInfo groupInfo = null;
+                while (reader.Read())
+                {
+                    groupInfo = this.GetGroupInfoFromReader(reader);
+                }
+                reader.Close();
+
+                return groupInfo;
+            }
+        }
+
+        public GroupInfo GetGroupInfoByIDV2(Int64 id)
+        {
+            GroupInfo groupInfo = null;
+            string query = $"SELECT * FROM {TABLE_GROUP_INFO} WHERE {GROUP_INFO_ID} = ?;";
+            var args = new WelsaLin.Value[] { new WelsaLin.Value.Integer(id) };
+            var letsDB = GetDBInstance();
+            WelsaLin.QueryResult reader = letsDB.Query(query, args);
+            foreach (var r in reader.rows)
+            {
+                var row = RowToDictionary(reader.columns, r);
+                groupInfo = this.GetGroupInfoFromDictionary(row);
+                break;
+            }
+            return groupInfo;
+        }
+
+        // from DBManager.44, its call of SaveMessage in the form SaveMessage has (it passed the values in another order)
+        public void SaveDeleteMessage(string owner,
+            long id,
+            long tr_time,
+            int fromDevice,
+            long chatRoomId,
+            long globalId,
+            string uuid,
+            int msg_show)
+        {
+            SaveMessage(
+                chatRoomId,
+                400,
+                11,
+                id,
+                owner,
+                "",
+                tr_time,
+                0,
+                "",
+                0,
+                msg_show == 1,
+                tr_time,
+                tr_time,
+                tr_time,
+                uuid,
+                0,
+                globalId,
+                fromDevice,
+                "",
+                0,
+                1
+            );
+        }
+
+        // the messages of the room with the key hashId that could not be decoded (status -2): those of hash type 10 with that type,
+        // the others those this user sent (fromSelf) or received
+        public List<Message> GetDecodeFailMessages(long hashId, int hashType, long chatroomId, bool fromSelf)
+        {
+            string condition = DBSchema.MESSAGE_HASH_ID + " = @hash_id AND " + DBSchema.MESSAGE_CHAT_ROOM_ID + " = @chat_room_id AND " + DBSchema.MESSAGE_STATUS + " = -2 AND ";
+            condition += hashType == 10 ? DBSchema.MESSAGE_HASH_TYPE + " = @hash_type;" : DBSchema.MESSAGE_OWNER + (fromSelf ? " = " : " != ") + "@account;";
+            return GetMessagesWhere(condition, "@hash_id", hashId, "@chat_room_id", chatroomId, "@hash_type", hashType, "@account", DataManager.GetInstance().GetAccount());
+        }
+
+        public List<Message> GetDecodeFailBotMessages(long hash_id, long chatroomId)
+        {
+            return GetMessagesWhere(DBSchema.MESSAGE_HASH_ID + " = @hash_id AND " + DBSchema.MESSAGE_CHAT_ROOM_ID + " = @chat_room_id AND " + DBSchema.MESSAGE_STATUS + " = -2;",
+                "@hash_id", hash_id, "@chat_room_id", chatroomId);
+        }
+
+        /// <summary>
+        /// Decodes the room's messages that could not be decoded before the key keyId came (GetDecodeFailMessages), and keeps the
+        /// decoded ones as verified and shown (read when the contact's read receipt is later); returns them.
+        /// </summary>
+        public List<Message> DecodeDecodeFailMessage(long keyId, ContactKey contactKey, int hashType, ChatRoom chatRoom, bool fromSelf)
+        {
+            List<Message> decodeFailMessageList = GetDecodeFailMessages(keyId, hashType, chatRoom.ID, fromSelf);
+            LogUtil.GetInstance().Debug(typeof(DBManager), "DecodeDecodeFailMessage : size = " + decodeFailMessageList.Count);
+            foreach (Message decodeFailMessage in decodeFailMessageList)
+            {
+                try
+                {
+                    if (decodeFailMessage.HashType == 10)
+                    {
+                        contactKey.GenerateKey(decodeFailMessage.HashContentKey);
+                    }
+                    string resMsg = DecodeFailedText(contactKey.Key, decodeFailMessage);
+                    if (resMsg == null)
+                    {
+                        continue;
+                    }
+                    decodeFailMessage.Show = 1;
+                    decodeFailMessage.Status = ConstantUtil.VERIFY;
+                    if (decodeFailMessage.Owner != DataManager.GetInstance().GetAccount())
+                    {
+                        string keyName = string.Format(ConstantUtil.SYNC_READ_MAP_KEY, decodeFailMessage.Owner);
+                        if (DataManager.GetInstance().SyncReadMap().TryGetValue(keyName, out long readTime) && readTime > decodeFailMessage.ServerTime)
+                        {
+                            decodeFailMessage.ReadCount = 1;
+                        }
+                    }
+                    ExecuteSql(MESSAGE_UPDATE_SQL + DBSchema.MESSAGE_MSG + " = @msg, " + DBSchema.MESSAGE_SHOW + " = 1, " + DBSchema.MESSAGE_HASH_TYPE + " = @hash_type, "
+                        + DBSchema.MESSAGE_STATUS + " = @status, " + DBSchema.MESSAGE_READ_COUNT + " = @read_count WHERE " + DBSchema.COMMON_ID + " = @id;",
+                        "@msg", resMsg, "@hash_type", decodeFailMessage.HashType, "@status", decodeFailMessage.Status, "@read_count", decodeFailMessage.ReadCount,
+                        "@id", decodeFailMessage.ID);
+                }
+                catch (Exception e)
+                {
+                    LogUtil.GetInstance().Debug(typeof(DBManager), e.StackTrace);
+                }
+                decodeFailMessage.SetMsgTypeTemplate();
+            }
+            return decodeFailMessageList;
+        }
+
+        // the text of a message that could not be decoded, decoded with key (DecodeDecodeFailMessage, DecodeDecodeFailGroupMessage): null when it
+        // still can't be, or when it is not of a kind kept decoded; the message takes the text, its first type and a dynamic key in place of a ratchet
+        private static string DecodeFailedText(string key, BaseMessage message)
+        {
+            string[] keySet = SecureUtil.KeyShuffle(key, message.HashContentKey);
+            string resMsg = message.OriMsg;
+            try
+            {
+                resMsg = SecureUtil.DecryptAESMessage(SecureUtil.ConvertHexStringToByte(keySet[0]), SecureUtil.ConvertHexStringToByte(keySet[1]), resMsg);
+            }
+            catch (Exception)
+            {
+                if (!CommonUtil.CheckContentDecoded(resMsg, message.MsgType))
+                {
+                    LogUtil.GetInstance().Debug(typeof(DBManager), "OriMsgType : " + message.MsgType + " Fail to decrypt :" + resMsg);
+                    return null;
+                }
+            }
+            JsonNode.Parse(resMsg);
+            message.Msg = resMsg;
+            if (message.HashType == ConstantUtil.SEND_MESSAGE_HASH_TYPE_RATCHET)
+            {
+                message.HashType = ConstantUtil.SEND_MESSAGE_HASH_TYPE_DYNAMIC;
+            }
+            message.MsgType = message.OriMsgType;
+            if (message.MsgType != ConstantUtil.SEND_MESSAGE
+                && message.MsgType != ConstantUtil.MESSAGE_KEEP
+                && message.MsgType != ConstantUtil.MESSAGE_NULL
+                && message.MsgType != ConstantUtil.SELF_DESTRUCTION_MESSAGE_MSG
+                && message.MsgType != ConstantUtil.SELF_DESTRUCTION_FILE_MSG
+                && message.MsgType != ConstantUtil.SELF_DESTRUCTION_ENCODE_FILE_MSG
+                && message.MsgType != (int)MsgType.ImojiFile)
+            {
+                return null;
+            }
+            return resMsg;
         }
     }
 }

@@ -866,5 +866,20 @@ namespace LorraRex.DB
                 + DBSchema.SEQUENCE_ID_SERVER_TIME + ") VALUES (@topic, @sequence_id, @server_time);",
                 "@topic", topic, "@sequence_id", sequence_id, "@server_time", serverTime);
         }
+
+        // from DBManager.43, as it stood
+        public PostFileData GetPostFileDataFromReader(SQLiteDataReader dataReader, string thumbPath)
+        {
+            var postFileData = new PostFileData(0, dataReader[DBSchema.NOTE_FILE_OBJECT_ID].ToString(), DataManager.GetInstance().GetAccount(),
+                DataManager.GetInstance().GetAccountId(), "", dataReader[DBSchema.NOTE_FILE_NAME].ToString(),
+                long.Parse(dataReader[DBSchema.NOTE_FILE_SIZE].ToString()), int.Parse(dataReader[DBSchema.NOTE_FILE_WIDTH].ToString()),
+                int.Parse(dataReader[DBSchema.NOTE_FILE_HEIGHT].ToString()), 0, dataReader[DBSchema.NOTE_FILE_THUMB_OBJ_ID].ToString(),
+                dataReader[DBSchema.NOTE_FILE_PATH].ToString());
+            postFileData.ID = long.Parse(dataReader[DBSchema.COMMON_ID].ToString());
+            postFileData.LocalThumbPath = dataReader[DBSchema.NOTE_FILE_THUMB_PATH].ToString();
+            postFileData.CreatorThumbPath = thumbPath ?? "";
+
+            return postFileData;
+        }
     }
 }

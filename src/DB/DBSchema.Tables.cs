@@ -463,22 +463,6 @@ namespace LorraRex.DB
                     BEGIN UPDATE {CONTACT_TABLE_NAME} SET {CONTACT_NEW_FRIEND} = NEW.newFriend WHERE {CONTACT_ACCOUNT_NAME} = OLD.accountId; END;";
         }
 
-        // the table DBManager.43 (UpdateCallMessage, EditMessage, EditGroupMessage) writes
-        public static string GetCreateChatLogTable()
-        {
-            return $@"CREATE TABLE IF NOT EXISTS chatLog (
-                    {COMMON_ID} INTEGER PRIMARY KEY AUTOINCREMENT,
-                    hash_type INTEGER NOT NULL DEFAULT 0,
-                    message_status INTEGER NOT NULL DEFAULT 0,
-                    body TEXT NOT NULL DEFAULT '',
-                    server_time INTEGER NOT NULL DEFAULT 0,
-                    hash_content_key TEXT NOT NULL DEFAULT '',
-                    hash_body TEXT NOT NULL DEFAULT '',
-                    global_id INTEGER NOT NULL DEFAULT 0,
-                    session_key TEXT NOT NULL DEFAULT ''
-                    );";
-        }
-
         // the previews of links (UrlLinkData)
         public static string GetCreateUrlPreviewTable()
         {

@@ -103,5 +103,27 @@ namespace LorraRex.Tests
             Contact kept = DBManager.GetInstance().GetContactByAccountName("friend_e");
             Assert.Equal((true, true, "Eddie", "photo-1", 60000L), (kept.Mute, kept.Favorite, kept.EditDisplayName, kept.PhotoKey, kept.MsgDeleteSec));
         }
+
+        [Fact]
+        public void An_edited_message_and_a_call_brought_up_to_date_are_kept_on_the_message()
+        {
+            DBManager db = AppState.SignIn("edit");
+            long room = db.CreateNewChatRoom(db.AddContact("friend_f", "Friend F", 47, "").ID, 0);
+            long time = 1700000000000;
+            long id = db.SaveMessage(room, 0, 1, 0, "friend_f", "{\"message\":\"hi\"}", time, 0, "", 0, true, time, time, time, "", 0, 9301);
+
+            // an edit from the sender (MessageHandler), and the duplicate check by the global id
+            db.EditMessage(id, 1, 11, "{\"message\":\"hi, edited\"}", time + 5);
+            Message edited = db.GetMessageByID(id);
+            Assert.Equal(("{\"message\":\"hi, edited\"}", 11, time + 5), (edited.OriMsg, edited.Status, edited.ServerTime));
+            Assert.Equal(room, db.CheckMessageDuplicateByGlobalId(9301));
+
+            // a call record kept under its call key, then its duration, state and global id (MessageHandler.SaveCallMessage)
+            long call = db.SaveMessage(room, LorraRex.Util.ConstantUtil.MQTT_MSG_TYPE_CALL, 1, -1, "friend_f", "0", time, 0, "call-key", 0, true, time, time, time, "uuid");
+            Assert.Equal(call, db.GetCallMessage("call-key").ID);
+            db.UpdateCallMessage(call, 42, 2, time + 9, 9302, "uuid-2");
+            Message updated = db.GetMessageByID(call);
+            Assert.Equal(("42", 2, 9302L), (updated.OriMsg, updated.Status, updated.GlobalID));
+        }
     }
 }
