@@ -266,5 +266,17 @@ namespace LorraRex.DB
             ObservableCollection<CompoundChatRoom> result = new ObservableCollection<CompoundChatRoom>(ret);
             return result;
         }
+
+        // from DBManager.38, as it stood
+        public ChatRoom GetChatRoomByAccountName(string account_name)
+        {
+            ChatRoom room = GetChatRoomByAccountName(account_name, 0);
+            if (room != null)
+            {
+                room.SetLastMessage();
+                return room;
+            }
+            return null;
+        }
     }
 }

@@ -194,37 +194,29 @@ namespace LorraRex.DB
                 new WelsaLin.Value[] { new WelsaLin.Value.Integer(friend ? 1 : 0), new WelsaLin.Value.Text(accountName) });
         }
 
-        // one column of a contact's row, by its id or by its account name
-        private void UpdateContactColumn(long id, string column, object value)
-        {
-            ExecuteSql("UPDATE " + DBSchema.CONTACT_TABLE_NAME + " SET " + column + " = @value WHERE " + DBSchema.COMMON_ID + " = @id;", "@value", value, "@id", id);
-        }
-
-        private void UpdateContactColumn(string accountName, string column, object value)
-        {
-            ExecuteSql("UPDATE " + DBSchema.CONTACT_TABLE_NAME + " SET " + column + " = @value WHERE " + DBSchema.CONTACT_ACCOUNT_NAME + " = @account_name;",
-                "@value", value, "@account_name", accountName);
-        }
-
         // the name this user gave the contact
         public void UpdateEditDisplayName(Contact contact, string nickname)
         {
-            UpdateContactColumn(contact.ID, DBSchema.CONTACT_EDIT_NAME, nickname ?? "");
+            ExecuteSql("UPDATE " + DBSchema.CONTACT_TABLE_NAME + " SET " + DBSchema.CONTACT_EDIT_NAME + " = @value WHERE " + DBSchema.COMMON_ID + " = @id;",
+                "@value", nickname ?? "", "@id", contact.ID);
         }
 
         public void UpdatePhotoKey(Contact contact, string photoKey)
         {
-            UpdateContactColumn(contact.ID, DBSchema.CONTACT_PHOTO_KEY, photoKey ?? "");
+            ExecuteSql("UPDATE " + DBSchema.CONTACT_TABLE_NAME + " SET " + DBSchema.CONTACT_PHOTO_KEY + " = @value WHERE " + DBSchema.COMMON_ID + " = @id;",
+                "@value", photoKey ?? "", "@id", contact.ID);
         }
 
         public void UpdateContactMute(string accountName, bool mute)
         {
-            UpdateContactColumn(accountName, DBSchema.CONTACT_MUTE, mute ? 1 : 0);
+            ExecuteSql("UPDATE " + DBSchema.CONTACT_TABLE_NAME + " SET " + DBSchema.CONTACT_MUTE + " = @value WHERE " + DBSchema.CONTACT_ACCOUNT_NAME + " = @account_name;",
+                "@value", mute ? 1 : 0, "@account_name", accountName);
         }
 
         public void UpdateContactFavorite(string accountName, bool favorite)
         {
-            UpdateContactColumn(accountName, DBSchema.CONTACT_FAVORITE, favorite ? 1 : 0);
+            ExecuteSql("UPDATE " + DBSchema.CONTACT_TABLE_NAME + " SET " + DBSchema.CONTACT_FAVORITE + " = @value WHERE " + DBSchema.CONTACT_ACCOUNT_NAME + " = @account_name;",
+                "@value", favorite ? 1 : 0, "@account_name", accountName);
         }
 
         // how long the messages this user sends the contact last (msg_delete_millisecond)
@@ -341,5 +333,542 @@ namespace LorraRex.DB
 				isBusy = false;
 			}
 		}
+
+        // from DBManager.35, as it stood
+        public void UpdateStatusMessage(Contact contact, string statusMessage)
+        {
+            if (ConstantUtil.USE_TALLERA_STORE)
+            {
+                UpdateStatusMessageV2(contact, statusMessage);
+            }
+            else
+            {
+                var oconn = CreateConnection(true);
+                try
+                {
+                    isBusy = true;
+                    var cmdQuery = new SQLiteCommand(oconn);
+
+                    var strQuery = "update contact set status_message = @status_message where id = " + contact.ID + ";";
+                    cmdQuery.CommandText = strQuery;
+                    cmdQuery.Parameters.AddWithValue("@status_message", statusMessage);
+                    cmdQuery.ExecuteNonQuery();
+                }
+                catch (Exception ex)
+                {
+                    LogUtil.GetInstance().Debug(typeof(DBManager), ex.StackTrace);
+                }
+                finally
+                {
+                    isBusy = false;
+                }
+            }
+        }
+
+        /**
+         * update status_message of 'contact'
+         * @param contact contact(id, status_message)
+         * @param statusMessage message
+         */
+        public void UpdateStatusMessageV2(Contact contact, string statusMessage)
+        {
+            try
+            {
+                isBusy = true;
+                var query = "UPDATE contact SET status_message = ? WHERE id = ? ";
+                var values = new WelsaLin.Value[]
+                {
+                    new WelsaLin.Value.Text(statusMessage),
+                    new WelsaLin.Value.Integer(contact.ID)
+                };
+                var db = GetDBInstance();
+                db.Execute(query, values);
+            }
+            catch (Exception ex)
+            {
+                LogUtil.GetInstance().Debug(typeof(DBManager), "UpdateStatusMessageV2(): " + ex.Message);
+            }
+            finally
+            {
+                isBusy = false;
+            }
+        }
+
+        public void UpdateTextBubbleColor(Contact contact, int colorNum)
+        {
+            if (ConstantUtil.USE_TALLERA_STORE)
+            {
+                UpdateTextBubbleColorV2(contact, colorNum);
+            }
+            else
+            {
+                var oconn = CreateConnection(true);
+                try
+                {
+                    isBusy = true;
+                    var cmdQuery = new SQLiteCommand(oconn);
+
+                    var strQuery = "update contact set text_bubble_color = @text_bubble_color where id = " + contact.ID +
+                                   ";";
+                    cmdQuery.CommandText = strQuery;
+
+                    cmdQuery.Parameters.AddWithValue("@text_bubble_color", colorNum);
+
+                    cmdQuery.ExecuteNonQuery();
+                }
+                catch (Exception ex)
+                {
+                    LogUtil.GetInstance().Debug(typeof(DBManager), ex.StackTrace);
+                }
+                finally
+                {
+                    isBusy = false;
+                }
+            }
+        }
+
+        /**
+         * update text_bubble_color of 'contact'
+         * @param contact contact(id)
+         * @param colorNum colorPicker index
+         */
+        public void UpdateTextBubbleColorV2(Contact contact, int colorNum)
+        {
+            try
+            {
+                isBusy = true;
+                var query = "UPDATE contact SET text_bubble_color = ? WHERE id = ? ";
+                var values = new WelsaLin.Value[]
+                {
+                    new WelsaLin.Value.Integer(colorNum),
+                    new WelsaLin.Value.Integer(contact.ID)
+                };
+                var db = GetDBInstance();
+                db.Execute(query, values);
+            }
+            catch (Exception ex)
+            {
+                LogUtil.GetInstance().Debug(typeof(DBManager), "UpdateTextBubbleColorV2(): " + ex.Message);
+            }
+            finally
+            {
+                isBusy = false;
+            }
+        }
+
+        public void UpdateContactOfficial(Contact contact, int official)
+        {
+            if (ConstantUtil.USE_TALLERA_STORE)
+            {
+                UpdateContactOfficialV2(contact, official);
+            }
+            else
+            {
+                var oconn = CreateConnection(true);
+                try
+                {
+                    isBusy = true;
+                    var cmdQuery = new SQLiteCommand(oconn);
+
+                    var strQuery = "update contact set official = @official where id = " + contact.ID + ";";
+                    cmdQuery.CommandText = strQuery;
+
+                    cmdQuery.Parameters.AddWithValue("@official", official);
+
+                    cmdQuery.ExecuteNonQuery();
+                }
+                catch (Exception ex)
+                {
+                    LogUtil.GetInstance().Debug(typeof(DBManager), ex.StackTrace);
+                }
+                finally
+                {
+                    isBusy = false;
+                }
+            }
+        }
+
+        /**
+         * update official of 'contact'
+         * @param contact contact(id, official)
+         * @param official official
+         */
+        public void UpdateContactOfficialV2(Contact contact, int official)
+        {
+            try
+            {
+                isBusy = true;
+                var query = "UPDATE contact SET official = ? WHERE id = ? ";
+                var values = new WelsaLin.Value[]
+                {
+                    new WelsaLin.Value.Integer((long)official),
+                    new WelsaLin.Value.Integer(contact.ID)
+                };
+                var db = GetDBInstance();
+                db.Execute(query, values);
+            }
+            catch (Exception ex)
+            {
+                LogUtil.GetInstance().Debug(typeof(DBManager), "UpdateContactOfficialV2() : " + ex.Message);
+            }
+            finally
+            {
+                isBusy = false;
+            }
+        }
+
+        public void UpdateRemark(Contact contact, string remark)
+        {
+            if (ConstantUtil.USE_TALLERA_STORE)
+            {
+                UpdateRemarkV2(contact, remark);
+            }
+            else
+            {
+                var oconn = CreateConnection(true);
+                try
+                {
+                    isBusy = true;
+                    var cmdQuery = new SQLiteCommand(oconn);
+
+                    var strQuery = "update contact set remark = @remark where id = " + contact.ID + ";";
+                    cmdQuery.CommandText = strQuery;
+
+                    cmdQuery.Parameters.AddWithValue("@remark", remark);
+
+                    cmdQuery.ExecuteNonQuery();
+                }
+                catch (Exception ex)
+                {
+                    LogUtil.GetInstance().Debug(typeof(DBManager), ex.StackTrace);
+                }
+                finally
+                {
+                    isBusy = false;
+                }
+            }
+        }
+
+        /**
+         * update remark of 'contact'
+         * @param contact contact(id, remark)
+         * @param remark remark
+         */
+        public void UpdateRemarkV2(Contact contact, string remark)
+        {
+            try
+            {
+                isBusy = true;
+                var query = "UPDATE contact SET remark = ? WHERE id = ? ";
+                var values = new WelsaLin.Value[]
+                {
+                    new WelsaLin.Value.Text(remark),
+                    new WelsaLin.Value.Integer(contact.ID)
+                };
+                var db = GetDBInstance();
+                db.Execute(query, values);
+            }
+            catch (Exception ex)
+            {
+                LogUtil.GetInstance().Debug(typeof(DBManager), "UpdateRemarkV2(): " + ex.StackTrace);
+            }
+            finally
+            {
+                isBusy = false;
+            }
+        }
+
+        public void UpdateCustomId(Contact contact, string customId)
+        {
+            if (ConstantUtil.USE_TALLERA_STORE)
+            {
+                UpdateCustomIdV2(contact, customId);
+            }
+            else
+            {
+                var oconn = CreateConnection(true);
+                try
+                {
+                    isBusy = true;
+                    var cmdQuery = new SQLiteCommand(oconn);
+
+                    var strQuery = "update contact set custom_id = @custom_id where id = " + contact.ID + ";";
+                    cmdQuery.CommandText = strQuery;
+
+                    cmdQuery.Parameters.AddWithValue("@custom_id", customId);
+
+                    cmdQuery.ExecuteNonQuery();
+                }
+                catch (Exception ex)
+                {
+                    LogUtil.GetInstance().Debug(typeof(DBManager), ex.StackTrace);
+                }
+                finally
+                {
+                    isBusy = false;
+                }
+            }
+        }
+
+        /**
+             * update custom_id of 'contact'
+             * @param contact contact(id, custom_id)
+             * @param customId contact custom_id
+             */
+        public void UpdateCustomIdV2(Contact contact, string customId)
+        {
+            try
+            {
+                isBusy = true;
+                var query = "UPDATE contact SET custom_id = ? WHERE id = ? ";
+                var values = new WelsaLin.Value[]
+                {
+                    new WelsaLin.Value.Text(customId),
+                    new WelsaLin.Value.Integer(contact.ID)
+                };
+                var db = GetDBInstance();
+                db.Execute(query, values);
+            }
+            catch (Exception ex)
+            {
+                LogUtil.GetInstance().Debug(typeof(DBManager), ex.Message);
+            }
+            finally
+            {
+                isBusy = false;
+            }
+        }
+
+        public void UpdateDisplayName(Contact contact, string nickname)
+        {
+            if (ConstantUtil.USE_TALLERA_STORE)
+            {
+                UpdateDisplayNameV2(contact, nickname);
+            }
+            else
+            {
+                var oconn = CreateConnection(true);
+                try
+                {
+                    isBusy = true;
+                    var cmdQuery = new SQLiteCommand(oconn);
+
+                    var strQuery = "update contact set display_name = @display_name where id = " + contact.ID + ";";
+                    cmdQuery.CommandText = strQuery;
+
+                    cmdQuery.Parameters.AddWithValue("@display_name", nickname);
+
+                    cmdQuery.ExecuteNonQuery();
+                }
+                catch (Exception ex)
+                {
+                    LogUtil.GetInstance().Debug(typeof(DBManager), ex.StackTrace);
+                }
+                finally
+                {
+                    isBusy = false;
+                }
+            }
+        }
+
+        /**
+         * update display_name of 'contact'
+         * @param contact contact(id, display_name)
+         * @param nickname contact display_name
+         */
+        public void UpdateDisplayNameV2(Contact contact, string nickname)
+        {
+            try
+            {
+                isBusy = true;
+                var query = "UPDATE contact SET display_name = ? WHERE id = ? ";
+                var values = new WelsaLin.Value[]
+                {
+                    new WelsaLin.Value.Text(nickname),
+                    new WelsaLin.Value.Integer(contact.ID)
+                };
+                var db = GetDBInstance();
+                db.Execute(query, values);
+            }
+            catch (Exception ex)
+            {
+                LogUtil.GetInstance().Debug(typeof(DBManager), "UpdateDisplayNameV2(): " + ex.Message);
+            }
+            finally
+            {
+                isBusy = false;
+            }
+        }
+
+        // when the contact's public key was made (a new key: the keys made from the old one are not used again)
+        public int UpdatePKeyCreateDate(long id, long default_key_create_date)
+        {
+            return ExecuteSql("UPDATE " + DBSchema.CONTACT_TABLE_NAME + " SET " + DBSchema.CONTACT_PKEY_CREATE_DATE + " = @date WHERE " + DBSchema.COMMON_ID + " = @id;",
+                "@date", default_key_create_date, "@id", id);
+        }
+
+        // the contact's account was deleted (1) or not (0)
+        public void UpdateContactIsDelete(Contact contact, int isDelete)
+        {
+            ExecuteSql("UPDATE " + DBSchema.CONTACT_TABLE_NAME + " SET " + DBSchema.CONTACT_IS_DELETE + " = @is_deleted WHERE " + DBSchema.COMMON_ID + " = @id;",
+                "@is_deleted", isDelete, "@id", contact.ID);
+        }
+
+        public void UpdateUserId(string accountName, long userId)
+        {
+            ExecuteSql("UPDATE " + DBSchema.CONTACT_TABLE_NAME + " SET " + DBSchema.CONTACT_USER_ID + " = @user_id WHERE " + DBSchema.CONTACT_ACCOUNT_NAME + " = @account_name;",
+                "@user_id", userId, "@account_name", accountName);
+        }
+
+        // the id of the key messages to the contact are encoded with
+        public void UpdateContactEncodeHashID(long accountID, long hash_id)
+        {
+            ExecuteSql("UPDATE " + DBSchema.CONTACT_TABLE_NAME + " SET " + DBSchema.CONTACT_ENCODE_HASH_ID + " = @hash_id WHERE " + DBSchema.COMMON_ID + " = @id;",
+                "@hash_id", hash_id, "@id", accountID);
+        }
+
+        // from DBManager.CRUD, as it stood
+        public LorraRex.DB.Data.Contact? GetContactByID(long id)
+        {
+            if (ConstantUtil.USE_TALLERA_STORE)
+            {
+                return GetContactByIDV2(id);
+            }
+
+            SQLiteConnection conn = CreateConnection(true);
+            String sql = "SELECT * FROM contact WHERE id=" + id.ToString() + ";";
+
+            SQLiteCommand cmd = new SQLiteCommand(conn);
+            cmd.CommandText = sql;
+
+            SQLiteDataReader reader = cmd.ExecuteReader();
+
+            LorraRex.DB.Data.Contact? result = null;
+
+            while (reader.Read())
+            {
+                result = GetContactFromReader(reader);
+            }
+
+            reader.Close();
+
+            return result;
+        }
+
+        public LorraRex.DB.Data.Contact? GetContactByIDV2(long id)
+        {
+
+            LorraRex.DB.Data.Contact? result = null;
+            string sql = "SELECT * FROM contact WHERE id = ?";
+            WelsaLin.Value[] parameters = new WelsaLin.Value[] { new WelsaLin.Value.Integer(id) };
+
+            WelsaLin.TalleraDb db = GetDBInstance();
+            WelsaLin.QueryResult r = db.Query(sql, parameters);
+
+            for (int i = 0; i < r.rows.Length; ++i)
+            {
+                Dictionary<String, WelsaLin.Value> parameterDict = RowToDictionary(r.columns, r.rows[i]);
+                result = GetContactFromDictionary(parameterDict);
+                break;
+            }
+
+            return result;
+        }
+
+        // from DBManager.30, as it stood
+        public Contact GetContactByUserId(long userId, bool botAccount = false)
+        {
+            if (ConstantUtil.USE_TALLERA_STORE)
+                return GetContactByUserIdV2(userId, botAccount);
+            var connection = CreateConnection(true);
+            var selectContact = @"SELECT * FROM contact WHERE user_id=@user_id;";
+            var command = new SQLiteCommand(connection);
+            command.CommandText = selectContact;
+            command.Parameters.AddWithValue("@user_id", userId);
+            var reader = command.ExecuteReader();
+            Contact contact = null;
+            while (reader.Read())
+            {
+                try
+                {
+                    Contact ct = GetContactFromReader(reader);
+                    if (botAccount && ct.IsBotAccount()) 
+                    {
+                        contact = ct;
+                        break;
+                    }
+                    else if (!botAccount && !ct.IsBotAccount()) 
+                    {
+                        contact = ct;
+                        break;
+                    }
+                }
+                catch (Exception e)
+                {
+                    LogUtil.GetInstance().Debug(GetType(), e.StackTrace);
+                }
+            }
+            reader.Close();
+            return contact;
+        }
+
+        public Contact GetContactByUserIdV2(long userId, bool botAccount = false)
+        {
+            Contact contact = null;
+            var query = @"SELECT * FROM contact WHERE user_id = ?";
+            var values = new WelsaLin.Value[]
+            {
+                new WelsaLin.Value.Integer(userId)
+            };
+            var db = GetDBInstance();
+            var queryResult = db.Query(query, values);
+            for (int i = 0; i < queryResult.rows.Length; i++)
+            {
+                try
+                {
+                    var map = RowToDictionary(queryResult.columns, queryResult.rows[i]);
+                    var contactFromMap = GetContactFromDictionary(map);
+                    if (botAccount && contactFromMap.IsBotAccount()) 
+                    {
+                        contact = contactFromMap;
+                        break;
+                    }
+                    else if (!botAccount && !contactFromMap.IsBotAccount()) 
+                    {
+                        contact = contactFromMap;
+                        break;
+                    }
+                }
+                catch (Exception) { }
+            }
+            return contact;
+        }
+
+        public Contact GetContactByAccountName(string accountName)
+        {
+            if (ConstantUtil.USE_TALLERA_STORE)
+                return GetContactByAccountNameV2(accountName);
+            var connection = CreateConnection(true);
+            var selectContact = "SELECT * FROM contact WHERE account_name = @account_name;";
+            var command = new SQLiteCommand(connection);
+            command.CommandText = selectContact;
+            command.Parameters.AddWithValue("@account_name", accountName);
+            var reader = command.ExecuteReader();
+            Contact retContact = null;
+            while (reader.Read())
+            {
+                try
+                {
+                    retContact = GetContactFromReader(reader);
+                }
+                catch (Exception e)
+                {
+                    LogUtil.GetInstance().Debug(GetType(), e.StackTrace);
+                    DeleteContactByAccountName(accountName);
+                }
+            }
+            reader.Close();
+            return retContact;
+        }
     }
 }

@@ -458,30 +458,24 @@ namespace LorraRex.DB
             ExecuteSql(GROUP_MESSAGE_UPDATE_SQL + DBSchema.GROUP_MESSAGE_TYPE + " = @type WHERE " + DBSchema.COMMON_ID + " = @id;", "@type", msgType, "@id", id);
         }
 
-        // one column of a group's row
-        private void UpdateGroupInfoColumn(long groupId, string column, object value)
-        {
-            ExecuteSql(GROUP_INFO_UPDATE_SQL + column + " = @value WHERE " + DBSchema.COMMON_ID + " = @id;", "@value", value, "@id", groupId);
-        }
-
         public void UpdateGroupPhotoKey(long groupID, string photoKey)
         {
-            UpdateGroupInfoColumn(groupID, DBSchema.GROUP_INFO_PHOTO_KEY, photoKey ?? "");
+            ExecuteSql(GROUP_INFO_UPDATE_SQL + DBSchema.GROUP_INFO_PHOTO_KEY + " = @value WHERE " + DBSchema.COMMON_ID + " = @id;", "@value", photoKey ?? "", "@id", groupID);
         }
 
         public void UpdateGroupMute(long groupId, bool mute)
         {
-            UpdateGroupInfoColumn(groupId, DBSchema.GROUP_INFO_MUTE, mute ? 1 : 0);
+            ExecuteSql(GROUP_INFO_UPDATE_SQL + DBSchema.GROUP_INFO_MUTE + " = @value WHERE " + DBSchema.COMMON_ID + " = @id;", "@value", mute ? 1 : 0, "@id", groupId);
         }
 
         public void UpdateGroupFavorite(long groupId, bool favorite)
         {
-            UpdateGroupInfoColumn(groupId, DBSchema.GROUP_INFO_FAVORITE, favorite ? 1 : 0);
+            ExecuteSql(GROUP_INFO_UPDATE_SQL + DBSchema.GROUP_INFO_FAVORITE + " = @value WHERE " + DBSchema.COMMON_ID + " = @id;", "@value", favorite ? 1 : 0, "@id", groupId);
         }
 
         public void UpdateGroupIsOfficial(long groupId, int isOfficial)
         {
-            UpdateGroupInfoColumn(groupId, DBSchema.GROUP_INFO_OFFICIAL_GROUP, isOfficial);
+            ExecuteSql(GROUP_INFO_UPDATE_SQL + DBSchema.GROUP_INFO_OFFICIAL_GROUP + " = @value WHERE " + DBSchema.COMMON_ID + " = @id;", "@value", isOfficial, "@id", groupId);
         }
 
         /// <summary>
@@ -521,19 +515,19 @@ namespace LorraRex.DB
         // when this user was invited to (joined) the group
         public void UpdateGroupReceiveInviteTime(long id, long inviteTime)
         {
-            UpdateGroupInfoColumn(id, DBSchema.GROUP_INFO_RECEIVE_INVITE_TIME, inviteTime);
+            ExecuteSql(GROUP_INFO_UPDATE_SQL + DBSchema.GROUP_INFO_RECEIVE_INVITE_TIME + " = @value WHERE " + DBSchema.COMMON_ID + " = @id;", "@value", inviteTime, "@id", id);
         }
 
         // when the group's message topic was last subscribed
         public void UpdateGroupSubTopicTime(long id, long subTopicTime)
         {
-            UpdateGroupInfoColumn(id, DBSchema.GROUP_INFO_SUB_TOPIC_TIME, subTopicTime);
+            ExecuteSql(GROUP_INFO_UPDATE_SQL + DBSchema.GROUP_INFO_SUB_TOPIC_TIME + " = @value WHERE " + DBSchema.COMMON_ID + " = @id;", "@value", subTopicTime, "@id", id);
         }
 
         // a group this user was newly invited to (marked in the contact list until seen)
         public void UpdateGroupNewInvite(long id, bool newInvite)
         {
-            UpdateGroupInfoColumn(id, DBSchema.GROUP_INFO_NEW_INVITE, newInvite ? 1 : 0);
+            ExecuteSql(GROUP_INFO_UPDATE_SQL + DBSchema.GROUP_INFO_NEW_INVITE + " = @value WHERE " + DBSchema.COMMON_ID + " = @id;", "@value", newInvite ? 1 : 0, "@id", id);
         }
 
         public void ResetNewInvite()
@@ -544,27 +538,217 @@ namespace LorraRex.DB
         // how long the group's messages last (its send due date)
         public void UpdateGroupSendDueDate(long groupId, long sendDueDate)
         {
-            UpdateGroupInfoColumn(groupId, DBSchema.GROUP_INFO_SEND_DUE_DATE, sendDueDate);
+            ExecuteSql(GROUP_INFO_UPDATE_SQL + DBSchema.GROUP_INFO_SEND_DUE_DATE + " = @value WHERE " + DBSchema.COMMON_ID + " = @id;", "@value", sendDueDate, "@id", groupId);
         }
 
         public void UpdateGroupDisbandTime(long groupId, long disbandTime)
         {
-            UpdateGroupInfoColumn(groupId, DBSchema.GROUP_INFO_DISBAND_TIMESTAMP, disbandTime);
+            ExecuteSql(GROUP_INFO_UPDATE_SQL + DBSchema.GROUP_INFO_DISBAND_TIMESTAMP + " = @value WHERE " + DBSchema.COMMON_ID + " = @id;",
+                "@value", disbandTime, "@id", groupId);
         }
 
         public void UpdateGroupSpeakingFrequency(long groupId, long speakingFrequency)
         {
-            UpdateGroupInfoColumn(groupId, DBSchema.GROUP_INFO_SPEAKING_FREQUENCY, speakingFrequency);
+            ExecuteSql(GROUP_INFO_UPDATE_SQL + DBSchema.GROUP_INFO_SPEAKING_FREQUENCY + " = @value WHERE " + DBSchema.COMMON_ID + " = @id;",
+                "@value", speakingFrequency, "@id", groupId);
         }
 
         public void UpdateGroupBanExpireTime(long groupId, long banExpiredTime)
         {
-            UpdateGroupInfoColumn(groupId, DBSchema.GROUP_INFO_BAN_EXPIRE_TIME, banExpiredTime);
+            ExecuteSql(GROUP_INFO_UPDATE_SQL + DBSchema.GROUP_INFO_BAN_EXPIRE_TIME + " = @value WHERE " + DBSchema.COMMON_ID + " = @id;",
+                "@value", banExpiredTime, "@id", groupId);
         }
 
         public void UpdateGroupSwitchChat(long groupId, bool switchChat)
         {
-            UpdateGroupInfoColumn(groupId, DBSchema.GROUP_INFO_SWITCH_CHAT, switchChat ? 1 : 0);
+            ExecuteSql(GROUP_INFO_UPDATE_SQL + DBSchema.GROUP_INFO_SWITCH_CHAT + " = @value WHERE " + DBSchema.COMMON_ID + " = @id;",
+                "@value", switchChat ? 1 : 0, "@id", groupId);
+        }
+
+        // noRead 1: read receipts are not sent to this group
+        public bool UpdateGroupNoRead(long groupId, int no_read)
+        {
+            return ExecuteSql(GROUP_INFO_UPDATE_SQL + DBSchema.GROUP_INFO_NO_READ + " = @value WHERE " + DBSchema.COMMON_ID + " = @id;", "@value", no_read, "@id", groupId) > 0;
+        }
+
+        // what the members may do in the group (the admin level bits)
+        public void UpdateGroupAdminLevel(long groupId, long adminLevel)
+        {
+            ExecuteSql(GROUP_INFO_UPDATE_SQL + DBSchema.GROUP_INFO_MEMBER_ADMIN_LEVEL + " = @value WHERE " + DBSchema.COMMON_ID + " = @id;", "@value", adminLevel, "@id", groupId);
+        }
+
+        public void UpdateGroupFunctionControl(long groupId, long chatroomGunctionControl)
+        {
+            ExecuteSql(GROUP_INFO_UPDATE_SQL + DBSchema.GROUP_INFO_CHATROOM_FUNCTION_CONTROL + " = @value WHERE " + DBSchema.COMMON_ID + " = @id;",
+                "@value", chatroomGunctionControl, "@id", groupId);
+        }
+
+        // the server's key of the group's wallpaper
+        public void UpdateGroupBackgroundKey(long groupId, string backgroundImg)
+        {
+            ExecuteSql(GROUP_INFO_UPDATE_SQL + DBSchema.GROUP_INFO_BACKGROUND_KEY + " = @value WHERE " + DBSchema.COMMON_ID + " = @id;",
+                "@value", backgroundImg ?? "", "@id", groupId);
+        }
+
+        // the statement UpdateGroupData runs to keep the group's member count
+        public string UpdateGroupMemberCount(long groupId, int memberCoount)
+        {
+            return GROUP_INFO_UPDATE_SQL + DBSchema.GROUP_INFO_MEMBER_COUNT + " = " + memberCoount + " WHERE " + DBSchema.COMMON_ID + " = " + groupId + ";";
+        }
+
+        // the statement UpdateGroupData runs to keep this user's relation to the group (joining, 1, keeps when: its confirm date)
+        public string UpdateGroupRelation(long groupId, int relation)
+        {
+            return GROUP_INFO_UPDATE_SQL + DBSchema.GROUP_INFO_RELATION + " = " + relation
+                + (relation == 1 ? ", " + DBSchema.GROUP_INFO_CONFIRM_DATE + " = " + TimeUtil.GetCurrentMilliseconds() : "")
+                + " WHERE " + DBSchema.COMMON_ID + " = " + groupId + " AND " + DBSchema.GROUP_INFO_RELATION + " != " + relation + ";";
+        }
+
+        // warns of sensitive words in the group
+        public void UpdateGroupIllegalAlert(long groupId, int illegal_alert)
+        {
+            ExecuteSql(GROUP_INFO_UPDATE_SQL + DBSchema.GROUP_INFO_ILLEGAL_ALERT + " = @value WHERE " + DBSchema.COMMON_ID + " = @id;", "@value", illegal_alert, "@id", groupId);
+        }
+
+        // the main group of a sub group
+        public void UpdateGroupMainChatroomId(long groupId, long mainChatroomId)
+        {
+            ExecuteSql(GROUP_INFO_UPDATE_SQL + DBSchema.GROUP_INFO_MAIN_CHATROOM_ID + " = @value WHERE " + DBSchema.COMMON_ID + " = @id;", "@value", mainChatroomId, "@id", groupId);
+        }
+
+        public void UpdateGroupIsPrivate(long groupId, int isPrivate)
+        {
+            ExecuteSql(GROUP_INFO_UPDATE_SQL + DBSchema.GROUP_INFO_IS_PRIVATE + " = @value WHERE " + DBSchema.COMMON_ID + " = @id;", "@value", isPrivate, "@id", groupId);
+        }
+
+        // this user was mentioned in the group (and has not looked yet)
+        public void UpdateGroupIsMentioned(long groupId, int isMentioned)
+        {
+            ExecuteSql(GROUP_INFO_UPDATE_SQL + DBSchema.GROUP_INFO_IS_MENTIONED + " = @value WHERE " + DBSchema.COMMON_ID + " = @id;", "@value", isMentioned, "@id", groupId);
+        }
+
+        // from DBManager.38, as it stood
+        public void UpdateGroupData(String sqlCom)
+        {
+            if (ConstantUtil.USE_LETSTALK_STORE)
+            {
+                UpdateGroupDataV2(sqlCom);
+                return;
+            }
+            SQLiteConnection conn = CreateConnection(true);
+            try
+            {
+                isBusy = true;
+                SQLiteCommand sqLiteCommand = new SQLiteCommand(conn);
+                sqLiteCommand.CommandText = sqlCom;
+                sqLiteCommand.ExecuteNonQuery();
+            }
+            catch (Exception e)
+            {
+                LogUtil.GetInstance().Debug(GetType(), e.StackTrace);
+            }
+            finally
+            {
+                isBusy = false;
+            }
+        }
+
+        public void UpdateGroupDataV2(String sqlCom)
+        {
+            lock (dbLock)
+            {
+                try
+                {
+                    isBusy = true;
+                    var queryParams = new Value[]
+                {
+                };
+                    var db = GetDBInstance();
+                    db.BeginTransaction();
+                    List<String> arrayChoice = new List<String>();
+                    //分割字符串成数组
+                    arrayChoice.AddRange(sqlCom.Split(new char[] { ';' }, StringSplitOptions.RemoveEmptyEntries));
+                    foreach (String curran in arrayChoice)
+                    {
+                        db.Execute(curran, queryParams);
+                    }
+                    db.CommitTransaction();
+                }
+                catch (Exception e)
+                {
+                    LogUtil.GetInstance().Debug(GetType(), "UpdateGroupDataV2 error: " + e.Message);
+                }
+                finally
+                {
+                    isBusy = false;
+                }
+            }
+        }
+
+        public void UpdateGroupTitle(long chat_room_id, string groupName)
+        {
+            ExecuteSql(GROUP_INFO_UPDATE_SQL + DBSchema.GROUP_INFO_GROUP_NAME + " = @value WHERE " + DBSchema.COMMON_ID + " = @id;", "@value", groupName ?? "", "@id", chat_room_id);
+        }
+
+        // the name this user goes by in an anonymous group; the group's introduction and classification
+        public void UpdateAnonymousName(long chat_room_id, string anonymousName)
+        {
+            ExecuteSql(GROUP_INFO_UPDATE_SQL + DBSchema.GROUP_INFO_ANONYMOUS_NAME + " = @value WHERE " + DBSchema.COMMON_ID + " = @id;",
+                "@value", anonymousName ?? "", "@id", chat_room_id);
+        }
+
+        public void UpdateAnonymousIntroduction(long chat_room_id, string anonymousIntroduction)
+        {
+            ExecuteSql(GROUP_INFO_UPDATE_SQL + DBSchema.GROUP_INFO_INTRODUCTION + " = @value WHERE " + DBSchema.COMMON_ID + " = @id;",
+                "@value", anonymousIntroduction ?? "", "@id", chat_room_id);
+        }
+
+        public void UpdateAnonymousClassification(long chat_room_id, int classification)
+        {
+            ExecuteSql(GROUP_INFO_UPDATE_SQL + DBSchema.GROUP_INFO_CLASSIFICATION + " = @value WHERE " + DBSchema.COMMON_ID + " = @id;",
+                "@value", classification, "@id", chat_room_id);
+        }
+
+        /// <summary>
+        /// The group this user already has with just these members (account names, comma-separated): a temporary one (it has a
+        /// disband time) or not; 0 when there is none.
+        /// </summary>
+        public long GetFirstJointGroup(int memberCount, string memberList, bool temporaryGroup)
+        {
+            HashSet<string> members = new HashSet<string>(memberList.Split(','));
+            foreach ((long id, string list) in QuerySql("SELECT " + DBSchema.COMMON_ID + ", " + DBSchema.GROUP_INFO_MEMBER_LIST + " FROM " + DBSchema.GROUP_INFO_TABLE_NAME
+                + " WHERE " + DBSchema.GROUP_INFO_DISBAND_TIMESTAMP + (temporaryGroup ? " > 0" : " = 0") + " ORDER BY " + DBSchema.COMMON_ID + ";",
+                reader => (Convert.ToInt64(reader[DBSchema.COMMON_ID]), reader[DBSchema.GROUP_INFO_MEMBER_LIST].ToString())))
+            {
+                try
+                {
+                    HashSet<string> accounts = new HashSet<string>();
+                    foreach (JsonNode member in JsonNode.Parse(list) as JsonArray)
+                    {
+                        accounts.Add(CommonUtil.GetStringFromJson(member as JsonObject, DataManager.FLAG_CONTACT_ACCOUNT));
+                    }
+                    if (accounts.Count == memberCount + 1 && members.IsSubsetOf(accounts))
+                    {
+                        return id;
+                    }
+                }
+                catch (Exception e)
+                {
+                    LogUtil.GetInstance().Debug(typeof(DBManager), "GetFirstJointGroup: " + e.Message);
+                }
+            }
+            return 0;
+        }
+
+        // the id of the group key messages to the group are encoded with, and how they are encoded
+        public void UpdateGroupHashId(long group_id, long hash_id)
+        {
+            ExecuteSql(GROUP_INFO_UPDATE_SQL + DBSchema.GROUP_INFO_HASH_ID + " = @value WHERE " + DBSchema.COMMON_ID + " = @id;", "@value", hash_id, "@id", group_id);
+        }
+
+        public void UpdateGroupEncryptMode(long group_id, string encryptMode)
+        {
+            ExecuteSql(GROUP_INFO_UPDATE_SQL + DBSchema.GROUP_INFO_ENCRYPT_MODE + " = @value WHERE " + DBSchema.COMMON_ID + " = @id;", "@value", encryptMode ?? "", "@id", group_id);
         }
     }
 }

@@ -420,27 +420,32 @@ namespace LorraRex.DB
         /// </summary>
         public List<string> UpdateMessageDuedate(long chatroomId, long duedate, long expireTime)
         {
-            return UpdateDuedates(DBSchema.MESSAGE_TABLE_NAME, DBSchema.MESSAGE_CHAT_ROOM_ID, chatroomId, duedate, expireTime);
+            if (duedate < 5 * 60 * 1000 || duedate >= 40L * 365 * 24 * 60 * 60 * 1000)
+            {
+                return new List<string>();
+            }
+            const string room = " WHERE " + DBSchema.MESSAGE_CHAT_ROOM_ID + " = @room AND ";
+            List<string> expired = QuerySql("SELECT " + DBSchema.MESSAGE_MSG + " FROM " + DBSchema.MESSAGE_TABLE_NAME + room + DBSchema.MESSAGE_SERVER_TIME + " < @expire;",
+                reader => reader[DBSchema.MESSAGE_MSG].ToString(), "@room", chatroomId, "@expire", expireTime);
+            ExecuteSql("DELETE FROM " + DBSchema.MESSAGE_TABLE_NAME + room + DBSchema.MESSAGE_SERVER_TIME + " < @expire;", "@room", chatroomId, "@expire", expireTime);
+            ExecuteSql(MESSAGE_UPDATE_SQL + DBSchema.MESSAGE_DUEDATE + " = " + DBSchema.MESSAGE_SERVER_TIME + " + @duedate" + room + "(" + DBSchema.MESSAGE_DUEDATE
+                + " = 0 OR " + DBSchema.MESSAGE_DUEDATE + " > " + DBSchema.MESSAGE_SERVER_TIME + " + @duedate);", "@room", chatroomId, "@duedate", duedate);
+            return expired;
         }
 
         public List<string> UpdateGroupMessageDuedate(long groupId, long duedate, long expireTime)
-        {
-            return UpdateDuedates(DBSchema.GROUP_MESSAGE_TABLE_NAME, DBSchema.GROUP_MESSAGE_GROUP_ID, groupId, duedate, expireTime);
-        }
-
-        private List<string> UpdateDuedates(string table, string roomColumn, long roomId, long duedate, long expireTime)
         {
             if (duedate < 5 * 60 * 1000 || duedate >= 40L * 365 * 24 * 60 * 60 * 1000)
             {
                 return new List<string>();
             }
-            string room = " WHERE " + roomColumn + " = @room AND ";
-            List<string> expired = QuerySql("SELECT " + DBSchema.MESSAGE_MSG + " FROM " + table + room + DBSchema.MESSAGE_SERVER_TIME + " < @expire;",
-                reader => reader[DBSchema.MESSAGE_MSG].ToString(), "@room", roomId, "@expire", expireTime);
-            ExecuteSql("DELETE FROM " + table + room + DBSchema.MESSAGE_SERVER_TIME + " < @expire;", "@room", roomId, "@expire", expireTime);
-            ExecuteSql("UPDATE " + table + " SET " + DBSchema.MESSAGE_DUEDATE + " = " + DBSchema.MESSAGE_SERVER_TIME + " + @duedate" + room + "("
-                + DBSchema.MESSAGE_DUEDATE + " = 0 OR " + DBSchema.MESSAGE_DUEDATE + " > " + DBSchema.MESSAGE_SERVER_TIME + " + @duedate);",
-                "@room", roomId, "@duedate", duedate);
+            const string room = " WHERE " + DBSchema.GROUP_MESSAGE_GROUP_ID + " = @room AND ";
+            List<string> expired = QuerySql("SELECT " + DBSchema.GROUP_MESSAGE_MSG + " FROM " + DBSchema.GROUP_MESSAGE_TABLE_NAME + room + DBSchema.GROUP_MESSAGE_SERVER_TIME
+                + " < @expire;", reader => reader[DBSchema.GROUP_MESSAGE_MSG].ToString(), "@room", groupId, "@expire", expireTime);
+            ExecuteSql("DELETE FROM " + DBSchema.GROUP_MESSAGE_TABLE_NAME + room + DBSchema.GROUP_MESSAGE_SERVER_TIME + " < @expire;", "@room", groupId, "@expire", expireTime);
+            ExecuteSql("UPDATE " + DBSchema.GROUP_MESSAGE_TABLE_NAME + " SET " + DBSchema.GROUP_MESSAGE_DUEDATE + " = " + DBSchema.GROUP_MESSAGE_SERVER_TIME + " + @duedate"
+                + room + "(" + DBSchema.GROUP_MESSAGE_DUEDATE + " = 0 OR " + DBSchema.GROUP_MESSAGE_DUEDATE + " > " + DBSchema.GROUP_MESSAGE_SERVER_TIME + " + @duedate);",
+                "@room", groupId, "@duedate", duedate);
             return expired;
         }
 
@@ -1073,6 +1078,25 @@ namespace LorraRex.DB
                 return null;
             }
             return resMsg;
+        }
+
+        // from DBManager.86, as it stood
+        public void UpdateMessageCheckedKeyword(long msgId, bool isCheckedKeyword, bool isGroup)
+        {
+            if (ConstantUtil.USE_LETSTALK_STORE)
+            {
+                UpdateMessageCheckedKeywordV2(msgId, isCheckedKeyword, isGroup);
+                return;
+            }
+
+            SQLiteConnection conn = CreateConnection(true);
+            string sql = "UPDATE " + (isGroup ? DBSchema.GROUP_MESSAGE_TABLE_NAME : DBSchema.MESSAGE_TABLE_NAME)
+                   + " SET is_checked_keyword = $is_checked_keyword WHERE id = $msg_id";
+            SQLiteCommand cmd = new(conn);
+            cmd.CommandText = sql;
+            cmd.Parameters.AddWithValue("$is_checked_keyword", isCheckedKeyword ? 1 : 0);
+            cmd.Parameters.AddWithValue("$msg_id", msgId);
+            cmd.ExecuteNonQuery();
         }
     }
 }

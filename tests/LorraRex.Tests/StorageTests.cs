@@ -98,10 +98,38 @@ namespace LorraRex.Tests
             db.UpdateEditDisplayName(friend, "Eddie");
             db.UpdatePhotoKey(friend, "photo-1");
             Assert.True(db.SetContactMsgDeleteTime(friend.ID, 60000));
+            // the profile handler: user id, deleted account, a new public key, the key messages are encoded with, post-quantum versions
+            db.UpdateUserId("friend_e", 99);
+            db.UpdateContactIsDelete(friend, 1);
+            Assert.Equal(1, db.UpdatePKeyCreateDate(friend.ID, 1700000000123));
+            db.UpdateContactEncodeHashID(friend.ID, 17);
+            db.UpdateContactPQVersion(friend.ID, 2);
+            db.UpdateContactPQKeyVersion(friend.ID, 3);
             DBManager.CloseDB();
 
             Contact kept = DBManager.GetInstance().GetContactByAccountName("friend_e");
             Assert.Equal((true, true, "Eddie", "photo-1", 60000L), (kept.Mute, kept.Favorite, kept.EditDisplayName, kept.PhotoKey, kept.MsgDeleteSec));
+            Assert.Equal((99L, true, 1700000000123L, 17L, 2L, 3L), (kept.UserId, kept.IsDelete, kept.DefaultKeyCreateDate, kept.EncodeHashID, kept.PQVersion, kept.PQKeyVersion));
+        }
+
+        [Fact]
+        public void The_safe_box_group_and_post_quantum_keys_are_read_back_as_they_were_saved()
+        {
+            DBManager db = AppState.SignIn("keys");
+
+            // KeepManager keeps the safe box's key, then reads it to open the notes
+            db.SaveSafeBoxKey(55, "box-key");
+            Assert.Equal(("box-key", 55L), (db.GetSafeBoxKey().Key, db.GetSafeBoxKey().HashID));
+
+            // DataManager keeps a group's key and finds it by group, type and id
+            Assert.Equal("group-key", db.SaveGroupKey(5001, 1, 7, "group-key").Key);
+            Assert.Equal("group-key", db.GetGroupKey(5001, 1, 7).Key);
+            Assert.Null(db.GetGroupKey(5001, 1, 8));
+
+            // SendMessageManager keeps the post-quantum key of a key version
+            db.SavePQKey("friend_g", 3, "kem", "ecdh", 1, 2);
+            Assert.Equal(("kem", "ecdh", 1L, 2L), (db.GetContactPQKey("friend_g", 3).KemSecret, db.GetContactPQKey("friend_g", 3).EcdhSecret,
+                db.GetContactPQKey("friend_g", 3).SelfVersion, db.GetContactPQKey("friend_g", 3).ContactVersion));
         }
 
         [Fact]
