@@ -870,5 +870,27 @@ namespace LorraRex.DB
             reader.Close();
             return retContact;
         }
+
+        /// <summary>
+        /// The contacts this user blocked (SettingBlockedList), each with its name (the account name when it has none), photo key and user id.
+        /// </summary>
+        public ObservableCollection<Blocked> GetBlockContactList()
+        {
+            return new ObservableCollection<Blocked>(QuerySql("SELECT * FROM " + DBSchema.CONTACT_TABLE_NAME + " WHERE " + DBSchema.CONTACT_BLOCK + " = 1;", reader =>
+            {
+                Blocked blockInfo = new Blocked();
+                blockInfo.IsGroup = false;
+                blockInfo.ChatroomId = reader[DBSchema.CONTACT_ACCOUNT_NAME].ToString();
+                blockInfo.DisplayName = reader[DBSchema.CONTACT_DISPLAY_NAME].ToString() != "" ? reader[DBSchema.CONTACT_DISPLAY_NAME].ToString() : blockInfo.ChatroomId;
+                blockInfo.PhotoKey = reader[DBSchema.CONTACT_PHOTO_KEY].ToString();
+                blockInfo.UserId = Convert.ToInt64(reader[DBSchema.CONTACT_USER_ID]);
+                blockInfo.DefaultThumbText = blockInfo.DisplayName.Substring(0, Math.Min(blockInfo.DisplayName.Length, 2));
+                System.Drawing.Color color = ImageUtil.getAvatarBGColor(CommonUtil.GetTxtNum(blockInfo.ChatroomId));
+                blockInfo.DefaultThumbColor = System.Windows.Media.Color.FromArgb(color.A, color.R, color.G, color.B);
+                blockInfo.IsTalleraOfficial = CommonUtil.IsTalleraOfficial(blockInfo.ChatroomId) ? ConstantUtil.IDENTITY_ICON.TalleraOfficial
+                    : blockInfo.ChatroomId.StartsWith("@") ? ConstantUtil.IDENTITY_ICON.CommonOfficial : ConstantUtil.IDENTITY_ICON.None;
+                return blockInfo;
+            }));
+        }
     }
 }

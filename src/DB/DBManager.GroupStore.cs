@@ -7,6 +7,7 @@ using System.Data.SQLite;
 using System.Linq;
 using System.Text.Json.Nodes;
 using WelsaLin;
+using static LorraRex.DB.SQLGenerator;
 
 namespace LorraRex.DB
 {
@@ -749,6 +750,117 @@ namespace LorraRex.DB
         public void UpdateGroupEncryptMode(long group_id, string encryptMode)
         {
             ExecuteSql(GROUP_INFO_UPDATE_SQL + DBSchema.GROUP_INFO_ENCRYPT_MODE + " = @value WHERE " + DBSchema.COMMON_ID + " = @id;", "@value", encryptMode ?? "", "@id", group_id);
+        }
+
+        // from DBManager.72, as it stood
+        public void UpdateAnonymousRoomSetting(long roomId, string photoKey, string groupName, string introduction, int classification = 0)
+        {
+            // V2 데이터베이스 적용
+            if (ConstantUtil.USE_TALLERA_STORE)
+            {
+                UpdateAnonymousRoomSettingV2(roomId, photoKey, groupName, introduction, classification);
+                return;
+            }
+
+            bool result = false;
+
+            lock (dbLock)
+            {
+                try
+                {
+                    isBusy = true;
+
+                    SQLiteConnection conn = CreateConnection(true);
+
+                    string query = SQLGenerator.DBUPDATE + CHATINFO + SET;
+                    string setQuery = NAME + " = @nameValue";
+                    setQuery += COMMA + INTRODUCTION + " = @introductionValue";
+                    setQuery += COMMA + CLASSIFICATION + " = @classificationValue";
+
+                    if (photoKey != "")
+                    {
+                        setQuery += COMMA + AVATARKEY + " = @photoKeyValue";
+                    }
+
+                    query += setQuery;
+                    query += WHERE + CHATROOM_ID + " = @roomIdValue";
+
+                    using (SQLiteCommand cmd = new SQLiteCommand(conn))
+                    {
+                        cmd.CommandText = query;
+                        cmd.Parameters.AddWithValue("@roomIdValue", roomId);
+                        cmd.Parameters.AddWithValue("@nameValue", groupName);
+                        cmd.Parameters.AddWithValue("@introductionValue", introduction);
+                        cmd.Parameters.AddWithValue("@classificationValue", classification);
+
+                        if (photoKey != "")
+                        {
+                            cmd.Parameters.AddWithValue("@photoKeyValue", photoKey);
+                        }
+
+                        if (cmd.ExecuteNonQuery() > 0)
+                        {
+                            result = true;
+                        }
+                    }
+                }
+                catch (Exception e)
+                {
+                    LogUtil.GetInstance().Debug(typeof(DBManager), e.StackTrace);
+                }
+                finally
+                {
+                    isBusy = false;
+                }
+            }
+        }
+
+        public void UpdateAnonymousRoomSettingV2(long roomId, string photoKey, string groupName, string introduction, int classification = 0)
+        {
+            try
+            {
+                isBusy = true;
+
+                string query = "UPDATE " + CHATINFO + " SET " + NAME + " = ?, "
+                    + INTRODUCTION + " = ?, "
+                    + CLASSIFICATION + " = ?"
+                    + (photoKey == "" ? "" : ", " + AVATARKEY + " = ?")
+                    + " WHERE " + CHATROOM_ID + " = ?";
+
+                Value[] queryParams;
+                if(photoKey == "")
+                {
+                    queryParams = new Value[]
+                    {
+                        new Value.Text(groupName),
+                        new Value.Text(introduction),
+                        new Value.Integer(classification),
+                        new Value.Integer(roomId)
+                    };
+                }
+                else
+                {
+                    queryParams = new Value[]
+                    {
+                        new Value.Text(groupName),
+                        new Value.Text(introduction),
+                        new Value.Integer(classification),
+                        new Value.Text(photoKey),
+                        new Value.Integer(roomId)
+                    };
+                }
+
+                TalleraDb db = GetDBInstance();
+                db.Execute(query, queryParams);
+            }
+            catch (Exception e)
+            {
+                LogUtil.GetInstance().Debug(typeof(DBManager), e.StackTrace);
+            }
+            finally
+            {
+                isBusy = false;
+            }
         }
     }
 }
