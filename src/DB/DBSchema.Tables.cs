@@ -68,7 +68,8 @@ namespace LorraRex.DB
                     {CHATROOM_TYPE} INTEGER NOT NULL DEFAULT 0,
                     {CHATROOM_BACKGROUND_FILE_NAME} TEXT NOT NULL DEFAULT '',
                     {CHATROOM_DRAFT_TIME} INTEGER NOT NULL DEFAULT 0,
-                    {CHATROOM_SHOW} INTEGER NOT NULL DEFAULT 0
+                    {CHATROOM_SHOW} INTEGER NOT NULL DEFAULT 0,
+                    {CHATROOM_LAST_SHOW_TIME} INTEGER NOT NULL DEFAULT 0
                     );";
         }
 
@@ -157,7 +158,8 @@ namespace LorraRex.DB
                     {GROUP_INFO_ILLEGAL_ALERT} INTEGER NOT NULL DEFAULT 0,
                     {GROUP_INFO_MAIN_CHATROOM_ID} INTEGER NOT NULL DEFAULT 0,
                     {GROUP_INFO_IS_PRIVATE} INTEGER NOT NULL DEFAULT 0,
-                    {GROUP_INFO_IS_MENTIONED} INTEGER NOT NULL DEFAULT 0
+                    {GROUP_INFO_IS_MENTIONED} INTEGER NOT NULL DEFAULT 0,
+                    {GROUP_INFO_LAST_SHOW_TIME} INTEGER NOT NULL DEFAULT 0
                     );";
         }
 
@@ -459,22 +461,6 @@ namespace LorraRex.DB
                     {CONTACT_NEW_FRIEND} AS newFriend, 0 AS requestTime FROM {CONTACT_TABLE_NAME};
                     CREATE TRIGGER IF NOT EXISTS account_contact_update INSTEAD OF UPDATE ON account_contact
                     BEGIN UPDATE {CONTACT_TABLE_NAME} SET {CONTACT_NEW_FRIEND} = NEW.newFriend WHERE {CONTACT_ACCOUNT_NAME} = OLD.accountId; END;";
-        }
-
-        // the table DBManager.43 (UpdateCallMessage, EditMessage, EditGroupMessage) writes
-        public static string GetCreateChatLogTable()
-        {
-            return $@"CREATE TABLE IF NOT EXISTS chatLog (
-                    {COMMON_ID} INTEGER PRIMARY KEY AUTOINCREMENT,
-                    hash_type INTEGER NOT NULL DEFAULT 0,
-                    message_status INTEGER NOT NULL DEFAULT 0,
-                    body TEXT NOT NULL DEFAULT '',
-                    server_time INTEGER NOT NULL DEFAULT 0,
-                    hash_content_key TEXT NOT NULL DEFAULT '',
-                    hash_body TEXT NOT NULL DEFAULT '',
-                    global_id INTEGER NOT NULL DEFAULT 0,
-                    session_key TEXT NOT NULL DEFAULT ''
-                    );";
         }
 
         // the previews of links (UrlLinkData)

@@ -63,5 +63,95 @@ namespace LorraRex.Tests
             db.ResetNewFriend();
             Assert.False(db.GetContactByAccountName("friend_a").NewFriend);
         }
+
+        [Fact]
+        public void A_deleted_chat_stays_out_of_the_chat_list_until_a_new_message_comes()
+        {
+            DBManager db = AppState.SignIn("del");
+            Contact friend = db.AddContact("friend_d", "Friend D", 45, "");
+            long room = db.CreateNewChatRoom(friend.ID, 0);
+            long time = 1700000000000;
+            db.SaveMessage(room, 0, 1, 0, "friend_d", "{\"message\":\"hi\"}", time, 0, "", 0, true, time, time, time, "", 0, 9201);
+            Assert.Single(db.GetCompoundChatRoom(0));
+
+            // the main menu's "delete chat" (MainMenuViewModel.DeleteChats), then the chat list read again after a restart
+            db.UpdateChatroomShow(friend.ID, false);
+            DBManager.CloseDB();
+            db = DBManager.GetInstance();
+            Assert.Empty(db.GetCompoundChatRoom(0));
+
+            // a message that comes later brings the room back
+            long later = LorraRex.Util.TimeUtil.GetCurrentMilliseconds() + 1000;
+            db.SaveMessage(room, 0, 1, 0, "friend_d", "{\"message\":\"back\"}", later, 0, "", 0, true, later, later, later, "", 0, 9202);
+            Assert.Equal(room, Assert.Single(db.GetCompoundChatRoom(0)).ChatRoom.ID);
+        }
+
+        [Fact]
+        public void A_contacts_mute_favourite_name_photo_and_message_lifetime_are_kept()
+        {
+            DBManager db = AppState.SignIn("cset");
+            Contact friend = db.AddContact("friend_e", "Friend E", 46, "");
+
+            // the main menu (notifications, favourite), EditContactName, a new profile photo, ChatRoomSetting's message lifetime
+            db.UpdateContactMute("friend_e", true);
+            db.UpdateContactFavorite("friend_e", true);
+            db.UpdateEditDisplayName(friend, "Eddie");
+            db.UpdatePhotoKey(friend, "photo-1");
+            Assert.True(db.SetContactMsgDeleteTime(friend.ID, 60000));
+            // the profile handler: user id, deleted account, a new public key, the key messages are encoded with, post-quantum versions
+            db.UpdateUserId("friend_e", 99);
+            db.UpdateContactIsDelete(friend, 1);
+            Assert.Equal(1, db.UpdatePKeyCreateDate(friend.ID, 1700000000123));
+            db.UpdateContactEncodeHashID(friend.ID, 17);
+            db.UpdateContactPQVersion(friend.ID, 2);
+            db.UpdateContactPQKeyVersion(friend.ID, 3);
+            DBManager.CloseDB();
+
+            Contact kept = DBManager.GetInstance().GetContactByAccountName("friend_e");
+            Assert.Equal((true, true, "Eddie", "photo-1", 60000L), (kept.Mute, kept.Favorite, kept.EditDisplayName, kept.PhotoKey, kept.MsgDeleteSec));
+            Assert.Equal((99L, true, 1700000000123L, 17L, 2L, 3L), (kept.UserId, kept.IsDelete, kept.DefaultKeyCreateDate, kept.EncodeHashID, kept.PQVersion, kept.PQKeyVersion));
+        }
+
+        [Fact]
+        public void The_safe_box_group_and_post_quantum_keys_are_read_back_as_they_were_saved()
+        {
+            DBManager db = AppState.SignIn("keys");
+
+            // KeepManager keeps the safe box's key, then reads it to open the notes
+            db.SaveSafeBoxKey(55, "box-key");
+            Assert.Equal(("box-key", 55L), (db.GetSafeBoxKey().Key, db.GetSafeBoxKey().HashID));
+
+            // DataManager keeps a group's key and finds it by group, type and id
+            Assert.Equal("group-key", db.SaveGroupKey(5001, 1, 7, "group-key").Key);
+            Assert.Equal("group-key", db.GetGroupKey(5001, 1, 7).Key);
+            Assert.Null(db.GetGroupKey(5001, 1, 8));
+
+            // SendMessageManager keeps the post-quantum key of a key version
+            db.SavePQKey("friend_g", 3, "kem", "ecdh", 1, 2);
+            Assert.Equal(("kem", "ecdh", 1L, 2L), (db.GetContactPQKey("friend_g", 3).KemSecret, db.GetContactPQKey("friend_g", 3).EcdhSecret,
+                db.GetContactPQKey("friend_g", 3).SelfVersion, db.GetContactPQKey("friend_g", 3).ContactVersion));
+        }
+
+        [Fact]
+        public void An_edited_message_and_a_call_brought_up_to_date_are_kept_on_the_message()
+        {
+            DBManager db = AppState.SignIn("edit");
+            long room = db.CreateNewChatRoom(db.AddContact("friend_f", "Friend F", 47, "").ID, 0);
+            long time = 1700000000000;
+            long id = db.SaveMessage(room, 0, 1, 0, "friend_f", "{\"message\":\"hi\"}", time, 0, "", 0, true, time, time, time, "", 0, 9301);
+
+            // an edit from the sender (MessageHandler), and the duplicate check by the global id
+            db.EditMessage(id, 1, 11, "{\"message\":\"hi, edited\"}", time + 5);
+            Message edited = db.GetMessageByID(id);
+            Assert.Equal(("{\"message\":\"hi, edited\"}", 11, time + 5), (edited.OriMsg, edited.Status, edited.ServerTime));
+            Assert.Equal(room, db.CheckMessageDuplicateByGlobalId(9301));
+
+            // a call record kept under its call key, then its duration, state and global id (MessageHandler.SaveCallMessage)
+            long call = db.SaveMessage(room, LorraRex.Util.ConstantUtil.MQTT_MSG_TYPE_CALL, 1, -1, "friend_f", "0", time, 0, "call-key", 0, true, time, time, time, "uuid");
+            Assert.Equal(call, db.GetCallMessage("call-key").ID);
+            db.UpdateCallMessage(call, 42, 2, time + 9, 9302, "uuid-2");
+            Message updated = db.GetMessageByID(call);
+            Assert.Equal(("42", 2, 9302L), (updated.OriMsg, updated.Status, updated.GlobalID));
+        }
     }
 }
