@@ -162,6 +162,7 @@ namespace LorraRex.Mqtt
             }
         }
 
+        // the user's topics that MqttMainHandler hands to a handler
         private List<string> GetTopics(string account)
         {
             return new List<string>
@@ -171,13 +172,10 @@ namespace LorraRex.Mqtt
                 MqttTopics.TOPIC_ANNOUNCE,
                 string.Format(MqttTopics.TOPIC_PERSON_ANNOUNCE, account),
                 string.Format(MqttTopics.TOPIC_MESSAGEBOX, account),
-                string.Format(MqttTopics.TOPIC_SECURE_MESSAGEBOX, account),
                 string.Format(MqttTopics.TOPIC_REMOTE_CONTROL, account),
                 MqttTopics.TOPIC_SYS_REMOTE_CONTROL,
                 string.Format(MqttTopics.TOPIC_USER_NOTIFY, account),
                 string.Format(MqttTopics.TOPIC_CALL_INVITE, account),
-                string.Format(MqttTopics.TOPIC_SECRET_BASE, account),
-                string.Format(MqttTopics.TOPIC_ANNOUNCEMENT, account),
             };
         }
 
