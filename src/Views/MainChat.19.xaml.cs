@@ -208,6 +208,8 @@ namespace LorraRex.Views
             if (lastFeedback != null && lastFeedback.HasChanged)
             {
                 viewModel.SendFeedbackMessage(msg, lastFeedback);
+                // the recent emojis FeedbackMoreDialog offers first
+                FeedbackEmojiManager.GetInstance().AddEmojiHistory(lastFeedback.FeedbackValue);
             }
         }
 
