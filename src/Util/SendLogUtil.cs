@@ -28,7 +28,8 @@ namespace LorraRex.Util
             }
 
             DirectoryInfo d = new DirectoryInfo(folder);
-            FileInfo[] files = d.GetFiles("*.dmp", SearchOption.TopDirectoryOnly);
+            // the log zips SendLog made and could not send (it deletes each one it sent)
+            FileInfo[] files = d.GetFiles("*.zip", SearchOption.TopDirectoryOnly);
 
             ThreadPool.QueueUserWorkItem(delegate
             {
