@@ -28,8 +28,7 @@ namespace LorraRex.Util
             }
 
             DirectoryInfo d = new DirectoryInfo(folder);
-            // the log zips SendLog made and could not send (it deletes each one it sent)
-            FileInfo[] files = d.GetFiles("*.zip", SearchOption.TopDirectoryOnly);
+            FileInfo[] files = d.GetFiles("*.dmp", SearchOption.TopDirectoryOnly);
 
             ThreadPool.QueueUserWorkItem(delegate
             {
