@@ -437,7 +437,8 @@ namespace LorraRex
             else if (e.Key == Key.F1)
             {
                 e.Handled = true;
-                BtnSetting_Click(sender, e);
+                // F1 opens the hot-key panel, as in every other window
+                ShowOwnedDialog(new SettingWindow(12));
             }
             else if (e.Key == Key.F2)
             {
