@@ -113,12 +113,12 @@ namespace LorraRex.Views
             {
                 CustomDialog dialog = new CustomDialog
                 {
-                    Title = string.Format(Application.Current.Resources[nameof(ResourceKeys.PrUnblockTitle)].ToString(), contact.NameForDisplay),
-                    WindowTitle = string.Format(Application.Current.Resources[nameof(ResourceKeys.PrUnblockTitle)].ToString(), contact.NameForDisplay),
+                    Title = string.Format(Application.Current.Resources["profile_unblock_name"].ToString(), contact.NameForDisplay),
+                    WindowTitle = string.Format(Application.Current.Resources["profile_unblock_name"].ToString(), contact.NameForDisplay),
                     WindowStartupLocation = WindowStartupLocation.CenterOwner,
-                    DialogMessage = string.Format(Application.Current.Resources[nameof(ResourceKeys.PrUnblockContent)].ToString(), contact.NameForDisplay),
-                    Button1Label = Application.Current.Resources[nameof(ResourceKeys.BCancel)].ToString(),
-                    Button2Label = Application.Current.Resources[nameof(ResourceKeys.ButtonUnblock)].ToString(),
+                    DialogMessage = string.Format(Application.Current.Resources["profile_unblock_confirm_name"].ToString(), contact.NameForDisplay),
+                    Button1Label = Application.Current.Resources["Cancel"].ToString(),
+                    Button2Label = Application.Current.Resources["profile_unblock_btn"].ToString(),
                     Button2Click = (obj, ee) =>
                     {
                         if (contact.UserId > 0)

@@ -1414,19 +1414,20 @@ namespace LorraRex.DB.Data
 
                 long roomId = CommonUtil.ParseToLong(fileObj[KEY_FILE_ROOMID].ToString());
                 string objectId = fileObj[KEY_FILE_OBJECTID].ToString();
-                string fileName = CommonUtil.GetStringFromJson(fileObj, KEY_FILE_OBJECTID, "");
+                // UploadNoteUtil.GetNoteFilesJArray writes the name in Base64, its size in pixels and its creator's id
+                string fileName = SecureUtil.DecodeBase64(CommonUtil.GetStringFromJson(fileObj, DataConstant.JSON_KEY_FILE_NAME, ""));
                 long size = CommonUtil.ParseToLong(fileObj[KEY_FILE_SIZE].ToString());
                 long createTime = CommonUtil.ParseToLong(fileObj[KEY_FILE_CREATETIME].ToString());
 
-                int width = CommonUtil.GetIntFromJson(fileObj, KEY_FILE_OBJECTID, FileImage.DEFAULT_THUMBNAIL_WIDTH);
-                int height = CommonUtil.GetIntFromJson(fileObj, KEY_FILE_CREATOR_DISPLAYNAME, FileImage.DEFAULT_THUMBNAIL_HEIGHT);
-                long creatorIdStr = CommonUtil.GetLongFromJson(fileObj, KEY_FILE_CREATETIME, creatorId);
+                int width = CommonUtil.GetIntFromJson(fileObj, DataConstant.JSON_KEY_FILE_WIDTH, FileImage.DEFAULT_THUMBNAIL_WIDTH);
+                int height = CommonUtil.GetIntFromJson(fileObj, DataConstant.JSON_KEY_FILE_HEIGHT, FileImage.DEFAULT_THUMBNAIL_HEIGHT);
+                long creatorIdStr = CommonUtil.GetLongFromJson(fileObj, DataConstant.JSON_KEY_CREATOR_ID, creatorId);
 
                 string creatorDisplayName = CommonUtil.GetStringFromJson(fileObj, KEY_FILE_CREATOR_NAME, creatorName);
 
                 PostFileData postFileData = new PostFileData(roomId, objectId,
                     CommonUtil.GetStringFromJson(fileObj, KEY_FILE_CREATOR_NAME, ""), creatorIdStr, creatorDisplayName,
-                    fileName, size, width, height, createTime, "", "");
+                    fileName, size, width, height, createTime, CommonUtil.GetStringFromJson(fileObj, KEY_FILE_THUMBNAIL_OBJECTID, ""), "");
 
                 postFileData.ImageSize.Width = width;
                 postFileData.ImageSize.Height = height;
