@@ -59,8 +59,8 @@ namespace LorraRex.Views
             TransToAlbum(filePaths, defaultNames);
         }
 
-        /// <summary>Editing a post.</summary>
-        public CreateMomentWindow(MomentData momentData) : this(momentData, "", "", momentData.RoomId)
+        /// <summary>Editing a post, or (no post) a new moment of the moment window, public until set otherwise.</summary>
+        public CreateMomentWindow(MomentData momentData) : this(momentData, "", "", momentData?.RoomId ?? Constants.ROOM_ID_MOMENT_PUBLIC)
         {
         }
 
@@ -78,6 +78,11 @@ namespace LorraRex.Views
                 viewModel.Type = type;
             }
             viewModel.SubTitle = roomDisplayText;
+            if (CommonUtil.IsMomentRoomId(RoomId))
+            {
+                // the publish setting GetRoomId reads back
+                SetPublishSetting(RoomId);
+            }
             viewModel.Identify = RoomId + "_" + (momentData == null ? "moment" : momentData.NoteId.ToString());
             if (momentData != null)
             {

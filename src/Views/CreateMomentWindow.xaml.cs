@@ -415,14 +415,15 @@ namespace LorraRex.Views
       if (!CommonUtil.IsMomentRoomId(this.RoomId))
         return this.RoomId;
       string roomId = Constants.MomentRoomId.ContactRoomId;
-      if (this.viewModel.PublicSetting.Equals(Application.Current.Resources[(object) "post_send_setting_4_text"].ToString()))
-        roomId = Constants.MomentRoomId.ContactRoomId;
-      else if (this.viewModel.PublicSetting.Equals(Application.Current.Resources[(object) "post_send_setting_3_text"].ToString()))
-        roomId = Constants.MomentRoomId.ContactRoomId;
-      else if (this.viewModel.PublicSetting.Equals(Application.Current.Resources[(object) "post_send_setting_1_text"].ToString()))
-        roomId = Constants.MomentRoomId.ContactRoomId;
-      else if (this.viewModel.PublicSetting.Equals(Application.Current.Resources[(object) "post_send_setting_2_text"].ToString()))
-        roomId = Constants.MomentRoomId.ContactRoomId;
+      // the texts SetPublishSetting shows for each moment room
+      if (this.viewModel.PublicSetting.Equals(Application.Current.Resources[(object) "PublicSettingReceiverSpecific"].ToString()))
+        roomId = Constants.ROOM_ID_SPECIFIC;
+      else if (this.viewModel.PublicSetting.Equals(Application.Current.Resources[(object) "PublicSettingFriend"].ToString()))
+        roomId = Constants.ROOM_ID_MOMENT_FRIENDS;
+      else if (this.viewModel.PublicSetting.Equals(Application.Current.Resources[(object) "PublicSettingPublic"].ToString()))
+        roomId = Constants.ROOM_ID_MOMENT_PUBLIC;
+      else if (this.viewModel.PublicSetting.Equals(Application.Current.Resources[(object) "PublicSettingPrivate"].ToString()))
+        roomId = Constants.ROOM_ID_MOMENT_PRIVATE;
       return roomId;
     }
 
