@@ -335,6 +335,8 @@ namespace LorraRex.ViewModel
                     }
                     break;
                 case MainChatActionType.ViaNotification:
+                case MainChatActionType.ScrollToMessage:
+                case MainChatActionType.ScrollToMessageAndOpenReminder:
                     if (action.Param is NotificationMsgData)
                     {
                         NotificationMsgData data = action.Param as NotificationMsgData;

@@ -255,8 +255,8 @@ namespace LorraRex.Views
                 CustomDialog dialog = new CustomDialog()
                 {
                     DialogMessage = Application.Current.Resources["TextNotice09"].ToString(),
-                    Button1Label = Application.Current.Resources["TextConfim"].ToString(),
-                    Button2Label = Application.Current.Resources["TextCancel"].ToString(),
+                    Button1Label = Application.Current.Resources["TextCancel"].ToString(),
+                    Button2Label = Application.Current.Resources["TextConfim"].ToString(),
                     WindowStartupLocation = WindowStartupLocation.CenterOwner,
                     ResizeMode = ResizeMode.NoResize
                 };
