@@ -282,7 +282,7 @@ namespace LorraRex.Views
                 for (int i = 0; i < list.Count; i++)
                 {
                     JsonObject memberTemp = list[i] as JsonObject;
-                    string mid = memberTemp[Define.USER_ID].ToString();
+                    string mid = memberTemp[GroupInfo.JSON_KEY_MEMBER_LIST_ACCOUNT].ToString();
                     int role = (int)(memberTemp[Define.LEVEL] == null ? 0 : memberTemp[Define.LEVEL]);
                     if (role >= 9)
                     {
