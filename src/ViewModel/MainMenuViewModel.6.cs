@@ -48,7 +48,7 @@ namespace LorraRex.ViewModel
                 }
                 else
                 {
-                    WeakReferenceMessenger.Default.Send(new MainChatAction { Type = MainChatActionType.ScrollToMessage, Param = new long[] { globalId, 0 } });
+                    WeakReferenceMessenger.Default.Send(new MainChatAction { Type = MainChatActionType.ScrollToMessage, Param = new long[] { globalId, 1 } });
                 }
             }
             else
