@@ -278,5 +278,32 @@ namespace LorraRex.DB
             }
             return null;
         }
+
+        // from DBManager.55, as it stood
+        /// <summary>
+        /// 마지막 메시지 정보 갱신<br />
+        /// 챗팅 메세지 삭제시 호출
+        /// </summary>
+        /// <param name="account"></param>
+        public void ResetLastMessage(String account)
+        {
+            ChatRoom chatRoom = DataManager.GetInstance().GetOrCreateChatRoom(account);
+
+            Message last_message = GetLastMessage(chatRoom.ID);
+            if (last_message == null)
+            {
+                UpdateChatRoomLastMessage(chatRoom.ID, -1, -1);
+                DataManager.GetInstance().SetLastMessage(chatRoom.ID, null);
+
+                chatRoom.LastMsgID = -1;
+            }
+            else
+            {
+                UpdateChatRoomLastMessage(chatRoom.ID, last_message.ID, last_message.ServerTime);
+                DataManager.GetInstance().SetLastMessage(chatRoom.ID, last_message);
+
+                chatRoom.LastMsgID = last_message.ID;
+            }
+        }
     }
 }

@@ -892,5 +892,44 @@ namespace LorraRex.DB
                 return blockInfo;
             }));
         }
+
+        /// <summary>
+        /// The enterprise members an op user picks from (AddMemberListViewModel, AddGroupMemberWindowViewModel), as DBManager.55 built them.
+        /// </summary>
+        public void GetEnterpriseMemberList(ref List<Contact> fList)
+        {
+            fList.Clear();
+            foreach (string[] member in GetEnterpriseMembers())
+            {
+                fList.Add(new Contact(0, member[0], "", member[1], editDisplayName: member[1], photoKey: member[2], haveKey: member[3] == "1",
+                    textBubbleColor: DataManager.GetInstance().GetTextBubbleColor()));
+            }
+        }
+
+        // the enterprise members as the main menu's contact list shows them, each with its photo under the members' photo folder
+        public void GetEnterpriseMemberList(ref List<CompoundContact> fList)
+        {
+            fList.Clear();
+            foreach (string[] member in GetEnterpriseMembers())
+            {
+                string photo_name = member[2] == "" ? "" : System.IO.Path.Combine(DataManager.GetInstance().GetFolder() + DB_Constants.FOLDER_EMP_PHOTO + member[0], member[2] + DB_Constants.THUMBNAIL_EXT);
+                fList.Add(new CompoundContact(member[0], member[1], photo_name, "", 0, (int)Constants.CONTACT_TYPE.EMP));
+            }
+        }
+
+        // account name, display name, photo key and have key (1 or 0) of each enterprise member
+        private List<string[]> GetEnterpriseMembers()
+        {
+            return QuerySql("SELECT * FROM " + DBSchema.ENTERPRISE_TABLE_NAME + ";", reader => new[] { reader[DBSchema.ENTERPRISE_ACCOUNT_NAME].ToString(),
+                reader[DBSchema.ENTERPRISE_DISPLAY_NAME].ToString(), reader[DBSchema.ENTERPRISE_PHOTO_KEY].ToString(), reader[DBSchema.ENTERPRISE_HAVE_KEY].ToString() });
+        }
+
+        // an enterprise member from the server's list (MainMenuViewModel.InitEnterpriseList); a member already kept takes the new values
+        public void AddEnterpriseMember(string user_name, string display_name, string photo_key, bool have_key)
+        {
+            ExecuteSql("INSERT OR REPLACE INTO " + DBSchema.ENTERPRISE_TABLE_NAME + "(" + DBSchema.ENTERPRISE_ACCOUNT_NAME + ", " + DBSchema.ENTERPRISE_DISPLAY_NAME + ", "
+                + DBSchema.ENTERPRISE_PHOTO_KEY + ", " + DBSchema.ENTERPRISE_HAVE_KEY + ") VALUES(@user_name, @display_name, @photo_key, @have_key);",
+                "@user_name", user_name, "@display_name", display_name ?? "", "@photo_key", photo_key ?? "", "@have_key", have_key ? 1 : 0);
+        }
     }
 }

@@ -862,5 +862,33 @@ namespace LorraRex.DB
                 isBusy = false;
             }
         }
+
+        // from DBManager.55, as it stood
+        /// <summary>
+        /// 마지막 메시지 정보 갱신<br />
+        /// 챗팅 메세지 삭제시 호출
+        /// </summary>
+        /// <param name="groupID"></param>
+        public void ResetGroupLastMessage(long groupID)
+        {
+            GroupMessage last_message = GetLastGroupMessage(groupID);
+
+            if (last_message == null)
+            {
+                UpdateGroupLastMessageID(groupID, -1, -1);
+                DataManager.GetInstance().SetGroupLastMessage(groupID, null);
+                GroupInfo groupInfo = DataManager.GetInstance().GetGroupInfo(groupID);
+                groupInfo.LastMsgID = -1;
+            }
+            else
+            {
+                UpdateGroupLastMessageID(groupID, last_message.ID, last_message.ServerTime);
+                DataManager.GetInstance().SetGroupLastMessage(groupID, last_message);
+
+                GroupInfo groupInfo = DataManager.GetInstance().GetGroupInfo(groupID);
+                groupInfo.LastMsgID = last_message.ID;
+            }
+        }
+
     }
 }

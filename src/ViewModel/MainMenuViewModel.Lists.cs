@@ -434,10 +434,17 @@ namespace LorraRex.ViewModel
         {
             AccountManager.GetInstance().GetEnterpriseList((data) =>
             {
-                JsonObject response = data as JsonObject;
-                if (CommonUtil.GetIntFromJson(response, AccountManager.RequestField.result.ToString(), 0) == 1)
+                // GetEnterpriseList hands on the parsed list; its members are kept for the member pickers and shown from there
+                Api.Account.Data.EnterpriseList response = data as Api.Account.Data.EnterpriseList;
+                if (response?.enterprise_member != null)
                 {
-                    EnterpriseList = ParseUserRecords(response, (int)ConstantUtil.SearchType.PUBLIC_USER);
+                    foreach (Api.Account.Data.EnterpriseData member in response.enterprise_member)
+                    {
+                        DBManager.GetInstance().AddEnterpriseMember(member.user_name, member.nickname, member.photo, member.defaultKey);
+                    }
+                    List<CompoundContact> list = new List<CompoundContact>();
+                    DBManager.GetInstance().GetEnterpriseMemberList(ref list);
+                    EnterpriseList = list;
                     RefreshContactList();
                 }
             }, (e) =>
