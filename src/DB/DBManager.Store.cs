@@ -82,6 +82,27 @@ namespace LorraRex.DB
             ExecuteSql("DELETE FROM " + DBSchema.ALBUM_MEDIA_TABLE_NAME + " WHERE " + DBSchema.ALBUM_MEDIA_ID + " = @album_id;", "@album_id", albumId);
         }
 
+        // the images of an album being sent (MainChatViewModel.SaveAlbumMessage; albumFiles: small name, big name, url), in order under the album's id:
+        // the unique id of its message, by which the message reads them back
+        public bool SaveAlbumMedias(string albumId, string zipPassword, List<Tuple<string, string, string>> albumFiles, bool isGroup, long chatroomId, string myUserName)
+        {
+            long currentTime = TimeUtil.GetCurrentMilliseconds();
+            for (int i = 0; i < albumFiles.Count; i++)
+            {
+                if (InsertSql("INSERT INTO " + DBSchema.ALBUM_MEDIA_TABLE_NAME + "(" + DBSchema.ALBUM_MEDIA_ID + ", " + DBSchema.ALBUM_MEDIA_INDEX + ", " + DBSchema.ALBUM_MEDIA_MSG + ", "
+                    + DBSchema.ALBUM_MEDIA_TR_TIME + ", " + DBSchema.ALBUM_MEDIA_SERVER_TIME + ", " + DBSchema.ALBUM_MEDIA_STATUS + ", " + DBSchema.ALBUM_MEDIA_MSG_TYPE + ", "
+                    + DBSchema.ALBUM_MEDIA_OWNER + ", " + DBSchema.ALBUM_MEDIA_CHATROOM_ID + ", " + DBSchema.ALBUM_MEDIA_IS_GROUP
+                    + ") VALUES(@album_id, @index, @msg, @time, @time, @status, 2, @owner, @chatroom_id, @is_group);",
+                    "@album_id", albumId, "@index", i, "@msg", LorraRex.Mqtt.MqttMessage.CreateImageJson(zipPassword, "", albumFiles[i].Item1, "", albumFiles[i].Item2, "", albumFiles[i].Item3).ToString(),
+                    "@time", currentTime, "@status", (int)SendMsgStatus.Sending, "@owner", myUserName, "@chatroom_id", chatroomId, "@is_group", isGroup ? 1 : 0) == -1)
+                {
+                    DeleteAlbumMediaByAlbumId(albumId);
+                    return false;
+                }
+            }
+            return true;
+        }
+
         #endregion
 
         #region notifications
@@ -881,5 +902,6 @@ namespace LorraRex.DB
 
             return postFileData;
         }
+
     }
 }

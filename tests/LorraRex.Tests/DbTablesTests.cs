@@ -21,5 +21,19 @@ namespace LorraRex.Tests
             Contact member = Assert.Single(members);
             Assert.Equal(("emp_a", "Emp A", "photo1", true), (member.AccountName, member.DisplayName, member.PhotoKey, member.HaveKey));
         }
+
+        // MainChatViewModel.SaveAlbumMessage saves the images under the album id, the unique id its message reads them by
+        [Fact]
+        public void An_album_being_sent_keeps_its_images_under_the_album_id()
+        {
+            DBManager db = AppState.SignIn("alb");
+            var files = new List<Tuple<string, string, string>> { Tuple.Create("s1.jpg", "b1.jpg", ""), Tuple.Create("s2.jpg", "b2.jpg", "") };
+
+            Assert.True(db.SaveAlbumMedias("me@uuid@1", "pw", files, false, 3, "me"));
+            Assert.Contains("s1.jpg", db.GetAlbumMediaMsg(1));
+            Assert.Contains("s2.jpg", db.GetAlbumMediaMsg(2));
+            db.DeleteAlbumMediaByAlbumId("me@uuid@1");
+            Assert.Equal("", db.GetAlbumMediaMsg(1));
+        }
     }
 }
