@@ -890,5 +890,20 @@ namespace LorraRex.DB
             }
         }
 
+        // of the groups (id -> the server's member list time) those whose kept member list time differs, so
+        // GetMessageManager.UpdateLocalGroupMemberData fetches their members and keeps the time (UpdateGroupMemberModifyTime)
+        public Dictionary<long, long> CheckGroupMemberUpdate(Dictionary<long, long> groupInfo)
+        {
+            Dictionary<long, long> groups = new Dictionary<long, long>();
+            foreach (var info in groupInfo)
+            {
+                if (ScalarSql("SELECT " + DBSchema.COMMON_ID + " FROM " + DBSchema.GROUP_INFO_TABLE_NAME + " WHERE " + DBSchema.COMMON_ID + " = @id AND "
+                    + DBSchema.GROUP_INFO_MEMBER_MODIFY_TIME + " != @time;", "@id", info.Key, "@time", info.Value) != null)
+                {
+                    groups.Add(info.Key, info.Value);
+                }
+            }
+            return groups;
+        }
     }
 }

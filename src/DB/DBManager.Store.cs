@@ -903,5 +903,157 @@ namespace LorraRex.DB
             return postFileData;
         }
 
+        // from DBManager.71, as it stood
+        public void DeleteAllTableV2()
+        {
+            lock (dbLock)
+            {
+                try
+                {
+                    isBusy = true;
+                    string sql = "DROP TABLE IF EXISTS " + DBSchema.POST_TABLE_NAME;
+                    LetstalkDb letstalkDb = GetDBInstance();
+                    letstalkDb.Execute(sql);
+
+                    sql = "DROP TABLE IF EXISTS " + DBSchema.POST_TABLE_NAME;
+                    letstalkDb.Execute(sql);
+
+                    sql = "DROP TABLE IF EXISTS " + DBSchema.POST_TABLE_NAME;
+                    letstalkDb.Execute(sql);
+
+                    sql = "DROP TABLE IF EXISTS " + DBSchema.POST_TABLE_NAME;
+                    letstalkDb.Execute(sql);
+
+                    sql = "DROP TABLE IF EXISTS " + DBSchema.SCHEDULE_NOTIFICATION_TABLE;
+                    letstalkDb.Execute(sql);
+
+                    sql = "DROP TABLE IF EXISTS " + DBSchema.SCHEDULE_NOTIFICATION_TABLE_NEW;
+                    letstalkDb.Execute(sql);
+
+                    sql = "DROP TABLE IF EXISTS " + DBSchema.SCHEDULE_NOTIFICATION_TABLE;
+                    letstalkDb.Execute(sql);
+
+                    sql = "DROP TABLE IF EXISTS " + DBSchema.SCHEDULE_NOTIFICATION_TABLE_NEW;
+                    letstalkDb.Execute(sql);
+
+                    int dbVersion = int.Parse(DataManager.GetInstance().GetSetting(SettingKeys.LocalDBVersion));
+                    if (dbVersion <= 40)
+                    {
+                        sql = "DROP TABLE IF EXISTS " + DBSchema.POST_TABLE_NAME;
+                        letstalkDb.Execute(sql);
+                    }
+                    else
+                    {
+                        sql = "DROP TABLE IF EXISTS " + DBSchema.SCHEDULE_NOTIFICATION_TABLE_NEW;
+                        letstalkDb.Execute(sql);
+                    }
+
+                    sql = "DROP TABLE IF EXISTS " + DBSchema.SCHEDULE_REVISION_TABLE_NEW;
+                    letstalkDb.Execute(sql);
+
+                    sql = "DROP TABLE IF EXISTS " + DBSchema.SCHEDULE_NOTIFICATION_TABLE;
+                    letstalkDb.Execute(sql);
+
+                    sql = "DROP TABLE IF EXISTS " + DBSchema.POST_TABLE_NAME;
+                    letstalkDb.Execute(sql);
+
+                    sql = "DROP TABLE IF EXISTS " + DBSchema.SCHEDULE_NOTIFICATION_TABLE;
+                    letstalkDb.Execute(sql);
+
+                    sql = "CREATE TABLE IF NOT EXISTS " + DBSchema.GROUP_SCHEDULE_TABLE_NAME + DBSchema.GROUP_SCHEDULE_TABLE_SCHEME;
+                    letstalkDb.Execute(sql);
+
+                    sql = "DROP TABLE IF EXISTS " + DBSchema.POST_TABLE_NAME;
+                    letstalkDb.Execute(sql);
+
+                    sql = "DROP TABLE IF EXISTS " + DBSchema.SCHEDULE_PET_EVENT_TABLE_NAME;
+                    letstalkDb.Execute(sql);
+
+                    sql = "DROP TABLE IF EXISTS " + DBSchema.SCHEDULE_GROUP_MESSAGE_TABLE_NAME;
+                    letstalkDb.Execute(sql);
+
+                    sql = "DROP TABLE IF EXISTS " + DBSchema.RTC_CALL_TABLE_NAME;
+                    letstalkDb.Execute(sql);
+
+                    sql = "DROP TABLE IF EXISTS " + DBSchema.SCHEDULE_GROUP_MESSAGE_TABLE_NAME;
+                    letstalkDb.Execute(sql);
+
+                    sql = "DROP TABLE IF EXISTS " + DBSchema.RTC_CALL_TABLE_NAME;
+                    letstalkDb.Execute(sql);
+
+                    sql = "DROP TABLE IF EXISTS " + DBSchema.POST_READ_TABLE_NAME;
+                    letstalkDb.Execute(sql);
+
+                    sql = "DROP TABLE IF EXISTS " + DBSchema.TAG_TABLE_NAME;
+                    letstalkDb.Execute(sql);
+
+                    sql = "DROP TABLE IF EXISTS " + DBSchema.TAG_CONTACT_TABLE_NAME;
+                    letstalkDb.Execute(sql);
+
+                    sql = "DROP TABLE IF EXISTS " + DBSchema.SCHEDULE_REVISION_TABLE_NEW;
+                    letstalkDb.Execute(sql);
+
+                    sql = "DROP TABLE IF EXISTS " + DBSchema.SCHEDULE_NOTIFICATION_TABLE;
+                    letstalkDb.Execute(sql);
+
+                    sql = "DROP TABLE IF EXISTS " + DBSchema.SCHEDULE_NOTIFICATION_TABLE_NEW;
+                    letstalkDb.Execute(sql);
+
+                    sql = "DROP TABLE IF EXISTS " + DBSchema.SCHEDULE_REVISION_TABLE_NEW;
+                    letstalkDb.Execute(sql);
+
+                    sql = "DROP TABLE IF EXISTS " + DBSchema.SCHEDULE_NOTIFICATION_TABLE;
+                    letstalkDb.Execute(sql);
+
+                    sql = "DROP TABLE IF EXISTS " + DBSchema.SCHEDULE_REVISION_TABLE_NEW;
+                    letstalkDb.Execute(sql);
+
+                    sql = "DROP TABLE IF EXISTS " + DBSchema.SCHEDULE_GROUP_MESSAGE_TABLE_NAME;
+                    letstalkDb.Execute(sql);
+
+                    sql = "DROP TABLE IF EXISTS " + DBSchema.SCHEDULE_GROUP_MESSAGE_TABLE_NAME;
+                    letstalkDb.Execute(sql);
+
+                    sql = "DROP TABLE IF EXISTS " + DBSchema.POST_TABLE_NAME;
+                    letstalkDb.Execute(sql);
+
+                    sql = "DROP TABLE IF EXISTS " + DBSchema.SCHEDULE_NOTIFICATION_TABLE_NEW;
+                    letstalkDb.Execute(sql);
+
+                    sql = "DROP TABLE IF EXISTS " + DBSchema.GROUP_SCHEDULE_TABLE_NAME;
+                    letstalkDb.Execute(sql);
+
+                    sql = "DROP TABLE IF EXISTS " + DBSchema.SCHEDULE_REVISION_TABLE_NEW;
+                    letstalkDb.Execute(sql);
+
+                    sql = "DROP TABLE IF EXISTS " + DBSchema.SCHEDULE_PET_EVENT_TABLE_NAME;
+                    letstalkDb.Execute(sql);
+
+                    sql = "DROP TABLE IF EXISTS " + DBSchema.SCHEDULE_GROUP_MESSAGE_TABLE_NAME;
+                    letstalkDb.Execute(sql);
+
+                    sql = "DROP TABLE IF EXISTS " + DBSchema.POST_TABLE_NAME;
+                    letstalkDb.Execute(sql);
+                }
+                catch (Exception ex)
+                {
+                    LogUtil.GetInstance().Debug(typeof(DBManager), "DeleteAllTableV2() " + ex.StackTrace);
+                }
+                finally
+                {
+                    isBusy = false;
+                }
+            }
+        }
+
+        public bool GetScreenShotSetting()
+        {
+            return GetSetting(SettingKeys.ScreenShotWithoutLTWindow) == "1" ? true : false;
+        }
+
+        public void SetScreenShotSetting(bool check)
+        {
+            SetSetting(SettingKeys.ScreenShotWithoutLTWindow, check ? "1" : "0");
+        }
     }
 }

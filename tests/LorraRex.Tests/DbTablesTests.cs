@@ -35,5 +35,18 @@ namespace LorraRex.Tests
             db.DeleteAlbumMediaByAlbumId("me@uuid@1");
             Assert.Equal("", db.GetAlbumMediaMsg(1));
         }
+
+        // GetMessageManager.UpdateLocalGroupMemberData fetches the members of the groups whose member list time changed
+        [Fact]
+        public void Groups_to_refresh_and_sub_rooms_are_found_on_group_info()
+        {
+            DBManager db = AppState.SignIn("sub");
+            db.CreateNewGroup(100, 1, "me", -1, "[]", "Main", 1, true);
+            db.CreateNewGroup(101, 1, "me", -1, "[]", "Sub 1", 1, true, mainChatroomId: 100);
+            db.CreateNewGroup(102, 1, "me", -1, "[]", "Sub 2", 1, true, mainChatroomId: 100);
+            db.UpdateGroupMemberModifyTime(100, 5);
+
+            Assert.Equal(new Dictionary<long, long> { [101] = 7 }, db.CheckGroupMemberUpdate(new Dictionary<long, long> { [100] = 5, [101] = 7, [999] = 9 }));
+        }
     }
 }
