@@ -36,7 +36,8 @@ namespace LorraRex.Tests
             Assert.Equal("", db.GetAlbumMediaMsg(1));
         }
 
-        // GetMessageManager.UpdateLocalGroupMemberData fetches the members of the groups whose member list time changed
+        // GetMessageManager.UpdateLocalGroupMemberData fetches the members of the groups whose member list time changed;
+        // deleting a main group deletes its sub rooms (GetSubChatroomIdByMainGroupId), each with its read marks
         [Fact]
         public void Groups_to_refresh_and_sub_rooms_are_found_on_group_info()
         {
@@ -47,6 +48,12 @@ namespace LorraRex.Tests
             db.UpdateGroupMemberModifyTime(100, 5);
 
             Assert.Equal(new Dictionary<long, long> { [101] = 7 }, db.CheckGroupMemberUpdate(new Dictionary<long, long> { [100] = 5, [101] = 7, [999] = 9 }));
+
+            db.SaveGroupRead(101, "ann", 50);
+            Assert.Equal(new List<long> { 101, 102 }, db.GetSubChatroomIdByMainGroupId(100));
+            db.DeleteGroup(101);
+            Assert.Empty(db.GetGroupRead(101));
+            Assert.Equal(new List<long> { 102 }, db.GetSubChatroomIdByMainGroupId(100));
         }
     }
 }
