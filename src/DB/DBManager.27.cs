@@ -122,7 +122,7 @@ namespace LorraRex.DB
                     isBusy = true;
                     using (var cmd = new SQLiteCommand(conn))
                     {
-                        var command = "SELECT " + DB_GROUP_TABLE_COLUMN_NAMES.LINKED_GROUP_ID + " FROM " + DB_TABLE_NAMES.CHAT_DB_GROUPS_TABLE_NAME + " WHERE " + DB_VIEW_QUERY_DEFINES.SUB_CHAT_GROUP_FILTER_STRING;
+                        var command = "SELECT " + DB_GROUP_TABLE_COLUMN_NAMES.LINKED_GROUP_ID + " FROM " + DB_TABLE_NAMES.CHAT_DB_CHAT_TABLE_NAME + " WHERE " + DB_VIEW_QUERY_DEFINES.SUB_CHAT_GROUP_FILTER_STRING;
                         cmd.CommandText = command;
                         cmd.Parameters.AddWithValue(DB_TABLE_DEFINES.P_MAIN_GROUP_ID, mainId);
                         using (var reader = cmd.ExecuteReader())
