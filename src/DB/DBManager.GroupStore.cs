@@ -862,5 +862,48 @@ namespace LorraRex.DB
                 isBusy = false;
             }
         }
+
+        // from DBManager.55, as it stood
+        /// <summary>
+        /// 마지막 메시지 정보 갱신<br />
+        /// 챗팅 메세지 삭제시 호출
+        /// </summary>
+        /// <param name="groupID"></param>
+        public void ResetGroupLastMessage(long groupID)
+        {
+            GroupMessage last_message = GetLastGroupMessage(groupID);
+
+            if (last_message == null)
+            {
+                UpdateGroupLastMessageID(groupID, -1, -1);
+                DataManager.GetInstance().SetGroupLastMessage(groupID, null);
+                GroupInfo groupInfo = DataManager.GetInstance().GetGroupInfo(groupID);
+                groupInfo.LastMsgID = -1;
+            }
+            else
+            {
+                UpdateGroupLastMessageID(groupID, last_message.ID, last_message.ServerTime);
+                DataManager.GetInstance().SetGroupLastMessage(groupID, last_message);
+
+                GroupInfo groupInfo = DataManager.GetInstance().GetGroupInfo(groupID);
+                groupInfo.LastMsgID = last_message.ID;
+            }
+        }
+
+        // of the groups (id -> the server's member list time) those whose kept member list time differs, so
+        // GetMessageManager.UpdateLocalGroupMemberData fetches their members and keeps the time (UpdateGroupMemberModifyTime)
+        public Dictionary<long, long> CheckGroupMemberUpdate(Dictionary<long, long> groupInfo)
+        {
+            Dictionary<long, long> groups = new Dictionary<long, long>();
+            foreach (var info in groupInfo)
+            {
+                if (ScalarSql("SELECT " + DBSchema.COMMON_ID + " FROM " + DBSchema.GROUP_INFO_TABLE_NAME + " WHERE " + DBSchema.COMMON_ID + " = @id AND "
+                    + DBSchema.GROUP_INFO_MEMBER_MODIFY_TIME + " != @time;", "@id", info.Key, "@time", info.Value) != null)
+                {
+                    groups.Add(info.Key, info.Value);
+                }
+            }
+            return groups;
+        }
     }
 }
