@@ -373,6 +373,7 @@ namespace LorraRex.Messages
                 case MqttMessage.MessageType.EMOTICON:
                 case MqttMessage.MessageType.GIF:
                 case MqttMessage.MessageType.PIN:
+                case MqttMessage.MessageType.CONTACT_INFO:
                 case MqttMessage.MessageType.MAP:
                 case MqttMessage.MessageType.FEEDBACK_MSG:
                 case MqttMessage.MessageType.VOICE_CALL_REQ:

@@ -87,9 +87,9 @@ namespace LorraRex.Mqtt
         public const string STICKER_NAME = "stickerName";
 
         // contact card
-        public const string CONTACT_ACCOUNT = "contact_account";
+        public const string CONTACT_ACCOUNT = "account";
         public const string CONTACT_DISPLAY_NAME = "contact_display_name";
-        public const string CONTACT_USERID = "contact_user_id";
+        public const string CONTACT_USERID = "user_id";
         public const string CONTACT_PHOTO_KEY = "contact_photo_key";
 
         // group call
