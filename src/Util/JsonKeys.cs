@@ -10,7 +10,8 @@ namespace LorraRex.Util
         public const string OriUserId = "ori_user_id";
         public const string PhotoPath = "photo_path";
         public const string FilePath = "file_path";
-        public const string JK_USER_NAME = "user_name";
+        // the account of a shared contact card, as MqttMessage.CreateJsonContact writes it (MessageKeyConstant.CONTACT_ACCOUNT)
+        public const string JK_USER_NAME = Mqtt.MessageKeyConstant.CONTACT_ACCOUNT;
         public const string JK_DURATION = "duration";
         public const string JK_FILE_ID = "url";
         public const string JK_LOCAL_PATH = "localPath";

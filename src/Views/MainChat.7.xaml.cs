@@ -65,13 +65,13 @@ public partial class MainChat : UserControl, System.IDisposable, IRecipient<Main
         {
             Message msg = (Message)this.listMessage.ItemContainerGenerator.ItemFromContainer(originalSource);
             JsonObject obj = CommonUtil.GetJsonObjectFromString(msg.Msg);
-            contact_user_name = obj[Mqtt.MessageKeyConstant.CONTACT_ACCOUNT].ToString();
+            contact_user_name = obj[JsonKeys.JK_USER_NAME].ToString();
         }
         else if (this.listMessage.ItemContainerGenerator.ItemFromContainer(originalSource) is GroupMessage)
         {
             GroupMessage msg = (GroupMessage)this.listMessage.ItemContainerGenerator.ItemFromContainer(originalSource);
             JsonObject obj = CommonUtil.GetJsonObjectFromString(msg.Msg);
-            contact_user_name = obj[Mqtt.MessageKeyConstant.CONTACT_ACCOUNT].ToString();
+            contact_user_name = obj[JsonKeys.JK_USER_NAME].ToString();
         }
         if (contact_user_name.Length == 0)
         {
