@@ -1,4 +1,4 @@
-using CommunityToolkit.Mvvm.Messaging;
+﻿using CommunityToolkit.Mvvm.Messaging;
 using GiphyDotNet.Model.Parameters;
 using JWT.Algorithms;
 using LorraRex.Api.Account;
@@ -97,11 +97,11 @@ namespace LorraRex.Views
 					int status = int.Parse(jsonObject["status"].ToString());
 					if (status == 1)
 					{
-						JsonObject fullData = jsonObject["data"] as JsonObject;
+						JsonObject fullData = CommonUtil.GetJsonObjectFromJson(jsonObject, "content");
 						List<KanbanCardTag> tagList = new List<KanbanCardTag>();
-						if (fullData["data"] != null)
+						if (fullData["tags"] != null)
 						{
-							JsonArray tagsArray = fullData["data"] as JsonArray;
+							JsonArray tagsArray = fullData["tags"] as JsonArray;
 
 							for (int i = 0; i < tagsArray.Count; i++)
 							{
