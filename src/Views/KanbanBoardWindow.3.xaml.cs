@@ -713,7 +713,7 @@ namespace LorraRex.Views
             for (int j = 0; j < jarray.Count; j++)
             {
                 var jobj = jarray[j] as JsonObject;
-                var name = jobj["name"].ToString();
+                var name = jobj[GroupInfo.JSON_KEY_MEMBER_LIST_ACCOUNT].ToString();
                 allListt.Add(name);
             }
         }
