@@ -116,7 +116,7 @@ namespace LorraRex.Views
             {
                 return;
             }
-            SetCover(null, "");
+            SetCover(null, "CLEAR");
         }
 
         //カード名編集中のロストフォーカス
