@@ -1,4 +1,4 @@
-﻿using CommunityToolkit.Mvvm.Messaging;
+using CommunityToolkit.Mvvm.Messaging;
 using GiphyDotNet.Model.Parameters;
 using JWT.Algorithms;
 using LorraRex.Api.Account;

@@ -314,6 +314,7 @@ namespace LorraRex.DB.Data
 					{
 						amountOfCards = value;
 					}
+					NotifyPropertyChanged(KanbanPageConst.binding_boardCardList);
 					NotifyPropertyChanged(nameof(AmountOfCards));
 				}
 			}
