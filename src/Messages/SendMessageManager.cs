@@ -87,6 +87,9 @@ static partial class SendMessageManager
             case MqttMessage.MessageType.PIN:
             case MqttMessage.MessageType.STICKER:
             case MqttMessage.MessageType.CONTACT_INFO:
+            case MqttMessage.MessageType.NEW_POST:
+            case MqttMessage.MessageType.SHARE_POST:
+            case MqttMessage.MessageType.NEW_COMMENT:
             case MqttMessage.MessageType.GROUP_CALL:
             case MqttMessage.MessageType.FEEDBACK_MSG:
             case MqttMessage.MessageType.UPLOAD_BURN_AFTER_READING_IMAGE:
