@@ -151,6 +151,20 @@ namespace LorraRex.Tests
             Assert.Equal("Friend U", got.ForwardTitle);
         }
 
+        [Fact]
+        public void A_reply_finds_the_message_it_quotes()
+        {
+            DBManager db = AppState.SignIn("quote");
+            DataManager.GetInstance().GetOrCreateContact("friend_q", "Friend Q", 0);
+            long room = DataManager.GetInstance().GetOrCreateChatRoom("friend_q").ID;
+            db.SaveMessage(room, 0, 1, -1, DataManager.GetInstance().GetAccount(),
+                MqttMessage.CreateJsonMessage("yes", "friend_q", "lunch at noon?", 9001), 2, 0, "", 0, true, 2, 1, 2, "", 0, 9002);
+
+            Message reply = db.GetMessageByGlobalID(9002);
+            Assert.Equal("yes", reply.Msg);
+            Assert.Equal(9001, reply.QuoteGlobalId); // its quoted text and title are read from there by SetQuote, which needs WPF
+        }
+
         // a zip holding a.txt ("hello 19"), stored, every byte below 0x80 so that the text-only TestServer serves it unchanged
         private const string ZIP = "504B030414000000000000002128477C065E080000000800000005000000612E74787468656C6C6F203139"
             + "504B0102140014000000000000002128477C065E0800000008000000050000000000000000000000000000000000612E747874"

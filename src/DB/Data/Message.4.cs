@@ -68,6 +68,7 @@ namespace LorraRex.DB.Data
             ShowMessage = true;
             Opacity = 1;
             SetMsgTypeTemplate();
+            HandleQuote(LorraRex.Util.CommonUtil.GetJsonObjectFromString(OriMsg));
         }
 
         public long SendTime { get; set; }
