@@ -448,7 +448,7 @@ namespace LorraRex.Messages
                         }
 
                         var messageData = DBManager.GetInstance().GetMessageByID(localId);
-                        body = CreateFileMsg(messageData, contact, savedKey);
+                        body = CreateJsonMsg(messageData, contact, savedKey, (int)msgType);
                         if (body == String.Empty)
                         {
                             SendMessage(messageBody, contact, msgType, localId, "");

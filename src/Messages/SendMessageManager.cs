@@ -130,7 +130,7 @@ static partial class SendMessageManager
             }
             case MqttMessage.MessageType.FILE:
             {
-                payload = CreateGroupFileMsg(msgID, groupInfo);
+                payload = CreateGroupMsg(msgID, groupInfo, type);
                 SendMsg(msgID, payload,groupInfo.ID.ToString(),type,true,groupInfo.GroupType == 1);
                 break;
             }

@@ -81,7 +81,7 @@ namespace LorraRex.ViewModel
             {
                 Message message = (Message)baseMessage;
                 JsonObject jSONObject = CommonUtil.GetJsonObjectFromString(message.Msg);
-                jSONObject["TheKeyOfThisFile"] = token;
+                jSONObject[MessageKeyConstant.VIDEO_ZIP_PASSWORD] = token;
                 message.Msg = jSONObject.ToRelaxedJson();
                 DBManager.GetInstance().UpdateMessageById(message.ID, message.Msg);
 
@@ -92,7 +92,7 @@ namespace LorraRex.ViewModel
             {
                 GroupMessage groupMessage = (GroupMessage)baseMessage;
                 JsonObject jSONObject = CommonUtil.GetJsonObjectFromString(groupMessage.Msg);
-                jSONObject["TheKeyOfThisFile"] = token;
+                jSONObject[MessageKeyConstant.VIDEO_ZIP_PASSWORD] = token;
                 groupMessage.Msg = jSONObject.ToRelaxedJson();
                 DBManager.GetInstance().UpdateGroupMessageById(groupMessage.ID, groupMessage.Msg);
 
@@ -137,7 +137,7 @@ namespace LorraRex.ViewModel
 
             JsonObject jsonObject = CommonUtil.GetJsonObjectFromString(message.Msg);
             jsonObject["Size"] = s;
-            jsonObject["TheKeyOfThisFile"] = token;
+            jsonObject[MessageKeyConstant.VIDEO_ZIP_PASSWORD] = token;
             message.Msg = jsonObject.ToRelaxedJson();
 
             DBManager.GetInstance().UpdateBroadcastMessageById(message.ID, message.Msg);

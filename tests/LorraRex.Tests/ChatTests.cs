@@ -93,6 +93,14 @@ namespace LorraRex.Tests
             Assert.Equal("thumb-key", content[MessageKeyConstant.IMAGE_THUMB_KEY].ToString());
         }
 
+        // The payload of the first message the server was given
+        private static async Task<JsonObject> SentPayload(TestServer server)
+        {
+            string request = await Eventually(() => server.Requests.FirstOrDefault(r => r.Contains("/api/messages/send_message")), r => r != null);
+            Assert.NotNull(request);
+            return JsonNode.Parse((JsonNode.Parse(request.Substring(request.IndexOf('{')))["messages"][0] as JsonObject)["payload"].ToString()) as JsonObject;
+        }
+
         [Fact]
         public async Task A_message_that_does_not_decode_is_kept_as_a_decode_failure_and_a_rejected_send_is_dropped()
         {
@@ -169,6 +177,30 @@ namespace LorraRex.Tests
         private const string ZIP = "504B030414000000000000002128477C065E080000000800000005000000612E74787468656C6C6F203139"
             + "504B0102140014000000000000002128477C065E0800000008000000050000000000000000000000000000000000612E747874"
             + "504B05060000000001000100330000002B0000000000";
+
+        [Fact]
+        public async Task A_sent_file_reaches_the_receiver_with_its_server_key_and_zip_password()
+        {
+            using var server = new TestServer(200, SENT);
+            DBManager db = SignIn("snd", server);
+            string sender = DataManager.GetInstance().GetAccount();
+            Contact friend = DataManager.GetInstance().GetOrCreateContact("friend_g", "Friend G", 0);
+            long room = DataManager.GetInstance().GetOrCreateChatRoom("friend_g").ID;
+            // as the chat saves a chosen file (its zip password added) and the upload records its server key
+            long id = db.SaveMessage(room, (int)DBSchema.MessageType.DB_MESSAGE_TYPE_FILE, 0, -1, sender,
+                MqttMessage.CreateLocalFileMessage("a.txt", "tmpname", "/home/me/a.txt", "file-key", 8, "pw", 0, "", ""), 1, 0, "", 0, true, 1, 0, 1, "");
+
+            SendMessageManager.SendMessage("", friend, MqttMessage.MessageType.FILE, id);
+            JsonObject payload = await SentPayload(server);
+
+            db = SignIn("rcv", server);
+            Message got = await Receive(db, sender, payload);
+            JsonObject content = CommonUtil.GetJsonObjectFromString(got.OriMsg);
+            Assert.Equal((int)DBSchema.MessageType.DB_MESSAGE_TYPE_FILE, got.MsgType);
+            Assert.Equal("a.txt", got.FileName);
+            Assert.Equal("file-key", CommonUtil.GetStringFromJson(content, MessageKeyConstant.FILE_KEY, ""));
+            Assert.Equal("pw", CommonUtil.GetStringFromJson(content, MessageKeyConstant.VIDEO_ZIP_PASSWORD, ""));
+        }
 
         [Fact]
         public async Task A_received_file_downloads_with_the_password_its_sender_wrote_and_records_where_it_is()
