@@ -379,6 +379,10 @@ namespace LorraRex.Messages
                 case MqttMessage.MessageType.VOICE_CALL_REQ:
                 case MqttMessage.MessageType.VIDEO_CALL_REQ:
                 case MqttMessage.MessageType.COUNT_DOWN_TIME:
+                case MqttMessage.MessageType.CONTACT_INFO:
+                case MqttMessage.MessageType.NEW_POST:
+                case MqttMessage.MessageType.SHARE_POST:
+                case MqttMessage.MessageType.NEW_COMMENT:
                     {
                         if (localId > 0)
                             ResendMessage(contact, localId);
@@ -445,7 +449,7 @@ namespace LorraRex.Messages
                         }
 
                         var messageData = DBManager.GetInstance().GetMessageByID(localId);
-                        body = CreateFileMsg(messageData, contact, savedKey);
+                        body = CreateJsonMsg(messageData, contact, savedKey, (int)msgType);
                         if (body == String.Empty)
                         {
                             SendMessage(messageBody, contact, msgType, localId, "");
