@@ -379,7 +379,6 @@ namespace LorraRex.Messages
                 case MqttMessage.MessageType.VOICE_CALL_REQ:
                 case MqttMessage.MessageType.VIDEO_CALL_REQ:
                 case MqttMessage.MessageType.COUNT_DOWN_TIME:
-                case MqttMessage.MessageType.CONTACT_INFO:
                 case MqttMessage.MessageType.NEW_POST:
                 case MqttMessage.MessageType.SHARE_POST:
                 case MqttMessage.MessageType.NEW_COMMENT:
