@@ -120,6 +120,8 @@ namespace LorraRex.DB
                     Type = MessengerUtil.NotificationActionType.ReceiveNewMsg,
                     Param = new List<object> { id, sender, groupId, isGroup, globalId, type, time, unread == 1, content ?? "", status }
                 });
+                // the main menu's notification badge (NotiStatus), which NotificationWindow clears
+                WeakReferenceMessenger.Default.Send(new Util.NewMvvmAction.MainMenuAction { Type = Util.NewMvvmAction.MainMenuActionType.SetNotiStutas, Param = true });
             }
         }
 

@@ -1,6 +1,8 @@
+using CommunityToolkit.Mvvm.Messaging;
 using LorraRex.Data;
 using LorraRex.DB;
 using LorraRex.DB.Data;
+using LorraRex.Util.NewMvvmAction;
 using Xunit;
 
 namespace LorraRex.Tests
@@ -26,6 +28,27 @@ namespace LorraRex.Tests
             Assert.Equal("Friend C", item.RoomTitle);
             Assert.Equal(room, item.ChatRoom.ID);
             Assert.Equal(2, item.UnreadCount);
+        }
+
+        [Fact]
+        public void A_saved_notification_lights_the_main_menu_notification_badge()
+        {
+            DBManager db = AppState.SignIn("badge");
+            var recipient = new object();
+            var badge = new List<object>();
+            WeakReferenceMessenger.Default.Register<object, MainMenuAction>(recipient, (_, a) => { if (a.Type == MainMenuActionType.SetNotiStutas) badge.Add(a.Param); });
+            try
+            {
+                Assert.False(db.NotificationUnreadStatus());
+                db.SaveNotificationMsg("friend_c", 5, true, 9201, 905, 1700000000000);
+
+                Assert.True(db.NotificationUnreadStatus());
+                Assert.Equal(true, Assert.Single(badge));
+            }
+            finally
+            {
+                WeakReferenceMessenger.Default.UnregisterAll(recipient);
+            }
         }
     }
 }
