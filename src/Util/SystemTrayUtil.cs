@@ -32,6 +32,9 @@ namespace LorraRex.Util
                         }
                         notifyWindow.Show();
                         notifyWindow.Activate();
+                        // the main menu opens the toast's room ("groupId" or "account")
+                        Mqtt.Event.MqttEvent.GetInstance().DispatchOnToastNotiAction(Mqtt.Event.MqttEvent.MqttEventFrom.None, Mqtt.Event.MqttEvent.MqttActionType.GoChat,
+                            ToastArguments.Parse(args.Argument).ToDictionary(a => a.Key, a => a.Value));
                     });
                 };
             }
@@ -49,6 +52,7 @@ namespace LorraRex.Util
                 string group = target is GroupInfo ? GROUP_GROUP : GROUP_CHAT;
                 new ToastContentBuilder()
                     .AddArgument(ARG_MSG_ID, msgId.ToString())
+                    .AddArgument(target is GroupInfo ? "groupId" : "account", target is GroupInfo g ? g.ID.ToString() : (target as Contact)?.AccountName ?? "")
                     .AddText(title ?? "")
                     .AddText(text ?? "")
                     .Show(toast =>
