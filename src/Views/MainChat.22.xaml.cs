@@ -120,6 +120,11 @@ namespace LorraRex.Views
             e.Effects = DragDropEffects.Move;
             e.Handled = true;
         }
+
+        private void textBoxChatRoom_PreviewDrop(object sender, DragEventArgs e)
+        {
+            viewModel.DropCommand.Execute(e);
+        }
         #endregion
 
         #region 대화내용 검색 관련
