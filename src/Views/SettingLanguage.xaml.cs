@@ -56,6 +56,7 @@ namespace LorraRex.Views
                         item.IsSelected = item.LanguageStr.Equals(oldSelectLang);
                     }
                     IsReseting = false;
+                    viewModel.selectedLang = oldSelectLang;
                 },
                 Button2Click = (object obj, RoutedEventArgs e1) =>
                 {
