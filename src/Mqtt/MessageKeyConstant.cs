@@ -86,11 +86,11 @@ namespace LorraRex.Mqtt
         public const string STICKER_ID = "stickerId";
         public const string STICKER_NAME = "stickerName";
 
-        // contact card
+        // contact card (under the keys the receiver's checkContact reads)
         public const string CONTACT_ACCOUNT = "account";
-        public const string CONTACT_DISPLAY_NAME = "contact_display_name";
-        public const string CONTACT_USERID = "user_id";
-        public const string CONTACT_PHOTO_KEY = "contact_photo_key";
+        public const string CONTACT_DISPLAY_NAME = Util.ConstantUtil.MQTT_KEY_MESSAGE_BODY;
+        public const string CONTACT_USERID = Util.ConstantUtil.MQTT_KEY_USER_ID;
+        public const string CONTACT_PHOTO_KEY = "status";
 
         // group call
         public const string GROUP_CALL_TYPE = "call_type";

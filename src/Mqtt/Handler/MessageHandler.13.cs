@@ -313,7 +313,7 @@ namespace LorraRex.Mqtt.Handler
 
         private void checkContact(JsonObject messageJObject)
         {
-            string bodyJson = CommonUtil.GetStringFromJson(messageJObject, ConstantUtil.MQTT_KEY_MESSAGE_BODY, "");
+            string bodyJson = CommonUtil.GetStringFromJson(messageJObject, MqttMessage.KEY_DATA, "");
             JsonObject bodyJObject = (JsonNode.Parse(bodyJson, null, default) as JsonObject);
             string name = bodyJObject["account"].ToString();
             string contactInfoJson = CommonUtil.GetStringFromJson(bodyJObject, ConstantUtil.MQTT_KEY_MESSAGE_BODY, "");

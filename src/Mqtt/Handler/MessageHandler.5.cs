@@ -14,7 +14,7 @@ namespace LorraRex.Mqtt.Handler {
             //contact
             checkContact(messageJObject);
 
-            string contactUsername = CommonUtil.GetStringFromJson(messageJObject, MessageKey.CONTENT);
+            string contactUsername = CommonUtil.GetStringFromJson(messageJObject, MqttMessage.KEY_DATA);
             long cTime = CommonUtil.GetLongFromJson(messageJObject, MessageKey.C_TIME, 0);
             long time = CommonUtil.GetLongFromJson(messageJObject, MessageKey.TIME, cTime);
 
@@ -24,7 +24,7 @@ namespace LorraRex.Mqtt.Handler {
                 , MessageContentType.TEXT, contactUsername
                 , CommonUtil.GetIntFromJson(messageJObject, MessageKey.CLIENT_TYPE, 1)
                 , CommonUtil.GetLongFromJson(messageJObject, MessageKey.DELETE_AFTER, 0L)
-                , messageJObject[MessageKey.ATTACHMENT].ToString(), cTime, true, CommonUtil.GetIntFromJson(messageJObject, MessageKey.INT_STATUS, 0)
+                , CommonUtil.GetStringFromJson(messageJObject, MessageKey.ATTACHMENT, ""), cTime, true, CommonUtil.GetIntFromJson(messageJObject, MessageKey.INT_STATUS, 0)
                 , CommonUtil.GetLongFromJson(messageJObject, MessageKey.ORIGINAL_ID, -1), CommonUtil.GetLongFromJson(messageJObject, MessageKey.RANDOM, 0L), time, uuid
                 , CommonUtil.GetLongFromJson(messageJObject, MessageKey.TO_ORIGINAL_ID, -1), CommonUtil.GetLongFromJson(messageJObject, MessageKey.SENDER_READ_TIME, 0L), 11
                 , CommonUtil.GetStringFromJson(messageJObject, ConstantUtil.UNIQUE_ID_KEY, ""), CommonUtil.GetLongFromJson(messageJObject, MessageKey.CHANGE, 0L), -1);
