@@ -65,5 +65,21 @@ namespace LorraRex.Tests
             Contact removed = db.GetContactByAccountName("carol");
             Assert.Equal((0, false, false), (removed.Status, removed.Friend, removed.Block));
         }
+
+        // A contact card as the send-contact dialog writes it (MqttMessage.CreateJsonContact), saved in a 1:1 chat:
+        // the chat's card template shows the shared contact's name (ContactDisplayText)
+        [Fact]
+        public void A_contact_card_in_a_chat_shows_the_shared_contacts_name()
+        {
+            DBManager db = AppState.SignIn("contact");
+            DataManager.GetInstance().GetOrCreateContact("dave", "Dave", 8);
+            Contact friend = DataManager.GetInstance().GetOrCreateContact("erin", "Erin", 9);
+            long room = DataManager.GetInstance().GetOrCreateChatRoom("erin").ID;
+            db.SaveMessage(room, (int)DBSchema.MessageType.DB_MESSAGE_TYPE_CONTACT_INFO, 1, -1, "erin", Mqtt.MqttMessage.CreateJsonContact("dave"), 1, 0, "", 0, true, 1, 1, 1, "", 0, 9009);
+
+            Message card = Assert.Single(db.GetMessages(friend, 0, 20, out _)) as Message;
+            Assert.True(card.IsContactInfo);
+            Assert.Equal("Dave", card.ContactDisplayText);
+        }
     }
 }

@@ -86,6 +86,17 @@ namespace LorraRex.DB.Data
             }
         }
 
+        // a shared contact card shows the contact's name and photo (setContactThumb)
+        public override void SetMsgTypeTemplate()
+        {
+            base.SetMsgTypeTemplate();
+            string account = CommonUtil.GetStringFromJson(CommonUtil.GetJsonObjectFromString(OriMsg), Mqtt.MessageKeyConstant.CONTACT_ACCOUNT, "");
+            if (IsContactInfo && account.Length > 0)
+            {
+                setContactThumb(account);
+            }
+        }
+
         public void RefreshThumb()
         {
             if (Owner != DataManager.GetInstance().GetAccount())

@@ -495,6 +495,17 @@ namespace LorraRex.DB.Data
             }
         }
 
+        // the shared contact's name, which the contact card template shows (a GroupMessage fills its own in setContactThumb)
+        public string ContactDisplayText
+        {
+            get
+            {
+                JsonObject card = CommonUtil.GetJsonObjectFromString(OriMsg);
+                return IsContactInfo ? DataManager.GetInstance().GetDisplayName(CommonUtil.GetStringFromJson(card, Mqtt.MessageKeyConstant.CONTACT_ACCOUNT, ""),
+                    CommonUtil.GetStringFromJson(card, Mqtt.MessageKeyConstant.CONTACT_DISPLAY_NAME, "")) : "";
+            }
+        }
+
         public override bool IsContactInfo
         {
             get { return isContactInfo; }
