@@ -215,25 +215,9 @@ namespace LorraRex.Mqtt.Handler
             }
         }
 
-        // Messages of one group: the anonymous room ones one by one, the others decoded and saved together.
+        // Messages of one group (an anonymous room's too: they come in the same group message box form), decoded and saved together.
         private void HandleGroupMessageList(List<TempMessage> messages)
         {
-            if (MqttTopics.HandleTopic(messages[0].Topic) == MqttTopics.TopicType.Anonymous)
-            {
-                foreach (TempMessage tempMessage in messages)
-                {
-                    try
-                    {
-                        HandleAnonymous(tempMessage);
-                    }
-                    catch (Exception e)
-                    {
-                        LogUtil.GetInstance().Debug(GetType(), "HandleAnonymous EXCEPTION:" + e.Message);
-                    }
-                }
-                return;
-            }
-
             long groupId = long.Parse(messages[0].Topic.Split('/')[1]);
             GroupInfo groupInfo = DataManager.GetInstance().GetGroupInfo(groupId);
             if (groupInfo == null)
@@ -326,7 +310,7 @@ namespace LorraRex.Mqtt.Handler
             }
         }
 
-        // One group message (anonymous rooms): decodes it and hands it to the handler of its type.
+        // One group message (HandleAnonymous): decodes it and hands it to the handler of its type.
         private void checkGroupMessageKey(JsonObject messageJObject, string messageFrom, GroupInfo groupInfo, long tempId,
             MqttMessage.MessageType type, string uuid, string myUserName)
         {
