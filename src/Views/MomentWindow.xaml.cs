@@ -845,6 +845,7 @@ namespace LorraRex.Views
                                 momentData.IsLiked = false;
                                 int likeCount = momentData.LikeCount - 1;
                                 momentData.LikeCount = likeCount < 0 ? 0 : likeCount;
+                                MqttEvent.GetInstance().DispatchPostLikeCount(momentData.RoomId, momentData.NoteId, momentData.LikeCount);
                             }
 
                             if (progressDialog != null)
@@ -898,6 +899,7 @@ namespace LorraRex.Views
                             {
                                 momentData.IsLiked = true;
                                 momentData.LikeCount += 1;
+                                MqttEvent.GetInstance().DispatchPostLikeCount(momentData.RoomId, momentData.NoteId, momentData.LikeCount);
                             }
 
                             if (progressDialog != null)
@@ -1138,6 +1140,7 @@ namespace LorraRex.Views
                             DispatcherUtil.BeginInvoke(() =>
                             {
                                 viewModel.MomentList.Remove(momentData);
+                                MqttEvent.GetInstance().DispatchRemoveMoment(momentData);
 
                                 if (progressDialog != null)
                                 {
