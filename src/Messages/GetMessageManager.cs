@@ -1233,6 +1233,7 @@ namespace LorraRex.Messages
                 DBManager.GetInstance().UpdateGroupMainChatroomId(groupInfo.ID, mainChatroomId);
                 groupInfo.MainChatroomId = mainChatroomId;
                 groupInfo.MainGroupName = DataManager.GetInstance().GetGroupName(mainChatroomId);
+                MqttEvent.GetInstance().DispatchCreateNewItem(MqttEvent.MqttEventFrom.Server, MqttEvent.MqttActionType.NewSubGroup, groupInfo);
             }
             if (groupInfo.IsPrivate != isPrivate)
             {
@@ -1424,6 +1425,7 @@ namespace LorraRex.Messages
 
                                     HandleGroupMemberList(roomId, memberlist, bots, updateTime);
                                     DataManager.GetInstance().ResetAnonymousContactMap(roomId);
+                                    MqttEvent.GetInstance().DispatchAnonymousMemberChange(roomId);
                                     return;
                                 }
                             });

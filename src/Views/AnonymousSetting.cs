@@ -460,7 +460,7 @@ namespace LorraRex.Views
 					}
 					else if (viewModel.MainGroup != null && viewModel.MainGroup.ID == groupInfo.MainChatroomId)
 					{
-						viewModel.AddNewSubGroup(groupInfo);
+						DispatcherUtil.BeginInvoke(() => viewModel.AddNewSubGroup(groupInfo));
 					}
 				}
 			}
