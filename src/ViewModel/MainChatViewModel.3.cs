@@ -288,7 +288,7 @@ public partial class MainChatViewModel : BindableBase, IDisposable, IRecipient<M
 
     private void MainChatViewModel_OnAnonymousMemberChange(long groupId)
     {
-        if (lastRoom != null && lastRoom.Type == 1 && lastRoom.GroupInfo != null && lastRoom.GroupInfo.Relation == 1)
+        if (lastRoom.Type == 1 && lastRoom.GroupInfo != null && lastRoom.GroupInfo.Relation == 1)
         {
             DispatcherUtil.BeginInvoke(new Action(() =>
             {
