@@ -49,7 +49,8 @@ namespace LorraRex
             WeakReferenceMessenger.Default.Register<MainMenuAction>(this);
             WeakReferenceMessenger.Default.Register<MainChatViewModel.MainChatAction>(this);
             RegisterEvent();
-            GetMessageManager.GetInstance().StartConnection();
+            // the session starts once the account's own key pair is in the settings (chat keys sent to it need it)
+            DataManager.GetInstance().SetUpOwnKey(() => DispatcherUtil.Invoke(() => GetMessageManager.GetInstance().StartConnection()));
             CheckVersion();
         }
 

@@ -12,7 +12,7 @@ using LorraRex.Views;
 namespace LorraRex.Data
 {
     // ログイン中のユーザー、設定、画面間で共有する状態を持つ
-    internal class DataManager
+    internal partial class DataManager
     {
         // 連絡先の鍵の種類(ContactKey.HashType と比べる。値は MqttMessage.HashType のもの)
         public enum KeyHashType

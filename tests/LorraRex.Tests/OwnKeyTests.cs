@@ -1,0 +1,63 @@
+using System.Security.Cryptography;
+using System.Text.Json.Nodes;
+using LorraRex.Data;
+using LorraRex.DB;
+using LorraRex.Properties;
+using LorraRex.Util;
+using Xunit;
+
+namespace LorraRex.Tests
+{
+    // The account's own RSA pair, set up as MainWindow does before the session starts
+    public class OwnKeyTests : IDisposable
+    {
+        public void Dispose() => DBManager.CloseDB();
+
+        private static async Task SetUp(TestServer server, bool signIn = true)
+        {
+            Settings.Default.Domain = server.Address;
+            if (signIn)
+            {
+                AppState.SignIn("key");
+                DataManager.GetInstance().SetSetting(SettingKeys.Token, "tok");
+            }
+            var done = new TaskCompletionSource();
+            DataManager.GetInstance().SetUpOwnKey(() => done.TrySetResult());
+            await done.Task.WaitAsync(TimeSpan.FromSeconds(30));
+        }
+
+        [Fact]
+        public async Task A_new_account_hands_a_new_pair_to_the_server_and_a_known_one_gets_its_key_back()
+        {
+            using (var server = new TestServer(200, "{\"status\":1,\"message\":\"ok\",\"code\":1}"))
+            {
+                await SetUp(server);
+
+                string[] sent = server.Requests.ToArray();
+                Assert.Equal(3, sent.Length);
+                Assert.StartsWith("POST /api/accounts/get_private_key ", sent[0]);
+                string shuffled = Uri.UnescapeDataString(sent[1].Substring(sent[1].IndexOf("&key=") + 5));
+                Assert.Equal(2048, shuffled.Length);
+                Assert.EndsWith(DataManager.GetInstance().GetPrivateKey(), SecureUtil.ShuffleRSAPrivateKey(shuffled));
+                Assert.Contains("/set_public_key ", sent[2]);
+                Assert.Equal(DataManager.GetInstance().GetSetting(SettingKeys.PublicKey), JsonNode.Parse(sent[2].Substring(sent[2].IndexOf('{')))["key"].ToString());
+                // a chat key encrypted for this account opens with its private key
+                using RSA privateKey = SecureUtil.DecodeRSAPrivateKey(DataManager.GetInstance().GetPrivateKey());
+                using RSACryptoServiceProvider publicKey = SecureUtil.DecodeRSAPublicKey(DataManager.GetInstance().GetSetting(SettingKeys.PublicKey));
+                Assert.Equal("chat-key", SecureUtil.DecodeAESKey(SecureUtil.EncodeAESKey("chat-key", publicKey), privateKey));
+            }
+
+            using RSA rsa = RSA.Create(2048);
+            string key = Convert.ToBase64String(rsa.ExportRSAPrivateKey());
+            using (var server = new TestServer(200, "{\"status\":1,\"key\":\"" + SecureUtil.ShuffleRSAPrivateKey(key) + "\",\"key_id\":0,\"type\":4,\"key_ver\":1}"))
+            {
+                await SetUp(server);
+                await SetUp(server, false);
+
+                Assert.StartsWith("POST /api/accounts/get_private_key ", Assert.Single(server.Requests));
+                Assert.Equal(key, DataManager.GetInstance().GetPrivateKey());
+                Assert.Equal(Convert.ToBase64String(rsa.ExportSubjectPublicKeyInfo()), DataManager.GetInstance().GetSetting(SettingKeys.PublicKey));
+            }
+        }
+    }
+}
