@@ -178,17 +178,23 @@ namespace LorraRex.ViewModel
         {
             ThreadPool.QueueUserWorkItem(o =>
             {
+                // the rooms and when they were deleted, for the user's other devices (SyncManager.SyncDeleteChatroom)
+                Dictionary<string, long> removeChatrooms = new Dictionary<string, long>();
                 foreach (CompoundChatRoom room in rooms)
                 {
                     if (room.GroupInfo != null)
                     {
-                        DBManager.GetInstance().UpdateGroupShow(room.GroupInfo.ID, false);
+                        removeChatrooms[CommonUtil.GetSyncDeleteCharoomName(room)] = DBManager.GetInstance().UpdateGroupShow(room.GroupInfo.ID, false);
                     }
                     else if (room.ChatRoom != null)
                     {
-                        DBManager.GetInstance().UpdateChatroomShow(room.ChatRoom.ContactID, false);
+                        removeChatrooms[CommonUtil.GetSyncDeleteCharoomName(room)] = DBManager.GetInstance().UpdateChatroomShow(room.ChatRoom.ContactID, false);
                         room.ChatRoom.ShowInChatList = false;
                     }
+                }
+                if (removeChatrooms.Count > 0)
+                {
+                    Messages.SyncManager.GetInstance().SetSyncDeletedMultiChatroom(removeChatrooms);
                 }
                 DispatcherUtil.BeginInvoke(() =>
                 {
