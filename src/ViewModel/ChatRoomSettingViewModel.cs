@@ -264,6 +264,7 @@ namespace LorraRex.ViewModel
                 if (allTagList != value)
                 {
                     allTagList = value;
+                    OnPropertyChanged("AccountTagText");
                     OnPropertyChanged("AllTagList");
                 }
             }
@@ -280,6 +281,7 @@ namespace LorraRex.ViewModel
                 if (contactTag != value)
                 {
                     contactTag = value;
+                    OnPropertyChanged("AccountTagText");
                     OnPropertyChanged("ContactTag");
                 }
             }
