@@ -265,6 +265,7 @@ namespace LorraRex.ViewModel
                 {
                     allTagList = value;
                     OnPropertyChanged("AccountTagText");
+                    OnPropertyChanged("AllTagList");
                 }
             }
         }
@@ -281,6 +282,7 @@ namespace LorraRex.ViewModel
                 {
                     contactTag = value;
                     OnPropertyChanged("AccountTagText");
+                    OnPropertyChanged("ContactTag");
                 }
             }
         }
