@@ -362,7 +362,7 @@ namespace LorraRex.Mqtt
                     if (root[MessageKeyConstant.MESSAGE] != null)
                     {
                         root.Add(MessageKeyConstant.GLOBAL_ID, globalId);
-                        return messageToSend;
+                        return root.ToRelaxedJson();
                     }
                 }
                 catch (Exception)

@@ -219,5 +219,16 @@ namespace LorraRex.Tests
             Assert.Equal(saveAs, local);
             Assert.Equal("hello 19", File.ReadAllText(saveAs));
         }
+
+        // A pinned message whose content is JSON with a text (an image with a caption) keeps the pinned message's global id,
+        // which the pin's click (GetPinGlobalId) reads to scroll to it
+        [Fact]
+        public void PinOfJsonContentCarriesGlobalId()
+        {
+            string pin = MqttMessage.CreatePinJsonMessage("{\"url\":\"k\",\"message\":\"look\"}", 42);
+            JsonObject content = JsonNode.Parse(pin) as JsonObject;
+            Assert.Equal(42L, CommonUtil.GetLongFromJson(content, Constants.MESSAGE_KEY_GLOBAL_ID, -1));
+            Assert.Equal("look", CommonUtil.GetStringFromJson(content, MessageKeyConstant.MESSAGE));
+        }
     }
 }
