@@ -34,11 +34,11 @@ namespace LorraRex.Mqtt
         public const string ACTION = "action";
         public const string EXPIRE = "expired";
 
-        // quote
+        // quote (the sender's name and text under the keys Message.HandleQuote reads when no global id is given)
         public const string QUOTE = "quote";
         public const string QUOTE_ACCOUNT = "quote_account";
-        public const string QUOTE_DISPLAY_NAME = "quote_display_name";
-        public const string QUOTE_CONTENT = "quote_content";
+        public const string QUOTE_DISPLAY_NAME = DISPLAY_NAME;
+        public const string QUOTE_CONTENT = MESSAGE;
         public const string QUOTE_GLOBAL_ID = "quote_global_id";
 
         // forward
