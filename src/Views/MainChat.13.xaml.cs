@@ -95,7 +95,7 @@ namespace LorraRex.Views
             else if (message.MsgType == 2)
             {   // IMAGE
                 bool isGif = CheckIsGifImage(msgOBJ);
-                String srcPath = isGif ? (CommonUtil.GetStringFromJson(msgOBJ, "localPath", "")) : (CommonUtil.GetStringFromJson(msgOBJ, "oriPath", ""));
+                String srcPath = isGif ? (CommonUtil.GetStringFromJson(msgOBJ, "localPath", "")) : (CommonUtil.GetFilePathFromMsg(message.Msg, message.MsgType));
                 if (File.Exists(srcPath))
                 {
                     string fileName = LorraRex.Util.Constants.FILE_NAME_PREFIX + DateTime.Now.ToString(LorraRex.Util.Constants.FILE_NAME_FORMAT) + (isGif ? LorraRex.Util.ConstantUtil.IMAGE_EXTENSION5 : LorraRex.Util.Constants.PNG);
@@ -132,11 +132,11 @@ namespace LorraRex.Views
             }
             else if (message.MsgType == 6)
             {   //VIDEO
-                if(File.Exists(CommonUtil.GetStringFromJson(msgOBJ, "oriPath", "") ))
+                if(File.Exists(CommonUtil.GetFilePathFromMsg(message.Msg, message.MsgType) ))
                 {
-                    String name = Path.GetFileName(CommonUtil.GetStringFromJson(msgOBJ, "oriPath", ""));
+                    String name = Path.GetFileName(CommonUtil.GetFilePathFromMsg(message.Msg, message.MsgType));
 
-                    OpenFileUtil.SaveFileAs(CommonUtil.GetStringFromJson(msgOBJ, "oriPath", ""), name, true, true);
+                    OpenFileUtil.SaveFileAs(CommonUtil.GetFilePathFromMsg(message.Msg, message.MsgType), name, true, true);
                 }
                 else
                 {
@@ -157,7 +157,7 @@ namespace LorraRex.Views
                             {
                                 Directory.CreateDirectory(DataManager.GetInstance().GetFolder() + "\\" + LorraRex.Util.Constants.FOLDER_FILE);
                             }
-                            String name = Path.GetFileName(CommonUtil.GetStringFromJson(msgOBJ, "oriPath", ""));
+                            String name = Path.GetFileName(CommonUtil.GetFilePathFromMsg(message.Msg, message.MsgType));
                             string destPath = OpenFileUtil.SaveFileAs("", name == "" ? LorraRex.Util.Constants.FILE_NAME_PREFIX + DateTime.Now.ToString(LorraRex.Util.Constants.FILE_NAME_FORMAT) + LorraRex.Util.Constants.FILE_TYPE_MP4 : name, false, true);
                             if (destPath != "")
                             {
@@ -169,7 +169,7 @@ namespace LorraRex.Views
             }
             else if (message.MsgType == 3)
             {   //VOICE
-                string voicePath = CommonUtil.GetStringFromJson(msgOBJ, "oriPath", "");
+                string voicePath = CommonUtil.GetFilePathFromMsg(message.Msg, message.MsgType);
                 if (File.Exists(voicePath))
                 {
                     string fileName = LorraRex.Util.Constants.FILE_NAME_PREFIX + DateTime.Now.ToString(LorraRex.Util.Constants.FILE_NAME_FORMAT) + LorraRex.Util.Constants.FILE_TYPE_WAV;

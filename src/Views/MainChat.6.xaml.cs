@@ -291,7 +291,7 @@ namespace LorraRex.Views
                                 else
                                 {
                                     var jsonObject = CommonUtil.GetJsonObjectFromString(msg.OriMsg);
-                                    string path = CommonUtil.GetStringFromJson(jsonObject, "filePath", "");
+                                    string path = CommonUtil.GetFilePathFromMsg(msg.OriMsg, msg.MsgType);
                                     enable = File.Exists(path);
                                 }
                                 break;
@@ -305,7 +305,7 @@ namespace LorraRex.Views
                                 else
                                 {
                                     var jsonObject = CommonUtil.GetJsonObjectFromString(msg.OriMsg);
-                                    string path = CommonUtil.GetStringFromJson(jsonObject, "filePath", "");
+                                    string path = CommonUtil.GetFilePathFromMsg(msg.OriMsg, msg.MsgType);
                                     enable = File.Exists(path);
                                 }
                                 break;
@@ -319,7 +319,7 @@ namespace LorraRex.Views
                                 else
                                 {
                                     var jsonObject = CommonUtil.GetJsonObjectFromString(msg.OriMsg);
-                                    string path = CommonUtil.GetStringFromJson(jsonObject, "filePath", "");
+                                    string path = CommonUtil.GetFilePathFromMsg(msg.OriMsg, msg.MsgType);
                                     enable = File.Exists(path);
                                 }
                                 break;
@@ -333,7 +333,7 @@ namespace LorraRex.Views
                                 else
                                 {
                                     var jsonObject = CommonUtil.GetJsonObjectFromString(msg.OriMsg);
-                                    string path = CommonUtil.GetStringFromJson(jsonObject, "filePath", "");
+                                    string path = CommonUtil.GetFilePathFromMsg(msg.OriMsg, msg.MsgType);
                                     enable = File.Exists(path);
                                 }
                                 break;
