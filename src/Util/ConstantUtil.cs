@@ -799,8 +799,9 @@ namespace LorraRex.Util
         public const string ContentKey = "hash_content";
         public const string SendTimeKey = "send_time";
         public const string LocalTimeKey = "local_time";
-        public const string RefKey = "ref_id";
-        public const string BodytimeKey = "body_time";
+        // an edit names the message it edits and its own time as SendMessageManager.CreateMsg writes them (MsgConstants.MSG_GLUUID, MSG_DATE)
+        public const string RefKey = "global_id";
+        public const string BodytimeKey = "send_time";
         public const string InformKey = "inform";
         public const string ExtraKey = "extra";
         public const string ResendKey = "resend";
