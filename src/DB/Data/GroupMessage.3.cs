@@ -86,10 +86,14 @@ namespace LorraRex.DB.Data
             }
         }
 
-        // a shared contact card shows the contact's name and photo (setContactThumb)
+        // a shared contact card shows the contact's name and photo (setContactThumb), a shared board card its title (SetShareKanbanCardView)
         public override void SetMsgTypeTemplate()
         {
             base.SetMsgTypeTemplate();
+            if (IsShareKanbanCard)
+            {
+                SetShareKanbanCardView();
+            }
             string account = CommonUtil.GetStringFromJson(CommonUtil.GetJsonObjectFromString(OriMsg), Mqtt.MessageKeyConstant.CONTACT_ACCOUNT, "");
             if (IsContactInfo && account.Length > 0)
             {

@@ -71,6 +71,24 @@ namespace LorraRex.DB.Data
             HandleQuote(LorraRex.Util.CommonUtil.GetJsonObjectFromString(OriMsg));
         }
 
+        // a board message shows what its view setter (Message.2/Message.3) reads from it
+        public override void SetMsgTypeTemplate()
+        {
+            base.SetMsgTypeTemplate();
+            switch ((DBSchema.MessageType)MsgType)
+            {
+                case DBSchema.MessageType.DB_MESSAGE_TYPE_KANBAN_NEW_CARD: SetKanbanNewCardView(); break;
+                case DBSchema.MessageType.DB_MESSAGE_TYPE_KANBAN_MOVE_BOARD: SetKanbanMoveBoardView(); break;
+                case DBSchema.MessageType.DB_MESSAGE_TYPE_KANBAN_EXPIRE_SOON: SetKanbanExpireSoonView(); break;
+                case DBSchema.MessageType.DB_MESSAGE_TYPE_KANBAN_EXPIRED: SetKanbanExpireView(); break;
+                case DBSchema.MessageType.DB_MESSAGE_TYPE_KANBAN_EDIT_EXPIRE_DATE: SetKanbanSetExpireDateView(); break;
+            }
+            if (IsShareKanbanCard)
+            {
+                SetShareKanbanCardView();
+            }
+        }
+
         public long SendTime { get; set; }
         public PostFileData PreviewFile { get; set; }
 
