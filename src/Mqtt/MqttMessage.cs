@@ -786,12 +786,12 @@ namespace LorraRex.Mqtt
                 obj.Add(MessageKeyConstant.IMAGE_THUMB_KEY, thumbKey);
             else
                 obj.Add(MessageKeyConstant.IMAGE_THUMB_PATH, thumbPath);
-            obj.Add(MessageKeyConstant.IMAGE_THUMB_PATH, "");
+            obj[MessageKeyConstant.IMAGE_THUMB_PATH] ??= "";
             if (imageKey != string.Empty)
                 obj.Add(MessageKeyConstant.IMAGE_KEY, imageKey);
             else
                 obj.Add(MessageKeyConstant.IMAGE_PATH, imagePath);
-            obj.Add(MessageKeyConstant.IMAGE_PATH, "");
+            obj[MessageKeyConstant.IMAGE_PATH] ??= "";
             if (gifKey != string.Empty)
             {
                 obj.Add(MessageKeyConstant.GIF_KEY, gifKey);
