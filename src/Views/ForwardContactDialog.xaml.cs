@@ -1,3 +1,6 @@
+using LorraRex.Api.Account;
+using LorraRex.Data;
+using LorraRex.DB;
 using LorraRex.DB.Data;
 using LorraRex.Messages;
 using LorraRex.Mqtt;
@@ -90,7 +93,13 @@ namespace LorraRex.Views
 
         private void btnSend_Click(object sender, RoutedEventArgs e)
         {
-            foreach (CompoundContact receiver in viewModel.ContactList.Where(c => c.IsSelected).ToList())
+            List<CompoundContact> receivers = viewModel.ContactList.Where(c => c.IsSelected).ToList();
+            if (dataType == ForwardDataType.KanbanCard && receivers.Count > 0)
+            {
+                ShareKanbanCard(receivers);
+                return;
+            }
+            foreach (CompoundContact receiver in receivers)
             {
                 try
                 {
@@ -143,14 +152,39 @@ namespace LorraRex.Views
                 case ForwardDataType.ContactCard:
                     Send(receiverObject, MqttMessage.CreateJsonContact(data), MqttMessage.MessageType.CONTACT_INFO);
                     break;
-                case ForwardDataType.KanbanCard:
-                    JsonObject card = new JsonObject { ["kanbanId"] = kanbanId, ["cardId"] = cardId, ["title"] = text };
-                    Send(receiverObject, card.ToJsonString(), MqttMessage.MessageType.KANBAN_SHARE_CARD);
-                    break;
                 default:
                     Send(receiverObject, MqttMessage.CreateJsonMessage(data), MqttMessage.MessageType.MSG);
                     break;
             }
+        }
+
+        // The server sends the card (906, with the fields its readers need) to each room's message topic, named as
+        // the chat names a room for the server (MainChat.GetTopic); the dialog closes on the answer, so the caller sees
+        // the receivers it could not share to in banList.
+        private void ShareKanbanCard(List<CompoundContact> receivers)
+        {
+            JsonArray topics = new JsonArray(receivers.Select(r => (JsonNode)GetTopic(r)).ToArray());
+            Action<bool> done = shared => DispatcherUtil.BeginInvoke(() =>
+            {
+                if (!shared) banList?.AddRange(receivers);
+                Close();
+            });
+            AccountManager.GetInstance().KanbanCardShare(data => done(CommonUtil.GetIntFromJson(data as JsonObject, "status", 0) == 1), error =>
+            {
+                LogUtil.GetInstance().Debug(typeof(ForwardContactDialog), "KanbanCardShare fail: " + error.Message);
+                done(false);
+            }, DataManager.GetInstance().GetAccountId(), DataManager.GetInstance().GetSetting(SettingKeys.Token), kanbanId, cardId, topics, text);
+        }
+
+        private static string GetTopic(CompoundContact receiver)
+        {
+            if (receiver.Type == 1)
+            {
+                return string.Format(receiver.GroupInfo.GroupType == 1 ? MqttTopics.TOPIC_ANONYMOUS : MqttTopics.TOPIC_GROUP_MESSAGEBOX, receiver.GroupInfo.ID);
+            }
+            string accountName = receiver.Contact.AccountName;
+            if (accountName.StartsWith(COSNT.ChatInternalPrefix)) return string.Format(MqttTopics.TOPIC_MESSAGEBOX, accountName.Substring(12));
+            return string.Format(accountName.StartsWith(Constants.BotPrefix) ? MqttTopics.TOPIC_BOT_MESSAGEBOX : MqttTopics.TOPIC_MESSAGEBOX, accountName);
         }
 
         private static void Send(object receiverObject, string payload, MqttMessage.MessageType type)
