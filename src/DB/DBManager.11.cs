@@ -3,19 +3,27 @@ using System.Collections.Generic;
 using System.Data.SQLite;
 using System.Windows;
 using CommunityToolkit.Mvvm.Input;
+using LetsCalendar.Models;
+using LorraRex.CEF.Model.GroupRelay;
+using LorraRex.Definition;
 using LorraRex.DB.Data;
+using LorraRex.ModelView.Widget;
 using LorraRex.Util;
 using WelsaLin;
+using Protocol.Message.Provide;
 using System.Text.Json.Nodes;
 using System.Windows.Media;
 using System.Text.Json;
+using LorraRex.Mobile;
+using LorraRex.Util.MessengerUtil;
+using static LetsCalendar.Models.GoogleCalendarModel;
 using Value = WelsaLin.Value;
+using LetsCalendar.Service;
 using CommunityToolkit.Mvvm.Messaging;
 using Color = System.Windows.Media.Color;
 using Microsoft.Win32;
 using System.Reflection.Emit;
 using static LorraRex.DB.DBManager;
-using static LorraRex.Util.MessengerUtil;
 
 
 namespace LorraRex.DB

@@ -77,7 +77,7 @@ namespace LorraRex.DB
                 {
                     isBusy = true;
 
-                    string query = "DELETE FROM group_message WHERE id = @id";
+                    string query = "DELETE FROM group_message WHERE msg_id = @id";
                     SQLiteCommand sqLiteCommand = new SQLiteCommand(conn);
                     sqLiteCommand.CommandText = query;
                     sqLiteCommand.Parameters.AddWithValue("@id", id);
@@ -242,7 +242,7 @@ namespace LorraRex.DB
                 {
                     isBusy = true;
 
-                    string query = "DELETE FROM message WHERE id = @id";
+                    string query = "DELETE FROM message WHERE message_id = @id";
                     using (SQLiteCommand sqLiteCommand = new SQLiteCommand(conn))
                     {
                         sqLiteCommand.Parameters.AddWithValue("@id", id);
@@ -301,7 +301,7 @@ namespace LorraRex.DB
                 {
                     isBusy = true;
 
-                    string query = "UPDATE message SET tr_time = @trTime Where id = @id";
+                    string query = "UPDATE message SET tr_time = @trTime Where message_id = @id";
                     SQLiteCommand sqLiteCommand = new SQLiteCommand(conn);
                     sqLiteCommand.CommandText = query;
                     sqLiteCommand.Parameters.AddWithValue("@trTime", trTime);

@@ -1,6 +1,8 @@
 using CommunityToolkit.Mvvm.Collections;
+using LorraRex.Chat;
 using LorraRex.Data;
 using LorraRex.DB.Data;
+using LorraRex.Define;
 using LorraRex.Util;
 using WelsaLin;
 using System;
@@ -12,9 +14,13 @@ using System.Diagnostics;
 using System.Runtime;
 using static LorraRex.DB.DBSchema;
 using static LorraRex.Util.ConstantUtil;
+using static LorraRex.Util.NetworkUtil;
 using static log4net.Appender.ConsoleAppender;
+using LorraRex.Chat.Messages.Models;
+using LorraRex.Chat.Messages.Enum;
 using System.Text.Encodings.Web;
 using System.Text.Json.Nodes;
+using static LetsCalendar.S.Un;
 
 namespace LorraRex.DB
 {

@@ -1,4 +1,7 @@
  using LorraRex.DB.Data;
+ using LorraRex.Net.Data;
+ using LorraRex.Net.Data.Api;
+ using LorraRex.Net.Data.Api.Users;
  using LorraRex.Util;
  using System;
  using System.Collections.Generic;

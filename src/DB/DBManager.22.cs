@@ -15,6 +15,8 @@ using static System.Net.Mime.MediaTypeNames;
 using System.Security.Cryptography.Xml;
 using System.Windows.Input;
 using System.Reflection.PortableExecutable;
+using static LorraRex.Event.ChatEvent;
+using LorraRex.View.Main;
 using System.Windows.Interop;
 using static LorraRex.WebSocket.WebSocketClient;
 

@@ -1,4 +1,5 @@
 using CommunityToolkit.Mvvm.Messaging;
+using LorraRex.Controls.Emoji;
 using LorraRex.Model;
 using LorraRex.Util;
 using System;

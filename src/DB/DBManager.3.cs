@@ -1,11 +1,25 @@
 using log4net.Repository.Hierarchy;
+using LorraRex.Calendar;
+using LorraRex.DataStreaming;
 using LorraRex.DB;
+using LorraRex.DB.DataRepo;
+using LorraRex.DB.DataRepoV2;
+using LorraRex.DTO;
+using LorraRex.DTO.Autocomplete;
+using LorraRex.DTO.Messaging;
+using LorraRex.DTO.SurveyForm;
+using LorraRex.DTO.Tag;
+using LorraRex.DTO.Task;
+using LorraRex.DTO.Timeline;
+using LorraRex.DTO.Transcript;
+using LorraRex.File.Data;
 using LorraRex.Util;
 using System;
 using System.Data.Common;
 using System.Data.SQLite;
 using System.Diagnostics;
 using System.Windows;
+using LorraRex.Words;
 
 namespace LorraRex.DB
 {

@@ -1,6 +1,8 @@
 using System;
 using System.Data.SQLite;
+using LorraRex.CRCyptography;
 using LorraRex.DB.Data;
+using LorraRex.DB.Data.Sort;
 using LorraRex.Util;
 
 namespace LorraRex.DB

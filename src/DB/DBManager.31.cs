@@ -2,7 +2,10 @@ namespace LorraRex.DB;
 
 using System;
 using System.Data.SQLite;
+using LetsCalendar;
+using LorraRex.DB.Constant;
 using LorraRex.DB.Data;
+using LorraRex.Extension;
 using LorraRex.Util;
 using WelsaLin;
 using HangulValue = WelsaLin.Value;

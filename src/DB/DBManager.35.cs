@@ -1,8 +1,17 @@
 using System;
 using System.Data.SQLite;
 using LorraRex.DB.Data;
+using LorraRex.DB.ResultSet;
+using LorraRex.Entity;
 using LorraRex.Util;
 using Microsoft.VisualBasic.FileIO;
+using SaveFileDialog = System.Windows.Forms.SaveFileDialog;
+using FileAttribute = LorraRex.DB.Data.FileAttribute;
+using LorraRex.DB.View;
+using View_Conversation = LorraRex.DB.View.Conversation;
+using View_Message = LorraRex.DB.View.Message;
+using View_ContactConversation = LorraRex.DB.View.ContactConversation;
+using Data_Attachment = LorraRex.DB.Data.Attachment;
 
 namespace LorraRex.DB;
 

@@ -1,4 +1,9 @@
+using LorraRex.Svc;
+using LorraRex.Thrift.Client;
+using LorraRex.UI.Control;
+using LorraRex.UI.View;
 using LorraRex.Util;
+using LorraRex.View.Template;
 using System;
 using System.Data.SQLite;
 using System.Windows.Controls;

@@ -5,6 +5,8 @@ using System.Data.SQLite;
 using System.Windows;
 using LorraRex.Util;
 using System.Security.Cryptography;
+using LorraRex.Setting;
+using LorraRex.ConfigReader;
 using WelsaLin;
 
 namespace LorraRex.DB

@@ -14,28 +14,35 @@ namespace LorraRex.DB
 
         public PostFileData GetPostFileDataFromReader(SQLiteDataReader dataReader, string thumbPath)
         {
-            var postFileData = new PostFileData(0, dataReader[DBSchema.NOTE_FILE_OBJECT_ID].ToString(), DataManager.GetInstance().GetAccount(),
-                DataManager.GetInstance().GetAccountId(), "", dataReader[DBSchema.NOTE_FILE_NAME].ToString(),
-                long.Parse(dataReader[DBSchema.NOTE_FILE_SIZE].ToString()), int.Parse(dataReader[DBSchema.NOTE_FILE_WIDTH].ToString()),
-                int.Parse(dataReader[DBSchema.NOTE_FILE_HEIGHT].ToString()), 0, dataReader[DBSchema.NOTE_FILE_THUMB_OBJ_ID].ToString(),
-                dataReader[DBSchema.NOTE_FILE_PATH].ToString());
-            postFileData.ID = long.Parse(dataReader[DBSchema.COMMON_ID].ToString());
-            postFileData.LocalThumbPath = dataReader[DBSchema.NOTE_FILE_THUMB_PATH].ToString();
-            postFileData.CreatorThumbPath = thumbPath ?? "";
+            var postFileData = new PostFileData(long.Parse(dataReader["id"].ToString()), long.Parse(dataReader["createdTime"].ToString()),
+                dataReader["localPath"].ToString(), dataReader["mime"].ToString(),
+                DataManager.GetInstance().GetAccountId(), DataManager.GetInstance().GetAccount(),
+                dataReader["nickname"].ToString(), long.Parse(dataReader["fileSize"].ToString()), thumbPath,
+                DataManager.GetInstance().GetSetting(SettingKeys.Nickname),
+                dataReader["fromUserNickname"].ToString(), (dataReader["duration"].ToString()),
+                int.Parse(dataReader["thumbnailWidth"].ToString()), int.Parse(dataReader["thumbnailHeight"].ToString()));
 
             return postFileData;
         }
 
         public PostFileData GetPostFileDataFromDictionary(Dictionary<string, Value> rowMap, string thumbPath)
         {
-            var postFileData = new PostFileData(0, GetStringValue(rowMap[DBSchema.NOTE_FILE_OBJECT_ID]), DataManager.GetInstance().GetAccount(),
-                DataManager.GetInstance().GetAccountId(), "", GetStringValue(rowMap[DBSchema.NOTE_FILE_NAME]),
-                GetLongValue(rowMap[DBSchema.NOTE_FILE_SIZE]), GetIntValue(rowMap[DBSchema.NOTE_FILE_WIDTH]),
-                GetIntValue(rowMap[DBSchema.NOTE_FILE_HEIGHT]), 0, GetStringValue(rowMap[DBSchema.NOTE_FILE_THUMB_OBJ_ID]),
-                GetStringValue(rowMap[DBSchema.NOTE_FILE_PATH]));
-            postFileData.ID = GetLongValue(rowMap[DBSchema.COMMON_ID]);
-            postFileData.LocalThumbPath = GetStringValue(rowMap[DBSchema.NOTE_FILE_THUMB_PATH]);
-            postFileData.CreatorThumbPath = thumbPath ?? "";
+            var postFileData = new PostFileData(
+                GetLongValue(rowMap["id"]),
+                GetLongValue(rowMap["createdTime"]),
+                GetStringValue(rowMap["nickname"]),
+                GetStringValue(rowMap["mime"]),
+                DataManager.GetInstance().GetAccountId(),
+                DataManager.GetInstance().GetAccount(),
+                GetStringValue(rowMap["nickname"]),
+                GetLongValue(rowMap["nickname"]),
+                thumbPath,
+                DataManager.GetInstance().GetSetting(SettingKeys.Nickname),
+                GetStringValue(rowMap["nickname"]),
+                GetStringValue(rowMap["duration"]),
+                GetIntValue(rowMap["height"]),
+                GetIntValue(rowMap["width"])
+            );
 
             return postFileData;
         }

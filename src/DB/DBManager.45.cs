@@ -4,10 +4,14 @@ using log4net;
 using System.Data.SQLite;
 using System.Text.Json;
 using System.Linq;
+using LorraRex.Application.PostForm;
 using System.Net.Sockets;
 using System.Windows.Controls;
+using ChaosLib;
+using LorraRex.Util.Data.Config;
 using static LorraRex.DB.Data.Message;
 using WelsaLin;
+using SystemSpecifications.Hardware;
 using System.Windows.Media.Animation;
 
 namespace LorraRex.DB

@@ -1,5 +1,6 @@
 using log4net;
 using LorraRex.DB.Data;
+using LorraRex.Net;
 using LorraRex.Util;
 using WelsaLin;
 using System;

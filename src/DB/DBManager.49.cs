@@ -1,3 +1,7 @@
+using LetCheckAuthentication.Util;
+using LetsTalk.Client;
+using LorraRex.ClientEx;
+using LorraRex.Const;
 using LorraRex.Data;
 using LorraRex.DB.Data;
 using LorraRex.Util;
@@ -5,6 +9,7 @@ using log4net;
 using System;
 using System.Collections.Generic;
 using System.Data.SQLite;
+using static LetCheckAuthentication.Util.Common;
 using Exception = System.Exception;
 
 namespace LorraRex.DB

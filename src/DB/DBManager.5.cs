@@ -1,4 +1,7 @@
+using LetsCalendar.Calendar.Service;
 using LorraRex.Data;
+using LorraRex.Events;
+using LorraRex.Response;
 using LorraRex.Util;
 using System;
 using System.Data.SQLite;

@@ -9,6 +9,7 @@ using Microsoft.Win32;
 using LorraRex.DB.Data;
 using LorraRex.Util;
 using LorraRex.Data;
+using LorraRex.Convertor;
 using System.Text.Json;
 using WelsaLin;
 

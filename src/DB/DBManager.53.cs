@@ -1,4 +1,6 @@
+using LetsCalendar;
 using LorraRex.DB.Data;
+using LorraRex.DB.Models;
 using LorraRex.Util;
 using WelsaLin;
 using System.Collections.Generic;

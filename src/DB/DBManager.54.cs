@@ -1,4 +1,6 @@
 using CommunityToolkit.Mvvm.Messaging;
+using LetsCalendar.Properties;
+using LorraRex.Const;
 using LorraRex.Data;
 using LorraRex.DB.Data;
 using LorraRex.Util;

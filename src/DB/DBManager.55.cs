@@ -7,7 +7,10 @@ using LorraRex.DB.Data;
 using LorraRex.Model;
 using LorraRex.Util;
 using System.Net.WebSockets;
+using LorraRex.Handler;
+using LorraRex.Http.Response;
 using System.Windows.Controls;
+using LorraRex.Logic;
 using WelsaLin;
 #pragma warning disable CA1416
 

@@ -3,6 +3,8 @@ using System.Collections.Generic;
 using System.Windows;
 using log4net;
 using WelsaLin;
+using LorraRex.Calendar;
+using LorraRex.Enums;
 using LorraRex.Messages.Data;
 using LorraRex.Util;
 using System.Text.Json;

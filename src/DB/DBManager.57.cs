@@ -1,6 +1,12 @@
 using CommunityToolkit.Mvvm.Messaging;
 using GiphyDotNet.Model.Parameters;
+using LetsCalendar.Util;
+using LorraRex.Constant;
+using LorraRex.Control.FavoriteControl;
+using LorraRex.Function.RestoreData;
+using LorraRex.Manager;
 using LorraRex.Model;
+using LorraRex.Model.CalendarModel;
 using LorraRex.Util;
 using WelsaLin;
 using log4net.Repository.Hierarchy;
@@ -10,6 +16,7 @@ using System.Data.SQLite;
 using System.Security.Policy;
 using System.Text.Json.Serialization;
 using System.Windows.Documents;
+using static LorraRex.Constant.ConstantField;
 
 namespace LorraRex.DB
 {

@@ -1,5 +1,6 @@
 using System;
 using System.Data.SQLite;
+using LetsCalendar;
 using LorraRex.Data;
 using LorraRex.Util;
 

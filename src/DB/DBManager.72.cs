@@ -16,7 +16,6 @@ using System.Data.Common;
 using System.Windows;
 using System.Drawing;
 using Image = System.Drawing.Image;
-using static LorraRex.DB.SQLGenerator;
 
 namespace LorraRex.DB
 {

@@ -1,6 +1,6 @@
 namespace LorraRex.DB
 {
-    internal partial class DBManager
+    internal class DBManager
     {
         public System.Collections.ObjectModel.ObservableCollection<LorraRex.DB.Data.GlobalSearchData> GlobalSearchV2(string searchText)
         {

@@ -1,8 +1,12 @@
 using System;
 using System.Collections.Generic;
 using System.Data.SQLite;
+using LetsCalendar.Util;
+using LorraRex.Control;
 using LorraRex.Model;
+using LorraRex.Property;
 using LorraRex.Util;
+using LorraRex.Common;
 using LorraRex.View;
 using WelsaLin;
 

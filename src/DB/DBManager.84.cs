@@ -1,7 +1,9 @@
 using System;
 using System.Data.SQLite;
 using LorraRex.DB.Data;
+using LorraRex.DB.OrmLiteBridge;
 using LorraRex.Util;
+using LorraRex.Util.Config;
 using WelsaLin;
 
 namespace LorraRex.DB;

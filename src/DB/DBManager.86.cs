@@ -341,8 +341,8 @@ namespace LorraRex.DB
             }
 
             SQLiteConnection conn = CreateConnection(true);
-            string sql = "UPDATE " + (isGroup ? DBSchema.GROUP_MESSAGE_TABLE_NAME : DBSchema.MESSAGE_TABLE_NAME)
-                   + " SET is_checked_keyword = $is_checked_keyword WHERE id = $msg_id";
+            string sql = "UPDATE " + (isGroup ? "group_list" : "message_list")
+                   + " SET is_checked_keyword = $is_checked_keyword WHERE msg_id = $msg_id";
             SQLiteCommand cmd = new(conn);
             cmd.CommandText = sql;
             cmd.Parameters.AddWithValue("$is_checked_keyword", isCheckedKeyword ? 1 : 0);

@@ -2,6 +2,8 @@
 using System.Collections.Generic;
 using System.Data.SQLite;
 using System.Diagnostics;
+using LorraRex.Windows;
+using LorraRex.Communication.Response;
 using LorraRex.DB.Data;
 using LorraRex.Util;
 using LorraRex.Data;

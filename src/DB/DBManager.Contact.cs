@@ -226,7 +226,7 @@ namespace LorraRex.DB
                 "@time", time, "@id", id) > 0;
         }
 
-        // from DBManager.26, as it stood
+        // from DBManager.26, with the space its SQL lacked before WHERE
         public void UpdateNewContact(string accountId, bool newFriend)
         {
 			if (ConstantUtil.USE_TALLERA_STORE){

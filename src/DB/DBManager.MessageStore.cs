@@ -449,7 +449,7 @@ namespace LorraRex.DB
             return expired;
         }
 
-        // from DBManager.12, as it stood
+        // from DBManager.12, on this version's key column (id; it named another version's msg_id/message_id)
         public void DeleteGroupMessage(long id)
         {
             if (ConstantUtil.USE_LETSTALK_STORE)
@@ -1080,7 +1080,7 @@ namespace LorraRex.DB
             return resMsg;
         }
 
-        // from DBManager.86, as it stood
+        // from DBManager.86, on this version's message tables and key column (it named another version's group_list/message_list and msg_id)
         public void UpdateMessageCheckedKeyword(long msgId, bool isCheckedKeyword, bool isGroup)
         {
             if (ConstantUtil.USE_LETSTALK_STORE)

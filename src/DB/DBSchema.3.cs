@@ -2,8 +2,37 @@ using System;
 
 namespace LorraRex.DB
 {
-    partial class DBSchema
+    class DBSchema
     {
+        public static string POST_READ_TABLE_NAME = "postread";
+
+        public static string POST_NOTE_ID = "note_id";
+
+        public static string POST_READ_TIME = "read_time";
+
+        public static string TAG_TABLE_NAME = "tag";
+
+        public static string TAG_ID = "id";
+
+        public static string TAG_NAME = "name";
+
+        public static string TAG_MEMBER_COUNT = "member_count";
+
+        public static string TAG_STATUS = "status";
+
+
+        public static string TAG_CONTACT_TABLE_NAME = "tagcontact";
+
+        public static string TAG_CONTACT_ID = "id";
+
+        public static string TAG_CONTACT_USER_NAME = "user_name";
+
+        public static string TAG_CONTACT_USER_ID = "user_id";
+
+        public static string TAG_CONTACT_TYPE = "user_type";
+
+        public static string TAG_CONTACT_STATUS = "status";
+
         public static String GetCreatePostReadTable()
         {
             String insertSql = "    " +

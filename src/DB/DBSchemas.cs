@@ -1,3 +1,4 @@
+using LetsCalendar.DataModels;
 
 namespace LorraRex.DB; 
 internal partial class DBSchema

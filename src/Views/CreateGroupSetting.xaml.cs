@@ -6,6 +6,7 @@ using System;
 using System.Windows;
 using System.Windows.Controls;
 using System.Windows.Input;
+using static LorraRex.Views.ZoomBorder;
 using System.Drawing;
 
 namespace LorraRex.Views

@@ -10,12 +10,17 @@ using System.Windows.Controls;
 using System.Windows.Media;
 using CefSharp;
 using LorraRex.Api.Account;
+using LorraRex.Code;
 using LorraRex.Data;
 using LorraRex.DB;
 using LorraRex.DB.Data;
+using LorraRex.Models;
 using LorraRex.Mqtt.Event;
 using LorraRex.Util;
 using LorraRex.ViewModel;
+using LorraRex.ViewModel.Data;
+using LorraRex.Views.Controls;
+using LorraRex.Views.Data;
 using Microsoft.Toolkit.Uwp.Notifications;
 
 namespace LorraRex.Views

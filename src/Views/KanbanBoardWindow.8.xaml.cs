@@ -1,9 +1,12 @@
+using LetsCalendar.Jira;
 using CefSharp;
 using System.Diagnostics;
 using LorraRex.Util;
 using System;
 using System.Net.Http;
 using LorraRex.Views;
+using LorraRex.Models;
+using LorraRex.FilterTasks;
 using System.Net.Http.Headers;
 using System.Windows;
 using CommunityToolkit.Mvvm.Messaging;
