@@ -46,7 +46,7 @@ public class LanguageUtil
                 case "ko-KR":
                     langCode = "Ko";
                     break;
-                case "zh-cn":
+                case "zh-CN":
                     langCode = "Cn";
                     break;
                 case "en-US":
@@ -87,7 +87,7 @@ public class LanguageUtil
                 case "ko-KR":
                     langCode = "Ko";
                     break;
-                case "zh-cn":
+                case "zh-CN":
                     langCode = "Cn";
                     break;
                 case "en-US":

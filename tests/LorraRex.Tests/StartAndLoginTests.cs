@@ -1,3 +1,5 @@
+using System.Globalization;
+using System.Xml.Linq;
 using CommunityToolkit.Mvvm.Messaging;
 using LorraRex.Api.Account.Data;
 using LorraRex.Bean;
@@ -121,6 +123,33 @@ namespace LorraRex.Tests
                 Settings.Default.Domain = server.Address;
                 viewModel.ResetPassword("x@b.test");
                 Assert.Equal(LoginWindowActionType.ShowMailNotRegistDialog, (await answered.Task.WaitAsync(TimeSpan.FromSeconds(30))).Type);
+            }
+        }
+
+        [Fact]
+        public void A_first_start_takes_the_systems_language_and_each_language_offered_has_its_dictionary()
+        {
+            var culture = CultureInfo.CurrentCulture;
+            string setting = Settings.Default.LanguageSetting;
+            try
+            {
+                Settings.Default.LanguageSetting = "";
+                CultureInfo.CurrentCulture = new CultureInfo("zh-CN");
+                Assert.Equal("Cn", LanguageUtil.GetLanguage());
+            }
+            finally
+            {
+                CultureInfo.CurrentCulture = culture;
+                Settings.Default.LanguageSetting = setting;
+            }
+
+            // the settings' list (SettingLanguageViewModel); LanguageUtil.SetLanguage loads Languages/StringResource_{code}.xaml
+            XNamespace x = "http://schemas.microsoft.com/winfx/2006/xaml";
+            ISet<string> Keys(string language) => XDocument.Load(Path.Combine(AppContext.BaseDirectory, "Languages",
+                "StringResource_" + new LanguageData(language).LanguageStr + ".xaml")).Root.Elements().Select(e => (string)e.Attribute(x + "Key")).ToHashSet();
+            foreach (string language in new[] { "English", "Japanese", "Chinese" })
+            {
+                Assert.True(Keys("Korean").SetEquals(Keys(language)), language);
             }
         }
     }
