@@ -189,7 +189,7 @@ namespace LorraRex.Views
                 case MainChatActionType.ShowStickerDialog:
                     DispatcherUtil.BeginInvoke(delegate ()
                     {
-                        ShowStickerDialog("");
+                        ShowStickerDialog(LorraRex.Util.Constants.STICKER_HISTORY_PRODUCT_ID);
                     }, 0);
                     break;
                 case MainChatActionType.ShowSendScheduleResult:

@@ -250,7 +250,7 @@ namespace LorraRex.Views
                             for (int i1 = 0; i1 < stickerList.Count; i1++)
                             {
                                 JsonObject jsonObject = stickerList[i1] as JsonObject;
-                                string stickerIndex = CommonUtil.GetStringFromJson(jsonObject, LorraRex.Util.Constants.KEY_PRODUCT_ID, "");
+                                string stickerIndex = CommonUtil.GetStringFromJson(jsonObject, LorraRex.Util.Constants.KEY_STICKER_ID, "");
                                 string price = CommonUtil.GetStringFromJson(jsonObject, LorraRex.Util.Constants.KEY_PRICE, "");
                                 if (productId.Equals(showproduct) && !price.Equals("-1") && !price.Equals("0")) 
                                 {
@@ -385,7 +385,7 @@ namespace LorraRex.Views
                             for (int i1 = 0; i1 < stickerList.Count; i1++)
                             {
                                 JsonObject jsonObject = stickerList[i1] as JsonObject;
-                                string stickerIndex = CommonUtil.GetStringFromJson(jsonObject, LorraRex.Util.Constants.KEY_PRODUCT_ID, "");
+                                string stickerIndex = CommonUtil.GetStringFromJson(jsonObject, LorraRex.Util.Constants.KEY_STICKER_ID, "");
                                 string price = CommonUtil.GetStringFromJson(jsonObject, LorraRex.Util.Constants.KEY_PRICE, "");
                                 if (productId.Equals(showproduct) && !price.Equals("-1") && !price.Equals("0"))
                                 {

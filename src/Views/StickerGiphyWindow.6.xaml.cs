@@ -116,7 +116,7 @@ namespace LorraRex.Views
             }
             e.Handled = true;
 
-            object item = ManageList.ItemContainerGenerator.ItemFromContainer(dep);
+            object item = MyStickerList.ItemContainerGenerator.ItemFromContainer(dep);
             if (item is StickerData)
             {
                 element.ContextMenu = BuildMenu(item as StickerData);

@@ -100,7 +100,7 @@ public partial class StickerGiphyWindow
 
         // check input product
         var products = DataManager.GetInstance().GetMyOrderList();
-        if (defaultProductId.Equals(StickerData.HISTORY_PRODUCT_ID))
+        if (defaultProductId.Equals(LorraRex.Util.Constants.STICKER_HISTORY_PRODUCT_ID))
         {
             DispatcherUtil.BeginInvoke(() =>
             {
@@ -201,7 +201,7 @@ public partial class StickerGiphyWindow
             folderList.Add(data.productId);
         }
         DataManager.GetInstance().SetMyOrderList(folderList);
-        LayoutProduct(StickerData.HISTORY_PRODUCT_ID);
+        LayoutProduct(LorraRex.Util.Constants.STICKER_HISTORY_PRODUCT_ID);
     }
 
     private void mqttManager_OnStickerDownloaded(string productId, string stickerId)
