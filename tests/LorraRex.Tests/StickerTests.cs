@@ -1,5 +1,6 @@
 using LorraRex.Data;
 using LorraRex.DB;
+using LorraRex.DB.Data;
 using LorraRex.Messages;
 using LorraRex.Properties;
 using Xunit;
@@ -27,6 +28,24 @@ namespace LorraRex.Tests
             Assert.Equal(5, DataManager.GetInstance().GetStickerLastVersion());
             Assert.Contains("\"1101\"", DataManager.GetInstance().GetStickerInfo());
             Assert.Contains(server.Requests, r => r.StartsWith("GET /api/accounts/declaration/sticker_shop"));
+        }
+
+        [Fact]
+        public async Task A_sticker_message_whose_image_is_not_here_fetches_it_as_the_chat_reads_it()
+        {
+            using var server = new TestServer(200, "png");
+            Settings.Default.Domain = server.Address;
+            DBManager db = AppState.SignIn("stk");
+            long now = Util.TimeUtil.GetCurrentMilliseconds();
+            long id = db.SaveMessage(DataManager.GetInstance().GetOrCreateChatRoom("friend_s").ID, (int)DBSchema.MessageType.DB_MESSAGE_TYPE_STICKER,
+                Message.MSG_IS_SEND, -1, DataManager.GetInstance().GetAccount(), Mqtt.MqttMessage.CreateJsonSticker("12", "1201", "original"),
+                now, 0, "", 0, true, now, 0, now, "");
+
+            Assert.True(db.GetMessageByID(id).IsStickerImage);
+            for (int i = 0; i < 100 && !server.Requests.Any(r => r.StartsWith("GET /sticker/12/1201.png")); i++) await Task.Delay(100);
+
+            // the message's sticker is fetched into the file the chat loads it from once DownloadStickerUtil is done
+            Assert.Contains(server.Requests, r => r.StartsWith("GET /sticker/12/1201.png"));
         }
     }
 }

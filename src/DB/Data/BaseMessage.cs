@@ -209,6 +209,8 @@ namespace LorraRex.DB.Data
         public virtual string FileSize { get; set; }
         public virtual string SendStatus { get; set; }
         public virtual BitmapImage StickerImageData { get; set; }
+        // shows the sticker once its file is on this computer, else fetches it (Message, GroupMessage)
+        public virtual void CheckLoadSticker(string productId, string stickerId) { }
         public virtual BitmapImage ImageData { get; set; }
         public virtual string ImageText { get; set; }
         public virtual int ImageWidth { get; set; }

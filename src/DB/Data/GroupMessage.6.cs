@@ -114,18 +114,25 @@ namespace LorraRex.DB.Data
             SetMsgTypeTemplate();
         }
 
-        public void CheckLoadSticker(string productId, string stickerId)
+        public override void CheckLoadSticker(string productId, string stickerId)
         {
             JsonObject content = CommonUtil.GetJsonObjectFromString(Msg);
             if (CommonUtil.GetStringFromJson(content, ContantValues.PRODUCT_ID, "") == productId
-                && CommonUtil.GetStringFromJson(content, ContantValues.STICKER_ID, "") == stickerId)
+                && CommonUtil.GetStringFromJson(content, ContantValues.STICKER_ID, "") == stickerId
+                && Message.IsPlainFileName(productId + ContantValues.UNDERSCORE + stickerId + ContantValues.EXTENSION_PNG))
             {
                 string path = DataManager.GetInstance().GetFolder() + ContantValues.SLASH + productId + ContantValues.UNDERSCORE + stickerId + ContantValues.EXTENSION_PNG;
+                if (!System.IO.File.Exists(path))
+                {
+                    DownloadStickerUtil.GetInstance().Add(string.Format(ServerConstant.GetStickerS3Domain(), productId, stickerId), path, productId, stickerId);
+                    return;
+                }
                 BitmapImage image = new BitmapImage();
                 image.BeginInit();
                 image.CacheOption = BitmapCacheOption.OnLoad;
                 image.UriSource = new Uri(path, UriKind.RelativeOrAbsolute);
                 image.EndInit();
+                image.Freeze();
                 StickerImageData = image;
                 NotifyPropertyChanged(nameof(StickerImageData));
             }

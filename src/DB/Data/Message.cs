@@ -328,7 +328,7 @@ namespace LorraRex.DB.Data
             }
         }
 
-        public void CheckLoadSticker(string productId, string stickerId)
+        public override void CheckLoadSticker(string productId, string stickerId)
         {
             try
             {
@@ -344,7 +344,15 @@ namespace LorraRex.DB.Data
                     }
                     string stickerPath = DataManager.GetInstance().GetFolder() + ContantValues.SLASH +
                                          stickerFileName;
-                    loadSticker(stickerPath);
+                    if (File.Exists(stickerPath))
+                    {
+                        loadSticker(stickerPath);
+                    }
+                    else
+                    {
+                        var url = string.Format(ServerConstant.GetStickerS3Domain(), productId, stickerId);
+                        DownloadStickerUtil.GetInstance().Add(url, stickerPath, productId, stickerId);
+                    }
                 }
             }
             catch (Exception)
@@ -352,7 +360,7 @@ namespace LorraRex.DB.Data
             }
         }
 
-        private static bool IsPlainFileName(string name)
+        internal static bool IsPlainFileName(string name)
         {
             return !string.IsNullOrEmpty(name) &&
                    name.IndexOfAny(Path.GetInvalidFileNameChars()) < 0 &&
@@ -366,7 +374,7 @@ namespace LorraRex.DB.Data
             {
                 BitmapImage image = new BitmapImage();
                 image.BeginInit();
-                image.UriSource = new Uri(path, UriKind.Relative);
+                image.UriSource = new Uri(path, UriKind.Absolute);
                 image.CacheOption = BitmapCacheOption.OnLoad;
                 image.EndInit();
                 image.Freeze();
