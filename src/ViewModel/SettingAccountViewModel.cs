@@ -395,8 +395,8 @@ namespace LorraRex.ViewModel
 
         private void SettingAccountViewModel_OnPortraitChange()
         {
-            var portraitFolderPath = DataManager.GetInstance().GetFolder() + "/portrait/" + AccountID;
-            ThumbPath = Path.Combine(portraitFolderPath, DBManager.GetInstance().GetSetting(SettingKeys.PortraitKey) + ".jpg");
+            var portraitFolderPath = DataManager.GetInstance().GetFolder() + "/" + AccountID;
+            ThumbPath = Path.Combine(portraitFolderPath, DBManager.GetInstance().GetSetting(SettingKeys.PortraitKey) + ".png");
 
 
         }
