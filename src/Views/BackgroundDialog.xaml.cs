@@ -190,7 +190,7 @@ namespace LorraRex.Views
             }
 
             int selectNum = 0;
-            string FILENAME = filename.Substring(21, 12);
+            string FILENAME = filename.Substring(16, 10);
 
             for(int i = 1; i < ConstantUtil.BG_LIST.Length; i++)
             {
