@@ -1,6 +1,8 @@
 using LorraRex.Data;
 using LorraRex.DB;
+using LorraRex.DB.Data;
 using LorraRex.Messages;
+using LorraRex.Mqtt;
 using LorraRex.Properties;
 using Xunit;
 
@@ -23,6 +25,25 @@ namespace LorraRex.Tests
             Assert.Equal("GET /api/messages/feedback_emoji ", Assert.Single(server.Requests));
             Assert.Equal(2, FeedbackEmojiManager.GetInstance().GetFeedbackEmojiArray().Count);
             Assert.Equal(4, DataManager.GetInstance().GetFeedbackEmojiJson()["version"].GetValue<int>());
+        }
+
+        [Fact]
+        public void A_first_reaction_is_sent_and_kept_as_a_reaction_so_the_dialog_marks_it_next_time()
+        {
+            DBManager db = AppState.SignIn("fbtype");
+            string me = DataManager.GetInstance().GetAccount();
+            long room = DataManager.GetInstance().GetOrCreateChatRoom("friend_r").ID;
+            db.SaveMessage(room, 0, 1, -1, "friend_r", "{\"message\":\"hi\"}", 1, 0, "", 0, true, 1, 1, 1, "", 0, 7007);
+            // MainChat starts from an empty FeedbackMessage where the user has none yet; SetFeedbackDialog sets the value
+            var picked = new FeedbackMessage { FeedbackValue = 2 };
+            string json = MqttMessage.CreateLocalFeedbackMessage(7007, picked.FeedbackType, picked.FeedbackValue, picked.FeedbackComment);
+            long sent = db.SaveMessage(room, 0, 1, -1, me, json, 2, 0, "", 0, false, 2, 2, 2, "", 0, 7008);
+            // kept as SendMessageManager keeps it once delivered
+            db.SaveFeedbackMessage(new FeedbackMessage(db.GetMessageByID(sent)), db.GetMessageByGlobalID(7007));
+
+            // what SetFeedbackDialog.SetLastFeedback takes as the user's reaction
+            var last = db.GetLastFeedbackMessageByOwner(me, 7007, false);
+            Assert.Equal((1, 2), (last.FeedbackType, last.FeedbackValue));
         }
     }
 }

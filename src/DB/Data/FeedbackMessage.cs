@@ -25,9 +25,10 @@ namespace LorraRex.DB.Data
             IsValid = feedbackGlobalId > 0;
         }
 
-        // an empty reaction (none chosen yet)
+        // an empty reaction (none chosen yet): a reaction is sent as type 1, which SetFeedbackDialog and the store read as one
         public FeedbackMessage()
         {
+            FeedbackType = 1;
         }
 
         public FeedbackMessage(Message message)
