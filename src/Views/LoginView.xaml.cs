@@ -64,6 +64,15 @@ namespace LorraRex.Views
                 case LoginWindowViewModel.LoginWindowActionType.ShowLogin:
                     DispatcherUtil.BeginInvoke(() => { textMail.Focus(); Keyboard.Focus(textMail); }, 0);
                     break;
+                case LoginWindowViewModel.LoginWindowActionType.FocusPasswordText:
+                    DispatcherUtil.BeginInvoke(() =>
+                    {
+                        if (viewModel.ShowPassword)
+                            Keyboard.Focus(textPasswordShow);
+                        else
+                            Keyboard.Focus(textPassword);
+                    }, 0);
+                    break;
             }
         }
 
