@@ -118,11 +118,16 @@ namespace LorraRex.ViewModel
 
         /// <summary>
         /// The window's LoadData messages are for its member list control (the default members come through
-        /// SetDefaultMember); the others go to the create-group steps.
+        /// SetDefaultMember); EnableCreateGroup (members chosen, a request running) enables Next; the others go to
+        /// the create-group steps.
         /// </summary>
         public override void Receive(CreateGroupWindowAction obj)
         {
-            if (obj.Type != CreateGroupWindowActionType.LoadData)
+            if (obj.Type == CreateGroupWindowActionType.EnableCreateGroup)
+            {
+                NextEnabled = bool.Parse(obj.Param.ToString());
+            }
+            else if (obj.Type != CreateGroupWindowActionType.LoadData)
             {
                 base.Receive(obj);
             }
