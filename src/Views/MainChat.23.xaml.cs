@@ -590,7 +590,7 @@ namespace LorraRex.Views
                         if (DataManager.GetInstance().CheckIsSelfAdmin(selectedGoup))
                         {
                             //是管理者
-                            ShowEditGroupWindow(selectedGoup, true);
+                            ShowEditGroupWindow(selectedGoup, true, 1);
                         }
                         else
                         {
@@ -599,7 +599,7 @@ namespace LorraRex.Views
                     }
                     else
                     {
-                        ShowEditGroupWindow(selectedGoup, false);
+                        ShowEditGroupWindow(selectedGoup, false, 1);
                     }
                 }
             });
@@ -615,7 +615,7 @@ namespace LorraRex.Views
                     GroupInfo selectedGoup = chatRoom.GroupInfo;
                     if (DataManager.GetInstance().CheckIsSelfAdmin(selectedGoup))
                     {
-                        ShowEditGroupWindow(selectedGoup, true);
+                        ShowEditGroupWindow(selectedGoup, true, 1);
                     }
                     else
                     {

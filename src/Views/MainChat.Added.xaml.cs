@@ -55,10 +55,16 @@ namespace LorraRex.Views
             }
         }
 
-        private void ShowEditGroupWindow(GroupInfo groupInfo, bool isAdmin)
+        private void ShowEditGroupWindow(GroupInfo groupInfo, bool isAdmin, int tab = -1)
         {
             AnonymousSetting settingWindow = AnonymousSetting.GetInstance(groupInfo);
             settingWindow.WindowStartupLocation = WindowStartupLocation.CenterScreen;
+            if (tab >= 0)
+            {
+                DispatcherUtil.BeginInvoke(new Action(() => {
+                    settingWindow.MainTab.SelectedIndex = tab;
+                }), 0);
+            }
             settingWindow.ShowWindow();
         }
 
