@@ -6,6 +6,7 @@ using MQTTnet;
 using MQTTnet.Protocol;
 using System;
 using System.Collections.Generic;
+using System.Linq;
 using System.Threading;
 using System.Threading.Tasks;
 
@@ -13,8 +14,9 @@ namespace LorraRex.Mqtt
 {
     /// <summary>
     /// The broker client of the signed-in user. Connect() (after login) connects to the broker named by the
-    /// setting BrokerDomain ("host" or "host:port"), subscribes to the user's topics (MqttTopics) and hands each
-    /// message to MqttMainHandler; it reconnects until Disconnect() (logout).
+    /// setting BrokerDomain ("host" or "host:port"), subscribes to the user's topics and those of the user's groups
+    /// (MqttTopics; a group joined later through SubscribeGroup) and hands each message to MqttMainHandler; it
+    /// reconnects until Disconnect() (logout).
     /// </summary>
     internal class MqttManager
     {
@@ -144,12 +146,7 @@ namespace LorraRex.Mqtt
             {
                 await client.ConnectAsync(options, CancellationToken.None);
 
-                MqttClientSubscribeOptionsBuilder subscribeOptions = factory.CreateSubscribeOptionsBuilder();
-                foreach (string topic in GetTopics(account))
-                {
-                    subscribeOptions.WithTopicFilter(f => f.WithTopic(topic).WithQualityOfServiceLevel(MqttQualityOfServiceLevel.AtLeastOnce));
-                }
-                await client.SubscribeAsync(subscribeOptions.Build(), CancellationToken.None);
+                await Subscribe(client, GetTopics(account, DBManager.GetInstance().GetGroupList().Select(group => group.ID)));
                 LogUtil.GetInstance().Debug(typeof(MqttManager), "mqtt connected: " + host + ":" + port + " clientId=" + MqttClientId);
             }
             catch (Exception e)
@@ -162,10 +159,44 @@ namespace LorraRex.Mqtt
             }
         }
 
-        // the user's topics that MqttMainHandler hands to a handler
-        private List<string> GetTopics(string account)
+        /// <summary>
+        /// Subscribes to the topics of a group the user joined or created after connecting (the next connect
+        /// takes it from the database).
+        /// </summary>
+        public void SubscribeGroup(long groupId)
         {
-            return new List<string>
+            IMqttClient client = mqttClient;
+            if (client == null || !client.IsConnected)
+            {
+                return;
+            }
+            Task.Run(async () =>
+            {
+                try
+                {
+                    await Subscribe(client, GetGroupTopics(groupId));
+                }
+                catch (Exception e)
+                {
+                    LogUtil.GetInstance().Debug(typeof(MqttManager), "mqtt subscribe group error: " + e.Message);
+                }
+            });
+        }
+
+        private async Task Subscribe(IMqttClient client, List<string> topics)
+        {
+            MqttClientSubscribeOptionsBuilder subscribeOptions = factory.CreateSubscribeOptionsBuilder();
+            foreach (string topic in topics)
+            {
+                subscribeOptions.WithTopicFilter(f => f.WithTopic(topic).WithQualityOfServiceLevel(MqttQualityOfServiceLevel.AtLeastOnce));
+            }
+            await client.SubscribeAsync(subscribeOptions.Build(), CancellationToken.None);
+        }
+
+        // the topics that MqttMainHandler hands to a handler: the user's and those of each of the user's groups
+        internal static List<string> GetTopics(string account, IEnumerable<long> groupIds)
+        {
+            List<string> topics = new List<string>
             {
                 string.Format(MqttTopics.TOPIC_SERVER_LOGOUT, account),
                 string.Format(MqttTopics.TOPIC_USER_PROFILE, account),
@@ -176,6 +207,22 @@ namespace LorraRex.Mqtt
                 MqttTopics.TOPIC_SYS_REMOTE_CONTROL,
                 string.Format(MqttTopics.TOPIC_USER_NOTIFY, account),
                 string.Format(MqttTopics.TOPIC_CALL_INVITE, account),
+            };
+            foreach (long groupId in groupIds)
+            {
+                topics.AddRange(GetGroupTopics(groupId));
+            }
+            return topics;
+        }
+
+        // a group's title, member list and announcements
+        private static List<string> GetGroupTopics(long groupId)
+        {
+            return new List<string>
+            {
+                string.Format(MqttTopics.TOPIC_GROUP_TITLE, groupId),
+                string.Format(MqttTopics.TOPIC_GROUP_MEMBERLIST, groupId),
+                string.Format(MqttTopics.TOPIC_GROUP_ANNOUNCE, groupId),
             };
         }
 

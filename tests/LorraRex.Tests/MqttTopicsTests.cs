@@ -20,5 +20,20 @@ namespace LorraRex.Tests
         {
             Assert.Equal(Enum.Parse<MqttTopics.TopicType>(expected), MqttTopics.HandleTopic(topic));
         }
+
+        // MqttManager.GetTopics: what the broker client subscribes to on connecting; each group of the user adds the
+        // topics MqttMainHandler routes to the member list and announce handlers
+        [Fact]
+        public void The_broker_topics_take_in_each_group_of_the_user()
+        {
+            List<string> topics = MqttManager.GetTopics("ann", new long[] { 7, 8 });
+
+            Assert.Contains("user/ann/MessageBox", topics);
+            foreach (long id in new long[] { 7, 8 })
+            {
+                Assert.Equal(new[] { MqttTopics.TopicType.GroupTitle, MqttTopics.TopicType.GroupMemberList, MqttTopics.TopicType.GroupAnnounce },
+                    topics.Where(topic => topic.StartsWith("chatroom/" + id + "/")).Select(MqttTopics.HandleTopic));
+            }
+        }
     }
 }

@@ -252,6 +252,7 @@ namespace LorraRex.Mqtt.Handler
                                     DBManager.GetInstance().UpdateGroupReceiveInviteTime(remoteControl.chatroom_id, remoteControl.start_date);
                                     long nowTime = TimeUtil.GetCurrentMilliseconds();
                                     DBManager.GetInstance().UpdateGroupSubTopicTime(remoteControl.chatroom_id, nowTime);
+                                    MqttManager.GetInstance().SubscribeGroup(remoteControl.chatroom_id);
                                     if (type == (int)MqttMessage.RoomType.Normal)
                                     {
                                         MqttEvent.GetInstance().DispatchContactChange(MqttEvent.MqttEventFrom.None, MqttEvent.MqttContactChangeType.Refresh, null, null);
@@ -348,6 +349,7 @@ namespace LorraRex.Mqtt.Handler
                                     DBManager.GetInstance().UpdateGroupReceiveInviteTime(inviteAnncounceContent.id, remoteControl.start_date);
                                     long nowTime = TimeUtil.GetCurrentMilliseconds();
                                     DBManager.GetInstance().UpdateGroupSubTopicTime(inviteAnncounceContent.id, nowTime);
+                                    MqttManager.GetInstance().SubscribeGroup(inviteAnncounceContent.id);
                                     if (type == (int)MqttMessage.RoomType.Normal)
                                     {
                                         MqttEvent.GetInstance().DispatchContactChange(MqttEvent.MqttEventFrom.None, MqttEvent.MqttContactChangeType.Refresh, null, null);
@@ -560,6 +562,7 @@ namespace LorraRex.Mqtt.Handler
                                         DBManager.GetInstance().UpdateGroupReceiveInviteTime(remoteControl.chatroom_id, remoteControl.start_date);
                                         long nowTime = TimeUtil.GetCurrentMilliseconds();
                                         DBManager.GetInstance().UpdateGroupSubTopicTime(remoteControl.chatroom_id, nowTime);
+                                        MqttManager.GetInstance().SubscribeGroup(remoteControl.chatroom_id);
                                         if (type == (int)MqttMessage.RoomType.Normal)
                                         {
                                             MqttEvent.GetInstance().DispatchContactChange(MqttEvent.MqttEventFrom.None, MqttEvent.MqttContactChangeType.Refresh, null, null);
