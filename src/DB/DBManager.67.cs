@@ -26,10 +26,10 @@ namespace LorraRex.DB
                     isBusy = true;
                     using (SQLiteCommand command = new SQLiteCommand(connection))
                     {
-                        string sqlQueryCommandString = "delete from safe_box_message where objectId in (";
+                        string sqlQueryCommandString = "delete from safe_box_message where object_id in (";
                         if (keys.Count > 1)
                         {
-                            sqlQueryCommandString += "(";
+                            sqlQueryCommandString += "";
                             for (int i = 0; i < keys.Count; i++)
                             {
                                 sqlQueryCommandString = sqlQueryCommandString + "@objectId" + i.ToString();
@@ -46,7 +46,7 @@ namespace LorraRex.DB
                         }
                         else
                         {
-                            sqlQueryCommandString += "@objectId";
+                            sqlQueryCommandString += "@objectId)";
                             command.Parameters.AddWithValue("@objectId", keys[0]);
                         }
                         command.CommandText = sqlQueryCommandString;

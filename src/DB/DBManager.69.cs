@@ -50,7 +50,7 @@ namespace LorraRex.DB
 
             using (SQLiteCommand command = new SQLiteCommand(conn))
             {
-                command.CommandText = $"SELECT _id, message_type, download_status, " +
+                command.CommandText = $"SELECT id, _id, message, message_type, download_status, time_of_server_recv, " +
                 $"time_of_creation, server_time, object_id " +
                 $"FROM {Data.SafeBoxMessage.TABLE} where object_id isnull;";
 
@@ -100,7 +100,7 @@ namespace LorraRex.DB
 
             using (SQLiteCommand command = new SQLiteCommand(conn))
             {
-                command.CommandText = $"SELECT _id, message_type, download_status, " +
+                command.CommandText = $"SELECT id, _id, message, message_type, download_status, time_of_server_recv, " +
                 $"time_of_creation, server_time, object_id " +
                 $"FROM {Data.SafeBoxMessage.TABLE} where _id=@id;";
                 command.Parameters.AddWithValue("@id", keepId);
@@ -152,7 +152,7 @@ namespace LorraRex.DB
 
             using (SQLiteCommand command = new SQLiteCommand(conn))
             {
-                command.CommandText = $"SELECT _id, message_type, download_status, " +
+                command.CommandText = $"SELECT id, _id, message, message_type, download_status, time_of_server_recv, " +
                 $"time_of_creation, server_time, object_id " +
                 $"FROM {Data.SafeBoxMessage.TABLE} where object_id=@objectId;";
                 command.Parameters.AddWithValue("@objectId", objectId);
@@ -203,7 +203,7 @@ namespace LorraRex.DB
 
             using (SQLiteCommand command = new SQLiteCommand(conn))
             {
-                command.CommandText = $"SELECT _id, message_type, download_status, " +
+                command.CommandText = $"SELECT id, _id, message, message_type, download_status, time_of_server_recv, " +
                 $"time_of_creation, server_time, object_id " +
                 $"FROM {Data.SafeBoxMessage.TABLE} " +
                 $"where complete_status=0 AND object_id!='' ;";

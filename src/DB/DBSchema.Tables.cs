@@ -430,7 +430,6 @@ namespace LorraRex.DB
                     download_status INTEGER NOT NULL DEFAULT 0,
                     display_status INTEGER NOT NULL DEFAULT 0,
                     object_id TEXT,
-                    objectId TEXT,
                     create_time INTEGER NOT NULL DEFAULT 0
                     );";
         }

@@ -11,6 +11,13 @@ namespace LorraRex.Tests
         public void Dispose() => DBManager.CloseDB();
 
         [Fact]
+        public void A_new_incoming_call_is_not_taken_for_one_already_seen()
+        {
+            // MqttMainHandler.IncomingCall drops a call whose key CheckCallKeyExists finds
+            Assert.False(AppState.SignIn("callkey").CheckCallKeyExists("42-1|hash"));
+        }
+
+        [Fact]
         public async Task A_call_invite_without_the_browser_engine_asks_the_server_nothing()
         {
             using var server = new TestServer(200, "{\"status\":1}");

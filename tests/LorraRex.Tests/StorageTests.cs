@@ -30,6 +30,39 @@ namespace LorraRex.Tests
         }
 
         [Fact]
+        public void A_kept_note_is_found_by_its_keep_and_object_id_and_while_it_waits_to_upload()
+        {
+            DBManager db = AppState.SignIn("boxq");
+            long time = 1700000000000;
+
+            // KeepManager.SaveToSafeBox: a new note has no object id yet, CheckUploadSafeboxMessages uploads it
+            SafeBoxMessage note = db.SaveSafeBoxMessage(-1, time, 0, "{\"Body\":\"pin\"}", time, 1, null, time);
+            Assert.Equal(note.ID, Assert.Single(db.GetUnSyncSafeBoxMessagesByObjectId()).ID);
+
+            // HandleKeepData finds an uploaded note by its object id (then gives it its keep id), later by its keep id
+            db.UpdateSafeBoxMessage(note.ID, 55, "obj-1", time + 1);
+            Assert.Equal(("{\"Body\":\"pin\"}", 55L), (db.GetSafeBoxMessagesByObjectId("obj-1").Msg, db.GetSafeBoxMessagesByObjectId("obj-1").KeepId));
+            Assert.Equal("obj-1", db.GetSafeBoxMessagesByKeepId(55).ObjectId);
+            Assert.Equal(note.ID, Assert.Single(db.GetSafeBoxMessagesUnfinished()).ID);
+        }
+
+        [Fact]
+        public void Notes_deleted_on_another_device_are_deleted_here_one_or_several()
+        {
+            DBManager db = AppState.SignIn("boxd");
+            long time = 1700000000000;
+            SafeBoxMessage[] notes = { db.SaveSafeBoxMessage(1, time, 0, "a", time, 100, "obj-1", time),
+                db.SaveSafeBoxMessage(2, time, 0, "b", time, 100, "obj-2", time), db.SaveSafeBoxMessage(3, time, 0, "c", time, 100, "obj-3", time) };
+
+            // KeepManager.HandleKeepData, keep command 70, hands on the object ids
+            db.DeleteSafeBoxMessageByObjectId(new System.Text.Json.Nodes.JsonArray("obj-1"));
+            Assert.Null(db.GetSafeBoxMessageById(notes[0].ID));
+            db.DeleteSafeBoxMessageByObjectId(new System.Text.Json.Nodes.JsonArray("obj-2", "obj-3"));
+            Assert.Null(db.GetSafeBoxMessageById(notes[1].ID));
+            Assert.Null(db.GetSafeBoxMessageById(notes[2].ID));
+        }
+
+        [Fact]
         public void The_message_a_reminder_is_set_on_is_found_by_its_global_id()
         {
             DBManager db = AppState.SignIn("rmd");
