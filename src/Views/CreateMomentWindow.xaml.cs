@@ -53,7 +53,7 @@ namespace LorraRex.Views
       if (this.momentData != null)
         this.MsgSurviveComboBox.SelectedValue = (object) (long) (this.momentData.ExpireTime > 2592000000L ? 0L : this.momentData.ExpireTime);
       else
-        this.MsgSurviveComboBox.SelectedValue = (object) 0;
+        this.MsgSurviveComboBox.SelectedValue = (object) 0L;
     }
 
     private double GetScreenHeight()
