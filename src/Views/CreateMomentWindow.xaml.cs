@@ -473,7 +473,7 @@ namespace LorraRex.Views
       for (int i = 0; i < 5; ++i)
         this.SetImageUrl(i, this.ImageList);
       this.viewModel.SetImagePanel(this.ImageList);
-      this.viewModel.ImageMoreCount = this.ImageList.Count > 5 ? Constants.MomentRoomId.ContactRoomId + Math.Min(this.ImageList.Count - 5, 99).ToString() : "";
+      this.viewModel.ImageMoreCount = this.ImageList.Count > 5 ? "+" + Math.Min(this.ImageList.Count - 5, 99).ToString() : "";
       if (!this.viewModel.Type.Equals(Constants.CreateMomentWindowType.ImgInput.ToString()))
         return;
       if (this.ImageList.Count > 0)
@@ -532,7 +532,7 @@ namespace LorraRex.Views
         else if (this.momentData != null)
         {
           if (this.momentData.ZipPassword.Equals(string.Empty))
-            imageUrl = ServerConstant.GetPresistenceNoteDomain() + this.momentData.CreatorId.ToString() + Constants.MomentRoomId.ContactRoomId + (imageList[i].ThumbObjId.Equals("") ? imageList[i].ObjectId : imageList[i].ThumbObjId);
+            imageUrl = ServerConstant.GetPresistenceNoteDomain() + this.momentData.CreatorId.ToString() + "/" + (imageList[i].ThumbObjId.Equals("") ? imageList[i].ObjectId : imageList[i].ThumbObjId);
           else if (imageList[i].ThumbObjId.Equals(""))
           {
             string postFilePath = DataManager.GetInstance().GetPostFilePath(imageList[i].ObjectId, imageList[i].FileName);
