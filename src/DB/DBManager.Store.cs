@@ -899,7 +899,7 @@ namespace LorraRex.DB
                 int.Parse(dataReader[DBSchema.NOTE_FILE_HEIGHT].ToString()), 0, dataReader[DBSchema.NOTE_FILE_THUMB_OBJ_ID].ToString(),
                 dataReader[DBSchema.NOTE_FILE_PATH].ToString());
             postFileData.ID = long.Parse(dataReader[DBSchema.COMMON_ID].ToString());
-            postFileData.LocalThumbPath = dataReader[DBSchema.NOTE_FILE_THUMB_PATH].ToString();
+            postFileData.ThumbPath = dataReader[DBSchema.NOTE_FILE_THUMB_PATH].ToString();
             postFileData.CreatorThumbPath = thumbPath ?? "";
 
             return postFileData;

@@ -64,10 +64,10 @@ namespace LorraRex.DB.Data
             base.FileSize = CommonUtil.GetFileSizeString(Size);
         }
 
-        // 0: not uploaded yet, 1: uploaded, 2: its local file is gone
+        // 0: not uploaded yet (the file, then its thumbnail), 1: uploaded, 2: its local file is gone
         public int UploadStatus()
         {
-            if (ObjectId.Length > 0)
+            if (ObjectId.Length > 0 && (ThumbPath.Length == 0 || ThumbObjId.Length > 0))
             {
                 return 1;
             }
@@ -77,6 +77,10 @@ namespace LorraRex.DB.Data
 
         public string GetUploadFilePath()
         {
+            if (ObjectId.Length > 0)
+            {
+                return ThumbPath;
+            }
             if (!string.IsNullOrEmpty(OriImgPath) && File.Exists(OriImgPath))
             {
                 return OriImgPath;
