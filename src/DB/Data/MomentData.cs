@@ -1412,7 +1412,7 @@ namespace LorraRex.DB.Data
             {
                 JsonObject fileObj = fileList[i] as JsonObject;
 
-                long roomId = CommonUtil.ParseToLong(fileObj[KEY_FILE_ROOMID].ToString());
+                long roomId = CommonUtil.ParseToLong(CommonUtil.GetStringFromJson(fileObj, KEY_FILE_ROOMID, RoomId));
                 string objectId = fileObj[KEY_FILE_OBJECTID].ToString();
                 // UploadNoteUtil.GetNoteFilesJArray writes the name in Base64, its size in pixels and its creator's id
                 string fileName = SecureUtil.DecodeBase64(CommonUtil.GetStringFromJson(fileObj, DataConstant.JSON_KEY_FILE_NAME, ""));
