@@ -764,11 +764,11 @@ namespace LorraRex.Views
         private void EditPost(MomentData momentData, string content, UrlLinkData parseLinkData, string roomId, JsonArray receivers, bool closeIfFail)
         {
             string payload = null;
-            if (content != null)
+            if (content != null || roomId != null)
             {
-                string mediaInfo = CreateMediaInfo(content, parseLinkData, momentData.ZipPassword);
+                string mediaInfo = CreateMediaInfo(content ?? momentData.Msg, parseLinkData, momentData.ZipPassword);
                 
-                payload = CommonUtil.CreateEncodePostMsg(mediaInfo, momentData.RoomId);
+                payload = CommonUtil.CreateEncodePostMsg(mediaInfo, roomId ?? momentData.RoomId);
             }
 
             AccountManager.GetInstance().UpdateNoteContent(new AccountManager.OnRequestSuccessHandler(delegate (object data)
