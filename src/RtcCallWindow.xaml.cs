@@ -1,5 +1,9 @@
 using CefSharp.Wpf;
+using LorraRex.Api.Account;
+using LorraRex.Data;
+using LorraRex.DB;
 using LorraRex.DB.Data;
+using LorraRex.Mqtt.Handler;
 using LorraRex.Util;
 using System;
 using System.Text.Json.Nodes;
@@ -51,9 +55,15 @@ namespace LorraRex
             return CallDialogs.Confirm(this, "Call_AllowShareScreen");
         }
 
+        // the page asks that the call's signalling be joined: the call's side and its chat hash (the incoming call's room) go to the server
         public void CheckSignalingConnect(string calleeUuid)
         {
             LogUtil.GetInstance().Debug(typeof(RtcCallWindow), "CheckSignalingConnect " + calleeUuid);
+            AccountManager.GetInstance().SignalingConnect(
+                data => LogUtil.GetInstance().Debug(typeof(RtcCallWindow), "SignalingConnect " + data),
+                error => LogUtil.GetInstance().Debug(typeof(RtcCallWindow), "SignalingConnect fail " + error.Message),
+                DataManager.GetInstance().GetAccount(), DataManager.GetInstance().GetSetting(SettingKeys.Token),
+                callDirection == Call.CallDirection.OUTGOING ? "caller" : "callee", CommonUtil.GetStringFromJson(callData, Json.CHAT_HASH, ""), calleeUuid);
         }
 
         public void HandleHangup(string msg, string statsReport)

@@ -1,4 +1,7 @@
 using CefSharp.Wpf;
+using LorraRex.Api.Account;
+using LorraRex.Data;
+using LorraRex.DB;
 using LorraRex.DB.Data;
 using LorraRex.Util;
 using System;
@@ -39,7 +42,24 @@ namespace LorraRex
             if (webBrowser != null)
             {
                 IsCalling = true;
+                if (callDirection == (int)RtcCallWindow.CallDirectionConstants.OUTGOING)
+                {
+                    InviteCall();
+                }
             }
+        }
+
+        // an outgoing call: the server invites the contact
+        private void InviteCall()
+        {
+            AccountManager.GetInstance().InviteCall(
+                data => LogUtil.GetInstance().Debug(typeof(RtcCallWindowNew), "InviteCall " + data),
+                error =>
+                {
+                    LogUtil.GetInstance().Debug(typeof(RtcCallWindowNew), "InviteCall fail " + error.Message);
+                    DispatcherUtil.BeginInvoke(Close);
+                },
+                new JsonArray(), DataManager.GetInstance().GetAccount(), DataManager.GetInstance().GetSetting(SettingKeys.Token), contact.AccountName, callType);
         }
 
         public void ShowCannotShareScreenDialog()
@@ -63,9 +83,21 @@ namespace LorraRex
             this.startTime = startTime;
         }
 
+        // the page hangs up; when it says the server must be told, the hang-up goes through the API with the call's room and the page's report follows
         public void HandleHangup(string msg, string statsReport, bool needHangupByApi)
         {
             LogUtil.GetInstance().Debug(typeof(RtcCallWindowNew), "Hangup " + msg);
+            if (needHangupByApi)
+            {
+                string account = DataManager.GetInstance().GetAccount();
+                string token = DataManager.GetInstance().GetSetting(SettingKeys.Token);
+                AccountManager.GetInstance().DoHangup(null,
+                    error => LogUtil.GetInstance().Debug(typeof(RtcCallWindowNew), "DoHangup fail " + error.Message),
+                    account, token, "?roomId=" + roomId);
+                AccountManager.GetInstance().UploadCallReport(null,
+                    error => LogUtil.GetInstance().Debug(typeof(RtcCallWindowNew), "UploadCallReport fail " + error.Message),
+                    account, token, CommonUtil.GetJsonObjectFromString(statsReport));
+            }
             Close();
         }
 
