@@ -104,6 +104,7 @@ namespace LorraRex
         {
             MqttEvent.GetInstance().OnShowMe += OnShowMe;
             MqttEvent.GetInstance().OnShowMoment += OnShowMoment;
+            MqttEvent.GetInstance().OnShowKanban += OnShowKanban;
             MqttEvent.GetInstance().OnLogout += OnServerLogout;
             MqttEvent.GetInstance().OnTimeout += OnServerLogout;
             MqttEvent.GetInstance().OnPermissionDeny += OnServerLogout;
@@ -113,6 +114,7 @@ namespace LorraRex
         {
             MqttEvent.GetInstance().OnShowMe -= OnShowMe;
             MqttEvent.GetInstance().OnShowMoment -= OnShowMoment;
+            MqttEvent.GetInstance().OnShowKanban -= OnShowKanban;
             MqttEvent.GetInstance().OnLogout -= OnServerLogout;
             MqttEvent.GetInstance().OnTimeout -= OnServerLogout;
             MqttEvent.GetInstance().OnPermissionDeny -= OnServerLogout;
@@ -276,6 +278,11 @@ namespace LorraRex
                 MomentWindow window = new MomentWindow(contactObj as Contact);
                 window.Show();
             });
+        }
+
+        private void OnShowKanban()
+        {
+            DispatcherUtil.BeginInvoke(() => { mainChat.HotKeyOpenKanban(); });
         }
 
         private void OnServerLogout()
