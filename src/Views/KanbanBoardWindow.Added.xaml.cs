@@ -421,6 +421,48 @@ namespace LorraRex.Views
             viewModel.SearchSelectedList = new ObservableCollection<object>(viewModel.SearchDataList);
         }
 
+        /// <summary>Enter in the search box: the lists show the cards whose title holds the text (FilterList "3:text", read by Search and RefreshKanbanCards); an empty box ends the search.</summary>
+        private void textboxSearch_KeyDown(object sender, KeyEventArgs e)
+        {
+            if (e.Key != Key.Enter)
+            {
+                return;
+            }
+            e.Handled = true;
+            string text = textboxSearch.Text.Trim();
+            if (text.Length == 0)
+            {
+                if (viewModel.IsSearchMode)
+                {
+                    ExitSearch_MouseLeftButtonDown(sender, null);
+                }
+                return;
+            }
+            viewModel.SearchDataList = new ObservableCollection<object> { new KanbanSearchData((int)KanbanBoardViewModel.EnumSearchData.TEXT, text, text) };
+            FilterList.Clear();
+            FilterList.Add((int)KanbanFilterType.Subtitle + ":" + text);
+            FilterType = (int)KanbanFilterType.Subtitle;
+            viewModel.IsSearchMode = true;
+            viewModel.ShowSearchPanel = false;
+            errorCount = 0;
+            GetKanbanData(RoomId);
+        }
+
+        /// <summary>Enter in a list's new-card box: the new card window, titled with the name typed.</summary>
+        private void txtNewCardName_KeyDown(object sender, KeyEventArgs e)
+        {
+            KanbanBoardData board = (sender as TextBox).DataContext as KanbanBoardData;
+            if (e.Key != Key.Enter || board == null)
+            {
+                return;
+            }
+            e.Handled = true;
+            string name = board.NewCardName;
+            board.NewCardName = "";
+            board.EnabledEditStatus();
+            ShowCreateKanbanCardWindow(board.BoardId, name);
+        }
+
         private void ExitSearch_MouseLeftButtonDown(object sender, MouseButtonEventArgs e)
         {
             viewModel.IsSearchMode = false;
