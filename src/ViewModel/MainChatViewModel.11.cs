@@ -288,6 +288,7 @@ namespace LorraRex.ViewModel
                         }
                     }
                 }
+                OpenReminderWindow = false;
             });
         }
 

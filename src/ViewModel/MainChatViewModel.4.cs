@@ -337,6 +337,7 @@ namespace LorraRex.ViewModel
                 case MainChatActionType.ViaNotification:
                 case MainChatActionType.ScrollToMessage:
                 case MainChatActionType.ScrollToMessageAndOpenReminder:
+                    OpenReminderWindow = action.Type == MainChatActionType.ScrollToMessageAndOpenReminder;
                     if (action.Param is NotificationMsgData)
                     {
                         NotificationMsgData data = action.Param as NotificationMsgData;

@@ -51,6 +51,8 @@ namespace LorraRex.Views
                     });
                     break;
                 case MainChatActionType.SelectIndex:
+                    // a due-date reminder's notification (OpenReminderWindow): the reminder of the message it scrolled to
+                    bool openReminder = viewModel.OpenReminderWindow && action.Param3 is long && (long)action.Param3 > 0;
                     DispatcherUtil.InvokeAsync(delegate ()
                     {
                         int index = (int)action.Param;
@@ -84,6 +86,13 @@ namespace LorraRex.Views
                         }
                         ScrollToLast = true;
                         ScrollToLastSetTime = TimeUtil.GetCurrentMilliseconds();
+                        if (openReminder)
+                        {
+                            RemindWindow remindWindow = new RemindWindow(true, GetTopic(), (long)action.Param3);
+                            remindWindow.WindowStartupLocation = WindowStartupLocation.CenterOwner;
+                            remindWindow.Owner = DialogUtil.FindOwnerWindow(this);
+                            remindWindow.ShowDialog();
+                        }
                     });
                     break;
                 case MainChatActionType.ScrollItemIntoView:
