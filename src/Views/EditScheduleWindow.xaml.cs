@@ -23,6 +23,7 @@ namespace LorraRex.Views
             DataContext = viewModel;
             viewModel.ScheduleMode = !dueDate;
             viewModel.LoadData(room);
+            viewModel.GetSentScheduleList();
             WeakReferenceMessenger.Default.Register<EditScheduleViewModel.EditScheduleAction>(this);
         }
 
