@@ -109,6 +109,15 @@ namespace LorraRex.Properties
 
         [global::System.Configuration.UserScopedSettingAttribute()]
         [global::System.Diagnostics.DebuggerNonUserCodeAttribute()]
+        [global::System.Configuration.DefaultSettingValueAttribute("{}")]
+        public string GoogleCalendarClientSecrets
+        {
+            get { return ((string)(this["GoogleCalendarClientSecrets"])); }
+            set { this["GoogleCalendarClientSecrets"] = value; }
+        }
+
+        [global::System.Configuration.UserScopedSettingAttribute()]
+        [global::System.Diagnostics.DebuggerNonUserCodeAttribute()]
         [global::System.Configuration.DefaultSettingValueAttribute("")]
         public string DeviceID
         {

@@ -229,7 +229,7 @@ namespace LorraRex.Util
         {
             if (GCalendarService == null)
             {
-                JsonObject json = JsonNode.Parse(ConstantUtil.GOOGLE_CALENDAR_TOKEN) as JsonObject;
+                JsonObject json = JsonNode.Parse(Properties.Settings.Default.GoogleCalendarClientSecrets) as JsonObject;
                 string foldername = SecureUtil.ByteToSHA1(Encoding.GetEncoding("UTF-8").GetBytes("LetsTalk")).ToLower();
                 string ggpath = Path.Combine(ZipUtil.GetTempPath(""), "letslog" + foldername);
 

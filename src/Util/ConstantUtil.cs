@@ -669,8 +669,6 @@ namespace LorraRex.Util
         // 予定を選べる期間(数と単位: 일 日、달 月、년 年; ScheduleDialog.SetCalendarLimit)
         public const string SCHEDULE_BOOKING_START = "0일";
         public const string SCHEDULE_BOOKING_END = "1년";
-        // カレンダー連携のクライアント情報(なし)
-        public const string GOOGLE_CALENDAR_TOKEN = "{}";
 
         // ログ: ApplicationData直下の AppName_yyyyMMdd.dmp (SendLogUtil が *.dmp を集めて送る)
         public static readonly string P_LOGS_DIR = Path.DirectorySeparatorChar + AppName + "_";
