@@ -93,17 +93,17 @@ namespace LorraRex.DB
                         command.Parameters.AddWithValue("@TagId", tagId);
 
                         if (updateType == 0) {
-                            command.CommandText += $" AND {DBSchema.TAG_CONTACT_TABLE_NAME}.{DBSchema.TAG_CONTACT_ID} = ? AND {DBSchema.TAG_CONTACT_TABLE_NAME}.{DBSchema.TAG_CONTACT_USER_ID} = ? AND {DBSchema.TAG_CONTACT_TABLE_NAME}.{DBSchema.TAG_CONTACT_TYPE} = ?";
+                            command.CommandText += $"; DELETE FROM {DBSchema.TAG_CONTACT_TABLE_NAME} WHERE {DBSchema.TAG_CONTACT_TABLE_NAME}.{DBSchema.TAG_CONTACT_ID} = ? AND {DBSchema.TAG_CONTACT_TABLE_NAME}.{DBSchema.TAG_CONTACT_USER_ID} = ? AND {DBSchema.TAG_CONTACT_TABLE_NAME}.{DBSchema.TAG_CONTACT_TYPE} = ?";
                             command.Parameters.AddWithValue("@ContactId", tagId);
                             command.Parameters.AddWithValue("@UserId", contact.UserId);
                             command.Parameters.AddWithValue("@ContactType", contact.IsBotAccount() ? 0 : 1);
                         } else {
-                            command.CommandText += $", {DBSchema.TAG_CONTACT_TABLE_NAME} SET {DBSchema.TAG_CONTACT_ID} = ?, {DBSchema.TAG_CONTACT_USER_NAME} = ?, {DBSchema.TAG_CONTACT_USER_ID} = ?, {DBSchema.TAG_CONTACT_TYPE} = ?, {DBSchema.TAG_STATUS} = ?";
+                            command.CommandText += $"; INSERT INTO {DBSchema.TAG_CONTACT_TABLE_NAME} ({DBSchema.TAG_CONTACT_ID}, {DBSchema.TAG_CONTACT_USER_NAME}, {DBSchema.TAG_CONTACT_USER_ID}, {DBSchema.TAG_CONTACT_TYPE}, {DBSchema.TAG_STATUS}) VALUES (?, ?, ?, ?, ?)";
                             command.Parameters.AddWithValue("@ContactId", tagId);
                             command.Parameters.AddWithValue("@UserName", contact.AccountName);
                             command.Parameters.AddWithValue("@UserId", contact.UserId);
                             command.Parameters.AddWithValue("@ContactType", contact.IsBotAccount() ? 0 : 1);
-                            command.Parameters.AddWithValue("@Status", 1);
+                            command.Parameters.AddWithValue("@Status2", 1);
                         }
 
                         result = (command.ExecuteNonQuery() > 0);

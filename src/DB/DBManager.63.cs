@@ -146,17 +146,17 @@ namespace LorraRex.DB
                             cmd.Parameters.AddWithValue("@value_03", 1);
                             cmd.Parameters.AddWithValue("@value_id_01", tagId);
 
-                            if (updateType == 0) // Add Tag
+                            if (updateType == 0) // Remove Tag
                             {
-                                cmd.CommandText += " INSERT OR REPLACE INTO " + DBSchema.TAG_CONTACT_TABLE_NAME +
-                                                   " (" + DBSchema.TAG_CONTACT_ID + "," + DBSchema.TAG_CONTACT_USER_ID + "," + DBSchema.TAG_CONTACT_TYPE + " )" +
-                                                   " VALUES (@value_20,@value_21,@value_22);";
+                                cmd.CommandText += " DELETE FROM " + DBSchema.TAG_CONTACT_TABLE_NAME +
+                                                   " WHERE " + DBSchema.TAG_CONTACT_ID + "=@value_20 AND " + DBSchema.TAG_CONTACT_USER_ID + "=@value_21 AND " + DBSchema.TAG_CONTACT_TYPE +
+                                                   "=@value_22;";
 
                                 cmd.Parameters.AddWithValue("@value_20", tagId);
                                 cmd.Parameters.AddWithValue("@value_21", groupInfo.ID);
-                                cmd.Parameters.AddWithValue("@value_22", (int)ContactType.USER); // Tag current not support group.
+                                cmd.Parameters.AddWithValue("@value_22", (int)ContactType.GROUP);
                             }
-                            else // Remove Tag
+                            else // Add Tag
                             {
                                 cmd.CommandText += " INSERT OR REPLACE INTO " + DBSchema.TAG_CONTACT_TABLE_NAME +
                                                    " (" + DBSchema.TAG_CONTACT_ID + "," + DBSchema.TAG_CONTACT_USER_NAME + "," + DBSchema.TAG_CONTACT_USER_ID + "," + DBSchema.TAG_CONTACT_TYPE + "," + DBSchema.TAG_STATUS + " )" +
@@ -165,7 +165,7 @@ namespace LorraRex.DB
                                 cmd.Parameters.AddWithValue("@value_20", tagId);
                                 cmd.Parameters.AddWithValue("@value_21", groupInfo.GroupName);
                                 cmd.Parameters.AddWithValue("@value_22", groupInfo.ID);
-                                cmd.Parameters.AddWithValue("@value_23", (int)ContactType.USER); // Tag current not support group.
+                                cmd.Parameters.AddWithValue("@value_23", (int)ContactType.GROUP);
                                 cmd.Parameters.AddWithValue("@value_24", 0);
                             }
 

@@ -137,7 +137,7 @@ namespace LorraRex.DB
             string queryString =
                 "select * from " + DBSchema.TAG_TABLE_NAME + " inner join " + DBSchema.TAG_CONTACT_TABLE_NAME +
                 " on " + DBSchema.TAG_TABLE_NAME + "." + DBSchema.TAG_ID + "=" + DBSchema.TAG_CONTACT_TABLE_NAME + "." + DBSchema.TAG_ID +
-                " where " + DBSchema.TAG_CONTACT_TABLE_NAME + "." + DBSchema.TAG_CONTACT_ID + "=" + memberId + " and " + DBSchema.TAG_CONTACT_TABLE_NAME + "." + DBSchema.TAG_CONTACT_TYPE + "=" + memberType + " order by " + DBSchema.TAG_CONTACT_ID;
+                " where " + DBSchema.TAG_CONTACT_TABLE_NAME + "." + DBSchema.TAG_CONTACT_USER_ID + "=" + memberId + " and " + DBSchema.TAG_CONTACT_TABLE_NAME + "." + DBSchema.TAG_CONTACT_TYPE + "=" + memberType + " order by " + DBSchema.TAG_CONTACT_ID;
 
             SQLiteConnection sqLiteConnection = CreateConnection(true);
             SQLiteCommand getCommand = new SQLiteCommand(sqLiteConnection);
@@ -181,7 +181,7 @@ namespace LorraRex.DB
             string query =
                 $"select * from {DBSchema.TAG_TABLE_NAME} inner join {DBSchema.TAG_CONTACT_TABLE_NAME} " +
                 $"on {DBSchema.TAG_TABLE_NAME}.{DBSchema.TAG_ID}={DBSchema.TAG_CONTACT_TABLE_NAME}.{DBSchema.TAG_ID} " +
-                $"where {DBSchema.TAG_CONTACT_TABLE_NAME}.{DBSchema.TAG_CONTACT_ID}=? and {DBSchema.TAG_CONTACT_TABLE_NAME}.{DBSchema.TAG_CONTACT_TYPE}=? " +
+                $"where {DBSchema.TAG_CONTACT_TABLE_NAME}.{DBSchema.TAG_CONTACT_USER_ID}=? and {DBSchema.TAG_CONTACT_TABLE_NAME}.{DBSchema.TAG_CONTACT_TYPE}=? " +
                 $"order by {DBSchema.TAG_CONTACT_ID}";
             Value[] values = new Value[] { new Value.Integer(memberId), new Value.Integer(memberType) };
 

@@ -66,6 +66,43 @@ namespace LorraRex.Tests
             Assert.Equal((0, false, false), (removed.Status, removed.Friend, removed.Block));
         }
 
+        private static GroupInfo Group(long id) => new GroupInfo(id, "", "Team", "", 0, "", 0, false, 0, false, 1, "",
+            0, false, 0, 0, 0, false, 0, 0, "", 0, "", 0, 0, 2, 1, 0, "", "", 0, "", 0, 0, 0, 0, 0, 0, 0, true, true, 0, "", 0, 0, false, false, "");
+
+        // A tag as CreateTagMember writes it (CreateTagMember itself loads a WPF type, TagContactData's colour)
+        private static void AddTag(DBManager db, string members = "") =>
+            db.UpdateGroupData("INSERT INTO tag (tag_id, name, tag_cnt, status) VALUES (30, 'Work', 0, 1);" + members);
+
+        // The tag window's select and unselect (ContactBroadcastTagWindow: 1 adds, 0 removes)
+        [Fact]
+        public void A_contact_or_group_added_to_a_tag_and_removed_again_is_kept_in_its_members()
+        {
+            DBManager db = AppState.SignIn("contact");
+            AddTag(db);
+            Contact carol = db.AddContact("carol", "Carol", 5, "");
+            GroupInfo team = Group(9);
+
+            Assert.True(db.SyncTagMember(30, "Work", carol, 1, 1));
+            Assert.True(db.SyncTagMember(30, "Work", team, 2, 1));
+            Assert.True(db.IsCurrentInTag(1, 5, 30) && db.IsCurrentInTag(2, 9, 30));
+
+            Assert.True(db.SyncTagMember(30, "Work", carol, 1, 0));
+            Assert.True(db.SyncTagMember(30, "Work", team, 0, 0));
+            Assert.False(db.IsCurrentInTag(1, 5, 30) || db.IsCurrentInTag(2, 9, 30));
+        }
+
+        // The card's and the room settings' tag list (GetTagList) of a tag's members
+        [Fact]
+        public void A_tag_shows_in_the_tag_list_of_its_members()
+        {
+            DBManager db = AppState.SignIn("contact");
+            AddTag(db, "INSERT INTO tag_contact (tag_id, user_name, user_id, type, status) VALUES (30, 'carol', 5, 1, 1), (30, 'Team', 9, 2, 1);");
+            Contact carol = db.AddContact("carol", "Carol", 5, "");
+
+            Assert.Equal("Work", Assert.Single(db.GetTagList(carol)).TagName);
+            Assert.Equal("Work", Assert.Single(db.GetTagList(Group(9))).TagName);
+        }
+
         // A contact card as the send-contact dialog writes it (MqttMessage.CreateJsonContact), saved in a 1:1 chat:
         // the chat's card template shows the shared contact's name (ContactDisplayText)
         [Fact]
