@@ -1326,6 +1326,7 @@ namespace LorraRex.ViewModel
         private void SetBtnSendText(int count)
         {
             BtnSendText = Application.Current.Resources["ForwardList_Send_Button"].ToString() + (count == 0 ? "" : (" " + count.ToString() + " "));
+            EnabledSend = count > 0;
         }
 
         public string AlertMsg
@@ -1351,7 +1352,7 @@ namespace LorraRex.ViewModel
                 if (!Equals(enabledSend, value))
                 {
                     enabledSend = value;
-                    OnPropertyChanged("BtnSendText");
+                    OnPropertyChanged("EnabledSend");
                 }
             }
         }

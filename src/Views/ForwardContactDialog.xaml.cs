@@ -93,7 +93,8 @@ namespace LorraRex.Views
 
         private void btnSend_Click(object sender, RoutedEventArgs e)
         {
-            List<CompoundContact> receivers = viewModel.ContactList.Where(c => c.IsSelected).ToList();
+            // a receiver may stand in several lists (favourites, recent chats), each copy selected: it is sent to once
+            List<CompoundContact> receivers = viewModel.ContactList.Where(c => c.IsSelected).DistinctBy(c => (c.Type, c.GroupInfo?.ID, c.Contact?.AccountName)).ToList();
             if (dataType == ForwardDataType.KanbanCard && receivers.Count > 0)
             {
                 ShareKanbanCard(receivers);
