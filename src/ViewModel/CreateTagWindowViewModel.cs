@@ -2,6 +2,7 @@ using System.Collections.Generic;
 using CommunityToolkit.Mvvm.Messaging;
 using LorraRex.DB.Data;
 using LorraRex.Mqtt.Event;
+using LorraRex.Util;
 
 namespace LorraRex.ViewModel
 {
@@ -37,7 +38,8 @@ namespace LorraRex.ViewModel
                     CreateTag(true);
                     break;
                 case CreateTagWindowActionType.CreateTagSuccess:
-                    MqttEvent.GetInstance().DispatchCreateTagOrRefreshTag(MqttEvent.MqttEventFrom.MainMenu);
+                    // sent on the tag request's thread; the card and the group card redraw their tags in their handlers
+                    DispatcherUtil.BeginInvoke(() => MqttEvent.GetInstance().DispatchCreateTagOrRefreshTag(MqttEvent.MqttEventFrom.MainMenu));
                     break;
             }
         }
