@@ -178,7 +178,8 @@ namespace LorraRex.ViewModel
         }
 
         /// <summary>
-        /// Adds the searched member as a friend.
+        /// Invites the searched member as a friend (as the contact card adds a person), from the kind of search that
+        /// found him; an answer asking for a captcha (16) has the window ask for it and add again with its answer.
         /// </summary>
         public void Add(string hCaptchaResponse)
         {
@@ -186,13 +187,17 @@ namespace LorraRex.ViewModel
             {
                 return;
             }
-            AccountManager.GetInstance().AddFriend(data =>
+            AccountManager.GetInstance().InviteFriendV4(data =>
             {
                 JsonObject response = data as JsonObject;
                 int result = CommonUtil.GetIntFromJson(response, AccountManager.RequestField.result.ToString(), 0);
                 if (result == 1)
                 {
                     AddFriendSuccess();
+                }
+                else if (result == 16)
+                {
+                    SendAction(AddContactActionType.ShowHCaptchaVerify);
                 }
                 else
                 {
@@ -202,7 +207,7 @@ namespace LorraRex.ViewModel
             {
                 LogUtil.GetInstance().Debug(typeof(MainMenuAddGroupViewModel), "AddFriend error : " + e.Message);
                 SendAction(AddContactActionType.ShowAddError, -1);
-            }, DataManager.GetInstance().GetAccountId(), DataManager.GetInstance().GetSetting(SettingKeys.Token), AccountName, 0);
+            }, DataManager.GetInstance().GetAccount(), DataManager.GetInstance().GetSetting(SettingKeys.Token), AccountName, searchType, hCaptchaResponse ?? "");
         }
 
         public void AddFriendSuccess()

@@ -30,22 +30,21 @@ namespace LorraRex.Tests
             using var server = new TestServer(200, "{\"code\":1,\"result\":1,\"response\":{\"userId\":77,\"uid\":\"bob\",\"display\":\"Bob\"}}");
             Settings.Default.Domain = server.Address;
             string me = DataManager.GetInstance().GetAccount();
-            long myId = DataManager.GetInstance().GetAccountId();
 
             var found = Assert.IsType<JsonObject>(await Answer((ok, fail) => AccountManager.GetInstance().GetSearchContactV4(ok, fail, me, "", "id", "bob")));
             Assert.Equal(1, CommonUtil.GetIntFromJson(found, "code", 0));
             var user = new UserData(found["response"] as JsonObject, "");
-            var added = Assert.IsType<JsonObject>(await Answer((ok, fail) => AccountManager.GetInstance().AddFriend(ok, fail, myId, "", user.UserName, 0)));
+            var added = Assert.IsType<JsonObject>(await Answer((ok, fail) => AccountManager.GetInstance().InviteFriendV4(ok, fail, me, "", user.UserName, "id", "")));
             Assert.Equal(1, CommonUtil.GetIntFromJson(added, AccountManager.RequestField.result.ToString(), 0));
             DBManager.GetInstance().AddContact(user.UserName, user.DisplayName, user.UserId, "");
             DBManager.GetInstance().UpdateContactStatusAndBlock(user.UserName, 1, false);
             DataManager.GetInstance().RefreshContact(user.UserName);
 
-            Assert.Equal(new[]
-            {
-                "GET /api/contacts/search_contact/id/bob ",
-                "POST /api/contacts/" + myId + "/add_friend {\"userType\":0,\"targetUsers\":[{\"userName\":\"bob\"}]}",
-            }, server.Requests);
+            // a person is invited (add_friend with type 0 adds a bot); the invitation's keys are hidden strings
+            string[] requests = server.Requests.ToArray();
+            Assert.Equal("GET /api/contacts/search_contact/id/bob ", requests[0]);
+            Assert.StartsWith("POST /api/contacts/invite_contact {", requests[1]);
+            Assert.Contains("\"bob\"", requests[1]);
             Contact cached = DataManager.GetInstance().GetContact("bob");
             Assert.Equal(("Bob", 77L, true, false), (cached.DisplayName, cached.UserId, cached.Friend, cached.Block));
             Assert.Contains(DBManager.GetInstance().GetAllContacts(true), c => c.AccountName == "bob");
