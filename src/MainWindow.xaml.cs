@@ -149,7 +149,7 @@ namespace LorraRex
                         if (action.Param is Contact contact)
                         {
                             EditContactWindow window = EditContactWindow.GetInstance();
-                            if (window.SetContact(contact, "", false, action.Param4 as GroupInfo))
+                            if (window.SetContact(contact, action.Param3 as string ?? "", false, action.Param4 as GroupInfo))
                             {
                                 window.ShowWindow();
                             }
