@@ -49,7 +49,7 @@ namespace LorraRex.Views
                 new AccountManager.OnRequestSuccessHandler((data) =>
                 {
                     var rootObject = data as System.Text.Json.Nodes.JsonObject;
-                    int code = (int)rootObject["code"];
+                    int code = (int)rootObject["status"];
 
                     if (code == 1)
                     {
