@@ -277,6 +277,7 @@ namespace LorraRex.ViewModel
                 }
                 this.ShowSearch = true;
                 this.CurrentChatListItem = null;
+                ClearNewContact();
             }
             else if (tabItem.Name == "TagTab")
             {
