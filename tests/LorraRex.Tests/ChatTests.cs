@@ -141,6 +141,35 @@ namespace LorraRex.Tests
             Assert.Equal("", deleted.Msg);
         }
 
+        // An edit as the sender writes it (CreateMsg: the new content, type EDIT, the edited message's global id), from the sender's chat
+        private static JsonObject EditOf(long globalId, string text)
+        {
+            AppState.SignIn("snd");
+            Contact friend = DataManager.GetInstance().GetOrCreateContact("friend_e", "Friend E", 0);
+            long id = DBManager.GetInstance().SaveMessage(DataManager.GetInstance().GetOrCreateChatRoom("friend_e").ID, 0, 11, -1, DataManager.GetInstance().GetAccount(),
+                MqttMessage.CreateJsonMessage(text), 1, 0, "", 0, true, 1, 0, 1, "", 0, globalId, 1);
+            JsonObject edit = JsonNode.Parse(SendMessageManager.CreateJsonMsg(DBManager.GetInstance().GetMessageByID(id), friend, null, (int)MqttMessage.MessageType.EDIT)) as JsonObject;
+            edit[MessageKeyConstant.GLOBAL_ID] = globalId;
+            return edit;
+        }
+
+        // The sender's edit of a message the receiver already has replaces its text (the fetch's edit branch, MessageHandler.19)
+        [Fact]
+        public async Task A_received_edit_replaces_the_text_of_the_message_it_edits()
+        {
+            JsonObject edit = EditOf(7017, "fixed");
+            string sender = DataManager.GetInstance().GetAccount();
+
+            DBManager db = AppState.SignIn("rcv");
+            DataManager.GetInstance().SetSetting(SettingKeys.Token, "tok");
+            long theirs = db.SaveMessage(DataManager.GetInstance().GetOrCreateChatRoom(sender).ID, 0, 1, -1, sender, "{\"message\":\"oops\"}", 1, 0, "", 0, true, 1, 0, 1, "", 0, 7017);
+            db.SaveTempMessageDatas(new List<GetMessageData> { new GetMessageData("user/" + DataManager.GetInstance().GetAccount() + "/MessageBox", edit.ToJsonString(), "", 2) });
+            MessageHandler.GetInstance().StartMessageHandler();
+
+            Message edited = await Eventually(() => db.GetMessageByID(theirs), m => m.Msg != "oops");
+            Assert.Equal("fixed", edited.Msg);
+        }
+
         [Fact]
         public void A_received_text_shows_its_text_keeps_its_json_for_sending_and_is_the_first_unread()
         {

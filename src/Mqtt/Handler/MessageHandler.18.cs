@@ -43,9 +43,9 @@ namespace LorraRex.Mqtt.Handler
                         GroupMessage item = DBManager.GetInstance().GetGroupMessageByGlobalID(messageID);
                         if (item != null)
                         {
-                            DBManager.GetInstance().EditGroupMessage(item.ID, CommonUtil.GetIntFromJson(obj, "countryCode", 0), reaction,
-                                CommonUtil.GetStringFromJson(obj, "editText", ""), CommonUtil.GetLongFromJson(obj, CommonConstant.JSON_KEY_editTime, 0),
-                                CommonUtil.GetStringFromJson(obj, "attach", ""), CommonUtil.GetLongFromJson(obj, CommonConstant.JSON_KEY_action, 0));
+                            DBManager.GetInstance().EditGroupMessage(item.ID, CommonUtil.GetIntFromJson(obj, MessageKeyConstant.HASH_TYPE, 0), reaction,
+                                CommonUtil.GetStringFromJson(obj, MqttMessage.KEY_DATA, ""), CommonUtil.GetLongFromJson(obj, MqttMessage.KEY_SERVER_TIMESTAMP, 0),
+                                CommonUtil.GetStringFromJson(obj, MessageKeyConstant.HASH_CONTENT_KEY, ""), CommonUtil.GetLongFromJson(obj, MessageKeyConstant.HASH_ID, 0));
                         }
                         else
                         {

@@ -50,7 +50,7 @@ namespace LorraRex.Mqtt.Handler
                         Message? message = DBManager.GetInstance().GetMessageByGlobalID(globalID);
                         if(message != null)
                         {
-                            DBManager.GetInstance().EditMessage(message.ID, CommonUtil.GetIntFromJson(editedMsg, "cont_type", 0), isReceive, CommonUtil.GetStringFromJson(editedMsg, "cont", ""),CommonUtil.GetLongFromJson(editedMsg, "msg_id", 0), CommonUtil.GetStringFromJson(editedMsg, "send_ct", ""), CommonUtil.GetLongFromJson(editedMsg, "svr_time", 0));
+                            DBManager.GetInstance().EditMessage(message.ID, CommonUtil.GetIntFromJson(editedMsg, MessageKeyConstant.HASH_TYPE, 0), isReceive, CommonUtil.GetStringFromJson(editedMsg, MqttMessage.KEY_DATA, ""),CommonUtil.GetLongFromJson(editedMsg, MqttMessage.KEY_SERVER_TIMESTAMP, 0), CommonUtil.GetStringFromJson(editedMsg, MessageKeyConstant.HASH_CONTENT_KEY, ""), CommonUtil.GetLongFromJson(editedMsg, MessageKeyConstant.HASH_ID, 0));
                         }
                         else
                         {
