@@ -141,33 +141,59 @@ namespace LorraRex.Tests
             Assert.Equal("", deleted.Msg);
         }
 
-        // An edit as the sender writes it (CreateMsg: the new content, type EDIT, the edited message's global id), from the sender's chat
-        private static JsonObject EditOf(long globalId, string text)
+        // A message of the signed-in sender as CreateJsonMsg writes it (text, as its edit: CreateMsg writes an edit with the same
+        // keys, its send tells the open chat, which needs WPF); returns its saved id and the payload
+        private static (long id, JsonObject payload) Written(Contact friend, long globalId, string text, MqttMessage.MessageType type)
         {
-            AppState.SignIn("snd");
-            Contact friend = DataManager.GetInstance().GetOrCreateContact("friend_e", "Friend E", 0);
-            long id = DBManager.GetInstance().SaveMessage(DataManager.GetInstance().GetOrCreateChatRoom("friend_e").ID, 0, 11, -1, DataManager.GetInstance().GetAccount(),
-                MqttMessage.CreateJsonMessage(text), 1, 0, "", 0, true, 1, 0, 1, "", 0, globalId, 1);
-            JsonObject edit = JsonNode.Parse(SendMessageManager.CreateJsonMsg(DBManager.GetInstance().GetMessageByID(id), friend, null, (int)MqttMessage.MessageType.EDIT)) as JsonObject;
-            edit[MessageKeyConstant.GLOBAL_ID] = globalId;
-            return edit;
+            long id = DBManager.GetInstance().SaveMessage(DataManager.GetInstance().GetOrCreateChatRoom(friend.AccountName).ID, 0, 11, -1,
+                DataManager.GetInstance().GetAccount(), MqttMessage.CreateJsonMessage(text), 1, 0, "", 0, true, 1, 0, 1, "", 0, globalId, 1);
+            return (id, JsonNode.Parse(SendMessageManager.CreateJsonMsg(DBManager.GetInstance().GetMessageByID(id), friend, null, (int)type)) as JsonObject);
+        }
+
+        private static void Fetched(params JsonObject[] payloads)
+        {
+            DataManager.GetInstance().SetSetting(SettingKeys.Token, "tok");
+            string box = "user/" + DataManager.GetInstance().GetAccount() + "/MessageBox";
+            DBManager.GetInstance().SaveTempMessageDatas(payloads.Select((p, i) => new GetMessageData(box, p.ToJsonString(), "", 2 + i)).ToList());
+            MessageHandler.GetInstance().StartMessageHandler();
         }
 
         // The sender's edit of a message the receiver already has replaces its text (the fetch's edit branch, MessageHandler.19)
         [Fact]
         public async Task A_received_edit_replaces_the_text_of_the_message_it_edits()
         {
-            JsonObject edit = EditOf(7017, "fixed");
+            AppState.SignIn("snd");
             string sender = DataManager.GetInstance().GetAccount();
+            JsonObject edit = Written(DataManager.GetInstance().GetOrCreateContact("friend_e", "Friend E", 0), 7017, "fixed", MqttMessage.MessageType.EDIT).payload;
+            edit[MessageKeyConstant.GLOBAL_ID] = 7017;
 
             DBManager db = AppState.SignIn("rcv");
-            DataManager.GetInstance().SetSetting(SettingKeys.Token, "tok");
             long theirs = db.SaveMessage(DataManager.GetInstance().GetOrCreateChatRoom(sender).ID, 0, 1, -1, sender, "{\"message\":\"oops\"}", 1, 0, "", 0, true, 1, 0, 1, "", 0, 7017);
-            db.SaveTempMessageDatas(new List<GetMessageData> { new GetMessageData("user/" + DataManager.GetInstance().GetAccount() + "/MessageBox", edit.ToJsonString(), "", 2) });
-            MessageHandler.GetInstance().StartMessageHandler();
+            Fetched(edit);
 
             Message edited = await Eventually(() => db.GetMessageByID(theirs), m => m.Msg != "oops");
             Assert.Equal("fixed", edited.Msg);
+        }
+
+        // A recall fetched with the message it recalls: the message is kept hidden as deleted (MessageHandler.19's deleted list)
+        [Fact]
+        public async Task A_message_recalled_in_the_same_fetch_is_kept_deleted()
+        {
+            using var server = new TestServer(200, SENT);
+            SignIn("snd", server);
+            string sender = DataManager.GetInstance().GetAccount();
+            Contact friend = DataManager.GetInstance().GetOrCreateContact("friend_r", "Friend R", 0);
+            var (id, message) = Written(friend, 7027, "oops", MqttMessage.MessageType.MSG);
+            message[ApiContext.MQTT_HASH_ID] = 7027; // the global id the fetch hands on with it
+            SendMessageManager.SendMessage("", friend, MqttMessage.MessageType.DELETE, id);
+            JsonObject recall = await SentPayload(server);
+
+            DBManager db = SignIn("rcv", server);
+            DataManager.GetInstance().GetOrCreateContact(sender, sender, 0);
+            Fetched(message, recall);
+
+            Message got = await Eventually(() => db.GetMessageByGlobalID(7027), m => m != null);
+            Assert.Equal(((int)DBSchema.MessageType.DB_MESSAGE_TYPE_DELETE, 0), (got.MsgType, got.Show));
         }
 
         [Fact]

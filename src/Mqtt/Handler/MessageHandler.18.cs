@@ -89,8 +89,8 @@ namespace LorraRex.Mqtt.Handler
                         if (handledList.ContainsKey(messageID))
                         {
                             JsonObject requestObj = handledList[messageID];
-                            requestObj["attach"] = extraText;
-                            requestObj["action"] = CommonUtil.GetIntFromJson(obj , CommonConstant.JSON_KEY_action, 0);
+                            requestObj[MqttMessage.KEY_DATA] = extraText;
+                            requestObj[MessageKeyConstant.TYPE] = (int)DBSchema.MessageType.DB_MESSAGE_TYPE_DELETE;
                         }
                         else
                         {

@@ -80,8 +80,8 @@ namespace LorraRex.Mqtt.Handler
                         if (handledList.ContainsKey(globalID))
                         {
                             JsonObject handledDetail = handledList[globalID];
-                            handledDetail["cont"] = "";
-                            handledDetail["cont_type"] = CommonUtil.GetIntFromJson(msgDetail, "cont_type", 0);
+                            handledDetail[MqttMessage.KEY_DATA] = "";
+                            handledDetail[MessageKeyConstant.TYPE] = (int)DBSchema.MessageType.DB_MESSAGE_TYPE_DELETE;
                         }
                         else
                         {
