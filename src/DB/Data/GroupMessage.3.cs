@@ -86,7 +86,8 @@ namespace LorraRex.DB.Data
             }
         }
 
-        // a shared contact card shows the contact's name and photo (setContactThumb), a shared board card its title (SetShareKanbanCardView)
+        // a shared contact card shows the contact's name and photo (setContactThumb), a shared board card its title (SetShareKanbanCardView);
+        // a reply the message it quotes, as the sender writes the quote (read as Message.HandleQuote reads it)
         public override void SetMsgTypeTemplate()
         {
             base.SetMsgTypeTemplate();
@@ -98,6 +99,13 @@ namespace LorraRex.DB.Data
             if (IsContactInfo && account.Length > 0)
             {
                 setContactThumb(account);
+            }
+            System.Text.Json.Nodes.JsonObject quote = CommonUtil.GetJsonObjectFromJson(CommonUtil.GetJsonObjectFromString(OriMsg), ContantValues.QUOTE);
+            if (quote.Count > 0)
+            {
+                QuoteGlobalId = CommonUtil.GetLongFromJson(quote, ContantValues.QUOTE_GLOBAL_ID, 0);
+                QuoteTitle = getDisplayName(CommonUtil.GetStringFromJson(quote, ContantValues.DISPLAY_NAME, ""));
+                QuoteContent = CommonUtil.GetStringFromJson(quote, ContantValues.MESSAGE, "");
             }
         }
 
