@@ -766,19 +766,19 @@ namespace LorraRex.Views
             JsonObject jsonObject = new JsonObject
             {
                 { "noteId", momentData.NoteId },
-                { "creatorId", momentData.CreatorName},
+                { "sender", momentData.CreatorName},
             };
 
             if (momentData.CreatorName.Equals(DataManager.GetInstance().GetAccount()))
             {
-                jsonObject.Add("creatorDisplayName", DataManager.GetInstance().GetSetting(SettingKeys.Nickname));
+                jsonObject.Add("senderName", DataManager.GetInstance().GetSetting(SettingKeys.Nickname));
             }
             else
             {
-                jsonObject.Add("creatorDisplayName", DataManager.GetInstance().GetDisplayName(momentData.CreatorName, momentData.CreatorDisplayName));
+                jsonObject.Add("senderName", DataManager.GetInstance().GetDisplayName(momentData.CreatorName, momentData.CreatorDisplayName));
             }
 
-            jsonObject.Add("message", momentData.Msg);
+            jsonObject.Add("content", momentData.Msg);
             jsonObject.Add("like_count", momentData.LikeCount);
             jsonObject.Add("fileCount", (momentData.ImageList.Count + momentData.FileList.Count));
             AddNoteFileAndImage(jsonObject, momentData.ImageList, momentData.FileList);
@@ -792,38 +792,38 @@ namespace LorraRex.Views
             {
                 JsonObject jsonImage = new JsonObject()
                 {
-                    { "FileName", imageList[0].FileName },
-                    { "FileObjectId", imageList[0].ObjectId }
+                    { "fileName", imageList[0].FileName },
+                    { "fileKey", imageList[0].ObjectId }
                 };
 
                 if(imageList[0].ThumbObjId.Length > 0)
                 {
-                    jsonImage.Add("ThumbObjId", imageList[0].ObjectId);
+                    jsonImage.Add("thumbnail", imageList[0].ObjectId);
                 }
 
                 jsonImage.Add("UserId", imageList[0].CreatorId);
-                jsonImage.Add("Size", imageList[0].Size);
+                jsonImage.Add("fileSize", imageList[0].Size);
 
-                jsonObject.Add("Image", jsonImage);
+                jsonObject.Add("image", jsonImage);
             }
 
             if (fileList.Count > 0)
             {
                 JsonObject jsonFile = new JsonObject()
                 {
-                    { "FileName", fileList[0].FileName },
-                    { "FileObjectId", fileList[0].ObjectId }
+                    { "fileName", fileList[0].FileName },
+                    { "fileKey", fileList[0].ObjectId }
                 };
 
                 if (fileList[0].ThumbObjId.Length > 0)
                 {
-                    jsonFile.Add("ThumbObjId", fileList[0].ObjectId);
+                    jsonFile.Add("thumbnail", fileList[0].ObjectId);
                 }
 
                 jsonFile.Add("UserId", fileList[0].CreatorId);
-                jsonFile.Add("Size", fileList[0].Size);
+                jsonFile.Add("fileSize", fileList[0].Size);
 
-                jsonObject.Add("File", jsonFile);
+                jsonObject.Add("file", jsonFile);
             }
         }
 

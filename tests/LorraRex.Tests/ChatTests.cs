@@ -214,6 +214,20 @@ namespace LorraRex.Tests
             Assert.Equal("Friend U", got.ForwardTitle);
         }
 
+        // A post shared into a 1:1 chat, under the keys MomentWindow.CreateSharePostMessage writes and the group's SetSharePostView
+        // reads: its bubble shows the post's text, its click opens its note
+        [Fact]
+        public void A_shared_post_shows_its_text_and_names_its_note()
+        {
+            DBManager db = AppState.SignIn("post");
+            Contact friend = DataManager.GetInstance().GetOrCreateContact("friend_p", "Friend P", 0);
+            db.SaveMessage(DataManager.GetInstance().GetOrCreateChatRoom("friend_p").ID, (int)DBSchema.MessageType.DB_MESSAGE_TYPE_SHARE_POST, 1, -1, "friend_p",
+                "{\"noteId\":77,\"sender\":\"friend_p\",\"senderName\":\"Friend P\",\"content\":\"trip photos\",\"fileCount\":0}", 1, 0, "", 0, true, 1, 1, 1, "", 0, 9077);
+
+            Message got = Assert.Single(db.GetMessages(friend, 0, 20, out _)) as Message;
+            Assert.Equal((77L, "trip photos"), (got.NoteId, got.SharePostContent));
+        }
+
         [Fact]
         public void A_reply_finds_the_message_it_quotes()
         {

@@ -86,14 +86,19 @@ namespace LorraRex.DB.Data
             }
         }
 
-        // a shared contact card shows the contact's name and photo (setContactThumb), a shared board card its title (SetShareKanbanCardView);
-        // a reply the message it quotes, as the sender writes the quote (read as Message.HandleQuote reads it)
+        // a shared contact card shows the contact's name and photo (setContactThumb), a shared board card its title (SetShareKanbanCardView),
+        // a new or shared post its creator and text (SetNewPostView, SetSharePostView); a reply the message it quotes, as the sender writes the quote (read as Message.HandleQuote reads it)
         public override void SetMsgTypeTemplate()
         {
             base.SetMsgTypeTemplate();
             if (IsShareKanbanCard)
             {
                 SetShareKanbanCardView();
+            }
+            switch ((DBSchema.MessageType)MsgType)
+            {
+                case DBSchema.MessageType.DB_MESSAGE_TYPE_NEW_POST: SetNewPostView(); break;
+                case DBSchema.MessageType.DB_MESSAGE_TYPE_SHARE_POST: SetSharePostView(true); break;
             }
             string account = CommonUtil.GetStringFromJson(CommonUtil.GetJsonObjectFromString(OriMsg), Mqtt.MessageKeyConstant.CONTACT_ACCOUNT, "");
             if (IsContactInfo && account.Length > 0)

@@ -1,5 +1,6 @@
 using LorraRex.Data;
 using System;
+using System.Text.Json.Nodes;
 
 namespace LorraRex.DB.Data
 {
@@ -71,12 +72,19 @@ namespace LorraRex.DB.Data
             HandleQuote(LorraRex.Util.CommonUtil.GetJsonObjectFromString(OriMsg));
         }
 
-        // a board message shows what its view setter (Message.2/Message.3) reads from it
+        // a board message shows what its view setter (Message.2/Message.3) reads from it; a new or shared post its text and note
+        // under the keys the group's post views read (GroupMessage.SetNewPostView, SetSharePostView)
         public override void SetMsgTypeTemplate()
         {
             base.SetMsgTypeTemplate();
+            JsonObject post = LorraRex.Util.CommonUtil.GetJsonObjectFromString(OriMsg);
             switch ((DBSchema.MessageType)MsgType)
             {
+                case DBSchema.MessageType.DB_MESSAGE_TYPE_NEW_POST: NewPostContent = LorraRex.Util.CommonUtil.GetStringFromJson(post, "content", ""); break;
+                case DBSchema.MessageType.DB_MESSAGE_TYPE_SHARE_POST:
+                    NoteId = LorraRex.Util.CommonUtil.GetLongFromJson(post, "noteId", 0);
+                    SharePostContent = LorraRex.Util.CommonUtil.GetStringFromJson(post, "content", "");
+                    break;
                 case DBSchema.MessageType.DB_MESSAGE_TYPE_KANBAN_NEW_CARD: SetKanbanNewCardView(); break;
                 case DBSchema.MessageType.DB_MESSAGE_TYPE_KANBAN_MOVE_BOARD: SetKanbanMoveBoardView(); break;
                 case DBSchema.MessageType.DB_MESSAGE_TYPE_KANBAN_EXPIRE_SOON: SetKanbanExpireSoonView(); break;
