@@ -227,6 +227,17 @@ namespace LorraRex.Views
                 {
                     var ListMessage = (sender as Image).DataContext;
 
+                    // an image, GIF or video shows its thumbnail once the file is here, else asks for it (the message comes again with its thumbPath)
+                    if (ListMessage is BaseMessage media && (media.IsImage || media.IsVideo))
+                    {
+                        media.RefreshImageThumb();
+                        string thumbKey = CommonUtil.GetStringFromJson(CommonUtil.GetJsonObjectFromString(media.Msg), LorraRex.Mqtt.MessageKeyConstant.IMAGE_THUMB_KEY, "");
+                        if (media.ImageData == null && thumbKey.Length > 0)
+                        {
+                            DownloadUtil.GetInstance().Add(media, media.IsVideo ? FileType.VideoThumb : FileType.ImageThumb, thumbKey);
+                        }
+                    }
+
                     if (ListMessage is Message)
                     {
                         var msg = ListMessage as Message;

@@ -228,6 +228,21 @@ namespace LorraRex.Tests
             Assert.Equal((77L, "trip photos"), (got.NoteId, got.SharePostContent));
         }
 
+        // Received media as the chat's templates show them: a voice's and a video's length, a GIF's address
+        [Fact]
+        public void A_voice_and_a_video_show_their_length_and_a_gif_its_address()
+        {
+            DBManager db = AppState.SignIn("media");
+            Contact friend = DataManager.GetInstance().GetOrCreateContact("friend_m", "Friend M", 0);
+            long room = DataManager.GetInstance().GetOrCreateChatRoom("friend_m").ID;
+            db.SaveMessage(room, (int)DBSchema.MessageType.DB_MESSAGE_TYPE_VOICE, 1, -1, "friend_m", MqttMessage.CreateLocalVoiceMessage("vk", "", 7000, null, 0), 1, 0, "", 0, true, 1, 1, 1, "", 0, 9101);
+            db.SaveMessage(room, (int)DBSchema.MessageType.DB_MESSAGE_TYPE_VIDEO, 1, -1, "friend_m", MqttMessage.CreateLocalVideoMessage("tk", "", "vk", "", 10, 65000, null, 0, "", ""), 2, 0, "", 0, true, 2, 1, 2, "", 0, 9102);
+            db.SaveMessage(room, (int)DBSchema.MessageType.DB_MESSAGE_TYPE_GIF, 1, -1, "friend_m", MqttMessage.CreateJsonGiphy("g1", "https://gif/1.gif", 100, 80), 3, 0, "", 0, true, 3, 1, 3, "", 0, 9103);
+
+            var got = db.GetMessages(friend, 0, 20, out _).OrderBy(m => m.GlobalID).ToList();
+            Assert.Equal(("0:07", "1:05", "https://gif/1.gif"), (got[0].VoiceDuration, got[1].VideoDuration, got[2].GifUrl));
+        }
+
         [Fact]
         public void A_reply_finds_the_message_it_quotes()
         {

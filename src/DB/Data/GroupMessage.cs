@@ -183,7 +183,7 @@ namespace LorraRex.DB.Data
 
         }
     
-    public string VideoDuration
+    public override string VideoDuration
         {
             get => videoDuration;
             set
