@@ -304,6 +304,20 @@ namespace LorraRex.Tests
             Assert.Equal("hello 19", File.ReadAllText(saveAs));
         }
 
+        // A pin read back shows its text (the pinned rows and PinTitle show Msg) and keeps its JSON, whose global id its click reads
+        [Fact]
+        public void A_pin_shows_its_text_and_keeps_the_pinned_global_id()
+        {
+            DBManager db = AppState.SignIn("pin");
+            Contact friend = DataManager.GetInstance().GetOrCreateContact("friend_n", "Friend N", 0);
+            db.SaveMessage(DataManager.GetInstance().GetOrCreateChatRoom("friend_n").ID, (int)DBSchema.MessageType.DB_MESSAGE_TYPE_PIN, 1, -1, "friend_n",
+                MqttMessage.CreatePinJsonMessage("lunch at noon?", 42), 1, 0, "", 0, true, 1, 1, 1, "", 0, 9201);
+
+            BaseMessage pin = Assert.Single(db.GetPinMessages(friend));
+            Assert.Equal("lunch at noon?", pin.Msg);
+            Assert.Equal(42L, CommonUtil.GetLongFromJson(CommonUtil.GetJsonObjectFromString(pin.OriMsg), Constants.MESSAGE_KEY_GLOBAL_ID, -1));
+        }
+
         // A pinned message whose content is JSON with a text (an image with a caption) keeps the pinned message's global id,
         // which the pin's click (GetPinGlobalId) reads to scroll to it
         [Fact]
