@@ -143,7 +143,19 @@ namespace LorraRex.Views
 
         private void AddMenuAdminDelete(ContextMenu menu, BaseMessage msg)
         {
-
+            GroupInfo groupInfo = viewModel.GetLastroom()?.GroupInfo;
+            if (msg.GlobalID > 0 && msg.MsgType != (int)LorraRex.DB.DBSchema.MessageType.DB_MESSAGE_TYPE_DELETE && groupInfo != null
+                && DataManager.GetInstance().CheckIsSelfAdmin(groupInfo))
+            {
+                var menuItem = new MenuItem();
+                menuItem.Click += (object sender, RoutedEventArgs e) =>
+                {
+                    ShowAdminDeleteConfirmDialog(msg);
+                };
+                menuItem.Header = Application.Current.Resources[Resource.DIALOG_DELETE_ALL].ToString();
+                menuItem.Foreground = (Brush)Application.Current.Resources[ResourceKey.ME_COLOR];
+                menu.Items.Add(menuItem);
+            }
         }
 
         private void AddMenuDelete(ContextMenu menu, BaseMessage msg)
