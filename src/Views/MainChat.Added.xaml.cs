@@ -160,6 +160,52 @@ namespace LorraRex.Views
             textBoxChatRoom.Select(useText.Length, 0);
         }
 
+        // an @ typed in a group's chat box opens the member list (AtStartPointer -2: TextChanged keeps where the name starts), what
+        // follows it filters the list, as KanbanCardWindow's box does
+        private void textBoxChatRoom_PreviewTextInput(object sender, TextCompositionEventArgs e)
+        {
+            try
+            {
+                GroupInfo groupInfo = viewModel.GetLastroom()?.GroupInfo;
+                if (groupInfo == null)
+                {
+                    return;
+                }
+
+                if (!viewModel.UseAtSign && e.Text == ConstantUtil.AT)
+                {
+                    viewModel.UseAtSign = true;
+                    AtStartPointer = -2;
+                    WeakReferenceMessenger.Default.Send(new AtSignMemberListViewModel.AtSignAction
+                    {
+                        Type = AtSignMemberListViewModel.AtSignActionType.LoadData,
+                        Param = groupInfo
+                    });
+                }
+                else if (viewModel.UseAtSign)
+                {
+                    string text = textBoxChatRoom.Text.Substring(0, textBoxChatRoom.SelectionStart) + e.Text;
+                    if (text.LastIndexOf('@') > text.LastIndexOf(' '))
+                    {
+                        WeakReferenceMessenger.Default.Send(new AtSignMemberListViewModel.AtSignAction
+                        {
+                            Type = AtSignMemberListViewModel.AtSignActionType.LoadWithFilter,
+                            Param = groupInfo,
+                            Text = text.Substring(text.LastIndexOf('@') + 1)
+                        });
+                    }
+                    else
+                    {
+                        viewModel.UseAtSign = false;
+                    }
+                }
+            }
+            catch (Exception edx)
+            {
+                LogUtil.GetInstance().Debug(typeof(MainChat), "textBoxChatRoom_PreviewTextInput is error: " + edx.Message);
+            }
+        }
+
         private void TextBoxChatRoom_SelectionChanged(object sender, RoutedEventArgs e)
         {
             if (viewModel != null && viewModel.UseAtSign && AtStartPointer >= 0 && textBoxChatRoom.SelectionStart < AtStartPointer)
