@@ -321,7 +321,7 @@ namespace LorraRex.DB
         }
 
         /// <summary>
-        /// The days (yyyy-MM-dd) of the month of date on which the room (or group) has messages.
+        /// The days (yyyyMMdd, whose day the search calendar reads from its 7th character) of the month of date on which the room (or group) has messages.
         /// </summary>
         public List<string> GetChatDatesByChatroomId(bool isGroup, long chatroomId, DateTime date)
         {
@@ -332,7 +332,7 @@ namespace LorraRex.DB
             List<long> times = QuerySql("SELECT " + DBSchema.MESSAGE_SERVER_TIME + " FROM " + table + " WHERE " + roomColumn + " = @room AND "
                 + DBSchema.MESSAGE_SERVER_TIME + " >= @start AND " + DBSchema.MESSAGE_SERVER_TIME + " < @end;",
                 reader => Convert.ToInt64(reader[DBSchema.MESSAGE_SERVER_TIME]), "@room", chatroomId, "@start", start, "@end", end);
-            return times.Select(t => DateTimeOffset.FromUnixTimeMilliseconds(t).LocalDateTime.ToString("yyyy-MM-dd")).Distinct().ToList();
+            return times.Select(t => DateTimeOffset.FromUnixTimeMilliseconds(t).LocalDateTime.ToString("yyyyMMdd")).Distinct().ToList();
         }
 
         // the pinned messages of the contact's room

@@ -304,6 +304,21 @@ namespace LorraRex.Tests
             Assert.Equal("hello 19", File.ReadAllText(saveAs));
         }
 
+        // The search calendar marks the days of the shown month on which the room has messages, reading each day from the 7th
+        // character of what GetChatDatesByChatroomId hands it (MainChat.23)
+        [Fact]
+        public void The_search_calendar_reads_the_days_a_room_has_messages()
+        {
+            DBManager db = AppState.SignIn("days");
+            DataManager.GetInstance().GetOrCreateContact("friend_d", "Friend D", 0);
+            long room = DataManager.GetInstance().GetOrCreateChatRoom("friend_d").ID;
+            long day = new DateTimeOffset(new DateTime(2026, 3, 14, 12, 0, 0)).ToUnixTimeMilliseconds();
+            db.SaveMessage(room, 0, 1, -1, "friend_d", "{\"message\":\"hi\"}", day, 0, "", 0, true, day, 1, day, "", 0, 9301);
+
+            string found = Assert.Single(db.GetChatDatesByChatroomId(false, room, new DateTime(2026, 3, 1)));
+            Assert.Equal(14, int.Parse(found.Substring(6)));
+        }
+
         // A pin read back shows its text (the pinned rows and PinTitle show Msg) and keeps its JSON, whose global id its click reads
         [Fact]
         public void A_pin_shows_its_text_and_keeps_the_pinned_global_id()
