@@ -141,6 +141,61 @@ namespace LorraRex.Tests
             Assert.Equal("", deleted.Msg);
         }
 
+        // A message of the signed-in sender as CreateJsonMsg writes it (text, as its edit: CreateMsg writes an edit with the same
+        // keys, its send tells the open chat, which needs WPF); returns its saved id and the payload
+        private static (long id, JsonObject payload) Written(Contact friend, long globalId, string text, MqttMessage.MessageType type)
+        {
+            long id = DBManager.GetInstance().SaveMessage(DataManager.GetInstance().GetOrCreateChatRoom(friend.AccountName).ID, 0, 11, -1,
+                DataManager.GetInstance().GetAccount(), MqttMessage.CreateJsonMessage(text), 1, 0, "", 0, true, 1, 0, 1, "", 0, globalId, 1);
+            return (id, JsonNode.Parse(SendMessageManager.CreateJsonMsg(DBManager.GetInstance().GetMessageByID(id), friend, null, (int)type)) as JsonObject);
+        }
+
+        private static void Fetched(params JsonObject[] payloads)
+        {
+            DataManager.GetInstance().SetSetting(SettingKeys.Token, "tok");
+            string box = "user/" + DataManager.GetInstance().GetAccount() + "/MessageBox";
+            DBManager.GetInstance().SaveTempMessageDatas(payloads.Select((p, i) => new GetMessageData(box, p.ToJsonString(), "", 2 + i)).ToList());
+            MessageHandler.GetInstance().StartMessageHandler();
+        }
+
+        // The sender's edit of a message the receiver already has replaces its text (the fetch's edit branch, MessageHandler.19)
+        [Fact]
+        public async Task A_received_edit_replaces_the_text_of_the_message_it_edits()
+        {
+            AppState.SignIn("snd");
+            string sender = DataManager.GetInstance().GetAccount();
+            JsonObject edit = Written(DataManager.GetInstance().GetOrCreateContact("friend_e", "Friend E", 0), 7017, "fixed", MqttMessage.MessageType.EDIT).payload;
+            edit[MessageKeyConstant.GLOBAL_ID] = 7017;
+
+            DBManager db = AppState.SignIn("rcv");
+            long theirs = db.SaveMessage(DataManager.GetInstance().GetOrCreateChatRoom(sender).ID, 0, 1, -1, sender, "{\"message\":\"oops\"}", 1, 0, "", 0, true, 1, 0, 1, "", 0, 7017);
+            Fetched(edit);
+
+            Message edited = await Eventually(() => db.GetMessageByID(theirs), m => m.Msg != "oops");
+            Assert.Equal("fixed", edited.Msg);
+        }
+
+        // A recall fetched with the message it recalls: the message is kept hidden as deleted (MessageHandler.19's deleted list)
+        [Fact]
+        public async Task A_message_recalled_in_the_same_fetch_is_kept_deleted()
+        {
+            using var server = new TestServer(200, SENT);
+            SignIn("snd", server);
+            string sender = DataManager.GetInstance().GetAccount();
+            Contact friend = DataManager.GetInstance().GetOrCreateContact("friend_r", "Friend R", 0);
+            var (id, message) = Written(friend, 7027, "oops", MqttMessage.MessageType.MSG);
+            message[ApiContext.MQTT_HASH_ID] = 7027; // the global id the fetch hands on with it
+            SendMessageManager.SendMessage("", friend, MqttMessage.MessageType.DELETE, id);
+            JsonObject recall = await SentPayload(server);
+
+            DBManager db = SignIn("rcv", server);
+            DataManager.GetInstance().GetOrCreateContact(sender, sender, 0);
+            Fetched(message, recall);
+
+            Message got = await Eventually(() => db.GetMessageByGlobalID(7027), m => m != null);
+            Assert.Equal(((int)DBSchema.MessageType.DB_MESSAGE_TYPE_DELETE, 0), (got.MsgType, got.Show));
+        }
+
         [Fact]
         public void A_received_text_shows_its_text_keeps_its_json_for_sending_and_is_the_first_unread()
         {
@@ -157,6 +212,35 @@ namespace LorraRex.Tests
             Assert.True(got.Unread);
             Assert.True(got.IsForward);
             Assert.Equal("Friend U", got.ForwardTitle);
+        }
+
+        // A post shared into a 1:1 chat, under the keys MomentWindow.CreateSharePostMessage writes and the group's SetSharePostView
+        // reads: its bubble shows the post's text, its click opens its note
+        [Fact]
+        public void A_shared_post_shows_its_text_and_names_its_note()
+        {
+            DBManager db = AppState.SignIn("post");
+            Contact friend = DataManager.GetInstance().GetOrCreateContact("friend_p", "Friend P", 0);
+            db.SaveMessage(DataManager.GetInstance().GetOrCreateChatRoom("friend_p").ID, (int)DBSchema.MessageType.DB_MESSAGE_TYPE_SHARE_POST, 1, -1, "friend_p",
+                "{\"noteId\":77,\"sender\":\"friend_p\",\"senderName\":\"Friend P\",\"content\":\"trip photos\",\"fileCount\":0}", 1, 0, "", 0, true, 1, 1, 1, "", 0, 9077);
+
+            Message got = Assert.Single(db.GetMessages(friend, 0, 20, out _)) as Message;
+            Assert.Equal((77L, "trip photos"), (got.NoteId, got.SharePostContent));
+        }
+
+        // Received media as the chat's templates show them: a voice's and a video's length, a GIF's address
+        [Fact]
+        public void A_voice_and_a_video_show_their_length_and_a_gif_its_address()
+        {
+            DBManager db = AppState.SignIn("media");
+            Contact friend = DataManager.GetInstance().GetOrCreateContact("friend_m", "Friend M", 0);
+            long room = DataManager.GetInstance().GetOrCreateChatRoom("friend_m").ID;
+            db.SaveMessage(room, (int)DBSchema.MessageType.DB_MESSAGE_TYPE_VOICE, 1, -1, "friend_m", MqttMessage.CreateLocalVoiceMessage("vk", "", 7000, null, 0), 1, 0, "", 0, true, 1, 1, 1, "", 0, 9101);
+            db.SaveMessage(room, (int)DBSchema.MessageType.DB_MESSAGE_TYPE_VIDEO, 1, -1, "friend_m", MqttMessage.CreateLocalVideoMessage("tk", "", "vk", "", 10, 65000, null, 0, "", ""), 2, 0, "", 0, true, 2, 1, 2, "", 0, 9102);
+            db.SaveMessage(room, (int)DBSchema.MessageType.DB_MESSAGE_TYPE_GIF, 1, -1, "friend_m", MqttMessage.CreateJsonGiphy("g1", "https://gif/1.gif", 100, 80), 3, 0, "", 0, true, 3, 1, 3, "", 0, 9103);
+
+            var got = db.GetMessages(friend, 0, 20, out _).OrderBy(m => m.GlobalID).ToList();
+            Assert.Equal(("0:07", "1:05", "https://gif/1.gif"), (got[0].VoiceDuration, got[1].VideoDuration, got[2].GifUrl));
         }
 
         [Fact]
@@ -218,6 +302,35 @@ namespace LorraRex.Tests
             Assert.Contains(server.Requests, r => r.StartsWith("GET /file/temp/file-key"));
             Assert.Equal(saveAs, local);
             Assert.Equal("hello 19", File.ReadAllText(saveAs));
+        }
+
+        // The search calendar marks the days of the shown month on which the room has messages, reading each day from the 7th
+        // character of what GetChatDatesByChatroomId hands it (MainChat.23)
+        [Fact]
+        public void The_search_calendar_reads_the_days_a_room_has_messages()
+        {
+            DBManager db = AppState.SignIn("days");
+            DataManager.GetInstance().GetOrCreateContact("friend_d", "Friend D", 0);
+            long room = DataManager.GetInstance().GetOrCreateChatRoom("friend_d").ID;
+            long day = new DateTimeOffset(new DateTime(2026, 3, 14, 12, 0, 0)).ToUnixTimeMilliseconds();
+            db.SaveMessage(room, 0, 1, -1, "friend_d", "{\"message\":\"hi\"}", day, 0, "", 0, true, day, 1, day, "", 0, 9301);
+
+            string found = Assert.Single(db.GetChatDatesByChatroomId(false, room, new DateTime(2026, 3, 1)));
+            Assert.Equal(14, int.Parse(found.Substring(6)));
+        }
+
+        // A pin read back shows its text (the pinned rows and PinTitle show Msg) and keeps its JSON, whose global id its click reads
+        [Fact]
+        public void A_pin_shows_its_text_and_keeps_the_pinned_global_id()
+        {
+            DBManager db = AppState.SignIn("pin");
+            Contact friend = DataManager.GetInstance().GetOrCreateContact("friend_n", "Friend N", 0);
+            db.SaveMessage(DataManager.GetInstance().GetOrCreateChatRoom("friend_n").ID, (int)DBSchema.MessageType.DB_MESSAGE_TYPE_PIN, 1, -1, "friend_n",
+                MqttMessage.CreatePinJsonMessage("lunch at noon?", 42), 1, 0, "", 0, true, 1, 1, 1, "", 0, 9201);
+
+            BaseMessage pin = Assert.Single(db.GetPinMessages(friend));
+            Assert.Equal("lunch at noon?", pin.Msg);
+            Assert.Equal(42L, CommonUtil.GetLongFromJson(CommonUtil.GetJsonObjectFromString(pin.OriMsg), Constants.MESSAGE_KEY_GLOBAL_ID, -1));
         }
 
         // A pinned message whose content is JSON with a text (an image with a caption) keeps the pinned message's global id,
