@@ -82,7 +82,7 @@ namespace LorraRex.Views
                 try
                 {
                     JsonObject jsonObject = data as JsonObject;
-                    int status = int.Parse(jsonObject["code"].ToString());
+                    int status = int.Parse(jsonObject["status"].ToString());
                     switch (status)
                     {
                         case 1:
@@ -246,7 +246,7 @@ namespace LorraRex.Views
                 try
                 {
                     JsonObject jsonObject = data as JsonObject;
-                    int status = int.Parse(jsonObject["code"].ToString());
+                    int status = int.Parse(jsonObject["status"].ToString());
                     switch (status)
                     {
                         case 1:

@@ -96,6 +96,7 @@ namespace LorraRex.Views
                     else if (baseMessage.MsgType == 902
                         || baseMessage.MsgType == 901
                         || baseMessage.MsgType == 900
+                        || baseMessage.MsgType == 905
                         || baseMessage.MsgType == 909)
                     {
                         JsonObject msgObject = CommonUtil.GetJsonObjectFromString(baseMessage.OriMsg);
