@@ -90,8 +90,7 @@ namespace LorraRex.DB
             try
             {
                 cmd.CommandText = "SELECT * FROM " + DBSchema.RTC_CALL_TABLE_NAME + " WHERE " + DBSchema.RTC_CALL_KEY + " = " + "'" + DBSchema.RTC_CALL_SAVE_TIME + "'"
-                + " > " + TimeUtil.GetCurrentMilliseconds().ToString()
-                + "";
+                + " > " + TimeUtil.GetCurrentMilliseconds().ToString();
                 cmd.Parameters.AddWithValue(DBSchema.RTC_CALL_KEY, callKey);
                 ret = cmd.ExecuteNonQuery() == 0;
             }

@@ -29,7 +29,6 @@ namespace LorraRex.DB
                         string sqlQueryCommandString = "delete from safe_box_message where object_id in (";
                         if (keys.Count > 1)
                         {
-                            sqlQueryCommandString += "";
                             for (int i = 0; i < keys.Count; i++)
                             {
                                 sqlQueryCommandString = sqlQueryCommandString + "@objectId" + i.ToString();
