@@ -29,7 +29,7 @@ namespace LorraRex.Views
             else
             {
                 var item = (sender as RadioButton).DataContext as LanguageData;
-                if (item.IsSelected)
+                if (item.IsSelected && item.LanguageStr != viewModel.selectedLang)
                 {
                     string oldSelectLang = viewModel.selectedLang;
                     viewModel.selectedLang = item.LanguageStr;
