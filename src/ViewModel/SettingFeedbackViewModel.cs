@@ -264,7 +264,7 @@ namespace LorraRex.ViewModel
                 {
                     var bitmapImage = new BitmapImage();
                     bitmapImage.BeginInit();
-                    bitmapImage.UriSource = new Uri(feedbackModel.SelectImages[i], UriKind.Relative);
+                    bitmapImage.UriSource = new Uri(feedbackModel.SelectImages[i], UriKind.Absolute);
                     bitmapImage.CacheOption = BitmapCacheOption.OnLoad;
                     bitmapImage.EndInit();
 
@@ -403,7 +403,7 @@ namespace LorraRex.ViewModel
             {
                 var bitmapImage = new BitmapImage();
                 bitmapImage.BeginInit();
-                bitmapImage.UriSource = new Uri(feedbackModel.SelectVideoThumb, UriKind.Relative);
+                bitmapImage.UriSource = new Uri(feedbackModel.SelectVideoThumb, UriKind.Absolute);
                 bitmapImage.CacheOption = BitmapCacheOption.OnLoad;
                 bitmapImage.EndInit();
 
