@@ -242,21 +242,35 @@ namespace LorraRex.ViewModel
         private void SetChatDescriptions()
         {
             ICollectionView view = CollectionViewSource.GetDefaultView(ChatList);
+            SetSorts(view, chatSortDescription1, chatSortDescription2);
+        }
+
+        // A description whose name reads empty (a hidden name) is left out: WPF would compare the rows themselves,
+        // which implement no IComparable, and throw; the list keeps the order it is loaded in.
+        private static void SetSorts(ICollectionView view, params SortDescription[] sorts)
+        {
             view.SortDescriptions.Clear();
-            view.SortDescriptions.Add(chatSortDescription1);
-            view.SortDescriptions.Add(chatSortDescription2);
+            foreach (SortDescription sort in sorts.Where(s => !string.IsNullOrEmpty(s.PropertyName)))
+            {
+                view.SortDescriptions.Add(sort);
+            }
+        }
+
+        private static void SetGroup(ICollectionView view, PropertyGroupDescription group)
+        {
+            view.GroupDescriptions.Clear();
+            if (!string.IsNullOrEmpty(group.PropertyName))
+            {
+                view.GroupDescriptions.Add(group);
+            }
         }
 
         private void SetContactDescriptions()
         {
             ICollectionView view = CollectionViewSource.GetDefaultView(ContactList);
             view.Filter = SearchFilter;
-            view.GroupDescriptions.Clear();
-            view.GroupDescriptions.Add(groupDescription);
-            view.SortDescriptions.Clear();
-            view.SortDescriptions.Add(sortDescription1);
-            view.SortDescriptions.Add(sortDescription2);
-            view.SortDescriptions.Add(sortDescription3);
+            SetGroup(view, groupDescription);
+            SetSorts(view, sortDescription1, sortDescription2, sortDescription3);
         }
 
         /// <summary>
@@ -274,18 +288,14 @@ namespace LorraRex.ViewModel
                 groupDescription2.GroupNames.Add(tag);
             }
             ICollectionView view = CollectionViewSource.GetDefaultView(AllTagContactList);
-            view.GroupDescriptions.Clear();
-            view.GroupDescriptions.Add(groupDescription2);
-            view.SortDescriptions.Clear();
-            view.SortDescriptions.Add(sortDescription1);
+            SetGroup(view, groupDescription2);
+            SetSorts(view, sortDescription1);
         }
 
         private void SetSearchDescriptions()
         {
             ICollectionView view = CollectionViewSource.GetDefaultView(SearchList);
-            view.SortDescriptions.Clear();
-            view.SortDescriptions.Add(searchSortDescription);
-            view.SortDescriptions.Add(searchSortDescription2);
+            SetSorts(view, searchSortDescription, searchSortDescription2);
         }
 
         private int GetTotalUnreadCount()
