@@ -204,21 +204,22 @@ namespace LorraRex
         }
 
         /// <summary>A message arrived in a room that asks for notice: the taskbar button flashes while the window is in the background;
-        /// a new message or a missed call of a room not on screen shows a toast (with the message's text when the balloon setting lets it).</summary>
+        /// a new message or a missed call of a room not on screen shows a toast (with the message's text when the balloon setting lets it),
+        /// unless the mute setting (Settings, basic) is on.</summary>
         public void Receive(MainChatViewModel.MainChatAction action)
         {
             if (action.Type == MainChatViewModel.MainChatActionType.FlashIcon && action.Param is bool flash && flash && !IsActive)
             {
                 FlashWindowHelper.Flash(new WindowInteropHelper(this).Handle);
             }
-            else if (action.Type == MainChatViewModel.MainChatActionType.ShowBollon && action.Param is object[] param && param.Length == 2 && param[1] is BaseMessage message)
+            else if (action.Type == MainChatViewModel.MainChatActionType.ShowBollon && DataManager.GetInstance().GetMutePush() != "1" && action.Param is object[] param && param.Length == 2 && param[1] is BaseMessage message)
             {
                 string title = param[0] is GroupInfo group ? group.DisplayGroupTitle : (param[0] as Contact)?.GetDisplayName();
                 string text = DataManager.GetInstance().GetSetting(SettingKeys.BalloonDisplayText) == "1" ? message.Msg
                     : Application.Current.Resources[Const.StringKeys.Balloon_Send_Message_Direct] + "";
                 SystemTrayUtil.ShowBolloon(500, title, text, param[0], message.ID, false);
             }
-            else if (action.Type == MainChatViewModel.MainChatActionType.ShowMissCallBollon && action.Param is Contact caller)
+            else if (action.Type == MainChatViewModel.MainChatActionType.ShowMissCallBollon && DataManager.GetInstance().GetMutePush() != "1" && action.Param is Contact caller)
             {
                 SystemTrayUtil.ShowBolloon(500, caller.GetDisplayName(), Application.Current.Resources["Call_Title"] + "", caller, 0, false);
             }
