@@ -129,6 +129,8 @@ namespace LorraRex.ViewModel
                         ShowChatEmpty = true;
                         lastAction = null;
                         lastRoom = null;
+                        ToBeConfirm = false;
+                        IsTalleraOfficial = ConstantUtil.IDENTITY_ICON.None;
                     });
                 }
             }
@@ -416,6 +418,8 @@ namespace LorraRex.ViewModel
                 ShowChatEmpty = true;
                 lastAction = null;
                 lastRoom = null;
+                ToBeConfirm = false;
+                IsTalleraOfficial = ConstantUtil.IDENTITY_ICON.None;
 
                 CanPost = false;
                 CanAlbum = false;

@@ -173,6 +173,8 @@ namespace LorraRex.ViewModel
 
                 SetScheduleTime(0);
                 this.lastRoom = null;
+                this.ToBeConfirm = false;
+                this.IsTalleraOfficial = ConstantUtil.IDENTITY_ICON.None;
 
 
                 if (this.PostMessages != null)

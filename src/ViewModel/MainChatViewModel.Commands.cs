@@ -575,7 +575,9 @@ namespace LorraRex.ViewModel
                 return;
             }
             Contact contact = lastRoom.ChatRoom.Contact;
-            AccountManager.GetInstance().AddFriend((data) =>
+            // as the contact card adds (EditContactWindowViewModel.GoChat): a bot through AddFriend (type 0), a person
+            // through an invitation from the chat room with the captcha answer the verify window hands back
+            AccountManager.OnRequestSuccessHandler onSuccess = (data) =>
             {
                 try
                 {
@@ -595,6 +597,10 @@ namespace LorraRex.ViewModel
                     {
                         HandleMainchatAction.Execute(new MainChatAction() { Type = MainChatActionType.FriendOverLimit });
                     }
+                    else if (result == 16)
+                    {
+                        HandleMainchatAction.Execute(new MainChatAction() { Type = MainChatActionType.ShowHCaptchaVerify });
+                    }
                     else
                     {
                         HandleMainchatAction.Execute(new MainChatAction() { Type = MainChatActionType.ServiceError });
@@ -604,11 +610,20 @@ namespace LorraRex.ViewModel
                 {
                     HandleMainchatAction.Execute(new MainChatAction() { Type = MainChatActionType.ServiceError });
                 }
-            }, (e) =>
+            };
+            AccountManager.OnRequestFailHandler onFail = (e) =>
             {
                 LogUtil.GetInstance().Debug(typeof(MainChatViewModel), "AddStranger error : " + e.Message);
                 HandleMainchatAction.Execute(new MainChatAction() { Type = MainChatActionType.ServiceError });
-            }, DataManager.GetInstance().GetAccountId(), DataManager.GetInstance().GetSetting(SettingKeys.Token), contact.AccountName, 0);
+            };
+            if (contact.IsBotAccount())
+            {
+                AccountManager.GetInstance().AddFriend(onSuccess, onFail, DataManager.GetInstance().GetAccountId(), DataManager.GetInstance().GetSetting(SettingKeys.Token), contact.AccountName, 0);
+            }
+            else
+            {
+                AccountManager.GetInstance().InviteFriendV4(onSuccess, onFail, DataManager.GetInstance().GetAccount(), DataManager.GetInstance().GetSetting(SettingKeys.Token), contact.AccountName, ConstantUtil.SEARCH_FROM_CHATROOM, value as string ?? "");
+            }
         }
 
         private void Call(object value)

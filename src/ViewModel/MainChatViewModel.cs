@@ -235,7 +235,7 @@ namespace LorraRex.ViewModel
         private string currentNoteType = "";
         private string noteTypeTitle = Application.Current.Resources["ALL"].ToString();
         private string thumbPath;
-        private LorraRex.Util.ConstantUtil.IDENTITY_ICON isTalleraOfficial;
+        private LorraRex.Util.ConstantUtil.IDENTITY_ICON isTalleraOfficial = LorraRex.Util.ConstantUtil.IDENTITY_ICON.None;
         private BitmapSource testImg;
         private string displayText;
         private string seedText;

@@ -946,7 +946,7 @@ namespace LorraRex.Views
                         string bgPath = "";
                         try
                         {
-                            bgPath = $"./image/background/{ConstantUtil.BG_LIST[int.Parse(backgroundFilePath, System.Globalization.NumberStyles.None)]}.jpg";
+                            bgPath = ConstantUtil.PATH_PREFIX_BACKGROUND + ConstantUtil.BG_LIST[int.Parse(backgroundFilePath, System.Globalization.NumberStyles.None)] + ".jpg";
                         }
                         catch
                         {

@@ -195,6 +195,12 @@ namespace LorraRex.Views
                         ShowScheduleDialog();
                     }, 0);
                     break;
+                case MainChatActionType.ShowCantScheduleDialog:
+                    DispatcherUtil.BeginInvoke(delegate ()
+                    {
+                        ShowCantScheduleDialog();
+                    }, 0);
+                    break;
                 case MainChatActionType.ShowStickerDialog:
                     DispatcherUtil.BeginInvoke(delegate ()
                     {

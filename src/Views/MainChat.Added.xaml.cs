@@ -118,6 +118,11 @@ namespace LorraRex.Views
             ShowInfoDialog(Application.Current.Resources["str_dialog_title_message"].ToString(), string.Format(Application.Current.Resources["dialog_content_broadcast_limit"].ToString(), limit));
         }
 
+        private void ShowCantScheduleDialog()
+        {
+            ShowInfoDialog(Application.Current.Resources["str_dialog_title_message"].ToString(), Application.Current.Resources["dialog_content_cant_schedule"].ToString());
+        }
+
         private void ShowNoPermissionDialog()
         {
             ShowInfoDialog(Application.Current.Resources["str_dialog_title_message"].ToString(), Application.Current.Resources["dialog_content_no_permission"].ToString());
