@@ -769,6 +769,16 @@ namespace LorraRex.DB
             }
             string record = new JsonObject { ["exist"] = values.Count > 0 ? 1 : 0, ["values"] = values }.ToJsonString();
             localMessage.FeedbackRecord = record;
+            // kept on the message's row too, which the callers read back and show
+            if (isGroup || localMessage is AlbumMediaData)
+            {
+                UpdateGroupMessageFeedbackRecord(localMessage.ID, localMessage is AlbumMediaData, record);
+            }
+            else
+            {
+                ExecuteSql("UPDATE " + DBSchema.MESSAGE_TABLE_NAME + " SET " + DBSchema.MESSAGE_FEEDBACK_RECORD + " = @record WHERE " + DBSchema.COMMON_ID + " = @id;",
+                    "@record", record, "@id", localMessage.ID);
+            }
             return record;
         }
 

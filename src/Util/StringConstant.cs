@@ -6,9 +6,11 @@ namespace LorraRex.Util
         public const string UserName = "user_name";
         public const string Nickname = "nickname";
         public const string GroupUserPhotoCount = "photo_count";
-        public const string Feedback = "feedback";
-        public const string FeedbackRecord = "feedback_record";
-        public const string Version = "version";
+        // リアクションの記録(JSON)のキー: BaseMessage.SetFeedbackView と FeedbackEmojiManager.GetFeedbackValues が読むもの
+        public const string Feedback = "value";
+        public const string FeedbackCount = "count";
+        public const string FeedbackRecord = "values";
+        public const string Version = "exist";
         // メンバーリスト(JSON)の中のアカウントの区切り
         public const string UserJoinSplit = "\"";
         // サムネイルの種類(サーバーのgif、アプリの画像)

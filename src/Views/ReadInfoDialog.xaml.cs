@@ -440,7 +440,7 @@ namespace LorraRex.Views
                     var item = new JsonObject
                     {
                         [StringConstant.Feedback] = kvp.Key,
-                        [StringConstant.Feedback] = kvp.Value
+                        [StringConstant.FeedbackCount] = kvp.Value
                     };
                     feedbackRecordListJson.Add(item);
                 }

@@ -343,5 +343,21 @@ namespace LorraRex.Tests
             Assert.Equal(42L, CommonUtil.GetLongFromJson(content, Constants.MESSAGE_KEY_GLOBAL_ID, -1));
             Assert.Equal("look", CommonUtil.GetStringFromJson(content, MessageKeyConstant.MESSAGE));
         }
+
+        // A reaction kept as its delivery and the broker keep it (SaveFeedbackMessage): the message read back, as the chat shows it
+        // after the change, has it in its reaction bar (FeedbackList, which SetFeedbackView fills from the kept record)
+        [Fact]
+        public void A_reaction_shows_in_the_reaction_bar_of_the_message_read_back()
+        {
+            DBManager db = AppState.SignIn("react");
+            long room = DataManager.GetInstance().GetOrCreateChatRoom("friend_x").ID;
+            db.SaveMessage(room, 0, 1, -1, "friend_x", "{\"message\":\"hi\"}", 1, 0, "", 0, true, 1, 1, 1, "", 0, 7107);
+            long sent = db.SaveMessage(room, 0, 1, -1, DataManager.GetInstance().GetAccount(), MqttMessage.CreateLocalFeedbackMessage(7107, 1, 2, ""),
+                2, 0, "", 0, false, 2, 2, 2, "", 0, 7108);
+            db.SaveFeedbackMessage(new FeedbackMessage(db.GetMessageByID(sent)), db.GetMessageByGlobalID(7107));
+
+            FeedbackData shown = Assert.Single(db.GetMessageByGlobalID(7107).FeedbackList);
+            Assert.Equal((2, 1), (shown.Value, shown.FeedbackCount));
+        }
     }
 }

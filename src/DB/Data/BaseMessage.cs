@@ -291,7 +291,7 @@ namespace LorraRex.DB.Data
                 if (feedbackList != value)
                 {
                     feedbackList = value;
-                    NotifyPropertyChanged(nameof(feedbackList));
+                    NotifyPropertyChanged(nameof(FeedbackList));
                 }
             }
         }

@@ -70,6 +70,7 @@ namespace LorraRex.DB.Data
             Opacity = 1;
             SetMsgTypeTemplate();
             HandleQuote(LorraRex.Util.CommonUtil.GetJsonObjectFromString(OriMsg));
+            SetFeedbackView(FeedbackRecord);
         }
 
         // a board message shows what its view setter (Message.2/Message.3) reads from it; a new or shared post its text and note
