@@ -809,8 +809,8 @@ namespace LorraRex.Messages
             if (msgType == 3)
             {
                 JsonObject jsonObject = JsonNode.Parse(msgContent) as JsonObject;
-                var filePath = CommonUtil.GetStringFromJson(jsonObject, "FilePath");
-                var fileName = CommonUtil.GetStringFromJson(jsonObject, "FileName");
+                var filePath = CommonUtil.GetFilePathFromMsg(msgContent, msgType);
+                var fileName = Path.GetFileName(filePath);
                 FileInfo fileInfo = null;
                 if (filePath != string.Empty)
                 {
@@ -833,7 +833,7 @@ namespace LorraRex.Messages
                 file.Add("EncryptionKey", CommonUtil.GetStringFromJson(jsonObject, "EncryptionKey"));
                 msgContent = file.ToString();
             }
-            var safeBoxMessage = DBManager.GetInstance().SaveSafeBoxMessage(keepId, serverTime, msgType, msgContent, saveTime, downloadStatus, "", saveTime);
+            var safeBoxMessage = DBManager.GetInstance().SaveSafeBoxMessage(keepId, serverTime, msgType, msgContent, saveTime, downloadStatus, null, saveTime);
             WeakReferenceMessenger.Default.Send(new SafeBoxAction() { Type = SafeBoxActionType.NewSafeBoxMessage, Param = safeBoxMessage });
             if (safeBoxMessage.MessageType == 0)
             {
@@ -885,7 +885,7 @@ namespace LorraRex.Messages
                     msgContent = jsonObject.ToString();
                     break;
             }
-            var safeBoxMessage = DBManager.GetInstance().SaveSafeBoxMessage(-1, saveTime, type, msgContent, saveTime, downloadStatus, "", saveTime);
+            var safeBoxMessage = DBManager.GetInstance().SaveSafeBoxMessage(-1, saveTime, type, msgContent, saveTime, downloadStatus, null, saveTime);
             this.UploadSafeBoxMessage(safeBoxMessage, type == 0 ? "" : text);
         }
 

@@ -369,10 +369,14 @@ namespace LorraRex.Api.Account
                     {
                         content.Add(new StringContent(field.Value), field.Key);
                     }
-                    byte[] data = await File.ReadAllBytesAsync(filePath);
-                    var fileContent = new ByteArrayContent(data);
-                    fileContent.Headers.ContentType = new MediaTypeHeaderValue("application/octet-stream");
-                    content.Add(fileContent, fileField, fileName ?? Path.GetFileName(filePath));
+                    // a safe box text note (KeepManager.UploadSafeBoxMessage) is sent with no file
+                    if (filePath != "")
+                    {
+                        byte[] data = await File.ReadAllBytesAsync(filePath);
+                        var fileContent = new ByteArrayContent(data);
+                        fileContent.Headers.ContentType = new MediaTypeHeaderValue("application/octet-stream");
+                        content.Add(fileContent, fileField, fileName ?? Path.GetFileName(filePath));
+                    }
                     onProgress?.Invoke(this, 0);
                     if (Cancel)
                     {

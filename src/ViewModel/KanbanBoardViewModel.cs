@@ -36,7 +36,7 @@ namespace LorraRex.ViewModel
             get => titleTxt;
             set
             {
-                if (titleTxt != value) { titleTxt = value; OnPropertyChanged(nameof(titleTxt)); }
+                if (titleTxt != value) { titleTxt = value; OnPropertyChanged(nameof(TitleTxt)); }
             }
         }
 
@@ -57,7 +57,7 @@ namespace LorraRex.ViewModel
             get => kanbanBackground;
             set
             {
-                if (kanbanBackground != value) { kanbanBackground = value; OnPropertyChanged(nameof(kanbanBackground)); }
+                if (kanbanBackground != value) { kanbanBackground = value; OnPropertyChanged(nameof(KanbanBackground)); }
             }
         }
 
@@ -133,7 +133,7 @@ namespace LorraRex.ViewModel
                 if (searchText != value)
                 {
                     searchText = value;
-                    OnPropertyChanged(nameof(searchText));
+                    OnPropertyChanged(nameof(SearchText));
                     CollectionViewSource.GetDefaultView(KanbanSearchList).Refresh();
                 }
             }

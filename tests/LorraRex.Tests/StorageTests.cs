@@ -1,5 +1,10 @@
+using CommunityToolkit.Mvvm.Messaging;
 using LorraRex.DB;
 using LorraRex.DB.Data;
+using LorraRex.Messages;
+using LorraRex.Properties;
+using LorraRex.Util;
+using LorraRex.Views;
 using Xunit;
 
 namespace LorraRex.Tests
@@ -44,6 +49,69 @@ namespace LorraRex.Tests
             Assert.Equal(("{\"Body\":\"pin\"}", 55L), (db.GetSafeBoxMessagesByObjectId("obj-1").Msg, db.GetSafeBoxMessagesByObjectId("obj-1").KeepId));
             Assert.Equal("obj-1", db.GetSafeBoxMessagesByKeepId(55).ObjectId);
             Assert.Equal(note.ID, Assert.Single(db.GetSafeBoxMessagesUnfinished()).ID);
+        }
+
+        private static async Task<int> Uploads(TestServer server, int count)
+        {
+            for (int i = 0; i < 100 && server.Requests.Count(r => r.Contains("/api/keep/")) < count; i++)
+            {
+                await Task.Delay(100);
+            }
+            return server.Requests.Count(r => r.Contains("/api/keep/"));
+        }
+
+        [Fact]
+        public async Task A_photo_or_voice_saved_from_a_chat_is_checked_under_its_key_and_sent_from_its_file()
+        {
+            using var server = new TestServer(200, "{\"ResultCode\":0}");
+            Settings.Default.Domain = server.Address;
+            DBManager db = AppState.SignIn("boxf");
+            db.SaveSafeBoxKey(55, SecureUtil.CreateAesKey());
+            long room = db.CreateNewChatRoom(db.AddContact("friend_k", "Friend K", 48, "").ID, 0);
+            string photo = Path.GetTempFileName(), voice = Path.GetTempFileName();
+            File.WriteAllText(photo, "photo");
+            File.WriteAllText(voice, "voice");
+            var notes = new List<SafeBoxMessage>();
+            WeakReferenceMessenger.Default.Register<SafeBoxAction>(notes, (r, m) => notes.Add((SafeBoxMessage)m.Param));
+
+            // the chat's "save to safe box" (AddMenuToSaveBox) on a photo and a voice message, kept as MqttMessage writes them
+            long time = 1700000000000;
+            foreach (var (type, json) in new[] { (MsgType.Image, "{\"url\":\"img-key\",\"path\":" + System.Text.Json.JsonSerializer.Serialize(photo) + "}"),
+                (MsgType.Voice, "{\"url\":\"voice-key\",\"path\":" + System.Text.Json.JsonSerializer.Serialize(voice) + ",\"duration\":3}") })
+            {
+                long id = db.SaveMessage(room, type, 11, -1, "me", json, time, 0, "", 0, true, time, time, time, "", 0, 9400 + type);
+                KeepManager.GetInstance().SaveToSafeBox(db.GetMessageByID(id), null);
+            }
+
+            // the file server no longer has the files (ResultCode 0): each note is sent from its own file, not deleted
+            int uploads = await Uploads(server, 2);
+            WeakReferenceMessenger.Default.UnregisterAll(notes);
+            Assert.Contains(server.Requests, r => r.Contains("/file_time_check/img-key"));
+            Assert.Equal(2, uploads);
+            Assert.Equal(2, notes.Count);
+            Assert.All(notes, n => Assert.NotNull(db.GetSafeBoxMessageById(n.ID)));
+            File.Delete(photo);
+            File.Delete(voice);
+        }
+
+        [Fact]
+        public async Task A_note_whose_first_upload_failed_is_sent_again()
+        {
+            using var server = new TestServer(500, "");
+            Settings.Default.Domain = server.Address;
+            DBManager db = AppState.SignIn("boxr");
+            db.SaveSafeBoxKey(55, SecureUtil.CreateAesKey());
+            long room = db.CreateNewChatRoom(db.AddContact("friend_l", "Friend L", 49, "").ID, 0);
+            long time = 1700000000000;
+            long id = db.SaveMessage(room, MsgType.Text, 11, -1, "me", "{\"message\":\"pin 1234\"}", time, 0, "", 0, true, time, time, time, "", 0, 9501);
+
+            // the chat's "save to safe box" on a text message; the server fails the upload
+            KeepManager.GetInstance().SaveToSafeBox(db.GetMessageByID(id), null);
+            Assert.Equal(1, await Uploads(server, 1));
+
+            // GetKeepList's CheckUploadSafeboxMessages finds the note without an object id and sends it again
+            KeepManager.GetInstance().CheckUploadSafeboxMessages();
+            Assert.Equal(2, await Uploads(server, 2));
         }
 
         [Fact]

@@ -1,4 +1,5 @@
 using LorraRex.Data;
+using LorraRex.Mqtt;
 using LorraRex.Util;
 using System.IO;
 using System.Text.Json.Nodes;
@@ -12,8 +13,9 @@ namespace LorraRex.DB.Data
     {
         public const string TABLE = "safe_box_message";
 
-        // keys of the note's JSON (Msg): KeepManager keeps the file's local path under FileName and the key its zip is made with under EncryptionKey
-        private const string KEY_FILE_KEY = "fileKey";
+        // keys of the note's JSON (Msg): a chat message's own JSON carries its file's key (and its local path, CommonUtil.GetFilePathFromMsg);
+        // KeepManager keeps a file's local path under FileName and the key its zip is made with under EncryptionKey
+        private const string KEY_FILE_KEY = MessageKeyConstant.FILE_KEY;
         private const string KEY_FILE_NAME = "FileName";
         private const string KEY_ZIP_PASSWORD = "EncryptionKey";
 
@@ -54,10 +56,11 @@ namespace LorraRex.DB.Data
             return CommonUtil.GetStringFromJson(GetMsgObject(), KEY_ZIP_PASSWORD, "");
         }
 
-        // where the note's file is on this computer (the path KeepManager saved it from)
+        // where the note's file is on this computer (the chat message's file, else the path KeepManager saved it from)
         public string GetFilePath()
         {
-            return CommonUtil.GetStringFromJson(GetMsgObject(), KEY_FILE_NAME, "");
+            string path = CommonUtil.GetFilePathFromMsg(Msg, MessageType);
+            return path.Length > 0 ? path : CommonUtil.GetStringFromJson(GetMsgObject(), KEY_FILE_NAME, "");
         }
     }
 }
