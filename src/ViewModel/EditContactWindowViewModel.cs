@@ -143,7 +143,7 @@ namespace LorraRex.ViewModel
                 KickVisible = false;
                 JointGroupVisible = true;
 
-                if (From == "groupInfoEditWindow" && groupInfo != null && admin)
+                if (From == "GroupSetting" && groupInfo != null && admin)
                 {
                     Group = groupInfo;
 
