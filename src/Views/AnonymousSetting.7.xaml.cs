@@ -266,7 +266,7 @@ namespace LorraRex.Views
                 {
                     switch (tab.Name)
                     {
-                        case "tab_subgroup":
+                        case "SubGroup":
                             //每分鐘最多取一次
                             if (viewModel.LastGetSubGroupTime > 0 && TimeUtil.GetCurrentMilliseconds() - viewModel.LastGetSubGroupTime < 1000 * 60)
                             {
