@@ -1,3 +1,4 @@
+using CommunityToolkit.Mvvm.Messaging;
 using System;
 using System.Collections.ObjectModel;
 using System.IO;
@@ -171,7 +172,23 @@ namespace LorraRex.ViewModel
 
         public string SearchSubGroupText { get => searchSubGroupText; set => SetProperty(ref searchSubGroupText, value); }
 
-        public string SearchText { get => searchText; set => SetProperty(ref searchText, value); }
+        /// <summary>
+        /// The member search: the shown member list (GroupList for an admin, GroupListNoPermission otherwise) filters by it.
+        /// </summary>
+        public string SearchText
+        {
+            get => searchText;
+            set
+            {
+                SetProperty(ref searchText, value);
+                WeakReferenceMessenger.Default.Send(new LorraRex.Views.AnonymousMemberList.AnonymousMemberListAction()
+                {
+                    Type = Admin ? LorraRex.Views.AnonymousMemberList.AnonymousMemberListActionType.SearchMemberGroupData
+                        : LorraRex.Views.AnonymousMemberList.AnonymousMemberListActionType.SearchMemberNoPermission,
+                    Param = value
+                });
+            }
+        }
 
         public string SelfChatWallPaperPath { get => selfChatWallPaperPath; set => SetProperty(ref selfChatWallPaperPath, value); }
 
