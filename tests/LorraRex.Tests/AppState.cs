@@ -28,5 +28,17 @@ namespace LorraRex.Tests
             DataManager.GetInstance().SetAccount(prefix + Guid.NewGuid().ToString("N"));
             return DBManager.GetInstance();
         }
+
+        // Reads until done holds or ten seconds have passed (work the program hands to other threads)
+        public static async Task<T> Eventually<T>(Func<T> read, Func<T, bool> done)
+        {
+            T value = read();
+            for (int i = 0; i < 100 && !done(value); i++)
+            {
+                await Task.Delay(100);
+                value = read();
+            }
+            return value;
+        }
     }
 }

@@ -27,17 +27,6 @@ namespace LorraRex.Tests
             return db;
         }
 
-        private static async Task<T> Eventually<T>(Func<T> read, Func<T, bool> done)
-        {
-            T value = read();
-            for (int i = 0; i < 100 && !done(value); i++)
-            {
-                await Task.Delay(100);
-                value = read();
-            }
-            return value;
-        }
-
         // An image the sender's upload finished (thumb and image keys in place), sent as UploadUtil sends it; returns the message
         // the server was given
         private static async Task<(Message sent, JsonObject payload)> SendImage(TestServer server, string to)
@@ -52,10 +41,10 @@ namespace LorraRex.Tests
 
             SendMessageManager.SendMessage("", friend, MqttMessage.MessageType.IMAGE, id);
 
-            string request = await Eventually(() => server.Requests.FirstOrDefault(r => r.Contains("/api/messages/send_message")), r => r != null);
+            string request = await AppState.Eventually(() => server.Requests.FirstOrDefault(r => r.Contains("/api/messages/send_message")), r => r != null);
             JsonObject sent = JsonNode.Parse(request.Substring(request.IndexOf('{'))) as JsonObject;
             JsonObject item = sent["messages"][0] as JsonObject;
-            Message saved = await Eventually(() => db.GetMessageByID(id), m => m == null || m.Status != Message.MSG_IS_SEND);
+            Message saved = await AppState.Eventually(() => db.GetMessageByID(id), m => m == null || m.Status != Message.MSG_IS_SEND);
             return (saved, JsonNode.Parse(item["payload"].ToString()) as JsonObject);
         }
 
@@ -66,7 +55,7 @@ namespace LorraRex.Tests
             string box = "user/" + DataManager.GetInstance().GetAccount() + "/MessageBox";
             db.SaveTempMessageDatas(new List<GetMessageData> { new GetMessageData(box, payload.ToJsonString(), "", 1700000000500) });
             MessageHandler.GetInstance().StartMessageHandler();
-            return await Eventually(() => db.GetLastMessage(DataManager.GetInstance().GetOrCreateChatRoom(from).ID), m => m != null);
+            return await AppState.Eventually(() => db.GetLastMessage(DataManager.GetInstance().GetOrCreateChatRoom(from).ID), m => m != null);
         }
 
         [Fact]
@@ -96,7 +85,7 @@ namespace LorraRex.Tests
         // The payload of the first message the server was given
         private static async Task<JsonObject> SentPayload(TestServer server)
         {
-            string request = await Eventually(() => server.Requests.FirstOrDefault(r => r.Contains("/api/messages/send_message")), r => r != null);
+            string request = await AppState.Eventually(() => server.Requests.FirstOrDefault(r => r.Contains("/api/messages/send_message")), r => r != null);
             Assert.NotNull(request);
             return JsonNode.Parse((JsonNode.Parse(request.Substring(request.IndexOf('{')))["messages"][0] as JsonObject)["payload"].ToString()) as JsonObject;
         }
@@ -127,7 +116,7 @@ namespace LorraRex.Tests
             long id = db.SaveMessage(room, 0, 11, -1, sender, "{\"message\":\"oops\"}", 1, 0, "", 0, true, 1, 0, 1, "", 0, 7007, 1);
 
             SendMessageManager.SendMessage("", friend, MqttMessage.MessageType.DELETE, id);
-            string request = await Eventually(() => server.Requests.FirstOrDefault(r => r.Contains("/api/messages/send_message")), r => r != null);
+            string request = await AppState.Eventually(() => server.Requests.FirstOrDefault(r => r.Contains("/api/messages/send_message")), r => r != null);
             JsonObject payload = JsonNode.Parse((JsonNode.Parse(request.Substring(request.IndexOf('{')))["messages"][0] as JsonObject)["payload"].ToString()) as JsonObject;
 
             db = SignIn("rcv", server);
@@ -136,7 +125,7 @@ namespace LorraRex.Tests
             db.SaveTempMessageDatas(new List<GetMessageData> { new GetMessageData("user/" + DataManager.GetInstance().GetAccount() + "/MessageBox", payload.ToJsonString(), "", 2) });
             MessageHandler.GetInstance().StartMessageHandler();
 
-            Message deleted = await Eventually(() => db.GetMessageByID(theirs), m => m.MsgType != 0);
+            Message deleted = await AppState.Eventually(() => db.GetMessageByID(theirs), m => m.MsgType != 0);
             Assert.Equal((int)DBSchema.MessageType.DB_MESSAGE_TYPE_DELETE, deleted.MsgType);
             Assert.Equal("", deleted.Msg);
         }
@@ -171,7 +160,7 @@ namespace LorraRex.Tests
             long theirs = db.SaveMessage(DataManager.GetInstance().GetOrCreateChatRoom(sender).ID, 0, 1, -1, sender, "{\"message\":\"oops\"}", 1, 0, "", 0, true, 1, 0, 1, "", 0, 7017);
             Fetched(edit);
 
-            Message edited = await Eventually(() => db.GetMessageByID(theirs), m => m.Msg != "oops");
+            Message edited = await AppState.Eventually(() => db.GetMessageByID(theirs), m => m.Msg != "oops");
             Assert.Equal("fixed", edited.Msg);
         }
 
@@ -192,7 +181,7 @@ namespace LorraRex.Tests
             DataManager.GetInstance().GetOrCreateContact(sender, sender, 0);
             Fetched(message, recall);
 
-            Message got = await Eventually(() => db.GetMessageByGlobalID(7027), m => m != null);
+            Message got = await AppState.Eventually(() => db.GetMessageByGlobalID(7027), m => m != null);
             Assert.Equal(((int)DBSchema.MessageType.DB_MESSAGE_TYPE_DELETE, 0), (got.MsgType, got.Show));
         }
 
@@ -298,7 +287,7 @@ namespace LorraRex.Tests
 
             DownloadUtil.GetInstance().Add(db.GetMessageByID(id), FileType.File, "file-key", saveAs);
 
-            string local = await Eventually(() => CommonUtil.GetStringFromJson(CommonUtil.GetJsonObjectFromString(db.GetMessageByID(id).OriMsg), Constant.LOCALPATH, ""), p => p != "");
+            string local = await AppState.Eventually(() => CommonUtil.GetStringFromJson(CommonUtil.GetJsonObjectFromString(db.GetMessageByID(id).OriMsg), Constant.LOCALPATH, ""), p => p != "");
             Assert.Contains(server.Requests, r => r.StartsWith("GET /file/temp/file-key"));
             Assert.Equal(saveAs, local);
             Assert.Equal("hello 19", File.ReadAllText(saveAs));

@@ -51,14 +51,8 @@ namespace LorraRex.Tests
             Assert.Equal(note.ID, Assert.Single(db.GetSafeBoxMessagesUnfinished()).ID);
         }
 
-        private static async Task<int> Uploads(TestServer server, int count)
-        {
-            for (int i = 0; i < 100 && server.Requests.Count(r => r.Contains("/api/keep/")) < count; i++)
-            {
-                await Task.Delay(100);
-            }
-            return server.Requests.Count(r => r.Contains("/api/keep/"));
-        }
+        private static Task<int> Uploads(TestServer server, int count) =>
+            AppState.Eventually(() => server.Requests.Count(r => r.Contains("/api/keep/")), n => n >= count);
 
         [Fact]
         public async Task A_photo_or_voice_saved_from_a_chat_is_checked_under_its_key_and_sent_from_its_file()
