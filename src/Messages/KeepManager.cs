@@ -517,6 +517,9 @@ namespace LorraRex.Messages
                         case 8:
                             CheckFileServerFileExpire(safeBoxMessage);
                             break;
+                        default:
+                            isBusy = false;
+                            break;
                     }
                     while (isBusy)
                     {

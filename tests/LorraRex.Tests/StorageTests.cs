@@ -99,6 +99,10 @@ namespace LorraRex.Tests
             long time = 1700000000000;
             long id = db.SaveMessage(room, MsgType.Text, 11, -1, "me", "{\"message\":\"pin 1234\"}", time, 0, "", 0, true, time, time, time, "", 0, 9501);
 
+            // the Me window's summary saves a sticker too: kept, not uploaded, and passed over when the others are sent again
+            long sticker = db.SaveMessage(room, 33, 11, -1, "me", "{\"productId\":\"1\",\"stickerId\":\"2\"}", time, 0, "", 0, true, time, time, time, "", 0, 9502);
+            KeepManager.GetInstance().SaveToSafeBox(db.GetMessageByID(sticker), null);
+
             // the chat's "save to safe box" on a text message; the server fails the upload
             KeepManager.GetInstance().SaveToSafeBox(db.GetMessageByID(id), null);
             Assert.Equal(1, await Uploads(server, 1));
