@@ -54,14 +54,20 @@ namespace LorraRex.Tests
         private static Task<int> Uploads(TestServer server, int count) =>
             AppState.Eventually(() => server.Requests.Count(r => r.Contains("/api/keep/")), n => n >= count);
 
+        // Signs in against the server with a safe box key and a chat with a friend, where a chat's "save to safe box" starts
+        private static (DBManager db, long room) SafeBoxChat(TestServer server, string prefix)
+        {
+            Settings.Default.Domain = server.Address;
+            DBManager db = AppState.SignIn(prefix);
+            db.SaveSafeBoxKey(55, SecureUtil.CreateAesKey());
+            return (db, db.CreateNewChatRoom(db.AddContact("friend_" + prefix, "Friend", 48, "").ID, 0));
+        }
+
         [Fact]
         public async Task A_photo_or_voice_saved_from_a_chat_is_checked_under_its_key_and_sent_from_its_file()
         {
             using var server = new TestServer(200, "{\"ResultCode\":0}");
-            Settings.Default.Domain = server.Address;
-            DBManager db = AppState.SignIn("boxf");
-            db.SaveSafeBoxKey(55, SecureUtil.CreateAesKey());
-            long room = db.CreateNewChatRoom(db.AddContact("friend_k", "Friend K", 48, "").ID, 0);
+            var (db, room) = SafeBoxChat(server, "boxf");
             string photo = Path.GetTempFileName(), voice = Path.GetTempFileName();
             File.WriteAllText(photo, "photo");
             File.WriteAllText(voice, "voice");
@@ -92,10 +98,7 @@ namespace LorraRex.Tests
         public async Task A_note_whose_first_upload_failed_is_sent_again()
         {
             using var server = new TestServer(500, "");
-            Settings.Default.Domain = server.Address;
-            DBManager db = AppState.SignIn("boxr");
-            db.SaveSafeBoxKey(55, SecureUtil.CreateAesKey());
-            long room = db.CreateNewChatRoom(db.AddContact("friend_l", "Friend L", 49, "").ID, 0);
+            var (db, room) = SafeBoxChat(server, "boxr");
             long time = 1700000000000;
             long id = db.SaveMessage(room, MsgType.Text, 11, -1, "me", "{\"message\":\"pin 1234\"}", time, 0, "", 0, true, time, time, time, "", 0, 9501);
 
