@@ -782,12 +782,13 @@ namespace LorraRex.DB
             return record;
         }
 
-        // the reactions to the message with feedbackGlobalId, the newest first; withCancel keeps the cancelled ones too
+        // each member's latest reaction to the message with feedbackGlobalId (by server time), the newest first; withCancel keeps the cancelled ones too
         public ObservableCollection<FeedbackMessage> GetFeedbackMessagesByFeedbackGlobalId(long feedbackGlobalId, bool isGroup, bool withCancel)
         {
             string table = isGroup ? DBSchema.FEEDBACK_GROUP_MESSAGE_TABLE_NAME : DBSchema.FEEDBACK_MESSAGE_TABLE_NAME;
             var list = QuerySql("SELECT * FROM " + table + " WHERE " + DBSchema.FEEDBACK_MESSAGE_FEEDBACK_ID + " = @feedback_id ORDER BY "
-                + DBSchema.FEEDBACK_MESSAGE_SERVER_TIME + " DESC;", reader => GetFeedbackFromReader(reader, isGroup), "@feedback_id", feedbackGlobalId);
+                + DBSchema.FEEDBACK_MESSAGE_SERVER_TIME + " DESC;", reader => GetFeedbackFromReader(reader, isGroup), "@feedback_id", feedbackGlobalId)
+                .GroupBy(f => f.Owner).Select(g => g.First()).ToList();
             if (!withCancel)
             {
                 list = list.Where(f => f.FeedbackValue != ConstantUtil.FEED_BACK_VALUE_CANCEL).ToList();
