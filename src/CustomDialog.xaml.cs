@@ -376,10 +376,20 @@ namespace LorraRex
                 }
                 else
                 {
+                    textPassword.Password = Password;
                     textPassword.Focus();
                     textPassword.GetType().GetMethod("Select", System.Reflection.BindingFlags.Instance | System.Reflection.BindingFlags.NonPublic).Invoke(textPassword, new object[] { Password.Length, 0 });
                 }
             }), 0);
+        }
+
+        // the box hands what is typed on to Password, which the caller's check reads
+        private void textPassword_PasswordChanged(object sender, RoutedEventArgs e)
+        {
+            if (Password != textPassword.Password)
+            {
+                Password = textPassword.Password;
+            }
         }
 
         public void SetBtnStyle(int style)

@@ -418,8 +418,8 @@ namespace LorraRex.Messages
             {
                 DialogMessage = Application.Current.Resources["safeBoxPasswordDialogMsg"].ToString(),
                 UsePasswordBox = true,
-                Button1Label = Application.Current.Resources["LabelOk"].ToString(),
-                Button2Label = Application.Current.Resources["btn_cancel"].ToString(),
+                Button1Label = Application.Current.Resources["btn_cancel"].ToString(),
+                Button2Label = Application.Current.Resources["LabelOk"].ToString(),
                 WindowStartupLocation = WindowStartupLocation.CenterOwner,
                 ResizeMode = ResizeMode.NoResize
             };
