@@ -376,7 +376,6 @@ namespace LorraRex
                 }
                 else
                 {
-                    textPassword.Password = Password;
                     textPassword.Focus();
                     textPassword.GetType().GetMethod("Select", System.Reflection.BindingFlags.Instance | System.Reflection.BindingFlags.NonPublic).Invoke(textPassword, new object[] { Password.Length, 0 });
                 }
