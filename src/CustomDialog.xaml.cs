@@ -382,6 +382,15 @@ namespace LorraRex
             }), 0);
         }
 
+        // the box hands what is typed on to Password, which the caller's check reads
+        private void textPassword_PasswordChanged(object sender, RoutedEventArgs e)
+        {
+            if (Password != textPassword.Password)
+            {
+                Password = textPassword.Password;
+            }
+        }
+
         public void SetBtnStyle(int style)
         {
             switch (style)
