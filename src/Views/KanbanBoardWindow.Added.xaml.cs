@@ -124,7 +124,10 @@ namespace LorraRex.Views
             CurrentKanbanData = kanbanData;
             viewModel.Favorite = kanbanData.Favorite;
             viewModel.HasUnreadKanban = kanbanData.LastLogTime > kanbanData.ReadLogTime;
-            SetKanbanBackground("");
+            // the board's own picture (SetKanbanCustomBG saved it under its key), else the built-in background
+            string coverPath = string.IsNullOrEmpty(kanbanData.CoverObject) ? "" : DataManager.GetInstance().GetEachKanbanFilePath(kanbanData.CoverObject, kanbanData.KanbanId);
+            if (coverPath == "" || File.Exists(coverPath)) SetKanbanBackground(coverPath);
+            else SaveFile(kanbanData.CoverObject, "");
             needRefreshBoardList.Clear();
 
             // the list that adds a list, last (boardDragMgr.DisableLastItem)

@@ -24,6 +24,7 @@ namespace LorraRex.DB.Data
             KanbanId = CommonUtil.GetLongFromJson(jsonObject, KanbanKeys.KANBAN_ID, 0);
             Title = CommonUtil.GetStringFromJson(jsonObject, KanbanKeys.TITLE, "");
             Background = CommonUtil.GetIntFromJson(jsonObject, KanbanKeys.BACKGROUND, 0);
+            CoverObject = CommonUtil.GetStringFromJson(jsonObject, KanbanKeys.COVER_OBJECT, "");
             Favorite = CommonUtil.GetIntFromJson(jsonObject, KanbanKeys.FAVORITE, 0) == 1;
             LastLogTime = CommonUtil.GetLongFromJson(jsonObject, KanbanKeys.LAST_LOG_TIME, 0);
             ReadLogTime = CommonUtil.GetLongFromJson(jsonObject, KanbanKeys.READ_LOG_TIME, 0);
@@ -52,6 +53,7 @@ namespace LorraRex.DB.Data
         public long KanbanId { get; set; }
         public string Title { get; set; }
         public int Background { get; set; }
+        public string CoverObject { get; set; }
         public bool Favorite { get; set; }
         public long LastLogTime { get; set; }
         public long ReadLogTime { get; set; }
