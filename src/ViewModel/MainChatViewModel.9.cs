@@ -150,6 +150,7 @@ namespace LorraRex.ViewModel
         }
         private void HandleSelectionChange(NewMvvmAction.MainMenuAction action, bool hotkey = false)
         {
+            if (action.Param == null) return;
             HandleMainchatAction.Execute(new MainChatAction { Type = MainChatActionType.StopVoice });
 
             if (IsSingleWindowChat)
