@@ -92,6 +92,8 @@ namespace LorraRex.ViewModel
                     currentTagContact = value;
                     if (value != null)
                     {
+                        CurrentChatListItem = null;
+                        CurrentContactListItem = null;
                         highlightChatRoomID = currentTagContact.UserId;
                         CurrentRoomIdentifyId = currentTagContact.IdentifyID;
                         WeakReferenceMessenger.Default.Send(new MainMenuAction { Type = MainMenuActionType.SelectionChange, Param = currentTagContact });
