@@ -359,7 +359,7 @@ namespace LorraRex.Views
                         long roomId = message is AlbumMediaData ? (message as AlbumMediaData).ChatRoomID : (message as GroupMessage).GroupID;
                         groupInfo = DataManager.GetInstance().GetGroupInfo(roomId);
                     }           
-                    ObservableCollection<FeedbackMessage> feedbackMessages = DBManager.GetInstance().GetFeedbackMessagesByFeedbackGlobalId(message.GlobalID, isGroup, true);
+                    ObservableCollection<FeedbackMessage> feedbackMessages = DBManager.GetInstance().GetFeedbackMessagesByFeedbackGlobalId(message.GlobalID, isGroup, false);
                     String feedbackUsers = "";
                     foreach (FeedbackMessage feedback in feedbackMessages)
                     {

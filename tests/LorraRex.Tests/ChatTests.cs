@@ -335,24 +335,25 @@ namespace LorraRex.Tests
 
         // A reaction kept as its delivery and the broker keep it (SaveFeedbackMessage): the message read back, as the chat shows it
         // after the change, has it in its reaction bar (FeedbackList, which SetFeedbackView fills from the kept record);
-        // changed, only the new one; withdrawn (SetFeedbackDialog sends the same one again as 4), none
+        // changed, only the new one, beside another member's; withdrawn (SetFeedbackDialog sends the same one again as 4), only the other member's
         [Fact]
         public void A_reaction_shows_in_the_reaction_bar_of_the_message_read_back()
         {
             DBManager db = AppState.SignIn("react");
             long room = DataManager.GetInstance().GetOrCreateChatRoom("friend_x").ID;
             db.SaveMessage(room, 0, 1, -1, "friend_x", "{\"message\":\"hi\"}", 1, 0, "", 0, true, 1, 1, 1, "", 0, 7107);
-            IEnumerable<(int, int)> React(int value, long time)
+            IEnumerable<(int, int)> React(int value, long time, string owner = null)
             {
-                long sent = db.SaveMessage(room, 0, 1, -1, DataManager.GetInstance().GetAccount(), MqttMessage.CreateLocalFeedbackMessage(7107, 1, value, ""),
+                long sent = db.SaveMessage(room, 0, 1, -1, owner ?? DataManager.GetInstance().GetAccount(), MqttMessage.CreateLocalFeedbackMessage(7107, 1, value, ""),
                     time, 0, "", 0, false, time, time, time, "", 0, 7106 + time);
                 db.SaveFeedbackMessage(new FeedbackMessage(db.GetMessageByID(sent)), db.GetMessageByGlobalID(7107));
                 return db.GetMessageByGlobalID(7107).FeedbackList.Select(shown => (shown.Value, shown.FeedbackCount));
             }
 
             Assert.Equal((2, 1), Assert.Single(React(2, 2)));
-            Assert.Equal((3, 1), Assert.Single(React(3, 3)));
-            Assert.Empty(React(4, 4));
+            React(3, 5, "friend_x");
+            Assert.Equal((3, 2), Assert.Single(React(3, 3)));
+            Assert.Equal((3, 1), Assert.Single(React(4, 4)));
         }
     }
 }
