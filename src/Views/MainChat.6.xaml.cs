@@ -302,7 +302,6 @@ namespace LorraRex.Views
                                 }
                                 else
                                 {
-                                    var jsonObject = CommonUtil.GetJsonObjectFromString(msg.OriMsg);
                                     string path = CommonUtil.GetFilePathFromMsg(msg.OriMsg, msg.MsgType);
                                     enable = File.Exists(path);
                                 }
@@ -316,7 +315,6 @@ namespace LorraRex.Views
                                 }
                                 else
                                 {
-                                    var jsonObject = CommonUtil.GetJsonObjectFromString(msg.OriMsg);
                                     string path = CommonUtil.GetFilePathFromMsg(msg.OriMsg, msg.MsgType);
                                     enable = File.Exists(path);
                                 }
@@ -330,7 +328,6 @@ namespace LorraRex.Views
                                 }
                                 else
                                 {
-                                    var jsonObject = CommonUtil.GetJsonObjectFromString(msg.OriMsg);
                                     string path = CommonUtil.GetFilePathFromMsg(msg.OriMsg, msg.MsgType);
                                     enable = File.Exists(path);
                                 }
@@ -344,7 +341,6 @@ namespace LorraRex.Views
                                 }
                                 else
                                 {
-                                    var jsonObject = CommonUtil.GetJsonObjectFromString(msg.OriMsg);
                                     string path = CommonUtil.GetFilePathFromMsg(msg.OriMsg, msg.MsgType);
                                     enable = File.Exists(path);
                                 }
