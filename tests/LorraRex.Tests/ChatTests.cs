@@ -44,7 +44,8 @@ namespace LorraRex.Tests
             string request = await AppState.Eventually(() => server.Requests.FirstOrDefault(r => r.Contains("/api/messages/send_message")), r => r != null);
             JsonObject sent = JsonNode.Parse(request.Substring(request.IndexOf('{'))) as JsonObject;
             JsonObject item = sent["messages"][0] as JsonObject;
-            Message saved = await AppState.Eventually(() => db.GetMessageByID(id), m => m == null || m.Status != Message.MSG_IS_SEND);
+            // UpdateSentMessage writes the status, then the global id and server time: waits on the last (a rejected send is deleted)
+            Message saved = await AppState.Eventually(() => db.GetMessageByID(id), m => m == null || m.GlobalID != 0);
             return (saved, JsonNode.Parse(item["payload"].ToString()) as JsonObject);
         }
 

@@ -20,10 +20,11 @@ namespace LorraRex.Tests
             AppState.SignIn("fb");
 
             FeedbackEmojiManager.GetInstance().CheckFeedbackEmojiVersion();
-            for (int i = 0; i < 100 && DataManager.GetInstance().GetSetting(SettingKeys.FeedbackEmojiJson) == ""; i++) await Task.Delay(100);
+            // the answer's thread keeps the setting, then fills the array from it: waits on the array
+            int count = await AppState.Eventually(() => FeedbackEmojiManager.GetInstance().GetFeedbackEmojiArray().Count, n => n == 2);
 
             Assert.Equal("GET /api/messages/feedback_emoji ", Assert.Single(server.Requests));
-            Assert.Equal(2, FeedbackEmojiManager.GetInstance().GetFeedbackEmojiArray().Count);
+            Assert.Equal(2, count);
             Assert.Equal(4, DataManager.GetInstance().GetFeedbackEmojiJson()["version"].GetValue<int>());
         }
 

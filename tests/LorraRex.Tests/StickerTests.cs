@@ -21,7 +21,8 @@ namespace LorraRex.Tests
             AppState.SignIn("stk");
 
             StickerManager.GetInstance().CheckStickerInfoAndKeywords();
-            for (int i = 0; i < 100 && DataManager.GetInstance().GetStickerOrder().Count == 0; i++) await Task.Delay(100);
+            // StickerManager keeps the info, the order, then the newest version: waits on the last
+            await AppState.Eventually(() => DataManager.GetInstance().GetStickerLastVersion(), v => v == 5);
 
             // what the sticker window lays out: the shop's products in the server's order, "new" up to the newest version
             Assert.Equal(new[] { "12", "11" }, DataManager.GetInstance().GetStickerOrder().Select(id => id.ToString()));
