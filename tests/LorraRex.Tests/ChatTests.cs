@@ -100,7 +100,8 @@ namespace LorraRex.Tests
             string sender = DataManager.GetInstance().GetAccount();
 
             DBManager db = SignIn("rcv", rejecting);
-            payload[MessageKeyConstant.HASH_CONTENT_KEY] = new string('0', 40);
+            // cut short of a whole AES block, it never decrypts (a wrong key alone passes the padding check about once in 256)
+            payload[MessageKeyConstant.HASH_CONTENT] = payload[MessageKeyConstant.HASH_CONTENT].ToString()[..20];
             Message got = await Receive(db, sender, payload);
 
             Assert.Equal((int)DBSchema.MessageType.DB_MESSAGE_TYPE_DECODE_FAIL, got.MsgType);
