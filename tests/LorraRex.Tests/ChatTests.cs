@@ -267,6 +267,8 @@ namespace LorraRex.Tests
 
             SendMessageManager.SendMessage("", friend, MqttMessage.MessageType.FILE, id);
             JsonObject payload = await SentPayload(server);
+            // the answer's thread writes the global id last, into the account open then: the receiver signs in after it
+            await AppState.Eventually(() => db.GetMessageByID(id).GlobalID, g => g != 0);
 
             db = SignIn("rcv", server);
             Message got = await Receive(db, sender, payload);
