@@ -264,9 +264,8 @@ namespace LorraRex.Data
             {
                 return value;
             }
-            value = DBManager.GetInstance()?.GetSetting(key) ?? string.Empty;
-            settingCache[key] = value;
-            return value;
+            // GetOrAdd keeps a value SetSetting cached meanwhile: the one read before it would hide it until the next sign-in
+            return settingCache.GetOrAdd(key, DBManager.GetInstance()?.GetSetting(key) ?? string.Empty);
         }
 
         public void SetSetting(string key, string value)
