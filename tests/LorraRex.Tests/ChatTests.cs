@@ -56,8 +56,14 @@ namespace LorraRex.Tests
             string box = "user/" + DataManager.GetInstance().GetAccount() + "/MessageBox";
             db.SaveTempMessageDatas(new List<GetMessageData> { new GetMessageData(box, payload.ToJsonString(), "", 1700000000500) });
             MessageHandler.GetInstance().StartMessageHandler();
-            return await AppState.Eventually(() => db.GetLastMessage(DataManager.GetInstance().GetOrCreateChatRoom(from).ID), m => m != null);
+            Message got = await AppState.Eventually(() => db.GetLastMessage(DataManager.GetInstance().GetOrCreateChatRoom(from).ID), m => m != null);
+            await Handled(db);
+            return got;
         }
+
+        // The handler thread saves the messages, then deletes the fetched ones it kept: waits on that last write, so that
+        // the rest of its work does not run into the next test's database
+        private static Task<long> Handled(DBManager db) => AppState.Eventually(() => db.GetTempMessagesCount(), n => n == 0);
 
         [Fact]
         public async Task A_sent_image_is_marked_sent_and_the_receiver_decodes_it_into_the_chat_list()
@@ -128,6 +134,7 @@ namespace LorraRex.Tests
             MessageHandler.GetInstance().StartMessageHandler();
 
             Message deleted = await AppState.Eventually(() => db.GetMessageByID(theirs), m => m.MsgType != 0);
+            await Handled(db);
             Assert.Equal((int)DBSchema.MessageType.DB_MESSAGE_TYPE_DELETE, deleted.MsgType);
             Assert.Equal("", deleted.Msg);
         }
@@ -163,6 +170,7 @@ namespace LorraRex.Tests
             Fetched(edit);
 
             Message edited = await AppState.Eventually(() => db.GetMessageByID(theirs), m => m.Msg != "oops");
+            await Handled(db);
             Assert.Equal("fixed", edited.Msg);
         }
 
@@ -184,6 +192,7 @@ namespace LorraRex.Tests
             Fetched(message, recall);
 
             Message got = await AppState.Eventually(() => db.GetMessageByGlobalID(7027), m => m != null);
+            await Handled(db);
             Assert.Equal(((int)DBSchema.MessageType.DB_MESSAGE_TYPE_DELETE, 0), (got.MsgType, got.Show));
         }
 
