@@ -30,8 +30,7 @@ namespace LorraRex.Tests
             string room = "user/" + friend + "/MessageBox";
             db.SaveTempMessageDatas(boxes.Select(b => new GetMessageData("user/" + DataManager.GetInstance().GetAccount() + "/MessageBox", b, room, 1700000000000)).ToList());
             MessageHandler.GetInstance().StartMessageHandler();
-            for (int i = 0; i < 100 && db.GetTempMessagesCount() > 0; i++) await Task.Delay(100);
-            Assert.Equal(0, db.GetTempMessagesCount());
+            Assert.Equal(0, await AppState.Eventually(() => db.GetTempMessagesCount(), n => n == 0));
         }
 
         [Fact]

@@ -41,12 +41,10 @@ namespace LorraRex.Tests
 
             SendMessageManager.SendMessage("", friend, MqttMessage.MessageType.IMAGE, id);
 
-            string request = await AppState.Eventually(() => server.Requests.FirstOrDefault(r => r.Contains("/api/messages/send_message")), r => r != null);
-            JsonObject sent = JsonNode.Parse(request.Substring(request.IndexOf('{'))) as JsonObject;
-            JsonObject item = sent["messages"][0] as JsonObject;
+            JsonObject payload = await SentPayload(server);
             // UpdateSentMessage writes the status, then the global id and server time: waits on the last (a rejected send is deleted)
             Message saved = await AppState.Eventually(() => db.GetMessageByID(id), m => m == null || m.GlobalID != 0);
-            return (saved, JsonNode.Parse(item["payload"].ToString()) as JsonObject);
+            return (saved, payload);
         }
 
         // The receiving user gets the message from its box, as GetMessageManager keeps it and MessageHandler handles it
@@ -124,8 +122,7 @@ namespace LorraRex.Tests
             long id = db.SaveMessage(room, 0, 11, -1, sender, "{\"message\":\"oops\"}", 1, 0, "", 0, true, 1, 0, 1, "", 0, 7007, 1);
 
             SendMessageManager.SendMessage("", friend, MqttMessage.MessageType.DELETE, id);
-            string request = await AppState.Eventually(() => server.Requests.FirstOrDefault(r => r.Contains("/api/messages/send_message")), r => r != null);
-            JsonObject payload = JsonNode.Parse((JsonNode.Parse(request.Substring(request.IndexOf('{')))["messages"][0] as JsonObject)["payload"].ToString()) as JsonObject;
+            JsonObject payload = await SentPayload(server);
 
             db = SignIn("rcv", server);
             long theirRoom = DataManager.GetInstance().GetOrCreateChatRoom(sender).ID;

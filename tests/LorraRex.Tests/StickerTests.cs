@@ -43,7 +43,7 @@ namespace LorraRex.Tests
                 now, 0, "", 0, true, now, 0, now, "");
 
             Assert.True(db.GetMessageByID(id).IsStickerImage);
-            for (int i = 0; i < 100 && !server.Requests.Any(r => r.StartsWith("GET /sticker/12/1201.png")); i++) await Task.Delay(100);
+            await AppState.Eventually(() => server.Requests.Any(r => r.StartsWith("GET /sticker/12/1201.png")), fetched => fetched);
 
             // the message's sticker is fetched into the file the chat loads it from once DownloadStickerUtil is done
             Assert.Contains(server.Requests, r => r.StartsWith("GET /sticker/12/1201.png"));
