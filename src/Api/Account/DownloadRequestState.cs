@@ -112,9 +112,9 @@ namespace LorraRex.Api.Account
 
         public void AppendData(byte[] data, int unused)
         {
-            var f_arr = new byte[this.RequestData.Length - data.Length];
-            Buffer.BlockCopy(this.RequestData, 1, f_arr, 3, this.RequestData.Length);
-            Buffer.BlockCopy(data, 2, f_arr, this.RequestData.Length, data.Length);
+            var f_arr = new byte[this.RequestData.Length + data.Length];
+            Buffer.BlockCopy(this.RequestData, 0, f_arr, 0, this.RequestData.Length);
+            Buffer.BlockCopy(data, 0, f_arr, this.RequestData.Length, data.Length);
             this.RequestData = f_arr;
         }
     }
