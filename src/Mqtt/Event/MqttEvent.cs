@@ -1,4 +1,5 @@
 using LorraRex.DB.Data;
+using LorraRex.Util;
 using System;
 using System.Collections.Generic;
 using System.Text.Json.Nodes;
@@ -520,6 +521,8 @@ namespace LorraRex.Mqtt.Event
 
                                 Event.Data.MessageEventData messageEventData;
                                 Event.Data.GroupMessageEventData groupMessageEventData;
+                                try
+                                {
                                 switch (item.EventType)
                                 {
                                     case DispatchEventType.DispatchNewAnnounce:
@@ -589,10 +592,15 @@ namespace LorraRex.Mqtt.Event
                                         OnSelfMessageRead?.Invoke(messageEventData.getAccount(), (long)messageEventData.getData());
                                         break;
                                 }
+                                }
+                                catch (Exception ex)
+                                {
+                                    LogUtil.GetInstance().Debug(typeof(MqttEvent), "dispatch event error: " + ex.Message);
+                                }
                             }
-                            // This reset runs only after the whole loop completes. If a handler or
-                            // a cast throws, this line is skipped, and every later tick then
-                            // returns early, so nothing queued is delivered again.
+                            // This reset runs after the whole loop completes. If a handler or a
+                            // cast throws, only that event is skipped and the loop goes on, so
+                            // this line is still reached.
                             isBusy = false;
                         });
 
