@@ -1,7 +1,7 @@
 namespace LorraRex.DB
 {
     /// <summary>
-    /// The kind of a tag member, as DBManager.63 writes it.
+    /// The kind of a tag member, as DBManager.TagContactGroupSync writes it.
     /// </summary>
     public enum ContactType
     {

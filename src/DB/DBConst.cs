@@ -1,7 +1,7 @@
 namespace LorraRex.DB
 {
     /// <summary>
-    /// The group and message columns CheckGroupUpdateLast and GetMessageIDV2 (DBManager.32) read, by this version's names.
+    /// The group and message columns CheckGroupUpdateLast and GetMessageIDV2 (DBManager.MessageIdGroupUpdateLast) read, by this version's names.
     /// </summary>
     internal static class DBConst
     {

@@ -155,7 +155,7 @@ namespace LorraRex.DB
             ExecuteSql(sql + " = @draft_time WHERE " + DBSchema.COMMON_ID + " = @id;", "@draft_time", draftTime, "@id", id);
         }
 
-        // from DBManager.47, as it stood
+        // from DBManager.DecodeFailByHashOtherVersion, as it stood
         public ObservableCollection<CompoundChatRoom> GetCompoundChatRoom(long highlightid)
         {
             var ret = new List<CompoundChatRoom>();
@@ -267,7 +267,7 @@ namespace LorraRex.DB
             return result;
         }
 
-        // from DBManager.38, as it stood
+        // from DBManager.GroupFieldUpdatesOtherVersion, as it stood
         public ChatRoom GetChatRoomByAccountName(string account_name)
         {
             ChatRoom room = GetChatRoomByAccountName(account_name, 0);
@@ -279,7 +279,7 @@ namespace LorraRex.DB
             return null;
         }
 
-        // from DBManager.55, as it stood
+        // from DBManager.EnterpriseMembersOtherVersion, as it stood
         /// <summary>
         /// 마지막 메시지 정보 갱신<br />
         /// 챗팅 메세지 삭제시 호출

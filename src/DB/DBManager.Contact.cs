@@ -226,7 +226,7 @@ namespace LorraRex.DB
                 "@time", time, "@id", id) > 0;
         }
 
-        // from DBManager.26, with the space its SQL lacked before WHERE
+        // from DBManager.InviteNewFriendOtherVersion, with the space its SQL lacked before WHERE
         public void UpdateNewContact(string accountId, bool newFriend)
         {
 			if (ConstantUtil.USE_TALLERA_STORE){
@@ -334,7 +334,7 @@ namespace LorraRex.DB
 			}
 		}
 
-        // from DBManager.35, as it stood
+        // from DBManager.ContactProfileOtherVersion, as it stood
         public void UpdateStatusMessage(Contact contact, string statusMessage)
         {
             if (ConstantUtil.USE_TALLERA_STORE)
@@ -775,7 +775,7 @@ namespace LorraRex.DB
             return result;
         }
 
-        // from DBManager.30, as it stood
+        // from DBManager.KeyLookupsOtherVersion, as it stood
         public Contact GetContactByUserId(long userId, bool botAccount = false)
         {
             if (ConstantUtil.USE_TALLERA_STORE)
@@ -894,7 +894,7 @@ namespace LorraRex.DB
         }
 
         /// <summary>
-        /// The enterprise members an op user picks from (AddMemberListViewModel, AddGroupMemberWindowViewModel), as DBManager.55 built them.
+        /// The enterprise members an op user picks from (AddMemberListViewModel, AddGroupMemberWindowViewModel), as DBManager.EnterpriseMembersOtherVersion built them.
         /// </summary>
         public void GetEnterpriseMemberList(ref List<Contact> fList)
         {

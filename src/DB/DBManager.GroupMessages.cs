@@ -173,7 +173,7 @@ namespace LorraRex.DB
                 "@since", TimeUtil.GetCurrentMilliseconds() - 1000L * 60 * 60 * 24).FirstOrDefault();
         }
 
-        // from DBManager.44, as it stood
+        // from DBManager.DeleteMessageSavesOtherVersion, as it stood
         public void SaveGroupDeleteMessage(string owner,
             string receiver,
             long id,

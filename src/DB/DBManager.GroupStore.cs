@@ -628,7 +628,7 @@ namespace LorraRex.DB
             ExecuteSql(GROUP_INFO_UPDATE_SQL + DBSchema.GROUP_INFO_IS_MENTIONED + " = @value WHERE " + DBSchema.COMMON_ID + " = @id;", "@value", isMentioned, "@id", groupId);
         }
 
-        // from DBManager.38, as it stood
+        // from DBManager.GroupFieldUpdatesOtherVersion, as it stood
         public void UpdateGroupData(String sqlCom)
         {
             if (ConstantUtil.USE_LETSTALK_STORE)
@@ -752,7 +752,7 @@ namespace LorraRex.DB
             ExecuteSql(GROUP_INFO_UPDATE_SQL + DBSchema.GROUP_INFO_ENCRYPT_MODE + " = @value WHERE " + DBSchema.COMMON_ID + " = @id;", "@value", encryptMode ?? "", "@id", group_id);
         }
 
-        // from DBManager.72, as it stood
+        // from DBManager.RoomSettingsBlockedOtherVersion, as it stood
         public void UpdateAnonymousRoomSetting(long roomId, string photoKey, string groupName, string introduction, int classification = 0)
         {
             // V2 데이터베이스 적용
@@ -863,7 +863,7 @@ namespace LorraRex.DB
             }
         }
 
-        // from DBManager.55, as it stood
+        // from DBManager.EnterpriseMembersOtherVersion, as it stood
         /// <summary>
         /// 마지막 메시지 정보 갱신<br />
         /// 챗팅 메세지 삭제시 호출

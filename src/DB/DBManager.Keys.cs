@@ -68,7 +68,7 @@ namespace LorraRex.DB
                 "@version", pqKeyVersion, "@id", accountID);
         }
 
-        // from DBManager.10, as it stood
+        // from DBManager.KeySavesRoomDeletesOtherVersion, as it stood
         public void SaveDecodeKeysV2(long contactId, SyncKey[] decode_keys)
         {
             try
@@ -191,7 +191,7 @@ namespace LorraRex.DB
             }
         }
 
-        // from DBManager.30, as it stood
+        // from DBManager.KeyLookupsOtherVersion, as it stood
         public ContactKey GetContactKey(long contact_id, int hash_type, long hash_id)
         {
             if (ConstantUtil.USE_TALLERA_STORE)

@@ -449,7 +449,7 @@ namespace LorraRex.DB
             return expired;
         }
 
-        // from DBManager.12, on this version's key column (id; it named another version's msg_id/message_id)
+        // from DBManager.MessageDeletesTrTimeOtherVersion, on this version's key column (id; it named another version's msg_id/message_id)
         public void DeleteGroupMessage(long id)
         {
             if (ConstantUtil.USE_LETSTALK_STORE)
@@ -699,7 +699,7 @@ namespace LorraRex.DB
             ExecuteSql(MESSAGE_UPDATE_SQL + DBSchema.MESSAGE_READ_TO_DELETE_MILLISEC + " = @sec WHERE " + DBSchema.COMMON_ID + " = @id;", "@sec", sec, "@id", id);
         }
 
-        // from DBManager.46, as it stood
+        // from DBManager.GlobalIdLookupsOtherVersion, as it stood
         /// <summary>
         /// if QuoteMessage submitted, get last submitted older message or, deleted message holder
         /// </summary>
@@ -947,7 +947,7 @@ namespace LorraRex.DB
             return groupInfo;
         }
 
-        // from DBManager.44, its call of SaveMessage in the form SaveMessage has (it passed the values in another order)
+        // from DBManager.DeleteMessageSavesOtherVersion, its call of SaveMessage in the form SaveMessage has (it passed the values in another order)
         public void SaveDeleteMessage(string owner,
             long id,
             long tr_time,
@@ -1080,7 +1080,7 @@ namespace LorraRex.DB
             return resMsg;
         }
 
-        // from DBManager.86, on this version's message tables and key column (it named another version's group_list/message_list and msg_id)
+        // from DBManager.JointGroupPQKeysOtherVersion, on this version's message tables and key column (it named another version's group_list/message_list and msg_id)
         public void UpdateMessageCheckedKeyword(long msgId, bool isCheckedKeyword, bool isGroup)
         {
             if (ConstantUtil.USE_LETSTALK_STORE)

@@ -7,7 +7,7 @@ namespace LorraRex.DB
     /// </summary>
     internal partial class DBManager
     {
-        // settings and processed sequence ids (DBManager.9)
+        // settings and processed sequence ids (DBManager.SettingsAndSequenceChecks)
         private const string SETTING_TABLE = DBSchema.SETTING_TABLE_NAME;
         private const string MESSAGE_PROCESS_TABLE = DBSchema.PROCESSED_TABLE_NAME;
         private const string E2EE_KEYS_TABLE = DBSchema.CONTACT_KEY_TABLE_NAME;
@@ -17,7 +17,7 @@ namespace LorraRex.DB
         private const string GROUP_MESSAGE_TABLE_DELETE_TIME = DBSchema.GROUP_MESSAGE_BURN_TIME;
         private const string GROUP_MESSAGE_TABLE_RECALL_TIME = DBSchema.GROUP_MESSAGE_EDIT;
 
-        // the contacts' keys and the rooms (DBManager.10)
+        // the contacts' keys and the rooms (DBManager.KeySavesRoomDeletesOtherVersion)
         private const string DB_CONTACT_KEY_TABLE = DBSchema.CONTACT_KEY_TABLE_NAME;
         private const string DB_CONTACT_KEY_ID = DBSchema.CONTACT_KEY_CONTACT_ID;
         private const string DB_CONTACT_KEY_TYPE = DBSchema.CONTACT_KEY_HASH_TYPE;
@@ -34,13 +34,13 @@ namespace LorraRex.DB
         private const string DB_CHAT_MESSAGE_TABLE = DBSchema.MESSAGE_TABLE_NAME;
         private const string DB_CHAT_MESSAGE_CHAT_ROOM_ID = DBSchema.MESSAGE_CHAT_ROOM_ID;
 
-        // a new group's message task (DBManager.29): the group's message topic, its fetch task dropped and made again
+        // a new group's message task (DBManager.CreateGroupOtherVersion): the group's message topic, its fetch task dropped and made again
         private const string MULTI_CHAT_ID_FORMAT2 = Mqtt.MqttTopics.TOPIC_GROUP_MESSAGEBOX;
         private const string SQL_TASK_DELETE = "DELETE FROM " + DBSchema.TASK_TABLE_NAME + " WHERE " + DBSchema.TASK_TOPIC + " = @localGroupId;";
         private const string SQL_TASK_INSERT_ALL = "INSERT INTO " + DBSchema.TASK_TABLE_NAME + " (" + DBSchema.TASK_TOPIC + ", " + DBSchema.TASK_START_SEQUENCE_ID + ", "
             + DBSchema.TASK_SEQUENCE_ID + ", " + DBSchema.TASK_PRIORITY + ") VALUES (@localGroupId, 0, 0, 0);";
 
-        // messages, quotes, announcements and groups by id (DBManager.46)
+        // messages, quotes, announcements and groups by id (DBManager.GlobalIdLookupsOtherVersion)
         private const string TABLE_MESSAGE = DBSchema.MESSAGE_TABLE_NAME;
         private const string MESSAGE_ID = DBSchema.COMMON_ID;
         private const string MESSAGE_GLOBAL_ID = DBSchema.MESSAGE_GLOBAL_ID;
@@ -67,7 +67,7 @@ namespace LorraRex.DB
             FAIL = NetworkConstant.MESSAGE_DELIVERY_SENDING_FAIL
         }
 
-        // the message types DBManager.23 leaves unread: a reaction answers a message, it is not read
+        // the message types DBManager.ReadToDeleteAndReadMarks leaves unread: a reaction answers a message, it is not read
         public enum MessageType
         {
             REPLY = DBSchema.MessageType.DB_MESSAGE_TYPE_FEEDBACK_MSG

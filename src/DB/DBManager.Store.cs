@@ -901,7 +901,7 @@ namespace LorraRex.DB
                 "@topic", topic, "@sequence_id", sequence_id, "@server_time", serverTime);
         }
 
-        // from DBManager.43, reading this version's NoteFile columns (it read another version's)
+        // from DBManager.CallAndEditsOtherVersion, reading this version's NoteFile columns (it read another version's)
         public PostFileData GetPostFileDataFromReader(SQLiteDataReader dataReader, string thumbPath)
         {
             var postFileData = new PostFileData(0, dataReader[DBSchema.NOTE_FILE_OBJECT_ID].ToString(), DataManager.GetInstance().GetAccount(),
@@ -916,7 +916,7 @@ namespace LorraRex.DB
             return postFileData;
         }
 
-        // from DBManager.71, as it stood
+        // from DBManager.DropTablesMemberCheckOtherVersion, as it stood
         public void DeleteAllTableV2()
         {
             lock (dbLock)

@@ -75,7 +75,7 @@ namespace LorraRex.DB
         public const string GROUP_SCHEDULE_TABLE_SCHEME = "(task_id INTEGER NOT NULL DEFAULT 0, group_id TEXT NOT NULL DEFAULT '', type INTEGER NOT NULL DEFAULT 0, "
             + "msg TEXT NOT NULL DEFAULT '', create_time INTEGER NOT NULL DEFAULT 0, task_time INTEGER NOT NULL DEFAULT 0, PRIMARY KEY(task_id));";
 
-        // the safe box rows, as DBManager.59 reads them (in the order of the SafeBoxMessage constructor): the columns DBManager.69 writes
+        // the safe box rows, as DBManager.RowReadersAndCallKey reads them (in the order of the SafeBoxMessage constructor): the columns DBManager.SafeBoxLookupAndSave writes
         public const string SAFE_BOX_MESSAGE_ID = COMMON_ID;
         public const string SAFE_BOX_FIELD_USER_ID = "_id";
         public const string SAFE_BOX_MEMBER_ID = "server_time";
@@ -96,7 +96,7 @@ namespace LorraRex.DB
         public const string URL_LINK_FIELD_THUMBNAIL_VIDEO_URL = URL_PREVIEW_DESCRIPTION;
         public const string URL_LINK_FIELD_TITLE = URL_PREVIEW_IMAGE_URL;
 
-        // the reactions, as DBManager.59 reads them (in the order of the FeedbackMessage constructor)
+        // the reactions, as DBManager.RowReadersAndCallKey reads them (in the order of the FeedbackMessage constructor)
         public const string FEEDBACK_MESSAGE_FIELD_MSGID = FEEDBACK_MESSAGE_GLOBAL_ID;
         public const string FEEDBACK_MESSAGE_FIELD_GROUP_ID = FEEDBACK_GROUP_MESSAGE_GROUP_ID;
         public const string FEEDBACK_MESSAGE_FIELD_RECEIVER = FEEDBACK_MESSAGE_CHATROOM_ID;

@@ -413,7 +413,7 @@ namespace LorraRex.DB
                     );";
         }
 
-        // the notes kept in the safe box (SafeBoxMessage), with the columns DBManager.67 and DBManager.69 write and read:
+        // the notes kept in the safe box (SafeBoxMessage), with the columns DBManager.SafeBoxDeleteAndTypes and DBManager.SafeBoxLookupAndSave write and read:
         // id is the local row, _id the keep id of the server
         public static string GetCreateSafeBoxMessageTable()
         {
@@ -452,7 +452,7 @@ namespace LorraRex.DB
                     );";
         }
 
-        // the new-friend flag as DBManager.26 (UpdateNewContact, ResetNewFriend) names it: the contact table's
+        // the new-friend flag as DBManager.InviteNewFriendOtherVersion (UpdateNewContact, ResetNewFriend) names it: the contact table's
         // new_friend, under the name account_contact, keyed by the account name
         public static string GetCreateAccountContactView()
         {

@@ -1,7 +1,7 @@
 namespace LorraRex.DB
 {
     /// <summary>
-    /// The enterprise members' columns and photo folder (DBManager.55), and the group message columns its search names.
+    /// The enterprise members' columns and photo folder (DBManager.EnterpriseMembersOtherVersion), and the group message columns its search names.
     /// </summary>
     internal static class DB_Constants
     {

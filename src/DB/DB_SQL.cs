@@ -1,7 +1,7 @@
 namespace LorraRex.DB
 {
     /// <summary>
-    /// The statements DBManager.27 runs on the native store (values in the order its callers bind them).
+    /// The statements DBManager.GroupDeleteContactFlags runs on the native store (values in the order its callers bind them).
     /// </summary>
     internal static class DB_SQL
     {

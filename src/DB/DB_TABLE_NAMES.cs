@@ -1,7 +1,7 @@
 namespace LorraRex.DB
 {
     /// <summary>
-    /// The tables DBManager.27 deletes a group from and updates a contact in, by this version's names.
+    /// The tables DBManager.GroupDeleteContactFlags deletes a group from and updates a contact in, by this version's names.
     /// </summary>
     internal static class DB_TABLE_NAMES
     {

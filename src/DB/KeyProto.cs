@@ -1,7 +1,7 @@
 namespace LorraRex.DB
 {
     /// <summary>
-    /// The message columns DecodeDecodeFailBotMessage (DBManager.21) writes back.
+    /// The message columns DecodeDecodeFailBotMessage (DBManager.AnnounceIdAndBotDecode) writes back.
     /// </summary>
     internal static class KeyProto
     {

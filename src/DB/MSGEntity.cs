@@ -1,7 +1,7 @@
 namespace LorraRex.DB
 {
     /// <summary>
-    /// The message columns the due-date and burn updates (DBManager.16) write.
+    /// The message columns the due-date and burn updates (DBManager.DuedateAndBurnTime) write.
     /// </summary>
     internal static class MSGEntity
     {

@@ -1,7 +1,7 @@
 namespace LorraRex.DB
 {
     /// <summary>
-    /// The kind of a message's file as GetCallMessage (DBManager.46) compares it.
+    /// The kind of a message's file as GetCallMessage (DBManager.GlobalIdLookupsOtherVersion) compares it.
     /// </summary>
     internal static class ResourceUtil
     {

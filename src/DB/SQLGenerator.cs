@@ -1,7 +1,7 @@
 namespace LorraRex.DB
 {
     /// <summary>
-    /// The words and names DBManager.72 builds its statements from: the room settings live in this version's group table.
+    /// The words and names DBManager.RoomSettingsBlockedOtherVersion builds its statements from: the room settings live in this version's group table.
     /// </summary>
     internal static class SQLGenerator
     {

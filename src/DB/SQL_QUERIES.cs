@@ -1,7 +1,7 @@
 namespace LorraRex.DB
 {
     /// <summary>
-    /// The pieces GetMessageByTimeConditionV2 (DBManager.82) joins into its query on the native store:
+    /// The pieces GetMessageByTimeConditionV2 (DBManager.TimeRangeAndEmptyTags) joins into its query on the native store:
     /// the messages of one room (one "?" for its id), optionally between two times (two "?").
     /// </summary>
     internal static class SQL_QUERIES

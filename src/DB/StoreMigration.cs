@@ -1,7 +1,7 @@
 namespace LorraRex.DB
 {
     /// <summary>
-    /// The group message table and columns the native-store pieces (DBManager.34) use, by this version's names.
+    /// The group message table and columns the native-store pieces (DBManager.GroupSaveAndDuedate) use, by this version's names.
     /// </summary>
     internal static class StoreMigration
     {

@@ -1,7 +1,7 @@
 namespace LorraRex.DB
 {
     /// <summary>
-    /// The message tables DBManager.16 updates: group messages (MESSAGE) and one-to-one messages (MESSAGE_P2P).
+    /// The message tables DBManager.DuedateAndBurnTime updates: group messages (MESSAGE) and one-to-one messages (MESSAGE_P2P).
     /// </summary>
     internal static class Tables
     {

@@ -16,7 +16,7 @@ namespace LorraRex.Util
         public const string Warning = "Warning";
         public const string Remove = "Remove";
 
-        // 難読化ツールの隠し文字列の復号(DBManager.70 が呼ぶ名前)。復号の代わり(stubs/Obfuscator)に渡すだけ
+        // 難読化ツールの隠し文字列の復号(DBManager.FeedbackAndDeleteAll が呼ぶ名前)。復号の代わり(stubs/Obfuscator)に渡すだけ
         public static string Decrypt(string value, string key, int index, int length)
         {
             return CommunityToolkit.Mvvm.Messaging.__Internals.StringDecryptor.Decrypt(value, key, index, length);

@@ -153,7 +153,7 @@ namespace LorraRex.Tests
             MessageHandler.GetInstance().StartMessageHandler();
         }
 
-        // The sender's edit of a message the receiver already has replaces its text (the fetch's edit branch, MessageHandler.19)
+        // The sender's edit of a message the receiver already has replaces its text (the fetch's edit branch, MessageHandler.SaveMessagesAskKeys)
         [Fact]
         public async Task A_received_edit_replaces_the_text_of_the_message_it_edits()
         {
@@ -171,7 +171,7 @@ namespace LorraRex.Tests
             Assert.Equal("fixed", edited.Msg);
         }
 
-        // A recall fetched with the message it recalls: the message is kept hidden as deleted (MessageHandler.19's deleted list)
+        // A recall fetched with the message it recalls: the message is kept hidden as deleted (MessageHandler.SaveMessagesAskKeys's deleted list)
         [Fact]
         public async Task A_message_recalled_in_the_same_fetch_is_kept_deleted()
         {
@@ -304,7 +304,7 @@ namespace LorraRex.Tests
         }
 
         // The search calendar marks the days of the shown month on which the room has messages, reading each day from the 7th
-        // character of what GetChatDatesByChatroomId hands it (MainChat.23)
+        // character of what GetChatDatesByChatroomId hands it (MainChat.SearchKeysAndHotkeys)
         [Fact]
         public void The_search_calendar_reads_the_days_a_room_has_messages()
         {

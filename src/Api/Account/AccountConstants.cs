@@ -3,7 +3,7 @@ namespace LorraRex.Api.Account
     // Keys and status codes of the account requests
     public static class AccountConstants
     {
-        // request keys (AccountManager.7)
+        // request keys (AccountManager.KeepAndDeletedMessages)
         public const string RES_USER_ID = "userId";
         public const string RES_USER_LIST = "userList";
         public const string PRM_USER_NAME = "userName";

@@ -1,6 +1,6 @@
 namespace LorraRex.Api.Account
 {
-    // Keys and log texts of the anonymous room and QR code requests (AccountManager.13);
+    // Keys and log texts of the anonymous room and QR code requests (AccountManager.AnonymousAndQrCodes);
     // the keys are those AccountManager.AnonymousRoomCreate sends for the same fields
     public static class OneString
     {

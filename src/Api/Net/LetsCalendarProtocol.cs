@@ -1,6 +1,6 @@
 namespace LorraRex.Api.Net
 {
-    // Header names that carry the acting user's name (AccountManager.15)
+    // Header names that carry the acting user's name (AccountManager.SpeakingAndStickers)
     public static class LetsCalendarProtocol
     {
         // beside "ac-rm-id", the room of the action

@@ -7,7 +7,7 @@ using System.Text.Json.Nodes;
 namespace LorraRex.DB.Data
 {
     /// <summary>
-    /// A note kept in the safe box (table safe_box_message, the name DBManager.67 gives it).
+    /// A note kept in the safe box (table safe_box_message, the name DBManager.SafeBoxDeleteAndTypes gives it).
     /// </summary>
     public class SafeBoxMessage : BaseMessage
     {

@@ -73,7 +73,7 @@ namespace LorraRex.DB.Data
             SetFeedbackView(FeedbackRecord);
         }
 
-        // a board message shows what its view setter (Message.2/Message.3) reads from it; a new or shared post its text and note
+        // a board message shows what its view setter (Message.KanbanNotices/Message.ShareKanbanCard) reads from it; a new or shared post its text and note
         // under the keys the group's post views read (GroupMessage.SetNewPostView, SetSharePostView)
         public override void SetMsgTypeTemplate()
         {
