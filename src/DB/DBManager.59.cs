@@ -105,7 +105,7 @@ namespace LorraRex.DB
             try
             {
                 isBusy = true;
-                WelsaLin.Value[] args = { new WelsaLin.Value.Text(callKey), new WelsaLin.Value.Integer((long)TimeUtil.GetCurrentMilliseconds()) };
+                WelsaLin.Value[] args = { new WelsaLin.Value.Text(callKey), new WelsaLin.Value.Integer(TimeUtil.GetCurrentMilliseconds()) };
                 var db = GetDBInstance();
                 var query = $"SELECT * FROM {DBSchema.RTC_CALL_TABLE_NAME} WHERE {DBSchema.RTC_CALL_KEY} = '{DBSchema.RTC_CALL_SAVE_TIME}' > ?";
                 db.Execute(query, args);

@@ -81,7 +81,7 @@ namespace LorraRex.DB
                         }
                         else
                         {
-                            long album_save_duedate = GetSaveDuedate((long)groupInfo.ID, maxDueDate, -1, true);
+                            long album_save_duedate = GetSaveDuedate(groupInfo.ID, maxDueDate, -1, true);
                             instance.Execute("INSERT OR REPLACE INTO chatting_album (album_type, album_owner, album_name, album_desc, album_url, latest_content, group_id, album_create, album_timestamp, update_type, latest_save_duedate, current_mode, total_cnt, read_cnt, create_share, last_history_sync, last_function_sync, last_user_id, latest_message_timestamp, latest_message_type, latest_message_duedate, latest_user_id, latest_user_name, latest_message_extension, latest_message_file_id, latest_message_hash_value, album_id) VALUES (?, ?, ?, ?, ?, ?, ?, ?, ?, ?, ?, ?, ?, ?, ?, ?, ?, ?, ?, ?, ?, ?, ?, ?, ?, ?, ?, ?)", [new Value.Integer(11), new Value.Integer(0L), new Value.Text(mainAttachName), new Value.Text(string.Empty), new Value.Text(string.Empty), new Value.Text(latestComment), new Value.Integer(groupInfo.ID), new Value.Integer(maxTimeStamp), new Value.Integer(maxTimeStamp), new Value.Integer(9), new Value.Integer(album_save_duedate), new Value.Integer(1), new Value.Integer(-1), new Value.Integer(1), new Value.Integer(0), new Value.Text(string.Empty), new Value.Text(string.Empty), new Value.Integer(userId), new Value.Integer(maxTimeStamp), new Value.Integer(0), new Value.Integer(maxDueDate), new Value.Text(userName), new Value.Integer(0), new Value.Integer(0), new Value.Text(albumId)]);
                         }
                     }

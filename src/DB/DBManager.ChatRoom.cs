@@ -177,7 +177,7 @@ namespace LorraRex.DB
                     {
                         try
                         {
-                            CompoundChatRoom c = new CompoundChatRoom((int)(Data.Types.ChatRoomType.CONTACT), chatrooms[i], null, highlightid);
+                            CompoundChatRoom c = new CompoundChatRoom(Data.Types.ChatRoomType.CONTACT, chatrooms[i], null, highlightid);
                             ret.Add(c);
                         }
                         catch (Exception e)
@@ -191,7 +191,7 @@ namespace LorraRex.DB
                     {
                         try
                         {
-                            CompoundChatRoom c = new CompoundChatRoom((int)(Data.Types.ChatRoomType.OFFICIAL), chatrooms[i], null, highlightid);
+                            CompoundChatRoom c = new CompoundChatRoom(Data.Types.ChatRoomType.OFFICIAL, chatrooms[i], null, highlightid);
                             ret.Add(c);
                         }
                         catch (Exception e)
@@ -203,7 +203,7 @@ namespace LorraRex.DB
                     {
                         try
                         {
-                            CompoundChatRoom c = new CompoundChatRoom((int)(chatrooms[i].Type == 0 ? Data.Types.ChatRoomType.CONTACT : Data.Types.ChatRoomType.OFFICIAL), chatrooms[i], null, highlightid);
+                            CompoundChatRoom c = new CompoundChatRoom(chatrooms[i].Type == 0 ? Data.Types.ChatRoomType.CONTACT : Data.Types.ChatRoomType.OFFICIAL, chatrooms[i], null, highlightid);
                             ret.Add(c);
                         }
                         catch (Exception e)
@@ -220,7 +220,7 @@ namespace LorraRex.DB
                 {
                     try
                     {
-                        CompoundChatRoom c = new CompoundChatRoom((int)(Data.Types.ChatRoomType.GROUP), null, groups[i], highlightid);
+                        CompoundChatRoom c = new CompoundChatRoom(Data.Types.ChatRoomType.GROUP, null, groups[i], highlightid);
                         ret.Add(c);
                     }
                     catch (Exception e)
@@ -237,7 +237,7 @@ namespace LorraRex.DB
                     {
                         try
                         {
-                            CompoundChatRoom c = new CompoundChatRoom((int)(Data.Types.ChatRoomType.GROUP), null, groups[i], highlightid);
+                            CompoundChatRoom c = new CompoundChatRoom(Data.Types.ChatRoomType.GROUP, null, groups[i], highlightid);
                             ret.Add(c);
                         }
                         catch (Exception e)
@@ -249,7 +249,7 @@ namespace LorraRex.DB
                     {
                         try
                         {
-                            CompoundChatRoom c = new CompoundChatRoom((int)(Data.Types.ChatRoomType.GROUP), null, groups[i], highlightid);
+                            CompoundChatRoom c = new CompoundChatRoom(Data.Types.ChatRoomType.GROUP, null, groups[i], highlightid);
                             if(c.GroupInfo != null)
                             {
                                 ret.Add(c);

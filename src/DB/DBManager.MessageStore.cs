@@ -1073,7 +1073,7 @@ namespace LorraRex.DB
                 && message.MsgType != ConstantUtil.SELF_DESTRUCTION_MESSAGE_MSG
                 && message.MsgType != ConstantUtil.SELF_DESTRUCTION_FILE_MSG
                 && message.MsgType != ConstantUtil.SELF_DESTRUCTION_ENCODE_FILE_MSG
-                && message.MsgType != (int)MsgType.ImojiFile)
+                && message.MsgType != MsgType.ImojiFile)
             {
                 return null;
             }
