@@ -242,7 +242,7 @@ namespace LorraRex.Messages
                 var hashEncodeKey = SecureUtil.CreateHashContentKey(hashKey, DataManager.GetInstance().GetAccount());
 
                 var dbType = GetDbType(type);
-                var isShowToUI = dbType != (int)MsgType.TYPE_INVITE_PRIVATECHAT && dbType != (int)MsgType.TYPE_TXT_FLIP;
+                var isShowToUI = dbType != MsgType.TYPE_INVITE_PRIVATECHAT && dbType != MsgType.TYPE_TXT_FLIP;
 
                 long trId;
                 long trTime;

@@ -117,7 +117,7 @@ namespace LorraRex.Messages
 
                     DBManager.GetInstance().SaveFeedbackMessage(feedbackMessage, localMessage);
 
-                    var groupLocalMessage = localMessage is GroupMessage ? DBManager.GetInstance().GetGroupMessageByID(localMessage.ID) as GroupMessage : DBManager.GetInstance().GetGroupMessageByUniqueID((localMessage as AlbumMediaData).AlbumId);
+                    var groupLocalMessage = localMessage is GroupMessage ? DBManager.GetInstance().GetGroupMessageByID(localMessage.ID) : DBManager.GetInstance().GetGroupMessageByUniqueID((localMessage as AlbumMediaData).AlbumId);
 
                     if (groupLocalMessage != null)
                     {
@@ -146,7 +146,7 @@ namespace LorraRex.Messages
 
                     DBManager.GetInstance().SaveFeedbackMessage(feedbackMessage, localMessage);
 
-                    var localMessageNew = localMessage is Message ? DBManager.GetInstance().GetMessageByID(localMessage.ID) as Message : DBManager.GetInstance().GetMessageByUniqueID((localMessage as AlbumMediaData).AlbumId);
+                    var localMessageNew = localMessage is Message ? DBManager.GetInstance().GetMessageByID(localMessage.ID) : DBManager.GetInstance().GetMessageByUniqueID((localMessage as AlbumMediaData).AlbumId);
                     if (localMessageNew != null)
                     {
                         if (localMessage.Owner.Equals(DataManager.GetInstance().GetAccount()))
@@ -278,7 +278,7 @@ namespace LorraRex.Messages
                     if (chatRoom != null)
                     {
                         // 상대방에게 보내는 메시지의 삭제시간 재설정
-                        var compoundContact = chatRoom.Contact as Contact;
+                        var compoundContact = chatRoom.Contact;
                         if (compoundContact != null)
                         {
                             if (compoundContact.MsgDeleteSec >= 5 * 60 * 1000L && compoundContact.MsgDeleteSec < 40 * 365 * 24 * 3600 * 1000L)

@@ -33,7 +33,7 @@ namespace LorraRex.Messages
                 JsonObject memberObject = new JsonObject();
                 if (tagData.TagMembers[i].ContactType == (int)Contact.Type.group)
                 {
-                    GroupInfo groupInfo = DBManager.GetInstance().GetGroupInfoByID((long)tagData.TagMembers[i].UserId);
+                    GroupInfo groupInfo = DBManager.GetInstance().GetGroupInfoByID(tagData.TagMembers[i].UserId);
                     memberObject.Add("accountName", "");
                     memberObject.Add("chatroomId", tagData.TagMembers[i].UserId);
                     memberObject.Add("avatar", String.Format(Constant.Api.AVATAR_PATH, tagData.TagMembers[i].UserId));

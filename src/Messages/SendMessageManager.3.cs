@@ -81,17 +81,17 @@ namespace LorraRex.Messages
                         }
 
                         json1 = JsonNode.Parse(msg.Msg) as JsonObject;
-                        zipPassword = CommonUtil.GetStringFromJson(json1, (string)DBConstant.VALUE__ZIP_PASSWORD);
+                        zipPassword = CommonUtil.GetStringFromJson(json1, DBConstant.VALUE__ZIP_PASSWORD);
                         chatroom = new CompoundChatRoom(0, DataManager.GetInstance().GetChatRoomByID(msg.ChatRoomID), null);
-                        if (CommonUtil.GetStringFromJson(json1, (string)DBConstant.VALUE_URL) == string.Empty)
+                        if (CommonUtil.GetStringFromJson(json1, DBConstant.VALUE_URL) == string.Empty)
                         {
-                            thumbPath = CommonUtil.GetStringFromJson(json1, (string)DBConstant.VALUE_THUMB_PATH);
+                            thumbPath = CommonUtil.GetStringFromJson(json1, DBConstant.VALUE_THUMB_PATH);
                             thumbPath = ZipUtil.DoZipFile(thumbPath, zipPassword);
                             UploadUtil.GetInstance().Add(chatroom, msg, FileType.ImageThumb, thumbPath, contact.AccountName);
                         }
-                        if (CommonUtil.GetStringFromJson(json1, (string)DBConstant.VALUE_URL) == string.Empty)
+                        if (CommonUtil.GetStringFromJson(json1, DBConstant.VALUE_URL) == string.Empty)
                         {
-                            path = CommonUtil.GetStringFromJson(json1, (string)DBConstant.VALUE_PATH);
+                            path = CommonUtil.GetStringFromJson(json1, DBConstant.VALUE_PATH);
                             path = ZipUtil.DoZipFile(path, zipPassword);
                             UploadUtil.GetInstance().Add(chatroom, msg, FileType.Image, path, contact.AccountName);
                         }
@@ -118,8 +118,8 @@ namespace LorraRex.Messages
                             int height = 0;
                             Util.VideoConverter converter = new Util.VideoConverter();
                             json1 = JsonNode.Parse(msg.Msg) as JsonObject;
-                            path = CommonUtil.GetStringFromJson(json1, (string)DBConstant.VALUE_PATH);
-                            thumbPath = CommonUtil.GetStringFromJson(json1, (string)DBConstant.VALUE_THUMB_PATH);
+                            path = CommonUtil.GetStringFromJson(json1, DBConstant.VALUE_PATH);
+                            thumbPath = CommonUtil.GetStringFromJson(json1, DBConstant.VALUE_THUMB_PATH);
                             if (thumbPath == string.Empty)
                             {
                                 thumbPath = converter.GetVideoThumbnail(path);
@@ -145,7 +145,7 @@ namespace LorraRex.Messages
                                 DBManager.GetInstance().UpdateMessageStatusById(msg.ID, (int)DBManager.SendMsgStatus.PickVideo);
                                 DBManager.GetInstance().UpdateMessageById(msg.ID, json1.ToRelaxedJson());
                                 msg.Msg = json1.ToRelaxedJson();
-                                zipPassword = CommonUtil.GetStringFromJson(json1, (string)DBConstant.VALUE__ZIP_PASSWORD);
+                                zipPassword = CommonUtil.GetStringFromJson(json1, DBConstant.VALUE__ZIP_PASSWORD);
                                 videoPath = ZipUtil.DoZipFile(videoPath, zipPassword);
                                 thumbPath = ZipUtil.DoZipFile(thumbPath, zipPassword);
                                 UploadUtil.GetInstance().Add(chatroom, msg, FileType.VideoThumb, thumbPath, contact.AccountName);
@@ -166,18 +166,18 @@ namespace LorraRex.Messages
                             }
 
                             json1 = JsonNode.Parse(msg.Msg) as JsonObject;
-                            string path1 = CommonUtil.GetStringFromJson(json1, (string)DBConstant.VALUE_PATH);
-                            thumbPath = CommonUtil.GetStringFromJson(json1, (string)DBConstant.VALUE_THUMB_PATH);
-                            zipPassword = CommonUtil.GetStringFromJson(json1, (string)DBConstant.VALUE__ZIP_PASSWORD);
+                            string path1 = CommonUtil.GetStringFromJson(json1, DBConstant.VALUE_PATH);
+                            thumbPath = CommonUtil.GetStringFromJson(json1, DBConstant.VALUE_THUMB_PATH);
+                            zipPassword = CommonUtil.GetStringFromJson(json1, DBConstant.VALUE__ZIP_PASSWORD);
                             if (path1 != string.Empty && thumbPath != string.Empty)
                             {
                                 chatroom = new CompoundChatRoom(0, DataManager.GetInstance().GetChatRoomByID(msg.ChatRoomID), null);
-                                if (CommonUtil.GetStringFromJson(json1, (string)DBConstant.VALUE_URL) == string.Empty)
+                                if (CommonUtil.GetStringFromJson(json1, DBConstant.VALUE_URL) == string.Empty)
                                 {
                                     thumbPath = ZipUtil.DoZipFile(thumbPath, zipPassword);
                                     UploadUtil.GetInstance().Add(chatroom, msg, FileType.VideoThumb, thumbPath, contact.AccountName);
                                 }
-                                if (CommonUtil.GetStringFromJson(json1, (string)DBConstant.VALUE_URL) == string.Empty)
+                                if (CommonUtil.GetStringFromJson(json1, DBConstant.VALUE_URL) == string.Empty)
                                 {
                                     path1 = ZipUtil.DoZipFile(path1, zipPassword);
                                     UploadUtil.GetInstance().Add(chatroom, msg, FileType.Video, path1, contact.AccountName);
@@ -198,20 +198,20 @@ namespace LorraRex.Messages
                         }
 
                         json1 = JsonNode.Parse(msg.Msg) as JsonObject;
-                        path = CommonUtil.GetStringFromJson(json1, (string)DBConstant.VALUE_PATH);
-                        string tempPath = CommonUtil.GetStringFromJson(json1, (string)DBConstant.VALUE_NAME);
+                        path = CommonUtil.GetStringFromJson(json1, DBConstant.VALUE_PATH);
+                        string tempPath = CommonUtil.GetStringFromJson(json1, DBConstant.VALUE_NAME);
                         if (!File.Exists(path))
                         {
                             if (File.Exists(tempPath))
                             {
-                                if (!Directory.Exists(DataManager.GetInstance().GetFolder() + (string)DBConstant.VALUE_FILE_DIR))
+                                if (!Directory.Exists(DataManager.GetInstance().GetFolder() + DBConstant.VALUE_FILE_DIR))
                                 {
-                                    Directory.CreateDirectory(DataManager.GetInstance().GetFolder() + (string)DBConstant.VALUE_FILE_DIR);
+                                    Directory.CreateDirectory(DataManager.GetInstance().GetFolder() + DBConstant.VALUE_FILE_DIR);
                                 }
-                                path = DataManager.GetInstance().GetFolder() + (string)DBConstant.VALUE_FILE_DIR + CommonUtil.GetRandomStr(32);
+                                path = DataManager.GetInstance().GetFolder() + DBConstant.VALUE_FILE_DIR + CommonUtil.GetRandomStr(32);
                                 while (File.Exists(path))
                                 {
-                                    path = DataManager.GetInstance().GetFolder() + (string)DBConstant.VALUE_FILE_DIR + CommonUtil.GetRandomStr(32);
+                                    path = DataManager.GetInstance().GetFolder() + DBConstant.VALUE_FILE_DIR + CommonUtil.GetRandomStr(32);
                                 }
                                 File.Copy(tempPath, path);
                             }
