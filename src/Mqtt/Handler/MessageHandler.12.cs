@@ -22,7 +22,7 @@ namespace LorraRex.Mqtt.Handler
 
             var from= msgType == MessageType.KANBAN_EXPIRE_SOON || msgType == MessageType.KANBAN_EXPIRED ? ConstantUtil.KANBAN_MSG_OWNER : messageFrom;
 
-            var cmd = (int)CommonUtil.GetIntFromJson(messageJObject, ConstantUtil.ID_KEY, -88);
+            var cmd = CommonUtil.GetIntFromJson(messageJObject, ConstantUtil.ID_KEY, -88);
             if (cmd == 905)
             {
                 var account = DataManager.GetInstance().GetAccount();

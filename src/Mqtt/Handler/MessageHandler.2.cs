@@ -238,7 +238,7 @@ namespace LorraRex.Mqtt.Handler
                                                             {
                                                                 string tempText2 = contentTemp["actor"].ToString();
                                                                 string targetAccount3 = CommonUtil.GetStringFromJson(contentTemp["content"][0] as JsonObject, "account");
-                                                                DispatcherUtil.BeginInvoke((Action)delegate
+                                                                DispatcherUtil.BeginInvoke(delegate
                                                                 {
                                                                 }, 0);
                                                                 break;
@@ -247,7 +247,7 @@ namespace LorraRex.Mqtt.Handler
                                                             {
                                                                 string tempText = contentTemp["actor"].ToString();
                                                                 string targetAccount2 = CommonUtil.GetStringFromJson(contentTemp["content"][0] as JsonObject, "account");
-                                                                DispatcherUtil.BeginInvoke((Action)delegate
+                                                                DispatcherUtil.BeginInvoke(delegate
                                                                 {
                                                                 }, 0);
                                                                 break;
@@ -256,7 +256,7 @@ namespace LorraRex.Mqtt.Handler
                                                         case 94:
                                                             {
                                                                 string actor = contentTemp["actor"].ToString();
-                                                                DispatcherUtil.BeginInvoke((Action)delegate
+                                                                DispatcherUtil.BeginInvoke(delegate
                                                                 {
                                                                 }, 0);
                                                                 break;

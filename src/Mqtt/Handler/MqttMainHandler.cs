@@ -99,7 +99,7 @@ namespace LorraRex.Mqtt.Handler
         {
             ThreadPool.QueueUserWorkItem(o =>
             {
-                if((int)version == 2)
+                if(version == 2)
                 {
                     IncomingCall();
                 }
