@@ -200,7 +200,7 @@ namespace LorraRex.Util
             // 如果在Retry表里，增加重试发送次数
             if (DataManager.GetInstance().GetDownloadEmojiRetryCount().ContainsKey(item.Url))
             {
-                int count = (int)DataManager.GetInstance().GetDownloadEmojiRetryCount()[item.Url];
+                int count = DataManager.GetInstance().GetDownloadEmojiRetryCount()[item.Url];
                 count++;
                 if (count > 3)
                 {

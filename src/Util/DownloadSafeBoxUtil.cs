@@ -228,7 +228,7 @@ namespace LorraRex.Util
             // 如果在Retry表里，增加重试发送次数
             if (DataManager.GetInstance().GetDownloadSafeBoxRetryCount().ContainsKey(item.Message.ID))
             {
-                int count = (int)DataManager.GetInstance().GetDownloadSafeBoxRetryCount()[item.Message.ID];
+                int count = DataManager.GetInstance().GetDownloadSafeBoxRetryCount()[item.Message.ID];
                 count++;
                 if (count > 3)
                 {
