@@ -156,17 +156,17 @@ namespace LorraRex.DB
                 case Value.Null _:
                     val = null;
                     break;
-                case Value.Integer value2:
-                    val = value2.value;
+                case Value.Integer integer:
+                    val = integer.value;
                     break;
-                case Value.Real value3:
-                    val = value3.value;
+                case Value.Real real:
+                    val = real.value;
                     break;
-                case Value.Text value4:
-                    val = value4.value;
+                case Value.Text text:
+                    val = text.value;
                     break;
-                case Value.Blob value5:
-                    val = value5.value;
+                case Value.Blob blob:
+                    val = blob.value;
                     break;
                 default:
                     val = null;
@@ -187,10 +187,10 @@ namespace LorraRex.DB
             long val = 0;
             try
             {
-                var value2 = GetValueData(value);
-                if (value2 != null)
+                var data = GetValueData(value);
+                if (data != null)
                 {
-                    val = (long)value2;
+                    val = (long)data;
                 }
             }
             catch (Exception)
@@ -206,10 +206,10 @@ namespace LorraRex.DB
             int val = default;
             try
             {
-                var value2 = GetValueData(value);
-                if (value2 != null)
+                var data = GetValueData(value);
+                if (data != null)
                 {
-                    val = Convert.ToInt32((long)value2);
+                    val = Convert.ToInt32((long)data);
                 }
             }
             catch (Exception)

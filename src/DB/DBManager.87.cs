@@ -22,13 +22,13 @@ internal partial class DBManager
     {
         var lastBackupTime = 0L;
         var folder = DataManager.GetInstance().GetFolder(account);
-        var folder2 = folder + "backup/";
-        if (!Directory.Exists(folder2)) return lastBackupTime;
-        var directoryInfo = new DirectoryInfo(folder2);
+        var backupFolder = folder + "backup/";
+        if (!Directory.Exists(backupFolder)) return lastBackupTime;
+        var directoryInfo = new DirectoryInfo(backupFolder);
         var directories = directoryInfo.GetDirectories("*", SearchOption.TopDirectoryOnly);
         var list = new List<string>();
-        foreach (var directoryInfo2 in directories)
-            list.Add(directoryInfo2.FullName);
+        foreach (var directory in directories)
+            list.Add(directory.FullName);
         if (list.Count <= 0) return lastBackupTime;
         list = list.OrderByDescending(i => i).ToList();
 
@@ -71,26 +71,26 @@ internal partial class DBManager
         return isValid;
     }
 
-    private static void DeleteOldBackupFiles(string backupFloder)
+    private static void DeleteOldBackupFiles(string backupFolder)
     {
-        var directoryInfo = new DirectoryInfo(backupFloder);
+        var directoryInfo = new DirectoryInfo(backupFolder);
         var directories = directoryInfo.GetDirectories("*", SearchOption.TopDirectoryOnly);
         if (directories.Length <= 5) return;
         var list = new List<string>();
-        foreach (var directoryInfo2 in directories) list.Add(directoryInfo2.FullName);
+        foreach (var directory in directories) list.Add(directory.FullName);
         list.Sort();
-        var num = 0;
-        while (num < list.Count - 5)
+        var index = 0;
+        while (index < list.Count - 5)
         {
             try
             {
-                Directory.Delete(list[num], true);
+                Directory.Delete(list[index], true);
             }
             catch (Exception)
             {
             }
 
-            num++;
+            index++;
         }
     }
 
@@ -108,30 +108,30 @@ internal partial class DBManager
             }
 
         var folder = DataManager.GetInstance().GetFolder();
-        var text = folder + "dbrecoverbackup/";
-        var text2 = "";
-        var text3 = "";
-        var text4 = "";
-        if (Directory.Exists(text))
+        var recoverBackupFolder = folder + "dbrecoverbackup/";
+        var backupDir = "";
+        var dbPath = "";
+        var backupDbPath = "";
+        if (Directory.Exists(recoverBackupFolder))
         {
-            var directoryInfo = new DirectoryInfo(text);
+            var directoryInfo = new DirectoryInfo(recoverBackupFolder);
             var directories = directoryInfo.GetDirectories("*", SearchOption.TopDirectoryOnly);
             var list = new List<string>();
-            foreach (var directoryInfo2 in directories) list.Add(directoryInfo2.FullName);
+            foreach (var directory in directories) list.Add(directory.FullName);
             list.Sort();
             foreach (var item in list)
                 if (!recoverList.ContainsKey(item))
                 {
-                    text2 = item;
+                    backupDir = item;
                     recoverList[item] = 0;
                     break;
                 }
         }
 
-        if (text2 != "")
+        if (backupDir != "")
         {
-            recoverPath = text2;
-            LogUtil.GetInstance().Debug(typeof(DBManager), "preRecoverPathï¼š" + Path.GetFileName(text2));
+            recoverPath = backupDir;
+            LogUtil.GetInstance().Debug(typeof(DBManager), "preRecoverPathï¼š" + Path.GetFileName(backupDir));
             try
             {
                 dbInstance.Dispose();
@@ -141,33 +141,33 @@ internal partial class DBManager
                 LogUtil.GetInstance().Debug(typeof(DBManager), ex.StackTrace);
             }
 
-            text4 = text2 + "/message.db";
-            if (File.Exists(text4))
+            backupDbPath = backupDir + "/message.db";
+            if (File.Exists(backupDbPath))
             {
-                text3 = folder + "message.db";
+                dbPath = folder + "message.db";
                 try
                 {
-                    File.Copy(text4, text3, true);
+                    File.Copy(backupDbPath, dbPath, true);
                 }
-                catch (Exception ex2)
+                catch (Exception ex)
                 {
-                    LogUtil.GetInstance().Debug(typeof(DBManager), "recoverDBV2 fail :" + ex2.StackTrace);
+                    LogUtil.GetInstance().Debug(typeof(DBManager), "recoverDBV2 fail :" + ex.StackTrace);
                 }
             }
 
-            removeDir(text2);
+            removeDir(backupDir);
         }
         else
         {
-            text2 = string.Empty;
+            backupDir = string.Empty;
             if (File.Exists(STORE_PATH))
                 try
                 {
                     File.Delete(STORE_PATH);
                 }
-                catch (Exception ex3)
+                catch (Exception ex)
                 {
-                    LogUtil.GetInstance().Debug(typeof(DBManager), "recoverDBV2 fail :" + ex3.StackTrace);
+                    LogUtil.GetInstance().Debug(typeof(DBManager), "recoverDBV2 fail :" + ex.StackTrace);
                 }
         }
 
@@ -223,21 +223,21 @@ internal partial class DBManager
             {
                 try
                 {
-                    var text = DataManager.GetInstance().GetFolder(account);
-                    var text2 = text + "dbrecoverbackup/";
-                    var text3 = text2 + currentTime + "/";
-                    var text4 = text + "message.db";
-                    var text5 = "";
-                    if (!File.Exists(text4)) return;
-                    var fileInfo = new FileInfo(text4);
+                    var folder = DataManager.GetInstance().GetFolder(account);
+                    var backupRoot = folder + "dbrecoverbackup/";
+                    var backupDir = backupRoot + currentTime + "/";
+                    var dbPath = folder + "message.db";
+                    var backupDbPath = "";
+                    if (!File.Exists(dbPath)) return;
+                    var fileInfo = new FileInfo(dbPath);
                     if (fileInfo.Length == 0L) return;
-                    if (!Directory.Exists(text2)) Directory.CreateDirectory(text2);
-                    if (!Directory.Exists(text3)) Directory.CreateDirectory(text3);
-                    text5 = text3 + "message.db";
-                    File.Copy(text4, text5, true);
-                    if (CheckDBValidV2(text5, LoadOrCreatePassword(account)))
+                    if (!Directory.Exists(backupRoot)) Directory.CreateDirectory(backupRoot);
+                    if (!Directory.Exists(backupDir)) Directory.CreateDirectory(backupDir);
+                    backupDbPath = backupDir + "message.db";
+                    File.Copy(dbPath, backupDbPath, true);
+                    if (CheckDBValidV2(backupDbPath, LoadOrCreatePassword(account)))
                     {
-                        DeleteOldBackupFilesV2(text2);
+                        DeleteOldBackupFilesV2(backupRoot);
                         LogUtil.GetInstance().Debug(typeof(DBManager), "backupV2Time:" + currentTime);
                     }
                     else
@@ -245,7 +245,7 @@ internal partial class DBManager
                         LastBackupTime = oldTime;
                         try
                         {
-                            Directory.Delete(text3, true);
+                            Directory.Delete(backupDir, true);
                         }
                         catch (Exception ex)
                         {
@@ -254,10 +254,10 @@ internal partial class DBManager
                         }
                     }
                 }
-                catch (Exception ex2)
+                catch (Exception ex)
                 {
                     LogUtil.GetInstance().Debug(typeof(DBManager),
-                        "doCheckBackupV2 fail error:" + ex2.Message);
+                        "doCheckBackupV2 fail error:" + ex.Message);
                 }
             });
         }
@@ -267,13 +267,13 @@ internal partial class DBManager
     {
         var lastBackupTime = 0L;
         var folder = DataManager.GetInstance().GetFolder(account);
-        var folder2 = folder + "dbrecoverbackup/";
-        if (!Directory.Exists(folder2)) return lastBackupTime;
-        var directoryInfo = new DirectoryInfo(folder2);
+        var backupFolder = folder + "dbrecoverbackup/";
+        if (!Directory.Exists(backupFolder)) return lastBackupTime;
+        var directoryInfo = new DirectoryInfo(backupFolder);
         var directories = directoryInfo.GetDirectories("*", SearchOption.TopDirectoryOnly);
         var list = new List<string>();
-        foreach (var directoryInfo2 in directories)
-            list.Add(directoryInfo2.FullName);
+        foreach (var directory in directories)
+            list.Add(directory.FullName);
         if (list.Count <= 0) return lastBackupTime;
         list = list.OrderByDescending(i => i).ToList();
 
@@ -288,26 +288,26 @@ internal partial class DBManager
         return lastBackupTime;
     }
 
-    private void DeleteOldBackupFilesV2(string backupFloder)
+    private void DeleteOldBackupFilesV2(string backupFolder)
     {
-        var directoryInfo = new DirectoryInfo(backupFloder);
+        var directoryInfo = new DirectoryInfo(backupFolder);
         var directories = directoryInfo.GetDirectories("*", SearchOption.TopDirectoryOnly);
         if (directories.Length <= 5) return;
         var list = new List<string>();
-        foreach (var directoryInfo2 in directories) list.Add(directoryInfo2.FullName);
+        foreach (var directory in directories) list.Add(directory.FullName);
         list.Sort();
-        var num = 0;
-        while (num < list.Count - 5)
+        var index = 0;
+        while (index < list.Count - 5)
         {
             try
             {
-                Directory.Delete(list[num], true);
+                Directory.Delete(list[index], true);
             }
             catch (Exception)
             {
             }
 
-            num++;
+            index++;
         }
     }
 

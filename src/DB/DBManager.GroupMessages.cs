@@ -75,12 +75,12 @@ namespace LorraRex.DB
             index = list.Count;
             target.IsPinSelected = true;
             list.Add(target);
-            List<BaseMessage> list2 = GetGroupMessagesByTarget(groupId, target, limits, true);
-            list.AddRange(list2);
-            if (list2.Count < limits)
+            List<BaseMessage> newerMessages = GetGroupMessagesByTarget(groupId, target, limits, true);
+            list.AddRange(newerMessages);
+            if (newerMessages.Count < limits)
             {
-                List<BaseMessage> list3 = GetSendFailGroupMessages(groupId);
-                list.AddRange(list3);
+                List<BaseMessage> sendFailMessages = GetSendFailGroupMessages(groupId);
+                list.AddRange(sendFailMessages);
             }
 
             ObservableCollection<BaseMessage> observableCollection = new ObservableCollection<BaseMessage>(list);
@@ -94,22 +94,22 @@ namespace LorraRex.DB
             if (firstUnreadGroupMessage == null)
             {
                 List<BaseMessage> list = GetGroupMessagesByTarget(groupInfo.ID, null, limits, false);
-                List<BaseMessage> list2 = GetSendFailGroupMessages(groupInfo.ID);
-                list.AddRange(list2);
+                List<BaseMessage> sendFailMessages = GetSendFailGroupMessages(groupInfo.ID);
+                list.AddRange(sendFailMessages);
                 observableCollection = new ObservableCollection<BaseMessage>(list);
                 fUnreadEmpty = true;
             }
             else
             {
                 firstUnreadGroupMessage.Unread = true;
-                List<BaseMessage> list3 = GetGroupMessagesByTarget(groupInfo.ID, firstUnreadGroupMessage, limits, false);
-                list3.Add(firstUnreadGroupMessage);
-                List<BaseMessage> list4 = GetGroupMessagesByTarget(groupInfo.ID, firstUnreadGroupMessage, limits, true);
-                list3.AddRange(list4);
-                if (list4.Count < limits)
+                List<BaseMessage> messages = GetGroupMessagesByTarget(groupInfo.ID, firstUnreadGroupMessage, limits, false);
+                messages.Add(firstUnreadGroupMessage);
+                List<BaseMessage> newerMessages = GetGroupMessagesByTarget(groupInfo.ID, firstUnreadGroupMessage, limits, true);
+                messages.AddRange(newerMessages);
+                if (newerMessages.Count < limits)
                 {
-                    List<BaseMessage> list5 = GetSendFailGroupMessages(groupInfo.ID);
-                    list3.AddRange(list5);
+                    List<BaseMessage> sendFailMessages = GetSendFailGroupMessages(groupInfo.ID);
+                    messages.AddRange(sendFailMessages);
                     fUnreadEmpty = true;
                 }
                 else
@@ -117,7 +117,7 @@ namespace LorraRex.DB
                     fUnreadEmpty = false;
                 }
 
-                observableCollection = new ObservableCollection<BaseMessage>(list3);
+                observableCollection = new ObservableCollection<BaseMessage>(messages);
             }
 
             return observableCollection;
