@@ -27,34 +27,34 @@ namespace LorraRex.Mqtt.Handler
             }
             else
             {
-                string stringFromJson = CommonUtil.GetStringFromJson(messageJObject, "note", "");
-                long num = -1L;
-                long longFromJson = CommonUtil.GetLongFromJson(messageJObject, "timestamp", 0L);
-                long longFromJson2 = CommonUtil.GetLongFromJson(messageJObject, "realTimestamp", longFromJson);
-                num = DBManager.GetInstance().SaveGroupMessage(groupInfo.ID, (int)GetDbMessageType(msgType), CommonUtil.GetLongFromJson(messageJObject, "id", 0L), messageFrom, "", stringFromJson, CommonUtil.GetIntFromJson(messageJObject, "originType", 1), CommonUtil.GetLongFromJson(messageJObject, "hashId", 0L), messageJObject["key"].ToString(), longFromJson, true, CommonUtil.GetIntFromJson(messageJObject, "quoteType", 0), CommonUtil.GetLongFromJson(messageJObject, "quoteId", -1L), CommonUtil.GetLongFromJson(messageJObject, "quoteId", 0L), longFromJson2, uuid, CommonUtil.GetLongFromJson(messageJObject, "hashId", -1L), CommonUtil.GetLongFromJson(messageJObject, "groupId", 0L), 11, CommonUtil.GetStringFromJson(messageJObject, ConstantUtil.UNIQUE_ID_KEY), CommonUtil.GetLongFromJson(messageJObject, "quoteSender"), -1);
-                if (num == -1)
+                string note = CommonUtil.GetStringFromJson(messageJObject, "note", "");
+                long messageId = -1L;
+                long timestamp = CommonUtil.GetLongFromJson(messageJObject, "timestamp", 0L);
+                long realTimestamp = CommonUtil.GetLongFromJson(messageJObject, "realTimestamp", timestamp);
+                messageId = DBManager.GetInstance().SaveGroupMessage(groupInfo.ID, (int)GetDbMessageType(msgType), CommonUtil.GetLongFromJson(messageJObject, "id", 0L), messageFrom, "", note, CommonUtil.GetIntFromJson(messageJObject, "originType", 1), CommonUtil.GetLongFromJson(messageJObject, "hashId", 0L), messageJObject["key"].ToString(), timestamp, true, CommonUtil.GetIntFromJson(messageJObject, "quoteType", 0), CommonUtil.GetLongFromJson(messageJObject, "quoteId", -1L), CommonUtil.GetLongFromJson(messageJObject, "quoteId", 0L), realTimestamp, uuid, CommonUtil.GetLongFromJson(messageJObject, "hashId", -1L), CommonUtil.GetLongFromJson(messageJObject, "groupId", 0L), 11, CommonUtil.GetStringFromJson(messageJObject, ConstantUtil.UNIQUE_ID_KEY), CommonUtil.GetLongFromJson(messageJObject, "quoteSender"), -1);
+                if (messageId == -1)
                 {
                     return;
                 }
                 if (messageFrom != myUserName)
                 {
-                    string str = string.Format("group:{0}", groupInfo.ID);
-                    if (DataManager.GetInstance().SyncReadMap().ContainsKey(str))
+                    string syncReadKey = string.Format("group:{0}", groupInfo.ID);
+                    if (DataManager.GetInstance().SyncReadMap().ContainsKey(syncReadKey))
                     {
-                        long value = DataManager.GetInstance().SyncReadMap()[str];
-                        if (value > longFromJson2)
+                        long syncReadTime = DataManager.GetInstance().SyncReadMap()[syncReadKey];
+                        if (syncReadTime > realTimestamp)
                         {
-                            DBManager.GetInstance().UpdateSelfGroupMessageRead(groupInfo.ID, value, myUserName);
+                            DBManager.GetInstance().UpdateSelfGroupMessageRead(groupInfo.ID, syncReadTime, myUserName);
                         }
                     }
                 }
 
-                GroupMessage groupMessageByID = DBManager.GetInstance().GetGroupMessageByID(num);
+                GroupMessage groupMessageByID = DBManager.GetInstance().GetGroupMessageByID(messageId);
                 MqttEvent.GetInstance().DispatchNewGroupMessage(groupInfo.ID, groupMessageByID);
                 MqttEvent.GetInstance().DispatchMessageArrived(new CompoundChatRoom(1, null, groupInfo), !groupInfo.Mute && messageFrom != myUserName);
-                string string_ = groupInfo.ID.ToString();
-                DataManager.GetInstance().ResetPostCache(string_);
-                MqttEvent.GetInstance().DispatchPostRefresh(string_);
+                string groupIdText = groupInfo.ID.ToString();
+                DataManager.GetInstance().ResetPostCache(groupIdText);
+                MqttEvent.GetInstance().DispatchPostRefresh(groupIdText);
             }
 
             
@@ -85,8 +85,8 @@ namespace LorraRex.Mqtt.Handler
                         break;
                     case MqttMessage.MessageType.GROUP_ANNOUNCE:
                         {
-                            GroupInfo groupInfo2 = (DataManager.GetInstance().GetGroupInfo(groupId));
-                            if (groupInfo2 == null || groupInfo2.Status != 1)
+                            GroupInfo groupInfo = (DataManager.GetInstance().GetGroupInfo(groupId));
+                            if (groupInfo == null || groupInfo.Status != 1)
                             {
                                 LogUtil.GetInstance().Debug(typeof(MessageHandler), "receive announce msg, but this use not join this group");
                                 break;
@@ -128,10 +128,10 @@ namespace LorraRex.Mqtt.Handler
                                     {
                                         if (announceType == 92 || announceType == 93)
                                         {
-                                            if ((announceType == 93 && (CommonUtil.GetStringFromJson(contentTemp, "nickname").Equals(groupInfo2.AnonymousName))) ||
-                                                (announceType == 92 && (CommonUtil.GetStringFromJson(contentTemp, "actor").Equals(groupInfo2.AnonymousName))))
+                                            if ((announceType == 93 && (CommonUtil.GetStringFromJson(contentTemp, "nickname").Equals(groupInfo.AnonymousName))) ||
+                                                (announceType == 92 && (CommonUtil.GetStringFromJson(contentTemp, "actor").Equals(groupInfo.AnonymousName))))
                                             {
-                                                MqttEvent.GetInstance().DispatchLeaveGroup(groupInfo2, true);
+                                                MqttEvent.GetInstance().DispatchLeaveGroup(groupInfo, true);
                                                 break;
                                             }
                                         }
@@ -149,10 +149,10 @@ namespace LorraRex.Mqtt.Handler
                                             foreach (var gidNode in kickGidArray)
                                             {
                                                 long gid = long.Parse(gidNode.ToString());
-                                                var groupInfo = DataManager.GetInstance().GetGroupInfo(gid);
-                                                if (groupInfo != null)
+                                                var kickedGroup = DataManager.GetInstance().GetGroupInfo(gid);
+                                                if (kickedGroup != null)
                                                 {
-                                                    MqttEvent.GetInstance().DispatchLeaveGroup(groupInfo, false);
+                                                    MqttEvent.GetInstance().DispatchLeaveGroup(kickedGroup, false);
                                                 }
                                             }
                                         }
@@ -161,56 +161,56 @@ namespace LorraRex.Mqtt.Handler
                                             MqttEvent.GetInstance().DispatchUserJoined(groupId);
                                         }
 
-                                        long newId = DBManager.GetInstance().SaveGroupMessage(groupInfo2.ID, 100, -1L, "", "", CommonUtil.GetJsonObjectFromJson(messageBoxTemp, "note").ToRelaxedJson(), 0, 0L, "", CommonUtil.GetLongFromJson(messageBoxTemp, "timestamp", 0L), true, 0, CommonUtil.GetLongFromJson(messageBoxTemp, "timestamp", 0L), CommonUtil.GetLongFromJson(messageBoxTemp, "id", 0L), CommonUtil.GetLongFromJson(messageBoxTemp, "timestamp", 0L), DataManager.GetInstance().GetSetting(SettingKeys.UUID), -1L, 0L, 11, "", CommonUtil.GetLongFromJson(messageBoxTemp, "groupId", 0L), -1);
+                                        long newId = DBManager.GetInstance().SaveGroupMessage(groupInfo.ID, 100, -1L, "", "", CommonUtil.GetJsonObjectFromJson(messageBoxTemp, "note").ToRelaxedJson(), 0, 0L, "", CommonUtil.GetLongFromJson(messageBoxTemp, "timestamp", 0L), true, 0, CommonUtil.GetLongFromJson(messageBoxTemp, "timestamp", 0L), CommonUtil.GetLongFromJson(messageBoxTemp, "id", 0L), CommonUtil.GetLongFromJson(messageBoxTemp, "timestamp", 0L), DataManager.GetInstance().GetSetting(SettingKeys.UUID), -1L, 0L, 11, "", CommonUtil.GetLongFromJson(messageBoxTemp, "groupId", 0L), -1);
                                         if (newId != -1)
                                         {
                                             DBManager.GetInstance().UpdateGroupMessageStatusById(newId, announceType);
                                             GroupMessage groupMessageByID = DBManager.GetInstance().GetGroupMessageByID(newId);
                                             if (announceType == 18 || announceType == 96)
                                             {
-                                                string text = contentTemp["photoKey_groupPhoto"].ToString();
-                                                if (!ProfileHandler.IsSamePhotoKey(text, groupInfo2.PhotoKey))
+                                                string photoKey = contentTemp["photoKey_groupPhoto"].ToString();
+                                                if (!ProfileHandler.IsSamePhotoKey(photoKey, groupInfo.PhotoKey))
                                                 {
-                                                    groupInfo2.PhotoKey = text;
-                                                    DBManager.GetInstance().UpdateGroupPhotoKey(groupInfo2.ID, text);
-                                                    HeadPortraitUtil.GetInstance().DeleteThumb(groupInfo2.ID.ToString());
-                                                    HeadPortraitUtil.GetInstance().AddDownloadTask(groupInfo2.ID.ToString(), text, true, false);
+                                                    groupInfo.PhotoKey = photoKey;
+                                                    DBManager.GetInstance().UpdateGroupPhotoKey(groupInfo.ID, photoKey);
+                                                    HeadPortraitUtil.GetInstance().DeleteThumb(groupInfo.ID.ToString());
+                                                    HeadPortraitUtil.GetInstance().AddDownloadTask(groupInfo.ID.ToString(), photoKey, true, false);
                                                 }
 
                                                 if (groupMessageByID != null)
                                                 {
-                                                    string str4 = string.Format("group:{0}", groupInfo2.ID);
-                                                    if (DataManager.GetInstance().SyncReadMap().ContainsKey(str4))
+                                                    string syncReadKey = string.Format("group:{0}", groupInfo.ID);
+                                                    if (DataManager.GetInstance().SyncReadMap().ContainsKey(syncReadKey))
                                                     {
-                                                        long value2 = DataManager.GetInstance().SyncReadMap()[str4];
-                                                        if (value2 > CommonUtil.GetLongFromJson(messageBoxTemp, "timestamp", 0L))
+                                                        long syncReadTime = DataManager.GetInstance().SyncReadMap()[syncReadKey];
+                                                        if (syncReadTime > CommonUtil.GetLongFromJson(messageBoxTemp, "timestamp", 0L))
                                                         {
-                                                            DBManager.GetInstance().UpdateSelfGroupMessageRead(groupInfo2.ID, value2, accountName);
+                                                            DBManager.GetInstance().UpdateSelfGroupMessageRead(groupInfo.ID, syncReadTime, accountName);
                                                         }
                                                     }
-                                                    MqttEvent.GetInstance().DispatchNewGroupMessage(groupInfo2.ID, groupMessageByID);
-                                                    MqttEvent.GetInstance().DispatchMessageArrived(new CompoundChatRoom(1, null, groupInfo2), !groupInfo2.Mute && messageFrom != accountName);
+                                                    MqttEvent.GetInstance().DispatchNewGroupMessage(groupInfo.ID, groupMessageByID);
+                                                    MqttEvent.GetInstance().DispatchMessageArrived(new CompoundChatRoom(1, null, groupInfo), !groupInfo.Mute && messageFrom != accountName);
                                                 }
-                                                if (groupInfo2.GroupType == 1)
+                                                if (groupInfo.GroupType == 1)
                                                 {
-                                                    GetMessageManager.GetInstance().GetChatroomData(groupInfo2.ID.ToString());
+                                                    GetMessageManager.GetInstance().GetChatroomData(groupInfo.ID.ToString());
                                                 }
                                             }
                                             else
                                             {
                                                 if (groupMessageByID != null)
                                                 {
-                                                    string str4 = string.Format("group:{0}", groupInfo2.ID);
-                                                    if (DataManager.GetInstance().SyncReadMap().ContainsKey(str4))
+                                                    string syncReadKey = string.Format("group:{0}", groupInfo.ID);
+                                                    if (DataManager.GetInstance().SyncReadMap().ContainsKey(syncReadKey))
                                                     {
-                                                        long value2 = DataManager.GetInstance().SyncReadMap()[str4];
-                                                        if (value2 > CommonUtil.GetLongFromJson(messageBoxTemp, "timestamp", 0L))
+                                                        long syncReadTime = DataManager.GetInstance().SyncReadMap()[syncReadKey];
+                                                        if (syncReadTime > CommonUtil.GetLongFromJson(messageBoxTemp, "timestamp", 0L))
                                                         {
-                                                            DBManager.GetInstance().UpdateSelfGroupMessageRead(groupInfo2.ID, value2, accountName);
+                                                            DBManager.GetInstance().UpdateSelfGroupMessageRead(groupInfo.ID, syncReadTime, accountName);
                                                         }
                                                     }
-                                                    MqttEvent.GetInstance().DispatchNewGroupMessage(groupInfo2.ID, groupMessageByID);
-                                                    MqttEvent.GetInstance().DispatchMessageArrived(new CompoundChatRoom(1, null, groupInfo2), !groupInfo2.Mute && messageFrom != accountName);
+                                                    MqttEvent.GetInstance().DispatchNewGroupMessage(groupInfo.ID, groupMessageByID);
+                                                    MqttEvent.GetInstance().DispatchMessageArrived(new CompoundChatRoom(1, null, groupInfo), !groupInfo.Mute && messageFrom != accountName);
                                                 }
                                                 try
                                                 {
@@ -219,14 +219,14 @@ namespace LorraRex.Mqtt.Handler
                                                         case 37:
                                                             {
                                                                 string actor = contentTemp["actor"].ToString();
-                                                                if (actor == accountName && groupInfo2.Relation == 0)
+                                                                if (actor == accountName && groupInfo.Relation == 0)
                                                                 {
-                                                                    groupInfo2.Relation = 1;
-                                                                    groupInfo2.NewInvite = true;
-                                                                    groupInfo2.ConfirmDate = TimeUtil.GetCurrentMilliseconds();
-                                                                    string argSql = DBManager.GetInstance().UpdateGroupRelation(groupInfo2.ID, 1);
+                                                                    groupInfo.Relation = 1;
+                                                                    groupInfo.NewInvite = true;
+                                                                    groupInfo.ConfirmDate = TimeUtil.GetCurrentMilliseconds();
+                                                                    string argSql = DBManager.GetInstance().UpdateGroupRelation(groupInfo.ID, 1);
                                                                     DBManager.GetInstance().UpdateGroupData(argSql);
-                                                                    MqttEvent.GetInstance().DispatchGroupRelationChange(groupInfo2.ID);
+                                                                    MqttEvent.GetInstance().DispatchGroupRelationChange(groupInfo.ID);
                                                                     CommunityToolkit.Mvvm.Messaging.IMessengerExtensions.Send<MainMenuAction>(WeakReferenceMessenger.Default, new MainMenuAction
                                                                     {
                                                                         Type = MainMenuActionType.ReloadMenu
@@ -236,8 +236,8 @@ namespace LorraRex.Mqtt.Handler
                                                             }
                                                         case 26:
                                                             {
-                                                                string tempText2 = contentTemp["actor"].ToString();
-                                                                string targetAccount3 = CommonUtil.GetStringFromJson(contentTemp["content"][0] as JsonObject, "account");
+                                                                string actor = contentTemp["actor"].ToString();
+                                                                string targetAccount = CommonUtil.GetStringFromJson(contentTemp["content"][0] as JsonObject, "account");
                                                                 DispatcherUtil.BeginInvoke(delegate
                                                                 {
                                                                 }, 0);
@@ -245,8 +245,8 @@ namespace LorraRex.Mqtt.Handler
                                                             }
                                                         case 27:
                                                             {
-                                                                string tempText = contentTemp["actor"].ToString();
-                                                                string targetAccount2 = CommonUtil.GetStringFromJson(contentTemp["content"][0] as JsonObject, "account");
+                                                                string actor = contentTemp["actor"].ToString();
+                                                                string targetAccount = CommonUtil.GetStringFromJson(contentTemp["content"][0] as JsonObject, "account");
                                                                 DispatcherUtil.BeginInvoke(delegate
                                                                 {
                                                                 }, 0);
@@ -263,9 +263,9 @@ namespace LorraRex.Mqtt.Handler
                                                             }
                                                     }
                                                 }
-                                                catch (Exception ex4)
+                                                catch (Exception ex)
                                                 {
-                                                    LogUtil.GetInstance().Debug(typeof(MessageHandler), "message process error: " + ex4.Message + "|" + announceType);
+                                                    LogUtil.GetInstance().Debug(typeof(MessageHandler), "message process error: " + ex.Message + "|" + announceType);
                                                 }
                                             }
                                         }
@@ -275,13 +275,13 @@ namespace LorraRex.Mqtt.Handler
                                 case 90:
                                 case 95:
                                 case 97:
-                                    GetMessageManager.GetInstance().GetChatroomData(groupInfo2.ID.ToString());
+                                    GetMessageManager.GetInstance().GetChatroomData(groupInfo.ID.ToString());
                                     break;
 
                                 case 59:
-                                    if (groupInfo2.HashID == 0L || DataManager.GetInstance().GetGroupKey(groupInfo2.ID, groupInfo2.HashID) == null)
+                                    if (groupInfo.HashID == 0L || DataManager.GetInstance().GetGroupKey(groupInfo.ID, groupInfo.HashID) == null)
                                     {
-                                        CheckGetGroupKey(groupInfo2.ID);
+                                        CheckGetGroupKey(groupInfo.ID);
                                     }
                                     break;
                             }
@@ -289,9 +289,9 @@ namespace LorraRex.Mqtt.Handler
                         break;
                 }
             }
-            catch (Exception ex5)
+            catch (Exception ex)
             {
-                LogUtil.GetInstance().Debug(typeof(MessageHandler), "message process error: " + ex5.Message + "|" + type + "|" + messageBoxTemp.ToRelaxedJson());
+                LogUtil.GetInstance().Debug(typeof(MessageHandler), "message process error: " + ex.Message + "|" + type + "|" + messageBoxTemp.ToRelaxedJson());
             }
         }
         private bool IsNeedUpdateChatroomType(int announceType)
