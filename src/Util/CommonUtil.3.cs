@@ -82,22 +82,22 @@ namespace LorraRex.Util
                     return true;
                 }
 
-                string[] strs2 = newVer.Split('.');
-                int[] list2 = new int[strs2.Length];
-                if (!ParseVersionToInt(strs2, list2))
+                string[] newStrList = newVer.Split('.');
+                int[] newVerList = new int[newStrList.Length];
+                if (!ParseVersionToInt(newStrList, newVerList))
                 {
                     return false;
                 }
-                if (list2.Length > localVerList.Length)
+                if (newVerList.Length > localVerList.Length)
                 {//伺服器的版本號段數多過本地
                     return true;
                 }
 
-                for (int i = 0; i < list2.Length; i++)
+                for (int i = 0; i < newVerList.Length; i++)
                 {
-                    if (list2[i] != localVerList[i])
+                    if (newVerList[i] != localVerList[i])
                     {
-                        return list2[i] > localVerList[i];
+                        return newVerList[i] > localVerList[i];
                     }
                 }
             }
@@ -107,14 +107,14 @@ namespace LorraRex.Util
             return false;
         }
 
-        private static bool ParseVersionToInt(string[] localStrList, int[] list2)
+        private static bool ParseVersionToInt(string[] strList, int[] verList)
         {
             bool result = false;
             try
             {
-                for (int i = 0; i < list2.Length; i++)
+                for (int i = 0; i < verList.Length; i++)
                 {
-                    list2[i] = int.Parse(localStrList[i]);
+                    verList[i] = int.Parse(strList[i]);
                 }
 
                 result = true;
