@@ -24,8 +24,8 @@ namespace LorraRex.Mqtt.Handler
       return instance;
     }
 
-    private static Dictionary<string, TempMessage> list = new Dictionary<string, TempMessage>();
-    private static object obj = new object();
+    private static Dictionary<string, TempMessage> pendingMessages = new Dictionary<string, TempMessage>();
+    private static object pendingLock = new object();
     private static Thread? memberThread;
     private static CancellationTokenSource _memberCts = new CancellationTokenSource();
 
@@ -40,13 +40,13 @@ namespace LorraRex.Mqtt.Handler
     private static Dictionary<string, List<long>> groupSetKeyMap = new Dictionary<string, List<long>>();
     public override void HandleMessage(String topic, string message)
     {
-      lock (obj)
+      lock (pendingLock)
       {
-        if (list.ContainsKey(topic))
+        if (pendingMessages.ContainsKey(topic))
         {
           try
           {
-            list[topic] = new TempMessage(0, topic, message, typeof(TopicType).ToString(), 0);
+            pendingMessages[topic] = new TempMessage(0, topic, message, typeof(TopicType).ToString(), 0);
           }
           catch (Exception e)
           {
@@ -57,7 +57,7 @@ namespace LorraRex.Mqtt.Handler
         {
           try
           {
-            list.Add(topic, new TempMessage(0, topic, message, typeof(TopicType).ToString(), 0));
+            pendingMessages.Add(topic, new TempMessage(0, topic, message, typeof(TopicType).ToString(), 0));
           }
           catch (Exception e)
           {
@@ -83,10 +83,10 @@ namespace LorraRex.Mqtt.Handler
       {
 
         var TempMessages = new List<TempMessage>();
-        lock (obj)
+        lock (pendingLock)
         {
-          TempMessages = list.Values.ToList();
-          list.Clear();
+          TempMessages = pendingMessages.Values.ToList();
+          pendingMessages.Clear();
         }
         for (int i = 0; i < TempMessages.Count; i++)
         {
@@ -94,7 +94,7 @@ namespace LorraRex.Mqtt.Handler
 
           HandleMemberList(cursor.Topic, cursor.Message);
         }
-        if (list.Count == 0)
+        if (pendingMessages.Count == 0)
         {
           break;
         }

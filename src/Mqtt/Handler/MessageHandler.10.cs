@@ -124,12 +124,12 @@ namespace LorraRex.Mqtt.Handler
                 }
                 else if (messageHashType == MqttMessage.HashType.AES || messageHashType == MqttMessage.HashType.BOT_AES)
                 {
-                    int type2 = 1;
+                    int keyType = 1;
                     if (!messageFrom.Equals(DataManager.GetInstance().GetAccount()))
                     {
-                        type2 = 2;
+                        keyType = 2;
                     }
-                    contactKey = DataManager.GetInstance().GetContactKey(receiverContact.ID, hash_id, type2);
+                    contactKey = DataManager.GetInstance().GetContactKey(receiverContact.ID, hash_id, keyType);
                 }
                 else if (messageHashType == MqttMessage.HashType.TALLERA_PQ)
                 {
