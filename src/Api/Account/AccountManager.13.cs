@@ -29,7 +29,7 @@ namespace LorraRex.Api.Account
                     }
                     catch (Exception ex)
                     {
-                        LogUtil.GetInstance().Debug(typeof(AccountManager), OneString.json1 + err?.ToString());
+                        LogUtil.GetInstance().Debug(typeof(AccountManager), OneString.anonymousRoomEditMySettingLog + err?.ToString());
                         onFail?.Invoke(ex);
                     }
                 }
@@ -74,7 +74,7 @@ namespace LorraRex.Api.Account
                     }
                     catch (Exception ex)
                     {
-                        LogUtil.GetInstance().Debug(typeof(AccountManager), OneString.json2 + err?.ToString());
+                        LogUtil.GetInstance().Debug(typeof(AccountManager), OneString.anonymousRoomEditRoomSettingLog + err?.ToString());
                         onFail?.Invoke(ex);
                     }
                 }
@@ -130,7 +130,7 @@ namespace LorraRex.Api.Account
                 {
                     try
                     {
-                        LogUtil.GetInstance().Debug(typeof(AccountManager), OneString.json3 + response);
+                        LogUtil.GetInstance().Debug(typeof(AccountManager), OneString.getAnonymousPresignedLinkLog + response);
                         var jsonObj = JsonNode.Parse(response!);
                         onSuccess?.Invoke((jsonObj as JsonObject)!);
                     }
@@ -163,7 +163,7 @@ namespace LorraRex.Api.Account
                 {
                     try
                     {
-                        LogUtil.GetInstance().Debug(typeof(AccountManager), OneString.json4 + response);
+                        LogUtil.GetInstance().Debug(typeof(AccountManager), OneString.getSchedulePresignedLinkLog + response);
                         var jsonObj = JsonNode.Parse(response!);
                         onSuccess?.Invoke((jsonObj as JsonObject)!);
                     }
@@ -195,7 +195,7 @@ namespace LorraRex.Api.Account
                 {
                     try
                     {
-                        LogUtil.GetInstance().Debug(typeof(AccountManager), OneString.json5 + response);
+                        LogUtil.GetInstance().Debug(typeof(AccountManager), OneString.getNotePresignedLinkLog + response);
                         var jsonObj = JsonNode.Parse(response!);
                         onSuccess?.Invoke((jsonObj as JsonObject)!);
                     }
@@ -232,7 +232,7 @@ namespace LorraRex.Api.Account
                     }
                     catch (Exception ex)
                     {
-                        LogUtil.GetInstance().Debug(typeof(AccountManager), OneString.json6 + response);
+                        LogUtil.GetInstance().Debug(typeof(AccountManager), OneString.getQRCodeInfoLog + response);
                         onFail?.Invoke(ex);
                     }
                 }
@@ -264,7 +264,7 @@ namespace LorraRex.Api.Account
                     }
                     catch (Exception ex)
                     {
-                        LogUtil.GetInstance().Debug(typeof(AccountManager), OneString.json7 + response);
+                        LogUtil.GetInstance().Debug(typeof(AccountManager), OneString.postQRCodeActionLog + response);
                         onFail?.Invoke(ex);
                     }
                 }
@@ -318,7 +318,7 @@ namespace LorraRex.Api.Account
                     }
                     catch (Exception ex)
                     {
-                        LogUtil.GetInstance().Debug(typeof(AccountManager), OneString.json8 + response);
+                        LogUtil.GetInstance().Debug(typeof(AccountManager), OneString.postQrcodeChatroomLog + response);
                         onFail?.Invoke(ex);
                     }
                 }
@@ -358,7 +358,7 @@ namespace LorraRex.Api.Account
                     }
                     catch (Exception ex)
                     {
-                        LogUtil.GetInstance().Debug(typeof(AccountManager), OneString.json9 + response);
+                        LogUtil.GetInstance().Debug(typeof(AccountManager), OneString.postAnonymousQRCodeLog + response);
                         onFail?.Invoke(ex);
                     }
                 }
@@ -405,7 +405,7 @@ namespace LorraRex.Api.Account
                 }
                 else
                 {
-                    LogUtil.GetInstance().Error(typeof(AccountManager), OneString.json10 + err.Message);
+                    LogUtil.GetInstance().Error(typeof(AccountManager), OneString.setSurvivalLimitLog + err.Message);
                     onFail?.Invoke(err);
                 }
             };
@@ -448,7 +448,7 @@ namespace LorraRex.Api.Account
                 }
                 else
                 {
-                    LogUtil.GetInstance().Debug(typeof(AccountManager), OneString.json11 + err.Message);
+                    LogUtil.GetInstance().Debug(typeof(AccountManager), OneString.setAdminLevelLog + err.Message);
                     onFail?.Invoke(err);
                 }
             };

@@ -78,10 +78,10 @@ namespace LorraRex.Api.Account
         /// </summary>
         public void AppendData(byte[] newData)
         {
-            var f_arr = new byte[this.RequestData.Length + newData.Length];
-            Buffer.BlockCopy(this.RequestData, 0, f_arr, 0, this.RequestData.Length);
-            Buffer.BlockCopy(newData, 0, f_arr, this.RequestData.Length, newData.Length);
-            this.RequestData = f_arr;
+            var combined = new byte[this.RequestData.Length + newData.Length];
+            Buffer.BlockCopy(this.RequestData, 0, combined, 0, this.RequestData.Length);
+            Buffer.BlockCopy(newData, 0, combined, this.RequestData.Length, newData.Length);
+            this.RequestData = combined;
         }
         public Decoder StreamDecode = Encoding.UTF8.GetDecoder();
 
@@ -112,10 +112,10 @@ namespace LorraRex.Api.Account
 
         public void AppendData(byte[] data, int unused)
         {
-            var f_arr = new byte[this.RequestData.Length + data.Length];
-            Buffer.BlockCopy(this.RequestData, 0, f_arr, 0, this.RequestData.Length);
-            Buffer.BlockCopy(data, 0, f_arr, this.RequestData.Length, data.Length);
-            this.RequestData = f_arr;
+            var combined = new byte[this.RequestData.Length + data.Length];
+            Buffer.BlockCopy(this.RequestData, 0, combined, 0, this.RequestData.Length);
+            Buffer.BlockCopy(data, 0, combined, this.RequestData.Length, data.Length);
+            this.RequestData = combined;
         }
     }
 }

@@ -20,16 +20,16 @@ namespace LorraRex.Api.Account
         public const string limit = "limit";
         public const string qrToken = "qrToken";
 
-        public const string json1 = "AnonymousRoomEditMySetting : ";
-        public const string json2 = "AnonymousRoomEditRoomSetting : ";
-        public const string json3 = "GetAnonymousPresignedLink : ";
-        public const string json4 = "GetSchedulePresignedLink : ";
-        public const string json5 = "GetNotePresignedLink : ";
-        public const string json6 = "GetQRCodeInfo : ";
-        public const string json7 = "PostQRCodeAction : ";
-        public const string json8 = "PostQrcodeChatroom : ";
-        public const string json9 = "PostAnonymousQRCode : ";
-        public const string json10 = "SetSurvivalLimit : ";
-        public const string json11 = "SetAdminLevel : ";
+        public const string anonymousRoomEditMySettingLog = "AnonymousRoomEditMySetting : ";
+        public const string anonymousRoomEditRoomSettingLog = "AnonymousRoomEditRoomSetting : ";
+        public const string getAnonymousPresignedLinkLog = "GetAnonymousPresignedLink : ";
+        public const string getSchedulePresignedLinkLog = "GetSchedulePresignedLink : ";
+        public const string getNotePresignedLinkLog = "GetNotePresignedLink : ";
+        public const string getQRCodeInfoLog = "GetQRCodeInfo : ";
+        public const string postQRCodeActionLog = "PostQRCodeAction : ";
+        public const string postQrcodeChatroomLog = "PostQrcodeChatroom : ";
+        public const string postAnonymousQRCodeLog = "PostAnonymousQRCode : ";
+        public const string setSurvivalLimitLog = "SetSurvivalLimit : ";
+        public const string setAdminLevelLog = "SetAdminLevel : ";
     }
 }
