@@ -1661,12 +1661,12 @@ namespace LorraRex.Messages
 
             if (userNames.Count > 1000)
             {
-                List<string> userNames2 = new List<string>(userNames);
+                List<string> remainingUserNames = new List<string>(userNames);
 
                 userNames.RemoveRange(1000, userNames.Count - 1000);
-                userNames2.RemoveRange(0, 1000);
+                remainingUserNames.RemoveRange(0, 1000);
 
-                GetUserProfiles(userNames2);
+                GetUserProfiles(remainingUserNames);
             }
 
             for (int index = userNames.Count - 1; index >= 0; index--)

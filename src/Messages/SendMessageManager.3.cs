@@ -39,7 +39,7 @@ namespace LorraRex.Messages
             string zipPassword = "";
             FileInfo info = null;
             ContactKey contactKey = null;
-            JsonObject json1 = null;
+            JsonObject msgJson = null;
             switch ((int)GetControlType(msg.MsgType))
             {
                 case (int)MqttMessage.MessageType.TEXT:
@@ -80,25 +80,25 @@ namespace LorraRex.Messages
                             return;
                         }
 
-                        json1 = JsonNode.Parse(msg.Msg) as JsonObject;
-                        zipPassword = CommonUtil.GetStringFromJson(json1, DBConstant.VALUE__ZIP_PASSWORD);
+                        msgJson = JsonNode.Parse(msg.Msg) as JsonObject;
+                        zipPassword = CommonUtil.GetStringFromJson(msgJson, DBConstant.VALUE__ZIP_PASSWORD);
                         chatroom = new CompoundChatRoom(0, DataManager.GetInstance().GetChatRoomByID(msg.ChatRoomID), null);
-                        if (CommonUtil.GetStringFromJson(json1, DBConstant.VALUE_URL) == string.Empty)
+                        if (CommonUtil.GetStringFromJson(msgJson, DBConstant.VALUE_URL) == string.Empty)
                         {
-                            thumbPath = CommonUtil.GetStringFromJson(json1, DBConstant.VALUE_THUMB_PATH);
+                            thumbPath = CommonUtil.GetStringFromJson(msgJson, DBConstant.VALUE_THUMB_PATH);
                             thumbPath = ZipUtil.DoZipFile(thumbPath, zipPassword);
                             UploadUtil.GetInstance().Add(chatroom, msg, FileType.ImageThumb, thumbPath, contact.AccountName);
                         }
-                        if (CommonUtil.GetStringFromJson(json1, DBConstant.VALUE_URL) == string.Empty)
+                        if (CommonUtil.GetStringFromJson(msgJson, DBConstant.VALUE_URL) == string.Empty)
                         {
-                            path = CommonUtil.GetStringFromJson(json1, DBConstant.VALUE_PATH);
+                            path = CommonUtil.GetStringFromJson(msgJson, DBConstant.VALUE_PATH);
                             path = ZipUtil.DoZipFile(path, zipPassword);
                             UploadUtil.GetInstance().Add(chatroom, msg, FileType.Image, path, contact.AccountName);
                         }
-                        if (json1[DBConstant.VALUE_GIF_URL] != null && !json1[DBConstant.VALUE_GIF_URL].ToString().Equals(string.Empty) && json1[DBConstant.VALUE_GIF_PATH].ToString().Equals(string.Empty))
+                        if (msgJson[DBConstant.VALUE_GIF_URL] != null && !msgJson[DBConstant.VALUE_GIF_URL].ToString().Equals(string.Empty) && msgJson[DBConstant.VALUE_GIF_PATH].ToString().Equals(string.Empty))
                         {
 
-                            string gifPath = json1[DBConstant.VALUE_GIF_URL].ToString();
+                            string gifPath = msgJson[DBConstant.VALUE_GIF_URL].ToString();
                             gifPath = ZipUtil.DoZipFile(gifPath, zipPassword);
                             UploadUtil.GetInstance().Add(chatroom, msg, FileType.GifImage, gifPath, contact.AccountName);
                         }
@@ -117,16 +117,16 @@ namespace LorraRex.Messages
                             int width = 0;
                             int height = 0;
                             Util.VideoConverter converter = new Util.VideoConverter();
-                            json1 = JsonNode.Parse(msg.Msg) as JsonObject;
-                            path = CommonUtil.GetStringFromJson(json1, DBConstant.VALUE_PATH);
-                            thumbPath = CommonUtil.GetStringFromJson(json1, DBConstant.VALUE_THUMB_PATH);
+                            msgJson = JsonNode.Parse(msg.Msg) as JsonObject;
+                            path = CommonUtil.GetStringFromJson(msgJson, DBConstant.VALUE_PATH);
+                            thumbPath = CommonUtil.GetStringFromJson(msgJson, DBConstant.VALUE_THUMB_PATH);
                             if (thumbPath == string.Empty)
                             {
                                 thumbPath = converter.GetVideoThumbnail(path);
                                 thumbPath = ImageUtil.CompressThumb(thumbPath);
-                                json1[DBConstant.VALUE_THUMB_PATH] = thumbPath;
-                                DBManager.GetInstance().UpdateMessageById(msg.ID, json1.ToRelaxedJson());
-                                msg.Msg = json1.ToRelaxedJson();
+                                msgJson[DBConstant.VALUE_THUMB_PATH] = thumbPath;
+                                DBManager.GetInstance().UpdateMessageById(msg.ID, msgJson.ToRelaxedJson());
+                                msg.Msg = msgJson.ToRelaxedJson();
                             }
                             converter.ConvertProgress += delegate (int progress)
                             {
@@ -138,14 +138,14 @@ namespace LorraRex.Messages
                                 chatroom = new CompoundChatRoom(0, DataManager.GetInstance().GetChatRoomByID(msg.ChatRoomID), null);
                                 FileInfo videofileInfo = new FileInfo(videoPath);
                                 long size = videofileInfo.Length;
-                                json1 = JsonNode.Parse(msg.Msg) as JsonObject;
-                                json1[DBConstant.VALUE_PATH] = videoPath;
-                                json1[DBConstant.VALUE_MOV_SIZE] = size;
-                                json1[DBConstant.VALUE_LENGTH] = Convert.ToInt32(Math.Round(totalMillisecond));
+                                msgJson = JsonNode.Parse(msg.Msg) as JsonObject;
+                                msgJson[DBConstant.VALUE_PATH] = videoPath;
+                                msgJson[DBConstant.VALUE_MOV_SIZE] = size;
+                                msgJson[DBConstant.VALUE_LENGTH] = Convert.ToInt32(Math.Round(totalMillisecond));
                                 DBManager.GetInstance().UpdateMessageStatusById(msg.ID, (int)DBManager.SendMsgStatus.PickVideo);
-                                DBManager.GetInstance().UpdateMessageById(msg.ID, json1.ToRelaxedJson());
-                                msg.Msg = json1.ToRelaxedJson();
-                                zipPassword = CommonUtil.GetStringFromJson(json1, DBConstant.VALUE__ZIP_PASSWORD);
+                                DBManager.GetInstance().UpdateMessageById(msg.ID, msgJson.ToRelaxedJson());
+                                msg.Msg = msgJson.ToRelaxedJson();
+                                zipPassword = CommonUtil.GetStringFromJson(msgJson, DBConstant.VALUE__ZIP_PASSWORD);
                                 videoPath = ZipUtil.DoZipFile(videoPath, zipPassword);
                                 thumbPath = ZipUtil.DoZipFile(thumbPath, zipPassword);
                                 UploadUtil.GetInstance().Add(chatroom, msg, FileType.VideoThumb, thumbPath, contact.AccountName);
@@ -165,22 +165,22 @@ namespace LorraRex.Messages
                                 return;
                             }
 
-                            json1 = JsonNode.Parse(msg.Msg) as JsonObject;
-                            string path1 = CommonUtil.GetStringFromJson(json1, DBConstant.VALUE_PATH);
-                            thumbPath = CommonUtil.GetStringFromJson(json1, DBConstant.VALUE_THUMB_PATH);
-                            zipPassword = CommonUtil.GetStringFromJson(json1, DBConstant.VALUE__ZIP_PASSWORD);
-                            if (path1 != string.Empty && thumbPath != string.Empty)
+                            msgJson = JsonNode.Parse(msg.Msg) as JsonObject;
+                            string videoPath = CommonUtil.GetStringFromJson(msgJson, DBConstant.VALUE_PATH);
+                            thumbPath = CommonUtil.GetStringFromJson(msgJson, DBConstant.VALUE_THUMB_PATH);
+                            zipPassword = CommonUtil.GetStringFromJson(msgJson, DBConstant.VALUE__ZIP_PASSWORD);
+                            if (videoPath != string.Empty && thumbPath != string.Empty)
                             {
                                 chatroom = new CompoundChatRoom(0, DataManager.GetInstance().GetChatRoomByID(msg.ChatRoomID), null);
-                                if (CommonUtil.GetStringFromJson(json1, DBConstant.VALUE_URL) == string.Empty)
+                                if (CommonUtil.GetStringFromJson(msgJson, DBConstant.VALUE_URL) == string.Empty)
                                 {
                                     thumbPath = ZipUtil.DoZipFile(thumbPath, zipPassword);
                                     UploadUtil.GetInstance().Add(chatroom, msg, FileType.VideoThumb, thumbPath, contact.AccountName);
                                 }
-                                if (CommonUtil.GetStringFromJson(json1, DBConstant.VALUE_URL) == string.Empty)
+                                if (CommonUtil.GetStringFromJson(msgJson, DBConstant.VALUE_URL) == string.Empty)
                                 {
-                                    path1 = ZipUtil.DoZipFile(path1, zipPassword);
-                                    UploadUtil.GetInstance().Add(chatroom, msg, FileType.Video, path1, contact.AccountName);
+                                    videoPath = ZipUtil.DoZipFile(videoPath, zipPassword);
+                                    UploadUtil.GetInstance().Add(chatroom, msg, FileType.Video, videoPath, contact.AccountName);
                                 }
                             }
                         }
@@ -189,17 +189,17 @@ namespace LorraRex.Messages
 
                 case (int)MqttMessage.MessageType.FILE:
                     {
-                        json1 = JsonNode.Parse(msg.Msg) as JsonObject;
-                        string fileName = json1[DBConstant.VALUE_NAME] == null ? "" : json1[DBConstant.VALUE_NAME].ToString();
+                        msgJson = JsonNode.Parse(msg.Msg) as JsonObject;
+                        string fileName = msgJson[DBConstant.VALUE_NAME] == null ? "" : msgJson[DBConstant.VALUE_NAME].ToString();
                         if (UploadUtil.CheckFileMsg(msg.OriMsg))
                         {
                             SendMessage("", contact, MqttMessage.MessageType.FILE, msgID);
                             return;
                         }
 
-                        json1 = JsonNode.Parse(msg.Msg) as JsonObject;
-                        path = CommonUtil.GetStringFromJson(json1, DBConstant.VALUE_PATH);
-                        string tempPath = CommonUtil.GetStringFromJson(json1, DBConstant.VALUE_NAME);
+                        msgJson = JsonNode.Parse(msg.Msg) as JsonObject;
+                        path = CommonUtil.GetStringFromJson(msgJson, DBConstant.VALUE_PATH);
+                        string tempPath = CommonUtil.GetStringFromJson(msgJson, DBConstant.VALUE_NAME);
                         if (!File.Exists(path))
                         {
                             if (File.Exists(tempPath))
@@ -217,16 +217,16 @@ namespace LorraRex.Messages
                             }
                             else
                             {
-                                if (json1[DBConstant.VALUE_PATH] != null)
+                                if (msgJson[DBConstant.VALUE_PATH] != null)
                                 {
-                                    json1[DBConstant.VALUE_PATH] = 1;
+                                    msgJson[DBConstant.VALUE_PATH] = 1;
                                 }
                                 else
                                 {
-                                    json1.Add(DBConstant.VALUE_PATH, 1);
+                                    msgJson.Add(DBConstant.VALUE_PATH, 1);
                                 }
-                                DBManager.GetInstance().UpdateMessageById(msg.ID, json1.ToRelaxedJson());
-                                msg.Msg = json1.ToRelaxedJson();
+                                DBManager.GetInstance().UpdateMessageById(msg.ID, msgJson.ToRelaxedJson());
+                                msg.Msg = msgJson.ToRelaxedJson();
                                 msg.Downloading = false;
                                 MqttEvent.GetInstance().DispatchMessageChange(contact.AccountName, msg);
                                 return;
@@ -237,10 +237,10 @@ namespace LorraRex.Messages
                         string fileName1 = info.Name;
                         zipPassword = SecureUtil.CreateAesKey();
                         string zipFile = ZipUtil.DoZipFile(path, zipPassword);
-                        json1[DBConstant.VALUE_PATH] = path;
-                        json1[DBConstant.VALUE__ZIP_PASSWORD] = zipPassword;
-                        msg.Msg = json1.ToRelaxedJson();
-                        DBManager.GetInstance().UpdateMessageById(msg.ID, json1.ToRelaxedJson());
+                        msgJson[DBConstant.VALUE_PATH] = path;
+                        msgJson[DBConstant.VALUE__ZIP_PASSWORD] = zipPassword;
+                        msg.Msg = msgJson.ToRelaxedJson();
+                        DBManager.GetInstance().UpdateMessageById(msg.ID, msgJson.ToRelaxedJson());
                         chatroom = new CompoundChatRoom(0, DataManager.GetInstance().GetChatRoomByID(msg.ChatRoomID), null);
                         UploadUtil.GetInstance().Add(chatroom, msg, FileType.File, zipFile, contact.AccountName);
                         break;

@@ -137,9 +137,9 @@ internal partial class SendMessageManager
             }
             else if (status == 0)
             {
-                foreach (SendMessageData data2 in messageDatas)
+                foreach (SendMessageData messageData in messageDatas)
                 {
-                    AddToResendMessage(data2);
+                    AddToResendMessage(messageData);
                 }
             }
             else if (status == 2 || status == 3 || status == 4)
@@ -148,9 +148,9 @@ internal partial class SendMessageManager
             }
             else if (status == 702 || status == 311)
             {
-                foreach (SendMessageData data2 in messageDatas)
+                foreach (SendMessageData messageData in messageDatas)
                 {
-                    HandleTopicRejected(data2);
+                    HandleTopicRejected(messageData);
                 }
             }
         }, (Exception error) =>
