@@ -24,7 +24,7 @@ namespace LorraRex.Util
         }
 
         Queue<DownloadEmojiTask> downloadTasks = new Queue<DownloadEmojiTask>();
-        static object obj = new object();
+        static object taskLock = new object();
         bool isCanceled = false;
         bool isBusy = false;
 
@@ -85,7 +85,7 @@ namespace LorraRex.Util
 
         public void Cancel(string url)
         {
-            lock (obj)
+            lock (taskLock)
             {
                 bool isFound = false;
                 foreach (DownloadEmojiTask item in downloadTasks)
@@ -110,7 +110,7 @@ namespace LorraRex.Util
         {
             ThreadPool.QueueUserWorkItem(oo =>
             {
-                lock (obj)
+                lock (taskLock)
                 {
                     bool isFound = false;
                     foreach (DownloadEmojiTask item in downloadTasks)
@@ -144,7 +144,7 @@ namespace LorraRex.Util
 
         public void Add(DownloadEmojiTask newTask)
         {
-            lock (obj)
+            lock (taskLock)
             {
                 bool isFound = false;
                 foreach (DownloadEmojiTask item in downloadTasks)
@@ -172,7 +172,7 @@ namespace LorraRex.Util
 
         public void KillMe()
         {
-            lock (obj)
+            lock (taskLock)
             {
                 downloadTasks.Clear();
             }
@@ -183,7 +183,7 @@ namespace LorraRex.Util
         {
             isBusy = true;
             DownloadEmojiTask item = null;
-            lock (obj)
+            lock (taskLock)
             {
                 if (downloadTasks.Count > 0)
                 {

@@ -30,7 +30,7 @@ namespace LorraRex.Util
         }
 
         Queue<DownloadSafeBoxTask> downloadTasks = new Queue<DownloadSafeBoxTask>();
-        static object obj = new object();
+        static object taskLock = new object();
         bool isBusy = false;
 
         OnCompleteHandler downloadSuccess = new OnCompleteHandler((message) =>
@@ -141,7 +141,7 @@ namespace LorraRex.Util
         {
             ThreadPool.QueueUserWorkItem(oo =>
             {
-                lock (obj)
+                lock (taskLock)
                 {
                     bool isFound = false;
                     foreach (DownloadSafeBoxTask item in downloadTasks)
@@ -173,7 +173,7 @@ namespace LorraRex.Util
 
         public void Add(DownloadSafeBoxTask newTask)
         {
-            lock (obj)
+            lock (taskLock)
             {
                 bool isFound = false;
                 foreach (DownloadSafeBoxTask item in downloadTasks)
@@ -201,7 +201,7 @@ namespace LorraRex.Util
 
         public void KillMe()
         {
-            lock (obj)
+            lock (taskLock)
             {
                 downloadTasks.Clear();
             }
@@ -211,7 +211,7 @@ namespace LorraRex.Util
         {
             isBusy = true;
             DownloadSafeBoxTask item = null;
-            lock (obj)
+            lock (taskLock)
             {
                 if (downloadTasks.Count > 0)
                 {

@@ -9,7 +9,7 @@ namespace LorraRex.Util
     internal class DownloadStickerUtil
     {
         private static DownloadStickerUtil instance;
-        private static readonly object obj = new object();
+        private static readonly object taskLock = new object();
 
         private readonly Queue<DownloadStickerTask> downloadTasks = new Queue<DownloadStickerTask>();
         private bool isBusy = false;
@@ -26,7 +26,7 @@ namespace LorraRex.Util
         {
             if (instance == null)
             {
-                lock (obj)
+                lock (taskLock)
                 {
                     if (instance == null)
                     {
@@ -42,7 +42,7 @@ namespace LorraRex.Util
             if (string.IsNullOrEmpty(url) || string.IsNullOrEmpty(path)) return;
             if (DataManager.GetInstance().CheckDownlaodImage(path)) return;
             DataManager.GetInstance().AddDownlaodImage(path);
-            lock (obj)
+            lock (taskLock)
             {
                 downloadTasks.Enqueue(new DownloadStickerTask() { Url = url, Path = path, ProductId = productId, StickerId = stickerId });
                 if (isBusy) return;
@@ -54,7 +54,7 @@ namespace LorraRex.Util
         private void DoDownload()
         {
             DownloadStickerTask task;
-            lock (obj)
+            lock (taskLock)
             {
                 if (downloadTasks.Count == 0)
                 {

@@ -17,7 +17,7 @@ namespace LorraRex.Util
     {
         private static DownloadUtil instance;
         private static long lastProgressTime = 0;
-        private static object obj = new object();
+        private static object taskLock = new object();
 
         private FileManager currentFileManager;
         private DownloadTask currentTask;
@@ -80,7 +80,7 @@ namespace LorraRex.Util
                         if (msgJson[LorraRex.Mqtt.MessageKeyConstant.VIDEO_ZIP_PASSWORD] != null)
                         {
                             //ต้องแกะ zip สำหรับภาพ pc ที่ไม่มี cache
-                            string tmp = saveAs;
+                            string zippedPath = saveAs;
                             if (!Directory.Exists(DataManager.GetInstance().GetFolder() + "_cache"))
                             {
                                 Directory.CreateDirectory(DataManager.GetInstance().GetFolder() + "_cache");
@@ -89,7 +89,7 @@ namespace LorraRex.Util
                             try
                             {
                                 string pass = msgJson[LorraRex.Mqtt.MessageKeyConstant.VIDEO_ZIP_PASSWORD].ToString();
-                                ZipUtil.ExtractFromZip(tmp, saveAs, pass);
+                                ZipUtil.ExtractFromZip(zippedPath, saveAs, pass);
                             }
                             catch (Exception)
                             {
@@ -146,7 +146,7 @@ namespace LorraRex.Util
                     {
                         if (msgJson[LorraRex.Mqtt.MessageKeyConstant.VIDEO_ZIP_PASSWORD] != null)
                         {
-                            string tmp = saveAs;
+                            string zippedPath = saveAs;
                             if (!Directory.Exists(DataManager.GetInstance().GetFolder() + "_cache"))
                             {
                                 Directory.CreateDirectory(DataManager.GetInstance().GetFolder() + "_cache");
@@ -156,7 +156,7 @@ namespace LorraRex.Util
                             string pass = msgJson[LorraRex.Mqtt.MessageKeyConstant.VIDEO_ZIP_PASSWORD].ToString();
                             try
                             {
-                                ZipUtil.ExtractFromZip(tmp, outputPath, pass);
+                                ZipUtil.ExtractFromZip(zippedPath, outputPath, pass);
                             }
                             catch (Exception)
                             {
@@ -213,12 +213,12 @@ namespace LorraRex.Util
                     {
                         if (msgJson[LorraRex.Mqtt.MessageKeyConstant.VIDEO_ZIP_PASSWORD] != null)
                         {
-                            string tmp = saveAs;
+                            string zippedPath = saveAs;
                             saveAs = DataManager.GetInstance().GetFolder() + "\\tmp_" + CommonUtil.GetRandomStr(32) + ".mp4";
                             try
                             {
                                 string pass = msgJson[LorraRex.Mqtt.MessageKeyConstant.VIDEO_ZIP_PASSWORD].ToString();
-                                ZipUtil.ExtractFromZip(tmp, saveAs, pass);
+                                ZipUtil.ExtractFromZip(zippedPath, saveAs, pass);
                             }
                             catch (Exception)
                             {
@@ -279,14 +279,14 @@ namespace LorraRex.Util
                     {
                         if (msgJson[LorraRex.Mqtt.MessageKeyConstant.VIDEO_ZIP_PASSWORD] != null)
                         {
-                            string tmp = saveAs;
+                            string zippedPath = saveAs;
                             saveAs = DataManager.GetInstance().GetFolder() + "\\" + msg.ID + "." + task.FileKey + ".temp";
                             if (File.Exists(saveAs) == false || new FileInfo(saveAs).Length == 0)
                             {
                                 try
                                 {
                                     string pass = msgJson[LorraRex.Mqtt.MessageKeyConstant.VIDEO_ZIP_PASSWORD].ToString();
-                                    ZipUtil.ExtractFromZip(tmp, saveAs, pass);
+                                    ZipUtil.ExtractFromZip(zippedPath, saveAs, pass);
                                 }
                                 catch (Exception)
                                 {
@@ -511,7 +511,7 @@ namespace LorraRex.Util
                         if (msgJson[LorraRex.Mqtt.MessageKeyConstant.VIDEO_ZIP_PASSWORD] != null)
                         {
                             //ต้องแกะ zip สำหรับภาพ pc ที่ไม่มี cache
-                            string tmp = saveAs;
+                            string zippedPath = saveAs;
                             if (!Directory.Exists(DataManager.GetInstance().GetFolder() + "_cache"))
                             {
                                 Directory.CreateDirectory(DataManager.GetInstance().GetFolder() + "_cache");
@@ -520,7 +520,7 @@ namespace LorraRex.Util
                             try
                             {
                                 string pass = msgJson[LorraRex.Mqtt.MessageKeyConstant.VIDEO_ZIP_PASSWORD].ToString();
-                                ZipUtil.ExtractFromZip(tmp, saveAs, pass);
+                                ZipUtil.ExtractFromZip(zippedPath, saveAs, pass);
                             }
                             catch (Exception)
                             {
@@ -577,7 +577,7 @@ namespace LorraRex.Util
                     {
                         if (msgJson[LorraRex.Mqtt.MessageKeyConstant.VIDEO_ZIP_PASSWORD] != null)
                         {
-                            string tmp = saveAs;
+                            string zippedPath = saveAs;
                             if (!Directory.Exists(DataManager.GetInstance().GetFolder() + "_cache"))
                             {
                                 Directory.CreateDirectory(DataManager.GetInstance().GetFolder() + "_cache");
@@ -587,7 +587,7 @@ namespace LorraRex.Util
                             string pass = msgJson[LorraRex.Mqtt.MessageKeyConstant.VIDEO_ZIP_PASSWORD].ToString();
                             try
                             {
-                                ZipUtil.ExtractFromZip(tmp, outputPath, pass);
+                                ZipUtil.ExtractFromZip(zippedPath, outputPath, pass);
                             }
                             catch (Exception)
                             {
@@ -644,12 +644,12 @@ namespace LorraRex.Util
                     {
                         if (msgJson[LorraRex.Mqtt.MessageKeyConstant.VIDEO_ZIP_PASSWORD] != null)
                         {
-                            string tmp = saveAs;
+                            string zippedPath = saveAs;
                             saveAs = DataManager.GetInstance().GetFolder() + "\\tmp_" + CommonUtil.GetRandomStr(32) + ".mp4";
                             try
                             {
                                 string pass = msgJson[LorraRex.Mqtt.MessageKeyConstant.VIDEO_ZIP_PASSWORD].ToString();
-                                ZipUtil.ExtractFromZip(tmp, saveAs, pass);
+                                ZipUtil.ExtractFromZip(zippedPath, saveAs, pass);
                             }
                             catch (Exception)
                             {
@@ -710,14 +710,14 @@ namespace LorraRex.Util
                     {
                         if (msgJson[LorraRex.Mqtt.MessageKeyConstant.VIDEO_ZIP_PASSWORD] != null)
                         {
-                            string tmp = saveAs;
+                            string zippedPath = saveAs;
                             saveAs = DataManager.GetInstance().GetFolder() + "\\" + msg.ID + "." + task.FileKey + ".temp";
                             if (File.Exists(saveAs) == false || new FileInfo(saveAs).Length == 0)
                             {
                                 try
                                 {
                                     string pass = msgJson[LorraRex.Mqtt.MessageKeyConstant.VIDEO_ZIP_PASSWORD].ToString();
-                                    ZipUtil.ExtractFromZip(tmp, saveAs, pass);
+                                    ZipUtil.ExtractFromZip(zippedPath, saveAs, pass);
                                 }
                                 catch (Exception)
                                 {
@@ -930,7 +930,7 @@ namespace LorraRex.Util
                         if (msgJson[LorraRex.Mqtt.MessageKeyConstant.VIDEO_ZIP_PASSWORD] != null)
                         {
                             //ต้องแกะ zip สำหรับภาพ pc ที่ไม่มี cache
-                            string tmp = saveAs;
+                            string zippedPath = saveAs;
                             if (!Directory.Exists(DataManager.GetInstance().GetFolder() + "_cache"))
                             {
                                 Directory.CreateDirectory(DataManager.GetInstance().GetFolder() + "_cache");
@@ -939,7 +939,7 @@ namespace LorraRex.Util
                             try
                             {
                                 string pass = msgJson[LorraRex.Mqtt.MessageKeyConstant.VIDEO_ZIP_PASSWORD].ToString();
-                                ZipUtil.ExtractFromZip(tmp, saveAs, pass);
+                                ZipUtil.ExtractFromZip(zippedPath, saveAs, pass);
                             }
                             catch (Exception)
                             {
@@ -1006,7 +1006,7 @@ namespace LorraRex.Util
                     {
                         if (msgJson[LorraRex.Mqtt.MessageKeyConstant.VIDEO_ZIP_PASSWORD] != null)
                         {
-                            string tmp = saveAs;
+                            string zippedPath = saveAs;
                             if (!Directory.Exists(DataManager.GetInstance().GetFolder() + "_cache"))
                             {
                                 Directory.CreateDirectory(DataManager.GetInstance().GetFolder() + "_cache");
@@ -1016,7 +1016,7 @@ namespace LorraRex.Util
                             string pass = msgJson[LorraRex.Mqtt.MessageKeyConstant.VIDEO_ZIP_PASSWORD].ToString();
                             try
                             {
-                                ZipUtil.ExtractFromZip(tmp, outputPath, pass);
+                                ZipUtil.ExtractFromZip(zippedPath, outputPath, pass);
                             }
                             catch (Exception)
                             {
@@ -1083,14 +1083,14 @@ namespace LorraRex.Util
                     {
                         if (msgJson[LorraRex.Mqtt.MessageKeyConstant.VIDEO_ZIP_PASSWORD] != null)
                         {
-                            string tmp = saveAs;
+                            string zippedPath = saveAs;
                             saveAs = DataManager.GetInstance().GetFolder() + "\\" + (msg.IsGroup ? "" : "") + msg.ID + "." + task.FileKey + ".temp";
                             if (File.Exists(saveAs) == false || new FileInfo(saveAs).Length == 0)
                             {
                                 try
                                 {
                                     string pass = msgJson[LorraRex.Mqtt.MessageKeyConstant.VIDEO_ZIP_PASSWORD].ToString();
-                                    ZipUtil.ExtractFromZip(tmp, saveAs, pass);
+                                    ZipUtil.ExtractFromZip(zippedPath, saveAs, pass);
                                 }
                                 catch (Exception)
                                 {
@@ -1178,14 +1178,14 @@ namespace LorraRex.Util
                     {
                         if (msgJson[LorraRex.Mqtt.MessageKeyConstant.VIDEO_ZIP_PASSWORD] != null)
                         {
-                            string tmp = saveAs;
+                            string zippedPath = saveAs;
                             saveAs = DataManager.GetInstance().GetFolder() + "\\" + (msg.IsGroup ? "" : "") + msg.RowId + "." + task.FileKey + ".temp";
                             if (File.Exists(saveAs) == false || new FileInfo(saveAs).Length == 0)
                             {
                                 try
                                 {
                                     string pass = msgJson[LorraRex.Mqtt.MessageKeyConstant.VIDEO_ZIP_PASSWORD].ToString();
-                                    ZipUtil.ExtractFromZip(tmp, saveAs, pass);
+                                    ZipUtil.ExtractFromZip(zippedPath, saveAs, pass);
                                 }
                                 catch (Exception)
                                 {
@@ -1542,7 +1542,7 @@ namespace LorraRex.Util
         //SubView - Cancel ไม่กดมาจาก button
         public void Cancel(object message, string fileKey)
         {
-            lock (obj)
+            lock (taskLock)
             {
                 bool isCurrentTask = false;
                 //ยกเลิก task ปัจจุบัน
@@ -1622,7 +1622,7 @@ namespace LorraRex.Util
         {
             ThreadPool.QueueUserWorkItem(oo =>
             {
-                lock (obj)
+                lock (taskLock)
                 {
                     //ป้องกันดาวน์ซ้ำ
                     bool isSameTask = CheckIsSameTask(message, fileKey, currentTask);
@@ -1696,7 +1696,7 @@ namespace LorraRex.Util
 
         public void Add(DownloadTask newTask)
         {
-            lock (obj)
+            lock (taskLock)
             {
                 bool isSameTask = false;
                 foreach (DownloadTask oldTask in downloadTasks)
@@ -1756,7 +1756,7 @@ namespace LorraRex.Util
 
         public void KillMe()
         {
-            lock (obj)
+            lock (taskLock)
             {
                 downloadTasks.Clear();
             }
@@ -1925,7 +1925,7 @@ namespace LorraRex.Util
         private void DoDownload()
         {
             DownloadTask task = null;
-            lock (obj)
+            lock (taskLock)
             {
                 if (downloadTasks.Count > 0)
                 {

@@ -32,7 +32,7 @@ namespace LorraRex.Util
         {
             ThreadPool.QueueUserWorkItem(oo =>
             {
-                lock (obj)
+                lock (taskLock)
                 {
                     foreach (var path in pathList)
                     {
@@ -70,7 +70,7 @@ namespace LorraRex.Util
         {
             ThreadPool.QueueUserWorkItem(oo =>
             {
-                lock (obj)
+                lock (taskLock)
                 {
                     bool isExist = false;
                     foreach (var task in loadImageTasks)
@@ -103,7 +103,7 @@ namespace LorraRex.Util
 
         public void Add(LoadImageTask newTask)
         {
-            lock (obj)
+            lock (taskLock)
             {
                 bool isExist = false;
                 foreach (var task in loadImageTasks)
@@ -134,7 +134,7 @@ namespace LorraRex.Util
         {
             isBusy = true;
             LoadImageTask task = null;
-            lock (obj)
+            lock (taskLock)
             {
                 if (loadImageTasks.Count > 0)
                 {
@@ -305,7 +305,7 @@ namespace LorraRex.Util
             }
             return source;
         }
-        private static object obj = new object();
+        private static object taskLock = new object();
 
         public class LoadImageTask
         {

@@ -22,7 +22,7 @@ namespace LorraRex.Util
         private const string DESCRIPTION_MATCH_PATTERN = "<meta\\s+property=\"og:description\"[\\s*name=\"og:description\"]*\\s*content\\s*=\\s*\"(?<Description>[^<>\"]*)\"";
         private const int DESCRIPTION_MAX_LENGTH = 100;
 
-        private static object obj = new object();
+        private static object taskLock = new object();
 
         private static ParseLinkUtil instance;
         public static ParseLinkUtil GetInstance()
@@ -50,7 +50,7 @@ namespace LorraRex.Util
         public void Add(BaseMessage message)
         {
             ThreadPool.QueueUserWorkItem((oo) => {
-                lock (obj)
+                lock (taskLock)
                 {
                     bool isMessageExists = false;
                     if (CurrentTask != null)
@@ -129,7 +129,7 @@ namespace LorraRex.Util
             isBusy = true;
             CurrentTask = null;
 
-            lock (obj)
+            lock (taskLock)
             {
                 if (parseLinkTasks.Count > 0)
                 {
