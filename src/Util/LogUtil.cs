@@ -86,8 +86,8 @@ namespace LorraRex.Util
         }
         public void Debug(Type type, string log)
         {
-            string text = ConstantUtil.EnCryp(log);
-            GetLogger(type).Debug(text);
+            string encryptedLog = ConstantUtil.EnCryp(log);
+            GetLogger(type).Debug(encryptedLog);
         }
 
         public void DebugWithStackTrace(Type type, string message)
@@ -106,18 +106,18 @@ namespace LorraRex.Util
 
             // 将方法名连接成字符串，并添加传入的消息  
             string logMessage = message + "\n" + string.Join("\n", log);
-            string text = ConstantUtil.EnCryp(logMessage);
-            GetLogger(type).Debug(text);
+            string encryptedLog = ConstantUtil.EnCryp(logMessage);
+            GetLogger(type).Debug(encryptedLog);
         }
         public void Error(Type type, string log)
         {
-            string text = ConstantUtil.EnCryp(log);
-            GetLogger(type).Error(text);
+            string encryptedLog = ConstantUtil.EnCryp(log);
+            GetLogger(type).Error(encryptedLog);
         }
         public void Error(string name, string log)
         {
-            string text = ConstantUtil.EnCryp(log);
-            GetLogger(name).Error(text);
+            string encryptedLog = ConstantUtil.EnCryp(log);
+            GetLogger(name).Error(encryptedLog);
         }
         public void Error(Exception e)
         {
@@ -125,23 +125,23 @@ namespace LorraRex.Util
         }
         public void Info(Type type, string log)
         {
-            string text = ConstantUtil.EnCryp(log);
-            GetLogger(type).Info(text);
+            string encryptedLog = ConstantUtil.EnCryp(log);
+            GetLogger(type).Info(encryptedLog);
         }
         public void Info(string name, string log)
         {
-            string text = ConstantUtil.EnCryp(log);
-            GetLogger(name).Info(text);
+            string encryptedLog = ConstantUtil.EnCryp(log);
+            GetLogger(name).Info(encryptedLog);
         }
         public void Warn(Type type, string log)
         {
-            string text = ConstantUtil.EnCryp(log);
-            GetLogger(type).Warn(text);
+            string encryptedLog = ConstantUtil.EnCryp(log);
+            GetLogger(type).Warn(encryptedLog);
         }
         public void Warn(string name, string log)
         {
-            string text = ConstantUtil.EnCryp(log);
-            GetLogger(name).Warn(text);
+            string encryptedLog = ConstantUtil.EnCryp(log);
+            GetLogger(name).Warn(encryptedLog);
         }
 
         public void HandleLog(Type type, string log)
@@ -190,8 +190,8 @@ namespace LorraRex.Util
 
         public void Debug(Type type, string log, int level)
         {
-            string text = ConstantUtil.EnCryp(log);
-            GetLogger(type).Debug(text);
+            string encryptedLog = ConstantUtil.EnCryp(log);
+            GetLogger(type).Debug(encryptedLog);
         }
     }
 }
