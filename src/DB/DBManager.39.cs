@@ -139,7 +139,7 @@ namespace LorraRex.DB
         }
         public QuoteMessage GetQuoteMessageFromReader(SQLiteDataReader dataReader, bool isAlbumMedia)
         {
-            QuoteMessage quoteMessage = new QuoteMessage(
+            return new QuoteMessage(
                     long.Parse(dataReader[ChatMedia.KEY_ID].ToString()),
                     dataReader[isAlbumMedia ? ChatAlbumMedia.KEY_HASH : ChatMedia.KEY_HASH].ToString(),
                     dataReader[ChatMedia.KEY_NAME].ToString(),
@@ -147,11 +147,10 @@ namespace LorraRex.DB
                     int.Parse(dataReader[ChatMedia.KEY_HEIGHT].ToString()),
                     long.Parse(dataReader[ChatAlbumMedia.KEY_HASH].ToString())
                     );
-            return quoteMessage;
         }
         public QuoteMessage GetQuoteMessageFromDictionary(Dictionary<string, Value> rowMap, bool isAlbumMedia)
         {
-            QuoteMessage quoteMessage = new QuoteMessage(
+            return new QuoteMessage(
                     GetLongValue(rowMap[ChatMedia.KEY_ID]),
                     GetStringValue(rowMap[isAlbumMedia ? ChatAlbumMedia.KEY_HASH : ChatMedia.KEY_HASH]),
                     GetStringValue(rowMap[ChatMedia.KEY_NAME]),
@@ -159,7 +158,6 @@ namespace LorraRex.DB
                     GetIntValue(rowMap[ChatMedia.KEY_HEIGHT]),
                     GetLongValue(rowMap[ChatAlbumMedia.KEY_HASH])
                     );
-            return quoteMessage;
         }
     }
 }

@@ -13,7 +13,7 @@ namespace LorraRex.DB
     {
         public BroadcastMessage GetBroadcastMessageFromDictionary(Dictionary<string, Value> rowMap)
         {
-            BroadcastMessage message = new BroadcastMessage(GetLongValue(rowMap["idx"]),
+            return new BroadcastMessage(GetLongValue(rowMap["idx"]),
                 GetLongValue(rowMap["chanidx"]),
                 GetStringValue(rowMap["msg_id"]),
                 GetStringValue(rowMap["sender_id"]),
@@ -38,7 +38,6 @@ namespace LorraRex.DB
                 GetStringValue(rowMap["send_type"]),
                 GetLongValue(rowMap["msgidx"]),
                 GetLongValue(rowMap["send_type"]));
-            return message;
         }
 
         public GroupMessage GetGroupMessageFromReader(SQLiteCommand command, SQLiteDataReader dataReader)

@@ -104,44 +104,38 @@ namespace LorraRex.DB
 
         private ScheduleMessage GetScheduleMessageFromReader(SQLiteDataReader dataReader)
         {
-            ScheduleMessage scheduleMessage = new ScheduleMessage(dataReader["task_id"].ToString(), long.Parse(dataReader["create_time"].ToString()), int.Parse(dataReader["create_time"].ToString()),
+            return new ScheduleMessage(dataReader["task_id"].ToString(), long.Parse(dataReader["create_time"].ToString()), int.Parse(dataReader["create_time"].ToString()),
                 dataReader["msg"].ToString(), long.Parse(dataReader["chatroom_id"].ToString()), long.Parse(dataReader["create_time"].ToString()), false);
-            return scheduleMessage;
         }
 
         private ScheduleMessage GetScheduleMessageFromDictionary(Dictionary<string, WelsaLin.Value> rowMap)
         {
-            ScheduleMessage scheduleMessage = new ScheduleMessage(
+            return new ScheduleMessage(
                 GetStringValue(rowMap["task_id"]), GetLongValue(rowMap["create_time"]), GetIntValue(rowMap["create_time"]),
                 GetStringValue(rowMap["msg"]), GetLongValue(rowMap["chatroom_id"]), GetLongValue(rowMap["create_time"]), false);
-            return scheduleMessage;
         }
 
         private ScheduleMessage GetGroupScheduleMessageFromReader(SQLiteDataReader dataReader)
         {
-            ScheduleMessage scheduleMessage = new ScheduleMessage(dataReader[DBSchema.SCHEDULE_GROUP_MESSAGE_TASK_ID].ToString(), long.Parse(dataReader[DBSchema.SCHEDULE_GROUP_MESSAGE_GROUP_ID].ToString()), int.Parse(dataReader[DBSchema.SCHEDULE_GROUP_MESSAGE_TYPE].ToString()),
+            return new ScheduleMessage(dataReader[DBSchema.SCHEDULE_GROUP_MESSAGE_TASK_ID].ToString(), long.Parse(dataReader[DBSchema.SCHEDULE_GROUP_MESSAGE_GROUP_ID].ToString()), int.Parse(dataReader[DBSchema.SCHEDULE_GROUP_MESSAGE_TYPE].ToString()),
                 dataReader[DBSchema.SCHEDULE_GROUP_MESSAGE_MSG].ToString(), long.Parse(dataReader[DBSchema.SCHEDULE_GROUP_MESSAGE_CREATE_TIME].ToString()), long.Parse(dataReader[DBSchema.SCHEDULE_GROUP_MESSAGE_TASK_TIME].ToString()), true);
-            return scheduleMessage;
         }
 
         private ScheduleMessage GetGroupScheduleMessageFromDictionary(Dictionary<string, WelsaLin.Value> rowMap)
         {
-            ScheduleMessage scheduleMessage = new ScheduleMessage(
+            return new ScheduleMessage(
                 GetStringValue(rowMap[DBSchema.SCHEDULE_GROUP_MESSAGE_TASK_ID]), GetLongValue(rowMap[DBSchema.SCHEDULE_GROUP_MESSAGE_GROUP_ID]), GetIntValue(rowMap[DBSchema.SCHEDULE_GROUP_MESSAGE_TYPE]),
                 GetStringValue(rowMap[DBSchema.SCHEDULE_GROUP_MESSAGE_MSG]), GetLongValue(rowMap[DBSchema.SCHEDULE_GROUP_MESSAGE_CREATE_TIME]), GetLongValue(rowMap[DBSchema.SCHEDULE_GROUP_MESSAGE_TASK_TIME]), true);
-            return scheduleMessage;
         }
 
         private TagData GetTagDataFromReader(SQLiteDataReader dataReader)
         {
-            TagData tagData = new TagData(long.Parse(dataReader[DBSchema.TAG_ID].ToString()), dataReader[DBSchema.TAG_NAME].ToString(), int.Parse(dataReader[DBSchema.TAG_MEMBER_COUNT].ToString()), int.Parse(dataReader[DBSchema.TAG_STATUS].ToString()));
-            return tagData;
+            return new TagData(long.Parse(dataReader[DBSchema.TAG_ID].ToString()), dataReader[DBSchema.TAG_NAME].ToString(), int.Parse(dataReader[DBSchema.TAG_MEMBER_COUNT].ToString()), int.Parse(dataReader[DBSchema.TAG_STATUS].ToString()));
         }
 
         private TagData GetTagDataFromDictionary(Dictionary<string, WelsaLin.Value> rowMap)
         {
-            TagData tagData = new TagData(GetLongValue(rowMap[DBSchema.TAG_ID]), GetStringValue(rowMap[DBSchema.TAG_NAME]), GetIntValue(rowMap[DBSchema.TAG_MEMBER_COUNT]), GetIntValue(rowMap[DBSchema.TAG_STATUS]));
-            return tagData;
+            return new TagData(GetLongValue(rowMap[DBSchema.TAG_ID]), GetStringValue(rowMap[DBSchema.TAG_NAME]), GetIntValue(rowMap[DBSchema.TAG_MEMBER_COUNT]), GetIntValue(rowMap[DBSchema.TAG_STATUS]));
         }
 
         private TagContactData GetTagContactDataFromReader(SQLiteDataReader dataReader)
@@ -156,8 +150,7 @@ namespace LorraRex.DB
             }
             catch { }
 
-            TagContactData tagContactData = new TagContactData(long.Parse(dataReader[DBSchema.TAG_CONTACT_ID].ToString()), dataReader[DBSchema.TAG_CONTACT_USER_NAME].ToString(), long.Parse(dataReader[DBSchema.TAG_CONTACT_USER_ID].ToString()), contactType, int.Parse(dataReader[DBSchema.TAG_STATUS].ToString()), groupId, favoriteId == 0 ? false : true);
-            return tagContactData;
+            return new TagContactData(long.Parse(dataReader[DBSchema.TAG_CONTACT_ID].ToString()), dataReader[DBSchema.TAG_CONTACT_USER_NAME].ToString(), long.Parse(dataReader[DBSchema.TAG_CONTACT_USER_ID].ToString()), contactType, int.Parse(dataReader[DBSchema.TAG_STATUS].ToString()), groupId, favoriteId == 0 ? false : true);
         }
 
 

@@ -33,54 +33,45 @@ namespace LorraRex.DB
             catch
             {
             }
-            TagContactData retData = new(GetLongValue(rowMap[DBSchema.TAG_CONTACT_ID]), GetStringValue(rowMap[DBSchema.TAG_CONTACT_USER_NAME]), GetLongValue(rowMap[DBSchema.TAG_CONTACT_USER_ID]), type, GetIntValue(rowMap[DBSchema.TAG_STATUS]), deleted, changed == 0 ? false : true);
-            return retData;
+            return new(GetLongValue(rowMap[DBSchema.TAG_CONTACT_ID]), GetStringValue(rowMap[DBSchema.TAG_CONTACT_USER_NAME]), GetLongValue(rowMap[DBSchema.TAG_CONTACT_USER_ID]), type, GetIntValue(rowMap[DBSchema.TAG_STATUS]), deleted, changed == 0 ? false : true);
         }
         private UnfinishedTaskData GetUnfinishedTaskDataFromReader(SQLiteDataReader dataReader)
         {
-            UnfinishedTaskData retData = new(long.Parse(dataReader[DBSchema.UNFINISHED_TASK_FIELD_TASK_ID].ToString()), int.Parse(dataReader[DBSchema.UNFINISHED_TASK_FIELD_TYPE].ToString()), dataReader[DBSchema.UNFINISHED_TASK_FIELD_JSON].ToString());
-            return retData;
+            return new(long.Parse(dataReader[DBSchema.UNFINISHED_TASK_FIELD_TASK_ID].ToString()), int.Parse(dataReader[DBSchema.UNFINISHED_TASK_FIELD_TYPE].ToString()), dataReader[DBSchema.UNFINISHED_TASK_FIELD_JSON].ToString());
         }
 
         private UnfinishedTaskData GetUnfinishedTaskDataFromDictionary(Dictionary<String, Value> rowMap)
         {
-            UnfinishedTaskData retData = new(GetLongValue(rowMap[DBSchema.UNFINISHED_TASK_FIELD_TASK_ID]), GetIntValue(rowMap[DBSchema.UNFINISHED_TASK_FIELD_TYPE]), GetStringValue(rowMap[DBSchema.UNFINISHED_TASK_FIELD_JSON]));
-            return retData;
+            return new(GetLongValue(rowMap[DBSchema.UNFINISHED_TASK_FIELD_TASK_ID]), GetIntValue(rowMap[DBSchema.UNFINISHED_TASK_FIELD_TYPE]), GetStringValue(rowMap[DBSchema.UNFINISHED_TASK_FIELD_JSON]));
         }
 
         private SafeBoxMessage GetSafeBoxMessageFromReader(SQLiteDataReader dataReader)
         {
-            SafeBoxMessage retData = new(long.Parse(dataReader[DBSchema.SAFE_BOX_MESSAGE_ID].ToString()), long.Parse(dataReader[DBSchema.SAFE_BOX_FIELD_USER_ID].ToString()), long.Parse(dataReader[DBSchema.SAFE_BOX_MEMBER_ID].ToString()), int.Parse(dataReader[DBSchema.SAFE_BOX_MESSAGE_FIELD_IS_MY_MESSAGE].ToString()), dataReader[DBSchema.SAFE_BOX_MESSAGE_FIELD_TYPE].ToString(), long.Parse(dataReader[DBSchema.SAFE_BOX_MESSAGE_FIELD_TIME].ToString()), int.Parse(dataReader[DBSchema.SAFE_BOX_MESSAGE_FIELD_STATUS].ToString()), dataReader[DBSchema.SAFE_BOX_MESSAGE_FIELD_DATA].ToString(), long.Parse(dataReader[DBSchema.SAFE_BOX_MEMBER_ID].ToString()));
-            return retData;
+            return new(long.Parse(dataReader[DBSchema.SAFE_BOX_MESSAGE_ID].ToString()), long.Parse(dataReader[DBSchema.SAFE_BOX_FIELD_USER_ID].ToString()), long.Parse(dataReader[DBSchema.SAFE_BOX_MEMBER_ID].ToString()), int.Parse(dataReader[DBSchema.SAFE_BOX_MESSAGE_FIELD_IS_MY_MESSAGE].ToString()), dataReader[DBSchema.SAFE_BOX_MESSAGE_FIELD_TYPE].ToString(), long.Parse(dataReader[DBSchema.SAFE_BOX_MESSAGE_FIELD_TIME].ToString()), int.Parse(dataReader[DBSchema.SAFE_BOX_MESSAGE_FIELD_STATUS].ToString()), dataReader[DBSchema.SAFE_BOX_MESSAGE_FIELD_DATA].ToString(), long.Parse(dataReader[DBSchema.SAFE_BOX_MEMBER_ID].ToString()));
         }
 
 
         private SafeBoxMessage GetSafeBoxMessageFromDictionary(Dictionary<String, Value> rowMap)
         {
-            SafeBoxMessage retData = new(GetLongValue(rowMap[DBSchema.SAFE_BOX_MESSAGE_ID]), GetLongValue(rowMap[DBSchema.SAFE_BOX_FIELD_USER_ID]), GetLongValue(rowMap[DBSchema.SAFE_BOX_MEMBER_ID]), GetIntValue(rowMap[DBSchema.SAFE_BOX_MESSAGE_FIELD_IS_MY_MESSAGE]), GetStringValue(rowMap[DBSchema.SAFE_BOX_MESSAGE_FIELD_TYPE]), GetLongValue(rowMap[DBSchema.SAFE_BOX_MESSAGE_FIELD_TIME]), GetIntValue(rowMap[DBSchema.SAFE_BOX_MESSAGE_FIELD_STATUS]), GetStringValue(rowMap[DBSchema.SAFE_BOX_MESSAGE_FIELD_DATA]), GetLongValue(rowMap[DBSchema.SAFE_BOX_MEMBER_ID]));
-            return retData;
+            return new(GetLongValue(rowMap[DBSchema.SAFE_BOX_MESSAGE_ID]), GetLongValue(rowMap[DBSchema.SAFE_BOX_FIELD_USER_ID]), GetLongValue(rowMap[DBSchema.SAFE_BOX_MEMBER_ID]), GetIntValue(rowMap[DBSchema.SAFE_BOX_MESSAGE_FIELD_IS_MY_MESSAGE]), GetStringValue(rowMap[DBSchema.SAFE_BOX_MESSAGE_FIELD_TYPE]), GetLongValue(rowMap[DBSchema.SAFE_BOX_MESSAGE_FIELD_TIME]), GetIntValue(rowMap[DBSchema.SAFE_BOX_MESSAGE_FIELD_STATUS]), GetStringValue(rowMap[DBSchema.SAFE_BOX_MESSAGE_FIELD_DATA]), GetLongValue(rowMap[DBSchema.SAFE_BOX_MEMBER_ID]));
         }
         private UrlLinkData GetUrlLinkDataFromReader(SQLiteDataReader dataReader)
         {
-            UrlLinkData retData = new(dataReader[DBSchema.URL_LINK_FIELD_LINK_URL].ToString(), dataReader[DBSchema.URL_LINK_FIELD_THUMBNAIL_URL].ToString(),  dataReader[DBSchema.URL_LINK_FIELD_THUMBNAIL_VIDEO_URL].ToString(), dataReader[DBSchema.URL_LINK_FIELD_TITLE].ToString(), long.Parse(dataReader[DBSchema.URL_LINK_FIELD_THUMBNAIL_VIDEO_URL].ToString()));
-            return retData;
+            return new(dataReader[DBSchema.URL_LINK_FIELD_LINK_URL].ToString(), dataReader[DBSchema.URL_LINK_FIELD_THUMBNAIL_URL].ToString(),  dataReader[DBSchema.URL_LINK_FIELD_THUMBNAIL_VIDEO_URL].ToString(), dataReader[DBSchema.URL_LINK_FIELD_TITLE].ToString(), long.Parse(dataReader[DBSchema.URL_LINK_FIELD_THUMBNAIL_VIDEO_URL].ToString()));
         }
         private UrlLinkData GetUrlLinkDataFromDictionary(Dictionary<String, Value> rowMap)
         {
-            UrlLinkData retData = new(GetStringValue(rowMap[DBSchema.URL_LINK_FIELD_LINK_URL]), GetStringValue(rowMap[DBSchema.URL_LINK_FIELD_THUMBNAIL_URL]), GetStringValue(rowMap[DBSchema.URL_LINK_FIELD_THUMBNAIL_VIDEO_URL]), GetStringValue(rowMap[DBSchema.URL_LINK_FIELD_TITLE]), GetLongValue(rowMap[DBSchema.URL_LINK_FIELD_THUMBNAIL_VIDEO_URL]));
-            return retData;
+            return new(GetStringValue(rowMap[DBSchema.URL_LINK_FIELD_LINK_URL]), GetStringValue(rowMap[DBSchema.URL_LINK_FIELD_THUMBNAIL_URL]), GetStringValue(rowMap[DBSchema.URL_LINK_FIELD_THUMBNAIL_VIDEO_URL]), GetStringValue(rowMap[DBSchema.URL_LINK_FIELD_TITLE]), GetLongValue(rowMap[DBSchema.URL_LINK_FIELD_THUMBNAIL_VIDEO_URL]));
         }
 
         private FeedbackMessage GetFeedbackMessageFromReader(SQLiteDataReader dataReader, bool isGroup)
         {
-            FeedbackMessage retData = new(long.Parse(dataReader[DBSchema.FEEDBACK_MESSAGE_FIELD_MSGID].ToString()), long.Parse(isGroup ? dataReader[DBSchema.FEEDBACK_MESSAGE_FIELD_GROUP_ID].ToString() : dataReader[DBSchema.FEEDBACK_MESSAGE_FIELD_RECEIVER].ToString()), int.Parse(dataReader[DBSchema.FEEDBACK_MESSAGE_FIELD_DATA_MESSAGE_ID].ToString()), int.Parse(dataReader[DBSchema.FEEDBACK_MESSAGE_FIELD_SERVER_MESSAGE_ID].ToString()), dataReader[DBSchema.FEEDBACK_MESSAGE_FIELD_DATA].ToString(), long.Parse(dataReader[DBSchema.FEEDBACK_MESSAGE_END_USER].ToString()), long.Parse(dataReader[DBSchema.FEEDBACK_MESSAGE_FIELD_GROUP_MESSAGE_INDEX].ToString()), dataReader[DBSchema.FEEDBACK_MESSAGE_FIELD_SENDER].ToString(), long.Parse(dataReader[DBSchema.FEEDBACK_MESSAGE_FIELD_SENDTIME].ToString()), isGroup);
-            return retData;
+            return new(long.Parse(dataReader[DBSchema.FEEDBACK_MESSAGE_FIELD_MSGID].ToString()), long.Parse(isGroup ? dataReader[DBSchema.FEEDBACK_MESSAGE_FIELD_GROUP_ID].ToString() : dataReader[DBSchema.FEEDBACK_MESSAGE_FIELD_RECEIVER].ToString()), int.Parse(dataReader[DBSchema.FEEDBACK_MESSAGE_FIELD_DATA_MESSAGE_ID].ToString()), int.Parse(dataReader[DBSchema.FEEDBACK_MESSAGE_FIELD_SERVER_MESSAGE_ID].ToString()), dataReader[DBSchema.FEEDBACK_MESSAGE_FIELD_DATA].ToString(), long.Parse(dataReader[DBSchema.FEEDBACK_MESSAGE_END_USER].ToString()), long.Parse(dataReader[DBSchema.FEEDBACK_MESSAGE_FIELD_GROUP_MESSAGE_INDEX].ToString()), dataReader[DBSchema.FEEDBACK_MESSAGE_FIELD_SENDER].ToString(), long.Parse(dataReader[DBSchema.FEEDBACK_MESSAGE_FIELD_SENDTIME].ToString()), isGroup);
         }
         private FeedbackMessage GetFeedbackMessageFromDictionary(Dictionary<string, Value> rowMap, bool isGroup)
         {
-            FeedbackMessage retData = new(GetLongValue(rowMap[DBSchema.FEEDBACK_MESSAGE_FIELD_MSGID]), GetLongValue(rowMap[isGroup ? DBSchema.FEEDBACK_MESSAGE_FIELD_GROUP_ID : DBSchema.FEEDBACK_MESSAGE_FIELD_RECEIVER]), GetIntValue(rowMap[DBSchema.FEEDBACK_MESSAGE_FIELD_DATA_MESSAGE_ID]), GetIntValue(rowMap[DBSchema.FEEDBACK_MESSAGE_FIELD_SERVER_MESSAGE_ID]), GetStringValue(rowMap[DBSchema.FEEDBACK_MESSAGE_FIELD_DATA]), GetLongValue(rowMap[DBSchema.FEEDBACK_MESSAGE_END_USER]), GetLongValue(rowMap[DBSchema.FEEDBACK_MESSAGE_FIELD_GROUP_MESSAGE_INDEX]), GetStringValue(rowMap[DBSchema.FEEDBACK_MESSAGE_FIELD_SENDER]), GetLongValue(rowMap[DBSchema.FEEDBACK_MESSAGE_FIELD_SENDTIME])
+            return new(GetLongValue(rowMap[DBSchema.FEEDBACK_MESSAGE_FIELD_MSGID]), GetLongValue(rowMap[isGroup ? DBSchema.FEEDBACK_MESSAGE_FIELD_GROUP_ID : DBSchema.FEEDBACK_MESSAGE_FIELD_RECEIVER]), GetIntValue(rowMap[DBSchema.FEEDBACK_MESSAGE_FIELD_DATA_MESSAGE_ID]), GetIntValue(rowMap[DBSchema.FEEDBACK_MESSAGE_FIELD_SERVER_MESSAGE_ID]), GetStringValue(rowMap[DBSchema.FEEDBACK_MESSAGE_FIELD_DATA]), GetLongValue(rowMap[DBSchema.FEEDBACK_MESSAGE_END_USER]), GetLongValue(rowMap[DBSchema.FEEDBACK_MESSAGE_FIELD_GROUP_MESSAGE_INDEX]), GetStringValue(rowMap[DBSchema.FEEDBACK_MESSAGE_FIELD_SENDER]), GetLongValue(rowMap[DBSchema.FEEDBACK_MESSAGE_FIELD_SENDTIME])
             , isGroup);
-            return retData;
         }
         public bool CheckCallKeyExists(string callKey)
         {

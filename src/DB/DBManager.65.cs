@@ -222,8 +222,7 @@ namespace LorraRex.DB
             ];
             var db = GetDBInstance();
             var result = db.Query(sql, args);
-            var hasRows = result.rows.Length > 0;
-            return hasRows;
+            return result.rows.Length > 0;
         }
         public bool CheckTagContactIsValid(TagContactData tagContactData)
         {

@@ -178,8 +178,7 @@ namespace LorraRex.DB
 
         private string GetStringValue(Value value)
         {
-            var val = GetValueData(value)?.ToString() ?? string.Empty;
-            return val;
+            return GetValueData(value)?.ToString() ?? string.Empty;
         }
 
         private long GetLongValue(Value value)

@@ -263,8 +263,7 @@ namespace LorraRex.DB
                 }
                 
             }
-            ObservableCollection<CompoundChatRoom> result = new ObservableCollection<CompoundChatRoom>(ret);
-            return result;
+            return new ObservableCollection<CompoundChatRoom>(ret);
         }
 
         // from DBManager.38, as it stood

@@ -83,8 +83,7 @@ namespace LorraRex.DB
                 list.AddRange(sendFailMessages);
             }
 
-            ObservableCollection<BaseMessage> observableCollection = new ObservableCollection<BaseMessage>(list);
-            return observableCollection;
+            return new ObservableCollection<BaseMessage>(list);
         }
 
         public ObservableCollection<BaseMessage> GetGroupMessages(GroupInfo groupInfo, int limits, out bool fUnreadEmpty)

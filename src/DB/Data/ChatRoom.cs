@@ -91,7 +91,7 @@ namespace LorraRex.DB.Data
         public bool ShowInChatList { get; set; }
         public override string ToString()
         {
-            string strJson = "{"
+            return "{"
                 + "\"ID\":" + this.ID.ToString() + ","
                 + "\"ContactID\":" + this.ContactID.ToString() + ","
                 + "\"LastUpdateTime\":" + this.LastUpdateTime.ToString() + ","
@@ -99,7 +99,6 @@ namespace LorraRex.DB.Data
                 + "\"InputText\":" + this.InputText + ","
                 + "\"LastMsgID\":" + this.LastMsgID.ToString()
             + "}";
-            return strJson;
         }
 
     }

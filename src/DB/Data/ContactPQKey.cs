@@ -29,8 +29,7 @@ public class ContactPQKey
 
     public override string ToString()
     {
-        string text = "" + ContactName + "" + PQKeyVersion.ToString() + "" + KemSecret + "" + EcdhSecret + "" + SelfVersion.ToString() + "" + ContactVersion.ToString() + "";
-        return text;
+        return "" + ContactName + "" + PQKeyVersion.ToString() + "" + KemSecret + "" + EcdhSecret + "" + SelfVersion.ToString() + "" + ContactVersion.ToString() + "";
     }
 
 }

@@ -111,13 +111,12 @@ namespace LorraRex.DB.Data
 
         public JsonObject ToJson()
         {
-            JsonObject jsonObject = new JsonObject
+            return new JsonObject
             {
                 ["value"] = Value,
                 ["name"] = Name,
                 ["keywords"] = Keywords.DeepClone()
             };
-            return jsonObject;
         }
 
         protected void NotifyPropertyChanged(string propName)

@@ -1503,13 +1503,10 @@ namespace LorraRex.DB.Data
             string stringBuilder = "";
             try
             {
-                string str =
-                            "NoteId:" + NoteId + ",RoomId:" + RoomId + ",CreatorId:" + CreatorId + ",CreatorName:" +
+                return "NoteId:" + NoteId + ",RoomId:" + RoomId + ",CreatorId:" + CreatorId + ",CreatorName:" +
                             CreatorName + "payload:" + Payload?.ToString() + ",Class:" + Class + ",CreateTime:" + CreateTime +
                             ",ModifyTime:" + ModifyTime + ",CoverImage:" + stringBuilder + ",Msg:" + Msg + ",IsOwnerAccount:" + IsOwnerAccount +
                             ",LikeCount:" + LikeCount + ",IsLiked:" + IsLiked + "]";
-
-                return str;
             }
             catch (Exception)
             {

@@ -161,7 +161,7 @@ namespace LorraRex.DB.Data
 
         public override String ToString()
         {
-            String str = "messageID_:" + MessageID.ToString() + "\nisGroup__:" + IsGroup.ToString()
+            return "messageID_:" + MessageID.ToString() + "\nisGroup__:" + IsGroup.ToString()
                 + "\nthumbKey__:" + ThumbKey
                 + "\nthumbPath_:" + ThumbData
                 + "\nimageKey__:" + ImageKey
@@ -170,7 +170,6 @@ namespace LorraRex.DB.Data
                 + "\nhasGif___:" + HasGif.ToString()
                 + "\nzipPassWord:" + ZipPassword
                 + "\n";
-            return str;
         }
         public void InitFeedbackView()
         {

@@ -745,12 +745,11 @@ namespace LorraRex.DB.Data
                 filesStr += file.ToString();
             }
 
-            string info = "noteid=" + NoteId.ToString() + " roomid=" + RoomId + " creatorid=" + CreatorId.ToString() + " creatorName=" + CreatorName +
+            return "noteid=" + NoteId.ToString() + " roomid=" + RoomId + " creatorid=" + CreatorId.ToString() + " creatorName=" + CreatorName +
                 " payload=" + Payload.ToString() + " class=" + Class.ToString() + " createtime=" + CreateTime.ToString() + " modifytime=" + ModifyTime.ToString() +
                 " Files=" + filesStr + " msg=" + Msg + " zipPassword=" + ZipPassword + " parseMode=" + ParseMode + " displayName=" + DisplayName +
                 " ReadTime=" + ReadTime.ToString() + " isOwnerAccount=" + IsOwnerAccount.ToString() + " PreviewFile=" + PreviewFile.ToString() +
                 " LikeCount=" + LikeCount.ToString() + " isLiked=" + IsLiked.ToString() + " isLikeCommentInfoReady=" + IsLikeCommentInfoReady.ToString();
-            return info;
         }
     }
 }

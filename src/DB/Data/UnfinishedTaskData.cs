@@ -20,8 +20,7 @@ namespace LorraRex.DB.Data
 
         public override string ToString()
         {
-            string val = "[TaskId:" + TaskId.ToString() + ", ControlType:" + ControlType.ToString() + ", Payload:" + Payload + "]";
-            return val;
+            return "[TaskId:" + TaskId.ToString() + ", ControlType:" + ControlType.ToString() + ", Payload:" + Payload + "]";
         }
 
     }

@@ -22,8 +22,7 @@ namespace LorraRex.DB.Data
 
         public override string ToString()
         {
-            string urlLinkDataToString = "[PreviewUrl:" + PreviewUrl + ", PreviewTitle:" + PreviewTitle + ", PreviewDesc:" + PreviewDesc + ", PreviewImgUrl:" + PreviewImgUrl + ", PreviewUpdateTime:" + PreviewUpdateTime.ToString() + "]";
-            return urlLinkDataToString;
+            return "[PreviewUrl:" + PreviewUrl + ", PreviewTitle:" + PreviewTitle + ", PreviewDesc:" + PreviewDesc + ", PreviewImgUrl:" + PreviewImgUrl + ", PreviewUpdateTime:" + PreviewUpdateTime.ToString() + "]";
         }
 
     }
