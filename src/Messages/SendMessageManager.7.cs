@@ -79,9 +79,7 @@ namespace LorraRex.Messages
                         jRoot.Add(MsgConstants.ORIGINAL_TIME, chatMessage.TrTime);
                     }
 
-                    string send_msg = jRoot.ToRelaxedJson();
-
-                    return send_msg;
+                    return jRoot.ToRelaxedJson();
                 }
                 else
                 {
@@ -113,9 +111,7 @@ namespace LorraRex.Messages
                         jRoot.Add(MsgConstants.OWNER, owner);
                     }
 
-                    string send_msg = jRoot.ToRelaxedJson();
-
-                    return send_msg;
+                    return jRoot.ToRelaxedJson();
                 }
             }
             catch (Exception e)
@@ -169,9 +165,7 @@ namespace LorraRex.Messages
                     jRoot.Add(MsgConstants.ORIGINAL_TIME, chatMessage.TrTime);
                 }
 
-                string send_msg = jRoot.ToRelaxedJson();
-
-                return send_msg;
+                return jRoot.ToRelaxedJson();
             }
             catch (Exception e)
             {

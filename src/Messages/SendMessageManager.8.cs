@@ -202,13 +202,10 @@ namespace LorraRex.Messages
                 SecureUtil.ConvertHexStringToByte(keyResult[1]), jsonInMsg);
 
 
-            string message = MqttMessage.CreateGroupMessageBox
+            return MqttMessage.CreateGroupMessageBox
                 (CommonUtil.GetMyUserName(groupInfo, true), CommonUtil.GetMyDisplayName(groupInfo), groupMessage.ID, groupMessage.TrTime,
                 8, CommonUtil.GetUUID(), encryptMethod, keyID, encyptedMsg, myHashId, 1,
                 TimeUtil.GetCurrentMilliseconds(), groupMessage.ReadToDeleteTime, 1);
-
-
-            return message;
         }
     }
 }

@@ -62,7 +62,7 @@ namespace LorraRex.Messages
                 messageType = contactKey.GetHashType();
             }
 
-            string mqttMsg = MqttMessage.CreateMessageBox(DataManager.GetInstance().GetAccount()
+            return MqttMessage.CreateMessageBox(DataManager.GetInstance().GetAccount()
                 , DataManager.GetInstance().GetSetting(SettingKeys.Nickname)
                 , msg.ID
                 , msg.TrTime
@@ -77,8 +77,6 @@ namespace LorraRex.Messages
                 , msg.ReadToDeleteTime
                 , 1
                 );
-
-            return mqttMsg;
         }
 
         public static string CreateAlbumMsg(AlbumMediaData albumMedia, Contact contact, ContactKey contactKey)
@@ -114,7 +112,7 @@ namespace LorraRex.Messages
                 messageType = contactKey.GetHashType();
             }
 
-            string mqttMsg = MqttMessage.CreateMessageBox(DataManager.GetInstance().GetAccount()
+            return MqttMessage.CreateMessageBox(DataManager.GetInstance().GetAccount()
                 , DataManager.GetInstance().GetSetting(SettingKeys.Nickname)
                 , albumMedia.ID
                 , albumMedia.TrTime
@@ -129,8 +127,6 @@ namespace LorraRex.Messages
                 , 0
                 , 1
                 );
-
-            return mqttMsg;
         }
 
         public static string CreateJsonMsg(Message msg, Contact contact, ContactKey contactKey, int msgType)
@@ -166,7 +162,7 @@ namespace LorraRex.Messages
                 messageType = contactKey.GetHashType();
             }
 
-            string mqttMsg = MqttMessage.CreateMessageBox(DataManager.GetInstance().GetAccount()
+            return MqttMessage.CreateMessageBox(DataManager.GetInstance().GetAccount()
                 , DataManager.GetInstance().GetSetting(SettingKeys.Nickname)
                 , msg.ID
                 , msg.TrTime
@@ -181,8 +177,6 @@ namespace LorraRex.Messages
                 , msg.ReadToDeleteTime
                 , 1
                 );
-
-            return mqttMsg;
         }
 
         private static string GetSendOutAlbumMsg(AlbumMediaData albumMedia)
@@ -296,7 +290,7 @@ namespace LorraRex.Messages
 
             string encryptMsg = SecureUtil.EncryptAESMessage(SecureUtil.ConvertHexStringToByte(keys[0]), SecureUtil.ConvertHexStringToByte(keys[1]), msg);
 
-            var newMqttMsg = MqttMessage.CreateGroupMessageBox(CommonUtil.GetMyUserName(groupInfo, true), 
+            return MqttMessage.CreateGroupMessageBox(CommonUtil.GetMyUserName(groupInfo, true), 
                 CommonUtil.GetMyDisplayName(groupInfo), 
                 albumMedia.ID, 
                 albumMedia.TrTime, 
@@ -311,8 +305,6 @@ namespace LorraRex.Messages
                 0,
                 1
                 );
-
-            return newMqttMsg;
         }
 
 
@@ -349,7 +341,7 @@ namespace LorraRex.Messages
 
             string encryptMsg = SecureUtil.EncryptAESMessage(SecureUtil.ConvertHexStringToByte(keys[0]), SecureUtil.ConvertHexStringToByte(keys[1]), notMutableMsg);
 
-            var newMqttMsg = MqttMessage.CreateGroupMessageBox(CommonUtil.GetMyUserName(groupInfo, true),
+            return MqttMessage.CreateGroupMessageBox(CommonUtil.GetMyUserName(groupInfo, true),
                 CommonUtil.GetMyDisplayName(groupInfo),
                 groupMessage.ID,
                 groupMessage.TrTime,
@@ -364,8 +356,6 @@ namespace LorraRex.Messages
                 groupMessage.ReadToDeleteTime,
                 1
                 );
-
-            return newMqttMsg;
         }
     }
 }
