@@ -180,14 +180,12 @@ namespace LorraRex.Util
 
         public static TimeSpan GetTimeSpan(long time)
         {
-            TimeSpan result = TimeSpan.FromMilliseconds(time > MAX_TIME ? GetCurrentMilliseconds() : time);
-            return result;
+            return TimeSpan.FromMilliseconds(time > MAX_TIME ? GetCurrentMilliseconds() : time);
         }
 
         public static TimeSpan GetTimeSpan(double time)
         {
-            TimeSpan result = TimeSpan.FromMilliseconds(time > MAX_TIME ? GetCurrentMilliseconds() : time);
-            return result;
+            return TimeSpan.FromMilliseconds(time > MAX_TIME ? GetCurrentMilliseconds() : time);
         }
 
         /// <summary>
@@ -345,8 +343,7 @@ namespace LorraRex.Util
                 targetY = workTop + 10;
             }
 
-            System.Windows.Point result = new System.Windows.Point(targetX, targetY);
-            return result;
+            return new System.Windows.Point(targetX, targetY);
         }
 
     }

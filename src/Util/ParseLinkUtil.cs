@@ -470,8 +470,7 @@ namespace LorraRex.Util
 
         private string GetOriMsg(BaseMessage task)
         {
-            string msg = task.Msg;
-            return msg;
+            return task.Msg;
         }
 
 

@@ -57,22 +57,19 @@ namespace LorraRex.Util
         public static string EncodeBase64(string input)
         {
             var bytes = Encoding.GetEncoding(CommonConstant.CHARSET_UTF8).GetBytes(input);
-            string base64 = Convert.ToBase64String(bytes);
-            return base64;
+            return Convert.ToBase64String(bytes);
         }
 
         public static string EncodeBase64WithLineBreaks(string input)
         {
             var bytes = Encoding.GetEncoding(CommonConstant.CHARSET_UTF8).GetBytes(input);
-            string base64 = Convert.ToBase64String(bytes, Base64FormattingOptions.InsertLineBreaks);
-            return base64;
+            return Convert.ToBase64String(bytes, Base64FormattingOptions.InsertLineBreaks);
         }
 
         public static RSA CreateRSAKeyPair()
         {
             // create rsa key pair
-            RSA rsa = RSA.Create(2048);
-            return rsa;
+            return RSA.Create(2048);
         }
 
         public static string DecodeBase64(string input)
@@ -108,30 +105,26 @@ namespace LorraRex.Util
             digest.BlockUpdate(data, 0, data.Length);
             byte[] result = new byte[digest.GetDigestSize()];
             digest.DoFinal(result, 0);
-            string SHA224 = ConvertHexByteToString(result);
-            return SHA224;
+            return ConvertHexByteToString(result);
         }
 
         public static string ByteToSHA256(byte[] data)
         {
             SHA256 md = new SHA256CryptoServiceProvider();
             byte[] b = md.ComputeHash(data);
-            string SHA256 = ConvertHexByteToString(b);
-            return SHA256;
+            return ConvertHexByteToString(b);
         }
 
         public static string ByteToSHA384(byte[] data)
         {
             SHA384 md = new SHA384CryptoServiceProvider();
             byte[] b = md.ComputeHash(data);
-            string SHA384 = ConvertHexByteToString(b);
-            return SHA384;
+            return ConvertHexByteToString(b);
         }
 
         public static string ConvertHexByteToString(byte[] data)
         {
-            string hexstr = BitConverter.ToString(data).Replace("-", "");
-            return hexstr;
+            return BitConverter.ToString(data).Replace("-", "");
         }
 
         public static byte[] ConvertHexStringToByte(string hex)
@@ -148,22 +141,19 @@ namespace LorraRex.Util
         public static string CreateAesKey()
         {
             byte[] seedKey = RandomNumberGenerator.GetBytes(AES_KEY_LENGTH);
-            string aesKey = ByteToSHA256(seedKey);
-            return aesKey;
+            return ByteToSHA256(seedKey);
         }
 
         public static string CreateGroupAesKey(long goupId, string seedKey)
         {
             string text = seedKey + goupId;
-            string aesKey = ByteToSHA256(Encoding.GetEncoding(CommonConstant.CHARSET_UTF8).GetBytes(text)).ToLower();
-            return aesKey;
+            return ByteToSHA256(Encoding.GetEncoding(CommonConstant.CHARSET_UTF8).GetBytes(text)).ToLower();
         }
 
         public static string CreatePostAesKey(string roomId, string seedKey)
         {
             string text = seedKey + roomId;
-            string aesKey = ByteToSHA256(Encoding.GetEncoding(CommonConstant.CHARSET_UTF8).GetBytes(text)).ToLower();
-            return aesKey;
+            return ByteToSHA256(Encoding.GetEncoding(CommonConstant.CHARSET_UTF8).GetBytes(text)).ToLower();
         }
 
         internal static string RollbackRSAPrivateKey(string privateKey)
@@ -207,8 +197,7 @@ namespace LorraRex.Util
             privateKey = privateKey.Insert(1152, data1152);
 
             // remove random string to make rollback key
-            string rollbackPrivateKey = privateKey.Substring(privateKey.IndexOf(CommonConstant.RSA_PRIVATE_KEY_HEADER));
-            return rollbackPrivateKey;
+            return privateKey.Substring(privateKey.IndexOf(CommonConstant.RSA_PRIVATE_KEY_HEADER));
         }
 
         public static string EncodeSafeBoxContent(string content, string encodeKey)
@@ -412,8 +401,7 @@ namespace LorraRex.Util
 
         public static RSACryptoServiceProvider DecodeRSAPublicKey(string keyString)
         {
-            RSACryptoServiceProvider publicKey = DecodeX509PublicKey(Convert.FromBase64String(keyString));
-            return publicKey;
+            return DecodeX509PublicKey(Convert.FromBase64String(keyString));
         }
 
         public static RSA DecodeRSAPrivateKey(string keyString)
@@ -442,8 +430,7 @@ namespace LorraRex.Util
                 byte[] encryptedData = Convert.FromBase64String(encry);
 
                 var decryptedData = privateKey.Decrypt(encryptedData, RSAEncryptionPadding.Pkcs1);
-                var plainKey = new UTF8Encoding().GetString(decryptedData);
-                return plainKey;
+                return new UTF8Encoding().GetString(decryptedData);
             }
             catch (Exception e)
             {
@@ -578,8 +565,7 @@ namespace LorraRex.Util
             using (MD5 md5 = MD5.Create())
             {
                 var input = System.Text.Encoding.Default.GetBytes(hashContentKey);
-                byte[] bytes = md5.ComputeHash(input);
-                return bytes;
+                return md5.ComputeHash(input);
             }
         }
 
@@ -636,8 +622,7 @@ namespace LorraRex.Util
             using (var hmacsha256 = new HMACSHA256(keyByte))
             {
                 var hash = hmacsha256.ComputeHash(messageBytes);
-                var text = BitConverter.ToString(hash).Replace("-", "").ToLower();
-                return text;
+                return BitConverter.ToString(hash).Replace("-", "").ToLower();
             }
         }
 
