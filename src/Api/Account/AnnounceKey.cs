@@ -138,8 +138,7 @@ namespace LorraRex.Api.Account
         {
             try
             {
-                string key_id = key_array[keyId];
-                return key_id;
+                return key_array[keyId];
             }
             catch (IndexOutOfRangeException e)
             {
@@ -153,8 +152,7 @@ namespace LorraRex.Api.Account
         {
             try
             {
-                string key_id = key_array[keyId];
-                return key_id;
+                return key_array[keyId];
             }
             catch (IndexOutOfRangeException e)
             {
