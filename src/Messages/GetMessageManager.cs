@@ -856,7 +856,7 @@ namespace LorraRex.Messages
                 }
             }
 
-            MqttEvent.GetInstance().DispatchMessageArrived(new CompoundChatRoom(0, chatroom, null), false);
+            MqttEvent.GetInstance().DispatchMessageArrived(new CompoundChatRoom(CompoundChatRoom.CHATROOM_SINGLE, chatroom, null), false);
         }
 
         private void handleDecodeBotMessage(Message message, string botAccount, ChatRoom chatRoom)

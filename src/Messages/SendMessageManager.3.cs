@@ -82,7 +82,7 @@ namespace LorraRex.Messages
 
                         msgJson = JsonNode.Parse(msg.Msg) as JsonObject;
                         zipPassword = CommonUtil.GetStringFromJson(msgJson, DBConstant.VALUE__ZIP_PASSWORD);
-                        chatroom = new CompoundChatRoom(0, DataManager.GetInstance().GetChatRoomByID(msg.ChatRoomID), null);
+                        chatroom = new CompoundChatRoom(CompoundChatRoom.CHATROOM_SINGLE, DataManager.GetInstance().GetChatRoomByID(msg.ChatRoomID), null);
                         if (CommonUtil.GetStringFromJson(msgJson, DBConstant.VALUE_URL) == string.Empty)
                         {
                             thumbPath = CommonUtil.GetStringFromJson(msgJson, DBConstant.VALUE_THUMB_PATH);
@@ -135,7 +135,7 @@ namespace LorraRex.Messages
                             };
                             converter.ConvertComplete += delegate (string videoPath, double totalMillisecond)
                             {
-                                chatroom = new CompoundChatRoom(0, DataManager.GetInstance().GetChatRoomByID(msg.ChatRoomID), null);
+                                chatroom = new CompoundChatRoom(CompoundChatRoom.CHATROOM_SINGLE, DataManager.GetInstance().GetChatRoomByID(msg.ChatRoomID), null);
                                 FileInfo videofileInfo = new FileInfo(videoPath);
                                 long size = videofileInfo.Length;
                                 msgJson = JsonNode.Parse(msg.Msg) as JsonObject;
@@ -171,7 +171,7 @@ namespace LorraRex.Messages
                             zipPassword = CommonUtil.GetStringFromJson(msgJson, DBConstant.VALUE__ZIP_PASSWORD);
                             if (videoPath != string.Empty && thumbPath != string.Empty)
                             {
-                                chatroom = new CompoundChatRoom(0, DataManager.GetInstance().GetChatRoomByID(msg.ChatRoomID), null);
+                                chatroom = new CompoundChatRoom(CompoundChatRoom.CHATROOM_SINGLE, DataManager.GetInstance().GetChatRoomByID(msg.ChatRoomID), null);
                                 if (CommonUtil.GetStringFromJson(msgJson, DBConstant.VALUE_URL) == string.Empty)
                                 {
                                     thumbPath = ZipUtil.DoZipFile(thumbPath, zipPassword);
@@ -241,7 +241,7 @@ namespace LorraRex.Messages
                         msgJson[DBConstant.VALUE__ZIP_PASSWORD] = zipPassword;
                         msg.Msg = msgJson.ToRelaxedJson();
                         DBManager.GetInstance().UpdateMessageById(msg.ID, msgJson.ToRelaxedJson());
-                        chatroom = new CompoundChatRoom(0, DataManager.GetInstance().GetChatRoomByID(msg.ChatRoomID), null);
+                        chatroom = new CompoundChatRoom(CompoundChatRoom.CHATROOM_SINGLE, DataManager.GetInstance().GetChatRoomByID(msg.ChatRoomID), null);
                         UploadUtil.GetInstance().Add(chatroom, msg, FileType.File, zipFile, contact.AccountName);
                         break;
                     }

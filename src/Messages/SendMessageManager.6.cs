@@ -266,7 +266,7 @@ namespace LorraRex.Messages
 			}
 
 			// Indicates that the message has been changed.
-			Mqtt.Event.MqttEvent.GetInstance().DispatchMessageArrived(new CompoundChatRoom(0, chatRoom, null), false);
+			Mqtt.Event.MqttEvent.GetInstance().DispatchMessageArrived(new CompoundChatRoom(CompoundChatRoom.CHATROOM_SINGLE, chatRoom, null), false);
 		}
 
 		private static void CreateNewPQKey(Contact contact)

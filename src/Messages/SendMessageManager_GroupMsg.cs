@@ -51,7 +51,7 @@ namespace LorraRex.Messages
 					{
 						JsonObject jsonObject = JsonNode.Parse(message.Msg) as JsonObject;
 						zipPassword = CommonUtil.GetStringFromJson(jsonObject, "zipPassword");
-						chatroom = new CompoundChatRoom(1, null, groupInfo);
+						chatroom = new CompoundChatRoom(CompoundChatRoom.CHATROOM_GROUP, null, groupInfo);
 						if (CommonUtil.GetStringFromJson(jsonObject, "thumbURL") == string.Empty)
 						{
 							thumbPath = CommonUtil.GetStringFromJson(jsonObject, "thumbPath");
@@ -137,7 +137,7 @@ namespace LorraRex.Messages
 							DBManager.GetInstance().UpdateGroupMessageStatusById(message.ID, 1);
 							DBManager.GetInstance().UpdateGroupMessageById(message.ID, jsonObject.ToRelaxedJson());
 							message.Msg = jsonObject.ToRelaxedJson();
-							chatroom = new CompoundChatRoom(1, null, groupInfo);
+							chatroom = new CompoundChatRoom(CompoundChatRoom.CHATROOM_GROUP, null, groupInfo);
 							zipPassword = jsonObject["zipPassword"].ToString();
 							videoPath = ZipUtil.DoZipFile(videoPath, zipPassword);
 							thumbPath = ZipUtil.DoZipFile(thumbPath, zipPassword);
@@ -155,7 +155,7 @@ namespace LorraRex.Messages
 						zipPassword = CommonUtil.GetStringFromJson(jsonObject, "zipPassword");
 						if (path != string.Empty && thumbPath != string.Empty)
 						{
-							chatroom = new CompoundChatRoom(1, null, groupInfo);
+							chatroom = new CompoundChatRoom(CompoundChatRoom.CHATROOM_GROUP, null, groupInfo);
 							if (CommonUtil.GetStringFromJson(jsonObject, "thumbURL") == string.Empty)
 							{
 								thumbPath = ZipUtil.DoZipFile(thumbPath, zipPassword);
@@ -227,7 +227,7 @@ namespace LorraRex.Messages
                         message.Msg = jsonObject.ToRelaxedJson();
 						DBManager.GetInstance().UpdateGroupMessageById(message.ID, jsonObject.ToRelaxedJson());
 						DataManager.GetInstance().RemoveShowWarnList(message);
-						chatroom = new CompoundChatRoom(1, null, groupInfo);
+						chatroom = new CompoundChatRoom(CompoundChatRoom.CHATROOM_GROUP, null, groupInfo);
 						UploadUtil.GetInstance().Add(chatroom, message, FileType.File, aesPath, "sendFileGroup" + groupInfo.ID.ToString());
 					}
 					else
