@@ -74,7 +74,7 @@ namespace LorraRex.Mqtt.Handler
 
             Message message = DBManager.GetInstance().GetMessageByID(messageId);
             MqttEvent.GetInstance().DispatchNewMessage(contact.AccountName, message);
-            MqttEvent.GetInstance().DispatchMessageArrived(new CompoundChatRoom(0, chatRoom, null), !chatRoom.Contact.Mute);
+            MqttEvent.GetInstance().DispatchMessageArrived(new CompoundChatRoom(CompoundChatRoom.CHATROOM_SINGLE, chatRoom, null), !chatRoom.Contact.Mute);
         }
 
         private void leaveGroup(long groupId)
@@ -807,7 +807,7 @@ namespace LorraRex.Mqtt.Handler
                     control_id, 0, cache_key, 1, true, control_id, 0, control_id, DataManager.GetInstance().GetSetting(SettingKeys.UUID), 0, -1, 11, "", 0, -1);
                 Message message = DBManager.GetInstance().GetMessageByID(messageId);
                 MqttEvent.GetInstance().DispatchNewMessage(contact.AccountName, message);
-                MqttEvent.GetInstance().DispatchMessageArrived(new CompoundChatRoom(0, chatRoom, null), true);
+                MqttEvent.GetInstance().DispatchMessageArrived(new CompoundChatRoom(CompoundChatRoom.CHATROOM_SINGLE, chatRoom, null), true);
             }
             catch (Exception)
             {

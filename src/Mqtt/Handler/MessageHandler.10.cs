@@ -282,7 +282,7 @@ namespace LorraRex.Mqtt.Handler
                                     RedoHandler.GetInstance().handleDecodeMessage(list[i], receiverContact.AccountName, chatRoom);
                                 }
 
-                                MqttEvent.GetInstance().DispatchMessageArrived(new CompoundChatRoom(0, chatRoom, null), (chatRoom.Contact.Mute == false && messageFrom != DataManager.GetInstance().GetAccount()));
+                                MqttEvent.GetInstance().DispatchMessageArrived(new CompoundChatRoom(CompoundChatRoom.CHATROOM_SINGLE, chatRoom, null), (chatRoom.Contact.Mute == false && messageFrom != DataManager.GetInstance().GetAccount()));
                             }
                         }
                         catch (Exception ex)

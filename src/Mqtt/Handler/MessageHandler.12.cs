@@ -68,7 +68,7 @@ namespace LorraRex.Mqtt.Handler
                 }
                 var message = DBManager.GetInstance().GetMessageByID(messageId);
                 MqttEvent.GetInstance().DispatchNewMessage(receiverContact.AccountName, message);
-                MqttEvent.GetInstance().DispatchMessageArrived(new CompoundChatRoom(0, chatRoom, null), !(chatRoom.Contact.Mute) && from != DataManager.GetInstance().GetAccount());
+                MqttEvent.GetInstance().DispatchMessageArrived(new CompoundChatRoom(CompoundChatRoom.CHATROOM_SINGLE, chatRoom, null), !(chatRoom.Contact.Mute) && from != DataManager.GetInstance().GetAccount());
             }
         }
 
@@ -109,7 +109,7 @@ namespace LorraRex.Mqtt.Handler
                 }
                 var message = DBManager.GetInstance().GetMessageByID(messageId);
                 MqttEvent.GetInstance().DispatchNewMessage(receiverContact.AccountName, message);
-                MqttEvent.GetInstance().DispatchMessageArrived(new CompoundChatRoom(0, chatRoom, null), !(chatRoom.Contact.Mute) && messageFrom != DataManager.GetInstance().GetAccount());
+                MqttEvent.GetInstance().DispatchMessageArrived(new CompoundChatRoom(CompoundChatRoom.CHATROOM_SINGLE, chatRoom, null), !(chatRoom.Contact.Mute) && messageFrom != DataManager.GetInstance().GetAccount());
                 var r_id = "";
                 if (receiverContact.UserId > 0)
                 {
@@ -159,7 +159,7 @@ namespace LorraRex.Mqtt.Handler
                 }
                 var message = DBManager.GetInstance().GetMessageByID(messageId);
                 MqttEvent.GetInstance().DispatchNewMessage(receiverContact.AccountName, message);
-                MqttEvent.GetInstance().DispatchMessageArrived(new CompoundChatRoom(0, chatRoom, null), !(chatRoom.Contact.Mute) && messageFrom != DataManager.GetInstance().GetAccount());
+                MqttEvent.GetInstance().DispatchMessageArrived(new CompoundChatRoom(CompoundChatRoom.CHATROOM_SINGLE, chatRoom, null), !(chatRoom.Contact.Mute) && messageFrom != DataManager.GetInstance().GetAccount());
                 var r_id = "";
                 if (receiverContact.UserId > 0)
                 {

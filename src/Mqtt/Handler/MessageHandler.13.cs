@@ -68,7 +68,7 @@ namespace LorraRex.Mqtt.Handler
                 Message? msg = DBManager.GetInstance().GetMessageByID(messageID);
 
                 MqttEvent.GetInstance().DispatchNewMessage(receiverContact.AccountName, msg);
-                MqttEvent.GetInstance().DispatchMessageArrived(new CompoundChatRoom(0, chatRoom, null),
+                MqttEvent.GetInstance().DispatchMessageArrived(new CompoundChatRoom(CompoundChatRoom.CHATROOM_SINGLE, chatRoom, null),
                     !chatRoom.Contact.Mute && messageFrom != DataManager.GetInstance().GetAccount());
             }
         }
@@ -128,7 +128,7 @@ namespace LorraRex.Mqtt.Handler
                 Message? msg = DBManager.GetInstance().GetMessageByID(messageID);
 
                 MqttEvent.GetInstance().DispatchNewMessage(receiverContact.AccountName, msg);
-                MqttEvent.GetInstance().DispatchMessageArrived(new CompoundChatRoom(0, chatRoom, null),
+                MqttEvent.GetInstance().DispatchMessageArrived(new CompoundChatRoom(CompoundChatRoom.CHATROOM_SINGLE, chatRoom, null),
                     !chatRoom.Contact.Mute && messageFrom != DataManager.GetInstance().GetAccount());
 
                 //Refresh post
@@ -229,7 +229,7 @@ namespace LorraRex.Mqtt.Handler
                     existMessage = DBManager.GetInstance().GetMessageByID(_id);
 
                     MqttEvent.GetInstance().DispatchNewMessage(chatRoom.AccountName, existMessage);
-                    MqttEvent.GetInstance().DispatchMessageArrived(new CompoundChatRoom(0, chatRoom, null), callStatus == 2);
+                    MqttEvent.GetInstance().DispatchMessageArrived(new CompoundChatRoom(CompoundChatRoom.CHATROOM_SINGLE, chatRoom, null), callStatus == 2);
                 }
                 else
                 {
@@ -306,7 +306,7 @@ namespace LorraRex.Mqtt.Handler
                 Message? msg = DBManager.GetInstance().GetMessageByID(messageID);
 
                 MqttEvent.GetInstance().DispatchNewMessage(receiverContact.AccountName, msg);
-                MqttEvent.GetInstance().DispatchMessageArrived(new CompoundChatRoom(0, chatRoom, null),
+                MqttEvent.GetInstance().DispatchMessageArrived(new CompoundChatRoom(CompoundChatRoom.CHATROOM_SINGLE, chatRoom, null),
                     !chatRoom.Contact.Mute && messageFrom != DataManager.GetInstance().GetAccount());
             }
         }

@@ -71,7 +71,7 @@ namespace LorraRex.Mqtt.Handler
                 Message message = DBManager.GetInstance().GetMessageByID(messageID);
                 MqttEvent.GetInstance().DispatchNewMessage(receiverContact.AccountName, message);
                 MqttEvent.GetInstance().DispatchMessageArrived(
-                    new CompoundChatRoom(0, chatRoom), (!chatRoom.Contact.Mute) && messageFrom != DataManager.GetInstance().GetAccount());
+                    new CompoundChatRoom(CompoundChatRoom.CHATROOM_SINGLE, chatRoom), (!chatRoom.Contact.Mute) && messageFrom != DataManager.GetInstance().GetAccount());
             }
         }
 
@@ -133,7 +133,7 @@ namespace LorraRex.Mqtt.Handler
                     }
                     MqttEvent.GetInstance().DispatchNewMessage(receiverContact.AccountName, message);
                     MqttEvent.GetInstance().DispatchMessageArrived(
-                        new CompoundChatRoom(0, chatRoom), (!chatRoom.Contact.Mute) && messageFrom != DataManager.GetInstance().GetAccount());
+                        new CompoundChatRoom(CompoundChatRoom.CHATROOM_SINGLE, chatRoom), (!chatRoom.Contact.Mute) && messageFrom != DataManager.GetInstance().GetAccount());
                 }
             }
         }
@@ -218,7 +218,7 @@ namespace LorraRex.Mqtt.Handler
                     MqttEvent.GetInstance().DispatchMessageChange(receiverContact.AccountName, message);
                 }
                 MqttEvent.GetInstance().DispatchMessageArrived(
-                    new CompoundChatRoom(0, chatRoom), (!chatRoom.Contact.Mute) && messageFrom != DataManager.GetInstance().GetAccount());
+                    new CompoundChatRoom(CompoundChatRoom.CHATROOM_SINGLE, chatRoom), (!chatRoom.Contact.Mute) && messageFrom != DataManager.GetInstance().GetAccount());
             }
         }
     }

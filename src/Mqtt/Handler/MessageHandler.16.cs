@@ -39,7 +39,7 @@ namespace LorraRex.Mqtt.Handler
                 }
 
                 MqttEvent.GetInstance().DispatchNewMessage(receiverContact.AccountName, message);
-                MqttEvent.GetInstance().DispatchMessageArrived(new CompoundChatRoom(0, chatRoom, null), !(chatRoom.Contact.Mute || message.Owner == DataManager.GetInstance().GetAccount()));
+                MqttEvent.GetInstance().DispatchMessageArrived(new CompoundChatRoom(CompoundChatRoom.CHATROOM_SINGLE, chatRoom, null), !(chatRoom.Contact.Mute || message.Owner == DataManager.GetInstance().GetAccount()));
             }
         }
 
@@ -115,7 +115,7 @@ namespace LorraRex.Mqtt.Handler
 
                     Message editedMessage = DBManager.GetInstance().GetMessageByID(editedMsgID);
                     MqttEvent.GetInstance().DispatchNewMessage(receiverContact.AccountName, editedMessage);
-                    MqttEvent.GetInstance().DispatchMessageArrived(new CompoundChatRoom(0, chatRoom, null), false);
+                    MqttEvent.GetInstance().DispatchMessageArrived(new CompoundChatRoom(CompoundChatRoom.CHATROOM_SINGLE, chatRoom, null), false);
                 }
             }
         }

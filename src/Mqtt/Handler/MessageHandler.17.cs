@@ -86,7 +86,7 @@ namespace LorraRex.Mqtt.Handler
                                 {
                                     RedoHandler.GetInstance().handleDecodeMessage(decodeFailMessages[i], receiverContact.AccountName, chatRoom);
                                 }
-                                MqttEvent.GetInstance().DispatchMessageArrived(new CompoundChatRoom(0, chatRoom), !chatRoom.Contact.Mute && messageFrom != DataManager.GetInstance().GetAccount());
+                                MqttEvent.GetInstance().DispatchMessageArrived(new CompoundChatRoom(CompoundChatRoom.CHATROOM_SINGLE, chatRoom), !chatRoom.Contact.Mute && messageFrom != DataManager.GetInstance().GetAccount());
                             }
                         }
 
@@ -150,7 +150,7 @@ namespace LorraRex.Mqtt.Handler
                             if (newLocalMessage != null)
                             {
                                 MqttEvent.GetInstance().DispatchNewMessage(receiverContact.AccountName, newLocalMessage);
-                                MqttEvent.GetInstance().DispatchMessageArrived(new CompoundChatRoom(0, chatRoom), !chatRoom.Contact.Mute && messageFrom != DataManager.GetInstance().GetAccount());
+                                MqttEvent.GetInstance().DispatchMessageArrived(new CompoundChatRoom(CompoundChatRoom.CHATROOM_SINGLE, chatRoom), !chatRoom.Contact.Mute && messageFrom != DataManager.GetInstance().GetAccount());
                             }
                         }
                     }
@@ -161,7 +161,7 @@ namespace LorraRex.Mqtt.Handler
                         {
                             RedoHandler.GetInstance().handleDecodeMessage(decodeFailMessages[i], receiverContact.AccountName, chatRoom);
                         }
-                        MqttEvent.GetInstance().DispatchMessageArrived(new CompoundChatRoom(0, chatRoom), !chatRoom.Contact.Mute && messageFrom != DataManager.GetInstance().GetAccount());
+                        MqttEvent.GetInstance().DispatchMessageArrived(new CompoundChatRoom(CompoundChatRoom.CHATROOM_SINGLE, chatRoom), !chatRoom.Contact.Mute && messageFrom != DataManager.GetInstance().GetAccount());
                     }
                 }
             }

@@ -51,7 +51,7 @@ namespace LorraRex.Mqtt.Handler
 
                 GroupMessage groupMessageByID = DBManager.GetInstance().GetGroupMessageByID(messageId);
                 MqttEvent.GetInstance().DispatchNewGroupMessage(groupInfo.ID, groupMessageByID);
-                MqttEvent.GetInstance().DispatchMessageArrived(new CompoundChatRoom(1, null, groupInfo), !groupInfo.Mute && messageFrom != myUserName);
+                MqttEvent.GetInstance().DispatchMessageArrived(new CompoundChatRoom(CompoundChatRoom.CHATROOM_GROUP, null, groupInfo), !groupInfo.Mute && messageFrom != myUserName);
                 string groupIdText = groupInfo.ID.ToString();
                 DataManager.GetInstance().ResetPostCache(groupIdText);
                 MqttEvent.GetInstance().DispatchPostRefresh(groupIdText);
@@ -189,7 +189,7 @@ namespace LorraRex.Mqtt.Handler
                                                         }
                                                     }
                                                     MqttEvent.GetInstance().DispatchNewGroupMessage(groupInfo.ID, groupMessageByID);
-                                                    MqttEvent.GetInstance().DispatchMessageArrived(new CompoundChatRoom(1, null, groupInfo), !groupInfo.Mute && messageFrom != accountName);
+                                                    MqttEvent.GetInstance().DispatchMessageArrived(new CompoundChatRoom(CompoundChatRoom.CHATROOM_GROUP, null, groupInfo), !groupInfo.Mute && messageFrom != accountName);
                                                 }
                                                 if (groupInfo.GroupType == 1)
                                                 {
@@ -210,7 +210,7 @@ namespace LorraRex.Mqtt.Handler
                                                         }
                                                     }
                                                     MqttEvent.GetInstance().DispatchNewGroupMessage(groupInfo.ID, groupMessageByID);
-                                                    MqttEvent.GetInstance().DispatchMessageArrived(new CompoundChatRoom(1, null, groupInfo), !groupInfo.Mute && messageFrom != accountName);
+                                                    MqttEvent.GetInstance().DispatchMessageArrived(new CompoundChatRoom(CompoundChatRoom.CHATROOM_GROUP, null, groupInfo), !groupInfo.Mute && messageFrom != accountName);
                                                 }
                                                 try
                                                 {

@@ -47,7 +47,7 @@ namespace LorraRex.Mqtt.Handler {
                 MqttEvent.GetInstance().DispatchNewGroupMessage(groupInfo.ID, groupMessage);
 
                 //发射新消息的方法time、当前聊天对象id、慢点
-                MqttEvent.GetInstance().DispatchMessageArrived(new CompoundChatRoom(1, null, groupInfo), (!groupInfo.Mute) && messageFrom != myUserName);
+                MqttEvent.GetInstance().DispatchMessageArrived(new CompoundChatRoom(CompoundChatRoom.CHATROOM_GROUP, null, groupInfo), (!groupInfo.Mute) && messageFrom != myUserName);
             }
         }
 
@@ -94,7 +94,7 @@ namespace LorraRex.Mqtt.Handler {
                 MqttEvent.GetInstance().DispatchNewGroupMessage(groupInfo.ID, groupMessage);
 
                 //发射新消息的方法time、当前聊天对象id、慢点
-                MqttEvent.GetInstance().DispatchMessageArrived(new CompoundChatRoom(1, null, groupInfo), (!groupInfo.Mute) && messageFrom != myUserName);
+                MqttEvent.GetInstance().DispatchMessageArrived(new CompoundChatRoom(CompoundChatRoom.CHATROOM_GROUP, null, groupInfo), (!groupInfo.Mute) && messageFrom != myUserName);
             }
         }
 
@@ -153,7 +153,7 @@ namespace LorraRex.Mqtt.Handler {
                         }
                         MqttEvent.GetInstance().DispatchNewGroupMessage(groupInfo.ID, groupMessage);
                         //发射新消息的方法time、当前聊天对象id、慢点
-                        MqttEvent.GetInstance().DispatchMessageArrived(new CompoundChatRoom(1, null, groupInfo), (!groupInfo.Mute) && messageFrom != myUserName);
+                        MqttEvent.GetInstance().DispatchMessageArrived(new CompoundChatRoom(CompoundChatRoom.CHATROOM_GROUP, null, groupInfo), (!groupInfo.Mute) && messageFrom != myUserName);
                     }
                 }
             }

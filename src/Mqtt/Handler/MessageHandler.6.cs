@@ -66,7 +66,7 @@ namespace LorraRex.Mqtt.Handler
                 {
                     MqttEvent.GetInstance().DispatchGroupMessageChange(groupInfo.ID, message, false);
                 }
-                MqttEvent.GetInstance().DispatchMessageArrived(new CompoundChatRoom(1, null, groupInfo), !groupInfo.Mute && messageFrom != myUserName);
+                MqttEvent.GetInstance().DispatchMessageArrived(new CompoundChatRoom(CompoundChatRoom.CHATROOM_GROUP, null, groupInfo), !groupInfo.Mute && messageFrom != myUserName);
             }
         }
 
@@ -127,7 +127,7 @@ namespace LorraRex.Mqtt.Handler
                 }
                 GroupMessage message = DBManager.GetInstance().GetGroupMessageByID(msgId);
                 MqttEvent.GetInstance().DispatchNewGroupMessage(groupInfo.ID, message);
-                MqttEvent.GetInstance().DispatchMessageArrived(new CompoundChatRoom(1, null, groupInfo), !groupInfo.Mute && messageFrom != myUserName);
+                MqttEvent.GetInstance().DispatchMessageArrived(new CompoundChatRoom(CompoundChatRoom.CHATROOM_GROUP, null, groupInfo), !groupInfo.Mute && messageFrom != myUserName);
             }
         }
 
@@ -185,7 +185,7 @@ namespace LorraRex.Mqtt.Handler
                     Directory.CreateDirectory(DataManager.GetInstance().GetFolder() + ConstantUtil.FILE_NAME_VIDEO);
                 }
                 MqttEvent.GetInstance().DispatchNewGroupMessage(groupInfo.ID, message);
-                MqttEvent.GetInstance().DispatchMessageArrived(new CompoundChatRoom(1, null, groupInfo), !groupInfo.Mute && messageFrom != myUserName);
+                MqttEvent.GetInstance().DispatchMessageArrived(new CompoundChatRoom(CompoundChatRoom.CHATROOM_GROUP, null, groupInfo), !groupInfo.Mute && messageFrom != myUserName);
             }
         }
 

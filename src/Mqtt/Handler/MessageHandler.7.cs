@@ -50,7 +50,7 @@ namespace LorraRex.Mqtt.Handler
 
                 GroupMessage msg = DBManager.GetInstance().GetGroupMessageByID(localid);
                 MqttEvent.GetInstance().DispatchNewGroupMessage(groupInfo.ID, msg);
-                MqttEvent.GetInstance().DispatchMessageArrived(new CompoundChatRoom(1, null, groupInfo), !groupInfo.Mute && messageFrom != myUserName);
+                MqttEvent.GetInstance().DispatchMessageArrived(new CompoundChatRoom(CompoundChatRoom.CHATROOM_GROUP, null, groupInfo), !groupInfo.Mute && messageFrom != myUserName);
             }
         }
 
@@ -81,7 +81,7 @@ namespace LorraRex.Mqtt.Handler
 
                 GroupMessage msg = DBManager.GetInstance().GetGroupMessageByID(localid);
                 MqttEvent.GetInstance().DispatchNewGroupMessage(groupInfo.ID, msg);
-                MqttEvent.GetInstance().DispatchMessageArrived(new CompoundChatRoom(1, null, groupInfo), !groupInfo.Mute && messageFrom != myUserName);
+                MqttEvent.GetInstance().DispatchMessageArrived(new CompoundChatRoom(CompoundChatRoom.CHATROOM_GROUP, null, groupInfo), !groupInfo.Mute && messageFrom != myUserName);
             }
         }
 
@@ -116,7 +116,7 @@ namespace LorraRex.Mqtt.Handler
 
                         GroupMessage messages = DBManager.GetInstance().GetGroupMessageByID(localid);
                         MqttEvent.GetInstance().DispatchNewGroupMessage(groupInfo.ID, messages);
-                        MqttEvent.GetInstance().DispatchMessageArrived(new CompoundChatRoom(1, null, groupInfo), !groupInfo.Mute && messageFrom != myUserName);
+                        MqttEvent.GetInstance().DispatchMessageArrived(new CompoundChatRoom(CompoundChatRoom.CHATROOM_GROUP, null, groupInfo), !groupInfo.Mute && messageFrom != myUserName);
                     }
                 }
                 else

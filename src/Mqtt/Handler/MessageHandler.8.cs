@@ -167,7 +167,7 @@ namespace LorraRex.Mqtt.Handler {
                      }
 
                      MqttEvent.GetInstance().DispatchMessageArrived(
-                        new CompoundChatRoom(1, null, groupInfo),
+                        new CompoundChatRoom(CompoundChatRoom.CHATROOM_GROUP, null, groupInfo),
                         !groupInfo.Mute && messageFrom != myUserName);
                   }
                }
@@ -207,7 +207,7 @@ namespace LorraRex.Mqtt.Handler {
                      GroupMessage? groupMessage = DBManager.GetInstance().GetGroupMessageByID(saveId);
                      if (groupMessage != null) {
                         MqttEvent.GetInstance().DispatchNewGroupMessage(groupInfo.ID, groupMessage);
-                        MqttEvent.GetInstance().DispatchMessageArrived(new CompoundChatRoom(0, null,
+                        MqttEvent.GetInstance().DispatchMessageArrived(new CompoundChatRoom(CompoundChatRoom.CHATROOM_SINGLE, null,
                            groupInfo), !groupInfo.Mute && messageFrom != myUserName);
                      }
                   }
@@ -222,7 +222,7 @@ namespace LorraRex.Mqtt.Handler {
                   }
 
                   MqttEvent.GetInstance().DispatchMessageArrived(
-                     new CompoundChatRoom(1, null, groupInfo),
+                     new CompoundChatRoom(CompoundChatRoom.CHATROOM_GROUP, null, groupInfo),
                      !groupInfo.Mute && messageFrom != myUserName);
                }
             }

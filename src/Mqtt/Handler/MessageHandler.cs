@@ -133,7 +133,7 @@ namespace LorraRex.Mqtt.Handler
                             {
                                 RedoHandler.GetInstance().handleDecodeMessage(messages[i], contact.AccountName, chatroom);
                             }
-                            MqttEvent.GetInstance().DispatchMessageArrived(new CompoundChatRoom(0, chatroom), !chatroom.Contact.Mute && messageFrom !=  DataManager.GetInstance().GetAccount());
+                            MqttEvent.GetInstance().DispatchMessageArrived(new CompoundChatRoom(CompoundChatRoom.CHATROOM_SINGLE, chatroom), !chatroom.Contact.Mute && messageFrom !=  DataManager.GetInstance().GetAccount());
                         }
 
 
