@@ -214,7 +214,7 @@ internal partial class DBManager
     {
         if (string.IsNullOrEmpty(account)) return;
         if (LastBackupTime == -1L) LastBackupTime = GetLastBackupTimeV2(account);
-        if (LastBackupTime + 3600000L < TimeUtil.GetCurrentMilliseconds())
+        if (LastBackupTime + TimeUtil.ONE_HOUR_MILLISECONDS < TimeUtil.GetCurrentMilliseconds())
         {
             var oldTime = LastBackupTime;
             var currentTime = TimeUtil.GetCurrentMilliseconds();

@@ -51,7 +51,7 @@ namespace LorraRex.DB
             {
                 LastBackupTime = GetLastBackupTime(account);
             }
-            if (LastBackupTime + 3600000L >= TimeUtil.GetCurrentMilliseconds())
+            if (LastBackupTime + TimeUtil.ONE_HOUR_MILLISECONDS >= TimeUtil.GetCurrentMilliseconds())
             {
                 return;
             }

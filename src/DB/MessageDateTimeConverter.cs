@@ -268,7 +268,7 @@ namespace LorraRex.DB
         {
             string retVal = "";
 
-            if (time <= 0 || time > (86400000L * 30))
+            if (time <= 0 || time > (TimeUtil.ONE_DAY_MILLISECONDS * 30))
             {
                 return System.Windows.Application.Current.Resources["NO_LIMIT"].ToString();
             }
@@ -309,11 +309,11 @@ namespace LorraRex.DB
         {
             string retVal = "";
 
-            int day = (int)(customTime / (86400000L));
-            customTime -= day * 86400000L;
-            int hour = (int)(customTime / 3600000L);
-            customTime -= hour * 3600000L;
-            int minute = (int)(customTime / 60000L);
+            int day = (int)(customTime / (TimeUtil.ONE_DAY_MILLISECONDS));
+            customTime -= day * TimeUtil.ONE_DAY_MILLISECONDS;
+            int hour = (int)(customTime / TimeUtil.ONE_HOUR_MILLISECONDS);
+            customTime -= hour * TimeUtil.ONE_HOUR_MILLISECONDS;
+            int minute = (int)(customTime / TimeUtil.ONE_MINUTE_MILLISECONDS);
 
             if (day >= 7 && day < 8)
             {
