@@ -265,7 +265,7 @@ namespace LorraRex.Messages
             bool result = false;
             lock(lockObject)
             {
-                if (lastGetRetainedTime + 3600000 < TimeUtil.GetCurrentMilliseconds())
+                if (lastGetRetainedTime + TimeUtil.ONE_HOUR_MILLISECONDS < TimeUtil.GetCurrentMilliseconds())
                 {
                     lastGetRetainedTime = TimeUtil.GetCurrentMilliseconds();
                     result = true;

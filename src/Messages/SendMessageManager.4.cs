@@ -267,7 +267,7 @@ internal partial class SendMessageManager
                 long currentDateInMilisecond = (long)(currentDate
                     - new DateTime(1970, 1, 1, 0, 0, 0, DateTimeKind.Utc)).TotalMilliseconds;
 
-                if (scheduleDetail.EndDate - 86400000L < currentDateInMilisecond)
+                if (scheduleDetail.EndDate - TimeUtil.ONE_DAY_MILLISECONDS < currentDateInMilisecond)
                 {
                     MqttEvent.GetInstance().DispatchSendSchedule(-1, taskTime, null, -1);
                     return;
