@@ -35,9 +35,9 @@ namespace LorraRex.DB
                             {
                                 String headerJack = CommonUtil.GetStringFromJson(valuePair, "msg");
 
-                                JsonObject json3 = JsonNode.Parse(headerJack) as JsonObject;
+                                JsonObject headerJson = JsonNode.Parse(headerJack) as JsonObject;
 
-                                int flag = CommonUtil.GetIntFromJson(json3, "flag");
+                                int flag = CommonUtil.GetIntFromJson(headerJson, "flag");
                                 long msgId = CommonUtil.GetLongFromJson(valuePair, "msg_id");
                                 long srcMassageSid = CommonUtil.GetLongFromJson(valuePair, "src_message_sid");
                                 if (latestComment == "")

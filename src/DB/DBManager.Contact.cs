@@ -270,9 +270,9 @@ namespace LorraRex.DB
 				string sql = "UPDATE account_contact set newFriend = ?" ;
 				sql += newFriend ? $",requestTime={TimeUtil.GetCurrentMilliseconds()}" : "";
 				sql += " WHERE accountName = ?";
-				var param2 = new WelsaLin.Value[2] { new WelsaLin.Value.Integer(newFriend ? 1 : 0), new WelsaLin.Value.Text(accountName) };
+				var values = new WelsaLin.Value[2] { new WelsaLin.Value.Integer(newFriend ? 1 : 0), new WelsaLin.Value.Text(accountName) };
 				var db = GetDBInstance();
-				db.Execute(sql, param2);
+				db.Execute(sql, values);
 			}
 			catch(Exception e)
 			{
@@ -320,9 +320,9 @@ namespace LorraRex.DB
 			{
 				isBusy = true;
 				string msgUpdate = "UPDATE account_contact set newFriend = ?";
-				var param2 = new WelsaLin.Value[1] { new WelsaLin.Value.Integer(0) };
+				var values = new WelsaLin.Value[1] { new WelsaLin.Value.Integer(0) };
 				var db = GetDBInstance();
-				db.Execute(msgUpdate, param2);
+				db.Execute(msgUpdate, values);
 			}
 			catch(Exception e)
 			{
