@@ -124,7 +124,7 @@ namespace LorraRex.DB
             {
                 AddTagMemberV2(tagId, memberList, groupList, status, memberCount);
             }
-            else // sqllite
+            else // SQLite
             {
                 lock (dbLock)
                 {
