@@ -189,8 +189,8 @@ namespace LorraRex.DB
             WelsaLin.QueryResult qr = db.Query(query, values);
             for (int i = 0; i < qr.rows.Length; i++)
             {
-                Dictionary<string, Value> values2 = RowToDictionary(qr.columns, qr.rows[i]);
-                resultList.Add(GetTagDataFromDictionary(values2));
+                Dictionary<string, Value> row = RowToDictionary(qr.columns, qr.rows[i]);
+                resultList.Add(GetTagDataFromDictionary(row));
             }
 
             return resultList;
