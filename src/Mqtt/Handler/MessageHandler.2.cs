@@ -49,8 +49,8 @@ namespace LorraRex.Mqtt.Handler
                     }
                 }
 
-                GroupMessage groupMessageByID = DBManager.GetInstance().GetGroupMessageByID(messageId);
-                MqttEvent.GetInstance().DispatchNewGroupMessage(groupInfo.ID, groupMessageByID);
+                GroupMessage groupMessage = DBManager.GetInstance().GetGroupMessageByID(messageId);
+                MqttEvent.GetInstance().DispatchNewGroupMessage(groupInfo.ID, groupMessage);
                 MqttEvent.GetInstance().DispatchMessageArrived(new CompoundChatRoom(CompoundChatRoom.CHATROOM_GROUP, null, groupInfo), !groupInfo.Mute && messageFrom != myUserName);
                 string groupIdText = groupInfo.ID.ToString();
                 DataManager.GetInstance().ResetPostCache(groupIdText);
@@ -165,7 +165,7 @@ namespace LorraRex.Mqtt.Handler
                                         if (newId != -1)
                                         {
                                             DBManager.GetInstance().UpdateGroupMessageStatusById(newId, announceType);
-                                            GroupMessage groupMessageByID = DBManager.GetInstance().GetGroupMessageByID(newId);
+                                            GroupMessage groupMessage = DBManager.GetInstance().GetGroupMessageByID(newId);
                                             if (announceType == 18 || announceType == 96)
                                             {
                                                 string photoKey = contentTemp["photoKey_groupPhoto"].ToString();
@@ -177,7 +177,7 @@ namespace LorraRex.Mqtt.Handler
                                                     HeadPortraitUtil.GetInstance().AddDownloadTask(groupInfo.ID.ToString(), photoKey, true, false);
                                                 }
 
-                                                if (groupMessageByID != null)
+                                                if (groupMessage != null)
                                                 {
                                                     string syncReadKey = string.Format("group:{0}", groupInfo.ID);
                                                     if (DataManager.GetInstance().SyncReadMap().ContainsKey(syncReadKey))
@@ -188,7 +188,7 @@ namespace LorraRex.Mqtt.Handler
                                                             DBManager.GetInstance().UpdateSelfGroupMessageRead(groupInfo.ID, syncReadTime, accountName);
                                                         }
                                                     }
-                                                    MqttEvent.GetInstance().DispatchNewGroupMessage(groupInfo.ID, groupMessageByID);
+                                                    MqttEvent.GetInstance().DispatchNewGroupMessage(groupInfo.ID, groupMessage);
                                                     MqttEvent.GetInstance().DispatchMessageArrived(new CompoundChatRoom(CompoundChatRoom.CHATROOM_GROUP, null, groupInfo), !groupInfo.Mute && messageFrom != accountName);
                                                 }
                                                 if (groupInfo.GroupType == 1)
@@ -198,7 +198,7 @@ namespace LorraRex.Mqtt.Handler
                                             }
                                             else
                                             {
-                                                if (groupMessageByID != null)
+                                                if (groupMessage != null)
                                                 {
                                                     string syncReadKey = string.Format("group:{0}", groupInfo.ID);
                                                     if (DataManager.GetInstance().SyncReadMap().ContainsKey(syncReadKey))
@@ -209,7 +209,7 @@ namespace LorraRex.Mqtt.Handler
                                                             DBManager.GetInstance().UpdateSelfGroupMessageRead(groupInfo.ID, syncReadTime, accountName);
                                                         }
                                                     }
-                                                    MqttEvent.GetInstance().DispatchNewGroupMessage(groupInfo.ID, groupMessageByID);
+                                                    MqttEvent.GetInstance().DispatchNewGroupMessage(groupInfo.ID, groupMessage);
                                                     MqttEvent.GetInstance().DispatchMessageArrived(new CompoundChatRoom(CompoundChatRoom.CHATROOM_GROUP, null, groupInfo), !groupInfo.Mute && messageFrom != accountName);
                                                 }
                                                 try
