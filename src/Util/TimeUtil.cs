@@ -168,30 +168,30 @@ namespace LorraRex.Util
         /// <summary>
         /// 依可以指定的時間長度，取得該時間後的日期，可以以日/月/年計時
         /// </summary>
-        /// <param name="num"></param>
+        /// <param name="count"></param>
         /// <param name="countType"></param>
         /// <returns></returns>
-        public static DateTime SetDateLimit(int num, string countType = "M")
+        public static DateTime SetDateLimit(int count, string countType = "M")
         {
-            DateTime dateLiimit;
+            DateTime dateLimit;
 
             switch (countType)
             {
                 case "M":
-                    dateLiimit = DateTime.Now.AddYears(num);
+                    dateLimit = DateTime.Now.AddYears(count);
                     break;
                 case "S":
-                    dateLiimit = DateTime.Now.AddMonths(num);
+                    dateLimit = DateTime.Now.AddMonths(count);
                     break;
                 case "D":
-                    dateLiimit = DateTime.Now.AddDays(num);
+                    dateLimit = DateTime.Now.AddDays(count);
                     break;
                 default:
-                    dateLiimit = DateTime.Now.AddMonths(num);
+                    dateLimit = DateTime.Now.AddMonths(count);
                     break;
             }
 
-            return dateLiimit;
+            return dateLimit;
         }
     }
 }
