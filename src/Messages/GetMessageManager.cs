@@ -265,7 +265,7 @@ namespace LorraRex.Messages
             bool result = false;
             lock(lockObject)
             {
-                if (lastGetRetainedTime + 3600000 < TimeUtil.GetCurrentMilliseconds())
+                if (lastGetRetainedTime + TimeUtil.ONE_HOUR_MILLISECONDS < TimeUtil.GetCurrentMilliseconds())
                 {
                     lastGetRetainedTime = TimeUtil.GetCurrentMilliseconds();
                     result = true;
@@ -856,7 +856,7 @@ namespace LorraRex.Messages
                 }
             }
 
-            MqttEvent.GetInstance().DispatchMessageArrived(new CompoundChatRoom(0, chatroom, null), false);
+            MqttEvent.GetInstance().DispatchMessageArrived(new CompoundChatRoom(CompoundChatRoom.CHATROOM_SINGLE, chatroom, null), false);
         }
 
         private void handleDecodeBotMessage(Message message, string botAccount, ChatRoom chatRoom)
@@ -1661,12 +1661,12 @@ namespace LorraRex.Messages
 
             if (userNames.Count > 1000)
             {
-                List<string> userNames2 = new List<string>(userNames);
+                List<string> remainingUserNames = new List<string>(userNames);
 
                 userNames.RemoveRange(1000, userNames.Count - 1000);
-                userNames2.RemoveRange(0, 1000);
+                remainingUserNames.RemoveRange(0, 1000);
 
-                GetUserProfiles(userNames2);
+                GetUserProfiles(remainingUserNames);
             }
 
             for (int index = userNames.Count - 1; index >= 0; index--)
