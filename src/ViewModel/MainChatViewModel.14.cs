@@ -151,7 +151,7 @@ namespace LorraRex.ViewModel
 			SendMessageManager.SendMessage(msg, lastRoom.ChatRoom.Contact, MqttMessage.MessageType.MSG);
 
 			this.TextFontSize = 14;
-			this.hasUnsended = false; // Jira CYVELIN-11266
+			this.hasUnsended = false;
 		}
 
 		private void SendMessage(string text, CompoundChatRoom room, string quoteTitle = "", string quoteContent = "", long quoteGlobalId = -1, int customFontSize = 0, bool IsHtml = false)
@@ -163,7 +163,7 @@ namespace LorraRex.ViewModel
 			string msg = MqttMessage.CreateJsonMessage(text, quoteTitle, quoteContent, quoteGlobalId, false, customFontSize, IsHtml);
 			SendMessageManager.SendMessage(msg, room.ChatRoom.Contact, MqttMessage.MessageType.MSG);
 			TextFontSize = 14;
-			this.hasUnsended = false; // Jira CYVELIN-11266
+			this.hasUnsended = false;
 		}
 
 		private void SendBroadcastMessage(string text, TagData tagData, MqttMessage.MessageType type)
@@ -194,7 +194,7 @@ namespace LorraRex.ViewModel
 			{
 				SendMessageManager.SendGroupMessage(pinMsg, room.GroupInfo, MqttMessage.MessageType.PIN);
 			}
-			this.hasUnsended = false; // Jira CYVELIN-11266
+			this.hasUnsended = false;
 		}
 
 		private void SendImage(object value)
@@ -614,7 +614,7 @@ namespace LorraRex.ViewModel
 						UploadUtil.GetInstance().Add(chatroom, albumEntity, FileType.GifImage, ZippedFileList[i].Item3, accountName);
 					}
 				}
-				this.hasUnsended = false; // Jira CYVELIN-11266 Gửi tin nhắn album
+				this.hasUnsended = false; // Gửi tin nhắn album
 			}
 			mqttManager_OnMessageArrived(chatroom);
 			if (albumList.Count > CompressedFilesList.Count)
@@ -683,7 +683,7 @@ namespace LorraRex.ViewModel
 						{
 							UploadUtil.GetInstance().Add(chatroom, entity, FileType.GifImage, newGifPath, accountName);
 						}
-						this.hasUnsended = false; // Jira CYVELIN-11266 Gửi tin nhắn image
+						this.hasUnsended = false; // Gửi tin nhắn image
 					}
 					else if (type == ConstantUtil.ROOM_TYPE_GROUP)
 					{
@@ -713,7 +713,7 @@ namespace LorraRex.ViewModel
 						{
 							UploadUtil.GetInstance().Add(chatroom, entity, FileType.GifImage, newGifPath, accountName);
 						}
-						this.hasUnsended = false; // Jira CYVELIN-11266 Gửi tin nhắn image
+						this.hasUnsended = false; // Gửi tin nhắn image
 					}
 				}
 

@@ -638,7 +638,7 @@ public partial class KanbanBoardWindow : Window
         {
             if (WindowState == WindowState.Minimized)
             {
-                WindowState = WindowState.Normal;//[LR-696] Clicking on the Kanban icon, doesnt bring the corresponding Kanan to the foreground
+                WindowState = WindowState.Normal; // a minimised board comes back when its icon is clicked, so it can be brought to the front
             }
 
             Topmost = false;

@@ -95,7 +95,7 @@ namespace LorraRex.Views
                             if (viewModel.NotificationList.Count < 2000) {
                                 var msgList = viewModel.NotificationList.Where(x => x.Sender == list[1].ToString() && x.GlobalID == (long)list[4]).ToList();
                                 foreach (NotificationMsgData data in msgList) {
-                                    if (data.MsgType is 1 or 2 or 3 or 200) { // 先刪除舊通知，再重新插入，以免錯誤訊息早於原訊息，問題issue #6916
+                                    if (data.MsgType is 1 or 2 or 3 or 200) { // 先刪除舊通知，再重新插入，以免錯誤訊息早於原訊息
                                         DispatcherUtil.Invoke(() => {
                                             viewModel.NotificationList.Remove(data);
                                         });
