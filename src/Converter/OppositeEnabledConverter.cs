@@ -67,7 +67,7 @@ namespace LorraRex.Converter
                     }
                     else if (values[target] is int)
                     {
-                        if ((int)values[target] != int.Parse((string)pm[target]))
+                        if ((int)values[target] != int.Parse(pm[target]))
                         {
                             Ret = true;
                             break;
@@ -75,7 +75,7 @@ namespace LorraRex.Converter
                     }
                     else if (values[target] is string)
                     {
-                        if (((string)values[target]) != (string)pm[target])
+                        if (((string)values[target]) != pm[target])
                         {
                             Ret = true;
                             break;

@@ -83,7 +83,7 @@ namespace LorraRex.Converter
                     }
                     else if (values[target] is int)
                     {
-                        if ((int)values[target] != int.Parse((string)pm[target]))
+                        if ((int)values[target] != int.Parse(pm[target]))
                         {
                             Ret = Visibility.Visible;
                             break;
@@ -91,7 +91,7 @@ namespace LorraRex.Converter
                     }
                     else if (values[target] is string)
                     {
-                        if (((string)values[target]) != (string)pm[target])
+                        if (((string)values[target]) != pm[target])
                         {
                             Ret = Visibility.Visible;
                             break;

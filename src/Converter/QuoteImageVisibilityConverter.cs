@@ -16,7 +16,7 @@ namespace LorraRex.Converter
                 // 内容
                 var value = (string)values[0];
                 // メッセージ
-                object value1 = (object)values[1];
+                object value1 = values[1];
                 // 引用ファイル名
                 var value2 = (string)values[2];
 
