@@ -240,7 +240,7 @@ namespace LorraRex.ViewModel
 
         private void SetContactDescriptions()
         {
-            ICollectionView view = CollectionViewSource.GetDefaultView(ContactList) as ICollectionView;
+            ICollectionView view = CollectionViewSource.GetDefaultView(ContactList);
             view.Filter = SearchFilter;
         }
 

@@ -173,7 +173,7 @@ public class AtSignMemberListViewModel : BindableBase, IDisposable, IRecipient<A
 
             Contact contact;
 
-            if (groupInfo.GroupType == (int)Constants.GroupType.ANONYMOUS)
+            if (groupInfo.GroupType == Constants.GroupType.ANONYMOUS)
             {
                 contact = DataManager.GetInstance().GetAnonymousContact(groupInfo, accountName);
             }
@@ -258,7 +258,7 @@ public class AtSignMemberListViewModel : BindableBase, IDisposable, IRecipient<A
 
             Contact contact;
 
-            if (groupInfo.GroupType == (int)Constants.GroupType.ANONYMOUS)
+            if (groupInfo.GroupType == Constants.GroupType.ANONYMOUS)
             {
                 contact = DataManager.GetInstance().GetAnonymousContact(groupInfo, accountName);
             }

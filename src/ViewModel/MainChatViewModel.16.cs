@@ -37,7 +37,7 @@ namespace LorraRex.ViewModel
 
             lock (messageLock)
             {
-                if (message.MsgType == (int)MsgType.Pin)
+                if (message.MsgType == MsgType.Pin)
                 {
                     DispatcherUtil.BeginInvoke(new Action(() => {
                         if (!(lastRoom != null && lastRoom.ChatRoom != null && lastRoom.ChatRoom.AccountName == account && Messages != null && message != null))
@@ -66,7 +66,7 @@ namespace LorraRex.ViewModel
                         {
                             return;
                         }
-                        if (message.MsgType == (int)MsgType.Media)
+                        if (message.MsgType == MsgType.Media)
                         {
                             message.PlayFeedback = true;
                             message.SetAlbumsBindingGifUrl(true);
@@ -85,7 +85,7 @@ namespace LorraRex.ViewModel
                                 }
                                 message.IsFirst = Messages[j].IsFirst;
 
-                                if (Messages[j].MsgType == (int)MsgType.Voice)
+                                if (Messages[j].MsgType == MsgType.Voice)
                                 {
                                     if (Messages[j].VoicePlaying)
                                     {
@@ -148,16 +148,16 @@ namespace LorraRex.ViewModel
         {
             if (msg.Owner.Equals(GetMyUserName()) && msg.FromUUID.Equals(DataManager.GetInstance().GetSetting(SettingKeys.UUID)))
             {
-                if (msg.MsgType == (int)MsgType.Text ||
-                    msg.MsgType == (int)MsgType.PostArticle ||
-                    msg.MsgType == (int)MsgType.CreateForm ||
-                    msg.MsgType == (int)MsgType.CreateLike ||
-                    msg.MsgType == (int)MsgType.UrlShare ||
-                    msg.MsgType == (int)MsgType.Link ||
-                    msg.MsgType == (int)MsgType.ExtensionShared ||
-                    msg.MsgType == (int)MsgType.CreateLocation ||
-                    msg.MsgType == (int)MsgType.ReplyLocation ||
-                    msg.MsgType == (int)MsgType.CreateSchedule
+                if (msg.MsgType == MsgType.Text ||
+                    msg.MsgType == MsgType.PostArticle ||
+                    msg.MsgType == MsgType.CreateForm ||
+                    msg.MsgType == MsgType.CreateLike ||
+                    msg.MsgType == MsgType.UrlShare ||
+                    msg.MsgType == MsgType.Link ||
+                    msg.MsgType == MsgType.ExtensionShared ||
+                    msg.MsgType == MsgType.CreateLocation ||
+                    msg.MsgType == MsgType.ReplyLocation ||
+                    msg.MsgType == MsgType.CreateSchedule
                     )
                 {
                     if (TimeUtil.GetCurrentMilliseconds() - msg.TrTime >= 300000 && msg.Status < ConstantUtil.MSG_STATUS_ACK || msg.Status == ConstantUtil.MSG_STATUS_PAUSE)
@@ -223,10 +223,10 @@ namespace LorraRex.ViewModel
                 var myDisplayName = groupInfo.GroupType == 1 ? groupInfo.AnonymousDisplayName : DataManager.GetInstance().GetSetting(SettingKeys.Nickname);
                 if (!IsSingleWindowChat &&
                     (message.Owner != myAccount || message.FromDevice == DBConstants.FROM_DEVICE_SELF) &&
-                    message.MsgType != (int)MsgType.Notification &&
+                    message.MsgType != MsgType.Notification &&
                     (!groupInfo.Mute || CommonUtil.IsAtMe(message, myDisplayName))
-                    && message.MsgType != (int)MsgType.Pin
-                    && message.MsgType != (int)MsgType.ScreenShot
+                    && message.MsgType != MsgType.Pin
+                    && message.MsgType != MsgType.ScreenShot
                     )
                 {
                     // ポップアップの設定
@@ -263,7 +263,7 @@ namespace LorraRex.ViewModel
                     return;
                 }
 
-                if (message.MsgType == (int)MsgType.Pin)
+                if (message.MsgType == MsgType.Pin)
                 {
                     DispatcherUtil.BeginInvoke(new Action(() => {
                         if (!(lastRoom != null && lastRoom.GroupInfo != null && lastRoom.GroupInfo.ID == groupId && Messages != null && lastRoom.GroupInfo.Relation != 0 && message != null && message.GroupID == lastRoom.GroupInfo.ID))
@@ -315,7 +315,7 @@ namespace LorraRex.ViewModel
                         return;
                     }
 
-                    if (message.MsgType == (int)MsgType.Media)
+                    if (message.MsgType == MsgType.Media)
                     {
                         message.PlayFeedback = true;
                         message.SetAlbumsBindingGifUrl(true);
@@ -591,10 +591,10 @@ namespace LorraRex.ViewModel
 
                 // 未読チェック処理
                 if (!IsSingleWindowChat && ((message.Owner != DataManager.GetInstance().GetAccount() || message.FromDevice == DBConstants.FROM_DEVICE_SELF) && contact != null && !contact.Mute
-                    && message.MsgType != (int)MsgType.Pin)
-                    && message.MsgType != (int)MsgType.ScreenShot)
+                    && message.MsgType != MsgType.Pin)
+                    && message.MsgType != MsgType.ScreenShot)
                 {
-                    if (message.MsgType == (int)MsgType.Missed)
+                    if (message.MsgType == MsgType.Missed)
                     {
                         if (message.Status == ConstantUtil.MSG_STATUS_READ && message.ServerTime > DataManager.LaunchAppTime)
                         {
@@ -644,7 +644,7 @@ namespace LorraRex.ViewModel
                     return;
                 }
 
-                if (message.MsgType == (int)MsgType.Pin)
+                if (message.MsgType == MsgType.Pin)
                 {
                     DispatcherUtil.BeginInvoke(new Action(() => {
                         if (!(lastRoom != null && lastRoom.ChatRoom != null && lastRoom.ChatRoom.AccountName == account && Messages != null && message != null))
@@ -701,7 +701,7 @@ namespace LorraRex.ViewModel
                         return;
                     }
 
-                    if (message.MsgType == (int)MsgType.Media)
+                    if (message.MsgType == MsgType.Media)
                     {
                         message.PlayFeedback = true;
                         message.SetAlbumsBindingGifUrl(true);

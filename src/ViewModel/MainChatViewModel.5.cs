@@ -46,9 +46,9 @@ namespace LorraRex.ViewModel
             if (room == null) return;
             ThreadPool.QueueUserWorkItem(delegate
             {
-                if (msgType == (int)Constants.MessageType.TEXT)
+                if (msgType == Constants.MessageType.TEXT)
                 {
-                    msgType = (int)Constants.MessageType.SCHEDULE_MESSAGE;
+                    msgType = Constants.MessageType.SCHEDULE_MESSAGE;
                     string sendSingleMsg = MqttMessage.CreateJsonMessage(text, "", "", -1, false, TextFontSize);
                     if (room.Type == CompoundChatRoom.CHATROOM_SINGLE)
                     {
@@ -59,7 +59,7 @@ namespace LorraRex.ViewModel
                         SendMessageManager.SendGroupScheduleMessage(sendSingleMsg, room.GroupInfo, taskTime, msgType, text, scheduleDetail);
                     }
                 }
-                else if (msgType == (int)Constants.MessageType.IMAGE_LINK)
+                else if (msgType == Constants.MessageType.IMAGE_LINK)
                 {
                     Tuple<string, string, string> compressList = CommonUtil.CompressImageFile(text, classType);
                     if (((compressList.Item1 != string.Empty) && (compressList.Item2 != string.Empty)))
@@ -76,11 +76,11 @@ namespace LorraRex.ViewModel
                         HandleMainchatAction.Execute(new MainChatAction() { Type = MainChatActionType.ShowUnSupportFormat });
                     }
                 }
-                else if (msgType == (int)Constants.MessageType.VIDEO)
+                else if (msgType == Constants.MessageType.VIDEO)
                 {
                     HandleScheduleVideo(text, room, taskTime, msgType, scheduleDetail);
                 }
-                else if (msgType == (int)Constants.MessageType.FILE_LINK)
+                else if (msgType == Constants.MessageType.FILE_LINK)
                 {
                     HandleScheduleFile(text, room, taskTime, msgType, scheduleDetail);
                 }
@@ -286,7 +286,7 @@ namespace LorraRex.ViewModel
             JsonObject singleMessageObj = CommonUtil.GetJsonObjectFromString(sendText);
             switch (msgType)
             {
-                case (int)Constants.MessageType.IMAGE_LINK:
+                case Constants.MessageType.IMAGE_LINK:
                     if (index == 0)
                     {
                         singleMessageObj[Constants.MEDIA_KEY_ORIGINIAL] = jArray[index][Constants.RESPONSE_KEY_RESULT][Constants.RESPONSE_KEY_KEY].ToString();
@@ -301,14 +301,14 @@ namespace LorraRex.ViewModel
                     }
                     result = singleMessageObj.ToString();
                     break;
-                case (int)Constants.MessageType.IMAGE_LINKS:
+                case Constants.MessageType.IMAGE_LINKS:
                     if (index == 0)
                     {
                         singleMessageObj[Constants.MEDIA_KEY_IMAGE] = jArray[index][Constants.RESPONSE_KEY_RESULT][Constants.RESPONSE_KEY_KEY].ToString();
                     }
                     result = singleMessageObj.ToString();
                     break;
-                case (int)Constants.MessageType.VIDEO:
+                case Constants.MessageType.VIDEO:
                     if (index == 0)
                     {
                         singleMessageObj[Constants.MEDIA_KEY_ORIGINIAL] = jArray[index][Constants.RESPONSE_KEY_RESULT][Constants.RESPONSE_KEY_KEY].ToString();
@@ -319,7 +319,7 @@ namespace LorraRex.ViewModel
                     }
                     result = singleMessageObj.ToString();
                     break;
-                case (int)Constants.MessageType.FILE_LINK:
+                case Constants.MessageType.FILE_LINK:
                     if (index == 0)
                     {
                         singleMessageObj[Constants.MEDIA_KEY_PATH] = jArray[index][Constants.RESPONSE_KEY_RESULT][Constants.RESPONSE_KEY_KEY].ToString();

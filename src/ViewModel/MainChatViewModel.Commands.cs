@@ -66,7 +66,7 @@ namespace LorraRex.ViewModel
             else if (ScheduleTime > 0)
             {
                 CompoundChatRoom chatRoom = new CompoundChatRoom(lastRoom.Type, lastRoom.ChatRoom, lastRoom.GroupInfo);
-                SendScheduleMsg(path, chatRoom, ScheduleTime, (int)Constants.MessageType.VIDEO, ScheduleDetail);
+                SendScheduleMsg(path, chatRoom, ScheduleTime, Constants.MessageType.VIDEO, ScheduleDetail);
             }
             else
             {
@@ -108,7 +108,7 @@ namespace LorraRex.ViewModel
             else if (ScheduleTime > 0)
             {
                 CompoundChatRoom chatRoom = new CompoundChatRoom(lastRoom.Type, lastRoom.ChatRoom, lastRoom.GroupInfo);
-                SendScheduleMsg(fileList[0], chatRoom, ScheduleTime, (int)Constants.MessageType.FILE_LINK, ScheduleDetail);
+                SendScheduleMsg(fileList[0], chatRoom, ScheduleTime, Constants.MessageType.FILE_LINK, ScheduleDetail);
             }
             else
             {
@@ -372,7 +372,7 @@ namespace LorraRex.ViewModel
                 }
                 if (ScheduleTime > 0)
                 {
-                    SendScheduleMsg(text, room, ScheduleTime, (int)Constants.MessageType.TEXT, ScheduleDetail);
+                    SendScheduleMsg(text, room, ScheduleTime, Constants.MessageType.TEXT, ScheduleDetail);
                     continue;
                 }
                 string json = mentionArray.Count > 0
