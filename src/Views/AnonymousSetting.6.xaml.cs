@@ -443,8 +443,8 @@ namespace LorraRex.Views
                         {
                             DispatcherUtil.BeginInvoke(new Action(() => {
                                 CloseProgressDialog();
-                                DBManager.GetInstance().UpdateGroupDisbandTime(viewModel.Group.ID, (long)disbandTime);
-                                viewModel.Group.DisbandTimestamp = (long)disbandTime;
+                                DBManager.GetInstance().UpdateGroupDisbandTime(viewModel.Group.ID, disbandTime);
+                                viewModel.Group.DisbandTimestamp = disbandTime;
                                 viewModel.DisbandTime = DisbandCalendar.SelectedDate?.ToString("yyyy-MM-dd HH:mm:ss");
                                 MqttEvent.GetInstance().DispatchGroupChange(MqttEvent.MqttEventFrom.GroupSetting, Mqtt.Event.MqttEvent.MqttActionType.DisbandTime, viewModel.Group.ID);
                             }));

@@ -135,7 +135,7 @@ namespace LorraRex.Views
 			if (!SelfMsgServiveList.Contains(group.MsgDeleteSec))
 			{
 				viewModel.SelfMsgServiveValue = -1;
-				viewModel.MsgDeleteTimeDisplay = (string)MessageDateTimeConverter.GetCustomTimeName(group.MsgDeleteSec);
+				viewModel.MsgDeleteTimeDisplay = MessageDateTimeConverter.GetCustomTimeName(group.MsgDeleteSec);
 			}
 			else
 			{

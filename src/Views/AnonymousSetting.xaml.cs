@@ -128,7 +128,7 @@ public partial class AnonymousSetting : Window,
                         }
                     }
                 }
-                else if (pos == (int)LorraRex.Util.ConstantUtil.GROUP_NONE_POS && fromAccount == DataManager.GetInstance().GetAccount())
+                else if (pos == LorraRex.Util.ConstantUtil.GROUP_NONE_POS && fromAccount == DataManager.GetInstance().GetAccount())
                 {
                     //踢掉自己
                     viewModel.Admin = false;
@@ -506,7 +506,7 @@ public partial class AnonymousSetting : Window,
     }
     private void Grid_MouseLeftButtonDown(object sender, MouseButtonEventArgs e)
     {
-        long adminLevel = CommonUtil.GetAdminLevelResult(viewModel.Group.AdminLevel, (int)LorraRex.Util.ConstantUtil.ADMIN_LEVEL_INVITE_BY_LINK_OR_QRCODE, !viewModel.CanQr);
+        long adminLevel = CommonUtil.GetAdminLevelResult(viewModel.Group.AdminLevel, LorraRex.Util.ConstantUtil.ADMIN_LEVEL_INVITE_BY_LINK_OR_QRCODE, !viewModel.CanQr);
         if (viewModel.CanQr)
         {
             CustomDialog dialog = new CustomDialog
@@ -520,7 +520,7 @@ public partial class AnonymousSetting : Window,
             dialog.Owner = this;
             dialog.Button2Click = (obj, ev) =>
             {
-                SetAdminLevel(adminLevel, (int)LorraRex.Util.ConstantUtil.ADMIN_LEVEL_INVITE_BY_LINK_OR_QRCODE);
+                SetAdminLevel(adminLevel, LorraRex.Util.ConstantUtil.ADMIN_LEVEL_INVITE_BY_LINK_OR_QRCODE);
             };
             dialog.Button1Click = (obj, ev) =>
             {
@@ -534,7 +534,7 @@ public partial class AnonymousSetting : Window,
         }
         else
         {
-            SetAdminLevel(adminLevel, (int)LorraRex.Util.ConstantUtil.ADMIN_LEVEL_INVITE_BY_LINK_OR_QRCODE);
+            SetAdminLevel(adminLevel, LorraRex.Util.ConstantUtil.ADMIN_LEVEL_INVITE_BY_LINK_OR_QRCODE);
         }
     }
 

@@ -622,7 +622,7 @@ namespace LorraRex.Views
                 FrameworkElement scrollOwner = (FrameworkElement)sender;
                 for (int i = (lists.Items as CollectionView).Count - 1; i >= 0; i--)
                 {
-                    FrameworkElement item = (FrameworkElement)lists.ItemContainerGenerator.ContainerFromItem(lists.Items[i]) as FrameworkElement;
+                    FrameworkElement item = (FrameworkElement)lists.ItemContainerGenerator.ContainerFromItem(lists.Items[i]);
 
                     if (IsFullyOrPartiallyVisible(item, scrollOwner))
                     {

@@ -1187,7 +1187,7 @@ namespace LorraRex.Views
             {
                 return;
             }
-            this.EditPopup = ((Grid)(parentGrid as Grid)).FindName("EditPopup") as Popup;
+            this.EditPopup = (parentGrid as Grid).FindName("EditPopup") as Popup;
             this.EditPopup.IsOpen = true;
         }
 

@@ -115,7 +115,7 @@ namespace LorraRex.Views
                 {
                     if (Receivers == null)
                     {
-                        GetReceivers((long)momentData.NoteId, true);
+                        GetReceivers(momentData.NoteId, true);
                         return;
                     }
                     else

@@ -51,7 +51,7 @@ namespace LorraRex.Views
         2592000000L
       });
       if (this.momentData != null)
-        this.MsgSurviveComboBox.SelectedValue = (object) (long) (this.momentData.ExpireTime > 2592000000L ? 0L : this.momentData.ExpireTime);
+        this.MsgSurviveComboBox.SelectedValue = (object) (this.momentData.ExpireTime > 2592000000L ? 0L : this.momentData.ExpireTime);
       else
         this.MsgSurviveComboBox.SelectedValue = (object) 0L;
     }

@@ -187,7 +187,7 @@ namespace LorraRex.Views
                                     data.SeedText = roomId.ToString();
                                     data.IsOfficial = CommonUtil.GetStringFromJson(item, "official_room") == "0" ? false : true;
                                     data.Photo = CommonUtil.GetStringFromJson(item, "room_photo");
-                                    data.DisbandTimestamp = CommonUtil.GetLongFromJson(item as JsonObject, "disband_timestamp");
+                                    data.DisbandTimestamp = CommonUtil.GetLongFromJson(item, "disband_timestamp");
                                     data.MemberCount = room_info.MemberCount;
 
                                     System.Drawing.Color bgColor = ImageUtil.getAvatarBGColor(roomId);

@@ -117,7 +117,7 @@ namespace LorraRex.Views
             
 
             removeData.Position = position;
-            ModifyBoardPosition((long)CurrentKanbanData.KanbanId, (long)removeData.BoardId, (long)position);
+            ModifyBoardPosition(CurrentKanbanData.KanbanId, removeData.BoardId, (long)position);
             e.Effects = DragDropEffects.Move;
         }
 
@@ -426,7 +426,7 @@ namespace LorraRex.Views
                 board.ListCard200.Insert(0, card);
             }
 
-            ModifyCardPosition((long)(long)CurrentKanbanData.KanbanId, (long)board.BoardId, (long)card.CardId, position);
+            ModifyCardPosition(CurrentKanbanData.KanbanId, board.BoardId, card.CardId, position);
         }
 
         private void OnBottomDrop(object sender, DragEventArgs e)
@@ -470,7 +470,7 @@ namespace LorraRex.Views
                 board.ListCard200.Add(card);
             }
 
-            ModifyCardPosition((long)(long)CurrentKanbanData.KanbanId, (long)board.BoardId, (long)card.CardId, position);
+            ModifyCardPosition(CurrentKanbanData.KanbanId, board.BoardId, card.CardId, position);
         }
 
         private void EditTitle_Click(KanbanBoardData sender)
@@ -575,7 +575,7 @@ namespace LorraRex.Views
             DataManager.GetInstance().GetAccountId(),
             DataManager.GetInstance().GetSetting(SettingKeys.Token),
             kanbanId,
-            (long)kanbanBoardData.BoardId,
+            kanbanBoardData.BoardId,
 			text
             );
         }
@@ -595,7 +595,7 @@ namespace LorraRex.Views
             if (card != null)
                 try
                 {
-					KanbanCardWindow.GetInstance((long)card.CardId).ShowKanbanCard(CurrentKanbanData.KanbanId, card.BoardId, card.CardId, RoomId, GetBoardTitles(), GetBoardIds(), false, viewModel.RoomTitle, CurrentKanbanData);
+					KanbanCardWindow.GetInstance(card.CardId).ShowKanbanCard(CurrentKanbanData.KanbanId, card.BoardId, card.CardId, RoomId, GetBoardTitles(), GetBoardIds(), false, viewModel.RoomTitle, CurrentKanbanData);
 				}
 				catch (Exception)
                 {

@@ -264,7 +264,7 @@ namespace LorraRex.Views
 
                 for (int i = Grid.Children.Count - 1; i >= 0; i--)
                 {
-                    if ((Grid.Children[i] as UIElement) is Grid subGrid)
+                    if (Grid.Children[i] is Grid subGrid)
                     {
                         NowGrid = subGrid;
                         for (int j = (Grid.Children[i] as Grid).Children.Count - 1; j >= 0; j--)
@@ -276,7 +276,7 @@ namespace LorraRex.Views
                             }
                         }
                     }
-                    else if ((Grid.Children[i] as UIElement) is Border border)
+                    else if (Grid.Children[i] is Border border)
                     {
                         if ((Grid.Children[i] as Border).Child is TextBox)
                         {

@@ -105,7 +105,7 @@ namespace LorraRex.Views
                     DoSaveAs(msg, false, openDir);
                 }
                 //7. 다운로드
-                else if (msg.MsgType != (int)MsgType.Media)
+                else if (msg.MsgType != MsgType.Media)
                 {
                     //파일 다운로드 중이거나 파일 삭제됨
                     if (!msg.Downloading && (content[Constant.CONTENT] == null || (int)content[Constant.CONTENT] != 1))
@@ -186,7 +186,7 @@ namespace LorraRex.Views
                     DoSaveAs(gMsg, false, openDir);
                 }
                 //6. 다운로드
-                else if (gMsg.MsgType != (int)MsgType.Media)
+                else if (gMsg.MsgType != MsgType.Media)
                 {
                     //파일 다운로드 중이거나 파일 삭제됨
                     if (!gMsg.Downloading && (content[Constant.CONTENT] == null || (int)content[Constant.CONTENT] != 1))

@@ -166,7 +166,7 @@ namespace LorraRex.Views
                 return;
             }
             var btn = sender as Button;
-            var msg = (btn as Button).DataContext as BaseMessage;
+            var msg = btn.DataContext as BaseMessage;
             if (msg == null) return;
             var IsGroup = msg is AlbumMediaData ? (msg as AlbumMediaData).IsGroup : msg is GroupMessage;
             if (msg.MsgType == 9)

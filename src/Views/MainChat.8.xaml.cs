@@ -55,7 +55,7 @@ namespace LorraRex.Views
             {
                 Message mainchatMessage = data as Message;
                 JsonObject jsonObject = CommonUtil.GetJsonObjectFromString(mainchatMessage.Msg);
-                if (mainchatMessage.MsgType == (int)Constants.MessageType.MSG_TYPE_FILE)
+                if (mainchatMessage.MsgType == Constants.MessageType.MSG_TYPE_FILE)
                 {
                     string rootDirectory = DataManager.GetInstance().GetFolder() + "\\Files";
                     string filePath = System.IO.Path.Combine(rootDirectory, System.IO.Path.ChangeExtension(jsonObject["file_name"].ToString(), System.IO.Path.GetExtension(CommonUtil.GetStringFromJson(jsonObject, "file_path", ""))));
@@ -64,7 +64,7 @@ namespace LorraRex.Views
                         OpenFileUtil.OpenFile(filePath);
                     }
                 }
-                else if (mainchatMessage.MsgType == (int)Constants.MessageType.MSG_TYPE_IMAGE)
+                else if (mainchatMessage.MsgType == Constants.MessageType.MSG_TYPE_IMAGE)
                 {
                     if (jsonObject["fromMe"] != null && (int)jsonObject["fromMe"] == 1)
                     {
@@ -90,7 +90,7 @@ namespace LorraRex.Views
             {
                 GroupMessage mainchatMessage = data as GroupMessage;
                 JsonObject jsonObject =  CommonUtil.GetJsonObjectFromString(mainchatMessage.Msg);
-                if (mainchatMessage.MsgType == (int)Constants.MessageType.MSG_TYPE_FILE)
+                if (mainchatMessage.MsgType == Constants.MessageType.MSG_TYPE_FILE)
                 {
                     string rootDirectory = DataManager.GetInstance().GetFolder() + "\\Files";
                     string filePath = System.IO.Path.Combine(rootDirectory, System.IO.Path.ChangeExtension(CommonUtil.GetStringFromJson(jsonObject,"file_name",""), System.IO.Path.GetExtension(CommonUtil.GetStringFromJson(jsonObject, "file_path", ""))));
@@ -99,7 +99,7 @@ namespace LorraRex.Views
                         OpenFileUtil.OpenFile(filePath);
                     }
                 }
-                else if (mainchatMessage.MsgType == (int)Constants.MessageType.MSG_TYPE_IMAGE)
+                else if (mainchatMessage.MsgType == Constants.MessageType.MSG_TYPE_IMAGE)
                 {
                     CompoundChatRoom room = viewModel.GetLastroom();
 
@@ -121,7 +121,7 @@ namespace LorraRex.Views
             else if (data is Announce)
             {
                 Announce announceMessage = data as Announce;
-                if (announceMessage.MsgType == (int)Constants.MessageType.MSG_TYPE_FILE)
+                if (announceMessage.MsgType == Constants.MessageType.MSG_TYPE_FILE)
                 {
                     JsonObject jsonObject = CommonUtil.GetJsonObjectFromString(announceMessage.Msg);
                     string rootDirectory = DataManager.GetInstance().GetFolder() + "\\Files";
@@ -133,7 +133,7 @@ namespace LorraRex.Views
                 }
             } else if (data is AlbumMediaData) {
                 AlbumMediaData mediaData = data as AlbumMediaData;
-                if (mediaData.MsgType == (int)Constants.MessageType.MSG_TYPE_IMAGE) {
+                if (mediaData.MsgType == Constants.MessageType.MSG_TYPE_IMAGE) {
                     JsonObject jsonObject = CommonUtil.GetJsonObjectFromString(mediaData.Msg);
 
                     CompoundChatRoom room = viewModel.GetLastroom();
@@ -154,7 +154,7 @@ namespace LorraRex.Views
             {
                 BroadcastMessage broData = data as BroadcastMessage;
                 JsonObject jsonObject = CommonUtil.GetJsonObjectFromString(broData.Msg);
-                if (broData.MsgType == (int)Constants.MessageType.MSG_TYPE_IMAGE)
+                if (broData.MsgType == Constants.MessageType.MSG_TYPE_IMAGE)
                 {
                     string filePath = CommonUtil.GetStringFromJson(jsonObject, "file_path", "");
                     if (File.Exists(filePath))
@@ -259,12 +259,12 @@ namespace LorraRex.Views
                         {
                             bool isVisiable = IsFullyOrPartiallyVisible(listItem, scrollViewer);
                             mesg.BindingGifUrl = isVisiable ? mesg.GifUrl : "";
-                            if (mesg.MsgType == (int)Constants.MessageType.QUESTIONNAIRE || mesg.ShowFeedback)
+                            if (mesg.MsgType == Constants.MessageType.QUESTIONNAIRE || mesg.ShowFeedback)
                             {
                                 mesg.PlayFeedback = isVisiable;
                                 mesg.SetAlbumsBindingGifUrl(isVisiable);
                             }
-                            if (mesg.MsgType == (int)Constants.MessageType.STICKER_RICH && mesg.NeedPlayAnimation)
+                            if (mesg.MsgType == Constants.MessageType.STICKER_RICH && mesg.NeedPlayAnimation)
                             {
                                 {
                                     try

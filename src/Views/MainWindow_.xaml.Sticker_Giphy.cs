@@ -235,7 +235,7 @@ namespace LorraRex.Views
 
                                 if(viewModel.MyGifList.Count-1 == i) {
                                     if (0<(int)remainX/(LorraRex.Util.Constants.GIPHY_FIXED_HEIGHT + 5))
-                                        viewModel.EmptyGifItemCount = (int)remainX / ((int)LorraRex.Util.Constants.GIPHY_FIXED_HEIGHT + 5);
+                                        viewModel.EmptyGifItemCount = (int)remainX / (LorraRex.Util.Constants.GIPHY_FIXED_HEIGHT + 5);
                                     else
                                         viewModel.EmptyGifItemCount = 0;
                                 }

@@ -344,7 +344,7 @@ namespace LorraRex.Views
 
             foreach (CompoundChatRoom c in roomList)
             {
-                if (c.Type != (int)LorraRex.DB.Data.CompoundChatRoom.CHATROOM_GROUP && c.ChatRoom != null && c.ChatRoom.Contact != null)
+                if (c.Type != LorraRex.DB.Data.CompoundChatRoom.CHATROOM_GROUP && c.ChatRoom != null && c.ChatRoom.Contact != null)
                 {
                     //メッセージIDはなし
                     if (c.ChatRoom.Contact.IsSecretBase())
@@ -368,7 +368,7 @@ namespace LorraRex.Views
                             ["userId"] = account,
                             ["nickname"] = DataManager.GetInstance().GetSetting(SettingKeys.Nickname),
                             ["type"] = (int)LorraRex.Util.Constants.ReadStatus.READ,
-                            ["messageType"] = (int)LorraRex.Util.Constants.MessageType.ONE_TO_ONE_CHAT_READ,
+                            ["messageType"] = LorraRex.Util.Constants.MessageType.ONE_TO_ONE_CHAT_READ,
                             ["timestamp"] = receiveTime,
                             ["to"] = c.ChatRoom.AccountName,
                             ["date"] = TimeUtil.GetCurrentMilliseconds(),
@@ -403,7 +403,7 @@ namespace LorraRex.Views
                             ["userId"] = userId,
                             ["nickname"] = nickname,
                             ["type"] = (int)LorraRex.Util.Constants.ReadStatus.READ,
-                            ["messageType"] = (int)LorraRex.Util.Constants.MessageType.GROUP_READ,
+                            ["messageType"] = LorraRex.Util.Constants.MessageType.GROUP_READ,
                             ["timestamp"] = receiveTime,
                             ["to"] = "",
                             ["date"] = TimeUtil.GetCurrentMilliseconds(),
