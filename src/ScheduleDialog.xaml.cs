@@ -384,7 +384,7 @@ namespace LorraRex
         /// </summary>
         private void RefreshSetInfo()
         {
-            string time = ((object)this.ComboHour.SelectedValue)?.ToString() + "시 " + ((object)this.ComboMinute.SelectedValue)?.ToString();
+            string time = this.ComboHour.SelectedValue?.ToString() + "시 " + this.ComboMinute.SelectedValue?.ToString();
             switch (this.ComboRepeat.SelectedIndex)
             {
                 case 0:
