@@ -164,14 +164,14 @@ namespace LorraRex.Views
         {
           try
           {
-            foreach (string fileName1 in openFileDialog.FileNames)
+            foreach (string filePath in openFileDialog.FileNames)
             {
-              string fileName2 = CommonUtil.GetFileName(fileName1);
-              long length = new System.IO.FileInfo(fileName1).Length;
-              PostFileData postFileData = new PostFileData(0L, "", "", 0L, "", fileName2, length, 0, 0, 0L, "", "");
-              postFileData.LocalPath = fileName1;
-              postFileData.OriImgPath = fileName1;
-              if (CommonUtil.SimpleCheckFileIsImage(fileName1))
+              string fileName = CommonUtil.GetFileName(filePath);
+              long length = new System.IO.FileInfo(filePath).Length;
+              PostFileData postFileData = new PostFileData(0L, "", "", 0L, "", fileName, length, 0, 0, 0L, "", "");
+              postFileData.LocalPath = filePath;
+              postFileData.OriImgPath = filePath;
+              if (CommonUtil.SimpleCheckFileIsImage(filePath))
               {
                 int width;
                 int height;
@@ -183,15 +183,15 @@ namespace LorraRex.Views
                 if (this.viewModel.Type == Constants.CreateMomentWindowType.ImgInput.ToString())
                   ++this.viewModel.NewItemCount;
               }
-              else if (CommonUtil.SimpleCheckFileIsVideo(fileName1))
+              else if (CommonUtil.SimpleCheckFileIsVideo(filePath))
               {
                 VideoConverter videoConverter = new VideoConverter();
                 int width = 0;
                 int height = 0;
                 bool isHevc = false;
-                if (videoConverter.CheckVideoFormat(fileName1, ref width, ref height, ref isHevc) && !isHevc)
+                if (videoConverter.CheckVideoFormat(filePath, ref width, ref height, ref isHevc) && !isHevc)
                 {
-                  string localThumbPath = videoConverter.GetVideoThumbnail(fileName1);
+                  string localThumbPath = videoConverter.GetVideoThumbnail(filePath);
                   if (System.IO.File.Exists(localThumbPath))
                   {
                     string imageForPost = ImageUtil.CompressImageForPost(localThumbPath, 100L, out width, out height);
@@ -286,11 +286,11 @@ namespace LorraRex.Views
         List<PostFileData> addList = this.GetAddList();
         List<string> deleteList = this.GetDeleteList();
         string roomId = this.GetRoomId();
-        int num1 = !this.momentData.RoomId.Equals(roomId) ? 1 : 0;
-        int num2 = this.CheckReceiversChange() ? 1 : 0;
+        int roomChanged = !this.momentData.RoomId.Equals(roomId) ? 1 : 0;
+        int receiversChanged = this.CheckReceiversChange() ? 1 : 0;
         string content = string.Equals(strB, this.momentData.Msg) ? (string) null : strB;
         JsonArray receivers = (JsonArray) null;
-        if (num2 != 0)
+        if (receiversChanged != 0)
         {
           JsonArray jsonArray = new JsonArray();
           foreach (long receiver in this.ReceiverList)
@@ -300,12 +300,12 @@ namespace LorraRex.Views
           }
           receivers = jsonArray;
         }
-        if (content == null && addList.Count == 0 && deleteList.Count == 0 && num1 == 0 && num2 == 0)
+        if (content == null && addList.Count == 0 && deleteList.Count == 0 && roomChanged == 0 && receiversChanged == 0)
           return;
         if (this.ImageList.Count + this.FileList.Count > 1000)
           this.ShowServiceErrorDialog(Application.Current.Resources[(object) "post_msg_limit_error"].ToString());
         else
-          this.DoEditNote(this.momentData, addList, deleteList, content, this.ParseLinkData, num1 != 0 ? roomId : (string) null, receivers);
+          this.DoEditNote(this.momentData, addList, deleteList, content, this.ParseLinkData, roomChanged != 0 ? roomId : (string) null, receivers);
       }
     }
 
@@ -343,7 +343,7 @@ namespace LorraRex.Views
     {
       if (this.momentData != null && !CommonUtil.IsMomentRoomId(this.momentData.RoomId))
         return false;
-      bool flag = false;
+      bool changed = false;
       if (this.GetRoomId().Equals(Constants.MomentRoomId.ContactRoomId) && this.ReceiverList != null)
       {
         if (this.Receivers != null && this.Receivers.Count == this.ReceiverList.Count)
@@ -353,15 +353,15 @@ namespace LorraRex.Views
             long receiver = (long) this.Receivers[index];
             if (!this.ReceiverList.Contains(receiver))
             {
-              flag = true;
+              changed = true;
               break;
             }
           }
         }
         else
-          flag = true;
+          changed = true;
       }
-      return flag;
+      return changed;
     }
 
     private List<string> GetDeleteList()
@@ -382,16 +382,16 @@ namespace LorraRex.Views
 
     private bool ExistsInList(List<PostFileData> list, string objectId)
     {
-      bool flag = false;
+      bool exists = false;
       foreach (PostFileData postFileData in list)
       {
         if (postFileData.ObjectId.Equals(objectId))
         {
-          flag = true;
+          exists = true;
           break;
         }
       }
-      return flag;
+      return exists;
     }
 
     private List<PostFileData> GetAddList()

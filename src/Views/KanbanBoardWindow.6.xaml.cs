@@ -84,84 +84,84 @@ namespace LorraRex.Views
             ContextMenu menu = new ContextMenu();
 
             //修改看板
-            MenuItem item1 = new MenuItem();
-            item1.Click += (sender, e) =>
+            MenuItem modifyItem = new MenuItem();
+            modifyItem.Click += (sender, e) =>
             {
                 EditTitle_Click(kanban);
             };
-            item1.Header = Application.Current.Resources["Modify"].ToString();
-            menu.Items.Add(item1);
+            modifyItem.Header = Application.Current.Resources["Modify"].ToString();
+            menu.Items.Add(modifyItem);
 
-            MenuItem item2 = new MenuItem();
-            item2.Header = Application.Current.Resources["SortArrangingRule"].ToString();
+            MenuItem sortItem = new MenuItem();
+            sortItem.Header = Application.Current.Resources["SortArrangingRule"].ToString();
             if (kanban.BoardCardList != null && kanban.BoardCardList.Count > 0)
             {
-                MenuItem cSubmenuItem1 = new MenuItem();
-                cSubmenuItem1.Click += (sender, e) =>
+                MenuItem sortByCreatedItem = new MenuItem();
+                sortByCreatedItem.Click += (sender, e) =>
                 {
                     if (CurrentKanbanData != null)
                     {
                         KanbanSort(CurrentKanbanData.KanbanId, kanban, 2);
                     }
                 };
-                cSubmenuItem1.Header = Application.Current.Resources["SortByCreatedTime"].ToString();
-                item2.Items.Add(cSubmenuItem1);
+                sortByCreatedItem.Header = Application.Current.Resources["SortByCreatedTime"].ToString();
+                sortItem.Items.Add(sortByCreatedItem);
 
-                MenuItem cSubmenuItem2 = new MenuItem();
-                cSubmenuItem2.Click += (sender, e) =>
+                MenuItem sortByUpdatedItem = new MenuItem();
+                sortByUpdatedItem.Click += (sender, e) =>
                 {
                     if (CurrentKanbanData != null)
                     {
                         KanbanSort(CurrentKanbanData.KanbanId, kanban, 1);
                     }
                 };
-                cSubmenuItem2.Header = Application.Current.Resources["SortByUpdatedTime"].ToString();
-                item2.Items.Add(cSubmenuItem2);
+                sortByUpdatedItem.Header = Application.Current.Resources["SortByUpdatedTime"].ToString();
+                sortItem.Items.Add(sortByUpdatedItem);
 
-                MenuItem cSubmenuItem3 = new MenuItem();
-                cSubmenuItem3.Click += (sender, e) =>
+                MenuItem sortByPostponedItem = new MenuItem();
+                sortByPostponedItem.Click += (sender, e) =>
                 {
                     if (CurrentKanbanData != null)
                     {
                         KanbanSort(CurrentKanbanData.KanbanId, kanban, 4);
                     }
                 };
-                cSubmenuItem3.Header = Application.Current.Resources["SortByPostponed"].ToString();
-                item2.Items.Add(cSubmenuItem3);
+                sortByPostponedItem.Header = Application.Current.Resources["SortByPostponed"].ToString();
+                sortItem.Items.Add(sortByPostponedItem);
 
-                MenuItem cSubmenuItem4 = new MenuItem();
-                cSubmenuItem4.Click += (sender, e) =>
+                MenuItem sortByExpiryItem = new MenuItem();
+                sortByExpiryItem.Click += (sender, e) =>
                 {
                     if (CurrentKanbanData != null)
                     {
                         KanbanSort(CurrentKanbanData.KanbanId, kanban, 3);
                     }
                 };
-                cSubmenuItem4.Header = Application.Current.Resources["SortByExpiryDate"].ToString();
-                item2.Items.Add(cSubmenuItem4);
+                sortByExpiryItem.Header = Application.Current.Resources["SortByExpiryDate"].ToString();
+                sortItem.Items.Add(sortByExpiryItem);
             }
             else
             {
-                item2.IsEnabled = false;
+                sortItem.IsEnabled = false;
             }
-            menu.Items.Add(item2);
+            menu.Items.Add(sortItem);
 
            
             menu.Items.Add(new Separator());
 
-            MenuItem item3 = new MenuItem();
-            item3.Header = Application.Current.Resources["MoveAllCards"].ToString();
+            MenuItem moveAllItem = new MenuItem();
+            moveAllItem.Header = Application.Current.Resources["MoveAllCards"].ToString();
             if (kanban.BoardCardList != null && kanban.BoardCardList.Count > 0)
             {
-                item3.Click += (sender, e) =>
+                moveAllItem.Click += (sender, e) =>
                 {
-                    ObservableCollection<string> cvml = new ObservableCollection<string>();
+                    ObservableCollection<string> boardTitles = new ObservableCollection<string>();
                     List<long> boardIdList = new List<long>();
                     for (int i = 0; i < CurrentKanbanData.Boards.Count; ++i)
                     {
                         if ((CurrentKanbanData.Boards[i].BoardId != 0) && (CurrentKanbanData.Boards[i].BoardId != kanban.BoardId))
                         {
-                            cvml.Add(CurrentKanbanData.Boards[i].Title);
+                            boardTitles.Add(CurrentKanbanData.Boards[i].Title);
                             boardIdList.Add(CurrentKanbanData.Boards[i].BoardId);
                         }
                     }
@@ -172,7 +172,7 @@ namespace LorraRex.Views
                         Button2Label = Application.Current.Resources["Cancel"].ToString(),
                         Title = Application.Current.Resources["DuplicatorMyKanban"].ToString(),
                         WindowStartupLocation = WindowStartupLocation.CenterOwner,
-                        ListSelectedItem = cvml,
+                        ListSelectedItem = boardTitles,
                         ResizeMode = ResizeMode.NoResize
                     };
                     customDialog.Owner = this;
@@ -187,33 +187,33 @@ namespace LorraRex.Views
             }
             else
             {
-                item3.IsEnabled = false;
+                moveAllItem.IsEnabled = false;
             }
-            menu.Items.Add(item3);
+            menu.Items.Add(moveAllItem);
 
-            MenuItem item4 = new MenuItem();
-            item4.Header = Application.Current.Resources["ArchiveAllCards"].ToString();
+            MenuItem archiveAllItem = new MenuItem();
+            archiveAllItem.Header = Application.Current.Resources["ArchiveAllCards"].ToString();
             if (kanban.BoardCardList != null && kanban.BoardCardList.Count > 0)
             {
-                item4.Click += (sender, e) =>
+                archiveAllItem.Click += (sender, e) =>
                 {
                     ShowConfirmArchiveAllCardsDialog(kanban);
                 };
             }
             else
             {
-                item4.IsEnabled = false;
+                archiveAllItem.IsEnabled = false;
             }
-            menu.Items.Add(item4);
+            menu.Items.Add(archiveAllItem);
 
-            MenuItem item5 = new MenuItem();
-            item5.Click += (sender, e) =>
+            MenuItem deleteItem = new MenuItem();
+            deleteItem.Click += (sender, e) =>
             {
                 ShowDeleteListConfirmDialog(kanban);
             };
-            item5.Header = Application.Current.Resources["Delete"].ToString();
-            item5.Foreground = (Brush)Application.Current.Resources["ColorGradeError"];
-            menu.Items.Add(item5);
+            deleteItem.Header = Application.Current.Resources["Delete"].ToString();
+            deleteItem.Foreground = (Brush)Application.Current.Resources["ColorGradeError"];
+            menu.Items.Add(deleteItem);
 
             return menu;
         }

@@ -30,13 +30,13 @@ public partial class KanbanCardWindow : Window, IRecipient<MyAtSignAction>, IDis
     {
         AccountManager.GetInstance().KanbanPutCardArchive(data =>
         {
-            JsonObject data1 = data as JsonObject;
+            JsonObject response = data as JsonObject;
             try
             {
-                int code = int.Parse(data1["status"].ToString());
+                int code = int.Parse(response["status"].ToString());
                 if (code == 1)
                 {
-                    long lastLogTime = data1["last_log_time"] == null ? 0 : (long)data1["last_log_time"];
+                    long lastLogTime = response["last_log_time"] == null ? 0 : (long)response["last_log_time"];
                     viewModel.KanbanCardDetailMessages[0].LastLogTime = lastLogTime;
                     RemindBoardDataChange(10, null);
                 }
@@ -91,18 +91,18 @@ public partial class KanbanCardWindow : Window, IRecipient<MyAtSignAction>, IDis
     {
         AccountManager.GetInstance().KanbanPutCardUnarchive(data =>
         {
-            JsonObject data1 = data as JsonObject;
+            JsonObject response = data as JsonObject;
             try
             {
-                int code = int.Parse(data1["status"].ToString());
+                int code = int.Parse(response["status"].ToString());
                 if (code == 1)
                 {
-                    viewModel.BoardId = (long)((JsonObject)data1["data"])["board_id"];
-                    double position = CommonUtil.GetDoubleFromJson(data1["data"] as JsonObject, "position", 0d);
+                    viewModel.BoardId = (long)((JsonObject)response["data"])["board_id"];
+                    double position = CommonUtil.GetDoubleFromJson(response["data"] as JsonObject, "position", 0d);
                     viewModel.KanbanCardDetailMessages[0].BoardId = viewModel.BoardId;
                     viewModel.KanbanCardDetailMessages[0].Position = position;
 
-                    long lastLogTime = data1["last_log_time"] == null ? 0 : (long)data1["last_log_time"];
+                    long lastLogTime = response["last_log_time"] == null ? 0 : (long)response["last_log_time"];
                     viewModel.KanbanCardDetailMessages[0].LastLogTime = lastLogTime;
 
                     DispatcherUtil.BeginInvoke(() =>

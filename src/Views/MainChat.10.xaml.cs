@@ -269,17 +269,17 @@ namespace LorraRex.Views
 
         private IEnumerable<object> GetAllObjects(FlowDocument fDoc)
         {
-            foreach (var obj in fDoc.Blocks)
+            foreach (var block in fDoc.Blocks)
             {
-                if (obj is Paragraph)
+                if (block is Paragraph)
                 {
-                    foreach (var obj2 in (obj as Paragraph).Inlines)
+                    foreach (var inline in (block as Paragraph).Inlines)
                     {
-                        yield return obj2;
+                        yield return inline;
                     }
                 }
                 else
-                    yield return obj;
+                    yield return block;
             }
         }
 

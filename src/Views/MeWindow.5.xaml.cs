@@ -277,16 +277,16 @@ namespace LorraRex.Views
                     {
                         return string.Compare(a.ToString(), b.ToString());
                     });
-                    int num = int.Parse(listDate.Last().ToString().Substring(6));
+                    int day = int.Parse(listDate.Last().ToString().Substring(6));
                     for (int i = datesOfSummary.Length - 1; i >= 0; i--)
                     {
-                        if (i == num - 1)
+                        if (i == day - 1)
                         {
                             datesOfSummary[i] = "●";
                             listDate.Remove(listDate.Last());
                             if (listDate.Count > 0)
                             {
-                                num = int.Parse(listDate.Last().ToString().Substring(6));
+                                day = int.Parse(listDate.Last().ToString().Substring(6));
                             }
                         }
                         else

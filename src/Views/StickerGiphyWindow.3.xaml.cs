@@ -221,17 +221,17 @@ namespace LorraRex.Views
 
         private Boolean IsProductIdExists(string productId, JsonArray arrayList)
         {
-            bool b = false;
+            bool exists = false;
             for (int i = 0; i < arrayList.Count; i++)
             {
                 if (productId.Equals(arrayList[i].ToString()))
                 {
-                    b = true;
+                    exists = true;
                     break;
                 }
             }
 
-            return b;
+            return exists;
         }
     }
 }
