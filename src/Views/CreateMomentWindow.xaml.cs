@@ -273,8 +273,7 @@ namespace LorraRex.Views
           JsonArray jsonArray = new JsonArray();
           foreach (long receiver in this.ReceiverList)
           {
-            long num = receiver;
-            jsonArray.Add((JsonNode) num);
+            jsonArray.Add((JsonNode) receiver);
           }
           receivers = jsonArray;
         }
@@ -295,8 +294,7 @@ namespace LorraRex.Views
           JsonArray jsonArray = new JsonArray();
           foreach (long receiver in this.ReceiverList)
           {
-            long num3 = receiver;
-            jsonArray.Add((JsonNode) num3);
+            jsonArray.Add((JsonNode) receiver);
           }
           receivers = jsonArray;
         }
