@@ -15,8 +15,7 @@ namespace LorraRex.Converter
 				bool isAdmin = position == 9;
 				if (isAdmin)
 				{
-					Visibility result = Visibility.Visible;
-					return result;
+					return Visibility.Visible;
 				}
 			}
 			catch

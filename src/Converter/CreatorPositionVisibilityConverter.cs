@@ -14,8 +14,7 @@ namespace LorraRex.Converter
 				bool isCreator = position == 10;
 				if (isCreator)
 				{
-					Visibility result = Visibility.Visible;
-					return result;
+					return Visibility.Visible;
 				}
 			}
 			catch
