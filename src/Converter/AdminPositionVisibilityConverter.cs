@@ -12,7 +12,7 @@ namespace LorraRex.Converter
 			try
 			{
 				int position = (int)value;
-				bool isAdmin = position == 9;
+				bool isAdmin = position == LorraRex.Util.ConstantUtil.GROUP_ADMIN_POS;
 				if (isAdmin)
 				{
 					return Visibility.Visible;

@@ -11,7 +11,7 @@ namespace LorraRex.Converter
 			try
 			{
 				int position = (int)value;
-				bool isCreator = position == 10;
+				bool isCreator = position == LorraRex.Util.ConstantUtil.GROUP_CREATOR_POS;
 				if (isCreator)
 				{
 					return Visibility.Visible;

@@ -153,7 +153,7 @@ namespace LorraRex.ViewModel
                     {
                         GroupFunc = true;
 
-                        if (nPos >= 9)
+                        if (nPos >= ConstantUtil.GROUP_ADMIN_POS)
                         {
                             Manager = true;
                         }

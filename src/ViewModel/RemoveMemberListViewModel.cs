@@ -163,7 +163,7 @@ namespace LorraRex.ViewModel
                 long memberUserId = member[GroupInfo.JSON_KEY_MEMBER_LIST_USER_ID] != null ? (long)member[GroupInfo.JSON_KEY_MEMBER_LIST_USER_ID] : 0;
                 string editDisplayName = CommonUtil.GetStringFromJson(member, GroupInfo.JSON_KEY_MEMBER_LIST_ACCOUNT, "");
 
-                if (position >= 9)
+                if (position >= ConstantUtil.GROUP_ADMIN_POS)
                 {
                     AdminCount++;
                 }

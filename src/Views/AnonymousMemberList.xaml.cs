@@ -484,7 +484,7 @@ namespace LorraRex.Views
             }
             else
             {
-                if (viewModel.SelfPosition != 0)
+                if (viewModel.SelfPosition != ConstantUtil.GROUP_NONE_POS)
                 {
                     //是管理員或是guy
 

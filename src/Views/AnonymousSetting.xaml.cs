@@ -44,7 +44,7 @@ public partial class AnonymousSetting : Window,
         {
             if (viewModel.Group.ID == groupId)
             {
-                bool IsAdmin = pos >= 9;
+                bool IsAdmin = pos >= ConstantUtil.GROUP_ADMIN_POS;
                 string myAccount = DataManager.GetInstance().GetAccount();
                 viewModel.Group = DataManager.GetInstance().GetGroupInfo(groupId);
                 if (accountName == myAccount)

@@ -1165,7 +1165,7 @@ namespace LorraRex.Views
             {
                 if (viewModel.Group != null && viewModel.Group.ID == groupId && viewModel.contact.AccountName == accountName)
                 {
-                    if (pos >= 9)
+                    if (pos >= ConstantUtil.GROUP_ADMIN_POS)
                     {
                         viewModel.Manager = true;
                         if (pos == 11)

@@ -199,11 +199,11 @@ namespace LorraRex.Views
 
             if (contact.AccountName.Equals(viewModel.MyUserName))
             {
-                if (contact.Position == 0 && !(viewModel.AdminCount > 0)) // 멤버인 경우
+                if (contact.Position == ConstantUtil.GROUP_NONE_POS && !(viewModel.AdminCount > 0)) // 멤버인 경우
                 {
                     contextMenu.Items.Add(MenuItemAdmin(contact));
                 }
-                else if (contact.Position == 9) // 부방장인 경우
+                else if (contact.Position == ConstantUtil.GROUP_ADMIN_POS) // 부방장인 경우
                 {
                     contextMenu.Items.Add(MenuItemRemoveAdmin(contact));
                 }
@@ -211,13 +211,13 @@ namespace LorraRex.Views
             }
             else
             {
-                if (viewModel.SelfPosition != 0)
+                if (viewModel.SelfPosition != ConstantUtil.GROUP_NONE_POS)
                 {
-                    if (contact.Position == 0) // 멤버인 경우
+                    if (contact.Position == ConstantUtil.GROUP_NONE_POS) // 멤버인 경우
                     {
                         contextMenu.Items.Add(MenuItemAdmin(contact));
                     }
-                    else if (contact.Position == 9) // 부방장인 경우
+                    else if (contact.Position == ConstantUtil.GROUP_ADMIN_POS) // 부방장인 경우
                     {
                         contextMenu.Items.Add(MenuItemRemoveAdmin(contact));
                     }
@@ -364,7 +364,7 @@ namespace LorraRex.Views
                             viewModel.SelfPosition = position;
                         }
 
-                        if (position < 9)
+                        if (position < ConstantUtil.GROUP_ADMIN_POS)
                         {
                             viewModel.AdminCount--;
                             if (viewModel.AdminCount < 0)
