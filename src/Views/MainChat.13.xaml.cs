@@ -27,7 +27,7 @@ namespace LorraRex.Views
         public void DoSaveAs(BaseMessage message, bool otherPath = true, bool openFile = false)
         {
             JsonObject msgOBJ = CommonUtil.GetJsonObjectFromString(message.Msg);
-            if (message.MsgType == 8)
+            if (message.MsgType == MsgType.File)
             {// File
                 String srcPath = "";
                 if (File.Exists(CommonUtil.GetStringFromJson(msgOBJ, "localPath", "")))
@@ -92,7 +92,7 @@ namespace LorraRex.Views
                     }
                 }
             }
-            else if (message.MsgType == 2)
+            else if (message.MsgType == MsgType.Image)
             {   // IMAGE
                 bool isGif = CheckIsGifImage(msgOBJ);
                 String srcPath = isGif ? (CommonUtil.GetStringFromJson(msgOBJ, "localPath", "")) : (CommonUtil.GetFilePathFromMsg(message.Msg, message.MsgType));
@@ -130,7 +130,7 @@ namespace LorraRex.Views
 
                 }
             }
-            else if (message.MsgType == 6)
+            else if (message.MsgType == MsgType.Video)
             {   //VIDEO
                 if(File.Exists(CommonUtil.GetFilePathFromMsg(message.Msg, message.MsgType) ))
                 {
@@ -167,7 +167,7 @@ namespace LorraRex.Views
                     }
                 }
             }
-            else if (message.MsgType == 3)
+            else if (message.MsgType == MsgType.Voice)
             {   //VOICE
                 string voicePath = CommonUtil.GetFilePathFromMsg(message.Msg, message.MsgType);
                 if (File.Exists(voicePath))
@@ -185,7 +185,7 @@ namespace LorraRex.Views
                     WeakReferenceMessenger.Default.Send(new MainChatViewModel.MainChatAction() { Type = MainChatViewModel.MainChatActionType.VoiceError });
                 }
             }
-            else if (message.MsgType == 105)
+            else if (message.MsgType == (int)DBSchema.MessageType.DB_MESSAGE_TYPE_ANNOUNCE_FILE)
             {// ANNOUNCEMENT file
                 String srcPath = "";
                 if (File.Exists(CommonUtil.GetStringFromJson(msgOBJ, "localPath", "")))

@@ -89,22 +89,22 @@ namespace LorraRex.Views
                         StartMsg = null;
                     }
 
-                    if (baseMessage.MsgType == 702)
+                    if (baseMessage.MsgType == (int)DBSchema.MessageType.DB_MESSAGE_TYPE_NEW_COMMENT)
                     {
                         GetPostDetail(baseMessage.NoteId);
                     }
-                    else if (baseMessage.MsgType == 902
-                        || baseMessage.MsgType == 901
-                        || baseMessage.MsgType == 900
-                        || baseMessage.MsgType == 905
-                        || baseMessage.MsgType == 909)
+                    else if (baseMessage.MsgType == (int)DBSchema.MessageType.DB_MESSAGE_TYPE_KANBAN_NEW_COMMENT
+                        || baseMessage.MsgType == (int)DBSchema.MessageType.DB_MESSAGE_TYPE_KANBAN_MOVE_BOARD
+                        || baseMessage.MsgType == (int)DBSchema.MessageType.DB_MESSAGE_TYPE_KANBAN_NEW_CARD
+                        || baseMessage.MsgType == (int)DBSchema.MessageType.DB_MESSAGE_TYPE_KANBAN_DELEGATE
+                        || baseMessage.MsgType == (int)DBSchema.MessageType.DB_MESSAGE_TYPE_KANBAN_EDIT_EXPIRE_DATE)
                     {
                         JsonObject msgObject = CommonUtil.GetJsonObjectFromString(baseMessage.OriMsg);
                         long kanbanId = CommonUtil.GetLongFromJson(msgObject, LorraRex.Util.Constants.KeyKBID, -1);
                         long cardId = CommonUtil.GetLongFromJson(msgObject, LorraRex.Util.Constants.KeyCardId, 0);
                         ShowKanbanCardWindow(viewModel.GetCurrentRoomId(), kanbanId, cardId, null, viewModel.RoomDisplayText, true);
                     }
-                    else if (baseMessage.MsgType == 906)
+                    else if (baseMessage.MsgType == (int)DBSchema.MessageType.DB_MESSAGE_TYPE_KANBAN_SHARE_CARD)
                     {
                         try
                         {
@@ -130,20 +130,20 @@ namespace LorraRex.Views
                             Mouse.OverrideCursor = null;
                         }
                     }
-                    else if (baseMessage.MsgType == 701
-                        || baseMessage.MsgType == 700
-                        || baseMessage.MsgType == 710
-                        || baseMessage.MsgType == 711
-                        || baseMessage.MsgType == 712
-                        || baseMessage.MsgType == 714)
+                    else if (baseMessage.MsgType == (int)DBSchema.MessageType.DB_MESSAGE_TYPE_SHARE_POST
+                        || baseMessage.MsgType == (int)DBSchema.MessageType.DB_MESSAGE_TYPE_NEW_POST
+                        || baseMessage.MsgType == (int)DBSchema.MessageType.DB_MESSAGE_TYPE_CREATE_NOTE
+                        || baseMessage.MsgType == (int)DBSchema.MessageType.DB_MESSAGE_TYPE_ADD_ALBUM_PHOTO
+                        || baseMessage.MsgType == (int)DBSchema.MessageType.DB_MESSAGE_TYPE_DELETE_ALBUM_PHOTO
+                        || baseMessage.MsgType == (int)DBSchema.MessageType.DB_MESSAGE_TYPE_CHANGE_ALBUM_NAME)
                     {
                         GetPostDetail(baseMessage.NoteId, baseMessage.GetNoteType());
                     }
-                    else if (baseMessage.MsgType == 130 && baseMessage.IsCall)
+                    else if (baseMessage.MsgType == (int)DBSchema.MessageType.DB_MESSAGE_TYPE_GROUP_CALL && baseMessage.IsCall)
                     {
                         ShowGroupCallDialog();
                     }
-                    else if (baseMessage.MsgType == 0 && baseMessage.IsLocation)
+                    else if (baseMessage.MsgType == MsgType.Text && baseMessage.IsLocation)
                     {
                         JsonObject jsonObject = CommonUtil.GetJsonObjectFromString(baseMessage.OriMsg);
                         var startInfo = new ProcessStartInfo
@@ -153,7 +153,7 @@ namespace LorraRex.Views
                         };
                         Process.Start(startInfo);
                     }
-                    else if (baseMessage.MsgType == 907)
+                    else if (baseMessage.MsgType == (int)DBSchema.MessageType.DB_MESSAGE_TYPE_KANBAN_MOVE_ALL_CARDS)
                     {
                         try
                         {

@@ -98,7 +98,7 @@ namespace LorraRex.Views
             List<BaseMessage> needDownloadFiles = new List<BaseMessage>();
             for (int i = msg.Count - 1; i >= 0; i--)
             {
-                if (msg[i].MsgType == 8 || msg[i].MsgType == 6 || msg[i].MsgType == 3 || msg[i].MsgType == 2)
+                if (msg[i].MsgType == MsgType.File || msg[i].MsgType == MsgType.Video || msg[i].MsgType == MsgType.Voice || msg[i].MsgType == MsgType.Image)
                 {
                     if (!CheckHaveFile(msg[i]))
                     {
@@ -214,13 +214,13 @@ namespace LorraRex.Views
             List<string> defaultName = new List<string>();
             foreach (BaseMessage m in msg)
             {
-                if (m.MsgType == 0)
+                if (m.MsgType == MsgType.Text)
                 {
                     content.Add(GetContent(m));
                 }
                 else if (CheckHaveFile(m))
                 {
-                    if (m.MsgType == 6 || m.MsgType == 3)
+                    if (m.MsgType == MsgType.Video || m.MsgType == MsgType.Voice)
                     {
                         string path = viewModel.DoSaveAsBeforeAddToPost(m);
                         if (File.Exists(path))
@@ -235,7 +235,7 @@ namespace LorraRex.Views
                         content.Add(GetContent(m));
                         filePath.Add(GetFilePath(m));
                         string name = "";
-                        if (m.MsgType == 2)
+                        if (m.MsgType == MsgType.Image)
                         {
                             name = LorraRex.Util.Constants.ForPhrase + MessageDateTimeConverter.GetDateTimeString(TimeUtil.GetCurrentMilliseconds());
                         }
@@ -380,7 +380,7 @@ namespace LorraRex.Views
             List<BaseMessage> needDownloadFiles = new List<BaseMessage>();
             for (int i = msg.Count - 1; i >= 0; i--)
             {
-                if (msg[i].MsgType == 8 || msg[i].MsgType == 6 || msg[i].MsgType == 3 || msg[i].MsgType == 2)
+                if (msg[i].MsgType == MsgType.File || msg[i].MsgType == MsgType.Video || msg[i].MsgType == MsgType.Voice || msg[i].MsgType == MsgType.Image)
                 {
                     if (!CheckHaveFile(msg[i]))
                     {
@@ -555,13 +555,13 @@ namespace LorraRex.Views
             List<string> defaultName = new List<string>();
             foreach (BaseMessage m in msg)
             {
-                if (m.MsgType == 0)
+                if (m.MsgType == MsgType.Text)
                 {
                     content.Add(GetContent(m));
                 }
                 else if (CheckHaveFile(m))
                 {
-                    if (m.MsgType == 6 || m.MsgType == 3)
+                    if (m.MsgType == MsgType.Video || m.MsgType == MsgType.Voice)
                     {
                         string path = viewModel.DoSaveAsBeforeAddToPost(m);
                         if (File.Exists(path))
@@ -576,7 +576,7 @@ namespace LorraRex.Views
                         content.Add(GetContent(m));
                         filePath.Add(GetFilePath(m));
                         string name = "";
-                        if (m.MsgType == 2)
+                        if (m.MsgType == MsgType.Image)
                         {
                             name = LorraRex.Util.Constants.ForPhrase + MessageDateTimeConverter.GetDateTimeString(TimeUtil.GetCurrentMilliseconds());
                         }

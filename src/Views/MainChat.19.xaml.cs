@@ -169,7 +169,7 @@ namespace LorraRex.Views
             var msg = btn.DataContext as BaseMessage;
             if (msg == null) return;
             var IsGroup = msg is AlbumMediaData ? (msg as AlbumMediaData).IsGroup : msg is GroupMessage;
-            if (msg.MsgType == 9)
+            if (msg.MsgType == MsgType.Media)
             {
                 if (msg.AlbumMedias.Count == 1)
                 {
@@ -232,7 +232,7 @@ namespace LorraRex.Views
         }
         private void ShowReadInfo(BaseMessage msg)
         {
-            if (msg.MsgType == 9)
+            if (msg.MsgType == MsgType.Media)
             {
                 if (msg.AlbumMedias.Count == 1)
                 {

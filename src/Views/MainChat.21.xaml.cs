@@ -77,11 +77,11 @@ public partial class MainChat : UserControl, IRecipient<MainChatAction>, IDispos
             long limit = TimeUtil.GetCurrentMilliseconds() - 2592000000L;
 
             // 텍스트~전송불가(< 30일)
-            bool isExpired = (msgType == 2 && serverTime < limit) ||
-                             (msgType == 3 && serverTime < limit) ||
-                             (msgType == 6 && serverTime < limit) ||
-                             (msgType == 8 && serverTime < limit) ||
-                             (msgType == 9 && serverTime < limit);
+            bool isExpired = (msgType == MsgType.Image && serverTime < limit) ||
+                             (msgType == MsgType.Voice && serverTime < limit) ||
+                             (msgType == MsgType.Video && serverTime < limit) ||
+                             (msgType == MsgType.File && serverTime < limit) ||
+                             (msgType == MsgType.Media && serverTime < limit);
             return isExpired;
         }
 
@@ -288,7 +288,7 @@ public partial class MainChat : UserControl, IRecipient<MainChatAction>, IDispos
 
                 foreach (BaseMessage message in viewModel.SelectedList)
                 {
-                    if (message.GlobalID < 1 || message.MsgType == 400)
+                    if (message.GlobalID < 1 || message.MsgType == (int)DBSchema.MessageType.DB_MESSAGE_TYPE_DELETE)
                         return false;
                 }
             }

@@ -296,7 +296,7 @@ namespace LorraRex.Views
             BaseMessage message = (sender as CheckBox).DataContext as BaseMessage;
             if (message != null)
             {
-                if (message.MsgType == 9 && message.IsChecked)
+                if (message.MsgType == MsgType.Media && message.IsChecked)
                 {
                     int maxSelectCount = 50;
                     int notSelectCount = message.AlbumMedias.Where(x=> !x.IsChecked).Count();

@@ -42,7 +42,7 @@ public partial class MainChat : UserControl, IDisposable, IRecipient<MainChatVie
             if (data is Message)
             {
                 Message msg = data as Message;
-                if (msg.MsgType == 0)
+                if (msg.MsgType == MsgType.Text)
                 {
                     var menuItemCopyMsg = new MenuItem();
                     menuItemCopyMsg.Click += (sender, e) =>
@@ -431,7 +431,7 @@ public partial class MainChat : UserControl, IDisposable, IRecipient<MainChatVie
             else if (data is Announce)
             {
                 Announce msg = data as Announce;
-                if (msg.MsgType == 101)
+                if (msg.MsgType == (int)DBSchema.MessageType.DB_MESSAGE_TYPE_ANNOUNCE_MSG)
                 {
                     var menuItemCopyMsg = new MenuItem();
                     menuItemCopyMsg.Click += (sender, e) =>
