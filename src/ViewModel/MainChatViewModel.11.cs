@@ -175,7 +175,7 @@ namespace LorraRex.ViewModel
                         message = DBManager.GetInstance().GetGroupMessageByAlbumGlobalID(globalId, true);
                     }
 
-                    if (message == null || message.Show == 0 || message.MsgType == 401 || message.MsgType == 400)
+                    if (message == null || message.Show == 0 || message.MsgType == (int)DBSchema.MessageType.DB_MESSAGE_TYPE_EXPIRED || message.MsgType == (int)DBSchema.MessageType.DB_MESSAGE_TYPE_DELETE)
                     {
                         if (showError)
                         {
@@ -237,7 +237,7 @@ namespace LorraRex.ViewModel
                         message = DBManager.GetInstance().GetMessageByAlbumGlobalID(globalId, true);
                     }
 
-                    if (message == null || message.Show == 0 || message.MsgType == 401 || message.MsgType == 400)
+                    if (message == null || message.Show == 0 || message.MsgType == (int)DBSchema.MessageType.DB_MESSAGE_TYPE_EXPIRED || message.MsgType == (int)DBSchema.MessageType.DB_MESSAGE_TYPE_DELETE)
                     {
                         if (showError)
                         {
@@ -613,7 +613,7 @@ namespace LorraRex.ViewModel
             //回圈抓最新一筆可以取消發送的訊息;
             for (int i = messages.Count - 1; i >= 0; i--)
             {
-                if (CommonUtil.EnableDeleteForEveryone(messages[i], GetMyUserName()) || (IsSecretBase && (messages[i].MsgType != 9 || messages[i].AlbumMedias.Count == 1)))
+                if (CommonUtil.EnableDeleteForEveryone(messages[i], GetMyUserName()) || (IsSecretBase && (messages[i].MsgType != MsgType.Media || messages[i].AlbumMedias.Count == 1)))
                 {
                     msg = messages[i];
                     break;

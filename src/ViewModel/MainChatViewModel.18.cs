@@ -269,7 +269,7 @@ namespace LorraRex.ViewModel
             {
                 foreach (var message in Messages)
                 {
-                    if (message.MsgType == 9 && message.UniqueId == albumMedia.AlbumId)
+                    if (message.MsgType == MsgType.Media && message.UniqueId == albumMedia.AlbumId)
                     {
                         if (message is Message msg)
                         {
@@ -294,7 +294,7 @@ namespace LorraRex.ViewModel
             {
                 foreach (var message in Messages)
                 {
-                    if (message.MsgType == 9 && message.UniqueId == albumMedia.AlbumId)
+                    if (message.MsgType == MsgType.Media && message.UniqueId == albumMedia.AlbumId)
                     {
                         if (message.IsAllFailed())
                         {

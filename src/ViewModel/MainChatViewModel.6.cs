@@ -47,7 +47,7 @@ public partial class MainChatViewModel : BindableBase, IDisposable, IRecipient<N
 		{
 			Message vMsg = param as Message;
 			JsonObject jsonObjectFromString = CommonUtil.GetJsonObjectFromString(vMsg.Msg);
-			if (vMsg.MsgType == 8)
+			if (vMsg.MsgType == MsgType.File)
 			{
 				string oriPath = "";
 				if (File.Exists(CommonUtil.GetStringFromJson(jsonObjectFromString, "oriPath")))
@@ -83,7 +83,7 @@ public partial class MainChatViewModel : BindableBase, IDisposable, IRecipient<N
 					val = text;
 				}
 			}
-			else if (vMsg.MsgType == 2)
+			else if (vMsg.MsgType == MsgType.Image)
 			{
 				if (File.Exists(CommonUtil.GetStringFromJson(jsonObjectFromString, "DownLoadPath")))
 				{
@@ -110,7 +110,7 @@ public partial class MainChatViewModel : BindableBase, IDisposable, IRecipient<N
 					}
 				}
 			}
-			else if (vMsg.MsgType == 6)
+			else if (vMsg.MsgType == MsgType.Video)
 			{
 				if (File.Exists(CommonUtil.GetStringFromJson(jsonObjectFromString, "DownLoadPath")))
 				{
@@ -119,7 +119,7 @@ public partial class MainChatViewModel : BindableBase, IDisposable, IRecipient<N
 					val = text;
 				}
 			}
-			else if (vMsg.MsgType == 3 && File.Exists(CommonUtil.GetStringFromJson(jsonObjectFromString, "DownLoadPath")))
+			else if (vMsg.MsgType == MsgType.Voice && File.Exists(CommonUtil.GetStringFromJson(jsonObjectFromString, "DownLoadPath")))
 			{
 				string fileName4 = "voice_" + DateTime.Now.ToString("yyyyMMddHHmmss") + ".mp3";
 				text = OpenFileUtil.SaveFileAs(CommonUtil.GetStringFromJson(jsonObjectFromString, "DownLoadPath"), fileName4, isOpenFile: true, isExport: false);
@@ -130,7 +130,7 @@ public partial class MainChatViewModel : BindableBase, IDisposable, IRecipient<N
 		{
 			GroupMessage vMsg = param as GroupMessage;
 			JsonObject jsonObjectFromString2 = CommonUtil.GetJsonObjectFromString(vMsg.Msg);
-			if (vMsg.MsgType == 8 || vMsg.MsgType == 105)
+			if (vMsg.MsgType == MsgType.File || vMsg.MsgType == (int)DBSchema.MessageType.DB_MESSAGE_TYPE_ANNOUNCE_FILE)
 			{
 				string oriPath2 = "";
 				if (File.Exists(CommonUtil.GetStringFromJson(jsonObjectFromString2, "oriPath")))
@@ -166,7 +166,7 @@ public partial class MainChatViewModel : BindableBase, IDisposable, IRecipient<N
 					val = text;
 				}
 			}
-			else if (vMsg.MsgType == 2)
+			else if (vMsg.MsgType == MsgType.Image)
 			{
 				if (File.Exists(CommonUtil.GetStringFromJson(jsonObjectFromString2, "DownLoadPath")))
 				{
@@ -192,7 +192,7 @@ public partial class MainChatViewModel : BindableBase, IDisposable, IRecipient<N
 					}
 				}
 			}
-			else if (vMsg.MsgType == 6)
+			else if (vMsg.MsgType == MsgType.Video)
 			{
 				if (File.Exists(CommonUtil.GetStringFromJson(jsonObjectFromString2, "DownLoadPath")))
 				{
@@ -201,7 +201,7 @@ public partial class MainChatViewModel : BindableBase, IDisposable, IRecipient<N
 					val = text;
 				}
 			}
-			else if (vMsg.MsgType == 3 && File.Exists(CommonUtil.GetStringFromJson(jsonObjectFromString2, "DownLoadPath")))
+			else if (vMsg.MsgType == MsgType.Voice && File.Exists(CommonUtil.GetStringFromJson(jsonObjectFromString2, "DownLoadPath")))
 			{
 				string fileName8 = "voice_" + DateTime.Now.ToString("yyyyMMddHHmmss") + ".mp3";
 				text = OpenFileUtil.SaveFileAs(CommonUtil.GetStringFromJson(jsonObjectFromString2, "DownLoadPath"), fileName8, isOpenFile: true, isExport: false);
