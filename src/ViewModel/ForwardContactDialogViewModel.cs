@@ -284,10 +284,10 @@ namespace LorraRex.ViewModel
 
         public static void Group2Group(GroupMessage groupmsg, CompoundContact contact)
         {
-            bool b = ((groupmsg.MsgType == MessageType.IMAGE) ||
+            bool hasAttachment = ((groupmsg.MsgType == MessageType.IMAGE) ||
                       (groupmsg.MsgType == MessageType.VIDEO) ||
                       (groupmsg.MsgType == MessageType.FILE));
-            if (b)
+            if (hasAttachment)
             {
                 FileManager accountManager = new FileManager();
                 accountManager.ForwardFileV2(delegate (object data)
@@ -331,10 +331,10 @@ namespace LorraRex.ViewModel
 
         public static void Group2Contact(GroupMessage groupmsg, CompoundContact contact)
         {
-            bool b = ((groupmsg.MsgType == MessageType.IMAGE) ||
+            bool hasAttachment = ((groupmsg.MsgType == MessageType.IMAGE) ||
                           (groupmsg.MsgType == MessageType.VIDEO) ||
                           (groupmsg.MsgType == MessageType.FILE));
-            if(b)
+            if(hasAttachment)
             {
                 FileManager accountManager = new FileManager();
                 accountManager.ForwardFileV2(delegate (dynamic data)
@@ -372,10 +372,10 @@ namespace LorraRex.ViewModel
 
         public static void Contact2Group(Message message, CompoundContact contact)
         {
-            bool b = ((message.MsgType == MessageType.IMAGE) ||
+            bool hasAttachment = ((message.MsgType == MessageType.IMAGE) ||
                           (message.MsgType == MessageType.VIDEO) ||
                           (message.MsgType == MessageType.FILE));
-            if (b)
+            if (hasAttachment)
             {
                 FileManager accountManager = new FileManager();
                 accountManager.ForwardFileV2(delegate (dynamic data)
@@ -410,10 +410,10 @@ namespace LorraRex.ViewModel
 
         public static void Contact2Contact(Message message, CompoundContact contact)
         {
-            var b = ((message.MsgType == MessageType.IMAGE) ||
+            var hasAttachment = ((message.MsgType == MessageType.IMAGE) ||
                           (message.MsgType == MessageType.VIDEO) ||
                           (message.MsgType == MessageType.FILE));
-            if (b)
+            if (hasAttachment)
             {
                 FileManager accountManager = new FileManager();
                 accountManager.ForwardFileV2(delegate (dynamic data)

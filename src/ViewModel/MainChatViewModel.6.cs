@@ -41,8 +41,8 @@ public partial class MainChatViewModel : BindableBase, IDisposable, IRecipient<N
 
 	public string DoSaveAsBeforeAddToPost(object param)
 	{
-		string val = "";
-		string text = "";
+		string resultPath = "";
+		string savePath = "";
 		if (param is Message)
 		{
 			Message vMsg = param as Message;
@@ -64,23 +64,23 @@ public partial class MainChatViewModel : BindableBase, IDisposable, IRecipient<N
 					{
 						Directory.CreateDirectory(DataManager.GetInstance().GetFolder() + "/RecentFile");
 					}
-					text = OpenFileUtil.SaveFileAs("", Path.GetFileName(CommonUtil.GetStringFromJson(jsonObjectFromString, "DownLoadPath")), isOpenFile: false, isExport: true);
-					if (text != "")
+					savePath = OpenFileUtil.SaveFileAs("", Path.GetFileName(CommonUtil.GetStringFromJson(jsonObjectFromString, "DownLoadPath")), isOpenFile: false, isExport: true);
+					if (savePath != "")
 					{
-						DownloadUtil.GetInstance().Add(vMsg, FileType.File, CommonUtil.GetStringFromJson(jsonObjectFromString, "oriPath"), text);
-						val = text;
+						DownloadUtil.GetInstance().Add(vMsg, FileType.File, CommonUtil.GetStringFromJson(jsonObjectFromString, "oriPath"), savePath);
+						resultPath = savePath;
 					}
 				}
 				else
 				{
-					text = OpenFileUtil.SaveFileAs(oriPath, CommonUtil.GetStringFromJson(jsonObjectFromString, "DownLoadPath"), isOpenFile: true, isExport: true);
-					if (text.Length > 2)
+					savePath = OpenFileUtil.SaveFileAs(oriPath, CommonUtil.GetStringFromJson(jsonObjectFromString, "DownLoadPath"), isOpenFile: true, isExport: true);
+					if (savePath.Length > 2)
 					{
-						jsonObjectFromString["oriPath"] = text;
+						jsonObjectFromString["oriPath"] = savePath;
 						DBManager.GetInstance().UpdateMessageById(vMsg.ID, jsonObjectFromString.ToRelaxedJson());
-						vMsg.OriPath = text;
+						vMsg.OriPath = savePath;
 					}
-					val = text;
+					resultPath = savePath;
 				}
 			}
 			else if (vMsg.MsgType == MsgType.Image)
@@ -88,8 +88,8 @@ public partial class MainChatViewModel : BindableBase, IDisposable, IRecipient<N
 				if (File.Exists(CommonUtil.GetStringFromJson(jsonObjectFromString, "DownLoadPath")))
 				{
 					string fileName = Path.GetFileName(CommonUtil.GetStringFromJson(jsonObjectFromString, "DownLoadPath"));
-					text = OpenFileUtil.SaveFileAs(CommonUtil.GetStringFromJson(jsonObjectFromString, "DownLoadPath"), fileName, isOpenFile: true, isExport: true);
-					val = text;
+					savePath = OpenFileUtil.SaveFileAs(CommonUtil.GetStringFromJson(jsonObjectFromString, "DownLoadPath"), fileName, isOpenFile: true, isExport: true);
+					resultPath = savePath;
 				}
 				else if (jsonObjectFromString["downLoading"] == null || (int)jsonObjectFromString["downLoading"] != 1)
 				{
@@ -101,12 +101,12 @@ public partial class MainChatViewModel : BindableBase, IDisposable, IRecipient<N
 					{
 						Directory.CreateDirectory(DataManager.GetInstance().GetFolder() + "/RecentFile");
 					}
-					string fileName2 = Path.GetFileName(CommonUtil.GetStringFromJson(jsonObjectFromString, "oriPath"));
-					text = OpenFileUtil.SaveFileAs("", (fileName2 == "") ? ("pic_" + DateTime.Now.ToString("yyyyMMddHHmmss") + ".png") : fileName2, isOpenFile: false, isExport: true);
-					if (text != "")
+					string fileName = Path.GetFileName(CommonUtil.GetStringFromJson(jsonObjectFromString, "oriPath"));
+					savePath = OpenFileUtil.SaveFileAs("", (fileName == "") ? ("pic_" + DateTime.Now.ToString("yyyyMMddHHmmss") + ".png") : fileName, isOpenFile: false, isExport: true);
+					if (savePath != "")
 					{
-						DownloadUtil.GetInstance().Add(vMsg, FileType.Image, jsonObjectFromString["DownLoadPath"].ToString(), text);
-						val = text;
+						DownloadUtil.GetInstance().Add(vMsg, FileType.Image, jsonObjectFromString["DownLoadPath"].ToString(), savePath);
+						resultPath = savePath;
 					}
 				}
 			}
@@ -114,66 +114,66 @@ public partial class MainChatViewModel : BindableBase, IDisposable, IRecipient<N
 			{
 				if (File.Exists(CommonUtil.GetStringFromJson(jsonObjectFromString, "DownLoadPath")))
 				{
-					string fileName3 = "vedio_" + DateTime.Now.ToString("yyyyMMddHHmmss") + ".mp4";
-					text = OpenFileUtil.SaveFileAs(CommonUtil.GetStringFromJson(jsonObjectFromString, "DownLoadPath"), fileName3, isOpenFile: true, isExport: false);
-					val = text;
+					string fileName = "vedio_" + DateTime.Now.ToString("yyyyMMddHHmmss") + ".mp4";
+					savePath = OpenFileUtil.SaveFileAs(CommonUtil.GetStringFromJson(jsonObjectFromString, "DownLoadPath"), fileName, isOpenFile: true, isExport: false);
+					resultPath = savePath;
 				}
 			}
 			else if (vMsg.MsgType == MsgType.Voice && File.Exists(CommonUtil.GetStringFromJson(jsonObjectFromString, "DownLoadPath")))
 			{
-				string fileName4 = "voice_" + DateTime.Now.ToString("yyyyMMddHHmmss") + ".mp3";
-				text = OpenFileUtil.SaveFileAs(CommonUtil.GetStringFromJson(jsonObjectFromString, "DownLoadPath"), fileName4, isOpenFile: true, isExport: false);
-				val = text;
+				string fileName = "voice_" + DateTime.Now.ToString("yyyyMMddHHmmss") + ".mp3";
+				savePath = OpenFileUtil.SaveFileAs(CommonUtil.GetStringFromJson(jsonObjectFromString, "DownLoadPath"), fileName, isOpenFile: true, isExport: false);
+				resultPath = savePath;
 			}
 		}
 		else if (param is GroupMessage)
 		{
 			GroupMessage vMsg = param as GroupMessage;
-			JsonObject jsonObjectFromString2 = CommonUtil.GetJsonObjectFromString(vMsg.Msg);
+			JsonObject jsonObjectFromString = CommonUtil.GetJsonObjectFromString(vMsg.Msg);
 			if (vMsg.MsgType == MsgType.File || vMsg.MsgType == (int)DBSchema.MessageType.DB_MESSAGE_TYPE_ANNOUNCE_FILE)
 			{
-				string oriPath2 = "";
-				if (File.Exists(CommonUtil.GetStringFromJson(jsonObjectFromString2, "oriPath")))
+				string oriPath = "";
+				if (File.Exists(CommonUtil.GetStringFromJson(jsonObjectFromString, "oriPath")))
 				{
-					oriPath2 = CommonUtil.GetStringFromJson(jsonObjectFromString2, "oriPath");
+					oriPath = CommonUtil.GetStringFromJson(jsonObjectFromString, "oriPath");
 				}
-				else if (File.Exists(CommonUtil.GetStringFromJson(jsonObjectFromString2, "DownLoadPath")))
+				else if (File.Exists(CommonUtil.GetStringFromJson(jsonObjectFromString, "DownLoadPath")))
 				{
-					oriPath2 = CommonUtil.GetStringFromJson(jsonObjectFromString2, "DownLoadPath");
+					oriPath = CommonUtil.GetStringFromJson(jsonObjectFromString, "DownLoadPath");
 				}
-				if (oriPath2 == "")
+				if (oriPath == "")
 				{
 					if (!Directory.Exists(DataManager.GetInstance().GetFolder() + "/RecentFile"))
 					{
 						Directory.CreateDirectory(DataManager.GetInstance().GetFolder() + "/RecentFile");
 					}
-					text = OpenFileUtil.SaveFileAs("", Path.GetFileName(CommonUtil.GetStringFromJson(jsonObjectFromString2, "DownLoadPath")), isOpenFile: false, isExport: true);
-					if (text != "")
+					savePath = OpenFileUtil.SaveFileAs("", Path.GetFileName(CommonUtil.GetStringFromJson(jsonObjectFromString, "DownLoadPath")), isOpenFile: false, isExport: true);
+					if (savePath != "")
 					{
-						DownloadUtil.GetInstance().Add(vMsg, FileType.File, CommonUtil.GetStringFromJson(jsonObjectFromString2, "oriPath"), text);
-						val = text;
+						DownloadUtil.GetInstance().Add(vMsg, FileType.File, CommonUtil.GetStringFromJson(jsonObjectFromString, "oriPath"), savePath);
+						resultPath = savePath;
 					}
 				}
 				else
 				{
-					text = OpenFileUtil.SaveFileAs(oriPath2, CommonUtil.GetStringFromJson(jsonObjectFromString2, "DownLoadPath"), isOpenFile: true, isExport: true);
-					if (text.Length > 2)
+					savePath = OpenFileUtil.SaveFileAs(oriPath, CommonUtil.GetStringFromJson(jsonObjectFromString, "DownLoadPath"), isOpenFile: true, isExport: true);
+					if (savePath.Length > 2)
 					{
-						jsonObjectFromString2["oriPath"] = text;
-						DBManager.GetInstance().UpdateGroupMessageById(vMsg.ID, jsonObjectFromString2.ToRelaxedJson());
-						vMsg.OriPath = text;
+						jsonObjectFromString["oriPath"] = savePath;
+						DBManager.GetInstance().UpdateGroupMessageById(vMsg.ID, jsonObjectFromString.ToRelaxedJson());
+						vMsg.OriPath = savePath;
 					}
-					val = text;
+					resultPath = savePath;
 				}
 			}
 			else if (vMsg.MsgType == MsgType.Image)
 			{
-				if (File.Exists(CommonUtil.GetStringFromJson(jsonObjectFromString2, "DownLoadPath")))
+				if (File.Exists(CommonUtil.GetStringFromJson(jsonObjectFromString, "DownLoadPath")))
 				{
-					string fileName5 = Path.GetFileName(CommonUtil.GetStringFromJson(jsonObjectFromString2, "DownLoadPath"));
-					val = OpenFileUtil.SaveFileAs(CommonUtil.GetStringFromJson(jsonObjectFromString2, "DownLoadPath"), fileName5, isOpenFile: true, isExport: true);
+					string fileName = Path.GetFileName(CommonUtil.GetStringFromJson(jsonObjectFromString, "DownLoadPath"));
+					resultPath = OpenFileUtil.SaveFileAs(CommonUtil.GetStringFromJson(jsonObjectFromString, "DownLoadPath"), fileName, isOpenFile: true, isExport: true);
 				}
-				else if (jsonObjectFromString2["downLoading"] == null || (int)jsonObjectFromString2["downLoading"] != 1)
+				else if (jsonObjectFromString["downLoading"] == null || (int)jsonObjectFromString["downLoading"] != 1)
 				{
 					DispatcherUtil.BeginInvoke(delegate
 					{
@@ -183,31 +183,31 @@ public partial class MainChatViewModel : BindableBase, IDisposable, IRecipient<N
 					{
 						Directory.CreateDirectory(DataManager.GetInstance().GetFolder() + "/RecentFile");
 					}
-					string fileName6 = Path.GetFileName(CommonUtil.GetStringFromJson(jsonObjectFromString2, "oriPath"));
-					text = OpenFileUtil.SaveFileAs("", (fileName6 == "") ? ("pic_" + DateTime.Now.ToString("yyyyMMddHHmmss") + ".png") : fileName6, isOpenFile: false, isExport: true);
-					if (text != "")
+					string fileName = Path.GetFileName(CommonUtil.GetStringFromJson(jsonObjectFromString, "oriPath"));
+					savePath = OpenFileUtil.SaveFileAs("", (fileName == "") ? ("pic_" + DateTime.Now.ToString("yyyyMMddHHmmss") + ".png") : fileName, isOpenFile: false, isExport: true);
+					if (savePath != "")
 					{
-						DownloadUtil.GetInstance().Add(vMsg, FileType.Image, CommonUtil.GetStringFromJson(jsonObjectFromString2, "DownLoadPath"), text);
-						val = text;
+						DownloadUtil.GetInstance().Add(vMsg, FileType.Image, CommonUtil.GetStringFromJson(jsonObjectFromString, "DownLoadPath"), savePath);
+						resultPath = savePath;
 					}
 				}
 			}
 			else if (vMsg.MsgType == MsgType.Video)
 			{
-				if (File.Exists(CommonUtil.GetStringFromJson(jsonObjectFromString2, "DownLoadPath")))
+				if (File.Exists(CommonUtil.GetStringFromJson(jsonObjectFromString, "DownLoadPath")))
 				{
-					string fileName7 = "vedio_" + DateTime.Now.ToString("yyyyMMddHHmmss") + ".mp4";
-					text = OpenFileUtil.SaveFileAs(CommonUtil.GetStringFromJson(jsonObjectFromString2, "DownLoadPath"), fileName7, isOpenFile: true, isExport: false);
-					val = text;
+					string fileName = "vedio_" + DateTime.Now.ToString("yyyyMMddHHmmss") + ".mp4";
+					savePath = OpenFileUtil.SaveFileAs(CommonUtil.GetStringFromJson(jsonObjectFromString, "DownLoadPath"), fileName, isOpenFile: true, isExport: false);
+					resultPath = savePath;
 				}
 			}
-			else if (vMsg.MsgType == MsgType.Voice && File.Exists(CommonUtil.GetStringFromJson(jsonObjectFromString2, "DownLoadPath")))
+			else if (vMsg.MsgType == MsgType.Voice && File.Exists(CommonUtil.GetStringFromJson(jsonObjectFromString, "DownLoadPath")))
 			{
-				string fileName8 = "voice_" + DateTime.Now.ToString("yyyyMMddHHmmss") + ".mp3";
-				text = OpenFileUtil.SaveFileAs(CommonUtil.GetStringFromJson(jsonObjectFromString2, "DownLoadPath"), fileName8, isOpenFile: true, isExport: false);
-				val = text;
+				string fileName = "voice_" + DateTime.Now.ToString("yyyyMMddHHmmss") + ".mp3";
+				savePath = OpenFileUtil.SaveFileAs(CommonUtil.GetStringFromJson(jsonObjectFromString, "DownLoadPath"), fileName, isOpenFile: true, isExport: false);
+				resultPath = savePath;
 			}
 		}
-		return val;
+		return resultPath;
 	}
 }

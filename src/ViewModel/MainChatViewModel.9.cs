@@ -471,7 +471,7 @@ namespace LorraRex.ViewModel
         }
         private bool HasSingleChatroom(NewMvvmAction.MainMenuAction action)
         {
-            bool flag = false;
+            bool hasWindow = false;
             ChatWindow chatWindow;
 
             if (action.Param is CompoundChatRoom)
@@ -486,7 +486,7 @@ namespace LorraRex.ViewModel
                 chatWindow = DataManager.GetInstance().GetChatWindow(contact, param.GroupInfo);
                 if (chatWindow != null)
                 {
-                    flag = true;
+                    hasWindow = true;
                 }
 
             }
@@ -501,7 +501,7 @@ namespace LorraRex.ViewModel
                         chatWindow = DataManager.GetInstance().GetChatWindow(c, null);
                         if (chatWindow != null)
                         {
-                            flag = true;
+                            hasWindow = true;
                         }
                     }
                 }
@@ -510,7 +510,7 @@ namespace LorraRex.ViewModel
                     chatWindow = DataManager.GetInstance().GetChatWindow(param.Contact, param.GroupInfo);
                     if (chatWindow != null)
                     {
-                        flag = true;
+                        hasWindow = true;
                     }
                 }
             }
@@ -526,7 +526,7 @@ namespace LorraRex.ViewModel
 
                         if (chatWindow != null)
                         {
-                            flag = true;
+                            hasWindow = true;
                         }
                     }
                 }
@@ -538,12 +538,12 @@ namespace LorraRex.ViewModel
 
                     if (chatWindow != null)
                     {
-                        flag = true;
+                        hasWindow = true;
                     }
                 }
             }
 
-            return flag;
+            return hasWindow;
         }
         
 

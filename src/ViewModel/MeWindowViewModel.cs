@@ -155,9 +155,9 @@ namespace LorraRex.ViewModel
                 tempList.Clear();
                 foreach (var item in tmpChatroomEndTime.OrderByDescending(i => i.Value))
                 {
-                    foreach (Reminder item1 in tmpAllSource[item.Key] as List<Reminder>)
+                    foreach (Reminder reminder in tmpAllSource[item.Key] as List<Reminder>)
                     {
-                        tempList.Add(item1);
+                        tempList.Add(reminder);
                     }
                 }
                 MineReminder = tempList;
@@ -344,9 +344,9 @@ namespace LorraRex.ViewModel
                 tempList.Clear();
                 foreach (var item in tmpChatroomEndTime.OrderByDescending(i => i.Value))
                 {
-                    foreach (Reminder item1 in tmpAllSource[item.Key] as List<Reminder>)
+                    foreach (Reminder reminder in tmpAllSource[item.Key] as List<Reminder>)
                     {
-                        tempList.Add(item1);
+                        tempList.Add(reminder);
                     }
                 }
                 MineSchedule = tempList;
