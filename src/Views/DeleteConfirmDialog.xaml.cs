@@ -178,8 +178,7 @@ namespace LorraRex.Views
         {
             try
             {
-                int value1 = int.Parse((sender as RadioButton).Tag.ToString());
-                SelectedType = value1;
+                SelectedType = int.Parse((sender as RadioButton).Tag.ToString());
             }
             catch (Exception)
             {
