@@ -12,11 +12,10 @@ namespace LorraRex.Converter
 			try
 			{
 				int position = (int)value;
-				bool isAdmin = position == 9;
+				bool isAdmin = position == LorraRex.Util.ConstantUtil.GROUP_ADMIN_POS;
 				if (isAdmin)
 				{
-					Visibility result = Visibility.Visible;
-					return result;
+					return Visibility.Visible;
 				}
 			}
 			catch

@@ -11,11 +11,10 @@ namespace LorraRex.Converter
 			try
 			{
 				int position = (int)value;
-				bool isCreator = position == 10;
+				bool isCreator = position == LorraRex.Util.ConstantUtil.GROUP_CREATOR_POS;
 				if (isCreator)
 				{
-					Visibility result = Visibility.Visible;
-					return result;
+					return Visibility.Visible;
 				}
 			}
 			catch
