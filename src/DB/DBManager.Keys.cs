@@ -170,10 +170,10 @@ namespace LorraRex.DB
                     ") VALUES(?,?,?,?,?,?)";
 
                 WelsaLin.Value[] values = new WelsaLin.Value[] {
-                    new WelsaLin.Value.Integer(contact_id),
-                    new WelsaLin.Value.Integer(hash_id),
                     new WelsaLin.Value.Integer(hash_type),
                     new WelsaLin.Value.Text(key),
+                    new WelsaLin.Value.Integer(hash_id),
+                    new WelsaLin.Value.Integer(contact_id),
                     new WelsaLin.Value.Integer(0),
                     new WelsaLin.Value.Integer(TimeUtil.GetCurrentMilliseconds())
                 };
