@@ -28,7 +28,6 @@ namespace LorraRex.DB
                 var sql_message = "UPDATE message SET msg_show = @msg_show, msg_option = @msg_option, msg = '' WHERE message_id = @id";
                 Value[] param_message = [
                     new Value.Integer(msg_show),
-                    new Value.Integer(400L),
                     new Value.Text(opt),
                     new Value.Integer(id),
                 ];
