@@ -55,7 +55,7 @@ namespace LorraRex.DB
                 }
             }
 
-            sql = "UPDATE message SET" + " content_json_" + 0.ToString() + "='', content_json_" + 400.ToString() + "=8l WHERE chatroom_id=@c AND (due_date=0 OR due_date>@d)";
+            sql = "UPDATE message SET" + " content_json_" + 0.ToString() + "='', content_json_" + 400.ToString() + "=8 WHERE chatroom_id=@c AND (due_date=0 OR due_date>@d)";
             using (var cmd = new SQLiteCommand(conn))
             {
                 cmd.CommandText = sql;
@@ -95,7 +95,7 @@ namespace LorraRex.DB
                 attachmentPathes.Add(GetStringValue(qrs.rows[i].values[0]));
             }
 
-            sql = "UPDATE message SET" + " content_json_" + 0.ToString() + "='', content_json_" + 400.ToString() + "=8l WHERE chatroom_id=:c AND (due_date=0 OR due_date>:d)";
+            sql = "UPDATE message SET" + " content_json_" + 0.ToString() + "='', content_json_" + 400.ToString() + "=8 WHERE chatroom_id=:c AND (due_date=0 OR due_date>:d)";
             db.Execute(sql, values);
 
             sql = "UPDATE message SET" + " due_date=" + duedate.ToString() + ",content_json_" + 400.ToString() + "=" + duedate.ToString() + "-timestamp WHERE chatroom_id=:c AND due_date>" + duedate.ToString();
@@ -134,7 +134,7 @@ namespace LorraRex.DB
                 }
             }
 
-            sql = "UPDATE message SET" + " content_json_" + 0.ToString() + "='', content_json_" + 400.ToString() + "=9l WHERE group_id=@c AND (due_date=0 OR due_date>@d)";
+            sql = "UPDATE message SET" + " content_json_" + 0.ToString() + "='', content_json_" + 400.ToString() + "=9 WHERE group_id=@c AND (due_date=0 OR due_date>@d)";
             using (var cmd = new SQLiteCommand(conn))
             {
                 cmd.CommandText = sql;
