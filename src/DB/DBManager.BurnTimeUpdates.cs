@@ -32,9 +32,9 @@ namespace LorraRex.DB
 
                 var vParams = new Value[]
                 {
-                    new Value.Integer(chatRoomId),
                     new Value.Integer(readTime),
-                    new Value.Text(owner)
+                    new Value.Text(owner),
+                    new Value.Integer(chatRoomId)
                 };
 
                 LetstalkDb dbi = GetDBInstance();
@@ -157,8 +157,9 @@ namespace LorraRex.DB
                 var vParams = new Value[]
                 {
                     new Value.Integer(groupId),
-                    new Value.Integer(readTime),
-                    new Value.Text(myUserName)
+                    new Value.Text(myUserName),
+                    new Value.Text(myUserName),
+                    new Value.Integer(readTime)
                 };
 
                 LetstalkDb dbi = GetDBInstance();
