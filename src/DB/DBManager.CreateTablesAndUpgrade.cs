@@ -664,7 +664,7 @@ namespace LorraRex.DB
 
             for (int i = 0; i < qResult.rows.Length; i++)
             {
-                if (GetStringValue(qResult.rows[i].values[0]) == fColumn)
+                if (GetStringValue(qResult.rows[i].values[1]) == fColumn)
                 {
                     result = true;
                     break;
