@@ -263,9 +263,10 @@ namespace LorraRex.DB
                             + "read_count = @read_count"
                             + " WHERE _id = @_id ;";
                         Value[] bindArgsGeneral = {
-                            new Value.Integer(1),
                             new Value.Text(resMsg),
                             new Value.Integer(1),
+                            new Value.Integer(1),
+                            new Value.Integer(ConstantUtil.VERIFY),
                             new Value.Integer(updateHashType),
                             new Value.Integer(readCount),
                             new Value.Integer(decodeFailMessage.ID)
@@ -466,8 +467,8 @@ namespace LorraRex.DB
                             + " WHERE _id = @_id ;";
 
                         Value[] bindArgsGeneral = {
-                            new Value.Integer(1),
                             new Value.Text(resMsg),
+                            new Value.Integer(1),
                             new Value.Integer(1),
                             new Value.Integer(ConstantUtil.VERIFY),
                             new Value.Integer(decodeFailMessage.ID)
