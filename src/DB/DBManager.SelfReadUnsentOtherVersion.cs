@@ -30,21 +30,26 @@ namespace LorraRex.DB
 
                 {
                     string group_message_sql =
-                        $"UPDATE ngmr_message_relation SET read_time={{0}}, is_read=1 WHERE group_id=? AND send_time<=? AND send_user_name!=? AND message_id IN (SELECT message_id FROM message WHERE is_read=0);";
+                        $"UPDATE ngmr_message_relation SET read_time=?, is_read=1 WHERE group_id=? AND send_time<=? AND send_user_name!=? AND message_id IN (SELECT message_id FROM message WHERE is_read=0);";
 
                     group_message_sql = string.Concat(group_message_sql,
                         $"REPLACE INTO mini_messages (group_id, send_time, send_user_name, sender, target) VALUES (?, IFNULL((SELECT m.mm_type FROM message m WHERE m.group_id=? AND m.send_time<=? ORDER BY m.send_time DESC LIMIT 1), -1), IFNULL((SELECT m.contents FROM message m WHERE m.group_id=? AND m.send_time<=? ORDER BY m.send_time DESC LIMIT 1), -1), IFNULL((SELECT m.rid FROM message m WHERE m.group_id=? AND m.send_time<=? ORDER BY m.send_time DESC LIMIT 1), -1), IFNULL((SELECT m.target FROM message m WHERE m.group_id=? AND m.send_time<=? ORDER BY m.send_time DESC LIMIT 1), -1));",
-                        $"UPDATE message SET is_read=1 WHERE group_id=? AND send_time<=? AND send_user_name!=? AND is_read=0",
-                        $"DELETE FROM mini_messages WHERE group_id={{0}}");
+                        $"UPDATE message SET is_read=1 WHERE group_id=? AND send_time<=? AND send_user_name!=? AND is_read=0;",
+                        $"DELETE FROM mini_messages WHERE group_id=?");
                     var parameters = new WelsaLin.Value[]
                     { new Value.Integer(groupId), new Value.Integer(readTime), new Value.Integer(0), new Value.Text(myUserName)
                     };
                     var dbInstance = GetDBInstance();
-                    dbInstance.Execute(group_message_sql, parameters);
+                    dbInstance.Execute(group_message_sql, new WelsaLin.Value[]
+                    { new Value.Integer(readTime), new Value.Integer(groupId), new Value.Integer(readTime), new Value.Text(myUserName),
+                      new Value.Integer(groupId), new Value.Integer(groupId), new Value.Integer(readTime), new Value.Integer(groupId), new Value.Integer(readTime),
+                      new Value.Integer(groupId), new Value.Integer(readTime), new Value.Integer(groupId), new Value.Integer(readTime),
+                      new Value.Integer(groupId), new Value.Integer(readTime), new Value.Text(myUserName), new Value.Integer(groupId)
+                    });
 
 
                     // 디비 업데이트
-                    string group_sql = $"UPDATE group_info SET unread_count = ?, last_send_time = ifnull((SELECT send_time FROM message WHERE group_id = ? AND valid !=0 ORDER BY send_time DESC LIMIT 1),0), last_message = ifnull((SELECT contents FROM message WHERE group_id = ? AND valid !=0 ORDER BY send_time DESC LIMIT 1),''), last_message_rid = ifnull((SELECT rid FROM message WHERE group_id = ? AND valid !=0 ORDER BY send_time DESC LIMIT 1),0) where group_id = ?";
+                    string group_sql = $"UPDATE group_info SET unread_count = ?, last_send_time = ifnull((SELECT send_time FROM message WHERE group_id = ?2 AND valid !=0 ORDER BY send_time DESC LIMIT 1),0), last_message = ifnull((SELECT contents FROM message WHERE group_id = ?2 AND valid !=0 ORDER BY send_time DESC LIMIT 1),''), last_message_rid = ifnull((SELECT rid FROM message WHERE group_id = ?2 AND valid !=0 ORDER BY send_time DESC LIMIT 1),0) where group_id = ?2";
                     var parameters_v2 = new WelsaLin.Value[]
                     { new Value.Integer(0), new Value.Integer(groupId)
                     };
@@ -56,7 +61,7 @@ namespace LorraRex.DB
                     dbInstance.Execute(relation_sql, parameters);
 
                     string message_sql =
-                        $"UPDATE message SET is_read=1 WHERE group_id=? AND send_time<=? AND send_user_name!=? AND is_read=0;";
+                        $"UPDATE message SET is_read=1 WHERE group_id=? AND send_time<=? AND send_user_name!=?4 AND is_read=0;";
                     dbInstance.Execute(message_sql, parameters);
                 }
 
