@@ -343,7 +343,7 @@ namespace LorraRex.Messages
 
                         var otpKey = savedKey != null ? DataManager.GetInstance().GetGroupAesKey(CommonUtil.GetTxtNum(DataManager.GetInstance().GetAccount())) : savedKey.Key;
                         var encryptedKeys = SecureUtil.KeyShuffle(otpKey, keyHash);
-                        encryptedBody = SecureUtil.EncryptAESMessage(SecureUtil.ConvertHexStringToByte(encryptedKeys[7]), SecureUtil.ConvertHexStringToByte(encryptedKeys[7]), messageBody);
+                        encryptedBody = SecureUtil.EncryptAESMessage(SecureUtil.ConvertHexStringToByte(encryptedKeys[0]), SecureUtil.ConvertHexStringToByte(encryptedKeys[1]), messageBody);
 
                         if (!(savedKey != null || savedKey.HashType == (int)DataManager.KeyHashType.BOT))
                         {
