@@ -321,14 +321,14 @@ namespace LorraRex.Messages
             String encryptedBody = String.Empty;
             try
             {
-                if (!contact.IsSecretBase())
+                if (contact.IsSecretBase())
                 {
                     var encryptedKeys = SecureUtil.KeyShuffle(savedKey.Key, keyHash);
-                    encryptedBody = SecureUtil.EncryptAESMessage(SecureUtil.ConvertHexStringToByte(encryptedKeys[^1]), SecureUtil.ConvertHexStringToByte(encryptedKeys[0]), messageBody);
+                    encryptedBody = SecureUtil.EncryptAESMessage(SecureUtil.ConvertHexStringToByte(encryptedKeys[0]), SecureUtil.ConvertHexStringToByte(encryptedKeys[1]), messageBody);
                 }
                 else
                 {
-                    if (!contact.IsBotAccount())
+                    if (contact.IsBotAccount())
                     {
                         var ivByteData = SecureUtil.ConvertHexStringToByte(savedKey.Key);
                         var iv = SecureUtil.GetIV(keyHash);
@@ -336,16 +336,16 @@ namespace LorraRex.Messages
                     }
                     else
                     {
-                        if (!(savedKey != null || savedKey.GetHashType() == (int)DataManager.KeyHashType.BOT_OTP))
+                        if (savedKey != null && savedKey.GetHashType() == (int)DataManager.KeyHashType.BOT_OTP)
                         {
                             savedKey.GenerateKey(keyHash);
                         }
 
-                        var otpKey = savedKey != null ? DataManager.GetInstance().GetGroupAesKey(CommonUtil.GetTxtNum(DataManager.GetInstance().GetAccount())) : savedKey.Key;
+                        var otpKey = savedKey == null ? DataManager.GetInstance().GetGroupAesKey(CommonUtil.GetTxtNum(DataManager.GetInstance().GetAccount())) : savedKey.Key;
                         var encryptedKeys = SecureUtil.KeyShuffle(otpKey, keyHash);
                         encryptedBody = SecureUtil.EncryptAESMessage(SecureUtil.ConvertHexStringToByte(encryptedKeys[0]), SecureUtil.ConvertHexStringToByte(encryptedKeys[1]), messageBody);
 
-                        if (!(savedKey != null || savedKey.HashType == (int)DataManager.KeyHashType.BOT))
+                        if (savedKey != null && savedKey.HashType == (int)DataManager.KeyHashType.BOT)
                         {
                             DBManager.GetInstance().AddContactKeyUsage(contact.ID, 4, savedKey.HashID);
                             savedKey.SendCount = savedKey.SendCount * 5;
