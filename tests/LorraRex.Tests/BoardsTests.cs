@@ -79,5 +79,18 @@ namespace LorraRex.Tests
             Assert.True(Assert.Single(card.FileList).IsImage);
             Assert.Equal((11L, 4L, "see you"), (reply.LogId, reply.ReplyId, reply.DisplayContent));
         }
+
+        [Fact]
+        public async Task A_card_copied_with_its_delegates_asks_the_server_to_copy_them()
+        {
+            AppState.SignIn("kb");
+            using var server = new TestServer(200, "{\"status\":1}");
+
+            // KanbanCardWindow's copy: the six options, the delegates' the fourth
+            Assert.IsType<JsonObject>(await Ask(server, (ok, fail) => AccountManager.GetInstance().KanbanCardCopy(ok, fail,
+                42, "tok", 1, 2, 5, 7, "p", 0, 0, 0, 1, 0, 0)));
+
+            Assert.Contains("\"copy_delegate\":1", Assert.Single(server.Requests));
+        }
     }
 }

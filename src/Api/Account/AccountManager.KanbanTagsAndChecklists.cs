@@ -349,7 +349,7 @@ namespace LorraRex.Api.Account
                 { "copy_file", copyFile },
                 { "copy_tag", copyTag },
                 { "copy_expire", copyExpire },
-                { "copt_delegate", copyDelegate },
+                { "copy_delegate", copyDelegate },
                 { "copy_reply", copyReply },
                 { "copy_checklist", copyChecklist }  
             };
