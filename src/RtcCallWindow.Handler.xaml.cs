@@ -77,7 +77,7 @@ namespace LorraRex
 
             permission = requestedPermissions & standPermission;
             
-            if (permission == 0)
+            if (permission == 0 || !IsCallPageOrigin(requestingOrigin))
             {
                 callback.Cancel();
             }
@@ -96,7 +96,7 @@ namespace LorraRex
 
             permission = requestedPermissions ^ standPermission;
 
-            if(permission != MediaAccessPermissionType.AudioCapture)
+            if(permission != MediaAccessPermissionType.AudioCapture || !IsCallPageOrigin(requestingOrigin))
             {
                 callback.Cancel();
             }
@@ -105,6 +105,13 @@ namespace LorraRex
                 callback.Continue(permission);
             }
             return true;
+        }
+
+        // only the app's own call pages (below ServerConstant.GetCallDomain()) get the camera, microphone and screen
+        private static bool IsCallPageOrigin(string requestingOrigin)
+        {
+            return Uri.TryCreate(requestingOrigin, UriKind.Absolute, out Uri origin)
+                && Uri.Compare(origin, new Uri(ServerConstant.GetCallDomain()), UriComponents.SchemeAndServer, UriFormat.Unescaped, StringComparison.OrdinalIgnoreCase) == 0;
         }
     }
 }

@@ -1,3 +1,4 @@
+using CefSharp;
 using LorraRex.Data;
 using LorraRex.DB;
 using LorraRex.Mqtt.Handler;
@@ -30,6 +31,32 @@ namespace LorraRex.Tests
             await Task.Delay(1000);
 
             Assert.Empty(server.Requests);
+        }
+
+        [Fact]
+        public void Only_the_call_page_gets_the_microphone()
+        {
+            Settings.Default.Domain = "https://chat.example";
+            var permissions = new MediaPermissions();
+            Assert.Equal(MediaAccessPermissionType.AudioCapture, permissions.Ask("https://chat.example/"));
+            Assert.Equal(MediaAccessPermissionType.None, permissions.Ask("https://other.example/"));
+        }
+
+        // answers the browser's media request itself, recording what is allowed
+        class MediaPermissions : RtcMediaPermissionHandler, IMediaAccessCallback
+        {
+            private MediaAccessPermissionType allowed;
+
+            public MediaAccessPermissionType Ask(string origin)
+            {
+                allowed = MediaAccessPermissionType.None;
+                OnRequestMediaAccessPermission(null, null, null, origin, MediaAccessPermissionType.AudioCapture, this);
+                return allowed;
+            }
+
+            public void Continue(MediaAccessPermissionType allowedPermissions) => allowed = allowedPermissions;
+
+            public void Cancel() { }
         }
     }
 }
