@@ -32,7 +32,7 @@ namespace LorraRex.Converter
 						}
 					}
 				}
-				bool isEmpty = text == null || text == string.Empty || text == "";
+				bool isEmpty = text == null || text == string.Empty || text == "" || text == "0";
 				if (isEmpty)
 				{
 					return Visibility.Collapsed;
