@@ -75,7 +75,7 @@ namespace LorraRex.Converter
                     {
                         BitmapImage.BeginInit();
                         BitmapImage.CacheOption = BitmapCacheOption.OnLoad;
-                        BitmapImage.UriSource = new Uri("https://files.example/files/" + url);
+                        BitmapImage.UriSource = new Uri(url);
                         BitmapImage.EndInit();
 
                         DataManager.GetInstance().AddImage(url, BitmapImage);
