@@ -18,7 +18,7 @@ namespace LorraRex.Converter
                 string thumbPath = values[0] as string;
                 string userId = values[1] as string;
                 string userTablePath = values[2] as string;
-                if (thumbPath.StartsWith("http"))
+                if (thumbPath != null && thumbPath.StartsWith("http"))
                 {
                     BitmapImage bitmap = DataManager.GetInstance().GetImage(thumbPath);
                     if (bitmap != null)
