@@ -25,7 +25,7 @@ namespace LorraRex.Converter
 						case "Date":
 							return (Application.Current.Resources["LblChatDateEmp"]).ToString() + " " + localTime.ToString("yyyy.MM.dd");
 						case "DateTime":
-							return localTime.ToString("ss");
+							return localTime.ToString("yyyy.MM.dd HH:mm");
 						default:
 							return localTime.ToString("yyyy.MM.dd");
 					}
