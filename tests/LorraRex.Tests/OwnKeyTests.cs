@@ -1,5 +1,7 @@
 using System.Security.Cryptography;
 using System.Text.Json.Nodes;
+using LorraRex.Api.Account;
+using LorraRex.Api.Account.Data;
 using LorraRex.Data;
 using LorraRex.DB;
 using LorraRex.Properties;
@@ -57,6 +59,28 @@ namespace LorraRex.Tests
                 Assert.StartsWith("POST /api/accounts/get_private_key ", Assert.Single(server.Requests));
                 Assert.Equal(key, DataManager.GetInstance().GetPrivateKey());
                 Assert.Equal(Convert.ToBase64String(rsa.ExportSubjectPublicKeyInfo()), DataManager.GetInstance().GetSetting(SettingKeys.PublicKey));
+            }
+        }
+
+        [Fact]
+        public async Task The_private_key_the_server_gives_back_is_not_written_to_the_log()
+        {
+            var log = new log4net.Appender.MemoryAppender();
+            var root = ((log4net.Repository.Hierarchy.Hierarchy)LogUtil.GetInstance().GetLogger(typeof(OwnKeyTests)).Logger.Repository).Root;
+            root.AddAppender(log);
+            try
+            {
+                using var server = new TestServer(200, "{\"status\":1,\"key\":\"MIIsaved-key\",\"key_id\":0,\"type\":4,\"key_ver\":1}");
+                Settings.Default.Domain = server.Address;
+                var result = new TaskCompletionSource<object>();
+                AccountManager.GetInstance().GetPrivateKey(data => result.TrySetResult(data), error => result.TrySetResult(error), "a@b.test", "tok");
+
+                Assert.Equal("MIIsaved-key", Assert.IsType<KeyData>(await result.Task.WaitAsync(TimeSpan.FromSeconds(30))).key);
+                Assert.DoesNotContain(log.GetEvents(), e => e.LoggerName == typeof(AccountManager).FullName && ConstantUtil.DesCryp(e.RenderedMessage).Contains("MIIsaved-key"));
+            }
+            finally
+            {
+                root.RemoveAppender(log);
             }
         }
     }

@@ -336,7 +336,7 @@ namespace LorraRex.Api.Account
                 {
                     try
                     {
-                        LogUtil.GetInstance().Debug(typeof(AccountManager), "########## ResponseString >> " + response);
+                        LogUtil.GetInstance().Debug(typeof(AccountManager), "########## getPrivateKey >> response received");
                         KeyData keyData = JsonSerializer.Deserialize<KeyData>(response);
 
                         onSuccess?.Invoke(keyData);
