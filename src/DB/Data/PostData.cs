@@ -747,7 +747,7 @@ namespace LorraRex.DB.Data
 
             return "noteid=" + NoteId.ToString() + " roomid=" + RoomId + " creatorid=" + CreatorId.ToString() + " creatorName=" + CreatorName +
                 " payload=" + Payload.ToString() + " class=" + Class.ToString() + " createtime=" + CreateTime.ToString() + " modifytime=" + ModifyTime.ToString() +
-                " Files=" + filesStr + " msg=" + Msg + " zipPassword=" + ZipPassword + " parseMode=" + ParseMode + " displayName=" + DisplayName +
+                " Files=" + filesStr + " msg=" + Msg + " parseMode=" + ParseMode + " displayName=" + DisplayName +
                 " ReadTime=" + ReadTime.ToString() + " isOwnerAccount=" + IsOwnerAccount.ToString() + " PreviewFile=" + PreviewFile.ToString() +
                 " LikeCount=" + LikeCount.ToString() + " isLiked=" + IsLiked.ToString() + " isLikeCommentInfoReady=" + IsLikeCommentInfoReady.ToString();
         }
