@@ -7,12 +7,12 @@ namespace LorraRex.Tests
 {
     public class LoginTests
     {
-        private static Task<object> LogIn(TestServer server)
+        private static Task<object> LogIn(TestServer server, string mail = "a@b.test")
         {
             Settings.Default.Domain = server.Address;
             var result = new TaskCompletionSource<object>();
             AccountManager.GetInstance().OPLogin(data => result.TrySetResult(data), error => result.TrySetResult(error),
-                "a@b.test", "secret", "desk", "uuid-1", 0, "00:11", "device-1");
+                mail, "secret", "desk", "uuid-1", 0, "00:11", "device-1");
             return result.Task.WaitAsync(TimeSpan.FromSeconds(30));
         }
 
@@ -25,7 +25,7 @@ namespace LorraRex.Tests
 
             Assert.Equal("tok", data.token);
             Assert.Equal(42, data.user_id);
-            Assert.Equal("POST /api/accounts/enterprise/enterprise_account_login email=a@b.test&password=secret&name=desk&uuid=uuid-1&remote_delete=0&mac=00:11&device_id=device-1",
+            Assert.Equal("POST /api/accounts/enterprise/enterprise_account_login email=a%40b.test&password=secret&name=desk&uuid=uuid-1&remote_delete=0&mac=00%3A11&device_id=device-1",
                 Assert.Single(server.Requests));
         }
 
@@ -38,6 +38,16 @@ namespace LorraRex.Tests
 
             Assert.Equal(500, LorraRex.Api.Net.NetUtil.GetInstance().GetHttpStatus(error as System.Net.WebException));
             Assert.Equal(4, server.Requests.Count);
+        }
+
+        [Fact]
+        public async Task OPLogin_sends_a_mail_with_a_plus_sign_as_typed()
+        {
+            using var server = new TestServer(200, "{\"status\":1}");
+            await LogIn(server, "a+b@c.test");
+
+            string body = Assert.Single(server.Requests).Split(' ', 3)[2];
+            Assert.Equal("a+b@c.test", System.Web.HttpUtility.ParseQueryString(body)["email"]);
         }
     }
 }

@@ -62,7 +62,7 @@ namespace LorraRex.Tests
 
             Assert.Equal(LoginWindowActionType.ShowMainWindow, action.Type);
             Assert.Equal(0, action.Param);
-            Assert.Contains("email=" + user + "&", Assert.Single(server.Requests));
+            Assert.Contains("email=" + Uri.EscapeDataString(user) + "&", Assert.Single(server.Requests));
             Assert.Equal(user, DataManager.GetInstance().GetAccount());
             Assert.Equal(user, StaticRef.AccountID);
             Assert.Equal(42, DataManager.GetInstance().GetAccountId());

@@ -198,9 +198,9 @@ namespace LorraRex.Api.Account
             };
 
             StringBuilder body = new StringBuilder("");
-            body.Append("user_name=" + user_name);
+            body.Append("user_name=" + Uri.EscapeDataString(user_name));
             body.Append("&");
-            body.Append("token=" + token);
+            body.Append("token=" + Uri.EscapeDataString(token));
             body.Append("&");
             body.Append("key=" + Uri.EscapeDataString(key));
             LogUtil.GetInstance().Debug(typeof(AccountManager), "########## savePrivateKey >> user_name=" + user_name);
@@ -361,9 +361,9 @@ namespace LorraRex.Api.Account
             };
 
             StringBuilder body = new StringBuilder("");
-            body.Append("user_name=" + user_name);
+            body.Append("user_name=" + Uri.EscapeDataString(user_name));
             body.Append("&");
-            body.Append("token=" + token);
+            body.Append("token=" + Uri.EscapeDataString(token));
             LogUtil.GetInstance().Debug(typeof(AccountManager), "########## getPrivateKey >> user_name=" + user_name);
 
             NetUtil.GetInstance().PostAsync(GetHeaders(""), url, "", false, body.ToString(), resultFunc);
@@ -395,9 +395,9 @@ namespace LorraRex.Api.Account
             };
 
             StringBuilder body = new StringBuilder("");
-            body.Append("user_name=" + user_name);
+            body.Append("user_name=" + Uri.EscapeDataString(user_name));
             body.Append("&");
-            body.Append("token=" + token);
+            body.Append("token=" + Uri.EscapeDataString(token));
             LogUtil.GetInstance().Debug(typeof(AccountManager), "########## getEnterpriseList >> user_name=" + user_name);
 
             NetUtil.GetInstance().PostAsync(GetHeaders(""), url, "", false, body.ToString(), resultFunc);

@@ -79,26 +79,26 @@ namespace LorraRex.Api.Account
             };
 
             StringBuilder fields = new("");
-            fields.Append("email=" + email);
+            fields.Append("email=" + Uri.EscapeDataString(email));
             fields.Append("&");
 
-            fields.Append("password=" + password);
+            fields.Append("password=" + Uri.EscapeDataString(password));
             fields.Append("&");
 
-            fields.Append("name=" + name);
+            fields.Append("name=" + Uri.EscapeDataString(name));
             fields.Append("&");
 
-            fields.Append("uuid=" + uuid);
+            fields.Append("uuid=" + Uri.EscapeDataString(uuid));
             fields.Append("&");
 
             fields.Append("remote_delete=" + remote_delete.ToString());
             fields.Append("&");
 
-            fields.Append("mac=" + mac);
+            fields.Append("mac=" + Uri.EscapeDataString(mac));
             fields.Append("&");
-            fields.Append("device_id=" + deviceId);
+            fields.Append("device_id=" + Uri.EscapeDataString(deviceId));
             
-            LogUtil.GetInstance().Debug(this.GetType(), "[OPLogin] fields: " + fields.ToString().Replace("&password=" + password, "&password=***"));
+            LogUtil.GetInstance().Debug(this.GetType(), "[OPLogin] fields: " + fields.ToString().Replace("&password=" + Uri.EscapeDataString(password), "&password=***"));
 
             NetUtil.GetInstance().DoPostAsync(GetHeaders(), URL, "", fields.ToString(), ApiCallback);
         }
@@ -147,20 +147,20 @@ namespace LorraRex.Api.Account
             };
 
             StringBuilder fields = new("");
-            fields.Append("email=" + email);
+            fields.Append("email=" + Uri.EscapeDataString(email));
             fields.Append("&");
 
-            fields.Append("password=" + old_password);
+            fields.Append("password=" + Uri.EscapeDataString(old_password));
             fields.Append("&");
 
-            fields.Append("new_password=" + password);
+            fields.Append("new_password=" + Uri.EscapeDataString(password));
             fields.Append("&");
 
-            fields.Append("mac=" + mac);
+            fields.Append("mac=" + Uri.EscapeDataString(mac));
 
             LogUtil.GetInstance().Debug(this.GetType(), "[OPChangePassword] fields: " + fields.ToString()
-                .Replace("&password=" + old_password, "&password=***")
-                .Replace("&new_password=" + password, "&new_password=***"));
+                .Replace("&password=" + Uri.EscapeDataString(old_password), "&password=***")
+                .Replace("&new_password=" + Uri.EscapeDataString(password), "&new_password=***"));
             NetUtil.GetInstance().DoPostAsync(GetHeaders(), URL, "", fields.ToString(), ApiCallback);
         }
         
@@ -207,10 +207,10 @@ namespace LorraRex.Api.Account
             };
 
             StringBuilder fields = new("");
-            fields.Append("user_name=" + user_name);
+            fields.Append("user_name=" + Uri.EscapeDataString(user_name));
             fields.Append("&");
 
-            fields.Append("token=" + token);
+            fields.Append("token=" + Uri.EscapeDataString(token));
             fields.Append("&");
 
             fields.Append("chatroom_id=" + chatroom_id.ToString());
@@ -218,7 +218,7 @@ namespace LorraRex.Api.Account
 
             fields.Append("title=" + Uri.EscapeDataString(title));
 
-            LogUtil.GetInstance().Debug(this.GetType(), "[ChangeChatroomTitle] fields: " + fields.ToString().Replace("&token=" + token, "&token=***"));
+            LogUtil.GetInstance().Debug(this.GetType(), "[ChangeChatroomTitle] fields: " + fields.ToString().Replace("&token=" + Uri.EscapeDataString(token), "&token=***"));
             NetUtil.GetInstance().PostAsync(GetHeaders(), URL, "", false, fields.ToString(), ApiCallback);
         }
 
@@ -250,29 +250,29 @@ namespace LorraRex.Api.Account
             };
 
             StringBuilder fields = new("");
-            fields.Append("user_name=" + user_name);
+            fields.Append("user_name=" + Uri.EscapeDataString(user_name));
             fields.Append("&");
 
-            fields.Append("token=" + token);
+            fields.Append("token=" + Uri.EscapeDataString(token));
             fields.Append("&");
 
             fields.Append("chatroom_id=" + chatroom_id.ToString());
             fields.Append("&");
 
-            fields.Append("invitee=" + invitee);
+            fields.Append("invitee=" + Uri.EscapeDataString(invitee));
 
             if (encryptedChatKey.Length > 0)
             {
                 fields.Append("&");
-                fields.Append("encrypted_chat_key=" + encryptedChatKey);
+                fields.Append("encrypted_chat_key=" + Uri.EscapeDataString(encryptedChatKey));
                 fields.Append("&");
 
                 fields.Append("pubkey_ver=" + keyVer.ToString());
                 fields.Append("&");
 
-                fields.Append("requestId=" + requestId);
+                fields.Append("requestId=" + Uri.EscapeDataString(requestId));
             }
-            LogUtil.GetInstance().Debug(this.GetType(), "[InviteToChatroom] fields: " + fields.ToString().Replace("&token=" + token, "&token=***"));
+            LogUtil.GetInstance().Debug(this.GetType(), "[InviteToChatroom] fields: " + fields.ToString().Replace("&token=" + Uri.EscapeDataString(token), "&token=***"));
             NetUtil.GetInstance().PostAsync(GetHeaders(), URL, "", false, fields.ToString(), ApiCallback);
         }
 
@@ -319,18 +319,18 @@ namespace LorraRex.Api.Account
             };
 
             StringBuilder fields = new("");
-            fields.Append("user_name=" + user_name);
+            fields.Append("user_name=" + Uri.EscapeDataString(user_name));
             fields.Append("&");
 
-            fields.Append("token=" + token);
+            fields.Append("token=" + Uri.EscapeDataString(token));
             fields.Append("&");
 
             fields.Append("chatroom_id=" + chatroom_id.ToString());
             fields.Append("&");
 
-            fields.Append("invitee=" + invitee);
+            fields.Append("invitee=" + Uri.EscapeDataString(invitee));
 
-            LogUtil.GetInstance().Debug(this.GetType(), "[KickFromChatroom] fields: " + fields.ToString().Replace("&token=" + token, "&token=***"));
+            LogUtil.GetInstance().Debug(this.GetType(), "[KickFromChatroom] fields: " + fields.ToString().Replace("&token=" + Uri.EscapeDataString(token), "&token=***"));
             NetUtil.GetInstance().PostAsync(GetHeaders(), URL, "", false, fields.ToString(), ApiCallback);
         }
 
