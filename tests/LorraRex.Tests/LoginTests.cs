@@ -49,5 +49,18 @@ namespace LorraRex.Tests
             string body = Assert.Single(server.Requests).Split(' ', 3)[2];
             Assert.Equal("a+b@c.test", System.Web.HttpUtility.ParseQueryString(body)["email"]);
         }
+
+        [Fact]
+        public async Task ResetPassword_sends_a_mail_with_a_plus_sign_as_typed()
+        {
+            using var server = new TestServer(200, "{\"status\":1,\"message\":\"ok\"}");
+            Settings.Default.Domain = server.Address;
+            var result = new TaskCompletionSource<object>();
+            AccountManager.GetInstance().ResetPassword(data => result.TrySetResult(data), error => result.TrySetResult(error), "a+b@c.test");
+            await result.Task.WaitAsync(TimeSpan.FromSeconds(30));
+
+            string body = Assert.Single(server.Requests).Split(' ', 3)[2];
+            Assert.Equal("a+b@c.test", System.Web.HttpUtility.ParseQueryString(body)["email"]);
+        }
     }
 }

@@ -113,7 +113,7 @@ namespace LorraRex.Tests
                 Settings.Default.Domain = server.Address;
                 viewModel.ResetPassword("a@b.test");
                 Assert.Equal(LoginWindowActionType.ShowSendResetMailDialog, (await answered.Task.WaitAsync(TimeSpan.FromSeconds(30))).Type);
-                Assert.Equal("POST /api/accounts/reset_password email=a@b.test", Assert.Single(server.Requests));
+                Assert.Equal("POST /api/accounts/reset_password email=a%40b.test", Assert.Single(server.Requests));
             }
             Assert.False(viewModel.ShowResetPasswordDialog);
 

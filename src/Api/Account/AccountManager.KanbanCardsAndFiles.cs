@@ -213,7 +213,7 @@ namespace LorraRex.Api.Account {
                 }
             };
             StringBuilder sb = new StringBuilder("");
-            sb.Append("email=" + email);
+            sb.Append("email=" + Uri.EscapeDataString(email));
             LogUtil.GetInstance().Debug(typeof(AccountManager), "[EMAIL] 회원가입 정보: " + sb);
             NetUtil.GetInstance().DoPostAsync(GetHeaders(""), url, "", sb.ToString(), onAction);
         }
