@@ -168,7 +168,6 @@ namespace LorraRex.DB.Data
                 + "\nimage_path:" + ImageData
                 + "\ngif_path__:" + GifData
                 + "\nhasGif___:" + HasGif.ToString()
-                + "\nzipPassWord:" + ZipPassword
                 + "\n";
         }
         public void InitFeedbackView()
