@@ -62,7 +62,7 @@ namespace LorraRex.Tests
 
             Assert.Equal(LoginWindowActionType.ShowMainWindow, action.Type);
             Assert.Equal(0, action.Param);
-            Assert.Contains("email=" + user + "&", Assert.Single(server.Requests));
+            Assert.Contains("email=" + Uri.EscapeDataString(user) + "&", Assert.Single(server.Requests));
             Assert.Equal(user, DataManager.GetInstance().GetAccount());
             Assert.Equal(user, StaticRef.AccountID);
             Assert.Equal(42, DataManager.GetInstance().GetAccountId());
@@ -113,7 +113,7 @@ namespace LorraRex.Tests
                 Settings.Default.Domain = server.Address;
                 viewModel.ResetPassword("a@b.test");
                 Assert.Equal(LoginWindowActionType.ShowSendResetMailDialog, (await answered.Task.WaitAsync(TimeSpan.FromSeconds(30))).Type);
-                Assert.Equal("POST /api/accounts/reset_password email=a@b.test", Assert.Single(server.Requests));
+                Assert.Equal("POST /api/accounts/reset_password email=a%40b.test", Assert.Single(server.Requests));
             }
             Assert.False(viewModel.ShowResetPasswordDialog);
 
