@@ -321,7 +321,7 @@ namespace LorraRex.DB
                     DBSchema.Message.STATE + $" != {(int)SendState.FAIL} AND " +
                     DBSchema.Message.NO_CHECK + " = ? AND " +
                     DBSchema.Message.SENDER_ACCOUNT_NAME + " = ? AND " +
-                    DBSchema.Message.MESSAGE_TYPE + " != ? ";
+                    DBSchema.Message.MESSAGE_TYPE + " != ? RETURNING " + DBSchema.Message.ID;
 
                 WelsaLin.Value[] parameters = new WelsaLin.Value[]
                 {
