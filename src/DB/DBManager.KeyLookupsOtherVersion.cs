@@ -17,7 +17,7 @@ namespace LorraRex.DB
             try
             {
                 isBusy = true;
-                var insertGroupKey = @"INSERT OR REPLACE INTO group_key (hash_type ,key ,hash_id ,group_id ,enable ,create_date) VALUES (?,?,?,?,?,?)";
+                var insertGroupKey = @"INSERT OR REPLACE INTO group_key (hash_type ,key ,hash_id ,group_id ,enable ,create_date) VALUES (?,?,?,?,?,?) RETURNING *";
                 var values = new WelsaLin.Value[]
                 {
                     new WelsaLin.Value.Integer(hashType), new WelsaLin.Value.Text(key), new WelsaLin.Value.Integer(hashId), new WelsaLin.Value.Integer(groupId), new WelsaLin.Value.Integer(0), new WelsaLin.Value.Integer(TimeUtil.GetCurrentMilliseconds())
