@@ -18,7 +18,7 @@ namespace LorraRex.DB
             string sql = "SELECT  " + DBConst.MessageId + " from " + DBConst.messageTb + " Where "
             + " (( " + DBConst.ReceiveFrom + "= ?  and  " + DBConst.MessageTime + "= ? and  " + DBConst.MessageRealId + "= ?)";
             if (fromMe)
-                sql += " or ( " + DBConst.SendTo + "= ?  and  " + DBConst.ReadTime + "= ?)) ";
+                sql += " or ( " + DBConst.SendTo + "= ?1  and  " + DBConst.ReadTime + "= ?2)) ";
             else
                 sql += " )";
             Value[] args = new Value[3] {
