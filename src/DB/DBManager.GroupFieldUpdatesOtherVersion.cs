@@ -53,7 +53,7 @@ namespace LorraRex.DB
         public bool UpdateGroupNoReadV2(Int64 groupId, int noRead)
         {
             string sql = $@"
-                                UPDATE chatrooms set no_read = ? WHERE group_id = ?;
+                                UPDATE chatrooms set no_read = ? WHERE group_id = ? RETURNING group_id;
                            ";
 
             var queryParams = new Value[]
