@@ -25,7 +25,7 @@ namespace LorraRex.DB
 
             var queryParams = new Value[]
             {
-                        new Value.Integer(1),
+                        new Value.Integer(0),
             };
             var db = GetDBInstance();
             var dbResult = db.Query(sql, queryParams);
