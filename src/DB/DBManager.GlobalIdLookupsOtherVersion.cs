@@ -187,7 +187,7 @@ namespace LorraRex.DB
             else
             {
                 SQLiteConnection connection = CreateConnection(true);
-                string sql = "UPDATE " + TABLE_MESSAGE + " set " + MESSAGE_SECRET_DELETE_TIME + " = ?, " + MESSAGE_LAST_ISREAD +
+                string sql = "UPDATE " + TABLE_MESSAGE + " set " + MESSAGE_SECRET_DELETE_TIME + " = @" + MESSAGE_SECRET_DELETE_TIME + ", " + MESSAGE_LAST_ISREAD +
                              " = 1 where ((LOWER(file_mime_type) = 'text') or (LOWER(file_mime_type) = 'link')) and " +
                              MESSAGE_IS_SECRET + " = 1 and " + MESSAGE_ID + " = " + id + ";";
                 using (SQLiteCommand cmd = new SQLiteCommand(connection))
