@@ -25,7 +25,7 @@ namespace LorraRex.DB
 
             var queryParams = new Value[]
             {
-                        new Value.Integer(1),
+                        new Value.Integer(0),
             };
             var db = GetDBInstance();
             var dbResult = db.Query(sql, queryParams);
@@ -53,7 +53,7 @@ namespace LorraRex.DB
         public bool UpdateGroupNoReadV2(Int64 groupId, int noRead)
         {
             string sql = $@"
-                                UPDATE chatrooms set no_read = ? WHERE group_id = ?;
+                                UPDATE chatrooms set no_read = ? WHERE group_id = ? RETURNING group_id;
                            ";
 
             var queryParams = new Value[]
