@@ -63,6 +63,10 @@ namespace LorraRex.DB
                             command.Parameters.AddWithValue("server_time", server_time);
                             command.Parameters.AddWithValue("uuid", uuid);
                             command.Parameters.AddWithValue("read_to_delete", read_to_delete_millisecond);
+                            command.Parameters.AddWithValue("tr_id", tr_id);
+                            command.Parameters.AddWithValue("chat_id", DBNull.Value);
+                            command.Parameters.AddWithValue("original_time", tr_time);
+                            command.Parameters.AddWithValue("read_to_delete_time", read_to_delete_millisecond);
                             chat_id = (long)command.ExecuteScalar();
                         }
 
@@ -102,31 +106,35 @@ namespace LorraRex.DB
                     ") ";
 
                 queryString += " VALUES(@time,@tr_id,@chat_id,@status,@messunr,@owner,@receiver,@hashcon,@message,@tagid,@savetime," +
-                    "@hashtype,@hashtag,@server_time,@global_id,@uuid,@read_to_delete,@original_time,@consonants_msg,@channel_type,@voucher,@broadcastid,@sendMode,@hash_content_key,@from_device,@send_time,@global_id,@server_time,@uuid,@read_to_delete_time); select last_insert_rowid();";
+                    "@hashtype,@hashtag,@server_time,@global_id,@uuid,@read_to_delete,@original_time,@consonants_msg,@channel_type,@voucher,@broadcastid,@sendMode,@hash_content_key,@from_device,@send_time,@global_id,@server_time,@uuid,@read_to_delete_time) RETURNING rowid;";
                 List<WelsaLin.Value> args = new List<WelsaLin.Value>()
                 {
+                    new WelsaLin.Value.Integer(tr_time),
+                    new WelsaLin.Value.Integer(tr_id),
+                    new WelsaLin.Value.Null(),
                     new WelsaLin.Value.Integer(status),
-                    new WelsaLin.Value.Integer(0),
+                    new WelsaLin.Value.Integer(read_to_delete),
                     new WelsaLin.Value.Text(owner),
                     new WelsaLin.Value.Text(receiver),
                     new WelsaLin.Value.Text(""),
                     new WelsaLin.Value.Text(msg),
                     new WelsaLin.Value.Integer(tagId),
                     new WelsaLin.Value.Integer(tr_time),
-                    new WelsaLin.Value.Integer(tr_time),
-                    new WelsaLin.Value.Integer(msg_type),
-                    new WelsaLin.Value.Integer(channel_type),
-                    new WelsaLin.Value.Integer(read_to_delete),
-                    new WelsaLin.Value.Integer(tr_id),
                     new WelsaLin.Value.Integer(hash_type),
                     new WelsaLin.Value.Integer(hash_id),
+                    new WelsaLin.Value.Integer(server_time),
+                    new WelsaLin.Value.Integer(global_id),
+                    new WelsaLin.Value.Text(uuid),
+                    new WelsaLin.Value.Integer(read_to_delete_millisecond),
+                    new WelsaLin.Value.Integer(tr_time),
+                    new WelsaLin.Value.Integer(0),
+                    new WelsaLin.Value.Integer(channel_type),
                     new WelsaLin.Value.Text(""),
+                    new WelsaLin.Value.Integer(tr_id),
+                    new WelsaLin.Value.Integer(msg_type),
                     new WelsaLin.Value.Text(hash_content_key),
                     new WelsaLin.Value.Integer(fromDevice),
                     new WelsaLin.Value.Integer(sendTime),
-                    new WelsaLin.Value.Integer(global_id),
-                    new WelsaLin.Value.Integer(server_time),
-                    new WelsaLin.Value.Text(uuid),
                     new WelsaLin.Value.Integer(read_to_delete_millisecond),
                 };
                 WelsaLin.TalleraDb talleraDb = GetDBInstance();
