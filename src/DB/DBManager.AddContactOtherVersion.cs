@@ -133,13 +133,14 @@ namespace LorraRex.DB
                     new WelsaLin.Value.Text(accountName),
                     new WelsaLin.Value.Text(displayName),
                     new WelsaLin.Value.Text(""),
+                    new WelsaLin.Value.Text(""),
+                    new WelsaLin.Value.Integer(status),
+                    new WelsaLin.Value.Text(""),
+                    new WelsaLin.Value.Text(""),
                     new WelsaLin.Value.Integer(favorite ? 1 : 0),
                     new WelsaLin.Value.Integer(friend),
                     new WelsaLin.Value.Text(""),
                     new WelsaLin.Value.Text(""),
-                    new WelsaLin.Value.Text(""),
-                    new WelsaLin.Value.Text(""),
-                    new WelsaLin.Value.Text(""),
                     new WelsaLin.Value.Integer(0),
                     new WelsaLin.Value.Integer(0),
                     new WelsaLin.Value.Integer(0),
@@ -147,7 +148,7 @@ namespace LorraRex.DB
                     new WelsaLin.Value.Integer(0),
                     new WelsaLin.Value.Integer(0),
                     new WelsaLin.Value.Integer(0),
-                    new WelsaLin.Value.Integer(status),
+                    new WelsaLin.Value.Integer(0),
                     new WelsaLin.Value.Integer(blockInt),
                     new WelsaLin.Value.Text(""),
                     new WelsaLin.Value.Integer(0),
@@ -156,9 +157,8 @@ namespace LorraRex.DB
                     new WelsaLin.Value.Text(remark),
                     new WelsaLin.Value.Integer(0),
                     new WelsaLin.Value.Integer(0),
-                    new WelsaLin.Value.Text(""),
                     new WelsaLin.Value.Integer(0),
-                    new WelsaLin.Value.Integer(0)
+                    new WelsaLin.Value.Text("")
                 };
 
                 WelsaLin.TalleraDb db = GetDBInstance();
