@@ -62,7 +62,7 @@ namespace LorraRex.DB
               "selfCreate              ," +
               "type_field             ," +
               "local_attributes                ," +
-              "room_form_character builder               ," +
+              "`room_form_character builder`               ," +
               "room_form_auto_notification              ," +
               "room_form_employee               ," +
               "speaking_frequency               ," +
@@ -75,7 +75,7 @@ namespace LorraRex.DB
             ",@list" +
             ",@gName" +
             ",0" +
-            ",@reading msgid" +
+            ",@reading_msgid" +
             ",@inviter" +
             ",@currenttime" +
             ",@status" +
@@ -124,7 +124,7 @@ namespace LorraRex.DB
                 cmd.Parameters.AddWithValue("@localGroupId", groupId);
                 cmd.Parameters.AddWithValue("@list", memeberList);
                 cmd.Parameters.AddWithValue("@gName", groupName);
-                cmd.Parameters.AddWithValue("@reading msgid", -1);
+                cmd.Parameters.AddWithValue("@reading_msgid", -1);
                 cmd.Parameters.AddWithValue("@desc", "");
                 cmd.Parameters.AddWithValue("@inviter", inviter);
                 cmd.Parameters.AddWithValue("@currenttime", TimeUtil.GetCurrentMilliseconds());
