@@ -20,17 +20,17 @@ namespace LorraRex.DB
                 SQLiteConnection dbConn = CreateConnection(true);
                 SQLiteCommand command = new SQLiteCommand(dbConn);
 
-                command.CommandText = "ALTER TABLE "
+                command.CommandText = "ALTER TABLE \""
                                         + RecentChatInfoTable.TABLE_NAME + "_" + -1 + "_" + 2
-                                        + " ADD "
+                                        + "\" ADD "
                                         + RecentChatInfoTable.COL_5 + " INTEGER DEFAULT " + 200 + ";";
                 command.ExecuteNonQuery();
                 command.Cancel();
 
 
-                command.CommandText = "ALTER TABLE "
+                command.CommandText = "ALTER TABLE \""
                                         + RecentChatInfoTable.TABLE_NAME + "_" + -2 + "_" + 2 + "_" + Data.DataManager.GetInstance().GetAccount() + "_" + Data.DataManager.GetInstance().GetSetting(Data.SettingKeys.UUID) + "_" + 4 + "_" + 1
-                                        + " ADD "
+                                        + "\" ADD "
                                         + RecentChatInfoTable.COL_5 + " INTEGER DEFAULT " + 100 + ";";
                 command.ExecuteNonQuery();
                 command.Cancel();
@@ -44,11 +44,14 @@ namespace LorraRex.DB
                 command.Cancel();
 
 
-                command.CommandText = "ALTER TABLE "
-                                        + RecentChatInfoTable.TABLE_NAME + "_" + 11 + "_" + Data.DataManager.GetInstance().GetAccount() + "_" + 1
-                                        + " ADD "
-                                        + RecentChatInfoTable.COL_5 + " INTEGER DEFAULT " + 100 + ";";
-                command.ExecuteNonQuery();
+                if (!CheckColumnExists(command, RecentChatInfoTable.TABLE_NAME + "_" + 11 + "_" + Data.DataManager.GetInstance().GetAccount() + "_" + 1, RecentChatInfoTable.COL_5))
+                {
+                    command.CommandText = "ALTER TABLE "
+                                            + RecentChatInfoTable.TABLE_NAME + "_" + 11 + "_" + Data.DataManager.GetInstance().GetAccount() + "_" + 1
+                                            + " ADD "
+                                            + RecentChatInfoTable.COL_5 + " INTEGER DEFAULT " + 100 + ";";
+                    command.ExecuteNonQuery();
+                }
                 command.Cancel();
 
 
@@ -68,11 +71,14 @@ namespace LorraRex.DB
                 command.Cancel();
 
 
-                command.CommandText = "ALTER TABLE "
-                                        + RecentChatInfoTable.TABLE_NAME + "_" + 11 + "_" + Data.DataManager.GetInstance().GetAccount() + "_" + 1 + "_" + 2 + "_" + 3 + "_" + 6 + "_" + 8
-                                        + " ADD "
-                                        + RecentChatInfoTable.COL_5 + " INTEGER DEFAULT " + 100 + ";";
-                command.ExecuteNonQuery();
+                if (!CheckColumnExists(command, RecentChatInfoTable.TABLE_NAME + "_" + 11 + "_" + Data.DataManager.GetInstance().GetAccount() + "_" + 1 + "_" + 2 + "_" + 3 + "_" + 6 + "_" + 8, RecentChatInfoTable.COL_5))
+                {
+                    command.CommandText = "ALTER TABLE "
+                                            + RecentChatInfoTable.TABLE_NAME + "_" + 11 + "_" + Data.DataManager.GetInstance().GetAccount() + "_" + 1 + "_" + 2 + "_" + 3 + "_" + 6 + "_" + 8
+                                            + " ADD "
+                                            + RecentChatInfoTable.COL_5 + " INTEGER DEFAULT " + 100 + ";";
+                    command.ExecuteNonQuery();
+                }
                 command.Cancel();
 
 
@@ -92,11 +98,14 @@ namespace LorraRex.DB
                 command.Cancel();
 
 
-                command.CommandText = "ALTER TABLE "
-                                        + RecentChatInfoTable.TABLE_NAME + "_" + 11 + "_" + Data.DataManager.GetInstance().GetAccount() + "_" + 2
-                                        + " ADD "
-                                        + RecentChatInfoTable.COL_5 + " INTEGER DEFAULT 2;";
-                command.ExecuteNonQuery();
+                if (!CheckColumnExists(command, RecentChatInfoTable.TABLE_NAME + "_" + 11 + "_" + Data.DataManager.GetInstance().GetAccount() + "_" + 2, RecentChatInfoTable.COL_5))
+                {
+                    command.CommandText = "ALTER TABLE "
+                                            + RecentChatInfoTable.TABLE_NAME + "_" + 11 + "_" + Data.DataManager.GetInstance().GetAccount() + "_" + 2
+                                            + " ADD "
+                                            + RecentChatInfoTable.COL_5 + " INTEGER DEFAULT 2;";
+                    command.ExecuteNonQuery();
+                }
                 command.Cancel();
 
 
@@ -116,11 +125,14 @@ namespace LorraRex.DB
                 command.Cancel();
 
 
-                command.CommandText = "ALTER TABLE "
-                                        + RecentChatInfoTable.TABLE_NAME + "_" + 11 + "_" + Data.DataManager.GetInstance().GetAccount() + "_" + 3
-                                        + " ADD "
-                                        + RecentChatInfoTable.COL_5 + " INTEGER DEFAULT 3;";
-                command.ExecuteNonQuery();
+                if (!CheckColumnExists(command, RecentChatInfoTable.TABLE_NAME + "_" + 11 + "_" + Data.DataManager.GetInstance().GetAccount() + "_" + 3, RecentChatInfoTable.COL_5))
+                {
+                    command.CommandText = "ALTER TABLE "
+                                            + RecentChatInfoTable.TABLE_NAME + "_" + 11 + "_" + Data.DataManager.GetInstance().GetAccount() + "_" + 3
+                                            + " ADD "
+                                            + RecentChatInfoTable.COL_5 + " INTEGER DEFAULT 3;";
+                    command.ExecuteNonQuery();
+                }
                 command.Cancel();
 
 
@@ -140,11 +152,14 @@ namespace LorraRex.DB
                 command.Cancel();
 
 
-                command.CommandText = "ALTER TABLE "
-                                        + RecentChatInfoTable.TABLE_NAME + "_" + 11 + "_" + Data.DataManager.GetInstance().GetAccount() + "_" + 6
-                                        + " ADD "
-                                        + RecentChatInfoTable.COL_5 + " INTEGER DEFAULT 6;";
-                command.ExecuteNonQuery();
+                if (!CheckColumnExists(command, RecentChatInfoTable.TABLE_NAME + "_" + 11 + "_" + Data.DataManager.GetInstance().GetAccount() + "_" + 6, RecentChatInfoTable.COL_5))
+                {
+                    command.CommandText = "ALTER TABLE "
+                                            + RecentChatInfoTable.TABLE_NAME + "_" + 11 + "_" + Data.DataManager.GetInstance().GetAccount() + "_" + 6
+                                            + " ADD "
+                                            + RecentChatInfoTable.COL_5 + " INTEGER DEFAULT 6;";
+                    command.ExecuteNonQuery();
+                }
                 command.Cancel();
 
 
@@ -164,17 +179,20 @@ namespace LorraRex.DB
                 command.Cancel();
 
 
-                command.CommandText = "ALTER TABLE "
-                                        + RecentChatInfoTable.TABLE_NAME + "_" + 11 + "_" + Data.DataManager.GetInstance().GetAccount() + "_" + 8
-                                        + " ADD "
-                                        + RecentChatInfoTable.COL_5 + " INTEGER DEFAULT 8;";
-                command.ExecuteNonQuery();
+                if (!CheckColumnExists(command, RecentChatInfoTable.TABLE_NAME + "_" + 11 + "_" + Data.DataManager.GetInstance().GetAccount() + "_" + 8, RecentChatInfoTable.COL_5))
+                {
+                    command.CommandText = "ALTER TABLE "
+                                            + RecentChatInfoTable.TABLE_NAME + "_" + 11 + "_" + Data.DataManager.GetInstance().GetAccount() + "_" + 8
+                                            + " ADD "
+                                            + RecentChatInfoTable.COL_5 + " INTEGER DEFAULT 8;";
+                    command.ExecuteNonQuery();
+                }
                 command.Cancel();
 
 
-                command.CommandText = "ALTER TABLE "
+                command.CommandText = "ALTER TABLE \""
                                         + MessageTable.TABLE_NAME + "_" + -1 + "_" + 2
-                                        + " ADD "
+                                        + "\" ADD "
                                         + MessageTable.COL_11 + " INTEGER DEFAULT " + 200 + ";";
                 command.ExecuteNonQuery();
                 command.Cancel();
@@ -188,11 +206,14 @@ namespace LorraRex.DB
                 command.Cancel();
 
 
-                command.CommandText = "ALTER TABLE "
-                                        + MessageTable.TABLE_NAME + "_" + 11 + "_" + Data.DataManager.GetInstance().GetAccount() + "_" + 1
-                                        + " ADD "
-                                        + MessageTable.COL_11 + " INTEGER DEFAULT " + 100 + ";";
-                command.ExecuteNonQuery();
+                if (!CheckColumnExists(command, MessageTable.TABLE_NAME + "_" + 11 + "_" + Data.DataManager.GetInstance().GetAccount() + "_" + 1, MessageTable.COL_11))
+                {
+                    command.CommandText = "ALTER TABLE "
+                                            + MessageTable.TABLE_NAME + "_" + 11 + "_" + Data.DataManager.GetInstance().GetAccount() + "_" + 1
+                                            + " ADD "
+                                            + MessageTable.COL_11 + " INTEGER DEFAULT " + 100 + ";";
+                    command.ExecuteNonQuery();
+                }
                 command.Cancel();
 
 
@@ -212,11 +233,14 @@ namespace LorraRex.DB
                 command.Cancel();
 
 
-                command.CommandText = "ALTER TABLE "
-                                        + MessageTable.TABLE_NAME + "_" + 11 + "_" + Data.DataManager.GetInstance().GetAccount() + "_" + 1 + "_" + 2 + "_" + 3 + "_" + 6 + "_" + 8
-                                        + " ADD "
-                                        + MessageTable.COL_11 + " INTEGER DEFAULT " + 100 + ";";
-                command.ExecuteNonQuery();
+                if (!CheckColumnExists(command, MessageTable.TABLE_NAME + "_" + 11 + "_" + Data.DataManager.GetInstance().GetAccount() + "_" + 1 + "_" + 2 + "_" + 3 + "_" + 6 + "_" + 8, MessageTable.COL_11))
+                {
+                    command.CommandText = "ALTER TABLE "
+                                            + MessageTable.TABLE_NAME + "_" + 11 + "_" + Data.DataManager.GetInstance().GetAccount() + "_" + 1 + "_" + 2 + "_" + 3 + "_" + 6 + "_" + 8
+                                            + " ADD "
+                                            + MessageTable.COL_11 + " INTEGER DEFAULT " + 100 + ";";
+                    command.ExecuteNonQuery();
+                }
                 command.Cancel();
 
 
@@ -236,11 +260,14 @@ namespace LorraRex.DB
                 command.Cancel();
 
 
-                command.CommandText = "ALTER TABLE "
-                                        + MessageTable.TABLE_NAME + "_" + 11 + "_" + Data.DataManager.GetInstance().GetAccount() + "_" + 2
-                                        + " ADD "
-                                        + MessageTable.COL_11 + " INTEGER DEFAULT 2;";
-                command.ExecuteNonQuery();
+                if (!CheckColumnExists(command, MessageTable.TABLE_NAME + "_" + 11 + "_" + Data.DataManager.GetInstance().GetAccount() + "_" + 2, MessageTable.COL_11))
+                {
+                    command.CommandText = "ALTER TABLE "
+                                            + MessageTable.TABLE_NAME + "_" + 11 + "_" + Data.DataManager.GetInstance().GetAccount() + "_" + 2
+                                            + " ADD "
+                                            + MessageTable.COL_11 + " INTEGER DEFAULT 2;";
+                    command.ExecuteNonQuery();
+                }
                 command.Cancel();
 
 
@@ -260,11 +287,14 @@ namespace LorraRex.DB
                 command.Cancel();
 
 
-                command.CommandText = "ALTER TABLE "
-                                        + MessageTable.TABLE_NAME + "_" + 11 + "_" + Data.DataManager.GetInstance().GetAccount() + "_" + 3
-                                        + " ADD "
-                                        + MessageTable.COL_11 + " INTEGER DEFAULT 2;";
-                command.ExecuteNonQuery();
+                if (!CheckColumnExists(command, MessageTable.TABLE_NAME + "_" + 11 + "_" + Data.DataManager.GetInstance().GetAccount() + "_" + 3, MessageTable.COL_11))
+                {
+                    command.CommandText = "ALTER TABLE "
+                                            + MessageTable.TABLE_NAME + "_" + 11 + "_" + Data.DataManager.GetInstance().GetAccount() + "_" + 3
+                                            + " ADD "
+                                            + MessageTable.COL_11 + " INTEGER DEFAULT 2;";
+                    command.ExecuteNonQuery();
+                }
                 command.Cancel();
 
 
@@ -284,11 +314,14 @@ namespace LorraRex.DB
                 command.Cancel();
 
 
-                command.CommandText = "ALTER TABLE "
-                                        + MessageTable.TABLE_NAME + "_" + 11 + "_" + Data.DataManager.GetInstance().GetAccount() + "_" + 6
-                                        + " ADD "
-                                        + MessageTable.COL_11 + " INTEGER DEFAULT 2;";
-                command.ExecuteNonQuery();
+                if (!CheckColumnExists(command, MessageTable.TABLE_NAME + "_" + 11 + "_" + Data.DataManager.GetInstance().GetAccount() + "_" + 6, MessageTable.COL_11))
+                {
+                    command.CommandText = "ALTER TABLE "
+                                            + MessageTable.TABLE_NAME + "_" + 11 + "_" + Data.DataManager.GetInstance().GetAccount() + "_" + 6
+                                            + " ADD "
+                                            + MessageTable.COL_11 + " INTEGER DEFAULT 2;";
+                    command.ExecuteNonQuery();
+                }
                 command.Cancel();
 
 
@@ -308,11 +341,14 @@ namespace LorraRex.DB
                 command.Cancel();
 
 
-                command.CommandText = "ALTER TABLE "
-                                        + MessageTable.TABLE_NAME + "_" + 11 + "_" + Data.DataManager.GetInstance().GetAccount() + "_" + 8
-                                        + " ADD "
-                                        + MessageTable.COL_11 + " INTEGER DEFAULT 2;";
-                command.ExecuteNonQuery();
+                if (!CheckColumnExists(command, MessageTable.TABLE_NAME + "_" + 11 + "_" + Data.DataManager.GetInstance().GetAccount() + "_" + 8, MessageTable.COL_11))
+                {
+                    command.CommandText = "ALTER TABLE "
+                                            + MessageTable.TABLE_NAME + "_" + 11 + "_" + Data.DataManager.GetInstance().GetAccount() + "_" + 8
+                                            + " ADD "
+                                            + MessageTable.COL_11 + " INTEGER DEFAULT 2;";
+                    command.ExecuteNonQuery();
+                }
                 command.Cancel();
             }
             catch (Exception e)
