@@ -193,7 +193,7 @@ namespace LorraRex.DB
                 {
                     sql = sql + ", requestTime="+TimeUtil.GetCurrentMilliseconds();
                 }
-                sql += "WHERE accountId = @accountId;";
+                sql += " WHERE accountId = @accountId;";
                 cmd.CommandText = sql;
                 cmd.Parameters.AddWithValue("@newFriend", newFriend);
                 cmd.Parameters.AddWithValue("@accountId", accountId);
