@@ -31,8 +31,8 @@ internal partial class DBManager
             isBusy = true;
             var cmdQuery = new SQLiteCommand(oconn);
 
-            var strQuery = "update user set default_key_create_date = " + id + " where default_key_create_date = " +
-                           default_key_create_date + ";";
+            var strQuery = "update user set default_key_create_date = @default_key_create_date where id = " +
+                           id + ";";
             cmdQuery.CommandText = strQuery;
 
             cmdQuery.Parameters.AddWithValue("@default_key_create_date", default_key_create_date);
@@ -57,12 +57,11 @@ internal partial class DBManager
         try
         {
             isBusy = true;
-            var query = "UPDATE user SET default_key_create_date = ? WHERE default_key_create_date = ?";
+            var query = "UPDATE user SET default_key_create_date = ? WHERE id = ? RETURNING id";
             var values = new WelsaLin.Value[]
             {
                 new WelsaLin.Value.Integer(default_key_create_date),
-                new WelsaLin.Value.Integer(id),
-                new WelsaLin.Value.Integer(default_key_create_date)
+                new WelsaLin.Value.Integer(id)
             };
             var db = GetDBInstance();
             var talleraResult = db.Query(query, values);
