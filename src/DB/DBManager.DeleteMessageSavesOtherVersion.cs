@@ -137,8 +137,6 @@ namespace LorraRex.DB
                     return -1;
                 }
 
-                rowid = ngs_seqno;
-
                 lock (dbLock)
                 {
                     try
