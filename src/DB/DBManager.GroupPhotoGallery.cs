@@ -28,7 +28,7 @@ namespace LorraRex.DB
                 }
             }
 
-            string query = "select type, photoUrl, groupId, bigPhotoId, enableReport, id, printer from msgs where type in(1,2) and enableDelete=0 and groupId=@groupId and ((display = 1 and account=@account) or (display=0)) and photoUrl is not null and photoUrl<>'' and enableDelete=0 and type <> 3 and mode <> 102 order by _id";
+            string query = "select type, photoUrl, groupId, bigPhotoId, enableReport, _id, printer, receive, extension, thunbType from msgs where type in(1,2) and enableDelete=0 and groupId=@groupId and ((display = 1 and account=@account) or (display=0)) and photoUrl is not null and photoUrl<>'' and enableDelete=0 and type <> 3 and mode <> 102 order by _id";
             var command = new SQLiteCommand(conn)
             {
                 CommandText = query
@@ -123,16 +123,10 @@ namespace LorraRex.DB
                 account = info.AnonymousName;
             }
 
-            string query = "select type, photoUrl, groupId, bigPhotoId, enableReport, id, printer, extension from msgs where type in(1,2) and enableDelete=0 and groupId=? and ((display = 1 and account=?) or (display=0)) and photoUrl is not null and photoUrl<>'' and enableDelete=0 and type <> 3 and mode <> 102 order by _id";
+            string query = "select type, photoUrl, groupId, bigPhotoId, enableReport, _id, printer, extension, receive, thunbType from msgs where type in(1,2) and enableDelete=0 and groupId=? and ((display = 1 and account=?) or (display=0)) and photoUrl is not null and photoUrl<>'' and enableDelete=0 and type <> 3 and mode <> 102 order by _id";
             WelsaLin.Value[] args = new WelsaLin.Value[] {
-                new WelsaLin.Value.Text(string.Empty),
-                new WelsaLin.Value.Text(account),
                 new WelsaLin.Value.Integer(groupId),
-                new WelsaLin.Value.Integer(1),
-                new WelsaLin.Value.Integer(0),
-                new WelsaLin.Value.Integer(2),
-                new WelsaLin.Value.Integer(9),
-                new WelsaLin.Value.Integer(102)};
+                new WelsaLin.Value.Text(account)};
 
             WelsaLin.LetstalkDb db = GetDBInstance();
             WelsaLin.QueryResult queryResult = db.Query(query, args);
