@@ -85,8 +85,8 @@ namespace LorraRex.DB
                     cmd.CommandText = sql;
 
                     cmd.Parameters.AddWithValue("show", show ? 1 : 0);
-                    cmd.Parameters.AddWithValue("group_id", groupId);
                     cmd.Parameters.AddWithValue("last_show_time", time);
+                    cmd.Parameters.AddWithValue("group_id", groupId);
 
                     cmd.ExecuteNonQuery();
                 }
@@ -160,8 +160,8 @@ namespace LorraRex.DB
                     cmd.CommandText = sql;
 
                     cmd.Parameters.AddWithValue("show", show ? 1 : 0);
-                    cmd.Parameters.AddWithValue("id", id);
                     cmd.Parameters.AddWithValue("last_show_time", time);
+                    cmd.Parameters.AddWithValue("id", id);
 
                     cmd.ExecuteNonQuery();
                 }
@@ -244,8 +244,8 @@ namespace LorraRex.DB
                         {
                             time = TimeUtil.GetCurrentMilliseconds();
                             cmd.Parameters.AddWithValue("show", show ? 1 : 0);
-                            cmd.Parameters.AddWithValue("id", dataList[i]);
                             cmd.Parameters.AddWithValue("last_show_time", time);
+                            cmd.Parameters.AddWithValue("id", dataList[i]);
 
                             cmd.ExecuteNonQuery();
                         }
