@@ -340,7 +340,7 @@ namespace LorraRex.DB
                 {
                     new WelsaLin.Value.Integer(groupId), // @GROUP_ID
                     new WelsaLin.Value.Integer(401), // @XXXX
-                    new WelsaLin.Value.Integer(0) // @YYYY
+                    new WelsaLin.Value.Integer(deleteTime) // @YYYY
                 };
                 var db = GetDBInstance();
                 db.Execute(query, execParams);
