@@ -195,7 +195,7 @@ namespace LorraRex.DB
             Int64 duplicateChatRoomId = -1;
 
             string sql = "SELECT messages.chat_room_id FROM messages WHERE messages.created_at = ? AND messages.message_id = ? AND messages.from_a = ?;";
-            Value[] args = {new Value.Text(messageFrom), new Value.Integer(messageTime), new Value.Integer(messageId)};
+            Value[] args = {new Value.Integer(messageTime), new Value.Integer(messageId), new Value.Text(messageFrom)};
             LetstalkDb db = this.GetDBInstance();
             QueryResult result = db.Query(sql, args);
             if (result.rows.Length > 0)
@@ -265,7 +265,7 @@ namespace LorraRex.DB
                         DBManager.isBusy = true;
 
                         SQLiteConnection conn = CreateConnection(true);
-                        using (SQLiteCommand cmd = new SQLiteCommand("UPDATE chat_rooms SET last_read_id = @last_read_id WHERE id = " + chat_room_id + ";"))
+                        using (SQLiteCommand cmd = new SQLiteCommand("UPDATE chat_rooms SET last_read_id = @last_read_id, last_message_time = @last_message_time WHERE id = " + chat_room_id + ";"))
                         using (var tr = conn.BeginTransaction())
                         {
                             cmd.Connection = conn;
