@@ -136,6 +136,10 @@ namespace LorraRex.DB
                     {
                         query += " where hash_content_key = @hash_content_key";
                     }
+                    else
+                    {
+                        query += " where id = @id";
+                    }
                     query += ";";
                     var command = new SQLiteCommand(dbWriteConnection)
                     {
@@ -220,6 +224,10 @@ namespace LorraRex.DB
                     else if (hash_content_key != "")
                     {
                         query += " where hash_content_key = @hash_content_key";
+                    }
+                    else
+                    {
+                        query += " where id = @id";
                     }
                     query += ";";
 
