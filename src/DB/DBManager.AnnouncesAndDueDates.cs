@@ -34,7 +34,7 @@ namespace LorraRex.DB
       )
       ORDER BY timestamp DESC
       """;
-      Value[] pars = {new Value.Integer(roomId), new Value.Text(contact.AccountName)};
+      Value[] pars = {new Value.Integer(roomId), new Value.Integer(roomId)};
       WelsaLin.TalleraDb dBInstance = GetDBInstance();
       WelsaLin.QueryResult result = dBInstance.Query(query, pars);
       for (int i = 0; i < result.rows.Length; i++)
@@ -146,7 +146,7 @@ namespace LorraRex.DB
                 AND id NOT IN (
                     SELECT rm.related_id FROM message rm
                     WHERE rm.chat_room_id = chat_room_id
-                    AND rm.related_id = id 
+                    AND rm.related_id = message.id 
                     AND rm.type = 41 
                     AND rm.status != -1
                 )
@@ -177,7 +177,7 @@ namespace LorraRex.DB
                 AND id NOT IN (
                     SELECT rm.related_id FROM group_message rm
                     WHERE rm.chat_room_id = chat_room_id
-                    AND rm.related_id = id 
+                    AND rm.related_id = group_message.id 
                     AND rm.type = 41 
                     AND rm.status != -1
                 )
@@ -205,7 +205,7 @@ namespace LorraRex.DB
       string query = $"SELECT * FROM message WHERE" +
                 $" chat_room_id IN (SELECT distinct chat_room_id FROM active_chat_rooms)" +
                 $" AND type IN (1, -2, 400, 401)" +
-                $" AND id NOT IN (SELECT rm.related_id FROM message rm WHERE rm.chat_room_id = chat_room_id AND rm.related_id = id AND rm.type = 41 AND rm.status != -1)" +
+                $" AND id NOT IN (SELECT rm.related_id FROM message rm WHERE rm.chat_room_id = chat_room_id AND rm.related_id = message.id AND rm.type = 41 AND rm.status != -1)" +
                 $"AND due_date IS NOT NULL" +
                 $" AND due_date <= ?" +
                 $" GROUP BY id HAVING MAX(timestamp)" +
@@ -222,7 +222,7 @@ namespace LorraRex.DB
       query = $"SELECT * FROM group_message WHERE" +
                 $" chat_room_id IN (SELECT distinct chat_room_id FROM active_chat_rooms)" +
                 $" AND type IN (1, -2, 400, 401)" +
-                $" AND id NOT IN (SELECT rm.related_id FROM group_message rm WHERE rm.chat_room_id = chat_room_id AND rm.related_id = id AND rm.type = 41 AND rm.status != -1)" +
+                $" AND id NOT IN (SELECT rm.related_id FROM group_message rm WHERE rm.chat_room_id = chat_room_id AND rm.related_id = group_message.id AND rm.type = 41 AND rm.status != -1)" +
                 $"AND due_date IS NOT NULL" +
                 $" AND due_date <= ?" +
                 $" GROUP BY id HAVING MAX(timestamp)" +

@@ -70,9 +70,9 @@ namespace LorraRex.DB
             }
             else
             {
-                sql += $") AND account = {(fromSelf ? "from_account" : "to_account")} == ?";
+                sql += $") AND {(fromSelf ? "from_account" : "to_account")} == @account";
                 cmd.CommandText = sql;
-                cmd.Parameters.AddWithValue("?", DataManager.GetInstance().GetAccount());
+                cmd.Parameters.AddWithValue("@account", DataManager.GetInstance().GetAccount());
             }
             SQLiteDataReader reader = cmd.ExecuteReader();
             while (reader.Read())
@@ -96,7 +96,7 @@ namespace LorraRex.DB
             }
             else
             {
-                sql +=  $" AND account = {(fromSelf ? "from_account" : "to_account")} == ?";
+                sql +=  $" AND {(fromSelf ? "from_account" : "to_account")} == ?";
                 args = [new Value.Integer(hashId), new Value.Integer(chatroomId), new Value.Text(DataManager.GetInstance().GetAccount())];
             }
             TalleraDb db = GetDBInstance();

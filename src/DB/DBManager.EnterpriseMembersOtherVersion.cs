@@ -52,7 +52,7 @@ namespace LorraRex.DB
             ";
             Value[] parameters = new Value[]
             {
-                new Value.Integer(1),
+                new Value.Integer(-1),
                 new Value.Integer(0),
                 new Value.Integer(0),
                 new Value.Text(searchText)

@@ -26,7 +26,7 @@ namespace LorraRex.DB
                           `send` = 3,
                           `server_time` = ?,
                           `isunread` = 3" +
-                    (!checkGlobalId ? "" : $" WHERE `id` = ? AND `global_id` < {global_id};");
+                    (!checkGlobalId ? " WHERE `id` = ?;" : $" WHERE `id` = ? AND `global_id` < {global_id};");
 
                 var values = new WelsaLin.Value[]
                 {
@@ -326,7 +326,7 @@ namespace LorraRex.DB
                         isBusy = true;
                         using (var cmd = new SQLiteCommand(connection))
                         {
-                            var query = "UPDATE Messages SET `message`=@message WHERE `will_send_time`=@id;";
+                            var query = "UPDATE Messages SET `message`=@message WHERE `id`=@id;";
 
                             cmd.CommandText = query;
                             cmd.Parameters.AddWithValue("@message", message);
@@ -352,7 +352,7 @@ namespace LorraRex.DB
             {
                 isBusy = true;
                 var query =
-                    @"UPDATE Messages SET `message`= ? WHERE `will_send_time` = ?;";
+                    @"UPDATE Messages SET `message`= ? WHERE `id` = ?;";
             
                 var values = new WelsaLin.Value[]
                 {

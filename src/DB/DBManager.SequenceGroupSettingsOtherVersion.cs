@@ -32,7 +32,7 @@ namespace LorraRex.DB
         cmd.CommandText =
           @"INSERT OR REPLACE INTO TOPIC(topic, sequence_id, server_time)
             VALUES ("
-          + @"(SELECT topic FROM TOPIC WHERE topic = @p1), "
+          + "@p1, "
           + "@p2, "
           + "@p3);";
         cmd.Parameters.AddWithValue("@p1", topic);
