@@ -56,7 +56,7 @@ namespace LorraRex.DB
                                 for (int i = 0; i < globalIds.Count; i++)
                                 {
                                     long globalId = (long)globalIds[i];
-                                    command.CommandText = "update FriendsMessage set IsDeleted = " + isDeleted.ToString() + ", LastUpdateTime = " + time.ToString() + " from FriendsMessage where GlobalId = " + globalId.ToString() + "";
+                                    command.CommandText = "update FriendsMessage set IsDeleted = " + isDeleted.ToString() + ", LastUpdateTime = " + time.ToString() + " where GlobalId = " + globalId.ToString() + "";
                                     command.ExecuteNonQuery();
                                 }
 
@@ -85,8 +85,8 @@ namespace LorraRex.DB
                         for (int i = 0; i < globalIds.Count; i++)
                         {
                             long globalId = (long)globalIds[i];
-                            var sql = "update FriendsMessage set IsDeleted = ?, LastUpdateTime = ? from FriendsMessage where GlobalId = ?";
-                            Value[] args = { new Value.Integer(globalId), new Value.Integer(time), new Value.Integer(isDeleted) };
+                            var sql = "update FriendsMessage set IsDeleted = ?, LastUpdateTime = ? where GlobalId = ?";
+                            Value[] args = { new Value.Integer(isDeleted), new Value.Integer(time), new Value.Integer(globalId) };
                             dbInstance.Execute(sql, args);
 
                         }
@@ -127,8 +127,8 @@ namespace LorraRex.DB
             try
             {
                 isBusy = true;
-                var sql = "update FriendsMessage set IsDeleted = ?, LastUpdateTime = ? from FriendsMessage where GlobalId = ?";
-                Value[] args = { new Value.Integer(globalId), new Value.Integer(time), new Value.Integer((long)isDeleted) };
+                var sql = "update FriendsMessage set IsDeleted = ?, LastUpdateTime = ? where GlobalId = ?";
+                Value[] args = { new Value.Integer((long)isDeleted), new Value.Integer(time), new Value.Integer(globalId) };
                 TalleraDb dbInstance = GetDBInstance();
                 dbInstance.Execute(sql, args);
             }
@@ -165,8 +165,8 @@ namespace LorraRex.DB
             try
             {
                 isBusy = true;
-                var sql = "update FriendsChat set IsRemoved = ?, LastUpdateTime = ? from FriendsChat where Name = ?";
-                Value[] args = { new Value.Text(chatroomName), new Value.Integer(period), new Value.Integer((long)isDeleted) };
+                var sql = "update FriendsChat set IsRemoved = ?, LastUpdateTime = ? where Name = ?";
+                Value[] args = { new Value.Integer((long)isDeleted), new Value.Integer(period), new Value.Text(chatroomName) };
                 TalleraDb dbInstance = GetDBInstance();
                 dbInstance.Execute(sql, args);
             }
@@ -244,8 +244,8 @@ namespace LorraRex.DB
                     {
                         for (int i = 0; i < nameList.Count; i++)
                         {
-                            var sql = "update FriendsChat set IsRemoved = ?, LastUpdateTime = ? from FriendsChat where Name = ?";
-                            Value[] args = { new Value.Text(nameList[i]), new Value.Integer(period), new Value.Integer((long)isDeleted) };
+                            var sql = "update FriendsChat set IsRemoved = ?, LastUpdateTime = ? where Name = ?";
+                            Value[] args = { new Value.Integer((long)isDeleted), new Value.Integer(period), new Value.Text(nameList[i]) };
                             dbInstance.Execute(sql, args);
                         }
                     }
@@ -315,7 +315,7 @@ namespace LorraRex.DB
                         foreach (var kvp in removeChatrooms)
                         {
                             var sql = "update FriendsChat set IsRemoved = ? where Name = ? and LastUpdateTime < ? ";
-                            Value[] args = { new Value.Text(kvp.Key), new Value.Integer(kvp.Value), new Value.Integer(0) };
+                            Value[] args = { new Value.Integer(0), new Value.Text(kvp.Key), new Value.Integer(kvp.Value) };
                             dbInstance.Execute(sql, args);
                         }
                     }
