@@ -165,9 +165,7 @@ namespace LorraRex.DB
 
             string query = SQLGenerator.DBGET + ALL
                 + " From chatinfo"
-                + " (id, displayName, photoKey, unreadCount, chatContent, activeAt,"
-                + "classification, introduction, memberCount, notice, blindTime, options, hostId, deleted, typingMembers, chatroomId, chatType, created)"
-                   + " Where id = ?";
+                   + " Where id != ?";
 
             Value[] queryParams = new Value[] { new Value.Text("") };
             TalleraDb db = GetDBInstance();
