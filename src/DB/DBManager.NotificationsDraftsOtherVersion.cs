@@ -17,7 +17,8 @@ namespace LorraRex.DB
                 isBusy = true;
                 string sql = "UPDATE notification_room_msg set is_read = ? , status =? where id = ?";
                 {
-                    WelsaLin.Value[] @params = new WelsaLin.Value[2] {
+                    WelsaLin.Value[] @params = new WelsaLin.Value[3] {
+                       new WelsaLin.Value.Integer(0),
                        new WelsaLin.Value.Integer(0),
                        new WelsaLin.Value.Integer(id)
                     };
