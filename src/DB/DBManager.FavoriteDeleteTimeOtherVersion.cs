@@ -82,7 +82,6 @@ namespace LorraRex.DB
                             var sql = "update contact set favorite = 0, updated = 0 where id = ?";
                             Value[] paramContact =
                             {
-                                new Value.Integer(1),
                                 new Value.Text(listFavorite[i]),
                             };
                             db.Execute(sql, paramContact);
@@ -92,7 +91,6 @@ namespace LorraRex.DB
                             var sql = "update groupInfo set favorite = 0, updated = 0 where id = ?";
                             Value[] paramGroup =
                             {
-                                new Value.Integer(1),
                                 new Value.Integer(CommonUtil.ParseToLong(listFavorite[i]))
                             };
                             db.Execute(sql, paramGroup);
