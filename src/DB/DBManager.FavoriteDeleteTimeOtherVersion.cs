@@ -119,7 +119,7 @@ namespace LorraRex.DB
 
             SQLiteConnection dbConnection = CreateConnection(true);
 
-            string sql = "SELECT top 1 message FROM " + (isGroup ? "groupmessage" : "contactmessage") + " WHERE id = " + id +" limit 1";
+            string sql = "SELECT message FROM " + (isGroup ? "groupmessage" : "contactmessage") + " WHERE id = " + id +" limit 1";
             SQLiteCommand sqlCommand = new SQLiteCommand(dbConnection);
             sqlCommand.CommandText = sql;
 
@@ -143,7 +143,7 @@ namespace LorraRex.DB
         public string GetMessageMsgV2(long id, bool isGroup)
         {
             string value = "";
-            var sql = "SELECT top 1 message FROM " + (isGroup ? "groupmessage" : "contactmessage") + " WHERE id = ?";
+            var sql = "SELECT message FROM " + (isGroup ? "groupmessage" : "contactmessage") + " WHERE id = ?";
             Value[] param =
             {
                 new Value.Integer(id)
@@ -198,7 +198,7 @@ namespace LorraRex.DB
             try
             {
                 isBusy = true;
-                var sql = "update groupmessage set deleteTime = ? where id = ?";
+                var sql = "update groupmessage set deleteTime = ? where id = ? returning id";
                 Value[] param =
                 {
                 new Value.Integer(time),
@@ -259,7 +259,7 @@ namespace LorraRex.DB
             try
             {
                 isBusy = true;
-                var sql = "update contactmessage set deleteTime = ? where id = ?";
+                var sql = "update contactmessage set deleteTime = ? where id = ? returning id";
                 Value[] param =
                 {
                 new Value.Integer(time),
