@@ -107,6 +107,7 @@ ORDER BY server_time DESC
         SQLiteCommand cmd = new SQLiteCommand(conn);
         cmd.Parameters.AddWithValue("display", 0);
         cmd.Parameters.AddWithValue("groupId", groupInfo.ID);
+        cmd.Parameters.AddWithValue("groupSerial", DBNull.Value);
         cmd.Parameters.AddWithValue("groupSerialMod", 1);
         cmd.Parameters.AddWithValue("serverTime", serverTime);
         cmd.Parameters.AddWithValue("serverTime", serverTime);
@@ -143,13 +144,19 @@ where
         WelsaLin.Value[] param =
         [
             new WelsaLin.Value.Integer(0),
-            new WelsaLin.Value.Integer(400),
-            new WelsaLin.Value.Text(""),
             new WelsaLin.Value.Integer(groupInfo.ID),
-            new WelsaLin.Value.Integer(0),
+            new WelsaLin.Value.Integer(400),
+            new WelsaLin.Value.Null(),
             new WelsaLin.Value.Integer(30),
+            new WelsaLin.Value.Integer(1),
+            new WelsaLin.Value.Integer(0),
+            new WelsaLin.Value.Integer(groupInfo.ID),
             new WelsaLin.Value.Integer(serverTime),
+            new WelsaLin.Value.Integer(0),
+            new WelsaLin.Value.Integer(groupInfo.ID),
             new WelsaLin.Value.Integer(serverTime),
+            new WelsaLin.Value.Integer(0),
+            new WelsaLin.Value.Integer(groupInfo.ID),
             new WelsaLin.Value.Integer(trTime),
         ];
  
