@@ -74,7 +74,6 @@ ORDER BY server_time DESC
             new WelsaLin.Value.Integer(groupInfo.ID),
             new WelsaLin.Value.Integer(1),
             new WelsaLin.Value.Integer(0),
-            new WelsaLin.Value.Integer(30),
         ];
 
         WelsaLin.TalleraDb dbInstance = GetDBInstance();
