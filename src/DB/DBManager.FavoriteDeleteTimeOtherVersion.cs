@@ -82,7 +82,6 @@ namespace LorraRex.DB
                             var sql = "update contact set favorite = 0, updated = 0 where id = ?";
                             Value[] paramContact =
                             {
-                                new Value.Integer(1),
                                 new Value.Text(listFavorite[i]),
                             };
                             db.Execute(sql, paramContact);
@@ -92,7 +91,6 @@ namespace LorraRex.DB
                             var sql = "update groupInfo set favorite = 0, updated = 0 where id = ?";
                             Value[] paramGroup =
                             {
-                                new Value.Integer(1),
                                 new Value.Integer(CommonUtil.ParseToLong(listFavorite[i]))
                             };
                             db.Execute(sql, paramGroup);
@@ -121,7 +119,7 @@ namespace LorraRex.DB
 
             SQLiteConnection dbConnection = CreateConnection(true);
 
-            string sql = "SELECT top 1 message FROM " + (isGroup ? "groupmessage" : "contactmessage") + " WHERE id = " + id +" limit 1";
+            string sql = "SELECT message FROM " + (isGroup ? "groupmessage" : "contactmessage") + " WHERE id = " + id +" limit 1";
             SQLiteCommand sqlCommand = new SQLiteCommand(dbConnection);
             sqlCommand.CommandText = sql;
 
@@ -145,7 +143,7 @@ namespace LorraRex.DB
         public string GetMessageMsgV2(long id, bool isGroup)
         {
             string value = "";
-            var sql = "SELECT top 1 message FROM " + (isGroup ? "groupmessage" : "contactmessage") + " WHERE id = ?";
+            var sql = "SELECT message FROM " + (isGroup ? "groupmessage" : "contactmessage") + " WHERE id = ?";
             Value[] param =
             {
                 new Value.Integer(id)
@@ -200,7 +198,7 @@ namespace LorraRex.DB
             try
             {
                 isBusy = true;
-                var sql = "update groupmessage set deleteTime = ? where id = ?";
+                var sql = "update groupmessage set deleteTime = ? where id = ? returning id";
                 Value[] param =
                 {
                 new Value.Integer(time),
@@ -261,7 +259,7 @@ namespace LorraRex.DB
             try
             {
                 isBusy = true;
-                var sql = "update contactmessage set deleteTime = ? where id = ?";
+                var sql = "update contactmessage set deleteTime = ? where id = ? returning id";
                 Value[] param =
                 {
                 new Value.Integer(time),
