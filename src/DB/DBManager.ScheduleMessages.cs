@@ -104,15 +104,15 @@ namespace LorraRex.DB
 
         private ScheduleMessage GetScheduleMessageFromReader(SQLiteDataReader dataReader)
         {
-            return new ScheduleMessage(dataReader["task_id"].ToString(), long.Parse(dataReader["create_time"].ToString()), int.Parse(dataReader["create_time"].ToString()),
-                dataReader["msg"].ToString(), long.Parse(dataReader["chatroom_id"].ToString()), long.Parse(dataReader["create_time"].ToString()), false);
+            return new ScheduleMessage(dataReader["task_id"].ToString(), long.Parse(dataReader[DBSchema.SCHEDULE_MESSAGE_CHATROOM_ID].ToString()), int.Parse(dataReader[DBSchema.SCHEDULE_MESSAGE_TYPE].ToString()),
+                dataReader["msg"].ToString(), long.Parse(dataReader["create_time"].ToString()), long.Parse(dataReader[DBSchema.SCHEDULE_MESSAGE_TASK_TIME].ToString()), false);
         }
 
         private ScheduleMessage GetScheduleMessageFromDictionary(Dictionary<string, WelsaLin.Value> rowMap)
         {
             return new ScheduleMessage(
-                GetStringValue(rowMap["task_id"]), GetLongValue(rowMap["create_time"]), GetIntValue(rowMap["create_time"]),
-                GetStringValue(rowMap["msg"]), GetLongValue(rowMap["chatroom_id"]), GetLongValue(rowMap["create_time"]), false);
+                GetStringValue(rowMap["task_id"]), GetLongValue(rowMap[DBSchema.SCHEDULE_MESSAGE_CHATROOM_ID]), GetIntValue(rowMap[DBSchema.SCHEDULE_MESSAGE_TYPE]),
+                GetStringValue(rowMap["msg"]), GetLongValue(rowMap["create_time"]), GetLongValue(rowMap[DBSchema.SCHEDULE_MESSAGE_TASK_TIME]), false);
         }
 
         private ScheduleMessage GetGroupScheduleMessageFromReader(SQLiteDataReader dataReader)
