@@ -80,9 +80,10 @@ namespace LorraRex.DB
             SQLiteCommand cmd = new SQLiteCommand(conn);
             try
             {
-                cmd.CommandText = "SELECT * FROM " + DBSchema.RTC_CALL_TABLE_NAME + " WHERE " + DBSchema.RTC_CALL_KEY + " = " + "'" + DBSchema.RTC_CALL_SAVE_TIME + "'"
-                + " > " + TimeUtil.GetCurrentMilliseconds().ToString();
+                cmd.CommandText = "INSERT INTO " + DBSchema.RTC_CALL_TABLE_NAME + " (" + DBSchema.RTC_CALL_KEY + ", " + DBSchema.RTC_CALL_SAVE_TIME + ") VALUES (@" + DBSchema.RTC_CALL_KEY
+                + ", @" + DBSchema.RTC_CALL_SAVE_TIME + ")";
                 cmd.Parameters.AddWithValue(DBSchema.RTC_CALL_KEY, callKey);
+                cmd.Parameters.AddWithValue(DBSchema.RTC_CALL_SAVE_TIME, TimeUtil.GetCurrentMilliseconds());
                 ret = cmd.ExecuteNonQuery() == 0;
             }
             catch (Exception e)
@@ -98,7 +99,7 @@ namespace LorraRex.DB
                 isBusy = true;
                 WelsaLin.Value[] args = { new WelsaLin.Value.Text(callKey), new WelsaLin.Value.Integer(TimeUtil.GetCurrentMilliseconds()) };
                 var db = GetDBInstance();
-                var query = $"SELECT * FROM {DBSchema.RTC_CALL_TABLE_NAME} WHERE {DBSchema.RTC_CALL_KEY} = '{DBSchema.RTC_CALL_SAVE_TIME}' > ?";
+                var query = $"INSERT INTO {DBSchema.RTC_CALL_TABLE_NAME} ({DBSchema.RTC_CALL_KEY}, {DBSchema.RTC_CALL_SAVE_TIME}) VALUES (?, ?)";
                 db.Execute(query, args);
             }
             catch (WelsaLin.DbException.Database e)

@@ -19,6 +19,16 @@ namespace LorraRex.Tests
         }
 
         [Fact]
+        public void An_incoming_call_found_again_is_taken_for_the_one_already_seen()
+        {
+            // IncomingCall and IncomingCallQuery both see a ringing call: the second is dropped, another call is not
+            DBManager db = AppState.SignIn("callkey");
+            Assert.False(db.CheckCallKeyExists("42-1|hash"));
+            Assert.True(db.CheckCallKeyExists("42-1|hash"));
+            Assert.False(db.CheckCallKeyExists("43-1|hash"));
+        }
+
+        [Fact]
         public async Task A_call_invite_without_the_browser_engine_asks_the_server_nothing()
         {
             using var server = new TestServer(200, "{\"status\":1}");
