@@ -79,7 +79,7 @@ namespace LorraRex.DB
             try
             {
                 SQLiteConnection conn = CreateConnection(true);
-                string sql = @"SELECT * FROM oa_status WHERE oa_status.friend_added = @friend_added  and og_status.friend_chat = @friend_chat";
+                string sql = @"SELECT * FROM oa_status WHERE oa_status.friend_added = @friend_added  and oa_status.friend_chat = @friend_chat";
 
                 SQLiteCommand cmd = new SQLiteCommand(conn);
                 cmd.CommandText = sql;
