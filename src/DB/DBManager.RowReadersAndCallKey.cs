@@ -57,11 +57,11 @@ namespace LorraRex.DB
         }
         private UrlLinkData GetUrlLinkDataFromReader(SQLiteDataReader dataReader)
         {
-            return new(dataReader[DBSchema.URL_LINK_FIELD_LINK_URL].ToString(), dataReader[DBSchema.URL_LINK_FIELD_THUMBNAIL_URL].ToString(),  dataReader[DBSchema.URL_LINK_FIELD_THUMBNAIL_VIDEO_URL].ToString(), dataReader[DBSchema.URL_LINK_FIELD_TITLE].ToString(), long.Parse(dataReader[DBSchema.URL_LINK_FIELD_THUMBNAIL_VIDEO_URL].ToString()));
+            return new(dataReader[DBSchema.URL_LINK_FIELD_LINK_URL].ToString(), dataReader[DBSchema.URL_LINK_FIELD_THUMBNAIL_URL].ToString(),  dataReader[DBSchema.URL_LINK_FIELD_THUMBNAIL_VIDEO_URL].ToString(), dataReader[DBSchema.URL_LINK_FIELD_TITLE].ToString(), long.Parse(dataReader[DBSchema.URL_PREVIEW_UPDATE_TIME].ToString()));
         }
         private UrlLinkData GetUrlLinkDataFromDictionary(Dictionary<String, Value> rowMap)
         {
-            return new(GetStringValue(rowMap[DBSchema.URL_LINK_FIELD_LINK_URL]), GetStringValue(rowMap[DBSchema.URL_LINK_FIELD_THUMBNAIL_URL]), GetStringValue(rowMap[DBSchema.URL_LINK_FIELD_THUMBNAIL_VIDEO_URL]), GetStringValue(rowMap[DBSchema.URL_LINK_FIELD_TITLE]), GetLongValue(rowMap[DBSchema.URL_LINK_FIELD_THUMBNAIL_VIDEO_URL]));
+            return new(GetStringValue(rowMap[DBSchema.URL_LINK_FIELD_LINK_URL]), GetStringValue(rowMap[DBSchema.URL_LINK_FIELD_THUMBNAIL_URL]), GetStringValue(rowMap[DBSchema.URL_LINK_FIELD_THUMBNAIL_VIDEO_URL]), GetStringValue(rowMap[DBSchema.URL_LINK_FIELD_TITLE]), GetLongValue(rowMap[DBSchema.URL_PREVIEW_UPDATE_TIME]));
         }
 
         private FeedbackMessage GetFeedbackMessageFromReader(SQLiteDataReader dataReader, bool isGroup)
