@@ -57,11 +57,11 @@ namespace LorraRex.DB
         }
         private UrlLinkData GetUrlLinkDataFromReader(SQLiteDataReader dataReader)
         {
-            return new(dataReader[DBSchema.URL_LINK_FIELD_LINK_URL].ToString(), dataReader[DBSchema.URL_LINK_FIELD_THUMBNAIL_URL].ToString(),  dataReader[DBSchema.URL_LINK_FIELD_THUMBNAIL_VIDEO_URL].ToString(), dataReader[DBSchema.URL_LINK_FIELD_TITLE].ToString(), long.Parse(dataReader[DBSchema.URL_LINK_FIELD_THUMBNAIL_VIDEO_URL].ToString()));
+            return new(dataReader[DBSchema.URL_LINK_FIELD_LINK_URL].ToString(), dataReader[DBSchema.URL_LINK_FIELD_THUMBNAIL_URL].ToString(),  dataReader[DBSchema.URL_LINK_FIELD_THUMBNAIL_VIDEO_URL].ToString(), dataReader[DBSchema.URL_LINK_FIELD_TITLE].ToString(), long.Parse(dataReader[DBSchema.URL_PREVIEW_UPDATE_TIME].ToString()));
         }
         private UrlLinkData GetUrlLinkDataFromDictionary(Dictionary<String, Value> rowMap)
         {
-            return new(GetStringValue(rowMap[DBSchema.URL_LINK_FIELD_LINK_URL]), GetStringValue(rowMap[DBSchema.URL_LINK_FIELD_THUMBNAIL_URL]), GetStringValue(rowMap[DBSchema.URL_LINK_FIELD_THUMBNAIL_VIDEO_URL]), GetStringValue(rowMap[DBSchema.URL_LINK_FIELD_TITLE]), GetLongValue(rowMap[DBSchema.URL_LINK_FIELD_THUMBNAIL_VIDEO_URL]));
+            return new(GetStringValue(rowMap[DBSchema.URL_LINK_FIELD_LINK_URL]), GetStringValue(rowMap[DBSchema.URL_LINK_FIELD_THUMBNAIL_URL]), GetStringValue(rowMap[DBSchema.URL_LINK_FIELD_THUMBNAIL_VIDEO_URL]), GetStringValue(rowMap[DBSchema.URL_LINK_FIELD_TITLE]), GetLongValue(rowMap[DBSchema.URL_PREVIEW_UPDATE_TIME]));
         }
 
         private FeedbackMessage GetFeedbackMessageFromReader(SQLiteDataReader dataReader, bool isGroup)
@@ -80,9 +80,10 @@ namespace LorraRex.DB
             SQLiteCommand cmd = new SQLiteCommand(conn);
             try
             {
-                cmd.CommandText = "SELECT * FROM " + DBSchema.RTC_CALL_TABLE_NAME + " WHERE " + DBSchema.RTC_CALL_KEY + " = " + "'" + DBSchema.RTC_CALL_SAVE_TIME + "'"
-                + " > " + TimeUtil.GetCurrentMilliseconds().ToString();
+                cmd.CommandText = "INSERT INTO " + DBSchema.RTC_CALL_TABLE_NAME + " (" + DBSchema.RTC_CALL_KEY + ", " + DBSchema.RTC_CALL_SAVE_TIME + ") VALUES (@" + DBSchema.RTC_CALL_KEY
+                + ", @" + DBSchema.RTC_CALL_SAVE_TIME + ")";
                 cmd.Parameters.AddWithValue(DBSchema.RTC_CALL_KEY, callKey);
+                cmd.Parameters.AddWithValue(DBSchema.RTC_CALL_SAVE_TIME, TimeUtil.GetCurrentMilliseconds());
                 ret = cmd.ExecuteNonQuery() == 0;
             }
             catch (Exception e)
@@ -98,7 +99,7 @@ namespace LorraRex.DB
                 isBusy = true;
                 WelsaLin.Value[] args = { new WelsaLin.Value.Text(callKey), new WelsaLin.Value.Integer(TimeUtil.GetCurrentMilliseconds()) };
                 var db = GetDBInstance();
-                var query = $"SELECT * FROM {DBSchema.RTC_CALL_TABLE_NAME} WHERE {DBSchema.RTC_CALL_KEY} = '{DBSchema.RTC_CALL_SAVE_TIME}' > ?";
+                var query = $"INSERT INTO {DBSchema.RTC_CALL_TABLE_NAME} ({DBSchema.RTC_CALL_KEY}, {DBSchema.RTC_CALL_SAVE_TIME}) VALUES (?, ?)";
                 db.Execute(query, args);
             }
             catch (WelsaLin.DbException.Database e)
