@@ -92,5 +92,18 @@ namespace LorraRex.Tests
 
             Assert.Contains("\"copy_delegate\":1", Assert.Single(server.Requests));
         }
+
+        [Fact]
+        public void A_check_list_items_enabled_state_and_draft_are_announced_under_their_own_names()
+        {
+            var item = new CheckListItemData("eggs", "1");
+            var changed = new List<string>();
+            item.PropertyChanged += (_, e) => changed.Add(e.PropertyName);
+
+            // KanbanCardWindow binds IsEnabled and Draft by name
+            item.IsEnabled = true;
+            item.Draft = "tea";
+            Assert.Equal(new[] { "IsEnabled", "Draft" }, changed);
+        }
     }
 }

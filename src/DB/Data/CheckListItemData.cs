@@ -147,7 +147,7 @@ namespace LorraRex.DB.Data
                 if (this.isEnabled != value)
                 {
                     this.isEnabled = value;
-                    NotifyPropertyChanged("IsChecked");
+                    NotifyPropertyChanged("IsEnabled");
                 }
             }
         }
@@ -173,7 +173,7 @@ namespace LorraRex.DB.Data
                 if (this.draft != value)
                 {
                     this.draft = value;
-                    this.NotifyPropertyChanged("Title");
+                    this.NotifyPropertyChanged("Draft");
                 }
             }
         }
