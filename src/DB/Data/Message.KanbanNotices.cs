@@ -181,7 +181,7 @@ namespace LorraRex.DB.Data
             {
                 JsonObject jsonObj = CommonUtil.GetJsonObjectFromString(Msg);
                 string cardTitle = CommonUtil.GetStringFromJson(jsonObj, "content", "");
-                string boardName = CommonUtil.GetStringFromJson(jsonObj, "expire_date", "");
+                string boardName = CommonUtil.GetStringFromJson(jsonObj, "board_name", "");
 
                 NewCommentTitle2 = string.Format(Application.Current.Resources["StrAddNewCardToBoard"].ToString()!, boardName);
                 SharePostContent = cardTitle;
