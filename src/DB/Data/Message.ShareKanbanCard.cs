@@ -235,7 +235,7 @@ namespace LorraRex.DB.Data
                     }
                 }
 
-                if (checkerarray.Count == 6)
+                if (checkerarray.Count > 5)
                 {
                     JsonObject checker = checkerarray[5] as JsonObject;
                     this.CreatorName6 = CommonUtil.GetStringFromJson(checker, "account", "");
