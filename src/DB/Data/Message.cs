@@ -321,6 +321,7 @@ namespace LorraRex.DB.Data
                 image.EndInit();
                 image.Freeze();
                 DataManager.GetInstance().AddImage(path, image);
+                QuoteImageData = image;
             }
             else
             {
