@@ -15,12 +15,13 @@ namespace LorraRex.DB
         {
             ObservableCollection<Data.SafeBoxMessage> list = new();
 
-            string sql = $"SELECT _id, message_type, download_status, time_of_creation, server_time, object_id " +
+            string sql = $"SELECT id, _id, message, message_type, download_status, time_of_server_recv, time_of_creation, server_time, object_id " +
                 $"FROM {Data.SafeBoxMessage.TABLE} WHERE account_id = ? AND complete_status = 1 AND " +
                 $"(message_type = ? or message_type = ?) AND " +
                 $"server_time <= ? ORDER BY server_time DESC LIMIT {count}";
             var data = new WelsaLin.Value[]
             {
+                        new WelsaLin.Value.Text(LorraRex.Data.DataManager.GetInstance().GetAccount()),
                         new WelsaLin.Value.Integer(Convert.ToInt64(messageType1)),
                         new WelsaLin.Value.Integer(Convert.ToInt64(messageType2)),
                         new WelsaLin.Value.Integer(time)
@@ -70,7 +71,7 @@ namespace LorraRex.DB
         {
             List<Data.SafeBoxMessage> list = new();
 
-            string sql = $"SELECT _id, message_type, download_status, time_of_creation, server_time, object_id " +
+            string sql = $"SELECT id, _id, message, message_type, download_status, time_of_server_recv, time_of_creation, server_time, object_id " +
                 $"FROM {Data.SafeBoxMessage.TABLE} where object_id = ?";
             var data = new WelsaLin.Value[]
             {
@@ -121,7 +122,7 @@ namespace LorraRex.DB
         {
             Data.SafeBoxMessage message = null;
 
-            string sql = $"SELECT _id, message_type, download_status, time_of_creation, server_time, object_id " +
+            string sql = $"SELECT id, _id, message, message_type, download_status, time_of_server_recv, time_of_creation, server_time, object_id " +
                 $"FROM {Data.SafeBoxMessage.TABLE} where _id=?";
             var data = new WelsaLin.Value[]
             {
@@ -173,7 +174,7 @@ namespace LorraRex.DB
         {
             Data.SafeBoxMessage message = null;
 
-            string sql = $"SELECT _id, message_type, download_status, time_of_creation, server_time, object_id " +
+            string sql = $"SELECT id, _id, message, message_type, download_status, time_of_server_recv, time_of_creation, server_time, object_id " +
                 $"FROM {Data.SafeBoxMessage.TABLE} where object_id=?";
             var data = new WelsaLin.Value[]
             {
@@ -225,12 +226,13 @@ namespace LorraRex.DB
         {
             ObservableCollection<Data.SafeBoxMessage> list = new();
 
-            string sql = $"SELECT _id, message_type, download_status, " +
+            string sql = $"SELECT id, _id, message, message_type, download_status, time_of_server_recv, " +
                 $"time_of_creation, server_time, object_id " +
                 $"FROM {Data.SafeBoxMessage.TABLE} " +
                 $"where complete_status = ? AND object_id != ? ORDER BY server_time DESC LIMIT ?";
             var data = new WelsaLin.Value[]
             {
+                        new WelsaLin.Value.Integer(0),
                         new WelsaLin.Value.Text(string.Empty),
                         new WelsaLin.Value.Integer(100)
             };
@@ -302,13 +304,13 @@ namespace LorraRex.DB
                        $" download_status, display_status, object_id, create_time) VALUES " +
                        $"(?, ?, ?, ?, " +
                        $"?, ?, ?, ?, " +
-                       $"?, ?, ?, ?); SELECT _id, message_type, download_status, time_of_creation, server_time, object_id " +
+                       $"?, ?, ?, ?); SELECT id, _id, message, message_type, download_status, time_of_server_recv, time_of_creation, server_time, object_id " +
                        $"FROM {Data.SafeBoxMessage.TABLE} where message_type=? AND server_time=? LIMIT 1;";
 
             var data = new WelsaLin.Value[]
             {
-                        new WelsaLin.Value.Integer(0),
                         new WelsaLin.Value.Integer(keepId),
+                        new WelsaLin.Value.Integer(serverTime),
                         new WelsaLin.Value.Integer(serverTime),
                         new WelsaLin.Value.Integer(messageType),
                         new WelsaLin.Value.Text(msg),
@@ -318,7 +320,9 @@ namespace LorraRex.DB
                         new WelsaLin.Value.Integer(downloadStatus),
                         new WelsaLin.Value.Integer(0),
                         new WelsaLin.Value.Text(objectId),
-                        new WelsaLin.Value.Integer(createTime)
+                        new WelsaLin.Value.Integer(createTime),
+                        new WelsaLin.Value.Integer(messageType),
+                        new WelsaLin.Value.Integer(serverTime)
             };
 
             var db = GetDBInstance();
