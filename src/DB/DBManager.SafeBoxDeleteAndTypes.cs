@@ -161,7 +161,7 @@ namespace LorraRex.DB
                 try
                 {
                     isBusy = true;
-                    string sqlQueryCommandString = "delete from safe_box_message where lastCreateTime > @lastCreateTime and sendState != 0";
+                    string sqlQueryCommandString = "delete from safe_box_message where create_time > @lastCreateTime and download_status != 0";
                     SQLiteCommand command = new SQLiteCommand(connection);
                     command.CommandText = sqlQueryCommandString;
                     command.Parameters.AddWithValue("@lastCreateTime", lastCreateTime);
@@ -308,7 +308,7 @@ namespace LorraRex.DB
             {
                 using (SQLiteCommand command = new SQLiteCommand(connection))
                 {
-                    command.CommandText = "select * from safe_box_message where messageType = @messageType and id <> @id order by serverTime desc limit @count";
+                    command.CommandText = "select * from safe_box_message where message_type = @messageType and id <> @id order by server_time desc limit @count";
                     command.Parameters.AddWithValue("@messageType", messageType);
                     command.Parameters.AddWithValue("@id", -1);
                     command.Parameters.AddWithValue("@count", count);
@@ -359,7 +359,7 @@ namespace LorraRex.DB
             SQLiteConnection connection = CreateConnection(true);
             SQLiteCommand command = new SQLiteCommand(connection);
             
-            command.CommandText = "select * from safe_box_message where (messageType = @messageType1 or messageType = @messageType2) order by serverTime desc limit @count";
+            command.CommandText = "select * from safe_box_message where (message_type = @messageType1 or message_type = @messageType2) order by server_time desc limit @count";
             command.Parameters.AddWithValue("@messageType1", messageType1);
             command.Parameters.AddWithValue("@messageType2", messageType2);
             command.Parameters.AddWithValue("@count", count);

@@ -132,6 +132,21 @@ namespace LorraRex.Tests
         }
 
         [Fact]
+        public void Notes_are_listed_by_type_and_the_newer_ones_deleted()
+        {
+            DBManager db = AppState.SignIn("boxt");
+            long time = 1700000000000;
+            SafeBoxMessage text = db.SaveSafeBoxMessage(1, time, 0, "a", time, 100, "obj-1", time);
+            SafeBoxMessage image = db.SaveSafeBoxMessage(2, time + 1, 1, "b", time + 1, 1, "obj-2", time + 1);
+
+            Assert.Equal(image.ID, Assert.Single(db.GetSafeBoxMessagesByType(10, 1)).ID);
+            Assert.Equal(new[] { image.ID, text.ID }, db.GetSafeBoxMessagesByTwoTypes(10, 0, 1).Select(n => n.ID));
+            db.DeleteSafeBoxMessageBeforeLastCreateTime(time);
+            Assert.Null(db.GetSafeBoxMessageById(image.ID));
+            Assert.NotNull(db.GetSafeBoxMessageById(text.ID));
+        }
+
+        [Fact]
         public void The_message_a_reminder_is_set_on_is_found_by_its_global_id()
         {
             DBManager db = AppState.SignIn("rmd");
