@@ -46,5 +46,19 @@ namespace LorraRex.Tests
             var last = db.GetLastFeedbackMessageByOwner(me, 7007, false);
             Assert.Equal((1, 2), (last.FeedbackType, last.FeedbackValue));
         }
+
+        // BaseMessage.CheckLoadEmoji refreshes a reaction's image with SetFeedbackImg once the emoji is loaded
+        [Fact]
+        public void A_reaction_set_to_a_gif_announces_its_gif()
+        {
+            var feedback = new FeedbackData("agree.png", "", 1, 1) { PlayFeedback = true };
+            var changed = new List<string>();
+            feedback.PropertyChanged += (s, e) => changed.Add(e.PropertyName);
+
+            feedback.SetFeedbackImg("heart.gif");
+
+            Assert.Equal(new[] { "FeedbackImg", "FeedbackGif" }, changed);
+            Assert.Equal("heart.gif", feedback.FeedbackGif);
+        }
     }
 }

@@ -29,7 +29,7 @@ namespace LorraRex.DB.Data
             set {
                 if (feedbackGif != value) { 
                     feedbackGif = value;
-                    NotifyPropertyChanged("FeedbackImg");
+                    NotifyPropertyChanged("FeedbackGif");
                 }
             }
         }
