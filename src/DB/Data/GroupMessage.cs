@@ -204,7 +204,7 @@ namespace LorraRex.DB.Data
                 if (videoSize != value)
                 {
                     videoSize = value;
-                    NotifyPropertyChanged(nameof(IsExpired));
+                    NotifyPropertyChanged(nameof(VideoSize));
                 }
             }
         }
