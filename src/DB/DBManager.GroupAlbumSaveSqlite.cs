@@ -90,6 +90,7 @@ namespace LorraRex.DB
 
                                     string insertGroupQuery = "INSERT INTO GroupMessage (roomId, type, content, fileName, time, date, sender, isUnread, fileSize, etcValue, isFileDownloaded, isMinimized, etcUrl, fileDownloadPath, creatorModel, creatorName, creatorId, mTime, isMessageDeleted, isMessageMinimized, isMessageOpenGraphAccessed, isMessageEdited, isHandledMessage, groupId, mDate, uniqueID) VALUES (@roomId, @type, @content, @fileName, @time, @date, @sender, @isUnread, @fileSize, @etcValue, @isFileDownloaded, @isMinimized, @etcUrl, @fileDownloadPath, @creatorModel, @creatorName, @creatorId, @mTime, @isMessageDeleted, @isMessageMinimized, @isMessageOpenGraphAccessed, @isMessageEdited, @isHandledMessage, @groupId, @mDate, @uniqueId)";
                                     command.CommandText = insertGroupQuery;
+                                    command.Parameters.Clear();
 
                                     command.Parameters.AddWithValue("@roomId", albumKey);
                                     command.Parameters.AddWithValue("@type", messageType);
@@ -119,6 +120,7 @@ namespace LorraRex.DB
                             }
 
                             command.CommandText = "SELECT MAX(_id) as id FROM GroupMessage Where roomId = @roomId";
+                            command.Parameters.Clear();
                             command.Parameters.AddWithValue("@roomId", albumKey);
                             command.ExecuteNonQuery();
                             long count = -1;
@@ -201,6 +203,7 @@ namespace LorraRex.DB
                                 )";
 
                                 command.CommandText = insertQuery;
+                                command.Parameters.Clear();
                                 command.Parameters.AddWithValue("@type", 11);
                                 command.Parameters.AddWithValue("@type", 0);
                                 command.Parameters.AddWithValue("@creatorId", creatorID);
