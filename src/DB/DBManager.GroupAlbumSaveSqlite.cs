@@ -116,7 +116,7 @@ namespace LorraRex.DB
 
                             if (creatorID == "")
                             {
-                                return;
+                                continue;
                             }
 
                             command.CommandText = "SELECT MAX(_id) as id FROM GroupMessage Where roomId = @roomId";

@@ -66,7 +66,7 @@ namespace LorraRex.DB
                         }
                         if (mainAttachName == "")
                         {
-                            return;
+                            continue;
                         }
 
                         QueryResult queryResult = instance.Query("SELECT album_id FROM chatting_album WHERE album_id = ?", [new Value.Text(albumId)]);
