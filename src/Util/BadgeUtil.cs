@@ -100,7 +100,7 @@ namespace LorraRex.Util
             while (m.Success)
             {
 
-                for (int i = 1; i <= 2; i++)
+                for (int i = 1; i <= 1; i++)
                 {
                     Group g = m.Groups[i];
                     CaptureCollection cc = g.Captures;

@@ -83,5 +83,17 @@ namespace LorraRex.Tests
             var saved = Assert.Single(db.GetNotificationMessageList());
             Assert.Equal((saved.ID, saved.Sender, saved.GlobalID, saved.MsgType), (message.ID, message.Sender, message.GlobalID, message.MsgType));
         }
+
+        [Fact]
+        public void A_schedules_send_time_and_file_icon_are_announced_under_their_own_names()
+        {
+            var schedule = new Schedule();
+            var changed = new List<string>();
+            schedule.PropertyChanged += (_, e) => changed.Add(e.PropertyName);
+
+            schedule.SendTime = 1700000000000;
+            schedule.FileIcon = "file.png";
+            Assert.Equal(new[] { "SendTime", "FileIcon" }, changed);
+        }
     }
 }

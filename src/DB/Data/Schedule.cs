@@ -140,7 +140,7 @@ namespace LorraRex.DB.Data
                 if (sendTime != value)
                 {
                     sendTime = value;
-                    NotifyPropertyChanged(nameof(IsRepeat));
+                    NotifyPropertyChanged(nameof(SendTime));
                 }
             }
         }
@@ -161,7 +161,7 @@ namespace LorraRex.DB.Data
                 if (fileIcon != value)
                 {
                     fileIcon = value;
-                    NotifyPropertyChanged(nameof(fileIcon));
+                    NotifyPropertyChanged(nameof(FileIcon));
                 }
             }
         }

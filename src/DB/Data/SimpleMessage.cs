@@ -48,6 +48,7 @@ namespace LorraRex.DB.Data
             {
                 if (_msg != value)
                 {
+                    _msg = value;
                     switch(MsgType){
                         case 0:
                             try
