@@ -40,7 +40,7 @@ namespace LorraRex
                 ComboFrequenncy.SelectedValue = timeT;
             }
 
-            CommonUtil.SetCalendarLimit(DatePick, "0D", "1Y");
+            CommonUtil.SetCalendarLimit(DatePick, "2024-05-10", "2024-05-11");
         }
 
         private void Close_Click(object sender, RoutedEventArgs e)
