@@ -205,8 +205,11 @@ namespace LorraRex
             }
             if (thumbpath != String.Empty && path2 != String.Empty)
             {
-                selectImageThumbs.Add(thumbpath);
-                selectImages.Add(path2);
+                lock (selectImages)
+                {
+                    selectImageThumbs.Add(thumbpath);
+                    selectImages.Add(path2);
+                }
 
                 RefreshImage();
                 return true;

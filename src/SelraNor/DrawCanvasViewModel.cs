@@ -135,7 +135,7 @@ namespace SelraNor
                 }
             }
         }
-        int drawWidth;                                          // Draw si 값 - 그림그리기에 적용되는 값 펜, 지우개, 도형
+        int drawWidth = 4;                                      // Draw si 값 - 그림그리기에 적용되는 값 펜, 지우개, 도형
         public int DrawWidth
         {
             get { return drawWidth; }

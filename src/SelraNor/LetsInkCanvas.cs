@@ -628,7 +628,7 @@ namespace SelraNor {
                         drawingContext.DrawText(text, point);
                     }
 
-                    foreach (System.Windows.Ink.Stroke stroke in Strokes)
+                    foreach (System.Windows.Ink.Stroke stroke in Strokes.Clone())
                     {
                         stroke.DrawingAttributes.Width = stroke.DrawingAttributes.Width / Scale;
                         stroke.DrawingAttributes.Height = stroke.DrawingAttributes.Height /Scale;

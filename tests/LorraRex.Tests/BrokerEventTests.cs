@@ -5,6 +5,7 @@ using LorraRex.DB.Data;
 using LorraRex.Messages.Data;
 using LorraRex.Mqtt;
 using LorraRex.Mqtt.Handler;
+using LorraRex.Properties;
 using Xunit;
 
 namespace LorraRex.Tests
@@ -50,6 +51,21 @@ namespace LorraRex.Tests
             Assert.Equal(room.ID, db.GetMessageByGlobalID(8002).ChatRoomID);
             Assert.Equal(2, db.GetMessages(room.Contact, 0, 100, out _).Count);
             Assert.Equal(1, db.GetUnreadMessageCount(room));
+        }
+
+        // GetMessageManager fetches the remote controls; with no id kept yet, the fetch keeps the server's id to start later syncs from
+        [Fact]
+        public async Task The_first_remote_control_fetch_keeps_the_servers_id_as_the_start_of_later_syncs()
+        {
+            using var server = new TestServer(200, "{\"status\":1,\"id\":5000,\"remote_control_list\":[]}");
+            Settings.Default.Domain = server.Address;
+            AppState.SignIn("rc");
+            DataManager.GetInstance().SetSetting(SettingKeys.Token, "tok");
+
+            AnnounceHandler.GetInstance().GetRemoteControlAndAnnounce();
+
+            Assert.Equal("5000", await AppState.Eventually(() => DataManager.GetInstance().GetSetting(SettingKeys.RemoteControlID), id => id != ""));
+            Assert.StartsWith("GET /api/accounts/remote_control/-1 ", Assert.Single(server.Requests));
         }
     }
 }

@@ -829,7 +829,7 @@ namespace LorraRex.Mqtt.Handler
                 int status = (int)jsonObject[Constants.MqttMessage.STATUS];
                 if (status == (int)MqttMessage.MqttMessageStatus.STATUS_SUCCESS)
                 {
-                    long socketId = (long)jsonObject[Constants.MqttMessage.STATUS];
+                    long socketId = (long)jsonObject[Constants.MqttMessage.ID];
                     if (currentId == -1)
                     {
                         DataManager.GetInstance().SetSetting(SettingKeys.RemoteControlID, socketId.ToString());
@@ -894,7 +894,7 @@ namespace LorraRex.Mqtt.Handler
                 int status = (int)jsonObject[Constants.MqttMessage.STATUS];
                 if (status == (int)MqttMessage.MqttMessageStatus.STATUS_SUCCESS)
                 {
-                    long socketId = (long)jsonObject[Constants.MqttMessage.STATUS];
+                    long socketId = (long)jsonObject[Constants.MqttMessage.ID];
                     if (currentId == -1)
                     {
                         DataManager.GetInstance().SetSetting(SettingKeys.RemoteControlID, socketId.ToString());

@@ -48,7 +48,7 @@ namespace LorraRex.Mqtt.Handler
 
         public static ServerLogoutHandler GetInstance(int value)
         {
-            if (instance != null)
+            if (instance == null)
             {
                 instance = new ServerLogoutHandler();
             }
