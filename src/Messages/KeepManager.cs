@@ -137,6 +137,7 @@ namespace LorraRex.Messages
                                             ShowTurnOnSyncDialog();
                                         });
                                     }
+                                    this.isGet = false;
                                     return;
                                 }
                                 var keepId = (long)jsonObject["KeepId"];

@@ -95,10 +95,10 @@ namespace LorraRex.Messages
                             path = ZipUtil.DoZipFile(path, zipPassword);
                             UploadUtil.GetInstance().Add(chatroom, msg, FileType.Image, path, contact.AccountName);
                         }
-                        if (msgJson[DBConstant.VALUE_GIF_URL] != null && !msgJson[DBConstant.VALUE_GIF_URL].ToString().Equals(string.Empty) && msgJson[DBConstant.VALUE_GIF_PATH].ToString().Equals(string.Empty))
+                        if (msgJson[DBConstant.VALUE_GIF_PATH] != null && !msgJson[DBConstant.VALUE_GIF_PATH].ToString().Equals(string.Empty) && CommonUtil.GetStringFromJson(msgJson, DBConstant.VALUE_GIF_URL) == string.Empty)
                         {
 
-                            string gifPath = msgJson[DBConstant.VALUE_GIF_URL].ToString();
+                            string gifPath = msgJson[DBConstant.VALUE_GIF_PATH].ToString();
                             gifPath = ZipUtil.DoZipFile(gifPath, zipPassword);
                             UploadUtil.GetInstance().Add(chatroom, msg, FileType.GifImage, gifPath, contact.AccountName);
                         }

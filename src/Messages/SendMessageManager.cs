@@ -112,8 +112,7 @@ static partial class SendMessageManager
                     payload = CreateEncryptGroupMsg(id,groupInfo, type, readToDeleteMillisecond, owner);
                     if (payload == string.Empty)
                     {
-                        DBManager.GetInstance().DeleteGroupMessage(id);
-                        SendGroupMessage(messageToSend, groupInfo, type);
+                        DBManager.GetInstance().UpdateGroupMessageStatusById(id, (int)MessageBase.Status.FAIL);
                         return;
                     }
                     SendMsg(id, payload,groupInfo.ID.ToString(),type,true,groupInfo.GroupType == 1);
@@ -144,7 +143,6 @@ static partial class SendMessageManager
                 payload = CreateEncryptGroupMsg(msgID, groupInfo, type);
                 if (payload == string.Empty)
                 {
-                    SendGroupMessage(messageToSend, groupInfo, type, msgID);
                     return;
                 }
                 SendMsg(0, payload,groupInfo.ID.ToString(),type,true,groupInfo.GroupType == 1);

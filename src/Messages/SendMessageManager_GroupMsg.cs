@@ -40,7 +40,7 @@ namespace LorraRex.Messages
                     sendMsg = CreateEncryptGroupMsg(msgID, groupInfo, (MqttMessage.MessageType)message.MsgType, message.ReadToDeleteTime);
 					if (sendMsg == string.Empty)
 					{
-						ResendGroupMessage(groupInfo, msgID);
+						DBManager.GetInstance().UpdateGroupMessageStatusById(msgID, (int)MessageBase.Status.FAIL);
 						return;
 					}
 					SendMsg(msgID, sendMsg, groupInfo.ID.ToString(), (MqttMessage.MessageType)message.MsgType, true, groupInfo.GroupType == 1);
@@ -65,9 +65,9 @@ namespace LorraRex.Messages
 							UploadUtil.GetInstance().Add(chatroom, message, FileType.Image, videoPath, "sendFileGroup" + groupInfo.ID.ToString());
 						}
 
-						if (jsonObject["url"] != null && !jsonObject["url"].ToString().Equals(string.Empty) && jsonObject["path"].ToString().Equals(string.Empty))
+						if (jsonObject["gif_path"] != null && !jsonObject["gif_path"].ToString().Equals(string.Empty) && CommonUtil.GetStringFromJson(jsonObject, "gif_url") == string.Empty)
 						{
-							string path = jsonObject["url"].ToString();
+							string path = jsonObject["gif_path"].ToString();
 							path = ZipUtil.DoZipFile(path, zipPassword);
 							UploadUtil.GetInstance().Add(chatroom, message, FileType.GifImage, path, "sendFileGroup" + groupInfo.ID.ToString());
 						}

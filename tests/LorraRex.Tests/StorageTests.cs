@@ -115,6 +115,28 @@ namespace LorraRex.Tests
             Assert.Equal(2, await Uploads(server, 2));
         }
 
+        // The safe box sync (GetKeepList) asks a server on which no safe box is set up yet (no KeepId): the box is turned off. Set
+        // up later (GetKeepBackupKey finds the key kept here and turns the box on), the sync asks for the keep list again
+        [Fact]
+        public async Task The_keep_list_is_asked_for_again_once_the_safe_box_is_set_up_after_a_server_without_one()
+        {
+            using var empty = new TestServer(200, "{\"ResultCode\":1}");
+            using var setUp = new TestServer(200, "{\"ResultCode\":1,\"KeepId\":55,\"Commands\":[]}");
+            SafeBoxChat(empty, "boxs");
+            LorraRex.Data.DataManager.GetInstance().SetSetting(SettingKeys.Token, "tok");
+            KeepManager keep = KeepManager.GetInstance();
+            keep.Reset();
+            (keep.HasInit, keep.BackupOn) = (true, 1);
+            keep.StartKeepHandler();
+            Assert.Equal(2, await AppState.Eventually(() => keep.BackupOn, b => b == 2));
+
+            Settings.Default.Domain = setUp.Address;
+            keep.GetKeepBackupKey();
+            int asked = await AppState.Eventually(() => setUp.Requests.Count(r => r.Contains("/get_keep_list_after_keepid/")), n => n > 0);
+            keep.Reset();
+            Assert.Equal(1, asked);
+        }
+
         [Fact]
         public void Notes_deleted_on_another_device_are_deleted_here_one_or_several()
         {
