@@ -95,8 +95,16 @@ namespace LorraRex.Mqtt.Handler
 
     private void HandleKanbanEventQueue(CancellationToken ct)
     {
-      while (!ct.IsCancellationRequested && kanbanEventQueue.Count > 0)
+      while (!ct.IsCancellationRequested)
       {
+        lock (lockObj)
+        {
+          if (kanbanEventQueue.Count == 0)
+          {
+            messageThread = null;
+            return;
+          }
+        }
         if (DataManager.GetInstance().GetSetting(SettingKeys.Token).Equals(string.Empty))
         {
           return;
