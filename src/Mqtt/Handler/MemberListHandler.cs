@@ -94,9 +94,13 @@ namespace LorraRex.Mqtt.Handler
 
           HandleMemberList(cursor.Topic, cursor.Message);
         }
-        if (pendingMessages.Count == 0)
+        lock (pendingLock)
         {
-          break;
+          if (pendingMessages.Count == 0)
+          {
+            memberThread = null;
+            break;
+          }
         }
       }
 
