@@ -56,7 +56,7 @@ namespace LorraRex.Mqtt.Handler
             {
                 if (from != DataManager.GetInstance().GetAccount())
                 {
-                    var key = string.Format("%d_%s", messageFrom);
+                    var key = string.Format(ConstantUtil.SYNC_READ_MAP_KEY, messageFrom);
                     if (DataManager.GetInstance().SyncReadMap().ContainsKey(key))
                     {
                         var syncMillisecond = DataManager.GetInstance().SyncReadMap()[key];
@@ -97,7 +97,7 @@ namespace LorraRex.Mqtt.Handler
             {
                 if (messageFrom != DataManager.GetInstance().GetAccount())
                 {
-                    var key = string.Format("%d_%s", messageFrom);
+                    var key = string.Format(ConstantUtil.SYNC_READ_MAP_KEY, messageFrom);
                     if (DataManager.GetInstance().SyncReadMap().ContainsKey(key))
                     {
                         var syncMillisecond = DataManager.GetInstance().SyncReadMap()[key];
@@ -147,7 +147,7 @@ namespace LorraRex.Mqtt.Handler
             {
                 if (messageFrom != DataManager.GetInstance().GetAccount())
                 {
-                    var key = string.Format("%d_%s", messageFrom);
+                    var key = string.Format(ConstantUtil.SYNC_READ_MAP_KEY, messageFrom);
                     if (DataManager.GetInstance().SyncReadMap().ContainsKey(key))
                     {
                         var syncMillisecond = DataManager.GetInstance().SyncReadMap()[key];
