@@ -37,7 +37,7 @@ namespace LorraRex.Mqtt.Handler
 
                 if (messageFrom != myUserName)
                 {
-                    String key = String.Format("%1$d", groupInfo.ID);
+                    String key = String.Format(SyncReadDbData.CHAT_ROOM_FORMAT, groupInfo.ID);
                     if (DataManager.GetInstance().SyncReadMap().ContainsKey(key))
                     {
                         long last_read = DataManager.GetInstance().SyncReadMap()[key];
@@ -68,7 +68,7 @@ namespace LorraRex.Mqtt.Handler
             {
                 if (messageFrom != myUserName)
                 {
-                    String key = String.Format("%1$d", groupInfo.ID);
+                    String key = String.Format(SyncReadDbData.CHAT_ROOM_FORMAT, groupInfo.ID);
                     if (DataManager.GetInstance().SyncReadMap().ContainsKey(key))
                     {
                         long last_read = DataManager.GetInstance().SyncReadMap()[key];
@@ -103,7 +103,7 @@ namespace LorraRex.Mqtt.Handler
                         DBManager.GetInstance().EditGroupMessage(localid, 1, 11, data, (long)messageJObject["Action"], "", -1);
                         if (messageFrom != myUserName)
                         {
-                            String key = String.Format("%1$d", groupInfo.ID);
+                            String key = String.Format(SyncReadDbData.CHAT_ROOM_FORMAT, groupInfo.ID);
                             if (DataManager.GetInstance().SyncReadMap().ContainsKey(key))
                             {
                                 long last_read = DataManager.GetInstance().SyncReadMap()[key];
