@@ -1,8 +1,13 @@
+using System.Text.Json.Nodes;
 using CefSharp;
 using LorraRex.Data;
 using LorraRex.DB;
+using LorraRex.DB.Data;
+using LorraRex.Messages.Data;
+using LorraRex.Mqtt;
 using LorraRex.Mqtt.Handler;
 using LorraRex.Properties;
+using LorraRex.Util;
 using Xunit;
 
 namespace LorraRex.Tests
@@ -41,6 +46,30 @@ namespace LorraRex.Tests
             await Task.Delay(1000);
 
             Assert.Empty(server.Requests);
+        }
+
+        // A call record fetched from the box with the rest (MessageHandler.handleCALL_RECORD) keeps the call's length as its text
+        [Fact]
+        public async Task A_fetched_call_record_is_kept_with_its_duration()
+        {
+            DBManager db = AppState.SignIn("callrec");
+            DataManager.GetInstance().SetSetting(SettingKeys.Token, "tok");
+            DataManager.GetInstance().GetOrCreateContact("friend_c", "Friend C", 47).Friend = true;
+            var record = new JsonObject
+            {
+                [MessageKeyConstant.ACCOUNT] = "friend_c",
+                [MessageKeyConstant.TYPE] = (int)MqttMessage.MessageType.CALL_RECORD,
+                [MessageKeyConstant.HASH_TYPE] = (int)MqttMessage.HashType.NONE,
+                [ConstantUtil.MQTT_KEY_MESSAGE_CREATED] = 1700000000000,
+                [ConstantUtil.MQTT_KEY_MESSAGE_GLOBAL_ID] = 9401,
+                [ConstantUtil.MQTT_KEY_MESSAGE_BODY] = new JsonObject { ["user_id"] = 47, ["owner"] = "friend_c", ["is_group"] = false, ["duration"] = 65 },
+            };
+            db.SaveTempMessageDatas(new List<GetMessageData> { new GetMessageData("user/" + DataManager.GetInstance().GetAccount() + "/MessageBox", record.ToJsonString(), "", 1700000000500) });
+            MessageHandler.GetInstance().StartMessageHandler();
+
+            Message call = await AppState.Eventually(() => db.GetCallMessage("friend_c_47"), m => m != null);
+            await AppState.Eventually(() => db.GetTempMessagesCount(), n => n == 0);
+            Assert.Equal("65", call.OriMsg);
         }
 
         [Fact]

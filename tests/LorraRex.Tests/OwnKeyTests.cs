@@ -4,6 +4,10 @@ using LorraRex.Api.Account;
 using LorraRex.Api.Account.Data;
 using LorraRex.Data;
 using LorraRex.DB;
+using LorraRex.DB.Data;
+using LorraRex.Messages.Data;
+using LorraRex.Mqtt;
+using LorraRex.Mqtt.Handler;
 using LorraRex.Properties;
 using LorraRex.Util;
 using Xunit;
@@ -59,6 +63,36 @@ namespace LorraRex.Tests
                 Assert.StartsWith("POST /api/accounts/get_private_key ", Assert.Single(server.Requests));
                 Assert.Equal(key, DataManager.GetInstance().GetPrivateKey());
                 Assert.Equal(Convert.ToBase64String(rsa.ExportSubjectPublicKeyInfo()), DataManager.GetInstance().GetSetting(SettingKeys.PublicKey));
+            }
+        }
+
+        // A bot's message whose chat key is not here, fetched while the account has no public key to ask for it with
+        // (MessageHandler.DoGetBotChatKey), is kept as one that did not decode, and the fetch goes on
+        [Fact]
+        public async Task A_bot_message_fetched_without_an_own_public_key_is_still_kept()
+        {
+            DBManager db = AppState.SignIn("bot");
+            DataManager.GetInstance().SetSetting(SettingKeys.Token, "tok");
+            long room = DataManager.GetInstance().GetOrCreateChatRoom(DataManager.GetInstance().GetOrCreateContact("bot_b", "Bot B", 48).AccountName).ID;
+            var message = new JsonObject
+            {
+                [MessageKeyConstant.ACCOUNT] = "bot_b",
+                [MessageKeyConstant.TYPE] = (int)MqttMessage.MessageType.MSG,
+                [MessageKeyConstant.HASH_TYPE] = (int)MqttMessage.HashType.BOT_AES,
+                [MessageKeyConstant.HASH_ID] = 3,
+                [MessageKeyConstant.HASH_CONTENT] = "sealed",
+            };
+            db.SaveTempMessageDatas(new List<GetMessageData> { new GetMessageData("user/" + DataManager.GetInstance().GetAccount() + "/MessageBox", message.ToJsonString(), "", 1700000000500) });
+            try
+            {
+                MessageHandler.GetInstance().StartMessageHandler();
+
+                Assert.NotNull(await AppState.Eventually(() => db.GetLastMessage(room), m => m != null));
+                Assert.Equal(0, await AppState.Eventually(() => db.GetTempMessagesCount(), n => n == 0));
+            }
+            finally
+            {
+                MessageHandler.StopThread();
             }
         }
 

@@ -124,6 +124,14 @@ namespace LorraRex.Mqtt.Handler {
         private void DoGetBotChatKey(Dictionary<string, List<JsonObject>> needDecodeList, string messageFrom, long hash_id, List<JsonObject> msgList, string gettingKey, Dictionary<long, JsonObject> handledList, List<JsonObject> deletedList, List<JsonObject> editedList, List<JsonObject> reminderMsgList, Contact receiverContact, ChatRoom chatRoom) {
             string publicKey = DataManager.GetInstance().GetSetting(SettingKeys.PublicKey);
             if (publicKey == String.Empty) {
+                foreach (var message in msgList) {
+                    if (message[Tags.STATUS] == null) {
+                        message.Add(Tags.STATUS, 1);
+                    }
+                    AddToHandledList((MqttMessage.MessageType)CommonUtil.GetIntFromJson(message, Tags.MESSAGE_TYPE, -88), message, handledList, editedList);
+                }
+                needDecodeList.Remove(gettingKey);
+                DoAskKeys(needDecodeList, handledList, deletedList, editedList, reminderMsgList, receiverContact, chatRoom);
                 return;
             }
             publicKey = "---BEGIN PUBLICKEY---" + publicKey + "---END PUBLICKEY---";

@@ -30,7 +30,7 @@ namespace LorraRex.Mqtt.Handler
                         requestObj[MqttMessage.KEY_DATA] = CommonUtil.GetStringFromJson(obj, MqttMessage.KEY_DATA, "");
                         requestObj["attach"] = CommonUtil.GetStringFromJson(obj, "attach", "");
                         requestObj["countryCode"] = CommonUtil.GetIntFromJson(obj, "countryCode", 0);
-                        requestObj["countryCode"] = CommonUtil.GetLongFromJson(obj, CommonConstant.JSON_KEY_editTime, 0);
+                        requestObj[CommonConstant.JSON_KEY_editTime] = CommonUtil.GetLongFromJson(obj, CommonConstant.JSON_KEY_editTime, 0);
                         requestObj["action"] = CommonUtil.GetLongFromJson(obj, CommonConstant.JSON_KEY_action, 0);
                         if (requestObj["reaction"] == null)
                         {

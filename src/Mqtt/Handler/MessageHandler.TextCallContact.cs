@@ -162,7 +162,7 @@ namespace LorraRex.Mqtt.Handler
             long user_id = CommonUtil.GetLongFromJson(bodyJObject, "user_id", 0);
             string owner = CommonUtil.GetStringFromJson(bodyJObject, "owner", "") + "_" + user_id.ToString();
             bool is_group = CommonUtil.GetBoolFromJson(bodyJObject, "is_group", false);
-            long duration = CommonUtil.GetLongFromJson(bodyJObject, "user_id", 0);
+            long duration = CommonUtil.GetLongFromJson(bodyJObject, "duration", 0);
             bool isOwn = CommonUtil.GetStringFromJson(bodyJObject, "owner", "").Equals(DataManager.GetInstance().GetAccount());
             bool isFrom = messageFrom.Equals(DataManager.GetInstance().GetAccount());
             if (!receiverContact.Friend && !isFrom) return;

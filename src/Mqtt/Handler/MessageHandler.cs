@@ -187,9 +187,9 @@ namespace LorraRex.Mqtt.Handler
                     break;
                 default:
                     string senderUUID = string.Empty;
-                    if ((jsonMsg[MnemonicList.TYPE]) != null)
+                    if ((jsonMsg[MessageKeyConstant.USER_CODE]) != null)
                     {
-                        senderUUID = jsonMsg[MnemonicList.TYPE].ToString();
+                        senderUUID = jsonMsg[MessageKeyConstant.USER_CODE].ToString();
                     }
                     if (sender == anonymous_id && senderUUID == DataManager.GetInstance().GetSetting(SettingKeys.UUID) && msgType != MqttMessage.MessageType.SCHEDULE_MSG)
                     {
